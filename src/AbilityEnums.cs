@@ -1,0 +1,6 @@
+using System.Collections.Immutable;
+using BrisaTec.Debugging;
+
+namespace BrisaTec.Ccg
+{
+}

@@ -1,0 +1,18 @@
+using System.Collections.Immutable;
+
+using BrisaTec;
+using BrisaTec.Debugging;
+using BrisaTec.Serialization;
+
+using Newtonsoft.Json;
+
+namespace BrisaTec
+{
+    /// <summary>
+    /// Adds a sequence number to persistence data, kept as a long so it does not wrap in practice.
+    /// </summary>
+    public interface ISequencedPersistenceData : IPersistenceData
+    {
+        long PersistenceSequenceNumber { get; set; }
+    }
+}

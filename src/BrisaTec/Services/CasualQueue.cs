@@ -1,0 +1,11 @@
+using System.Collections.Immutable;
+
+using BrisaTec;
+using BrisaTec.Debugging;
+using BrisaTec.Serialization;
+
+using BrisaTec.Services.Models;
+
+namespace BrisaTec.Services
+{
+}

@@ -1,0 +1,14 @@
+using BrisaTec.UI;
+using BrisaTec.Util;
+using BrisaTec.Util.MonoBehaviourUtil;
+using UnityEngine;
+
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// Scroll view specialised to hold DeckSlug tiles; it adds nothing to the base behaviour.
+    /// </summary>
+    public class DeckManagerScrollView : SlugScrollView<DeckSlug>
+    {
+    } // !DeckManagerScrollView
+} // !BrisaTec.Ccg

@@ -1,0 +1,7 @@
+namespace BrisaTec.Ccg
+{
+    public class DeclineActionPanel : BrisaTec.Util.XPanel
+    {
+        public ProxyButton Button;
+    }
+}

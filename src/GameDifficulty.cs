@@ -1,0 +1,17 @@
+using UnityEngine;
+using BrisaTec;
+using BrisaTec.Debugging;
+
+
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// None (0) stands for no difficulty chosen.
+    /// </summary>
+    public enum GameDifficulty
+    {
+        None = 0,
+        Easy,
+        Hard
+    }
+}

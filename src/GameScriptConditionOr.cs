@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+
+namespace BrisaTec.Ccg
+{
+	// And means all conditions must be true and
+	// Or meeans any condition must be true or
+	public class GameScriptConditionOr : IGameScriptCondition
+	{
+		public List<IGameScriptCondition> Subconditions;
+
+		public void Initialize(GameScriptTrigger trigger)
+		{
+			if (Subconditions != null)
+			{
+				foreach (IGameScriptCondition condition in Subconditions)
+				{
+					condition.Initialize(trigger);
+				}
+			}
+		}
+
+		public bool Evaluate(ref GameScriptContext context)
+		{
+			// A missing list counts as true, matching And; an empty list gives false.
+			if (Subconditions == null) return true;
+
+			foreach (IGameScriptCondition condition in Subconditions)
+			{
+				if (condition.Evaluate(ref context)) return true;
+			}
+
+			return false;
+		}
+	}
+} // namespace BrisaTec.Ccg

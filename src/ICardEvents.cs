@@ -1,0 +1,7 @@
+using UnityEngine;
+using BrisaTec;
+using BrisaTec.Debugging;
+
+namespace BrisaTec.Ccg
+{
+}

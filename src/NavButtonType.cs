@@ -1,0 +1,10 @@
+namespace BrisaTec.Ccg {
+/// <summary>
+/// Kind of navigation button.
+/// </summary>
+public enum NavButtonType {
+  None,
+  Settings,
+  Back
+}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+using BrisaTec;
+using BrisaTec.Debugging;
+using BrisaTec.Serialization;
+using BrisaTec.Services;
+
+namespace BrisaTec.Ccg
+{
+}

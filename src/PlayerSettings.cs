@@ -1,0 +1,8 @@
+using UnityEngine;
+using BrisaTec;
+using BrisaTec.Debugging;
+using BrisaTec.Services;
+
+namespace BrisaTec.Ccg
+{
+}

@@ -1,0 +1,8 @@
+namespace BrisaTec.Ccg {
+
+//---------------------------------------------------------------------------------------------------------------------
+
+public class PortraitScrollView: SlugScrollView<PortraitSlug> {
+}
+
+}

@@ -1,0 +1,12 @@
+namespace BrisaTec.Ccg {
+/// <summary>
+/// How one participant relates to another.
+/// </summary>
+public enum Relation {
+  Invalid,
+  Owner,
+  Ally,
+  Opponent,
+  OpponentAlly
+}
+}

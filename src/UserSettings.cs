@@ -1,0 +1,6 @@
+using BrisaTec;
+using BrisaTec.Serialization;
+
+namespace BrisaTec.Ccg
+{
+}

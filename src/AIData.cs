@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

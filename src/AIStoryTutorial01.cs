@@ -60,7 +60,7 @@ namespace BrisaTec.Ccg
                                 return GameAction.BuildBurn(cardToCastFirst);
                             }
                         }
-                        else if (curPlayer.mana[(int)ManaType.Grey] > 0)
+                        else if (curPlayer.mana[(int)ManaType.Clear] > 0)
                         {
                             int index = 0;
                             SCard cardToCastFirst = curPlayer.GetCardInHand(index);

@@ -64,7 +64,7 @@ namespace BrisaTec.Ccg
                         }
                         else
                         {
-                            if (curPlayer.mana[(int)ManaType.Grey] > 0)
+                            if (curPlayer.mana[(int)ManaType.Clear] > 0)
                             {
                                 SCard cardToSummon = curPlayer.hand.Find(delegate (SCard card)
                                 {
@@ -124,7 +124,7 @@ namespace BrisaTec.Ccg
                                 return GameAction.BuildAttack(creatureToAttackWith,
                                     ActionTarget.BuildPlayer(opponent, creatureToAttackWith.lane));
                             }
-                            else if (curPlayer.mana[(int)ManaType.Grey] > 0)
+                            else if (curPlayer.mana[(int)ManaType.Clear] > 0)
                             {
                                 bool hasOpponentCreature = opponent.Lanes.Creatures.FirstOrDefault() != null;
                                 if (hasOpponentCreature)
@@ -272,7 +272,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         private GameAction TrySummonBlocker(SPlayer splayer, SPlayer opponent, bool allowAnyCreature)
         {
-            if (splayer.mana[(int)ManaType.Grey] > 0)
+            if (splayer.mana[(int)ManaType.Clear] > 0)
             {
                 SCard cardToSummon = null;
                 //summon a strigoi pup, if we don't have one already. 

@@ -121,7 +121,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         private GameAction TrySummonBlocker(SPlayer splayer, SPlayer opponent)
         {
-            if (splayer.mana[(int)ManaType.Grey] > 0)
+            if (splayer.mana[(int)ManaType.Clear] > 0)
             {
                 SCard cardToSummon = null;
                 //summon stone mother, if we don't have one already. 

@@ -79,7 +79,7 @@ namespace BrisaTec.Ccg
                             return GameAction.BuildAttack(creatureToAttackWith, ActionTarget.BuildPlayer(opponent, creatureToAttackWith.lane));
                         }
                     }
-                    else if (curPlayer.mana[(int)ManaType.Grey] > 0)
+                    else if (curPlayer.mana[(int)ManaType.Clear] > 0)
                     {
                         SCard cardToSummon = curPlayer.hand.Find(delegate (SCard card)
                         {

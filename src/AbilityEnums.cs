@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 
 using BrisaTec;
-using BrisaTec.Debugging;
-using BrisaTec.Serialization;
 
 namespace BrisaTec.Ccg
 {

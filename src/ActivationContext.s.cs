@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BrisaTec;
 using System.Linq;
-using BrisaTec.GameCore;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -1,5 +1,4 @@
 using System;
-using BrisaTec.Debugging;
 using System.Collections.Immutable;
 using UnityEngine;
 

@@ -33,7 +33,7 @@ namespace BrisaTec.Ccg
 
             var card = new SCard(context.sgame, cardDataGuid, target.Index, TargetZone.Hand, CardFlags.Generated, false, true);
             card.RevealAll(context.sgame);
-            card.BurnState = cardData.IsBurnable ? BurnState.Enabled : BurnState.Disabled;
+            card.BurnState = cardData.IsBurnable ? BurnState.Available : BurnState.Unburnable;
             ScenarioScript.FireEvent(GameScriptContext.InitCard(context.sgame, card));
             target.AddCardToHand(card);
 

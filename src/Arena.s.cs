@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {

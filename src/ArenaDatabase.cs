@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Optimization;
 using BrisaTec.Player;
-using BrisaTec.UI;
 using EquipSlotType = ShareSettings.EquipSlotType;
 
 

@@ -801,7 +801,7 @@ namespace BrisaTec.Ccg
       var msgType = untypedResponse.EMessage;
       switch (msgType)
       {
-        case EMessage.Cancel:
+        case EMessage.Error:
           cancelMatch();
           break;
       }

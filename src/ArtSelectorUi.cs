@@ -9,14 +9,6 @@ using BrisaTec ;
 using BrisaTec.Util ;
 using BrisaTec.Ccg ;
 
-using Ccg.Apparel ;
-using Ccg.Decks ;
-using Ccg.Cards ;
-using Ccg.Network ;
-using Ccg.Tutorial ;
-using Ccg.Session ;
-using Ccg.Localization ;
-using Ccg.Localization.SDF ;
 
 
 namespace BrisaTec.Ccg

@@ -10,13 +10,6 @@ using BrisaTec ;
 using BrisaTec.Util ;
 using BrisaTec.Ccg ;
 
-using Ccg.UI ;
-using Ccg.Decks ;
-using Ccg.Cards ;
-using Ccg.Network ;
-using Ccg.Session ;
-using Ccg.Localization ;
-using Ccg.Localization.SDF ;
 
 namespace BrisaTec.Ccg
 {

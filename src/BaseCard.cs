@@ -11,9 +11,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.Rendering;
 using TMPro;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using Moona;
-using BrisaTec.Network;
 
 public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableObject, IRefreshFraming, IRefreshText
 {
@@ -1865,13 +1864,13 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 	}
 
 	/// <summary>
-	/// The first living ability fired by the trigger that needs a target decides the result. Heroes
+	/// The first living ability fired by the trigger that needs a target decides the result. Creatures
 	/// and lane enchantments always use the targeting controller. An ability targeting the
 	/// activator is skipped and the loop continues.
 	/// </summary>
 	public CardTargetingStyle GetTargetingStyle( Trigger trigger, out Player targetPlayer ) {
 		targetPlayer = null;
-		if( CardData.type == CardType.Hero 
+		if( CardData.type == CardType.Creature 
 			|| CardData.type == CardType.LaneEnchantment ) {
 			return CardTargetingStyle.TargetingController;
 		}

@@ -398,8 +398,8 @@ namespace BrisaTec.Ccg
 
         public static Rewards GetStandardRewards(IRng rng, GameSetup gameSetup, IServerSettings serverSettings, IPlayerData playerData, 
                                                  GameResult gameResult, string source, float gameTypeScaler,
-                                                 bool rewardTrickleGold, bool rewardExperience, bool rewardDailyWins,
-                                                 bool rewardEmblems, bool rewardUnownedRelic, bool rewardPortrait, bool rewardCardback)
+                                                 bool rewardTrickleGold = true, bool rewardExperience = true, bool rewardDailyWins = true,
+                                                 bool rewardEmblems = true, bool rewardUnownedRelic = false, bool rewardPortrait = true, bool rewardCardback = false)
         {
             if (!XDebug.Verify(rng != null) || !XDebug.Verify(gameResult != null) || !XDebug.Verify(playerData != null))
             {

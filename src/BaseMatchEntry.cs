@@ -1,4 +1,5 @@
 using System;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

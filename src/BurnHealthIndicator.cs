@@ -1,7 +1,6 @@
 namespace BrisaTec.Ccg
 {
     using UnityEngine;
-    using BrisaTec.Ccg.Components;
     using UnityEngine.EventSystems;
 	using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using System;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -232,9 +232,10 @@ namespace BrisaTec.Ccg
 			{
 				case ManaType.Blue:
 				case ManaType.Green:
-				case ManaType.Black:
+				case ManaType.Yellow:
 				case ManaType.Red:
-				case ManaType.Magenta:
+				case ManaType.Orange:
+				case ManaType.Purple:
 					// CastingCostNoGems zeroes every coloured cost but leaves the clear cost as it
 					// is.
 					return Abilities.GetEffectFlags(CardData).HasFlags(CardEffectFlag.CastingCostNoGems) ? 0 : CardData.GetCost(manaType);
@@ -353,7 +354,7 @@ namespace BrisaTec.Ccg
 				// BurnState is set from card data only when the lookup succeeds; otherwise it
 				// stays Available.
 				if (XDebug.Verify(CardData != null, "Card Database GUID[{0}] not found", cardguid))
-					BurnState = CardData.IsBurnable ? BurnState.Available : BurnState.Disabled;
+					BurnState = CardData.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 			}
 
 			// This guarantees CardData is never null after construction.
@@ -633,8 +634,8 @@ namespace BrisaTec.Ccg
 			{
 				switch (CardData.type)
 				{
-					case CardType.Token:
-					case CardType.PlayerEnchantment:
+					case CardType.Power:
+					case CardType.Brand:
 					case CardType.Path:
 						return false;
 				}
@@ -649,8 +650,8 @@ namespace BrisaTec.Ccg
 			{
 				switch (CardData.type)
 				{
-					case CardType.Token:
-					case CardType.PlayerEnchantment:
+					case CardType.Power:
+					case CardType.Brand:
 					case CardType.Path:
 						return false;
 				}

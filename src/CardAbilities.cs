@@ -587,7 +587,7 @@ namespace BrisaTec.Ccg
 			}
 			else
 			{
-				return new LocaleString(text, 0);
+				return new LocaleString(text, LocaleString.EConstructType.LS_Lit);
 			}
 		}
 

@@ -573,7 +573,7 @@ namespace BrisaTec.Ccg
             return this == obj;
         }
 
-        public override Boolean Equals(Object obj)
+        public override Boolean Equals(System.Object obj)
         {
             if (!(obj is SCardAbility))
                 return false;
@@ -1327,7 +1327,7 @@ namespace BrisaTec.Ccg
 				context.relation = Relation.Owner;
 			}
 
-            if (context.relation != Relation.None && !targetFlags.CanTargetRelation(context.relation))
+            if (context.relation != Relation.Invalid && !targetFlags.CanTargetRelation(context.relation))
                 return false;
 
             if (!targetFlags.CanTargetType(directedTarget))
@@ -1453,7 +1453,7 @@ namespace BrisaTec.Ccg
 				contextRelation = Relation.Owner;
 			}
 
-            if (contextRelation != Relation.None && !targetFlags.CanTargetRelation(contextRelation)) {
+            if (contextRelation != Relation.Invalid && !targetFlags.CanTargetRelation(contextRelation)) {
                 return false;
             }
 
@@ -1482,7 +1482,7 @@ namespace BrisaTec.Ccg
 
             bValidTarget = false;
             // With PriorDependency, the target starts out valid and any effect that cannot target
-            // it rejects the whole ability. With Any, the target starts out invalid and the first
+            // it rejects the whole ability. With Independent, the target starts out invalid and the first
             // effect that can target it accepts the ability. With any other cascade type, only the
             // fallback below can accept.
             if (Data.effectCascadeType == AbilityCascadeType.PriorDependency && Data.effects.Length > 0)
@@ -1523,7 +1523,7 @@ namespace BrisaTec.Ccg
                             }
                             else
                             {
-                                if (Data.effectCascadeType == AbilityCascadeType.Any)
+                                if (Data.effectCascadeType == AbilityCascadeType.Independent)
                                 {
                                     bValidTarget = true;
                                     break;
@@ -2373,12 +2373,12 @@ namespace BrisaTec.Ccg
         #region GameSession Analytics
 
         [Conditional("UNITY_EDITOR"), Conditional("DEVELOPMENT_BUILD")]
-        public static void DebugAbility(params Object[] unused)
+        public static void DebugAbility(params System.Object[] unused)
         {
         }
 
         [Conditional("UNITY_EDITOR"), Conditional("DEVELOPMENT_BUILD")]
-        public static void DebugAbilitySkip(params Object[] unused)
+        public static void DebugAbilitySkip(params System.Object[] unused)
         {
         }
         #endregion

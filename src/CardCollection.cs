@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using static BrisaTec.XDebug;
 using static BrisaTec.Util.XTime;
 using static BrisaTec.Util.XMath;
@@ -258,7 +258,7 @@ namespace BrisaTec.Ccg
 			// There could be multiple versions of the same card of the same set and rarity so we need to
 			// calculate our count that way.
 			var guidCounts = new Dictionary<GUID,uint>();
-			// Hidden cards and types at or above Totem are not counted. Every variant adds to its
+			// Hidden cards and types at or above Brand are not counted. Every variant adds to its
 			// base card, capped at the per-deck maximum for its rarity. For example, 3 copies of a
 			// variant plus 2 of another with a max of 2 count as 2.
 			if (Cards!=null) foreach (var cardPair in Cards)
@@ -269,7 +269,7 @@ namespace BrisaTec.Ccg
 				// If it's null, we eat it in non-debug builds because we don't want really need the app to
 				// crash or throw errors in production
 				var baseCardData = CardDatabase.Instance.GetCardData(guid);
-				if (!Verify(baseCardData!=null) || baseCardData.Hide || baseCardData.type>=CardType.Totem)
+				if (!Verify(baseCardData!=null) || baseCardData.Hide || baseCardData.type>=CardType.Brand)
 					continue;
 
 				var baseCardGuid = CardDatabase.Instance.GetBaseCard(guid);

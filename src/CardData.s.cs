@@ -118,6 +118,7 @@ namespace BrisaTec.Ccg
         public bool IsVanity { get { return (flags & Flags.Vanity) != 0; } }
 
         public bool IsEvent { get { return type == CardType.Event; } }
+        public string Desc { get { return ToString(); } }
         /// <summary>
         /// Card types are ordered so that everything below Brand is a hand card. Pawns can reach
         /// the hand but cannot be put in a deck.

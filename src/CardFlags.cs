@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Immutable;
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

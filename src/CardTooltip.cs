@@ -5,7 +5,6 @@ using StdGeneric = System.Collections.Generic;
 using System.Text;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Web;
 using unity 	 = UnityEngine;
 using Text 		 = TMPro.TMP_Text;
 
@@ -236,7 +235,7 @@ namespace BrisaTec.Ccg
 				// All reveal bits are set so every part of the card face is shown.
 				uint fullReveal = 0xFFFF;
 				card.SetReveal(fullReveal, fullReveal, false, null, CardTracker.TrackedZone.NoChange);
-				card.BurnState = carddata.IsBurnable ? BurnState.OK : BurnState.NeverBurn;
+				card.BurnState = carddata.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 			}
 
 			baseCard.CardFlags = CardFlags.None;
@@ -265,7 +264,7 @@ namespace BrisaTec.Ccg
 
 			if (card != null)
 			{
-				if (card.CardType == CardType.Entity)
+				if (card.CardType == CardType.Creature)
 				{
 					// Variable stats show "*" in place of a number.
 					card.SetAttackText(carddata.VariableAttack ? "*" : carddata.attack.ToString());

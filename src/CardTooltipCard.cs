@@ -1,7 +1,6 @@
 using System;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Web;
 using unity = UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -5,7 +5,6 @@ using UnityEngine;
 
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.InspectorUtil;
 
 namespace BrisaTec.Ccg {
 

@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {
@@ -25,6 +24,12 @@ namespace BrisaTec.Ccg
         Wild,
         Event,
         /// <summary>
+        /// Any and Last follow every real type: Any stands for no particular type and Last ends
+        /// the list; neither is a card's type.
+        /// </summary>
+        Any,
+        Last,
+        /// <summary>
         /// NumCardTypes is 5, the same value as Brand: it counts only Creature through Item, and a
         /// switch cannot label both 5 and Brand.
         /// </summary>
@@ -42,9 +47,11 @@ namespace BrisaTec.Ccg
         Rare,
         Epic,
         /// <summary>
-        /// Count (4) is the number of rarities, for sizing arrays; it is not a real rarity.
+        /// Count (4) is the number of rarities, for sizing arrays; it is not a real rarity. Last is
+        /// Count.
         /// </summary>
-        Count
+        Count,
+        Last = Count
     }
 
     public enum CardSet

@@ -377,7 +377,7 @@ namespace BrisaTec.Ccg
             {
                 switch (burnState)
                 {
-                    case BurnState.Unburned:
+                    case BurnState.Available:
                         blank.sharedMaterial = isFullArt ? GameDatabase.UiData.CardFullArtBlankMaterials[(int)carddata.burn]
                             : GameDatabase.UiData.CardBlankMaterials[(int)carddata.burn];
 
@@ -402,7 +402,7 @@ namespace BrisaTec.Ccg
                         break;
 
                     default:
-                        // Every burn state other than Unburned is drawn as burned.
+                        // Every burn state other than Available is drawn as burned.
                         BurnedFace burnedGemType = GameDatabase.UiData.burnedGems[(int)carddata.burn];
                         if (isFullArt)
                         {

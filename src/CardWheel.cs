@@ -7,29 +7,11 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using XmlData;
 using Layers = BrisaTec.Ccg.Layers;
 using static BrisaTec.XDebug;
 
 namespace BrisaTec.Ccg
 {
-    public enum CardWheelType
-    {
-        Undefined,
-        Hand,
-        PlayField,
-        Search,
-        Mulligan,
-        LibraryRearrange,
-        LibraryReveal,
-        LoyaltyFuse,
-        Discard,
-        LibraryZoom,
-        StackDelay,
-        IntroPickCardMode,
-        IntroRandomCardMode,
-    }
-
     public class CardWheel : MonoBehaviour, ICardContainer, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler
     {
         public Canvas Canvas; // The canvas this wheel renders to

@@ -3,7 +3,7 @@ using BrisaTec.Util;
 using System;
 using UnityEngine;
 using UnityEngine.Events;
-using static ClientController;
+using static BrisaTec.Ccg.ClientController;
 
 namespace BrisaTec.Ccg
 {
@@ -241,7 +241,7 @@ namespace BrisaTec.Ccg
             EMessage emsg = (EMessage)untypedResponse.EMessage;
             switch ( emsg )
             {
-                case EMessage.MatchCanceled:
+                case EMessage.Error:
                 {
                     cancelMatch();
                     break;

@@ -600,9 +600,9 @@ namespace BrisaTec.Ccg
       // Only change status to error state if on error
       switch (untypedResponse.EMessage)
       {
-        // An Invalid response cancels the match and returns before the handler is registered
+        // An Error response cancels the match and returns before the handler is registered
         // again.
-        case EMessage.Invalid:
+        case EMessage.Error:
           cancelMatch();
           return;
 

@@ -1,13 +1,8 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using DBSchema;
-using DBSchema.Quest;
 using BrisaTec;
 using BrisaTec.Util;
-using httl;
-using MulliganState;
-using RestClientApi;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Analytics;
@@ -19,6 +14,12 @@ using UnityEngine.UI;
 namespace BrisaTec.Ccg {
 	public partial class ClientController : GlobalSingleton<ClientController> {
 		private partial class ClientServerPlayer : IServerPlayer {
+			public DBID AccountId { get { return ClientController.Instance.AccountId; } }
+			// The client does not rate-limit itself (the server does); null means no throttle.
+			public System.Collections.Generic.Dictionary<MessageThrottleClass, System.Collections.Generic.List<DateTime>> MessageThrottle { get { return null; } }
+			// Progress is credited by the server, as for achievements.
+			public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount) {
+			}
 			public void AchievementProgressIncrement(GUID achievementGuid, long incrementAmount) {
 			}
 		}

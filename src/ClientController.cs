@@ -3,12 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using DevLocker.Utils;
 using BrisaTec.Util;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Ccg.Serialization;
-using UnityEngine.Ccg.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;
@@ -79,11 +76,6 @@ namespace BrisaTec.Ccg
 
         public bool HasStartedWelcomeMissionImmediatelyOnLogin { get; set; }
 
-        enum GameState
-        {
-            Idle,
-            InGame
-        };
         GameState gameState = GameState.Idle;
 
         public Action OnDisconnect;

@@ -1593,9 +1593,10 @@ namespace BrisaTec.Ccg
 		{
 			switch (message.Type)
 			{
-			case SocialNotify.Saved:
-			case SocialNotify.Followed:
-			case SocialNotify.Unfollowed:
+			case SocialNotify.Block:
+			case SocialNotify.Unblock:
+			case SocialNotify.Favorite:
+			case SocialNotify.Unfavorite:
 			case SocialNotify.Follow:
 			case SocialNotify.Unfollow:
 			case SocialNotify.FollowedBy:

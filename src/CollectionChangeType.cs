@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -1,5 +1,6 @@
 using System;
 using BrisaTec;
+using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -84,9 +85,9 @@ namespace BrisaTec.Ccg
             if (csf.LastOnline == DateTime.MaxValue) {
                 // User is online - By default LastOnline should be DateTime.MaxValue.
                 if (csf.GameId != DBID.Invalid) {
-                    // A Roguelike game id is shown as spectating, and any other match type is
+                    // A game id with match type None is shown as spectating, and any other match type is
                     // shown as in game.
-                    if (csf.MatchType != MatchType.Roguelike) {
+                    if (csf.MatchType != MatchType.None) {
                         if (Localization.TryGet(SocialNotification.GetMatchTypeFormatString("SocialStatus_InGame", csf.MatchType), out retVal)) {
                             return retVal;
                         }
@@ -126,7 +127,7 @@ namespace BrisaTec.Ccg
             ClientSocialManager.Instance.Lookup(AccountId, out string accountName, out var accountPortrait, out var accountLastOnline);
             // IsFavorite is not flipped here, so the toggle direction depends on the state passed
             // in by the last SetData.
-            var action = IsFavorite ? SocialAction.FavoriteRemove : SocialAction.FavoriteAdd;
+            var action = IsFavorite ? SocialAction.Unfavorite : SocialAction.Favorite;
             ClientSocialManager.Instance.PerformSocialAction(action, accountName, AccountId, accountPortrait, System.DateTime.UtcNow);
         }
     }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-using Localization = MTGCGame.Localization;
 
 namespace BrisaTec.Ccg
 {

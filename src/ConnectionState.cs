@@ -1,8 +1,6 @@
 using UnityEngine;
 
 using BrisaTec;
-using BrisaTec.Debugging;
-using BrisaTec.Serialization;
 
 
 

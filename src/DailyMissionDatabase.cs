@@ -97,7 +97,7 @@ namespace BrisaTec.Ccg
                 {
                     SpecialMissions.Add(data);
                 }
-                else if (data.Type == DailyMissionType.Faction && XDebug.Verify(data.Faction < ManaType.COUNT))
+                else if (data.Type == DailyMissionType.Faction && XDebug.Verify(data.Faction < ManaType.MaxFaction))
                 {
                     List<DailyMissionData> faction;
 
@@ -130,9 +130,9 @@ namespace BrisaTec.Ccg
             // set order.
             BreadcrumbUnlock.Sort((GUID a, GUID b) => { return ByGuid[a].UnlockLevel.CompareTo(ByGuid[b].UnlockLevel); });
             EliteMissions.Sort((DailyMissionData a, DailyMissionData b) => { return a.MaxEliteLevel.CompareTo(b.MaxEliteLevel); }) ;
-            // Every faction from Blue up to COUNT is expected to have missions with no gaps in
+            // Every faction from Blue up to MaxFaction is expected to have missions with no gaps in
             // levels; the null slots left by padding show up here.
-            for (ManaType i = ManaType.Blue; i < ManaType.COUNT; ++i)
+            for (ManaType i = ManaType.Blue; i < ManaType.MaxFaction; ++i)
             {
                 List<DailyMissionData> missions;
                 if (XDebug.Verify(FactionMissions.TryGetValue(i, out missions), string.Format("DailyMissionDatabase - missing faction missions for {0}", i)))

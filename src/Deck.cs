@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -5,9 +5,7 @@ using UnityEngine.EventSystems;
 using BrisaTec.Util;
 using System;
 using System.Linq;
-using BrisaTec.Unity3d.UGUI;
 using BrisaTec;
-using BrisaTec.Unity3d.Platform;
 
 namespace BrisaTec.Ccg
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
-using BrisaTec.Collections;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.Events;
@@ -679,7 +678,7 @@ namespace BrisaTec.Ccg
                     {
                         count += c;
 
-                        var makeError = CardCollection.ErrorReport.None;
+                        CardCollection.ErrorReport makeError;
                         int makeAmount = CardCollection.GetMakeAmount(GlobalSingleton<ClientController>.Instance.GameSettings, data, out makeError);
                         // Crafting cost counts every copy in the deck, owned or not.
                         essenceTotal += (uint)makeAmount * c;

@@ -1,5 +1,5 @@
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using System.Text;
 
 namespace BrisaTec.Ccg
 {
-    public class Deck : IDeck, IJsonSerializeReceiver
+    public class Deck : IDeck, IJsonSerializeReceiver, IEnumerable<KeyValuePair<GUID, uint>>
     {
         private class ListEntry
         {
@@ -579,7 +579,7 @@ namespace BrisaTec.Ccg
 
             CompactGameMode gameMode = playerResult.CompactGameMode;
 
-            if (gameMode != CompactGameMode.None)
+            if (gameMode != CompactGameMode.Nil)
             {
                 if (Record == null)
                 {

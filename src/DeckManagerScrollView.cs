@@ -1,6 +1,5 @@
-using BrisaTec.UI;
 using BrisaTec.Util;
-using BrisaTec.Util.MonoBehaviourUtil;
+using static BrisaTec.Util.MonoBehaviourUtil;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,7 +1,5 @@
-using BrisaTec.Console;
 using BrisaTec.Util;
-using BrisaTec.Util.ListUtil;
-using BrisaTec.Util.MonoBehaviourUtil;
+using static BrisaTec.Util.MonoBehaviourUtil;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -29,7 +29,7 @@ namespace BrisaTec.Ccg
                     {
                         // Each single option becomes a one-item group, e.g. [a, b] turns into
                         // [[a], [b]].
-                        if (XDebug.Verify(data["CurrentOptions"] is List<object> currentOptions))
+                        if (XDebug.Verify(data["CurrentOptions"] is List<object>) && data["CurrentOptions"] is List<object> currentOptions)
                         {
                             List<List<object>> current = new List<List<object>>();
                             foreach (object id in currentOptions)

@@ -1,7 +1,7 @@
 using BrisaTec.Util;
 using System.Collections.Generic;
 using System.Text;
-using BrisaTec.Util.MonoBehaviourUtil;
+using static BrisaTec.Util.MonoBehaviourUtil;
 using TMPro;
 using UnityEngine;
 
@@ -263,7 +263,7 @@ namespace BrisaTec.Ccg
 
             // Characters show attack and health. Durability cards reuse the power slot to show
             // health, and a variable value is shown as "*".
-            if (carddata.type == CardType.Character)
+            if (carddata.type == CardType.Creature)
             {
                 lifeEmblem.SetGameObjectActive(true);
                 powerText.SetGameObjectActive(true);

@@ -56,9 +56,9 @@ namespace BrisaTec.Ccg {
                 if (XDebug.Verify(player.EmoteControl != null)) {
                     if (Index >= 0) {
                         EmoteClass emoteClass = player.EmoteControl.Perform(Class, Index);
-                        // Only classes below Boo are forwarded to local AI opponents, so they
+                        // Only classes below Count are forwarded to local AI opponents, so they
                         // never react to the other classes.
-                        if (emoteClass < EmoteClass.Boo) {
+                        if (emoteClass < EmoteClass.Count) {
                             // Pass emote information onto any AIConverser on the local client.
                             triggerAIEmoteHandling(player, emoteClass);
                         }
@@ -120,16 +120,16 @@ namespace BrisaTec.Ccg {
 
             if (Class < 0)
                 return false;
-            // Classes at or above Invalid2 index into the player's own emote list, which is capped
+            // Classes at or above Count index into the player's own emote list, which is capped
             // at 8 entries no matter how long the list is.
-            if (Class >= (int)EmoteClass.Invalid2) {
+            if (Class >= (int)EmoteClass.Count) {
                 if (sPlayer.SetupData == null)
                     return false;
 
                 var emoteList = sPlayer.SetupData.EmoteList;
                 if (emoteList == null)
                     return false;
-                if (Class - (int)EmoteClass.Invalid2 >= Util.XMath.Min<int>(emoteList.Count, 8))
+                if (Class - (int)EmoteClass.Count >= Util.XMath.Min<int>(emoteList.Count, 8))
                     return false;
             }
 

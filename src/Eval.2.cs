@@ -1,5 +1,4 @@
 using BrisaTec;
-using SimpleJson;
 using System;
 using System.Collections;
 using System.Collections.Generic;

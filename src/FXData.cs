@@ -3,8 +3,6 @@ using System.Collections.Immutable;
 using UnityEngine;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Debugging;
-using BrisaTec.Serialization;
 
 namespace BrisaTec.Ccg
 {

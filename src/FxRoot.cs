@@ -1,5 +1,4 @@
 using System;
-using BrisaTec.Ccg.Audio;
 using BrisaTec.Util;
 using UnityEngine;
 

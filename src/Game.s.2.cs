@@ -1,6 +1,6 @@
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -124,11 +124,11 @@ namespace BrisaTec.Ccg
     }
 
     public bool IsFourPlayer { get { return GameSetup.IsFourPlayer; } }
-    public bool IsGameStarted { get { return GamePhase != GamePhaseT.Invalid; } }
+    public bool IsGameStarted { get { return GamePhase != GamePhaseT.None; } }
 
     public bool IsGameOver { get { return GamePhase == GamePhaseT.GameOver; } }
 
-    public bool IsGameOn { get { return GamePhase != GamePhaseT.Invalid && GamePhase != GamePhaseT.GameOver; } }
+    public bool IsGameOn { get { return GamePhase != GamePhaseT.None && GamePhase != GamePhaseT.GameOver; } }
 
     public bool IsNormalPlayGamePhase
     {
@@ -2196,7 +2196,7 @@ namespace BrisaTec.Ccg
 
           var scard = new SCard(sgame, guid, splayer.Index, TargetZone.InPlay, CardFlags.None, false, true);
           scard.RevealCardFaceAndStealthToTeam(sgame, splayer.Index);
-          scard.BurnState = data.IsBurnable ? BurnState.None : BurnState.Unburnable;
+          scard.BurnState = data.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 
           splayer.library.AddCardToBottom(scard);
           // The card lives on only as a library entry, so its entity is dropped from the lookup.
@@ -2218,7 +2218,7 @@ namespace BrisaTec.Ccg
 
           var scard = new SCard(sgame, guid, splayer.Index, TargetZone.Hand, CardFlags.None, false, true);
           scard.RevealAll(sgame);
-          scard.BurnState = data.IsBurnable ? BurnState.None : BurnState.Unburnable;
+          scard.BurnState = data.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 
           // Each card is inserted at the front, so the last listed ends up first.
           splayer.graveyard.Insert(sgame, scard, 0);
@@ -2239,7 +2239,7 @@ namespace BrisaTec.Ccg
 
           var scard = new SCard(sgame, guid, splayer.Index, TargetZone.Hand, CardFlags.None, false, true);
           scard.RevealCardFaceAndStealthToTeam(sgame, splayer.Index);
-          scard.BurnState = data.IsBurnable ? BurnState.None : BurnState.Unburnable;
+          scard.BurnState = data.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 
           splayer.AddCardToHand(scard);
         }

@@ -120,10 +120,10 @@ namespace BrisaTec.Ccg
                 return result;
 
             // handle post effect
-            if (postEffect != SCardAbility.PostActivation.DoNothing)
+            if (postEffect != SCardAbility.PostActivation.None)
             {
                 // Disable removes the ability with no-activate effects suppressed; any other
-                // non-DoNothing result removes it normally.
+                // non-None result removes it normally.
                 result = GameSimulator.RemoveAbility(ref this.context, this.Data, ability.Source, suppressNoActivate: postEffect == SCardAbility.PostActivation.Disable);
                 if (result != null)
                     return result;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using BrisaTec.Util.Versioner;
-using BrisaTec.Util.XVersion;
+using static BrisaTec.Util.XVersion;
 
 namespace BrisaTec.Ccg
 {

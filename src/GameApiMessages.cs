@@ -40,8 +40,8 @@ namespace BrisaTec.Ccg {
 	 ***********************************************************/
     public class AttributionData {
         public string Referrer;
-        public string AdvertisingIdentifier;
-        public bool TrackingEnabled;
+        public string AdvertiserId;
+        public bool? DeviceTrackingLimited;
     }
     [Readable(MaxLen=1024)]
     public class CreateGuestAccountMessage_ClFe : NetMessage {

@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {
@@ -7,5 +6,7 @@ namespace BrisaTec.Ccg
     {
         FreeForAll,
         TwoHeadedGiant,
+        Scenario,
+        Pve,
     }
 }

@@ -1,7 +1,5 @@
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Debugging;
-using BrisaTec.Tween;
 
 namespace BrisaTec.Ccg
 {

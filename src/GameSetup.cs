@@ -1,9 +1,4 @@
 using BrisaTec;
-using BrisaTec.ccg.i18n;
-using BrisaTec.Collections;
-using BrisaTec.Network;
-using BrisaTec.Unity;
-using BrisaTec.Unity.GooglePlayIap;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.Purchasing;
@@ -12,7 +7,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using PCGSharp;
 
 #pragma warning disable 219		// 'x' is assigned but its value is never used
 

@@ -11,12 +11,12 @@ namespace BrisaTec.Ccg
     /// Drives the game's effect resolution. Callers treat a null return as success and any other
     /// string as an error message that stopped processing part way through.
     /// </summary>
-    public class GameSimulator
+    public partial class GameSimulator
     {
         /// <summary>
         /// Process trigger queue, until it is empty, including activating all pending phase states (final phase)
         /// </summary>
-        public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates)
+        public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates = false)
         {
             // Counts dequeued nodes across every pass of the outer loop, not per pass, so one call
             // handles at most 1001 nodes in total, counting nodes queued by phase activations and

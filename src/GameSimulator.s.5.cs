@@ -1,12 +1,8 @@
 using BrisaTec;
-using BrisaTec.UI;
 using BrisaTec.Util;
-using BrisaTec.Fx;
-using BrisaTec.Popup;
 using Caldavo;
 using System;
 using System.Collections.Generic;
-using BrisaTec.Ccg.UI;
 using System.Linq;
 
 namespace BrisaTec.Ccg

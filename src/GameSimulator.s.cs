@@ -338,8 +338,8 @@ namespace BrisaTec.Ccg {
                 return gamePhase == GamePhaseT.DiscardEffect;
             case GameAction.Type.Discard:
             case GameAction.Type.EndTurn:
-                // Discard and EndTurn are allowed in every phase except GameOver and Gameboard.
-                return gamePhase != GamePhaseT.GameOver && gamePhase != GamePhaseT.Gameboard;
+                // Discard and EndTurn are allowed in every phase except GameOver and None.
+                return gamePhase != GamePhaseT.GameOver && gamePhase != GamePhaseT.None;
             case GameAction.Type.DivinationChoice:
                 return gamePhase == GamePhaseT.Divination || gamePhase == GamePhaseT.DivinationAndDraw;
             case GameAction.Type.ShuffleHandCardsIntoLibrary:
@@ -537,7 +537,7 @@ namespace BrisaTec.Ccg {
         /// <summary>
         /// This switches the game to the play phase, calls BeginPlayPhase for the turn owner first
         /// and then for the other players, followed by the teams. It returns an error and changes
-        /// nothing when the phase is not Gameboard, Play or EndTurn.
+        /// nothing when the phase is not None, Play or EndTurn.
         /// </summary>
         public static string BeginTurn(SGame sgame, bool draw) {
             using (var presentation = Presentation.Build(sgame, "BeginTurn")) {
@@ -562,7 +562,7 @@ namespace BrisaTec.Ccg {
 
                 // The phase check runs after the marquee has been queued, so a rejected call still
                 // leaves that sequence in the presentation.
-                if (sgame.GamePhase != GamePhaseT.Gameboard && sgame.GamePhase != GamePhaseT.Play && sgame.GamePhase != GamePhaseT.EndTurn) {
+                if (sgame.GamePhase != GamePhaseT.None && sgame.GamePhase != GamePhaseT.Play && sgame.GamePhase != GamePhaseT.EndTurn) {
                     return "Unexpected game phase";
                 }
                 sgame.GamePhase = GamePhaseT.Play;
@@ -718,7 +718,7 @@ namespace BrisaTec.Ccg {
                 return "invalid Burn action: unburnable";
             }
 
-            if (card.BurnState != BurnState.Pending) {
+            if (card.BurnState != BurnState.Available) {
                 return "invalid Burn action: missing burn gem";
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {
@@ -25,6 +24,8 @@ namespace BrisaTec.Ccg
     [Flags]
     public enum ChecksumFlags
     {
+        None = 0,
+        Default = None,
         IgnoreIid = 1 << 0,
         ForceRecalculate = 1 << 1,
     };
@@ -63,6 +64,7 @@ namespace BrisaTec.Ccg
     public enum GameScriptEvent
     {
         None = 0,
+        Default = None,
         BeginGame,
         EndGame,
         WinMatch,

@@ -4,7 +4,7 @@ using System.Linq;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using Random = System.Random;
 
 namespace BrisaTec.Ccg

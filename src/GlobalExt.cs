@@ -5,7 +5,7 @@ namespace BrisaTec.Ccg
 		/// <summary>
 		/// Both Opponent and OpponentAlly count as hostile; every other relation is not hostile.
 		/// </summary>
-		public static bool IsRelationHostile(Relation relation)
+		public static bool IsRelationHostile(this Relation relation)
 		{
 			if (relation != Relation.Opponent)
 			{
@@ -17,7 +17,7 @@ namespace BrisaTec.Ccg
 		/// <summary>
 		/// Both Owner and Ally count as friendly. A relation can be neither friendly nor hostile.
 		/// </summary>
-		public static bool IsRelationFriendly(Relation relation)
+		public static bool IsRelationFriendly(this Relation relation)
 		{
 			if (relation != Relation.Owner)
 			{

@@ -178,6 +178,7 @@ namespace BrisaTec.Ccg
 		public const int MaxPlayerNameLength = 15;
 		public const int MaxDeckNameLength = 40;
 		public const string NameWhitelist = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789 !@#$%^&*()-_+<>?";
+		public const string DeckNameAllowedCharacters = NameWhitelist;
 		public const string B64Characters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
 		public const int MaxGoldBase = 50000;
 		public const int MaxGoldPerUsd = 1000;

@@ -138,7 +138,7 @@ namespace BrisaTec.Ccg
                         playerModifierTargetSlot = existingPlayerModifier.ActionTargetType != ActionTarget.Type.PlayerModifier;
                         // On error nothing is placed, but the generated card and init event above
                         // have already happened.
-                        string err = GameSimulator.SimulateDestroyPlayerModifier(sgame, existingPlayerModifier, playerModifierTargetSlot, true, out playerModifiersToDestroy);
+                        string err = GameSimulator.SimulateDestroyPlayerModifier(sgame, existingPlayerModifier, playerModifierTargetSlot, true, ref playerModifiersToDestroy);
 
                         if (err != null)
                             return new ActivationResult(ActivationResultType.Error, err);

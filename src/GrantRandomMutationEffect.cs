@@ -222,7 +222,7 @@ namespace BrisaTec.Ccg
                 {
                     if (k < d.weight) return -1;
                     else if (k == d.weight) return 0;
-                    else return 1;
+                    else return k - d.weight;
                 });
                 // An index past the end means the key was not covered by any range.
                 if (!XDebug.Verify(index < mutationsTable.Count))

@@ -1,6 +1,5 @@
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -5,7 +5,6 @@ using TMPro;
 using System.Collections.Immutable;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -1,4 +1,3 @@
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

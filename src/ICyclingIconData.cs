@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using BrisaTec;
-using BrisaTec.Debugging;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

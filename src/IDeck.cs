@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using BrisaTec;
-using BrisaTec.Debugging;
-using BrisaTec.Serialization;
 
 namespace BrisaTec.Ccg
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Immutable;
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

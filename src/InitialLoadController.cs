@@ -3,7 +3,6 @@ using System.Collections;
 using BrisaTec;
 using BrisaTec.Util;
 using TMPro;
-using UI2;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;

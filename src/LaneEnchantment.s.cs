@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using BrisaTec;
 using BrisaTec.Util;
-using ExBE.Phases;
 using BrisaTec.Ccg;
 
 namespace BrisaTec.Ccg

@@ -490,7 +490,7 @@ namespace BrisaTec.Ccg {
             // Cards coming back into the deck are tracked into the library or banish zone, then
             // drop out of the entity registry. A card that has no iid left skips this.
             if( card.Iid != IID.Invalid ) {
-                GameController.TrackCard( card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banish : CardTracker.TrackedZone.Library );
+                GameController.TrackCard( card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Library );
                 GameController.RemoveEntity( card.Iid );
                 card.ClearIid();
             }
@@ -519,7 +519,7 @@ namespace BrisaTec.Ccg {
 
         public void AnimateAddCardShuffled( Card card, float animLength, bool incrementCount = true, bool banish = false, PresentationNode pnode = null ) {
             if( card.Iid != IID.Invalid ) {
-                GameController.TrackCard( card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banish : CardTracker.TrackedZone.Library );
+                GameController.TrackCard( card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Library );
                 GameController.RemoveEntity( card.Iid );
                 card.ClearIid();
             }
@@ -551,7 +551,7 @@ namespace BrisaTec.Ccg {
         public void AnimateAddCardBottom( Card card, float animLength, bool incrementCount = true, bool banish = false, PresentationNode pnode = null ) {
 
             if( card.Iid != IID.Invalid ) {
-                GameController.TrackCard( card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banish : CardTracker.TrackedZone.Library );
+                GameController.TrackCard( card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Library );
                 GameController.RemoveEntity( card.Iid );
                 card.ClearIid();
             }

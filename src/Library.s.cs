@@ -1,9 +1,7 @@
 using BrisaTec.Util;
 using System.Runtime.CompilerServices;
-using ExBE.Phases;
 using System;
 using System.Text;
-using ExXml.Util;
 using UnityEngine;
 
 namespace BrisaTec.Ccg
@@ -240,7 +238,7 @@ namespace BrisaTec.Ccg
 			IID	        iid,
 			CardData	cardData,
 			BurnState	burnState,
-			SCardAbility[] persistOutOfPlayAbilities)
+			SCardAbility[] persistOutOfPlayAbilities = null)
 		{
 			this.iid			= iid;
 			this.playerIndex	= playerIndex;

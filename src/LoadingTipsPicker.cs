@@ -35,7 +35,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Tipsを出力する乱数
         /// </summary>
-        private IRng Rng = new Rng(Rng.GetClockSeed());
+        private IRng Rng = new Rng(BrisaTec.Util.Rng.GetClockSeed());
 
         /// <summary>
         /// Tipsを出力するピッカー

@@ -1915,7 +1915,7 @@ namespace BrisaTec.Ccg
             return result;
         }
 
-        public static string ConvertTypogenicMarkupToTextMeshProMarkup(string value, Color[] colors, bool isDarkMode, bool isTooltip)
+        public static string ConvertTypogenicMarkupToTextMeshProMarkup(string value, Color[] colors, bool isDarkMode = false, bool isTooltip = false)
         {
             if (string.IsNullOrEmpty(value))
                 return value;

@@ -55,7 +55,7 @@ namespace BrisaTec.Ccg
 			{
 				case
 					LoginWithGoogleResultErrorCode
-						.None: return
+						.Success: return
 						null;
 			}
 

@@ -146,7 +146,7 @@ public class MaatRewardSlug : BaseRewardSlug
 
     private void onClaimRewardResponse(NetMessage untypedMessage, ResponseTable.CallbackContext callbackContext)
     {
-        if (untypedMessage.EMessage == EMessage.ErrorMessage)
+        if (untypedMessage.EMessage == EMessage.Error)
         {
             var errorMessage = untypedMessage as ErrorMessage;
             XDebug.LogWarning("onClaimRewardResponse - Error from server " + (errorMessage != null ? errorMessage.Error : "<not error message type>"));

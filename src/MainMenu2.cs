@@ -1518,7 +1518,7 @@ namespace BrisaTec.Ccg
             var pendingOAuthLoginData = PendingOAuthLoginData.PersistedData;
 			// A persisted browser login is resumed only if it has a provider and a token and was
 			// started less than one hour ago. The resumed poll then runs for only 30 seconds.
-			if (pendingOAuthLoginData != null && pendingOAuthLoginData.OAuthProvider != OAuthProvider.Invalid && !string.IsNullOrEmpty(pendingOAuthLoginData.RhinoAuthToken) && DateTime.UtcNow < pendingOAuthLoginData.TimeInitiated + TimeSpan.FromHours(1))
+			if (pendingOAuthLoginData != null && pendingOAuthLoginData.OAuthProvider != OAuthProvider.None && !string.IsNullOrEmpty(pendingOAuthLoginData.RhinoAuthToken) && DateTime.UtcNow < pendingOAuthLoginData.TimeInitiated + TimeSpan.FromHours(1))
             {
                 int dialogToken = 0;
                 dialogToken = GameDialog.Show(Localization.Get("MainMenu_Connecting"), Localization.Get("Cancel"), _dialogToken =>

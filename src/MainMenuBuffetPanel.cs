@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BrisaTec.Util;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -24,7 +24,7 @@ namespace BrisaTec.Ccg
 		private static readonly int AnimatorParamBeginBurn = Animator.StringToHash("BeginBurn");
 		private static readonly int AnimatorParamEndTurn = Animator.StringToHash("EndTurn");
 
-		public enum RefreshCause { PredictiveBurn, Burn, AddGems, Refresh, PayCost, Destroy }
+		public enum RefreshCause { PredictiveBurn, Burn, AddGems, Refresh, PayCost, Destroy, Reset }
 
 		public ManaBubble ManaBubble { get; private set; }
 

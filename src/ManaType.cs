@@ -11,7 +11,15 @@ public enum ManaType {
   Orange = 4,
   Purple = 5,
   Clear  = 6,
-  Count  = 7
+  Count  = 7,
+
+  /// <summary>
+  /// MaxFaction ends the colour factions (Blue to Purple; Clear is none). Last and NumValues are
+  /// Count: sizes of arrays indexed by mana type.
+  /// </summary>
+  MaxFaction = Clear,
+  Last       = Count,
+  NumValues  = Count
 }
 
 }

@@ -1,5 +1,5 @@
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using System;
 
 using System.Collections.Generic;

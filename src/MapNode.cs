@@ -1,5 +1,4 @@
 using System;
-using BrisaTec.Ccg.Cards;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {

@@ -274,7 +274,7 @@ namespace BrisaTec.Ccg
 			{
 				// The handler reads the toggle's current isOn rather than the value argument. Hard
 				// maps to on and every other value to Normal.
-				GlobalSingleton<ClientController>.Instance.SetDifficulty(DifficultyToggle.isOn ? GameDifficulty.Hard : GameDifficulty.Normal);
+				GlobalSingleton<ClientController>.Instance.SetDifficulty(DifficultyToggle.isOn ? GameDifficulty.Hard : GameDifficulty.Easy);
 			}
 		}
 

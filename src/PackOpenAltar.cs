@@ -391,7 +391,7 @@ namespace BrisaTec.Ccg
 		{
 			var nonMythicCards	= packOpenCards.Where((PackOpenCard packOpenCard) =>
 			{
-				var rarity = packOpenCard?.EditorCard?.Rarity ?? CardRarity.Unknown;
+				var rarity = packOpenCard?.EditorCard?.Rarity ?? CardRarity.Count;
 				return rarity == CardRarity.Common || rarity == CardRarity.Uncommon;
 			});
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DataUtils;
-using DBSchema.Shared;
 using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec;

@@ -1,4 +1,3 @@
-using BrisaTec.Controls;
 using BrisaTec.Util;
 using System;
 using System.Linq;

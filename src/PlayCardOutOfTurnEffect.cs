@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using BrisaTec;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using UnityEngine;
 

@@ -6,6 +6,7 @@ namespace BrisaTec.Ccg {
 /// </summary>
 [Flags]
 public enum PlayerDataStatusFlags : int {
+  None                         = 0,
   GauntletInProgress           = 0x000001,
   HasNewCards                  = 0x000002,
   IsGuestAccount               = 0x000004,

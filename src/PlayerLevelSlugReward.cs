@@ -258,7 +258,7 @@ namespace BrisaTec.Ccg {
               if (!XDebug.Verify(rewardTooltipRaw != null)) { return false; }
 
               var texture = CardUtil.LoadTexture(cardbackData.File);
-              string formatKey = cardbackData.Type == CardbackType.Skin ? "reward_tooltip_material" : "reward_tooltip_trim";
+              string formatKey = cardbackData.Type == CardbackType.Background ? "reward_tooltip_material" : "reward_tooltip_trim";
               return rewardTooltipRaw.SetValues(texture, Localization.GetFormatted(formatKey, Localization.Get(cardbackData.Name)));
             });
             break;

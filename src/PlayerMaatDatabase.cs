@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.UI;
 using AchievementTotal = BrisaTec.Player.AchievementTotal;
 using EquipSlotType = ShareSettings.EquipSlotType;
 

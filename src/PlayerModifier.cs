@@ -7,7 +7,6 @@ using NodeUtil = BrisaTec.Util.TransformUtil;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec;
-using BrisaTec.Serialization.Xml;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -1,10 +1,8 @@
 using DBID = BrisaTec.DBID;
 using System;
 using BrisaTec;
-using BrisaTec.Csv;
 using BrisaTec.Util;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Net;
 
 using System.Linq;
 using System.Collections.Generic;
@@ -136,9 +134,9 @@ namespace BrisaTec.Ccg
 
                 foreach (var card in MTSingleton<CardDatabase>.Instance.byguid.Values)
                 {
-                    // Hidden cards and cards of type Hero or above are not collectible and do not
+                    // Hidden cards and cards of type Brand or above are not collectible and do not
                     // count toward completion.
-                    if (card.Hide == true || card.type >= CardType.Hero)
+                    if (card.Hide == true || card.type >= CardType.Brand)
                         continue;
 
                     if (sets.Contains(card.set) == false || card.IsVanity)

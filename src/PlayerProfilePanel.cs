@@ -1,10 +1,8 @@
 using BrisaTec;
-using BrisaTec.Types;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
-using BrisaTec.Unity.UI.__Generated;
 using UnityEngine.Events;
 using BrisaTec.Util;
 

@@ -1,20 +1,14 @@
 using System;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Net;
-using BrisaTec.Csv;
 using BrisaTec.Util;
-using Ccg.Level;
-using Ccg.Quest;
 using PurchasePackType = BrisaTec.Ccg.PurchasePackType;
 using QWord = System.UInt64;
 using UnityEngine;
-using BrisaTec.Web;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using static BrisaTec.DBID;
-using BrisaTec.Saga;
 
 namespace BrisaTec.Ccg
 {

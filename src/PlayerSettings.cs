@@ -1,6 +1,5 @@
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Debugging;
 using BrisaTec.Services;
 
 namespace BrisaTec.Ccg

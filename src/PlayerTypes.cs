@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Debugging;
 
 namespace BrisaTec.Ccg
 {

@@ -6,7 +6,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
 using BrisaTec;
-using BrisaTec.Util.TypeProvider;
 
 namespace BrisaTec.Ccg
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using BrisaTec.Util;
-using BrisaTec.Util.TypeProvider;
 using UnityEngine;
 using TMPro;
 using BrisaTec;

@@ -225,7 +225,7 @@ namespace BrisaTec.Ccg
 							// For a locked portrait, the caption adds the index of the player
 							// level reward that unlocks it; with no such reward the plain name is
 							// shown.
-							int index = WorldDatabase.Instance.FindPlayerLevelReward(global::Rewards.Type.Portrait, data.Portrait);
+							int index = WorldDatabase.Instance.FindPlayerLevelReward(Rewards.Type.Portrait, data.Portrait);
 							if (index >= 0)
 							{
 								caption = Localization.GetFormatted("PortraitSelectionCaption", name, index);

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UI;
 using UnityEngine.EventSystems;
 
 #if UNITY_EDITOR

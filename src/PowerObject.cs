@@ -1,7 +1,5 @@
 using BrisaTec;
-using BrisaTec.Beginner;
 using BrisaTec.Util;
-using BrisaTec.XObject;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -10,7 +10,8 @@ namespace BrisaTec.Ccg
 		{
 			Succeeded,
 			Failed,
-			Canceled
+			Canceled,
+			Retry
 		}
 
 		public readonly ResolutionT Resolution;

@@ -1,10 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using ClientServerShared;
 using BrisaTec;
 using BrisaTec.Util;
-using CardGameDef.Unity;
 
 namespace BrisaTec.Ccg
 {
@@ -261,7 +259,7 @@ namespace BrisaTec.Ccg
 
 			if (Highlighted != null)
 			{
-				Highlighted.State = Highlighted == Selected ? SlugState.Selected : SlugState.MouseOver;
+				Highlighted.State = Highlighted == Selected ? SlugState.Selected : SlugState.Highlighted;
 				updateDescription(Highlighted);
 			}
 			else if (Selected != null)
@@ -293,7 +291,7 @@ namespace BrisaTec.Ccg
 			if (Selected != null)
 			{
 				// A deselected slug that is still under the pointer keeps its mouse-over look.
-				Selected.State = (Highlighted == Selected) ? SlugState.MouseOver : SlugState.Normal;
+				Selected.State = (Highlighted == Selected) ? SlugState.Highlighted : SlugState.Normal;
 			}
 
 			Selected = slug;

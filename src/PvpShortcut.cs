@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using BrisaTec.Util;
-using BrisaTec.Xml;
 
 namespace BrisaTec.Ccg
 {

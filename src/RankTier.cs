@@ -16,7 +16,8 @@ public enum RankTier {
   Last,
 
   Start     = Bronze,
-  NumTiers  = Last - Start
+  NumTiers  = Last - Start,
+  Max       = Last
 }
 
 }

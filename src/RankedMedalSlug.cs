@@ -22,7 +22,7 @@ namespace BrisaTec.Ccg
             if (XDebug.Verify(seasonData != null))
             {
                 RankTier tier = Ranking.GetRankTierFromRP(ranking.RP);
-                if (tier > RankTier.NONE)
+                if (tier > RankTier.None)
                 {
                     if (XDebug.Verify(text != null)) {
                         text.text = Localization.Get(seasonData.Name);

@@ -811,8 +811,8 @@ namespace BrisaTec.Ccg
                 var selectedSeasonIndex = WorldDatabase.Instance.GetCurrentOrNextSeasonData()?.Index ?? -1;
                 var  ranking = ClientController.Instance.Ranking;
                 bool hasRanking   = Ranking.HasRanking(ranking, selectedSeasonIndex);
-                // An unranked player is coloured as the Open tier.
-                var  rank         = hasRanking ? ranking.GetRankTier(selectedSeasonIndex) : RankTier.Open;
+                // An unranked player gets tier None.
+                var  rank         = hasRanking ? ranking.GetRankTier(selectedSeasonIndex) : RankTier.None;
 
                 if (XDebug.Verify(LeagueName != null))
                 {
@@ -1954,7 +1954,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        internal static string getAgeString(DateTime last, string current)
+        internal static string getAgeString(DateTime last, string current = null)
         {
             if (last == DateTime.MinValue)
             {

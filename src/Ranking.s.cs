@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec;
-using BrisaTec.Net;
 using BrisaTec.Util;
-using BrisaTec.Util.Locking;
 
 namespace BrisaTec.Ccg
 {

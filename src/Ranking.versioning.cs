@@ -40,7 +40,7 @@ namespace BrisaTec.Ccg
 								return false;
 							}
 							// An entry is kept only if its league id is valid, belongs to the
-							// entry's own season, has a tier from Beginner to Mythic0 and has a
+							// entry's own season, has a tier from Bronze to Champion and has a
 							// league index of at most 2.
 							DBID league = element.GetDbId("League");
 							if (league == DBID.Invalid)
@@ -54,7 +54,7 @@ namespace BrisaTec.Ccg
 							else
 							{
 								RankTier tier = SeasonInfo.GetTierFromLeagueDbid(league);
-								if (tier < RankTier.Beginner || tier > RankTier.Mythic0)
+								if (tier < RankTier.Bronze || tier > RankTier.Champion)
 								{
 									elements.RemoveAt(i);
 								}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec;
-using BrisaTec.UI;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

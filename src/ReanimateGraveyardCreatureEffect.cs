@@ -1,10 +1,7 @@
 using System;
 
 using BrisaTec;
-using BrisaTec.Collections;
-using BrisaTec.ContentProviders;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.ComponentSystems;
 using BrisaTec.Util;
 
 using UnityEngine;

@@ -1,4 +1,3 @@
-using BrisaTec.Pool;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;

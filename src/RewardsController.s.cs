@@ -634,8 +634,8 @@ namespace BrisaTec.Ccg
 
       var deltaRP = newRP - ranking.Data[0].RP;
       ranking.Data[0].RP = newRP;
-      // RPgc is counted only when the player starts at or above the Initiate tier.
-      if ((int)currentTier >= RankTier.Initiate.ToInt())
+      // RPgc is counted only when the player starts at or above the Bronze tier.
+      if ((int)currentTier >= (int)RankTier.Bronze)
         ranking.Data[0].RPgc += 1;
       ranking.Data[0].HighestRP = Math.Max(ranking.Data[0].HighestRP, newRP);
 

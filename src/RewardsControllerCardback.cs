@@ -25,7 +25,7 @@ namespace BrisaTec.Ccg
       {
         // A cardback of any other type leaves the template empty, and the caption text stays
         // unchanged.
-        if( cardbackdata.Type == CardbackType.Portrait )
+        if( cardbackdata.Type == CardbackType.Background )
         {
           cardBackCardTemplate.CardbackBackground = cardbackdata.Guid;
           if( BrisaTec.XDebug.Verify( TextMesh != null ) == true )

@@ -1,4 +1,3 @@
-using XEntity = BrisaTec.XEntity;
 using ParamGuard = BrisaTec.ParamGuard;
 using XDebug = BrisaTec.XDebug;
 using XMath = BrisaTec.Util.XMath;

@@ -1,4 +1,3 @@
-using BrisaTec.Collections;
 using UnityEngine;
 
 

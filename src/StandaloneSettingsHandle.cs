@@ -6,7 +6,7 @@ namespace BrisaTec.Ccg
     /// Holds one StandaloneServerSettings built in the constructor. Init needs no further setup and
     /// returns the instance itself.
     /// </summary>
-    public class StandaloneSettingsHandle : MTSingleton<StandaloneSettingsHandle>, IServerSettingsHandle
+    public class StandaloneSettingsHandle : MTSingleton<StandaloneSettingsHandle>, IServerSettingsHandle, ISingleton
     {
         public StandaloneSettingsHandle() : base()
         {

@@ -1,7 +1,5 @@
 using BrisaTec;
-using BrisaTec.Ccg.Client;
 using BrisaTec.Util;
-using BrisaTec.Global;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -285,7 +285,7 @@ namespace BrisaTec.Ccg
 		public void OnPurchaseComplete(IStoreTile storeTile, PurchaseResult purchaseResult)
 		{
 
-			if (purchaseResult.Resolution == PurchaseResult.PurchaseResolution.ItemDelivered)
+			if (purchaseResult.Resolution == PurchaseResult.ResolutionT.Succeeded)
 			{
 				StoreSkuData itemSkuData = MTSingleton<StoreSkuDatabase>.Instance.Get(storeTile.StoreDisplayData.ItemLinkGuid, "StorePanel.OnPurchaseComplete");
 

@@ -5,7 +5,6 @@ using UnityEngine.EventSystems;
 
 
 using BrisaTec;
-using BrisaTec.IO;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

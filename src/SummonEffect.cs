@@ -1,6 +1,3 @@
-using BrisaTec.Collections;
-using BrisaTec.ContentProviders;
-using BrisaTec.Ccg.ComponentSystems;
 using BrisaTec.Util;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Text;
-using DoNotTransmit = global::DoNotTransmit; /* for code gen */
-using OmitIfDefault = global::OmitIfDefault; /* for code gen */
 
 namespace BrisaTec.Ccg
 {

@@ -1,6 +1,6 @@
 using TMPro;
 using BrisaTec.Util;
-using StoryData;
+using static BrisaTec.Ccg.StoryData;
 using UnityEngine;
 using UnityEngine.UI.Extensions;
 using UnityEngine.UI;

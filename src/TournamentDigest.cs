@@ -1,6 +1,4 @@
 using System;
-using DoNotTransmit = global::DoNotTransmit; /* for code gen */
-using OmitIfDefault = global::OmitIfDefault; /* for code gen */
 
 namespace BrisaTec.Ccg
 {

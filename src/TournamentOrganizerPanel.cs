@@ -242,7 +242,7 @@ namespace BrisaTec.Ccg
 
         void handleTourneyOrganizerMessage(TourneyOrganizerGameUpdate_FeCl message)
         {
-            if (message.UpdateType == TourneyOrganizerGameUpdate.Unknown)
+            if (message.UpdateType == TourneyOrganizerGameUpdate.Error)
             {
                 tourneyState = TourneyState.None;
                 StatusText.text = "Unknown error.";

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using DoNotTransmit = global::DoNotTransmit; /* for code gen */
-using OmitIfDefault = global::OmitIfDefault; /* for code gen */
 
 namespace BrisaTec.Ccg
 {

@@ -473,8 +473,8 @@ namespace BrisaTec.Ccg
                 // Complete ability
                 endActivateAbilityPresentation(ability.Data, presentation, sactor, isLocalUIAction);
 
-                // Disable is passed as a flag, so any other non-Nothing value removes the ability.
-                if (postActivation != SCardAbility.PostActivation.Nothing)
+                // Disable is passed as a flag, so any other non-None value removes the ability.
+                if (postActivation != SCardAbility.PostActivation.None)
                 {
                     errmsg = GameSimulator.RemoveAbility(ref effectsContext, ability.Data, ability.Source, postActivation == SCardAbility.PostActivation.Disable);
                     if (errmsg != null)
@@ -936,9 +936,9 @@ namespace BrisaTec.Ccg
                     break;
             }
 
-            // A declinable ability lets the player pass and uses the Or targeting style. Otherwise
-            // targeting starts from scratch and a target is required.
-            TargetingStyle targetingStyle = phaseState.ability.Data.CanDeclineActivation ? TargetingStyle.Or : TargetingStyle.FromScratch;
+            // A declinable ability lets the player pass and uses the cancellable targeting style.
+            // Otherwise a target is required.
+            TargetingStyle targetingStyle = phaseState.ability.Data.CanDeclineActivation ? TargetingStyle.ActivateTargetedAbilityCancellable : TargetingStyle.ActivateTargetedAbility;
             var canPassActivation = phaseState.ability.Data.CanDeclineActivation;
 
             SceneSingleton<TargetingController>.Instance.StartTargeting(
@@ -1235,7 +1235,7 @@ namespace BrisaTec.Ccg
             cardWheel.OverlayClickCancels = false;
             // Spot targeting is used only when exactly one card must be chosen. For example, min 1
             // and max 2 gives multi-target mode.
-            cardWheel.TargetingMode = minCount == 1 && maxCount == 1 ? TargetingMode.SpotTarget : TargetingMode.MultiTarget;
+            cardWheel.TargetingMode = minCount == 1 && maxCount == 1 ? TargetingMode.Single : TargetingMode.Toggle;
             cardWheel.TargetsMax = maxCount;
             cardWheel.ControllingPlayer = actingPlayer;
 
@@ -1433,7 +1433,7 @@ namespace BrisaTec.Ccg
                 }
 
                 cardWheel.OverlayClickCancels = false;
-                cardWheel.TargetingMode = minCount == 1 && maxCount == 1 ? TargetingMode.SpotTarget : TargetingMode.MultiTarget;
+                cardWheel.TargetingMode = minCount == 1 && maxCount == 1 ? TargetingMode.Single : TargetingMode.Toggle;
                 cardWheel.TargetsMax = maxCount;
                 cardWheel.ControllingPlayer = actingPlayer;
 

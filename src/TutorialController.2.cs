@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using BrisaTec.Util;
-using BrisaTec.UI;
 
 namespace BrisaTec.Ccg
 {

@@ -5,11 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Assets;
-using BrisaTec.Ccg.Cards;
-using BrisaTec.Ccg.Mutators;
 using BrisaTec.Util;
-using BrisaTec.Ui;
 using UnityEngine.Events;
 using TMPro;
 

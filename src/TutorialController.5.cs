@@ -84,7 +84,7 @@ namespace BrisaTec.Ccg
             var opponent = OpponentPlayer.Creatures.FirstOrDefault();
             if (opponent != null)
             {
-                if (sCreature.ThreatensLane(sGame, opponent.TeamIndex, opponent.Lane) < ThreatenResult.LaneContain)
+                if (sCreature.ThreatensLane(sGame, opponent.TeamIndex, opponent.Lane) < ThreatenResult.CanAttack)
                 {
                     string creatureName = Localization.Get(creature.Name);
                     string targetName = Localization.Get(opponent.Name);
@@ -300,7 +300,7 @@ namespace BrisaTec.Ccg
                         }
                         arrows.Add(new TutorialHelperAttackArrows.TargetDesc(laneIter, Color.red));
                     }
-                    else if (ThreatenResult.LaneContain <= threat)
+                    else if (ThreatenResult.CanAttack <= threat)
                     {
                         arrows.Add(new TutorialHelperAttackArrows.TargetDesc(laneIter, GameDatabase.Instance.uiData.StandardActionTargetingArrowColor));
                     }

@@ -5,10 +5,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using BrisaTec.Util;
-using BrisaTec.Compat;
-using BrisaTec.Audio;
 using TMPro;
-using BrisaTec.IO;
 using System.IO;
 
 namespace BrisaTec.Ccg

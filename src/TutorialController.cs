@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using BrisaTec.Ccg;
-using BrisaTec.Io;
 using BrisaTec.Util;
 using Moona;
 using UnityEngine;

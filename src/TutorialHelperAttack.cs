@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec.Util;
 using BrisaTec;
-using BrisaTec.Util.Extensions;
+using static BrisaTec.Util.Extensions;
 
 namespace BrisaTec.Ccg
 {

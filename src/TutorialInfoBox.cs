@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using BrisaTec.Util.Extensions;
+using static BrisaTec.Util.Extensions;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

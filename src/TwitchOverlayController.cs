@@ -1,6 +1,5 @@
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.System;
 using BrisaTec.Util;
 using System;
 using System.Collections;
@@ -15,23 +14,6 @@ using Util = BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {
-    // Send with: https://dev.twitch.tv/docs/extensions/reference/#send
-    // Format: https://dev.twitch.tv/docs/extensions/reference/#sample-pubsub-message
-    [Serializable]
-    public class TwitchPubSubMessage
-    {
-        public TwitchPubSubMessage(string gameStateJson, IEnumerable<TwitchPubSubMessageTarget> targets)
-        {
-            // The message field carries JSON text, so its content type is JSON.
-            this.contentType = "application/json";
-            this.message = gameStateJson;
-            this.targets = new List<TwitchPubSubMessageTarget>(targets);
-        }
-        public string contentType;
-        public string message;
-        public List<TwitchPubSubMessageTarget> targets;
-    }
-
     public class TwitchOverlayController : GlobalSingleton<TwitchOverlayController>
     {
         public bool DebugTrace;
@@ -524,7 +506,7 @@ namespace BrisaTec.Ccg
                     var wrappedGameState = new TwitchOverlayGameStateWrapper(Version, gameStateGzippedBase64);
                     var wrapperJson = Json.Write<TwitchOverlayGameStateWrapper>(wrappedGameState);
 
-                    var message = new TwitchPubSubMessage(wrapperJson, new[] { TwitchPubSubMessageTarget.Broadcast });
+                    var message = new TwitchPubSubMessage(wrapperJson, new[] { TwitchPubSubMessageTarget.broadcast });
 
                     var messageJson = Json.Write<TwitchPubSubMessage>(message, Json.OptionFlags.WriteEnumsAsStrings);
 

@@ -41,6 +41,7 @@ namespace BrisaTec.Ccg
 
     public enum CardWheelType
     {
+        Undefined,
         GraveyardZoom,
         LibraryZoom,
         HandTargeting,

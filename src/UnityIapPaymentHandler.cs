@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec;
-using BrisaTec.Api;
-using Scripts.Utils;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.Purchasing;

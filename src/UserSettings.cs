@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Serialization;
 
 namespace BrisaTec.Ccg
 {

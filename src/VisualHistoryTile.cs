@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using System.Collections.Generic;
-using BrisaTec.UI;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

@@ -526,8 +526,8 @@ namespace BrisaTec.Ccg
 			StorySequence storySequence = null;
 			StoryTriggerEvent storyTriggerEvent =
 				this.type == WinLoseController.Type.Win
-					? StoryTriggerEvent.MissionWin
-					: StoryTriggerEvent.MissionLoss;
+					? StoryTriggerEvent.OutroWin
+					: StoryTriggerEvent.OutroLose;
 
 			// A mission-specific outro for a win or loss replaces the normal buttons with a single
 			// Continue; the normal buttons come back after the outro ends.

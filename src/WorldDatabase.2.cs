@@ -173,7 +173,7 @@ namespace BrisaTec.Ccg
 					case "Gauntlet":		Flags |= (1 << (int)MatchType.Gauntlet); break;
 					case "Arena":	        Flags |= (1 << (int)MatchType.Arena); break;
 					case "Ranked":	        Flags |= (1 << (int)MatchType.Ranked); break;
-					case "2v2":				Flags |= (1 << (int)MatchType.TagTeam); break;
+					case "2v2":				Flags |= (1 << (int)MatchType.TwoHG); break;
 					case "PlayerOnly":		Flags |= (1 << (int)ModeCtx.PlayerOnly); break;
 						
 					default:				XDebug.LogWarning("Unrecognized match context [" + s + "]"); break;
@@ -204,7 +204,7 @@ namespace BrisaTec.Ccg
 		/// lower than PlayerOnly and leaves the PlayerOnly restriction off.
 		/// </summary>
 		private static UInt32	Any				= (1u << (int)ModeCtx.PlayerOnly) - 1;
-		private static UInt32	AnyGameMode		= (1<<(int)MatchType.Brawl) | (1<<(int)MatchType.Gauntlet) | (1<<(int)MatchType.Versus) | (1<<(int)MatchType.Arena) | (1<<(int)MatchType.Ranked) | (1<<(int)MatchType.TagTeam);
+		private static UInt32	AnyGameMode		= (1<<(int)MatchType.Brawl) | (1<<(int)MatchType.Gauntlet) | (1<<(int)MatchType.Versus) | (1<<(int)MatchType.Arena) | (1<<(int)MatchType.Ranked) | (1<<(int)MatchType.TwoHG);
 		private static UInt32	AnyGameModeSP	= (1<<(int)MatchType.Brawl) | (1<<(int)MatchType.Gauntlet) | (1<<(int)MatchType.Versus) | (1<<(int)MatchType.Ranked) | (1<<(int)MatchType.Arena);
 		/// <summary>
 		/// Unlike the other sets, this one includes the PlayerOnly bit, so the two-argument Match
@@ -417,10 +417,10 @@ namespace BrisaTec.Ccg
 				var cardlist = new Dictionary<UInt32, List<GUID>>();
 				foreach (var cd in CardDatabase.Instance.byguid.Values) {
 					// Only shown, non-vanity Primary-set cards with a mana type and a type up to
-					// Robot enter the winter pool.
-					if(  cd.set == CardSet.Primary
+					// Item enter the winter pool.
+					if(  cd.set == CardSet.Core
 					  && cd.Hide == false
-					  && cd.type <= CardType.Robot
+					  && cd.type <= CardType.Item
 					  && cd.IsVanity == false
 					  && cd.ManaTypes != null) {
 						// Cards are grouped by their exact mana set as flags, so a two-colour card
@@ -454,12 +454,12 @@ namespace BrisaTec.Ccg
 
 			// Decide what 3 mana types and their combinations:
 			var manaTypes = new Picker<ManaType>();
-			for (ManaType mt = ManaType.Blue; mt < ManaType.COUNT; ++mt)
+			for (ManaType mt = ManaType.Blue; mt < ManaType.MaxFaction; ++mt)
 				manaTypes.Add(mt);
 
 			var hybrids = new List<UInt32>();
 			// Three distinct mana types are drawn without replacement, so at least three must
-			// exist between Blue and COUNT or PickAndRemove runs out.
+			// exist between Blue and MaxFaction or PickAndRemove runs out.
 			for (int i = 0; i < 3; i++) {
 				ManaType mt = manaTypes.PickAndRemove(rng);
 				hybrids.Add((UInt32)(1u << (int)mt));

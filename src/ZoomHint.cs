@@ -202,7 +202,7 @@ namespace BrisaTec.Ccg {
                 // keeps the same order.
                 sessionLocalTracker.Add(stages.FindIndex(ii => ii == stage));
 
-                if (stage.SetHint != Hint.Invalid && !SceneSingleton<GameController>.Instance.Hints.IsSet(stage.SetHint)) {
+                if (stage.SetHint != Hint.None && !SceneSingleton<GameController>.Instance.Hints.IsSet(stage.SetHint)) {
                     SceneSingleton<GameController>.Instance.Hints.Add(stage.SetHint);
                 }
             }

@@ -18,6 +18,17 @@ namespace BrisaTec.Ccg
 			Attributes = attributes;
 		}
 
+		/// <summary>
+		/// LS_Lit: the text is shown as given (a literal, e.g. a code the player typed), with no
+		/// attributes.
+		/// </summary>
+		public enum EConstructType { LS_Lit }
+
+		public LocaleString (string text, EConstructType constructType)
+			: this(text, (UInt16)0)
+		{
+		}
+
 		public override string ToString ()
 		{
 			// Attributes is printed in hex, e.g. LC(5,A:1A) for Text "5" and Attributes 0x1A.

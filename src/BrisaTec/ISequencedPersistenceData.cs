@@ -1,10 +1,7 @@
 using System.Collections.Immutable;
 
 using BrisaTec;
-using BrisaTec.Debugging;
-using BrisaTec.Serialization;
 
-using Newtonsoft.Json;
 
 namespace BrisaTec
 {

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Timers;
 
-using BrisaTec.Services.Models;
 
 namespace BrisaTec.Services
 {

@@ -1,8 +1,5 @@
 using BrisaTec;
-using BrisaTec.Debugging;
-using BrisaTec.Serialization;
 
-using BrisaTec.Services.Models;
 
 namespace BrisaTec.Services
 {

@@ -1,0 +1,7 @@
+// Project helper: marks a type whose instances are stored as persistent data.
+namespace BrisaTec
+{
+    public interface IPersistenceData
+    {
+    }
+}

@@ -1,0 +1,14 @@
+// Project helper: argument null checks.
+using System;
+
+namespace BrisaTec.Util
+{
+    public static class ArgumentNull
+    {
+        public static void ThrowIf(object argument, string paramName)
+        {
+            if (argument == null)
+                throw new ArgumentNullException(paramName);
+        }
+    }
+}

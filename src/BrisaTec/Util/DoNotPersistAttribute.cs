@@ -1,0 +1,10 @@
+// Stand-in for the project's DoNotPersist attribute: Json skips the member when OptionFlags.Persistence is set.
+using System;
+
+namespace BrisaTec.Ccg
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    public sealed class DoNotPersistAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the project's DoNotTransmit attribute (global namespace): Json skips the member when OptionFlags.Transmit is set.
+using System;
+
+[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+public sealed class DoNotTransmit : Attribute
+{
+}

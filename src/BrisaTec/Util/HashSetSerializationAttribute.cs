@@ -1,0 +1,12 @@
+// Stand-in for the project's HashSetSerialization attribute: a HashSet member whose elements Json writes as names of the given enum.
+using System;
+
+namespace BrisaTec.Ccg
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    public sealed class HashSetSerializationAttribute : Attribute
+    {
+        /// <summary>Enum type of the elements; they are written by name whatever the option flags.</summary>
+        public Type Enum { get; set; }
+    }
+}

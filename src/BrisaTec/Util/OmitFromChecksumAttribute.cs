@@ -1,0 +1,7 @@
+// Stand-in for the project's OmitFromChecksum attribute (global namespace): reflective checksums (CRC32.AddObject) skip the member.
+using System;
+
+[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+public sealed class OmitFromChecksumAttribute : Attribute
+{
+}

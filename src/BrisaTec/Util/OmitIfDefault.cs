@@ -1,0 +1,7 @@
+// Stand-in for the project's OmitIfDefault attribute (global namespace): Json leaves the member out when it holds its default value.
+using System;
+
+[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+public sealed class OmitIfDefault : Attribute
+{
+}

@@ -1,0 +1,12 @@
+// Stand-in for the project's PasswordField attribute: Json masks the string unless OptionFlags.DoNotMask is set.
+using System;
+
+namespace BrisaTec.Ccg
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    public sealed class PasswordFieldAttribute : Attribute
+    {
+        /// <summary>Text written in place of a non-empty masked value.</summary>
+        public const string Mask = "********";
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the project's SerializeToJson attribute: Json also writes and reads this (non-public or [NonSerialized]) field or property.
+using System;
+
+namespace BrisaTec.Ccg
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    public sealed class SerializeToJsonAttribute : Attribute
+    {
+    }
+}

@@ -567,6 +567,11 @@ namespace BrisaTec.Ccg
       XDebug.Verify(entityLookup.Remove(iid), "Failed to remove entity: {0}", iid);
     }
 
+    public ISEntity GetEntity(IID iid)
+    {
+      return entityLookup.TryGetValue(iid, out SEntity entity) ? entity.ISEntity : null;
+    }
+
     public T GetEntity<T>(IID iid) where T : SEntity
     {
       return GetEntity(iid) as T;
@@ -1437,7 +1442,7 @@ namespace BrisaTec.Ccg
     #endregion
 
     #region Checksum
-    public uint Checksum(uint cur, ChecksumFlags checksumFlags = 0)
+    public uint Checksum(uint cur = 0, ChecksumFlags checksumFlags = 0)
     {
       var next = cur;
       // The order of the fields matters: phase, teams, players, turn, current player, current IID,

@@ -368,7 +368,7 @@ namespace BrisaTec.Ccg {
       }
         }
 
-        public static string ApplyAction(SGame sgame, int player, GameAction action, bool isLocalUIAction, ISEntity actor = null) {
+        public static string ApplyAction(SGame sgame, int player, GameAction action, bool isLocalUIAction = false, ISEntity actor = null) {
             // common checks
             if (action.actor.type == ActionTarget.Type.None) {
                 return string.Format("ApplyAction - invalid actor");

@@ -65,7 +65,7 @@ namespace BrisaTec.Ccg {
 
 
         private CardAbilityData GetSecondaryAbility( CardAbilityData abilityData, int effectIndex ) {
-            CardEffectData cardEffectData = abilityData.effects[effectIndex];
+            CardAbilityData.EffectData cardEffectData = abilityData.effects[effectIndex];
             // With no secondary ability on the effect data, the attack/health modifier is the
             // default one removed.
             return cardEffectData.SecondaryAbility ?? CardAbilityDatabase.Instance.AttackHealthModifier;

@@ -41,7 +41,7 @@ namespace BrisaTec.Ccg
 		protected override bool Think()
 		{
 			this.ScriptedAction = Think(this.sgame);
-			if (ScriptedAction.type == GameActionType.Invalid)
+			if (ScriptedAction.type == GameAction.Type.Invalid)
 			{
 				return base.Think();
 			}
@@ -55,7 +55,7 @@ namespace BrisaTec.Ccg
 
 		protected override bool ChooseAction()
 		{
-			if (this.ScriptedAction.type != GameActionType.Invalid)
+			if (this.ScriptedAction.type != GameAction.Type.Invalid)
 			{
 				this.bestAction = this.ScriptedAction;
 				return true;

@@ -297,12 +297,12 @@ namespace BrisaTec.Ccg
 				yield return new AnyYieldInstruction(YieldInstructionAdapter.Create(sendOperation), cancelYieldInstruction);
 				if (webRequest.isNetworkError)
 				{
-					SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, popped: true);
+					SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, showCurrent: true);
 					GameDialog.ShowOk(Localization.Get("MainMenu_ConnectFailed"));
 				}
 				else if (webRequest.isHttpError)
 				{
-					SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, popped: false);
+					SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, showCurrent: false);
 					// A 400 carries the validation "errors" body and is parsed the same way as a
 					// success.
 					if (webRequest.responseCode == 404L)
@@ -357,8 +357,8 @@ namespace BrisaTec.Ccg
 						Json.TryGetValue<string>(newUserData, "gameLoginToken", out var gameLoginToken, out error) &&
 						DBID.TryParse(newUserId, out DBID userId))
 					{
-						SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, popped: false);
-						SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.RegisterInGamePanel, popped: false);
+						SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, showCurrent: false);
+						SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.RegisterInGamePanel, showCurrent: false);
 						GlobalSingleton<ClientController>.Instance.RememberMe = true;
 						GlobalSingleton<ClientController>.Instance.LoginInfo.AccountId = userId;
 						GlobalSingleton<ClientController>.Instance.LoginInfo.Token = gameLoginToken;

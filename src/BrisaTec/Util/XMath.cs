@@ -80,6 +80,8 @@ namespace BrisaTec.Util
             return p;
         }
 
+        public static float Square(this float v) { return v * v; }
+
         public static int GetPowerOfTwoCeiling(float v)
         {
             return GetPowerOfTwoCeiling((int)Math.Ceiling(v));

@@ -1,0 +1,15 @@
+// Project UI interface: what every ProxyPrefabBase offers without naming its instance type, so proxies can be created in bulk.
+namespace BrisaTec.Ccg
+{
+	public interface IProxyPrefab
+	{
+		bool IsInstantiated { get; }
+
+		/// <summary>
+		/// Creates the instance if possible; true when one exists afterwards.
+		/// </summary>
+		bool CreateProxyInstance();
+
+		UnityEngine.Component ProxyInstance { get; }
+	}
+}

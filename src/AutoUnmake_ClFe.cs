@@ -1,0 +1,16 @@
+// Project class: asks the server to unmake every card beyond the deck maximum; charge false only asks for the totals.
+using System;
+using System.Collections.Generic;
+
+namespace BrisaTec.Ccg
+{
+    [Readable(MaxLen = 80)]
+    public class AutoUnmake_ClFe : NetMessage
+    {
+        /// <summary>true: unmake the cards; false: only report what would be unmade.</summary>
+        public bool Charge;
+
+        private AutoUnmake_ClFe() : base(EMessage.AutoUnmake) { }
+        public AutoUnmake_ClFe(ulong token, bool charge) : base(EMessage.AutoUnmake, token) { Charge = charge; }
+    }
+}

@@ -1,0 +1,12 @@
+// Project class: the server ends the session (EMessage.ForcedLogout), e.g. the account logged in elsewhere.
+namespace BrisaTec.Ccg
+{
+    public class ForcedLogout : NetMessage
+    {
+        /// <summary>Localization key or text telling the player why.</summary>
+        public string Reason;
+
+        private ForcedLogout() : base(EMessage.ForcedLogout) { }
+        public ForcedLogout(string reason) : this() { Reason = reason; }
+    }
+}

@@ -1,0 +1,19 @@
+// Project class: progress of joining the ranked ladder: a status text while waiting, then the league (DBID.Invalid until assigned).
+using System;
+using System.Collections.Generic;
+
+namespace BrisaTec.Ccg
+{
+    public class JoinLeague_FeCl : NetMessage
+    {
+        public DBID League = DBID.Invalid;
+        public string Status;
+
+        private JoinLeague_FeCl() : base(EMessage.JoinRanked) { }
+        public JoinLeague_FeCl(ulong token, DBID league, string status) : base(EMessage.JoinRanked, token)
+        {
+            League = league;
+            Status = status;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+// Project class: the server's answer to a ping, echoing the client's send time.
+namespace BrisaTec.Ccg
+{
+    public class PingMessage_FeCl : NetMessage
+    {
+        public long Time;
+
+        private PingMessage_FeCl() : base(EMessage.Ping) { }
+        public PingMessage_FeCl(long time) : this() { Time = time; }
+    }
+}

@@ -1,0 +1,19 @@
+// Project class: the session was restored: the last reliable message the server got from the client (the rest must be sent again) and the next reconnect token.
+using System;
+using System.Collections.Generic;
+
+namespace BrisaTec.Ccg
+{
+    public class ReconnectResponseMessage : NetMessage
+    {
+        public ulong LastRecvSeq;
+        public ulong ReconnectToken;
+
+        private ReconnectResponseMessage() : base(EMessage.LoginWithReconnectToken) { }
+        public ReconnectResponseMessage(ulong token, ulong lastRecvSeq, ulong reconnectToken) : base(EMessage.LoginWithReconnectToken, token)
+        {
+            LastRecvSeq = lastRecvSeq;
+            ReconnectToken = reconnectToken;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+// Project class: acknowledges reliable messages up to Seq (sent both ways, EMessage.SeqAck).
+namespace BrisaTec.Ccg
+{
+    public class SeqAckMessage : NetMessage
+    {
+        public ulong Seq;
+
+        private SeqAckMessage() : base(EMessage.SeqAck) { }
+        public SeqAckMessage(ulong seq) : this() { Seq = seq; }
+    }
+}

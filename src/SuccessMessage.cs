@@ -1,0 +1,9 @@
+// Project class: the server's reply to a request that needs no data back (EMessage.Success).
+namespace BrisaTec.Ccg
+{
+    public class SuccessMessage : NetMessage
+    {
+        private SuccessMessage() : base(EMessage.Success) { }
+        public SuccessMessage(ulong token) : base(EMessage.Success, token) { }
+    }
+}

@@ -20,10 +20,10 @@ namespace BrisaTec.Ccg {
         /// </summary>
         protected override GameAction Think(SGame sgame) {
             SPlayer splayer = sgame.GetPlayer(PlayerIndex);
-            int team = splayer.Team;
+            int team = splayer.TeamIndex;
             int oppIndex = sgame.GetOppositePlayerIndex(PlayerIndex);
             SPlayer opp = sgame.GetPlayer(oppIndex);
-            int oppTeam = opp.Team;
+            int oppTeam = opp.TeamIndex;
 
             // sgame.Turn counts every player's turn, so dividing by the player count gives this
             // player's own turn number starting at 1. With two players, Turn 0 and 1 give turn 1,

@@ -12,7 +12,7 @@ namespace BrisaTec.Ccg
 		public ActivationResultType Type;
 		public string Error;
 		
-		public ActivationResult(ActivationResultType type, string error)
+		public ActivationResult(ActivationResultType type, string error = null)
 		{
 			Type = type;
 			Error = error;

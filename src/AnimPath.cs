@@ -155,14 +155,19 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Stops every path of the object where it is.
+		/// Stops every path of the object where it is; with finish, each path instead jumps to its
+		/// end, runs its remaining node actions and its finish action.
 		/// </summary>
-		public static void Cancel(GameObject gameObject)
+		public static void Cancel(GameObject gameObject, bool finish = false)
 		{
 			if (gameObject == null)
 				return;
 			AnimPath player = gameObject.GetComponent<AnimPath>();
-			if (player != null)
+			if (player == null)
+				return;
+			if (finish)
+				player.finishAll();
+			else
 				player.cancelAll(PathFlags.CallFinishOnCancel);
 		}
 
@@ -221,6 +226,33 @@ namespace BrisaTec.Ccg
 			{
 				if ((path.Flags & finishFlag) != 0 && path.OnFinish != null)
 					path.OnFinish();
+			}
+		}
+
+		private void finishAll()
+		{
+			List<Path> removed = new List<Path>(paths);
+			paths.Clear();
+			foreach (Path path in removed)
+			{
+				if (!path.Started)
+				{
+					path.Started = true;
+					path.Start = capture(path.Flags);
+				}
+				float total = path.Nodes.Length > 0 ? path.Nodes[path.Nodes.Length - 1].time : 0f;
+				apply(path, total, total);
+				while (path.NextAction < path.Nodes.Length)
+				{
+					Action action = path.Nodes[path.NextAction].action;
+					++path.NextAction;
+					if (action != null)
+						action();
+				}
+				if (path.OnFinish != null)
+					path.OnFinish();
+				if (this == null)
+					return;
 			}
 		}
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Player;
-using EquipSlotType = ShareSettings.EquipSlotType;
 
 
 namespace BrisaTec.Ccg

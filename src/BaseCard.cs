@@ -520,6 +520,16 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 	#endregion
 
 	#region Public Methods
+	/// <summary>
+	/// Plays the fx with this card as both its source and its target.
+	/// </summary>
+	public FxRoot PlayFxFromPrefab(FxRoot fxPrefab) {
+		if (fxPrefab == null) {
+			return null;
+		}
+		return FxRoot.PlayFromPrefab(fxPrefab, new FxParams(this, this));
+	}
+
 	public void SetOwnerIndex(int ownerIndex) {
 		this.ownerIdx = ownerIndex;
 	}
@@ -711,7 +721,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
     /// </summary>
     /// <param name="hintZoom"></param>
     /// <param name="allowTooltips"></param>
-    public void Zoom(bool hintZoom, bool allowTooltips) {
+    public void Zoom(bool hintZoom, bool allowTooltips = true) {
         // Step order matters. The card is selected and its running animation cancelled before it
         // is shown. The container and sibling index are captured before a hint swap moves the card
         // to another container.
@@ -1047,7 +1057,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 	/// Detaching both containers first forces the card to be re-added at the given index, even when
 	/// the container is the same one.
 	/// </summary>
-	public void SetContainer(ICardContainer container, int index) {
+	public void SetContainer(ICardContainer container, int index = 0) {
 		SetVisualContainer( null, 0 );
 		SetLogicalContainer( null );
 		SetLogicalContainer( container );
@@ -1058,7 +1068,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
     /// While zoom-locked, only the logical container changes and the card stays visually at the
     /// zoom target. Returns true in that case, so callers know the visual move is still pending.
     /// </summary>
-    public bool SetContainerZoomAware(ICardContainer container, int index) {
+    public bool SetContainerZoomAware(ICardContainer container, int index = 0) {
 		if (ZoomLocked) {
             SetLogicalContainer( container );
 			return true;
@@ -1084,7 +1094,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 	/// Returns early when the container and index already match. Otherwise the card is removed from
 	/// the old container before it is added to the new one.
 	/// </summary>
-	public void SetVisualContainer(ICardContainer container, int index) {
+	public void SetVisualContainer(ICardContainer container, int index = 0) {
 		if (VisualContainer == container && (container == null || container.VisualIndex(this) == index))
 			return;
 
@@ -1530,10 +1540,12 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 	/// imposter stands in during any lerp or partial alpha. If no lerp is running afterwards, the
 	/// completion handler is run directly.
 	/// </summary>
-	public virtual void ShowCard( float alpha, bool lerp )
+	public virtual void ShowCard( float alpha = 1f, bool lerp = true, bool ignoreEffectiveZoom = true )
 	{
         if (!XDebug.Verify(gameObject != null))
             return;
+		if (!ignoreEffectiveZoom && (IsZoomed || AltZoomed))
+			return;
 
 		if (!gameObject.activeSelf) {
 			LerpToggle.SnapTo( 0 );
@@ -1675,7 +1687,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 	/// current content. UpdateFaceActive afterwards hides the Face again while the imposter shows.
 	/// Without an ImposterRenderer an enable request falls through to the disable branch.
 	/// </summary>
-	public void EnableFaceImposter( bool enable, ImposterRenderMode mode = ImposterRenderMode.WorldSpace )
+	public void EnableFaceImposter( bool enable = true, ImposterRenderMode mode = ImposterRenderMode.WorldSpace )
 	{
 		if( enable == IsFaceImposterEnabled ) {
 			return;

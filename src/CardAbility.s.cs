@@ -724,7 +724,7 @@ namespace BrisaTec.Ccg
         /// left out, flags go in only when non-zero, and expiry and range go in only when positive,
         /// so zero values do not change the result.
         /// </summary>
-        public Checksum Checksum(Checksum crc, ChecksumFlags checksumFlags)
+        public Checksum Checksum(Checksum crc, ChecksumFlags checksumFlags = ChecksumFlags.Default)
         {
             crc = Crc32.Add(Data.guid, crc);
             crc = Crc32.Add(cardguid, crc);

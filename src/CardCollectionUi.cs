@@ -849,7 +849,7 @@ namespace BrisaTec.Ccg
                 ze.ShowCount(ze.Count);
                 bool filterSelected = filters != null && filters.filterCrafting.isOn;
                 CardInfoPanel.Init(ze, filterSelected, CraftingPanel, craftingUpdate, Cards);
-                CardInfoPanel.Show(partial: false);
+                CardInfoPanel.Show(immediate: false);
               }
             }
           }
@@ -878,7 +878,7 @@ namespace BrisaTec.Ccg
 
       if (XDebug.Verify(CardInfoPanel != null, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\DeckEditor\\CardCollectionUi.cs", 880))
       {
-        CardInfoPanel.Hide(partial: false);
+        CardInfoPanel.Hide(immediate: false);
         if (XDebug.Verify(CraftingPanel != null, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\DeckEditor\\CardCollectionUi.cs", 883))
           CraftingPanel.ClearCard();
       }

@@ -93,6 +93,12 @@ namespace BrisaTec.Ccg
             return carddb;
         }
 
+        /// <summary>Builds the database now (loading it from resources) rather than on first use.</summary>
+        public static CardDatabase Instantiate()
+        {
+            return Instance;
+        }
+
         public string FileName => filename;
 
         public GUID GetCardGuidFromName(string name)
@@ -260,7 +266,7 @@ namespace BrisaTec.Ccg
         /// resolves to its sibling. When no such variant exists the input guid comes back
         /// unchanged.
         /// </summary>
-        public GUID GetCardDataVariant(GUID guid, bool vanity)
+        public GUID GetCardDataVariant(GUID guid, bool vanity = false)
         {
             var cd = GetCardData(guid);
             if (cd != null)

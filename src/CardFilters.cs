@@ -207,7 +207,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void InitButtons(ToggleFilterFunc del, ICardCollection collection, Deck deck, bool draftFilter)
+        public void InitButtons(ToggleFilterFunc del, ICardCollection collection, Deck deck = null, bool draftFilter = false)
         {
             this.draftFilter = draftFilter;
             orderedGroups = new List<GroupType> { GroupType.Type, GroupType.Rarity, GroupType.Cost, GroupType.Gem, GroupType.Misc };
@@ -1051,7 +1051,7 @@ namespace BrisaTec.Ccg
                 var popupOffsetX = getPopupOffsetX(filterSet.transform);
 
                 popupPanel.AnchoredPosition = new Vector2(popupOffsetX, popupPanel.AnchoredPosition.y);
-                popupPanel.Show(animate: false);
+                popupPanel.Show(immediate: true);
             }
         }
 
@@ -1164,7 +1164,7 @@ namespace BrisaTec.Ccg
                 var popupOffsetX = getPopupOffsetX(filterViews.transform);
 
                 popupPanel.AnchoredPosition = new Vector2(popupOffsetX, popupPanel.AnchoredPosition.y);
-                popupPanel.Show(animate: false);
+                popupPanel.Show(immediate: true);
             }
         }
 
@@ -1175,7 +1175,7 @@ namespace BrisaTec.Ccg
                 var popupOffsetX = getPopupOffsetX(filterPrestigeWild.transform);
 
                 popupPanel.AnchoredPosition = new Vector2(popupOffsetX, popupPanel.AnchoredPosition.y);
-                popupPanel.Show(animate: false);
+                popupPanel.Show(immediate: true);
             }
         }
 
@@ -1250,7 +1250,7 @@ namespace BrisaTec.Ccg
         {
             if (BrisaTec.XDebug.Verify(popupPanel != null))
             {
-                popupPanel.Hide(animate: false);
+                popupPanel.Hide(immediate: true);
             }
         }
     }

@@ -78,7 +78,7 @@ namespace BrisaTec.Ccg
         }
 
         public void Init(EditorCard card, bool craftingMode, CraftingPanel craftingPanel, Action<GUID, bool> updateFn,
-            ICardCollection collection, IDeck deck)
+            ICardCollection collection, IDeck deck = null)
         {
             if (!XDebug.Verify(card != null && card.CardData != null))
             {

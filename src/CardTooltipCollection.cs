@@ -746,7 +746,7 @@ namespace BrisaTec.Ccg
                     if (XDebug.Verify(data != null))
                     {
                         if (!string.IsNullOrEmpty(data.tooltip)
-                            && CardAbilities.GetAbilityIcon(data, showStatusIcons: true) != null
+                            && CardAbilities.GetAbilityIcon(data, tooltip: true) != null
                             && GlobalSingleton<ClientController>.Instance.GetShowAbilityTooltip(data.guid))
                             return true;
                     }
@@ -764,7 +764,7 @@ namespace BrisaTec.Ccg
                 if (!hasKeyword(keywordData, carddata, abilities, visibleEffectFlags, out cachedValue))
                     continue;
 
-                if (CardAbilities.GetAbilityIcon(keywordData.data, showStatusIcons: true) != null)
+                if (CardAbilities.GetAbilityIcon(keywordData.data, tooltip: true) != null)
                     return true;
             }
 
@@ -776,7 +776,7 @@ namespace BrisaTec.Ccg
                 if (!isEditor && !Player.IsAbilityRevealedToLocalPlayer(ability))
                     continue;
 
-                if (CardAbilities.GetAbilityIcon(ability.Data, showStatusIcons: true) != null)
+                if (CardAbilities.GetAbilityIcon(ability.Data, tooltip: true) != null)
                     return true;
 
                 if (ability.Data.tooltipAdditionGuids != null)
@@ -785,7 +785,7 @@ namespace BrisaTec.Ccg
                     {
                         CardAbilityData data;
                         if (MTSingleton<CardAbilityDatabase>.Instance.byguid.TryGetValue(extraTooltipGuid.Guid, out data)
-                            && CardAbilities.GetAbilityIcon(data, showStatusIcons: true) != null)
+                            && CardAbilities.GetAbilityIcon(data, tooltip: true) != null)
                             return true;
                     }
                 }

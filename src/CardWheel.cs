@@ -598,7 +598,7 @@ namespace BrisaTec.Ccg
             return true;
         }
 
-        public void SetLeftRightLabels(string leftLabel, string rightLabel)
+        public void SetLeftRightLabels(string leftLabel, string rightLabel = null)
         {
             if (Verify(LeftLabel != null))
             {

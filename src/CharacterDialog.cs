@@ -84,7 +84,7 @@ namespace BrisaTec.Ccg
                 ChangeTextTriggered = true;
             }
         }
-        public void ShowAdvanceIndicator(bool clickable)
+        public void ShowAdvanceIndicator(bool clickable = true)
         {
             if(XDebug.Verify(AdvanceIndicatorLerp != null))
             {

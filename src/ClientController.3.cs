@@ -79,7 +79,7 @@ namespace BrisaTec.Ccg
 						if(adIdResult.IsOk)
 						{
 							attributionData.DeviceTrackingLimited = adIdResult.Value.TrackingEnabled;
-							attributionData.AdvertiserId = adIdResult.Value.Id;
+							attributionData.AdvertiserId = adIdResult.Value.Identifier;
 						}
 						else
 						{

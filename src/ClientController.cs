@@ -514,7 +514,7 @@ namespace BrisaTec.Ccg
         {
             // Builds the flags from the effective values, so forced settings override the stored
             // preferences here as well.
-            return (AllowAiMatch(matchType) ? MatchFlags.AllowAI : 0) |
+            return (AllowAiMatch(matchType) ? MatchFlags.AllowAi : 0) |
                    (AllowMatchExpandedWindow(matchType) ? MatchFlags.AllowExpandedWindow : 0) |
                    (GetPlayerPrefs_AllowCasualPlayersInRanked(matchType) ? MatchFlags.AllowCasualInRanked : 0) |
                    (GetPlayerPrefs_AllowRankedPlayersInCasual(matchType) ? MatchFlags.AllowRankedInCasual : 0);

@@ -434,7 +434,7 @@ namespace BrisaTec.Ccg {
 			bool canAffordWildMake = canUseWild && applicableWildsAmt != 0;
 
 			//Mythril
-			var prestigeCardGuid = MTSingleton<CardDatabase>.Instance.GetCardDataVariant(cardData.guid, allowCurrent: true);
+			var prestigeCardGuid = MTSingleton<CardDatabase>.Instance.GetCardDataVariant(cardData.guid, vanity: true);
 			int prestigeUpgradeCost = GetPrestigeUpgradeAmount( MTSingleton<CardDatabase>.Instance.GetCardData(prestigeCardGuid) );
 			uint ownedBaseLevelAmount = ClientController.Instance.Collection.GetCardCount(MTSingleton<CardDatabase>.Instance.GetBaseCard(cardData.guid));
 			uint ownedPrestigeLevelAmount = ClientController.Instance.Collection.GetCardCount(prestigeCardGuid);

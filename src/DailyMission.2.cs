@@ -658,7 +658,7 @@ namespace BrisaTec.Ccg
 			get { return State.Expires; }
 		}
 
-		public uint Checksum(uint crc)
+		public uint Checksum(uint crc = 0)
 		{
 			return State.Checksum(crc);
 		}

@@ -450,7 +450,7 @@ public class DailyMissionsPanel : MonoBehaviour
                         // redrawn with the claim animation.
                         if (!RemoveCompletedBreadCrumbMission())
                         {
-                            dailyMission.UpdateDisplay(animateClaim: true);
+                            dailyMission.UpdateDisplay(animateUpdate: true);
                         }
                         bool flag = false;
                         bool flag2 = false;

@@ -369,7 +369,7 @@ namespace BrisaTec.Ccg
                 LastUsed = XTime.Seconds;
 
                 CompactGameMode mode = playerResult.CompactGameMode;
-                if (mode != CompactGameMode.INVALID)
+                if (mode != CompactGameMode.Nil)
                 {
                     if (Record == null) { Record = new Dictionary<CompactGameMode, WinLossTie>(); }
 

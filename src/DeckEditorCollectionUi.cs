@@ -307,7 +307,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void UpdateCardCount(CardFilterResult results)
+        public void UpdateCardCount(CardFilterResult results = null)
         {
             // A null result keeps the last stored result, so counts can be refreshed without a new
             // filter run.

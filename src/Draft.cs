@@ -146,7 +146,7 @@ namespace BrisaTec.Ccg
 				s_title = "Title_Draft";
 			}
 
-			TopBar.Init(s_title, buttonType:NavButtonType.Back, backAction:OnBackButtonPressed, escAction: EscapeKeyHandler);
+			TopBar.Init(s_title, showCurrencyPanel:false, navButtonType:NavButtonType.Back, onNavButtonClick:OnBackButtonPressed, onEscape: EscapeKeyHandler);
 
 			// Without a draft handed in through ShowDraft, a fresh local draft is built with
 			// default colour weights, no relics, no picks and no collection.

@@ -66,7 +66,7 @@ namespace BrisaTec.Ccg {
     private SDraft() { }
 
     public SDraft(Util.Rng rng, SDraftParameters parameters, HashSet<GUID> relics, CardList collection, List<int> cweights, HashSet<ManaType> availableColors,
-                  Dictionary<GUID, uint> prestigeCards, int round) {
+                  Dictionary<GUID, uint> prestigeCards, int round = 0) {
       this.Round = round;
       Init(rng, parameters, relics, collection, cweights, availableColors, prestigeCards, null);
     }
@@ -75,7 +75,7 @@ namespace BrisaTec.Ccg {
     private int[] cardCountByManaType;
 
     public void Init(Util.Rng rng, SDraftParameters parameters, HashSet<GUID> relics, CardList collection, List<int> cweights,
-                     HashSet<ManaType> availableColors, Dictionary<GUID, uint> availablePrestigeCards, Deck deck) {
+                     HashSet<ManaType> availableColors, Dictionary<GUID, uint> availablePrestigeCards = null, Deck deck = null) {
       this.parameters = parameters;
       this.relics = relics;
       this.collection = collection;

@@ -936,7 +936,7 @@ namespace BrisaTec.Ccg
 				Vector3 zoomPosition = scaledPosition + offsetPosition * InteractableZoomDz;
 				var cardPos = new CardPositioningParams();
 				cardPos.CardZOffset = -0.5f;
-				zoomPosition = ViewportClamp.Horizontal(zoomPosition, card.InteractableHighlight.transform.lossyScale, width:1, paddingX:cardPos.ViewportPaddingX);
+				zoomPosition = ViewportClamp.Horizontal(zoomPosition, card.InteractableHighlight.transform.lossyScale, additionalScaleX:1, viewportPadding:cardPos.ViewportPaddingX);
 				lerpPosition(card, zoomPosition, InteractableZoomSec);
 			}
 		}
@@ -1330,7 +1330,7 @@ namespace BrisaTec.Ccg
 
 		private void OnModalStatesChangedWhileDragging(object sender, ModalStateChangedArgs args)
 		{
-			OnEndDrag(null, dangly.gameObject.GetComponent<BaseEditorCard>());
+			OnEndDrag((GameObject)null, dangly.gameObject.GetComponent<BaseEditorCard>());
 		}
 
 		public void OnInitializePotentialDrag(PointerEventData eventData, BaseEditorCard card)
@@ -1421,7 +1421,7 @@ namespace BrisaTec.Ccg
 
 		void IEditorCardContainer.Select(BaseEditorCard card) { }
 		public void SetLastSelectedCard(BaseEditorCard card) { }
-		public void ScrollToTarget(BaseEditorCard card, bool instant) { }
+		public void ScrollToTarget(BaseEditorCard card, bool instant = false) { }
 
 		protected void OnRectTransformDimensionsChange()
 		{

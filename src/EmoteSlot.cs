@@ -71,7 +71,7 @@ namespace BrisaTec.Ccg
 
                 this.ItemDropdown.SetValueChanged(this.onItemChanged);
 
-                if (XDebug.Verify(this.ItemDropdown.Instance is XDropdown xDropdown, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 59))
+                if (XDebug.Verify(this.ItemDropdown.Instance is XDropdown, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 59) && this.ItemDropdown.Instance is XDropdown xDropdown)
                 {
                     // Interactability is refreshed each time the list is opened, so emotes gained
                     // after the list was built become selectable.
@@ -176,7 +176,7 @@ namespace BrisaTec.Ccg
             
             for (int i = 0; i < items.Count; i++)
             {
-                if (XDebug.Verify(items[i] is EmoteItem emoteItem, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 141))
+                if (XDebug.Verify(items[i] is EmoteItem, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 141) && items[i] is EmoteItem emoteItem)
                 {
                     if (emoteItem.Guid == current)
                         lastIndex = i;
@@ -193,7 +193,7 @@ namespace BrisaTec.Ccg
             if (!XDebug.Verify(this.ItemDropdown != null && emotes != null, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 153))
                 return;
 
-            if (!XDebug.Verify(this.ItemDropdown.Instance is XDropdown xDropdown, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 158))
+            if (!XDebug.Verify(this.ItemDropdown.Instance is XDropdown, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 158) || !(this.ItemDropdown.Instance is XDropdown xDropdown))
                 return;
 
             List<GUID> defaults = emotes.Defaults;
@@ -208,7 +208,7 @@ namespace BrisaTec.Ccg
                 {
                     XDropdown.Item item = items[i];
 
-                    if (XDebug.Verify(item != null && this.ItemDropdown.Options[i] is EmoteItem emoteItem && item.toggle != null, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 172))
+                    if (XDebug.Verify(item != null && this.ItemDropdown.Options[i] is EmoteItem && item.toggle != null, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\EmoteSlot.cs", 172) && this.ItemDropdown.Options[i] is EmoteItem emoteItem)
                     {
                         bool interactable = (defaults?.Contains(emoteItem.Guid) ?? false) || (inventory?.Contains(emoteItem.Guid) ?? false);
 

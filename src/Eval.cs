@@ -52,7 +52,8 @@ namespace BrisaTec.Ccg {
             FieldInfo fieldInfo;
             if (XDebug.Verify((fieldInfo = evalType.GetField(fieldName, kFlags)) != null)) {
                 // A null child fails the Verify and that branch stops.
-                if (XDebug.Verify(fieldInfo.GetValue(eval) is IEval subeval)) {
+                IEval subeval = fieldInfo.GetValue(eval) as IEval;
+                if (XDebug.Verify(subeval != null)) {
                     WalkTree(subeval, visitor);
                 }
             }

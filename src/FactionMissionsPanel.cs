@@ -230,7 +230,7 @@ namespace BrisaTec.Ccg
 					{
 						currentPanel = missionPanel;
 					}
-					missionPanel.SetSelected(isSelected: false);
+					missionPanel.SetSelected(value: false);
 					_ = missionDatas.Count;
 					// A missing entry leaves missionState null, and initializePanel then shows the
 					// slot as complete.
@@ -325,12 +325,12 @@ namespace BrisaTec.Ccg
 		{
 			if (selected != null)
 			{
-				selected.SetSelected(isSelected: false);
+				selected.SetSelected(value: false);
 			}
 			selected = missionPanel;
 			if (selected != null)
 			{
-				selected.SetSelected(isSelected: true);
+				selected.SetSelected(value: true);
 			}
 		}
 
@@ -472,7 +472,7 @@ namespace BrisaTec.Ccg
 							}
 							// If the claim leaves the slot with no mission data, the slot switches
 							// to the complete display.
-							missionPanel.UpdateDisplay(justClaimed: true);
+							missionPanel.UpdateDisplay(animateUpdate: true);
 							if (missionPanel.Data == null)
 							{
 								DisplayComplete(missionPanel);

@@ -372,7 +372,7 @@ namespace BrisaTec.Ccg
       }
     }
 
-    public SGame Clone(bool simulation, bool limitedInformation = false, int povPlayer = -1, bool cloneLookupEntities = false)  // shallow copy for the record,deep copy for all other
+    public SGame Clone(bool simulation = false, bool limitedInformation = false, int povPlayer = -1, bool cloneLookupEntities = false)  // shallow copy for the record,deep copy for all other
     {
       var Clone = new SGame(simulation || IsSimulation);
 
@@ -1481,7 +1481,7 @@ namespace BrisaTec.Ccg
       XDebug.Log(strb.ToString());
     }
 
-    public uint Print(StringBuilder strb, uint cur, ChecksumFlags checksumFlags = 0)
+    public uint Print(StringBuilder strb, uint cur = 0, ChecksumFlags checksumFlags = 0)
     {
       var next = cur;
       strb.AppendFormat("GamePhase: {0} [{1:x}]\n", GamePhase, next = CRC32.Add((uint)GamePhase, next));

@@ -124,7 +124,7 @@ namespace BrisaTec.Ccg
             {
                 // Disable removes the ability with no-activate effects suppressed; any other
                 // non-None result removes it normally.
-                result = GameSimulator.RemoveAbility(ref this.context, this.Data, ability.Source, suppressNoActivate: postEffect == SCardAbility.PostActivation.Disable);
+                result = GameSimulator.RemoveAbility(ref this.context, this.Data, ability.Source, disable: postEffect == SCardAbility.PostActivation.Disable);
                 if (result != null)
                     return result;
             }

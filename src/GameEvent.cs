@@ -47,7 +47,7 @@ namespace BrisaTec.Ccg {
         /// Wraps a single event in a set so both overloads share one dispatch path; value defaults
         /// to 1, one occurrence.
         /// </summary>
-        public void Fire(ref List<NetMessage> updateMessages, GameScriptEvent gameEvent, MatchType matchType, object context, int value = 1) {
+        public void Fire(ref List<NetMessage> updateMessages, GameScriptEvent gameEvent, MatchType matchType, object context = null, int value = 1) {
             Fire(ref updateMessages, new GameScriptEventSet(gameEvent), matchType, context, value);
         }
 

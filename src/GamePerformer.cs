@@ -77,7 +77,7 @@ namespace BrisaTec.Ccg
 		/// Returns null on success or the error text on failure; every failure path also logs it
 		/// and calls onFail through performFail.
 		/// </summary>
-		public string Perform(Player player, GameAction gameAction, bool isLocalAction, bool isLocalUIAction, uint expectedPreChecksum = 0, uint expectedPostChecksum = 0, bool isReplay = false, int movesConsidered = 0, Action<string> onFail = null)
+		public string Perform(Player player, GameAction gameAction, bool isLocalAction = true, bool isLocalUIAction = true, uint expectedPreChecksum = 0, uint expectedPostChecksum = 0, bool isReplay = false, int movesConsidered = 0, Action<string> onFail = null)
 		{
 			if (!XDebug.Verify(player != null)) {
 				return performFail("Argument null: player", onFail);
@@ -125,14 +125,14 @@ namespace BrisaTec.Ccg
 					StringBuilder sb = new StringBuilder();
 					if (trialSGame != null) {
 						sb.Append("Validation Game:");
-						trialSGame.Print(sb, ChecksumFlags.None);
+						trialSGame.Print(sb, checksumFlags: ChecksumFlags.None);
 						XDebug.LogWarning(sb.ToString());
 					}
 					// The builder is cleared so the applied state is logged alone even when the
 					// validation state was printed first.
 					sb.Clear();
 					sb.Append("Applied Game:");
-					postSGame.Print(sb, ChecksumFlags.None);
+					postSGame.Print(sb, checksumFlags: ChecksumFlags.None);
 					XDebug.LogWarning(sb.ToString());
 					return performFail("Validate checksum didn't match Apply checksum", onFail);
 				}
@@ -477,7 +477,7 @@ namespace BrisaTec.Ccg
 						DateTime.UtcNow > idleTimestampBegin + GlobalSingleton<GameDatabase>.Instance.uiData.IdleEmoteTimeout) { // Check if game has timed out
 	
 						// Send an emote!
-						int emoteIndex = Localization.GetWeightedIndexExcludingIndexes("EmoteText_Thinking", idleEmoteIndexLast);
+						int emoteIndex = Localization.GetWeightedIndexExcludingIndexes("EmoteText_Thinking", new[] { idleEmoteIndexLast });
 						if (XDebug.Verify(emoteIndex >= 0)) {
 							// The timer is reset only when an emote is actually sent.
 							ResetIdleEmoteTimer();
@@ -521,7 +521,7 @@ namespace BrisaTec.Ccg
 			// Validate the entities.
 			foreach (var iEntity in SceneSingleton<GameController>.Instance.Entities) {
 				if (SceneSingleton<GameController>.Instance.PendingDestruction.Contains(iEntity.Iid)) continue;
-				ISEntity sEntity = sGame.GetEntity<SEntity>(iEntity.Iid);
+				ISEntity sEntity = sGame.GetEntity(iEntity.Iid);
 				if (XDebug.Verify(sEntity != null && sEntity.Iid == iEntity.Iid && sEntity.ActionTargetType == iEntity.ActionTargetType, "SEntity lookup mismatch (Presentation:{0}  SGame:{1}", iEntity.Desc, sEntity == null ? "null" : sEntity.Desc) == false) {
 					s_presentationMismatch = true;
 				}
@@ -530,7 +530,7 @@ namespace BrisaTec.Ccg
 			foreach (KeyValuePair<IID, SEntity> sEntityKVP in sGame.Entities) {
 				ISEntity sEntity = sEntityKVP.Value as ISEntity;
 				if (SceneSingleton<GameController>.Instance.PendingDestruction.Contains(sEntity.Iid)) continue;
-				IEntity iEntity = SceneSingleton<GameController>.Instance.TryGetObject<Entity>(sEntityKVP.Key);
+				IEntity iEntity = SceneSingleton<GameController>.Instance.TryGetObject<IEntity>(sEntityKVP.Key);
 				if (XDebug.Verify(iEntity != null && sEntity.Iid == iEntity.Iid && sEntity.ActionTargetType == iEntity.ActionTargetType, "Entity lookup mismatch (IID:{0}  SGame:{1}  Presentation:{2}", sEntityKVP.Key, sEntity.Desc, iEntity == null ? "null" : iEntity.Desc) == false) {
 					s_presentationMismatch = true;
 				}

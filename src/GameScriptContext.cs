@@ -121,18 +121,18 @@ namespace BrisaTec.Ccg
             return new GameScriptContext(sgame, player, GameScriptEvent.PlayCard, playedCard, presentation);
         }
 
-        public static GameScriptContext InitCard(SGame sgame, ISEntity card, Presentation presentation)
+        public static GameScriptContext InitCard(SGame sgame, ISEntity card, Presentation presentation = null)
         {
             // A card initializing itself is its own actor and target.
             return new GameScriptContext(sgame, card, GameScriptEvent.InitCard, card, presentation);
         }
 
-        public static GameScriptContext Summon(SGame sgame, ISEntity card, ISEntity summonedEntity, Presentation presentation)
+        public static GameScriptContext Summon(SGame sgame, ISEntity card, ISEntity summonedEntity, Presentation presentation = null)
         {
             return new GameScriptContext(sgame, card, GameScriptEvent.Summon, summonedEntity, presentation);
         }
 
-        public static GameScriptContext PreCombatAttack(SGame sgame, ISEntity attacker, ISEntity target, Presentation presentation)
+        public static GameScriptContext PreCombatAttack(SGame sgame, ISEntity attacker, ISEntity target, Presentation presentation = null)
         {
             return new GameScriptContext(sgame, attacker, GameScriptEvent.PreCombatAttack, target, presentation);
         }
@@ -243,7 +243,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Actor and acting player may differ; the count is stored under DivinationCount.
         /// </summary>
-        public static GameScriptContext Divination(SGame sgame, ISEntity actor, ISEntity actingPlayer, int amount, Presentation presentation)
+        public static GameScriptContext Divination(SGame sgame, ISEntity actor, ISEntity actingPlayer, int amount, Presentation presentation = null)
         {
             var keyValueStore = new Dictionary<string, object>() { { GameScriptContextValueStoreKeys.DivinationCount, amount } };
             return new GameScriptContext(sgame, actor, GameScriptEvent.Divination, actingPlayer, presentation, keyValueStore);

@@ -688,7 +688,7 @@ namespace BrisaTec.Ccg
 			// The team is finalized before NextTurn, so statuses close on the team that just
 			// played.
 			int curTeam = sgame.CurrentTeam;
-			sgame.teams[curTeam].FinalizeEndTurn(sgame, finalizeStatuses: true);
+			sgame.teams[curTeam].FinalizeEndTurn(sgame, isActiveTurn: true);
 			if (sgame.IsPresentation)
 			{
 				SceneSingleton<GameController>.Instance.OnEndTurn();

@@ -222,7 +222,7 @@ namespace BrisaTec.Ccg
 					description = description.Replace("\\1", string.Format("<color=#{0}>", ColorUtility.ToHtmlStringRGB(KeywordColor))).Replace("\\0", "</color>");
 
 					GameObject.Instantiate<GuideKeywordEntry>(GuideKeywordEntryPrefab, layoutGroup.transform)
-						.Init(name, description, CardAbilities.GetAbilityIcon(abilityData, useIconBorder: true), abilityData.guid);
+						.Init(name, description, CardAbilities.GetAbilityIcon(abilityData, tooltip: true), abilityData.guid);
 				}
 			}
 		}

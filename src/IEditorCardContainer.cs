@@ -32,7 +32,7 @@ namespace BrisaTec.Ccg
         bool IsFullyInView(BaseEditorCard card);
         bool IsDraggingCard { get; }
 
-        void ScrollToTarget(BaseEditorCard card, bool instant);
+        void ScrollToTarget(BaseEditorCard card, bool instant = false);
         void SetLastSelectedCard(BaseEditorCard card);
 
         /// <summary>

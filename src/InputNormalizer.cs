@@ -58,6 +58,16 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
+		/// Sets the wheel speed of the dropdown's popup list (the scroll rect on its template).
+		/// </summary>
+		public static void Normalize(Dropdown dropdown, float multiplier = 1f)
+		{
+			if (dropdown == null || dropdown.template == null)
+				return;
+			Normalize(dropdown.template.GetComponentInChildren<ScrollRect>(true), multiplier);
+		}
+
+		/// <summary>
 		/// The context action: right button, or left with Control held (one-button mice).
 		/// </summary>
 		public static bool IsContextButtonClicked(PointerEventData data)

@@ -425,7 +425,7 @@ namespace BrisaTec.Ccg {
                         return;
                     }
 
-                    card.Owner.Library.AnimateAddCardTop( card, animLength, presenting: true, pnode: pnode );
+                    card.Owner.Library.AnimateAddCardTop( card, animLength, incrementCount: true, pnode: pnode );
                 } );
     
             }
@@ -444,7 +444,7 @@ namespace BrisaTec.Ccg {
                         return;
                     }
 
-                    card.Owner.Library.AnimateAddCardBottom( card, animLength, presenting: true, pnode: pnode );
+                    card.Owner.Library.AnimateAddCardBottom( card, animLength, incrementCount: true, pnode: pnode );
                 } );
             
             }
@@ -463,13 +463,13 @@ namespace BrisaTec.Ccg {
                         return;
                     }
 
-                    card.Owner.Library.AnimateAddCardShuffled( card, animLength, presenting: true, pnode: pnode );
+                    card.Owner.Library.AnimateAddCardShuffled( card, animLength, incrementCount: true, pnode: pnode );
                 } );
             
             }
         }
 
-        public static void PresentKnownList( Presentation presentation, SPlayer splayer, float time ) {
+        public static void PresentKnownList( Presentation presentation, SPlayer splayer, float time = 0f ) {
             if( presentation.IsActive ) {
                 IID playerIid = splayer.Iid;
                 int ownerIdx = splayer.Index;
@@ -684,12 +684,12 @@ namespace BrisaTec.Ccg {
                     if( knownCards.Count > 0 ) {
                         card = knownCards[0];
                         if( card != null ) {
-                            CardTooltipController.ShowDelayed( this, CardTooltipTarget, card, immediateShow: true, fnValidate: () => pointerInside && !Zoomed && Count > 0 );
+                            CardTooltipController.ShowDelayed( this, CardTooltipTarget, card, clone: true, stillShow: () => pointerInside && !Zoomed && Count > 0 );
                         }
                     }
                 } else if( CardDatabase.Instance.DepletionCardData != null ) {
                     CardTooltipController.ShowDelayed( this, CardTooltipTarget, createDepletionCard(),
-                        fnValidate: () => pointerInside && Count == 0
+                        stillShow: () => pointerInside && Count == 0
                     );
                 }
             } else {
@@ -784,7 +784,7 @@ namespace BrisaTec.Ccg {
                     CardWheel.Unzoom( card );
                 } else {
                     SelectionController.AllPlayersUnselect( card );
-                    card.Unzoom( CardState.IdleInLibrary, Layers.Default, setZLock: false, cb: UpdateStack );
+                    card.Unzoom( CardState.IdleInLibrary, Layers.Default, hideCardDuringUnzoom: false, endFn: UpdateStack );
                 }
             }
         }

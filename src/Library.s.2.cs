@@ -253,7 +253,7 @@ namespace BrisaTec.Ccg
                 {
                     // Each kept ability is cloned, so the memory does not share an instance with
                     // the card that is leaving play.
-                    arr[jj] = x.Clone(asUnique: false);
+                    arr[jj] = x.Clone(cloneValues: false);
                     jj++;
                 }
             }

@@ -52,7 +52,7 @@ namespace BrisaTec.Ccg
 				if (XDebug.Verify(inventory != null) && inventory.Emotes != null)
 				{
 					int num = 0;
-					List<GUID> emotes = inventory.Emotes;
+					HashSet<GUID> emotes = inventory.Emotes;
 					// The index only advances when nothing is removed, since RemoveAt shifts the
 					// next item into the current slot.
 					while (num < generatedItems.Count)

@@ -303,7 +303,7 @@ namespace BrisaTec.Ccg {
             // Lets the first queued message show immediately when the panel opens.
             pendingTime = 0;
         }
-        public void ShowIntro(string matchIntro)
+        public void ShowIntro(string matchIntro = null)
         {
             // Drops any queued messages so stale queue states are not shown after the intro.
             pendingMessages.Clear();

@@ -97,7 +97,7 @@ namespace BrisaTec.Ccg
 				missionState.InProgress.Remove(mission2.Guid);
 				if (mission2.Children != null)
 				{
-					MissionData[] children = mission2.Children;
+					MissionData[] children = mission2.Children.ToArray();
 					for (int i = 0; i < children.Length; i++)
 					{
 						MissionData missionData = children[i];

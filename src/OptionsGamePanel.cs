@@ -242,7 +242,7 @@ namespace BrisaTec.Ccg
 				// The pattern variable is captured by the completion callback below, so the locale
 				// that was chosen is the one reported even if the dropdown changes again before
 				// loading finishes.
-				if (XDebug.Verify((optionData is LocaleOptionData localeOptionData), default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\OptionsGamePanel.cs", 211))
+				if (XDebug.Verify((optionData is LocaleOptionData), default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\OptionsGamePanel.cs", 211) && optionData is LocaleOptionData localeOptionData)
 				{
 					GlobalSingleton<LocalizationInGameController>.Instance.SetLocaleAsync(localeOptionData.Locale, delegate
 					{

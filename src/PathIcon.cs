@@ -73,7 +73,7 @@ namespace BrisaTec.Ccg
 		}
 
 		//------------------------------------------------------------------------
-		public static Sprite LoadIcon(GUID cardGuid, string suffix)
+		public static Sprite LoadIcon(GUID cardGuid, string suffix = NormalSuffix)
 		{
 			RelicData data = CardDatabase.Instance.Relics.GetRelicData(cardGuid);
 			if (!XDebug.Verify(data != null) || string.IsNullOrEmpty(data.icon))

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using AchievementTotal = BrisaTec.Player.AchievementTotal;
-using EquipSlotType = ShareSettings.EquipSlotType;
 
 
 namespace BrisaTec.Ccg

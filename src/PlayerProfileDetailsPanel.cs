@@ -1319,7 +1319,7 @@ namespace BrisaTec.Ccg
 				// that it runs at most once.
 				var	cancel = new CancellationTokenSource ();
 				if (MainMenu2.IsInstantiated) {
-					MainMenu2.Instance.ShowCancelModalPanel (Localization.Get("MainMenu_AccountLinking"), closeUnderlyingPanels: true);
+					MainMenu2.Instance.ShowCancelModalPanel (Localization.Get("MainMenu_AccountLinking"), appendDots: true);
 					EventHandler<CancelModalPanelClosedEventArgs> onClosed = null;
 					onClosed = (object sender, CancelModalPanelClosedEventArgs args) => {
 						CancelModalPanel.Instance.Closed -= onClosed;

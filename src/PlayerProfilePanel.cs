@@ -216,7 +216,7 @@ namespace BrisaTec.Ccg
 		{
 		}
 		
-		public void SetOverride(string name, GUID portrait)
+		public void SetOverride(string name, GUID portrait = default(GUID))
 		{
 			overrideName = name;
 			overridePortrait = portrait;

@@ -2,7 +2,6 @@ using System;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using PurchasePackType = BrisaTec.Ccg.PurchasePackType;
 using QWord = System.UInt64;
 using UnityEngine;
 using System.Collections.Generic;
@@ -446,6 +445,31 @@ namespace BrisaTec.Ccg
 
         public static PlayerSaveData LoadLast() {
             return Load(PlayerPrefsName);
+        }
+
+        /// <summary>
+        /// Loads every local profile at start-up, one per step: the last player and the names
+        /// listed (comma-separated) in PlayerPrefs[PlayerSlots]. A missing save is created from
+        /// the default player, so each profile has one before the menus open.
+        /// </summary>
+        public static System.Collections.IEnumerator LoadAllPlayersAsync()
+        {
+            var names = new List<string> { PlayerPrefsName };
+            if (PlayerPrefs.HasKey(Globals.PlayerSlotsKey))
+            {
+                foreach (var slot in PlayerPrefs.GetString(Globals.PlayerSlotsKey).Split(','))
+                {
+                    var slotName = slot.Trim();
+                    if (slotName.Length > 0 && !names.Contains(slotName))
+                        names.Add(slotName);
+                }
+            }
+            foreach (var playerName in names)
+            {
+                if (Load(playerName) == null)
+                    XDebug.LogWarning("Could not load local player [{0}]", playerName);
+                yield return null;
+            }
         }
 
         /// <summary>

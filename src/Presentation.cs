@@ -191,7 +191,7 @@ namespace BrisaTec.Ccg
 
             return node;
         }
-        public PresentationNode Block(IID iid, PresentationChannel channel, float begin, float length)
+        public PresentationNode Block(IID iid, PresentationChannel channel, float begin = 0f, float length = 0f)
         {
             return sequence(iid, channel, begin, length, null);
         }
@@ -211,7 +211,7 @@ namespace BrisaTec.Ccg
         {
             return sequence(iid, PresentationChannel.All, begin, length, action);
         }
-        public PresentationNode Sequence(IID iid, PresentationChannel channel, float begin, Action action)
+        public PresentationNode Sequence(IID iid, PresentationChannel channel, float begin = 0f, Action action = null)
         {
             return sequence(iid, channel, begin, 0, action);
         }

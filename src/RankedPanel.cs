@@ -167,7 +167,7 @@ namespace BrisaTec.Ccg
 
         private List<TabData> tabs = new List<TabData>();
 
-        private void addTab(string label, XToggle button, XPanel panel, UI.ScrollRect scroll, Action onShow = null)
+        private void addTab(string label, XToggle button, XPanel panel, UI.ScrollRect scroll = null, Action onShow = null)
         {
             if (XDebug.Verify(button != null && panel != null))
             {

@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg
 {
-    public abstract class RelicObject : Entity, ICardContainer, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler, ISelectableObject, IZoomableObject
+    public abstract class RelicObject : Entity, IEntity, ICardContainer, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler, ISelectableObject, IZoomableObject
     {
         private IID iid = IID.Invalid;
 

@@ -308,7 +308,7 @@ namespace BrisaTec.Ccg
 
         public bool IsDraggingCard => false;
 
-        public void ScrollToTarget(BaseEditorCard card, bool instant)
+        public void ScrollToTarget(BaseEditorCard card, bool instant = false)
         {
         }
 

@@ -653,7 +653,7 @@ namespace BrisaTec.Ccg
       scroll.verticalNormalizedPosition = value;
     }
 
-    public void ScrollToTarget(BaseEditorCard sourcecard, bool instant)
+    public void ScrollToTarget(BaseEditorCard sourcecard, bool instant = false)
     {
       RectTransform transform = getGraphicCardFromSourceCard(sourcecard).GetComponent<RectTransform>();
       if (XDebug.Verify(transform != null))

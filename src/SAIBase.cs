@@ -332,7 +332,7 @@ namespace BrisaTec.Ccg
             // Both bounds start at 1, so abilities whose targets never exceed one report false and
             // leave min and max at 1.
             minTargets = maxTargets = 1;
-            SCardAbility[] atrs = scard.Abilities.GetAbilitiesForTrigger(scard.CardData, Trigger.CastSpell);
+            IEnumerable<SCardAbility> atrs = scard.Abilities.GetAbilitiesForTrigger(scard.CardData, Trigger.CastSpell);
             foreach (SCardAbility atr in atrs)
             {
                 int atrMax = (int)atr.TargetsMax.Evaluate(ref context);

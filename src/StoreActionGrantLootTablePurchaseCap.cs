@@ -87,7 +87,7 @@ namespace BrisaTec.Ccg
 				// roll the same items; without a cap the number restarts at 0 for each purchase,
 				// so repeat purchases give the same rolls.
 				Rng rng = new Rng((uint)((long)(playerData.AccountId.value ^ storeData.Guid.value) ^ (purchaseCap + i)));
-				if(lootTable.GenerateItems(results, serverSettings, playerData, rng, guaranteedItemGUIDs) != ResultCode.Success)
+				if(lootTable.GenerateItems(results, serverSettings, playerData, rng, guaranteedItemGUIDs) != LootTableResult.Success)
 				{
 					XDebug.LogError($"Failed to generate items on loot table guid: {lootTableGUID}.");
 					return PurchaseResult.Failed("InternalError");

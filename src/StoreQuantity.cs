@@ -37,7 +37,7 @@ namespace BrisaTec.Ccg
                 Input.Instance.InputField.keyboardType = TouchScreenKeyboardType.NumberPad;
                 Input.Instance.InputField.caretColor = Color.white;
                 Input.Instance.onValidateInput = validateInput;
-                Input.VerifySetValueChangedHandler(valueChanged);
+                ProxyInputField.VerifySetValueChangedHandler(Input, valueChanged);
 
             }
 
@@ -102,7 +102,7 @@ namespace BrisaTec.Ccg
 
         private void updateButtons()
         {
-            BuyButton.VerifySetButtonInteractable(Count > 0 && !(Price * Count > Balance));
+            ProxyButton.VerifySetButtonInteractable(BuyButton, Count > 0 && !(Price * Count > Balance));
 
             if(XDebug.Verify(BuyButton != null))
             {

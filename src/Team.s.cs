@@ -4,7 +4,6 @@ using System.Text;
 namespace BrisaTec.Ccg
 {
 	using static BrisaTec.XDebug;
-	using static SUtil;
 
 	/// <summary>
 	/// Team view over a game: lane state lives on the team's primary player, so every lane call

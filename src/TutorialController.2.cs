@@ -429,7 +429,7 @@ namespace BrisaTec.Ccg
 		// Helper functions
 
 		// pass GUID.Invalid to just get the most expensive castable card of the type
-		Card findCanBeCastCard(CardType cardType, GUID cardGuid)
+		Card findCanBeCastCard(CardType cardType, GUID cardGuid = default(GUID))
 		{
 			// get card type/guid
 			if (cardGuid != GUID.Invalid)
@@ -516,7 +516,7 @@ namespace BrisaTec.Ccg
 			return null;
 		}
 
-		Creature findAttackCreature(GUID cardGuid)
+		Creature findAttackCreature(GUID cardGuid = default(GUID))
 		{
 			// get creature type/guid
 			foreach (Creature creature in TutorialPlayer.Creatures)

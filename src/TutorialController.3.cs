@@ -129,7 +129,7 @@ public partial class TutorialController : SceneSingleton<TutorialController>
     /// with a positive delay clicks are swallowed until the delay passes. A null action clears the
     /// tutorial modal state.
     /// </summary>
-    public void SetDialogClickAction(Action clickAction, float delay = 2f)
+    public void SetDialogClickAction(Action clickAction = null, float delay = 2f)
     {
         // Any pending delayed switch from an earlier call is cancelled, so it cannot later install
         // a stale click action over this one.

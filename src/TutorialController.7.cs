@@ -570,7 +570,7 @@ namespace BrisaTec.Ccg
                 onUpdate();
             }
 
-            public void ForceAttack(GUID cardGuid, IID restrictedTarget, BitSet64 restrictedLanes)
+            public void ForceAttack(GUID cardGuid, IID restrictedTarget = default(IID), BitSet64? restrictedLanes = null)
             {
                 lockoutBurn = true;
                 lockoutCast = true;
@@ -580,7 +580,7 @@ namespace BrisaTec.Ccg
                 lockoutArtifactCanActivate = true;
                 lockoutRestrictedCard = cardGuid;
                 lockoutRestrictedTarget = restrictedTarget;
-                lockoutRestrictedLanes = restrictedLanes;
+                lockoutRestrictedLanes = restrictedLanes ?? BitSet64.All;
 
                 onUpdate();
             }
@@ -600,7 +600,7 @@ namespace BrisaTec.Ccg
                 onUpdate();
             }
 
-            public void ForceCast(GUID cardGuid, IID restrictedTarget, BitSet64 restrictedLanes)
+            public void ForceCast(GUID cardGuid, IID restrictedTarget = default(IID), BitSet64? restrictedLanes = null)
             {
                 lockoutBurn = true;
                 lockoutCast = false;
@@ -610,7 +610,7 @@ namespace BrisaTec.Ccg
                 lockoutArtifactCanActivate = true;
                 lockoutRestrictedCard = cardGuid;
                 lockoutRestrictedTarget = restrictedTarget;
-                lockoutRestrictedLanes = restrictedLanes;
+                lockoutRestrictedLanes = restrictedLanes ?? BitSet64.All;
 
                 onUpdate();
             }

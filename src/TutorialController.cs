@@ -362,7 +362,7 @@ namespace BrisaTec.Ccg
 			lockoutAttemptFailTextCounter = 0;
 		}
 
-		void SetAttemptFailTextKey( string errorTextKey, string[] args )
+		void SetAttemptFailTextKey( string errorTextKey, params string[] args )
 		{
 			string text, prefix;
 
@@ -580,7 +580,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		void ShowCharacterDialog( string textKey, string[] args, bool clickToAdvance, bool clickToComplete, Action onComplete )
+		void ShowCharacterDialog( string textKey, string[] args, bool clickToAdvance, bool clickToComplete, Action onComplete = null )
 		{
 			string text;
 			string dummy;
@@ -645,7 +645,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		private void SetFullscreenClickToAdvance( Action clickAction, float delay = DefaultClickActionDelay, bool consumesClicks = false )
+		private void SetFullscreenClickToAdvance( Action clickAction = null, float delay = DefaultClickActionDelay, bool consumesClicks = false )
 		{
 			MonoBehaviourUtil.SafeStopCoroutine( this, ref delayedFullscreenClickAction );
 

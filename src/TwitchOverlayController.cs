@@ -436,7 +436,7 @@ namespace BrisaTec.Ccg
                     gameState.entities = new List<TwitchOverlayEntity>();
                     // The collection ids start at 1, the same base that the deck editor uses for
                     // its collection.
-                    tryAddEditorCards(gameState, CardCollectionUi.Instance?.Cards, new IID(1), Camera.main);
+                    tryAddEditorCards(gameState, (CardCollectionUi.Instance as CardScrollUi)?.Cards, new IID(1), Camera.main);
                 }
                 else if (scene.name.EqualsIgnoreCase("DeckEditor"))
                 {

@@ -66,7 +66,7 @@ namespace BrisaTec.Ccg
 		/// <summary>
 		/// Set the values of the tooltip.
 		/// </summary>
-		public bool SetValues(string text, TextAnchor alignment)
+		public bool SetValues(string text, TextAnchor alignment = TextAnchor.MiddleCenter)
 		{
 			if (XDebug.Verify(Text != null))
 			{
@@ -76,7 +76,7 @@ namespace BrisaTec.Ccg
 			return true;
 		}
 
-		public void SetPreferredSize(float? width, float? height)
+		public void SetPreferredSize(float? width = null, float? height = null)
 		{
 			if (XDebug.Verify(TextLayoutElement != null))
 			{

@@ -105,7 +105,7 @@ namespace BrisaTec.Ccg {
             // The actor is looked up in the clone before the action is applied, so the reference
             // follows the same entity through the simulated move and reflects its post-action
             // stealth reveal state.
-            SGame sgameAfterAction = sgame.Clone(clone_effects: true);
+            SGame sgameAfterAction = sgame.Clone(cloneLookupEntities: true);
             ISEntity sactorPost = sgameAfterAction.GetEntity(actor.Iid);
             GameSimulator.ApplyAction(sgameAfterAction, playerIdx, action);
             // A missing post-action entity or one without a card counts as revealed, so only an
@@ -127,7 +127,7 @@ namespace BrisaTec.Ccg {
             PlayerIdx = playerIdx;
             // Cloned so later changes to the live game cannot alter what this tile shows; every
             // replay below clones this copy again before applying the action.
-            SGame = sgame.Clone(clone_effects: true);
+            SGame = sgame.Clone(cloneLookupEntities: true);
             SGame.IsPopulateOnReload = false;                                // prevent any actions or events from being populated when we reload this SGame on the visual history
             SActor = sactor;
             Action = action;
@@ -386,7 +386,7 @@ namespace BrisaTec.Ccg {
                 return null;
             }
 
-            SGame result = sgame.Clone(clone_effects: true);
+            SGame result = sgame.Clone(cloneLookupEntities: true);
             string error = GameSimulator.ApplyAction(result, PlayerIdx, Action);
             if (error != null) {
                 return null;
@@ -692,7 +692,7 @@ namespace BrisaTec.Ccg {
 
             // Entities are resolved from both the before and after copies before the action is
             // applied, so each pair is the same target seen before and after the move.
-            SGame sgameAfterAction = sgame.Clone(clone_effects: true);
+            SGame sgameAfterAction = sgame.Clone(cloneLookupEntities: true);
 
             foreach (ActionTarget actionTarget in actionTargets) {
                 sentities.Add(STuple.Create(

@@ -7,6 +7,8 @@ using UnityEngine;
 
 namespace BrisaTec.Ccg
 {
+	using ModeCtx = MatchType;
+
 	// ------------------------------------------------------------------------------------------------
 	[Serializable]
 	public class PreconDeckData {

@@ -93,6 +93,22 @@ namespace BrisaTec.Util
             }
         }
 
+        /// <summary>The item that compares greatest (compare(a, b) &gt; 0: a is better); default(T) when empty.</summary>
+        public static T FindBest<T>(IEnumerable<T> items, Comparison<T> compare)
+        {
+            T best = default(T);
+            bool any = false;
+            foreach (T item in items)
+            {
+                if (!any || compare(item, best) > 0)
+                {
+                    best = item;
+                    any = true;
+                }
+            }
+            return best;
+        }
+
         /// <summary>
         /// Weighted pick: walks the list with key = next(key, item) and returns the index of the first item
         /// for which the result is negative (e.g. next = (k, item) => k - item.Weight with key drawn in

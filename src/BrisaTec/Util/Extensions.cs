@@ -59,5 +59,12 @@ namespace BrisaTec.Util
             }
             return sb.ToString();
         }
+
+        /// <summary>Sets every element of the array to the value.</summary>
+        public static void Fill<T>(this T[] array, T value)
+        {
+            if (array != null)
+                Array.Fill(array, value);
+        }
     }
 }

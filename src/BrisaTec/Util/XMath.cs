@@ -13,19 +13,19 @@ namespace BrisaTec.Util
         public static float Abs(float v) { return Math.Abs(v); }
         public static double Abs(double v) { return Math.Abs(v); }
 
-        public static int Min(int a, int b) { return a < b ? a : b; }
-        public static uint Min(uint a, uint b) { return a < b ? a : b; }
-        public static long Min(long a, long b) { return a < b ? a : b; }
-        public static ulong Min(ulong a, ulong b) { return a < b ? a : b; }
-        public static float Min(float a, float b) { return a < b ? a : b; }
-        public static double Min(double a, double b) { return a < b ? a : b; }
+        public static int Min(this int a, int b) { return a < b ? a : b; }
+        public static uint Min(this uint a, uint b) { return a < b ? a : b; }
+        public static long Min(this long a, long b) { return a < b ? a : b; }
+        public static ulong Min(this ulong a, ulong b) { return a < b ? a : b; }
+        public static float Min(this float a, float b) { return a < b ? a : b; }
+        public static double Min(this double a, double b) { return a < b ? a : b; }
 
-        public static int Max(int a, int b) { return a > b ? a : b; }
-        public static uint Max(uint a, uint b) { return a > b ? a : b; }
-        public static long Max(long a, long b) { return a > b ? a : b; }
-        public static ulong Max(ulong a, ulong b) { return a > b ? a : b; }
-        public static float Max(float a, float b) { return a > b ? a : b; }
-        public static double Max(double a, double b) { return a > b ? a : b; }
+        public static int Max(this int a, int b) { return a > b ? a : b; }
+        public static uint Max(this uint a, uint b) { return a > b ? a : b; }
+        public static long Max(this long a, long b) { return a > b ? a : b; }
+        public static ulong Max(this ulong a, ulong b) { return a > b ? a : b; }
+        public static float Max(this float a, float b) { return a > b ? a : b; }
+        public static double Max(this double a, double b) { return a > b ? a : b; }
 
         public static int Clamp(this int v, int min, int max) { return v < min ? min : (v > max ? max : v); }
         public static uint Clamp(this uint v, uint min, uint max) { return v < min ? min : (v > max ? max : v); }
@@ -62,6 +62,12 @@ namespace BrisaTec.Util
 
         public static float Pow(float x, float p) { return (float)Math.Pow(x, p); }
         public static double Pow(double x, double p) { return Math.Pow(x, p); }
+
+        /// <summary>Rounds to the nearest whole number, halves away from zero.</summary>
+        public static float Round(this float value)
+        {
+            return (float)Math.Round(value, MidpointRounding.AwayFromZero);
+        }
 
         /// <summary>Rounds to the nearest multiple of step.</summary>
         public static float Round(float value, float step)

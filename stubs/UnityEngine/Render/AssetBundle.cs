@@ -250,12 +250,14 @@ namespace UnityEngine
 
         private void addAsset(string assetName, string filePath, byte[] content)
         {
-            assetName = assetName.Replace('\\', '/').ToLowerInvariant();
-            if (assetName.EndsWith(".unity", StringComparison.Ordinal))
+            assetName = assetName.Replace('\\', '/');
+            // Scene paths keep their case, as in Unity; asset names are lower-cased.
+            if (assetName.EndsWith(".unity", StringComparison.OrdinalIgnoreCase))
             {
                 if (!m_Scenes.Contains(assetName)) m_Scenes.Add(assetName);
                 return;
             }
+            assetName = assetName.ToLowerInvariant();
             if (m_Assets.ContainsKey(assetName)) return;
             m_Assets[assetName] = new AssetEntry { Name = assetName, FilePath = filePath, Content = content };
             m_AssetOrder.Add(assetName);

@@ -1,0 +1,10 @@
+// Stand-in for the code-analysis marker Attributes.NotNull: declares that a member is meant never to yield null.
+using System;
+
+namespace Attributes
+{
+	[AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = true)]
+	public sealed class NotNull : Attribute
+	{
+	}
+}

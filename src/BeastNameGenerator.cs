@@ -1,0 +1,32 @@
+// Name generator of the "beast" style (NameGenerators.json tables 0 and 1): a beast's name and epithet, e.g. "Grak Tooth".
+using System.Collections.Generic;
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg
+{
+	public class BeastNameGenerator : NameGenerator
+	{
+		private Dictionary<string, string[]> table1;
+
+		private Dictionary<string, string[]> table2;
+
+		public override string ExportName
+		{
+			get
+			{
+				return "beast";
+			}
+		}
+
+		public BeastNameGenerator()
+		{
+			table1 = GetTableFromData(ExportName, 0);
+			table2 = GetTableFromData(ExportName, 1);
+		}
+
+		public override string Generate(IRng rng, string traits, int level)
+		{
+			return GenerateFirstLast(rng, table1, table2, traits);
+		}
+	}
+}

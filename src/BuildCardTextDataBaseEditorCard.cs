@@ -1,0 +1,14 @@
+// Project class: card text settings of the cards shown in the deck editor and collection.
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// Editor cards use the default text settings, marked as editor text.
+    /// </summary>
+    public class BuildCardTextDataBaseEditorCard : BuildCardTextDataBase
+    {
+        public override bool IsEditor
+        {
+            get { return true; }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Project class: the bound of the card types that are real, visible cards (creatures up to powers); later types (player, wild, event, any) are not.
+namespace BrisaTec.Ccg
+{
+    public static class CardTypeVisible
+    {
+        /// <summary>
+        /// The first type past the visible ones: a type compares below this when it is a card
+        /// that can be seen in play.
+        /// </summary>
+        public const CardType Last = CardType.Player;
+    }
+}

@@ -1,0 +1,10 @@
+// Project class: the client build's version strings, as reported with crash and error reports.
+namespace BrisaTec.Ccg
+{
+    public static class Constants
+    {
+        public const string VersionString = CCGVersion.Text;
+        public const string Branch = CCGVersion.Branch;
+        public const int Revision = CCGVersion.Revision;
+    }
+}

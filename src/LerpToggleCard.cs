@@ -1,0 +1,36 @@
+// Project UI class: lerp toggle that fades a whole card (every renderer, text and graphic below it).
+using UnityEngine;
+
+namespace BrisaTec.Ccg
+{
+	public class LerpToggleCard : LerpToggle
+	{
+		public BaseCard Card;
+
+		protected override float Alpha
+		{
+			get { return alpha; }
+			set
+			{
+				alpha = value;
+				Color color = ColorAffected ? Color.Lerp(ColorOff, ColorOn, conversionProportion) : Color.white;
+				color.a = value;
+				SetColor(Card != null ? Card.gameObject : gameObject, true, color);
+			}
+		}
+
+		protected override Color Color
+		{
+			get { return new Color(color.r, color.g, color.b, alpha); }
+			set
+			{
+				color = value;
+				alpha = value.a;
+				SetColor(Card != null ? Card.gameObject : gameObject, true, value);
+			}
+		}
+
+		private float alpha = 1f;
+		private Color color = Color.white;
+	}
+}

@@ -1,0 +1,32 @@
+// Name generator of the "norse" style (NameGenerators.json tables 0 and 1): a Norse given name and byname.
+using System.Collections.Generic;
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg
+{
+	public class NorseNameGenerator : NameGenerator
+	{
+		private Dictionary<string, string[]> table1;
+
+		private Dictionary<string, string[]> table2;
+
+		public override string ExportName
+		{
+			get
+			{
+				return "norse";
+			}
+		}
+
+		public NorseNameGenerator()
+		{
+			table1 = GetTableFromData(ExportName, 0);
+			table2 = GetTableFromData(ExportName, 1);
+		}
+
+		public override string Generate(IRng rng, string traits, int level)
+		{
+			return GenerateFirstLast(rng, table1, table2, traits);
+		}
+	}
+}

@@ -1,0 +1,12 @@
+// Project class: a throw-away holder of an empty SAbilities, for entities without abilities that must return one by ref.
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// A class (not a struct) so that `ref new SAbilitiesDummy().Abilities` refers to a heap
+    /// field; writes through it are lost with the dummy.
+    /// </summary>
+    public class SAbilitiesDummy
+    {
+        public SAbilities Abilities;
+    }
+}

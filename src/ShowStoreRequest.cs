@@ -1,0 +1,14 @@
+// Project class: the parameter that opens the store panel on one product (by its display name).
+namespace BrisaTec.Ccg
+{
+    public class ShowStoreRequest
+    {
+        /// <summary>The StoreDisplayData.Name of the tile to select.</summary>
+        public readonly string DisplayTarget;
+
+        public ShowStoreRequest(string displayTarget)
+        {
+            DisplayTarget = displayTarget;
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Project class: a player portrait in the visual-history tooltip, with an optional action icon or caption over it.
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg
+{
+    public class VisualHistoryPortrait : MonoBehaviour
+    {
+        public RawImage Portrait;
+        public Image Icon;
+        public TMP_Text Text;
+
+        public void SetIconOrText(Sprite icon, string text)
+        {
+            if (Icon != null)
+            {
+                Icon.sprite = icon;
+                Icon.gameObject.SetActive(icon != null);
+            }
+            if (Text != null)
+            {
+                bool showText = icon == null && !string.IsNullOrEmpty(text);
+                Text.text = showText ? text : string.Empty;
+                Text.gameObject.SetActive(showText);
+            }
+        }
+    }
+}

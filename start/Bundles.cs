@@ -1,0 +1,81 @@
+// The start's asset bundles: writes into Application.streamingAssetsPath the bundles AssetBundleLoader loads, in the stand-in's JSON bundle format.
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+using BrisaTec.Util;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Start
+{
+    /// <summary>
+    /// The manifest bundle "AssetBundles" lists two bundles: "resources" (assets under
+    /// assets/resourcebundles/, blank placeholders where art and prefabs are missing, plus the
+    /// "bundle" manifest ApplicationInitialize reads) and "scenes" (the scenes the code loads by
+    /// asset path: the post-download scene, MainMenu2 and the others).
+    /// </summary>
+    public static class Bundles
+    {
+        public const string ResourcesBundle = "resources";
+        public const string ScenesBundle = "scenes";
+
+        /// <summary>Assets the code loads by name from the bundles on its way to the main menu.</summary>
+        private static readonly string[] placeholderAssets =
+        {
+            "assets/resourcebundles/clientcontroller.prefab",
+            "assets/resourcebundles/audiodata.prefab",
+            "assets/resourcebundles/menu/livingmountain.prefab",
+            "assets/resourcebundles/menu/xelhuathebuilder.prefab",
+            "assets/resourcebundles/menu/melenoie.prefab",
+            "assets/resourcebundles/menu/bella.prefab",
+            "assets/resourcebundles/menu/behemoth.prefab",
+            "assets/resourcebundles/menu/mastershadowsmenu.prefab",
+            "assets/resourcebundles/sprites/ranked/medals.png",
+        };
+
+        public static string Write(IEnumerable<string> sceneNames)
+        {
+            string dir = Application.streamingAssetsPath;
+            Directory.CreateDirectory(dir);
+
+            List<string> resourceAssets = new List<string>(placeholderAssets);
+            resourceAssets.Add("assets/resourcebundles/bundle.json");
+
+            // The resource database's own manifest: which bundle holds each bundled resource.
+            var manifest = new Dictionary<string, object>
+            {
+                { "Bundles", new object[] { new Dictionary<string, object> { { "Name", ResourcesBundle }, { "Assets", placeholderAssets } } } }
+            };
+
+            var assets = new Dictionary<string, string>();
+            foreach (string a in placeholderAssets)
+                assets[a] = null;
+            assets["assets/resourcebundles/bundle.json"] = JsonSerializer.Serialize(manifest);
+            writeJson(Path.Combine(dir, ResourcesBundle), new Dictionary<string, object> { { "assets", assets } });
+
+            List<string> scenes = new List<string>();
+            foreach (string s in sceneNames)
+                if (s != Globals.InitialLoadSceneName)
+                    scenes.Add("Assets/Scenes/" + s + ".unity");
+            writeJson(Path.Combine(dir, ScenesBundle), new Dictionary<string, object> { { "scenes", scenes } });
+
+            writeJson(Path.Combine(dir, AssetBundleLoader.ManifestAssetBundleName), new Dictionary<string, object>
+            {
+                { "bundles", new Dictionary<string, object>
+                    {
+                        { ResourcesBundle, new Dictionary<string, object> { { "hash", "0123456789abcdef0123456789abcdef" }, { "dependencies", new string[0] } } },
+                        { ScenesBundle, new Dictionary<string, object> { { "hash", "fedcba9876543210fedcba9876543210" }, { "dependencies", new string[0] } } },
+                    }
+                }
+            });
+
+            XDebug.Log("Start: wrote asset bundles {0}, {1} ({2} assets) and {3} ({4} scenes) to {5}",
+                AssetBundleLoader.ManifestAssetBundleName, ResourcesBundle, resourceAssets.Count, ScenesBundle, scenes.Count, dir);
+            return dir;
+        }
+
+        private static void writeJson(string path, object content)
+        {
+            File.WriteAllText(path, JsonSerializer.Serialize(content, new JsonSerializerOptions { WriteIndented = true }));
+        }
+    }
+}

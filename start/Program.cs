@@ -1,0 +1,163 @@
+// The start: does the host's part of running the client (scenes, asset bundles, frames) and runs it from its first scene to the main menu.
+using System;
+using System.Linq;
+using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace BrisaTec.Ccg.Start
+{
+    /// <summary>
+    /// Usage: Start [--standalone] [--frames N]
+    /// Loads InitialLoad and runs frames until MainMenu2's login panel shows. With --standalone it
+    /// then switches the network options to stand-alone as a user does (escape menu, Options, the
+    /// network page's toggle, Apply) and runs until the main menu shows the local profile.
+    /// Exits 0 on success, 1 if a step is not reached within the frame budget.
+    /// </summary>
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            bool standAlone = args.Contains("--standalone");
+            int maxFrames = 3600;
+            int i = Array.IndexOf(args, "--frames");
+            if (i >= 0 && i + 1 < args.Length)
+                int.TryParse(args[i + 1], out maxFrames);
+
+            Bundles.Write(Scenes.Names);
+            Scenes.RegisterAll();
+            SceneManager.sceneLoaded += (scene, mode) => XDebug.Log("Start: scene {0} loaded ({1})", scene.name, mode);
+
+            SceneManager.LoadScene(Globals.InitialLoadSceneName);
+            if (!EngineLoop.RunUntil(LoginShows, maxFrames))
+                return Fail("MainMenu2's login panel did not show within " + maxFrames + " frames");
+            XDebug.Log("Start: MainMenu2 shows its login panel ({0}) after {1} frames, {2:0.0} s",
+                ClientController.Instance.CurrentPanel, Time.frameCount, Time.time);
+            PrintLoaded();
+
+            if (!standAlone)
+                return Exit(0);
+
+            OptionsNetworkPanel network = OpenNetworkOptions(maxFrames);
+            if (network == null)
+                return Fail("the network options did not open");
+
+            // The user switches stand-alone on and applies.
+            network.StandAloneToggle.isOn = true;
+            EngineLoop.RunFrame();
+            if (!network.ApplyButton.Interactable)
+                return Fail("Apply did not become clickable after the stand-alone toggle changed");
+            network.ApplyButton.Instance.Click();
+            XDebug.Log("Start: stand-alone applied");
+
+            if (!EngineLoop.RunUntil(MainMenuShows, maxFrames))
+                return Fail("the main menu did not show within " + maxFrames + " frames after stand-alone was applied");
+            XDebug.Log("Start: main menu shows ({0}) after {1} frames", ClientController.Instance.CurrentPanel, Time.frameCount);
+            PrintProfile();
+            return Exit(0);
+        }
+
+        private static bool LoginShows()
+        {
+            if (EngineLoop.QuitRequested)
+                return true;
+            MainMenu2 menu = MainMenu2.Instance;
+            if (menu == null || !ClientController.IsInstantiated)
+                return false;
+            return menu.LoginPanel.IsActive || menu.LoginKnownUser.IsActive || menu.LoginOrContinueAsGuestPanel.IsActive;
+        }
+
+        private static bool MainMenuShows()
+        {
+            if (EngineLoop.QuitRequested)
+                return true;
+            if (MainMenu2.Instance == null || !ClientController.IsInstantiated)
+                return false;
+            ClientController client = ClientController.Instance;
+            return client.IsStandAlone && client.HasPlayerData
+                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome);
+        }
+
+        /// <summary>
+        /// As a user: Escape opens the escape menu, its Options button opens the options panel,
+        /// and the network tab shows the network page.
+        /// </summary>
+        private static OptionsNetworkPanel OpenNetworkOptions(int maxFrames)
+        {
+            EscapeMenu escape = MainMenu2.Instance.EscapeMenu;
+            if (escape == null)
+                return null;
+            if (!escape.gameObject.activeInHierarchy)
+            {
+                Input.SetKey(KeyCode.Escape, true);
+                EngineLoop.RunFrame();
+                Input.SetKey(KeyCode.Escape, false);
+                if (!EngineLoop.RunUntil(() => escape.gameObject.activeInHierarchy, 60))
+                {
+                    // The TopBar's settings button does what Escape does.
+                    MainMenu2.Instance.OnBackButtonPressed();
+                    EngineLoop.RunUntil(() => escape.gameObject.activeInHierarchy, 60);
+                }
+            }
+            if (escape.Options == null)
+                return null;
+            escape.Options.Instance.Click();
+            if (!EngineLoop.RunUntil(() => OptionsPanel.Instance != null, 60))
+                return null;
+
+            OptionsNetworkPanel network = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
+            if (network == null)
+                return null;
+            // The network tab.
+            network.gameObject.SetActive(true);
+            network.Show();
+            EngineLoop.RunFrame();
+            XDebug.Log("Start: network options open (stand-alone {0}, server {1})", network.StandAloneToggle.isOn, network.ServerField.text);
+            return network;
+        }
+
+        private static void PrintLoaded()
+        {
+            XDebug.Log("Start: asset bundles {0}; resource database {1} entries", AssetBundleLoader.Instance.State,
+                ResourceDatabase.Instance != null ? ResourceDatabase.Instance.Count : 0);
+            WorldDatabase world = MTSingleton<WorldDatabase>.Instance;
+            XDebug.Log("Start: world database: {0} mobs", world.mobdb.byguid.Count);
+            XDebug.Log("Start: client stand-alone {0}, connection {1}, server {2}", ClientController.Instance.IsStandAlone,
+                ClientController.Instance.ConnectionState, ClientController.Instance.ServerAddress);
+        }
+
+        private static void PrintProfile()
+        {
+            ClientController client = ClientController.Instance;
+            PlayerData p = client.PlayerData;
+            XDebug.Log("Start: profile '{0}' level {1}, difficulty {2}", p.Name, p.Level, p.Difficulty);
+            XDebug.Log("Start: currencies: gold {0}, premium {1}, essence {2}, emblems {3}, maat {4}", p.Gold, p.Premium, p.Essence, p.Emblems, p.Maat);
+            if (p.DeckList != null)
+            {
+                XDebug.Log("Start: {0} decks", p.DeckList.Count);
+                foreach (Deck d in p.DeckList.Decks)
+                    XDebug.Log("Start:   deck '{0}'", d.Name);
+            }
+            if (client.Collection != null)
+                XDebug.Log("Start: collection: {0} cards, {1} distinct", client.Collection.Count, client.Collection.UniqueCount);
+            if (client.Inventory != null)
+                XDebug.Log("Start: inventory: {0} items", client.Inventory.Count);
+        }
+
+        private static int Fail(string why)
+        {
+            XDebug.LogError("Start: failed: {0} (scene {1}, frame {2})", why, SceneManager.GetActiveScene().name, Time.frameCount);
+            return Exit(1);
+        }
+
+        private static int Exit(int code)
+        {
+            if (EngineLoop.QuitRequested && code == 0)
+            {
+                XDebug.LogError("Start: the application quit");
+                code = 1;
+            }
+            return code;
+        }
+    }
+}

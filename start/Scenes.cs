@@ -1,0 +1,148 @@
+// The start's scenes: one builder per scene name the code loads, creating the scene's root objects with the components and references their code reads.
+using System.Collections.Generic;
+using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace BrisaTec.Ccg.Start
+{
+    public static class Scenes
+    {
+        /// <summary>The scene InitialLoadController loads additively after the download; it holds the global objects.</summary>
+        public const string PostDownloadInitialLoad = "PostDownloadInitialLoad";
+
+        public static readonly string[] Names =
+        {
+            Globals.InitialLoadSceneName,
+            PostDownloadInitialLoad,
+            Globals.MainMenu2SceneName,
+            Globals.CombatSceneName,
+            "DeckEditor",
+            "CardCollection",
+            Globals.DraftSceneName,
+            "PackOpening",
+            "TutorialMenu",
+        };
+
+        public static void RegisterAll()
+        {
+            EngineLoop.RegisterScene(Globals.InitialLoadSceneName, InitialLoad);
+            EngineLoop.RegisterScene(PostDownloadInitialLoad, PostDownload);
+            EngineLoop.RegisterScene(Globals.MainMenu2SceneName, MainMenu);
+            EngineLoop.RegisterScene(Globals.CombatSceneName, Combat);
+            EngineLoop.RegisterScene("DeckEditor", s => Menu(s, typeof(DeckEditorUi)));
+            EngineLoop.RegisterScene("CardCollection", s => Menu(s, typeof(CardCollectionUi)));
+            EngineLoop.RegisterScene(Globals.DraftSceneName, s => Menu(s, typeof(Draft)));
+            EngineLoop.RegisterScene("PackOpening", s => Menu(s, typeof(PackOpeningController)));
+            EngineLoop.RegisterScene("TutorialMenu", TutorialMenu);
+        }
+
+        /// <summary>
+        /// The splash: InitialLoadController with its logo, loading text, progress bar and error
+        /// dialog (hidden); the scene names it loads next; AudioData beside its MusicController (the
+        /// bundled AudioData prefab is a blank placeholder, so the object it would hold is here).
+        /// </summary>
+        private static void InitialLoad(Scene scene)
+        {
+            SceneKit.BeginScene();
+            SceneKit.MainCamera();
+            SceneKit.EventSystem();
+
+            GameObject audio = new GameObject("AudioData");
+            SceneKit.Add<MusicController>(audio);
+            SceneKit.Add<AudioData>(audio);
+
+            GameObject canvas = SceneKit.Canvas("InitialLoadCanvas");
+            InitialLoadController controller = SceneKit.Add<InitialLoadController>(canvas);
+            controller.NextScene = Globals.MainMenu2SceneName;
+            controller.PostDownloadInitialLoad = PostDownloadInitialLoad;
+            controller.SplashImages = new Texture2D[] { new Texture2D(4, 4) };
+            if (controller.ErrorDialog != null)
+                controller.ErrorDialog.gameObject.SetActive(false);
+            XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>
+        /// The global objects, kept across scenes (GlobalSingleton.Awake): the ClientController
+        /// (its Awake runs Init) with its PaymentHandler child, and the GameDatabase holding the
+        /// prefabs; its OptionsPanel prefab carries the network options page.
+        /// </summary>
+        private static void PostDownload(Scene scene)
+        {
+            SceneKit.BeginScene();
+
+            GameObject client = new GameObject("ClientController");
+            SceneKit.Add<PaymentHandler>(SceneKit.Child(client, "PaymentHandler"));
+            SceneKit.Add<ClientController>(client);
+
+            GameDatabase database = SceneKit.Root<GameDatabase>("GameDatabase");
+            OptionsPanel options = database.prefabs != null ? database.prefabs.OptionsPanel : null;
+            if (options != null && options.GetComponentInChildren<OptionsNetworkPanel>(true) == null)
+                SceneKit.Add<OptionsNetworkPanel>(SceneKit.Child(options.gameObject, "Network"));
+            XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>The main menu: MainMenu2 with its panels, the TopBar and the scene fade overlay.</summary>
+        private static void MainMenu(Scene scene)
+        {
+            SceneKit.BeginScene();
+            SceneKit.MainCamera();
+            SceneKit.EventSystem();
+            GameObject canvas = SceneKit.Canvas("MainMenuCanvas");
+            SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
+            SceneKit.Add<TopBar>(SceneKit.Child(canvas, "TopBar"));
+            MainMenu2 menu = SceneKit.Add<MainMenu2>(canvas);
+            // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.
+            if (menu.EscapeMenu != null)
+                menu.EscapeMenu.gameObject.SetActive(false);
+            XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>A menu scene: its controller, the TopBar and the fade overlay.</summary>
+        private static void Menu(Scene scene, System.Type controller)
+        {
+            SceneKit.BeginScene();
+            SceneKit.MainCamera();
+            SceneKit.EventSystem();
+            GameObject canvas = SceneKit.Canvas(scene.name + "Canvas");
+            SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
+            SceneKit.Add<TopBar>(SceneKit.Child(canvas, "TopBar"));
+            SceneKit.Add(SceneKit.Child(canvas, controller.Name), controller);
+            XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>
+        /// The board: the scene singletons the combat code reaches through Instance (targeting,
+        /// visual history, world plane, tooltips, imposters, tutorial), then GameController.
+        /// </summary>
+        private static void Combat(Scene scene)
+        {
+            SceneKit.BeginScene();
+            SceneKit.MainCamera();
+            SceneKit.EventSystem();
+            GameObject canvas = SceneKit.Canvas("CombatCanvas");
+            SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
+            SceneKit.Add<WorldPlane>(SceneKit.Child(canvas, "WorldPlane"));
+            SceneKit.Add<TargetingController>(SceneKit.Child(canvas, "TargetingController"));
+            SceneKit.Add<VisualHistory>(SceneKit.Child(canvas, "VisualHistory"));
+            SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController"));
+            SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
+            SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
+            SceneKit.Add<TutorialController>(SceneKit.Child(canvas, "TutorialController"));
+            SceneKit.Add<GameController>(SceneKit.Child(canvas, "GameController"));
+            XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>The tutorial list: TutorialMenuController and the fade overlay.</summary>
+        private static void TutorialMenu(Scene scene)
+        {
+            SceneKit.BeginScene();
+            SceneKit.MainCamera();
+            SceneKit.EventSystem();
+            GameObject canvas = SceneKit.Canvas("TutorialMenuCanvas");
+            SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
+            SceneKit.Add<TutorialMenuController>(canvas);
+            XDebug.Log("Start: built scene {0}", scene.name);
+        }
+    }
+}

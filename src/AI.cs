@@ -149,7 +149,7 @@ namespace BrisaTec.Ccg
 						// A missing best action becomes GameAction.Invalid rather than performing
 						// nothing.
 						GameAction action = sai != null && sai.HasBestAction ? sai.BestAction : GameAction.Invalid;
-						if (action.type == GameAction.Type.EndTurn)
+						if (action.type == GameAction.Type.Invalid)
 						{
 							Abort();
 						}

@@ -1,4 +1,4 @@
-// Project class: an ability named by GUID with up to four parameter values, as written in story data.
+// An ability named by GUID with up to four parameter values, as written in story data.
 using System;
 using BrisaTec.Util;
 

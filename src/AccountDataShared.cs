@@ -1,4 +1,4 @@
-// Project class: account-data rules shared by client and server, such as what makes a valid player name.
+// Account-data rules shared by client and server, such as what makes a valid player name.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: every achievement's AchievementSpec by GUID, loaded from the AchievementDb game-data file.
+// Every achievement's AchievementSpec by GUID, loaded from the AchievementDb game-data file.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,4 @@
-// Project class: the design data of one achievement (texts, reward levels, and the game events that advance it), loaded by AchievementDatabase.
+// The design data of one achievement (texts, reward levels, and the game events that advance it), loaded by AchievementDatabase.
 using System.Collections.Generic;
 using BrisaTec.Util;
 

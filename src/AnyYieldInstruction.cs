@@ -1,4 +1,4 @@
-// Project class: a coroutine wait that ends as soon as any of its waits ends.
+// A coroutine wait that ends as soon as any of its waits ends.
 using System.Collections;
 
 namespace BrisaTec.Ccg

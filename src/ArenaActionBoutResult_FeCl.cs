@@ -1,4 +1,4 @@
-// Project class: result of an arena game: the stage played, the run's wins and losses, its new state and the arena energy change.
+// Result of an arena game: the stage played, the run's wins and losses, its new state and the arena energy change.
 using System;
 using System.Collections.Generic;
 

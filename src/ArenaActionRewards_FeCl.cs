@@ -1,4 +1,4 @@
-// Project class: reply to collecting the rewards of a arena run.
+// Reply to collecting the rewards of a arena run.
 using System;
 using System.Collections.Generic;
 

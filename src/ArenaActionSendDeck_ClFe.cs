@@ -1,4 +1,4 @@
-// Project class: sends the deck the player built for his arena run.
+// Sends the deck the player built for his arena run.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: reply to a arena action: the action and its result value (1 = done). Base of the richer arena replies.
+// Reply to a arena action: the action and its result value (1 = done). Base of the richer arena replies.
 using System;
 using System.Collections.Generic;
 

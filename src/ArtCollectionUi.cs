@@ -1,4 +1,4 @@
-// Project class: the art-collection screen, which shares the collection scene with the card collection and is active only when opened as the art collection.
+// The art-collection screen, which shares the collection scene with the card collection and is active only when opened as the art collection.
 using BrisaTec.Util;
 using UnityEngine;
 

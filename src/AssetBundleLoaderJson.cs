@@ -1,4 +1,4 @@
-// Project code: AssetBundleLoader.LoadJson, which reads a JSON manifest shipped with the bundles into a ResourceDatabase.
+// AssetBundleLoader.LoadJson, which reads a JSON manifest shipped with the bundles into a ResourceDatabase.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;

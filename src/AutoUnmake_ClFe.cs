@@ -1,4 +1,4 @@
-// Project class: asks the server to unmake every card beyond the deck maximum; charge false only asks for the totals.
+// Asks the server to unmake every card beyond the deck maximum; charge false only asks for the totals.
 using System;
 using System.Collections.Generic;
 

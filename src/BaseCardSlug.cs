@@ -1,4 +1,4 @@
-// Project class: a one-line list entry (slug) standing for a card: name, art strip, and a hidden copy of the card that it zooms on request.
+// A one-line list entry (slug) standing for a card: name, art strip, and a hidden copy of the card that it zooms on request.
 using System;
 using BrisaTec;
 using BrisaTec.Util;

@@ -1,4 +1,4 @@
-// Project class: base of the payment providers (Unity IAP, test form ...) that carry out a real-money purchase of a store item.
+// Base of the payment providers (Unity IAP, test form ...) that carry out a real-money purchase of a store item.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Project class: the top bar's bonus-gold gauge: how much of today's PvE and PvP bonus pools and of the persistent bonus is left.
+// The top bar's bonus-gold gauge: how much of today's PvE and PvP bonus pools and of the persistent bonus is left.
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

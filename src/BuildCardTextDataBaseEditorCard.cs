@@ -1,4 +1,4 @@
-// Project class: card text settings of the cards shown in the deck editor and collection.
+// Card text settings of the cards shown in the deck editor and collection.
 namespace BrisaTec.Ccg
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Project class: UI data for how a burned card's face looks for one burn kind (gem sprite and tint).
+// UI data for how a burned card's face looks for one burn kind (gem sprite and tint).
 using System;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Project UI class: a clickable sprite in the 3D scene (e.g. a card's gallery button) that runs its click action.
+// A clickable sprite in the 3D scene (e.g. a card's gallery button) that runs its click action.
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,4 +1,4 @@
-// Project class: outcome of a store purchase request.
+// Outcome of a store purchase request.
 using System;
 using System.Collections.Generic;
 

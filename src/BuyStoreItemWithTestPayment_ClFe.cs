@@ -1,4 +1,4 @@
-// Project class: buys a store item through the test payment provider, which can simulate delays, errors and refunds.
+// Buys a store item through the test payment provider, which can simulate delays, errors and refunds.
 using System;
 using System.Collections.Generic;
 

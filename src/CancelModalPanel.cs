@@ -1,4 +1,4 @@
-// Project class: the main menu's "please wait" panel (a message and a Cancel button) shown while a request runs.
+// The main menu's "please wait" panel (a message and a Cancel button) shown while a request runs.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

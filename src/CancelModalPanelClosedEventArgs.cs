@@ -1,4 +1,4 @@
-// Project class: the event data of CancelModalPanel.Closed.
+// The event data of CancelModalPanel.Closed.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: the outcome of one filter run over the card list — the matching cards and the completion totals.
+// The outcome of one filter run over the card list — the matching cards and the completion totals.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

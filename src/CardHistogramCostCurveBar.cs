@@ -1,4 +1,4 @@
-// Project class: one bar of the deck editor's cost-curve chart: the number of cards at one mana cost, drawn as a bar relative to the chart's maximum.
+// One bar of the deck editor's cost-curve chart: the number of cards at one mana cost, drawn as a bar relative to the chart's maximum.
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Project class: the deck histogram tooltip's pie of mana colours: each colour's share of all the gems in the cards' costs.
+// The deck histogram tooltip's pie of mana colours: each colour's share of all the gems in the cards' costs.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;

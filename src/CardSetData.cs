@@ -1,4 +1,4 @@
-// Project class: a card set and the time window in which it is in rotation, parsed from GameSettings.CurrentCardSets.
+// A card set and the time window in which it is in rotation, parsed from GameSettings.CurrentCardSets.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Project class: checks player-chosen text (names, chat) against the server's word blacklist and whitelist from the game settings.
+// Checks player-chosen text (names, chat) against the server's word blacklist and whitelist from the game settings.
 using System;
 using System.Collections.Generic;
 

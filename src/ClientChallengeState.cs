@@ -1,4 +1,4 @@
-// Project class: state of a friendly challenge as sent to the client: who is in each slot and who accepted.
+// State of a friendly challenge as sent to the client: who is in each slot and who accepted.
 namespace BrisaTec.Ccg
 {
     /// <summary>

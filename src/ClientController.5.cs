@@ -367,6 +367,13 @@ namespace BrisaTec.Ccg
 				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, null);
 			}
 			qModeEnabled = PlayerPrefs.GetInt("QModeEnabled", 0) != 0;
+			// The new profile's amounts go to the property listeners (and are kept for later ones).
+			PropertyChangeHandler.Activate(Property.Gold, playerData.Gold);
+			PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
+			PropertyChangeHandler.Activate(Property.Mythril, playerData.Premium);
+			PropertyChangeHandler.Activate(Property.Emblems, playerData.Emblems);
+			PropertyChangeHandler.Activate(Property.Experience, playerData.Experience);
+			PropertyChangeHandler.Activate(Property.Maat, playerData.Maat);
 			refreshDailyRewards();
 			if (rankingChanged)
 			{
@@ -893,6 +900,7 @@ namespace BrisaTec.Ccg
 			data.Clear();
 			data.InitFromPlayerSave(LocalPlayerSave, IServerSettings);
 			setPlayerData(data);
+			refreshDueLocalDailyMissions();
 		}
 
 		public void GetInventory(bool notify = true)
@@ -1448,8 +1456,15 @@ namespace BrisaTec.Ccg
 			}
 			if (IsStandAlone)
 			{
+				// Saving does not equip (PlayerSaveData.SaveDeck makes the deck current): the editor
+				// equips a saved deck itself, and only a valid one.
+				DBID equipped = HasDecklist ? DeckList.Equipped : DBID.Invalid;
 				SaveLocal(false);
 				LocalPlayerSave.SaveDeck(deck);
+				if (equipped.IsValid)
+				{
+					LocalPlayerSave.SetEquippedDeck(equipped);
+				}
 				playerData.InitFromPlayerSave(LocalPlayerSave, IServerSettings);
 				LastEditedDeck = deck.Dbid;
 				LocalPlayerSave.Save(false);
@@ -1566,10 +1581,32 @@ namespace BrisaTec.Ccg
 				callback?.Invoke("InvalidCard");
 				return;
 			}
+			// The crafting panel's rules: no more copies than a deck may hold (wildcards aside), a
+			// wildcard only for a plain card, a prestige upgrade paid with mythril from a base copy.
+			uint owned = Collection.GetCardCount(cardGuid);
+			if (cardData.type != CardType.Wild && owned >= GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
+			{
+				callback?.Invoke("MaxCardsOwned");
+				return;
+			}
 			if (useWild)
 			{
-				GUID wild = MTSingleton<CardDatabase>.Instance.GetWildCardToCraft(cardData);
-				uint wilds = wild.IsValid ? Collection.GetCardCount(wild) : 0;
+				// The wildcard of the card's own mana type, else the Clear one (GetApplicableWildCardCount).
+				var cardDb = MTSingleton<CardDatabase>.Instance;
+				GUID wild = GUID.Invalid;
+				uint wilds = 0;
+				if (cardData.type != CardType.Wild && !cardData.IsVanity)
+				{
+					foreach (GUID candidate in new[] { cardDb.GetWildCardToCraft(cardData), cardDb.GetWildCard(cardData.set, cardData.rarity, ManaType.Clear) })
+					{
+						if (candidate.IsValid && Collection.GetCardCount(candidate) > 0)
+						{
+							wild = candidate;
+							wilds = Collection.GetCardCount(candidate);
+							break;
+						}
+					}
+				}
 				if (wilds == 0)
 				{
 					callback?.Invoke("NotEnoughWildcards");
@@ -1578,28 +1615,54 @@ namespace BrisaTec.Ccg
 				Collection.SetCardCount(wild, wilds - 1);
 				Collection.AddOp(CardOp.MakeWild, cardGuid, 1);
 			}
+			else if (prestigeUpgrade)
+			{
+				int cost = cardData.IsVanity ? CardCollection.GetPrestigeUpgradeAmount(GameSettings, cardData, out _) : 0;
+				GUID baseGuid = MTSingleton<CardDatabase>.Instance.GetBaseCard(cardGuid);
+				uint baseCount = baseGuid.IsValid && baseGuid != cardGuid ? Collection.GetCardCount(baseGuid) : 0;
+				if (cost <= 0 || baseCount == 0)
+				{
+					callback?.Invoke("CannotCraft");
+					return;
+				}
+				if (cost > playerData.Premium)
+				{
+					callback?.Invoke("NotEnoughMythril");
+					return;
+				}
+				playerData.Premium -= cost;
+				Collection.SetCardCount(baseGuid, baseCount - 1);
+				Collection.AddOp(CardOp.Upgrade, cardGuid, cost);
+			}
 			else
 			{
-				int cost = prestigeUpgrade ? CardCollection.GetPrestigeUpgradeAmount(GameSettings, cardData, out _)
-					: CardCollection.GetMakeAmount(GameSettings, cardData, out _);
-				if (cost <= 0 || cost > playerData.Essence)
+				// Making a card just broken down costs what it gave (the undo the panel shows).
+				int opindex;
+				int cost = CardCollection.GetMakeAmountWithUndo(GameSettings, Collection, cardData, out opindex, out _, out _);
+				if (cost <= 0)
 				{
-					callback?.Invoke(cost <= 0 ? "CannotCraft" : "NotEnoughEssence");
+					callback?.Invoke("CannotCraft");
+					return;
+				}
+				if (cost > playerData.Essence)
+				{
+					callback?.Invoke("NotEnoughEssence");
 					return;
 				}
 				playerData.Essence -= cost;
-				Collection.AddOp(prestigeUpgrade ? CardOp.Upgrade : CardOp.MakeEss, cardGuid, cost);
-			}
-			if (prestigeUpgrade)
-			{
-				uint baseCount = Collection.GetCardCount(cardData.BaseGuid);
-				if (baseCount > 0)
+				// An undo cancels the break-down it reverses; a plain make can itself be undone.
+				if (opindex >= 0)
 				{
-					Collection.SetCardCount(cardData.BaseGuid, baseCount - 1);
+					Collection.RemoveOp(opindex);
+				}
+				else
+				{
+					Collection.AddOp(CardOp.MakeEss, cardGuid, cost);
 				}
 			}
-			Collection.SetCardCount(cardGuid, Collection.GetCardCount(cardGuid) + 1);
+			Collection.SetCardCount(cardGuid, owned + 1);
 			PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
+			PropertyChangeHandler.Activate(Property.Mythril, playerData.Premium);
 			SaveLocal();
 			callback?.Invoke(null);
 		}
@@ -1618,14 +1681,23 @@ namespace BrisaTec.Ccg
 				callback?.Invoke("InvalidCard");
 				return;
 			}
-			int value = CardCollection.GetUnmakeAmount(GameSettings, cardData, out _);
+			// Breaking down a card just made gives back what it cost (the undo the panel shows).
+			int opindex;
+			int value = CardCollection.GetUnmakeAmountWithUndo(GameSettings, Collection, cardData, out opindex, out _, out _);
 			if (value <= 0)
 			{
 				callback?.Invoke("CannotUnmake");
 				return;
 			}
 			Collection.SetCardCount(cardGuid, count - 1);
-			Collection.AddOp(CardOp.Unmake, cardGuid, value);
+			if (opindex >= 0)
+			{
+				Collection.RemoveOp(opindex);
+			}
+			else
+			{
+				Collection.AddOp(CardOp.Unmake, cardGuid, value);
+			}
 			playerData.Essence += value;
 			PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
 			SaveLocal();
@@ -1652,12 +1724,26 @@ namespace BrisaTec.Ccg
 				});
 				return;
 			}
+			// One pack item of the type is used up; the roll is the server's (LootTableDatabase).
+			Item pack = Item.IsBooster(itemTypeGuid) && playerData.Inventory != null && playerData.Inventory.Items != null
+				? playerData.Inventory.Items.FirstOrDefault(ii => ii != null && ii.ItemTypeGuid == itemTypeGuid && ii.Quantity > 0)
+				: null;
+			if (pack == null || !HasCollection)
+			{
+				callback?.Invoke(null, "NoPackToOpen");
+				return;
+			}
 			string lootTableName;
-			List<GUID> cardGuids = LootTableDatabase.OpenPack(IServerSettings, playerData, DBID.Invalid, itemTypeGuid, out lootTableName, playerData.Karma, rng);
+			List<GUID> cardGuids = LootTableDatabase.OpenPack(IServerSettings, playerData, pack.DbId, itemTypeGuid, out lootTableName, playerData.Karma, rng);
 			if (cardGuids == null)
 			{
 				callback?.Invoke(null, "OpenPackFailed");
 				return;
+			}
+			pack.Quantity--;
+			if (pack.Quantity <= 0)
+			{
+				playerData.Inventory.Items.Remove(pack);
 			}
 			foreach (GUID card in cardGuids)
 			{
@@ -1728,9 +1814,11 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Applies rewards the server has granted (or that were earned locally) to this machine's
-		/// copy of the player. Currency is only added when awardCurrency is set: the server sends
-		/// the new balances itself in other cases.
+		/// Applies rewards to this machine's copy of the player. Online, awardCurrency mirrors what
+		/// the server granted (otherwise the player data is fetched again). Stand-alone, rewards
+		/// earned on this machine are applied here (awardCurrency false, as WeeklyChestMission and
+		/// RedemptionCodeTile pass it); with awardCurrency set they are a reply of the local rules,
+		/// which applied them already.
 		/// </summary>
 		public void ApplyRewards(Rewards rewards, MatchType matchType, bool awardCurrency = false)
 		{
@@ -1749,6 +1837,13 @@ namespace BrisaTec.Ccg
 			if (!awardCurrency && !IsStandAlone)
 			{
 				RetrievePlayerData(false);
+				return;
+			}
+			if (awardCurrency && IsStandAlone)
+			{
+				// A reply of the rules run on this machine (a mission claim, say): they applied the
+				// rewards to this very player data already.
+				SaveLocal(true, true);
 				return;
 			}
 			if (StandAloneRewardsController == null)
@@ -1772,19 +1867,34 @@ namespace BrisaTec.Ccg
 		#region Missions and progression
 
 		private SDailyMissionCollection localDailyMissions;
+		private SDailyMissionStateCollection localDailyMissionsState;
 
 		/// <summary>The server's daily mission logic, run on this machine over the saved mission state.</summary>
 		private SDailyMissionCollection getLocalDailyMissions()
 		{
-			if (localDailyMissions == null)
+			if (playerData.DailyMissionStateCollection == null)
 			{
-				if (playerData.DailyMissionStateCollection == null)
-				{
-					playerData.DailyMissionStateCollection = new SDailyMissionStateCollection();
-				}
-				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, playerData.DailyMissionStateCollection);
+				playerData.DailyMissionStateCollection = new SDailyMissionStateCollection();
+			}
+			// Rebuilt whenever the player data (and so the mission state) was loaded anew.
+			if (localDailyMissions == null || !ReferenceEquals(localDailyMissionsState, playerData.DailyMissionStateCollection))
+			{
+				localDailyMissionsState = playerData.DailyMissionStateCollection;
+				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
 			}
 			return localDailyMissions;
+		}
+
+		/// <summary>Hands out the daily missions due since the last refresh, as the server does at login.</summary>
+		private void refreshDueLocalDailyMissions()
+		{
+			bool modified;
+			getLocalDailyMissions().RefreshDailyMissions(playerData, IServerSettings, out modified);
+			if (modified)
+			{
+				refreshLocalDailyMissions();
+				SaveLocal(false);
+			}
 		}
 
 		private void refreshLocalDailyMissions()

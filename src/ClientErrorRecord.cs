@@ -1,4 +1,4 @@
-// Project class: one client error or exception queued by ClientCrashReporter for the error-report server.
+// One client error or exception queued by ClientCrashReporter for the error-report server.
 using System;
 
 namespace BrisaTec.Ccg

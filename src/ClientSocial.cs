@@ -1,4 +1,4 @@
-// Project class: the player's social lists (following, followers, blocked) and pending challenges, from ClientSocial_FeCl.
+// The player's social lists (following, followers, blocked) and pending challenges, from ClientSocial_FeCl.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: a followed or following player, with portrait, online time and current game.
+// A followed or following player, with portrait, online time and current game.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: another player as the social lists know him (blocked players; base of ClientSocialFriend).
+// Another player as the social lists know him (blocked players; base of ClientSocialFriend).
 namespace BrisaTec.Ccg
 {
     /// <summary>

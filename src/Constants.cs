@@ -1,4 +1,4 @@
-// Project class: the client build's version strings, as reported with crash and error reports.
+// The client build's version strings, as reported with crash and error reports.
 namespace BrisaTec.Ccg
 {
     public static class Constants

@@ -1,4 +1,4 @@
-// Project class: creates a guest account for this device (the reply is CreateGuestAccountResponseMessage_FeCl).
+// Creates a guest account for this device (the reply is CreateGuestAccountResponseMessage_FeCl).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: reply to a daily mission reroll: the mission replaced (Guid) and its replacement.
+// Reply to a daily mission reroll: the mission replaced (Guid) and its replacement.
 using System;
 using System.Collections.Generic;
 

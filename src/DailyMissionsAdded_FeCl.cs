@@ -1,4 +1,4 @@
-// Project class: new daily missions for the client, with the time of the daily refresh that made them (DateTime.MinValue: no refresh).
+// New daily missions for the client, with the time of the daily refresh that made them (DateTime.MinValue: no refresh).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: daily missions the client must drop (by their Guid).
+// Daily missions the client must drop (by their Guid).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: the ornament that hangs from a card while it is dragged in the deck editor or draft; it trails its target with a damped spring.
+// The ornament that hangs from a card while it is dragged in the deck editor or draft; it trails its target with a damped spring.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: the card the player picks in a draft round (its index among the offered cards).
+// The card the player picks in a draft round (its index among the offered cards).
 using System;
 using System.Collections.Generic;
 

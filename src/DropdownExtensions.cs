@@ -1,4 +1,4 @@
-// Project class: helpers for building and selecting Unity dropdown options by their text.
+// Helpers for building and selecting Unity dropdown options by their text.
 using System.Collections.Generic;
 using UnityEngine.UI;
 

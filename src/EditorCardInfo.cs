@@ -1,4 +1,4 @@
-// Project class: what a deck-editor/collection card shows — its card id, counts (shown, in deck, in collection) and flags.
+// What a deck-editor/collection card shows — its card id, counts (shown, in deck, in collection) and flags.
 using BrisaTec;
 using BrisaTec.Util;
 

@@ -1,4 +1,4 @@
-// Project class: adapts a deck-editor/collection card (BaseEditorCard) to the gallery view's IGalleryCard.
+// Adapts a deck-editor/collection card (BaseEditorCard) to the gallery view's IGalleryCard.
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;

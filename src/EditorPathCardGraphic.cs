@@ -1,4 +1,4 @@
-// Project class: the UI holder of one EditorPathCard in a relic list — its slot index, focus and selection state and the selection arrows.
+// The UI holder of one EditorPathCard in a relic list — its slot index, focus and selection state and the selection arrows.
 using System;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Project class: what the deck editor edits and what it allows (title, deck, collection, relics, flags, back action).
+// What the deck editor edits and what it allows (title, deck, collection, relics, flags, back action).
 using System;
 using System.Collections.Generic;
 

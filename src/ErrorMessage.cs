@@ -1,4 +1,4 @@
-// Project class: the server's error reply (EMessage.Error); Error is a localization key or a plain text.
+// The server's error reply (EMessage.Error); Error is a localization key or a plain text.
 namespace BrisaTec.Ccg
 {
     public class ErrorMessage : NetMessage

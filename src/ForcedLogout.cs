@@ -1,4 +1,4 @@
-// Project class: the server ends the session (EMessage.ForcedLogout), e.g. the account logged in elsewhere.
+// The server ends the session (EMessage.ForcedLogout), e.g. the account logged in elsewhere.
 namespace BrisaTec.Ccg
 {
     public class ForcedLogout : NetMessage

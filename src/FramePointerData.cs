@@ -1,4 +1,4 @@
-// Project UI class: what is under the pointer this frame, computed once per frame and shared by all callers.
+// What is under the pointer this frame, computed once per frame and shared by all callers.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;

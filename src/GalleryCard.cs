@@ -1,4 +1,4 @@
-// Project class: adapts a board or tooltip card (BaseCard) to the gallery view's IGalleryCard.
+// Adapts a board or tooltip card (BaseCard) to the gallery view's IGalleryCard.
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;

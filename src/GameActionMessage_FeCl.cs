@@ -1,4 +1,4 @@
-// Project class: a game action performed by a player of the current game, relayed by the server with its checksums.
+// A game action performed by a player of the current game, relayed by the server with its checksums.
 using System;
 using System.Collections.Generic;
 

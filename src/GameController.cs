@@ -784,11 +784,29 @@ namespace BrisaTec.Ccg
 			UpdateActionIndicators();
 		}
 
+		/// <summary>
+		/// The players of the current turn have ended it (or one has ended it for good): the shown
+		/// stages follow the game, and the seats this device plays end the turn for good.
+		/// </summary>
 		public void EndTurnAll(int turnNumber)
 		{
+			if (sgame == null)
+			{
+				return;
+			}
 			foreach (var player in players)
 			{
-				player.EndTurnStage = EndTurnStage.None;
+				var splayer = sgame.GetPlayer(player.Index);
+				if (splayer == null)
+				{
+					continue;
+				}
+				player.EndTurnStage = splayer.EndTurnStage;
+				if (IsLive && player.IsLocal && sgame.IsGameOn && sgame.Turn == turnNumber && splayer.IsCurrentTurn
+					&& splayer.EndTurnStage < EndTurnStage.Hard && GamePerformer.IsInstantiated)
+				{
+					GamePerformer.Instance.Perform(player, GameAction.BuildEndTurn(splayer, EndTurnStage.Hard), true, false);
+				}
 			}
 		}
 

@@ -1,4 +1,4 @@
-// Project class: the global holder of prefab references and UI tuning data, filled in on its prefab.
+// The global holder of prefab references and UI tuning data, filled in on its prefab.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

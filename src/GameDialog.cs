@@ -1,4 +1,4 @@
-// Project class: the message box of the menus and the game, driven through a static, token-based API.
+// The message box of the menus and the game, driven through a static, token-based API.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,4 @@
-// Project UI helper: game-object lookups and safe destruction used across the client.
+// Game-object lookups and safe destruction used across the client.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Project class: reply to collecting the rewards of a gauntlet run.
+// Reply to collecting the rewards of a gauntlet run.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: a step of the player's gauntlet run (start, continue, collect reward ...), with its value.
+// A step of the player's gauntlet run (start, continue, collect reward ...), with its value.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: reply to a gauntlet action: the action and its result value (1 = done). Base of the richer gauntlet replies.
+// Reply to a gauntlet action: the action and its result value (1 = done). Base of the richer gauntlet replies.
 using System;
 using System.Collections.Generic;
 

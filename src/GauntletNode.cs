@@ -1,4 +1,4 @@
-// Project class: one stage entry of the gauntlet/arena stage list — label, stage image, state icon and the action a click runs.
+// One stage entry of the gauntlet/arena stage list — label, stage image, state icon and the action a click runs.
 using System;
 using BrisaTec;
 using BrisaTec.Util;

@@ -1,4 +1,4 @@
-// Project class: a line graph of a series of values in its rectangle (the performance overlay's frame-rate history).
+// A line graph of a series of values in its rectangle (the performance overlay's frame-rate history).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

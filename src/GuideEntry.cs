@@ -1,4 +1,4 @@
-// Project class: one paragraph row of the guide panel's rules list.
+// One paragraph row of the guide panel's rules list.
 using TMPro;
 using UnityEngine;
 

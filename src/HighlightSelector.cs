@@ -1,4 +1,4 @@
-// Project UI class: keeps the set of highlight styles requested for an object and shows the highlight object of the strongest one.
+// Keeps the set of highlight styles requested for an object and shows the highlight object of the strongest one.
 using System;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Project UI interface: what every ProxyPrefabBase offers without naming its instance type, so proxies can be created in bulk.
+// What every ProxyPrefabBase offers without naming its instance type, so proxies can be created in bulk.
 namespace BrisaTec.Ccg
 {
 	public interface IProxyPrefab

@@ -1,4 +1,4 @@
-// Project class: keyboard modifier queries, gamepad input names and the global pointer-down event.
+// Keyboard modifier queries, gamepad input names and the global pointer-down event.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

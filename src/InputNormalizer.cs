@@ -1,4 +1,4 @@
-// Project UI helper: evens out input across mouse, touch and screen densities (scroll speed, drag threshold, click kinds, timings).
+// Evens out input across mouse, touch and screen densities (scroll speed, drag threshold, click kinds, timings).
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Project UI class: serialized event set a ProxyButton hands to its XButton instance.
+// Serialized event set a ProxyButton hands to its XButton instance.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

@@ -1,4 +1,4 @@
-// Project class: the player's inventory (sent on request and after rewards change it).
+// The player's inventory (sent on request and after rewards change it).
 using System;
 using System.Collections.Generic;
 

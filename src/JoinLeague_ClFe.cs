@@ -1,4 +1,4 @@
-// Project class: asks to join the ranked ladder (placement in a league).
+// Asks to join the ranked ladder (placement in a league).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: progress of joining the ranked ladder: a status text while waiting, then the league (DBID.Invalid until assigned).
+// Progress of joining the ranked ladder: a status text while waiting, then the league (DBID.Invalid until assigned).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: the JSON manifest shipped with the asset bundles: which bundle holds each bundled resource.
+// The JSON manifest shipped with the asset bundles: which bundle holds each bundled resource.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project helper: the Unity layer numbers the client uses.
+// The Unity layer numbers the client uses.
 namespace BrisaTec.Ccg
 {
 	public static class Layers

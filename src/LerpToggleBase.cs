@@ -1,4 +1,4 @@
-// Project UI class: a toggle that blends a conversion value between off (0) and on (1) over TransitionSec, applied by subclasses in UpdateAffected.
+// A toggle that blends a conversion value between off (0) and on (1) over TransitionSec, applied by subclasses in UpdateAffected.
 using System;
 using UnityEngine;
 

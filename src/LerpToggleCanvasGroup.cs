@@ -1,4 +1,4 @@
-// Project UI class: lerp toggle that fades a CanvasGroup; it takes input only while on.
+// Lerp toggle that fades a CanvasGroup; it takes input only while on.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

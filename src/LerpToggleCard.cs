@@ -1,4 +1,4 @@
-// Project UI class: lerp toggle that fades a whole card (every renderer, text and graphic below it).
+// Lerp toggle that fades a whole card (every renderer, text and graphic below it).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project UI class: lerp toggle that blends the colour of a mesh renderer's material.
+// Lerp toggle that blends the colour of a mesh renderer's material.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

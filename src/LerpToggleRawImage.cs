@@ -1,4 +1,4 @@
-// Project UI class: lerp toggle that fades a RawImage.
+// Lerp toggle that fades a RawImage.
 using UnityEngine;
 using UnityEngine.UI;
 

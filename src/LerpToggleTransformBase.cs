@@ -1,4 +1,4 @@
-// Project UI class: lerp toggle that also moves, turns and scales its transform between Off and On values.
+// Lerp toggle that also moves, turns and scales its transform between Off and On values.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: logs in through an OAuth provider with the code (or user id) it gave.
+// Logs in through an OAuth provider with the code (or user id) it gave.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: logs in with e-mail and password; RememberMe asks for a login token to be returned.
+// Logs in with e-mail and password; RememberMe asks for a login token to be returned.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: restores a dropped session: the reconnect token, the game in progress (its action count and checksum) and the last reliable message received.
+// Restores a dropped session: the reconnect token, the game in progress (its action count and checksum) and the last reliable message received.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: logs in with the login token saved from an earlier login.
+// Logs in with the login token saved from an earlier login.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: the two-factor code the player received, completing a password login.
+// The two-factor code the player received, completing a password login.
 using System;
 using System.Collections.Generic;
 

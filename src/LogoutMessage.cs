@@ -1,4 +1,4 @@
-// Project class: the player logs out (EMessage.Logout).
+// The player logs out (EMessage.Logout).
 using System;
 using System.Collections.Generic;
 

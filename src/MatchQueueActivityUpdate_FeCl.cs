@@ -1,4 +1,4 @@
-// Project class: which matchmaking queues have players waiting: one bit per MatchQueueType.
+// Which matchmaking queues have players waiting: one bit per MatchQueueType.
 using System;
 using System.Collections.Generic;
 

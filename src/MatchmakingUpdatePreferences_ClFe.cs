@@ -1,4 +1,4 @@
-// Project class: changes the matchmaking preferences of the player's current queue entry (its session).
+// Changes the matchmaking preferences of the player's current queue entry (its session).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: subscribers to received messages by message id (ClientController.MessageHandler / DefaultMessageHandler).
+// Subscribers to received messages by message id (ClientController.MessageHandler / DefaultMessageHandler).
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

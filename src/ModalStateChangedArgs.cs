@@ -1,4 +1,4 @@
-// Project class: the event data of ModalStates.Changed.
+// The event data of ModalStates.Changed.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: the manager of the UI's modal states (ModalState), kept as a stack.
+// The manager of the UI's modal states (ModalState), kept as a stack.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,4 @@
-// Project class: marks the object whose position the Moona audio system hears from (usually on the main camera).
+// Marks the object whose position the Moona audio system hears from (usually on the main camera).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

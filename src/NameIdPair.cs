@@ -1,4 +1,4 @@
-// Project struct: a player's account id with the player name (find-player results, challenge slots, tourney players).
+// A player's account id with the player name (find-player results, challenge slots, tourney players).
 namespace BrisaTec.Ccg
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Project class: keeps reliable messages until the server acknowledges them and checks the order of received ones.
+// Keeps reliable messages until the server acknowledges them and checks the order of received ones.
 using System;
 using System.Collections.Generic;
 

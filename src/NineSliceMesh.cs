@@ -1,4 +1,4 @@
-// Project UI class: builds a nine-sliced quad mesh of Width x Height (fixed-size corners, stretched edges and centre); the vertex, UV and index arrays are kept for the renderer.
+// Builds a nine-sliced quad mesh of Width x Height (fixed-size corners, stretched edges and centre); the vertex, UV and index arrays are kept for the renderer.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

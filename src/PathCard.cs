@@ -1,4 +1,4 @@
-// Project class: the path or power card of the combat board and of tooltips/rewards (a BaseCard with path-card proportions).
+// The path or power card of the combat board and of tooltips/rewards (a BaseCard with path-card proportions).
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Project class: the payment settings the server hands the client (provider and platform product id suffix).
+// The payment settings the server hands the client (provider and platform product id suffix).
 namespace BrisaTec.Ccg
 {
     public static class PaymentConfig

@@ -1,4 +1,4 @@
-// Project class: the client's ping; the server echoes Time back in PingMessage_FeCl.
+// The client's ping; the server echoes Time back in PingMessage_FeCl.
 namespace BrisaTec.Ccg
 {
     [Readable(MaxLen = 50)]

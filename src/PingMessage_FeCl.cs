@@ -1,4 +1,4 @@
-// Project class: the server's answer to a ping, echoing the client's send time.
+// The server's answer to a ping, echoing the client's send time.
 namespace BrisaTec.Ccg
 {
     public class PingMessage_FeCl : NetMessage

@@ -686,6 +686,8 @@ namespace BrisaTec.Ccg
 
             playerSave.GauntletState = this.GauntletState;
             playerSave.ArenaState = this.ArenaState;
+            playerSave.DailyMissionCollection = this.DailyMissionStateCollection;
+            playerSave.AchievementStateCollection = this.AchievementStateCollection;
 
             playerSave.SavedGameState = this.SavedGameState;
             playerSave.SavedGameHistory = this.SavedGameHistory;

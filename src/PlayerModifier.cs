@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Node = UnityEngine.Transform;
-using NodeUtil = BrisaTec.Util.TransformUtil;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec;

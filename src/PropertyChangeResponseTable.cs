@@ -1,4 +1,4 @@
-// Project class: subscribers to changes of player properties (gold, essence, experience ...), ClientController.PropertyChangeHandler.
+// Subscribers to changes of player properties (gold, essence, experience ...), ClientController.PropertyChangeHandler.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -7,13 +7,16 @@ namespace BrisaTec.Ccg
 {
     /// <summary>
     /// Handlers registered per Property and value type; Activate passes the new value to the
-    /// handlers registered for that property with the same value type.
+    /// handlers registered for that property with the same value type. The table keeps each
+    /// property's last value and gives it at once to a handler registered later, so a display
+    /// (the TopBar's counters) starts from the current amount.
     /// </summary>
     public class PropertyChangeResponseTable
     {
         public delegate void MessageHandler<T>(Property property, T value);
 
         private readonly Dictionary<Property, List<Delegate>> handlers = new Dictionary<Property, List<Delegate>>();
+        private readonly Dictionary<Property, object> lastValues = new Dictionary<Property, object>();
 
         public void Register<T>(Property property, MessageHandler<T> handler)
         {
@@ -28,6 +31,11 @@ namespace BrisaTec.Ccg
                 handlers.Add(property, list);
             }
             list.Add(handler);
+            object last;
+            if (lastValues.TryGetValue(property, out last) && last is T)
+            {
+                handler(property, (T)last);
+            }
         }
 
         public void Unregister<T>(Property property, MessageHandler<T> handler)
@@ -41,6 +49,7 @@ namespace BrisaTec.Ccg
 
         public void Activate<T>(Property property, T value)
         {
+            lastValues[property] = value;
             List<Delegate> list;
             if (!handlers.TryGetValue(property, out list) || list.Count == 0)
             {

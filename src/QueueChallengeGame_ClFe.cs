@@ -1,4 +1,4 @@
-// Project class: queues the players of an accepted friendly challenge (its match group) for a game.
+// Queues the players of an accepted friendly challenge (its match group) for a game.
 using System;
 using System.Collections.Generic;
 

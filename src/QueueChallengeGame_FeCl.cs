@@ -1,4 +1,4 @@
-// Project class: reply to QueueChallengeGame_ClFe; Error is a localization key, null or empty when queued.
+// Reply to QueueChallengeGame_ClFe; Error is a localization key, null or empty when queued.
 using System;
 using System.Collections.Generic;
 

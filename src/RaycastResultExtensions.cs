@@ -1,4 +1,4 @@
-// Project UI helper: queries on the event-system raycast results of a frame.
+// Queries on the event-system raycast results of a frame.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;

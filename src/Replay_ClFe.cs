@@ -1,4 +1,4 @@
-// Project class: asks the server for the record of a finished game, to watch it.
+// Asks the server for the record of a finished game, to watch it.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: the record of a game to watch: its setup and the history of its actions.
+// The record of a game to watch: its setup and the history of its actions.
 using System;
 using System.Collections.Generic;
 

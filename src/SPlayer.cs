@@ -152,7 +152,8 @@ namespace BrisaTec.Ccg
 		public SLanes Lanes => Team.lanes;
 		public bool IsPrimaryPlayer => sgame.GetPrimaryPlayerIndex(index) == index;
 		public bool IsCurrentTurn => sgame.IsPlayersTurn(index);
-		public bool IsLocal(DBID localController) => !IsAi && setupData != null && setupData.controller == localController;
+		/// <summary>The seat is played from this device: the local player's own seat, or an AI seat this device runs.</summary>
+		public bool IsLocal(DBID localController) => setupData != null && setupData.controller == localController;
 
 		public int CurHealth => curHealth;
 		public bool IsAlive => !conceded && curHealth > 0;

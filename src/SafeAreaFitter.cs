@@ -1,4 +1,4 @@
-// Project class: keeps a UI rectangle inside the screen's safe area (notches, rounded corners) and reports the safe-area insets in canvas units.
+// Keeps a UI rectangle inside the screen's safe area (notches, rounded corners) and reports the safe-area insets in canvas units.
 using BrisaTec.Util;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Project class: the F12 screenshot hotkey's writer; saves the rendered frame as a PNG under PersistentDataPath/ScreenShots.
+// The F12 screenshot hotkey's writer; saves the rendered frame as a PNG under PersistentDataPath/ScreenShots.
 using System;
 using System.Collections;
 using System.IO;

@@ -1,4 +1,4 @@
-// Project class: the rewards of a ranked season the player claimed.
+// The rewards of a ranked season the player claimed.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: acknowledges reliable messages up to Seq (sent both ways, EMessage.SeqAck).
+// Acknowledges reliable messages up to Seq (sent both ways, EMessage.SeqAck).
 namespace BrisaTec.Ccg
 {
     public class SeqAckMessage : NetMessage

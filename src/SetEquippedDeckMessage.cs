@@ -1,4 +1,4 @@
-// Project class: makes a deck the player's equipped deck; the server echoes the change (EMessage.SetEquippedDeck).
+// Makes a deck the player's equipped deck; the server echoes the change (EMessage.SetEquippedDeck).
 using System;
 using System.Collections.Generic;
 

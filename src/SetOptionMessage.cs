@@ -1,4 +1,4 @@
-// Project class: sets one of the player's options (favorite card/cardback, faction, emote slots) by name; the server echoes it back (EMessage.SetOption).
+// Sets one of the player's options (favorite card/cardback, faction, emote slots) by name; the server echoes it back (EMessage.SetOption).
 using System;
 using System.Collections.Generic;
 

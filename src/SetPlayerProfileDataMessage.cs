@@ -1,4 +1,4 @@
-// Project class: changes the player's portrait and portrait frame; the server echoes the change (EMessage.SetPlayerProfileData).
+// Changes the player's portrait and portrait frame; the server echoes the change (EMessage.SetPlayerProfileData).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: the player's local client settings (audio, cursor, deck editor and collection views), kept in PlayerPrefs.
+// The player's local client settings (audio, cursor, deck editor and collection views), kept in PlayerPrefs.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

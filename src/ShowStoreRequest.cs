@@ -1,4 +1,4 @@
-// Project class: the parameter that opens the store panel on one product (by its display name).
+// The parameter that opens the store panel on one product (by its display name).
 namespace BrisaTec.Ccg
 {
     public class ShowStoreRequest

@@ -1,4 +1,4 @@
-// Project UI class: image whose material masks a back texture ("_BackTex") through a sliced frame; SetTexture fits a card art into it.
+// Image whose material masks a back texture ("_BackTex") through a sliced frame; SetTexture fits a card art into it.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-// Project helper: the sorting layer ids the client uses for canvases drawn above the overlay.
+// The sorting layer ids the client uses for canvases drawn above the overlay.
 namespace BrisaTec.Ccg
 {
 	public static class SortingLayers

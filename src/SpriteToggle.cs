@@ -1,4 +1,4 @@
-// Project UI class: an on/off switch shown by swapping between two sprites; a click flips it and raises OnToggled.
+// An on/off switch shown by swapping between two sprites; a click flips it and raises OnToggled.
 using System;
 using UnityEngine;
 using UnityEngine.Events;

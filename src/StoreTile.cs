@@ -1,4 +1,4 @@
-// Project class: the store's default product tile: shows a SKU's name and prices, zooms into its details, and buys it with gold, mythril or (through the payment handler) real money.
+// The store's default product tile: shows a SKU's name and prices, zooms into its details, and buys it with gold, mythril or (through the payment handler) real money.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;
@@ -205,14 +205,27 @@ namespace BrisaTec.Ccg
                 return;
             }
             List<NetMessage> updates = null;
+            Inventory inventory = cc.PlayerData.Inventory;
+            int purchasesBefore = inventory != null ? inventory.CountOfTypeGuid(sku.Guid) : 0;
             PurchaseResult result = currency == Currency.Gold
                 ? SStore.ProcessPurchaseWithGold(ClientController.IServerSettings, cc.PlayerData, sku.Guid, 1, false, cc.StandAloneRewardsController, ref updates)
                 : SStore.ProcessPurchaseWithMythril(ClientController.IServerSettings, cc.PlayerData, sku.Guid, 1, false, cc.StandAloneRewardsController, ref updates);
-            if (result.Resolution == PurchaseResult.ResolutionT.Succeeded)
+            bool succeeded = result.Resolution == PurchaseResult.ResolutionT.Succeeded;
+            if (succeeded && inventory != null)
+            {
+                // The store panel records the purchase under the SKU (OnPurchaseComplete), as it
+                // does for a server's reply; a record the store rules made is not counted twice.
+                Item record = inventory.GetByTypeGuid(sku.Guid);
+                if (record != null)
+                {
+                    record.Quantity = purchasesBefore;
+                }
+            }
+            onPurchaseResult(result);
+            if (succeeded)
             {
                 cc.SaveLocal();
             }
-            onPurchaseResult(result);
         }
 
         private void onPurchaseResult(PurchaseResult result)

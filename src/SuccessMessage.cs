@@ -1,4 +1,4 @@
-// Project class: the server's reply to a request that needs no data back (EMessage.Success).
+// The server's reply to a request that needs no data back (EMessage.Success).
 namespace BrisaTec.Ccg
 {
     public class SuccessMessage : NetMessage

@@ -1,4 +1,4 @@
-// Project UI class: scene singleton that creates, fades and removes tooltips per owner object and style, and knows the tooltip canvases.
+// Scene singleton that creates, fades and removes tooltips per owner object and style, and knows the tooltip canvases.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Project UI class: glowing border around a touchable area; sets its line to the area's outline and switches its particles.
+// Glowing border around a touchable area; sets its line to the area's outline and switches its particles.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Project UI class: the line a TouchableBorder draws around its area; subclasses bind it to an actual line renderer.
+// The line a TouchableBorder draws around its area; subclasses bind it to an actual line renderer.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Project class: an IPosition over a Transform's world position.
+// An IPosition over a Transform's world position.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: the deck sent to the Twitch overlay (name, art, path, power and cards).
+// The deck sent to the Twitch overlay (name, art, path, power and cards).
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project class: the Twitch user id and access token, with how long the token stays valid.
+// The Twitch user id and access token, with how long the token stays valid.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: asks for the Twitch access token of the player's linked Twitch account.
+// Asks for the Twitch access token of the player's linked Twitch account.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: reply to UnityIapCheckPurchase_ClFe; Error is null or empty when the purchase may go ahead.
+// Reply to UnityIapCheckPurchase_ClFe; Error is null or empty when the purchase may go ahead.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project class: asks whether the player may buy a store item through a platform store (Unity IAP) before the platform purchase starts.
+// Asks whether the player may buy a store item through a platform store (Unity IAP) before the platform purchase starts.
 using System;
 using System.Collections.Generic;
 

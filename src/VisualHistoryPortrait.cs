@@ -1,4 +1,4 @@
-// Project class: a player portrait in the visual-history tooltip, with an optional action icon or caption over it.
+// A player portrait in the visual-history tooltip, with an optional action icon or caption over it.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

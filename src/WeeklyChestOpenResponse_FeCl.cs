@@ -1,4 +1,4 @@
-// Project class: result of opening the weekly chest: its rewards, or an error key, and the new energy time stamp.
+// Result of opening the weekly chest: its rewards, or an error key, and the new energy time stamp.
 using System;
 using System.Collections.Generic;
 

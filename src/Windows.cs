@@ -1,4 +1,4 @@
-// Project class: queries about the game's desktop window (on Windows, through user32).
+// Queries about the game's desktop window (on Windows, through user32).
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-// Project UI class: ScrollRect that also reports the start and end of a drag to handlers.
+// ScrollRect that also reports the start and end of a drag to handlers.
 using System;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Project UI class: panel around a ScrollRect that tracks dragging, animates scrolling to a position and reports scroll changes and clicks to subclasses.
+// Panel around a ScrollRect that tracks dragging, animates scrolling to a position and reports scroll changes and clicks to subclasses.
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Project helper: wraps engine async operations and cancellation tokens as IYieldInstruction waits.
+// Wraps engine async operations and cancellation tokens as IYieldInstruction waits.
 using System.Collections;
 using System.Threading;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Project class: a coroutine wait that lasts while keepWaiting is true; the owner clears it when the awaited thing happens.
+// A coroutine wait that lasts while keepWaiting is true; the owner clears it when the awaited thing happens.
 using System.Collections;
 
 namespace BrisaTec.Ccg

@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg.Start
     /// network page's toggle, Apply) and runs until the main menu shows the local profile.
     /// Exits 0 on success, 1 if a step is not reached within the frame budget.
     /// </summary>
-    static class Program
+    public static class Program
     {
         static int Main(string[] args)
         {
@@ -23,7 +23,12 @@ namespace BrisaTec.Ccg.Start
             int i = Array.IndexOf(args, "--frames");
             if (i >= 0 && i + 1 < args.Length)
                 int.TryParse(args[i + 1], out maxFrames);
+            return Run(standAlone, maxFrames);
+        }
 
+        /// <summary>The start in the running engine: 0 once the login panel (or, stand-alone, the main menu) shows.</summary>
+        public static int Run(bool standAlone, int maxFrames)
+        {
             Bundles.Write(Scenes.Names);
             Scenes.RegisterAll();
             SceneManager.sceneLoaded += (scene, mode) => XDebug.Log("Start: scene {0} loaded ({1})", scene.name, mode);
@@ -142,6 +147,11 @@ namespace BrisaTec.Ccg.Start
                 XDebug.Log("Start: collection: {0} cards, {1} distinct", client.Collection.Count, client.Collection.UniqueCount);
             if (client.Inventory != null)
                 XDebug.Log("Start: inventory: {0} items", client.Inventory.Count);
+            TopBar bar = TopBar.Instance;
+            if (bar != null)
+                XDebug.Log("Start: the menu shows equipped deck '{0}'; top bar gold {1}, premium {2}, essence {3}, boosters {4}",
+                    MainMenu2.Instance.PlayerProfile.DeckButton.Text, bar.GoldCounter.TargetValue, bar.PremiumCounter.TargetValue,
+                    bar.EssenceCounter.TargetValue, bar.BoosterCounter.TargetValue);
         }
 
         private static int Fail(string why)

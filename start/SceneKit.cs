@@ -27,8 +27,30 @@ namespace BrisaTec.Ccg.Start
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
         private static readonly Dictionary<Type, Type> concreteTypes = new Dictionary<Type, Type>();
         private static readonly Dictionary<Type, Component> sceneShared = new Dictionary<Type, Component>();
+        private static readonly List<KeyValuePair<Type, Action<Component>>> shapes = new List<KeyValuePair<Type, Action<Component>>>();
+        private static readonly Dictionary<Type, Action<GameObject>> templateShapes = new Dictionary<Type, Action<GameObject>>();
+        private static readonly Dictionary<Type, GameObject> templatesByProxy = new Dictionary<Type, GameObject>();
         private static int objectsThisScene;
         private static bool fillingPrefab;
+
+        /// <summary>
+        /// What a saved scene gives a component beyond its fields (children found by name, sibling
+        /// components): run on each T (or subclass) the kit adds, after its fields are filled.
+        /// </summary>
+        public static void Shape<T>(Action<T> shape) where T : Component
+        {
+            shapes.RemoveAll(s => s.Key == typeof(T));
+            shapes.Add(new KeyValuePair<Type, Action<Component>>(typeof(T), c => shape((T)c)));
+        }
+
+        /// <summary>
+        /// The template a proxy of type TProxy instantiates: its own dormant prefab holding the
+        /// proxied component, then given the children and components its code finds.
+        /// </summary>
+        public static void TemplateShape<TProxy>(Action<GameObject> shape) where TProxy : Component
+        {
+            templateShapes[typeof(TProxy)] = shape;
+        }
 
         /// <summary>Called at the start of each builder: singletons of the last scene are not shared.</summary>
         public static void BeginScene()
@@ -122,7 +144,32 @@ namespace BrisaTec.Ccg.Start
             if (!fillingPrefab && IsSingleton(type) && !sceneShared.ContainsKey(type))
                 sceneShared[type] = c;
             Fill(c, go, depth);
+            foreach (KeyValuePair<Type, Action<Component>> shape in shapes)
+                if (shape.Key.IsInstanceOfType(c))
+                    shape.Value(c);
             return c;
+        }
+
+        /// <summary>The dormant template of a proxy type with a registered template shape.</summary>
+        private static GameObject Template(Type proxyType, Type proxied, int depth)
+        {
+            GameObject template;
+            if (templatesByProxy.TryGetValue(proxyType, out template) && template != null)
+                return template;
+            template = EngineLoop.CreatePrefab(proxyType.Name + "Template", typeof(RectTransform));
+            templatesByProxy[proxyType] = template;
+            bool outer = fillingPrefab;
+            fillingPrefab = true;
+            try
+            {
+                Add(template, proxied, depth);
+                templateShapes[proxyType](template);
+            }
+            finally
+            {
+                fillingPrefab = outer;
+            }
+            return template;
         }
 
         /// <summary>Fills the serialized fields the game's own classes declare on target.</summary>
@@ -241,6 +288,8 @@ namespace BrisaTec.Ccg.Start
                 if (prefab)
                 {
                     Type proxied = ProxiedType(target);
+                    if (proxied != null && templateShapes.ContainsKey(target.GetType()))
+                        return Template(target.GetType(), proxied, depth + 1);
                     if (proxied != null)
                         return Prefab(proxied, depth + 1);
                     return EngineLoop.CreatePrefab(f.Name, typeof(RectTransform));

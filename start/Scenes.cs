@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Start
 {
@@ -35,6 +36,53 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterScene(Globals.DraftSceneName, s => Menu(s, typeof(Draft)));
             EngineLoop.RegisterScene("PackOpening", s => Menu(s, typeof(PackOpeningController)));
             EngineLoop.RegisterScene("TutorialMenu", TutorialMenu);
+            RegisterShapes();
+        }
+
+        /// <summary>
+        /// What the saved scenes and prefabs give components beyond their fields: the children and
+        /// sibling components their code finds by name or type.
+        /// </summary>
+        private static void RegisterShapes()
+        {
+            // Unity's input field: a placeholder and a text label as children.
+            SceneKit.Shape<InputField>(field =>
+            {
+                if (field.placeholder == null)
+                    field.placeholder = SceneKit.Child(field.gameObject, "Placeholder").AddComponent<Text>();
+                if (field.textComponent == null)
+                    field.textComponent = SceneKit.Child(field.gameObject, "Text").AddComponent<Text>();
+            });
+            // An XPanel's alpha and interactivity live in its CanvasGroup.
+            SceneKit.Shape<XPanel>(panel =>
+            {
+                if (panel.GetComponent<CanvasGroup>() == null)
+                    panel.gameObject.AddComponent<CanvasGroup>();
+            });
+            // The game's buttons carry an Animator for their state flags (the main menu's Active).
+            SceneKit.Shape<XButton>(button =>
+            {
+                if (button.GetComponent<Animator>() == null)
+                    button.gameObject.AddComponent<Animator>();
+            });
+            // The credits panel fades its pages through the panel's XPanelFade.
+            SceneKit.Shape<Credits>(credits =>
+            {
+                if (credits.GetComponent<XPanelFade>() == null)
+                    credits.gameObject.AddComponent<XPanelFade>();
+            });
+            // A main-menu tile: the button's animator (Active, EnableCue, Locked) and the art and
+            // borders under "Anchor".
+            SceneKit.TemplateShape<MainMenuProxyButton>(template =>
+            {
+                if (template.GetComponent<Animator>() == null)
+                    template.AddComponent<Animator>();
+                GameObject anchor = SceneKit.Child(template, "Anchor");
+                foreach (string art in new[] { "ArtDisabled", "Art", "ArtHighlight" })
+                    SceneKit.Child(anchor, art).AddComponent<RawImage>();
+                foreach (string border in new[] { "BorderGlow", "BorderGlowHover", "Border", "BorderHighlight", "TagIcon" })
+                    SceneKit.Child(anchor, border).AddComponent<Image>();
+            });
         }
 
         /// <summary>
@@ -124,13 +172,47 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<WorldPlane>(SceneKit.Child(canvas, "WorldPlane"));
             SceneKit.Add<TargetingController>(SceneKit.Child(canvas, "TargetingController"));
-            SceneKit.Add<VisualHistory>(SceneKit.Child(canvas, "VisualHistory"));
+            // The history strip sits in the screen's safe area, which bounds its tiles and tooltips.
+            GameObject safeArea = SceneKit.Child(canvas, "SafeArea");
+            SceneKit.Add<SafeAreaFitter>(safeArea);
+            SceneKit.Add<VisualHistory>(SceneKit.Child(safeArea, "VisualHistory"));
             SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController"));
             SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
             SceneKit.Add<TutorialController>(SceneKit.Child(canvas, "TutorialController"));
-            SceneKit.Add<GameController>(SceneKit.Child(canvas, "GameController"));
+            GameObject board = SceneKit.Child(canvas, "GameController");
+            List<Player> players = new List<Player>();
+            List<Team> teams = new List<Team>();
+            for (int i = 0; i < 2; i++)
+            {
+                players.Add(SceneKit.Add<Player>(SceneKit.Child(board, "Player" + i)));
+                teams.Add(Team(board, i));
+            }
+            GameController game = SceneKit.Add<GameController>(board);
+            // The board's own seats, not the player references the kit made for other components.
+            game.players = players;
+            game.teams = teams;
             XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>A side of the board: its 1v1 and 2v2 rows of lanes, each lane with its creature lines.</summary>
+        private static Team Team(GameObject board, int index)
+        {
+            Team team = SceneKit.Add<Team>(SceneKit.Child(board, "Team" + index));
+            LaneRow(team.lanesZone1v1, Globals.NumLanes);
+            LaneRow(team.lanesZone2v2, Globals.NumLanes2v2);
+            return team;
+        }
+
+        private static void LaneRow(GameObject zone, int count)
+        {
+            Lanes lanes = SceneKit.Add<Lanes>(SceneKit.Child(zone, "Lanes"));
+            for (int l = 0; l < count; l++)
+            {
+                Lane lane = SceneKit.Add<Lane>(SceneKit.Child(lanes.gameObject, "Lane" + l));
+                lane.CreaturePositions = new Transform[] { SceneKit.Child(lane.gameObject, "Front").transform, SceneKit.Child(lane.gameObject, "Back").transform };
+                lanes.lanes.Add(lane);
+            }
         }
 
         /// <summary>The tutorial list: TutorialMenuController and the fade overlay.</summary>

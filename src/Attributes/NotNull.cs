@@ -1,4 +1,4 @@
-// Stand-in for the code-analysis marker Attributes.NotNull: declares that a member is meant never to yield null.
+// Declares that a member is meant never to yield null.
 using System;
 
 namespace Attributes

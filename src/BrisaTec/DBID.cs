@@ -1,4 +1,4 @@
-// Project helper: 64-bit database id of persistent records (accounts, games, decks, items ...).
+// 64-bit database id of persistent records (accounts, games, decks, items ...).
 using System;
 using System.Globalization;
 using System.Threading;

@@ -1,4 +1,4 @@
-// Project helper: 64-bit identifier of game data records (cards, abilities, loot tables ...).
+// 64-bit identifier of game data records (cards, abilities, loot tables ...).
 using System;
 using System.Globalization;
 

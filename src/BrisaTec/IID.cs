@@ -1,4 +1,4 @@
-// Project helper: 32-bit id of an entity instance inside one game.
+// 32-bit id of an entity instance inside one game.
 using System;
 using System.Globalization;
 

@@ -1,4 +1,4 @@
-// Project helper: a logging sink handed to shared (client/server) code.
+// A logging sink handed to shared (client/server) code.
 using System.Runtime.CompilerServices;
 
 namespace BrisaTec

@@ -1,4 +1,4 @@
-// Project helper: marks a type whose instances are stored as persistent data.
+// Marks a type whose instances are stored as persistent data.
 namespace BrisaTec
 {
     public interface IPersistenceData

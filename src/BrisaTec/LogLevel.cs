@@ -1,4 +1,4 @@
-// Project enum: severity of a client log line sent to the server, and the logging level of network traffic.
+// Severity of a client log line sent to the server, and the logging level of network traffic.
 namespace BrisaTec
 {
     /// <summary>

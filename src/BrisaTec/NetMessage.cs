@@ -1,4 +1,4 @@
-// Project class: base of every message exchanged with the game server (BrisaTec.NetMessage).
+// Base of every message exchanged with the game server (BrisaTec.NetMessage).
 using System;
 using System.Collections.Generic;
 using System.Reflection;

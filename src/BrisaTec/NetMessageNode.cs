@@ -1,4 +1,4 @@
-// Project class: a message already serialized for the wire, with its reliable sequence number.
+// A message already serialized for the wire, with its reliable sequence number.
 using System;
 
 namespace BrisaTec

@@ -1,4 +1,4 @@
-// Project helper: marker value that ends a list of format arguments so caller-info parameters can follow.
+// Marker value that ends a list of format arguments so caller-info parameters can follow.
 namespace BrisaTec
 {
     public struct ParamGuard

@@ -1,4 +1,4 @@
-// Project class: routes replies from the server to the callback registered under the request's token.
+// Routes replies from the server to the callback registered under the request's token.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Project helper: HashSet<T> helpers for lazily created sets.
+// HashSet<T> helpers for lazily created sets.
 using System.Collections.Generic;
 
 namespace BrisaTec

@@ -44,5 +44,26 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(AssetBundleLoader.EState.Error, loader.State);
             Assert.NotNull(loader.Error);
         }
+
+        [Fact]
+        public void TheStartReachesTheMainMenuStandAloneShowingTheLocalProfile()
+        {
+            Engine.Fresh();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
+
+            ClientController client = ClientController.Instance;
+            Assert.True(client.IsStandAlone);
+            Assert.Equal(EPanel.Main, client.CurrentPanel);
+            PlayerData profile = client.PlayerData;
+            Assert.NotEmpty(profile.DeckList.Decks);
+            Assert.True(profile.Gold > 0);
+
+            PlayerProfilePanel band = MainMenu2.Instance.PlayerProfile;
+            Assert.True(band.gameObject.activeInHierarchy);
+            Assert.Contains(band.DeckButton.Text, profile.DeckList.Decks.Select(d => d.Name));
+            Assert.Equal(profile.Gold, TopBar.Instance.GoldCounter.TargetValue);
+            Assert.Equal(profile.Premium, TopBar.Instance.PremiumCounter.TargetValue);
+            Assert.Equal(profile.Essence, TopBar.Instance.EssenceCounter.TargetValue);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Project helper: small generic algorithms (search, sort, shuffle, weighted pick).
+// Small generic algorithms (search, sort, shuffle, weighted pick).
 using System;
 using System.Collections.Generic;
 

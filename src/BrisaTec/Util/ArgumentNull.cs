@@ -1,4 +1,4 @@
-// Project helper: argument null checks.
+// Argument null checks.
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Project helper: bit-twiddling helpers.
+// Bit-twiddling helpers.
 namespace BrisaTec.Util
 {
     public static class BitMath

@@ -1,4 +1,4 @@
-// Project helper: a resizable set of bits (serialized through its public fields).
+// A resizable set of bits (serialized through its public fields).
 using System;
 
 namespace BrisaTec.Util

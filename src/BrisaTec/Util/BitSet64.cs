@@ -1,4 +1,4 @@
-// Project helper: 64 bits as a value (lane masks, event sets); text form is the decimal number.
+// 64 bits as a value (lane masks, event sets); text form is the decimal number.
 using System;
 using System.Globalization;
 

@@ -1,4 +1,4 @@
-// Project helper: Dictionary helpers (lazy creation, get-or-add, bulk removal).
+// Dictionary helpers (lazy creation, get-or-add, bulk removal).
 using System;
 using System.Collections.Generic;
 

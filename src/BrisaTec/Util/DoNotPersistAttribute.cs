@@ -1,4 +1,4 @@
-// Stand-in for the project's DoNotPersist attribute: Json skips the member when OptionFlags.Persistence is set.
+// Json skips the member when OptionFlags.Persistence is set.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Stand-in for the project's DoNotTransmit attribute (global namespace): Json skips the member when OptionFlags.Transmit is set.
+// Json skips the member when OptionFlags.Transmit is set.
 using System;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]

@@ -1,4 +1,4 @@
-// Project helper: cached enum names and strict enum parsing.
+// Cached enum names and strict enum parsing.
 using System;
 using System.Collections.Concurrent;
 

@@ -1,4 +1,4 @@
-// Project helper: reflection field counts and general extension methods.
+// Reflection field counts and general extension methods.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

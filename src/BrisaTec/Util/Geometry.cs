@@ -1,4 +1,4 @@
-// Project helper: small geometry conversions between UI rectangles and scaled layout values.
+// Small geometry conversions between UI rectangles and scaled layout values.
 using UnityEngine;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Project base class: a MonoBehaviour that exists once for the whole application and survives scene loads.
+// A MonoBehaviour that exists once for the whole application and survives scene loads.
 using System;
 using System.Reflection;
 using UnityEngine;

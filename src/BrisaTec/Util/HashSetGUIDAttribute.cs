@@ -1,4 +1,4 @@
-// Stand-in for the project's HashSetGUID attribute: marks a HashSet<GUID> member, which Json writes as an array of GUID strings.
+// Marks a HashSet<GUID> member, which Json writes as an array of GUID strings.
 using System;
 
 namespace BrisaTec.Ccg

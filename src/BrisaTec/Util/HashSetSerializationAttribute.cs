@@ -1,4 +1,4 @@
-// Stand-in for the project's HashSetSerialization attribute: a HashSet member whose elements Json writes as names of the given enum.
+// A HashSet member whose elements Json writes as names of the given enum.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project helper: URL and form building, HTTP header parsing and stream copying for the HTTP code.
+// URL and form building, HTTP header parsing and stream copying for the HTTP code.
 using System;
 using System.Globalization;
 using System.IO;

@@ -1,4 +1,4 @@
-// Project helper: shared empty enumerators.
+// Shared empty enumerators.
 using System.Collections;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in for the project's Json serializer (BrisaTec.Util.Json), part 5: versioning and binding plain JSON objects to typed values.
+// Versioning and binding plain JSON objects to typed values.
 using System;
 using System.Collections;
 using System.Collections.Generic;

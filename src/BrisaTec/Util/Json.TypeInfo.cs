@@ -1,4 +1,4 @@
-// Stand-in for the project's Json serializer (BrisaTec.Util.Json), part 3: per-type reflection cache (kinds, serialized members, constructors) and type names for "$type".
+// Per-type reflection cache (kinds, serialized members, constructors) and type names for "$type".
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

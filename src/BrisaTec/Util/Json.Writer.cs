@@ -1,4 +1,4 @@
-// Stand-in for the project's Json serializer (BrisaTec.Util.Json), part 4: writing values as JSON text.
+// Writing values as JSON text.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the project's Json serializer (BrisaTec.Util.Json): reflection-based JSON writing/reading of the game's data classes, steered by attributes, option flags, hooks and versioning.
+// Reflection-based JSON writing/reading of the game's data classes, steered by attributes, option flags, hooks and versioning.
 using System;
 using System.Collections;
 using System.Collections.Generic;

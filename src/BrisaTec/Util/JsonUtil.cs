@@ -1,4 +1,4 @@
-// Stand-in for the project's JsonUtil (BrisaTec.Util): helpers for IJsonCustomSerialize.Parse implementations reading the current value of a Json.ReadContext.
+// Helpers for IJsonCustomSerialize.Parse implementations reading the current value of a Json.ReadContext.
 using System.Collections;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Project helper: index checks for lists and arrays.
+// Index checks for lists and arrays.
 using System.Collections.Generic;
 
 namespace BrisaTec.Util

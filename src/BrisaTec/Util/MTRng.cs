@@ -1,4 +1,4 @@
-// Project helper: Mersenne Twister (MT19937) random generator.
+// Mersenne Twister (MT19937) random generator.
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Project base class: a thread-safe, lazily built singleton for plain (non-Unity) classes.
+// A thread-safe, lazily built singleton for plain (non-Unity) classes.
 using System.Threading;
 
 namespace BrisaTec.Util

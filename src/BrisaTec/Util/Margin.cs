@@ -1,4 +1,4 @@
-// Project helper: left/right/top/bottom margins in UI units (serialized as public fields).
+// Left/right/top/bottom margins in UI units (serialized as public fields).
 using System;
 
 namespace BrisaTec.Util

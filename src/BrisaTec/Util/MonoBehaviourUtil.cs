@@ -1,4 +1,4 @@
-// Project helpers: null-safe extension methods on Unity objects (activation, destruction, coroutines, delayed calls).
+// Null-safe extension methods on Unity objects (activation, destruction, coroutines, delayed calls).
 using System;
 using System.Collections;
 using UnityEngine;

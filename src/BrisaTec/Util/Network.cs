@@ -1,4 +1,4 @@
-// Project helper: builds the game server's WebSocket URL from a template and a "host:port" address.
+// Builds the game server's WebSocket URL from a template and a "host:port" address.
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Stand-in for the project's OmitFromChecksum attribute (global namespace): reflective checksums (CRC32.AddObject) skip the member.
+// Reflective checksums (CRC32.AddObject) skip the member.
 using System;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]

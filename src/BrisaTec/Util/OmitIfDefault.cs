@@ -1,4 +1,4 @@
-// Stand-in for the project's OmitIfDefault attribute (global namespace): Json leaves the member out when it holds its default value.
+// Json leaves the member out when it holds its default value.
 using System;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]

@@ -1,4 +1,4 @@
-// Stand-in for the project's PasswordField attribute: Json masks the string unless OptionFlags.DoNotMask is set.
+// Json masks the string unless OptionFlags.DoNotMask is set.
 using System;
 
 namespace BrisaTec.Ccg

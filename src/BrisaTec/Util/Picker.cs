@@ -1,4 +1,4 @@
-// Project helper: weighted random choice among items.
+// Weighted random choice among items.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Project helper: min-first priority queue (binary heap) of comparable items.
+// Min-first priority queue (binary heap) of comparable items.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Project UI class: proxy that instantiates any template object; Instance is the created object's transform.
+// Proxy that instantiates any template object; Instance is the created object's transform.
 using UnityEngine;
 using BrisaTec.Ccg;
 

@@ -1,4 +1,4 @@
-// Project UI class: Selectable on a proxy object; being selected hands the selection to the proxy's instance.
+// Selectable on a proxy object; being selected hands the selection to the proxy's instance.
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Stand-in for the project's Readable attribute: marks a message/struct type the server may read from a client, with its maximum text length.
+// Marks a message/struct type the server may read from a client, with its maximum text length.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,4 @@
-// Project helper: the game's small, copyable random generator (32-bit state, serializable through its seed field).
+// The game's small, copyable random generator (32-bit state, serializable through its seed field).
 using System;
 
 namespace BrisaTec.Util

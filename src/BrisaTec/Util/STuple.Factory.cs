@@ -1,4 +1,4 @@
-// Project helper: type-inferring factory for the STuple value structs.
+// Type-inferring factory for the STuple value structs.
 namespace BrisaTec.Util
 {
     public static class STuple

@@ -1,4 +1,4 @@
-// Project helper: dispose-and-clear of a reference.
+// Dispose-and-clear of a reference.
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Project base class: a MonoBehaviour that exists at most once in the loaded scenes and goes away with its scene.
+// A MonoBehaviour that exists at most once in the loaded scenes and goes away with its scene.
 using UnityEngine;
 
 namespace BrisaTec.Util

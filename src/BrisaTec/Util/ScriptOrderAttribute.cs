@@ -1,4 +1,4 @@
-// Project attribute: the script execution order of a MonoBehaviour (lower runs earlier), as Unity's DefaultExecutionOrder.
+// The script execution order of a MonoBehaviour (lower runs earlier), as Unity's DefaultExecutionOrder.
 using System;
 
 namespace BrisaTec.Util

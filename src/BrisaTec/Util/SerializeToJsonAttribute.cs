@@ -1,4 +1,4 @@
-// Stand-in for the project's SerializeToJson attribute: Json also writes and reads this (non-public or [NonSerialized]) field or property.
+// Json also writes and reads this (non-public or [NonSerialized]) field or property.
 using System;
 
 namespace BrisaTec.Ccg

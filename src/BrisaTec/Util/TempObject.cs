@@ -1,4 +1,4 @@
-// Project helper: shared scratch objects that would otherwise be allocated on every use.
+// Shared scratch objects that would otherwise be allocated on every use.
 using UnityEngine;
 
 namespace BrisaTec.Util

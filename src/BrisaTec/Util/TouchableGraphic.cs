@@ -1,4 +1,4 @@
-// Project UI class: an invisible graphic that only catches pointer hits (raycastTarget), optionally made visible for debugging layouts.
+// An invisible graphic that only catches pointer hits (raycastTarget), optionally made visible for debugging layouts.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-// Project helper: checked writes to UI text components and rich-text colour markup.
+// Checked writes to UI text components and rich-text colour markup.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

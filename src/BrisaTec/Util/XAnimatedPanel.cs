@@ -1,4 +1,4 @@
-// Project UI class: panel whose visual state is an index driving one animator bool per state; subclasses name the states and their clips.
+// Panel whose visual state is an index driving one animator bool per state; subclasses name the states and their clips.
 using UnityEngine;
 
 namespace BrisaTec.Util

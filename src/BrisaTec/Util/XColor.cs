@@ -1,4 +1,4 @@
-// Project helper: colour conversions for colours stored packed in the game data.
+// Colour conversions for colours stored packed in the game data.
 using UnityEngine;
 
 namespace BrisaTec.Util

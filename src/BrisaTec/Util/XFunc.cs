@@ -1,4 +1,4 @@
-// Project helper: small comparison functions passed as Func<float, float, bool> arguments.
+// Small comparison functions passed as Func<float, float, bool> arguments.
 namespace BrisaTec.Util
 {
     public static class XFunc

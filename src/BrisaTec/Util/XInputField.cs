@@ -1,4 +1,4 @@
-// Project UI class: the game's text input (a UnityEngine.UI.InputField) with an optional clear-text button.
+// The game's text input (a UnityEngine.UI.InputField) with an optional clear-text button.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-// Project UI class: serialized event set a ProxyInputField hands to its XInputField instance.
+// Serialized event set a ProxyInputField hands to its XInputField instance.
 using System;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-// Project helper: List<T> helpers for lazily created lists.
+// List<T> helpers for lazily created lists.
 using System.Collections.Generic;
 
 namespace BrisaTec.Util

@@ -1,4 +1,4 @@
-// Project helper: numeric helpers (clamp, min/max, interpolation) over the engine's and the BCL's number types.
+// Numeric helpers (clamp, min/max, interpolation) over the engine's and the BCL's number types.
 using System;
 using UnityEngine;
 

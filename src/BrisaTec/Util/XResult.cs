@@ -1,4 +1,4 @@
-// Project helper: outcome of an operation (success, or an XResultError) passed to callbacks.
+// Outcome of an operation (success, or an XResultError) passed to callbacks.
 namespace BrisaTec.Util
 {
     public class XResult

@@ -1,4 +1,4 @@
-// Project helper: the error carried by a failed XResult, and its specialised kinds.
+// The error carried by a failed XResult, and its specialised kinds.
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,4 +1,4 @@
-// Project UI class: one labelled, valued entry of an XScrollList; a click is reported to the list.
+// One labelled, valued entry of an XScrollList; a click is reported to the list.
 using UnityEngine;
 using UnityEngine.EventSystems;
 

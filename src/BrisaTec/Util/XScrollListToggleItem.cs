@@ -1,4 +1,4 @@
-// Project UI class: scroll list entry with an on/off state, for lists where several entries can be chosen.
+// Scroll list entry with an on/off state, for lists where several entries can be chosen.
 using UnityEngine;
 
 namespace BrisaTec.Util

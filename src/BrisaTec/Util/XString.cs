@@ -1,4 +1,4 @@
-// Project helper: string parsing and text helpers (plain static forms and string extension methods).
+// String parsing and text helpers (plain static forms and string extension methods).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Project helper: clock values and conversions between DateTime and Unix timestamps (UTC).
+// Clock values and conversions between DateTime and Unix timestamps (UTC).
 using System;
 using System.Globalization;
 

@@ -1,4 +1,4 @@
-// Stand-in for the project's XVersion (BrisaTec.Util): the global data-format version and the registry of per-type upgrade converters run by Json (OptionFlags.PerformVersioning).
+// The global data-format version and the registry of per-type upgrade converters run by Json (OptionFlags.PerformVersioning).
 using System;
 using System.Collections.Generic;
 

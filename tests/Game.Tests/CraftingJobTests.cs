@@ -1,0 +1,216 @@
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The collection jobs on a stand-alone client: CraftingPanel's make (essence, wildcard or
+    /// mythril) and unmake, and PackOpenAltar's pack opening.
+    /// </summary>
+    [Collection("Engine")]
+    public class CraftingJobTests
+    {
+        // EmberImp (Common: makes for 40 essence, breaks down for 5) and its prestige variant.
+        static readonly GUID EmberImp = (GUID)0x05e189bde7661618ul;
+        static readonly GUID EmberImpPrestige = (GUID)0x01b30760ca6eafa9ul;
+
+        static CardData Card(GUID guid) { return MTSingleton<CardDatabase>.Instance.GetCardData(guid); }
+
+        /// <summary>CraftingPanel.make: the panel's cost is the undo-aware amount; the reply is null or an error key.</summary>
+        static string Make(ClientController client, GUID card, bool useWild = false, bool prestige = false)
+        {
+            string result = "no reply";
+            client.MakeCard(card, useWild, prestige, error => result = error);
+            return result;
+        }
+
+        /// <summary>CraftingPanel.ConfirmUnmakeCoroutine → unmake: the decks are fetched first.</summary>
+        static string Unmake(ClientController client, GUID card)
+        {
+            bool decks = false;
+            client.RetrieveAllDecks(ok => decks = ok);
+            Assert.True(decks);
+            string result = "no reply";
+            client.UnmakeCard(card, error => result = error);
+            return result;
+        }
+
+        [Fact]
+        public void MakingACardSpendsEssenceAndAddsACopy()
+        {
+            ClientController client = StandAloneClient.Start(save => save.collection.SetCardCount(EmberImp, 1));
+            int essence = client.Essence;
+            int cost = CraftingPanel.GetMakeAmount(Card(EmberImp), out _);
+            Assert.Equal(40, cost);
+
+            Assert.Null(Make(client, EmberImp));
+
+            Assert.Equal(essence - cost, client.Essence);
+            Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(essence - cost, saved.Essence);
+            Assert.Equal(2u, saved.collection.GetCardCount(EmberImp));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void UnmakingACardGivesEssenceAndRemovesACopy()
+        {
+            ClientController client = StandAloneClient.Start();
+            int essence = client.Essence;
+            uint owned = client.Collection.GetCardCount(EmberImp);
+            int value = CraftingPanel.GetUnmakeAmount(Card(EmberImp), out _);
+            Assert.Equal(5, value);
+
+            Assert.Null(Unmake(client, EmberImp));
+
+            Assert.Equal(essence + value, client.Essence);
+            Assert.Equal(owned - 1, client.Collection.GetCardCount(EmberImp));
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(essence + value, saved.Essence);
+            Assert.Equal(owned - 1, saved.collection.GetCardCount(EmberImp));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void MakeIsRefusedWithoutEnoughEssenceOrAtTheCopyLimit()
+        {
+            ClientController client = StandAloneClient.Start(save =>
+            {
+                save.Essence = 10;
+                save.collection.SetCardCount(EmberImp, 1);
+            });
+            uint tidalCount = client.Collection.GetCardCount((GUID)0x0c701821c1b25f59ul);
+
+            Assert.Equal("NotEnoughEssence", Make(client, EmberImp));
+            Assert.Equal(10, client.Essence);
+            Assert.Equal(1u, client.Collection.GetCardCount(EmberImp));
+
+            // TideSprite is owned three times, the most a deck may hold of a Common.
+            client.PlayerData.Essence = 200;
+            Assert.Equal(GameDatabase.GetMaxCountInDeckByRarity(CardRarity.Common), tidalCount);
+            Assert.Equal("MaxCardsOwned", Make(client, (GUID)0x0c701821c1b25f59ul));
+            Assert.Equal(200, client.Essence);
+            Assert.Equal(tidalCount, client.Collection.GetCardCount((GUID)0x0c701821c1b25f59ul));
+
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(10, saved.Essence);
+            Assert.Equal(1u, saved.collection.GetCardCount(EmberImp));
+        }
+
+        [Fact]
+        public void UnmakeIsRefusedForACardNotOwned()
+        {
+            ClientController client = StandAloneClient.Start(save => save.collection.SetCardCount(EmberImp, 0));
+            int essence = client.Essence;
+
+            Assert.Equal("InvalidCard", Unmake(client, EmberImp));
+            Assert.Equal(essence, client.Essence);
+            Assert.Equal(essence, StandAloneClient.Saved().Essence);
+        }
+
+        [Fact]
+        public void UndoingACraftTradesBackTheSameEssence()
+        {
+            ClientController client = StandAloneClient.Start(save => save.collection.SetCardCount(EmberImp, 2));
+            int essence = client.Essence;
+
+            // Make then break down at once: the panel offers the full 40 back, and that is paid.
+            Assert.Null(Make(client, EmberImp));
+            Assert.Equal(40, CraftingPanel.GetUnmakeAmount(Card(EmberImp), out int opindex));
+            Assert.True(opindex >= 0);
+            Assert.Null(Unmake(client, EmberImp));
+            Assert.Equal(essence, client.Essence);
+
+            // Break down then make again: making costs the 5 it gave.
+            Assert.Null(Unmake(client, EmberImp));
+            Assert.Equal(essence + 5, client.Essence);
+            Assert.Equal(5, CraftingPanel.GetMakeAmount(Card(EmberImp), out _));
+            Assert.Null(Make(client, EmberImp));
+            Assert.Equal(essence, client.Essence);
+            Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
+            Assert.Equal(essence, StandAloneClient.Saved().Essence);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void WildcardAndPrestigeMakesSpendTheirOwnCurrency()
+        {
+            ClientController client = StandAloneClient.Start(save => save.collection.SetCardCount(EmberImp, 1));
+            int essence = client.Essence;
+            int mythril = client.Mythril;
+            GUID wild = MTSingleton<CardDatabase>.Instance.GetWildCardToCraft(Card(EmberImp));
+            Assert.Equal(1u, client.GetApplicableWildCardCount(Card(EmberImp)));
+
+            Assert.Null(Make(client, EmberImp, useWild: true));
+            Assert.Equal(essence, client.Essence);
+            Assert.Equal(0u, client.Collection.GetCardCount(wild));
+            Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
+            Assert.Equal("NotEnoughWildcards", Make(client, EmberImp, useWild: true));
+
+            // A prestige upgrade turns a base copy into the prestige card for mythril.
+            int cost = CraftingPanel.GetPrestigeUpgradeAmount(Card(EmberImpPrestige));
+            Assert.True(cost > 0 && cost <= mythril);
+            Assert.Null(Make(client, EmberImpPrestige, prestige: true));
+            Assert.Equal(mythril - cost, client.Mythril);
+            Assert.Equal(essence, client.Essence);
+            Assert.Equal(1u, client.Collection.GetCardCount(EmberImp));
+            Assert.Equal(1u, client.Collection.GetCardCount(EmberImpPrestige));
+
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(mythril - cost, saved.Premium);
+            Assert.Equal(0u, saved.collection.GetCardCount(wild));
+            Assert.Equal(1u, saved.collection.GetCardCount(EmberImpPrestige));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>PackOpenAltar.AnimatePackToSocketAndOpen: OpenPack with the scene's fetch delay.</summary>
+        static (List<GUID> cards, string error) OpenPack(ClientController client, GUID itemType)
+        {
+            List<GUID> cards = null;
+            string error = "no reply";
+            client.OpenPack(itemType, (c, e) => { cards = c; error = e; }, 0f);
+            return (cards, error);
+        }
+
+        [Fact]
+        public void OpeningAPackUsesItUpAndAddsItsCards()
+        {
+            ClientController client = StandAloneClient.Start();
+            int packs = client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
+            Assert.True(packs > 0, "DefaultPlayer holds packs");
+            var before = client.Collection.ToDictionary(kv => kv.Key, kv => kv.Value);
+
+            var (cards, error) = OpenPack(client, Item.CoreBoosterPack);
+
+            Assert.Null(error);
+            // CoreBooster: three Commons and one better card.
+            Assert.Equal(4, cards.Count);
+            Assert.Equal(3, cards.Count(g => Card(g).rarity == CardRarity.Common));
+            Assert.Equal(packs - 1, client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(packs - 1, saved.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
+            foreach (var group in cards.GroupBy(g => g))
+            {
+                uint was = before.TryGetValue(group.Key, out uint n) ? n : 0;
+                Assert.Equal(was + (uint)group.Count(), client.Collection.GetCardCount(group.Key));
+                Assert.Equal(was + (uint)group.Count(), saved.collection.GetCardCount(group.Key));
+                Assert.True(client.Collection.GetIsNew(group.Key));
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void NoPackIsOpenedWithoutOne()
+        {
+            ClientController client = StandAloneClient.Start(save => save.Inventory.Items.Clear());
+            uint cards = client.Collection.Count;
+
+            var (opened, error) = OpenPack(client, Item.CoreBoosterPack);
+
+            Assert.Null(opened);
+            Assert.NotNull(error);
+            Assert.Equal(cards, client.Collection.Count);
+            Assert.Equal(cards, StandAloneClient.Saved().collection.Count);
+        }
+    }
+}

@@ -140,14 +140,10 @@ namespace BrisaTec.Ccg
             return UnityEngine.Object.Instantiate(prefab);
         }
 
+        /// <summary>A card object to show cardData; each caller's Init then gives it its data, owner and reveal.</summary>
         public static Card Instantiate(CardData cardData)
         {
-            var card = Instantiate();
-            if (card != null) {
-                card.Init(IID.Invalid, cardData, -1, CardFlags.None, false);
-                card.Setup();
-            }
-            return card;
+            return Instantiate();
         }
 
         /// <summary>

@@ -282,7 +282,7 @@ namespace BrisaTec.Ccg
 			GameSettingsHandleInternal.GameSettings = message.GameSettings;
 			if (StandAloneRewardsController == null)
 			{
-				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, null);
+				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());
 			}
 			return true;
 		}
@@ -364,7 +364,7 @@ namespace BrisaTec.Ccg
 			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(playerData.DailyMissionStateCollection) : null;
 			if (StandAloneRewardsController != null || IsStandAlone)
 			{
-				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, null);
+				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());
 			}
 			qModeEnabled = PlayerPrefs.GetInt("QModeEnabled", 0) != 0;
 			// The new profile's amounts go to the property listeners (and are kept for later ones).
@@ -443,7 +443,7 @@ namespace BrisaTec.Ccg
 			HasShownFactionPanel = false;
 			if (StandAloneRewardsController != null)
 			{
-				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, null);
+				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());
 			}
 		}
 
@@ -471,6 +471,12 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			BeforeSceneLoad?.Invoke(this, new SceneLoadArgs(scene));
+			// The modal states belong to the scene being left: their actors (escape menu, options
+			// panel, dialogs) go with it, so none is left for an escape to end on a dead object.
+			if (GlobalSingleton<ModalStates>.IsInstantiated)
+			{
+				GlobalSingleton<ModalStates>.Instance.HardReset();
+			}
 			currentScene = new SceneNode(scene, subscene, value);
 			IsSceneChanging = true;
 			PendingSceneChange = scene;
@@ -1848,7 +1854,7 @@ namespace BrisaTec.Ccg
 			}
 			if (StandAloneRewardsController == null)
 			{
-				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, null);
+				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());
 			}
 			List<NetMessage> updates = new List<NetMessage>();
 			StandAloneRewardsController.Apply(rewards, ref updates, matchType, "client");
@@ -1883,6 +1889,17 @@ namespace BrisaTec.Ccg
 				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
 			}
 			return localDailyMissions;
+		}
+
+		/// <summary>
+		/// Where the game events of rewards applied on this machine (a mission completed, say) go,
+		/// as on the server: the achievements and the saved daily missions.
+		/// </summary>
+		private SGameEventDispatcher localGameEvents()
+		{
+			var dispatcher = new SGameEventDispatcher();
+			dispatcher.InitializeRefereneces(new SAchievementCollection(playerData.AchievementStateCollection), getLocalDailyMissions());
+			return dispatcher;
 		}
 
 		/// <summary>Hands out the daily missions due since the last refresh, as the server does at login.</summary>
@@ -2518,6 +2535,13 @@ namespace BrisaTec.Ccg
 			if (!base.Awake())
 			{
 				return false;
+			}
+			// The global presentation scheduler: card views outside a game (the editor's and the
+			// collection's rules text) build presentation scopes in dummy games. A game's
+			// GamePerformer makes its own, which then takes over.
+			if (!PresentationQueue.IsInstantiated)
+			{
+				new PresentationQueue();
 			}
 			Init();
 			return true;

@@ -189,6 +189,7 @@ namespace BrisaTec.Ccg
                 DeckUi = h.GetComponentInChildren<DeckEditorDeckUi>(true);
                 if (XDebug.Verify(DeckUi != null))
                     DeckPanel = (DeckUi.IsVertical ? deckPanelV : deckPanelH);
+                DeckUi.DeckEditor = this;
 
                 // Overwrites the DeckPanel value picked just above with the collection panel.
                 DeckPanel = (CollectionUi.IsVertical ? collectionPanelV : collectionPanelH);

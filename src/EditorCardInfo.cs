@@ -1,4 +1,5 @@
 // What a deck-editor/collection card shows — its card id, counts (shown, in deck, in collection) and flags.
+using System;
 using BrisaTec;
 using BrisaTec.Util;
 
@@ -8,6 +9,7 @@ namespace BrisaTec.Ccg
     /// Per-card display data of an editor card. Count is what the card shows; CountInDeck and
     /// CountInCollection are the two sources the filters compare (HideZero).
     /// </summary>
+    [Serializable]
     public class EditorCardInfo
     {
         public GUID cardguid;
@@ -20,7 +22,14 @@ namespace BrisaTec.Ccg
         public bool allowGallery;
         public bool phantom;
 
-        private CardData data;
+        [NonSerialized] private CardData data;
+
+        /// <summary>
+        /// No card yet: the info a card prefab holds until its view gives it one.
+        /// </summary>
+        public EditorCardInfo()
+        {
+        }
 
         /// <summary>
         /// interactable is the gallery access of the card (allowGallery).

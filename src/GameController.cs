@@ -63,6 +63,9 @@ namespace BrisaTec.Ccg
 		private float turnTimerPausedAt = -1f;
 		private float timeScale = 1f;
 		private Creature draggingCreature;
+		private Rewards rewards;
+		private bool rewardsWorkedOut;
+		private bool resumedFinished;
 
 		public Action<float> OnScrollWheel;
 
@@ -627,6 +630,8 @@ namespace BrisaTec.Ccg
 
 			replayType = parameters.ReplayType;
 			SGame resumeSGame = parameters.SGame;
+			// A finished game resumed was rewarded when it ended.
+			resumedFinished = resumeSGame != null && resumeSGame.IsGameOver;
 			gameSetup = resumeSGame != null ? resumeSGame.GameSetup : parameters.GameSetup;
 			metrics = new GameMetrics();
 			hints = new Hints(this);
@@ -890,6 +895,11 @@ namespace BrisaTec.Ccg
 			{
 				sgame.SaveState(history);
 			}
+			// With no result message to come (stand-alone), the game's rewards are applied here.
+			if (IsLive && DontExpectResults && !resumedFinished && GlobalSingleton<ClientController>.Instance.IsStandAlone)
+			{
+				GlobalSingleton<ClientController>.Instance.ApplyRewards(GetRewards(), MatchType, false);
+			}
 			if (winLoseController != null)
 			{
 				winLoseController.WinLose(winnerIndex);
@@ -901,8 +911,22 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		/// <summary>The rewards of the local player, worked out by the game mode from the result of this game.</summary>
+		/// <summary>
+		/// The rewards of the local player, worked out by the game mode from the result of this
+		/// game once it is over. Working them out charges the player's bonus pools, so it is done
+		/// once and later calls return the same rewards.
+		/// </summary>
 		public Rewards GetRewards()
+		{
+			if (!rewardsWorkedOut && sgame != null && sgame.IsGameOver)
+			{
+				rewards = workOutRewards();
+				rewardsWorkedOut = true;
+			}
+			return rewards;
+		}
+
+		private Rewards workOutRewards()
 		{
 			if (!IsLive || sgame == null || gameSetup == null)
 			{

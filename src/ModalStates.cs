@@ -212,7 +212,12 @@ namespace BrisaTec.Ccg
             }
         }
 
-        /// <summary>A click anywhere on screen: the topmost state's click action, else click-to-clear.</summary>
+        /// <summary>
+        /// A click anywhere on screen: the topmost state's click action, else click-to-clear. A
+        /// click action that declines the click (false: its steps are over, as the deck editor's
+        /// tutorial after its last page or a card wheel past its double-click window) ends the
+        /// state, as escape does.
+        /// </summary>
         public void HandleClick()
         {
             Entry top = getTop();
@@ -220,8 +225,12 @@ namespace BrisaTec.Ccg
             {
                 return;
             }
-            if (top.ClickAction != null && top.ClickAction())
+            if (top.ClickAction != null)
             {
+                if (!top.ClickAction())
+                {
+                    Clear(top.State, null);
+                }
                 return;
             }
             if (top.ClickToClear)

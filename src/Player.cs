@@ -18,6 +18,8 @@ namespace BrisaTec.Ccg
 		public ManaBarBase manaBar;
 		public ManaBubble manaBubble;
 		public BurnHealthIndicator burnHealthIndicator;
+		public PathObject path;
+		public PowerObject power;
 		public Transform banishTarget;
 		public PlayerModifierSlot[] playerModifierSlots = new PlayerModifierSlot[0];
 		public Emote emoteControl;
@@ -46,8 +48,6 @@ namespace BrisaTec.Ccg
 		int curHealth;
 		int[] manaGems = new int[0];
 		PlayerModifier[] playerModifiers = new PlayerModifier[0];
-		PathObject path;
-		PowerObject power;
 		EndTurnStage endTurnStage = EndTurnStage.None;
 
 		// ---------------------------------------------------------------- IEntity

@@ -300,7 +300,7 @@ namespace BrisaTec.Ccg
 
         IDeckList IPlayerData.Decklist { get { return this.DeckList; } }
         IDictionary<DBID, DbDeck> IPlayerData.Decks { get { throw new System.NotSupportedException(); } }
-        SDailyMissionCollection IPlayerData.DailyMissionCollection { get { throw new System.NotSupportedException(); } }
+        SDailyMissionCollection IPlayerData.DailyMissionCollection { get { return DailyMissionStateCollection == null ? null : new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, DailyMissionStateCollection); } }
 
 
         HashSet<GUID> IPlayerData.UnlockedPlayerPortraits { get { return this.UnlockedPlayerPortraits; } }

@@ -37,6 +37,8 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterScene("PackOpening", s => Menu(s, typeof(PackOpeningController)));
             EngineLoop.RegisterScene("TutorialMenu", TutorialMenu);
             RegisterShapes();
+            MenuShapes.Register();
+            BoardShapes.Register();
         }
 
         /// <summary>
@@ -180,6 +182,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
             SceneKit.Add<TutorialController>(SceneKit.Child(canvas, "TutorialController"));
+            BoardShapes.Overlay(canvas);
             GameObject board = SceneKit.Child(canvas, "GameController");
             List<Player> players = new List<Player>();
             List<Team> teams = new List<Team>();

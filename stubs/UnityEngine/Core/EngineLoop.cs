@@ -132,6 +132,16 @@ namespace UnityEngine
             return go;
         }
 
+        // An animator controller asset as the editor saves it: the named clips with their lengths in seconds.
+        public static RuntimeAnimatorController CreateAnimatorController(string name, IDictionary<string, float> clipLengths)
+        {
+            var clips = new List<AnimationClip>();
+            if (clipLengths != null)
+                foreach (var pair in clipLengths)
+                    clips.Add(new AnimationClip { name = pair.Key, length = pair.Value });
+            return new RuntimeAnimatorController { name = name, animationClips = clips.ToArray() };
+        }
+
         // Runs frames until the condition holds (checked before each frame) or maxFrames have run.
         public static bool RunUntil(Func<bool> condition, int maxFrames)
         {

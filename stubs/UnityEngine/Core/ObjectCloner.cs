@@ -158,6 +158,10 @@ namespace UnityEngine
                             continue;
                         if (typeof(Delegate).IsAssignableFrom(f.FieldType))
                             continue;
+                        // Unity does not serialize a field typed by an interface or by an abstract
+                        // plain class: a copy starts with it unset.
+                        if (f.FieldType.IsInterface || (f.FieldType.IsAbstract && !typeof(Object).IsAssignableFrom(f.FieldType)))
+                            continue;
                         list.Add(f);
                     }
                 }

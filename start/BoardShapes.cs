@@ -1,0 +1,104 @@
+// The start's shapes for the combat scene: the children and sibling components the board's saved scene and prefabs give its parts.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Start
+{
+    public static class BoardShapes
+    {
+        public static void Register()
+        {
+            // A saved renderer has its material.
+            SceneKit.Shape<Renderer>(renderer =>
+            {
+                if (renderer.sharedMaterial == null)
+                    renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+            });
+
+            // The end-of-game screen shows or hides the hide and good-game buttons through the
+            // rows they sit in, not through the screen's own object.
+            SceneKit.Shape<WinLoseController>(winLose =>
+            {
+                InRow(winLose.gameObject, "HideRow", winLose.HideButton);
+                InRow(winLose.gameObject, "GoodGameRow", winLose.GoodGameButton, winLose.GoodGameHint);
+                // Its animator plays the banner; leaving times itself by the click-off clips.
+                if (winLose.Animator != null && winLose.Animator.runtimeAnimatorController == null)
+                    winLose.Animator.runtimeAnimatorController = EngineLoop.CreateAnimatorController("WinLose",
+                        new Dictionary<string, float> { { "ClickOff", 0.5f }, { "ClickOffLose", 0.5f } });
+            });
+
+            // A card's highlights are switched through the selector beside it.
+            SceneKit.Shape<BaseCard>(card =>
+            {
+                if (card.GetComponent<HighlightSelector>() == null)
+                    card.gameObject.AddComponent<HighlightSelector>();
+            });
+
+            // The library: a targetable pile whose model wears the deck's cardback.
+            SceneKit.Shape<Library>(library =>
+            {
+                Targetable(library.gameObject);
+                if (library.Model == null)
+                    library.Model = SceneKit.Child(library.gameObject, "Model");
+                if (library.Model.GetComponent<Renderer>() == null)
+                    SceneKit.Add<MeshRenderer>(library.Model);
+            });
+
+            // The graveyard: a targetable pile whose stack has a collider a card thick.
+            SceneKit.Shape<Graveyard>(graveyard =>
+            {
+                Targetable(graveyard.gameObject);
+                if (graveyard.GetComponentInChildren<BoxCollider>(true) == null)
+                    graveyard.Stack.gameObject.AddComponent<BoxCollider>();
+            });
+
+            // The path icon shows its sprite in an image below it.
+            SceneKit.Shape<PathIcon>(icon =>
+            {
+                if (icon.GetComponentInChildren<Image>(true) == null)
+                    SceneKit.Child(icon.gameObject, "Icon").AddComponent<Image>();
+            });
+
+            // The portrait: its health display under the health object, the disconnected
+            // countdown text under the static object, and its animator.
+            SceneKit.Shape<Portrait>(portrait =>
+            {
+                if (portrait.healthObject.GetComponentInChildren<PortraitHealth>(true) == null)
+                    SceneKit.Add<PortraitHealth>(SceneKit.Child(portrait.healthObject, "Health"));
+                if (portrait.staticObject.GetComponentInChildren<TextMeshPro>(true) == null)
+                    SceneKit.Child(portrait.staticObject, "TimeRemaining").AddComponent<TextMeshPro>();
+                if (portrait.GetComponent<Animator>() == null)
+                    portrait.gameObject.AddComponent<Animator>();
+            });
+        }
+
+        /// <summary>The camera drawing over the board, with the canvas the rewards screen opens in.</summary>
+        public static OverlayCamera Overlay(GameObject parent)
+        {
+            OverlayCamera overlay = SceneKit.Add<OverlayCamera>(SceneKit.Child(parent, "OverlayCamera"));
+            if (overlay.Canvas == null)
+                overlay.Canvas = SceneKit.Child(overlay.gameObject, "Canvas").AddComponent<Canvas>();
+            return overlay;
+        }
+
+        /// <summary>A row object under parent holding the given parts.</summary>
+        private static void InRow(GameObject parent, string name, params Component[] parts)
+        {
+            GameObject row = SceneKit.Child(parent, name);
+            foreach (Component part in parts)
+                if (part != null)
+                    part.transform.SetParent(row.transform, false);
+        }
+
+        /// <summary>A board object the targeting finds: its TargetableObject and the collider the pointer hits.</summary>
+        private static void Targetable(GameObject go)
+        {
+            if (go.GetComponent<TargetableObject>() == null)
+                SceneKit.Add<TargetableObject>(go);
+            if (go.GetComponent<BoxCollider>() == null)
+                go.AddComponent<BoxCollider>();
+        }
+    }
+}

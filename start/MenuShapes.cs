@@ -1,0 +1,230 @@
+// The start's shapes for the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
+using System;
+using System.Reflection;
+using BrisaTec.Util;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Start
+{
+    public static class MenuShapes
+    {
+        /// <summary>Tutorial panels the deck editor finds by name under its tutorial roots.</summary>
+        private static readonly string[] editorTutorials =
+        {
+            "TopPanelTutorial", "BottomPanelTutorial", "CardletButtonTutorial", "FilterPanelTutorial",
+            "RenameDeckTutorial", "HistogramTutorial", "PageTutorial",
+        };
+
+        public static void Register()
+        {
+            // A scroll view as Unity makes it: a Viewport child holding the Content the items go in.
+            SceneKit.Shape<ScrollRect>(scroll =>
+            {
+                if (scroll.viewport == null)
+                    scroll.viewport = (RectTransform)SceneKit.Child(scroll.gameObject, "Viewport").transform;
+                if (scroll.content == null)
+                    scroll.content = (RectTransform)SceneKit.Child(scroll.viewport.gameObject, "Content").transform;
+            });
+
+            // The GameDatabase prefab's art tables are indexed by colour, rarity, card type or
+            // burn: each empty table of sprites, textures, materials or colours gets a blank entry
+            // for every index those enums reach.
+            // The histogram's bars stack one segment prefab per mana type.
+            SceneKit.Shape<GameDatabase>(database =>
+            {
+                FillArtTables(database.uiData, 16);
+                GameDatabase.PrefabData prefabs = database.prefabs;
+                if (prefabs.CardHistogramColorSegments == null || prefabs.CardHistogramColorSegments.Length == 0)
+                {
+                    prefabs.CardHistogramColorSegments = new RectTransform[(int)ManaType.Count];
+                    for (int i = 0; i < prefabs.CardHistogramColorSegments.Length; i++)
+                    {
+                        GameObject segment = EngineLoop.CreatePrefab("HistogramSegment" + (ManaType)i, typeof(RectTransform));
+                        segment.AddComponent<Image>();
+                        prefabs.CardHistogramColorSegments[i] = (RectTransform)segment.transform;
+                    }
+                }
+            });
+
+            // The deck editor: each layout (horizontal, vertical) holds the collection view, the
+            // deck view, the histogram and its toggle; the views' panels are the editor's panels
+            // whose canvas groups gate input; the tutorial panels sit under the tutorial roots.
+            SceneKit.Shape<DeckEditorUi>(editor =>
+            {
+                EditorLayout(editor.HorizontalEditorLayout, editor.histogramToggleH, out editor.collectionPanelH, out editor.deckPanelH);
+                EditorLayout(editor.VerticalEditorLayout, editor.histogramToggleV, out editor.collectionPanelV, out editor.deckPanelV);
+                foreach (Transform tutorials in new[] { editor.tutorialsH, editor.tutorialsV })
+                {
+                    if (tutorials == null)
+                        continue;
+                    foreach (string name in editorTutorials)
+                        if (tutorials.Find(name) == null)
+                            SceneKit.Add<LerpToggleCanvasGroup>(SceneKit.Child(tutorials.gameObject, name));
+                }
+                WithCanvasGroup(editor.BackPanel);
+            });
+
+            // The card views' page buttons fade through a lerp toggle on the button.
+            SceneKit.Shape<DeckEditorCollectionUi>(view =>
+            {
+                WithCanvasGroup(view.Panel);
+                PageButton(view.ScrollPrevButton);
+                PageButton(view.ScrollNextButton);
+            });
+            SceneKit.Shape<DeckEditorDeckUi>(view =>
+            {
+                WithCanvasGroup(view.Panel);
+                PageButton(view.ScrollPrevButton);
+                PageButton(view.ScrollNextButton);
+                // The deck count's tooltip hangs on an event trigger.
+                if (view.DeckCount != null && view.DeckCount.GetComponent<EventTrigger>() == null)
+                    view.DeckCount.gameObject.AddComponent<EventTrigger>();
+            });
+
+            // An editor card's cost gem sits in a holder of its own: the card clones it per coloured
+            // cost beside it and clears the holder's other children.
+            SceneKit.Shape<EditorCard>(card =>
+            {
+                if (card.manaCostSprite != null && card.manaCostSprite.transform.parent == card.transform)
+                {
+                    GameObject holder = SceneKit.Child(card.gameObject, "ManaCost");
+                    card.manaCostSprite.transform.SetParent(holder.transform, false);
+                }
+            });
+
+            // The filter bar: six gem, six cost, four type and four rarity toggles (on); each group's
+            // animator holds a "GroupSizer" (its animated width) around a row of buttons; each
+            // group button carries its label.
+            SceneKit.Shape<CardFilters>(filters =>
+            {
+                filters.GemButtons = Toggles(filters, "Gem", filters.GemButtons, 6);
+                filters.CostButtons = Toggles(filters, "Cost", filters.CostButtons, 6);
+                filters.TypeButtons = Toggles(filters, "Type", filters.TypeButtons, 4);
+                filters.RarityButtons = Toggles(filters, "Rarity", filters.RarityButtons, 4);
+                foreach (Animator group in new[] { filters.MiscGroupAnimator, filters.GemGroupAnimator, filters.CostGroupAnimator, filters.TypeGroupAnimator, filters.RarityGroupAnimator })
+                {
+                    if (group == null || group.transform.Find("GroupSizer") != null)
+                        continue;
+                    GameObject sizer = SceneKit.Child(group.gameObject, "GroupSizer");
+                    SceneKit.Add<AnimateRectSize>(sizer).Target = (RectTransform)sizer.transform;
+                    SceneKit.Child(sizer, "Buttons").AddComponent<HorizontalLayoutGroup>();
+                }
+                foreach (XButton button in new[] { filters.MiscGroupButton, filters.GemGroupButton, filters.CostGroupButton, filters.TypeGroupButton, filters.RarityGroupButton })
+                    if (button != null && button.GetComponentInChildren<TextMeshProUGUI>(true) == null)
+                        SceneKit.Child(button.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+            });
+        }
+
+        private static void EditorLayout(GameObject layout, DraftPicksContainerResizer histogramToggle, out GameObject collectionPanel, out GameObject deckPanel)
+        {
+            collectionPanel = null;
+            deckPanel = null;
+            if (layout == null)
+                return;
+            DeckEditorCollectionUi collection = layout.GetComponentInChildren<DeckEditorCollectionUi>(true);
+            if (collection == null)
+                collection = SceneKit.Add<DeckEditorCollectionUi>(SceneKit.Child(layout, "Collection"));
+            DeckEditorDeckUi deck = layout.GetComponentInChildren<DeckEditorDeckUi>(true);
+            if (deck == null)
+                deck = SceneKit.Add<DeckEditorDeckUi>(SceneKit.Child(layout, "Deck"));
+            if (layout.GetComponentInChildren<CardHistogram>(true) == null)
+                Histogram(SceneKit.Child(layout, "Histogram"));
+            if (histogramToggle != null)
+                histogramToggle.transform.SetParent(layout.transform, false);
+            collectionPanel = collection.Panel;
+            deckPanel = deck.Panel;
+        }
+
+        /// <summary>
+        /// The histogram with its bars: seven cost bars (the last "7+"), one per card type and the
+        /// totals; each bar points back at its histogram.
+        /// </summary>
+        private static CardHistogram Histogram(GameObject go)
+        {
+            CardHistogram histogram = go.AddComponent<CardHistogram>();
+            histogram.ManaBars = new CardHistogramBar[7];
+            for (int i = 0; i < histogram.ManaBars.Length; i++)
+                histogram.ManaBars[i] = HistogramBar(histogram, "Cost" + (i + 1));
+            histogram.CreatureBar = HistogramBar(histogram, "Creatures");
+            histogram.SpellBar = HistogramBar(histogram, "Spells");
+            histogram.EnchantmentBar = HistogramBar(histogram, "Enchantments");
+            histogram.ArtifactBar = HistogramBar(histogram, "Artifacts");
+            histogram.TotalsBar = HistogramBar(histogram, "Totals");
+            histogram.RectTransform = (RectTransform)go.transform;
+            SceneKit.Fill(histogram, go, 1);
+            return histogram;
+        }
+
+        private static CardHistogramBar HistogramBar(CardHistogram histogram, string name)
+        {
+            GameObject go = SceneKit.Child(histogram.gameObject, name);
+            CardHistogramBar bar = go.AddComponent<CardHistogramBar>();
+            bar.CardHistogram = histogram;
+            SceneKit.Fill(bar, go, 2);
+            return bar;
+        }
+
+        private static void WithCanvasGroup(Component c)
+        {
+            if (c != null)
+                WithCanvasGroup(c.gameObject);
+        }
+
+        private static void WithCanvasGroup(GameObject go)
+        {
+            if (go != null && go.GetComponent<CanvasGroup>() == null)
+                go.AddComponent<CanvasGroup>();
+        }
+
+        private static void PageButton(Button button)
+        {
+            if (button != null && button.GetComponent<LerpToggleBase>() == null)
+                SceneKit.Add<LerpToggleCanvasGroup>(button.gameObject);
+        }
+
+        private static XToggle[] Toggles(Component owner, string name, XToggle[] toggles, int count)
+        {
+            if (toggles != null && toggles.Length > 0)
+                return toggles;
+            toggles = new XToggle[count];
+            // Saved on: every value shown.
+            for (int i = 0; i < count; i++)
+            {
+                toggles[i] = SceneKit.Add<XToggle>(SceneKit.Child(owner.gameObject, name + i));
+                toggles[i].isOn = true;
+            }
+            return toggles;
+        }
+
+        /// <summary>Gives each empty table of art or colours in the UI data count blank entries.</summary>
+        private static void FillArtTables(object uiData, int count)
+        {
+            foreach (FieldInfo f in uiData.GetType().GetFields())
+            {
+                Type element = f.FieldType.IsArray ? f.FieldType.GetElementType() : null;
+                Array table = f.GetValue(uiData) as Array;
+                if (element == null || (table != null && table.Length > 0))
+                    continue;
+                if (element != typeof(Sprite) && element != typeof(Texture) && element != typeof(Texture2D)
+                    && element != typeof(Material) && element != typeof(Color))
+                    continue;
+                table = Array.CreateInstance(element, count);
+                for (int i = 0; i < count; i++)
+                {
+                    if (element == typeof(Color))
+                        table.SetValue(Color.white, i);
+                    else if (element == typeof(Sprite))
+                        table.SetValue(Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)), i);
+                    else if (element == typeof(Material))
+                        table.SetValue(new Material(Shader.Find("Standard")), i);
+                    else
+                        table.SetValue(new Texture2D(4, 4), i);
+                }
+                f.SetValue(uiData, table);
+            }
+        }
+    }
+}

@@ -34,10 +34,19 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/art/deckart.png",
             "assets/resourcebundles/art/backgrounds.png",
             "assets/resourcebundles/art/portrait_default.png",
+            "assets/resourcebundles/cardbacks/classic.png",
+            "assets/resourcebundles/cardbacks/ember.png",
+            "assets/resourcebundles/cardbacks/gold.png",
+            "assets/resourcebundles/cardbacks/silver.png",
+            "assets/resourcebundles/cardbacks/partnerback.png",
+            "assets/resourcebundles/cardbacks/partnertrim.png",
+            "assets/resourcebundles/cardpacks/core.prefab",
         };
 
         public static string Write(IEnumerable<string> sceneNames)
         {
+            EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
+
             string dir = Application.streamingAssetsPath;
             Directory.CreateDirectory(dir);
 
@@ -75,6 +84,21 @@ namespace BrisaTec.Ccg.Start
             XDebug.Log("Start: wrote asset bundles {0}, {1} ({2} assets) and {3} ({4} scenes) to {5}",
                 AssetBundleLoader.ManifestAssetBundleName, ResourcesBundle, resourceAssets.Count, ScenesBundle, scenes.Count, dir);
             return dir;
+        }
+
+        /// <summary>
+        /// The art of a pack type, loaded by CardPack.Initialize as "CardPacks/&lt;name&gt;": a CardPackArt
+        /// beside the Animator CardPack finds under its art; the Open trigger plays the Open clip,
+        /// whose OnOpened event halfway through tells the pack it has torn open.
+        /// </summary>
+        private static GameObject PackArt(string name)
+        {
+            GameObject art = EngineLoop.CreatePrefab(name, typeof(RectTransform), typeof(Animator), typeof(CardPackArt));
+            RuntimeAnimatorController controller = EngineLoop.CreateAnimatorController("CardPack" + name,
+                new Dictionary<string, float> { { "Open", 1f } });
+            controller.animationClips[0].AddEvent(new AnimationEvent { functionName = "OnOpened", time = 0.5f });
+            art.GetComponent<Animator>().runtimeAnimatorController = controller;
+            return art;
         }
 
         private static void writeJson(string path, object content)

@@ -29,6 +29,25 @@ namespace BrisaTec.Ccg.Start
                     scroll.content = (RectTransform)SceneKit.Child(scroll.viewport.gameObject, "Content").transform;
             });
 
+            // A card pack's prefab holds no art: CardPack.Initialize loads its type's art
+            // ("CardPacks/<name>") under ArtParent.
+            SceneKit.Shape<CardPack>(pack =>
+            {
+                if (pack.Art != null && pack.Art.transform.parent == pack.transform)
+                    UnityEngine.Object.DestroyImmediate(pack.Art, true);
+                pack.Art = null;
+            });
+
+            // The altar's Done and Next Pack buttons put the revealed cards away, Next Pack then
+            // opening the stack's next pack (their saved click events).
+            SceneKit.Shape<PackOpenAltar>(altar =>
+            {
+                if (altar.DoneButton != null && altar.DoneButton.Events != null)
+                    altar.DoneButton.Events.onClick.AddListener(data => altar.OnDonePressed(false));
+                if (altar.NextPackButton != null && altar.NextPackButton.Events != null)
+                    altar.NextPackButton.Events.onClick.AddListener(data => altar.OnDonePressed(true));
+            });
+
             // The GameDatabase prefab's art tables are indexed by colour, rarity, card type or
             // burn: each empty table of sprites, textures, materials or colours gets a blank entry
             // for every index those enums reach.

@@ -183,9 +183,9 @@ namespace BrisaTec.Ccg.Tests
             var (cards, error) = OpenPack(client, Item.CoreBoosterPack);
 
             Assert.Null(error);
-            // CoreBooster: three Commons and one better card.
-            Assert.Equal(4, cards.Count);
-            Assert.Equal(3, cards.Count(g => Card(g).rarity == CardRarity.Common));
+            // CoreBooster: five Commons and one better card, one for each of the altar's six slots.
+            Assert.Equal(6, cards.Count);
+            Assert.Equal(5, cards.Count(g => Card(g).rarity == CardRarity.Common));
             Assert.Equal(packs - 1, client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
             PlayerSaveData saved = StandAloneClient.Saved();
             Assert.Equal(packs - 1, saved.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));

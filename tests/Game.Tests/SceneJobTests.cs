@@ -178,5 +178,52 @@ namespace BrisaTec.Ccg.Tests
             Assert.Contains(owned[0], shown.Select(c => c.Guid));
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void PackOpenedInThePackSceneAddsItsCardsToTheCollection()
+        {
+            ClientController client = MainMenu();
+            Item booster = client.Inventory.Items.First(i => Item.IsBooster(i.ItemTypeGuid));
+            int packs = client.Inventory.Items.Where(i => i.ItemTypeGuid == booster.ItemTypeGuid).Sum(i => i.Quantity);
+            uint cardsBefore = client.Collection.Count;
+
+            // The main menu's packs tile: the scene shows a stack of the player's boosters.
+            MainMenu2.Instance.PacksMenuClick();
+            PackOpeningStack stack = null;
+            Assert.True(Engine.RunUntil(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null));
+            Assert.Equal(booster.ItemTypeGuid, stack.ItemTypeGuid);
+            Assert.Equal(packs, stack.Quantity);
+
+            // A click on the top pack sends it to the altar, which opens it and deals its cards.
+            CardPack pack = stack.GetComponentInChildren<CardPack>();
+            Assert.NotNull(pack);
+            // Its type's art (CardPacks/Core), whose Open animation tells the pack it has opened.
+            Assert.NotNull(pack.GetComponentInChildren<CardPackArt>());
+            pack.OnPointerClick(new PointerEventData(EventSystem.current));
+            PackOpenCard[] slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>();
+            Assert.True(Engine.RunUntil(() => slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal)));
+
+            // A press on each face-down card turns it over.
+            foreach (PackOpenCard slot in slots)
+                slot.OnPointerDown(new PointerEventData(EventSystem.current));
+            PackOpenAltar altar = PackOpeningController.Instance.Altar;
+            Assert.True(Engine.RunUntil(() => altar.AreAllCardsRevealed()));
+            List<GUID> revealed = slots.Select(c => c.EditorCard.Guid).ToList();
+
+            // The cards are in the collection (and the saved profile), the pack is used up.
+            Assert.Equal(cardsBefore + (uint)revealed.Count, client.Collection.Count);
+            PlayerSaveData saved = Saved(client);
+            foreach (var group in revealed.GroupBy(g => g))
+                Assert.True(saved.collection.GetCardCount(group.Key) >= (uint)group.Count());
+            Assert.Equal(packs - 1, client.Inventory.Items.Where(i => i.ItemTypeGuid == booster.ItemTypeGuid).Sum(i => i.Quantity));
+            Assert.Equal(packs - 1, stack.Quantity);
+
+            // Done hides the cards; back returns to the main menu.
+            altar.DoneButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.PackOpenRevealCards)));
+            PackOpeningController.Instance.OnBackButtonPressed();
+            Assert.True(Engine.RunUntil(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.Main));
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

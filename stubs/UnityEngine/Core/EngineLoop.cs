@@ -17,6 +17,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static readonly List<PendingDestroy> s_PendingDestroys = new List<PendingDestroy>();
         private static readonly Queue<Action> s_MainThreadQueue = new Queue<Action>();
+        private static readonly Dictionary<string, Func<GameObject>> s_PrefabBuilders = new Dictionary<string, Func<GameObject>>(StringComparer.OrdinalIgnoreCase);
         private static int s_MainThreadId;
         private static bool s_Quit;
 
@@ -103,6 +104,8 @@ namespace UnityEngine
                 foreach (MonoBehaviour mb in snapshot)
                     if (!mb.m_Destroyed)
                         mb.RunDueInvokes();
+                // Animators evaluate after Update and its coroutines, before LateUpdate.
+                Animator.UpdateRunning(Time.deltaTime);
                 Broadcast(snapshot, "LateUpdate");
 
                 s_PastEndOfFrame = true;
@@ -130,6 +133,27 @@ namespace UnityEngine
                     if (t != null && !typeof(Transform).IsAssignableFrom(t))
                         go.AddComponent(t);
             return go;
+        }
+
+        // A prefab saved in an asset bundle under that asset path (e.g. "assets/resourcebundles/x/y.prefab"): the builder makes it
+        // (with CreatePrefab) when a bundle listing the path first loads it; unregistered prefabs load blank.
+        public static void RegisterPrefab(string assetPath, Func<GameObject> builder)
+        {
+            if (string.IsNullOrEmpty(assetPath))
+                throw new ArgumentException("A prefab needs an asset path.", "assetPath");
+            if (builder == null)
+                throw new ArgumentNullException("builder");
+            lock (s_PrefabBuilders)
+                s_PrefabBuilders[assetPath] = builder;
+        }
+
+        internal static GameObject BuildRegisteredPrefab(string assetPath)
+        {
+            Func<GameObject> builder;
+            lock (s_PrefabBuilders)
+                if (assetPath == null || !s_PrefabBuilders.TryGetValue(assetPath, out builder))
+                    return null;
+            return builder();
         }
 
         // An animator controller asset as the editor saves it: the named clips with their lengths in seconds.
@@ -161,6 +185,7 @@ namespace UnityEngine
             SceneManager.ResetAll();
             ScriptableObject.DestroyAll();
             CoroutineScheduler.Clear();
+            Animator.ResetRunning();
             s_Behaviours.Clear();
             s_PendingDestroys.Clear();
             lock (s_MainThreadQueue)

@@ -1,6 +1,9 @@
-// Stand-in for UnityEngine.Animator and its kin (Unity engine API): parameters are held in dictionaries; nothing is animated, so a played state is at once finished.
+// Stand-in for UnityEngine.Animator and its kin (Unity engine API): parameters are held in dictionaries; nothing is drawn. A state whose
+// controller has a clip of that name (entered by Play, or by a trigger of the state's name) runs for the clip's length, advanced each
+// frame, and fires the clip's AnimationEvents on the Animator's GameObject; any other state is at once finished.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -114,7 +117,19 @@ namespace UnityEngine
         private readonly HashSet<int> triggers = new HashSet<int>();
         private readonly Dictionary<int, int> stateByLayer = new Dictionary<int, int>();
         private readonly List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
+        private readonly Dictionary<int, PlayingState> playing = new Dictionary<int, PlayingState>();
         [SerializeField] private RuntimeAnimatorController controller;
+
+        // Animators with a clip state still running; the engine loop advances them each frame.
+        private static readonly List<Animator> s_Running = new List<Animator>();
+
+        // A layer's current state played from a clip: its time in seconds and the time up to which events have fired.
+        private sealed class PlayingState
+        {
+            public AnimationClip Clip;
+            public float Time;
+            public float FiredUpTo;
+        }
 
         [field: SerializeField] public float speed { get; set; } = 1f;
 
@@ -196,7 +211,17 @@ namespace UnityEngine
         }
 
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
-        public void SetTrigger(int id) { triggers.Add(id); }
+        public void SetTrigger(int id)
+        {
+            // A trigger named like one of the controller's clip states moves into that state and is consumed.
+            if (findClip(id) != null)
+            {
+                triggers.Remove(id);
+                Play(id, -1, float.NegativeInfinity);
+                return;
+            }
+            triggers.Add(id);
+        }
         public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
         public void ResetTrigger(int id) { triggers.Remove(id); }
 
@@ -210,7 +235,19 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer) { Play(stateNameHash, layer, float.NegativeInfinity); }
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
-            stateByLayer[layer < 0 ? 0 : layer] = stateNameHash;
+            int l = layer < 0 ? 0 : layer;
+            stateByLayer[l] = stateNameHash;
+            AnimationClip clip = findClip(stateNameHash);
+            if (clip == null || clip.length <= 0f)
+            {
+                playing.Remove(l);
+                return;
+            }
+            float start = float.IsInfinity(normalizedTime) || float.IsNaN(normalizedTime) ? 0f : Mathf.Clamp01(normalizedTime) * clip.length;
+            // Events at the start time fire on the first update.
+            playing[l] = new PlayingState { Clip = clip, Time = start, FiredUpTo = start - 1e-6f };
+            if (!s_Running.Contains(this))
+                s_Running.Add(this);
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -221,10 +258,17 @@ namespace UnityEngine
             info.m_FullPath = state;
             info.m_Name = state;
             info.m_Path = state;
-            // Nothing is animated: a state is finished as soon as it is entered.
+            info.m_Speed = speed;
+            PlayingState ps;
+            if (playing.TryGetValue(layerIndex, out ps) && ps.Clip.length > 0f)
+            {
+                info.m_NormalizedTime = ps.Time / ps.Clip.length;
+                info.m_Length = ps.Clip.length;
+                return info;
+            }
+            // A state without a clip is finished as soon as it is entered.
             info.m_NormalizedTime = 1f;
             info.m_Length = 0f;
-            info.m_Speed = speed;
             return info;
         }
 
@@ -259,10 +303,103 @@ namespace UnityEngine
             bools.Clear();
             triggers.Clear();
             stateByLayer.Clear();
+            playing.Clear();
         }
 
+        // Evaluates the animator by deltaTime: running clip states advance and fire the events they pass.
         public void Update(float deltaTime)
         {
+            if (m_Destroyed || !isActiveAndEnabled)
+                return;
+            var layers = new List<int>(playing.Keys);
+            foreach (int layer in layers)
+            {
+                PlayingState ps;
+                if (!playing.TryGetValue(layer, out ps) || ps.FiredUpTo >= ps.Clip.length)
+                    continue;
+                ps.Time = Math.Min(ps.Clip.length, Math.Max(0f, ps.Time + deltaTime * speed));
+                float from = ps.FiredUpTo;
+                ps.FiredUpTo = ps.Time;
+                foreach (AnimationEvent e in ps.Clip.events)
+                {
+                    if (e.time > from && e.time <= ps.Time)
+                    {
+                        fire(e);
+                        if (m_Destroyed)
+                            return;
+                        PlayingState now;
+                        // An event handler may have moved the layer to another state.
+                        if (!playing.TryGetValue(layer, out now) || now != ps)
+                            break;
+                    }
+                }
+            }
+        }
+
+        // Whether some layer still runs a clip.
+        private bool isRunning()
+        {
+            foreach (PlayingState ps in playing.Values)
+                if (ps.FiredUpTo < ps.Clip.length)
+                    return true;
+            return false;
+        }
+
+        // One frame for every animator running a clip (called by the engine loop after Update).
+        internal static void UpdateRunning(float deltaTime)
+        {
+            foreach (Animator a in s_Running.ToArray())
+                a.Update(deltaTime);
+            s_Running.RemoveAll(a => a.m_Destroyed || !a.isRunning());
+        }
+
+        internal static void ResetRunning()
+        {
+            s_Running.Clear();
+        }
+
+        // As Unity does, an event calls the method of that name on every script of the GameObject,
+        // passing the parameter its signature takes (float, int, string, object or the event itself).
+        private void fire(AnimationEvent e)
+        {
+            bool received = false;
+            foreach (MonoBehaviour mb in gameObject.GetComponents<MonoBehaviour>())
+            {
+                if (mb == null || mb.m_Destroyed || !mb.isActiveAndEnabled)
+                    continue;
+                MethodInfo m = Lifecycle.FindMethodByName(mb.GetType(), e.functionName, true);
+                if (m == null)
+                    continue;
+                received = true;
+                ParameterInfo[] ps = m.GetParameters();
+                object[] args = null;
+                if (ps.Length == 1)
+                {
+                    Type t = ps[0].ParameterType;
+                    object arg;
+                    if (t == typeof(float)) arg = e.floatParameter;
+                    else if (t == typeof(int)) arg = e.intParameter;
+                    else if (t == typeof(string)) arg = e.stringParameter;
+                    else if (t == typeof(AnimationEvent)) arg = e;
+                    else if (t.IsEnum) arg = Enum.ToObject(t, e.intParameter);
+                    else if (typeof(Object).IsAssignableFrom(t)) arg = t.IsInstanceOfType(e.objectReferenceParameter) ? e.objectReferenceParameter : null;
+                    else continue;
+                    args = new object[] { arg };
+                }
+                Lifecycle.Call(mb, m, args);
+            }
+            if (!received)
+                Debug.LogError("'" + name + "' AnimationEvent '" + e.functionName + "' has no receiver! Are you missing a component?");
+        }
+
+        private AnimationClip findClip(int stateNameHash)
+        {
+            if (controller == null)
+                return null;
+            foreach (AnimationClip clip in controller.animationClips)
+                if (clip != null && StringToHash(clip.name) == stateNameHash)
+                    return clip;
+            return null;
         }
 
         private AnimatorControllerParameter find(int id)

@@ -8,7 +8,8 @@
 //                  "scenes": ["assets/scenes/x.unity", ...],
 //                  "bundles": ["name", ...] or {"name": {"hash": "32 hex digits", "dependencies": ["name", ...]}, ...}}
 //    where "bundles" makes it a manifest bundle holding the asset "assetbundlemanifest".
-// Assets load as blank placeholders of their type (texture size read from image files, text from text files).
+// Assets load as blank placeholders of their type (texture size read from image files, text from text files), or as the prefab
+// the host registered for the path with EngineLoop.RegisterPrefab.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -466,6 +467,15 @@ namespace UnityEngine
             string shortName = Path.GetFileNameWithoutExtension(file);
             string ext = Path.GetExtension(file).ToLowerInvariant();
             Type natural = naturalType(ext);
+
+            // A prefab the host registered for this path is built rather than left blank.
+            GameObject built = natural == typeof(GameObject) ? EngineLoop.BuildRegisteredPrefab(assetName) : null;
+            if (built != null)
+            {
+                if (requested == typeof(Object) || requested == typeof(GameObject))
+                    return built;
+                return typeof(Component).IsAssignableFrom(requested) ? built.GetComponent(requested) : null;
+            }
 
             Object result = null;
             if (requested == typeof(Object))

@@ -88,40 +88,9 @@ namespace BrisaTec.Ccg
 			if (presentation.IsActive)
 				phaseState.PresentPreEndPhaseState(presentation);
 
-			foreach (var card in cards)
-			{
-				if (!target.TryRemoveCardFromHand(card))
-					return "invalid DiscardEffect action: failed to remove card from hand";
-
-				card.RevealAll(sgame);
-				SAbilities.TriggerAbilities(new SActivationContext(sgame, target, Trigger.Discard, card));
-				ScenarioScript.FireEvent(GameScriptContext.DiscardCard(sgame, target, card, null));
-
-				// Ephemeral cards are banished instead of going to the graveyard.
-				bool banished = false;
-				if (card.IsEphemeral)
-				{
-					card.Zone = TargetZone.Banished;
-					sgame.RemoveEntity(card.Iid);
-					banished = true;
-				}
-				else
-				{
-					target.SendCardToGraveyard(sgame, card);
-				}
-
-				if (presentation.IsActive)
-				{
-					int playerIndex = target.Index;
-					IID cardIid = card.Iid;
-					presentation.Sequence(target.Iid, 0f, GameDatabase.UiData.GraveyardAddTimeSec, delegate ()
-					{
-						Player player = GameController.GetPlayer(playerIndex);
-						if (XDebug.Verify(player != null))
-							player.Discard(SceneSingleton<GameController>.Instance.GetObject<Card>(cardIid), banished);
-					});
-				}
-			}
+			string error = GameSimulator.discard(sgame, target, action.targets, presentation);
+			if (error != null)
+				return "invalid DiscardEffect action: " + error;
 
 			if (presentation.IsActive)
 			{

@@ -503,7 +503,7 @@ namespace BrisaTec.Ccg
 		/// Cards are processed one at a time, so an invalid iid partway through returns an error
 		/// after the earlier cards are already discarded.
 		/// </summary>
-		private static string discard(SGame sgame, SPlayer splayer, ActionTarget[] cardTargets, Presentation presentation)
+		internal static string discard(SGame sgame, SPlayer splayer, ActionTarget[] cardTargets, Presentation presentation)
 		{
 			foreach (ActionTarget actionTarget in cardTargets)
 			{

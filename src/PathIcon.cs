@@ -34,7 +34,7 @@ namespace BrisaTec.Ccg
 			this.player = player;
 			// The icon stays hidden until SetIcon finds both sprites.
 			gameObject.SetActive(false);
-			XDebug.Verify(((image = GetComponentInChildren<Image>()) != null));
+			XDebug.Verify(((image = GetComponentInChildren<Image>(true)) != null));
 			if (XDebug.Verify((Text != null)))
 			{
 				Text.text = "";

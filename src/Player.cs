@@ -20,6 +20,8 @@ namespace BrisaTec.Ccg
 		public BurnHealthIndicator burnHealthIndicator;
 		public PathObject path;
 		public PowerObject power;
+		public Transform pathTooltipTarget;
+		public Transform powerTooltipTarget;
 		public Transform banishTarget;
 		public PlayerModifierSlot[] playerModifierSlots = new PlayerModifierSlot[0];
 		public Emote emoteControl;
@@ -219,6 +221,10 @@ namespace BrisaTec.Ccg
 			get { return power; }
 			set { power = value; }
 		}
+
+		/// <summary>Where the path's and the power's cards sit, shown as their tooltips.</summary>
+		public Transform PathTooltipTarget { get { return pathTooltipTarget; } }
+		public Transform PowerTooltipTarget { get { return powerTooltipTarget; } }
 
 		public IEnumerable<Lane> Lanes
 		{

@@ -1010,30 +1010,33 @@ namespace BrisaTec.Ccg
 
 		#region Turn
 		/// <summary>
-		/// Game start: puts the path and power relics named in the setup into play and fires
-		/// their enter-play abilities.
+		/// Game start: puts the path and power relics named in the setup into play, has the board
+		/// show them (or the default ones), and fires their enter-play abilities.
 		/// </summary>
 		public void Start(SGame sgame, Presentation presentation)
 		{
-			if (setupData == null || setupData.playerModifiers == null)
-				return;
-			foreach (var guid in setupData.playerModifiers)
+			if (setupData != null && setupData.playerModifiers != null)
 			{
-				var data = CardDatabase.Instance.GetCardData(guid);
-				if (data == null || (data.type != CardType.Path && data.type != CardType.Power))
-					continue;
-				if ((data.type == CardType.Path ? path : power) != null)
-					continue;
-				var scard = new SCard(sgame, guid, index, TargetZone.InPlay, CardFlags.None, false, true);
-				scard.RevealAll(sgame);
-				var relic = new SRelic(sgame, scard);
-				if (data.type == CardType.Path)
-					path = relic;
-				else
-					power = relic;
-				sgame.ActingPlayer = index;
-				SAbilities.TriggerAbilities(new SActivationContext(sgame, relic, Trigger.EnterPlay, relic));
+				foreach (var guid in setupData.playerModifiers)
+				{
+					var data = CardDatabase.Instance.GetCardData(guid);
+					if (data == null || (data.type != CardType.Path && data.type != CardType.Power))
+						continue;
+					if ((data.type == CardType.Path ? path : power) != null)
+						continue;
+					var scard = new SCard(sgame, guid, index, TargetZone.InPlay, CardFlags.None, false, true);
+					scard.RevealAll(sgame);
+					var relic = new SRelic(sgame, scard);
+					if (data.type == CardType.Path)
+						path = relic;
+					else
+						power = relic;
+					PresentRelic(relic, presentation);
+					sgame.ActingPlayer = index;
+					SAbilities.TriggerAbilities(new SActivationContext(sgame, relic, Trigger.EnterPlay, relic));
+				}
 			}
+			PresentDefaultRelics(presentation);
 		}
 
 		public void BeginPlayPhase(SGame sgame, bool activeTurn, bool draw)
@@ -1135,8 +1138,53 @@ namespace BrisaTec.Ccg
 		{
 			if (presentation == null || !presentation.IsActive)
 				return;
+			PresentRelic(path, presentation);
+			PresentRelic(power, presentation);
+			PresentDefaultRelics(presentation);
 			foreach (var scard in hand)
 				CreateCardPresent(sgame, scard, presentation, PresentDrawCardInAirIntoHand);
+		}
+
+		/// <summary>
+		/// Queues the board's path or power object taking the relic: its card is made as a path
+		/// card under the relic's IID (values captured now).
+		/// </summary>
+		void PresentRelic(SRelic relic, Presentation presentation)
+		{
+			if (relic == null || relic.SCard == null || presentation == null || !presentation.IsActive)
+				return;
+			int playerIndex = index;
+			bool isPath = relic.ActionTargetType == ActionTarget.Type.Path;
+			IID relicIid = relic.Iid;
+			IID cardIid = relic.SCard.Iid;
+			CardData cardData = relic.CardData;
+			int owner = relic.SCard.owner;
+			CardFlags flags = relic.SCard.Flags;
+			SAbilities abilities = relic.Abilities.Clone();
+			presentation.Sequence(iid, 0f, () =>
+			{
+				var player = GameController.GetPlayer(playerIndex);
+				RelicObject relicObject = player == null ? null : isPath ? (RelicObject)player.Path : player.Power;
+				if (!XDebug.Verify(relicObject != null && cardData != null))
+					return;
+				var card = PathCard.Instantiate();
+				if (!XDebug.Verify(card != null))
+					return;
+				card.Init(cardIid, cardData, owner, flags);
+				card.OverwriteAbilities(abilities);
+				relicObject.Init(player, relicIid, card, isPath ? player.PathTooltipTarget : player.PowerTooltipTarget);
+			});
+		}
+
+		/// <summary>A seat without a path or power shows the database's default one.</summary>
+		void PresentDefaultRelics(Presentation presentation)
+		{
+			if (presentation == null || !presentation.IsActive)
+				return;
+			if (path == null)
+				PathObject.CreateDefault(presentation, this);
+			if (power == null)
+				PowerObject.CreateDefault(presentation, this);
 		}
 
 		/// <summary>

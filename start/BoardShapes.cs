@@ -61,6 +61,13 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(icon.gameObject, "Icon").AddComponent<Image>();
             });
 
+            // The power's cost badge shows its number in a text below it.
+            SceneKit.Shape<PowerObject>(power =>
+            {
+                if (power.Cost != null && power.Cost.GetComponentInChildren<Text>(true) == null)
+                    SceneKit.Child(power.Cost.gameObject, "Text").AddComponent<Text>();
+            });
+
             // The portrait: its health display under the health object, the disconnected
             // countdown text under the static object, and its animator.
             SceneKit.Shape<Portrait>(portrait =>

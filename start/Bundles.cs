@@ -41,11 +41,24 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/cardbacks/partnerback.png",
             "assets/resourcebundles/cardbacks/partnertrim.png",
             "assets/resourcebundles/cardpacks/core.prefab",
+            "assets/resourcebundles/pathcard.prefab",
+            "assets/resourcebundles/relics/defaultpath_front.prefab",
+            "assets/resourcebundles/relics/defaultpath_back.prefab",
+            "assets/resourcebundles/relics/pathofembers_front.prefab",
+            "assets/resourcebundles/relics/pathofembers_back.prefab",
+            "assets/resourcebundles/relics/defaultpower_front.prefab",
+            "assets/resourcebundles/relics/defaultpower_back.prefab",
+            "assets/resourcebundles/relics/smitepower_front.prefab",
+            "assets/resourcebundles/relics/smitepower_back.prefab",
+            "assets/resourcebundles/relics/mendpower_front.prefab",
+            "assets/resourcebundles/relics/mendpower_back.prefab",
         };
 
         public static string Write(IEnumerable<string> sceneNames)
         {
             EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
+            // The card a path or power shows on the board (PathCard.Instantiate), filled as the card prefab is.
+            EngineLoop.RegisterPrefab("assets/resourcebundles/pathcard.prefab", () => SceneKit.Prefab(typeof(PathCard), 1));
 
             string dir = Application.streamingAssetsPath;
             Directory.CreateDirectory(dir);

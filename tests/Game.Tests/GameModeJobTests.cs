@@ -164,6 +164,66 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheLocalPlayerUsesItsPowerOnTheOpponent()
+        {
+            ClientController client = MainMenuClient();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            client.BeginSinglePlayerPractice(client.DeckList.Equipped);
+            GameController game = CombatStarted();
+            Player local = game.LocalPlayer;
+            SPlayer slocal = game.SGame.GetPlayer(local.Index);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+
+            // The board's path and power hold the deck's relics (Ember Rush: PathOfEmbers, SmitePower).
+            Assert.NotNull(slocal.Path);
+            Assert.NotNull(slocal.Power);
+            Assert.Equal(slocal.Path.Iid, local.Path.Iid);
+            Assert.Equal(slocal.Power.Iid, local.Power.Iid);
+            Assert.Equal("SmitePower", local.Power.Card.CardData.name);
+            Assert.Equal("PathOfEmbers", local.Path.Card.CardData.name);
+            Assert.Equal("2", local.Power.Cost.GetComponentInChildren<UnityEngine.UI.Text>(true).text);
+            // Other parts of the board may still complain while it is set up, but not its path and power.
+            lock (StandAloneClient.Errors)
+                Assert.DoesNotContain(StandAloneClient.Errors, e => System.Text.RegularExpressions.Regex.IsMatch(e, "Relic|Power|Path|SPlayer"));
+
+            // The local seat burns a card each turn (as dropping it on the mana bar does) and ends
+            // its turns until the power can be paid for.
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (!GamePerformer.Instance.PresentationQueueEmpty)
+                    return false;
+                if (local.Power.CanActivate)
+                    return true;
+                SPlayer me = game.SGame.GetPlayer(local.Index);
+                if (GameController.CanPerformNormalTurnActions(local.Index) && !me.EndTurnReady)
+                {
+                    SCard burnable = me.hand.FirstOrDefault(c => c.CardData.IsBurnable);
+                    if (me.IsBurnActionAvailable && burnable != null)
+                        GamePerformer.Instance.Perform(local, GameAction.BuildBurn(burnable), true, false);
+                    else
+                        GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(me, EndTurnStage.Ready), true, false);
+                }
+                return false;
+            }, 60), $"the power was never usable (turn {game.SGame.Turn})");
+
+            // PowerObject's drag onto the opponent's portrait ends in this action.
+            slocal = game.SGame.GetPlayer(local.Index);
+            SPlayer sopponent = game.SGame.GetPlayer(local.Opposite.Index);
+            int health = sopponent.CurHealth;
+            int mana = slocal.GetMana(ManaType.Clear);
+            // From the use of the power on, nothing may log an error.
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            GameAction activate = GameAction.BuildActivateAbility(slocal.Power, sopponent.BuildActionTarget());
+            Assert.Null(GamePerformer.Instance.Perform(local, activate));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.Equal(health - 1, game.SGame.GetPlayer(sopponent.Index).CurHealth);
+            Assert.Equal(mana - 2, game.SGame.GetPlayer(local.Index).GetMana(ManaType.Clear));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ATutorialLoadsIntoTheCombatScene()
         {
             MainMenuClient();

@@ -1,4 +1,3 @@
-// An ability named by GUID with up to four parameter values, as written in story data.
 using System;
 using BrisaTec.Util;
 

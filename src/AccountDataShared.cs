@@ -1,4 +1,3 @@
-// Account-data rules shared by client and server, such as what makes a valid player name.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

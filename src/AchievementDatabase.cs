@@ -1,4 +1,3 @@
-// Every achievement's AchievementSpec by GUID, loaded from the AchievementDb game-data file.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// The design data of one achievement (texts, reward levels, and the game events that advance it), loaded by AchievementDatabase.
 using System.Collections.Generic;
 using BrisaTec.Util;
 

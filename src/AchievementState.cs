@@ -1,4 +1,3 @@
-// A player's saved progress on one achievement, as kept in the player data and save (the SAchievementState fields plus what the client asks of it).
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// Moves a game object along a path of timed nodes (position, rotation, scale, colour, texture offset/scale, callbacks); one component per animated object plays its queued paths.
 using System;
 using System.Collections.Generic;
 using TMPro;

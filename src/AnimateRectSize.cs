@@ -1,4 +1,3 @@
-// Sets a RectTransform's width between WidthStart and WidthEnd from Value (0..1), which an animator drives.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

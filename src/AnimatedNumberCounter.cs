@@ -1,4 +1,3 @@
-// A number label that counts from the shown value to the target value; counting can be held back by tokens while rewards are presented.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// A coroutine wait that ends as soon as any of its waits ends.
 using System.Collections;
 
 namespace BrisaTec.Ccg

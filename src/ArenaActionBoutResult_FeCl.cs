@@ -1,4 +1,3 @@
-// Result of an arena game: the stage played, the run's wins and losses, its new state and the arena energy change.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Reply to collecting the rewards of a arena run.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Sends the deck the player built for his arena run.
 using System;
 using System.Collections.Generic;
 

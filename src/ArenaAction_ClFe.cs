@@ -1,4 +1,3 @@
-// A step of the player's arena run (start, continue, collect reward ...), with its value.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Reply to a arena action: the action and its result value (1 = done). Base of the richer arena replies.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The art-collection screen, which shares the collection scene with the card collection and is active only when opened as the art collection.
 using BrisaTec.Util;
 using UnityEngine;
 

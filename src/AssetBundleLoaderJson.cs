@@ -1,4 +1,3 @@
-// AssetBundleLoader.LoadJson, which reads a JSON manifest shipped with the bundles into a ResourceDatabase.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Asks the server to unmake every card beyond the deck maximum; charge false only asks for the totals.
 using System;
 using System.Collections.Generic;
 

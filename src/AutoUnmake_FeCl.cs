@@ -1,4 +1,3 @@
-// Reply to AutoUnmake_ClFe: number of cards unmade, resulting essence, and the essence of each card.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// A one-line list entry (slug) standing for a card: name, art strip, and a hidden copy of the card that it zooms on request.
 using System;
 using BrisaTec;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// The combat scene's hand of a player: holds his hand cards in order and lays them out in a fan.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Base of the payment providers (Unity IAP, test form ...) that carry out a real-money purchase of a store item.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

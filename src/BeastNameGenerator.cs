@@ -1,4 +1,3 @@
-// Name generator of the "beast" style (NameGenerators.json tables 0 and 1): a beast's name and epithet, e.g. "Grak Tooth".
 using System.Collections.Generic;
 using BrisaTec.Util;
 

@@ -1,4 +1,3 @@
-// The top bar's bonus-gold gauge: how much of today's PvE and PvP bonus pools and of the persistent bonus is left.
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

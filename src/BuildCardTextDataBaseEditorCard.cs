@@ -1,4 +1,3 @@
-// Card text settings of the cards shown in the deck editor and collection.
 namespace BrisaTec.Ccg
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// UI data for how a burned card's face looks for one burn kind (gem sprite and tint).
 using System;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// A clickable sprite in the 3D scene (e.g. a card's gallery button) that runs its click action.
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,4 +1,3 @@
-// Outcome of a store purchase request.
 using System;
 using System.Collections.Generic;
 

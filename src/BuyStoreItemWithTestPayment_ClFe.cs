@@ -1,4 +1,3 @@
-// Buys a store item through the test payment provider, which can simulate delays, errors and refunds.
 using System;
 using System.Collections.Generic;
 

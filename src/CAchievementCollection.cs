@@ -1,4 +1,3 @@
-// The client's view of the player's achievements, kept up to date from the server's progress updates.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// A player's account id with the name last seen for it, stored inside match, ladder and setup records.
 namespace BrisaTec.Ccg
 {
     /// <summary>A value type, so records can set its fields in place (setup.CachedPlayerName.Name = ...).</summary>

@@ -1,4 +1,3 @@
-// The main menu's "please wait" panel (a message and a Cancel button) shown while a request runs.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// The event data of CancelModalPanel.Closed.
 using System;
 
 namespace BrisaTec.Ccg

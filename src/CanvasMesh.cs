@@ -1,4 +1,3 @@
-// A UI graphic whose mesh is the line of the Graph on the same object; Reset rebuilds it after the graph changes.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-// The outcome of one filter run over the card list — the matching cards and the completion totals.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

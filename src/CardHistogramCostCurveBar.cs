@@ -1,4 +1,3 @@
-// One bar of the deck editor's cost-curve chart: the number of cards at one mana cost, drawn as a bar relative to the chart's maximum.
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

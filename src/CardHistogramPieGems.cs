@@ -1,4 +1,3 @@
-// The deck histogram tooltip's pie of mana colours: each colour's share of all the gems in the cards' costs.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;

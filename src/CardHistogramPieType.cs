@@ -1,4 +1,3 @@
-// The deck histogram tooltip's pie of card types: each type's share of the cards.
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

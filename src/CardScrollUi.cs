@@ -1,4 +1,3 @@
-// Base of the deck editor's and the collection's card views — a scrolling grid of editor cards (or a list of slugs) filled by an asynchronous card filter.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-// A card set and the time window in which it is in rotation, parsed from GameSettings.CurrentCardSets.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// The bound of the card types that are real, visible cards (creatures up to powers); later types (player, wild, event, any) are not.
 namespace BrisaTec.Ccg
 {
     public static class CardTypeVisible

@@ -1,4 +1,3 @@
-// Checks player-chosen text (names, chat) against the server's word blacklist and whitelist from the game settings.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// State of a friendly challenge as sent to the client: who is in each slot and who accepted.
 namespace BrisaTec.Ccg
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// One client error or exception queued by ClientCrashReporter for the error-report server.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// The client's WebSocket connection to the game server (frames of JSON text, one message each).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

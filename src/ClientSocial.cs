@@ -1,4 +1,3 @@
-// The player's social lists (following, followers, blocked) and pending challenges, from ClientSocial_FeCl.
 using System;
 using System.Collections.Generic;
 

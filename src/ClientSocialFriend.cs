@@ -1,4 +1,3 @@
-// A followed or following player, with portrait, online time and current game.
 using System;
 
 namespace BrisaTec.Ccg

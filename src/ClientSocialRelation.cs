@@ -1,4 +1,3 @@
-// Another player as the social lists know him (blocked players; base of ClientSocialFriend).
 namespace BrisaTec.Ccg
 {
     /// <summary>

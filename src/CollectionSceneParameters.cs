@@ -1,4 +1,3 @@
-// Tells the shared collection scene which screen to open (card collection or art collection) across the scene load.
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// The client build's version strings, as reported with crash and error reports.
 namespace BrisaTec.Ccg
 {
     public static class Constants

@@ -1,4 +1,3 @@
-// Creates a guest account for this device (the reply is CreateGuestAccountResponseMessage_FeCl).
 using System;
 using System.Collections.Generic;
 

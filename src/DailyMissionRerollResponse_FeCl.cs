@@ -1,4 +1,3 @@
-// Reply to a daily mission reroll: the mission replaced (Guid) and its replacement.
 using System;
 using System.Collections.Generic;
 

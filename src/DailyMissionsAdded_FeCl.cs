@@ -1,4 +1,3 @@
-// New daily missions for the client, with the time of the daily refresh that made them (DateTime.MinValue: no refresh).
 using System;
 using System.Collections.Generic;
 

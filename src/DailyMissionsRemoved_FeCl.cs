@@ -1,4 +1,3 @@
-// Daily missions the client must drop (by their Guid).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The ornament that hangs from a card while it is dragged in the deck editor or draft; it trails its target with a damped spring.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

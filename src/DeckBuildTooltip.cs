@@ -1,4 +1,3 @@
-// The deck editor's tooltip on the deck count — how much essence the deck's missing cards would cost out of the whole deck's cost.
 using UnityEngine;
 using UnityEngine.UI;
 

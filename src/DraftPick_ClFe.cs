@@ -1,4 +1,3 @@
-// The card the player picks in a draft round (its index among the offered cards).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The draft's answer to a pick: the next offer or the end of the draft.
 using System;
 using System.Collections.Generic;
 

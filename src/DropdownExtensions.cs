@@ -1,4 +1,3 @@
-// Helpers for building and selecting Unity dropdown options by their text.
 using System.Collections.Generic;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-// What a deck-editor/collection card shows — its card id, counts (shown, in deck, in collection) and flags.
 using System;
 using BrisaTec;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// Adapts a deck-editor/collection card (BaseEditorCard) to the gallery view's IGalleryCard.
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;

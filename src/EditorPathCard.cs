@@ -1,4 +1,3 @@
-// A path or power card as shown in the deck editor, draft and relic selection (an editor card with path-card proportions).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

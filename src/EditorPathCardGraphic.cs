@@ -1,4 +1,3 @@
-// The UI holder of one EditorPathCard in a relic list — its slot index, focus and selection state and the selection arrows.
 using System;
 using UnityEngine;
 

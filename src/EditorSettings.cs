@@ -1,4 +1,3 @@
-// What the deck editor edits and what it allows (title, deck, collection, relics, flags, back action).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The server's error reply (EMessage.Error); Error is a localization key or a plain text.
 namespace BrisaTec.Ccg
 {
     public class ErrorMessage : NetMessage

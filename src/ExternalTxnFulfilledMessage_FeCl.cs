@@ -1,4 +1,3 @@
-// A purchase made with an outside payment provider was fulfilled (or refunded), with what it granted.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The settings of one card filter run (flags, card sets, parsed search text) and the text search itself.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

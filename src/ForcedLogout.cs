@@ -1,4 +1,3 @@
-// The server ends the session (EMessage.ForcedLogout), e.g. the account logged in elsewhere.
 namespace BrisaTec.Ccg
 {
     public class ForcedLogout : NetMessage

@@ -1,4 +1,3 @@
-// What is under the pointer this frame, computed once per frame and shared by all callers.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;

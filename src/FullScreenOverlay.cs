@@ -1,4 +1,3 @@
-// The scene's full-screen layer behind modal UI: catches clicks for ModalStates, darkens/blurs the scene and fades scenes in.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

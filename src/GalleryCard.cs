@@ -1,4 +1,3 @@
-// Adapts a board or tooltip card (BaseCard) to the gallery view's IGalleryCard.
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;

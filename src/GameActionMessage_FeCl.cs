@@ -1,4 +1,3 @@
-// A game action performed by a player of the current game, relayed by the server with its checksums.
 using System;
 using System.Collections.Generic;
 

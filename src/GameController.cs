@@ -1,4 +1,3 @@
-// The combat scene's controller: builds the board from CombatSceneParameters, runs the game through GameSimulator and ends it.
 using System;
 using System.Collections;
 using System.Collections.Generic;

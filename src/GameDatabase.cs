@@ -1,4 +1,3 @@
-// The global holder of prefab references and UI tuning data, filled in on its prefab.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// The message box of the menus and the game, driven through a static, token-based API.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// Reports a game state mismatch (checksums) seen by the client, so the server can resynchronise the game.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Game-object lookups and safe destruction used across the client.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;

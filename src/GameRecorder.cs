@@ -1,4 +1,3 @@
-// The combat scene's recorder: says whether the shown game is live, and plays a recorded history back (replay and spectating).
 using System;
 using BrisaTec;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// Reply to the gauntlet's Next action: the setup of the next game and the stage it is played in.
 using System;
 using System.Collections.Generic;
 

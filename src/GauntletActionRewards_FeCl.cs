@@ -1,4 +1,3 @@
-// Reply to collecting the rewards of a gauntlet run.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Sends the deck the player built for his gauntlet run.
 using System;
 using System.Collections.Generic;
 

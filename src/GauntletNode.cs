@@ -1,4 +1,3 @@
-// One stage entry of the gauntlet/arena stage list — label, stage image, state icon and the action a click runs.
 using System;
 using BrisaTec;
 using BrisaTec.Util;

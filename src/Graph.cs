@@ -1,4 +1,3 @@
-// A line graph of a series of values in its rectangle (the performance overlay's frame-rate history).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// The main menu's notice for a guest who registered an email not yet verified; it shows the email and resends the verification mail.
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-// One paragraph row of the guide panel's rules list.
 using TMPro;
 using UnityEngine;
 

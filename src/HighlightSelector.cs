@@ -1,4 +1,3 @@
-// Keeps the set of highlight styles requested for an object and shows the highlight object of the strongest one.
 using System;
 using UnityEngine;
 

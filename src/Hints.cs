@@ -1,4 +1,3 @@
-// The combat scene's gameplay hints: which hints the player has seen (kept in his SHints) and the hint controls of the board.
 using System;
 using UnityEngine;
 using BrisaTec;

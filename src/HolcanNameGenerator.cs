@@ -1,4 +1,3 @@
-// Name generator of the "holcan" style (NameGenerators.json tables 0 and 1): a Holcan warrior's name and clan title, e.g. "Kan of the Jaguar".
 using System.Collections.Generic;
 using BrisaTec.Util;
 

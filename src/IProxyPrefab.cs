@@ -1,4 +1,3 @@
-// What every ProxyPrefabBase offers without naming its instance type, so proxies can be created in bulk.
 namespace BrisaTec.Ccg
 {
 	public interface IProxyPrefab

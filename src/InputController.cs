@@ -1,4 +1,3 @@
-// Keyboard modifier queries, gamepad input names and the global pointer-down event.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

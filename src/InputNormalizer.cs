@@ -1,4 +1,3 @@
-// Evens out input across mouse, touch and screen densities (scroll speed, drag threshold, click kinds, timings).
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

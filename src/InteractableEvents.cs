@@ -1,4 +1,3 @@
-// Serialized event set a ProxyButton hands to its XButton instance.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

@@ -1,4 +1,3 @@
-// The player's inventory (sent on request and after rewards change it).
 using System;
 using System.Collections.Generic;
 

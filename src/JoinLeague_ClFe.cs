@@ -1,4 +1,3 @@
-// Asks to join the ranked ladder (placement in a league).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Progress of joining the ranked ladder: a status text while waiting, then the league (DBID.Invalid until assigned).
 using System;
 using System.Collections.Generic;
 

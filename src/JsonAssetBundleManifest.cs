@@ -1,4 +1,3 @@
-// The JSON manifest shipped with the asset bundles: which bundle holds each bundled resource.
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

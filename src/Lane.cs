@@ -1,4 +1,3 @@
-// The combat scene's lane of a team: the creature and enchantment in it, where its creatures stand, and its targeting looks.
 using UnityEngine;
 using BrisaTec;
 

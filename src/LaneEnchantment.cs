@@ -1,4 +1,3 @@
-// The combat scene's shown lane enchantment (SLaneEnchantment is the rules one): the card enchanting a lane and its art.
 using UnityEngine;
 using BrisaTec;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// The combat scene's row of lanes of a team: finds its lanes and answers for the creatures and enchantments in them.
 using System.Collections.Generic;
 using UnityEngine;
 using BrisaTec;

@@ -1,4 +1,3 @@
-// The Unity layer numbers the client uses.
 namespace BrisaTec.Ccg
 {
 	public static class Layers

@@ -1,4 +1,3 @@
-// Lerp toggle that blends the colour and alpha of the renderers and graphics on its game object.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

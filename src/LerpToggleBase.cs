@@ -1,4 +1,3 @@
-// A toggle that blends a conversion value between off (0) and on (1) over TransitionSec, applied by subclasses in UpdateAffected.
 using System;
 using UnityEngine;
 

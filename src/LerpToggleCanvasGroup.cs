@@ -1,4 +1,3 @@
-// Lerp toggle that fades a CanvasGroup; it takes input only while on.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

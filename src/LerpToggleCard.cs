@@ -1,4 +1,3 @@
-// Lerp toggle that fades a whole card (every renderer, text and graphic below it).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

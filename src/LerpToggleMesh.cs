@@ -1,4 +1,3 @@
-// Lerp toggle that blends the colour of a mesh renderer's material.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

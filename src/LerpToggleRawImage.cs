@@ -1,4 +1,3 @@
-// Lerp toggle that fades a RawImage.
 using UnityEngine;
 using UnityEngine.UI;
 

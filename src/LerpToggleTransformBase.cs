@@ -1,4 +1,3 @@
-// Lerp toggle that also moves, turns and scales its transform between Off and On values.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

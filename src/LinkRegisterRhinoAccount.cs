@@ -1,4 +1,3 @@
-// The panel that turns a guest or OAuth account into an e-mail/password account (LinkRegisterRhinoAccount_ClFe).
 using System;
 using BrisaTec.Util;
 using UnityEngine;

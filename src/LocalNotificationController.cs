@@ -1,4 +1,3 @@
-// Schedules and cancels the device's local (reminder) notifications by id; on this platform they are kept in a pending list.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

@@ -1,4 +1,3 @@
-// Outcome of a login: the account, the token to log in with next time (when asked for), the reconnect token, or that a two-factor code is needed.
 using System;
 using System.Collections.Generic;
 

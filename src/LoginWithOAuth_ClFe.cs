@@ -1,4 +1,3 @@
-// Logs in through an OAuth provider with the code (or user id) it gave.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Logs in with e-mail and password; RememberMe asks for a login token to be returned.
 using System;
 using System.Collections.Generic;
 

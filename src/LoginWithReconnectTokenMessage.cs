@@ -1,4 +1,3 @@
-// Restores a dropped session: the reconnect token, the game in progress (its action count and checksum) and the last reliable message received.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Logs in with the login token saved from an earlier login.
 using System;
 using System.Collections.Generic;
 

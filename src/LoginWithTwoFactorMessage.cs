@@ -1,4 +1,3 @@
-// The two-factor code the player received, completing a password login.
 using System;
 using System.Collections.Generic;
 

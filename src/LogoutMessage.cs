@@ -1,4 +1,3 @@
-// The player logs out (EMessage.Logout).
 using System;
 using System.Collections.Generic;
 

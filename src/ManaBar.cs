@@ -1,4 +1,3 @@
-// The combat scene's mana bar of a player: the ManaBarBase with the sprites and colours its gems glow and flare with.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

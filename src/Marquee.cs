@@ -1,4 +1,3 @@
-// The combat scene's and deck editor's banner: shows one message at a time for a while, with ids callers can cancel.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;

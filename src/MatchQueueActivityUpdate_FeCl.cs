@@ -1,4 +1,3 @@
-// Which matchmaking queues have players waiting: one bit per MatchQueueType.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Changes the matchmaking preferences of the player's current queue entry (its session).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Tracks the process's managed memory use and its peak, and reports each time the peak passes the next notice level.
 using System;
 using BrisaTec.Util;
 

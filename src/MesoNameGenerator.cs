@@ -1,4 +1,3 @@
-// Name generator of the "meso" style (NameGenerators.json tables 0 and 1): a Mesoamerican given name and family name.
 using System.Collections.Generic;
 using BrisaTec.Util;
 

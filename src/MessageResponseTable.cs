@@ -1,4 +1,3 @@
-// Subscribers to received messages by message id (ClientController.MessageHandler / DefaultMessageHandler).
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

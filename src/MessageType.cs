@@ -1,4 +1,3 @@
-// The kinds of emote message a player sends; values below Emote1 are the EmoteClass emotes, Emote1 onward the player's own emote slots.
 namespace BrisaTec.Ccg
 {
     public enum MessageType

@@ -1,4 +1,3 @@
-// The event data of ModalStates.Changed.
 using System;
 
 namespace BrisaTec.Ccg

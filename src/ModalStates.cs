@@ -1,4 +1,3 @@
-// The manager of the UI's modal states (ModalState), kept as a stack.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

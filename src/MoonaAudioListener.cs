@@ -1,4 +1,3 @@
-// Marks the object whose position the Moona audio system hears from (usually on the main camera).
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// Shows a text tooltip while the pointer is over its object; the text is set by its owner, or built when shown.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

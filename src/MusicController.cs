@@ -1,4 +1,3 @@
-// Plays the background music (menu and combat tracks) on the AudioData object, at the player's music volume.
 using BrisaTec.Util;
 using UnityEngine;
 

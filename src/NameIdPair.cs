@@ -1,4 +1,3 @@
-// A player's account id with the player name (find-player results, challenge slots, tourney players).
 namespace BrisaTec.Ccg
 {
     /// <summary>

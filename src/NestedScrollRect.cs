@@ -1,4 +1,3 @@
-// ScrollRect inside another scroll rect; drags across its own scroll direction go to the outer one, and scrolling is reported to ScrollHandler.
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;

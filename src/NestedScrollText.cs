@@ -1,4 +1,3 @@
-// A clickable text inside a scroll view: reports pointer enter, exit and click to its owner and hands drags and scrolls on to the scroll view around it.
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;

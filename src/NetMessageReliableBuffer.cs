@@ -1,4 +1,3 @@
-// Keeps reliable messages until the server acknowledges them and checks the order of received ones.
 using System;
 using System.Collections.Generic;
 

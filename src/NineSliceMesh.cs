@@ -1,4 +1,3 @@
-// Builds a nine-sliced quad mesh of Width x Height (fixed-size corners, stretched edges and centre); the vertex, UV and index arrays are kept for the renderer.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// Name generator of the "norse" style (NameGenerators.json tables 0 and 1): a Norse given name and byname.
 using System.Collections.Generic;
 using BrisaTec.Util;
 

@@ -1,4 +1,3 @@
-// OptionsGraphicsPanel's window-border query (on Windows, through user32), the part of the partial class the first commit lacks.
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

@@ -1,4 +1,3 @@
-// The in-game options panel opened from the escape menu; it hosts the option pages and reports when it closes.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// One of the six card slots of the pack-opening altar; a dealt card waits face down here until the player reveals it.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// The pack-opening scene's controller: lays out one stack per pack type the player owns and holds the scene's timing settings.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;

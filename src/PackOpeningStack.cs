@@ -1,4 +1,3 @@
-// A pile of unopened packs of one type in the pack-opening scene; its top pack is dragged (or clicked) onto the altar to open it.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// The path or power card of the combat board and of tooltips/rewards (a BaseCard with path-card proportions).
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;

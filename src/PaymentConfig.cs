@@ -1,4 +1,3 @@
-// The payment settings the server hands the client (provider and platform product id suffix).
 namespace BrisaTec.Ccg
 {
     public static class PaymentConfig

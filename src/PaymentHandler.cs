@@ -1,4 +1,3 @@
-// The client's billing front: picks the payment provider the server configured and passes purchases to it.
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;

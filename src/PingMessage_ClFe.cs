@@ -1,4 +1,3 @@
-// The client's ping; the server echoes Time back in PingMessage_FeCl.
 namespace BrisaTec.Ccg
 {
     [Readable(MaxLen = 50)]

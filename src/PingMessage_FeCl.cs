@@ -1,4 +1,3 @@
-// The server's answer to a ping, echoing the client's send time.
 namespace BrisaTec.Ccg
 {
     public class PingMessage_FeCl : NetMessage

@@ -1,4 +1,3 @@
-// The combat scene's player seat: hand, library, graveyard, lanes, mana bar, portrait, emotes, path and power, artifacts and creatures of one player.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// The combat scene's artifact slot of a player: where an artifact sits, its highlight and where its tooltip goes.
 using UnityEngine;
 using BrisaTec;
 

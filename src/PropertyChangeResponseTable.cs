@@ -1,4 +1,3 @@
-// Subscribers to changes of player properties (gold, essence, experience ...), ClientController.PropertyChangeHandler.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

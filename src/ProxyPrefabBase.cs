@@ -1,4 +1,3 @@
-// A placeholder component that instantiates a template prefab as its child and exposes the template's T component as Instance.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// Queues the players of an accepted friendly challenge (its match group) for a game.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Reply to QueueChallengeGame_ClFe; Error is a localization key, null or empty when queued.
 using System;
 using System.Collections.Generic;
 

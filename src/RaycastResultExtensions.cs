@@ -1,4 +1,3 @@
-// Queries on the event-system raycast results of a frame.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,4 +1,3 @@
-// The session was restored: the last reliable message the server got from the client (the rest must be sent again) and the next reconnect token.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Relic index of the card database: the path and power cards, their RelicDb art entries and the default relics every player owns.
 using System;
 using System.Collections.Generic;
 using BrisaTec;

@@ -1,4 +1,3 @@
-// Asks the server for the record of a finished game, to watch it.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The record of a game to watch: its setup and the history of its actions.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The login screen's "forgot password" panel: takes the e-mail and opens the site's password reset page.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

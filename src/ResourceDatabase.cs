@@ -1,4 +1,3 @@
-// The lookup built from the asset-bundle manifest: a bundled resource's short name to its bundle and asset path.
 using System;
 using System.Collections.Generic;
 using System.IO;

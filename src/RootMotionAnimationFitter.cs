@@ -1,4 +1,3 @@
-// An animator-state behaviour that bends an animation's root motion so the animated object ends at a chosen position, then reports the end.
 using System;
 using UnityEngine;
 

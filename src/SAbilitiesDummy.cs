@@ -1,4 +1,3 @@
-// A throw-away holder of an empty SAbilities, for entities without abilities that must return one by ref.
 namespace BrisaTec.Ccg
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// Keeps a UI rectangle inside the screen's safe area (notches, rounded corners) and reports the safe-area insets in canvas units.
 using BrisaTec.Util;
 using UnityEngine;
 

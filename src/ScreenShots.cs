@@ -1,4 +1,3 @@
-// The F12 screenshot hotkey's writer; saves the rendered frame as a PNG under PersistentDataPath/ScreenShots.
 using System;
 using System.Collections;
 using System.IO;

@@ -1,4 +1,3 @@
-// The rewards of a ranked season the player claimed.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Acknowledges reliable messages up to Seq (sent both ways, EMessage.SeqAck).
 namespace BrisaTec.Ccg
 {
     public class SeqAckMessage : NetMessage

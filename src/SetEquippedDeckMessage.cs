@@ -1,4 +1,3 @@
-// Makes a deck the player's equipped deck; the server echoes the change (EMessage.SetEquippedDeck).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Sets one of the player's options (favorite card/cardback, faction, emote slots) by name; the server echoes it back (EMessage.SetOption).
 using System;
 using System.Collections.Generic;
 

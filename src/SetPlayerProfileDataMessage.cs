@@ -1,4 +1,3 @@
-// Changes the player's portrait and portrait frame; the server echoes the change (EMessage.SetPlayerProfileData).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The player's local client settings (audio, cursor, deck editor and collection views), kept in PlayerPrefs.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

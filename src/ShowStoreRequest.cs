@@ -1,4 +1,3 @@
-// The parameter that opens the store panel on one product (by its display name).
 namespace BrisaTec.Ccg
 {
     public class ShowStoreRequest

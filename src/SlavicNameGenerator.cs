@@ -1,4 +1,3 @@
-// Name generator of the "slavic" style (NameGenerators.json tables 0 and 1): a Slavic given name and family name.
 using System.Collections.Generic;
 using BrisaTec.Util;
 

@@ -1,4 +1,3 @@
-// Image whose material masks a back texture ("_BackTex") through a sliced frame; SetTexture fits a card art into it.
 using UnityEngine;
 using UnityEngine.UI;
 

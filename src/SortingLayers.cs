@@ -1,4 +1,3 @@
-// The sorting layer ids the client uses for canvases drawn above the overlay.
 namespace BrisaTec.Ccg
 {
 	public static class SortingLayers

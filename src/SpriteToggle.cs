@@ -1,4 +1,3 @@
-// An on/off switch shown by swapping between two sprites; a click flips it and raises OnToggled.
 using System;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,4 +1,3 @@
-// The store's default product tile: shows a SKU's name and prices, zooms into its details, and buys it with gold, mythril or (through the payment handler) real money.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// One emblem slot on the weekly chest tile: lit while the player holds that many emblems, and spent when the chest opens.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

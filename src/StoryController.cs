@@ -1,4 +1,3 @@
-// The combat scene's story player: shows a mission's story sequence for its length, then calls back.
 using System;
 using System.Collections;
 using UnityEngine;

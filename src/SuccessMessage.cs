@@ -1,4 +1,3 @@
-// The server's reply to a request that needs no data back (EMessage.Success).
 namespace BrisaTec.Ccg
 {
     public class SuccessMessage : NetMessage

@@ -1,4 +1,3 @@
-// Scene singleton that creates, fades and removes tooltips per owner object and style, and knows the tooltip canvases.
 using System;
 using System.Collections;
 using System.Collections.Generic;

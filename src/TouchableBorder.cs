@@ -1,4 +1,3 @@
-// Glowing border around a touchable area; sets its line to the area's outline and switches its particles.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// The line a TouchableBorder draws around its area; subclasses bind it to an actual line renderer.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// An IPosition over a Transform's world position.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// The deck sent to the Twitch overlay (name, art, path, power and cards).
 using System.Collections.Generic;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// The Twitch user id and access token, with how long the token stays valid.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Asks for the Twitch access token of the player's linked Twitch account.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Reply to UnityIapCheckPurchase_ClFe; Error is null or empty when the purchase may go ahead.
 using System;
 using System.Collections.Generic;
 

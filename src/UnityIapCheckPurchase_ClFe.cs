@@ -1,4 +1,3 @@
-// Asks whether the player may buy a store item through a platform store (Unity IAP) before the platform purchase starts.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The server's verdict on a platform purchase; Retry asks the client to keep the purchase pending and send it again later.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Hands a completed platform store purchase (its receipt) to the server to be checked and fulfilled.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The arrow between actor and target in the visual-history tooltip, with the action's icon on it.
 using UnityEngine;
 using UnityEngine.UI;
 

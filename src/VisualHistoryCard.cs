@@ -1,4 +1,3 @@
-// A card picture in the visual-history tooltip, with an optional action icon or caption over it.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

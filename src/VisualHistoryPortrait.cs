@@ -1,4 +1,3 @@
-// A player portrait in the visual-history tooltip, with an optional action icon or caption over it.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-// Result of opening the weekly chest: its rewards, or an error key, and the new energy time stamp.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// The main menu's welcome panel for a new player, which starts the first mission or opens the main menu.
 using System;
 using BrisaTec.Util;
 using UnityEngine;

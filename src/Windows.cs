@@ -1,4 +1,3 @@
-// Queries about the game's desktop window (on Windows, through user32).
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

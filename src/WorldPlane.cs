@@ -1,4 +1,3 @@
-// The story map's plane: pans with drags forwarded from its markers and runs a marker's node when it is clicked.
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,4 +1,3 @@
-// ScrollRect that also reports the start and end of a drag to handlers.
 using System;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

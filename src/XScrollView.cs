@@ -1,4 +1,3 @@
-// Panel around a ScrollRect that tracks dragging, animates scrolling to a position and reports scroll changes and clicks to subclasses.
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

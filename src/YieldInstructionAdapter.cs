@@ -1,4 +1,3 @@
-// Wraps engine async operations and cancellation tokens as IYieldInstruction waits.
 using System.Collections;
 using System.Threading;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// A coroutine wait that lasts while keepWaiting is true; the owner clears it when the awaited thing happens.
 using System.Collections;
 
 namespace BrisaTec.Ccg

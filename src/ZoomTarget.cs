@@ -1,4 +1,3 @@
-// The combat scene's zoom spot: holds the card zoomed in the main and alternate places and where a zoomed card goes.
 using UnityEngine;
 
 namespace BrisaTec.Ccg

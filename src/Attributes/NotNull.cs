@@ -1,4 +1,3 @@
-// Declares that a member is meant never to yield null.
 using System;
 
 namespace Attributes

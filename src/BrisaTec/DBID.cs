@@ -1,4 +1,3 @@
-// 64-bit database id of persistent records (accounts, games, decks, items ...).
 using System;
 using System.Globalization;
 using System.Threading;

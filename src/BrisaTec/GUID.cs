@@ -1,4 +1,3 @@
-// 64-bit identifier of game data records (cards, abilities, loot tables ...).
 using System;
 using System.Globalization;
 

@@ -1,4 +1,3 @@
-// 32-bit id of an entity instance inside one game.
 using System;
 using System.Globalization;
 

@@ -1,4 +1,3 @@
-// A logging sink handed to shared (client/server) code.
 using System.Runtime.CompilerServices;
 
 namespace BrisaTec

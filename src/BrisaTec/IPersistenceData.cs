@@ -1,4 +1,3 @@
-// Marks a type whose instances are stored as persistent data.
 namespace BrisaTec
 {
     public interface IPersistenceData

@@ -1,4 +1,3 @@
-// Severity of a client log line sent to the server, and the logging level of network traffic.
 namespace BrisaTec
 {
     /// <summary>

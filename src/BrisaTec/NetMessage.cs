@@ -1,4 +1,3 @@
-// Base of every message exchanged with the game server (BrisaTec.NetMessage).
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -1,4 +1,3 @@
-// A message already serialized for the wire, with its reliable sequence number.
 using System;
 
 namespace BrisaTec

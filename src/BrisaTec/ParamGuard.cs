@@ -1,4 +1,3 @@
-// Marker value that ends a list of format arguments so caller-info parameters can follow.
 namespace BrisaTec
 {
     public struct ParamGuard

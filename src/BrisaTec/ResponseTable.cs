@@ -1,4 +1,3 @@
-// Routes replies from the server to the callback registered under the request's token.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

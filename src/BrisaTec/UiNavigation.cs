@@ -1,4 +1,3 @@
-// Tab / Shift+Tab keyboard navigation between selectables (a per-object Next/Previous link, else the selectable's own navigation).
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-// HashSet<T> helpers for lazily created sets.
 using System.Collections.Generic;
 
 namespace BrisaTec

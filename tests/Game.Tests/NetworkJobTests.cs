@@ -1,18 +1,19 @@
 using System.Text;
 using BrisaTec.Util;
+using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
 
 namespace BrisaTec.Ccg.Tests
 {
     /// <summary>
-    /// The online jobs against LocalGameServer: the client finds the server the way it does in the
+    /// The online jobs against GameServer: the client finds the server the way it does in the
     /// field, through ClientSettings' maintenance-status and site-config URLs, the site config
     /// naming the game server's address.
     /// </summary>
     [Collection("Engine")]
     public class NetworkJobTests : IDisposable
     {
-        private LocalGameServer server;
+        private GameServer server;
         private readonly string siteConfigUrl;
         private readonly string maintenanceStatusUrl;
         private readonly List<ConnectionState> states = new List<ConnectionState>();
@@ -41,7 +42,7 @@ namespace BrisaTec.Ccg.Tests
             Engine.Fresh();
             CardDatabase.Instantiate();
             _ = WorldDatabase.Instance;
-            server = new LocalGameServer();
+            server = new GameServer();
             // What a new process starts without: no site config or maintenance status fetched yet,
             // no web access object from an earlier engine.
             SiteConfig.ServerInstance = null;
@@ -75,7 +76,7 @@ namespace BrisaTec.Ccg.Tests
             bool succeeded = false;
             string failure = null;
             client.ConnectAndLogin(ClientController.LoginParameters.LoginWithPassword(
-                LocalGameServer.Email, Encoding.UTF8.GetBytes(LocalGameServer.Password),
+                GameServer.Email, Encoding.UTF8.GetBytes(GameServer.Password),
                 phase => phases?.Add(phase),
                 () =>
                 {
@@ -111,10 +112,10 @@ namespace BrisaTec.Ccg.Tests
             }, phases);
 
             LoginWithPasswordMessage login = Assert.Single(server.ReceivedOf<LoginWithPasswordMessage>());
-            Assert.Equal(LocalGameServer.Email, login.Email);
-            Assert.Equal(LocalGameServer.Version, Assert.Single(server.ReceivedOf<ClientHelloMessage>()).ClientVersion);
+            Assert.Equal(GameServer.Email, login.Email);
+            Assert.Equal(GameServer.Version, Assert.Single(server.ReceivedOf<ClientHelloMessage>()).ClientVersion);
             Assert.Equal(server.AccountId, client.LoginInfo.AccountId);
-            Assert.Equal(LocalGameServer.Email, client.LoginInfo.Email);
+            Assert.Equal(GameServer.Email, client.LoginInfo.Email);
 
             PlayerData data = client.PlayerData;
             Assert.Equal(server.Player.Name, data.Name);

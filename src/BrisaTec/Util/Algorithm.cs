@@ -1,4 +1,3 @@
-// Small generic algorithms (search, sort, shuffle, weighted pick).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Argument null checks.
 using System;
 
 namespace BrisaTec.Util

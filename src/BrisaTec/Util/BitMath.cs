@@ -1,4 +1,3 @@
-// Bit-twiddling helpers.
 namespace BrisaTec.Util
 {
     public static class BitMath

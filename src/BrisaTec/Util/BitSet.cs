@@ -1,4 +1,3 @@
-// A resizable set of bits (serialized through its public fields).
 using System;
 
 namespace BrisaTec.Util

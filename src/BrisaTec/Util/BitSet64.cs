@@ -1,4 +1,3 @@
-// 64 bits as a value (lane masks, event sets); text form is the decimal number.
 using System;
 using System.Globalization;
 

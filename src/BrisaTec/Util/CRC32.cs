@@ -1,4 +1,3 @@
-// CRC-32 (IEEE 802.3, reflected polynomial 0xEDB88320) checksums of values and whole objects.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

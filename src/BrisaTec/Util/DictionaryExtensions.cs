@@ -1,4 +1,3 @@
-// Dictionary helpers (lazy creation, get-or-add, bulk removal).
 using System;
 using System.Collections.Generic;
 

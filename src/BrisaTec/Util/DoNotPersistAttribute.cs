@@ -1,4 +1,3 @@
-// Json skips the member when OptionFlags.Persistence is set.
 using System;
 
 namespace BrisaTec.Ccg

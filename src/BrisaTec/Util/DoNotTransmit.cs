@@ -1,4 +1,3 @@
-// Json skips the member when OptionFlags.Transmit is set.
 using System;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]

@@ -1,4 +1,3 @@
-// Cached enum names and strict enum parsing.
 using System;
 using System.Collections.Concurrent;
 

@@ -1,4 +1,3 @@
-// Reflection field counts and general extension methods.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

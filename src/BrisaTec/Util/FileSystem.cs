@@ -1,4 +1,3 @@
-// File access on the real file system and the game's well-known folders.
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,4 +1,3 @@
-// Small geometry conversions between UI rectangles and scaled layout values.
 using UnityEngine;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// A MonoBehaviour that exists once for the whole application and survives scene loads.
 using System;
 using System.Reflection;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Marks a HashSet<GUID> member, which Json writes as an array of GUID strings.
 using System;
 
 namespace BrisaTec.Ccg

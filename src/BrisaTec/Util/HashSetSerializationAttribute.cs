@@ -1,4 +1,3 @@
-// A HashSet member whose elements Json writes as names of the given enum.
 using System;
 
 namespace BrisaTec.Ccg

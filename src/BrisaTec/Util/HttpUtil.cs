@@ -1,4 +1,3 @@
-// URL and form building, HTTP header parsing and stream copying for the HTTP code.
 using System;
 using System.Globalization;
 using System.IO;

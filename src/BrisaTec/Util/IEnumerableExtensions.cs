@@ -1,4 +1,3 @@
-// Shared empty enumerators.
 using System.Collections;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Versioning and binding plain JSON objects to typed values.
 using System;
 using System.Collections;
 using System.Collections.Generic;

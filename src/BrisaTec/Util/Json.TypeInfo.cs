@@ -1,4 +1,3 @@
-// Per-type reflection cache (kinds, serialized members, constructors) and type names for "$type".
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

@@ -1,4 +1,3 @@
-// Writing values as JSON text.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-// Reflection-based JSON writing/reading of the game's data classes, steered by attributes, option flags, hooks and versioning.
 using System;
 using System.Collections;
 using System.Collections.Generic;

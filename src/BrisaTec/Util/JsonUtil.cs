@@ -1,4 +1,3 @@
-// Helpers for IJsonCustomSerialize.Parse implementations reading the current value of a Json.ReadContext.
 using System.Collections;
 
 namespace BrisaTec.Util

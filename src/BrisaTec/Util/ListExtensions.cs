@@ -1,4 +1,3 @@
-// Index checks for lists and arrays.
 using System.Collections.Generic;
 
 namespace BrisaTec.Util

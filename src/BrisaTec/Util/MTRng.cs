@@ -1,4 +1,3 @@
-// Mersenne Twister (MT19937) random generator.
 using System;
 
 namespace BrisaTec.Util

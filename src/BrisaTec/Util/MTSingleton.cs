@@ -1,4 +1,3 @@
-// A thread-safe, lazily built singleton for plain (non-Unity) classes.
 using System.Threading;
 
 namespace BrisaTec.Util

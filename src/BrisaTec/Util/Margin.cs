@@ -1,4 +1,3 @@
-// Left/right/top/bottom margins in UI units (serialized as public fields).
 using System;
 
 namespace BrisaTec.Util

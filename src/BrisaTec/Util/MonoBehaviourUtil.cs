@@ -1,4 +1,3 @@
-// Null-safe extension methods on Unity objects (activation, destruction, coroutines, delayed calls).
 using System;
 using System.Collections;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Builds the game server's WebSocket URL from a template and a "host:port" address.
 using System;
 
 namespace BrisaTec.Util

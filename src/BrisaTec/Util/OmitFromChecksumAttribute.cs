@@ -1,4 +1,3 @@
-// Reflective checksums (CRC32.AddObject) skip the member.
 using System;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]

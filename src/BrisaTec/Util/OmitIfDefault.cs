@@ -1,4 +1,3 @@
-// Json leaves the member out when it holds its default value.
 using System;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]

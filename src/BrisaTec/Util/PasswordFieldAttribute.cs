@@ -1,4 +1,3 @@
-// Json masks the string unless OptionFlags.DoNotMask is set.
 using System;
 
 namespace BrisaTec.Ccg

@@ -1,4 +1,3 @@
-// Weighted random choice among items.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Min-first priority queue (binary heap) of comparable items.
 using System;
 using System.Collections;
 using System.Collections.Generic;

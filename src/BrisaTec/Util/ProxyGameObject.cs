@@ -1,4 +1,3 @@
-// Proxy that instantiates any template object; Instance is the created object's transform.
 using UnityEngine;
 using BrisaTec.Ccg;
 

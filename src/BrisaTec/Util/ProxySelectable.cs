@@ -1,4 +1,3 @@
-// Navigation helpers for proxies; links a proxy's instance to the selectables before and after it.
 using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec.Ccg;

@@ -1,4 +1,3 @@
-// Selectable on a proxy object; being selected hands the selection to the proxy's instance.
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-// Marks a message/struct type the server may read from a client, with its maximum text length.
 using System;
 
 namespace BrisaTec.Ccg

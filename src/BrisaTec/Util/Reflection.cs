@@ -1,4 +1,3 @@
-// Reflection helpers used by the rules engine's expression tree walker (Eval.WalkTree).
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// The game's small, copyable random generator (32-bit state, serializable through its seed field).
 using System;
 
 namespace BrisaTec.Util

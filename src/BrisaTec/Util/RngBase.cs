@@ -1,4 +1,3 @@
-// The IRng range forms built on a raw 32-bit source, shared by Rng and MTRng.
 using System.Text;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// Type-inferring factory for the STuple value structs.
 namespace BrisaTec.Util
 {
     public static class STuple

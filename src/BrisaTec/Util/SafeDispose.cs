@@ -1,4 +1,3 @@
-// Dispose-and-clear of a reference.
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// A MonoBehaviour that exists at most once in the loaded scenes and goes away with its scene.
 using UnityEngine;
 
 namespace BrisaTec.Util

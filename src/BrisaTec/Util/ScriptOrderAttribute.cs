@@ -1,4 +1,3 @@
-// The script execution order of a MonoBehaviour (lower runs earlier), as Unity's DefaultExecutionOrder.
 using System;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// Json also writes and reads this (non-public or [NonSerialized]) field or property.
 using System;
 
 namespace BrisaTec.Ccg

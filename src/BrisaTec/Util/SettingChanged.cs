@@ -1,4 +1,3 @@
-// One change to the live game settings, as sent by the server and applied on the client.
 using System;
 using System.Collections;
 using System.Reflection;

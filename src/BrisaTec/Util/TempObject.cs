@@ -1,4 +1,3 @@
-// Shared scratch objects that would otherwise be allocated on every use.
 using UnityEngine;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// An invisible graphic that only catches pointer hits (raycastTarget), optionally made visible for debugging layouts.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-// Checked writes to UI text components and rich-text colour markup.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-// Panel whose visual state is an index driving one animator bool per state; subclasses name the states and their clips.
 using UnityEngine;
 
 namespace BrisaTec.Util

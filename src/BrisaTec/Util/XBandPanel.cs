@@ -1,4 +1,3 @@
-// Base of the main menu's band panels (one instance per type, shown in a load-in parent, slid in from offscreen and tied to the MainMenuLoadInPanel modal state).
 using System;
 using System.Collections;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// The game's button (a UnityEngine.UI.Button) with replaceable click/pointer/selection actions, a tooltip, a hotkey and state-transition events.
 using System;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Colour conversions for colours stored packed in the game data.
 using UnityEngine;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// Small comparison functions passed as Func<float, float, bool> arguments.
 namespace BrisaTec.Util
 {
     public static class XFunc

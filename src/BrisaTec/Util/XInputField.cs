@@ -1,4 +1,3 @@
-// The game's text input (a UnityEngine.UI.InputField) with an optional clear-text button.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-// Serialized event set a ProxyInputField hands to its XInputField instance.
 using System;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-// Builds the vertex strip of a polyline (open or closed) of a given width from its points.
 using System.Collections.Generic;
 using UnityEngine;
 

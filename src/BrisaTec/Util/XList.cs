@@ -1,4 +1,3 @@
-// List<T> helpers for lazily created lists.
 using System.Collections.Generic;
 
 namespace BrisaTec.Util

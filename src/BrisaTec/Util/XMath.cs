@@ -1,4 +1,3 @@
-// Numeric helpers (clamp, min/max, interpolation) over the engine's and the BCL's number types.
 using System;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Outcome of an operation (success, or an XResultError) passed to callbacks.
 namespace BrisaTec.Util
 {
     public class XResult

@@ -1,4 +1,3 @@
-// The error carried by a failed XResult, and its specialised kinds.
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,4 +1,3 @@
-// A panel holding a scrollable list of XScrollListItems made from a prefab; reports clicks through OnClick.
 using System;
 using System.Collections;
 using System.Collections.Generic;

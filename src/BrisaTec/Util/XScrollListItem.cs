@@ -1,4 +1,3 @@
-// One labelled, valued entry of an XScrollList; a click is reported to the list.
 using UnityEngine;
 using UnityEngine.EventSystems;
 

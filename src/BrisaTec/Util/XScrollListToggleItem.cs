@@ -1,4 +1,3 @@
-// Scroll list entry with an on/off state, for lists where several entries can be chosen.
 using UnityEngine;
 
 namespace BrisaTec.Util

@@ -1,4 +1,3 @@
-// String parsing and text helpers (plain static forms and string extension methods).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// Clock values and conversions between DateTime and Unix timestamps (UTC).
 using System;
 using System.Globalization;
 

@@ -1,4 +1,3 @@
-// The global data-format version and the registry of per-type upgrade converters run by Json (OptionFlags.PerformVersioning).
 using System;
 using System.Collections.Generic;
 

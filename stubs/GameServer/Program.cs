@@ -1,0 +1,28 @@
+// Stand-in for the game's server, run as a program of its own: serves on 127.0.0.1 until stopped.
+namespace BrisaTec.Ccg.ServerStandIn
+{
+    /// <summary>Usage: GameServer [--port N]. Prints the URLs to give the client, then serves until Ctrl+C.</summary>
+    public static class Program
+    {
+        static int Main(string[] args)
+        {
+            int port = 0;
+            int i = Array.IndexOf(args, "--port");
+            if (i >= 0 && i + 1 < args.Length && !int.TryParse(args[i + 1], out port))
+            {
+                Console.Error.WriteLine("--port takes a number");
+                return 2;
+            }
+            using (var server = new GameServer(port))
+            {
+                Console.WriteLine("Game server stand-in on {0}", server.BaseUrl);
+                Console.WriteLine("  -SiteConfigUrl {0} -MaintenanceModeStatusUrl {1}", server.SiteConfigUrl, server.MaintenanceStatusUrl);
+                Console.WriteLine("  account: {0} / {1}", GameServer.Email, GameServer.Password);
+                var stop = new ManualResetEventSlim();
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+                stop.Wait();
+            }
+            return 0;
+        }
+    }
+}

@@ -73,6 +73,9 @@ namespace BrisaTec.Ccg.Start
                 if (credits.GetComponent<XPanelFade>() == null)
                     credits.gameObject.AddComponent<XPanelFade>();
             });
+            // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton).
+            SceneKit.Shape<PlayBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));
+            SceneKit.Shape<CollectionBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));
             // A main-menu tile: the button's animator (Active, EnableCue, Locked) and the art and
             // borders under "Anchor".
             SceneKit.TemplateShape<MainMenuProxyButton>(template =>

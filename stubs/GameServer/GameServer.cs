@@ -91,6 +91,9 @@ namespace BrisaTec.Ccg.ServerStandIn
         public PlayerData Player { get { return Default.Player; } }
         public ulong ReconnectToken { get { return Default.Session != null ? Default.Session.ReconnectToken : 0; } }
 
+        /// <summary>The game settings the server sends its clients (GameSettingsMessage).</summary>
+        public readonly GameSettings Settings = new GameSettings();
+
         /// <summary>What /maintenancestatus.json answers.</summary>
         public bool IsGameAvailable = true;
 
@@ -156,6 +159,8 @@ namespace BrisaTec.Ccg.ServerStandIn
         partial void registerEconomy();
         partial void registerPlay();
         partial void registerSocial();
+        /// <summary>An accepted challenge becomes a game between the two accounts (the play part starts it).</summary>
+        partial void startChallengeGame(Account challenger, Account accepter, MatchType matchType);
 
         /// <summary>A new account whose PlayerData is made from DefaultPlayer, as a new account's is.</summary>
         public Account CreateAccount(string email, string password, string name)

@@ -52,6 +52,14 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/relics/smitepower_back.prefab",
             "assets/resourcebundles/relics/mendpower_front.prefab",
             "assets/resourcebundles/relics/mendpower_back.prefab",
+            "assets/resourcebundles/store/packtile.prefab",
+            "assets/resourcebundles/store/currencytile.prefab",
+            "assets/resourcebundles/store/offertile.prefab",
+            "assets/resourcebundles/store/redemptioncodetile.prefab",
+            "assets/resourcebundles/store/corepack.png",
+            "assets/resourcebundles/store/corepack5.png",
+            "assets/resourcebundles/store/mythril.png",
+            "assets/resourcebundles/store/starter.png",
         };
 
         public static string Write(IEnumerable<string> sceneNames)
@@ -59,6 +67,11 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
             // The card a path or power shows on the board (PathCard.Instantiate), filled as the card prefab is.
             EngineLoop.RegisterPrefab("assets/resourcebundles/pathcard.prefab", () => SceneKit.Prefab(typeof(PathCard), 1));
+
+            // The store's tiles (StorePanel instantiates an entry's ProductPrefab and casts its first script).
+            foreach (string tile in new[] { "packtile", "currencytile", "offertile" })
+                EngineLoop.RegisterPrefab("assets/resourcebundles/store/" + tile + ".prefab", () => SceneKit.Prefab(typeof(StoreTile), 1));
+            EngineLoop.RegisterPrefab("assets/resourcebundles/store/redemptioncodetile.prefab", () => SceneKit.Prefab(typeof(RedemptionCodeTile), 1));
 
             string dir = Application.streamingAssetsPath;
             Directory.CreateDirectory(dir);

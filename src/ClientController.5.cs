@@ -361,7 +361,8 @@ namespace BrisaTec.Ccg
 			{
 				playerData.UserSettings = new UserSettings();
 			}
-			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(playerData.DailyMissionStateCollection) : null;
+			// Stand-alone, the saved state is handed over as the server hands it to a client (every daily slot filled).
+			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(IsStandAlone ? SDailyMissionCollection.SerializeForClient(playerData.DailyMissionStateCollection) : playerData.DailyMissionStateCollection) : null;
 			if (StandAloneRewardsController != null || IsStandAlone)
 			{
 				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());
@@ -1886,6 +1887,8 @@ namespace BrisaTec.Ccg
 			if (localDailyMissions == null || !ReferenceEquals(localDailyMissionsState, playerData.DailyMissionStateCollection))
 			{
 				localDailyMissionsState = playerData.DailyMissionStateCollection;
+				// The mission table the server holds loaded (its refresh hands out nothing without it).
+				_ = MTSingleton<DailyMissionDatabase>.Instance;
 				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
 			}
 			return localDailyMissions;

@@ -1,5 +1,6 @@
 // The start's shapes for the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
 using System;
+using System.Linq;
 using System.Reflection;
 using BrisaTec.Util;
 using TMPro;
@@ -135,6 +136,78 @@ namespace BrisaTec.Ccg.Start
                     if (button != null && button.GetComponentInChildren<TextMeshProUGUI>(true) == null)
                         SceneKit.Child(button.gameObject, "Label").AddComponent<TextMeshProUGUI>();
             });
+
+            // The quests band holds the progression panel; each of its tabs' panels holds its page.
+            SceneKit.Shape<PlayerProgressionBandPanel>(band =>
+            {
+                if (band.GetComponentInChildren<PlayerProgressionPanel>(true) == null)
+                    SceneKit.Add<PlayerProgressionPanel>(SceneKit.Child(band.gameObject, "PlayerProgressionPanel"));
+            });
+            SceneKit.Shape<PlayerProgressionPanel>(panel =>
+            {
+                Page<DailyMissionsPanel>(panel.MissionsPanel);
+                Page<FactionMissionsPanel>(panel.FactionsPanel);
+                Page<PlayerLevelsPanel>(panel.LevelsPanel);
+                Page<PlayerMaatPanel>(panel.MaatPanel);
+                // Each tab button carries its label.
+                foreach (XToggle tab in new[] { panel.MissionsButton, panel.FactionsButton, panel.AchievementsButton, panel.LevelsButton, panel.MaatButton })
+                    if (tab != null && tab.GetComponentInChildren<TextMeshProUGUI>(true) == null)
+                        SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+            });
+            // One faction mission slot per faction; the reward lists' paddings (saved as Unity saves a RectOffset).
+            SceneKit.Shape<FactionMissionsPanel>(panel =>
+            {
+                if (panel.FactionMissions.Length == 0)
+                    panel.FactionMissions = Enumerable.Range(0, 6).Select(i => SceneKit.Add<DailyMission>(SceneKit.Child(panel.gameObject, "Faction" + i))).ToArray();
+            });
+            SceneKit.Shape<PlayerLevelsPanel>(panel => panel.PlayerLevelPadding = panel.PlayerLevelPadding ?? new RectOffset());
+            SceneKit.Shape<PlayerMaatPanel>(panel => panel.MaatRewardPadding = panel.MaatRewardPadding ?? new RectOffset());
+            // A reward row's sockets, one per reward a level or Maat step gives.
+            SceneKit.Shape<BaseRewardSlug>(slug =>
+            {
+                if (slug.Rewards.Length == 0)
+                    slug.Rewards = Enumerable.Range(0, 4).Select(i => SceneKit.Add<PlayerLevelSlugReward>(SceneKit.Child(slug.RewardsPanel, "Reward" + i))).ToArray();
+            });
+            // A mission tile's Claim button calls the tile (its saved click event).
+            SceneKit.Shape<DailyMission>(mission => SavedClick.Add(mission.ClaimButton, mission, "Claim"));
+            // A progress bar's filled part is an image.
+            SceneKit.Shape<ProgressBar>(bar =>
+            {
+                if (bar.Filled != null && bar.Filled.GetComponent<Graphic>() == null)
+                    bar.Filled.gameObject.AddComponent<Image>();
+            });
+        }
+
+        /// <summary>
+        /// A saved click event: the button's click calls the method on the target. A copy of its
+        /// object calls the copy of its target.
+        /// </summary>
+        public class SavedClick : MonoBehaviour
+        {
+            public ProxyButton Button;
+            public MonoBehaviour Target;
+            public string Method;
+
+            public static void Add(ProxyButton button, MonoBehaviour target, string method)
+            {
+                if (button == null)
+                    return;
+                SavedClick click = button.gameObject.AddComponent<SavedClick>();
+                click.Button = button;
+                click.Target = target;
+                click.Method = method;
+            }
+
+            private void Start()
+            {
+                Button.Events.onClick.AddListener(data => Target.GetType().GetMethod(Method).Invoke(Target, null));
+            }
+        }
+
+        private static void Page<T>(Component tab) where T : Component
+        {
+            if (tab != null && tab.GetComponentInChildren<T>(true) == null)
+                SceneKit.Add<T>(tab.gameObject);
         }
 
         private static void EditorLayout(GameObject layout, DraftPicksContainerResizer histogramToggle, out GameObject collectionPanel, out GameObject deckPanel)

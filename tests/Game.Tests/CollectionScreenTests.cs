@@ -7,9 +7,26 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class CollectionScreenTests
     {
-        static ClientController MainMenu()
+        static readonly List<string> Full = new List<string>();
+        static CollectionScreenTests()
         {
+            Application.logMessageReceivedThreaded += (m, st, t) => { if (t != LogType.Log && t != LogType.Warning) lock (Full) Full.Add(string.Join("\n", (m + "\n" + st).Split('\n').Where((l, k) => k == 0 || l.Contains("wt-15/src")).Take(7))); };
+        }
+        static string Dump() { lock (Full) return string.Join("\n----\n", Full.Take(8)); }
+
+        /// <summary>The start in stand-alone up to the main menu; edit changes the new local profile first.</summary>
+        static ClientController MainMenu(Action<PlayerSaveData> edit = null)
+        {
+            Full.Clear();
             Engine.Fresh();
+            if (edit != null)
+            {
+                CardDatabase.Instantiate();
+                PlayerPrefs.SetString("PlayerName", StandAloneClient.Profile);
+                PlayerSaveData save = PlayerSaveData.LoadLast();
+                edit(save);
+                save.Save(false);
+            }
             StandAloneClient.Errors.Clear();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
             return ClientController.Instance;
@@ -29,6 +46,35 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.Frame();
             Assert.Equal(gold - 100, client.Gold);
             StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void QuestsDailyTabClaimsACompletedMission()
+        {
+            GUID winGames = (GUID)0x01a4cbdae96f5655ul;
+            ClientController client = MainMenu(save =>
+            {
+                save.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+                save.DailyMissionCollection = new SDailyMissionStateCollection
+                {
+                    DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(winGames) { CurrentValue = 3, IsComplete = true } },
+                    LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
+                };
+            });
+            int gold = client.Gold;
+            MainMenu2.Instance.QuestsMenuClick();
+            Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
+            PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
+            foreach (XToggle tab in new[] { panel.FactionsButton, panel.AchievementsButton, panel.LevelsButton, panel.MaatButton, panel.MissionsButton })
+            {
+                tab.isOn = true;
+                StandAloneClient.Frame();
+            }
+            DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
+            mission.ClaimButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.Gold > gold), Dump());
+            Assert.Null(client.DailyMissionCollection.Get(winGames));
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
     }
 }

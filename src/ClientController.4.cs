@@ -17,8 +17,9 @@ namespace BrisaTec.Ccg {
 			public DBID AccountId { get { return ClientController.Instance.AccountId; } }
 			// The client does not rate-limit itself (the server does); null means no throttle.
 			public System.Collections.Generic.Dictionary<MessageThrottleClass, System.Collections.Generic.List<DateTime>> MessageThrottle { get { return null; } }
-			// Progress is credited by the server, as for achievements.
+			// Progress is credited by the server; stand-alone, by this machine.
 			public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount) {
+				ClientController.Instance.localDailyMissionProgress(dailyMissionGuid, incrementAmount);
 			}
 			public void AchievementProgressIncrement(GUID achievementGuid, long incrementAmount) {
 			}

@@ -1887,6 +1887,7 @@ namespace BrisaTec.Ccg
 			{
 				localDailyMissionsState = playerData.DailyMissionStateCollection;
 				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
+				localDailyMissions.GameEventDispatcher = localGameEvents();
 			}
 			return localDailyMissions;
 		}
@@ -2093,6 +2094,10 @@ namespace BrisaTec.Ccg
 			if (!IsStandAlone && IsLoggedIn)
 			{
 				Send(new Request_ClFe(EMessage.StartSinglePlayerGame, 0) { Dbid = setup.id, Value = (long)setup.MatchType, Guid = setup.MissionGuid });
+			}
+			if (IsStandAlone)
+			{
+				setLocalServerPlayer(setup);
 			}
 			SetGameId(setup.id, ReplayType.Live);
 			LoadCombatScene(subscene, value, setup, sgame);

@@ -894,9 +894,13 @@ namespace BrisaTec.Ccg
 			{
 				sgame.SaveState(history);
 			}
-			// With no result message to come (stand-alone), the game's rewards are applied here.
+			// With no result message to come (stand-alone), the game's result is recorded and its rewards applied here.
 			if (IsLive && DontExpectResults && !resumedFinished && GlobalSingleton<ClientController>.Instance.IsStandAlone)
 			{
+				GameResult result = BuildGameResult();
+				GameResultPlayer own = result.Players[LocalPlayer.Index];
+				own.Rewards = GetRewards();
+				GlobalSingleton<ClientController>.Instance.RecordGameResult(result, own);
 				GlobalSingleton<ClientController>.Instance.ApplyRewards(GetRewards(), MatchType, false);
 			}
 			if (winLoseController != null)

@@ -95,7 +95,7 @@ namespace BrisaTec.Ccg
 
 		public bool HasFactionSelected
 		{
-			get { return HasDailyMissionCollection && DailyMissionCollection.FactionMissions.Count > 0; }
+			get { return HasDailyMissionCollection && DailyMissionCollection.Faction < ManaType.MaxFaction; }
 		}
 
 		public bool HasFactionMissionsToClaim
@@ -1903,12 +1903,16 @@ namespace BrisaTec.Ccg
 			return dispatcher;
 		}
 
-		/// <summary>Hands out the daily missions due since the last refresh, as the server does at login.</summary>
+		/// <summary>Hands out the faction missions and the daily missions due since the last refresh, as the server does at login.</summary>
 		private void refreshDueLocalDailyMissions()
 		{
 			bool modified;
+			int count = getLocalDailyMissions().Count;
+			// The server has its databases loaded; here the missions' loads on first use.
+			_ = MTSingleton<DailyMissionDatabase>.Instance;
+			getLocalDailyMissions().UnlockMissionsOnLoad(playerData);
 			getLocalDailyMissions().RefreshDailyMissions(playerData, IServerSettings, out modified);
-			if (modified)
+			if (modified || count != getLocalDailyMissions().Count)
 			{
 				refreshLocalDailyMissions();
 				SaveLocal(false);

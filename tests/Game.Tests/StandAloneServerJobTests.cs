@@ -87,5 +87,28 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(claimed.Rewards.GetTotal(Rewards.Type.Gold) >= 50);
             Assert.Equal(gold + claimed.Rewards.GetTotal(Rewards.Type.Gold), client.Gold);
         }
+
+        [Fact]
+        public void LoginHandsOutTheFactionMissionsAndAPickEndsThePickFactionOffer()
+        {
+            ClientController client = MainMenuClient(save => save.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked));
+            Assert.Equal(6, client.DailyMissionCollection.FactionMissions.Count);
+            Assert.False(client.HasFactionSelected);
+            Assert.Equal("QuickLaunch_PickFactionTitle", MainMenu2.Instance.GetQuickLaunchToDisplay().Title);
+
+            // FactionMissionsPanel.setCurrentFaction.
+            NetMessage reply = null;
+            ClientController.SendEx(new SetOptionMessage(client.RegisterMessageHandler(client, (message, context) => reply = message), "faction", (int)ManaType.Red));
+
+            Assert.IsType<SetOptionMessage>(reply);
+            Assert.True(client.HasFactionSelected);
+            Assert.NotEqual("QuickLaunch_PickFactionTitle", MainMenu2.Instance.GetQuickLaunchToDisplay()?.Title);
+            CDailyMission red = client.DailyMissionCollection.FactionMissions[ManaType.Red];
+            Assert.Contains(red, client.DailyMissionCollection.ActiveMissions);
+            StandAloneClient.Frame();
+            SDailyMissionStateCollection saved = StandAloneClient.Saved().DailyMissionCollection;
+            Assert.Equal(ManaType.Red, saved.Faction);
+            Assert.Equal(red.Guid, saved.FactionMissions[ManaType.Red].Guid);
+        }
     }
 }

@@ -95,7 +95,7 @@ namespace BrisaTec.Ccg
 
 		public bool HasFactionSelected
 		{
-			get { return HasDailyMissionCollection && DailyMissionCollection.FactionMissions.Count > 0; }
+			get { return HasDailyMissionCollection && DailyMissionCollection.Faction < ManaType.MaxFaction; }
 		}
 
 		public bool HasFactionMissionsToClaim
@@ -1890,6 +1890,7 @@ namespace BrisaTec.Ccg
 				// The mission table the server holds loaded (its refresh hands out nothing without it).
 				_ = MTSingleton<DailyMissionDatabase>.Instance;
 				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
+				localDailyMissions.GameEventDispatcher = localGameEvents();
 			}
 			return localDailyMissions;
 		}
@@ -1905,12 +1906,16 @@ namespace BrisaTec.Ccg
 			return dispatcher;
 		}
 
-		/// <summary>Hands out the daily missions due since the last refresh, as the server does at login.</summary>
+		/// <summary>Hands out the faction missions and the daily missions due since the last refresh, as the server does at login.</summary>
 		private void refreshDueLocalDailyMissions()
 		{
 			bool modified;
+			int count = getLocalDailyMissions().Count;
+			// The server has its databases loaded; here the missions' loads on first use.
+			_ = MTSingleton<DailyMissionDatabase>.Instance;
+			getLocalDailyMissions().UnlockMissionsOnLoad(playerData);
 			getLocalDailyMissions().RefreshDailyMissions(playerData, IServerSettings, out modified);
-			if (modified)
+			if (modified || count != getLocalDailyMissions().Count)
 			{
 				refreshLocalDailyMissions();
 				SaveLocal(false);
@@ -2096,6 +2101,10 @@ namespace BrisaTec.Ccg
 			if (!IsStandAlone && IsLoggedIn)
 			{
 				Send(new Request_ClFe(EMessage.StartSinglePlayerGame, 0) { Dbid = setup.id, Value = (long)setup.MatchType, Guid = setup.MissionGuid });
+			}
+			if (IsStandAlone)
+			{
+				setLocalServerPlayer(setup);
 			}
 			SetGameId(setup.id, ReplayType.Live);
 			LoadCombatScene(subscene, value, setup, sgame);

@@ -8,10 +8,12 @@ using UnityEngine.SceneManagement;
 namespace BrisaTec.Ccg.Start
 {
     /// <summary>
-    /// Usage: Start [--standalone] [--frames N]
+    /// Usage: Start [--standalone | --login EMAIL PASSWORD] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
     /// Loads InitialLoad and runs frames until MainMenu2's login panel shows. With --standalone it
     /// then switches the network options to stand-alone as a user does (escape menu, Options, the
-    /// network page's toggle, Apply) and runs until the main menu shows the local profile.
+    /// network page's toggle, Apply) and runs until the main menu shows the local profile. With
+    /// --login it types the e-mail and password into the login panel, clicks Login, and runs until
+    /// the main menu shows the account's data (the server named by ClientSettings' URLs).
     /// Exits 0 on success, 1 if a step is not reached within the frame budget.
     /// </summary>
     public static class Program
@@ -23,7 +25,50 @@ namespace BrisaTec.Ccg.Start
             int i = Array.IndexOf(args, "--frames");
             if (i >= 0 && i + 1 < args.Length)
                 int.TryParse(args[i + 1], out maxFrames);
+            int login = Array.IndexOf(args, "--login");
+            if (login >= 0)
+            {
+                if (login + 2 >= args.Length)
+                {
+                    Console.Error.WriteLine("--login takes EMAIL PASSWORD");
+                    return 2;
+                }
+                return Run(args[login + 1], args[login + 2], maxFrames);
+            }
             return Run(standAlone, maxFrames);
+        }
+
+        /// <summary>
+        /// The start online: as a user, the login panel's e-mail and password, then Login; 0 once
+        /// the main menu shows the account's data.
+        /// </summary>
+        public static int Run(string email, string password, int maxFrames)
+        {
+            int started = Run(false, maxFrames);
+            if (started != 0)
+                return started;
+            MainMenu2 menu = MainMenu2.Instance;
+            if (menu.LoginOrContinueAsGuestPanel.IsActive)
+                menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+            else if (menu.LoginKnownUser.IsActive)
+                menu.LoginKnownUser.SwitchUserButton.Instance.Click();
+            if (!EngineLoop.RunUntil(() => menu.LoginPanel.IsActive, maxFrames))
+                return Fail("the login panel did not show");
+
+            menu.LoginPanel.EmailField.Instance.text = email;
+            menu.LoginPanel.PasswordField.Instance.text = password;
+            EngineLoop.RunFrame();
+            if (!menu.LoginPanel.LoginButton.Interactable)
+                return Fail("Login did not become clickable after the e-mail and password were typed");
+            menu.LoginPanel.LoginButton.Instance.Click();
+            XDebug.Log("Start: logging in as {0} to {1}", email, MTSingleton<ClientSettings>.Instance.SiteConfigUrl);
+
+            if (!EngineLoop.RunUntil(() => MainMenuShows() || GameDialog.CurrentText != null, maxFrames) || !MainMenuShows())
+                return Fail("the main menu did not show the account within " + maxFrames + " frames after Login (" + GameDialog.CurrentText + ")");
+            XDebug.Log("Start: main menu shows ({0}) after {1} frames, logged in to {2}", ClientController.Instance.CurrentPanel, Time.frameCount,
+                ClientController.Instance.ServerAddress);
+            PrintProfile();
+            return Exit(0);
         }
 
         /// <summary>The start in the running engine: 0 once the login panel (or, stand-alone, the main menu) shows.</summary>
@@ -79,7 +124,7 @@ namespace BrisaTec.Ccg.Start
             if (MainMenu2.Instance == null || !ClientController.IsInstantiated)
                 return false;
             ClientController client = ClientController.Instance;
-            return client.IsStandAlone && client.HasPlayerData
+            return (client.IsStandAlone || client.IsLoggedIn) && client.HasPlayerData
                 && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome);
         }
 

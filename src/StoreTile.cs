@@ -176,7 +176,8 @@ namespace BrisaTec.Ccg
 
         /// <summary>
         /// Real money goes through the payment handler (which never grants an unpaid purchase);
-        /// gold and mythril are spent by the store rules on this machine when playing stand-alone.
+        /// gold and mythril are spent by the server, or by the store rules on this machine when
+        /// playing stand-alone.
         /// </summary>
         public void Buy(Currency currency)
         {
@@ -199,8 +200,14 @@ namespace BrisaTec.Ccg
             }
             if (!cc.IsStandAlone)
             {
-                // The server-side purchase command is ClientController's; none is available here.
-                onPurchaseResult(PurchaseResult.Failed("StorePurchaseUnavailable", false));
+                // The server spends the currency and grants the item; the player data is fetched again.
+                ulong token = cc.RegisterMessageHandler(this, (reply, ctx) =>
+                {
+                    var response = reply as BuyStoreItemPurchaseResponse_FeCl;
+                    cc.RetrievePlayerData(false);
+                    onPurchaseResult(response != null ? response.Result : PurchaseResult.Failed("PaymentGenericError", false));
+                });
+                cc.Send(currency == Currency.Gold ? (NetMessage)new BuyStoreItemWithGold_ClFe(token, sku.Guid) : new BuyStoreItemWithMythril_ClFe(token, sku.Guid));
                 return;
             }
             List<NetMessage> updates = null;

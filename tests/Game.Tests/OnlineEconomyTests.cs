@@ -1,0 +1,255 @@
+using System.Text;
+using BrisaTec.Util;
+using BrisaTec.Ccg.ServerStandIn;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The collection, store, progression and profile jobs of a client logged in to the in-process
+    /// GameServer, as NetworkJobTests logs one in: the client's commands and panels send their
+    /// messages, the server answers from the account's data through the shared server code.
+    /// </summary>
+    [Collection("Engine")]
+    public class OnlineEconomyTests : IDisposable
+    {
+        static readonly GUID EmberImp = (GUID)0x05e189bde7661618ul;     // Common: makes for 40 essence, breaks down for 5
+        static readonly GUID TideSprite = (GUID)0x0c701821c1b25f59ul;   // owned three times by DefaultPlayer
+        static readonly GUID CorePack = (GUID)0x0f92d7f7c70b252cul;     // 100 gold: one CoreBoosterPack
+
+        private readonly GameServer server;
+        private readonly string siteConfigUrl = MTSingleton<ClientSettings>.Instance.SiteConfigUrl;
+        private readonly string maintenanceStatusUrl = MTSingleton<ClientSettings>.Instance.MaintenanceModeStatusUrl;
+
+        public OnlineEconomyTests()
+        {
+            Engine.Fresh();
+            CardDatabase.Instantiate();
+            _ = WorldDatabase.Instance;
+            server = new GameServer();
+        }
+
+        public void Dispose()
+        {
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = siteConfigUrl;
+            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            server.Dispose();
+        }
+
+        /// <summary>A new start of the program logged in to the server with MainMenu2's login panel (see NetworkJobTests).</summary>
+        private ClientController LogIn()
+        {
+            Engine.Fresh();
+            CardDatabase.Instantiate();
+            _ = WorldDatabase.Instance;
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = server.SiteConfigUrl;
+            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+
+            GameObject audio = new GameObject("AudioData");
+            audio.AddComponent<MusicController>();
+            audio.AddComponent<AudioData>();
+            GameObject go = new GameObject("ClientController");
+            GameObject payments = new GameObject("PaymentHandler");
+            payments.transform.SetParent(go.transform);
+            payments.AddComponent<PaymentHandler>();
+            ClientController client = go.AddComponent<ClientController>();
+            bool succeeded = false;
+            string failure = null;
+            client.ConnectAndLogin(ClientController.LoginParameters.LoginWithPassword(
+                GameServer.Email, Encoding.UTF8.GetBytes(GameServer.Password), null,
+                () =>
+                {
+                    succeeded = true;
+                    client.ClearLocalPlayerSave();
+                    client.RetrievePlayerData(true);
+                    client.GetInventory();
+                },
+                (p, error) => failure = error ?? "failed", null));
+            Assert.True(Engine.RunUntil(() => failure != null || succeeded && client.HasPlayerData, 20), "no login, state " + client.ConnectionState);
+            Assert.Null(failure);
+            return client;
+        }
+
+        /// <summary>Runs frames until the condition holds (a reply arrived).</summary>
+        private static void Await(Func<bool> condition, string what)
+        {
+            Assert.True(Engine.RunUntil(condition, 10), "no " + what);
+        }
+
+        private static string Make(ClientController client, GUID card)
+        {
+            string result = "no reply";
+            client.MakeCard(card, false, false, error => result = error);
+            Await(() => result != "no reply", "MakeCard reply");
+            return result;
+        }
+
+        [Fact]
+        public void ADeckSavedEquippedAndDeletedOnTheServerShowsAfterANewStart()
+        {
+            ClientController client = LogIn();
+            int before = server.Player.DeckList.Count;
+
+            // DeckManager's new deck, the editor's save and exit.
+            Deck deck = client.CreateDeck("Online Deck");
+            deck.AddCardFromCollection(client.Collection, TideSprite, 3, out _);
+            bool saved = false;
+            client.SaveDeck(deck, () => saved = true);
+            Await(() => saved, "SaveDeck reply");
+            Assert.NotEqual(DBID.Invalid, deck.Dbid);
+            Assert.Equal(deck.Dbid, client.LastEditedDeck);
+            Assert.Equal("Online Deck", server.Player.DeckList.Get(deck.Dbid).Name);
+            client.SetEquippedDeck(deck.Dbid);
+            Await(() => server.Player.DeckList.Equipped == deck.Dbid, "equipped deck on the server");
+
+            // The next start shows the account's decks.
+            client = LogIn();
+            Assert.Equal(before + 1, client.DeckList.Count);
+            Assert.Equal(deck.Dbid, client.DeckList.Equipped);
+            Assert.Equal(3u, client.DeckList.Get(deck.Dbid).Count);
+
+            Assert.True(client.DeleteDeck(deck.Dbid));
+            Await(() => server.Player.DeckList.Count == before, "deleted deck on the server");
+            Assert.False(client.HasDeck(deck.Dbid));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void CraftingMakesAndUnmakesOnTheServer()
+        {
+            server.Player.Collection.SetCardCount(EmberImp, 1);
+            ClientController client = LogIn();
+            int essence = server.Player.Essence;
+
+            Assert.Null(Make(client, EmberImp));
+            Assert.Equal(essence - 40, server.Player.Essence);
+            Assert.Equal(essence - 40, client.Essence);
+            Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
+
+            string result = "no reply";
+            client.UnmakeCard(TideSprite, error => result = error);
+            Await(() => result != "no reply", "UnmakeCard reply");
+            Assert.Null(result);
+            Assert.Equal(essence - 35, client.Essence);
+            Assert.Equal(2u, server.Player.Collection.GetCardCount(TideSprite));
+            Assert.Equal(2u, client.Collection.GetCardCount(TideSprite));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void CraftingErrorsReachThePanel()
+        {
+            server.Player.Collection.SetCardCount(EmberImp, 1);
+            server.Player.Essence = 10;
+            ClientController client = LogIn();
+
+            Assert.Equal("NotEnoughEssence", Make(client, EmberImp));
+            server.Player.Essence = 200;
+            Assert.Equal("MaxCardsOwned", Make(client, TideSprite));
+            Assert.Equal(1u, server.Player.Collection.GetCardCount(EmberImp));
+            Assert.Equal(3u, server.Player.Collection.GetCardCount(TideSprite));
+            Assert.Equal(200, server.Player.Essence);
+        }
+
+        [Fact]
+        public void AutoUnmakePreviewsThenBreaksDownTheCopiesOverTheLimit()
+        {
+            server.Player.Collection.SetCardCount(EmberImp, 5);
+            ClientController client = LogIn();
+            int essence = server.Player.Essence;
+            var replies = new List<AutoUnmake_FeCl>();
+
+            // AutoUnmakePanel: the preview (Charge true), then OK (Charge false).
+            foreach (bool charge in new[] { true, false })
+            {
+                ulong token = client.RegisterMessageHandler(client, (m, ctx) => replies.Add(m as AutoUnmake_FeCl));
+                client.Send(new AutoUnmake_ClFe(token, charge));
+                Await(() => replies.Count == (charge ? 1 : 2), "AutoUnmake reply");
+            }
+
+            Assert.Equal(2, replies[0].Count);
+            Assert.Equal(10, replies[0].Essence);
+            Assert.Equal(essence, replies[1].Essence);
+            Assert.Equal(EmberImp, Assert.Single(replies[1].Cards).guid);
+            Assert.Equal(3u, server.Player.Collection.GetCardCount(EmberImp));
+            Assert.Equal(essence + 10, server.Player.Essence);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void OpeningAPackAnswersTheRolledCards()
+        {
+            server.Player.Inventory.Add(new Item(new DBID(0x6000000000000099uL), Item.CoreBoosterPack));
+            ClientController client = LogIn();
+            int packs = client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
+            List<GUID> cards = null;
+            string error = "no reply";
+
+            client.OpenPack(Item.CoreBoosterPack, (c, e) => { cards = c; error = e; });
+            Await(() => error != "no reply", "OpenPack reply");
+
+            Assert.Null(error);
+            Assert.NotEmpty(cards);
+            Assert.All(cards, c => Assert.True(server.Player.Collection.GetCardCount(c) > 0));
+            Await(() => client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack) == packs - 1, "the player data after the pack");
+            Assert.Equal(packs - 1, server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>The store panel's tile for the SKU (see StoreJobTests).</summary>
+        private static StoreTile Tile(GUID sku)
+        {
+            StorePanel panel = new GameObject("StorePanel", typeof(RectTransform)).AddComponent<StorePanel>();
+            panel.ErrorText = new GameObject("ErrorText", typeof(RectTransform)).AddComponent<Text>();
+            panel.ErrorTextAnimator = new GameObject("ErrorAnimator").AddComponent<Animator>();
+            StoreActionHandlerCollection.StaticInitialize();
+            StoreTile tile = new GameObject("StoreTile", typeof(RectTransform)).AddComponent<StoreTile>();
+            tile.Title = new GameObject("Title", typeof(RectTransform)).AddComponent<Text>();
+            tile.Initialize(panel, MTSingleton<StoreDisplayDatabase>.Instance.Entries.First(e => e.ItemLinkGuid == sku));
+            return tile;
+        }
+
+        [Fact]
+        public void BuyingWithGoldOnlineSpendsTheAccountsGold()
+        {
+            ClientController client = LogIn();
+            int gold = server.Player.Gold;
+            int packs = server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
+            StoreTile tile = Tile(CorePack);
+
+            tile.Buy(Currency.Gold);
+            Await(() => !tile.IsPurchasing && client.Gold == gold - 100, "purchase");
+
+            Assert.Equal(gold - 100, server.Player.Gold);
+            Assert.Equal(packs + 1, server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
+            Assert.Equal(packs + 1, client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void APurchaseTheAccountCannotPayShowsTheStoresError()
+        {
+            server.Player.Gold = 50;
+            ClientController client = LogIn();
+            StoreTile tile = Tile(CorePack);
+
+            tile.Buy(Currency.Gold);
+            Await(() => !tile.IsPurchasing, "purchase reply");
+
+            Assert.Equal(Localization.Get("Store_NotEnoughGold"), tile.StorePanel.ErrorText.text);
+            Assert.Equal(50, server.Player.Gold);
+            Assert.Equal(0, server.Player.Inventory.CountOfTypeGuid(CorePack));
+        }
+    }
+}

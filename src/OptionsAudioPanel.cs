@@ -89,6 +89,7 @@ namespace BrisaTec.Ccg
             if (XDebug.Verify(ClosedCaptionToggle != null))
             {
                 ClosedCaptionToggle.isOn = SettingsController.Instance.ClosedCaption;
+                ClosedCaptionToggle.onValueChanged.AddListener(value => SettingsController.Instance.ClosedCaption = value);
             }
 
             if (XDebug.Verify(RestoreDefaultsButton != null))

@@ -38,6 +38,8 @@ namespace BrisaTec.Ccg
                 ServerField.text = ClientController.Instance.ServerAddress;
                 ServerField.onValueChanged.RemoveAllListeners();
                 ServerField.onValueChanged.AddListener( (value) => { onServerFieldValueChanged(value); } );
+                StandAloneProfileDropdown.onValueChanged.RemoveAllListeners();
+                StandAloneProfileDropdown.onValueChanged.AddListener( (value) => { HasServerSettingChanged = true; } );
                 
                 string pn = PlayerPrefs.GetString("PlayerName");
                 // -1 means no stored profile matched, so any dropdown choice counts as a change on

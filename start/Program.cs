@@ -52,10 +52,12 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RunFrame();
             if (!network.ApplyButton.Interactable)
                 return Fail("Apply did not become clickable after the stand-alone toggle changed");
+            // Apply reloads the main menu (after logging in the profile picked, if it changed).
+            MainMenu2 applied = MainMenu2.Instance;
             network.ApplyButton.Instance.Click();
             XDebug.Log("Start: stand-alone applied");
 
-            if (!EngineLoop.RunUntil(MainMenuShows, maxFrames))
+            if (!EngineLoop.RunUntil(() => MainMenu2.Instance != applied && MainMenuShows(), maxFrames))
                 return Fail("the main menu did not show within " + maxFrames + " frames after stand-alone was applied");
             XDebug.Log("Start: main menu shows ({0}) after {1} frames", ClientController.Instance.CurrentPanel, Time.frameCount);
             PrintProfile();

@@ -14,6 +14,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>A page of the options panel, filled as the prefab is, under a canvas.</summary>
         private static T Page<T>(string name) where T : Component
         {
+            SettingsShapes.Register();
             SceneKit.BeginScene();
             GameObject canvas = SceneKit.Canvas("OptionsCanvas");
             return SceneKit.Add<T>(SceneKit.Child(canvas, name));
@@ -68,16 +69,6 @@ namespace BrisaTec.Ccg.Tests
         {
             StandAloneClient.Start();
             OptionsAudioPanel page = Page<OptionsAudioPanel>("Audio");
-            // The prefab's rows: a slider with its label, and a mute toggle, for each channel.
-            foreach (SettingsController.EAudio channel in new[] { SettingsController.EAudio.Master, SettingsController.EAudio.Music, SettingsController.EAudio.Effects })
-            {
-                GameObject row = SceneKit.Child(page.gameObject, channel.ToString());
-                GameObject slider = SceneKit.Child(row, "Slider");
-                SceneKit.Add<Slider>(slider);
-                SceneKit.Add<Text>(SceneKit.Child(slider, "Label"));
-                ProxyToggle mute = SceneKit.Add<ProxyToggle>(SceneKit.Child(row, "Mute"));
-                page.Settings.Add(new OptionsAudioPanel.AudioSetting { SliderObject = slider, Toggle = mute, AudioEnum = channel });
-            }
             StandAloneClient.Frame();
             OptionsAudioPanel.AudioSetting master = page.Settings.Single(s => s.AudioEnum == SettingsController.EAudio.Master);
             OptionsAudioPanel.AudioSetting music = page.Settings.Single(s => s.AudioEnum == SettingsController.EAudio.Music);

@@ -43,6 +43,13 @@ namespace UnityEngine
         {
         }
 
+        // A new start of the program holds no bundles.
+        internal static void DropLoaded()
+        {
+            lock (s_Lock)
+                s_LoadedSources.Clear();
+        }
+
         public bool isStreamedSceneAssetBundle => m_Scenes.Count > 0;
 
         public static AssetBundle LoadFromFile(string path)

@@ -1,0 +1,66 @@
+// The start's shapes for the options, guide, credits, tips, ranked and tutorial screens: the children, sibling components and prefabs their saved scenes give.
+using System.Collections.Generic;
+using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Start
+{
+    public static class SettingsShapes
+    {
+        /// <summary>The local profiles the network page's dropdown lists.</summary>
+        public static readonly string[] Profiles = { "Player1", "Player2", "Player3", "Player4" };
+
+        public static void Register()
+        {
+            // The options panel holds its pages: game, graphics, audio, streaming and network.
+            SceneKit.Shape<OptionsPanel>(options =>
+            {
+                SceneKit.Add<OptionsGamePanel>(SceneKit.Child(options.gameObject, "Game"));
+                SceneKit.Add<OptionsGraphicsPanel>(SceneKit.Child(options.gameObject, "Graphics"));
+                SceneKit.Add<OptionsAudioPanel>(SceneKit.Child(options.gameObject, "Audio"));
+                SceneKit.Add<OptionsStreamingPanel>(SceneKit.Child(options.gameObject, "Streaming"));
+                SceneKit.Add<OptionsNetworkPanel>(SceneKit.Child(options.gameObject, "Network"));
+            });
+            // The locale names are shown as they come (looked up in en-US by the code).
+            SceneKit.Shape<OptionsGamePanel>(game => game.LocaleDropdown.LocalizeText = false);
+            SceneKit.Shape<LoginLocalePanel>(login => login.LocaleDropdownProxy.LocalizeText = false);
+            // Resolutions are formatted by the code; the cursor modes list in MouseCursorMode's order.
+            SceneKit.Shape<OptionsGraphicsPanel>(graphics =>
+            {
+                graphics.ResolutionDropdown.LocalizeText = false;
+                graphics.CursorDropdown._Options = new List<Dropdown.OptionData>
+                {
+                    new Dropdown.OptionData("Settings_CursorGame"), new Dropdown.OptionData("Settings_CursorSystem"),
+                };
+            });
+            // One row per audio channel: its labelled slider and its mute toggle.
+            SceneKit.Shape<OptionsAudioPanel>(audio =>
+            {
+                for (SettingsController.EAudio channel = 0; channel < SettingsController.EAudio.Count; channel++)
+                {
+                    GameObject row = SceneKit.Child(audio.gameObject, channel.ToString());
+                    OptionsAudioPanel.AudioSetting setting = new OptionsAudioPanel.AudioSetting();
+                    setting.AudioEnum = channel;
+                    setting.SliderObject = SceneKit.Child(row, "Slider");
+                    SceneKit.Child(setting.SliderObject, "Slider").AddComponent<Slider>();
+                    SceneKit.Child(setting.SliderObject, "Label").AddComponent<Text>();
+                    setting.Toggle = SceneKit.Add<ProxyToggle>(SceneKit.Child(row, "Mute"));
+                    audio.Settings.Add(setting);
+                }
+            });
+            // The stand-alone profiles the network page offers.
+            SceneKit.Shape<OptionsNetworkPanel>(network =>
+            {
+                foreach (string profile in Profiles)
+                    network.StandAloneProfileDropdown.options.Add(new Dropdown.OptionData(profile));
+            });
+            // The quick-launch panel docks into the dock beside it.
+            SceneKit.Shape<QuickLaunchPanel>(panel =>
+            {
+                if (panel.DockTarget != null && panel.transform.parent != null)
+                    panel.DockTarget.transform.SetParent(panel.transform.parent, false);
+            });
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using BrisaTec.Util;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The start's menus opened as a user opens them (Program.Run stand-alone, then the menus'
+    /// own buttons): each screen shows what its code finds, and nothing logs an error.
+    /// </summary>
+    [Collection("Engine")]
+    public class MenuScreenTests
+    {
+        /// <summary>The start reaches the main menu stand-alone (home: a new start on the same saved data).</summary>
+        static void Start(string home = null)
+        {
+            if (home == null)
+                Engine.Fresh();
+            else
+            {
+                Environment.SetEnvironmentVariable("UNITY_STANDIN_HOME", home);
+                EngineLoop.Reset();
+            }
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
+        }
+
+        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel, then the page's tab.</summary>
+        static T OpenOptions<T>() where T : XPanel
+        {
+            if (OptionsPanel.Instance == null || !OptionsPanel.Instance.gameObject.activeInHierarchy)
+            {
+                if (!MainMenu2.Instance.EscapeMenu.gameObject.activeInHierarchy)
+                    MainMenu2.Instance.OnBackButtonPressed();
+                EngineLoop.RunFrame();
+                MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
+                EngineLoop.RunFrame();
+            }
+            T page = OptionsPanel.Instance.GetComponentInChildren<T>(true);
+            page.gameObject.SetActive(true);
+            page.Show();
+            EngineLoop.RunFrame();
+            return page;
+        }
+
+        static void CloseOptions()
+        {
+            OptionsPanel.Instance.CloseButton.Instance.Click();
+            EngineLoop.RunFrame();
+        }
+
+        [Fact]
+        public void TheOptionsPagesKeepTheirSettingsForANewStart()
+        {
+            string home = Engine.Fresh();
+            Start(home);
+            OptionsGraphicsPanel graphics = OpenOptions<OptionsGraphicsPanel>();
+            Assert.Equal("System cursor", graphics.CursorDropdown.Instance.options[1].text);
+            graphics.CursorDropdown.Value = 1;
+            OptionsAudioPanel audio = OpenOptions<OptionsAudioPanel>();
+            Assert.Equal((int)SettingsController.EAudio.Count, audio.Settings.Count);
+            audio.ClosedCaptionToggle.isOn = true;
+            OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn = false;
+            CloseOptions();
+            // The network page lists the local profiles; picking one makes Apply clickable.
+            OptionsNetworkPanel network = OpenOptions<OptionsNetworkPanel>();
+            Assert.Equal(BrisaTec.Ccg.Start.SettingsShapes.Profiles.Length, network.StandAloneProfileDropdown.options.Count);
+            network.StandAloneProfileDropdown.value = 2;
+            Assert.True(network.ApplyButton.Interactable);
+            network.ApplyButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => ClientController.Instance.HasPlayerData && ClientController.Instance.PlayerData.Name == "Player3"));
+
+            Start(home);
+            Assert.Equal("Player3", ClientController.Instance.PlayerData.Name);
+            Assert.Equal(1, OpenOptions<OptionsGraphicsPanel>().CursorDropdown.Value);
+            Assert.True(OpenOptions<OptionsAudioPanel>().ClosedCaptionToggle.isOn);
+            Assert.False(OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn);
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

@@ -55,6 +55,12 @@ namespace BrisaTec.Ccg.Start
                 foreach (string profile in Profiles)
                     network.StandAloneProfileDropdown.options.Add(new Dropdown.OptionData(profile));
             });
+            // The ClientController's prefab holds the quality settings (applied at the start) and the Twitch overlay.
+            SceneKit.Shape<ClientController>(client =>
+            {
+                SceneKit.Add<QualitySettingsManager>(SceneKit.Child(client.gameObject, "QualitySettingsManager"));
+                SceneKit.Add<TwitchOverlayController>(SceneKit.Child(client.gameObject, "TwitchOverlayController"));
+            });
             // The quick-launch panel docks into the dock beside it.
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {

@@ -50,6 +50,26 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void SavedQualitySettingsApplyAtANewStartAndStreamingCanBeSwitched()
+        {
+            string home = Engine.Fresh();
+            Start(home);
+            OpenOptions<OptionsGraphicsPanel>().SoftParticlesToggle.isOn = true;
+            OptionsStreamingPanel streaming = OpenOptions<OptionsStreamingPanel>();
+            Assert.True(streaming.EnableStreaming.interactable);
+            // Shown off while no Twitch account is linked; the player switches it on and off again.
+            streaming.EnableStreaming.isOn = true;
+            streaming.EnableStreaming.isOn = false;
+
+            // A new process begins with the engine's own quality settings.
+            QualitySettings.softParticles = false;
+            Start(home);
+            Assert.True(QualitySettings.softParticles);
+            Assert.False(TwitchOverlayController.Instance.IsStreamingEnabled);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheOptionsPagesKeepTheirSettingsForANewStart()
         {
             string home = Engine.Fresh();

@@ -1122,7 +1122,7 @@ namespace BrisaTec.Ccg
 				Creation = playerData.Creation,
 				TotalTimePlayed = playerData.TotalTimePlayed,
 				FavoriteCard = playerData.FavoriteCard,
-				MatchHistory = playerData.MatchHistory,
+				MatchHistory = playerData.MatchHistory ?? new MatchHistory(playerData.AccountId),
 				PrivacySetting = PrivacySetting,
 			};
 			if (playerData.Collection != null)

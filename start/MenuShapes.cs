@@ -170,6 +170,38 @@ namespace BrisaTec.Ccg.Start
             });
             // A mission tile's Claim button calls the tile (its saved click event).
             SceneKit.Shape<DailyMission>(mission => SavedClick.Add(mission.ClaimButton, mission, "Claim"));
+            // The text input dialog's row of buttons (OK, Cancel and a third).
+            SceneKit.Shape<TextInputDialog>(dialog =>
+            {
+                if (dialog.Buttons.Length == 0)
+                    dialog.Buttons = Enumerable.Range(0, 3).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
+            });
+            // The profile's middle pages (checked by name) with a tab each, its match history's padding.
+            SceneKit.Shape<PlayerProfileDetailsPanel>(panel =>
+            {
+                if (panel.MiddlePanels.Length == 0 && panel.MiddlePanelScroll != null)
+                {
+                    panel.MiddlePanels = new[] { "CollectionPanel", "MatchHistoryPanel", "EmotesPanel", "LorePanel", "PrivacyPanel" }
+                        .Select(name => (RectTransform)SceneKit.Child(panel.MiddlePanelScroll.content.gameObject, name).transform).ToArray();
+                    panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
+                    panel.MiddleTabs = panel.MiddlePanels.Select(page => SceneKit.Add<XToggle>(SceneKit.Child(panel.TabContainer.gameObject, page.name + "Tab"))).ToArray();
+                    foreach (XToggle tab in panel.MiddleTabs)
+                        SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+                }
+                // The match history's context menu blocks the panel while it shows.
+                if (panel.ContextMenu != null)
+                {
+                    WithCanvasGroup(panel);
+                    panel.ContextMenu.ParentPanel = panel.gameObject;
+                }
+                panel.MatchHistoryPadding = panel.MatchHistoryPadding ?? new RectOffset();
+            });
+            // An emote slot's item list is the game's own dropdown.
+            SceneKit.Shape<EmoteSlot>(slot =>
+            {
+                if (slot.ItemDropdown != null)
+                    slot.ItemDropdown.Prefab = SceneKit.Prefab(typeof(XDropdown), 1);
+            });
             // A progress bar's filled part is an image.
             SceneKit.Shape<ProgressBar>(bar =>
             {

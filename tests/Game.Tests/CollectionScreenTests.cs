@@ -12,7 +12,7 @@ namespace BrisaTec.Ccg.Tests
         {
             Application.logMessageReceivedThreaded += (m, st, t) => { if (t != LogType.Log && t != LogType.Warning) lock (Full) Full.Add(string.Join("\n", (m + "\n" + st).Split('\n').Where((l, k) => k == 0 || l.Contains("wt-15/src")).Take(7))); };
         }
-        static string Dump() { lock (Full) return string.Join("\n----\n", Full.Take(8)); }
+        static string Dump() { lock (Full) return string.Join("\n----\n", Full.GroupBy(f => f.Split((char)10)[0]).Select(g => g.First()).Take(12)); }
 
         /// <summary>The start in stand-alone up to the main menu; edit changes the new local profile first.</summary>
         static ClientController MainMenu(Action<PlayerSaveData> edit = null)
@@ -74,6 +74,20 @@ namespace BrisaTec.Ccg.Tests
             mission.ClaimButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => client.Gold > gold), Dump());
             Assert.Null(client.DailyMissionCollection.Get(winGames));
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
+
+        [Fact]
+        public void ProfileRenamesThePlayer()
+        {
+            ClientController client = MainMenu();
+            MainMenu2.Instance.ProfileClick();
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name), Dump());
+            PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null), Dump());
+            TextInputDialog.Instance.Input.Instance.text = "Renamed";
+            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
     }

@@ -85,7 +85,19 @@ namespace BrisaTec.Ccg.Start
                             SceneKit.Add<LerpToggleCanvasGroup>(SceneKit.Child(tutorials.gameObject, name));
                 }
                 WithCanvasGroup(editor.BackPanel);
+                // The scene's canvas scales with the screen.
+                Canvas canvas = editor.GetComponentInParent<Canvas>();
+                if (canvas != null && canvas.GetComponent<ScreenSizeCanvasScaler>() == null)
+                    canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
             });
+            // The deck stats dialog shows the deck's slug (its name and picture).
+            SceneKit.Shape<DeckStatsDialog>(dialog =>
+            {
+                if (dialog.DeckSlugContainer != null && dialog.DeckSlugContainer.GetComponentInChildren<DeckSlug>(true) == null)
+                    SceneKit.Add<DeckSlug>(SceneKit.Child(dialog.DeckSlugContainer, "DeckSlug"));
+            });
+            // The paths and powers lists scroll in the ScrollRect on their own object.
+            SceneKit.Shape<RelicSelectionScroll>(scroll => SceneKit.Add<ScrollRect>(scroll.gameObject));
 
             // The card views' page buttons fade through a lerp toggle on the button.
             SceneKit.Shape<DeckEditorCollectionUi>(view =>

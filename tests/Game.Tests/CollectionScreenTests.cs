@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -88,6 +89,37 @@ namespace BrisaTec.Ccg.Tests
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
             Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"), Dump());
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
+
+        [Fact]
+        public void DeckEditorPicksAnotherPath()
+        {
+            ClientController client = MainMenu();
+            MainMenu2.Instance.DeckClick();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+            DeckManager.Instance.EditButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !ClientController.Instance.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
+            DeckEditorUi editor = DeckEditorUi.Instance;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (!ModalStates.Instance.IsActive(ModalState.DeckEditorTutorial))
+                    return true;
+                FullScreenOverlay.Instance.Click();
+                return false;
+            }));
+            GUID path = editor.Deck.PathPlayerModifier;
+            Assert.True(path.IsValid);
+            BaseEditorCard pathCard = null;
+            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null), Dump());
+            pathCard.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle });
+            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null), Dump());
+            RelicSelectionPanel panel = editor.RelicSelectionPanel;
+            BaseEditorCard other = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>().First(c => c.Guid != path);
+            panel.PathsScroll.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, other);
+            panel.OkButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
     }

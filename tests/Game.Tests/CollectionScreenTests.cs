@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -12,7 +13,7 @@ namespace BrisaTec.Ccg.Tests
         {
             Application.logMessageReceivedThreaded += (m, st, t) => { if (t != LogType.Log && t != LogType.Warning) lock (Full) Full.Add(string.Join("\n", (m + "\n" + st).Split('\n').Where((l, k) => k == 0 || l.Contains("wt-15/src")).Take(7))); };
         }
-        static string Dump() { lock (Full) return string.Join("\n----\n", Full.Take(8)); }
+        static string Dump() { lock (Full) return string.Join("\n----\n", Full.GroupBy(f => f.Split((char)10)[0]).Select(g => g.First()).Take(12)); }
 
         /// <summary>The start in stand-alone up to the main menu; edit changes the new local profile first.</summary>
         static ClientController MainMenu(Action<PlayerSaveData> edit = null)
@@ -74,6 +75,51 @@ namespace BrisaTec.Ccg.Tests
             mission.ClaimButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => client.Gold > gold), Dump());
             Assert.Null(client.DailyMissionCollection.Get(winGames));
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
+
+        [Fact]
+        public void ProfileRenamesThePlayer()
+        {
+            ClientController client = MainMenu();
+            MainMenu2.Instance.ProfileClick();
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name), Dump());
+            PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null), Dump());
+            TextInputDialog.Instance.Input.Instance.text = "Renamed";
+            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"), Dump());
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
+
+        [Fact]
+        public void DeckEditorPicksAnotherPath()
+        {
+            ClientController client = MainMenu();
+            MainMenu2.Instance.DeckClick();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+            DeckManager.Instance.EditButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !ClientController.Instance.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
+            DeckEditorUi editor = DeckEditorUi.Instance;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (!ModalStates.Instance.IsActive(ModalState.DeckEditorTutorial))
+                    return true;
+                FullScreenOverlay.Instance.Click();
+                return false;
+            }));
+            GUID path = editor.Deck.PathPlayerModifier;
+            Assert.True(path.IsValid);
+            BaseEditorCard pathCard = null;
+            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null), Dump());
+            pathCard.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle });
+            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null), Dump());
+            RelicSelectionPanel panel = editor.RelicSelectionPanel;
+            BaseEditorCard other = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>().First(c => c.Guid != path);
+            panel.PathsScroll.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, other);
+            panel.OkButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
     }

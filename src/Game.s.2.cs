@@ -569,7 +569,22 @@ namespace BrisaTec.Ccg
 
     public ISEntity GetEntity(IID iid)
     {
-      return entityLookup.TryGetValue(iid, out SEntity entity) ? entity.ISEntity : null;
+      if (entityLookup.TryGetValue(iid, out SEntity entity))
+        return entity.ISEntity;
+      // Libraries, graveyards and lanes hold static ids and are not in the lookup.
+      uint v = iid.value;
+      if (v >= staticIID_libraryBegin && v < staticIID_graveyardBegin && IsValidPlayerIndex((int)(v - staticIID_libraryBegin)))
+        return players[(int)(v - staticIID_libraryBegin)].library;
+      if (v >= staticIID_graveyardBegin && v < staticIID_playerModifierBegin && IsValidPlayerIndex((int)(v - staticIID_graveyardBegin)))
+        return players[(int)(v - staticIID_graveyardBegin)].graveyard;
+      if (v >= staticIID_lanesBegin && v < staticIID_playerBegin && teams != null)
+      {
+        int team = (int)((v - staticIID_lanesBegin) / staticIID_lanesSpace), lane = (int)((v - staticIID_lanesBegin) % staticIID_lanesSpace);
+        SLanes lanes = team < teams.Length && teams[team] != null && IsValidPlayerIndex(teams[team].PrimaryPlayerIndex) ? players[teams[team].PrimaryPlayerIndex].badbad : default(SLanes);
+        if (lanes.IsValid && lane < lanes.Count)
+          return lanes.GetLaneEntity(lane);
+      }
+      return null;
     }
 
     public T GetEntity<T>(IID iid) where T : SEntity

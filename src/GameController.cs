@@ -49,6 +49,8 @@ namespace BrisaTec.Ccg
 		private GameSetup gameSetup;
 		private SGame sgame;
 		private SGame synchedSGame;
+		/// <summary>The state before the last applied action, which the history tile replays it on.</summary>
+		private SGame priorSGame;
 		private GameHistory history;
 		private GameMetrics metrics;
 		private Hints hints;
@@ -528,9 +530,9 @@ namespace BrisaTec.Ccg
 
 		public void AddVisualHistory(DBID accountId, GameAction gameAction)
 		{
-			if (VisualHistory.IsInstantiated && synchedSGame != null)
+			if (VisualHistory.IsInstantiated && priorSGame != null)
 			{
-				VisualHistory.Instance.AddTile(synchedSGame, accountId, gameAction);
+				VisualHistory.Instance.AddTile(priorSGame, accountId, gameAction);
 			}
 		}
 
@@ -706,6 +708,7 @@ namespace BrisaTec.Ccg
 			{
 				return;
 			}
+			priorSGame = sgame;
 			sgame = next;
 			synchedSGame = next;
 			if (IsLive && gameSetup != null && gameSetup.SaveFunc != null)

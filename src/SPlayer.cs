@@ -576,6 +576,14 @@ namespace BrisaTec.Ccg
 			ModifyHealth(sgame, this, ref delta, false, false);
 			curHealth = XMath.Min(curHealth, 0);
 			conceded = true;
+			using (var presentation = Presentation.Build(sgame, "SPlayer.Concede"))
+			{
+				if (presentation.IsActive)
+				{
+					int playerIndex = index, health = curHealth, shownDelta = delta;
+					presentation.Sequence(iid, PresentationChannel.PlayerHealth, 0f, 0.5f, () => GameController.GetPlayer(playerIndex)?.ModifyHealth(health, shownDelta));
+				}
+			}
 		}
 		#endregion
 

@@ -29,11 +29,55 @@ namespace BrisaTec.Ccg.Start
                         new Dictionary<string, float> { { "ClickOff", 0.5f }, { "ClickOffLose", 0.5f } });
             });
 
+            // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
+            // opens it (set when it shows): neither holds a wheel or a seat of its own.
+            SceneKit.Shape<CardWheel>(wheel =>
+            {
+                if (wheel.CardScroll != null && wheel.CardScroll.CardWheel != wheel)
+                {
+                    if (wheel.CardScroll.CardWheel != null)
+                        Object.DestroyImmediate(wheel.CardScroll.CardWheel.gameObject);
+                    wheel.CardScroll.CardWheel = wheel;
+                }
+                if (wheel.ControllingPlayer != null)
+                {
+                    Object.DestroyImmediate(wheel.ControllingPlayer.gameObject);
+                    wheel.ControllingPlayer = null;
+                }
+            });
+
+            // The history's turn marker is a tile of its own that shows the turn's number, no card art.
+            SceneKit.Shape<VisualHistory>(history =>
+            {
+                if (history.TileTurnPrefab == null || history.TileTurnPrefab != history.TilePrefab)
+                    return;
+                VisualHistoryTile turn = SceneKit.Add<VisualHistoryTile>(EngineLoop.CreatePrefab("TileTurn", typeof(RectTransform)));
+                if (turn.Art != null)
+                    Object.DestroyImmediate(turn.Art.gameObject);
+                turn.Art = null;
+                history.TileTurnPrefab = turn;
+            });
+
+            // The tracker's scroll buttons are the buttons under its scroll toggles.
+            SceneKit.Shape<CardTracker>(tracker =>
+            {
+                foreach (LerpToggleBase toggle in new[] { tracker.ScrollUpButtonLerpToggle, tracker.ScrollDownButtonLerpToggle })
+                    if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
+                        SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
+            });
+
             // A card's highlights are switched through the selector beside it.
             SceneKit.Shape<BaseCard>(card =>
             {
                 if (card.GetComponent<HighlightSelector>() == null)
                     card.gameObject.AddComponent<HighlightSelector>();
+                // Its lerp toggle works for the card it sits on, not for a card of its own.
+                if (card.LerpToggleCard != null && card.LerpToggleCard.Card != card)
+                {
+                    if (card.LerpToggleCard.Card != null)
+                        Object.DestroyImmediate(card.LerpToggleCard.Card.gameObject);
+                    card.LerpToggleCard.Card = card;
+                }
             });
 
             // The library: a targetable pile whose model wears the deck's cardback.
@@ -79,6 +123,20 @@ namespace BrisaTec.Ccg.Start
                 if (portrait.GetComponent<Animator>() == null)
                     portrait.gameObject.AddComponent<Animator>();
             });
+        }
+
+        /// <summary>
+        /// The escape menu (concede, suspend, quit), saved closed, and the board's menu button
+        /// whose saved click event opens it.
+        /// </summary>
+        public static EscapeMenu EscapeMenu(GameObject parent)
+        {
+            EscapeMenu menu = SceneKit.Add<EscapeMenu>(SceneKit.Child(parent, "EscapeMenu"));
+            menu.gameObject.SetActive(false);
+            ProxyButton button = SceneKit.Add<ProxyButton>(SceneKit.Child(parent, "MenuButton"));
+            if (button.Events != null)
+                button.Events.onClick.AddListener(data => menu.ToggleEscapeMenu());
+            return menu;
         }
 
         /// <summary>The camera drawing over the board, with the canvas the rewards screen opens in.</summary>

@@ -186,6 +186,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
             SceneKit.Add<TutorialController>(SceneKit.Child(canvas, "TutorialController"));
             BoardShapes.Overlay(canvas);
+            BoardShapes.EscapeMenu(canvas);
             GameObject board = SceneKit.Child(canvas, "GameController");
             List<Player> players = new List<Player>();
             List<Team> teams = new List<Team>();

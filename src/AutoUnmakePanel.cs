@@ -199,7 +199,7 @@ namespace BrisaTec.Ccg
                                                                                                   {
                                                                                                       response = umsg ;
                                                                                                   }) ;
-            GlobalSingleton< ClientController >.Instance.Send( new AutoUnmake_ClFe( tok, charge:false ) ) ;
+            ClientController.SendEx( new AutoUnmake_ClFe( tok, charge:false ) ) ;
             yield return new WaitUntil( () => response != null ) ;
 
             // A reply of any other type ends the panel without applying changes.

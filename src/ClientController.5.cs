@@ -671,8 +671,8 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Sends a request, or when stand-alone applies it on this machine and answers it with the
-		/// same message, as the server echoes it.
+		/// Sends a request, or when stand-alone applies it on this machine and answers it as the
+		/// server does (an option with the same message).
 		/// </summary>
 		public static void SendEx(NetMessage message)
 		{
@@ -695,6 +695,10 @@ namespace BrisaTec.Ccg
 				{
 					reply = new ErrorMessage(message.Token, error);
 				}
+			}
+			else
+			{
+				reply = cc.answerLocally(message);
 			}
 			cc.deliverLocal(reply);
 		}

@@ -53,5 +53,50 @@ namespace BrisaTec.Ccg
 			}
 			SaveLocal(false);
 		}
+
+		/// <summary>The server's answer to a claim or an auto-unmake, worked out on this machine; other requests are echoed.</summary>
+		private NetMessage answerLocally(NetMessage message)
+		{
+			Rewards rewards = new Rewards();
+			switch (message)
+			{
+				case LevelUpRewardClaim_ClFe claim:
+					PlayerLevelData level = WorldDatabase.Instance.GetPlayerLevelData(claim.Level);
+					if (level == null || claim.Level > PlayerLevel || ClaimedLevelRewards != null && ClaimedLevelRewards.Get(claim.Level))
+					{
+						return new ErrorMessage(message.Token, "ErrorAlreadyClaimed");
+					}
+					rewards.Merge(rng, IServerSettings, playerData, level.Rewards);
+					ApplyRewards(rewards, MatchType.None);
+					return new LevelUpRewardClaim_FeCl(message.Token, claim.Level, rewards);
+				case MaatRewardClaim_ClFe claim:
+					PlayerMaatData maat = WorldDatabase.Instance.GetPlayerMaatData(claim.Index);
+					if (maat == null || claim.Index > MaatIndex || ClaimedMaatRewards != null && ClaimedMaatRewards.Get(claim.Index))
+					{
+						return new ErrorMessage(message.Token, "ErrorAlreadyClaimed");
+					}
+					rewards.Merge(rng, IServerSettings, playerData, maat.Rewards);
+					ApplyRewards(rewards, MatchType.None);
+					return new MaatRewardClaim_FeCl(message.Token, claim.Index, rewards);
+				case AutoUnmake_ClFe _:
+					// Every copy past a deck's limit, as AutoUnmakePanel's stand-alone preview counts them;
+					// the panel applies the reply to the collection and the essence.
+					var cards = new List<AutoUnmake_FeCl.Info>();
+					int count = 0;
+					foreach (KeyValuePair<GUID, uint> pair in Collection)
+					{
+						CardData cardData = CardDatabase.Instance.GetCardData(pair.Key, string.Empty);
+						if (cardData != null && pair.Value > GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
+						{
+							int excess = (int)(pair.Value - GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity));
+							count += excess;
+							cards.Add(new AutoUnmake_FeCl.Info(pair.Key, CardCollection.GetUnmakeAmount(GameSettings, cardData, out _) * excess));
+						}
+					}
+					return new AutoUnmake_FeCl(message.Token, count, playerData.Essence, cards);
+				default:
+					return message;
+			}
+		}
 	}
 }

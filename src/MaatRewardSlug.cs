@@ -115,7 +115,7 @@ public class MaatRewardSlug : BaseRewardSlug
                 if (continueAnyway)
                 {
                     var handlerId = GlobalSingleton<ClientController>.Instance.RegisterMessageHandler(panel, onClaimRewardResponse);
-                    GlobalSingleton<ClientController>.Instance.Send(new MaatRewardClaim_ClFe(handlerId, RewardLevel));
+                    ClientController.SendEx(new MaatRewardClaim_ClFe(handlerId, RewardLevel));
                 }
                 else
                 {

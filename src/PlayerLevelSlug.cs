@@ -115,7 +115,7 @@ namespace BrisaTec.Ccg
                     if (continueAnyway)
                     {
                         ulong handlerId = ClientController.Instance.RegisterMessageHandler(panel, onClaimRewardResponse);
-                        ClientController.Instance.Send(new LevelUpRewardClaim_ClFe(handlerId, RewardLevel));
+                        ClientController.SendEx(new LevelUpRewardClaim_ClFe(handlerId, RewardLevel));
                     }
                     else
                     {

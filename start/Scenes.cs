@@ -144,6 +144,8 @@ namespace BrisaTec.Ccg.Start
             GameObject canvas = SceneKit.Canvas("MainMenuCanvas");
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<TopBar>(SceneKit.Child(canvas, "TopBar"));
+            // The rewards screen of a claim opens on the overlay camera's canvas.
+            BoardShapes.Overlay(canvas);
             MainMenu2 menu = SceneKit.Add<MainMenu2>(canvas);
             // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.
             if (menu.EscapeMenu != null)

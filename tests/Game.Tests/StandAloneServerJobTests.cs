@@ -52,6 +52,36 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
         }
 
+        /// <summary>The reward sockets a reward slug's prefab holds.</summary>
+        static PlayerLevelSlugReward[] Sockets()
+        {
+            return Enumerable.Range(0, 3).Select(i => SceneKit.Add<PlayerLevelSlugReward>(new GameObject("Reward" + i, typeof(RectTransform)))).ToArray();
+        }
+
+        /// <summary>A player progression panel under the main menu's panels; shape gives it what its prefab holds.</summary>
+        static T ProgressionPanel<T>(Action<T> shape) where T : Component
+        {
+            GameObject go = new GameObject(typeof(T).Name, typeof(RectTransform));
+            go.transform.SetParent(MainMenu2.Instance.LoadInPanelParent);
+            T panel = SceneKit.Add<T>(go);
+            shape(panel);
+            return panel;
+        }
+
+        /// <summary>The slug's claim button, then a click through the rewards shown until done.</summary>
+        static void Claim<T>(Component panel, int level, Func<bool> done) where T : BaseRewardSlug
+        {
+            T slug = null;
+            Assert.True(Engine.RunUntil(() => (slug = panel.GetComponentsInChildren<T>().FirstOrDefault(s => s.RewardLevel == level)) != null, 5));
+            slug.ClaimButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                return done();
+            }, 20), "the claim did not complete");
+        }
+
         [Fact]
         public void ThreeWonBrawlsAreRecordedAndFinishTheDailyMission()
         {
@@ -109,6 +139,63 @@ namespace BrisaTec.Ccg.Tests
             SDailyMissionStateCollection saved = StandAloneClient.Saved().DailyMissionCollection;
             Assert.Equal(ManaType.Red, saved.Faction);
             Assert.Equal(red.Guid, saved.FactionMissions[ManaType.Red].Guid);
+        }
+
+        [Fact]
+        public void LevelAndMaatRewardsAreClaimedFromTheirSlugs()
+        {
+            ClientController client = MainMenuClient(save => { save.Level = 3; save.Experience = 300; save.Maat = 300; });
+            int gold = client.Gold;
+
+            PlayerLevelsPanel levels = ProgressionPanel<PlayerLevelsPanel>(p => { p.PlayerLevelPadding = new RectOffset(); p.PlayerLevelSlugPrefab.Rewards = Sockets(); });
+            Claim<PlayerLevelSlug>(levels, 2, () => levels.Interactable);
+            Assert.Equal(gold + 100, client.Gold);
+            Assert.True(client.ClaimedLevelRewards.Get(2));
+            Assert.True(client.HasLevelUpRewardsToCollect());   // level 3's is still there
+
+            PlayerMaatPanel maats = ProgressionPanel<PlayerMaatPanel>(p => { p.MaatRewardPadding = new RectOffset(); p.MaatRewardSlugPrefab.Rewards = Sockets(); });
+            Claim<MaatRewardSlug>(maats, 1, () => maats.Interactable);
+            Assert.Equal(gold + 150, client.Gold);
+            Assert.True(client.ClaimedMaatRewards.Get(1));
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(gold + 150, saved.Gold);
+            Assert.True(saved.ClaimedLevelRewards.Get(2) && saved.ClaimedMaatRewards.Get(1));
+
+            // A level claimed already, or not reached, pays nothing.
+            foreach (int level in new[] { 2, 5 })
+            {
+                NetMessage reply = null;
+                ClientController.SendEx(new LevelUpRewardClaim_ClFe(client.RegisterMessageHandler(client, (message, context) => reply = message), level));
+                Assert.IsType<ErrorMessage>(reply);
+            }
+            Assert.Equal(gold + 150, client.Gold);
+        }
+
+        [Fact]
+        public void AutoUnmakeTurnsTheCopiesPastADecksLimitIntoEssence()
+        {
+            GUID emberImp = (GUID)0x05e189bde7661618ul;
+            ClientController client = MainMenuClient(save => save.collection.SetCardCount(emberImp, 7));
+            CardData card = CardDatabase.Instance.GetCardData(emberImp, string.Empty);
+            uint max = GameDatabase.GetMaxCountInDeckByRarity(card.rarity);
+            int essence = client.PlayerData.Essence + (int)(7 - max) * CardCollection.GetUnmakeAmount(client.GameSettings, card, out _);
+
+            MainMenu2.Instance.CardsMenuClick();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation, 30));
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            ui.AutoUnmakeButton.Instance.Click();
+            AutoUnmakePanel panel = ui.AutoUnmakePanel;
+            Assert.True(Engine.RunUntil(() => panel.OKButton.Interactable));
+            Assert.Equal((7 - max).ToString(), panel.CardCount.text);
+            panel.OKButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.Crafting), 20), "the auto-unmake did not finish");
+
+            Assert.Equal(max, client.Collection.GetCardCount(emberImp));
+            Assert.Equal(essence, client.PlayerData.Essence);
+            StandAloneClient.Frame();
+            PlayerSaveData saved = StandAloneClient.Saved();
+            Assert.Equal(max, saved.collection.GetCardCount(emberImp));
+            Assert.Equal(essence, saved.Essence);
         }
     }
 }

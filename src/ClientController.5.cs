@@ -909,8 +909,11 @@ namespace BrisaTec.Ccg
 			var data = new PlayerData();
 			data.Clear();
 			data.InitFromPlayerSave(LocalPlayerSave, IServerSettings);
+			bool isLogin = !HasPlayerData;
 			setPlayerData(data);
 			refreshDueLocalDailyMissions();
+			// The notice the server picks at login (or on a return to the main menu), shown by the main menu.
+			LoginNotificationGuid = SLoginNotificationController.GetNextNotification(XDebug.LogInstance, isLogin, playerData, GameSettings);
 		}
 
 		public void GetInventory(bool notify = true)

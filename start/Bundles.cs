@@ -52,6 +52,8 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/relics/smitepower_back.prefab",
             "assets/resourcebundles/relics/mendpower_front.prefab",
             "assets/resourcebundles/relics/mendpower_back.prefab",
+            "assets/resourcebundles/loginnotifications/registerwarning.prefab",
+            "assets/resourcebundles/loginnotifications/starterpack.prefab",
         };
 
         public static string Write(IEnumerable<string> sceneNames)
@@ -59,6 +61,9 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
             // The card a path or power shows on the board (PathCard.Instantiate), filled as the card prefab is.
             EngineLoop.RegisterPrefab("assets/resourcebundles/pathcard.prefab", () => SceneKit.Prefab(typeof(PathCard), 1));
+            // The login notices' panels (LoginNotificationPanel loads "LoginNotifications/<Prefab>").
+            EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/registerwarning.prefab", () => SceneKit.Prefab(typeof(RegisterWarningPanel), 1));
+            EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/starterpack.prefab", () => SceneKit.Prefab(typeof(StarterPackNotificationPanel), 1));
 
             string dir = Application.streamingAssetsPath;
             Directory.CreateDirectory(dir);

@@ -80,7 +80,7 @@ namespace BrisaTec.Ccg.Start
                 return false;
             ClientController client = ClientController.Instance;
             return client.IsStandAlone && client.HasPlayerData
-                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome);
+                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome || client.CurrentPanel == EPanel.LoginNotification);
         }
 
         /// <summary>

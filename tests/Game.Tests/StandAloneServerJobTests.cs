@@ -197,5 +197,25 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(max, saved.collection.GetCardCount(emberImp));
             Assert.Equal(essence, saved.Essence);
         }
+
+        [Fact]
+        public void ADueLoginNoticeShowsInTheMainMenuOnce()
+        {
+            GUID starterPack = (GUID)0x0f7bfa9a3e6caa71ul, notice = (GUID)0x018f265565c125eeul;
+            ClientController client = MainMenuClient(save =>
+            {
+                save.Difficulty = GameDifficulty.Hard;
+                save.PlayStats.RecordWin(MatchType.Brawl);
+                save.StoreSkuToLimitedOfferData = new Dictionary<GUID, DateTime> { { starterPack, DateTime.UtcNow } };
+            });
+            StarterPackNotificationPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<StarterPackNotificationPanel>()) != null && ModalStates.Instance.IsActive(ModalState.LoginNotification), 10));
+            Assert.False(client.LoginNotificationGuid.IsValid);
+
+            panel.GoButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.LoginNotification), 10));
+            StandAloneClient.Frame();
+            Assert.Equal(1, StandAloneClient.Saved().PlayerLoginNotificationData[notice].DisplayCount);
+        }
     }
 }

@@ -672,8 +672,8 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Sends a request, or when stand-alone applies it on this machine and answers it with the
-		/// same message, as the server echoes it.
+		/// Sends a request, or when stand-alone applies it on this machine and answers it as the
+		/// server does (an option with the same message).
 		/// </summary>
 		public static void SendEx(NetMessage message)
 		{
@@ -696,6 +696,10 @@ namespace BrisaTec.Ccg
 				{
 					reply = new ErrorMessage(message.Token, error);
 				}
+			}
+			else
+			{
+				reply = cc.answerLocally(message);
 			}
 			cc.deliverLocal(reply);
 		}
@@ -906,8 +910,11 @@ namespace BrisaTec.Ccg
 			var data = new PlayerData();
 			data.Clear();
 			data.InitFromPlayerSave(LocalPlayerSave, IServerSettings);
+			bool isLogin = !HasPlayerData;
 			setPlayerData(data);
 			refreshDueLocalDailyMissions();
+			// The notice the server picks at login (or on a return to the main menu), shown by the main menu.
+			LoginNotificationGuid = SLoginNotificationController.GetNextNotification(XDebug.LogInstance, isLogin, playerData, GameSettings);
 		}
 
 		public void GetInventory(bool notify = true)

@@ -80,6 +80,8 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/store/corepack5.png",
             "assets/resourcebundles/store/mythril.png",
             "assets/resourcebundles/store/starter.png",
+            "assets/resourcebundles/loginnotifications/registerwarning.prefab",
+            "assets/resourcebundles/loginnotifications/starterpack.prefab",
         };
 
         public static string Write(IEnumerable<string> sceneNames)
@@ -87,6 +89,9 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
             // The card a path or power shows on the board (PathCard.Instantiate), filled as the card prefab is.
             EngineLoop.RegisterPrefab("assets/resourcebundles/pathcard.prefab", () => SceneKit.Prefab(typeof(PathCard), 1));
+            // The login notices' panels (LoginNotificationPanel loads "LoginNotifications/<Prefab>").
+            EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/registerwarning.prefab", () => SceneKit.Prefab(typeof(RegisterWarningPanel), 1));
+            EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/starterpack.prefab", () => SceneKit.Prefab(typeof(StarterPackNotificationPanel), 1));
 
             // The store's tiles (StorePanel instantiates an entry's ProductPrefab and casts its first script).
             foreach (string tile in new[] { "packtile", "currencytile", "offertile" })

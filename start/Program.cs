@@ -127,7 +127,7 @@ namespace BrisaTec.Ccg.Start
                 return false;
             ClientController client = ClientController.Instance;
             return (client.IsStandAlone || client.IsLoggedIn) && client.HasPlayerData
-                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome);
+                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome || client.CurrentPanel == EPanel.LoginNotification);
         }
 
         /// <summary>

@@ -129,15 +129,16 @@ namespace BrisaTec.Ccg
 						handleTypedMessage<ErrorMessage>(netMessage, handleErrorMessageWhileConnecting);
 						break;
 					case EMessage.CreateGuestAccount:
-						break; //creating an account at this stage is handled like a normal login, but will have sent out a create guest account message,
-					//in which case we'll receive a create guest account response rather than login, so we prevent handling that.
+						//creating an account at this stage is handled like a normal login: the new guest's credentials are saved and logged in with.
+						handleTypedMessage<CreateGuestAccountResponseMessage_FeCl>(netMessage, handleCreateGuestAccountResponse);
+						break;
 					default:
 						defaultMessageHandler(netMessage);
 						break;
 				}
 
-				// Every message still reaches handleMessage after the switch, including the
-				// skipped CreateGuestAccount, so token-registered handlers and MessageHandler
+				// Every message still reaches handleMessage after the switch, including
+				// CreateGuestAccount, so token-registered handlers and MessageHandler
 				// subscribers see it.
 				handleMessage(netMessage);
 			}
@@ -146,6 +147,17 @@ namespace BrisaTec.Ccg
 			{
 				handleDisconnectWhileConnecting();
 			}
+		}
+
+		private bool handleCreateGuestAccountResponse(CreateGuestAccountResponseMessage_FeCl message)
+		{
+			PlayerPrefs.SetString(Globals.PlayerPrefsGuestAccountIdKey, message.AccountId.ToString());
+			PlayerPrefs.SetString(Globals.PlayerPrefsGuestPasswordKey, message.Password);
+			loginParams.LoginAction = LoginParameters.ELoginAction.LoginAsGuest;
+			loginParams.GuestAccount = message.AccountId;
+			loginParams.GuestPassword = message.Password;
+			performLoginAction();
+			return true;
 		}
 
 		private void updateConnected()

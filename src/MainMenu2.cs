@@ -1688,11 +1688,11 @@ namespace BrisaTec.Ccg
 
         private void showTermsOfServicePrivacyPolicyAfterSiteConfig(SiteConfig siteConfig, string error)
         {
-            PopPanel(EPanel.CancelModalPanel);
+            PopPanel(EPanel.CancelModalPanel, true);
 
             if (error != null)
             {
-                GameDialog.ShowOk("MainMenu_ConnectFailed");
+                GameDialog.ShowOk(Localization.Get("MainMenu_ConnectFailed"));
                 return;
             }
 
@@ -1889,7 +1889,7 @@ namespace BrisaTec.Ccg
             if (!SceneSingleton<MainMenu2>.ExistsInScene)
                 return;
 
-            PopPanel(EPanel.CancelModalPanel);
+            PopPanel(EPanel.CancelModalPanel, true);
 
             string message = error;
             bool resetDialogs = true;

@@ -148,6 +148,9 @@ namespace BrisaTec.Ccg.Start
             // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.
             if (menu.EscapeMenu != null)
                 menu.EscapeMenu.gameObject.SetActive(false);
+            // So is the terms dialog: its Start reads the site config, fetched before it first shows.
+            if (menu.TermsOfServicePrivacyPolicyDialog != null)
+                menu.TermsOfServicePrivacyPolicyDialog.gameObject.SetActive(false);
             XDebug.Log("Start: built scene {0}", scene.name);
         }
 

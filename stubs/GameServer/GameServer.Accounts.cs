@@ -7,17 +7,29 @@ namespace BrisaTec.Ccg.ServerStandIn
     {
         partial void registerAccounts()
         {
+            // The website's pages the client opens in a browser.
+            foreach (string page in new[] { "/Legal/TermsOfService", "/Legal/PrivacyPolicy", "/Account/ForgotPassword" })
+                routes[page] = context =>
+                {
+                    Respond(context, 200, "<html><body><h1>" + page + "</h1></body></html>", "text/html");
+                    return Task.CompletedTask;
+                };
             handlers[EMessage.LoginWithPassword] = (s, m) =>
             {
                 var login = (LoginWithPasswordMessage)m;
                 string password = login.Password != null ? Encoding.UTF8.GetString(login.Password) : null;
-                Account account;
-                lock (sync)
-                    account = Accounts.FirstOrDefault(a => a.Email == login.Email && a.Password == password);
-                if (account == null)
-                    return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
-                BindSession(s, account);
-                return Send(s, new LoginResponseMessage(m.Token, account.Id, login.RememberMe ? account.LoginToken : null, s.ReconnectToken, false), false);
+                return logIn(s, m, find(a => a.Email == login.Email && a.Password == password), login.RememberMe);
+            };
+            handlers[EMessage.CreateGuestAccount] = (s, m) =>
+            {
+                Account guest = CreateAccount(null, Guid.NewGuid().ToString("N"), "Guest" + Accounts.Count);
+                guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+                return Send(s, new CreateGuestAccountResponseMessage_FeCl(m.Token, guest.Id, guest.Password), false);
+            };
+            handlers[EMessage.LoginAsGuest] = (s, m) =>
+            {
+                var login = (LoginAsGuestMessage_ClFe)m;
+                return logIn(s, m, find(a => a.Id == login.AccountId && a.Password == login.Password && a.Player.IsGuestAccount), true);
             };
             handlers[EMessage.LoginWithReconnectToken] = async (s, m) =>
             {
@@ -34,6 +46,21 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
+        }
+
+        private Account find(Func<Account, bool> match)
+        {
+            lock (sync)
+                return Accounts.FirstOrDefault(match);
+        }
+
+        /// <summary>The login's answer: InvalidLogin for no account, else the session bound to it (with its login token when remembered).</summary>
+        private Task logIn(Session s, NetMessage m, Account account, bool remember)
+        {
+            if (account == null)
+                return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
+            BindSession(s, account);
+            return Send(s, new LoginResponseMessage(m.Token, account.Id, remember ? account.LoginToken : null, s.ReconnectToken, false), false);
         }
     }
 }

@@ -53,6 +53,109 @@ namespace BrisaTec.Ccg.Tests
         private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
         private static ClientController Client { get { return ClientController.Instance; } }
 
+        /// <summary>The start up to MainMenu2's login screen.</summary>
+        private void StartToLoginScreen(bool freshEngine = true)
+        {
+            NewProcess(freshEngine);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+        }
+
+        /// <summary>As a user on the login panel: e-mail, password, remember me, Login.</summary>
+        private static void TypeAndClickLogin(string email, string password, bool rememberMe = false)
+        {
+            if (Menu.LoginOrContinueAsGuestPanel.IsActive)
+                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive), "no login panel");
+            Menu.LoginPanel.EmailField.Instance.text = email;
+            Menu.LoginPanel.PasswordField.Instance.text = password;
+            Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
+            EngineLoop.RunFrame();
+            Menu.LoginPanel.LoginButton.Instance.Click();
+        }
+
+        private static bool MainMenuShowsTheAccount()
+        {
+            return Client.IsLoggedIn && Client.HasPlayerData && Client.CurrentPanel == EPanel.Main;
+        }
+
+        [Fact]
+        public void AWrongPasswordShowsTheErrorAndTheLoginPanelAgain()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, "wrong password");
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no error dialog");
+            Assert.Equal(Localization.Get("InvalidLogin"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+
+            Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive, 5), "not back on the login panel, but on " + Client.CurrentPanel);
+            Assert.Equal(EPanel.Login, Client.CurrentPanel);
+            Assert.Equal(GameServer.Email, Menu.LoginPanel.EmailField.Text);
+            Assert.Equal("", Menu.LoginPanel.PasswordField.Text);
+            Assert.False(Client.IsLoggedIn);
+
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after the right password");
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>A later start of the program on the same machine: the engine anew, PlayerPrefs kept.</summary>
+        private void Restart()
+        {
+            EngineLoop.Reset();
+            StartToLoginScreen(freshEngine: false);
+        }
+
+        private static string Fetch(string url)
+        {
+            using (var http = new System.Net.Http.HttpClient())
+                return http.GetStringAsync(url).Result;
+        }
+
+        [Fact]
+        public void PlayAsGuestAgreesToTheTermsCreatesTheGuestAndALaterStartLogsInAsIt()
+        {
+            StartToLoginScreen();
+            Assert.Equal("MainMenu_PlayAsGuest", Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Text);
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.TermsOfServicePrivacyPolicyDialog.IsActive(), 20), "no terms dialog");
+            EngineLoop.RunFrame();
+            Menu.TermsOfServicePrivacyPolicyDialog.TermsOfService.Instance.Click();
+            Assert.Equal(server.BaseUrl + "Legal/TermsOfService", Application.LastOpenedUrl);
+            Assert.Contains("TermsOfService", Fetch(Application.LastOpenedUrl));
+            Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance.Click();
+
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as a guest");
+            GameServer.Account guest = server.Accounts.Last();
+            Assert.True(guest.Player.IsGuestAccount);
+            Assert.True(Client.PlayerData.IsGuestAccount);
+            Assert.Equal(guest.Id.ToString(), PlayerPrefs.GetString("GuestAccountId"));
+            Assert.Equal(guest.Password, PlayerPrefs.GetString("GuestAccountPassword"));
+
+            Restart();
+            Assert.Equal("MainMenu_ContinueAsGuest", Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Text);
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the saved guest");
+            // The new guest logs in right after its creation, and again at the later start.
+            Assert.Equal(new[] { guest.Id, guest.Id }, server.ReceivedOf<LoginAsGuestMessage_ClFe>().Select(l => l.AccountId));
+            Assert.Equal(guest.Id, Client.LoginInfo.AccountId);
+            Assert.Single(server.ReceivedOf<CreateGuestAccount_ClFe>());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void PlayAsGuestWithNoServerSaysSoAndShowsTheChoiceAgain()
+        {
+            server.Dispose();
+            StartToLoginScreen();
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 30), "no dialog");
+            Assert.Equal(Localization.Get("MainMenu_ConnectFailed"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Assert.True(Engine.RunUntil(() => Menu.LoginOrContinueAsGuestPanel.IsActive, 5), "the login-or-guest choice is gone");
+            Assert.False(Menu.TermsOfServicePrivacyPolicyDialog.gameObject.activeSelf);
+            StandAloneClient.AssertNoErrors();
+        }
+
         [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {

@@ -157,9 +157,13 @@ namespace UnityEngine
             }
         }
 
-        // Opens nothing.
+        /// <summary>The last URL the game asked to open (no browser is started).</summary>
+        public static string LastOpenedUrl;
+
+        // Opens nothing; remembers the URL.
         public static void OpenURL(string url)
         {
+            LastOpenedUrl = url;
         }
 
         // Advertising identifiers are not supported on this platform.

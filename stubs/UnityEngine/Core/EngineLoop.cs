@@ -198,6 +198,7 @@ namespace UnityEngine
             Application.ResetPaths();
             Resources.ResetRoot();
             PlayerPrefs.DropCache();
+            AssetBundle.ResetLoaded();
         }
 
         // Start runs once for each enabled behaviour before its first Update; behaviours made during Start get theirs in the same frame.

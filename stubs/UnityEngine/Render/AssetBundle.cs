@@ -211,6 +211,13 @@ namespace UnityEngine
             return new Object[] { main };
         }
 
+        // A new run of the engine has no bundles loaded.
+        internal static void ResetLoaded()
+        {
+            lock (s_Lock)
+                s_LoadedSources.Clear();
+        }
+
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (m_Unloaded) return;

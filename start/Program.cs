@@ -9,7 +9,8 @@ namespace BrisaTec.Ccg.Start
 {
     /// <summary>
     /// Usage: Start [--standalone | --login EMAIL PASSWORD] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
-    /// Loads InitialLoad and runs frames until MainMenu2's login panel shows. With --standalone it
+    /// Loads InitialLoad and runs frames until MainMenu2's login panel (or, with a remembered
+    /// login, the main menu) shows. With --standalone it
     /// then switches the network options to stand-alone as a user does (escape menu, Options, the
     /// network page's toggle, Apply) and runs until the main menu shows the local profile. With
     /// --login it types the e-mail and password into the login panel, clicks Login, and runs until
@@ -114,7 +115,8 @@ namespace BrisaTec.Ccg.Start
             MainMenu2 menu = MainMenu2.Instance;
             if (menu == null || !ClientController.IsInstantiated)
                 return false;
-            return menu.LoginPanel.IsActive || menu.LoginKnownUser.IsActive || menu.LoginOrContinueAsGuestPanel.IsActive;
+            // A remembered login logs in with its saved token by itself.
+            return MainMenuShows() || menu.LoginPanel.IsActive || menu.LoginKnownUser.IsActive || menu.LoginOrContinueAsGuestPanel.IsActive;
         }
 
         private static bool MainMenuShows()

@@ -5,6 +5,12 @@ namespace BrisaTec.Ccg.ServerStandIn
 {
     public sealed partial class GameServer
     {
+        /// <summary>The accounts that ask for a second step at login, with the code they take.</summary>
+        public readonly Dictionary<Account, int> TwoFactorCodes = new Dictionary<Account, int>();
+
+        // Sessions that gave a right password and wait for the code: the account and its remember-me.
+        private readonly Dictionary<Session, KeyValuePair<Account, bool>> pendingTwoFactor = new Dictionary<Session, KeyValuePair<Account, bool>>();
+
         partial void registerAccounts()
         {
             // The website's pages the client opens in a browser.
@@ -18,7 +24,31 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 var login = (LoginWithPasswordMessage)m;
                 string password = login.Password != null ? Encoding.UTF8.GetString(login.Password) : null;
-                return logIn(s, m, find(a => a.Email == login.Email && a.Password == password), login.RememberMe);
+                Account account = find(a => a.Email == login.Email && a.Password == password);
+                if (account != null && TwoFactorCodes.ContainsKey(account))
+                {
+                    // The second step: the code is asked for before the session is bound.
+                    lock (sync)
+                        pendingTwoFactor[s] = new KeyValuePair<Account, bool>(account, login.RememberMe);
+                    return Send(s, new LoginResponseMessage(m.Token, account.Id, null, 0, true), false);
+                }
+                return logIn(s, m, account, login.RememberMe);
+            };
+            handlers[EMessage.LoginWithTwoFactor] = (s, m) =>
+            {
+                KeyValuePair<Account, bool> pending;
+                lock (sync)
+                    pendingTwoFactor.TryGetValue(s, out pending);
+                if (pending.Key == null || TwoFactorCodes[pending.Key] != ((LoginWithTwoFactorMessage)m).Code)
+                    return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
+                lock (sync)
+                    pendingTwoFactor.Remove(s);
+                return logIn(s, m, pending.Key, pending.Value);
+            };
+            handlers[EMessage.LoginWithToken] = (s, m) =>
+            {
+                var login = (LoginWithTokenMessage)m;
+                return logIn(s, m, find(a => a.Id == login.AccountId && a.LoginToken == login.LoginToken), true);
             };
             handlers[EMessage.CreateGuestAccount] = (s, m) =>
             {

@@ -157,6 +157,40 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AnAccountWithTwoFactorAsksForTheCodeInTheTfaPanel()
+        {
+            server.TwoFactorCodes[server.Default] = 246810;
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(() => Menu.TFAPanel.IsActive, 20), "no two-factor panel");
+            Assert.Equal(ConnectionState.LoggingInTFA, Client.ConnectionState);
+            EngineLoop.RunFrame();
+            Menu.TFAPanel.PasscodeField.text = "246810";
+            Menu.TFAPanel.SubmitButton.Instance.Click();
+
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after the code");
+            Assert.Equal(246810, Assert.Single(server.ReceivedOf<LoginWithTwoFactorMessage>()).Code);
+            Assert.Equal(server.AccountId, Client.LoginInfo.AccountId);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void RememberMeLogsInWithTheSavedTokenAtTheNextStart()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password, rememberMe: true);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu");
+
+            Restart();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "the next start did not log in by itself");
+            LoginWithTokenMessage login = Assert.Single(server.ReceivedOf<LoginWithTokenMessage>());
+            Assert.Equal(server.AccountId, login.AccountId);
+            Assert.Equal(server.LoginToken, login.LoginToken);
+            Assert.Single(server.ReceivedOf<LoginWithPasswordMessage>());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {
             NewProcess();

@@ -302,7 +302,7 @@ namespace BrisaTec.Ccg
 				}
 				else if (webRequest.isHttpError)
 				{
-					SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, showCurrent: false);
+					SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, showCurrent: true);
 					// A 400 carries the validation "errors" body and is parsed the same way as a
 					// success.
 					if (webRequest.responseCode == 404L)

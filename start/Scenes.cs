@@ -1,5 +1,6 @@
 // The start's scenes: one builder per scene name the code loads, creating the scene's root objects with the components and references their code reads.
 using System.Collections.Generic;
+using System.Linq;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -72,6 +73,13 @@ namespace BrisaTec.Ccg.Start
             {
                 if (credits.GetComponent<XPanelFade>() == null)
                     credits.gameObject.AddComponent<XPanelFade>();
+            });
+            // The sign-up form's birthday month: none, then the twelve months (its saved options).
+            SceneKit.Shape<RegisterInGamePanel>(form =>
+            {
+                if (form.BirthdayMonthDropdown != null)
+                    form.BirthdayMonthDropdown.Options = new[] { "" }.Concat(System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat.MonthNames.Take(12))
+                        .Select(month => new Dropdown.OptionData(month)).ToList();
             });
             // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton).
             SceneKit.Shape<PlayBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));

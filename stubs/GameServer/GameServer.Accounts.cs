@@ -1,5 +1,7 @@
 // Stand-in for the game server's account part: login, reconnect, and the account's data.
+using System.Net;
 using System.Text;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg.ServerStandIn
 {
@@ -20,6 +22,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                     Respond(context, 200, "<html><body><h1>" + page + "</h1></body></html>", "text/html");
                     return Task.CompletedTask;
                 };
+            routes["/Account/RegisterJsonGame"] = register;
             handlers[EMessage.LoginWithPassword] = (s, m) =>
             {
                 var login = (LoginWithPasswordMessage)m;
@@ -76,6 +79,58 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
+        }
+
+        /// <summary>
+        /// The website's in-game sign-up: the form's fields checked one by one, 400 with
+        /// {errors:{field:[...]}} when any fails, else the new account's id and login token.
+        /// </summary>
+        private async Task register(HttpListenerContext context)
+        {
+            string body;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                body = await reader.ReadToEndAsync().ConfigureAwait(false);
+            Dictionary<string, object> form;
+            string error;
+            if (context.Request.HttpMethod != "POST" || !Json.Parse(body, out form, out error) || form == null)
+            {
+                Respond(context, 400, "{\"errors\":{\"\":[\"The form could not be read.\"]}}");
+                return;
+            }
+            string email, userName, password, passwordConfirm;
+            long year, month, day;
+            bool agreed;
+            Json.TryGetValue(form, "email", out email, out error);
+            Json.TryGetValue(form, "userName", out userName, out error);
+            Json.TryGetValue(form, "password", out password, out error);
+            Json.TryGetValue(form, "passwordConfirm", out passwordConfirm, out error);
+            Json.TryGetValue(form, "agreeTosEula", out agreed, out error);
+
+            var errors = new Dictionary<string, object>();
+            if (string.IsNullOrEmpty(email) || !email.Contains('@'))
+                errors["email"] = new List<object> { "Enter a valid e-mail address." };
+            else if (find(a => a.Email == email) != null)
+                errors["email"] = new List<object> { "This e-mail address is already registered." };
+            if (string.IsNullOrWhiteSpace(userName))
+                errors["userName"] = new List<object> { "Enter a player name." };
+            if (string.IsNullOrEmpty(password) || password.Length < 8)
+                errors["password"] = new List<object> { "The password needs at least 8 characters." };
+            if (password != passwordConfirm)
+                errors["passwordConfirm"] = new List<object> { "The passwords do not match." };
+            if (!Json.TryGetValue(form, "dobYear", out year, out error) || !Json.TryGetValue(form, "dobMonth", out month, out error)
+                || !Json.TryGetValue(form, "dobDay", out day, out error) || !DateTime.TryParse(year + "-" + month + "-" + day, out _))
+                errors["dobYear"] = new List<object> { "Enter your date of birth." };
+            if (!agreed)
+                errors["agreeTosEula"] = new List<object> { "Agree to the terms of service and the privacy policy." };
+            if (errors.Count > 0)
+            {
+                Respond(context, 400, Json.Write(new Dictionary<string, object> { { "errors", errors } }));
+                return;
+            }
+
+            Account account = CreateAccount(email, password, userName);
+            var user = new Dictionary<string, object> { { "id", account.Id.ToString() }, { "gameLoginToken", account.LoginToken } };
+            Respond(context, 200, Json.Write(new Dictionary<string, object> { { "userDataBasic", user } }));
         }
 
         private Account find(Func<Account, bool> match)

@@ -190,6 +190,52 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
+        /// <summary>As a user: the sign-up form's fields, then Register.</summary>
+        private static void FillAndRegister(string email, string password, string confirm, bool agree)
+        {
+            RegisterInGamePanel form = RegisterInGamePanel.Instance;
+            form.EmailInputField.Instance.text = email;
+            form.PlayerNameInputField.Instance.text = "NewPlayer";
+            form.PasswordInputField.Instance.text = password;
+            form.PasswordConfirmInputField.Instance.text = confirm;
+            form.BirthdayDayInputField.Instance.text = "14";
+            form.BirthdayMonthDropdown.Value = 5;
+            form.BirthdayYearInputField.Instance.text = "1990";
+            form.TermsOfServicePrivacyPolicyToggle.isOn = agree;
+            EngineLoop.RunFrame();
+            form.RegisterButton.Instance.Click();
+        }
+
+        [Fact]
+        public void RegisterInGameChecksTheFormThenLogsInWithTheNewAccountsToken()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin("", "");
+            Menu.LoginPanel.RegisterAccountButton.Click();
+            Assert.True(Engine.RunUntil(() => RegisterInGamePanel.IsInstantiated && RegisterInGamePanel.Instance.IsActive(), 5), "no sign-up form");
+            EngineLoop.RunFrame();
+
+            FillAndRegister(GameServer.Email, "short", "other", agree: false);
+            RegisterInGamePanel form = RegisterInGamePanel.Instance;
+            Assert.True(Engine.RunUntil(() => form.EmailErrors.text != "", 20), "no errors");
+            Assert.True(Engine.RunUntil(() => form.IsActive() && form.EmailErrors.gameObject.activeInHierarchy, 5), "the form does not show its errors");
+            Assert.Contains("already registered", form.EmailErrors.text);
+            Assert.NotEmpty(form.PasswordErrors.text);
+            Assert.NotEmpty(form.PasswordConfirmErrors.text);
+            Assert.NotEmpty(form.TermsOfServicePrivacyPolicyErrors.text);
+            Assert.Empty(form.BirthdayErrors.text);
+            Assert.False(Client.IsLoggedIn);
+
+            FillAndRegister("new.player@example.com", "a long password", "a long password", agree: true);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after signing up");
+            GameServer.Account account = server.Accounts.Last();
+            Assert.Equal("new.player@example.com", account.Email);
+            Assert.Equal(account.Id, Client.LoginInfo.AccountId);
+            Assert.Equal(account.LoginToken, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).LoginToken);
+            Assert.Equal("NewPlayer", Client.PlayerData.Name);
+            StandAloneClient.AssertNoErrors();
+        }
+
         [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {

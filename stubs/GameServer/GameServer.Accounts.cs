@@ -1,23 +1,68 @@
 // Stand-in for the game server's account part: login, reconnect, and the account's data.
+using System.Net;
 using System.Text;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg.ServerStandIn
 {
     public sealed partial class GameServer
     {
+        /// <summary>The accounts that ask for a second step at login, with the code they take.</summary>
+        public readonly Dictionary<Account, int> TwoFactorCodes = new Dictionary<Account, int>();
+
+        // Sessions that gave a right password and wait for the code: the account and its remember-me.
+        private readonly Dictionary<Session, KeyValuePair<Account, bool>> pendingTwoFactor = new Dictionary<Session, KeyValuePair<Account, bool>>();
+
         partial void registerAccounts()
         {
+            // The website's pages the client opens in a browser.
+            foreach (string page in new[] { "/Legal/TermsOfService", "/Legal/PrivacyPolicy", "/Account/ForgotPassword" })
+                routes[page] = context =>
+                {
+                    Respond(context, 200, "<html><body><h1>" + page + "</h1></body></html>", "text/html");
+                    return Task.CompletedTask;
+                };
+            routes["/Account/RegisterJsonGame"] = register;
             handlers[EMessage.LoginWithPassword] = (s, m) =>
             {
                 var login = (LoginWithPasswordMessage)m;
                 string password = login.Password != null ? Encoding.UTF8.GetString(login.Password) : null;
-                Account account;
+                Account account = find(a => a.Email == login.Email && a.Password == password);
+                if (account != null && TwoFactorCodes.ContainsKey(account))
+                {
+                    // The second step: the code is asked for before the session is bound.
+                    lock (sync)
+                        pendingTwoFactor[s] = new KeyValuePair<Account, bool>(account, login.RememberMe);
+                    return Send(s, new LoginResponseMessage(m.Token, account.Id, null, 0, true), false);
+                }
+                return logIn(s, m, account, login.RememberMe);
+            };
+            handlers[EMessage.LoginWithTwoFactor] = (s, m) =>
+            {
+                KeyValuePair<Account, bool> pending;
                 lock (sync)
-                    account = Accounts.FirstOrDefault(a => a.Email == login.Email && a.Password == password);
-                if (account == null)
+                    pendingTwoFactor.TryGetValue(s, out pending);
+                if (pending.Key == null || TwoFactorCodes[pending.Key] != ((LoginWithTwoFactorMessage)m).Code)
                     return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
-                BindSession(s, account);
-                return Send(s, new LoginResponseMessage(m.Token, account.Id, login.RememberMe ? account.LoginToken : null, s.ReconnectToken, false), false);
+                lock (sync)
+                    pendingTwoFactor.Remove(s);
+                return logIn(s, m, pending.Key, pending.Value);
+            };
+            handlers[EMessage.LoginWithToken] = (s, m) =>
+            {
+                var login = (LoginWithTokenMessage)m;
+                return logIn(s, m, find(a => a.Id == login.AccountId && a.LoginToken == login.LoginToken), true);
+            };
+            handlers[EMessage.CreateGuestAccount] = (s, m) =>
+            {
+                Account guest = CreateAccount(null, Guid.NewGuid().ToString("N"), "Guest" + Accounts.Count);
+                guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+                return Send(s, new CreateGuestAccountResponseMessage_FeCl(m.Token, guest.Id, guest.Password), false);
+            };
+            handlers[EMessage.LoginAsGuest] = (s, m) =>
+            {
+                var login = (LoginAsGuestMessage_ClFe)m;
+                return logIn(s, m, find(a => a.Id == login.AccountId && a.Password == login.Password && a.Player.IsGuestAccount), true);
             };
             handlers[EMessage.LoginWithReconnectToken] = async (s, m) =>
             {
@@ -34,6 +79,73 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
+        }
+
+        /// <summary>
+        /// The website's in-game sign-up: the form's fields checked one by one, 400 with
+        /// {errors:{field:[...]}} when any fails, else the new account's id and login token.
+        /// </summary>
+        private async Task register(HttpListenerContext context)
+        {
+            string body;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                body = await reader.ReadToEndAsync().ConfigureAwait(false);
+            Dictionary<string, object> form;
+            string error;
+            if (context.Request.HttpMethod != "POST" || !Json.Parse(body, out form, out error) || form == null)
+            {
+                Respond(context, 400, "{\"errors\":{\"\":[\"The form could not be read.\"]}}");
+                return;
+            }
+            string email, userName, password, passwordConfirm;
+            long year, month, day;
+            bool agreed;
+            Json.TryGetValue(form, "email", out email, out error);
+            Json.TryGetValue(form, "userName", out userName, out error);
+            Json.TryGetValue(form, "password", out password, out error);
+            Json.TryGetValue(form, "passwordConfirm", out passwordConfirm, out error);
+            Json.TryGetValue(form, "agreeTosEula", out agreed, out error);
+
+            var errors = new Dictionary<string, object>();
+            if (string.IsNullOrEmpty(email) || !email.Contains('@'))
+                errors["email"] = new List<object> { "Enter a valid e-mail address." };
+            else if (find(a => a.Email == email) != null)
+                errors["email"] = new List<object> { "This e-mail address is already registered." };
+            if (string.IsNullOrWhiteSpace(userName))
+                errors["userName"] = new List<object> { "Enter a player name." };
+            if (string.IsNullOrEmpty(password) || password.Length < 8)
+                errors["password"] = new List<object> { "The password needs at least 8 characters." };
+            if (password != passwordConfirm)
+                errors["passwordConfirm"] = new List<object> { "The passwords do not match." };
+            if (!Json.TryGetValue(form, "dobYear", out year, out error) || !Json.TryGetValue(form, "dobMonth", out month, out error)
+                || !Json.TryGetValue(form, "dobDay", out day, out error) || !DateTime.TryParse(year + "-" + month + "-" + day, out _))
+                errors["dobYear"] = new List<object> { "Enter your date of birth." };
+            if (!agreed)
+                errors["agreeTosEula"] = new List<object> { "Agree to the terms of service and the privacy policy." };
+            if (errors.Count > 0)
+            {
+                Respond(context, 400, Json.Write(new Dictionary<string, object> { { "errors", errors } }));
+                return;
+            }
+
+            Account account = CreateAccount(email, password, userName);
+            var user = new Dictionary<string, object> { { "id", account.Id.ToString() }, { "gameLoginToken", account.LoginToken } };
+            Respond(context, 200, Json.Write(new Dictionary<string, object> { { "userDataBasic", user } }));
+        }
+
+        private Account find(Func<Account, bool> match)
+        {
+            lock (sync)
+                return Accounts.FirstOrDefault(match);
+        }
+
+        /// <summary>The login's answer: InvalidLogin for no account, else the session bound to it (with its login token when remembered).</summary>
+        private Task logIn(Session s, NetMessage m, Account account, bool remember)
+        {
+            if (account == null)
+                return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
+            BindSession(s, account);
+            return Send(s, new LoginResponseMessage(m.Token, account.Id, remember ? account.LoginToken : null, s.ReconnectToken, false), false);
         }
     }
 }

@@ -53,6 +53,189 @@ namespace BrisaTec.Ccg.Tests
         private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
         private static ClientController Client { get { return ClientController.Instance; } }
 
+        /// <summary>The start up to MainMenu2's login screen.</summary>
+        private void StartToLoginScreen(bool freshEngine = true)
+        {
+            NewProcess(freshEngine);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+        }
+
+        /// <summary>As a user on the login panel: e-mail, password, remember me, Login.</summary>
+        private static void TypeAndClickLogin(string email, string password, bool rememberMe = false)
+        {
+            if (Menu.LoginOrContinueAsGuestPanel.IsActive)
+                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive), "no login panel");
+            Menu.LoginPanel.EmailField.Instance.text = email;
+            Menu.LoginPanel.PasswordField.Instance.text = password;
+            Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
+            EngineLoop.RunFrame();
+            Menu.LoginPanel.LoginButton.Instance.Click();
+        }
+
+        private static bool MainMenuShowsTheAccount()
+        {
+            return Client.IsLoggedIn && Client.HasPlayerData && Client.CurrentPanel == EPanel.Main;
+        }
+
+        [Fact]
+        public void AWrongPasswordShowsTheErrorAndTheLoginPanelAgain()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, "wrong password");
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no error dialog");
+            Assert.Equal(Localization.Get("InvalidLogin"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+
+            Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive, 5), "not back on the login panel, but on " + Client.CurrentPanel);
+            Assert.Equal(EPanel.Login, Client.CurrentPanel);
+            Assert.Equal(GameServer.Email, Menu.LoginPanel.EmailField.Text);
+            Assert.Equal("", Menu.LoginPanel.PasswordField.Text);
+            Assert.False(Client.IsLoggedIn);
+
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after the right password");
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>A later start of the program on the same machine: the engine anew, PlayerPrefs kept.</summary>
+        private void Restart()
+        {
+            EngineLoop.Reset();
+            StartToLoginScreen(freshEngine: false);
+        }
+
+        private static string Fetch(string url)
+        {
+            using (var http = new System.Net.Http.HttpClient())
+                return http.GetStringAsync(url).Result;
+        }
+
+        [Fact]
+        public void PlayAsGuestAgreesToTheTermsCreatesTheGuestAndALaterStartLogsInAsIt()
+        {
+            StartToLoginScreen();
+            Assert.Equal("MainMenu_PlayAsGuest", Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Text);
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.TermsOfServicePrivacyPolicyDialog.IsActive(), 20), "no terms dialog");
+            EngineLoop.RunFrame();
+            Menu.TermsOfServicePrivacyPolicyDialog.TermsOfService.Instance.Click();
+            Assert.Equal(server.BaseUrl + "Legal/TermsOfService", Application.LastOpenedUrl);
+            Assert.Contains("TermsOfService", Fetch(Application.LastOpenedUrl));
+            Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance.Click();
+
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as a guest");
+            GameServer.Account guest = server.Accounts.Last();
+            Assert.True(guest.Player.IsGuestAccount);
+            Assert.True(Client.PlayerData.IsGuestAccount);
+            Assert.Equal(guest.Id.ToString(), PlayerPrefs.GetString("GuestAccountId"));
+            Assert.Equal(guest.Password, PlayerPrefs.GetString("GuestAccountPassword"));
+
+            Restart();
+            Assert.Equal("MainMenu_ContinueAsGuest", Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Text);
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the saved guest");
+            // The new guest logs in right after its creation, and again at the later start.
+            Assert.Equal(new[] { guest.Id, guest.Id }, server.ReceivedOf<LoginAsGuestMessage_ClFe>().Select(l => l.AccountId));
+            Assert.Equal(guest.Id, Client.LoginInfo.AccountId);
+            Assert.Single(server.ReceivedOf<CreateGuestAccount_ClFe>());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void PlayAsGuestWithNoServerSaysSoAndShowsTheChoiceAgain()
+        {
+            server.Dispose();
+            StartToLoginScreen();
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 30), "no dialog");
+            Assert.Equal(Localization.Get("MainMenu_ConnectFailed"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Assert.True(Engine.RunUntil(() => Menu.LoginOrContinueAsGuestPanel.IsActive, 5), "the login-or-guest choice is gone");
+            Assert.False(Menu.TermsOfServicePrivacyPolicyDialog.gameObject.activeSelf);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AnAccountWithTwoFactorAsksForTheCodeInTheTfaPanel()
+        {
+            server.TwoFactorCodes[server.Default] = 246810;
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(() => Menu.TFAPanel.IsActive, 20), "no two-factor panel");
+            Assert.Equal(ConnectionState.LoggingInTFA, Client.ConnectionState);
+            EngineLoop.RunFrame();
+            Menu.TFAPanel.PasscodeField.text = "246810";
+            Menu.TFAPanel.SubmitButton.Instance.Click();
+
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after the code");
+            Assert.Equal(246810, Assert.Single(server.ReceivedOf<LoginWithTwoFactorMessage>()).Code);
+            Assert.Equal(server.AccountId, Client.LoginInfo.AccountId);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void RememberMeLogsInWithTheSavedTokenAtTheNextStart()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password, rememberMe: true);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu");
+
+            Restart();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "the next start did not log in by itself");
+            LoginWithTokenMessage login = Assert.Single(server.ReceivedOf<LoginWithTokenMessage>());
+            Assert.Equal(server.AccountId, login.AccountId);
+            Assert.Equal(server.LoginToken, login.LoginToken);
+            Assert.Single(server.ReceivedOf<LoginWithPasswordMessage>());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>As a user: the sign-up form's fields, then Register.</summary>
+        private static void FillAndRegister(string email, string password, string confirm, bool agree)
+        {
+            RegisterInGamePanel form = RegisterInGamePanel.Instance;
+            form.EmailInputField.Instance.text = email;
+            form.PlayerNameInputField.Instance.text = "NewPlayer";
+            form.PasswordInputField.Instance.text = password;
+            form.PasswordConfirmInputField.Instance.text = confirm;
+            form.BirthdayDayInputField.Instance.text = "14";
+            form.BirthdayMonthDropdown.Value = 5;
+            form.BirthdayYearInputField.Instance.text = "1990";
+            form.TermsOfServicePrivacyPolicyToggle.isOn = agree;
+            EngineLoop.RunFrame();
+            form.RegisterButton.Instance.Click();
+        }
+
+        [Fact]
+        public void RegisterInGameChecksTheFormThenLogsInWithTheNewAccountsToken()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin("", "");
+            Menu.LoginPanel.RegisterAccountButton.Click();
+            Assert.True(Engine.RunUntil(() => RegisterInGamePanel.IsInstantiated && RegisterInGamePanel.Instance.IsActive(), 5), "no sign-up form");
+            EngineLoop.RunFrame();
+
+            FillAndRegister(GameServer.Email, "short", "other", agree: false);
+            RegisterInGamePanel form = RegisterInGamePanel.Instance;
+            Assert.True(Engine.RunUntil(() => form.EmailErrors.text != "", 20), "no errors");
+            Assert.True(Engine.RunUntil(() => form.IsActive() && form.EmailErrors.gameObject.activeInHierarchy, 5), "the form does not show its errors");
+            Assert.Contains("already registered", form.EmailErrors.text);
+            Assert.NotEmpty(form.PasswordErrors.text);
+            Assert.NotEmpty(form.PasswordConfirmErrors.text);
+            Assert.NotEmpty(form.TermsOfServicePrivacyPolicyErrors.text);
+            Assert.Empty(form.BirthdayErrors.text);
+            Assert.False(Client.IsLoggedIn);
+
+            FillAndRegister("new.player@example.com", "a long password", "a long password", agree: true);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after signing up");
+            GameServer.Account account = server.Accounts.Last();
+            Assert.Equal("new.player@example.com", account.Email);
+            Assert.Equal(account.Id, Client.LoginInfo.AccountId);
+            Assert.Equal(account.LoginToken, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).LoginToken);
+            Assert.Equal("NewPlayer", Client.PlayerData.Name);
+            StandAloneClient.AssertNoErrors();
+        }
+
         [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {

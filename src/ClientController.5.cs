@@ -187,6 +187,12 @@ namespace BrisaTec.Ccg
 				case EMessage.DailyMissionProgressUpdate:
 					handleTypedMessage<DailyMissionProgressUpdate_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionProgressUpdate(m));
 					break;
+				case EMessage.DailyMissionReroll:
+					handleTypedMessage<DailyMissionRerollResponse_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionRerollResponseMessage(m));
+					break;
+				case EMessage.DailyMissionClaim:
+					handleTypedMessage<DailyMissionClaimResponse_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionClaimResponse(m));
+					break;
 				case EMessage.MatchQueueActivityUpdate:
 					handleTypedMessage<MatchQueueActivityUpdate_FeCl>(message, handleMatchQueueActivityUpdate);
 					break;
@@ -1810,8 +1816,7 @@ namespace BrisaTec.Ccg
 				string error = errorOf(reply);
 				if (error != null)
 				{
-					var errorMessage = (ErrorMessage)reply;
-					callback?.Invoke(XResult<Rewards>.FromError(new XResultErrorRedemptionCode(error, errorMessage.Error)));
+					callback?.Invoke(XResult<Rewards>.FromError(new XResultErrorRedemptionCode(error, code)));
 					return;
 				}
 				Rewards rewards = fieldOf<Rewards>(reply);

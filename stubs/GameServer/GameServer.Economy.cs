@@ -135,6 +135,282 @@ namespace BrisaTec.Ccg.ServerStandIn
                 PurchaseResult result = SStore.ProcessPurchaseWithMythril(economy, s.Account.Player, ((BuyStoreItemWithMythril_ClFe)m).Sku, 1, false, rewardsOf(s.Account.Player), ref updates);
                 return Send(s, new BuyStoreItemPurchaseResponse_FeCl(m.Token, result), true);
             };
+
+            // The weekly chest (SStoreWeeklyChest) grants its roll.
+            handlers[EMessage.OpenWeeklyChest] = (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                WeeklyChestOpenResponse_FeCl result = new SStoreWeeklyChest(new WeeklyChest { Player = player, Game = Settings }).OpenChest(economy, player);
+                result.Token = m.Token;
+                return grant(s, result, result.Rewards, "WeeklyChest");
+            };
+
+            // Daily and faction missions (SDailyMissionCollection); the account's missions are handed out as it logs in.
+            Func<Session, NetMessage, Task> getPlayerData = handlers[EMessage.GetPlayerData];
+            handlers[EMessage.GetPlayerData] = (s, m) =>
+            {
+                missionsOf(s.Account.Player).RefreshDailyMissions(s.Account.Player, economy, out _);
+                return getPlayerData(s, m);
+            };
+            handlers[EMessage.DailyMissionReroll] = (s, m) =>
+            {
+                SDailyMissionCollection missions = missionsOf(s.Account.Player);
+                GUID guid = arg<GUID>(m, "Guid");
+                XResult<SDailyMission> result = missions.Reroll(Settings, s.Account.Player, guid);
+                return Send(s, result.IsFaulted ? new ErrorMessage(m.Token, result.Error.ErrorMsg) : (NetMessage)new DailyMissionRerollResponse_FeCl(m.Token, guid, result.Result.SerializeForClient(), missions.LastReroll), true);
+            };
+            handlers[EMessage.DailyMissionClaim] = async (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                PersistenceTableAsFlags changed = PersistenceTableAsFlags.None;
+                XResult<List<NetMessage>> result = missionsOf(player).TryClaim(m.Token, ((DailyMissionClaim_ClFe)m).DailyMissionGuid, rng, economy, player, rewardsOf(player), ref changed);
+                if (result.IsFaulted)
+                    await Send(s, new ErrorMessage(m.Token, result.Error.ErrorMsg), true).ConfigureAwait(false);
+                else
+                    foreach (NetMessage message in result.Result)
+                        await Send(s, message, true).ConfigureAwait(false);
+            };
+
+            // Claims: achievements, player levels, Maat and ranked seasons, each once.
+            handlers[EMessage.AchievementRewardClaim] = async (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                GUID guid = ((AchievementRewardClaim_ClFl)m).AchievementGuid;
+                AchievementState state = player.AchievementStateCollection?.FirstOrDefault(a => a.Guid == guid);
+                AchievementSpec spec = MTSingleton<AchievementDatabase>.Instance.Get(guid, "AchievementRewardClaim");
+                if (state == null || spec == null || state.RewardClaimed >= spec.Levels.Length || !state.ClaimReward())
+                {
+                    await Send(s, new ErrorMessage(m.Token, "ErrorAlreadyClaimed"), true).ConfigureAwait(false);
+                    return;
+                }
+                AchievementLevelSpec level = spec.Levels[state.RewardClaimed - 1];
+                var rewards = new Rewards();
+                switch (level.RewardCurrency)
+                {
+                    case Currency.Gold: rewards.AddGold(level.RewardAmount); break;
+                    case Currency.Mythril: rewards.AddPremium(level.RewardAmount); break;
+                    case Currency.Essence: rewards.AddEssence(level.RewardAmount); break;
+                    case Currency.Emblem: rewards.AddEmblems(level.RewardAmount); break;
+                }
+                await grant(s, new SuccessMessage(m.Token), rewards, "Achievement_" + guid).ConfigureAwait(false);
+                // The slug applies nothing itself: the new player data follows.
+                await Send(s, new PlayerDataMessage(0, player), true).ConfigureAwait(false);
+            };
+            handlers[EMessage.LevelUpRewardClaim] = (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                int level = ((LevelUpRewardClaim_ClFe)m).Level;
+                Rewards rewards = level <= player.Level ? MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(level)?.Rewards : null;
+                string error = claimOnce(ref player.ClaimedLevelRewards, level, MTSingleton<WorldDatabase>.Instance.MaxPlayerLevel + 1, rewards);
+                return error != null ? Send(s, new ErrorMessage(m.Token, error), true) : grant(s, new LevelUpRewardClaim_FeCl(m.Token, level, rewards), rewards, "Level_" + level);
+            };
+            handlers[EMessage.MaatRewardClaim] = (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                int index = ((MaatRewardClaim_ClFe)m).Index;
+                PlayerMaatData data = MTSingleton<WorldDatabase>.Instance.GetPlayerMaatData(index);
+                Rewards rewards = data != null && data.Maat <= player.Maat ? data.Rewards : null;
+                string error = claimOnce(ref player.ClaimedMaatRewards, index, MTSingleton<WorldDatabase>.Instance.MaxMaatIndex + 1, rewards);
+                return error != null ? Send(s, new ErrorMessage(m.Token, error), true) : grant(s, new MaatRewardClaim_FeCl(m.Token, index, rewards), rewards, "Maat_" + index);
+            };
+            handlers[EMessage.SeasonRewardsClaim] = (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                int season = (int)arg<long>(m, "Value");
+                if (player.Ranking == null)
+                    return Send(s, new ErrorMessage(m.Token, "NoRanking"), true);
+                var updates = new List<NetMessage>();
+                player.Ranking.TryClaimFinalSeasonRewards(rng, economy, player, season, rewardsOf(player), ref updates, out Rewards rewards, out string error, out _);
+                return Send(s, error != null ? new ErrorMessage(m.Token, error) : (NetMessage)new SeasonRewardsClaim_FeCl(m.Token, season, rewards), true);
+            };
+
+            // Codes, from the stand-in's own RedeemCodes.json; each once per account.
+            handlers[EMessage.RedeemCode] = (s, m) =>
+            {
+                string code = (arg<string>(m, "Text") ?? "").Trim().ToUpperInvariant();
+                Rewards rewards;
+                if (!RedeemCodes.TryGetValue(code, out rewards))
+                    return Send(s, new ErrorMessage(m.Token, "RedeemCodeInvalid"), true);
+                if (!redeemed.Add(s.Account.Id + "/" + code))
+                    return Send(s, new ErrorMessage(m.Token, "RedeemCodeUsed"), true);
+                return grant(s, new CodeRedeemResponse_FeCl(m.Token, rewards), rewards, "RedeemCode_" + code);
+            };
+
+            // The profile and the player's settings, kept in the account's player data.
+            handlers[EMessage.ChangePlayerName] = (s, m) =>
+            {
+                s.Account.Player.Name = arg<string>(m, "Text");
+                s.Account.Player.SetFlag(PlayerDataStatusFlags.UsedNameChange, true);
+                return Send(s, new SuccessMessage(m.Token), true);
+            };
+            handlers[EMessage.SetPlayerProfileData] = (s, m) =>
+            {
+                var profile = (SetPlayerProfileDataMessage)m;
+                s.Account.Player.Portrait = profile.Portrait;
+                s.Account.Player.PortraitFrame = profile.PortraitFrame;
+                return Send(s, profile, true);
+            };
+            handlers[EMessage.SetOption] = (s, m) =>
+            {
+                var option = (SetOptionMessage)m;
+                string error = setOption(s.Account.Player, option.Option ?? "", option.Value);
+                return Send(s, error != null ? new ErrorMessage(m.Token, error) : (NetMessage)option, true);
+            };
+            handlers[EMessage.SetUserSettings] = (s, m) =>
+            {
+                s.Account.Player.UserSettings = arg<UserSettings>(m, "UserSettings");
+                return Task.CompletedTask;
+            };
+            handlers[EMessage.SetDifficulty] = (s, m) =>
+            {
+                s.Account.Player.Difficulty = (GameDifficulty)arg<long>(m, "Value");
+                return Task.CompletedTask;
+            };
+            handlers[EMessage.SetHint] = (s, m) =>
+            {
+                if (s.Account.Player.Hints == null)
+                    s.Account.Player.Hints = new SHints();
+                s.Account.Player.Hints.Add((Hint)arg<long>(m, "Value"), out _);
+                return Task.CompletedTask;
+            };
+            handlers[EMessage.ClearNewCards] = (s, m) =>
+            {
+                s.Account.Player.Collection.IsNew?.Clear();
+                return Task.CompletedTask;
+            };
+            handlers[EMessage.ResetSaveState] = (s, m) =>
+            {
+                PlayerData player = s.Account.Player;
+                foreach (PlayerDataStatusFlags flag in new[] { PlayerDataStatusFlags.StoryGameInProgress, PlayerDataStatusFlags.BrawlGameInProgress, PlayerDataStatusFlags.PracticeGameInProgress, PlayerDataStatusFlags.PuzzleGameInProgress })
+                    player.SetFlag(flag, false);
+                player.SavedGameState = player.SavedPuzzleState = null;
+                player.SavedGameHistory = null;
+                player.InProgressGuid = player.InProgressPuzzleGuid = GUID.Invalid;
+                return Send(s, new SuccessMessage(m.Token), true);
+            };
+            handlers[EMessage.GetPlayerProfile] = (s, m) =>
+            {
+                Account account;
+                lock (sync)
+                    account = Accounts.FirstOrDefault(a => a.Id == ((GetPlayerProfile_ClFe)m).Account);
+                return Send(s, account == null ? new ErrorMessage(m.Token, "PlayerNotFound") : (NetMessage)new GetPlayerProfile_FeCl(m.Token, profileOf(account)), true);
+            };
+            handlers[EMessage.GetMatchHistory] = (s, m) =>
+            {
+                DBID id = ((GetMatchHistoryMessage_ClFe)m).Account;
+                Account account;
+                lock (sync)
+                    account = Accounts.FirstOrDefault(a => a.Id == id);
+                return Send(s, account == null ? new ErrorMessage(m.Token, "PlayerNotFound") : (NetMessage)new GetMatchHistoryMessage_FeCl(m.Token, id, account.Player.MatchHistory), true);
+            };
+        }
+
+        /// <summary>The codes the stand-in accepts, with their rewards.</summary>
+        public readonly Dictionary<string, Rewards> RedeemCodes = loadRedeemCodes();
+        private readonly HashSet<string> redeemed = new HashSet<string>();
+
+        private sealed class CodeFile
+        {
+            public string About;
+            public Dictionary<string, Rewards> Codes;
+        }
+
+        private static Dictionary<string, Rewards> loadRedeemCodes()
+        {
+            using (Stream stream = typeof(GameServer).Assembly.GetManifestResourceStream("RedeemCodes.json"))
+            using (var reader = new StreamReader(stream))
+            {
+                CodeFile file;
+                string error;
+                if (!Json.Parse(reader.ReadToEnd(), out file, out error))
+                    throw new InvalidDataException("RedeemCodes.json: " + error);
+                return file.Codes;
+            }
+        }
+
+        /// <summary>A SetOption request kept in the player data, as ClientController keeps it stand-alone.</summary>
+        private string setOption(PlayerData player, string option, long value)
+        {
+            switch (option)
+            {
+                case "favcard":
+                    player.FavoriteCard = new GUID((ulong)value);
+                    return null;
+                case "favcardbackmaterial":
+                    player.FavoriteCardback = new DeckCardback(new GUID((ulong)value), player.FavoriteCardback.CardbackTrim);
+                    return null;
+                case "favcardbacktrim":
+                    player.FavoriteCardback = new DeckCardback(player.FavoriteCardback.CardbackBackground, new GUID((ulong)value));
+                    return null;
+                case "faction":
+                    return missionsOf(player).SetFaction((ManaType)value) ? null : "InvalidFaction";
+            }
+            int slot;
+            if (!option.StartsWith("emote", StringComparison.Ordinal) || !int.TryParse(option.Substring(5), out slot))
+                return "InvalidOption";
+            PersistenceTableAsFlags changed = PersistenceTableAsFlags.None;
+            player.Emotes = PlayerData.SetEmotes(player.Emotes, player.Inventory, slot, new GUID((ulong)value), ref changed);
+            return null;
+        }
+
+        /// <summary>Another player's profile, as the profile panel shows it.</summary>
+        private static PlayerProfileData profileOf(Account account)
+        {
+            PlayerData player = account.Player;
+            return new PlayerProfileData
+            {
+                Id = account.Id,
+                Online = account.Session != null,
+                Name = player.Name,
+                Pic = player.Portrait,
+                PortraitFrame = player.PortraitFrame,
+                Level = player.Level,
+                XP = player.Experience,
+                Maat = player.Maat,
+                Wins = player.PlayStats.Wins,
+                Ranking = player.Ranking,
+                Creation = player.Creation,
+                TotalTimePlayed = player.TotalTimePlayed,
+                FavoriteCard = player.FavoriteCard,
+                MatchHistory = player.MatchHistory,
+                Cards = player.Collection != null ? PlayerProfileData.GetCollectionCompletionCount(player.Collection) : null,
+            };
+        }
+
+        /// <summary>Applies the rewards to the account (SRewardsController), then answers.</summary>
+        private Task grant(Session s, NetMessage answer, Rewards rewards, string source)
+        {
+            List<NetMessage> updates = null;
+            if (rewards != null && answer.EMessage != EMessage.Error && !(answer is WeeklyChestOpenResponse_FeCl chest && chest.Error != null))
+                rewardsOf(s.Account.Player).Apply(rewards, ref updates, MatchType.None, source);
+            return Send(s, answer, true);
+        }
+
+        /// <summary>Marks a level's reward claimed; an error key when there is none due or it was claimed already.</summary>
+        private static string claimOnce(ref BitSet claimed, int index, int size, Rewards rewards)
+        {
+            if (rewards == null)
+                return "InvalidClaim";
+            if (claimed == null)
+                claimed = new BitSet(size);
+            else
+                claimed.Resize(size);
+            if (claimed.Get(index))
+                return "ErrorAlreadyClaimed";
+            claimed.Set(index);
+            return null;
+        }
+
+        /// <summary>The weekly chest's state in the account's player data.</summary>
+        private sealed class WeeklyChest : IStoreWeeklyChestDataAccessor
+        {
+            public PlayerData Player;
+            public GameSettings Game;
+            public int Emblems { get { return Player.Emblems; } set { Player.Emblems = value; } }
+            public DateTime LastOpen { get { return Player.WeeklyChestLastOpen; } set { Player.WeeklyChestLastOpen = value; } }
+            public DateTime EnergyTimestamp { get { return Player.WeeklyChestEnergyTimestamp; } set { Player.WeeklyChestEnergyTimestamp = value; } }
+            public ulong ChestSeed { get { return Player.WeeklyChestSeed; } set { Player.WeeklyChestSeed = value; } }
+            public GameSettings GameSettings { get { return Game; } }
         }
 
         /// <summary>The crafting panel's rules: the copy limit, a wildcard for a plain card, a prestige upgrade for mythril, else essence.</summary>

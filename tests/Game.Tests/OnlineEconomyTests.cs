@@ -251,5 +251,172 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(50, server.Player.Gold);
             Assert.Equal(0, server.Player.Inventory.CountOfTypeGuid(CorePack));
         }
+
+        /// <summary>A request of the client whose reply comes to callback.</summary>
+        private static NetMessage Reply(Action<Action<NetMessage, ResponseTable.CallbackContext>> request)
+        {
+            NetMessage reply = null;
+            request((m, ctx) => reply = m);
+            Await(() => reply != null, "reply");
+            return reply;
+        }
+
+        [Fact]
+        public void TheWeeklyChestOpensForTheAccountsEmblemsOnce()
+        {
+            server.Player.Emblems = 7;
+            ClientController client = LogIn();
+            int cost = client.GameSettings.WeeklyChestEmblemCost;
+            int gold = server.Player.Gold;
+            Rewards rewards = null;
+            string error = "no reply";
+
+            // WeeklyChestMission.OpenChest → OnRetrievedWeeklyChestRewards.
+            client.OpenWeeklyChest((r, e) => { rewards = r; error = e; if (r != null) client.ApplyRewards(r, MatchType.None, true); });
+            Await(() => error != "no reply", "chest");
+
+            Assert.Null(error);
+            Assert.NotEmpty(rewards);
+            Assert.Equal(7 - cost, server.Player.Emblems);
+            Assert.NotEqual(DateTime.MinValue, client.PlayerData.WeeklyChestLastOpen);
+            Assert.Equal(server.Player.Gold - gold, client.Gold - gold);
+
+            error = "no reply";
+            client.OpenWeeklyChest((r, e) => error = e);
+            Await(() => error != "no reply", "second chest");
+            Assert.Equal("WeeklyChestOnCooldown", error);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void DailyMissionsAreRerolledAndClaimedOnTheServer()
+        {
+            server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+            ClientController client = LogIn();
+            List<GUID> held = client.DailyMissionCollection.DailyMissions.Where(m => m.Guid.IsValid).Select(m => m.Guid).ToList();
+            Assert.Equal(SDailyMissionCollection.MaxDailyMissions, held.Count);
+
+            // DailyMissionsPanel.Reroll: the panel finds the new mission in the client's collection.
+            var reroll = Reply(cb => client.DailyMissionReroll(held[0], cb)) as DailyMissionRerollResponse_FeCl;
+            Assert.NotNull(reroll);
+            Assert.NotNull(client.DailyMissionCollection.Get(reroll.Mission.Guid));
+            Assert.Null(client.DailyMissionCollection.Get(held[0]));
+            Assert.Contains(server.Player.DailyMissionStateCollection.DailyMissions, m => m.Guid == reroll.Mission.Guid);
+            var again = Reply(cb => client.DailyMissionReroll(held[1], cb)) as ErrorMessage;
+            Assert.Equal("DailyMissionsRerollUnavailable", again.Error);
+
+            // A mission done in a game is claimed once.
+            server.Player.DailyMissionStateCollection.DailyMissions.First(m => m.Guid == held[1]).IsComplete = true;
+            int gold = server.Player.Gold;
+            var claim = Reply(cb => client.ClaimDailyMissionReward(held[1], client, cb)) as DailyMissionClaimResponse_FeCl;
+            Assert.NotNull(claim);
+            Assert.True(server.Player.Gold > gold);
+            Assert.Null(client.DailyMissionCollection.Get(held[1]));
+            Assert.Equal("DailyMissionNotFound", (Reply(cb => client.ClaimDailyMissionReward(held[1], client, cb)) as ErrorMessage).Error);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AFactionPickedWithSetOptionIsKept()
+        {
+            ClientController client = LogIn();
+
+            // FactionMissionsPanel: SendEx(SetOptionMessage("faction")) with its own handler.
+            var reply = Reply(cb => ClientController.SendEx(new SetOptionMessage(client.RegisterMessageHandler(client, cb), "faction", (long)ManaType.Red))) as SetOptionMessage;
+            Assert.Equal((long)ManaType.Red, reply.Value);
+            Assert.Equal(ManaType.Red, server.Player.DailyMissionStateCollection.Faction);
+            client = LogIn();
+            Assert.Equal(ManaType.Red, client.DailyMissionCollection.Faction);
+        }
+
+        [Fact]
+        public void LevelAndMaatRewardsAreGrantedOnceEach()
+        {
+            server.Player.Level = 2;
+            server.Player.Maat = 100;
+            ClientController client = LogIn();
+            int gold = server.Player.Gold;
+
+            // PlayerLevelSlug and MaatRewardSlug send their claims with a handler of the panel.
+            var level = Reply(cb => client.Send(new LevelUpRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as LevelUpRewardClaim_FeCl;
+            var maat = Reply(cb => client.Send(new MaatRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 1))) as MaatRewardClaim_FeCl;
+            Assert.Equal(100, level.Rewards.First().value.iValue);
+            Assert.Equal(50, maat.Rewards.First().value.iValue);
+            Assert.Equal(gold + 150, server.Player.Gold);
+            Assert.True(server.Player.ClaimedLevelRewards.Get(2));
+            Assert.True(server.Player.ClaimedMaatRewards.Get(1));
+
+            var twice = Reply(cb => client.Send(new LevelUpRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as ErrorMessage;
+            Assert.Equal("ErrorAlreadyClaimed", twice.Error);
+            var notDue = Reply(cb => client.Send(new MaatRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as ErrorMessage;
+            Assert.Equal("InvalidClaim", notDue.Error);
+            Assert.Equal(gold + 150, server.Player.Gold);
+        }
+
+        [Fact]
+        public void AnAchievementsRewardIsClaimedOnce()
+        {
+            var guid = (GUID)0x0123456789abcdeful;
+            MTSingleton<AchievementDatabase>.Instance.ByGuid[guid] = new AchievementSpec
+            {
+                Guid = guid,
+                Levels = new[] { new AchievementLevelSpec { Threshold = 1, RewardCurrency = Currency.Gold, RewardAmount = 30 } },
+            };
+            try
+            {
+                server.Player.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1, IsComplete = true } };
+                ClientController client = LogIn();
+                int gold = server.Player.Gold;
+
+                Assert.IsType<SuccessMessage>(Reply(cb => client.ClaimAchievementReward(guid, client, cb)));
+                Await(() => client.Gold == gold + 30, "the new player data");
+                Assert.Equal(gold + 30, server.Player.Gold);
+                Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimAchievementReward(guid, client, cb))).Error);
+            }
+            finally
+            {
+                MTSingleton<AchievementDatabase>.Instance.ByGuid.Remove(guid);
+            }
+        }
+
+        [Fact]
+        public void SeasonRewardsAreRefusedWithoutARanking()
+        {
+            server.Player.Ranking = null;
+            ClientController client = LogIn();
+
+            var reply = Reply(cb => client.ClaimSeasonRewards(1, client, cb)) as ErrorMessage;
+
+            Assert.Equal("NoRanking", reply.Error);
+        }
+
+        [Fact]
+        public void ACodeIsRedeemedOnceAndAnUnknownOneShowsTheError()
+        {
+            ClientController client = LogIn();
+            int gold = server.Player.Gold;
+            XResult<Rewards> result = null;
+
+            // RedemptionCodeTile.OnSubmitButtonClicked.
+            client.RedeemCode("welcome", r => result = r);
+            Await(() => result != null, "redeem reply");
+            Assert.False(result.IsFaulted);
+            Assert.Equal(200, result.Result.First().value.iValue);
+            Assert.Equal(gold + 200, server.Player.Gold);
+
+            result = null;
+            client.RedeemCode("NOSUCHCODE", r => result = r);
+            Await(() => result != null, "redeem reply");
+            var error = Assert.IsType<XResultErrorRedemptionCode>(result.Error);
+            Assert.Equal("RedeemCodeInvalid", error.Error);
+            Assert.Equal("NOSUCHCODE", error.Data);
+            Assert.True(Localization.TryGetLocaleStringFormatted(error.Error, out string shown, new LocaleString(error.Data, LocaleString.EConstructType.LS_Lit)));
+            Assert.Contains("NOSUCHCODE", shown);
+            result = null;
+            client.RedeemCode("WELCOME", r => result = r);
+            Await(() => result != null, "redeem reply");
+            Assert.Equal("RedeemCodeUsed", result.Error.ErrorMsg);
+            Assert.Equal(gold + 200, server.Player.Gold);
+        }
     }
 }

@@ -418,5 +418,67 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal("RedeemCodeUsed", result.Error.ErrorMsg);
             Assert.Equal(gold + 200, server.Player.Gold);
         }
+
+        [Fact]
+        public void TheProfilesChangesAreKeptOnTheServerForTheNextStart()
+        {
+            var portrait = (GUID)0x096360423e946d6dul;
+            var emote = (GUID)0x07788e0df9448136ul;
+            server.Player.Collection.SetIsNew(EmberImp, true);
+            server.Player.SetFlag(PlayerDataStatusFlags.StoryGameInProgress);
+            ClientController client = LogIn();
+
+            // PlayerProfileDetailsPanel's edit name, the portrait picker, EmoteSlot, CardInfoPanel's
+            // favourite card, the options' difficulty, hints and settings, the collection's new cards.
+            Assert.IsType<SuccessMessage>(Reply(cb => client.ChangePlayerName("Renamed", m => cb(m, null))));
+            Assert.IsType<SetPlayerProfileDataMessage>(Reply(cb => client.ChangePlayerProfile(portrait, client.PlayerData.PortraitFrame, m => cb(m, null))));
+            ClientController.SendEx(new SetOptionMessage("emote0", (long)emote.value));
+            ClientController.SendEx(new SetOptionMessage("favcard", (long)EmberImp.value));
+            client.SetDifficulty(GameDifficulty.Hard);
+            client.SetHint(Hint.Burn);
+            client.SaveUserSettings();
+            client.ClearNewCards();
+            bool reset = false;
+            client.ResetInProgressGames(client, () => reset = true);
+            Await(() => reset, "reset reply");
+
+            client = LogIn();
+            PlayerData data = client.PlayerData;
+            Assert.Equal("Renamed", data.Name);
+            Assert.True(data.GetFlag(PlayerDataStatusFlags.UsedNameChange));
+            Assert.Equal(portrait, data.Portrait);
+            Assert.Equal(emote, data.Emotes[0]);
+            Assert.Equal(EmberImp, data.FavoriteCard);
+            Assert.Equal(GameDifficulty.Hard, data.Difficulty);
+            Assert.True(data.Hints.Get(Hint.Burn) > 0);
+            Assert.NotNull(server.Player.UserSettings);
+            Assert.Empty(data.Collection.IsNew);
+            Assert.False(data.GetFlag(PlayerDataStatusFlags.StoryGameInProgress));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AnotherPlayersProfileAndMatchHistoryComeFromTheServer()
+        {
+            GameServer.Account other = server.CreateAccount("other@example.com", "secret", "OtherPlayer");
+            other.Player.MatchHistory = new MatchHistory(other.Id);
+            ClientController client = LogIn();
+
+            // ClientController.ShowPlayerProfile's request for another account.
+            var profile = Reply(cb => client.Send(new GetPlayerProfile_ClFe(client.RegisterMessageHandler(client, cb), other.Id))) as GetPlayerProfile_FeCl;
+            Assert.Equal("OtherPlayer", profile.Data.Name);
+            Assert.Equal(other.Id, profile.Data.Id);
+            Assert.False(profile.Data.Online);
+
+            // PlayerProfileDetailsPanel's match history tab.
+            GetMatchHistoryMessage_FeCl history = null;
+            client.MessageHandler.Register(EMessage.GetMatchHistory, m => history = m as GetMatchHistoryMessage_FeCl);
+            client.Send(new GetMatchHistoryMessage_ClFe(other.Id));
+            Await(() => history != null, "match history");
+            Assert.NotNull(history.MatchHistory);
+
+            var missing = Reply(cb => client.Send(new GetPlayerProfile_ClFe(client.RegisterMessageHandler(client, cb), new DBID(0x4200000000000999uL)))) as ErrorMessage;
+            Assert.Equal("PlayerNotFound", missing.Error);
+        }
     }
 }

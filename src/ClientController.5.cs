@@ -190,6 +190,30 @@ namespace BrisaTec.Ccg
 				case EMessage.MatchQueueActivityUpdate:
 					handleTypedMessage<MatchQueueActivityUpdate_FeCl>(message, handleMatchQueueActivityUpdate);
 					break;
+				case EMessage.MatchmakingQueueUpdate:
+					handleTypedMessage<MatchmakingQueueUpdate_FeCl>(message, handleMatchmakingQueueUpdate);
+					break;
+				case EMessage.MatchOnDeck:
+					handleTypedMessage<MatchOnDeck_FeCl>(message, handleMatchOnDeck);
+					break;
+				case EMessage.MatchOnDeckUpdate:
+					handleTypedMessage<MatchOnDeckUpdate_FeCl>(message, handleMatchOnDeckUpdate);
+					break;
+				case EMessage.StartMultiPlayerGame:
+					handleTypedMessage<StartMultiPlayerGame_FeCl>(message, handleStartMultiPlayerGame);
+					break;
+				case EMessage.ResumeGame:
+					handleTypedMessage<ResumeGame_FeCl>(message, handleResumeGame);
+					break;
+				case EMessage.GameAction:
+					handleTypedMessage<GameActionMessage_FeCl>(message, handleGameAction);
+					break;
+				case EMessage.GameEvent:
+					handleTypedMessage<GameEvent_FeCl>(message, handleGameEvent);
+					break;
+				case EMessage.GameResult:
+					handleTypedMessage<GameResult_FeCl>(message, handleGameResult);
+					break;
 				case EMessage.LoginNotification:
 				case EMessage.Success:
 					break;
@@ -2476,6 +2500,157 @@ namespace BrisaTec.Ccg
 			}
 			currentGameEventThrottle += 1f;
 			SendUnreliable(new Request_ClFe(EMessage.GameEvent, 0) { Dbid = GameId, GameEvent = gameEvent });
+		}
+
+		private bool handleMatchmakingQueueUpdate(MatchmakingQueueUpdate_FeCl message)
+		{
+			if (!InMatchQueue || message.MatchType != matchMakingData.matchType)
+			{
+				return false;
+			}
+			matchMakingData.matchSessionId = message.MatchSessionId;
+			OnMatchMakingDataChanged?.Invoke(MatchMakingEvent.StatusUpdate, matchMakingData.matchType);
+			return true;
+		}
+
+		private bool handleMatchOnDeck(MatchOnDeck_FeCl message)
+		{
+			if (!InMatchQueue || message.MatchType != matchMakingData.matchType)
+			{
+				return false;
+			}
+			matchMakingData.onDeckGameId = message.GameId;
+			matchMakingData.onDeckExpiry = message.Expiry != 0 ? XTime.Milliseconds + message.Expiry : 0;
+			matchMakingData.playerCount = message.PlayerCount;
+			matchMakingData.readyCount = 0;
+			matchMakingData.localPlayerReady = false;
+			matchMakingData.allowAutoReady = message.AllowAutoReady;
+			matchMakingData.triggerAutoReady = message.AllowAutoReady;
+			OnMatchMakingDataChanged?.Invoke(MatchMakingEvent.MatchOnDeck, matchMakingData.matchType);
+			return true;
+		}
+
+		private bool handleMatchOnDeckUpdate(MatchOnDeckUpdate_FeCl message)
+		{
+			if (!IsMatchOnDeck || message.GameId != matchMakingData.onDeckGameId)
+			{
+				return false;
+			}
+			if (message.ReturnToQueue)
+			{
+				matchMakingData.onDeckGameId = DBID.Invalid;
+				matchMakingData.onDeckExpiry = 0;
+				matchMakingData.localPlayerReady = false;
+				matchMakingData.readyCount = 0;
+				OnMatchMakingDataChanged?.Invoke(MatchMakingEvent.ReturnToQueue, matchMakingData.matchType);
+				return true;
+			}
+			matchMakingData.playerCount = message.PlayerCount;
+			matchMakingData.readyCount = message.ReadyCount;
+			OnMatchMakingDataChanged?.Invoke(MatchMakingEvent.StatusUpdate, matchMakingData.matchType);
+			return true;
+		}
+
+		/// <summary>The main menu panel a game of this match type returns to.</summary>
+		private static string matchSubscene(MatchType matchType)
+		{
+			switch (matchType)
+			{
+				case MatchType.Ranked: return "Ranked";
+				case MatchType.TwoHG: return "Casual2v2";
+				case MatchType.Arena: return "Arena";
+				case MatchType.Gauntlet: return "Gauntlet";
+				default: return "Casual1v1";
+			}
+		}
+
+		/// <summary>The server's game begins: the queue is left and the combat scene plays the setup.</summary>
+		private bool handleStartMultiPlayerGame(StartMultiPlayerGame_FeCl message)
+		{
+			if (!XDebug.Verify(message.GameSetup != null))
+			{
+				return false;
+			}
+			matchMakingData = new MatchMakingData { onDeckGameId = DBID.Invalid };
+			pregameActionQueue = new Queue<GameActionMessage_FeCl>();
+			SetGameId(message.GameSetup.id, ReplayType.Live);
+			LoadCombatScene(matchSubscene(message.GameSetup.MatchType), null, message.GameSetup);
+			StartCoroutine(performRemoteGameActions());
+			return true;
+		}
+
+		/// <summary>A running game as the server has it (after a reconnect or a checksum mismatch) is taken up again.</summary>
+		private bool handleResumeGame(ResumeGame_FeCl message)
+		{
+			if (!XDebug.Verify(message.Game != null && message.Game.GameSetup != null))
+			{
+				return false;
+			}
+			pregameActionQueue = new Queue<GameActionMessage_FeCl>();
+			SetGameId(message.Game.GameId, ReplayType.Live);
+			LoadCombatScene(matchSubscene(message.Game.MatchType), null, message.Game.GameSetup, message.Game);
+			GlobalSingleton<CombatSceneParameters>.Instance.History = message.History;
+			StartCoroutine(performRemoteGameActions());
+			return true;
+		}
+
+		/// <summary>Another seat's action: played on the board once the game is set up, in the order received.</summary>
+		private bool handleGameAction(GameActionMessage_FeCl message)
+		{
+			if (message.GameId != GameId || pregameActionQueue == null)
+			{
+				return false;
+			}
+			pregameActionQueue.Enqueue(message);
+			return true;
+		}
+
+		private IEnumerator performRemoteGameActions()
+		{
+			var queue = pregameActionQueue;
+			while (queue == pregameActionQueue && IsInGame)
+			{
+				while (queue.Count > 0 && !IsSceneChanging && GameController.IsGameValid && GameController.Instance.IsGameStarted)
+				{
+					var message = queue.Dequeue();
+					GamePerformer.Instance.Perform(GameController.GetPlayer(message.PlayerIndex), message.Action, false, false,
+						message.PreChecksum, message.PostChecksum, false, message.MovesConsidered);
+				}
+				yield return null;
+			}
+		}
+
+		private bool handleGameEvent(GameEvent_FeCl message)
+		{
+			if (message.GameId != GameId || message.GameEvent == null || !GameController.IsGameValid)
+			{
+				return false;
+			}
+			GamePerformer.Instance.Perform(message.GameEvent, false);
+			return true;
+		}
+
+		/// <summary>The server's result of the game: its rewards reach the profile and the end-of-game screen.</summary>
+		private bool handleGameResult(GameResult_FeCl message)
+		{
+			if (message.Result == null || message.Result.GameId != GameId)
+			{
+				return false;
+			}
+			var own = message.Result.GetPlayerResult(AccountId);
+			if (own != null && own.Rewards != null)
+			{
+				ApplyRewards(own.Rewards, message.Result.MatchType);
+			}
+			else
+			{
+				RetrievePlayerData(false);
+			}
+			if (GameController.IsGameValid)
+			{
+				GameController.Instance.OnGameResults(own);
+			}
+			return true;
 		}
 
 		#endregion // Games

@@ -946,6 +946,18 @@ namespace BrisaTec.Ccg
 			return BaseGameMode.GetRewards(cc.CreateRng(), gameSetup, ClientController.IServerSettings, cc.ServerTimeUtc, result, playerData);
 		}
 
+		/// <summary>The server's result for the local player: its rewards are the game's, and the end-of-game screen may show them.</summary>
+		public void OnGameResults(GameResultPlayer own)
+		{
+			rewards = own != null ? own.Rewards : null;
+			rewardsWorkedOut = true;
+			ReceivedGameResults = true;
+			if (winLoseController != null)
+			{
+				winLoseController.OnGameResultsReceived();
+			}
+		}
+
 		public GameResult BuildGameResult()
 		{
 			var result = new GameResult(sgame.GameId, sgame.MatchType, sgame.Turn);

@@ -1,0 +1,383 @@
+// Stand-in for the game server's play part: matchmaking (with the AI fallback), the online game, replays and spectating.
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg.ServerStandIn
+{
+    public sealed partial class GameServer
+    {
+        /// <summary>A player in the matchmaking queue, or seated in a match on deck.</summary>
+        public sealed class PlaySeat
+        {
+            public Account Account;
+            public MatchType MatchType;
+            public DBID DeckId;
+            public bool AllowAi;
+            public ulong Token;
+            public DBID SessionId;
+            public bool Ready;
+        }
+
+        /// <summary>A match on deck: its players ready up, then the game starts.</summary>
+        public sealed class PlayMatch
+        {
+            public DBID GameId;
+            public MatchType MatchType;
+            public List<PlaySeat> Seats = new List<PlaySeat>();
+            public bool AiOpponent;
+        }
+
+        /// <summary>A game the server runs: its own copy through GameSimulator tells it the end.</summary>
+        public sealed class PlayGame
+        {
+            public GameSetup Setup;
+            public SGame State;
+            public GameHistory History;
+            public List<Account> Humans = new List<Account>();
+            public GameResult Result;
+            public DBID Id { get { return Setup.id; } }
+            public bool IsOver { get { return Result != null; } }
+        }
+
+        /// <summary>How long the players of a match on deck have to ready up.</summary>
+        public const long MatchOnDeckMs = 30000;
+
+        public readonly List<PlaySeat> MatchQueue = new List<PlaySeat>();
+        public readonly Dictionary<DBID, PlayMatch> Matches = new Dictionary<DBID, PlayMatch>();
+        public readonly Dictionary<DBID, PlayGame> Games = new Dictionary<DBID, PlayGame>();
+        private readonly Rng playRng = new Rng((uint)Environment.TickCount);
+
+        /// <summary>The server's settings for the shared mode code: the game settings it sends, the rest as the project's own defaults.</summary>
+        private sealed class PlaySettings : IServerSettings, IServerSettingsHandle
+        {
+            private readonly GameServer server;
+            private readonly IServerSettings defaults = new StandaloneServerSettings();
+            public PlaySettings(GameServer server) { this.server = server; }
+            public IServerSettings ServerSettings { get { return this; } }
+            public GameSettings GameSettings { get { return server.Settings; } }
+            public int SpecialBoosterChance { get { return defaults.SpecialBoosterChance; } }
+            public int[] VanityCardBoosterChance { get { return defaults.VanityCardBoosterChance; } }
+            public int[] WildCardBoosterChance { get { return defaults.WildCardBoosterChance; } }
+            public int QueueTimetoMatchDisallowPlayerSec { get { return defaults.QueueTimetoMatchDisallowPlayerSec; } }
+            public int[] QueueTimeToMatchSec { get { return defaults.QueueTimeToMatchSec; } }
+            public int[] QueueTimeToMatchAnyoneSec { get { return defaults.QueueTimeToMatchAnyoneSec; } }
+            public int[] MatchMakerWindowMidRP { get { return defaults.MatchMakerWindowMidRP; } }
+            public int[] MatchMakerWindowMidMMR { get { return defaults.MatchMakerWindowMidMMR; } }
+            public int[] MatchMakerWindowFullRP { get { return defaults.MatchMakerWindowFullRP; } }
+            public int[] MatchMakerWindowFullMMR { get { return defaults.MatchMakerWindowFullMMR; } }
+            public int RankedEven { get { return defaults.RankedEven; } }
+            public int MmrEven { get { return defaults.MmrEven; } }
+            public int[] RankedLimitRP { get { return defaults.RankedLimitRP; } }
+            public int[] RankedLimitMMR { get { return defaults.RankedLimitMMR; } }
+            public int[] RankedRewardWinVsAi { get { return defaults.RankedRewardWinVsAi; } }
+            public int[] RankedRewardLossVsAi { get { return defaults.RankedRewardLossVsAi; } }
+            public int[] RankedRewardWinVsEven { get { return defaults.RankedRewardWinVsEven; } }
+            public int[] RankedRewardLossVsEven { get { return defaults.RankedRewardLossVsEven; } }
+            public int[] RankedRewardWinVsLower { get { return defaults.RankedRewardWinVsLower; } }
+            public int[] RankedRewardLossVsLower { get { return defaults.RankedRewardLossVsLower; } }
+            public int[] RankedRewardWinVsHigher { get { return defaults.RankedRewardWinVsHigher; } }
+            public int[] RankedRewardLossVsHigher { get { return defaults.RankedRewardLossVsHigher; } }
+            public int NewAccountBonusPool { get { return defaults.NewAccountBonusPool; } }
+            public TimeSpan TimeBias { get { return defaults.TimeBias; } }
+        }
+
+        /// <summary>The setup of a matchmade game, through the mode code's own player set-up and mob choice.</summary>
+        private sealed class Matchmaker : BaseGameMode
+        {
+            public static GameSetup Build(IRng rng, GameSettings settings, MatchType matchType, List<PlayerSetup> humans, bool aiOpponent)
+            {
+                var players = new List<PlayerSetup>();
+                foreach (PlayerSetup human in humans)
+                {
+                    human.MatchType = matchType;
+                    if (!initializePlayer(settings, human))
+                        return null;
+                    players.Add(human);
+                }
+                if (aiOpponent)
+                {
+                    PlayerSetup mob = getRandomMob(settings, rng, matchType, GUID.Invalid, humans[0], 1, humans[0].Level, "en-US");
+                    if (mob == null)
+                        return null;
+                    mob.MatchType = matchType;
+                    players.Add(mob);
+                }
+                var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, matchType,
+                    matchType == MatchType.TwoHG ? GameMode.TwoHeadedGiant : GameMode.FreeForAll);
+                setup.players.AddRange(players);
+                SpecialEventsDatabase.SpecialEventsSetup(setup, settings, rng);
+                return setup;
+            }
+        }
+
+        private static T playField<T>(NetMessage m, string name)
+        {
+            object value = m.GetType().GetField(name)?.GetValue(m);
+            return value is T t ? t : default(T);
+        }
+
+        partial void registerPlay()
+        {
+            handlers[EMessage.EnterMatchmakingQueue] = (s, m) => enterQueue(s, m.Token, (MatchType)playField<long>(m, "Value"), playField<DBID>(m, "Dbid"), playField<bool>(m, "Flag"));
+            handlers[EMessage.CancelMatchmakingQueue] = (s, m) => leaveQueue(s.Account);
+            handlers[EMessage.MatchmakingQueueUpdatePreferences] = (s, m) =>
+            {
+                var update = (MatchmakingUpdatePreferences_ClFe)m;
+                PlaySeat seat = MatchQueue.FirstOrDefault(q => q.Account == s.Account && q.SessionId == update.MatchSessionId);
+                if (seat == null)
+                    return Task.CompletedTask;
+                seat.AllowAi = update.Preferences.AllowAi;
+                return pair(seat);
+            };
+            handlers[EMessage.MatchOnDeckUpdate] = (s, m) => readyUp(s.Account, playField<DBID>(m, "Dbid"), playField<bool>(m, "Flag"));
+            handlers[EMessage.GameAction] = (s, m) => gameAction(s.Account, (GameActionMessage_FeCl)m);
+            handlers[EMessage.GameEvent] = (s, m) =>
+            {
+                PlayGame game;
+                if (!Games.TryGetValue(playField<DBID>(m, "Dbid"), out game) || !game.Humans.Contains(s.Account))
+                    return Task.CompletedTask;
+                var relayed = new GameEvent_FeCl(0, game.Id, playField<IGameEvent>(m, "GameEvent"));
+                return Task.WhenAll(game.Humans.Where(a => a != s.Account).Select(a => Push(a, relayed)));
+            };
+            handlers[EMessage.GameError] = (s, m) =>
+            {
+                // The client's copy went astray: it takes up the server's.
+                PlayGame game;
+                if (!Games.TryGetValue(((GameErrorMessage_ClFe)m).GameId, out game) || game.IsOver || !game.Humans.Contains(s.Account))
+                    return Task.CompletedTask;
+                return Push(s.Account, new ResumeGame_FeCl(0, game.State, game.History));
+            };
+            handlers[EMessage.ExitGame] = (s, m) =>
+            {
+                // Leaving a running game concedes it.
+                PlayGame game;
+                if (!Games.TryGetValue(playField<DBID>(m, "Dbid"), out game) || game.IsOver)
+                    return Task.CompletedTask;
+                int seat = game.Setup.players.FindIndex(p => p.controller == s.Account.Id && !p.isAi);
+                if (seat < 0)
+                    return Task.CompletedTask;
+                GameAction concede = GameAction.BuildConcede(game.State.GetPlayer(seat), 0);
+                return gameAction(s.Account, new GameActionMessage_FeCl(0, game.Id, game.History.GameActionCount, seat, concede, game.State.Checksum(), 0, 0));
+            };
+            handlers[EMessage.Replay] = (s, m) =>
+            {
+                PlayGame game;
+                if (!Games.TryGetValue(((Replay_ClFe)m).GameId, out game))
+                    return Send(s, new ErrorMessage(m.Token, "ReplayNotFound"), true);
+                return Send(s, new Replay_FeCl(m.Token, game.Id, game.Setup, game.History), true);
+            };
+        }
+
+        /// <summary>The deck an account queues with: its arena deck for arena bouts, else one of its decks.</summary>
+        private static Deck queueDeck(Account account, MatchType matchType, DBID deckId)
+        {
+            if (matchType == MatchType.Arena)
+                return account.Player.ArenaState != null ? account.Player.ArenaState.Deck : null;
+            return account.Player.GetDeck(deckId.IsValid ? deckId : account.Player.DeckList.Equipped);
+        }
+
+        private async Task enterQueue(Session s, ulong token, MatchType matchType, DBID deckId, bool allowAi)
+        {
+            Deck deck = queueDeck(s.Account, matchType, deckId);
+            if (deck == null || deck.Count == 0)
+            {
+                await Send(s, new ErrorMessage(token, "InvalidDeck"), true).ConfigureAwait(false);
+                return;
+            }
+            await leaveQueue(s.Account).ConfigureAwait(false);
+            var seat = new PlaySeat
+            {
+                Account = s.Account,
+                MatchType = matchType,
+                DeckId = deck.Dbid,
+                AllowAi = allowAi,
+                Token = token,
+                SessionId = DBID.Generate(DBID.Class.Other),
+            };
+            MatchQueue.Add(seat);
+            await Send(s, new MatchmakingQueueUpdate_FeCl(token, seat.SessionId, matchType), true).ConfigureAwait(false);
+            await pair(seat).ConfigureAwait(false);
+        }
+
+        /// <summary>Takes the account out of the queue and out of any match on deck (the others go back to the queue).</summary>
+        private async Task leaveQueue(Account account)
+        {
+            MatchQueue.RemoveAll(q => q.Account == account);
+            foreach (PlayMatch match in Matches.Values.Where(x => x.Seats.Any(q => q.Account == account)).ToList())
+                await dissolve(match, account).ConfigureAwait(false);
+        }
+
+        private async Task dissolve(PlayMatch match, Account leaving)
+        {
+            Matches.Remove(match.GameId);
+            foreach (PlaySeat seat in match.Seats.Where(q => q.Account != leaving))
+            {
+                seat.Ready = false;
+                MatchQueue.Add(seat);
+                await Push(seat.Account, new MatchOnDeckUpdate_FeCl(seat.Token, match.GameId, match.Seats.Count, 0, true)).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Pairs the seat with another queued for the same match type; alone and with AI allowed it
+        /// gets a match against an AI seat. 2v2 is made of challenges, not of the queue.
+        /// </summary>
+        private async Task pair(PlaySeat seat)
+        {
+            if (!MatchQueue.Contains(seat))
+                return;
+            var match = new PlayMatch { GameId = DBID.Generate(DBID.Class.Game), MatchType = seat.MatchType };
+            PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account);
+            if (other != null)
+                match.Seats.Add(other);
+            else if (!seat.AllowAi)
+                return;
+            else
+                match.AiOpponent = true;
+            match.Seats.Add(seat);
+            foreach (PlaySeat q in match.Seats)
+                MatchQueue.Remove(q);
+            Matches[match.GameId] = match;
+            foreach (PlaySeat q in match.Seats)
+                await Push(q.Account, new MatchOnDeck_FeCl(q.Token, match.GameId, match.MatchType, MatchOnDeckMs, match.Seats.Count, true)).ConfigureAwait(false);
+        }
+
+        private async Task readyUp(Account account, DBID gameId, bool ready)
+        {
+            PlayMatch match;
+            if (!Matches.TryGetValue(gameId, out match))
+                return;
+            PlaySeat seat = match.Seats.FirstOrDefault(q => q.Account == account);
+            if (seat == null)
+                return;
+            if (!ready)
+            {
+                // Declined: the player leaves, the others go back to the queue.
+                await dissolve(match, account).ConfigureAwait(false);
+                return;
+            }
+            seat.Ready = true;
+            int readyCount = match.Seats.Count(q => q.Ready);
+            foreach (PlaySeat q in match.Seats)
+                await Push(q.Account, new MatchOnDeckUpdate_FeCl(q.Token, match.GameId, match.Seats.Count, readyCount, false)).ConfigureAwait(false);
+            if (readyCount < match.Seats.Count)
+                return;
+            Matches.Remove(gameId);
+            var humans = match.Seats.Select(q => new KeyValuePair<Account, Deck>(q.Account, queueDeck(q.Account, q.MatchType, q.DeckId))).ToList();
+            await StartGame(match.MatchType, humans, match.AiOpponent).ConfigureAwait(false);
+        }
+
+        /// <summary>A human's seat, as the client builds its own (ClientController.buildLocalPlayerSetup).</summary>
+        private static PlayerSetup humanSetup(Account account, Deck deck)
+        {
+            PlayerData data = account.Player;
+            var player = new PlayerSetup
+            {
+                controller = account.Id,
+                portrait = data.Portrait,
+                portraitFrame = data.PortraitFrame,
+                Level = data.Level,
+                Emotes = data.Emotes,
+                cardback = deck.Cardback,
+            };
+            player.CachedPlayerName.AccountId = account.Id;
+            player.CachedPlayerName.Name = data.Name;
+            player.ConfigureDeck(deck);
+            return player;
+        }
+
+        /// <summary>Builds the game for the accounts (each with its deck) and sends each its start.</summary>
+        public async Task<PlayGame> StartGame(MatchType matchType, List<KeyValuePair<Account, Deck>> humans, bool aiOpponent)
+        {
+            GameSetup setup = Matchmaker.Build(playRng, Settings, matchType, humans.Select(h => humanSetup(h.Key, h.Value)).ToList(), aiOpponent);
+            if (setup == null)
+            {
+                XDebug.LogError("GameServer: no game setup for {0}", matchType);
+                return null;
+            }
+            var game = new PlayGame { Setup = setup, History = new GameHistory() };
+            game.History.Init();
+            game.Humans.AddRange(humans.Select(h => h.Key));
+            game.State = new SGame(setup, true);
+            GameSimulator.SetupGame(game.State, DBID.Invalid, false);
+            GameSimulator.BeginGame(game.State);
+            Games[setup.id] = game;
+            foreach (Account account in game.Humans)
+                await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
+            return game;
+        }
+
+        partial void startChallengeGame(Account challenger, Account accepter, MatchType matchType)
+        {
+            var humans = new[] { challenger, accepter }.Select(a => new KeyValuePair<Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList();
+            _ = StartGame(matchType, humans, false);
+        }
+
+        /// <summary>
+        /// An action of a seat the sender controls: applied to the server's copy, recorded, relayed
+        /// to the other players; the game's end sends each player its result.
+        /// </summary>
+        private async Task gameAction(Account account, GameActionMessage_FeCl m)
+        {
+            PlayGame game;
+            if (!Games.TryGetValue(m.GameId, out game) || game.IsOver || m.PlayerIndex < 0 || m.PlayerIndex >= game.Setup.players.Count
+                || game.Setup.players[m.PlayerIndex].controller != account.Id)
+            {
+                XDebug.Log("GameServer: action for game {0} seat {1} refused", m.GameId, m.PlayerIndex);
+                return;
+            }
+            uint pre = game.State.Checksum();
+            SGame next = game.State.CloneForValidation();
+            string error = GameSimulator.ApplyAction(next, m.PlayerIndex, m.Action);
+            if (error != null)
+            {
+                XDebug.Log("GameServer: action {0} of game {1} failed: {2}", m.Action, m.GameId, error);
+                await Push(account, new ResumeGame_FeCl(0, game.State, game.History)).ConfigureAwait(false);
+                return;
+            }
+            uint post = next.Checksum();
+            game.History.Add(m.Token, account.Id, m.Action, pre, post, game.State, m.MovesConsidered);
+            for (int turn = game.State.Turn; turn < next.Turn; turn++)
+                game.History.AddEndTurn(turn);
+            game.State = next;
+            var relayed = new GameActionMessage_FeCl(0, game.Id, m.GameActionIndex, m.PlayerIndex, m.Action, pre, post, m.MovesConsidered);
+            foreach (Account other in game.Humans.Where(a => a != account))
+                await Push(other, relayed).ConfigureAwait(false);
+            if (next.IsGameOver)
+                await endGame(game).ConfigureAwait(false);
+        }
+
+        /// <summary>The result of the server's copy, each human's rewards from the mode's GetRewards applied to its account.</summary>
+        private async Task endGame(PlayGame game)
+        {
+            SGame sgame = game.State;
+            var result = new GameResult(game.Id, game.Setup.MatchType, sgame.Turn);
+            for (int i = 0; i < sgame.players.Count; i++)
+            {
+                SPlayer splayer = sgame.players[i];
+                PlayerSetup setup = splayer.SetupData;
+                bool hadHumanOpponent = Enumerable.Range(0, sgame.players.Count).Any(j => j != i && !sgame.players[j].IsAi && sgame.GetRelation(i, j).IsRelationHostile());
+                result.Add(new GameResultPlayer(setup.controller, setup.flags, setup.MatchType, setup.name, setup.portrait, setup.mobGuid, setup.deckId,
+                    setup.RP, setup.Level, splayer.IsWinner, splayer.IsLoser, hadHumanOpponent, null));
+            }
+            var settings = new PlaySettings(this);
+            foreach (Account account in game.Humans)
+            {
+                GameResultPlayer own = result.Players.FirstOrDefault(p => p.AccountId == account.Id && p.MobGuid == GUID.Invalid);
+                Rewards rewards = BaseGameMode.GetRewards(playRng, game.Setup, settings, DateTime.UtcNow, result, account.Player);
+                if (rewards != null)
+                {
+                    var events = new SGameEventDispatcher();
+                    events.InitializeRefereneces(new SAchievementCollection(account.Player.AchievementStateCollection),
+                        new SDailyMissionCollection(XDebug.LogInstance, settings, null, account.Player.DailyMissionStateCollection ?? new SDailyMissionStateCollection()));
+                    var updates = new List<NetMessage>();
+                    new SRewardsController(XDebug.LogInstance, account.Player, settings, events).Apply(rewards, ref updates, game.Setup.MatchType, "game");
+                }
+                if (own != null)
+                    own.Rewards = rewards;
+            }
+            game.Result = result;
+            foreach (Account account in game.Humans)
+                await Push(account, new GameResult_FeCl(0, result)).ConfigureAwait(false);
+        }
+    }
+}

@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
 using BrisaTec.Util;
 using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
@@ -37,6 +40,97 @@ namespace BrisaTec.Ccg.Tests
         }
 
         private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
+
+        /// <summary>A second player: a connection of its own that sends its messages directly, logged in to a second account.</summary>
+        private sealed class RawPlayer : IDisposable
+        {
+            private readonly ClientWebSocket socket = new ClientWebSocket();
+            public readonly ConcurrentQueue<NetMessage> Received = new ConcurrentQueue<NetMessage>();
+            public readonly GameServer.Account Account;
+
+            public RawPlayer(GameServer server, string name)
+            {
+                Account = server.CreateAccount(name + "@example.com", "pw", name);
+                socket.ConnectAsync(new Uri(server.WebSocketUrl), CancellationToken.None).Wait(5000);
+                Task.Run(receive);
+                Send(new LoginWithPasswordMessage(Account.Email, Encoding.UTF8.GetBytes("pw"), false, "Test"));
+                Assert.True(Wait<LoginResponseMessage>() != null, name + " not logged in");
+            }
+
+            public void Queue(MatchType matchType, bool allowAi = false)
+            {
+                Request(EMessage.EnterMatchmakingQueue, 77, Account.Player.DeckList.Equipped, (long)matchType, allowAi);
+                Assert.NotNull(Wait<MatchmakingQueueUpdate_FeCl>(10, m => m.MatchType == matchType));
+            }
+
+            /// <summary>A request without a message class of its own, as ClientController sends it.</summary>
+            public void Request(EMessage emessage, ulong token, DBID dbid = default(DBID), long value = 0, bool flag = false)
+            {
+                Type type = typeof(ClientController).GetNestedType("Request_ClFe", System.Reflection.BindingFlags.NonPublic);
+                var message = (NetMessage)Activator.CreateInstance(type, emessage, token);
+                type.GetField("Dbid").SetValue(message, dbid);
+                type.GetField("Value").SetValue(message, value);
+                type.GetField("Flag").SetValue(message, flag);
+                Send(message);
+            }
+
+            public void Send(NetMessage message)
+            {
+                string frame = "{\"Seq\":0,\"EMessage\":" + (int)message.EMessage + ",\"Message\":" + Json.Write<NetMessage>(message, Json.OptionFlags.Transmit | Json.OptionFlags.DoNotMask) + "}";
+                socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+            }
+
+            /// <summary>The first message of the kind received (and not taken before), or null after some seconds.</summary>
+            public T Wait<T>(int seconds = 10, Func<T, bool> match = null) where T : NetMessage
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < deadline)
+                {
+                    T found = Received.OfType<T>().FirstOrDefault(m => match == null || match(m));
+                    if (found != null)
+                        return found;
+                    EngineLoop.RunFrame();
+                    Thread.Sleep(1);
+                }
+                return null;
+            }
+
+            private async Task receive()
+            {
+                var buffer = new byte[64 * 1024];
+                var frame = new MemoryStream();
+                while (socket.State == WebSocketState.Open)
+                {
+                    WebSocketReceiveResult result;
+                    try
+                    {
+                        result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    frame.Write(buffer, 0, result.Count);
+                    if (!result.EndOfMessage)
+                        continue;
+                    Dictionary<string, object> data;
+                    string error;
+                    Json.Parse(Encoding.UTF8.GetString(frame.ToArray()), out data, out error);
+                    frame.SetLength(0);
+                    int id;
+                    Json.TryGetValue(data, "EMessage", out id, out error);
+                    var read = typeof(Json).GetMethod("TryGetValue").MakeGenericMethod(NetMessage.GetReceivedType((EMessage)id));
+                    object[] args = { data, "Message", null, null };
+                    if ((bool)read.Invoke(null, args))
+                        Received.Enqueue((NetMessage)args[2]);
+                }
+            }
+
+            public void Dispose()
+            {
+                socket.Abort();
+            }
+        }
 
         /// <summary>The start to the login screen, then the login panel's e-mail, password and Login, until the main menu shows the account.</summary>
         private ClientController LoggedIn()
@@ -134,6 +228,87 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(experience + earned, server.Player.Experience);
             Assert.True(Engine.RunUntil(() => client.PlayerData.Experience == server.Player.Experience, 10));
             NoPlayErrors();
+        }
+    
+        /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
+        private GameController PairedGame(ClientController client, RawPlayer second)
+        {
+            second.Queue(MatchType.Versus);
+            EnterCasualQueue();
+            MatchOnDeck_FeCl onDeck = second.Wait<MatchOnDeck_FeCl>();
+            Assert.NotNull(onDeck);
+            Assert.Equal(2, onDeck.PlayerCount);
+            // The panel readies by itself (auto-ready).
+            Assert.True(Engine.RunUntil(() => client.MatchLocalPlayerReady || client.IsInGame, 10));
+            second.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, true);
+            GameController game = CombatStarted();
+            StartMultiPlayerGame_FeCl start = second.Wait<StartMultiPlayerGame_FeCl>();
+            Assert.Equal(game.GameSetup.id, start.GameSetup.id);
+            Assert.False(game.BackPlayer.IsAi || game.BackPlayer.IsLocal);
+            Assert.Equal(second.Account.Id, game.BackPlayer.AccountId);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            return game;
+        }
+
+        [Fact]
+        public void TwoPlayersQueuedForCasualArePairedAndTheConcedeReachesTheOther()
+        {
+            ClientController client = LoggedIn();
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameController game = PairedGame(client, second);
+
+                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
+                Player front = game.FrontPlayer;
+                Assert.Null(GamePerformer.Instance.Perform(front, GameAction.BuildConcede(front, 0)));
+                Assert.NotNull(second.Wait<GameActionMessage_FeCl>(10, m => m.Action.type == GameAction.Type.Concede && m.PlayerIndex == front.Index));
+                GameResult_FeCl result = second.Wait<GameResult_FeCl>();
+                Assert.True(result.Result.IsWinner(second.Account.Id));
+                Assert.False(result.Result.IsWinner(client.AccountId));
+                Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 10));
+                NoPlayErrors();
+            }
+        }
+
+        [Fact]
+        public void AnOpponentWhoExitsARunningGameConcedesIt()
+        {
+            ClientController client = LoggedIn();
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameController game = PairedGame(client, second);
+                second.Request(EMessage.ExitGame, 0, game.GameSetup.id);
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver && game.ReceivedGameResults, 20), "the exit did not end the game");
+                Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+                NoPlayErrors();
+            }
+        }
+
+        [Fact]
+        public void TheQueuePairsPlayersOfTheSameMatchTypeAndNotOnesWhoCancelled()
+        {
+            Engine.Fresh();
+            using (var ranked = new RawPlayer(server, "Ranked"))
+            using (var casual = new RawPlayer(server, "Casual"))
+            using (var leaving = new RawPlayer(server, "Leaving"))
+            using (var third = new RawPlayer(server, "Third"))
+            {
+                ranked.Queue(MatchType.Ranked);
+                casual.Queue(MatchType.Versus);
+                Assert.Null(casual.Wait<MatchOnDeck_FeCl>(1));
+
+                leaving.Queue(MatchType.Versus);
+                MatchOnDeck_FeCl onDeck = leaving.Wait<MatchOnDeck_FeCl>();
+                Assert.Equal(onDeck.GameId, casual.Wait<MatchOnDeck_FeCl>().GameId);
+                // Declining sends the other back to the queue; the one who left is not paired again.
+                leaving.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, false);
+                Assert.NotNull(casual.Wait<MatchOnDeckUpdate_FeCl>(10, m => m.ReturnToQueue));
+                casual.Request(EMessage.CancelMatchmakingQueue, 0);
+                third.Queue(MatchType.Versus);
+                Assert.Null(third.Wait<MatchOnDeck_FeCl>(1));
+                Assert.Null(ranked.Wait<MatchOnDeck_FeCl>(0));
+                Assert.Equal(new[] { ranked.Account, third.Account }, server.MatchQueue.Select(q => q.Account).ToArray());
+            }
         }
     }
 }

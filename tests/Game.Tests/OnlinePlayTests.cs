@@ -285,6 +285,26 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AClientThatLostItsConnectionInAGameReconnectsIntoIt()
+        {
+            ClientController client = LoggedIn();
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameController game = PairedGame(client, second);
+                server.Default.Session.Connection.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "dropped", CancellationToken.None).Wait(2000);
+                Assert.True(Engine.RunUntil(() => client.IsReconnecting, 10), "the lost connection went unnoticed");
+                // What the opponent does meanwhile reaches the client once it is back.
+                second.Request(EMessage.ExitGame, 0, game.GameSetup.id);
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver && game.ReceivedGameResults, 30), "state " + client.ConnectionState);
+                Assert.Equal(ConnectionState.LoggedIn, client.ConnectionState);
+                LoginWithReconnectTokenMessage reconnect = Assert.Single(server.ReceivedOf<LoginWithReconnectTokenMessage>());
+                Assert.Equal(game.GameSetup.id, reconnect.GameId);
+                Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+                NoPlayErrors();
+            }
+        }
+
+        [Fact]
         public void TheQueuePairsPlayersOfTheSameMatchTypeAndNotOnesWhoCancelled()
         {
             Engine.Fresh();

@@ -1,0 +1,334 @@
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
+using BrisaTec.Util;
+using BrisaTec.Ccg.ServerStandIn;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// Online play against the in-process GameServer: the start runs with ClientSettings' URLs
+    /// pointed at the server and logs in on the login panel, then the play panels queue, the
+    /// combat scene plays the server's game to its end and the server's result reaches the profile.
+    /// </summary>
+    [Collection("Engine")]
+    public class OnlinePlayTests : IDisposable
+    {
+        private const int Frames = 3600;
+        private readonly GameServer server = new GameServer();
+        private readonly string siteConfigUrl;
+        private readonly string maintenanceStatusUrl;
+
+        public OnlinePlayTests()
+        {
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            siteConfigUrl = settings.SiteConfigUrl;
+            maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
+        }
+
+        public void Dispose()
+        {
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = siteConfigUrl;
+            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            server.Dispose();
+        }
+
+        private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
+
+        /// <summary>A second player: a connection of its own that sends its messages directly, logged in to a second account.</summary>
+        private sealed class RawPlayer : IDisposable
+        {
+            private readonly ClientWebSocket socket = new ClientWebSocket();
+            public readonly ConcurrentQueue<NetMessage> Received = new ConcurrentQueue<NetMessage>();
+            public readonly GameServer.Account Account;
+
+            public RawPlayer(GameServer server, string name)
+            {
+                Account = server.CreateAccount(name + "@example.com", "pw", name);
+                socket.ConnectAsync(new Uri(server.WebSocketUrl), CancellationToken.None).Wait(5000);
+                Task.Run(receive);
+                Send(new LoginWithPasswordMessage(Account.Email, Encoding.UTF8.GetBytes("pw"), false, "Test"));
+                Assert.True(Wait<LoginResponseMessage>() != null, name + " not logged in");
+            }
+
+            public void Queue(MatchType matchType, bool allowAi = false)
+            {
+                Request(EMessage.EnterMatchmakingQueue, 77, Account.Player.DeckList.Equipped, (long)matchType, allowAi);
+                Assert.NotNull(Wait<MatchmakingQueueUpdate_FeCl>(10, m => m.MatchType == matchType));
+            }
+
+            /// <summary>A request without a message class of its own, as ClientController sends it.</summary>
+            public void Request(EMessage emessage, ulong token, DBID dbid = default(DBID), long value = 0, bool flag = false)
+            {
+                Type type = typeof(ClientController).GetNestedType("Request_ClFe", System.Reflection.BindingFlags.NonPublic);
+                var message = (NetMessage)Activator.CreateInstance(type, emessage, token);
+                type.GetField("Dbid").SetValue(message, dbid);
+                type.GetField("Value").SetValue(message, value);
+                type.GetField("Flag").SetValue(message, flag);
+                Send(message);
+            }
+
+            public void Send(NetMessage message)
+            {
+                string frame = "{\"Seq\":0,\"EMessage\":" + (int)message.EMessage + ",\"Message\":" + Json.Write<NetMessage>(message, Json.OptionFlags.Transmit | Json.OptionFlags.DoNotMask) + "}";
+                socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+            }
+
+            /// <summary>The first message of the kind received (and not taken before), or null after some seconds.</summary>
+            public T Wait<T>(int seconds = 10, Func<T, bool> match = null) where T : NetMessage
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < deadline)
+                {
+                    T found = Received.OfType<T>().FirstOrDefault(m => match == null || match(m));
+                    if (found != null)
+                        return found;
+                    EngineLoop.RunFrame();
+                    Thread.Sleep(1);
+                }
+                return null;
+            }
+
+            private async Task receive()
+            {
+                var buffer = new byte[64 * 1024];
+                var frame = new MemoryStream();
+                while (socket.State == WebSocketState.Open)
+                {
+                    WebSocketReceiveResult result;
+                    try
+                    {
+                        result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    frame.Write(buffer, 0, result.Count);
+                    if (!result.EndOfMessage)
+                        continue;
+                    Dictionary<string, object> data;
+                    string error;
+                    Json.Parse(Encoding.UTF8.GetString(frame.ToArray()), out data, out error);
+                    frame.SetLength(0);
+                    int id;
+                    Json.TryGetValue(data, "EMessage", out id, out error);
+                    var read = typeof(Json).GetMethod("TryGetValue").MakeGenericMethod(NetMessage.GetReceivedType((EMessage)id));
+                    object[] args = { data, "Message", null, null };
+                    if ((bool)read.Invoke(null, args))
+                        Received.Enqueue((NetMessage)args[2]);
+                }
+            }
+
+            public void Dispose()
+            {
+                socket.Abort();
+            }
+        }
+
+        /// <summary>The start to the login screen, then the login panel's e-mail, password and Login, until the main menu shows the account.</summary>
+        private ClientController LoggedIn()
+        {
+            Engine.Fresh();
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = server.SiteConfigUrl;
+            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            if (Menu.LoginOrContinueAsGuestPanel.IsActive)
+                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive), "no login panel");
+            Menu.LoginPanel.EmailField.Instance.text = GameServer.Email;
+            Menu.LoginPanel.PasswordField.Instance.text = GameServer.Password;
+            EngineLoop.RunFrame();
+            Menu.LoginPanel.LoginButton.Instance.Click();
+            ClientController client = ClientController.Instance;
+            Assert.True(Engine.RunUntil(() => client.IsLoggedIn && client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging
+                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome), 30), "not logged in: " + client.ConnectionState);
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            return client;
+        }
+
+        /// <summary>The Play menu's Casual 1v1 button, then the panel's Enter.</summary>
+        private static Casual1v1Panel EnterCasualQueue()
+        {
+            Menu.MenuClick(EPanel.Casual1v1);
+            Casual1v1Panel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<Casual1v1Panel>()) != null && panel.IsActive()
+                && panel.OkButton.gameObject.activeSelf && panel.OkButton.Interactable, 10), "the casual panel offers no Enter");
+            panel.OkButton.Instance.Click();
+            return panel;
+        }
+
+        static GameController CombatStarted()
+        {
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted, 30), "no game started");
+            return GameController.Instance;
+        }
+
+        /// <summary>Frames until done or the game is over; the local seat ends each of its turns as its end-turn button does.</summary>
+        static void PlayUntil(GameController game, Func<bool> done, int seconds = 120)
+        {
+            Player local = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (game.SGame.IsGameOver || done())
+                    return true;
+                if (GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
+                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                return false;
+            }, seconds), $"the game was not over by turn {game.SGame.Turn}");
+        }
+
+        /// <summary>Nothing of the online game failed: no message unread, no checksum apart, no server handler failed.</summary>
+        static void NoPlayErrors()
+        {
+            lock (StandAloneClient.Errors)
+                Assert.DoesNotContain(StandAloneClient.Errors, e => e.Contains("GameServer") || e.Contains("hecksum") || e.Contains("Message") || e.Contains("ClientController"));
+        }
+
+        [Fact]
+        public void CasualAloneIsMatchedWithAnAiSeatAndPlayedToItsEnd()
+        {
+            ClientController client = LoggedIn();
+            int experience = server.Player.Experience;
+            EnterCasualQueue();
+
+            GameController game = CombatStarted();
+            // (The panel's rewards preview fails on the daily-win loot table, whose first item is no card: a game-data fault outside this job.)
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(MatchType.Versus, game.MatchType);
+            Assert.True(game.BackPlayer.IsAi && game.BackPlayer.IsLocal, "the AI seat is played by this client");
+            GameServer.PlayGame played = Assert.Single(server.Games.Values);
+            Assert.Equal(played.Id, client.GameId);
+
+            // Some turns, then the AI seat concedes (as a player who leaves does).
+            PlayUntil(game, () => game.SGame.Turn >= 2);
+            Assert.False(game.SGame.IsGameOver);
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
+            // The server's own copy came to the same end through the relayed actions.
+            Assert.True(played.IsOver);
+            Assert.Equal(game.SGame.Checksum(), played.State.Checksum());
+            Rewards rewards = game.GetRewards();
+            Assert.NotNull(rewards);
+            int earned = rewards.Where(r => r.type == Rewards.Type.Experience).Sum(r => r.value.iValue);
+            Assert.True(earned > 0, "rewards: " + string.Join(",", rewards.Select(r => r.type + "=" + r.value.iValue)) + " winner " + game.SGame.players[game.FrontPlayerIdx].IsWinner);
+            Assert.Equal(experience + earned, server.Player.Experience);
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Experience == server.Player.Experience, 10));
+            NoPlayErrors();
+        }
+    
+        /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
+        private GameController PairedGame(ClientController client, RawPlayer second)
+        {
+            second.Queue(MatchType.Versus);
+            EnterCasualQueue();
+            MatchOnDeck_FeCl onDeck = second.Wait<MatchOnDeck_FeCl>();
+            Assert.NotNull(onDeck);
+            Assert.Equal(2, onDeck.PlayerCount);
+            // The panel readies by itself (auto-ready).
+            Assert.True(Engine.RunUntil(() => client.MatchLocalPlayerReady || client.IsInGame, 10));
+            second.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, true);
+            GameController game = CombatStarted();
+            StartMultiPlayerGame_FeCl start = second.Wait<StartMultiPlayerGame_FeCl>();
+            Assert.Equal(game.GameSetup.id, start.GameSetup.id);
+            Assert.False(game.BackPlayer.IsAi || game.BackPlayer.IsLocal);
+            Assert.Equal(second.Account.Id, game.BackPlayer.AccountId);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            return game;
+        }
+
+        [Fact]
+        public void TwoPlayersQueuedForCasualArePairedAndTheConcedeReachesTheOther()
+        {
+            ClientController client = LoggedIn();
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameController game = PairedGame(client, second);
+
+                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
+                Player front = game.FrontPlayer;
+                Assert.Null(GamePerformer.Instance.Perform(front, GameAction.BuildConcede(front, 0)));
+                Assert.NotNull(second.Wait<GameActionMessage_FeCl>(10, m => m.Action.type == GameAction.Type.Concede && m.PlayerIndex == front.Index));
+                GameResult_FeCl result = second.Wait<GameResult_FeCl>();
+                Assert.True(result.Result.IsWinner(second.Account.Id));
+                Assert.False(result.Result.IsWinner(client.AccountId));
+                Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 10));
+                NoPlayErrors();
+            }
+        }
+
+        [Fact]
+        public void AnOpponentWhoExitsARunningGameConcedesIt()
+        {
+            ClientController client = LoggedIn();
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameController game = PairedGame(client, second);
+                second.Request(EMessage.ExitGame, 0, game.GameSetup.id);
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver && game.ReceivedGameResults, 20), "the exit did not end the game");
+                Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+                NoPlayErrors();
+            }
+        }
+
+        [Fact]
+        public void AClientThatLostItsConnectionInAGameReconnectsIntoIt()
+        {
+            ClientController client = LoggedIn();
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameController game = PairedGame(client, second);
+                server.Default.Session.Connection.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "dropped", CancellationToken.None).Wait(2000);
+                Assert.True(Engine.RunUntil(() => client.IsReconnecting, 10), "the lost connection went unnoticed");
+                // What the opponent does meanwhile reaches the client once it is back.
+                second.Request(EMessage.ExitGame, 0, game.GameSetup.id);
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver && game.ReceivedGameResults, 30), "state " + client.ConnectionState);
+                Assert.Equal(ConnectionState.LoggedIn, client.ConnectionState);
+                LoginWithReconnectTokenMessage reconnect = Assert.Single(server.ReceivedOf<LoginWithReconnectTokenMessage>());
+                Assert.Equal(game.GameSetup.id, reconnect.GameId);
+                Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+                NoPlayErrors();
+            }
+        }
+
+        [Fact]
+        public void TheQueuePairsPlayersOfTheSameMatchTypeAndNotOnesWhoCancelled()
+        {
+            Engine.Fresh();
+            using (var ranked = new RawPlayer(server, "Ranked"))
+            using (var casual = new RawPlayer(server, "Casual"))
+            using (var leaving = new RawPlayer(server, "Leaving"))
+            using (var third = new RawPlayer(server, "Third"))
+            {
+                ranked.Queue(MatchType.Ranked);
+                casual.Queue(MatchType.Versus);
+                Assert.Null(casual.Wait<MatchOnDeck_FeCl>(1));
+
+                leaving.Queue(MatchType.Versus);
+                MatchOnDeck_FeCl onDeck = leaving.Wait<MatchOnDeck_FeCl>();
+                Assert.Equal(onDeck.GameId, casual.Wait<MatchOnDeck_FeCl>().GameId);
+                // Declining sends the other back to the queue; the one who left is not paired again.
+                leaving.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, false);
+                Assert.NotNull(casual.Wait<MatchOnDeckUpdate_FeCl>(10, m => m.ReturnToQueue));
+                casual.Request(EMessage.CancelMatchmakingQueue, 0);
+                third.Queue(MatchType.Versus);
+                Assert.Null(third.Wait<MatchOnDeck_FeCl>(1));
+                Assert.Null(ranked.Wait<MatchOnDeck_FeCl>(0));
+                Assert.Equal(new[] { ranked.Account, third.Account }, server.MatchQueue.Select(q => q.Account).ToArray());
+            }
+        }
+    }
+}

@@ -74,6 +74,7 @@ namespace BrisaTec.Ccg
       _initialized = true;
 
       _streamingAssetPath = Application.streamingAssetsPath;
+      StreamingAssetPathFallback = MTSingleton<ClientSettings>.Instance.StreamingAssetsFallback;
     }
 
     /// <summary>

@@ -176,7 +176,25 @@ namespace BrisaTec.Ccg
 					handleTypedMessage<PropertyChange_FeCl>(message, m => { PropertyChangeHandler.Activate(m); return true; });
 					break;
 				case EMessage.SocialAdd:
-					handleTypedMessage<ClientSocial_FeCl>(message, m => { Social = m.Social; return true; });
+					handleTypedMessage<ClientSocial_FeCl>(message, m => { Social = m.Social; ClientSocialManager.Instance.ReceiveSocial(); return true; });
+					break;
+				case EMessage.SocialAction:
+					handleTypedMessage<SocialAction_FeCl>(message, ClientSocialManager.Instance.HandleSocialActionMessage);
+					break;
+				case EMessage.SocialNotify:
+					handleTypedMessage<SocialNotify_FeCl>(message, ClientSocialManager.Instance.HandleSocialNotifyMessage);
+					break;
+				case EMessage.SocialChallengeUpdate:
+					handleTypedMessage<SocialChallengeStateUpdate_FeCl>(message, ClientSocialManager.Instance.HandleSocialChallengeStateUpdateMessage);
+					break;
+				case EMessage.TourneyNotify:
+					handleTypedMessage<TourneyNotify_FeCl>(message, ClientSocialManager.Instance.HandleTourneyNotifyMessage);
+					break;
+				case EMessage.NotificationBroadcast:
+					handleTypedMessage<NotificationBroadcastMessage>(message, m => { ClientSocialManager.Instance.NotifyNotificationBroadcast(m.Localize, m.Message); return true; });
+					break;
+				case EMessage.TourneyOrganizerGameUpdate:
+					handleTypedMessage<TourneyOrganizerGameUpdate_FeCl>(message, m => { TournamentOrganizerPanel.HandleTourneyOrganizerMessage(m); return true; });
 					break;
 				case EMessage.DailyMissionsAdded:
 					handleTypedMessage<DailyMissionsAdded_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionsAdded(m));
@@ -280,6 +298,8 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 			GameSettingsHandleInternal.GameSettings = message.GameSettings;
+			ClientCrashReporter.Instance.SetErrorReportHost(message.GameSettings.CrashReportHost);
+			LocalizationInGameController.PersistedLocalStringTableHashes = message.GameSettings.PublishedLocaleHashes;
 			if (StandAloneRewardsController == null)
 			{
 				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());

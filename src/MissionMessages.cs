@@ -453,7 +453,7 @@ namespace BrisaTec.Ccg
 		public bool				OnlineOnly;
 
 		private SocialFindPlayer_ClFe() : base( EMessage.SocialFindPlayer ) {}
-		public SocialFindPlayer_ClFe( ulong token, string searchText, uint maxResults, bool onlineOnly ) : base( EMessage.SocialAction, token )
+		public SocialFindPlayer_ClFe( ulong token, string searchText, uint maxResults, bool onlineOnly ) : base( EMessage.SocialFindPlayer, token )
 		{
 			SearchText	= searchText;
 			MaxResults	= maxResults;
@@ -466,7 +466,7 @@ namespace BrisaTec.Ccg
 		public List<NameIdPair>	Results;
 
 		private SocialFindPlayerResults_FeCl() : base( EMessage.SocialFindPlayer ) {}
-		public SocialFindPlayerResults_FeCl( ulong token, IEnumerable<NameIdPair> results ) : base( EMessage.SocialAction, token )
+		public SocialFindPlayerResults_FeCl( ulong token, IEnumerable<NameIdPair> results ) : base( EMessage.SocialFindPlayer, token )
 		{
 			// Copies the sequence into a new list, so later changes to the source are not
 			// reflected here. A null results argument throws here.

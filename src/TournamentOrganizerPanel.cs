@@ -238,6 +238,14 @@ namespace BrisaTec.Ccg
 
         void onStartMatchResponse(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext)
         {
+            // Game updates (challenge issued, started) come through HandleTourneyOrganizerMessage;
+            // a refused challenge resets the panel and shows why.
+            ErrorMessage errorResponse = untypedResponse as ErrorMessage;
+            if (errorResponse != null)
+            {
+                StatusText.text = "Error: " + errorResponse.Error;
+                tourneyState = TourneyState.None;
+            }
         }
 
         void handleTourneyOrganizerMessage(TourneyOrganizerGameUpdate_FeCl message)

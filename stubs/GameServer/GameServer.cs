@@ -279,7 +279,8 @@ namespace BrisaTec.Ccg.ServerStandIn
                     HttpListenerWebSocketContext ws = await context.AcceptWebSocketAsync(null).ConfigureAwait(false);
                     await serveGame(new Connection { Socket = ws.WebSocket }).ConfigureAwait(false);
                 }
-                else if (routes.TryGetValue(path, out route))
+                // A route ending in "/*" serves every file of its folder.
+                else if (routes.TryGetValue(path, out route) || routes.TryGetValue(path.Substring(0, path.LastIndexOf('/') + 1) + "*", out route))
                 {
                     await route(context).ConfigureAwait(false);
                 }

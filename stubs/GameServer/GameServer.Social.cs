@@ -1,0 +1,506 @@
+// Stand-in for the game server's social part and the web services the settings point at it: relations, find player, challenges, the tournament organizer, notifications, account linking and browser login, Twitch, crash reports, string tables and gallery art.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using BrisaTec.Util;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.ServerStandIn
+{
+    public sealed partial class GameServer
+    {
+        /// <summary>A challenge on its way: the challenger and the challenged, until accepted, declined or cancelled.</summary>
+        public sealed class PendingChallenge
+        {
+            public DBID MatchGroupId;
+            public MatchType MatchType;
+            public Account Challenger;
+            public Account Target;
+            /// <summary>The organizer who paired them, or null for a friend's challenge.</summary>
+            public Account Organizer;
+        }
+
+        /// <summary>Whom each account follows (with its flags) and blocks.</summary>
+        private readonly Dictionary<DBID, Dictionary<DBID, SocialFlags>> following = new Dictionary<DBID, Dictionary<DBID, SocialFlags>>();
+        private readonly Dictionary<DBID, HashSet<DBID>> blocking = new Dictionary<DBID, HashSet<DBID>>();
+        public readonly Dictionary<DBID, PendingChallenge> Challenges = new Dictionary<DBID, PendingChallenge>();
+        private readonly Dictionary<string, Account> linkCodes = new Dictionary<string, Account>();
+        private readonly Dictionary<string, Account> externalLogins = new Dictionary<string, Account>();
+        private long socialSeq;
+
+        /// <summary>The form bodies of the crash reports POSTed to /ClientError/.</summary>
+        public readonly ConcurrentQueue<string> CrashReports = new ConcurrentQueue<string>();
+
+        /// <summary>The Twitch overlay messages POSTed to twitch/extensions/message/{id}, with their Authorization header.</summary>
+        public readonly ConcurrentQueue<KeyValuePair<string, string>> TwitchMessages = new ConcurrentQueue<KeyValuePair<string, string>>();
+
+        /// <summary>Who signs in on the external provider's page (/Account/ExternalLogin) that the client opens.</summary>
+        public Account ExternalLoginAccount;
+
+        partial void registerSocial()
+        {
+            // What the settings point at this machine.
+            Settings.CrashReportHost = BaseUrl;
+            Settings.GalleryUrlFormat = BaseUrl + "static/gallery/{0}/{1}";
+            Settings.TwitchOverlayPubSubUrlBase = BaseUrl + "twitch/";
+            Settings.PublishedLocaleHashes = serveStringTables("en-US");
+
+            // The token of an external login opened in the browser logs in as the account's own token does.
+            Func<Session, NetMessage, Task> tokenLogin;
+            handlers.TryGetValue(EMessage.LoginWithToken, out tokenLogin);
+            handlers[EMessage.LoginWithToken] = (s, m) =>
+            {
+                var login = (LoginWithTokenMessage)m;
+                bool external;
+                lock (sync)
+                    external = externalLogins.ContainsKey(login.LoginToken ?? "");
+                return external || tokenLogin == null ? loginWithToken(s, login) : tokenLogin(s, m);
+            };
+            // A login gets the game settings and the social lists; the followers see the account online.
+            foreach (EMessage login in new[] { EMessage.LoginWithPassword, EMessage.LoginWithToken, EMessage.LoginAsGuest })
+            {
+                Func<Session, NetMessage, Task> inner;
+                if (!handlers.TryGetValue(login, out inner))
+                    continue;
+                handlers[login] = async (s, m) =>
+                {
+                    await inner(s, m).ConfigureAwait(false);
+                    if (s.Account != null)
+                        await loggedIn(s).ConfigureAwait(false);
+                };
+            }
+
+            handlers[EMessage.SocialFindPlayer] = (s, m) =>
+            {
+                var find = (SocialFindPlayer_ClFe)m;
+                List<NameIdPair> found;
+                lock (sync)
+                    found = Accounts.Where(a => a != s.Account && (!find.OnlineOnly || a.Session != null)
+                            && a.Player.Name != null && a.Player.Name.IndexOf(find.SearchText ?? "", StringComparison.OrdinalIgnoreCase) >= 0)
+                        .Take((int)find.MaxResults).Select(a => new NameIdPair(a.Id, a.Player.Name)).ToList();
+                return Send(s, new SocialFindPlayerResults_FeCl(m.Token, found), true);
+            };
+            handlers[EMessage.SocialAction] = (s, m) => socialAction(s, (SocialAction_ClFe)m);
+            handlers[EMessage.TourneyOrganizerChallenge] = (s, m) => organizerChallenge(s, (TourneyOrganizerChallenge_ClFe)m);
+            handlers[EMessage.TourneySchedule] = (s, m) =>
+            {
+                var request = (TournamentSchedule_ClFe)m;
+                var schedule = new TournamentSchedule(request.Index) { State = TournamentState.Valid };
+                return Send(s, new TournamentSchedule_FeCl(m.Token, request.Index, schedule, request.Seq), true);
+            };
+            handlers[EMessage.LinkOAuthProviderBrowser] = (s, m) =>
+            {
+                string code = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+                lock (sync)
+                    linkCodes[code] = s.Account;
+                return Send(s, new LinkOAuthProviderBrowserResponse_FeCl(m.Token, code), true);
+            };
+            handlers[EMessage.GetTwitchToken] = (s, m) =>
+            {
+                bool linked = s.Account.Player.LinkedOAuthProviders != null && s.Account.Player.LinkedOAuthProviders.Contains(OAuthProvider.Twitch);
+                return Send(s, new TwitchTokenGetResponse_FeCl(m.Token, linked ? "twitch-" + s.Account.Id : null, linked ? "twitch-token-" + s.Account.Id : null, TimeSpan.FromHours(4)), true);
+            };
+
+            // The website's pages: linking Twitch with the link code, the external provider's sign-in and its poll.
+            routes["/Account/Twitch"] = async context =>
+            {
+                string code = context.Request.QueryString["LinkCode"];
+                Account account;
+                lock (sync)
+                    linkCodes.TryGetValue(code ?? "", out account);
+                if (account == null)
+                {
+                    Respond(context, 404, "Unknown link code", "text/plain");
+                    return;
+                }
+                Respond(context, 200, "<html><body>Twitch linked.</body></html>", "text/html");
+                await gate.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    if (account.Player.LinkedOAuthProviders == null)
+                        account.Player.LinkedOAuthProviders = new HashSet<OAuthProvider>();
+                    account.Player.LinkedOAuthProviders.Add(OAuthProvider.Twitch);
+                    await Push(account, new PlayerDataMessage(0, account.Player)).ConfigureAwait(false);
+                    await Push(account, new LinkOAuthProviderBrowserLinked_FeCl(account.Id, OAuthProvider.Twitch, code)).ConfigureAwait(false);
+                }
+                finally
+                {
+                    gate.Release();
+                }
+            };
+            routes["/Account/ExternalLogin"] = context =>
+            {
+                string token = context.Request.QueryString["RhinoAuthToken"];
+                Account account = ExternalLoginAccount ?? Default;
+                lock (sync)
+                    externalLogins[token ?? ""] = account;
+                Respond(context, 200, "<html><body>Signed in as " + WebUtility.HtmlEncode(account.Player.Name) + ".</body></html>", "text/html");
+                return Task.CompletedTask;
+            };
+            routes["/Account/ExternalLoginAccountId"] = context =>
+            {
+                Account account;
+                lock (sync)
+                    externalLogins.TryGetValue(context.Request.QueryString["rhinoAuthToken"] ?? "", out account);
+                if (account == null)
+                    Respond(context, 404, "{}");
+                else
+                    Respond(context, 200, Json.Write(new Dictionary<string, DBID> { { "AccountId", account.Id } }));
+                return Task.CompletedTask;
+            };
+
+            // Gallery art: every picture is the blank placeholder.
+            foreach (int resolution in new[] { 1024, 2048, 4096 })
+                routes["/static/gallery/" + resolution + "/*"] = context =>
+                {
+                    context.Response.Headers["Last-Modified"] = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToString("R");
+                    Respond(context, 200, context.Request.HttpMethod == "HEAD" ? new byte[0] : blankPicture, "image/png");
+                    return Task.CompletedTask;
+                };
+            routes["/twitch/extensions/message/*"] = context =>
+            {
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    TwitchMessages.Enqueue(new KeyValuePair<string, string>(context.Request.Headers["Authorization"], reader.ReadToEnd()));
+                Respond(context, 200, "{}");
+                return Task.CompletedTask;
+            };
+            routes["/ClientError/"] = context =>
+            {
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    CrashReports.Enqueue(reader.ReadToEnd());
+                Respond(context, 200, "{}");
+                return Task.CompletedTask;
+            };
+            routes["/Localization/StringTable"] = context =>
+            {
+                serveStringTable(context, context.Request.QueryString["Locale"]);
+                return Task.CompletedTask;
+            };
+        }
+
+        /// <summary>Registers the hashed CDN path of each string table the server has; returns the "locale hash" lines of the settings.</summary>
+        private string serveStringTables(params string[] locales)
+        {
+            var lines = new StringBuilder();
+            foreach (string locale in locales)
+            {
+                string text = stringTableText(locale);
+                if (text == null)
+                    continue;
+                string hash = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+                routes["/static/gamedata/StringTable." + locale + "." + hash + ".json"] = context =>
+                {
+                    serveStringTable(context, locale);
+                    return Task.CompletedTask;
+                };
+                lines.Append(locale).Append(' ').Append(hash).Append('\n');
+            }
+            return lines.ToString();
+        }
+
+        private static string stringTableText(string locale)
+        {
+            var asset = Resources.Load(FileSystem.PathCombine(FileSystem.GameDataResourcePath, "StringTable." + locale)) as TextAsset;
+            return asset != null ? asset.text : null;
+        }
+
+        /// <summary>The table with its ETag; 304 when the client's If-None-Match names it.</summary>
+        private static void serveStringTable(HttpListenerContext context, string locale)
+        {
+            string text = locale != null ? stringTableText(locale) : null;
+            if (text == null)
+            {
+                Respond(context, 404, "{}");
+                return;
+            }
+            byte[] body = Encoding.UTF8.GetBytes(text);
+            string etag = "\"" + Convert.ToHexString(MD5.HashData(body)).ToLowerInvariant() + "\"";
+            context.Response.Headers["ETag"] = etag;
+            if (context.Request.Headers["If-None-Match"] == etag)
+            {
+                context.Response.StatusCode = 304;
+                context.Response.Close();
+                return;
+            }
+            Respond(context, 200, body, "application/json");
+        }
+
+        /// <summary>A 1x1 white PNG.</summary>
+        private static readonly byte[] blankPicture = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg==");
+
+        private async Task loginWithToken(Session s, LoginWithTokenMessage login)
+        {
+            Account account;
+            lock (sync)
+            {
+                externalLogins.TryGetValue(login.LoginToken ?? "", out account);
+                if (account == null || account.Id != login.AccountId)
+                    account = Accounts.FirstOrDefault(a => a.Id == login.AccountId && a.LoginToken == login.LoginToken);
+            }
+            if (account == null)
+            {
+                await Send(s, new ErrorMessage(login.Token, "InvalidLogin"), false).ConfigureAwait(false);
+                return;
+            }
+            BindSession(s, account);
+            await Send(s, new LoginResponseMessage(login.Token, account.Id, account.LoginToken, s.ReconnectToken, false), false).ConfigureAwait(false);
+        }
+
+        private async Task loggedIn(Session s)
+        {
+            await Send(s, new GameSettingsMessage(0, Settings), true).ConfigureAwait(false);
+            await pushSocial(s.Account).ConfigureAwait(false);
+            foreach (Account follower in followersOf(s.Account.Id))
+                await pushSocial(follower).ConfigureAwait(false);
+        }
+
+        //----------------------------------------------------
+        // Relations
+        //----------------------------------------------------
+
+        private Account account(DBID id)
+        {
+            lock (sync)
+                return Accounts.FirstOrDefault(a => a.Id == id);
+        }
+
+        private Dictionary<DBID, SocialFlags> followingOf(DBID id)
+        {
+            Dictionary<DBID, SocialFlags> list;
+            if (!following.TryGetValue(id, out list))
+                following[id] = list = new Dictionary<DBID, SocialFlags>();
+            return list;
+        }
+
+        private HashSet<DBID> blockingOf(DBID id)
+        {
+            HashSet<DBID> list;
+            if (!blocking.TryGetValue(id, out list))
+                blocking[id] = list = new HashSet<DBID>();
+            return list;
+        }
+
+        private List<Account> followersOf(DBID id)
+        {
+            return following.Where(f => f.Value.ContainsKey(id)).Select(f => account(f.Key)).Where(a => a != null).ToList();
+        }
+
+        /// <summary>The other account as the viewer sees it: online, in which game, favourite.</summary>
+        private ClientSocialFriend friend(Account viewer, Account other)
+        {
+            SocialFlags flags;
+            followingOf(viewer.Id).TryGetValue(other.Id, out flags);
+            return new ClientSocialFriend(other.Id, other.Player.Name, ++socialSeq)
+            {
+                Pic = other.Player.Portrait,
+                LastOnline = other.Session != null ? DateTime.MaxValue : DateTime.UtcNow,
+                Flags = flags,
+            };
+        }
+
+        /// <summary>The viewer's lists and challenges, as the ClientSocial_FeCl push carries them.</summary>
+        private ClientSocial socialOf(Account viewer)
+        {
+            var social = new ClientSocial();
+            foreach (DBID id in followingOf(viewer.Id).Keys)
+                social.AddFollowing(friend(viewer, account(id)));
+            foreach (Account follower in followersOf(viewer.Id))
+                social.AddFollower(friend(viewer, follower));
+            foreach (DBID id in blockingOf(viewer.Id))
+                social.AddBlocking(new ClientSocialRelation(id, account(id).Player.Name, ++socialSeq));
+            foreach (PendingChallenge c in Challenges.Values)
+            {
+                if (c.Target == viewer)
+                {
+                    if (social.Challengers == null)
+                        social.Challengers = new Dictionary<DBID, Challenger>();
+                    social.Challengers[c.Challenger.Id] = new Challenger(c.MatchType, c.MatchGroupId, new NameIdPair(c.Challenger.Id, c.Challenger.Player.Name), false, DBID.Invalid);
+                }
+                else if (c.Challenger == viewer && c.Organizer == null)
+                {
+                    social.CurrentChallenge = new Challenge(c.MatchType, c.MatchGroupId, new NameIdPair(viewer.Id, viewer.Player.Name), viewer.Player.DeckList.Equipped);
+                    social.CurrentChallenge.Add(SocialAction.Challenge1v1, new NameIdPair(c.Target.Id, c.Target.Player.Name));
+                }
+            }
+            return social;
+        }
+
+        private Task pushSocial(Account to)
+        {
+            return Push(to, new ClientSocial_FeCl(to.Id, socialOf(to)));
+        }
+
+        /// <summary>Another player's client, logged in without a connection: what is sent to it waits unacknowledged.</summary>
+        public Session Connect(Account account)
+        {
+            var session = new Session();
+            BindSession(session, account);
+            return session;
+        }
+
+        /// <summary>A message from another player's client, handled as a frame from its connection is.</summary>
+        public async Task Receive(Account from, NetMessage message)
+        {
+            await gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await handlers[message.EMessage](from.Session, message).ConfigureAwait(false);
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        /// <summary>What the server's own events send: a social notice to one account about another.</summary>
+        public Task NotifySocial(Account to, SocialNotify type, Account other)
+        {
+            return Push(to, new SocialNotify_FeCl(type, friend(to, other)));
+        }
+
+        /// <summary>A broadcast to every account logged in.</summary>
+        public async Task Broadcast(string message, bool localize)
+        {
+            List<Account> online;
+            lock (sync)
+                online = Accounts.Where(a => a.Session != null).ToList();
+            foreach (Account a in online)
+                await Push(a, new NotificationBroadcastMessage(localize, message)).ConfigureAwait(false);
+        }
+
+        private async Task socialAction(Session s, SocialAction_ClFe m)
+        {
+            Account me = s.Account;
+            Account other = account(m.AccountId);
+            PendingChallenge challenge;
+            Challenges.TryGetValue(m.GameId, out challenge);
+            if (other == null && !(m.Action == SocialAction.CancelChallenge && challenge != null))
+            {
+                await Send(s, new SocialAction_FeCl(m.Token, m.Action, null, m.GameId, "ErrorNotFound"), true).ConfigureAwait(false);
+                return;
+            }
+            switch (m.Action)
+            {
+                case SocialAction.Follow:
+                case SocialAction.Favorite:
+                case SocialAction.Unfavorite:
+                    followingOf(me.Id)[other.Id] = m.Action == SocialAction.Favorite ? SocialFlags.Favorite : SocialFlags.None;
+                    blockingOf(me.Id).Remove(other.Id);
+                    await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other)), true).ConfigureAwait(false);
+                    if (m.Action == SocialAction.Follow)
+                        await Push(other, new SocialAction_FeCl(0, SocialAction.FollowedBy, friend(other, me))).ConfigureAwait(false);
+                    break;
+                case SocialAction.Unfollow:
+                    followingOf(me.Id).Remove(other.Id);
+                    await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other)), true).ConfigureAwait(false);
+                    await Push(other, new SocialAction_FeCl(0, SocialAction.UnfollowedBy, friend(other, me))).ConfigureAwait(false);
+                    break;
+                case SocialAction.Block:
+                    followingOf(me.Id).Remove(other.Id);
+                    blockingOf(me.Id).Add(other.Id);
+                    await Send(s, new SocialAction_FeCl(m.Token, m.Action, new ClientSocialRelation(other.Id, other.Player.Name, ++socialSeq)), true).ConfigureAwait(false);
+                    await Push(other, new SocialAction_FeCl(0, SocialAction.BlockedBy, friend(other, me))).ConfigureAwait(false);
+                    break;
+                case SocialAction.Unblock:
+                    blockingOf(me.Id).Remove(other.Id);
+                    await Send(s, new SocialAction_FeCl(m.Token, m.Action, new ClientSocialRelation(other.Id, other.Player.Name, ++socialSeq)), true).ConfigureAwait(false);
+                    await Push(other, new SocialAction_FeCl(0, SocialAction.UnblockedBy, friend(other, me))).ConfigureAwait(false);
+                    break;
+                case SocialAction.Challenge1v1:
+                    if (other.Session == null || blockingOf(other.Id).Contains(me.Id))
+                    {
+                        await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other), m.GameId, "ChallengeUnavailable"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    await issueChallenge(me, other, MatchType.Versus, null, m.Token).ConfigureAwait(false);
+                    return;
+                case SocialAction.AcceptChallenge:
+                case SocialAction.DeclineChallenge:
+                    if (challenge == null || challenge.Target != me || challenge.Challenger != other)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "ChallengeNotFound"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    Challenges.Remove(challenge.MatchGroupId);
+                    if (m.Action == SocialAction.DeclineChallenge)
+                    {
+                        await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other), challenge.MatchGroupId), true).ConfigureAwait(false);
+                        await Push(other, new SocialAction_FeCl(0, SocialAction.DeclineChallengeBy, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
+                        await organizerUpdate(challenge, TourneyOrganizerGameUpdate.ChallengeCanceled).ConfigureAwait(false);
+                        return;
+                    }
+                    await Send(s, new SocialActionAcceptChallenge_FeCl(m.Token, m.Action, friend(me, other), challenge.MatchGroupId, me.Player.DeckList.Equipped), true).ConfigureAwait(false);
+                    await Push(other, new SocialAction_FeCl(0, SocialAction.AcceptChallengeBy, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
+                    // Both have accepted: the challenge begins as a game.
+                    await Push(other, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
+                    await Push(me, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(me, other), challenge.MatchGroupId)).ConfigureAwait(false);
+                    startChallengeGame(other, me, challenge.MatchType);
+                    await organizerUpdate(challenge, TourneyOrganizerGameUpdate.GameStarted).ConfigureAwait(false);
+                    return;
+                case SocialAction.CancelChallenge:
+                    if (challenge == null || challenge.Challenger != me)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "ChallengeNotFound"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    Challenges.Remove(challenge.MatchGroupId);
+                    await Send(s, new SocialAction_FeCl(m.Token, m.Action, other != null ? friend(me, challenge.Target) : null, challenge.MatchGroupId), true).ConfigureAwait(false);
+                    await Push(challenge.Target, new SocialAction_FeCl(0, SocialAction.CancelChallengeBy, friend(challenge.Target, me), challenge.MatchGroupId)).ConfigureAwait(false);
+                    return;
+                default:
+                    await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other), m.GameId, "NotSupported"), true).ConfigureAwait(false);
+                    return;
+            }
+            // The lists of both as they now stand.
+            await pushSocial(me).ConfigureAwait(false);
+            await pushSocial(other).ConfigureAwait(false);
+        }
+
+        /// <summary>The challenger's side learns of its challenge (as a reply or a push), the challenged one is asked.</summary>
+        private async Task<PendingChallenge> issueChallenge(Account challenger, Account target, MatchType matchType, Account organizer, ulong token)
+        {
+            var challenge = new PendingChallenge { MatchGroupId = DBID.Generate(DBID.Class.Game), MatchType = matchType, Challenger = challenger, Target = target, Organizer = organizer };
+            Challenges[challenge.MatchGroupId] = challenge;
+            var issued = new SocialActionChallenge_FeCl(token, SocialAction.Challenge1v1, friend(challenger, target), challenge.MatchGroupId, challenger.Player.DeckList.Equipped);
+            if (organizer == null)
+                await Send(challenger.Session, issued, true).ConfigureAwait(false);
+            else
+                await Push(challenger, issued).ConfigureAwait(false);
+            await Push(target, new SocialAction_FeCl(0, SocialAction.Challenge1v1By, friend(target, challenger), challenge.MatchGroupId)).ConfigureAwait(false);
+            return challenge;
+        }
+
+        //----------------------------------------------------
+        // Tournament organizer
+        //----------------------------------------------------
+
+        private async Task organizerChallenge(Session s, TourneyOrganizerChallenge_ClFe m)
+        {
+            List<Account> players = m.Players.Select(p => account(p.AccountId)).ToList();
+            if (!s.Account.Player.GetFlag(PlayerDataStatusFlags.TourneyOrganizer))
+            {
+                await Send(s, new ErrorMessage(m.Token, "NotTourneyOrganizer"), true).ConfigureAwait(false);
+                return;
+            }
+            if (m.MatchType != MatchType.Versus || players.Count != 2 || players.Any(p => p == null || p.Session == null))
+            {
+                await Send(s, new ErrorMessage(m.Token, "PlayersUnavailable"), true).ConfigureAwait(false);
+                return;
+            }
+            PendingChallenge challenge = await issueChallenge(players[0], players[1], m.MatchType, s.Account, 0).ConfigureAwait(false);
+            await Send(s, new TourneyOrganizerGameUpdate_FeCl(m.Token, m.MatchType, challenge.MatchGroupId, m.Players, TourneyOrganizerGameUpdate.ChallengeIssued, DBID.Invalid, null), true).ConfigureAwait(false);
+        }
+
+        /// <summary>Tells the organizer of a paired challenge how it went; a started game also reaches its notifications.</summary>
+        private async Task organizerUpdate(PendingChallenge challenge, TourneyOrganizerGameUpdate update)
+        {
+            if (challenge.Organizer == null)
+                return;
+            var players = new List<NameIdPair> { new NameIdPair(challenge.Challenger.Id, challenge.Challenger.Player.Name), new NameIdPair(challenge.Target.Id, challenge.Target.Player.Name) };
+            await Push(challenge.Organizer, new TourneyOrganizerGameUpdate_FeCl(0, challenge.MatchType, challenge.MatchGroupId, players, update, DBID.Invalid, null)).ConfigureAwait(false);
+            if (update == TourneyOrganizerGameUpdate.GameStarted)
+                await Push(challenge.Organizer, new TourneyNotify_FeCl(SocialNotify.TourneyOrganizerMatchStart, challenge.MatchGroupId, GUID.Invalid, players[0].Name + " vs " + players[1].Name)).ConfigureAwait(false);
+        }
+    }
+}

@@ -1,0 +1,214 @@
+using System.Text;
+using BrisaTec.Ccg.ServerStandIn;
+using BrisaTec.Ccg.Start;
+using BrisaTec.Util;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The social jobs and the web services online: the client logged in to the in-process
+    /// GameServer as NetworkJobTests logs in, the other players being accounts of the server that
+    /// it holds logged in and whose messages it receives.
+    /// </summary>
+    [Collection("Engine")]
+    public class OnlineSocialTests : IDisposable
+    {
+        private GameServer server;
+        private ClientController client;
+        private readonly string siteConfigUrl;
+        private readonly string maintenanceStatusUrl;
+
+        public OnlineSocialTests()
+        {
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            siteConfigUrl = settings.SiteConfigUrl;
+            maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
+        }
+
+        public void Dispose()
+        {
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = siteConfigUrl;
+            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            server?.Dispose();
+        }
+
+        /// <summary>MainMenu2's login with e-mail and password against a fresh server; prepare changes the server first.</summary>
+        private ClientController LogIn(Action<GameServer> prepare = null)
+        {
+            Engine.Fresh();
+            CardDatabase.Instantiate();
+            _ = WorldDatabase.Instance;
+            server = new GameServer();
+            prepare?.Invoke(server);
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = server.SiteConfigUrl;
+            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+
+            GameObject audio = new GameObject("AudioData");
+            audio.AddComponent<MusicController>();
+            audio.AddComponent<AudioData>();
+            GameObject go = new GameObject("ClientController");
+            GameObject payments = new GameObject("PaymentHandler");
+            payments.transform.SetParent(go.transform);
+            payments.AddComponent<PaymentHandler>();
+            client = go.AddComponent<ClientController>();
+            bool succeeded = false;
+            string failure = null;
+            client.ConnectAndLogin(ClientController.LoginParameters.LoginWithPassword(
+                GameServer.Email, Encoding.UTF8.GetBytes(GameServer.Password), null,
+                () =>
+                {
+                    succeeded = true;
+                    client.ClearLocalPlayerSave();
+                    client.RetrievePlayerData(true);
+                },
+                (p, error) => failure = error ?? "failed", null));
+            Assert.True(Engine.RunUntil(() => failure != null || succeeded && client.HasPlayerData && client.Social != null, 20), "no login, state " + client.ConnectionState);
+            Assert.Null(failure);
+            return client;
+        }
+
+        /// <summary>Another player, logged in on the server.</summary>
+        private GameServer.Account Player(string name)
+        {
+            GameServer.Account account = server.CreateAccount(name.ToLowerInvariant() + "@example.com", "secret", name);
+            server.Connect(account);
+            return account;
+        }
+
+        private static bool Until(Func<bool> condition)
+        {
+            return Engine.RunUntil(condition, 10);
+        }
+
+        private static ClientSocialManager Social { get { return ClientSocialManager.Instance; } }
+
+        private List<SocialNotify> Notified()
+        {
+            return Social.Notifications.Select(n => n.Type).ToList();
+        }
+
+        [Fact]
+        public void FindPlayerDialogListsTheServersAccountsByName()
+        {
+            LogIn();
+            GameServer.Account friend = Player("Friendly");
+            Player("Stranger");
+            SceneKit.BeginScene();
+            GameObject canvas = SceneKit.Canvas("CommunityCanvas");
+            // CommunityPanel's Find Player button instantiates the dialog's prefab, whose tabs sit in a toggle group.
+            FindPlayerDialog prefab = SceneKit.Prefab(typeof(FindPlayerDialog), 0).GetComponent<FindPlayerDialog>();
+            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
+                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+            FindPlayerDialog dialog = UnityEngine.Object.Instantiate(prefab, canvas.transform, false);
+            // The prefab's list: the scroll view's content and viewport.
+            dialog.PlayerScroll.content = SceneKit.Child(dialog.PlayerScroll.gameObject, "Content").GetComponent<RectTransform>();
+            dialog.PlayerScroll.viewport = dialog.PlayerScroll.GetComponent<RectTransform>();
+            dialog.Init("Find", "Follow", p => { }, new[] { FindPlayerDialog.FindPlayerSource.All, FindPlayerDialog.FindPlayerSource.Online });
+
+            // The player types a name and presses enter; the only match is listed and selected.
+            dialog.SearchInputField.Instance.text = "friend";
+            dialog.SearchInputField.Instance.onEndEdit.Invoke("friend");
+            Assert.True(Until(() => dialog.SelectButton.Interactable));
+            FindPlayerEntry row = Assert.Single(dialog.PlayerScroll.content.GetComponentsInChildren<FindPlayerEntry>());
+            Assert.Equal(friend.Id, row.AccountId);
+            Assert.Equal("Friendly", row.Name);
+            Assert.Equal(EMessage.SocialFindPlayer, Assert.Single(server.ReceivedOf<SocialFindPlayer_ClFe>()).EMessage);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void FollowFavouriteBlockAndUnblockChangeTheListsOnBothSides()
+        {
+            LogIn();
+            GameServer.Account friend = Player("Friendly");
+            ClientSocial social() => client.Social;
+
+            Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => social().IsFollowing(friend.Id)));
+            Assert.True(social().Following[friend.Id].IsOnline);
+            Social.PerformSocialAction(SocialAction.Favorite, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => social().Following[friend.Id].IsFavorite));
+
+            // The friend follows back: the follower list and the log show it.
+            server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow)).Wait();
+            Assert.True(Until(() => social().Followers.ContainsKey(friend.Id)));
+
+            Social.PerformSocialAction(SocialAction.Block, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => social().IsBlocking(friend.Id) && !social().IsFollowing(friend.Id)));
+            Social.PerformSocialAction(SocialAction.Unblock, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => !social().IsBlocking(friend.Id)));
+            Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.Favorite, SocialNotify.FollowedBy, SocialNotify.Block, SocialNotify.Unblock }, Notified());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheSocialLogShowsNoticesBroadcastsAndFriendsComingOnline()
+        {
+            LogIn();
+            GameServer.Account friend = server.CreateAccount("friendly@example.com", "secret", "Friendly");
+            Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => client.Social.IsFollowing(friend.Id)));
+            Assert.False(client.Social.Following[friend.Id].IsOnline);
+            SceneKit.BeginScene();
+            SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
+            Assert.Equal(1, log.Content.childCount);
+
+            // The friend logs in; the server's operators broadcast; the server notices a favourite.
+            server.Connect(friend);
+            server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow)).Wait();
+            server.Broadcast("Maintenance at noon", false).Wait();
+            server.NotifySocial(server.Default, SocialNotify.Favorite, friend).Wait();
+            Assert.True(Until(() => Notified().Contains(SocialNotify.Favorite)));
+            Assert.True(client.Social.Following[friend.Id].IsOnline);
+            Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.FollowedBy, SocialNotify.NotificationBroadcast, SocialNotify.Favorite }, Notified());
+            // The broadcast is a pop-up only.
+            Assert.Equal(3, log.Content.childCount);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AFriendsChallengeIsDeclinedCancelledOrAcceptedIntoAGame()
+        {
+            LogIn();
+            GameServer.Account friend = Player("Friendly");
+            Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => client.Social.IsFollowing(friend.Id)));
+            Assert.True(Social.CanChallenge(friend.Id));
+
+            // Challenged, the friend declines.
+            Social.Challenge(SocialAction.Challenge1v1, friend.Player.Name, friend.Id, GUID.Invalid);
+            Assert.True(Until(() => Social.IsChallenging(friend.Id)));
+            DBID group = client.Social.CurrentChallenge.MatchGroupId;
+            server.Receive(friend, new SocialAction_ClFe(2, server.AccountId, SocialAction.DeclineChallenge, group)).Wait();
+            Assert.True(Until(() => client.Social.CurrentChallenge == null));
+
+            // Challenged again, the player cancels.
+            Social.Challenge(SocialAction.Challenge1v1, friend.Player.Name, friend.Id, GUID.Invalid);
+            Assert.True(Until(() => Social.CanCancelChallenge(friend.Id)));
+            Social.CancelChallenge(friend.Player.Name, friend.Id, GUID.Invalid, client.Social.CurrentChallenge.MatchGroupId);
+            Assert.True(Until(() => client.Social.CurrentChallenge == null));
+            Assert.Empty(server.Challenges);
+
+            // The friend challenges the player, who accepts: the challenge begins and leaves the lists.
+            server.Receive(friend, new SocialAction_ClFe(3, server.AccountId, SocialAction.Challenge1v1)).Wait();
+            Assert.True(Until(() => Social.CanAcceptChallenge(friend.Id)));
+            Social.ChallengeResponse(friend.Id, SocialAction.AcceptChallenge);
+            Assert.True(Until(() => Notified().Contains(SocialNotify.BeginChallengeBy)));
+            Assert.Empty(client.Social.Challengers);
+            Assert.Empty(server.Challenges);
+            Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.Challenge1v1, SocialNotify.DeclineChallengeBy, SocialNotify.Challenge1v1, SocialNotify.CancelChallenge, SocialNotify.BeginChallengeBy }, Notified());
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

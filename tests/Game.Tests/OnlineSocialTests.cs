@@ -210,5 +210,54 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.Challenge1v1, SocialNotify.DeclineChallengeBy, SocialNotify.Challenge1v1, SocialNotify.CancelChallenge, SocialNotify.BeginChallengeBy }, Notified());
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void TheOrganizerPairsTwoPlayersAndHearsTheirGameStart()
+        {
+            LogIn(s => s.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer));
+            Assert.True(client.IsTourneyOrganizer);
+            GameServer.Account first = Player("First");
+            GameServer.Account second = Player("Second");
+            SceneKit.BeginScene();
+            GameObject canvas = SceneKit.Canvas("BandCanvas");
+            // The prefab's slot containers each hold a player slot.
+            TournamentOrganizerPanel prefab = SceneKit.Prefab(typeof(TournamentOrganizerPanel), 0).GetComponent<TournamentOrganizerPanel>();
+            foreach (GameObject container in new[] { prefab.CommentatorSlotContainer, prefab.PlayerSlotContainer0, prefab.PlayerSlotContainer1, prefab.PlayerSlotContainer2, prefab.PlayerSlotContainer3 })
+                if (container.GetComponentInChildren<TourneyPlayerSlot>(true) == null)
+                    SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
+            Assert.True(TournamentOrganizerPanel.InstantiateAndShow(EPanel.TourneyOrganizer, prefab, canvas.transform, true, true));
+            TournamentOrganizerPanel panel = TournamentOrganizerPanel.Instance;
+
+            // Each slot's find-player dialog picks a player; then Start Match.
+            foreach (var pick in new[] { (panel.PlayerSlotContainer0, first), (panel.PlayerSlotContainer1, second) })
+            {
+                TourneyPlayerSlot slot = pick.Item1.GetComponentInChildren<TourneyPlayerSlot>();
+                slot.UpdateState(true, false, DBID.Invalid, pick.Item2.Id, DBID.Invalid, "");
+                slot.PlayerName = pick.Item2.Player.Name;
+            }
+            StandAloneClient.Frame();
+            Assert.True(panel.ButtonA.Interactable);
+            panel.ButtonA.Instance.Click();
+            Assert.True(Until(() => panel.StatusText.text == "Waiting for players..."));
+            GameServer.PendingChallenge challenge = Assert.Single(server.Challenges.Values);
+            Assert.Equal(first, challenge.Challenger);
+
+            // The second player accepts: the game starts and the organizer's log says so.
+            server.Receive(second, new SocialAction_ClFe(5, first.Id, SocialAction.AcceptChallenge, challenge.MatchGroupId)).Wait();
+            Assert.True(Until(() => panel.StatusText.text == "Match started!"));
+            Assert.True(Until(() => Notified().Contains(SocialNotify.TourneyOrganizerMatchStart)));
+            Assert.Empty(server.Challenges);
+
+            // A second pairing with a player gone offline is refused and the panel is free again.
+            first.Session = null;
+            foreach (var pick in new[] { (panel.PlayerSlotContainer0, first), (panel.PlayerSlotContainer1, second) })
+                pick.Item1.GetComponentInChildren<TourneyPlayerSlot>().UpdateState(true, false, DBID.Invalid, pick.Item2.Id, DBID.Invalid, "");
+            StandAloneClient.Frame();
+            panel.ButtonA.Instance.Click();
+            Assert.True(Until(() => panel.StatusText.text == "Error: PlayersUnavailable"));
+            StandAloneClient.Frame();
+            Assert.True(panel.ButtonA.Interactable);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

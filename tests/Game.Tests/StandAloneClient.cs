@@ -10,7 +10,7 @@ namespace BrisaTec.Ccg.Tests
     /// </summary>
     public static class StandAloneClient
     {
-        public const string Profile = "JobTester";
+        public const string Profile = "Player1";
 
         /// <summary>Errors (failed checks, exceptions) logged since Start.</summary>
         public static readonly List<string> Errors = new List<string>();

@@ -193,6 +193,15 @@ namespace BrisaTec.Ccg
 				case EMessage.DailyMissionClaim:
 					handleTypedMessage<DailyMissionClaimResponse_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionClaimResponse(m));
 					break;
+				case EMessage.PaymentConfig:
+					handleTypedMessage<PaymentConfigMessage>(message, m =>
+					{
+						PaymentConfig.Provider = m.Provider;
+						PaymentConfig.ProductIdSuffix = m.ProductIdSuffix ?? string.Empty;
+						PaymentHandler.UpdatePaymentConfig();
+						return true;
+					});
+					break;
 				case EMessage.MatchQueueActivityUpdate:
 					handleTypedMessage<MatchQueueActivityUpdate_FeCl>(message, handleMatchQueueActivityUpdate);
 					break;

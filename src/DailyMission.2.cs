@@ -281,7 +281,7 @@ namespace BrisaTec.Ccg
 
 		private void addBreadcrumbMission(CDailyMission breadcrumbMission)
 		{
-			if(!XDebug.Verify(breadcrumbMission.Guid != GUID.Invalid && breadcrumbMission.Data != null && (breadcrumbMission.Data.Type == DailyMissionType.Daily || breadcrumbMission.Data.Type == DailyMissionType.Elite || breadcrumbMission.Data.Type == DailyMissionType.SpecialEvent))) { return; }
+			if(!XDebug.Verify(breadcrumbMission.Guid != GUID.Invalid && breadcrumbMission.Data != null && (breadcrumbMission.Data.Type == DailyMissionType.Breadcrumb || breadcrumbMission.Data.Type == DailyMissionType.Elite || breadcrumbMission.Data.Type == DailyMissionType.SpecialEvent))) { return; }
 
 			CDailyMission current;
 			if (!GuidToDailyMissions.TryGetValue(breadcrumbMission.Guid, out current))

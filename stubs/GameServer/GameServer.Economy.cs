@@ -14,6 +14,9 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         private EconomySettings economy;
+
+        /// <summary>The provider of real-money purchases the payment config names: Unity IAP's fake store.</summary>
+        public PaymentProvider PaymentProvider = PaymentProvider.UnityIapFake;
         private readonly Rng rng = new Rng((uint)Environment.TickCount);
 
         /// <summary>A field of a request the client sends without a class of its own (ClientController's Request_ClFe).</summary>
@@ -26,16 +29,24 @@ namespace BrisaTec.Ccg.ServerStandIn
         /// <summary>The rewards rules over an account, their game events going to its achievements and daily missions.</summary>
         private SRewardsController rewardsOf(PlayerData player)
         {
-            var events = new SGameEventDispatcher();
-            events.InitializeRefereneces(new SAchievementCollection(player.AchievementStateCollection), missionsOf(player));
-            return new SRewardsController(XDebug.LogInstance, player, economy, events);
+            return new SRewardsController(XDebug.LogInstance, player, economy, eventsOf(player, out _));
         }
 
         private SDailyMissionCollection missionsOf(PlayerData player)
         {
+            eventsOf(player, out SDailyMissionCollection missions);
+            return missions;
+        }
+
+        /// <summary>Where an account's game events go: its achievements and its daily missions (which fire events of their own).</summary>
+        private SGameEventDispatcher eventsOf(PlayerData player, out SDailyMissionCollection missions)
+        {
             if (player.DailyMissionStateCollection == null)
                 player.DailyMissionStateCollection = new SDailyMissionStateCollection();
-            return new SDailyMissionCollection(XDebug.LogInstance, economy, null, player.DailyMissionStateCollection);
+            var events = new SGameEventDispatcher();
+            missions = new SDailyMissionCollection(XDebug.LogInstance, economy, events, player.DailyMissionStateCollection);
+            events.InitializeRefereneces(new SAchievementCollection(player.AchievementStateCollection), missions);
+            return events;
         }
 
         private Task reply(Session s, NetMessage m, string error)
@@ -123,17 +134,19 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
 
             // The store, with gold or mythril (SStore).
-            handlers[EMessage.BuyStoreItemWithGold] = (s, m) =>
+            handlers[EMessage.BuyStoreItemWithGold] = async (s, m) =>
             {
                 List<NetMessage> updates = null;
                 PurchaseResult result = SStore.ProcessPurchaseWithGold(economy, s.Account.Player, ((BuyStoreItemWithGold_ClFe)m).Sku, 1, false, rewardsOf(s.Account.Player), ref updates);
-                return Send(s, new BuyStoreItemPurchaseResponse_FeCl(m.Token, result), true);
+                await Send(s, new BuyStoreItemPurchaseResponse_FeCl(m.Token, result), true).ConfigureAwait(false);
+                await pushAll(s.Account, updates).ConfigureAwait(false);
             };
-            handlers[EMessage.BuyStoreItemWithMythril] = (s, m) =>
+            handlers[EMessage.BuyStoreItemWithMythril] = async (s, m) =>
             {
                 List<NetMessage> updates = null;
                 PurchaseResult result = SStore.ProcessPurchaseWithMythril(economy, s.Account.Player, ((BuyStoreItemWithMythril_ClFe)m).Sku, 1, false, rewardsOf(s.Account.Player), ref updates);
-                return Send(s, new BuyStoreItemPurchaseResponse_FeCl(m.Token, result), true);
+                await Send(s, new BuyStoreItemPurchaseResponse_FeCl(m.Token, result), true).ConfigureAwait(false);
+                await pushAll(s.Account, updates).ConfigureAwait(false);
             };
 
             // The weekly chest (SStoreWeeklyChest) grants its roll.
@@ -145,12 +158,14 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return grant(s, result, result.Rewards, "WeeklyChest");
             };
 
-            // Daily and faction missions (SDailyMissionCollection); the account's missions are handed out as it logs in.
+            // As the account logs in (its first player data): the daily missions due are handed out
+            // (SDailyMissionCollection), and the payment config names the provider of real-money purchases.
             Func<Session, NetMessage, Task> getPlayerData = handlers[EMessage.GetPlayerData];
-            handlers[EMessage.GetPlayerData] = (s, m) =>
+            handlers[EMessage.GetPlayerData] = async (s, m) =>
             {
                 missionsOf(s.Account.Player).RefreshDailyMissions(s.Account.Player, economy, out _);
-                return getPlayerData(s, m);
+                await Send(s, new PaymentConfigMessage(PaymentProvider, ""), true).ConfigureAwait(false);
+                await getPlayerData(s, m).ConfigureAwait(false);
             };
             handlers[EMessage.DailyMissionReroll] = (s, m) =>
             {
@@ -213,15 +228,19 @@ namespace BrisaTec.Ccg.ServerStandIn
                 string error = claimOnce(ref player.ClaimedMaatRewards, index, MTSingleton<WorldDatabase>.Instance.MaxMaatIndex + 1, rewards);
                 return error != null ? Send(s, new ErrorMessage(m.Token, error), true) : grant(s, new MaatRewardClaim_FeCl(m.Token, index, rewards), rewards, "Maat_" + index);
             };
-            handlers[EMessage.SeasonRewardsClaim] = (s, m) =>
+            handlers[EMessage.SeasonRewardsClaim] = async (s, m) =>
             {
                 PlayerData player = s.Account.Player;
                 int season = (int)arg<long>(m, "Value");
                 if (player.Ranking == null)
-                    return Send(s, new ErrorMessage(m.Token, "NoRanking"), true);
+                {
+                    await Send(s, new ErrorMessage(m.Token, "NoRanking"), true).ConfigureAwait(false);
+                    return;
+                }
                 var updates = new List<NetMessage>();
                 player.Ranking.TryClaimFinalSeasonRewards(rng, economy, player, season, rewardsOf(player), ref updates, out Rewards rewards, out string error, out _);
-                return Send(s, error != null ? new ErrorMessage(m.Token, error) : (NetMessage)new SeasonRewardsClaim_FeCl(m.Token, season, rewards), true);
+                await Send(s, error != null ? new ErrorMessage(m.Token, error) : (NetMessage)new SeasonRewardsClaim_FeCl(m.Token, season, rewards), true).ConfigureAwait(false);
+                await pushAll(s.Account, updates).ConfigureAwait(false);
             };
 
             // Codes, from the stand-in's own RedeemCodes.json; each once per account.
@@ -377,13 +396,36 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
         }
 
-        /// <summary>Applies the rewards to the account (SRewardsController), then answers.</summary>
-        private Task grant(Session s, NetMessage answer, Rewards rewards, string source)
+        /// <summary>Applies the rewards to the account (SRewardsController), answers, then pushes what they changed.</summary>
+        private async Task grant(Session s, NetMessage answer, Rewards rewards, string source)
         {
             List<NetMessage> updates = null;
-            if (rewards != null && answer.EMessage != EMessage.Error && !(answer is WeeklyChestOpenResponse_FeCl chest && chest.Error != null))
+            if (rewards != null && !(answer is WeeklyChestOpenResponse_FeCl chest && chest.Error != null))
                 rewardsOf(s.Account.Player).Apply(rewards, ref updates, MatchType.None, source);
-            return Send(s, answer, true);
+            await Send(s, answer, true).ConfigureAwait(false);
+            await pushAll(s.Account, updates).ConfigureAwait(false);
+        }
+
+        private async Task pushAll(Account account, List<NetMessage> updates)
+        {
+            foreach (NetMessage update in updates ?? new List<NetMessage>())
+                await Push(account, update).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// What the end of a game does to an account's progress (the play part calls it): the game's
+        /// events advance its achievements and daily missions, its rewards are applied, and the
+        /// changes are pushed (DailyMissionProgressUpdate, DailyMissionsAdded).
+        /// </summary>
+        public Task ApplyGameResult(Account account, MatchType matchType, GameScriptEventSet events, Rewards rewards)
+        {
+            PlayerData player = account.Player;
+            SGameEventDispatcher dispatcher = eventsOf(player, out _);
+            List<NetMessage> updates = null;
+            dispatcher.Fire(ref updates, events, matchType, null);
+            if (rewards != null)
+                new SRewardsController(XDebug.LogInstance, player, economy, dispatcher).Apply(rewards, ref updates, matchType, "Game");
+            return pushAll(account, updates);
         }
 
         /// <summary>Marks a level's reward claimed; an error key when there is none due or it was claimed already.</summary>

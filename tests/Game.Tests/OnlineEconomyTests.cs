@@ -38,6 +38,7 @@ namespace BrisaTec.Ccg.Tests
             SiteConfig.ServerInstance = null;
             MaintenanceModeStatus.LastServerInstance = null;
             HttpAccessFactory.Shutdown();
+            PaymentConfig.Reset();
             server.Dispose();
         }
 
@@ -238,6 +239,24 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ARealMoneyPurchaseOnlineIsRefusedAndGrantsNothing()
+        {
+            var mythril100 = (GUID)0x01d87d19827ab84eul;
+            ClientController client = LogIn();
+            Assert.Equal(PaymentProvider.UnityIapFake, PaymentConfig.Provider);
+            int mythril = server.Player.Premium;
+            StoreTile tile = Tile(mythril100);
+
+            tile.Buy(Currency.RealMoney);
+            Await(() => !tile.IsPurchasing, "purchase answer");
+
+            Assert.Equal(Localization.Get("PaymentDisabledError"), tile.StorePanel.ErrorText.text);
+            Assert.Equal(mythril, server.Player.Premium);
+            Assert.Equal(mythril, client.Mythril);
+            Assert.Equal(0, server.Player.Inventory.CountOfTypeGuid(mythril100));
+        }
+
+        [Fact]
         public void APurchaseTheAccountCannotPayShowsTheStoresError()
         {
             server.Player.Gold = 50;
@@ -313,6 +332,29 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(server.Player.Gold > gold);
             Assert.Null(client.DailyMissionCollection.Get(held[1]));
             Assert.Equal("DailyMissionNotFound", (Reply(cb => client.ClaimDailyMissionReward(held[1], client, cb)) as ErrorMessage).Error);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AGamesEndPushesTheDailyMissionsProgressAndNewMissions()
+        {
+            var winGames = (GUID)0x01a4cbdae96f5655ul;     // Daily: win 3 games
+            var firstWin = (GUID)0x050bc8ebae07861cul;     // Breadcrumb
+            server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+            server.Player.DailyMissionStateCollection = new SDailyMissionStateCollection
+            {
+                DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(winGames) { CurrentValue = 2 } },
+                LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
+            };
+            ClientController client = LogIn();
+            var rewards = new Rewards();
+            rewards.AddDailyMissionAdd(firstWin);
+
+            // The play part's end of a won ranked game.
+            _ = server.ApplyGameResult(server.Default, MatchType.Ranked, new GameScriptEventSet(GameScriptEvent.WinMatch), rewards);
+
+            Await(() => client.DailyMissionCollection.Get(winGames).IsComplete && client.DailyMissionCollection.BreadcrumbMissions.Any(m => m.Guid == firstWin), "the pushed progress");
+            Assert.Equal(3, client.DailyMissionCollection.Get(winGames).CurrentValue);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -178,7 +178,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 PlayerData player = s.Account.Player;
                 PersistenceTableAsFlags changed = PersistenceTableAsFlags.None;
-                XResult<List<NetMessage>> result = missionsOf(player).TryClaim(m.Token, ((DailyMissionClaim_ClFe)m).DailyMissionGuid, rng, economy, player, rewardsOf(player), ref changed);
+                SGameEventDispatcher events = eventsOf(player, out SDailyMissionCollection missions);
+                var rewards = new SRewardsController(XDebug.LogInstance, player, economy, events);
+                XResult<List<NetMessage>> result = missions.TryClaim(m.Token, ((DailyMissionClaim_ClFe)m).DailyMissionGuid, rng, economy, player, rewards, ref changed);
                 if (result.IsFaulted)
                     await Send(s, new ErrorMessage(m.Token, result.Error.ErrorMsg), true).ConfigureAwait(false);
                 else

@@ -422,14 +422,18 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void SeasonRewardsAreRefusedWithoutARanking()
+        public void ASeasonsRewardsAreClaimedOnce()
         {
-            server.Player.Ranking = null;
+            server.Player.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(0, DBID.Invalid, 0, 0) } };
             ClientController client = LogIn();
+            int gold = server.Player.Gold;
 
-            var reply = Reply(cb => client.ClaimSeasonRewards(1, client, cb)) as ErrorMessage;
-
-            Assert.Equal("NoRanking", reply.Error);
+            // RankedPanel.onClickClaimSeasonRewards.
+            var claim = Reply(cb => client.ClaimSeasonRewards(0, client, cb)) as SeasonRewardsClaim_FeCl;
+            Assert.Equal(0, claim.Season);
+            Assert.Equal(gold + claim.Rewards.First().value.iValue, server.Player.Gold);
+            Assert.True(server.Player.Ranking.Data[0].CollectedRewards);
+            Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimSeasonRewards(0, client, cb))).Error);
         }
 
         [Fact]

@@ -160,12 +160,13 @@ namespace BrisaTec.Ccg.ServerStandIn
 
             // As the account logs in (its first player data): the daily missions due are handed out
             // (SDailyMissionCollection), and the payment config names the provider of real-money purchases.
-            Func<Session, NetMessage, Task> getPlayerData = handlers[EMessage.GetPlayerData];
+            Func<Session, NetMessage, Task> getPlayerData;
+            handlers.TryGetValue(EMessage.GetPlayerData, out getPlayerData);
             handlers[EMessage.GetPlayerData] = async (s, m) =>
             {
                 missionsOf(s.Account.Player).RefreshDailyMissions(s.Account.Player, economy, out _);
                 await Send(s, new PaymentConfigMessage(PaymentProvider, ""), true).ConfigureAwait(false);
-                await getPlayerData(s, m).ConfigureAwait(false);
+                await (getPlayerData != null ? getPlayerData(s, m) : Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true)).ConfigureAwait(false);
             };
             handlers[EMessage.DailyMissionReroll] = (s, m) =>
             {

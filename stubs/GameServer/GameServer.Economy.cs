@@ -416,15 +416,19 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         /// <summary>
-        /// What the end of a game does to an account's progress (the play part calls it): the game's
-        /// events advance its achievements and daily missions, its rewards are applied, and the
-        /// changes are pushed (DailyMissionProgressUpdate, DailyMissionsAdded).
+        /// What the end of a game does to an account's progress (the play part calls it): missions
+        /// whose time ran out leave, the game's events advance its achievements and daily missions,
+        /// its rewards are applied, and the changes are pushed (DailyMissionsRemoved,
+        /// DailyMissionProgressUpdate, DailyMissionsAdded).
         /// </summary>
         public Task ApplyGameResult(Account account, MatchType matchType, GameScriptEventSet events, Rewards rewards)
         {
             PlayerData player = account.Player;
-            SGameEventDispatcher dispatcher = eventsOf(player, out _);
+            SGameEventDispatcher dispatcher = eventsOf(player, out SDailyMissionCollection missions);
             List<NetMessage> updates = null;
+            var held = new List<SDailyMissionState>(player.DailyMissionStateCollection.BreadcrumbMissions ?? new List<SDailyMissionState>());
+            if (missions.ExpireMissions())
+                XList.GetAndCreateIfNull(ref updates).Add(new DailyMissionsRemoved_FeCl(held.Except(player.DailyMissionStateCollection.BreadcrumbMissions ?? new List<SDailyMissionState>()).ToList()));
             dispatcher.Fire(ref updates, events, matchType, null);
             if (rewards != null)
                 new SRewardsController(XDebug.LogInstance, player, economy, dispatcher).Apply(rewards, ref updates, matchType, "Game");

@@ -336,26 +336,40 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void AGamesEndPushesTheDailyMissionsProgressAndNewMissions()
+        public void AGamesEndPushesTheDailyMissionsRemovedProgressedAndAdded()
         {
             var winGames = (GUID)0x01a4cbdae96f5655ul;     // Daily: win 3 games
             var firstWin = (GUID)0x050bc8ebae07861cul;     // Breadcrumb
-            server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
-            server.Player.DailyMissionStateCollection = new SDailyMissionStateCollection
+            var eliteWins = (GUID)0x03ba5090f2338f52ul;    // Elite, here with a time limit that ran out
+            DailyMissionData elite = MTSingleton<DailyMissionDatabase>.Instance.Get(eliteWins);
+            int timeLimit = elite.TimeLimit;
+            elite.TimeLimit = 1;
+            try
             {
-                DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(winGames) { CurrentValue = 2 } },
-                LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
-            };
-            ClientController client = LogIn();
-            var rewards = new Rewards();
-            rewards.AddDailyMissionAdd(firstWin);
+                server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+                server.Player.DailyMissionStateCollection = new SDailyMissionStateCollection
+                {
+                    DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(winGames) { CurrentValue = 2 } },
+                    BreadcrumbMissions = new List<SDailyMissionState> { new SDailyMissionState(eliteWins) { Expires = DateTime.UtcNow.AddHours(-1) } },
+                    LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
+                };
+                ClientController client = LogIn();
+                Assert.Contains(client.DailyMissionCollection.BreadcrumbMissions, m => m.Guid == eliteWins);
+                var rewards = new Rewards();
+                rewards.AddDailyMissionAdd(firstWin);
 
-            // The play part's end of a won ranked game.
-            _ = server.ApplyGameResult(server.Default, MatchType.Ranked, new GameScriptEventSet(GameScriptEvent.WinMatch), rewards);
+                // The play part's end of a won ranked game.
+                _ = server.ApplyGameResult(server.Default, MatchType.Ranked, new GameScriptEventSet(GameScriptEvent.WinMatch), rewards);
 
-            Await(() => client.DailyMissionCollection.Get(winGames).IsComplete && client.DailyMissionCollection.BreadcrumbMissions.Any(m => m.Guid == firstWin), "the pushed progress");
-            Assert.Equal(3, client.DailyMissionCollection.Get(winGames).CurrentValue);
-            StandAloneClient.AssertNoErrors();
+                Await(() => client.DailyMissionCollection.Get(winGames).IsComplete && client.DailyMissionCollection.BreadcrumbMissions.Any(m => m.Guid == firstWin), "the pushed progress");
+                Assert.Equal(3, client.DailyMissionCollection.Get(winGames).CurrentValue);
+                Assert.DoesNotContain(client.DailyMissionCollection.BreadcrumbMissions, m => m.Guid == eliteWins);
+                StandAloneClient.AssertNoErrors();
+            }
+            finally
+            {
+                elite.TimeLimit = timeLimit;
+            }
         }
 
         [Fact]

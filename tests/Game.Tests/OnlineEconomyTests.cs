@@ -38,6 +38,7 @@ namespace BrisaTec.Ccg.Tests
             SiteConfig.ServerInstance = null;
             MaintenanceModeStatus.LastServerInstance = null;
             HttpAccessFactory.Shutdown();
+            PaymentConfig.Reset();
             server.Dispose();
         }
 
@@ -238,6 +239,24 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ARealMoneyPurchaseOnlineIsRefusedAndGrantsNothing()
+        {
+            var mythril100 = (GUID)0x01d87d19827ab84eul;
+            ClientController client = LogIn();
+            Assert.Equal(PaymentProvider.UnityIapFake, PaymentConfig.Provider);
+            int mythril = server.Player.Premium;
+            StoreTile tile = Tile(mythril100);
+
+            tile.Buy(Currency.RealMoney);
+            Await(() => !tile.IsPurchasing, "purchase answer");
+
+            Assert.Equal(Localization.Get("PaymentDisabledError"), tile.StorePanel.ErrorText.text);
+            Assert.Equal(mythril, server.Player.Premium);
+            Assert.Equal(mythril, client.Mythril);
+            Assert.Equal(0, server.Player.Inventory.CountOfTypeGuid(mythril100));
+        }
+
+        [Fact]
         public void APurchaseTheAccountCannotPayShowsTheStoresError()
         {
             server.Player.Gold = 50;
@@ -317,6 +336,43 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AGamesEndPushesTheDailyMissionsRemovedProgressedAndAdded()
+        {
+            var winGames = (GUID)0x01a4cbdae96f5655ul;     // Daily: win 3 games
+            var firstWin = (GUID)0x050bc8ebae07861cul;     // Breadcrumb
+            var eliteWins = (GUID)0x03ba5090f2338f52ul;    // Elite, here with a time limit that ran out
+            DailyMissionData elite = MTSingleton<DailyMissionDatabase>.Instance.Get(eliteWins);
+            int timeLimit = elite.TimeLimit;
+            elite.TimeLimit = 1;
+            try
+            {
+                server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+                server.Player.DailyMissionStateCollection = new SDailyMissionStateCollection
+                {
+                    DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(winGames) { CurrentValue = 2 } },
+                    BreadcrumbMissions = new List<SDailyMissionState> { new SDailyMissionState(eliteWins) { Expires = DateTime.UtcNow.AddHours(-1) } },
+                    LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
+                };
+                ClientController client = LogIn();
+                Assert.Contains(client.DailyMissionCollection.BreadcrumbMissions, m => m.Guid == eliteWins);
+                var rewards = new Rewards();
+                rewards.AddDailyMissionAdd(firstWin);
+
+                // The play part's end of a won ranked game.
+                _ = server.ApplyGameResult(server.Default, MatchType.Ranked, new GameScriptEventSet(GameScriptEvent.WinMatch), rewards);
+
+                Await(() => client.DailyMissionCollection.Get(winGames).IsComplete && client.DailyMissionCollection.BreadcrumbMissions.Any(m => m.Guid == firstWin), "the pushed progress");
+                Assert.Equal(3, client.DailyMissionCollection.Get(winGames).CurrentValue);
+                Assert.DoesNotContain(client.DailyMissionCollection.BreadcrumbMissions, m => m.Guid == eliteWins);
+                StandAloneClient.AssertNoErrors();
+            }
+            finally
+            {
+                elite.TimeLimit = timeLimit;
+            }
+        }
+
+        [Fact]
         public void AFactionPickedWithSetOptionIsKept()
         {
             ClientController client = LogIn();
@@ -380,14 +436,18 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void SeasonRewardsAreRefusedWithoutARanking()
+        public void ASeasonsRewardsAreClaimedOnce()
         {
-            server.Player.Ranking = null;
+            server.Player.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(0, DBID.Invalid, 0, 0) } };
             ClientController client = LogIn();
+            int gold = server.Player.Gold;
 
-            var reply = Reply(cb => client.ClaimSeasonRewards(1, client, cb)) as ErrorMessage;
-
-            Assert.Equal("NoRanking", reply.Error);
+            // RankedPanel.onClickClaimSeasonRewards.
+            var claim = Reply(cb => client.ClaimSeasonRewards(0, client, cb)) as SeasonRewardsClaim_FeCl;
+            Assert.Equal(0, claim.Season);
+            Assert.Equal(gold + claim.Rewards.First().value.iValue, server.Player.Gold);
+            Assert.True(server.Player.Ranking.Data[0].CollectedRewards);
+            Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimSeasonRewards(0, client, cb))).Error);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/menu/mastershadowsmenu.prefab",
             "assets/resourcebundles/sprites/ranked/medals.png",
             "assets/resourcebundles/sprites/pathicons.png",
+            "assets/resourcebundles/sprites/ability.png",
             "assets/resourcebundles/art/deckart.png",
             "assets/resourcebundles/art/backgrounds.png",
             "assets/resourcebundles/art/portrait_default.png",

@@ -68,12 +68,6 @@ namespace BrisaTec.Ccg.Start
                 if (button.GetComponent<Animator>() == null)
                     button.gameObject.AddComponent<Animator>();
             });
-            // The credits panel fades its pages through the panel's XPanelFade.
-            SceneKit.Shape<Credits>(credits =>
-            {
-                if (credits.GetComponent<XPanelFade>() == null)
-                    credits.gameObject.AddComponent<XPanelFade>();
-            });
             // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton).
             SceneKit.Shape<PlayBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));
             SceneKit.Shape<CollectionBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));

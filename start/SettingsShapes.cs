@@ -61,6 +61,32 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<QualitySettingsManager>(SceneKit.Child(client.gameObject, "QualitySettingsManager"));
                 SceneKit.Add<TwitchOverlayController>(SceneKit.Child(client.gameObject, "TwitchOverlayController"));
             });
+            // The guide: tab toggles (with their label) in a toggle group; the glossary's scroll
+            // view holds two columns, the rules' scroll view its entries; the pages fade.
+            SceneKit.Shape<GuidePanel>(guide =>
+            {
+                guide.TabContainer.gameObject.AddComponent<ToggleGroup>();
+                GameObject tab = EngineLoop.CreatePrefab("GuideTab", typeof(RectTransform));
+                guide.TabPrefab = tab.AddComponent<Toggle>();
+                SceneKit.Child(tab, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+                ScrollRect glossary = SceneKit.Add<ScrollRect>(SceneKit.Child(guide.Glossary.gameObject, "Scroll"));
+                for (int column = 0; column < 2; column++)
+                    SceneKit.Child(glossary.content.gameObject, "Column" + column).AddComponent<VerticalLayoutGroup>();
+                SceneKit.Add<ScrollRect>(SceneKit.Child(guide.Rules.gameObject, "Scroll"));
+                foreach (XPanel page in new[] { guide.Glossary, guide.Rules, guide.Factions, guide.CardGuide })
+                    page.gameObject.AddComponent<XPanelFade>();
+            });
+            // The main menu renders cards to textures (the guide's example card) through its imposter renderer.
+            SceneKit.Shape<MainMenu2>(menu => SceneKit.Add<ImposterRenderer>(SceneKit.Child(menu.gameObject, "ImposterRenderer")));
+            // The credits fade their pages through the panel's XPanelFade (which keeps it active between pages) and show up to three names a page.
+            SceneKit.Shape<Credits>(credits =>
+            {
+                if (credits.GetComponent<XPanelFade>() == null)
+                    credits.gameObject.AddComponent<XPanelFade>().DisableOnFadeOut = false;
+                credits.Names = new Text[3];
+                for (int i = 0; i < credits.Names.Length; i++)
+                    credits.Names[i] = SceneKit.Child(credits.gameObject, "Name" + i).AddComponent<Text>();
+            });
             // The quick-launch panel docks into the dock beside it.
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {

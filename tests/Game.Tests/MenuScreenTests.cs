@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -95,6 +96,37 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(1, OpenOptions<OptionsGraphicsPanel>().CursorDropdown.Value);
             Assert.True(OpenOptions<OptionsAudioPanel>().ClosedCaptionToggle.isOn);
             Assert.False(OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheGuideShowsOneTabAtATimeWithItsGlossaryAndRules()
+        {
+            Start();
+            MainMenu2.Instance.OnBackButtonPressed();
+            EngineLoop.RunFrame();
+            MainMenu2.Instance.EscapeMenu.Guide.Instance.Click();
+            GuidePanel guide = MainMenu2.Instance.EscapeMenu.GetComponentInChildren<GuidePanel>();
+            Assert.Equal(4, guide.Glossary.GetComponentsInChildren<GuideKeywordEntry>(true).Length);
+
+            // The Rules tab shows the rules in place of the glossary.
+            Toggle[] tabs = guide.TabContainer.GetComponentsInChildren<Toggle>();
+            Assert.Equal(Localization.Get("GuideTabRules"), tabs[1].GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            tabs[1].isOn = true;
+            Assert.True(Engine.RunUntil(() => !guide.Glossary.gameObject.activeSelf, 2));
+            Assert.True(guide.Rules.gameObject.activeSelf);
+            Assert.Equal(Localization.Get("GuideRules1"), guide.Rules.GetComponentInChildren<GuideEntry>().Text.text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheMainMenuRollsTheCreditsPageByPage()
+        {
+            Start();
+            Credits credits = MainMenu2.Instance.CreditsPanel;
+            Assert.True(Engine.RunUntil(() => credits.Names[0].text == "Alden Royce"));
+            Assert.Equal("Programming", credits.Title.text);
+            Assert.Equal("Corin Vale", credits.Names[1].text);
             StandAloneClient.AssertNoErrors();
         }
     }

@@ -87,6 +87,8 @@ namespace BrisaTec.Ccg.Start
                 for (int i = 0; i < credits.Names.Length; i++)
                     credits.Names[i] = SceneKit.Child(credits.gameObject, "Name" + i).AddComponent<Text>();
             });
+            // The loading-tips proxies (casual and match panels) instantiate the tips' two cross-fading texts.
+            SceneKit.TemplateShape<ProxyGameObject>(template => SceneKit.Add<LoadingTipsController>(template));
             // The quick-launch panel docks into the dock beside it.
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {

@@ -129,5 +129,24 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal("Corin Vale", credits.Names[1].text);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void TheCasualPanelHoldsItsLoadingTips()
+        {
+            Start();
+            MainMenu2.Instance.MenuClick(EPanel.PlayMenu, false, null);
+            EngineLoop.RunFrame();
+            // The Play menu's Casual tile.
+            MainMenu2.Instance.MenuClick(EPanel.Casual1v1, false, null);
+            Engine.RunUntil(() => false, 1);
+            LoadingTipsController tips = Casual1v1Panel.Instance.LoadingTipsProxy.Instance.GetComponent<LoadingTipsController>();
+            Assert.NotNull(tips);
+            Assert.False(tips.IsShowing);
+            // Shown while the player waits in the queue: a tip from the data.
+            tips.ShowLoadingTips();
+            EngineLoop.RunFrame();
+            Assert.Contains(tips.LoadingTipText1.text, Enumerable.Range(1, 4).Select(i => Localization.Get("LoadingTip_" + i)));
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -2674,9 +2674,9 @@ namespace BrisaTec.Ccg
 					return;
 				}
 				var cc = Instance;
+				// No server to ask: no season arrives.
 				if (cc.IsStandAlone || !cc.IsLoggedIn)
 				{
-					callback?.Invoke(null);
 					return;
 				}
 				ulong token = cc.GetResponseToken();

@@ -44,6 +44,15 @@ namespace BrisaTec.Ccg.Tests
             return page;
         }
 
+        /// <summary>No label of the screen shows a string the table lacks.</summary>
+        static void AssertNoRawKeys(Component screen)
+        {
+            foreach (Text text in screen.GetComponentsInChildren<Text>())
+                Assert.DoesNotContain("missing string", text.text);
+            foreach (TMPro.TMP_Text text in screen.GetComponentsInChildren<TMPro.TMP_Text>())
+                Assert.DoesNotContain("missing string", text.text);
+        }
+
         static void CloseOptions()
         {
             OptionsPanel.Instance.CloseButton.Instance.Click();
@@ -80,6 +89,8 @@ namespace BrisaTec.Ccg.Tests
             graphics.CursorDropdown.Value = 1;
             OptionsAudioPanel audio = OpenOptions<OptionsAudioPanel>();
             Assert.Equal((int)SettingsController.EAudio.Count, audio.Settings.Count);
+            AssertNoRawKeys(OptionsPanel.Instance);
+            AssertNoRawKeys(MainMenu2.Instance);
             audio.ClosedCaptionToggle.isOn = true;
             OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn = false;
             CloseOptions();
@@ -116,6 +127,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => !guide.Glossary.gameObject.activeSelf, 2));
             Assert.True(guide.Rules.gameObject.activeSelf);
             Assert.Equal(Localization.Get("GuideRules1"), guide.Rules.GetComponentInChildren<GuideEntry>().Text.text);
+            AssertNoRawKeys(guide);
             StandAloneClient.AssertNoErrors();
         }
 
@@ -142,10 +154,31 @@ namespace BrisaTec.Ccg.Tests
             LoadingTipsController tips = Casual1v1Panel.Instance.LoadingTipsProxy.Instance.GetComponent<LoadingTipsController>();
             Assert.NotNull(tips);
             Assert.False(tips.IsShowing);
+            AssertNoRawKeys(Casual1v1Panel.Instance);
             // Shown while the player waits in the queue: a tip from the data.
             tips.ShowLoadingTips();
             EngineLoop.RunFrame();
             Assert.Contains(tips.LoadingTipText1.text, Enumerable.Range(1, 4).Select(i => Localization.Get("LoadingTip_" + i)));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheRankedPanelOpensFromThePlayMenu()
+        {
+            Start();
+            MainMenu2.Instance.MenuClick(EPanel.PlayMenu, false, null);
+            EngineLoop.RunFrame();
+            MainMenu2.Instance.MenuClick(EPanel.Ranked, false, null);
+            EngineLoop.RunFrame();
+            Assert.Equal(EPanel.Ranked, ClientController.Instance.CurrentPanel);
+            RankedPanel ranked = RankedPanel.Instance;
+            Assert.True(ranked.OverviewButton.isOn);
+            Assert.Equal(Localization.Get("RankedTabOverview"), ranked.OverviewButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            AssertNoRawKeys(ranked);
+            ranked.LaddersButton.isOn = true;
+            ranked.ActionButton.isOn = true;
+            EngineLoop.RunFrame();
+            Assert.True(ranked.ActionPanel.gameObject.activeSelf);
             StandAloneClient.AssertNoErrors();
         }
     }

@@ -181,5 +181,18 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(ranked.ActionPanel.gameObject.activeSelf);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void QuitEndsTheProgram()
+        {
+            Start();
+            MainMenu2.Instance.OnBackButtonPressed();
+            EngineLoop.RunFrame();
+            EscapeMenu escape = MainMenu2.Instance.EscapeMenu;
+            escape.Suspend.Instance.Click();
+            Engine.RunUntil(() => false, 1);
+            Assert.True(EngineLoop.QuitRequested);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -92,7 +92,10 @@ namespace BrisaTec.Ccg.Tests
             AssertNoRawKeys(OptionsPanel.Instance);
             AssertNoRawKeys(MainMenu2.Instance);
             audio.ClosedCaptionToggle.isOn = true;
-            OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn = false;
+            Assert.Contains(Localization.GetFormatted("ResolutionFmt", Screen.width, Screen.height), graphics.ResolutionDropdown.Instance.options.Select(o => o.text));
+            OptionsGamePanel game = OpenOptions<OptionsGamePanel>();
+            Assert.Equal("English", game.LocaleDropdown.Instance.options[0].text);
+            game.SmoothScrollToggle.isOn = false;
             CloseOptions();
             // The network page lists the local profiles; picking one makes Apply clickable.
             OptionsNetworkPanel network = OpenOptions<OptionsNetworkPanel>();

@@ -2902,9 +2902,9 @@ namespace BrisaTec.Ccg
 					return;
 				}
 				var cc = Instance;
+				// No server to ask: no season arrives.
 				if (cc.IsStandAlone || !cc.IsLoggedIn)
 				{
-					callback?.Invoke(null);
 					return;
 				}
 				ulong token = cc.GetResponseToken();

@@ -69,12 +69,6 @@ namespace BrisaTec.Ccg.Start
                 if (button.GetComponent<Animator>() == null)
                     button.gameObject.AddComponent<Animator>();
             });
-            // The credits panel fades its pages through the panel's XPanelFade.
-            SceneKit.Shape<Credits>(credits =>
-            {
-                if (credits.GetComponent<XPanelFade>() == null)
-                    credits.gameObject.AddComponent<XPanelFade>();
-            });
             // The sign-up form's birthday month: none, then the twelve months (its saved options).
             SceneKit.Shape<RegisterInGamePanel>(form =>
             {

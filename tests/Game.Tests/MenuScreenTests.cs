@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -43,6 +44,15 @@ namespace BrisaTec.Ccg.Tests
             return page;
         }
 
+        /// <summary>No label of the screen shows a string the table lacks.</summary>
+        static void AssertNoRawKeys(Component screen)
+        {
+            foreach (Text text in screen.GetComponentsInChildren<Text>())
+                Assert.DoesNotContain("missing string", text.text);
+            foreach (TMPro.TMP_Text text in screen.GetComponentsInChildren<TMPro.TMP_Text>())
+                Assert.DoesNotContain("missing string", text.text);
+        }
+
         static void CloseOptions()
         {
             OptionsPanel.Instance.CloseButton.Instance.Click();
@@ -79,8 +89,13 @@ namespace BrisaTec.Ccg.Tests
             graphics.CursorDropdown.Value = 1;
             OptionsAudioPanel audio = OpenOptions<OptionsAudioPanel>();
             Assert.Equal((int)SettingsController.EAudio.Count, audio.Settings.Count);
+            AssertNoRawKeys(OptionsPanel.Instance);
+            AssertNoRawKeys(MainMenu2.Instance);
             audio.ClosedCaptionToggle.isOn = true;
-            OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn = false;
+            Assert.Contains(Localization.GetFormatted("ResolutionFmt", Screen.width, Screen.height), graphics.ResolutionDropdown.Instance.options.Select(o => o.text));
+            OptionsGamePanel game = OpenOptions<OptionsGamePanel>();
+            Assert.Equal("English", game.LocaleDropdown.Instance.options[0].text);
+            game.SmoothScrollToggle.isOn = false;
             CloseOptions();
             // The network page lists the local profiles; picking one makes Apply clickable.
             OptionsNetworkPanel network = OpenOptions<OptionsNetworkPanel>();
@@ -95,6 +110,91 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(1, OpenOptions<OptionsGraphicsPanel>().CursorDropdown.Value);
             Assert.True(OpenOptions<OptionsAudioPanel>().ClosedCaptionToggle.isOn);
             Assert.False(OpenOptions<OptionsGamePanel>().SmoothScrollToggle.isOn);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheGuideShowsOneTabAtATimeWithItsGlossaryAndRules()
+        {
+            Start();
+            MainMenu2.Instance.OnBackButtonPressed();
+            EngineLoop.RunFrame();
+            MainMenu2.Instance.EscapeMenu.Guide.Instance.Click();
+            GuidePanel guide = MainMenu2.Instance.EscapeMenu.GetComponentInChildren<GuidePanel>();
+            Assert.Equal(4, guide.Glossary.GetComponentsInChildren<GuideKeywordEntry>(true).Length);
+
+            // The Rules tab shows the rules in place of the glossary.
+            Toggle[] tabs = guide.TabContainer.GetComponentsInChildren<Toggle>();
+            Assert.Equal(Localization.Get("GuideTabRules"), tabs[1].GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            tabs[1].isOn = true;
+            Assert.True(Engine.RunUntil(() => !guide.Glossary.gameObject.activeSelf, 2));
+            Assert.True(guide.Rules.gameObject.activeSelf);
+            Assert.Equal(Localization.Get("GuideRules1"), guide.Rules.GetComponentInChildren<GuideEntry>().Text.text);
+            AssertNoRawKeys(guide);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheMainMenuRollsTheCreditsPageByPage()
+        {
+            Start();
+            Credits credits = MainMenu2.Instance.CreditsPanel;
+            Assert.True(Engine.RunUntil(() => credits.Names[0].text == "Alden Royce"));
+            Assert.Equal("Programming", credits.Title.text);
+            Assert.Equal("Corin Vale", credits.Names[1].text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheCasualPanelHoldsItsLoadingTips()
+        {
+            Start();
+            MainMenu2.Instance.MenuClick(EPanel.PlayMenu, false, null);
+            EngineLoop.RunFrame();
+            // The Play menu's Casual tile.
+            MainMenu2.Instance.MenuClick(EPanel.Casual1v1, false, null);
+            Engine.RunUntil(() => false, 1);
+            LoadingTipsController tips = Casual1v1Panel.Instance.LoadingTipsProxy.Instance.GetComponent<LoadingTipsController>();
+            Assert.NotNull(tips);
+            Assert.False(tips.IsShowing);
+            AssertNoRawKeys(Casual1v1Panel.Instance);
+            // Shown while the player waits in the queue: a tip from the data.
+            tips.ShowLoadingTips();
+            EngineLoop.RunFrame();
+            Assert.Contains(tips.LoadingTipText1.text, Enumerable.Range(1, 4).Select(i => Localization.Get("LoadingTip_" + i)));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheRankedPanelOpensFromThePlayMenu()
+        {
+            Start();
+            MainMenu2.Instance.MenuClick(EPanel.PlayMenu, false, null);
+            EngineLoop.RunFrame();
+            MainMenu2.Instance.MenuClick(EPanel.Ranked, false, null);
+            EngineLoop.RunFrame();
+            Assert.Equal(EPanel.Ranked, ClientController.Instance.CurrentPanel);
+            RankedPanel ranked = RankedPanel.Instance;
+            Assert.True(ranked.OverviewButton.isOn);
+            Assert.Equal(Localization.Get("RankedTabOverview"), ranked.OverviewButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            AssertNoRawKeys(ranked);
+            ranked.LaddersButton.isOn = true;
+            ranked.ActionButton.isOn = true;
+            EngineLoop.RunFrame();
+            Assert.True(ranked.ActionPanel.gameObject.activeSelf);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void QuitEndsTheProgram()
+        {
+            Start();
+            MainMenu2.Instance.OnBackButtonPressed();
+            EngineLoop.RunFrame();
+            EscapeMenu escape = MainMenu2.Instance.EscapeMenu;
+            escape.Suspend.Instance.Click();
+            Engine.RunUntil(() => false, 1);
+            Assert.True(EngineLoop.QuitRequested);
             StandAloneClient.AssertNoErrors();
         }
     }

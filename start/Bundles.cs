@@ -96,17 +96,31 @@ namespace BrisaTec.Ccg.Start
             string dir = Application.streamingAssetsPath;
             Directory.CreateDirectory(dir);
 
-            List<string> resourceAssets = new List<string>(placeholderAssets);
+            // Every picture the art database names (cards, portraits, backgrounds) and its generated
+            // low-quality copy (TextureManager): blank placeholders.
+            List<string> bundled = new List<string>(placeholderAssets);
+            foreach (ArtData art in ArtDatabase.Instance.ArtByGuid.Values)
+            {
+                string file = art.file.ToLowerInvariant();
+                string low = Path.GetDirectoryName(file) + "/" + TextureManager.GeneratedFolderNameLow.ToLowerInvariant() + "/"
+                    + Path.GetFileName(file) + TextureManager.GeneratedTextureSuffixLow;
+                foreach (string asset in new[] { file, low })
+                    if (!bundled.Contains("assets/resourcebundles/" + asset + ".png"))
+                        bundled.Add("assets/resourcebundles/" + asset + ".png");
+            }
+            string[] bundledAssets = bundled.ToArray();
+
+            List<string> resourceAssets = new List<string>(bundledAssets);
             resourceAssets.Add("assets/resourcebundles/bundle.json");
 
             // The resource database's own manifest: which bundle holds each bundled resource.
             var manifest = new Dictionary<string, object>
             {
-                { "Bundles", new object[] { new Dictionary<string, object> { { "Name", ResourcesBundle }, { "Assets", placeholderAssets } } } }
+                { "Bundles", new object[] { new Dictionary<string, object> { { "Name", ResourcesBundle }, { "Assets", bundledAssets } } } }
             };
 
             var assets = new Dictionary<string, string>();
-            foreach (string a in placeholderAssets)
+            foreach (string a in bundledAssets)
                 assets[a] = null;
             assets["assets/resourcebundles/bundle.json"] = JsonSerializer.Serialize(manifest);
             writeJson(Path.Combine(dir, ResourcesBundle), new Dictionary<string, object> { { "assets", assets } });

@@ -56,6 +56,14 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<GameDatabase>(database =>
             {
                 FillArtTables(database.uiData, 16);
+                // A wild card's icon per rarity of the core set.
+                if (database.uiData.WildCardIcons == null || database.uiData.WildCardIcons.Length == 0)
+                    database.uiData.WildCardIcons = Enumerable.Range(0, (int)CardRarity.Count).Select(r => new GameDatabase.WildCardIcon
+                    {
+                        Set = CardSet.Core,
+                        Rarity = (CardRarity)r,
+                        Icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)),
+                    }).ToArray();
                 GameDatabase.PrefabData prefabs = database.prefabs;
                 if (prefabs.CardHistogramColorSegments == null || prefabs.CardHistogramColorSegments.Length == 0)
                 {
@@ -95,6 +103,29 @@ namespace BrisaTec.Ccg.Start
             {
                 if (dialog.DeckSlugContainer != null && dialog.DeckSlugContainer.GetComponentInChildren<DeckSlug>(true) == null)
                     SceneKit.Add<DeckSlug>(SceneKit.Child(dialog.DeckSlugContainer, "DeckSlug"));
+            });
+            // The collection scene shows card tooltips through its tooltip manager.
+            SceneKit.Shape<CardCollectionUi>(ui =>
+            {
+                if (UnityEngine.Object.FindObjectOfType<UITooltipManager>() == null)
+                    SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
+            });
+            // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
+            // unit is a hundredth of a world unit, the cameras stand back from the cards they frame.
+            SceneKit.Shape<UITooltipManager>(manager =>
+            {
+                foreach (Camera camera in new[] { manager.DefaultCamera, manager.AboveOverlayCamera })
+                    if (camera != null)
+                        camera.transform.position = new Vector3(0f, 0f, -10f);
+                foreach (RectTransform content in new[] { manager.DefaultCanvasContent, manager.AboveOverlayCanvasContent })
+                    if (content != null)
+                        content.localScale = new Vector3(0.01f, 0.01f, 0.01f);
+            });
+            // The card info panel's canvas renders through the scene's camera.
+            SceneKit.Shape<CardInfoPanel>(panel =>
+            {
+                if (panel.Canvas != null && panel.Canvas.worldCamera == null)
+                    panel.Canvas.worldCamera = Camera.main;
             });
             // The paths and powers lists scroll in the ScrollRect on their own object.
             SceneKit.Shape<RelicSelectionScroll>(scroll => SceneKit.Add<ScrollRect>(scroll.gameObject));

@@ -122,5 +122,21 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
+
+        [Fact]
+        public void CardInfoShowsTheIllustrator()
+        {
+            MainMenu();
+            MainMenu2.Instance.CardsMenuClick();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            BaseEditorCard card = ((CardScrollUi)ui).Cards[0];
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ui.OnPointerClick(click, card);
+            ui.OnPointerClick(click, card);
+            Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")), Dump());
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
     }
 }

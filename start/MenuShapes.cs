@@ -104,11 +104,28 @@ namespace BrisaTec.Ccg.Start
                 if (dialog.DeckSlugContainer != null && dialog.DeckSlugContainer.GetComponentInChildren<DeckSlug>(true) == null)
                     SceneKit.Add<DeckSlug>(SceneKit.Child(dialog.DeckSlugContainer, "DeckSlug"));
             });
-            // The collection scene shows card tooltips through its tooltip manager.
+            // The collection scene shows card tooltips through its tooltip manager and full-size art
+            // through its gallery (as the deck editor does).
             SceneKit.Shape<CardCollectionUi>(ui =>
             {
                 if (UnityEngine.Object.FindObjectOfType<UITooltipManager>() == null)
                     SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
+                Gallery(ui);
+            });
+            SceneKit.Shape<DeckEditorUi>(editor => Gallery(editor));
+            // The gallery's art fades through a lerp toggle; its overlay camera stands back from the cards.
+            SceneKit.Shape<GalleryController>(gallery =>
+            {
+                if (gallery.GalleryArt != null && gallery.GalleryArt.GetComponent<LerpToggle>() == null)
+                    SceneKit.Add<LerpToggle>(gallery.GalleryArt.gameObject);
+                if (gallery.overlayCamera != null)
+                    gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
+            });
+            // A card's gallery button opens its art in the gallery (its saved click).
+            SceneKit.Shape<BaseEditorCard>(card =>
+            {
+                if (card.GalleryButton != null)
+                    SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the cameras stand back from the cards they frame.
@@ -259,11 +276,11 @@ namespace BrisaTec.Ccg.Start
         /// </summary>
         public class SavedClick : MonoBehaviour
         {
-            public ProxyButton Button;
+            public Component Button;
             public MonoBehaviour Target;
             public string Method;
 
-            public static void Add(ProxyButton button, MonoBehaviour target, string method)
+            public static void Add(Component button, MonoBehaviour target, string method)
             {
                 if (button == null)
                     return;
@@ -275,8 +292,23 @@ namespace BrisaTec.Ccg.Start
 
             private void Start()
             {
-                Button.Events.onClick.AddListener(data => Target.GetType().GetMethod(Method).Invoke(Target, null));
+                if (Button is ProxyButton proxy)
+                    proxy.Events.onClick.AddListener(data => Call());
+                else if (Button is ButtonSprite sprite)
+                    sprite.OnClick = Call;
             }
+
+            private void Call()
+            {
+                Target.GetType().GetMethod(Method).Invoke(Target, null);
+            }
+        }
+
+        /// <summary>The scene's gallery, beside the view that opens cards' art in it.</summary>
+        private static void Gallery(Component view)
+        {
+            if (view.transform.parent != null && UnityEngine.Object.FindObjectOfType<GalleryController>() == null)
+                SceneKit.Add<GalleryController>(SceneKit.Child(view.transform.parent.gameObject, "GalleryController"));
         }
 
         private static void Page<T>(Component tab) where T : Component

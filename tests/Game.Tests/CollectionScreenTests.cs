@@ -124,18 +124,25 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void CardInfoShowsTheIllustrator()
+        public void CardInfoShowsTheIllustratorAndTheGalleryTheFullArt()
         {
             MainMenu();
             MainMenu2.Instance.CardsMenuClick();
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             CardCollectionUi ui = CardCollectionUi.Instance;
-            BaseEditorCard card = ((CardScrollUi)ui).Cards[0];
+            // Ember Imp: owned, with a variant (the gallery shows cards whose variants the player holds).
+            BaseEditorCard card = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x05e189bde7661618ul);
             var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             ui.OnPointerClick(click, card);
             ui.OnPointerClick(click, card);
             Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")), Dump());
+            // The zoomed card's gallery button opens its full-size art.
+            // The zoomed card (the crafting panel's) shows its gallery button.
+            BaseEditorCard zoomed = null;
+            Assert.True(Engine.RunUntil(() => (zoomed = UnityEngine.Object.FindObjectsOfType<BaseEditorCard>().FirstOrDefault(c => c.GalleryButton.OnClick != null && c.GalleryButton.gameObject.activeInHierarchy)) != null));
+            zoomed.GalleryButton.OnPointerClick(click);
+            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
     }

@@ -111,6 +111,9 @@ namespace BrisaTec.Ccg.Start
                 if (UnityEngine.Object.FindObjectOfType<UITooltipManager>() == null)
                     SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
                 Gallery(ui);
+                // The art gallery shares the scene (shown in its art mode).
+                if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
+                    SceneKit.Add<ArtCollectionUi>(SceneKit.Child(ui.transform.parent.gameObject, "ArtCollectionUi"));
             });
             SceneKit.Shape<DeckEditorUi>(editor => Gallery(editor));
             // The gallery's art fades through a lerp toggle; its overlay camera stands back from the cards.

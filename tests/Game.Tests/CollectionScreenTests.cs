@@ -145,5 +145,19 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
+
+        [Fact]
+        public void ArtGalleryOpensACardsFullArt()
+        {
+            MainMenu();
+            MainMenu2.Instance.GalleryMenuClick();
+            ArtCollectionUi gallery = null;
+            Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
+                && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0), Dump());
+            StandAloneClient.Frame();
+            gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive), Dump());
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
     }
 }

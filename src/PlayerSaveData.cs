@@ -857,6 +857,9 @@ namespace BrisaTec.Ccg
 
             result.isDefaultPlayer = false;
             result.name = playerName;
+            // The featured (precon) decks are handed to each new player, read-only.
+            foreach (PreconDeckData precon in WorldDatabase.Instance.precondb)
+                result.decks.Add(precon.Deck.Clone(DBID.Invalid));
 
             return result;
         }

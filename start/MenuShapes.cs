@@ -97,6 +97,7 @@ namespace BrisaTec.Ccg.Start
                 Canvas canvas = editor.GetComponentInParent<Canvas>();
                 if (canvas != null && canvas.GetComponent<ScreenSizeCanvasScaler>() == null)
                     canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
+                Gallery(editor);
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
             SceneKit.Shape<DeckStatsDialog>(dialog =>
@@ -115,7 +116,6 @@ namespace BrisaTec.Ccg.Start
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
                     SceneKit.Add<ArtCollectionUi>(SceneKit.Child(ui.transform.parent.gameObject, "ArtCollectionUi"));
             });
-            SceneKit.Shape<DeckEditorUi>(editor => Gallery(editor));
             // The gallery's art fades through a lerp toggle; its overlay camera stands back from the cards.
             SceneKit.Shape<GalleryController>(gallery =>
             {

@@ -98,7 +98,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenu();
             MainMenu2.Instance.DeckClick();
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
-                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
             DeckManager.Instance.EditButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !ClientController.Instance.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
             DeckEditorUi editor = DeckEditorUi.Instance;
@@ -157,6 +157,31 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.Frame();
             gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
             Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive), Dump());
+            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+        }
+
+        [Fact]
+        public void FeaturedDecksShowReadOnlyInTheDeckManager()
+        {
+            ClientController client = MainMenu();
+            Assert.True(client.DisplayFeaturedDecks);
+            MainMenu2.Instance.DeckClick();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+            DeckManager manager = DeckManager.Instance;
+            // The user steps through the list to a featured deck.
+            int next = 0;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (manager.DeckManagerScrollView.CurrentSlug.IsFeatured)
+                    return true;
+                if (Time.frameCount % 20 == 0)
+                    manager.DeckManagerScrollView.Select(next++ % client.DeckList.Count);
+                return false;
+            }));
+            Assert.True(Engine.RunUntil(() => manager.EditButton.Text == "DeckManager_View" && !manager.DeleteButton.Interactable), Dump());
+            // Its stats dialog tells what a featured deck is, beside the deck's slug.
+            manager.DeckStatsButton.onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => DeckStatsDialog.IsInstantiated && DeckStatsDialog.Instance.Deck.IsFeatured), Dump());
             Assert.True(StandAloneClient.Errors.Count == 0, Dump());
         }
     }

@@ -8,17 +8,9 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class CollectionScreenTests
     {
-        static readonly List<string> Full = new List<string>();
-        static CollectionScreenTests()
-        {
-            Application.logMessageReceivedThreaded += (m, st, t) => { if (t != LogType.Log && t != LogType.Warning) lock (Full) Full.Add(string.Join("\n", (m + "\n" + st).Split('\n').Where((l, k) => k == 0 || l.Contains("wt-15/src")).Take(7))); };
-        }
-        static string Dump() { lock (Full) return string.Join("\n----\n", Full.GroupBy(f => f.Split((char)10)[0]).Select(g => g.First()).Take(12)); }
-
         /// <summary>The start in stand-alone up to the main menu; edit changes the new local profile first.</summary>
         static ClientController MainMenu(Action<PlayerSaveData> edit = null)
         {
-            Full.Clear();
             Engine.Fresh();
             if (edit != null)
             {
@@ -73,9 +65,9 @@ namespace BrisaTec.Ccg.Tests
             }
             DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
             mission.ClaimButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => client.Gold > gold), Dump());
+            Assert.True(Engine.RunUntil(() => client.Gold > gold));
             Assert.Null(client.DailyMissionCollection.Get(winGames));
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -83,13 +75,13 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenu();
             MainMenu2.Instance.ProfileClick();
-            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name), Dump());
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null), Dump());
+            Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
-            Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -112,15 +104,15 @@ namespace BrisaTec.Ccg.Tests
             GUID path = editor.Deck.PathPlayerModifier;
             Assert.True(path.IsValid);
             BaseEditorCard pathCard = null;
-            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null), Dump());
+            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null));
             pathCard.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle });
-            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null), Dump());
+            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
             BaseEditorCard other = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>().First(c => c.Guid != path);
             panel.PathsScroll.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, other);
             panel.OkButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid));
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -136,14 +128,13 @@ namespace BrisaTec.Ccg.Tests
             var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             ui.OnPointerClick(click, card);
             ui.OnPointerClick(click, card);
-            Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")), Dump());
-            // The zoomed card's gallery button opens its full-size art.
-            // The zoomed card (the crafting panel's) shows its gallery button.
+            Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")));
+            // The zoomed card (the crafting panel's) shows its gallery button, which opens the full-size art.
             BaseEditorCard zoomed = null;
             Assert.True(Engine.RunUntil(() => (zoomed = UnityEngine.Object.FindObjectsOfType<BaseEditorCard>().FirstOrDefault(c => c.GalleryButton.OnClick != null && c.GalleryButton.gameObject.activeInHierarchy)) != null));
             zoomed.GalleryButton.OnPointerClick(click);
-            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""));
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -153,11 +144,11 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.GalleryMenuClick();
             ArtCollectionUi gallery = null;
             Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
-                && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0), Dump());
+                && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
             StandAloneClient.Frame();
             gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive));
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -178,11 +169,11 @@ namespace BrisaTec.Ccg.Tests
                     manager.DeckManagerScrollView.Select(next++ % client.DeckList.Count);
                 return false;
             }));
-            Assert.True(Engine.RunUntil(() => manager.EditButton.Text == "DeckManager_View" && !manager.DeleteButton.Interactable), Dump());
+            Assert.True(Engine.RunUntil(() => manager.EditButton.Text == "DeckManager_View" && !manager.DeleteButton.Interactable));
             // Its stats dialog tells what a featured deck is, beside the deck's slug.
             manager.DeckStatsButton.onClick.Invoke();
-            Assert.True(Engine.RunUntil(() => DeckStatsDialog.IsInstantiated && DeckStatsDialog.Instance.Deck.IsFeatured), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => DeckStatsDialog.IsInstantiated && DeckStatsDialog.Instance.Deck.IsFeatured));
+            StandAloneClient.AssertNoErrors();
         }
     }
 }

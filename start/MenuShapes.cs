@@ -147,6 +147,13 @@ namespace BrisaTec.Ccg.Start
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
             });
+            // A scroll view's page up and down buttons sit in their fading toggles.
+            SceneKit.Shape<BaseScrollView>(view =>
+            {
+                foreach (LerpToggleBase toggle in new[] { view.ScrollUpButtonLerpToggle, view.ScrollDownButtonLerpToggle })
+                    if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
+                        SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
+            });
             // The paths and powers lists scroll in the ScrollRect on their own object.
             SceneKit.Shape<RelicSelectionScroll>(scroll => SceneKit.Add<ScrollRect>(scroll.gameObject));
 

@@ -175,5 +175,20 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => DeckStatsDialog.IsInstantiated && DeckStatsDialog.Instance.Deck.IsFeatured));
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void CollectionMenuTileShowsThePathsAndPowers()
+        {
+            MainMenu();
+            MainMenu2.Instance.CollectionMenuClick();
+            MainMenuProxyButton[] tiles = null;
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated
+                && (tiles = CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()).Length == 5));
+            // Cards, packs, portraits, paths and powers, gallery.
+            tiles[3].Instance.Click();
+            Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
+                && PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<EditorPathCard>().Length > 0));
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

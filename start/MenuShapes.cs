@@ -56,6 +56,14 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<GameDatabase>(database =>
             {
                 FillArtTables(database.uiData, 16);
+                // A wild card's icon per rarity of the core set.
+                if (database.uiData.WildCardIcons == null || database.uiData.WildCardIcons.Length == 0)
+                    database.uiData.WildCardIcons = Enumerable.Range(0, (int)CardRarity.Count).Select(r => new GameDatabase.WildCardIcon
+                    {
+                        Set = CardSet.Core,
+                        Rarity = (CardRarity)r,
+                        Icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)),
+                    }).ToArray();
                 GameDatabase.PrefabData prefabs = database.prefabs;
                 if (prefabs.CardHistogramColorSegments == null || prefabs.CardHistogramColorSegments.Length == 0)
                 {
@@ -89,12 +97,62 @@ namespace BrisaTec.Ccg.Start
                 Canvas canvas = editor.GetComponentInParent<Canvas>();
                 if (canvas != null && canvas.GetComponent<ScreenSizeCanvasScaler>() == null)
                     canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
+                Gallery(editor);
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
             SceneKit.Shape<DeckStatsDialog>(dialog =>
             {
                 if (dialog.DeckSlugContainer != null && dialog.DeckSlugContainer.GetComponentInChildren<DeckSlug>(true) == null)
                     SceneKit.Add<DeckSlug>(SceneKit.Child(dialog.DeckSlugContainer, "DeckSlug"));
+            });
+            // The collection scene shows card tooltips through its tooltip manager and full-size art
+            // through its gallery (as the deck editor does).
+            SceneKit.Shape<CardCollectionUi>(ui =>
+            {
+                if (UnityEngine.Object.FindObjectOfType<UITooltipManager>() == null)
+                    SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
+                Gallery(ui);
+                // The art gallery shares the scene (shown in its art mode).
+                if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
+                    SceneKit.Add<ArtCollectionUi>(SceneKit.Child(ui.transform.parent.gameObject, "ArtCollectionUi"));
+            });
+            // The gallery's art fades through a lerp toggle; its overlay camera stands back from the cards.
+            SceneKit.Shape<GalleryController>(gallery =>
+            {
+                if (gallery.GalleryArt != null && gallery.GalleryArt.GetComponent<LerpToggle>() == null)
+                    SceneKit.Add<LerpToggle>(gallery.GalleryArt.gameObject);
+                if (gallery.overlayCamera != null)
+                    gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
+            });
+            // A card's gallery button opens its art in the gallery (its saved click).
+            SceneKit.Shape<BaseEditorCard>(card =>
+            {
+                if (card.GalleryButton != null)
+                    SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
+            });
+            // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
+            // unit is a hundredth of a world unit, the cameras stand back from the cards they frame.
+            SceneKit.Shape<UITooltipManager>(manager =>
+            {
+                foreach (Camera camera in new[] { manager.DefaultCamera, manager.AboveOverlayCamera })
+                    if (camera != null)
+                        camera.transform.position = new Vector3(0f, 0f, -10f);
+                foreach (RectTransform content in new[] { manager.DefaultCanvasContent, manager.AboveOverlayCanvasContent })
+                    if (content != null)
+                        content.localScale = new Vector3(0.01f, 0.01f, 0.01f);
+            });
+            // The card info panel's canvas renders through the scene's camera.
+            SceneKit.Shape<CardInfoPanel>(panel =>
+            {
+                if (panel.Canvas != null && panel.Canvas.worldCamera == null)
+                    panel.Canvas.worldCamera = Camera.main;
+            });
+            // A scroll view's page up and down buttons sit in their fading toggles.
+            SceneKit.Shape<BaseScrollView>(view =>
+            {
+                foreach (LerpToggleBase toggle in new[] { view.ScrollUpButtonLerpToggle, view.ScrollDownButtonLerpToggle })
+                    if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
+                        SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
             });
             // The paths and powers lists scroll in the ScrollRect on their own object.
             SceneKit.Shape<RelicSelectionScroll>(scroll => SceneKit.Add<ScrollRect>(scroll.gameObject));
@@ -228,11 +286,11 @@ namespace BrisaTec.Ccg.Start
         /// </summary>
         public class SavedClick : MonoBehaviour
         {
-            public ProxyButton Button;
+            public Component Button;
             public MonoBehaviour Target;
             public string Method;
 
-            public static void Add(ProxyButton button, MonoBehaviour target, string method)
+            public static void Add(Component button, MonoBehaviour target, string method)
             {
                 if (button == null)
                     return;
@@ -244,8 +302,23 @@ namespace BrisaTec.Ccg.Start
 
             private void Start()
             {
-                Button.Events.onClick.AddListener(data => Target.GetType().GetMethod(Method).Invoke(Target, null));
+                if (Button is ProxyButton proxy)
+                    proxy.Events.onClick.AddListener(data => Call());
+                else if (Button is ButtonSprite sprite)
+                    sprite.OnClick = Call;
             }
+
+            private void Call()
+            {
+                Target.GetType().GetMethod(Method).Invoke(Target, null);
+            }
+        }
+
+        /// <summary>The scene's gallery, beside the view that opens cards' art in it.</summary>
+        private static void Gallery(Component view)
+        {
+            if (view.transform.parent != null && UnityEngine.Object.FindObjectOfType<GalleryController>() == null)
+                SceneKit.Add<GalleryController>(SceneKit.Child(view.transform.parent.gameObject, "GalleryController"));
         }
 
         private static void Page<T>(Component tab) where T : Component

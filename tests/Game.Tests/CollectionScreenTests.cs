@@ -8,17 +8,9 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class CollectionScreenTests
     {
-        static readonly List<string> Full = new List<string>();
-        static CollectionScreenTests()
-        {
-            Application.logMessageReceivedThreaded += (m, st, t) => { if (t != LogType.Log && t != LogType.Warning) lock (Full) Full.Add(string.Join("\n", (m + "\n" + st).Split('\n').Where((l, k) => k == 0 || l.Contains("wt-15/src")).Take(7))); };
-        }
-        static string Dump() { lock (Full) return string.Join("\n----\n", Full.GroupBy(f => f.Split((char)10)[0]).Select(g => g.First()).Take(12)); }
-
         /// <summary>The start in stand-alone up to the main menu; edit changes the new local profile first.</summary>
         static ClientController MainMenu(Action<PlayerSaveData> edit = null)
         {
-            Full.Clear();
             Engine.Fresh();
             if (edit != null)
             {
@@ -73,9 +65,9 @@ namespace BrisaTec.Ccg.Tests
             }
             DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
             mission.ClaimButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => client.Gold > gold), Dump());
+            Assert.True(Engine.RunUntil(() => client.Gold > gold));
             Assert.Null(client.DailyMissionCollection.Get(winGames));
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -83,13 +75,13 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenu();
             MainMenu2.Instance.ProfileClick();
-            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name), Dump());
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null), Dump());
+            Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
-            Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -98,7 +90,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenu();
             MainMenu2.Instance.DeckClick();
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
-                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
             DeckManager.Instance.EditButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !ClientController.Instance.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
             DeckEditorUi editor = DeckEditorUi.Instance;
@@ -112,15 +104,91 @@ namespace BrisaTec.Ccg.Tests
             GUID path = editor.Deck.PathPlayerModifier;
             Assert.True(path.IsValid);
             BaseEditorCard pathCard = null;
-            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null), Dump());
+            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null));
             pathCard.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle });
-            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null), Dump());
+            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
             BaseEditorCard other = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>().First(c => c.Guid != path);
             panel.PathsScroll.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, other);
             panel.OkButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid), Dump());
-            Assert.True(StandAloneClient.Errors.Count == 0, Dump());
+            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void CardInfoShowsTheIllustratorAndTheGalleryTheFullArt()
+        {
+            MainMenu();
+            MainMenu2.Instance.CardsMenuClick();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            // Ember Imp: owned, with a variant (the gallery shows cards whose variants the player holds).
+            BaseEditorCard card = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x05e189bde7661618ul);
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ui.OnPointerClick(click, card);
+            ui.OnPointerClick(click, card);
+            Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")));
+            // The zoomed card (the crafting panel's) shows its gallery button, which opens the full-size art.
+            BaseEditorCard zoomed = null;
+            Assert.True(Engine.RunUntil(() => (zoomed = UnityEngine.Object.FindObjectsOfType<BaseEditorCard>().FirstOrDefault(c => c.GalleryButton.OnClick != null && c.GalleryButton.gameObject.activeInHierarchy)) != null));
+            zoomed.GalleryButton.OnPointerClick(click);
+            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ArtGalleryOpensACardsFullArt()
+        {
+            MainMenu();
+            MainMenu2.Instance.GalleryMenuClick();
+            ArtCollectionUi gallery = null;
+            Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
+                && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
+            StandAloneClient.Frame();
+            gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void FeaturedDecksShowReadOnlyInTheDeckManager()
+        {
+            ClientController client = MainMenu();
+            Assert.True(client.DisplayFeaturedDecks);
+            MainMenu2.Instance.DeckClick();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+            DeckManager manager = DeckManager.Instance;
+            // The user steps through the list to a featured deck.
+            int next = 0;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (manager.DeckManagerScrollView.CurrentSlug.IsFeatured)
+                    return true;
+                if (Time.frameCount % 20 == 0)
+                    manager.DeckManagerScrollView.Select(next++ % client.DeckList.Count);
+                return false;
+            }));
+            Assert.True(Engine.RunUntil(() => manager.EditButton.Text == "DeckManager_View" && !manager.DeleteButton.Interactable));
+            // Its stats dialog tells what a featured deck is, beside the deck's slug.
+            manager.DeckStatsButton.onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => DeckStatsDialog.IsInstantiated && DeckStatsDialog.Instance.Deck.IsFeatured));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void CollectionMenuTileShowsThePathsAndPowers()
+        {
+            MainMenu();
+            MainMenu2.Instance.CollectionMenuClick();
+            MainMenuProxyButton[] tiles = null;
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated
+                && (tiles = CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()).Length == 5));
+            // Cards, packs, portraits, paths and powers, gallery.
+            tiles[3].Instance.Click();
+            Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
+                && PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<EditorPathCard>().Length > 0));
+            StandAloneClient.AssertNoErrors();
         }
     }
 }

@@ -721,6 +721,15 @@ namespace BrisaTec.Ccg
 				cc.SavedGameState = sgame;
 			}
 			cc.SavedGameHistory = history;
+			// The saved game is offered to continue (and kept at the next load) while it is on.
+			bool inProgress = !sgame.IsGameOver;
+			switch (sgame.MatchType)
+			{
+				case MatchType.Story: cc.StoryGameInProgress = inProgress; break;
+				case MatchType.Brawl: cc.BrawlGameInProgress = inProgress; break;
+				case MatchType.Practice: cc.SetPlayerDataFlag(PlayerDataStatusFlags.PracticeGameInProgress, inProgress); break;
+				case MatchType.Puzzle: cc.PuzzleGameInProgress = inProgress; break;
+			}
 			cc.SaveLocal();
 			return true;
 		}

@@ -1022,6 +1022,11 @@ namespace BrisaTec.Ccg
 			}
 			isExiting = true;
 			Time.timeScale = 1f;
+			// A game left while it is on (suspended) is saved as it stands.
+			if (IsLive && sgame != null && !sgame.IsGameOver && gameSetup != null && gameSetup.SaveFunc != null)
+			{
+				sgame.SaveState(history);
+			}
 			GameRecorder.Shutdown();
 			ModalStates.Instance.Clear(ModalState.GameEnd);
 			var cc = GlobalSingleton<ClientController>.Instance;

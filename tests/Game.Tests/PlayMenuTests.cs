@@ -116,5 +116,36 @@ namespace BrisaTec.Ccg.Tests
             EndScreenAndBackToTheMenu(game, false);
             Assert.Equal(experience, PlayerSaveData.LoadLast().Experience);
         }
+
+        [Fact]
+        public void ASuspendedBrawlIsContinuedFromItsTile()
+        {
+            ClientController client = MainMenuClient();
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            DBID gameId = game.SGame.GameId;
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+
+            // The board's menu button opens the escape menu; Suspend leaves the game saved.
+            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
+            Assert.True(menu.gameObject.activeSelf && menu.Suspend.gameObject.activeSelf);
+            menu.Suspend.Instance.Click();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
+            PlayerSaveData saved = PlayerSaveData.LoadLast();
+            Assert.True(saved.GetFlag(PlayerDataStatusFlags.BrawlGameInProgress));
+            Assert.Equal(gameId, saved.SavedGameState.GameId);
+
+            // The brawl tile's panel offers to continue it.
+            ClickTile("Menu_Brawl");
+            Assert.Equal("Continue", BrawlPanel.Instance.OkButton.Text);
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            game = CombatStarted();
+            Assert.Equal(gameId, game.SGame.GameId);
+            Assert.NotEmpty(OpponentConcedes(game));
+            EndScreenAndBackToTheMenu(game);
+            Assert.False(PlayerSaveData.LoadLast().GetFlag(PlayerDataStatusFlags.BrawlGameInProgress));
+        }
     }
 }

@@ -914,6 +914,8 @@ namespace BrisaTec.Ccg
 			var data = new PlayerData();
 			data.Clear();
 			data.InitFromPlayerSave(LocalPlayerSave, IServerSettings);
+			// As the server does at login: the missions whose OnLoad condition holds are enabled.
+			MissionController.OnLoad(data);
 			setPlayerData(data);
 			refreshDueLocalDailyMissions();
 		}

@@ -62,8 +62,8 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// Leaves the welcome: a new player goes straight into the first tutorial/story mission not
-        /// yet done, anyone else to the main menu.
+        /// Leaves the welcome: a new player goes straight into the story mission in progress (the
+        /// first one), anyone else to the main menu.
         /// </summary>
         public void Continue()
         {
@@ -77,10 +77,7 @@ namespace BrisaTec.Ccg
             PlayerData playerData = ClientController.Instance.PlayerData;
             if (menu.ShouldStartWelcomeMissionImmediately && playerData != null)
             {
-                GUID guid = !playerData.Missions.IsComplete(MissionDatabase.Tutorial001Guid)
-                    ? MissionDatabase.Tutorial001Guid
-                    : MissionDatabase.Story001Guid;
-                mission = WorldDatabase.Instance.GetMission(guid);
+                mission = ClientController.Instance.GetCurrentStoryMission();
             }
             if (mission != null)
             {

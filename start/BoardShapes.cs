@@ -66,6 +66,13 @@ namespace BrisaTec.Ccg.Start
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
             });
 
+            // A text label shows its text through the Text beside it.
+            SceneKit.Shape<BrisaTec.Util.XTextLabel>(label =>
+            {
+                if (label.GetComponent<Text>() == null && label.GetComponent<TypogenicText>() == null)
+                    label.gameObject.AddComponent<Text>();
+            });
+
             // A card's highlights are switched through the selector beside it.
             SceneKit.Shape<BaseCard>(card =>
             {

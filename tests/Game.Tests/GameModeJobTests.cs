@@ -19,6 +19,7 @@ namespace BrisaTec.Ccg.Tests
         static ClientController MainMenuClient()
         {
             Engine.Fresh();
+            StandAloneClient.Welcomed();
             Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
             ClientController client = ClientController.Instance;
             Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));

@@ -13,9 +13,12 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class PlayMenuTests
     {
-        static ClientController MainMenuClient()
+        /// <summary>The start in stand-alone to the main menu, on a new profile (Welcome) or one already welcomed.</summary>
+        static ClientController MainMenuClient(bool newPlayer = false)
         {
             Engine.Fresh();
+            if (!newPlayer)
+                StandAloneClient.Welcomed();
             Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
             ClientController client = ClientController.Instance;
             Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));
@@ -52,7 +55,7 @@ namespace BrisaTec.Ccg.Tests
             return game.GetRewards()?.ToList();
         }
 
-        /// <summary>The end screen shows the rewards (the user clicks through them), then its buttons; its main menu button leads back.</summary>
+        /// <summary>The end screen shows the rewards (the user clicks through them), then its buttons; its main menu button, if shown, leads back.</summary>
         static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true)
         {
             bool shown = false;
@@ -68,8 +71,14 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(rewarded, shown);
             if (rewarded)
                 Assert.Empty(game.GetRewards());
-            game.winLoseController.ButtonLeft.Instance.Click();
-            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !ClientController.Instance.IsSceneChanging, 30));
+            // A won mission goes on to the next one (its centre button) rather than to the menu.
+            if (game.winLoseController.ButtonLeft.gameObject.activeSelf)
+            {
+                game.winLoseController.ButtonLeft.Instance.Click();
+                Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !ClientController.Instance.IsSceneChanging, 30));
+            }
+            else
+                Assert.True(game.winLoseController.ButtonCenter.gameObject.activeSelf);
             NoErrors();
         }
 
@@ -146,6 +155,43 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotEmpty(OpponentConcedes(game));
             EndScreenAndBackToTheMenu(game);
             Assert.False(PlayerSaveData.LoadLast().GetFlag(PlayerDataStatusFlags.BrawlGameInProgress));
+        }
+
+        [Fact]
+        public void ANewPlayerIsWelcomedAndItsContinueStartsTheFirstMission()
+        {
+            ClientController client = MainMenuClient(newPlayer: true);
+            Assert.Equal(GameDifficulty.None, client.Difficulty);
+            Assert.True(client.MissionState.HasCombatMission);
+            Assert.True(Engine.RunUntil(() => WelcomePanel.IsInstantiated && WelcomePanel.Instance.gameObject.activeInHierarchy, 10));
+            WelcomePanel.Instance.ContinueButton.Instance.Click();
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Story, game.MatchType);
+            Assert.Equal(MissionDatabase.Story001Guid, game.SGame.GameSetup.MissionGuid);
+            NoErrors();
+        }
+
+        [Fact]
+        public void TheFirstStoryMissionFromItsTileIsPlayedAndRewarded()
+        {
+            ClientController client = MainMenuClient();
+            int gold = client.PlayerData.Gold;
+            ClickTile("Menu_Story");
+            // The next chapter's first episode is centred; its art is clicked.
+            StoryPanel.Instance.NextChapterButton.Click();
+            EngineLoop.RunFrame();
+            StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
+            GUID mission = slug.MissionData.Guid;
+            Assert.Equal(MissionDatabase.Story001Guid, mission);
+            slug.ArtButton.Instance.Click();
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Story, game.MatchType);
+            Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
+            Assert.NotEmpty(OpponentConcedes(game));
+            EndScreenAndBackToTheMenu(game);
+            PlayerSaveData saved = PlayerSaveData.LoadLast();
+            Assert.True(saved.Missions.IsComplete(mission));
+            Assert.True(saved.Gold > gold);
         }
     }
 }

@@ -13,6 +13,7 @@ namespace BrisaTec.Ccg.Tests
         static ClientController MainMenu()
         {
             Engine.Fresh();
+            StandAloneClient.Welcomed();
             StandAloneClient.Errors.Clear();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
             return ClientController.Instance;

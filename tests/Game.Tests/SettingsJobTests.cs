@@ -106,6 +106,7 @@ namespace BrisaTec.Ccg.Tests
         public void TheNetworkOptionsStoreTheStandAloneSwitchAndTheServerAddress()
         {
             Engine.Fresh();
+            StandAloneClient.Welcomed();
             lock (StandAloneClient.Errors)
                 StandAloneClient.Errors.Clear();
             // The start turns stand-alone on through the network page (toggle, Apply).

@@ -74,6 +74,19 @@ namespace BrisaTec.Ccg.Tests
             return client;
         }
 
+        /// <summary>
+        /// The start's new profile as a player already welcomed (chose a difficulty), so the start
+        /// leads to the main menu rather than the Welcome panel a new player gets.
+        /// </summary>
+        public static void Welcomed()
+        {
+            CardDatabase.Instantiate();
+            _ = WorldDatabase.Instance;
+            PlayerSaveData save = PlayerSaveData.LoadLast();
+            save.Difficulty = GameDifficulty.Easy;
+            save.Save(false);
+        }
+
         /// <summary>The profile as saved in PlayerPrefs, read back through PlayerSaveData.</summary>
         public static PlayerSaveData Saved()
         {

@@ -49,6 +49,7 @@ namespace BrisaTec.Ccg.Tests
         public void TheStartReachesTheMainMenuStandAloneShowingTheLocalProfile()
         {
             Engine.Fresh();
+            StandAloneClient.Welcomed();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
 
             ClientController client = ClientController.Instance;

@@ -785,6 +785,15 @@ namespace BrisaTec.Ccg
 				cc.SavedGameState = sgame;
 			}
 			cc.SavedGameHistory = history;
+			// The saved game is offered to continue (and kept at the next load) while it is on.
+			bool inProgress = !sgame.IsGameOver;
+			switch (sgame.MatchType)
+			{
+				case MatchType.Story: cc.StoryGameInProgress = inProgress; break;
+				case MatchType.Brawl: cc.BrawlGameInProgress = inProgress; break;
+				case MatchType.Practice: cc.SetPlayerDataFlag(PlayerDataStatusFlags.PracticeGameInProgress, inProgress); break;
+				case MatchType.Puzzle: cc.PuzzleGameInProgress = inProgress; break;
+			}
 			cc.SaveLocal();
 			return true;
 		}
@@ -970,6 +979,8 @@ namespace BrisaTec.Ccg
 			data.Clear();
 			data.InitFromPlayerSave(LocalPlayerSave, IServerSettings);
 			bool isLogin = !HasPlayerData;
+			// As the server does at login: the missions whose OnLoad condition holds are enabled.
+			MissionController.OnLoad(data);
 			setPlayerData(data);
 			refreshDueLocalDailyMissions();
 			// The notice the server picks at login (or on a return to the main menu), shown by the main menu.

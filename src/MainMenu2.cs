@@ -2404,6 +2404,9 @@ namespace BrisaTec.Ccg
                 ClientController.Instance.GuestAccountRegistrationStatusChanged -= OnGuestAccountRegistrationStatusChanged;
 			}
 
+            // A guest's profile band carries the registration-pending notice with its resend button.
+            if (GuestAccountRegisterPendingButton == null && ClientController.Instance.PlayerData.IsGuestAccount && GuestAccountRegisterPendingButtonPrefab != null)
+                GuestAccountRegisterPendingButton = Instantiate(GuestAccountRegisterPendingButtonPrefab, PlayerProfile.transform, false);
             if (GuestAccountRegisterPendingButton != null)
 			{
 				GuestAccountRegisterPendingButton.OnEmailUpdated();

@@ -7,6 +7,9 @@ namespace BrisaTec.Ccg.ServerStandIn
 {
     public sealed partial class GameServer
     {
+        /// <summary>The addresses a verification e-mail went to, in order.</summary>
+        public readonly List<string> VerificationMailsSent = new List<string>();
+
         /// <summary>The accounts that ask for a second step at login, with the code they take.</summary>
         public readonly Dictionary<Account, int> TwoFactorCodes = new Dictionary<Account, int>();
 
@@ -76,6 +79,23 @@ namespace BrisaTec.Ccg.ServerStandIn
                 }
                 await Send(c.Session, new ReconnectResponseMessage(m.Token, received, c.Session.ReconnectToken), false).ConfigureAwait(false);
                 await ResendUnacknowledged(c.Session).ConfigureAwait(false);
+            };
+            handlers[EMessage.ChangeEmail] = (s, m) =>
+            {
+                string email = ((ChangeEmailMessage_ClFe)m).Email;
+                if (string.IsNullOrEmpty(email) || !email.Contains('@') || find(a => a.Email == email && a != s.Account) != null)
+                    return Send(s, new ErrorMessage(m.Token, "InternalError"), true);
+                s.Account.Email = email;
+                s.Account.Player.Email = email;
+                VerificationMailsSent.Add(email);
+                return Send(s, new SuccessMessage(m.Token), true);
+            };
+            handlers[EMessage.EmailValidation] = (s, m) =>
+            {
+                if (string.IsNullOrEmpty(s.Account.Email) || !s.Account.Player.IsAccountPendingVerification)
+                    return Send(s, new ErrorMessage(m.Token, "InternalError"), true);
+                VerificationMailsSent.Add(s.Account.Email);
+                return Send(s, new SuccessMessage(m.Token), true);
             };
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);

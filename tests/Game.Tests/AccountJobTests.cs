@@ -46,6 +46,9 @@ namespace BrisaTec.Ccg.Tests
             ClientSettings settings = MTSingleton<ClientSettings>.Instance;
             settings.SiteConfigUrl = server.SiteConfigUrl;
             settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+            // Nor a dialog an earlier engine left queued.
+            while (GameDialog.CurrentToken != 0)
+                GameDialog.Hide(GameDialog.CurrentToken);
             lock (StandAloneClient.Errors)
                 StandAloneClient.Errors.Clear();
         }
@@ -71,6 +74,12 @@ namespace BrisaTec.Ccg.Tests
             Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
             EngineLoop.RunFrame();
             Menu.LoginPanel.LoginButton.Instance.Click();
+        }
+
+        /// <summary>Lets the replies to the menu's login requests (player data, inventory) arrive, as a user waits for them.</summary>
+        private static void Settle()
+        {
+            Engine.RunUntil(() => false, 1);
         }
 
         private static bool MainMenuShowsTheAccount()
@@ -233,6 +242,64 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(account.Id, Client.LoginInfo.AccountId);
             Assert.Equal(account.LoginToken, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).LoginToken);
             Assert.Equal("NewPlayer", Client.PlayerData.Name);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AnUnverifiedGuestChangesItsEmailAndHasTheVerificationSentAgain()
+        {
+            // A guest that signed up on the website and has not verified its address yet; an
+            // earlier start saved its credentials.
+            GameServer.Account guest = server.CreateAccount("old@example.com", "guest password", "Guest1");
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
+            guest.Player.Email = guest.Email;
+            NewProcess();
+            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
+            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the guest");
+            Assert.True(Engine.RunUntil(() => Menu.AccountUnverifiedPanel.IsActive, 5), "no unverified notice");
+            Settle();
+
+            Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.ChangeEmailPanel.IsActive, 5), "no change e-mail panel");
+            Menu.ChangeEmailPanel.EmailField.Instance.text = "new@example.com";
+            Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.MessageBox.IsActive, 20), "no message box");
+            Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), Menu.MessageBox.Text);
+            Assert.Equal("new@example.com", guest.Email);
+            Assert.Equal("new@example.com", Client.PlayerData.Email);
+            Menu.MessageBox.Button0.Instance.Click();
+
+            // The profile's registration-pending notice sends the verification again.
+            GuestAccountRegisterPendingButton pending = Menu.PlayerProfile.GetComponentInChildren<GuestAccountRegisterPendingButton>();
+            Assert.NotNull(pending);
+            Assert.Equal(Localization.GetFormatted("MainMenu_GuestRegisterPending", "new@example.com"), pending.Label.text);
+            pending.ResendButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no dialog after resending");
+            Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Assert.Equal(new[] { "new@example.com", "new@example.com" }, server.VerificationMailsSent);
+            Assert.Single(server.ReceivedOf<EmailValidation_ClFe>());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ResetPasswordOpensTheWebsitesForgotPasswordPage()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, "");
+            Menu.LoginPanel.ResetPasswordButton.Click();
+            Assert.True(Engine.RunUntil(() => ResetPasswordPanel.IsInstantiated && ResetPasswordPanel.Instance.IsActive(), 5), "no reset password panel");
+            ResetPasswordPanel.Instance.EmailInputField.Instance.text = GameServer.Email;
+            // The login screen fetched the site config meanwhile.
+            Assert.True(Engine.RunUntil(() => SiteConfig.ServerInstance != null, 5));
+            ResetPasswordPanel.Instance.ResetButton.Instance.Click();
+
+            Assert.Equal(server.BaseUrl + "Account/ForgotPassword?email=" + Uri.EscapeDataString(GameServer.Email), Application.LastOpenedUrl);
+            Assert.Contains("ForgotPassword", Fetch(Application.LastOpenedUrl));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -31,7 +31,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 var login = (LoginWithPasswordMessage)m;
                 string password = login.Password != null ? Encoding.UTF8.GetString(login.Password) : null;
                 Account account = find(a => a.Email == login.Email && a.Password == password);
-                if (account != null && TwoFactorCodes.ContainsKey(account))
+                if (account != null && IsGameAvailable && TwoFactorCodes.ContainsKey(account))
                 {
                     // The second step: the code is asked for before the session is bound.
                     lock (sync)
@@ -79,6 +79,16 @@ namespace BrisaTec.Ccg.ServerStandIn
                 }
                 await Send(c.Session, new ReconnectResponseMessage(m.Token, received, c.Session.ReconnectToken), false).ConfigureAwait(false);
                 await ResendUnacknowledged(c.Session).ConfigureAwait(false);
+            };
+            handlers[EMessage.Logout] = (s, m) =>
+            {
+                lock (sync)
+                {
+                    if (s.Account != null && s.Account.Session == s)
+                        s.Account.Session = null;
+                    s.Account = null;
+                }
+                return Task.CompletedTask;
             };
             handlers[EMessage.ChangeEmail] = (s, m) =>
             {
@@ -162,6 +172,8 @@ namespace BrisaTec.Ccg.ServerStandIn
         /// <summary>The login's answer: InvalidLogin for no account, else the session bound to it (with its login token when remembered).</summary>
         private Task logIn(Session s, NetMessage m, Account account, bool remember)
         {
+            if (!IsGameAvailable)
+                return Send(s, new ErrorMessage(m.Token, "ServerMaintenance"), false);
             if (account == null)
                 return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
             BindSession(s, account);

@@ -96,6 +96,8 @@ namespace BrisaTec.Ccg.ServerStandIn
 
         /// <summary>What /maintenancestatus.json answers.</summary>
         public bool IsGameAvailable = true;
+        /// <summary>What /maintenancestatus.json gives as its status text.</summary>
+        public string MaintenanceStatus;
 
         /// <summary>Everything the clients sent, in order.</summary>
         public readonly ConcurrentQueue<Received> Log = new ConcurrentQueue<Received>();
@@ -138,7 +140,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             routes["/maintenancestatus.json"] = context =>
             {
-                Respond(context, 200, Json.Write(new MaintenanceModeStatus { IsGameAvailable = IsGameAvailable }));
+                Respond(context, 200, Json.Write(new MaintenanceModeStatus { IsGameAvailable = IsGameAvailable, Status = MaintenanceStatus }));
                 return Task.CompletedTask;
             };
             handlers[EMessage.Hello] = (s, m) => Send(s, new GreetingsMessage(m.Token, "GameServer", Version, default(TitleTextPair), DateTime.UtcNow), false);

@@ -303,6 +303,88 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
+        /// <summary>From the login screen to the main menu with the default account, the replies settled.</summary>
+        private void LogInFromTheLoginScreen()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu");
+            Settle();
+        }
+
+        [Fact]
+        public void LogOutFromTheEscapeMenuEndsTheSessionAndShowsTheLoginPanel()
+        {
+            LogInFromTheLoginScreen();
+            Menu.OnBackButtonPressed();
+            Assert.True(Engine.RunUntil(() => Menu.EscapeMenu.gameObject.activeInHierarchy, 5), "no escape menu");
+            Menu.EscapeMenu.Concede.Instance.Click();
+            Assert.Equal(Localization.Get("MainMenu_LogoutConfirmation"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && MainMenu2.Instance.LoginPanel.IsActive, 20), "no login panel after logging out");
+            Assert.False(Client.IsLoggedIn);
+            Assert.True(Engine.RunUntil(() => server.HasReceived(EMessage.Logout), 5), "no logout sent");
+            Assert.Null(server.Default.Session);
+            Assert.Null(Client.LoginInfo.Token);
+            Assert.Equal(GameServer.Email, Menu.LoginPanel.EmailField.Text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ADroppedConnectionReconnectsAndWhatTheServerSentMeanwhileArrives()
+        {
+            LogInFromTheLoginScreen();
+            server.CloseConnections();
+            Assert.True(Engine.RunUntil(() => Client.IsReconnecting, 10), "the drop went unnoticed");
+            // Sent while the client is away: kept by the server until the reconnect acknowledges it.
+            server.Player.Gold += 40;
+            server.Push(server.Default, new PlayerDataMessage(0, server.Player)).Wait();
+
+            Assert.True(Engine.RunUntil(() => Client.ConnectionState == ConnectionState.LoggedIn && TopBar.Instance.GoldCounter.TargetValue == server.Player.Gold, 20), "no reconnect or no resent data");
+            Assert.Equal(server.AccountId, Assert.Single(server.ReceivedOf<LoginWithReconnectTokenMessage>()).AccountId);
+            Assert.Equal(EPanel.Main, Client.CurrentPanel);
+            Assert.False(Menu.MessageBox.IsActive);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void PingsAreAnsweredInOrder()
+        {
+            var warnings = new List<string>();
+            Application.LogCallback listen = (message, stack, type) => { if (type == LogType.Warning) lock (warnings) warnings.Add(message); };
+            Application.logMessageReceivedThreaded += listen;
+            try
+            {
+                LogInFromTheLoginScreen();
+                PingMessage_ClFe ping = Assert.Single(server.ReceivedOf<PingMessage_ClFe>());
+                Assert.True(ping.Time > 0);
+            }
+            finally
+            {
+                Application.logMessageReceivedThreaded -= listen;
+            }
+            lock (warnings)
+                Assert.DoesNotContain(warnings, w => w.Contains("ping"));
+            Assert.Equal(ConnectionState.LoggedIn, Client.ConnectionState);
+        }
+
+        [Fact]
+        public void DuringMaintenanceTheLoginShowsTheMaintenanceMessage()
+        {
+            server.IsGameAvailable = false;
+            server.MaintenanceStatus = "Back in an hour.";
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no dialog");
+            Assert.Equal("Back in an hour.", GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Assert.True(Engine.RunUntil(() => Menu.LoginOrContinueAsGuestPanel.IsActive, 5), "not back on the login screen");
+            Assert.False(Client.IsLoggedIn);
+            Assert.Null(server.Default.Session);
+            StandAloneClient.AssertNoErrors();
+        }
+
         [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {

@@ -109,6 +109,15 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
+            // The collection and the decks come back in the account's PlayerData, the reply the client reads for them.
+            handlers[EMessage.GetCollection] = handlers[EMessage.GetDeckList] = handlers[EMessage.GetAllDecks] = handlers[EMessage.GetPlayerData];
+            handlers[EMessage.GetDeck] = (s, m) =>
+            {
+                var deckId = (DBID)m.GetType().GetField("Dbid").GetValue(m);
+                if (!s.Account.Player.DeckList.Decks.Any(d => d.Dbid == deckId))
+                    return Send(s, new ErrorMessage(m.Token, "InvalidDeck"), true);
+                return Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            };
         }
 
         /// <summary>

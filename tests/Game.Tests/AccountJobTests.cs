@@ -386,6 +386,32 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheDeckMenuFetchesTheAccountsDecksOnline()
+        {
+            LogInFromTheLoginScreen();
+            // Another device renamed a deck meanwhile.
+            Deck deck = server.Player.DeckList.Decks[0];
+            deck.Name = "Renamed Elsewhere";
+            Menu.PlayerProfile.DeckButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => DeckManager.IsInstantiated && DeckManager.Instance.GetComponentsInChildren<DeckSlug>().Any(d => d.Name.text == deck.Name), 10),
+                "the deck list does not show the server's deck names");
+            Assert.True(server.HasReceived(EMessage.GetDeckList));
+
+            // DeckManager's Edit fetches the deck before the editor opens it; the crafting panel's
+            // unmake confirmation fetches all decks.
+            Deck fetched = null;
+            bool? all = null;
+            Client.RetrieveDeck(deck.Dbid, d => fetched = d);
+            Client.RetrieveAllDecks(ok => all = ok);
+            Assert.True(Engine.RunUntil(() => fetched != null && all != null, 10), "no deck replies");
+            Assert.Equal(deck.Name, fetched.Name);
+            Assert.Equal(deck.Cards.Count, fetched.Cards.Count);
+            Assert.True(all);
+            Assert.True(server.HasReceived(EMessage.GetDeck) && server.HasReceived(EMessage.GetAllDecks));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {
             NewProcess();

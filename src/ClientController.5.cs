@@ -191,6 +191,9 @@ namespace BrisaTec.Ccg
 					handleTypedMessage<MatchQueueActivityUpdate_FeCl>(message, handleMatchQueueActivityUpdate);
 					break;
 				case EMessage.LoginNotification:
+					// The notice the server picked for this login; the main menu shows it.
+					handleTypedMessage<LoginNotificationMessage_FeCl>(message, m => { LoginNotificationGuid = m.LoginNotificationDataGuid; return true; });
+					break;
 				case EMessage.Success:
 					break;
 				case EMessage.Error:

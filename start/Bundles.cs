@@ -42,6 +42,7 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/cardbacks/partnertrim.png",
             "assets/resourcebundles/cardpacks/core.prefab",
             "assets/resourcebundles/pathcard.prefab",
+            "assets/resourcebundles/loginnotifications/registerwarning.prefab",
             "assets/resourcebundles/relics/defaultpath_front.prefab",
             "assets/resourcebundles/relics/defaultpath_back.prefab",
             "assets/resourcebundles/relics/pathofembers_front.prefab",
@@ -59,6 +60,8 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
             // The card a path or power shows on the board (PathCard.Instantiate), filled as the card prefab is.
             EngineLoop.RegisterPrefab("assets/resourcebundles/pathcard.prefab", () => SceneKit.Prefab(typeof(PathCard), 1));
+            // The login notice asking a guest to register (LoginNotificationPanel.TryShow).
+            EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/registerwarning.prefab", () => SceneKit.Prefab(typeof(RegisterWarningPanel), 1));
 
             string dir = Application.streamingAssetsPath;
             Directory.CreateDirectory(dir);

@@ -90,6 +90,13 @@ namespace BrisaTec.Ccg.ServerStandIn
                 }
                 return Task.CompletedTask;
             };
+            handlers[EMessage.LoginNotification] = (s, m) =>
+            {
+                SLoginNotificationController.AcknowledgeNotification(XDebug.LogInstance, ((LoginNotificationAcknowledged_ClFe)m).LoginNotificationDataGuid, s.Account.Player);
+                return Task.CompletedTask;
+            };
+            // The code the website takes to link an outside login to this account.
+            handlers[EMessage.LinkOAuthProviderBrowser] = (s, m) => Send(s, new LinkOAuthProviderBrowserResponse_FeCl(m.Token, "link-" + s.Account.Id + "-" + Guid.NewGuid().ToString("N")), true);
             handlers[EMessage.ChangeEmail] = (s, m) =>
             {
                 string email = ((ChangeEmailMessage_ClFe)m).Email;
@@ -179,14 +186,19 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         /// <summary>The login's answer: InvalidLogin for no account, else the session bound to it (with its login token when remembered).</summary>
-        private Task logIn(Session s, NetMessage m, Account account, bool remember)
+        private async Task logIn(Session s, NetMessage m, Account account, bool remember)
         {
-            if (!IsGameAvailable)
-                return Send(s, new ErrorMessage(m.Token, "ServerMaintenance"), false);
-            if (account == null)
-                return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
+            if (!IsGameAvailable || account == null)
+            {
+                await Send(s, new ErrorMessage(m.Token, !IsGameAvailable ? "ServerMaintenance" : "InvalidLogin"), false).ConfigureAwait(false);
+                return;
+            }
             BindSession(s, account);
-            return Send(s, new LoginResponseMessage(m.Token, account.Id, remember ? account.LoginToken : null, s.ReconnectToken, false), false);
+            await Send(s, new LoginResponseMessage(m.Token, account.Id, remember ? account.LoginToken : null, s.ReconnectToken, false), false).ConfigureAwait(false);
+            // The login notice the shared notification code picks for this account, if any.
+            GUID notice = SLoginNotificationController.GetNextNotification(XDebug.LogInstance, true, account.Player, Settings);
+            if (notice.IsValid)
+                await Send(s, new LoginNotificationMessage_FeCl(notice), true).ConfigureAwait(false);
         }
     }
 }

@@ -96,6 +96,8 @@ namespace BrisaTec.Ccg.ServerStandIn
 
         /// <summary>What /maintenancestatus.json answers.</summary>
         public bool IsGameAvailable = true;
+        /// <summary>The announcement the greetings carry to every client.</summary>
+        public TitleTextPair Announcement;
         /// <summary>What /maintenancestatus.json gives as its status text.</summary>
         public string MaintenanceStatus;
 
@@ -143,7 +145,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Respond(context, 200, Json.Write(new MaintenanceModeStatus { IsGameAvailable = IsGameAvailable, Status = MaintenanceStatus }));
                 return Task.CompletedTask;
             };
-            handlers[EMessage.Hello] = (s, m) => Send(s, new GreetingsMessage(m.Token, "GameServer", Version, default(TitleTextPair), DateTime.UtcNow), false);
+            handlers[EMessage.Hello] = (s, m) => Send(s, new GreetingsMessage(m.Token, "GameServer", Version, Announcement, DateTime.UtcNow), false);
             handlers[EMessage.Ping] = (s, m) => Send(s, new PingMessage_FeCl(((PingMessage_ClFe)m).Time), false);
             handlers[EMessage.SeqAck] = (s, m) =>
             {

@@ -412,6 +412,47 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheServersAnnouncementShowsAtLoginUntilClosed()
+        {
+            server.Announcement = new TitleTextPair("Patch notes", "New cards this week.");
+            MainMenu2.CServerAnnouncementPanel.Closed = false;
+            LogInFromTheLoginScreen();
+
+            Assert.True(Menu.ServerAnnouncements.IsActive, "no announcement");
+            Assert.Equal("Patch notes", Menu.ServerAnnouncements.Title.text);
+            Assert.Equal("New cards this week.", Menu.ServerAnnouncements.Text.text);
+            Menu.ServerAnnouncements.CloseButton.Instance.Click();
+            Assert.True(MainMenu2.CServerAnnouncementPanel.Closed);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheLoginNoticeTheServerPicksShowsAndItsDismissalIsAcknowledged()
+        {
+            // A guest with a win and no sign-up pending gets the register notice.
+            GameServer.Account guest = server.CreateAccount(null, "guest password", "Guest1");
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+            guest.Player.PlayStats.WinsByMatchType = new Dictionary<MatchType, int> { { MatchType.Versus, 1 } };
+            NewProcess();
+            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
+            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Client.IsLoggedIn && Client.CurrentPanel == EPanel.LoginNotification, 20), "no login notice over the menu");
+            RegisterWarningPanel notice = Menu.LoadInPanelParent.GetComponentInChildren<RegisterWarningPanel>();
+            Assert.True(notice.IsActive());
+            EngineLoop.RunFrame();
+
+            notice.BackButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => server.HasReceived(EMessage.LoginNotification), 5), "no acknowledgement");
+            GUID registerWarning = Assert.Single(server.ReceivedOf<LoginNotificationAcknowledged_ClFe>()).LoginNotificationDataGuid;
+            Assert.Equal("RegisterWarning", MTSingleton<LoginNotificationDatabase>.Instance.Get(registerWarning).Name);
+            Assert.Equal(1, guest.Player.PlayerLoginNotificationData[registerWarning].DisplayCount);
+            Assert.False(Client.PanelStack.Contains(EPanel.LoginNotification));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheStartLogsInWithEmailAndPasswordAndTheMenuShowsTheAccount()
         {
             NewProcess();

@@ -248,6 +248,9 @@ namespace BrisaTec.Ccg
 					handleTypedMessage<GameResult_FeCl>(message, handleGameResult);
 					break;
 				case EMessage.LoginNotification:
+					// The notice the server picked for this login; the main menu shows it.
+					handleTypedMessage<LoginNotificationMessage_FeCl>(message, m => { LoginNotificationGuid = m.LoginNotificationDataGuid; return true; });
+					break;
 				case EMessage.Success:
 					break;
 				case EMessage.Error:

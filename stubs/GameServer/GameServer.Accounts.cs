@@ -7,6 +7,9 @@ namespace BrisaTec.Ccg.ServerStandIn
 {
     public sealed partial class GameServer
     {
+        /// <summary>The addresses a verification e-mail went to, in order.</summary>
+        public readonly List<string> VerificationMailsSent = new List<string>();
+
         /// <summary>The accounts that ask for a second step at login, with the code they take.</summary>
         public readonly Dictionary<Account, int> TwoFactorCodes = new Dictionary<Account, int>();
 
@@ -28,7 +31,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 var login = (LoginWithPasswordMessage)m;
                 string password = login.Password != null ? Encoding.UTF8.GetString(login.Password) : null;
                 Account account = find(a => a.Email == login.Email && a.Password == password);
-                if (account != null && TwoFactorCodes.ContainsKey(account))
+                if (account != null && IsGameAvailable && TwoFactorCodes.ContainsKey(account))
                 {
                     // The second step: the code is asked for before the session is bound.
                     lock (sync)
@@ -77,8 +80,51 @@ namespace BrisaTec.Ccg.ServerStandIn
                 await Send(c.Session, new ReconnectResponseMessage(m.Token, received, c.Session.ReconnectToken), false).ConfigureAwait(false);
                 await ResendUnacknowledged(c.Session).ConfigureAwait(false);
             };
+            handlers[EMessage.Logout] = (s, m) =>
+            {
+                lock (sync)
+                {
+                    if (s.Account != null && s.Account.Session == s)
+                        s.Account.Session = null;
+                    s.Account = null;
+                }
+                return Task.CompletedTask;
+            };
+            handlers[EMessage.LoginNotification] = (s, m) =>
+            {
+                SLoginNotificationController.AcknowledgeNotification(XDebug.LogInstance, ((LoginNotificationAcknowledged_ClFe)m).LoginNotificationDataGuid, s.Account.Player);
+                return Task.CompletedTask;
+            };
+            // The code the website takes to link an outside login to this account.
+            handlers[EMessage.LinkOAuthProviderBrowser] = (s, m) => Send(s, new LinkOAuthProviderBrowserResponse_FeCl(m.Token, "link-" + s.Account.Id + "-" + Guid.NewGuid().ToString("N")), true);
+            handlers[EMessage.ChangeEmail] = (s, m) =>
+            {
+                string email = ((ChangeEmailMessage_ClFe)m).Email;
+                if (string.IsNullOrEmpty(email) || !email.Contains('@') || find(a => a.Email == email && a != s.Account) != null)
+                    return Send(s, new ErrorMessage(m.Token, "InternalError"), true);
+                s.Account.Email = email;
+                s.Account.Player.Email = email;
+                VerificationMailsSent.Add(email);
+                return Send(s, new SuccessMessage(m.Token), true);
+            };
+            handlers[EMessage.EmailValidation] = (s, m) =>
+            {
+                if (string.IsNullOrEmpty(s.Account.Email) || !s.Account.Player.IsAccountPendingVerification)
+                    return Send(s, new ErrorMessage(m.Token, "InternalError"), true);
+                VerificationMailsSent.Add(s.Account.Email);
+                return Send(s, new SuccessMessage(m.Token), true);
+            };
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
+            // The collection and the decks come back in the account's PlayerData, the reply the client reads for them.
+            handlers[EMessage.GetCollection] = handlers[EMessage.GetDeckList] = handlers[EMessage.GetAllDecks] = handlers[EMessage.GetPlayerData];
+            handlers[EMessage.GetDeck] = (s, m) =>
+            {
+                var deckId = (DBID)m.GetType().GetField("Dbid").GetValue(m);
+                if (!s.Account.Player.DeckList.Decks.Any(d => d.Dbid == deckId))
+                    return Send(s, new ErrorMessage(m.Token, "InvalidDeck"), true);
+                return Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            };
         }
 
         /// <summary>
@@ -140,12 +186,19 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         /// <summary>The login's answer: InvalidLogin for no account, else the session bound to it (with its login token when remembered).</summary>
-        private Task logIn(Session s, NetMessage m, Account account, bool remember)
+        private async Task logIn(Session s, NetMessage m, Account account, bool remember)
         {
-            if (account == null)
-                return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
+            if (!IsGameAvailable || account == null)
+            {
+                await Send(s, new ErrorMessage(m.Token, !IsGameAvailable ? "ServerMaintenance" : "InvalidLogin"), false).ConfigureAwait(false);
+                return;
+            }
             BindSession(s, account);
-            return Send(s, new LoginResponseMessage(m.Token, account.Id, remember ? account.LoginToken : null, s.ReconnectToken, false), false);
+            await Send(s, new LoginResponseMessage(m.Token, account.Id, remember ? account.LoginToken : null, s.ReconnectToken, false), false).ConfigureAwait(false);
+            // The login notice the shared notification code picks for this account, if any.
+            GUID notice = SLoginNotificationController.GetNextNotification(XDebug.LogInstance, true, account.Player, Settings);
+            if (notice.IsValid)
+                await Send(s, new LoginNotificationMessage_FeCl(notice), true).ConfigureAwait(false);
         }
     }
 }

@@ -46,6 +46,9 @@ namespace BrisaTec.Ccg.Tests
             ClientSettings settings = MTSingleton<ClientSettings>.Instance;
             settings.SiteConfigUrl = server.SiteConfigUrl;
             settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+            // Nor a dialog an earlier engine left queued.
+            while (GameDialog.CurrentToken != 0)
+                GameDialog.Hide(GameDialog.CurrentToken);
             lock (StandAloneClient.Errors)
                 StandAloneClient.Errors.Clear();
         }
@@ -71,6 +74,12 @@ namespace BrisaTec.Ccg.Tests
             Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
             EngineLoop.RunFrame();
             Menu.LoginPanel.LoginButton.Instance.Click();
+        }
+
+        /// <summary>Lets the replies to the menu's login requests (player data, inventory) arrive, as a user waits for them.</summary>
+        private static void Settle()
+        {
+            Engine.RunUntil(() => false, 1);
         }
 
         private static bool MainMenuShowsTheAccount()
@@ -233,6 +242,213 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(account.Id, Client.LoginInfo.AccountId);
             Assert.Equal(account.LoginToken, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).LoginToken);
             Assert.Equal("NewPlayer", Client.PlayerData.Name);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AnUnverifiedGuestChangesItsEmailAndHasTheVerificationSentAgain()
+        {
+            // A guest that signed up on the website and has not verified its address yet; an
+            // earlier start saved its credentials.
+            GameServer.Account guest = server.CreateAccount("old@example.com", "guest password", "Guest1");
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
+            guest.Player.Email = guest.Email;
+            NewProcess();
+            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
+            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the guest");
+            Assert.True(Engine.RunUntil(() => Menu.AccountUnverifiedPanel.IsActive, 5), "no unverified notice");
+            Settle();
+
+            Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.ChangeEmailPanel.IsActive, 5), "no change e-mail panel");
+            Menu.ChangeEmailPanel.EmailField.Instance.text = "new@example.com";
+            Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.MessageBox.IsActive, 20), "no message box");
+            Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), Menu.MessageBox.Text);
+            Assert.Equal("new@example.com", guest.Email);
+            Assert.Equal("new@example.com", Client.PlayerData.Email);
+            Menu.MessageBox.Button0.Instance.Click();
+
+            // The profile's registration-pending notice sends the verification again.
+            GuestAccountRegisterPendingButton pending = Menu.PlayerProfile.GetComponentInChildren<GuestAccountRegisterPendingButton>();
+            Assert.NotNull(pending);
+            Assert.Equal(Localization.GetFormatted("MainMenu_GuestRegisterPending", "new@example.com"), pending.Label.text);
+            pending.ResendButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no dialog after resending");
+            Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Assert.Equal(new[] { "new@example.com", "new@example.com" }, server.VerificationMailsSent);
+            Assert.Single(server.ReceivedOf<EmailValidation_ClFe>());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ResetPasswordOpensTheWebsitesForgotPasswordPage()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, "");
+            Menu.LoginPanel.ResetPasswordButton.Click();
+            Assert.True(Engine.RunUntil(() => ResetPasswordPanel.IsInstantiated && ResetPasswordPanel.Instance.IsActive(), 5), "no reset password panel");
+            ResetPasswordPanel.Instance.EmailInputField.Instance.text = GameServer.Email;
+            // The login screen fetched the site config meanwhile.
+            Assert.True(Engine.RunUntil(() => SiteConfig.ServerInstance != null, 5));
+            ResetPasswordPanel.Instance.ResetButton.Instance.Click();
+
+            Assert.Equal(server.BaseUrl + "Account/ForgotPassword?email=" + Uri.EscapeDataString(GameServer.Email), Application.LastOpenedUrl);
+            Assert.Contains("ForgotPassword", Fetch(Application.LastOpenedUrl));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>From the login screen to the main menu with the default account, the replies settled.</summary>
+        private void LogInFromTheLoginScreen()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu");
+            Settle();
+        }
+
+        [Fact]
+        public void LogOutFromTheEscapeMenuEndsTheSessionAndShowsTheLoginPanel()
+        {
+            LogInFromTheLoginScreen();
+            Menu.OnBackButtonPressed();
+            Assert.True(Engine.RunUntil(() => Menu.EscapeMenu.gameObject.activeInHierarchy, 5), "no escape menu");
+            Menu.EscapeMenu.Concede.Instance.Click();
+            Assert.Equal(Localization.Get("MainMenu_LogoutConfirmation"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && MainMenu2.Instance.LoginPanel.IsActive, 20), "no login panel after logging out");
+            Assert.False(Client.IsLoggedIn);
+            Assert.True(Engine.RunUntil(() => server.HasReceived(EMessage.Logout), 5), "no logout sent");
+            Assert.Null(server.Default.Session);
+            Assert.Null(Client.LoginInfo.Token);
+            Assert.Equal(GameServer.Email, Menu.LoginPanel.EmailField.Text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ADroppedConnectionReconnectsAndWhatTheServerSentMeanwhileArrives()
+        {
+            LogInFromTheLoginScreen();
+            server.CloseConnections();
+            Assert.True(Engine.RunUntil(() => Client.IsReconnecting, 10), "the drop went unnoticed");
+            // Sent while the client is away: kept by the server until the reconnect acknowledges it.
+            server.Player.Gold += 40;
+            server.Push(server.Default, new PlayerDataMessage(0, server.Player)).Wait();
+
+            Assert.True(Engine.RunUntil(() => Client.ConnectionState == ConnectionState.LoggedIn && TopBar.Instance.GoldCounter.TargetValue == server.Player.Gold, 20), "no reconnect or no resent data");
+            Assert.Equal(server.AccountId, Assert.Single(server.ReceivedOf<LoginWithReconnectTokenMessage>()).AccountId);
+            Assert.Equal(EPanel.Main, Client.CurrentPanel);
+            Assert.False(Menu.MessageBox.IsActive);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void PingsAreAnsweredInOrder()
+        {
+            var warnings = new List<string>();
+            Application.LogCallback listen = (message, stack, type) => { if (type == LogType.Warning) lock (warnings) warnings.Add(message); };
+            Application.logMessageReceivedThreaded += listen;
+            try
+            {
+                LogInFromTheLoginScreen();
+                PingMessage_ClFe ping = Assert.Single(server.ReceivedOf<PingMessage_ClFe>());
+                Assert.True(ping.Time > 0);
+            }
+            finally
+            {
+                Application.logMessageReceivedThreaded -= listen;
+            }
+            lock (warnings)
+                Assert.DoesNotContain(warnings, w => w.Contains("ping"));
+            Assert.Equal(ConnectionState.LoggedIn, Client.ConnectionState);
+        }
+
+        [Fact]
+        public void DuringMaintenanceTheLoginShowsTheMaintenanceMessage()
+        {
+            server.IsGameAvailable = false;
+            server.MaintenanceStatus = "Back in an hour.";
+            StartToLoginScreen();
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no dialog");
+            Assert.Equal("Back in an hour.", GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Assert.True(Engine.RunUntil(() => Menu.LoginOrContinueAsGuestPanel.IsActive, 5), "not back on the login screen");
+            Assert.False(Client.IsLoggedIn);
+            Assert.Null(server.Default.Session);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheDeckMenuFetchesTheAccountsDecksOnline()
+        {
+            LogInFromTheLoginScreen();
+            // Another device renamed a deck meanwhile.
+            Deck deck = server.Player.DeckList.Decks[0];
+            deck.Name = "Renamed Elsewhere";
+            Menu.PlayerProfile.DeckButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => DeckManager.IsInstantiated && DeckManager.Instance.GetComponentsInChildren<DeckSlug>().Any(d => d.Name.text == deck.Name), 10),
+                "the deck list does not show the server's deck names");
+            Assert.True(server.HasReceived(EMessage.GetDeckList));
+
+            // DeckManager's Edit fetches the deck before the editor opens it; the crafting panel's
+            // unmake confirmation fetches all decks.
+            Deck fetched = null;
+            bool? all = null;
+            Client.RetrieveDeck(deck.Dbid, d => fetched = d);
+            Client.RetrieveAllDecks(ok => all = ok);
+            Assert.True(Engine.RunUntil(() => fetched != null && all != null, 10), "no deck replies");
+            Assert.Equal(deck.Name, fetched.Name);
+            Assert.Equal(deck.Cards.Count, fetched.Cards.Count);
+            Assert.True(all);
+            Assert.True(server.HasReceived(EMessage.GetDeck) && server.HasReceived(EMessage.GetAllDecks));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheServersAnnouncementShowsAtLoginUntilClosed()
+        {
+            server.Announcement = new TitleTextPair("Patch notes", "New cards this week.");
+            MainMenu2.CServerAnnouncementPanel.Closed = false;
+            LogInFromTheLoginScreen();
+
+            Assert.True(Menu.ServerAnnouncements.IsActive, "no announcement");
+            Assert.Equal("Patch notes", Menu.ServerAnnouncements.Title.text);
+            Assert.Equal("New cards this week.", Menu.ServerAnnouncements.Text.text);
+            Menu.ServerAnnouncements.CloseButton.Instance.Click();
+            Assert.True(MainMenu2.CServerAnnouncementPanel.Closed);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheLoginNoticeTheServerPicksShowsAndItsDismissalIsAcknowledged()
+        {
+            // A guest with a win and no sign-up pending gets the register notice.
+            GameServer.Account guest = server.CreateAccount(null, "guest password", "Guest1");
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+            guest.Player.PlayStats.WinsByMatchType = new Dictionary<MatchType, int> { { MatchType.Versus, 1 } };
+            NewProcess();
+            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
+            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Client.IsLoggedIn && Client.CurrentPanel == EPanel.LoginNotification, 20), "no login notice over the menu");
+            RegisterWarningPanel notice = Menu.LoadInPanelParent.GetComponentInChildren<RegisterWarningPanel>();
+            Assert.True(notice.IsActive());
+            EngineLoop.RunFrame();
+
+            notice.BackButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => server.HasReceived(EMessage.LoginNotification), 5), "no acknowledgement");
+            GUID registerWarning = Assert.Single(server.ReceivedOf<LoginNotificationAcknowledged_ClFe>()).LoginNotificationDataGuid;
+            Assert.Equal("RegisterWarning", MTSingleton<LoginNotificationDatabase>.Instance.Get(registerWarning).Name);
+            Assert.Equal(1, guest.Player.PlayerLoginNotificationData[registerWarning].DisplayCount);
+            Assert.False(Client.PanelStack.Contains(EPanel.LoginNotification));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -39,6 +39,7 @@ namespace BrisaTec.Ccg.Start
             RegisterShapes();
             MenuShapes.Register();
             BoardShapes.Register();
+            PlayShapes.Register();
         }
 
         /// <summary>

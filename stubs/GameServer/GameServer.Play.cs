@@ -44,6 +44,8 @@ namespace BrisaTec.Ccg.ServerStandIn
         public readonly List<PlaySeat> MatchQueue = new List<PlaySeat>();
         public readonly Dictionary<DBID, PlayMatch> Matches = new Dictionary<DBID, PlayMatch>();
         public readonly Dictionary<DBID, PlayGame> Games = new Dictionary<DBID, PlayGame>();
+        public readonly Dictionary<int, SeasonInfo> Seasons = new Dictionary<int, SeasonInfo>();
+        public readonly Dictionary<DBID, LeagueInfo> Leagues = new Dictionary<DBID, LeagueInfo>();
         private readonly Rng playRng = new Rng((uint)Environment.TickCount);
 
         /// <summary>The server's settings for the shared mode code: the game settings it sends, the rest as the project's own defaults.</summary>
@@ -158,6 +160,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 GameAction concede = GameAction.BuildConcede(game.State.GetPlayer(seat), 0);
                 return gameAction(s.Account, new GameActionMessage_FeCl(0, game.Id, game.History.GameActionCount, seat, concede, game.State.Checksum(), 0, 0));
             };
+            handlers[EMessage.GetRankedSeason] = (s, m) => Send(s, new GetRankedSeason_FeCl(m.Token, seasonInfo(playField<DBID>(m, "Dbid"))?.Clone("en-US")), true);
+            handlers[EMessage.GetRanked] = (s, m) => Send(s, new GetRanked_FeCl(m.Token, leagueInfo(playField<DBID>(m, "Dbid"))), true);
+            handlers[EMessage.JoinRanked] = (s, m) => joinRanked(s, m.Token);
             handlers[EMessage.Replay] = (s, m) =>
             {
                 PlayGame game;
@@ -165,6 +170,64 @@ namespace BrisaTec.Ccg.ServerStandIn
                     return Send(s, new ErrorMessage(m.Token, "ReplayNotFound"), true);
                 return Send(s, new Replay_FeCl(m.Token, game.Id, game.Setup, game.History), true);
             };
+        }
+
+        /// <summary>A season as the server keeps it (the current one for DBID.Invalid), its leagues made as it sets them up.</summary>
+        private SeasonInfo seasonInfo(DBID seasonId)
+        {
+            SeasonData data = seasonId.IsValid ? WorldDatabase.Instance.seasondb.GetByDbid(seasonId) : WorldDatabase.Instance.GetCurrentSeasonData();
+            if (data == null)
+                return null;
+            SeasonInfo season;
+            if (!Seasons.TryGetValue(data.Index, out season))
+            {
+                season = new SeasonInfo(data.Index, data.Dbid, data.Start, data.End);
+                season.Init();
+                Seasons[data.Index] = season;
+            }
+            return season;
+        }
+
+        private LeagueInfo leagueInfo(DBID leagueId)
+        {
+            LeagueInfo league;
+            if (Leagues.TryGetValue(leagueId, out league))
+                return league;
+            SeasonData data = WorldDatabase.Instance.GetSeasonData(SeasonInfo.GetSeasonFromLeagueDbid(leagueId));
+            SeasonInfo season = data != null ? seasonInfo(data.Dbid) : null;
+            RankTier tier = RankTier.None;
+            SeasonInfo.LeagueDigest digest = season != null ? season.GetLeague(leagueId, out tier) : null;
+            if (digest == null)
+                return null;
+            league = new LeagueInfo(tier, digest.Index, leagueId) { Season = season.Dbid, Name = digest.Name };
+            Leagues[leagueId] = league;
+            return league;
+        }
+
+        /// <summary>The player joins the league of its rank's tier in the current season (a first ranking starts at 0 RP).</summary>
+        private async Task joinRanked(Session s, ulong token)
+        {
+            SeasonInfo season = seasonInfo(DBID.Invalid);
+            PlayerData player = s.Account.Player;
+            if (season == null)
+            {
+                await Send(s, new ErrorMessage(token, "NoSeason"), true).ConfigureAwait(false);
+                return;
+            }
+            if (player.Ranking == null)
+                player.Ranking = new Ranking();
+            int rp = player.Ranking.HasRanking(season.Index) ? player.Ranking.LatestRP : 0;
+            RankTier tier = Ranking.GetRankTierFromRP(rp);
+            DBID leagueId = season.GetFirstLeagueId(tier);
+            LeagueInfo league = leagueInfo(leagueId);
+            if (!league.Ladder.Any(e => e.CachedPlayerName.AccountId == s.Account.Id))
+            {
+                league.Add(new LeagueInfo.LadderEntry(s.Account.Id, player.Portrait, player.Name, rp));
+                season.GetLeague(tier, leagueId).Count++;
+            }
+            player.Ranking.JoinLeague(season.Index, leagueId, SeasonInfo.GetLeagueName("en-US", tier, league.Index), rp);
+            await Send(s, new PlayerDataMessage(0, player), true).ConfigureAwait(false);
+            await Send(s, new JoinLeague_FeCl(token, leagueId, null), true).ConfigureAwait(false);
         }
 
         /// <summary>The deck an account queues with: its arena deck for arena bouts, else one of its decks.</summary>
@@ -184,6 +247,10 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return;
             }
             await leaveQueue(s.Account).ConfigureAwait(false);
+            // A first ranked game of the season places the player in a league.
+            SeasonData current = WorldDatabase.Instance.GetCurrentSeasonData();
+            if (matchType == MatchType.Ranked && current != null && !Ranking.HasRanking(s.Account.Player.Ranking, current.Index))
+                await joinRanked(s, token).ConfigureAwait(false);
             var seat = new PlaySeat
             {
                 Account = s.Account,
@@ -213,7 +280,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 seat.Ready = false;
                 MatchQueue.Add(seat);
-                await Push(seat.Account, new MatchOnDeckUpdate_FeCl(seat.Token, match.GameId, match.Seats.Count, 0, true)).ConfigureAwait(false);
+                await Push(seat.Account, new MatchOnDeckUpdate_FeCl(0, match.GameId, match.Seats.Count, 0, true)).ConfigureAwait(false);
             }
         }
 
@@ -238,7 +305,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 MatchQueue.Remove(q);
             Matches[match.GameId] = match;
             foreach (PlaySeat q in match.Seats)
-                await Push(q.Account, new MatchOnDeck_FeCl(q.Token, match.GameId, match.MatchType, MatchOnDeckMs, match.Seats.Count, true)).ConfigureAwait(false);
+                await Push(q.Account, new MatchOnDeck_FeCl(0, match.GameId, match.MatchType, MatchOnDeckMs, match.Seats.Count, true)).ConfigureAwait(false);
         }
 
         private async Task readyUp(Account account, DBID gameId, bool ready)
@@ -258,7 +325,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             seat.Ready = true;
             int readyCount = match.Seats.Count(q => q.Ready);
             foreach (PlaySeat q in match.Seats)
-                await Push(q.Account, new MatchOnDeckUpdate_FeCl(q.Token, match.GameId, match.Seats.Count, readyCount, false)).ConfigureAwait(false);
+                await Push(q.Account, new MatchOnDeckUpdate_FeCl(0, match.GameId, match.Seats.Count, readyCount, false)).ConfigureAwait(false);
             if (readyCount < match.Seats.Count)
                 return;
             Matches.Remove(gameId);
@@ -278,6 +345,8 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Level = data.Level,
                 Emotes = data.Emotes,
                 cardback = deck.Cardback,
+                RP = data.Ranking != null ? data.Ranking.LatestRP : -1,
+                MMR = data.Ranking != null ? data.Ranking.MMR : 0,
             };
             player.CachedPlayerName.AccountId = account.Id;
             player.CachedPlayerName.Name = data.Name;
@@ -364,6 +433,13 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 GameResultPlayer own = result.Players.FirstOrDefault(p => p.AccountId == account.Id && p.MobGuid == GUID.Invalid);
                 Rewards rewards = BaseGameMode.GetRewards(playRng, game.Setup, settings, DateTime.UtcNow, result, account.Player);
+                // The ladder's part: RP and MMR from Ranking, worked out on the server's copy of the game.
+                int seat = game.Setup.players.FindIndex(p => p.controller == account.Id && !p.isAi);
+                foreach (Rewards ranked in new[] { Ranked.GetRpReward(playRng, settings, sgame, sgame.players[seat]), Ranked.GetMmrReward(playRng, settings, sgame, sgame.players[seat]) })
+                {
+                    if (ranked != null)
+                        rewards = Rewards.Merge(playRng, settings, account.Player, rewards, ranked);
+                }
                 if (rewards != null)
                 {
                     var events = new SGameEventDispatcher();

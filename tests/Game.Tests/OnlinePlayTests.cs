@@ -230,6 +230,39 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
     
+        [Fact]
+        public void ARankedPlayerJoinsALeagueQueuesAndEarnsRankPointsFromAWin()
+        {
+            server.Player.Level = 5;
+            ClientController client = LoggedIn();
+            Assert.Null(server.Player.Ranking);
+            Menu.MenuClick(EPanel.Ranked);
+            RankedPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null
+                && panel.MatchPanelInstance.Button1.gameObject.activeSelf && panel.MatchPanelInstance.Button1.Interactable, 30), "the ranked panel offers no Enter");
+            panel.MatchPanelInstance.Button1.Instance.Click();
+
+            // The first ranked queue of the season places the player in the Bronze league.
+            Assert.True(Engine.RunUntil(() => client.Ranking != null, 10));
+            SeasonInfo season = Assert.Single(server.Seasons.Values);
+            Assert.Equal(WorldDatabase.Instance.GetCurrentSeasonData().Index, season.Index);
+            LeagueInfo league = Assert.Single(server.Leagues.Values);
+            Assert.Equal(RankTier.Bronze, league.Tier);
+            Assert.Equal(client.AccountId, Assert.Single(league.Ladder).CachedPlayerName.AccountId);
+            Assert.Equal(league.Dbid, client.Ranking.GetLeague(season.Index));
+
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Ranked, game.MatchType);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
+            int rp = game.GetRewards().Where(r => r.type == Rewards.Type.RP).Sum(r => r.value.iValue);
+            Assert.True(rp > 0, "no RP for the win");
+            Assert.Equal(rp, server.Player.Ranking.LatestRP);
+            Assert.True(Engine.RunUntil(() => client.Ranking.LatestRP == rp, 10));
+            NoPlayErrors();
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {

@@ -1,0 +1,47 @@
+// The start's shapes for the online play panels (ranked, match queue): the children and sibling components their saved scenes and prefabs give.
+using TMPro;
+using UnityEngine;
+using BrisaTec.Util;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Start
+{
+    public static class PlayShapes
+    {
+        public static void Register()
+        {
+            // Unity's dropdown shows its choice in a caption label.
+            SceneKit.Shape<Dropdown>(dropdown =>
+            {
+                if (dropdown.captionText == null)
+                    dropdown.captionText = SceneKit.Child(dropdown.gameObject, "Label").AddComponent<Text>();
+            });
+
+            // The ranked panel's tabs: a toggle group around them, each tab a label.
+            SceneKit.Shape<RankedPanel>(panel =>
+            {
+                if (panel.TabContainer != null && panel.TabContainer.GetComponentInParent<ToggleGroup>() == null)
+                    panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
+                foreach (Toggle tab in panel.GetComponentsInChildren<Toggle>(true))
+                {
+                    if (tab.GetComponentInChildren<TextMeshProUGUI>(true) == null)
+                        SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+                }
+            });
+
+            // A context menu greys out the panel it belongs to while it shows (the panel's CanvasGroup).
+            SceneKit.Shape<XScrollList>(list =>
+            {
+                if (list.ParentPanel != null && list.ParentPanel.GetComponent<CanvasGroup>() == null)
+                    list.ParentPanel.AddComponent<CanvasGroup>();
+            });
+
+            // The match panels' loading tips proxy holds the tips controller.
+            SceneKit.TemplateShape<ProxyGameObject>(template =>
+            {
+                if (template.GetComponent<LoadingTipsController>() == null)
+                    SceneKit.Add(template, typeof(LoadingTipsController));
+            });
+        }
+    }
+}

@@ -371,7 +371,12 @@ namespace BrisaTec.Ccg.ServerStandIn
             GameSimulator.BeginGame(game.State);
             Games[setup.id] = game;
             foreach (Account account in game.Humans)
+            {
+                if (account.Player.MatchHistory == null)
+                    account.Player.MatchHistory = new MatchHistory(account.Id);
+                account.Player.MatchHistory.EnterGame(setup, account.Id);
                 await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
+            }
             return game;
         }
 
@@ -449,7 +454,10 @@ namespace BrisaTec.Ccg.ServerStandIn
                     new SRewardsController(XDebug.LogInstance, account.Player, settings, events).Apply(rewards, ref updates, game.Setup.MatchType, "game");
                 }
                 if (own != null)
+                {
                     own.Rewards = rewards;
+                    account.Player.MatchHistory.RecordResult(result, own);
+                }
             }
             game.Result = result;
             foreach (Account account in game.Humans)

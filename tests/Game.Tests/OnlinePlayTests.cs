@@ -263,6 +263,49 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
 
+        [Fact]
+        public void AFinishedGameIsWatchedFromTheMatchHistoryAndARunningOneSpectated()
+        {
+            ClientController client = LoggedIn();
+            EnterCasualQueue();
+            GameController game = CombatStarted();
+            PlayUntil(game, () => game.SGame.Turn >= 2);
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20));
+            DBID finished = game.GameSetup.id;
+            int actions = game.History.GameActionCount;
+            MatchEntry entry = server.Player.MatchHistory.Matches.Single(e => e.GameId == finished);
+            game.ExitGame();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
+
+            // The profile's match history: Watch on the game's row.
+            Menu.ShowPanel(EPanel.PlayerProfileDetails);
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated, 10), "no profile details");
+            PlayerProfileDetailsPanel.Instance.OnClickContextWatch(new MatchEntryContext(entry.MatchType, finished, entry.Result, entry.Time), client.AccountId);
+            GameController replay = null;
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && (replay = GameController.Instance) != game && replay.IsReplay, 30), "no replay");
+            Assert.Equal(finished, replay.GameSetup.id);
+            // Fastest speed; the recorded actions play back to the game's end.
+            GameRecorder.SpeedSetting = GameRecorder.MaxSpeedSetting;
+            Assert.True(Engine.RunUntil(() => replay.SGame.IsGameOver, 120), "the replay stopped at turn " + replay.SGame.Turn);
+            Assert.Equal(actions, replay.History.GameActionCount);
+            replay.ExitGame();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
+
+            // A friend's running game, watched as it stands.
+            using (var first = new RawPlayer(server, "First"))
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameServer.PlayGame running = null;
+                Task.Run(async () => running = await server.StartGame(MatchType.Versus, new[] { first.Account, second.Account }
+                    .Select(a => new KeyValuePair<GameServer.Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList(), false)).Wait(5000);
+                client.WatchMatch(running.Id);
+                Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsSpectator, 30), "not spectating");
+                Assert.Equal(running.Id, GameController.Instance.GameSetup.id);
+            }
+            NoPlayErrors();
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {

@@ -214,6 +214,10 @@ namespace BrisaTec.Ccg
 				case EMessage.GameResult:
 					handleTypedMessage<GameResult_FeCl>(message, handleGameResult);
 					break;
+				case EMessage.ArenaAction:
+					// The server's result of an arena bout.
+					handleTypedMessage<ArenaAction_FeCl>(message, m => m is ArenaActionBoutResult_FeCl bout && HasArenaState && ArenaState.HandleBoutResult(bout));
+					break;
 				case EMessage.LoginNotification:
 				case EMessage.Success:
 					break;
@@ -386,6 +390,11 @@ namespace BrisaTec.Ccg
 				playerData.UserSettings = new UserSettings();
 			}
 			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(playerData.DailyMissionStateCollection) : null;
+			// The arena draft's parameters are not serialized: they are put back into the state received.
+			if (playerData.ArenaState != null)
+			{
+				playerData.ArenaState.PostReceiveFixup();
+			}
 			if (StandAloneRewardsController != null || IsStandAlone)
 			{
 				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());

@@ -163,6 +163,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             handlers[EMessage.GetRankedSeason] = (s, m) => Send(s, new GetRankedSeason_FeCl(m.Token, seasonInfo(playField<DBID>(m, "Dbid"))?.Clone("en-US")), true);
             handlers[EMessage.GetRanked] = (s, m) => Send(s, new GetRanked_FeCl(m.Token, leagueInfo(playField<DBID>(m, "Dbid"))), true);
             handlers[EMessage.JoinRanked] = (s, m) => joinRanked(s, m.Token);
+            handlers[EMessage.ArenaGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            handlers[EMessage.ArenaAction] = (s, m) => arenaAction(s, m);
+            handlers[EMessage.DraftPick] = (s, m) => draftPick(s, (DraftPick_ClFe)m);
             handlers[EMessage.Replay] = (s, m) =>
             {
                 PlayGame game;
@@ -228,6 +231,127 @@ namespace BrisaTec.Ccg.ServerStandIn
             player.Ranking.JoinLeague(season.Index, leagueId, SeasonInfo.GetLeagueName("en-US", tier, league.Index), rp);
             await Send(s, new PlayerDataMessage(0, player), true).ConfigureAwait(false);
             await Send(s, new JoinLeague_FeCl(token, leagueId, null), true).ConfigureAwait(false);
+        }
+
+        /// <summary>Arena: start (0 free, 1 gold entry held in escrow), the drafted deck, the final rewards.</summary>
+        private Task arenaAction(Session s, NetMessage m)
+        {
+            PlayerData player = s.Account.Player;
+            var deck = m as ArenaActionSendDeck_ClFe;
+            if (deck != null)
+            {
+                string error = player.ArenaState != null ? player.ArenaState.SetDeck(deck.Cards, deck.PlayerModifiers, deck.Name, deck.Art, deck.Cardback, player) : "NoArena";
+                return Send(s, error != null ? (NetMessage)new ErrorMessage(m.Token, error) : new ArenaAction_FeCl(m.Token, ArenaState.EAction.Deck, 1), true);
+            }
+            var action = (ArenaAction_ClFe)m;
+            switch (action.Action)
+            {
+                case ArenaState.EAction.Start:
+                {
+                    bool paid = action.Value == 1;
+                    if (paid && player.Gold < Settings.ArenaEntryFeeGold)
+                        return Send(s, new ErrorMessage(m.Token, "NotEnoughGold"), true);
+                    var state = new ArenaState();
+                    if (!state.Begin(playRng, Settings, paid, null))
+                        return Send(s, new ErrorMessage(m.Token, "ArenaBeginFailed"), true);
+                    if (paid)
+                        player.Gold -= Settings.ArenaEntryFeeGold;
+                    dealDraftOptions(state.DraftState);
+                    player.ArenaState = state;
+                    player.SetFlag(PlayerDataStatusFlags.ArenaInProgress, true);
+                    return Send(s, new ArenaAction_FeCl(m.Token, ArenaState.EAction.Start, 1), true);
+                }
+                case ArenaState.EAction.CollectReward:
+                {
+                    if (player.ArenaState == null)
+                        return Send(s, new ErrorMessage(m.Token, "NoArena"), true);
+                    var settings = new PlaySettings(this);
+                    Rewards rewards = player.ArenaState.GetFinalRewards(settings, player, playRng);
+                    applyRewards(s.Account, rewards, MatchType.Arena, settings);
+                    player.ArenaState = null;
+                    player.SetFlag(PlayerDataStatusFlags.ArenaInProgress, false);
+                    return Send(s, new ArenaActionRewards_FeCl(m.Token, rewards), true);
+                }
+                default:
+                    return Send(s, new ErrorMessage(m.Token, "UnknownArenaAction"), true);
+            }
+        }
+
+        /// <summary>The cards a draft pool offers, sorted as SDraftParameters sorts them into its pools.</summary>
+        private static List<CardData> draftPool(SDraftParameters parameters, SDraftParameters.PoolType type)
+        {
+            return CardDatabase.Instance.byguid.Values.Where(card =>
+            {
+                if (!parameters.CardSets.Contains(card.set) || card.Hide)
+                    return false;
+                switch (type)
+                {
+                    case SDraftParameters.PoolType.Common: return card.DraftWeight > 0 && (int)card.type < 5 && !card.IsVanity && card.rarity == CardRarity.Common;
+                    case SDraftParameters.PoolType.Uncommon: return card.DraftWeight > 0 && (int)card.type < 5 && !card.IsVanity && card.rarity == CardRarity.Uncommon;
+                    case SDraftParameters.PoolType.Rare: return card.DraftWeight > 0 && (int)card.type < 5 && !card.IsVanity && (card.rarity == CardRarity.Rare || card.rarity == CardRarity.Epic);
+                    case SDraftParameters.PoolType.Path:
+                    case SDraftParameters.PoolType.MobPath: return card.type == CardType.Path && !CardDatabase.Instance.Relics.IsDefaultRelic(card.guid);
+                    case SDraftParameters.PoolType.Power:
+                    case SDraftParameters.PoolType.MobPower: return card.type == CardType.Power && !CardDatabase.Instance.Relics.IsDefaultRelic(card.guid);
+                    case SDraftParameters.PoolType.Boost: return card.type == CardType.Event && card.HasTag("Boost");
+                    case SDraftParameters.PoolType.Cull: return card.type == CardType.Event && card.HasTag("Cull");
+                    default: return false;
+                }
+            }).OrderBy(card => card.guid.value).ToList();
+        }
+
+        /// <summary>The options of the draft's round: each slot of its pool an option of cards drawn from the slot's pools.</summary>
+        private void dealDraftOptions(SDraft draft)
+        {
+            draft.CurrentPicks = 0;
+            draft.CurrentOptions = new List<List<GUID>>();
+            if (draft.Done)
+                return;
+            SDraftParameters parameters = SDraftParameters.GetOrLoadFromResource("DraftParameters");
+            SDraftParameters.DraftPool pool = parameters.GetDraftPool(XMath.Min(draft.Round, parameters.DraftPools.Count - 1));
+            foreach (SDraftParameters.DraftSlot slot in pool.Slots)
+            {
+                var option = new List<GUID>();
+                foreach (var item in slot.Items)
+                {
+                    List<CardData> cards = draftPool(parameters, item.Item1);
+                    for (int i = 0; i < item.Item2 && cards.Count > 0; i++)
+                        option.Add(cards[(int)playRng.GenerateUint((uint)cards.Count)].guid);
+                }
+                draft.CurrentOptions.Add(option);
+            }
+        }
+
+        /// <summary>A pick of the running arena or gauntlet draft: the option's cards join the collection, the next round is dealt.</summary>
+        private Task draftPick(Session s, DraftPick_ClFe pick)
+        {
+            PlayerData player = s.Account.Player;
+            SDraft draft = player.ArenaState != null && player.ArenaState.DraftState != null && !player.ArenaState.DraftState.Done ? player.ArenaState.DraftState
+                : player.GauntletState != null ? player.GauntletState.DraftState : null;
+            var response = new DraftResponse();
+            if (draft == null || pick.Round != draft.Round || pick.Index < 0 || pick.Index >= draft.CurrentOptions.Count || draft.CurrentOptions[pick.Index].FirstOrDefault() != pick.CardGuid)
+            {
+                response.Error = "InvalidPick";
+            }
+            else
+            {
+                response.PickedList = new List<GUID>(draft.CurrentOptions[pick.Index]);
+                draft.HandlePickResponse(response);
+                draft.Round++;
+                dealDraftOptions(draft);
+                response.PickRoundDone = true;
+                response.DraftDone = draft.Done;
+            }
+            if (draft != null)
+            {
+                response.TargetRounds = draft.TargetRounds;
+                response.Round = draft.Round;
+                response.CurrentOptions = SDraft.CloneOptions(draft.CurrentOptions);
+                response.CurrentPicks = draft.CurrentPicks;
+                response.ConcurrentPicks = 1;
+                response.ColorWeights = draft.ColorWeights != null ? draft.ColorWeights.ToArray() : null;
+            }
+            return Send(s, new DraftResponse_FeCl(pick.Token, response), true);
         }
 
         /// <summary>The deck an account queues with: its arena deck for arena bouts, else one of its decks.</summary>
@@ -420,6 +544,18 @@ namespace BrisaTec.Ccg.ServerStandIn
                 await endGame(game).ConfigureAwait(false);
         }
 
+        /// <summary>Rewards applied to the account by the shared rewards code.</summary>
+        private static void applyRewards(Account account, Rewards rewards, MatchType matchType, PlaySettings settings)
+        {
+            if (rewards == null)
+                return;
+            var events = new SGameEventDispatcher();
+            events.InitializeRefereneces(new SAchievementCollection(account.Player.AchievementStateCollection),
+                new SDailyMissionCollection(XDebug.LogInstance, settings, null, account.Player.DailyMissionStateCollection ?? new SDailyMissionStateCollection()));
+            var updates = new List<NetMessage>();
+            new SRewardsController(XDebug.LogInstance, account.Player, settings, events).Apply(rewards, ref updates, matchType, "game");
+        }
+
         /// <summary>The result of the server's copy, each human's rewards from the mode's GetRewards applied to its account.</summary>
         private async Task endGame(PlayGame game)
         {
@@ -445,18 +581,19 @@ namespace BrisaTec.Ccg.ServerStandIn
                     if (ranked != null)
                         rewards = Rewards.Merge(playRng, settings, account.Player, rewards, ranked);
                 }
-                if (rewards != null)
-                {
-                    var events = new SGameEventDispatcher();
-                    events.InitializeRefereneces(new SAchievementCollection(account.Player.AchievementStateCollection),
-                        new SDailyMissionCollection(XDebug.LogInstance, settings, null, account.Player.DailyMissionStateCollection ?? new SDailyMissionStateCollection()));
-                    var updates = new List<NetMessage>();
-                    new SRewardsController(XDebug.LogInstance, account.Player, settings, events).Apply(rewards, ref updates, game.Setup.MatchType, "game");
-                }
+                applyRewards(account, rewards, game.Setup.MatchType, settings);
                 if (own != null)
                 {
                     own.Rewards = rewards;
                     account.Player.MatchHistory.RecordResult(result, own);
+                }
+                ArenaState arena = account.Player.ArenaState;
+                if (game.Setup.MatchType == MatchType.Arena && arena != null && own != null)
+                {
+                    var stage = new ArenaState.ArenaStage(arena.Stage, game.Id) { State = own.IsWinner ? ArenaState.ArenaStage.EState.Won : ArenaState.ArenaStage.EState.Lost };
+                    var bout = new ArenaActionBoutResult_FeCl(stage, arena.Wins + (own.IsWinner ? 1 : 0), arena.Losses + (own.IsLoser ? 1 : 0), ArenaState.EState.OnDeck, 0);
+                    arena.HandleBoutResult(bout);
+                    await Push(account, bout).ConfigureAwait(false);
                 }
             }
             game.Result = result;

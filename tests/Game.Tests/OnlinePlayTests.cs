@@ -306,6 +306,64 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
 
+        [Fact]
+        public void AnArenaRunIsDraftedPlayedThroughMatchmakingAndRewarded()
+        {
+            server.Player.Level = 6;
+            ClientController client = LoggedIn();
+            Menu.MenuClick(EPanel.Arena);
+            ArenaPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<ArenaPanel>()) != null && panel.IsActive(), 10), "no arena panel");
+            // The free entry.
+            panel.StartArena(0);
+            Assert.True(Engine.RunUntil(() => client.ArenaState != null && client.ArenaState.DraftState != null, 10), "no arena started");
+            // What the stage list's draft node opens (ArenaPanel.draft).
+            client.LoadDraft(client.ArenaState.DraftState, "Arena", null, "Title_ArenaDraft", null, d => { });
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
+            Assert.True(server.Player.GetFlag(PlayerDataStatusFlags.ArenaInProgress));
+
+            // Each round the first option is picked, as a click on its card does, until the server deals no more.
+            Draft draft = UnityEngine.Object.FindObjectOfType<Draft>();
+            SDraft state = client.ArenaState.DraftState;
+            while (state.CurrentOptions.Count > 0)
+            {
+                int round = state.Round;
+                draft.SendPick(state.CurrentOptions[0][0], 0);
+                Assert.True(Engine.RunUntil(() => state.Round > round, 10), "no answer to the pick of round " + round);
+            }
+            Assert.True(server.Player.ArenaState.DraftState.Done);
+            Assert.Equal(server.Player.ArenaState.DraftState.Collection.Count, state.Collection.Count);
+
+            // The deck editor's save sends the drafted deck; Next Battle queues for the bout.
+            // (The editor opens on the constructed deck; the user adds every other drafted card.)
+            Deck deck = state.ConstructDeck();
+            deck.SetAllCards(state.Collection.CloneCardList());
+            client.ArenaState.Deck = deck;
+            bool? sent = null;
+            ArenaPanel.SendDeck(ok => sent = ok);
+            Assert.True(Engine.RunUntil(() => sent != null, 10));
+            Assert.True(sent.Value, "the deck was refused");
+            client.BeginArenaBout(0);
+            // The match panel's Play.
+            Assert.True(Engine.RunUntil(() => client.IsMatchOnDeck, 10), "no arena match");
+            client.MatchReady(true);
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Arena, game.MatchType);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults && client.ArenaState.Wins == 1, 20), "no bout result");
+            Assert.Equal(1, client.ArenaState.Stage);
+            Assert.Equal(1, server.Player.ArenaState.Wins);
+
+            // The run's final rewards (ArenaPanel's collect).
+            ArenaActionRewards_FeCl collected = null;
+            ulong token = client.RegisterMessageHandler(client, (m, c) => collected = m as ArenaActionRewards_FeCl);
+            client.Send(new ArenaAction_ClFe(token, ArenaState.EAction.CollectReward, 0));
+            Assert.True(Engine.RunUntil(() => collected != null, 10), "no final rewards");
+            Assert.Null(server.Player.ArenaState);
+            NoPlayErrors();
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {

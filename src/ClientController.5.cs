@@ -247,6 +247,10 @@ namespace BrisaTec.Ccg
 				case EMessage.GameResult:
 					handleTypedMessage<GameResult_FeCl>(message, handleGameResult);
 					break;
+				case EMessage.ArenaAction:
+					// The server's result of an arena bout.
+					handleTypedMessage<ArenaAction_FeCl>(message, m => m is ArenaActionBoutResult_FeCl bout && HasArenaState && ArenaState.HandleBoutResult(bout));
+					break;
 				case EMessage.LoginNotification:
 					// The notice the server picked for this login; the main menu shows it.
 					handleTypedMessage<LoginNotificationMessage_FeCl>(message, m => { LoginNotificationGuid = m.LoginNotificationDataGuid; return true; });
@@ -425,6 +429,11 @@ namespace BrisaTec.Ccg
 			}
 			// Stand-alone, the saved state is handed over as the server hands it to a client (every daily slot filled).
 			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(IsStandAlone ? SDailyMissionCollection.SerializeForClient(playerData.DailyMissionStateCollection) : playerData.DailyMissionStateCollection) : null;
+			// The arena draft's parameters are not serialized: they are put back into the state received.
+			if (playerData.ArenaState != null)
+			{
+				playerData.ArenaState.PostReceiveFixup();
+			}
 			if (StandAloneRewardsController != null || IsStandAlone)
 			{
 				StandAloneRewardsController = new SRewardsController(XDebug.LogInstance, playerData, MTSingleton<StandaloneSettingsHandle>.Instance, localGameEvents());

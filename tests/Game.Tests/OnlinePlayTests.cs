@@ -230,6 +230,140 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
     
+        [Fact]
+        public void ARankedPlayerJoinsALeagueQueuesAndEarnsRankPointsFromAWin()
+        {
+            server.Player.Level = 5;
+            ClientController client = LoggedIn();
+            Assert.Null(server.Player.Ranking);
+            Menu.MenuClick(EPanel.Ranked);
+            RankedPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null
+                && panel.MatchPanelInstance.Button1.gameObject.activeSelf && panel.MatchPanelInstance.Button1.Interactable, 30), "the ranked panel offers no Enter");
+            panel.MatchPanelInstance.Button1.Instance.Click();
+
+            // The first ranked queue of the season places the player in the Bronze league.
+            Assert.True(Engine.RunUntil(() => client.Ranking != null, 10));
+            SeasonInfo season = Assert.Single(server.Seasons.Values);
+            Assert.Equal(WorldDatabase.Instance.GetCurrentSeasonData().Index, season.Index);
+            LeagueInfo league = Assert.Single(server.Leagues.Values);
+            Assert.Equal(RankTier.Bronze, league.Tier);
+            Assert.Equal(client.AccountId, Assert.Single(league.Ladder).CachedPlayerName.AccountId);
+            Assert.Equal(league.Dbid, client.Ranking.GetLeague(season.Index));
+
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Ranked, game.MatchType);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
+            int rp = game.GetRewards().Where(r => r.type == Rewards.Type.RP).Sum(r => r.value.iValue);
+            Assert.True(rp > 0, "no RP for the win");
+            Assert.Equal(rp, server.Player.Ranking.LatestRP);
+            Assert.True(Engine.RunUntil(() => client.Ranking.LatestRP == rp, 10));
+            NoPlayErrors();
+        }
+
+        [Fact]
+        public void AFinishedGameIsWatchedFromTheMatchHistoryAndARunningOneSpectated()
+        {
+            ClientController client = LoggedIn();
+            EnterCasualQueue();
+            GameController game = CombatStarted();
+            PlayUntil(game, () => game.SGame.Turn >= 2);
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20));
+            DBID finished = game.GameSetup.id;
+            int actions = game.History.GameActionCount;
+            MatchEntry entry = server.Player.MatchHistory.Matches.Single(e => e.GameId == finished);
+            game.ExitGame();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
+
+            // The profile's match history: Watch on the game's row.
+            Menu.ShowPanel(EPanel.PlayerProfileDetails);
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated, 10), "no profile details");
+            PlayerProfileDetailsPanel.Instance.OnClickContextWatch(new MatchEntryContext(entry.MatchType, finished, entry.Result, entry.Time), client.AccountId);
+            GameController replay = null;
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && (replay = GameController.Instance) != game && replay.IsReplay, 30), "no replay");
+            Assert.Equal(finished, replay.GameSetup.id);
+            // Fastest speed; the recorded actions play back to the game's end.
+            GameRecorder.SpeedSetting = GameRecorder.MaxSpeedSetting;
+            Assert.True(Engine.RunUntil(() => replay.SGame.IsGameOver, 120), "the replay stopped at turn " + replay.SGame.Turn);
+            Assert.Equal(actions, replay.History.GameActionCount);
+            replay.ExitGame();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
+
+            // A friend's running game, watched as it stands.
+            using (var first = new RawPlayer(server, "First"))
+            using (var second = new RawPlayer(server, "Second"))
+            {
+                GameServer.PlayGame running = null;
+                Task.Run(async () => running = await server.StartGame(MatchType.Versus, new[] { first.Account, second.Account }
+                    .Select(a => new KeyValuePair<GameServer.Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList(), false)).Wait(5000);
+                client.WatchMatch(running.Id);
+                Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsSpectator, 30), "not spectating");
+                Assert.Equal(running.Id, GameController.Instance.GameSetup.id);
+            }
+            NoPlayErrors();
+        }
+
+        [Fact]
+        public void AnArenaRunIsDraftedPlayedThroughMatchmakingAndRewarded()
+        {
+            server.Player.Level = 6;
+            ClientController client = LoggedIn();
+            Menu.MenuClick(EPanel.Arena);
+            ArenaPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<ArenaPanel>()) != null && panel.IsActive(), 10), "no arena panel");
+            // The free entry.
+            panel.StartArena(0);
+            Assert.True(Engine.RunUntil(() => client.ArenaState != null && client.ArenaState.DraftState != null, 10), "no arena started");
+            // What the stage list's draft node opens (ArenaPanel.draft).
+            client.LoadDraft(client.ArenaState.DraftState, "Arena", null, "Title_ArenaDraft", null, d => { });
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
+            Assert.True(server.Player.GetFlag(PlayerDataStatusFlags.ArenaInProgress));
+
+            // Each round the first option is picked, as a click on its card does, until the server deals no more.
+            Draft draft = UnityEngine.Object.FindObjectOfType<Draft>();
+            SDraft state = client.ArenaState.DraftState;
+            while (state.CurrentOptions.Count > 0)
+            {
+                int round = state.Round;
+                draft.SendPick(state.CurrentOptions[0][0], 0);
+                Assert.True(Engine.RunUntil(() => state.Round > round, 10), "no answer to the pick of round " + round);
+            }
+            Assert.True(server.Player.ArenaState.DraftState.Done);
+            Assert.Equal(server.Player.ArenaState.DraftState.Collection.Count, state.Collection.Count);
+
+            // The deck editor's save sends the drafted deck; Next Battle queues for the bout.
+            // (The editor opens on the constructed deck; the user adds every other drafted card.)
+            Deck deck = state.ConstructDeck();
+            deck.SetAllCards(state.Collection.CloneCardList());
+            client.ArenaState.Deck = deck;
+            bool? sent = null;
+            ArenaPanel.SendDeck(ok => sent = ok);
+            Assert.True(Engine.RunUntil(() => sent != null, 10));
+            Assert.True(sent.Value, "the deck was refused");
+            client.BeginArenaBout(0);
+            // The match panel's Play.
+            Assert.True(Engine.RunUntil(() => client.IsMatchOnDeck, 10), "no arena match");
+            client.MatchReady(true);
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Arena, game.MatchType);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults && client.ArenaState.Wins == 1, 20), "no bout result");
+            Assert.Equal(1, client.ArenaState.Stage);
+            Assert.Equal(1, server.Player.ArenaState.Wins);
+
+            // The run's final rewards (ArenaPanel's collect).
+            ArenaActionRewards_FeCl collected = null;
+            ulong token = client.RegisterMessageHandler(client, (m, c) => collected = m as ArenaActionRewards_FeCl);
+            client.Send(new ArenaAction_ClFe(token, ArenaState.EAction.CollectReward, 0));
+            Assert.True(Engine.RunUntil(() => collected != null, 10), "no final rewards");
+            Assert.Null(server.Player.ArenaState);
+            NoPlayErrors();
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {

@@ -259,5 +259,39 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(panel.ButtonA.Interactable);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void LinkingTwitchInTheBrowserShowsTheStreamAndTheOverlayPostsTheMenu()
+        {
+            LogIn();
+            // The global object PostDownloadInitialLoad holds beside the ClientController.
+            new GameObject("TwitchOverlayController").AddComponent<TwitchOverlayController>();
+            SceneKit.BeginScene();
+            // The options panel's streaming page, from its prefab.
+            OptionsStreamingPanel page = UnityEngine.Object.Instantiate(SceneKit.Prefab(typeof(OptionsStreamingPanel), 0).GetComponent<OptionsStreamingPanel>(), SceneKit.Canvas("OptionsCanvas").transform, false);
+            StandAloneClient.Frame();
+            page.Show(true);
+            Assert.True(Until(() => page.LinkAccountButton.Interactable));
+            Assert.False(page.StreamDetailsCanvasGroup.gameObject.activeSelf);
+
+            // The link button opens the website's page, where the player signs in to Twitch.
+            page.LinkAccountButton.Instance.Click();
+            Assert.StartsWith(server.BaseUrl + "Account/Twitch?LinkCode=", Application.LastOpenedUrl);
+            using (var browser = new System.Net.Http.HttpClient())
+                Assert.True(browser.GetAsync(Application.LastOpenedUrl).Result.IsSuccessStatusCode);
+            Assert.True(Until(() => page.StreamDetailsCanvasGroup.gameObject.activeSelf));
+            Assert.Contains(OAuthProvider.Twitch, client.PlayerData.LinkedOAuthProviders);
+
+            // In the main menu, the overlay gets its token and posts the menu's state where the settings point.
+            EngineLoop.RegisterScene("MainMenu2", scene => { });
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu2");
+            Assert.True(Engine.RunUntil(() => !server.TwitchMessages.IsEmpty, 15));
+            Assert.True(server.TwitchMessages.TryPeek(out KeyValuePair<string, string> post));
+            Assert.Equal("Bearer twitch-token-" + server.AccountId, post.Key);
+            Assert.Contains("broadcast", post.Value);
+            // Asked before the link (no Twitch user: the overlay stops) and again once linked.
+            Assert.Equal(2, server.ReceivedOf<TwitchTokenGet_ClFe>().Count);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

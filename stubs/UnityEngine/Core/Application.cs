@@ -157,10 +157,13 @@ namespace UnityEngine
             }
         }
 
-        // Opens nothing.
+        // Opens nothing; the host reads the last URL (a test plays the browser with it).
         public static void OpenURL(string url)
         {
+            LastOpenedUrl = url;
         }
+
+        public static string LastOpenedUrl { get; private set; }
 
         // Advertising identifiers are not supported on this platform.
         public static bool RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback delegateMethod)

@@ -293,5 +293,24 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(2, server.ReceivedOf<TwitchTokenGet_ClFe>().Count);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void AReleaseBuildReportsItsErrorsToTheHostTheSettingsName()
+        {
+            LogIn();
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", "1");
+            try
+            {
+                XDebug.LogError("Crash test: the deck would not load");
+                Assert.True(Until(() => server.CrashReports.Any(r => r.Contains("the+deck+would+not+load") || r.Contains("the%20deck%20would%20not%20load"))));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", null);
+            }
+            string report = server.CrashReports.First();
+            Assert.Contains("LogType=Error", report);
+            Assert.Contains("Version=", report);
+        }
     }
 }

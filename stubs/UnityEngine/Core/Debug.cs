@@ -17,8 +17,8 @@ namespace UnityEngine
     {
         private static readonly object s_Lock = new object();
 
-        // This stand-in is a development player, not a release build.
-        public static bool isDebugBuild { get { return true; } }
+        // This stand-in is a development player, or a release build when $UNITY_STANDIN_RELEASE is 1.
+        public static bool isDebugBuild { get { return Environment.GetEnvironmentVariable("UNITY_STANDIN_RELEASE") != "1"; } }
 
         public static bool developerConsoleVisible { get; set; }
 

@@ -312,5 +312,31 @@ namespace BrisaTec.Ccg.Tests
             Assert.Contains("LogType=Error", report);
             Assert.Contains("Version=", report);
         }
+
+        [Fact]
+        public void StringTablesDownloadFromTheCdnAndAreRevalidatedWithTheirETag()
+        {
+            LogIn();
+            XResult first = null;
+            LocalizationInGameController.RefreshStrings(r => first = r);
+            Assert.True(Until(() => first != null));
+            Assert.True(first.Success, first.Error?.ToString());
+            string cache = Path.Combine(Application.persistentDataPath, "StringTable.en-US.json");
+            string meta = File.ReadAllText(Path.Combine(Application.persistentDataPath, "StringTable.en-US.meta"));
+            Assert.Contains("ETag", meta);
+            Assert.True(File.Exists(cache));
+
+            // The next refresh asks with If-None-Match; "not modified" keeps the cached copy.
+            File.WriteAllText(cache, File.ReadAllText(cache).Replace("\"Cancel\": \"Cancel\"", "\"Cancel\": \"Cancel (cached)\""));
+            XResult second = null;
+            LocalizationInGameController.RefreshStrings(r => second = r);
+            Assert.True(Until(() => second != null));
+            Assert.True(second.Success);
+            Assert.Equal("Cancel (cached)", Localization.Get("Cancel"));
+            StandAloneClient.AssertNoErrors();
+            // The bundled table again, for the tests that follow.
+            Localization.Instance.LoadStringTable(null, null, Localization.Instance.Locale, false, null, true, false, null);
+            Assert.Equal("Cancel", Localization.Get("Cancel"));
+        }
     }
 }

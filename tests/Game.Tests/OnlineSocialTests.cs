@@ -338,5 +338,28 @@ namespace BrisaTec.Ccg.Tests
             Localization.Instance.LoadStringTable(null, null, Localization.Instance.Locale, false, null, true, false, null);
             Assert.Equal("Cancel", Localization.Get("Cancel"));
         }
+
+        [Fact]
+        public void BundlesMissingFromStreamingAssetsLoadFromTheFallbackTheSettingsName()
+        {
+            string home = Engine.Fresh();
+            // The installed bundles sit in another folder; StreamingAssets is empty.
+            Bundles.Write(Scenes.Names);
+            string fallback = Path.Combine(home, "BundleFallback");
+            Directory.Move(Application.streamingAssetsPath, fallback);
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.StreamingAssetsFallback = fallback;
+            try
+            {
+                AssetBundleLoader loader = AssetBundleLoader.Instance;
+                loader.UpdateAndLoadAssetBundlesAsync();
+                Assert.True(Until(() => loader.State == AssetBundleLoader.EState.Ready || loader.State == AssetBundleLoader.EState.Error));
+                Assert.Equal(AssetBundleLoader.EState.Ready, loader.State);
+            }
+            finally
+            {
+                settings.StreamingAssetsFallback = null;
+            }
+        }
     }
 }

@@ -361,5 +361,36 @@ namespace BrisaTec.Ccg.Tests
                 settings.StreamingAssetsFallback = null;
             }
         }
+
+        [Fact]
+        public void LoginWithGoogleInTheBrowserLogsInOnceThePageIsSignedIn()
+        {
+            Engine.Fresh();
+            server = new GameServer();
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = server.SiteConfigUrl;
+            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
+            MainMenu2 menu = MainMenu2.Instance;
+            menu.ShowPanel(EPanel.Login);
+            StandAloneClient.Frame();
+
+            // The Google button opens the provider's page; the client polls while it is not signed in.
+            menu.LoginPanel.LoginWithGoogleButton.Instance.Click();
+            string page = Application.LastOpenedUrl;
+            Assert.StartsWith(server.BaseUrl + "Account/ExternalLogin?OAuthProvider=Google&RhinoAuthToken=", page);
+            Assert.False(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn, 4));
+            using (var browser = new System.Net.Http.HttpClient())
+                Assert.True(browser.GetAsync(page).Result.IsSuccessStatusCode);
+            Assert.True(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn, 15));
+            Assert.Equal(server.AccountId, ClientController.Instance.LoginInfo.AccountId);
+            Assert.Equal(server.AccountId, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).AccountId);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -83,12 +83,6 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.SocialAction] = (s, m) => socialAction(s, (SocialAction_ClFe)m);
             handlers[EMessage.TourneyOrganizerChallenge] = (s, m) => organizerChallenge(s, (TourneyOrganizerChallenge_ClFe)m);
-            handlers[EMessage.TourneySchedule] = (s, m) =>
-            {
-                var request = (TournamentSchedule_ClFe)m;
-                var schedule = new TournamentSchedule(request.Index) { State = TournamentState.Valid };
-                return Send(s, new TournamentSchedule_FeCl(m.Token, request.Index, schedule, request.Seq), true);
-            };
             handlers[EMessage.LinkOAuthProviderBrowser] = (s, m) =>
             {
                 string code = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();

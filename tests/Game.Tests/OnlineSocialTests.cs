@@ -134,11 +134,35 @@ namespace BrisaTec.Ccg.Tests
             GameServer.Account friend = Player("Friendly");
             ClientSocial social() => client.Social;
 
+            SceneKit.BeginScene();
+            // The portraits come from the asset bundles, loaded as the start loads them.
+            Bundles.Write(Scenes.Names);
+            AssetBundleLoader.Instance.UpdateAndLoadAssetBundlesAsync();
+            Assert.True(Until(() => AssetBundleLoader.Instance.State == AssetBundleLoader.EState.Ready));
+            // The prefab's tabs (labelled toggles in a group) and lists (scroll views with their content).
+            CommunityPanel prefab = SceneKit.Prefab(typeof(CommunityPanel), 0).GetComponent<CommunityPanel>();
+            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
+            {
+                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+                foreach (XToggle tab in new[] { prefab.FollowingButton, prefab.FollowersButton, prefab.BlockingButton, prefab.GuildButton })
+                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+                foreach (UnityEngine.UI.ScrollRect scroll in new[] { prefab.FollowingScroll, prefab.FollowersScroll, prefab.BlockingScroll, prefab.GuildScroll })
+                {
+                    scroll.content = SceneKit.Child(scroll.gameObject, "Content").GetComponent<RectTransform>();
+                    scroll.viewport = scroll.GetComponent<RectTransform>();
+                }
+            }
+            CommunityPanel panel = CommunityPanel.Show(prefab, SceneKit.Canvas("CommunityCanvas").transform, new CommunityPanelParams(0, 0, null));
+            StandAloneClient.Frame();
+
             Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => social().IsFollowing(friend.Id)));
             Assert.True(social().Following[friend.Id].IsOnline);
+            CommunityFriendEntry entry() => panel.FollowingScroll.content.GetComponentsInChildren<CommunityFriendEntry>().SingleOrDefault(e => e.AccountId == friend.Id);
+            Assert.Equal("Friendly", entry().Name.text);
             Social.PerformSocialAction(SocialAction.Favorite, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => social().Following[friend.Id].IsFavorite));
+            Assert.True(entry().IsFavorite);
 
             // The friend follows back: the follower list and the log show it.
             server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow)).Wait();
@@ -163,6 +187,15 @@ namespace BrisaTec.Ccg.Tests
             SceneKit.BeginScene();
             SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
             Assert.Equal(1, log.Content.childCount);
+            // The pop-up of the main menu's canvas, which fades in and out.
+            SocialNotification prefab = SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>();
+            if (prefab.GetComponent<XPanelFade>() == null)
+            {
+                prefab.gameObject.AddComponent<CanvasGroup>();
+                prefab.gameObject.AddComponent<XPanelFade>();
+            }
+            SocialNotification popup = UnityEngine.Object.Instantiate(prefab, SceneKit.Canvas("MenuCanvas").transform, false);
+            popup.Initialize();
 
             // The friend logs in; the server's operators broadcast; the server notices a favourite.
             server.Connect(friend);
@@ -174,6 +207,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.FollowedBy, SocialNotify.NotificationBroadcast, SocialNotify.Favorite }, Notified());
             // The broadcast is a pop-up only.
             Assert.Equal(3, log.Content.childCount);
+            Assert.True(Until(() => popup.Text.text == "Maintenance at noon"));
             StandAloneClient.AssertNoErrors();
         }
 
@@ -362,8 +396,8 @@ namespace BrisaTec.Ccg.Tests
             }
         }
 
-        [Fact]
-        public void LoginWithGoogleInTheBrowserLogsInOnceThePageIsSignedIn()
+        /// <summary>The start, online against a fresh server, up to MainMenu2's login panel.</summary>
+        private MainMenu2 StartOnline()
         {
             Engine.Fresh();
             server = new GameServer();
@@ -379,6 +413,13 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2 menu = MainMenu2.Instance;
             menu.ShowPanel(EPanel.Login);
             StandAloneClient.Frame();
+            return menu;
+        }
+
+        [Fact]
+        public void LoginWithGoogleInTheBrowserLogsInOnceThePageIsSignedIn()
+        {
+            MainMenu2 menu = StartOnline();
 
             // The Google button opens the provider's page; the client polls while it is not signed in.
             menu.LoginPanel.LoginWithGoogleButton.Instance.Click();

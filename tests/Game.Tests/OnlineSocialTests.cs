@@ -43,6 +43,8 @@ namespace BrisaTec.Ccg.Tests
             Engine.Fresh();
             CardDatabase.Instantiate();
             _ = WorldDatabase.Instance;
+            // The start's scenes and what its prefabs hold (the panels below are made from them).
+            Scenes.RegisterAll();
             server = new GameServer();
             prepare?.Invoke(server);
             SiteConfig.ServerInstance = null;
@@ -111,9 +113,6 @@ namespace BrisaTec.Ccg.Tests
             if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
                 prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
             FindPlayerDialog dialog = UnityEngine.Object.Instantiate(prefab, canvas.transform, false);
-            // The prefab's list: the scroll view's content and viewport.
-            dialog.PlayerScroll.content = SceneKit.Child(dialog.PlayerScroll.gameObject, "Content").GetComponent<RectTransform>();
-            dialog.PlayerScroll.viewport = dialog.PlayerScroll.GetComponent<RectTransform>();
             dialog.Init("Find", "Follow", p => { }, new[] { FindPlayerDialog.FindPlayerSource.All, FindPlayerDialog.FindPlayerSource.Online });
 
             // The player types a name and presses enter; the only match is listed and selected.
@@ -139,18 +138,13 @@ namespace BrisaTec.Ccg.Tests
             Bundles.Write(Scenes.Names);
             AssetBundleLoader.Instance.UpdateAndLoadAssetBundlesAsync();
             Assert.True(Until(() => AssetBundleLoader.Instance.State == AssetBundleLoader.EState.Ready));
-            // The prefab's tabs (labelled toggles in a group) and lists (scroll views with their content).
+            // The prefab's tabs: labelled toggles in a group.
             CommunityPanel prefab = SceneKit.Prefab(typeof(CommunityPanel), 0).GetComponent<CommunityPanel>();
             if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
             {
                 prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
                 foreach (XToggle tab in new[] { prefab.FollowingButton, prefab.FollowersButton, prefab.BlockingButton, prefab.GuildButton })
                     SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
-                foreach (UnityEngine.UI.ScrollRect scroll in new[] { prefab.FollowingScroll, prefab.FollowersScroll, prefab.BlockingScroll, prefab.GuildScroll })
-                {
-                    scroll.content = SceneKit.Child(scroll.gameObject, "Content").GetComponent<RectTransform>();
-                    scroll.viewport = scroll.GetComponent<RectTransform>();
-                }
             }
             CommunityPanel panel = CommunityPanel.Show(prefab, SceneKit.Canvas("CommunityCanvas").transform, new CommunityPanelParams(0, 0, null));
             StandAloneClient.Frame();
@@ -190,10 +184,7 @@ namespace BrisaTec.Ccg.Tests
             // The pop-up of the main menu's canvas, which fades in and out.
             SocialNotification prefab = SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>();
             if (prefab.GetComponent<XPanelFade>() == null)
-            {
-                prefab.gameObject.AddComponent<CanvasGroup>();
                 prefab.gameObject.AddComponent<XPanelFade>();
-            }
             SocialNotification popup = UnityEngine.Object.Instantiate(prefab, SceneKit.Canvas("MenuCanvas").transform, false);
             popup.Initialize();
 

@@ -237,6 +237,23 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AChallengeToAFriendWhoIsOfflineIsRefused()
+        {
+            LogIn();
+            GameServer.Account friend = server.CreateAccount("friendly@example.com", "secret", "Friendly");
+            var errors = new List<string>();
+            Social.SocialActionResponse += (action, game, other, error) => errors.Add(error);
+            Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Social.Challenge(SocialAction.Challenge1v1, friend.Player.Name, friend.Id, GUID.Invalid);
+            Assert.True(Until(() => errors.Count == 2));
+            Assert.Equal(new string[] { null, "ChallengeUnavailable" }, errors);
+            Assert.False(Social.CanChallenge(friend.Id));
+            Assert.Null(client.Social.CurrentChallenge);
+            Assert.Empty(server.Challenges);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheOrganizerPairsTwoPlayersAndHearsTheirGameStart()
         {
             LogIn(s => s.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer));

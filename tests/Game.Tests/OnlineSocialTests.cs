@@ -43,6 +43,8 @@ namespace BrisaTec.Ccg.Tests
             Engine.Fresh();
             CardDatabase.Instantiate();
             _ = WorldDatabase.Instance;
+            // The start's scenes and what its prefabs hold (the panels below are made from them).
+            Scenes.RegisterAll();
             server = new GameServer();
             prepare?.Invoke(server);
             SiteConfig.ServerInstance = null;
@@ -111,9 +113,6 @@ namespace BrisaTec.Ccg.Tests
             if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
                 prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
             FindPlayerDialog dialog = UnityEngine.Object.Instantiate(prefab, canvas.transform, false);
-            // The prefab's list: the scroll view's content and viewport.
-            dialog.PlayerScroll.content = SceneKit.Child(dialog.PlayerScroll.gameObject, "Content").GetComponent<RectTransform>();
-            dialog.PlayerScroll.viewport = dialog.PlayerScroll.GetComponent<RectTransform>();
             dialog.Init("Find", "Follow", p => { }, new[] { FindPlayerDialog.FindPlayerSource.All, FindPlayerDialog.FindPlayerSource.Online });
 
             // The player types a name and presses enter; the only match is listed and selected.
@@ -134,11 +133,30 @@ namespace BrisaTec.Ccg.Tests
             GameServer.Account friend = Player("Friendly");
             ClientSocial social() => client.Social;
 
+            SceneKit.BeginScene();
+            // The portraits come from the asset bundles, loaded as the start loads them.
+            Bundles.Write(Scenes.Names);
+            AssetBundleLoader.Instance.UpdateAndLoadAssetBundlesAsync();
+            Assert.True(Until(() => AssetBundleLoader.Instance.State == AssetBundleLoader.EState.Ready));
+            // The prefab's tabs: labelled toggles in a group.
+            CommunityPanel prefab = SceneKit.Prefab(typeof(CommunityPanel), 0).GetComponent<CommunityPanel>();
+            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
+            {
+                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
+                foreach (XToggle tab in new[] { prefab.FollowingButton, prefab.FollowersButton, prefab.BlockingButton, prefab.GuildButton })
+                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+            }
+            CommunityPanel panel = CommunityPanel.Show(prefab, SceneKit.Canvas("CommunityCanvas").transform, new CommunityPanelParams(0, 0, null));
+            StandAloneClient.Frame();
+
             Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => social().IsFollowing(friend.Id)));
             Assert.True(social().Following[friend.Id].IsOnline);
+            CommunityFriendEntry entry() => panel.FollowingScroll.content.GetComponentsInChildren<CommunityFriendEntry>().SingleOrDefault(e => e.AccountId == friend.Id);
+            Assert.Equal("Friendly", entry().Name.text);
             Social.PerformSocialAction(SocialAction.Favorite, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => social().Following[friend.Id].IsFavorite));
+            Assert.True(entry().IsFavorite);
 
             // The friend follows back: the follower list and the log show it.
             server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow)).Wait();
@@ -163,6 +181,12 @@ namespace BrisaTec.Ccg.Tests
             SceneKit.BeginScene();
             SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
             Assert.Equal(1, log.Content.childCount);
+            // The pop-up of the main menu's canvas, which fades in and out.
+            SocialNotification prefab = SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>();
+            if (prefab.GetComponent<XPanelFade>() == null)
+                prefab.gameObject.AddComponent<XPanelFade>();
+            SocialNotification popup = UnityEngine.Object.Instantiate(prefab, SceneKit.Canvas("MenuCanvas").transform, false);
+            popup.Initialize();
 
             // The friend logs in; the server's operators broadcast; the server notices a favourite.
             server.Connect(friend);
@@ -174,6 +198,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.FollowedBy, SocialNotify.NotificationBroadcast, SocialNotify.Favorite }, Notified());
             // The broadcast is a pop-up only.
             Assert.Equal(3, log.Content.childCount);
+            Assert.True(Until(() => popup.Text.text == "Maintenance at noon"));
             StandAloneClient.AssertNoErrors();
         }
 
@@ -208,6 +233,23 @@ namespace BrisaTec.Ccg.Tests
             Assert.Empty(client.Social.Challengers);
             Assert.Empty(server.Challenges);
             Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.Challenge1v1, SocialNotify.DeclineChallengeBy, SocialNotify.Challenge1v1, SocialNotify.CancelChallenge, SocialNotify.BeginChallengeBy }, Notified());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AChallengeToAFriendWhoIsOfflineIsRefused()
+        {
+            LogIn();
+            GameServer.Account friend = server.CreateAccount("friendly@example.com", "secret", "Friendly");
+            var errors = new List<string>();
+            Social.SocialActionResponse += (action, game, other, error) => errors.Add(error);
+            Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Social.Challenge(SocialAction.Challenge1v1, friend.Player.Name, friend.Id, GUID.Invalid);
+            Assert.True(Until(() => errors.Count == 2));
+            Assert.Equal(new string[] { null, "ChallengeUnavailable" }, errors);
+            Assert.False(Social.CanChallenge(friend.Id));
+            Assert.Null(client.Social.CurrentChallenge);
+            Assert.Empty(server.Challenges);
             StandAloneClient.AssertNoErrors();
         }
 
@@ -257,6 +299,146 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Until(() => panel.StatusText.text == "Error: PlayersUnavailable"));
             StandAloneClient.Frame();
             Assert.True(panel.ButtonA.Interactable);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void LinkingTwitchInTheBrowserShowsTheStreamAndTheOverlayPostsTheMenu()
+        {
+            LogIn();
+            // The global object PostDownloadInitialLoad holds beside the ClientController.
+            new GameObject("TwitchOverlayController").AddComponent<TwitchOverlayController>();
+            SceneKit.BeginScene();
+            // The options panel's streaming page, from its prefab.
+            OptionsStreamingPanel page = UnityEngine.Object.Instantiate(SceneKit.Prefab(typeof(OptionsStreamingPanel), 0).GetComponent<OptionsStreamingPanel>(), SceneKit.Canvas("OptionsCanvas").transform, false);
+            StandAloneClient.Frame();
+            page.Show(true);
+            Assert.True(Until(() => page.LinkAccountButton.Interactable));
+            Assert.False(page.StreamDetailsCanvasGroup.gameObject.activeSelf);
+
+            // The link button opens the website's page, where the player signs in to Twitch.
+            page.LinkAccountButton.Instance.Click();
+            Assert.StartsWith(server.BaseUrl + "Account/Twitch?LinkCode=", Application.LastOpenedUrl);
+            using (var browser = new System.Net.Http.HttpClient())
+                Assert.True(browser.GetAsync(Application.LastOpenedUrl).Result.IsSuccessStatusCode);
+            Assert.True(Until(() => page.StreamDetailsCanvasGroup.gameObject.activeSelf));
+            Assert.Contains(OAuthProvider.Twitch, client.PlayerData.LinkedOAuthProviders);
+
+            // In the main menu, the overlay gets its token and posts the menu's state where the settings point.
+            EngineLoop.RegisterScene("MainMenu2", scene => { });
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu2");
+            Assert.True(Engine.RunUntil(() => !server.TwitchMessages.IsEmpty, 15));
+            Assert.True(server.TwitchMessages.TryPeek(out KeyValuePair<string, string> post));
+            Assert.Equal("Bearer twitch-token-" + server.AccountId, post.Key);
+            Assert.Contains("broadcast", post.Value);
+            // Asked before the link (no Twitch user: the overlay stops) and again once linked.
+            Assert.Equal(2, server.ReceivedOf<TwitchTokenGet_ClFe>().Count);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AReleaseBuildReportsItsErrorsToTheHostTheSettingsName()
+        {
+            LogIn();
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", "1");
+            try
+            {
+                XDebug.LogError("Crash test: the deck would not load");
+                Assert.True(Until(() => server.CrashReports.Any(r => r.Contains("the+deck+would+not+load") || r.Contains("the%20deck%20would%20not%20load"))));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", null);
+            }
+            string report = server.CrashReports.First();
+            Assert.Contains("LogType=Error", report);
+            Assert.Contains("Version=", report);
+        }
+
+        [Fact]
+        public void StringTablesDownloadFromTheCdnAndAreRevalidatedWithTheirETag()
+        {
+            LogIn();
+            XResult first = null;
+            LocalizationInGameController.RefreshStrings(r => first = r);
+            Assert.True(Until(() => first != null));
+            Assert.True(first.Success, first.Error?.ToString());
+            string cache = Path.Combine(Application.persistentDataPath, "StringTable.en-US.json");
+            string meta = File.ReadAllText(Path.Combine(Application.persistentDataPath, "StringTable.en-US.meta"));
+            Assert.Contains("ETag", meta);
+            Assert.True(File.Exists(cache));
+
+            // The next refresh asks with If-None-Match; "not modified" keeps the cached copy.
+            File.WriteAllText(cache, File.ReadAllText(cache).Replace("\"Cancel\": \"Cancel\"", "\"Cancel\": \"Cancel (cached)\""));
+            XResult second = null;
+            LocalizationInGameController.RefreshStrings(r => second = r);
+            Assert.True(Until(() => second != null));
+            Assert.True(second.Success);
+            Assert.Equal("Cancel (cached)", Localization.Get("Cancel"));
+            StandAloneClient.AssertNoErrors();
+            // The bundled table again, for the tests that follow.
+            Localization.Instance.LoadStringTable(null, null, Localization.Instance.Locale, false, null, true, false, null);
+            Assert.Equal("Cancel", Localization.Get("Cancel"));
+        }
+
+        [Fact]
+        public void BundlesMissingFromStreamingAssetsLoadFromTheFallbackTheSettingsName()
+        {
+            string home = Engine.Fresh();
+            // The installed bundles sit in another folder; StreamingAssets is empty.
+            Bundles.Write(Scenes.Names);
+            string fallback = Path.Combine(home, "BundleFallback");
+            Directory.Move(Application.streamingAssetsPath, fallback);
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.StreamingAssetsFallback = fallback;
+            try
+            {
+                AssetBundleLoader loader = AssetBundleLoader.Instance;
+                loader.UpdateAndLoadAssetBundlesAsync();
+                Assert.True(Until(() => loader.State == AssetBundleLoader.EState.Ready || loader.State == AssetBundleLoader.EState.Error));
+                Assert.Equal(AssetBundleLoader.EState.Ready, loader.State);
+            }
+            finally
+            {
+                settings.StreamingAssetsFallback = null;
+            }
+        }
+
+        /// <summary>The start, online against a fresh server, up to MainMenu2's login panel.</summary>
+        private MainMenu2 StartOnline()
+        {
+            Engine.Fresh();
+            server = new GameServer();
+            SiteConfig.ServerInstance = null;
+            MaintenanceModeStatus.LastServerInstance = null;
+            HttpAccessFactory.Shutdown();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            settings.SiteConfigUrl = server.SiteConfigUrl;
+            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
+            MainMenu2 menu = MainMenu2.Instance;
+            menu.ShowPanel(EPanel.Login);
+            StandAloneClient.Frame();
+            return menu;
+        }
+
+        [Fact]
+        public void LoginWithGoogleInTheBrowserLogsInOnceThePageIsSignedIn()
+        {
+            MainMenu2 menu = StartOnline();
+
+            // The Google button opens the provider's page; the client polls while it is not signed in.
+            menu.LoginPanel.LoginWithGoogleButton.Instance.Click();
+            string page = Application.LastOpenedUrl;
+            Assert.StartsWith(server.BaseUrl + "Account/ExternalLogin?OAuthProvider=Google&RhinoAuthToken=", page);
+            Assert.False(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn, 4));
+            using (var browser = new System.Net.Http.HttpClient())
+                Assert.True(browser.GetAsync(page).Result.IsSuccessStatusCode);
+            Assert.True(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn, 15));
+            Assert.Equal(server.AccountId, ClientController.Instance.LoginInfo.AccountId);
+            Assert.Equal(server.AccountId, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).AccountId);
             StandAloneClient.AssertNoErrors();
         }
     }

@@ -54,6 +54,25 @@ namespace BrisaTec.Ccg
 			SaveLocal(false);
 		}
 
+		/// <summary>
+		/// Hands the updates the shared server code made on this machine (a store purchase, say) to
+		/// the client as the server's messages arrive, then what a purchase changes without a message
+		/// of its own: the balances it charged and the inventory it filled.
+		/// </summary>
+		public void DeliverLocalUpdates(List<NetMessage> updates)
+		{
+			if (updates != null)
+			{
+				foreach (NetMessage update in updates)
+				{
+					handleMessageLoggedIn(update);
+				}
+			}
+			PropertyChangeHandler.Activate(Property.Gold, playerData.Gold);
+			PropertyChangeHandler.Activate(Property.Mythril, playerData.Premium);
+			GetInventory();
+		}
+
 		/// <summary>The server's answer to a claim or an auto-unmake, worked out on this machine; other requests are echoed.</summary>
 		private NetMessage answerLocally(NetMessage message)
 		{

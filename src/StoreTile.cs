@@ -230,6 +230,7 @@ namespace BrisaTec.Ccg
             onPurchaseResult(result);
             if (succeeded)
             {
+                cc.DeliverLocalUpdates(updates);
                 cc.SaveLocal();
             }
         }

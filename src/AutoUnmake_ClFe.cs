@@ -6,7 +6,7 @@ namespace BrisaTec.Ccg
     [Readable(MaxLen = 80)]
     public class AutoUnmake_ClFe : NetMessage
     {
-        /// <summary>true: unmake the cards; false: only report what would be unmade.</summary>
+        /// <summary>true: only report what would be unmade (AutoUnmakePanel's preview); false: unmake the cards.</summary>
         public bool Charge;
 
         private AutoUnmake_ClFe() : base(EMessage.AutoUnmake) { }

@@ -1967,7 +1967,7 @@ namespace BrisaTec.Ccg
 		{
 			bool modified;
 			int count = getLocalDailyMissions().Count;
-			// The server has its databases loaded; here the missions' loads on first use.
+			// The server has its databases loaded; here the missions' database loads on first use.
 			_ = MTSingleton<DailyMissionDatabase>.Instance;
 			getLocalDailyMissions().UnlockMissionsOnLoad(playerData);
 			getLocalDailyMissions().RefreshDailyMissions(playerData, IServerSettings, out modified);

@@ -4,7 +4,7 @@ using BrisaTec.Util;
 namespace BrisaTec.Ccg
 {
 	// What the server does for the player, done on this machine through the shared server code
-	// when stand-alone: the result of a game, the progress of daily missions.
+	// when stand-alone: a game's result, daily mission progress, claims and the store's updates.
 	public partial class ClientController : GlobalSingleton<ClientController>
 	{
 		/// <summary>Records a finished local game as the server records a result: the win and the match history entry.</summary>
@@ -37,8 +37,8 @@ namespace BrisaTec.Ccg
 		/// <summary>Credits a daily mission's progress as the server does (ClientServerPlayer.DailyMissionProgressIncrement).</summary>
 		private void localDailyMissionProgress(GUID dailyMissionGuid, long incrementAmount)
 		{
-			SDailyMission mission = getLocalDailyMissions().Get(dailyMissionGuid);
-			if (!IsStandAlone || mission == null)
+			SDailyMission mission = IsStandAlone ? getLocalDailyMissions().Get(dailyMissionGuid) : null;
+			if (mission == null)
 			{
 				return;
 			}

@@ -27,6 +27,7 @@ namespace BrisaTec.Ccg.Tests
             PlayerSaveData save = PlayerSaveData.LoadLast();
             edit(save);
             save.Save(false);
+            StandAloneClient.Errors.Clear();
             Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
             ClientController client = ClientController.Instance;
             Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));
@@ -51,22 +52,6 @@ namespace BrisaTec.Ccg.Tests
             }, 30), "the end-of-game screen showed no buttons");
             winLose.ButtonLeft.Instance.Click();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
-        }
-
-        /// <summary>The reward sockets a reward slug's prefab holds.</summary>
-        static PlayerLevelSlugReward[] Sockets()
-        {
-            return Enumerable.Range(0, 3).Select(i => SceneKit.Add<PlayerLevelSlugReward>(new GameObject("Reward" + i, typeof(RectTransform)))).ToArray();
-        }
-
-        /// <summary>A player progression panel under the main menu's panels; shape gives it what its prefab holds.</summary>
-        static T ProgressionPanel<T>(Action<T> shape) where T : Component
-        {
-            GameObject go = new GameObject(typeof(T).Name, typeof(RectTransform));
-            go.transform.SetParent(MainMenu2.Instance.LoadInPanelParent);
-            T panel = SceneKit.Add<T>(go);
-            shape(panel);
-            return panel;
         }
 
         /// <summary>The slug's claim button, then a click through the rewards shown until done.</summary>
@@ -147,17 +132,23 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenuClient(save => { save.Level = 3; save.Experience = 300; save.Maat = 300; });
             int gold = client.Gold;
+            MainMenu2.Instance.QuestsMenuClick();
+            Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
+            PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
 
-            PlayerLevelsPanel levels = ProgressionPanel<PlayerLevelsPanel>(p => { p.PlayerLevelPadding = new RectOffset(); p.PlayerLevelSlugPrefab.Rewards = Sockets(); });
+            quests.LevelsButton.isOn = true;
+            PlayerLevelsPanel levels = quests.GetComponentInChildren<PlayerLevelsPanel>();
             Claim<PlayerLevelSlug>(levels, 2, () => levels.Interactable);
             Assert.Equal(gold + 100, client.Gold);
             Assert.True(client.ClaimedLevelRewards.Get(2));
             Assert.True(client.HasLevelUpRewardsToCollect());   // level 3's is still there
 
-            PlayerMaatPanel maats = ProgressionPanel<PlayerMaatPanel>(p => { p.MaatRewardPadding = new RectOffset(); p.MaatRewardSlugPrefab.Rewards = Sockets(); });
+            quests.MaatButton.isOn = true;
+            PlayerMaatPanel maats = quests.GetComponentInChildren<PlayerMaatPanel>();
             Claim<MaatRewardSlug>(maats, 1, () => maats.Interactable);
             Assert.Equal(gold + 150, client.Gold);
             Assert.True(client.ClaimedMaatRewards.Get(1));
+            StandAloneClient.AssertNoErrors();
             PlayerSaveData saved = StandAloneClient.Saved();
             Assert.Equal(gold + 150, saved.Gold);
             Assert.True(saved.ClaimedLevelRewards.Get(2) && saved.ClaimedMaatRewards.Get(1));

@@ -3,7 +3,6 @@ using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -218,21 +217,19 @@ namespace BrisaTec.Ccg.Tests
             int gold = client.Gold, packs = client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
             Assert.Equal(gold, bar.GoldCounter.TargetValue);
 
-            // A StorePanel's tile for one core pack (100 gold or 10 mythril), as StorePanel.DeferredInitialize makes it.
-            StorePanel store = new GameObject("StorePanel", typeof(RectTransform)).AddComponent<StorePanel>();
-            store.ErrorText = new GameObject("ErrorText", typeof(RectTransform)).AddComponent<Text>();
-            store.ErrorTextAnimator = new GameObject("ErrorAnimator").AddComponent<Animator>();
-            StoreActionHandlerCollection.StaticInitialize();
-            StoreTile tile = new GameObject("StoreTile", typeof(RectTransform)).AddComponent<StoreTile>();
-            tile.Title = new GameObject("Title", typeof(RectTransform)).AddComponent<Text>();
-            tile.Initialize(store, MTSingleton<StoreDisplayDatabase>.Instance.Entries.First(e => e.ItemLinkGuid == (GUID)0x0f92d7f7c70b252cul));
+            // The Store menu's tile for one core pack (100 gold or 10 mythril).
+            MainMenu2.Instance.StoreMenuClick();
+            StoreTile tile = null;
+            Assert.True(Engine.RunUntil(() => (tile = StorePanel.Instance?.GetComponentsInChildren<StoreTile>()
+                .FirstOrDefault(t => t.StoreDisplayData.ItemLinkGuid == (GUID)0x0f92d7f7c70b252cul)) != null));
 
-            tile.Buy(Currency.Gold);
+            tile.BuyGoldButton.Instance.Click();
             Assert.Equal(gold - 100, bar.GoldCounter.TargetValue);
             Assert.Equal(packs + 1, bar.BoosterCounter.TargetValue);
-            tile.Buy(Currency.Mythril);
+            tile.BuyMythrilButton.Instance.Click();
             Assert.Equal(90, bar.PremiumCounter.TargetValue);
             Assert.Equal(packs + 2, bar.BoosterCounter.TargetValue);
+            StandAloneClient.AssertNoErrors();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using BrisaTec.Util;
 using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
@@ -42,43 +41,23 @@ namespace BrisaTec.Ccg.Tests
             server.Dispose();
         }
 
-        /// <summary>A new start of the program logged in to the server with MainMenu2's login panel (see NetworkJobTests).</summary>
+        /// <summary>A new start of the program (start/Program.cs) logged in to the server with the login panel, as --login does.</summary>
         private ClientController LogIn()
         {
             Engine.Fresh();
-            CardDatabase.Instantiate();
-            _ = WorldDatabase.Instance;
             SiteConfig.ServerInstance = null;
             MaintenanceModeStatus.LastServerInstance = null;
             HttpAccessFactory.Shutdown();
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
             ClientSettings settings = MTSingleton<ClientSettings>.Instance;
             settings.SiteConfigUrl = server.SiteConfigUrl;
             settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-
-            GameObject audio = new GameObject("AudioData");
-            audio.AddComponent<MusicController>();
-            audio.AddComponent<AudioData>();
-            GameObject go = new GameObject("ClientController");
-            GameObject payments = new GameObject("PaymentHandler");
-            payments.transform.SetParent(go.transform);
-            payments.AddComponent<PaymentHandler>();
-            ClientController client = go.AddComponent<ClientController>();
-            bool succeeded = false;
-            string failure = null;
-            client.ConnectAndLogin(ClientController.LoginParameters.LoginWithPassword(
-                GameServer.Email, Encoding.UTF8.GetBytes(GameServer.Password), null,
-                () =>
-                {
-                    succeeded = true;
-                    client.ClearLocalPlayerSave();
-                    client.RetrievePlayerData(true);
-                    client.GetInventory();
-                },
-                (p, error) => failure = error ?? "failed", null));
-            Assert.True(Engine.RunUntil(() => failure != null || succeeded && client.HasPlayerData, 20), "no login, state " + client.ConnectionState);
-            Assert.Null(failure);
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            while (GameDialog.CurrentToken != 0)
+                GameDialog.Hide(GameDialog.CurrentToken);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, 3600));
+            ClientController client = ClientController.Instance;
+            Assert.True(Engine.RunUntil(() => client.HasDecklist && !client.IsSceneChanging, 20), "no deck list");
             return client;
         }
 

@@ -1877,6 +1877,8 @@ namespace BrisaTec.Ccg
 				string error = errorOf(reply);
 				if (error != null)
 				{
+					// RedemptionCodeTile shows the error with the code, not the main menu's error dialog.
+					ctx.MarkMessageHandled();
 					callback?.Invoke(XResult<Rewards>.FromError(new XResultErrorRedemptionCode(error, code)));
 					return;
 				}

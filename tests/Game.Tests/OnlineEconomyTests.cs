@@ -1,6 +1,7 @@
 using BrisaTec.Util;
 using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
@@ -65,6 +66,17 @@ namespace BrisaTec.Ccg.Tests
         private static void Await(Func<bool> condition, string what)
         {
             Assert.True(Engine.RunUntil(condition, 10), "no " + what);
+        }
+
+        /// <summary>Clicks through the rewards shown until done.</summary>
+        private static void ClickThroughRewards(Func<bool> done)
+        {
+            Await(() =>
+            {
+                if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                return done();
+            }, "the rewards shown");
         }
 
         private static string Make(ClientController client, GUID card)
@@ -187,16 +199,12 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        /// <summary>The store panel's tile for the SKU (see StoreJobTests).</summary>
-        private static StoreTile Tile(GUID sku)
+        /// <summary>The main menu's store button, then the store's tile of that name.</summary>
+        private static T StoreTile<T>(Func<T, bool> which) where T : Component
         {
-            StorePanel panel = new GameObject("StorePanel", typeof(RectTransform)).AddComponent<StorePanel>();
-            panel.ErrorText = new GameObject("ErrorText", typeof(RectTransform)).AddComponent<Text>();
-            panel.ErrorTextAnimator = new GameObject("ErrorAnimator").AddComponent<Animator>();
-            StoreActionHandlerCollection.StaticInitialize();
-            StoreTile tile = new GameObject("StoreTile", typeof(RectTransform)).AddComponent<StoreTile>();
-            tile.Title = new GameObject("Title", typeof(RectTransform)).AddComponent<Text>();
-            tile.Initialize(panel, MTSingleton<StoreDisplayDatabase>.Instance.Entries.First(e => e.ItemLinkGuid == sku));
+            MainMenu2.Instance.StoreMenuClick();
+            T tile = null;
+            Await(() => (tile = StorePanel.Instance?.GetComponentsInChildren<T>().FirstOrDefault(which)) != null, "store tile");
             return tile;
         }
 
@@ -206,12 +214,13 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = LogIn();
             int gold = server.Player.Gold;
             int packs = server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
-            StoreTile tile = Tile(CorePack);
+            StoreTile tile = StoreTile<StoreTile>(t => t.StoreDisplayData.Name == "CardPackCore");
 
-            tile.Buy(Currency.Gold);
+            tile.BuyGoldButton.Instance.Click();
             Await(() => !tile.IsPurchasing && client.Gold == gold - 100, "purchase");
 
             Assert.Equal(gold - 100, server.Player.Gold);
+            Assert.Equal(gold - 100, TopBar.Instance.GoldCounter.TargetValue);
             Assert.Equal(packs + 1, server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
             Assert.Equal(packs + 1, client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
             StandAloneClient.AssertNoErrors();
@@ -224,9 +233,9 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = LogIn();
             Assert.Equal(PaymentProvider.UnityIapFake, PaymentConfig.Provider);
             int mythril = server.Player.Premium;
-            StoreTile tile = Tile(mythril100);
+            StoreTile tile = StoreTile<StoreTile>(t => t.StoreDisplayData.Name == "Mythril100");
 
-            tile.Buy(Currency.RealMoney);
+            tile.BuyUsdButton.Instance.Click();
             Await(() => !tile.IsPurchasing, "purchase answer");
 
             Assert.Equal(Localization.Get("PaymentDisabledError"), tile.StorePanel.ErrorText.text);
@@ -238,11 +247,12 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void APurchaseTheAccountCannotPayShowsTheStoresError()
         {
-            server.Player.Gold = 50;
             ClientController client = LogIn();
-            StoreTile tile = Tile(CorePack);
+            // Spent elsewhere since the client's player data came.
+            server.Player.Gold = 50;
+            StoreTile tile = StoreTile<StoreTile>(t => t.StoreDisplayData.Name == "CardPackCore");
 
-            tile.Buy(Currency.Gold);
+            tile.BuyGoldButton.Instance.Click();
             Await(() => !tile.IsPurchasing, "purchase reply");
 
             Assert.Equal(Localization.Get("Store_NotEnoughGold"), tile.StorePanel.ErrorText.text);
@@ -429,32 +439,33 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimSeasonRewards(0, client, cb))).Error);
         }
 
+        /// <summary>The store's redemption tile: the code typed, then Submit.</summary>
+        private static void Redeem(RedemptionCodeTile tile, string code)
+        {
+            tile.ProxyCodeInputField.Instance.text = code;
+            EngineLoop.RunFrame();
+            tile.ProxySubmitButton.Instance.Click();
+        }
+
         [Fact]
         public void ACodeIsRedeemedOnceAndAnUnknownOneShowsTheError()
         {
             ClientController client = LogIn();
             int gold = server.Player.Gold;
-            XResult<Rewards> result = null;
+            RedemptionCodeTile tile = StoreTile<RedemptionCodeTile>(t => true);
 
-            // RedemptionCodeTile.OnSubmitButtonClicked.
-            client.RedeemCode("welcome", r => result = r);
-            Await(() => result != null, "redeem reply");
-            Assert.False(result.IsFaulted);
-            Assert.Equal(200, result.Result.First().value.iValue);
+            Redeem(tile, "welcome");
+            ClickThroughRewards(() => !ModalStates.Instance.IsActive(ModalState.StoreConfirmationProcessing));
+            Assert.Equal(gold + 200, client.Gold);
             Assert.Equal(gold + 200, server.Player.Gold);
 
-            result = null;
-            client.RedeemCode("NOSUCHCODE", r => result = r);
-            Await(() => result != null, "redeem reply");
-            var error = Assert.IsType<XResultErrorRedemptionCode>(result.Error);
-            Assert.Equal("RedeemCodeInvalid", error.Error);
-            Assert.Equal("NOSUCHCODE", error.Data);
-            Assert.True(Localization.TryGetLocaleStringFormatted(error.Error, out string shown, new LocaleString(error.Data, LocaleString.EConstructType.LS_Lit)));
-            Assert.Contains("NOSUCHCODE", shown);
-            result = null;
-            client.RedeemCode("WELCOME", r => result = r);
-            Await(() => result != null, "redeem reply");
-            Assert.Equal("RedeemCodeUsed", result.Error.ErrorMsg);
+            Redeem(tile, "NOSUCHCODE");
+            Await(() => GameDialog.CurrentText != null, "the error");
+            Assert.Contains("NOSUCHCODE", GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Redeem(tile, "WELCOME");
+            Await(() => GameDialog.CurrentText != null, "the error");
+            Assert.Equal(Localization.TryLocalize("RedeemCodeUsed").Replace("{0}", "WELCOME"), GameDialog.CurrentText);
             Assert.Equal(gold + 200, server.Player.Gold);
         }
 

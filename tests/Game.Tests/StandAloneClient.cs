@@ -82,6 +82,7 @@ namespace BrisaTec.Ccg.Tests
         {
             CardDatabase.Instantiate();
             _ = WorldDatabase.Instance;
+            PlayerPrefs.SetString("PlayerName", Profile);
             PlayerSaveData save = PlayerSaveData.LoadLast();
             save.Difficulty = GameDifficulty.Easy;
             save.Save(false);

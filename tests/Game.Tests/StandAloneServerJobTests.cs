@@ -16,13 +16,11 @@ namespace BrisaTec.Ccg.Tests
     {
         static readonly GUID WinGames = (GUID)0x01a4cbdae96f5655ul;   // Daily: win 3 games
 
-        /// <summary>A profile (changed by edit first) taken from the start to the main menu in stand-alone.</summary>
+        /// <summary>A welcomed profile (changed by edit first) taken from the start to the main menu in stand-alone.</summary>
         static ClientController MainMenuClient(Action<PlayerSaveData> edit)
         {
             Engine.Fresh();
-            CardDatabase.Instantiate();
-            _ = WorldDatabase.Instance;
-            PlayerPrefs.SetString("PlayerName", StandAloneClient.Profile);
+            StandAloneClient.Welcomed();
             PlayerSaveData save = PlayerSaveData.LoadLast();
             edit(save);
             save.Save(false);

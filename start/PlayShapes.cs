@@ -17,9 +17,11 @@ namespace BrisaTec.Ccg.Start
                     dropdown.captionText = SceneKit.Child(dropdown.gameObject, "Label").AddComponent<Text>();
             });
 
-            // The ranked panel's tabs: a toggle group around them, each tab a label.
+            // The ranked panel's tabs: a toggle group around them, each tab a label; the match
+            // history's context menu greys out the panel behind it.
             SceneKit.Shape<RankedPanel>(panel =>
             {
+                panel.ContextMenu.ParentPanel = panel.gameObject;
                 if (panel.TabContainer != null && panel.TabContainer.GetComponentInParent<ToggleGroup>() == null)
                     panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
                 foreach (Toggle tab in panel.GetComponentsInChildren<Toggle>(true))

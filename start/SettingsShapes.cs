@@ -87,17 +87,6 @@ namespace BrisaTec.Ccg.Start
                 for (int i = 0; i < credits.Names.Length; i++)
                     credits.Names[i] = SceneKit.Child(credits.gameObject, "Name" + i).AddComponent<Text>();
             });
-            // The loading-tips proxies (casual and match panels) instantiate the tips' two cross-fading texts.
-            SceneKit.TemplateShape<ProxyGameObject>(template => SceneKit.Add<LoadingTipsController>(template));
-            // The ranked panel: its tab toggles (with their label) in a toggle group; the match
-            // history's context menu greys out the panel behind it.
-            SceneKit.Shape<RankedPanel>(ranked =>
-            {
-                ranked.TabContainer.gameObject.AddComponent<ToggleGroup>();
-                foreach (XToggle tab in new[] { ranked.OverviewButton, ranked.LaddersButton, ranked.ActionButton })
-                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
-                ranked.ContextMenu.ParentPanel = ranked.gameObject;
-            });
             // The quick-launch panel docks into the dock beside it.
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {

@@ -11,11 +11,14 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class MenuScreenTests
     {
-        /// <summary>The start reaches the main menu stand-alone (home: a new start on the same saved data).</summary>
+        /// <summary>The start reaches the main menu stand-alone on a welcomed profile (home: a new start on the same saved data).</summary>
         static void Start(string home = null)
         {
             if (home == null)
+            {
                 Engine.Fresh();
+                StandAloneClient.Welcomed();
+            }
             else
             {
                 Environment.SetEnvironmentVariable("UNITY_STANDIN_HOME", home);

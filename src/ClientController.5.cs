@@ -489,6 +489,12 @@ namespace BrisaTec.Ccg
 			sceneStack.Push(scene, subscene, value);
 		}
 
+		/// <summary>Sets the sub-panel and value the newest stacked instance of scene reopens with.</summary>
+		public void SetSubscene(string scene, string subscene, object value = null)
+		{
+			sceneStack.SetSubscene(scene, subscene, value);
+		}
+
 		/// <summary>Returns to the scene pushed last, or to the main menu when none is left.</summary>
 		public void LoadLastScene()
 		{

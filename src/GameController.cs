@@ -899,6 +899,11 @@ namespace BrisaTec.Ccg
 			{
 				GlobalSingleton<ClientController>.Instance.ApplyRewards(GetRewards(), MatchType, false);
 			}
+			// A won tutorial lesson tells the lesson menu it returns to.
+			if (IsLive && sgame != null && sgame.players[frontPlayerIdx].IsWinner)
+			{
+				GlobalSingleton<ClientController>.Instance.SetSubscene(Globals.TutorialMenuSceneName, null, true);
+			}
 			if (winLoseController != null)
 			{
 				winLoseController.WinLose(winnerIndex);

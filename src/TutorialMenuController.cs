@@ -17,6 +17,19 @@ namespace BrisaTec.Ccg
 
         private Coroutine CarouselCoroutine;
 
+        private void Awake()
+        {
+            // Back from a lesson the player won (the game marks this scene on its stack): the
+            // next lesson is unlocked before the marks and carousel show. The lessons' games
+            // return here, as the main menu's do there.
+            SceneNode scene = ClientController.Instance.CurrentScene;
+            if (scene != null && scene.Value is bool won && won)
+            {
+                SetTutorialLevel(GetTutorialLevel() + 1);
+            }
+            ClientController.Instance.PushScene(Globals.TutorialMenuSceneName);
+        }
+
         private void Start()
         {
             TutorialLevel level = GetTutorialLevel();

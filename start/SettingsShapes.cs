@@ -98,6 +98,23 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
                 ranked.ContextMenu.ParentPanel = ranked.gameObject;
             });
+            // The tutorial lessons: one carousel of previews per lesson, one completion mark per
+            // lesson (hidden until passed), and the Play button (its saved click starts the next lesson).
+            SceneKit.Shape<TutorialMenuController>(menu =>
+            {
+                menu.CarouselSeconds = 3f;
+                for (TutorialLevel lesson = TutorialLevel.Attack; lesson <= TutorialLevel.CombinationBattle; lesson++)
+                {
+                    GameObject carousel = SceneKit.Child(menu.gameObject, "Lesson" + (int)lesson);
+                    for (int i = 0; i < 2; i++)
+                        SceneKit.Add<LerpToggle>(SceneKit.Child(carousel, "Preview" + i));
+                    menu.LessonCarousels.Add(carousel);
+                    GameObject mark = SceneKit.Child(menu.gameObject, "Passed" + (int)lesson);
+                    mark.SetActive(false);
+                    menu.CompletionMarks.Add(mark);
+                }
+                SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
+            });
             // The quick-launch panel docks into the dock beside it.
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {

@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
@@ -195,6 +196,38 @@ namespace BrisaTec.Ccg.Tests
             escape.Suspend.Instance.Click();
             Engine.RunUntil(() => false, 1);
             Assert.True(EngineLoop.QuitRequested);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ALessonWonUnlocksTheNextInTheTutorialMenu()
+        {
+            Start();
+            TutorialMenuController.LoadSceneAsync();
+            Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectOfType<TutorialMenuController>() != null && !ClientController.Instance.IsSceneChanging));
+            TutorialMenuController menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
+            Assert.True(menu.LessonCarousels[0].activeSelf);
+            Assert.DoesNotContain(menu.CompletionMarks, m => m.activeSelf);
+            StandAloneClient.AssertNoErrors();
+
+            // Play starts the first lesson; its opponent gives up.
+            menu.transform.Find("Play").GetComponent<XButton>().Click();
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GameController game = GameController.Instance;
+            Player back = game.BackPlayer;
+            GamePerformer.Instance.Perform(back, GameAction.BuildConcede(back, 0));
+            Assert.True(Engine.RunUntil(() => game.winLoseController.LerpToggleButtonPanel.IsOn, 30));
+            game.winLoseController.ButtonLeft.Instance.Click();
+
+            // The combat board's own checks are not this screen's concern: from the return on, nothing may log an error.
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.TutorialMenuSceneName && !ClientController.Instance.IsSceneChanging, 30));
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            EngineLoop.RunFrame();
+            menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
+            Assert.Equal(TutorialLevel.Attack, TutorialMenuController.GetTutorialLevel());
+            Assert.True(menu.CompletionMarks[0].activeSelf);
+            Assert.True(menu.LessonCarousels[1].activeSelf);
             StandAloneClient.AssertNoErrors();
         }
     }

@@ -61,6 +61,29 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ResetGamesAndResetWarningsAnswerEveryTime()
+        {
+            Start();
+            OptionsGamePanel game = OpenOptions<OptionsGamePanel>();
+            for (int time = 0; time < 2; time++)
+            {
+                PlayerPrefs.SetString("CoinLimitWarningHide", "x");
+                game.ResetWarningsButton.Instance.Click();
+                Assert.Equal(Localization.Get("Reset"), GameDialog.CurrentText);
+                Assert.True(GameDialog.Choose(0));
+                Assert.False(PlayerPrefs.HasKey("CoinLimitWarningHide"));
+
+                game.ResetGamesButton.Instance.Click();
+                Assert.Equal(Localization.Get("ResetGamesDialogMessage"), GameDialog.CurrentText);
+                Assert.True(GameDialog.Choose(0));
+                Assert.Equal(Localization.Get("Success"), GameDialog.CurrentText);
+                Assert.True(Engine.RunUntil(() => GameDialog.CurrentToken == 0, 3));
+                Assert.True(game.ResetGamesButton.Interactable);
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void SavedQualitySettingsApplyAtANewStartAndStreamingCanBeSwitched()
         {
             string home = Engine.Fresh();

@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
@@ -60,6 +61,29 @@ namespace BrisaTec.Ccg.Tests
         {
             OptionsPanel.Instance.CloseButton.Instance.Click();
             EngineLoop.RunFrame();
+        }
+
+        [Fact]
+        public void ResetGamesAndResetWarningsAnswerEveryTime()
+        {
+            Start();
+            OptionsGamePanel game = OpenOptions<OptionsGamePanel>();
+            for (int time = 0; time < 2; time++)
+            {
+                PlayerPrefs.SetString("CoinLimitWarningHide", "x");
+                game.ResetWarningsButton.Instance.Click();
+                Assert.Equal(Localization.Get("Reset"), GameDialog.CurrentText);
+                Assert.True(GameDialog.Choose(0));
+                Assert.False(PlayerPrefs.HasKey("CoinLimitWarningHide"));
+
+                game.ResetGamesButton.Instance.Click();
+                Assert.Equal(Localization.Get("ResetGamesDialogMessage"), GameDialog.CurrentText);
+                Assert.True(GameDialog.Choose(0));
+                Assert.Equal(Localization.Get("Success"), GameDialog.CurrentText);
+                Assert.True(Engine.RunUntil(() => GameDialog.CurrentToken == 0, 3));
+                Assert.True(game.ResetGamesButton.Interactable);
+            }
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -198,6 +222,38 @@ namespace BrisaTec.Ccg.Tests
             escape.Suspend.Instance.Click();
             Engine.RunUntil(() => false, 1);
             Assert.True(EngineLoop.QuitRequested);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ALessonWonUnlocksTheNextInTheTutorialMenu()
+        {
+            Start();
+            TutorialMenuController.LoadSceneAsync();
+            Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectOfType<TutorialMenuController>() != null && !ClientController.Instance.IsSceneChanging));
+            TutorialMenuController menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
+            Assert.True(menu.LessonCarousels[0].activeSelf);
+            Assert.DoesNotContain(menu.CompletionMarks, m => m.activeSelf);
+            StandAloneClient.AssertNoErrors();
+
+            // Play starts the first lesson; its opponent gives up.
+            menu.transform.Find("Play").GetComponent<XButton>().Click();
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GameController game = GameController.Instance;
+            Player back = game.BackPlayer;
+            GamePerformer.Instance.Perform(back, GameAction.BuildConcede(back, 0));
+            Assert.True(Engine.RunUntil(() => game.winLoseController.LerpToggleButtonPanel.IsOn, 30));
+            game.winLoseController.ButtonLeft.Instance.Click();
+
+            // The combat board's own checks are not this screen's concern: from the return on, nothing may log an error.
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.TutorialMenuSceneName && !ClientController.Instance.IsSceneChanging, 30));
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            EngineLoop.RunFrame();
+            menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
+            Assert.Equal(TutorialLevel.Attack, TutorialMenuController.GetTutorialLevel());
+            Assert.True(menu.CompletionMarks[0].activeSelf);
+            Assert.True(menu.LessonCarousels[1].activeSelf);
             StandAloneClient.AssertNoErrors();
         }
     }

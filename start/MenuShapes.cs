@@ -147,6 +147,20 @@ namespace BrisaTec.Ccg.Start
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
             });
+            // The main menu, like the board, holds the overlay camera whose canvas the rewards screen opens in.
+            SceneKit.Shape<MainMenu2>(menu =>
+            {
+                if (UnityEngine.Object.FindObjectOfType<OverlayCamera>() == null)
+                    BoardShapes.Overlay(menu.gameObject);
+            });
+            // The rewards screen's portrait, cardback, flair and emote animators each drive their reward's view.
+            SceneKit.Shape<RewardsController>(rewards =>
+            {
+                RewardView<RewardsControllerPortrait>(rewards.PortraitAnimator);
+                RewardView<RewardsControllerCardback>(rewards.CardbackAnimator);
+                RewardView<RewardsControllerPortraitFlair>(rewards.PortraitFlairAnimator);
+                RewardView<RewardsControllerEmote>(rewards.EmoteAnimator);
+            });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>
             {
@@ -319,6 +333,12 @@ namespace BrisaTec.Ccg.Start
         {
             if (view.transform.parent != null && UnityEngine.Object.FindObjectOfType<GalleryController>() == null)
                 SceneKit.Add<GalleryController>(SceneKit.Child(view.transform.parent.gameObject, "GalleryController"));
+        }
+
+        private static void RewardView<T>(Animator animator) where T : Component
+        {
+            if (animator != null && animator.GetComponent<T>() == null)
+                SceneKit.Add<T>(animator.gameObject);
         }
 
         private static void Page<T>(Component tab) where T : Component

@@ -190,5 +190,18 @@ namespace BrisaTec.Ccg.Tests
                 && PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<EditorPathCard>().Length > 0));
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void QuestsDailyTabOpensTheWeeklyChest()
+        {
+            ClientController client = MainMenu(save => save.Emblems = 7);
+            MainMenu2.Instance.QuestsMenuClick();
+            Assert.True(Engine.RunUntil(() => DailyMissionsPanel.Instance != null && DailyMissionsPanel.Instance.isActiveAndEnabled));
+            StandAloneClient.Frame();
+            DailyMissionsPanel.Instance.WeeklyChestMission.OpenButton.Instance.Click();
+            // The chest's rewards show on the rewards screen once its opening has played.
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Emblems == 7 - client.GameSettings.WeeklyChestEmblemCost && RewardsController.IsInstantiated));
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

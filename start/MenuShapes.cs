@@ -1,4 +1,4 @@
-// The start's shapes for the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
+// The start's shapes for the menus (store, quests, profile, collection, gallery) and the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -109,7 +109,7 @@ namespace BrisaTec.Ccg.Start
             // through its gallery (as the deck editor does).
             SceneKit.Shape<CardCollectionUi>(ui =>
             {
-                if (UnityEngine.Object.FindObjectOfType<UITooltipManager>() == null)
+                if (ui.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
                     SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
                 Gallery(ui);
                 // The art gallery shares the scene (shown in its art mode).
@@ -150,7 +150,7 @@ namespace BrisaTec.Ccg.Start
             // The main menu, like the board, holds the overlay camera whose canvas the rewards screen opens in.
             SceneKit.Shape<MainMenu2>(menu =>
             {
-                if (UnityEngine.Object.FindObjectOfType<OverlayCamera>() == null)
+                if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
                     BoardShapes.Overlay(menu.gameObject);
             });
             // The rewards screen's portrait, cardback, flair and emote animators each drive their reward's view.
@@ -331,7 +331,7 @@ namespace BrisaTec.Ccg.Start
         /// <summary>The scene's gallery, beside the view that opens cards' art in it.</summary>
         private static void Gallery(Component view)
         {
-            if (view.transform.parent != null && UnityEngine.Object.FindObjectOfType<GalleryController>() == null)
+            if (view.transform.parent != null && view.transform.parent.GetComponentInChildren<GalleryController>(true) == null)
                 SceneKit.Add<GalleryController>(SceneKit.Child(view.transform.parent.gameObject, "GalleryController"));
         }
 

@@ -141,6 +141,24 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Respond(context, 200, Json.Write(new MaintenanceModeStatus { IsGameAvailable = IsGameAvailable }));
                 return Task.CompletedTask;
             };
+            // The gallery's full-size art (GameSettings.GalleryUrlFormat: {0} the size, {1} the art's
+            // file): a blank picture for each art of the art database, in each size the client asks for.
+            Settings.GalleryUrlFormat = BaseUrl + "gallery/{0}/{1}";
+            byte[] blank = new UnityEngine.Texture2D(4, 4).EncodeToPNG();
+            foreach (ArtData art in ArtDatabase.Instance.ArtByGuid.Values)
+                foreach (int size in new[] { 1024, 2048, 4096 })
+                    routes["/gallery/" + size + "/" + art.file + ".jpg"] = context =>
+                    {
+                        context.Response.Headers["Last-Modified"] = DateTime.UtcNow.Date.ToString("R");
+                        if (context.Request.HttpMethod == "HEAD")
+                        {
+                            context.Response.ContentLength64 = blank.Length;
+                            context.Response.Close();
+                        }
+                        else
+                            Respond(context, 200, blank, "image/png");
+                        return Task.CompletedTask;
+                    };
             handlers[EMessage.Hello] = (s, m) => Send(s, new GreetingsMessage(m.Token, "GameServer", Version, default(TitleTextPair), DateTime.UtcNow), false);
             handlers[EMessage.Ping] = (s, m) => Send(s, new PingMessage_FeCl(((PingMessage_ClFe)m).Time), false);
             handlers[EMessage.SeqAck] = (s, m) =>

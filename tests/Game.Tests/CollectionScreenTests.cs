@@ -78,6 +78,10 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
+            // A name too short is refused with its reason, the dialog staying open.
+            TextInputDialog.Instance.Input.Instance.text = "A";
+            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Assert.Equal("The name is too short.", GameDialog.CurrentText);
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
             Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));

@@ -141,6 +141,17 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Respond(context, 200, Json.Write(new MaintenanceModeStatus { IsGameAvailable = IsGameAvailable }));
                 return Task.CompletedTask;
             };
+            handlers[EMessage.Hello] = (s, m) => Send(s, new GreetingsMessage(m.Token, "GameServer", Version, default(TitleTextPair), DateTime.UtcNow), false);
+            handlers[EMessage.Ping] = (s, m) => Send(s, new PingMessage_FeCl(((PingMessage_ClFe)m).Time), false);
+            handlers[EMessage.SeqAck] = (s, m) =>
+            {
+                acknowledge(s, ((SeqAckMessage)m).Seq);
+                return Task.CompletedTask;
+            };
+            registerAccounts();
+            registerEconomy();
+            registerPlay();
+            registerSocial();
             // The gallery's full-size art (GameSettings.GalleryUrlFormat: {0} the size, {1} the art's
             // file): a blank picture for each art of the art database, in each size the client asks for.
             Settings.GalleryUrlFormat = BaseUrl + "gallery/{0}/{1}";
@@ -159,17 +170,6 @@ namespace BrisaTec.Ccg.ServerStandIn
                             Respond(context, 200, blank, "image/png");
                         return Task.CompletedTask;
                     };
-            handlers[EMessage.Hello] = (s, m) => Send(s, new GreetingsMessage(m.Token, "GameServer", Version, default(TitleTextPair), DateTime.UtcNow), false);
-            handlers[EMessage.Ping] = (s, m) => Send(s, new PingMessage_FeCl(((PingMessage_ClFe)m).Time), false);
-            handlers[EMessage.SeqAck] = (s, m) =>
-            {
-                acknowledge(s, ((SeqAckMessage)m).Seq);
-                return Task.CompletedTask;
-            };
-            registerAccounts();
-            registerEconomy();
-            registerPlay();
-            registerSocial();
             Task.Run(acceptLoop);
         }
 

@@ -1,4 +1,4 @@
-// The start's shapes for the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
+// The start's shapes for the menus (store, quests, profile, collection, gallery) and the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -109,7 +109,7 @@ namespace BrisaTec.Ccg.Start
             // through its gallery (as the deck editor does).
             SceneKit.Shape<CardCollectionUi>(ui =>
             {
-                if (UnityEngine.Object.FindObjectOfType<UITooltipManager>() == null)
+                if (ui.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
                     SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
                 Gallery(ui);
                 // The art gallery shares the scene (shown in its art mode).
@@ -146,6 +146,20 @@ namespace BrisaTec.Ccg.Start
             {
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
+            });
+            // The main menu, like the board, holds the overlay camera whose canvas the rewards screen opens in.
+            SceneKit.Shape<MainMenu2>(menu =>
+            {
+                if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
+                    BoardShapes.Overlay(menu.gameObject);
+            });
+            // The rewards screen's portrait, cardback, flair and emote animators each drive their reward's view.
+            SceneKit.Shape<RewardsController>(rewards =>
+            {
+                RewardView<RewardsControllerPortrait>(rewards.PortraitAnimator);
+                RewardView<RewardsControllerCardback>(rewards.CardbackAnimator);
+                RewardView<RewardsControllerPortraitFlair>(rewards.PortraitFlairAnimator);
+                RewardView<RewardsControllerEmote>(rewards.EmoteAnimator);
             });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>
@@ -317,8 +331,14 @@ namespace BrisaTec.Ccg.Start
         /// <summary>The scene's gallery, beside the view that opens cards' art in it.</summary>
         private static void Gallery(Component view)
         {
-            if (view.transform.parent != null && UnityEngine.Object.FindObjectOfType<GalleryController>() == null)
+            if (view.transform.parent != null && view.transform.parent.GetComponentInChildren<GalleryController>(true) == null)
                 SceneKit.Add<GalleryController>(SceneKit.Child(view.transform.parent.gameObject, "GalleryController"));
+        }
+
+        private static void RewardView<T>(Animator animator) where T : Component
+        {
+            if (animator != null && animator.GetComponent<T>() == null)
+                SceneKit.Add<T>(animator.gameObject);
         }
 
         private static void Page<T>(Component tab) where T : Component

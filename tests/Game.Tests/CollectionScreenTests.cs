@@ -78,6 +78,10 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
+            // A name too short is refused with its reason, the dialog staying open.
+            TextInputDialog.Instance.Input.Instance.text = "A";
+            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Assert.Equal("The name is too short.", GameDialog.CurrentText);
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
             Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));
@@ -189,6 +193,73 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
                 && PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<EditorPathCard>().Length > 0));
             StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void QuestsDailyTabOpensTheWeeklyChest()
+        {
+            ClientController client = MainMenu(save => save.Emblems = 7);
+            MainMenu2.Instance.QuestsMenuClick();
+            Assert.True(Engine.RunUntil(() => DailyMissionsPanel.Instance != null && DailyMissionsPanel.Instance.isActiveAndEnabled));
+            StandAloneClient.Frame();
+            DailyMissionsPanel.Instance.WeeklyChestMission.OpenButton.Instance.Click();
+            // The chest's rewards show on the rewards screen once its opening has played.
+            Assert.True(Engine.RunUntil(() => client.PlayerData.Emblems == 7 - client.GameSettings.WeeklyChestEmblemCost && RewardsController.IsInstantiated));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void OnlineTheGalleryFetchesTheFullArtFromTheServer()
+        {
+            Engine.Fresh();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            string siteConfigUrl = settings.SiteConfigUrl, maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
+            using (var server = new BrisaTec.Ccg.ServerStandIn.GameServer())
+            {
+                try
+                {
+                    settings.SiteConfigUrl = server.SiteConfigUrl;
+                    settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+                    SiteConfig.ServerInstance = null;
+                    MaintenanceModeStatus.LastServerInstance = null;
+                    HttpAccessFactory.Shutdown();
+                    StandAloneClient.Errors.Clear();
+                    Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
+
+                    // The login panel: e-mail, password, Login.
+                    MainMenu2 menu = MainMenu2.Instance;
+                    if (menu.LoginOrContinueAsGuestPanel.IsActive)
+                        menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                    Assert.True(Engine.RunUntil(() => menu.LoginPanel.IsActive));
+                    menu.LoginPanel.EmailField.Instance.text = BrisaTec.Ccg.ServerStandIn.GameServer.Email;
+                    menu.LoginPanel.PasswordField.Instance.text = BrisaTec.Ccg.ServerStandIn.GameServer.Password;
+                    StandAloneClient.Frame();
+                    menu.LoginPanel.LoginButton.Instance.Click();
+                    Assert.True(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn && ClientController.Instance.HasCollection
+                        && ClientController.Instance.CurrentPanel == EPanel.Main, 20));
+
+                    // The gallery address of the server's game settings (which its login hands over on main).
+                    ClientController.Instance.GameSettings.GalleryUrlFormat = server.Settings.GalleryUrlFormat;
+                    MainMenu2.Instance.GalleryMenuClick();
+                    ArtCollectionUi gallery = null;
+                    Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
+                        && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
+                    StandAloneClient.Frame();
+                    gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                    // The full-size art is downloaded and cached under Gallery/<size>/.
+                    string cache = Path.Combine(Application.persistentDataPath, "Gallery");
+                    Assert.True(Engine.RunUntil(() => Directory.Exists(cache) && Directory.GetFiles(cache, "*.dat", SearchOption.AllDirectories).Length > 0, 20));
+                    StandAloneClient.AssertNoErrors();
+                }
+                finally
+                {
+                    settings.SiteConfigUrl = siteConfigUrl;
+                    settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
+                    SiteConfig.ServerInstance = null;
+                    MaintenanceModeStatus.LastServerInstance = null;
+                    HttpAccessFactory.Shutdown();
+                }
+            }
         }
     }
 }

@@ -2223,6 +2223,8 @@ namespace BrisaTec.Ccg
 			}
 			PuzzleStartTurn = sgame.Turn;
 			playerData.InProgressPuzzleGuid = sgame.GameSetup.MissionGuid;
+			// An imported game is built as a simulation (SGame.Import); the board presents it.
+			sgame.IsSimulation = false;
 			startLocalGame(sgame.GameSetup, "Puzzle", null, sgame);
 		}
 

@@ -14,11 +14,11 @@ namespace BrisaTec.Ccg.Tests
     public class PlayMenuTests
     {
         /// <summary>The start in stand-alone to the main menu, on a new profile (Welcome) or one already welcomed.</summary>
-        static ClientController MainMenuClient(bool newPlayer = false)
+        static ClientController MainMenuClient(bool newPlayer = false, Action<PlayerSaveData> edit = null)
         {
             Engine.Fresh();
             if (!newPlayer)
-                StandAloneClient.Welcomed();
+                StandAloneClient.Welcomed(edit);
             Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
             ClientController client = ClientController.Instance;
             Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));
@@ -66,19 +66,22 @@ namespace BrisaTec.Ccg.Tests
                     shown = true;
                     RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
                 }
-                return game.winLoseController.LerpToggleButtonPanel.IsOn;
+                WinLoseController screen = game.winLoseController;
+                return screen.LerpToggleButtonPanel.IsOn && new[] { screen.ButtonLeft, screen.ButtonCenter }.Any(b => b.gameObject.activeSelf && b.Text != "");
             }, 30), "the end-of-game screen showed no buttons");
             Assert.Equal(rewarded, shown);
             if (rewarded)
                 Assert.Empty(game.GetRewards());
-            // A won mission goes on to the next one (its centre button) rather than to the menu.
-            if (game.winLoseController.ButtonLeft.gameObject.activeSelf)
+            // Its main menu button leads back; a won mission goes on to the next one instead.
+            WinLoseController winLose = game.winLoseController;
+            ProxyButton menu = new[] { winLose.ButtonLeft, winLose.ButtonCenter }.FirstOrDefault(b => b.gameObject.activeSelf && b.Text == "WinLose_MainMenu");
+            if (menu != null)
             {
-                game.winLoseController.ButtonLeft.Instance.Click();
+                menu.Instance.Click();
                 Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !ClientController.Instance.IsSceneChanging, 30));
             }
             else
-                Assert.True(game.winLoseController.ButtonCenter.gameObject.activeSelf);
+                Assert.Contains(winLose.ButtonCenter.Text, new[] { "WinLose_Continue", "WinLose_NextMission" });
             NoErrors();
         }
 
@@ -192,6 +195,33 @@ namespace BrisaTec.Ccg.Tests
             PlayerSaveData saved = PlayerSaveData.LoadLast();
             Assert.True(saved.Missions.IsComplete(mission));
             Assert.True(saved.Gold > gold);
+        }
+
+        /// <summary>The Puzzle tile's panel (from level 3).</summary>
+        static void PuzzlePanelOpens()
+        {
+            ClickTile("Menu_Puzzle");
+            Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
+        }
+
+        [Fact]
+        public void APuzzleImportedWithShiftPIsPlayedToItsEnd()
+        {
+            ClientController client = MainMenuClient(edit: save => save.Level = 3);
+            PuzzlePanelOpens();
+            GUIUtility.systemCopyBuffer = "p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\np2 life: 2\np2 lane 4: TideSprite\n";
+            Input.SetKey(KeyCode.LeftShift, true);
+            Input.SetKey(KeyCode.P, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.P, false);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.LeftShift, false);
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Puzzle, game.MatchType);
+            Assert.Equal(2, game.SGame.GetPlayer(1).CurHealth);
+            Assert.Null(OpponentConcedes(game));
+            EndScreenAndBackToTheMenu(game, false);
         }
     }
 }

@@ -78,12 +78,13 @@ namespace BrisaTec.Ccg.Tests
         /// The start's new profile as a player already welcomed (chose a difficulty), so the start
         /// leads to the main menu rather than the Welcome panel a new player gets.
         /// </summary>
-        public static void Welcomed()
+        public static void Welcomed(Action<PlayerSaveData> edit = null)
         {
             CardDatabase.Instantiate();
             _ = WorldDatabase.Instance;
             PlayerSaveData save = PlayerSaveData.LoadLast();
             save.Difficulty = GameDifficulty.Easy;
+            edit?.Invoke(save);
             save.Save(false);
         }
 

@@ -1096,7 +1096,10 @@ namespace BrisaTec.Ccg
 				return null;
 			var card = Card.Instantiate(cardData);
 			if (XDebug.Verify(card != null))
+			{
 				card.Init(cardIid, cardData, burnState, index, flags, revealed, revealedStealth, false, true);
+				player.Hand.PutCardInHand(card, GameDatabase.UiData.BoardToHandTime);
+			}
 			return card;
 		}
 
@@ -1133,7 +1136,11 @@ namespace BrisaTec.Ccg
 			int owner = scard.owner;
 			presentation.Sequence(iid, PresentationChannel.FocusCard, 0f, () =>
 			{
-				var card = GameController.Instance.TryGetObject<Card>(cardIid) ?? PresentDrawCardInAirIntoHand(cardIid, cardGuid, burnState, revealed, revealedStealth, flags);
+				var card = GameController.Instance.TryGetObject<Card>(cardIid);
+				if (card != null)
+					GameController.GetPlayer(playerIndex)?.Hand.PutCardInHand(card, GameDatabase.UiData.BoardToHandTime);
+				else
+					card = PresentDrawCardInAirIntoHand(cardIid, cardGuid, burnState, revealed, revealedStealth, flags);
 				if (card != null)
 					GameController.TrackCard(owner, playerIndex, cardIid, cardGuid, burnState, flags, revealedStealth, CardTracker.TrackedZone.Hand);
 			});

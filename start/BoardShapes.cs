@@ -66,6 +66,13 @@ namespace BrisaTec.Ccg.Start
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
             });
 
+            // The puzzle list's items are puzzle slugs.
+            SceneKit.Shape<PuzzlePanel>(panel =>
+            {
+                if (panel.ScrollList != null)
+                    panel.ScrollList.ListItemPrefab = SceneKit.Prefab(typeof(PuzzleSlug), 1).GetComponent<PuzzleSlug>();
+            });
+
             // A text label shows its text through the Text beside it.
             SceneKit.Shape<BrisaTec.Util.XTextLabel>(label =>
             {

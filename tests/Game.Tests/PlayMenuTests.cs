@@ -225,5 +225,21 @@ namespace BrisaTec.Ccg.Tests
             Assert.Null(OpponentConcedes(game));
             EndScreenAndBackToTheMenu(game, false);
         }
+
+        [Fact]
+        public void APuzzleFromThePanelIsPlayedAndRewarded()
+        {
+            ClientController client = MainMenuClient(edit: save => save.Level = 3);
+            PuzzlePanelOpens();
+            Assert.NotNull(PuzzlePanel.Instance.Selected);
+            GUID puzzle = PuzzlePanel.Instance.Selected.Guid;
+            PuzzlePanel.Instance.OKButton.Instance.Click();
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Puzzle, game.MatchType);
+            Assert.Equal(puzzle, game.SGame.GameSetup.MissionGuid);
+            Assert.NotEmpty(OpponentConcedes(game));
+            EndScreenAndBackToTheMenu(game);
+            Assert.True(Puzzle.IsCompleted(PlayerSaveData.LoadLast().PuzzleProgress, puzzle));
+        }
     }
 }

@@ -78,13 +78,14 @@ namespace BrisaTec.Ccg.Tests
         /// The start's new profile as a player already welcomed (chose a difficulty), so the start
         /// leads to the main menu rather than the Welcome panel a new player gets.
         /// </summary>
-        public static void Welcomed()
+        public static void Welcomed(Action<PlayerSaveData> edit = null)
         {
             CardDatabase.Instantiate();
             _ = WorldDatabase.Instance;
             PlayerPrefs.SetString("PlayerName", Profile);
             PlayerSaveData save = PlayerSaveData.LoadLast();
             save.Difficulty = GameDifficulty.Easy;
+            edit?.Invoke(save);
             save.Save(false);
         }
 

@@ -390,10 +390,14 @@ namespace BrisaTec.Ccg
 				playerData.UserSettings = new UserSettings();
 			}
 			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(playerData.DailyMissionStateCollection) : null;
-			// The arena draft's parameters are not serialized: they are put back into the state received.
+			// The arena and gauntlet drafts' parameters are not serialized: they are put back into the state received.
 			if (playerData.ArenaState != null)
 			{
 				playerData.ArenaState.PostReceiveFixup();
+			}
+			if (playerData.GauntletState != null)
+			{
+				playerData.GauntletState.PostReceiveFixup();
 			}
 			if (StandAloneRewardsController != null || IsStandAlone)
 			{

@@ -103,6 +103,28 @@ namespace BrisaTec.Ccg.ServerStandIn
                     mob.MatchType = matchType;
                     players.Add(mob);
                 }
+                return Setup(rng, settings, matchType, players);
+            }
+
+            /// <summary>A gauntlet bout: the player against a mob of the stage's health and initiative, in the look of a gauntlet mob.</summary>
+            public static GameSetup BuildGauntlet(IRng rng, GameSettings settings, PlayerSetup human, GauntletData stage, GauntletMobData look)
+            {
+                human.MatchType = MatchType.Gauntlet;
+                if (!initializePlayer(settings, human))
+                    return null;
+                PlayerSetup mob = getRandomMob(settings, rng, MatchType.Gauntlet, GUID.Invalid, human, 1, human.Level, "en-US");
+                if (mob == null)
+                    return null;
+                mob.MatchType = MatchType.Gauntlet;
+                mob.health = stage.Health;
+                mob.initiative = stage.Initiative;
+                if (look != null)
+                    mob.portrait = look.Portrait;
+                return Setup(rng, settings, MatchType.Gauntlet, new List<PlayerSetup> { human, mob });
+            }
+
+            private static GameSetup Setup(IRng rng, GameSettings settings, MatchType matchType, List<PlayerSetup> players)
+            {
                 var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, matchType,
                     matchType == MatchType.TwoHG ? GameMode.TwoHeadedGiant : GameMode.FreeForAll);
                 setup.players.AddRange(players);
@@ -165,6 +187,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             handlers[EMessage.JoinRanked] = (s, m) => joinRanked(s, m.Token);
             handlers[EMessage.ArenaGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.ArenaAction] = (s, m) => arenaAction(s, m);
+            handlers[EMessage.GauntletGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            handlers[EMessage.GauntletAction] = (s, m) => gauntletAction(s, m);
             handlers[EMessage.DraftPick] = (s, m) => draftPick(s, (DraftPick_ClFe)m);
             handlers[EMessage.Replay] = (s, m) =>
             {
@@ -274,6 +298,95 @@ namespace BrisaTec.Ccg.ServerStandIn
                 }
                 default:
                     return Send(s, new ErrorMessage(m.Token, "UnknownArenaAction"), true);
+            }
+        }
+
+        /// <summary>Gauntlet: start (gold entry with Value 1), the drafted deck, the next bout against a mob, continuing a bout, the final rewards.</summary>
+        private async Task gauntletAction(Session s, NetMessage m)
+        {
+            PlayerData player = s.Account.Player;
+            GauntletState state = player.GauntletState;
+            var deck = m as GauntletActionSendDeck_ClFe;
+            if (deck != null)
+            {
+                string error = state != null ? state.SetDeck(deck.Cards, deck.PlayerModifiers, deck.Name, deck.Art, deck.Cardback, player) : "NoGauntlet";
+                await Send(s, error != null ? (NetMessage)new ErrorMessage(m.Token, error) : new GauntletAction_FeCl(m.Token, GauntletState.EAction.Deck, 1), true).ConfigureAwait(false);
+                return;
+            }
+            var action = (GauntletAction_ClFe)m;
+            switch (action.Action)
+            {
+                case GauntletState.EAction.Start:
+                {
+                    bool paid = action.Value == 1;
+                    if (paid && player.Gold < Settings.GauntletEntryFeeGold)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "NotEnoughGold"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    state = state ?? new GauntletState();
+                    if (!state.Begin(playRng, null))
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "GauntletBeginFailed"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    if (paid)
+                        player.Gold -= Settings.GauntletEntryFeeGold;
+                    dealDraftOptions(state.DraftState);
+                    player.GauntletState = state;
+                    player.SetFlag(PlayerDataStatusFlags.GauntletInProgress, true);
+                    await Send(s, new GauntletAction_FeCl(m.Token, GauntletState.EAction.Start, 1), true).ConfigureAwait(false);
+                    return;
+                }
+                case GauntletState.EAction.Next:
+                {
+                    GauntletData stageData = state != null && state.IsDeckValid ? WorldDatabase.Instance.gauntletdb.GetStage(state.Level, state.Stage) : null;
+                    var looks = WorldDatabase.Instance.gauntletmobdb.ToList();
+                    GameSetup setup = stageData != null ? Matchmaker.BuildGauntlet(playRng, Settings, humanSetup(s.Account, state.Deck), stageData,
+                        looks.Count > 0 ? looks[(int)playRng.GenerateUint((uint)looks.Count)] : null) : null;
+                    if (setup == null)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "NoNextBout"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    var stage = new GauntletState.GauntletStage(state.Level, state.Stage, setup.id)
+                    {
+                        Name = setup.players[1].name,
+                        Art = setup.players[1].portrait,
+                        State = GauntletState.GauntletStage.EState.InProgress,
+                    };
+                    state.HandleNextBout(stage);
+                    registerGame(setup, new List<Account> { s.Account });
+                    await Send(s, new GauntletActionNextBout_FeCl(m.Token, setup, stage), true).ConfigureAwait(false);
+                    return;
+                }
+                case GauntletState.EAction.Continue:
+                {
+                    PlayGame game = Games.Values.FirstOrDefault(g => !g.IsOver && g.Setup.MatchType == MatchType.Gauntlet && g.Humans.Contains(s.Account));
+                    if (game == null)
+                        await Send(s, new ErrorMessage(m.Token, "NoGauntletGame"), true).ConfigureAwait(false);
+                    else
+                        await Send(s, new ResumeGame_FeCl(m.Token, game.State, game.History), true).ConfigureAwait(false);
+                    return;
+                }
+                case GauntletState.EAction.CollectReward:
+                {
+                    if (state == null)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "NoGauntlet"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    var settings = new PlaySettings(this);
+                    Rewards rewards = state.GetFinalRewards(settings, player, playRng);
+                    applyRewards(s.Account, rewards, MatchType.Gauntlet, settings);
+                    state.Reset("collect rewards");
+                    player.SetFlag(PlayerDataStatusFlags.GauntletInProgress, false);
+                    await Send(s, new GauntletActionRewards_FeCl(m.Token, rewards), true).ConfigureAwait(false);
+                    return;
+                }
+                default:
+                    await Send(s, new ErrorMessage(m.Token, "UnknownGauntletAction"), true).ConfigureAwait(false);
+                    return;
             }
         }
 
@@ -487,19 +600,27 @@ namespace BrisaTec.Ccg.ServerStandIn
                 XDebug.LogError("GameServer: no game setup for {0}", matchType);
                 return null;
             }
+            PlayGame game = registerGame(setup, humans.Select(h => h.Key).ToList());
+            foreach (Account account in game.Humans)
+                await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
+            return game;
+        }
+
+        /// <summary>The server's own copy of a new game, entered in its players' match history.</summary>
+        private PlayGame registerGame(GameSetup setup, List<Account> humans)
+        {
             var game = new PlayGame { Setup = setup, History = new GameHistory() };
             game.History.Init();
-            game.Humans.AddRange(humans.Select(h => h.Key));
+            game.Humans.AddRange(humans);
             game.State = new SGame(setup, true);
             GameSimulator.SetupGame(game.State, DBID.Invalid, false);
             GameSimulator.BeginGame(game.State);
             Games[setup.id] = game;
-            foreach (Account account in game.Humans)
+            foreach (Account account in humans)
             {
                 if (account.Player.MatchHistory == null)
                     account.Player.MatchHistory = new MatchHistory(account.Id);
                 account.Player.MatchHistory.EnterGame(setup, account.Id);
-                await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
             }
             return game;
         }

@@ -364,6 +364,54 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
 
+        [Fact]
+        public void AGauntletRunIsDraftedAndItsBoutAgainstAMobPlayedOnTheServer()
+        {
+            server.Player.Level = 3;
+            ClientController client = LoggedIn();
+            Menu.MenuClick(EPanel.Gauntlet);
+            GauntletPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<GauntletPanel>()) != null && panel.IsActive(), 10), "no gauntlet panel");
+            panel.StartGauntlet(false);
+            Assert.True(Engine.RunUntil(() => client.GauntletState != null && client.GauntletState.DraftState != null, 10), "no gauntlet started");
+            client.LoadDraft(client.GauntletState.DraftState, "Gauntlet", null, "Title_GauntletDraft", null, d => { });
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
+            Draft draft = UnityEngine.Object.FindObjectOfType<Draft>();
+            SDraft state = client.GauntletState.DraftState;
+            while (state.CurrentOptions.Count > 0)
+            {
+                int round = state.Round;
+                draft.SendPick(state.CurrentOptions[0][0], 0);
+                Assert.True(Engine.RunUntil(() => state.Round > round, 10), "no answer to the pick of round " + round);
+            }
+            // (GauntletState.Collection is not serialized, so the client's copy of the run holds
+            // no drafted cards: the deck is made from the server's.)
+            GauntletState run = server.Player.GauntletState;
+            Deck deck = run.DraftState.ConstructDeck();
+            deck.SetAllCards(run.Collection.CloneCardList());
+            client.GauntletState.Deck = deck;
+            bool? sent = null;
+            GauntletPanel.SendDeck(ok => sent = ok);
+            Assert.True(Engine.RunUntil(() => sent != null, 10));
+            Assert.True(sent.Value, "the deck was refused");
+
+            // The next bout (GauntletAction Next), then the combat scene as WinLoseController loads it.
+            client.BeginGauntletBout(ok => { if (ok) client.LoadCombatScene("Gauntlet"); });
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Gauntlet, game.MatchType);
+            Assert.True(game.BackPlayer.IsAi);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults && client.GauntletState.Stage == 1, 20), "no bout result");
+            Assert.Equal(1, server.Player.GauntletState.Stage);
+
+            GauntletActionRewards_FeCl collected = null;
+            ulong token = client.RegisterMessageHandler(client, (m, c) => collected = m as GauntletActionRewards_FeCl);
+            client.Send(new GauntletAction_ClFe(token, GauntletState.EAction.CollectReward, 0));
+            Assert.True(Engine.RunUntil(() => collected != null, 10), "no final rewards");
+            NoPlayErrors();
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {

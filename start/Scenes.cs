@@ -190,11 +190,11 @@ namespace BrisaTec.Ccg.Start
             GameObject board = SceneKit.Child(canvas, "GameController");
             List<Player> players = new List<Player>();
             List<Team> teams = new List<Team>();
-            for (int i = 0; i < 2; i++)
-            {
+            // Four seats (a 2v2 game's); a game of two puts the others away.
+            for (int i = 0; i < 4; i++)
                 players.Add(SceneKit.Add<Player>(SceneKit.Child(board, "Player" + i)));
+            for (int i = 0; i < 2; i++)
                 teams.Add(Team(board, i));
-            }
             GameController game = SceneKit.Add<GameController>(board);
             // The board's own seats, not the player references the kit made for other components.
             game.players = players;

@@ -14,6 +14,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             public bool AllowAi;
             public ulong Token;
             public DBID SessionId;
+            /// <summary>Partners who queue together for 2v2 (a challenge's match group).</summary>
+            public DBID GroupId;
             public bool Ready;
         }
 
@@ -142,6 +144,12 @@ namespace BrisaTec.Ccg.ServerStandIn
         partial void registerPlay()
         {
             handlers[EMessage.EnterMatchmakingQueue] = (s, m) => enterQueue(s, m.Token, (MatchType)playField<long>(m, "Value"), playField<DBID>(m, "Dbid"), playField<bool>(m, "Flag"));
+            handlers[EMessage.QueueChallengeGame] = async (s, m) =>
+            {
+                var queue = (QueueChallengeGame_ClFe)m;
+                await Send(s, new QueueChallengeGame_FeCl(m.Token, queue.MatchGroupId, null), true).ConfigureAwait(false);
+                await enterQueue(s, m.Token, MatchType.TwoHG, DBID.Invalid, false, queue.MatchGroupId).ConfigureAwait(false);
+            };
             handlers[EMessage.CancelMatchmakingQueue] = (s, m) => leaveQueue(s.Account);
             handlers[EMessage.MatchmakingQueueUpdatePreferences] = (s, m) =>
             {
@@ -475,7 +483,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             return account.Player.GetDeck(deckId.IsValid ? deckId : account.Player.DeckList.Equipped);
         }
 
-        private async Task enterQueue(Session s, ulong token, MatchType matchType, DBID deckId, bool allowAi)
+        private async Task enterQueue(Session s, ulong token, MatchType matchType, DBID deckId, bool allowAi, DBID groupId = default(DBID))
         {
             Deck deck = queueDeck(s.Account, matchType, deckId);
             if (deck == null || deck.Count == 0)
@@ -496,6 +504,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 AllowAi = allowAi,
                 Token = token,
                 SessionId = DBID.Generate(DBID.Class.Other),
+                GroupId = groupId,
             };
             MatchQueue.Add(seat);
             await Send(s, new MatchmakingQueueUpdate_FeCl(token, seat.SessionId, matchType), true).ConfigureAwait(false);
@@ -530,14 +539,29 @@ namespace BrisaTec.Ccg.ServerStandIn
             if (!MatchQueue.Contains(seat))
                 return;
             var match = new PlayMatch { GameId = DBID.Generate(DBID.Class.Game), MatchType = seat.MatchType };
-            PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account);
-            if (other != null)
-                match.Seats.Add(other);
-            else if (!seat.AllowAi)
-                return;
+            if (seat.MatchType == MatchType.TwoHG)
+            {
+                // Two teams of two: partners who queued together, or two who queued alone.
+                List<PlaySeat> queued = MatchQueue.Where(q => q.MatchType == MatchType.TwoHG).ToList();
+                var teams = queued.Where(q => q.GroupId.IsValid).GroupBy(q => q.GroupId).Where(g => g.Count() >= 2).Select(g => g.Take(2).ToList()).ToList();
+                List<PlaySeat> alone = queued.Where(q => !q.GroupId.IsValid).ToList();
+                for (int i = 0; i + 1 < alone.Count; i += 2)
+                    teams.Add(new List<PlaySeat> { alone[i], alone[i + 1] });
+                if (teams.Count < 2)
+                    return;
+                match.Seats.AddRange(teams[0].Concat(teams[1]));
+            }
             else
-                match.AiOpponent = true;
-            match.Seats.Add(seat);
+            {
+                PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account);
+                if (other != null)
+                    match.Seats.Add(other);
+                else if (!seat.AllowAi)
+                    return;
+                else
+                    match.AiOpponent = true;
+                match.Seats.Add(seat);
+            }
             foreach (PlaySeat q in match.Seats)
                 MatchQueue.Remove(q);
             Matches[match.GameId] = match;

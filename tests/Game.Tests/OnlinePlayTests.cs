@@ -412,6 +412,51 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
 
+        [Fact]
+        public void TwoPartnersAndTwoWhoQueuedAlonePlayATwoVersusTwoGame()
+        {
+            server.Player.Level = 4;
+            ClientController client = LoggedIn();
+            using (var partnerA = new RawPlayer(server, "PartnerA"))
+            using (var partnerB = new RawPlayer(server, "PartnerB"))
+            using (var alone = new RawPlayer(server, "Alone"))
+            {
+                // Two partners queue their challenge's match group; a third queues alone.
+                DBID group = DBID.Generate(DBID.Class.Other);
+                partnerA.Send(new QueueChallengeGame_ClFe(5, group));
+                partnerB.Send(new QueueChallengeGame_ClFe(6, group));
+                Assert.Null(partnerA.Wait<QueueChallengeGame_FeCl>().Error);
+                alone.Queue(MatchType.TwoHG);
+                Assert.Null(alone.Wait<MatchOnDeck_FeCl>(1));
+
+                // The client's 2v2 panel, alone: the fourth seat.
+                Menu.MenuClick(EPanel.Casual2v2);
+                Casual2v2Panel panel = null;
+                Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<Casual2v2Panel>()) != null && panel.IsActive()
+                    && panel.OkButton.gameObject.activeSelf && panel.OkButton.Interactable, 10), "the 2v2 panel offers no Enter");
+                panel.OkButton.Instance.Click();
+                MatchOnDeck_FeCl onDeck = alone.Wait<MatchOnDeck_FeCl>();
+                Assert.Equal(4, onDeck.PlayerCount);
+                foreach (RawPlayer raw in new[] { partnerA, partnerB, alone })
+                    raw.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, true);
+                if (!client.IsInGame)
+                    client.MatchReady(true);
+
+                GameController game = CombatStarted();
+                Assert.Equal(MatchType.TwoHG, game.MatchType);
+                Assert.True(game.IsFourPlayer);
+                // The partner is the one who queued alone too; the partners face the client's team.
+                Assert.Equal(alone.Account.Id, game.GetAlliedPlayer(game.FrontPlayerIdx).AccountId);
+                Assert.Equal(new[] { partnerA.Account.Id, partnerB.Account.Id }, game.GameSetup.players.Take(2).Select(p => p.controller).ToArray());
+
+                // One partner leaves: his team loses, the client's wins.
+                partnerA.Request(EMessage.ExitGame, 0, game.GameSetup.id);
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver && game.ReceivedGameResults, 20), "the exit did not end the game");
+                Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+                NoPlayErrors();
+            }
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {

@@ -512,6 +512,26 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AClientWhoseGameWentApartTakesUpTheServersCopy()
+        {
+            ClientController client = LoggedIn();
+            EnterCasualQueue();
+            GameController game = CombatStarted();
+            PlayUntil(game, () => game.SGame.Turn >= 2);
+            GameServer.PlayGame played = Assert.Single(server.Games.Values);
+            int actions = played.History.GameActionCount;
+
+            // What GamePerformer sends on a checksum mismatch.
+            client.Send(new GameErrorMessage_ClFe(0, client.GameId, game.History.GameActionCount, 1, 2, client.GameSyncCounter));
+            GameController resumed = null;
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && (resumed = GameController.Instance) != game && resumed.IsGameStarted, 30), "the game was not taken up again");
+            Assert.Equal(played.Id, resumed.GameSetup.id);
+            Assert.True(resumed.SGame.Turn >= 2);
+            Assert.True(resumed.History.GameActionCount >= actions);
+            NoPlayErrors();
+        }
+
+        [Fact]
         public void AClientThatLostItsConnectionInAGameReconnectsIntoIt()
         {
             ClientController client = LoggedIn();

@@ -485,8 +485,13 @@ namespace BrisaTec.Ccg.Tests
             {
                 GameController game = PairedGame(client, second);
 
-                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
+                // The portrait menu's emote reaches the other seat.
                 Player front = game.FrontPlayer;
+                GamePerformer.Instance.Perform(new EmoteEvent(front.Index, 0, 0), true);
+                GameEvent_FeCl emote = second.Wait<GameEvent_FeCl>();
+                Assert.Equal(front.Index, Assert.IsType<EmoteEvent>(emote.GameEvent).PlayerIndex);
+
+                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
                 Assert.Null(GamePerformer.Instance.Perform(front, GameAction.BuildConcede(front, 0)));
                 Assert.NotNull(second.Wait<GameActionMessage_FeCl>(10, m => m.Action.type == GameAction.Type.Concede && m.PlayerIndex == front.Index));
                 GameResult_FeCl result = second.Wait<GameResult_FeCl>();

@@ -18,6 +18,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Console.WriteLine("Game server stand-in on {0}", server.BaseUrl);
                 Console.WriteLine("  -SiteConfigUrl {0} -MaintenanceModeStatusUrl {1}", server.SiteConfigUrl, server.MaintenanceStatusUrl);
                 Console.WriteLine("  account: {0} / {1}", GameServer.Email, GameServer.Password);
+                // Online play pairs accounts: more players for a second client (1v1) or four (2v2).
+                for (int n = 2; n <= 4; n++)
+                    Console.WriteLine("  account: {0} / {1}", server.CreateAccount("player" + n + "@example.com", GameServer.Password, "Player" + n).Email, GameServer.Password);
                 var stop = new ManualResetEventSlim();
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
                 stop.Wait();

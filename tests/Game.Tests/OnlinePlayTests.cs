@@ -580,6 +580,11 @@ namespace BrisaTec.Ccg.Tests
                 Assert.Null(third.Wait<MatchOnDeck_FeCl>(1));
                 Assert.Null(ranked.Wait<MatchOnDeck_FeCl>(0));
                 Assert.Equal(new[] { ranked.Account, third.Account }, server.MatchQueue.Select(q => q.Account).ToArray());
+
+                // Alone, a player who then allows AI opponents (MatchPanel's toggle) is matched with an AI seat.
+                third.Send(new MatchmakingUpdatePreferences_ClFe(0, third.Wait<MatchmakingQueueUpdate_FeCl>().MatchSessionId, new MatchmakingPreferences { AllowAi = true }));
+                Assert.Equal(1, third.Wait<MatchOnDeck_FeCl>().PlayerCount);
+                Assert.True(Assert.Single(server.Matches.Values).AiOpponent);
             }
         }
     }

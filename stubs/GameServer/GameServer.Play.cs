@@ -651,6 +651,9 @@ namespace BrisaTec.Ccg.ServerStandIn
 
         partial void startChallengeGame(Account challenger, Account accepter, MatchType matchType)
         {
+            // Partners of a 2v2 challenge queue its match group together (QueueChallengeGame).
+            if (matchType == MatchType.TwoHG)
+                return;
             var humans = new[] { challenger, accepter }.Select(a => new KeyValuePair<Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList();
             _ = StartGame(matchType, humans, false);
         }

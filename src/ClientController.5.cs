@@ -214,6 +214,9 @@ namespace BrisaTec.Ccg
 				case EMessage.GameResult:
 					handleTypedMessage<GameResult_FeCl>(message, handleGameResult);
 					break;
+				case EMessage.BroadcastGameAction:
+					handleTypedMessage<BroadcastGameAction_FeCl>(message, handleBroadcastGameAction);
+					break;
 				case EMessage.ArenaAction:
 					// The server's result of an arena bout.
 					handleTypedMessage<ArenaAction_FeCl>(message, m => m is ArenaActionBoutResult_FeCl bout && HasArenaState && ArenaState.HandleBoutResult(bout));
@@ -2631,6 +2634,17 @@ namespace BrisaTec.Ccg
 				}
 				yield return null;
 			}
+		}
+
+		/// <summary>A spectated game's next action goes to the recorder that plays it.</summary>
+		private bool handleBroadcastGameAction(BroadcastGameAction_FeCl message)
+		{
+			if (message.GameId != GameId || ReplayType != ReplayType.Spectate || !GameRecorder.IsInstantiated || message.Node == null)
+			{
+				return false;
+			}
+			GameRecorder.Instance.Append(message.Node);
+			return true;
 		}
 
 		private bool handleGameEvent(GameEvent_FeCl message)

@@ -35,6 +35,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             public SGame State;
             public GameHistory History;
             public List<Account> Humans = new List<Account>();
+            public List<Account> Spectators = new List<Account>();
             public GameResult Result;
             public DBID Id { get { return Setup.id; } }
             public bool IsOver { get { return Result != null; } }
@@ -203,6 +204,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 PlayGame game;
                 if (!Games.TryGetValue(((Replay_ClFe)m).GameId, out game))
                     return Send(s, new ErrorMessage(m.Token, "ReplayNotFound"), true);
+                // A running game is watched as it goes on.
+                if (!game.IsOver && !game.Spectators.Contains(s.Account))
+                    game.Spectators.Add(s.Account);
                 return Send(s, new Replay_FeCl(m.Token, game.Id, game.Setup, game.History), true);
             };
         }
@@ -688,6 +692,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             var relayed = new GameActionMessage_FeCl(0, game.Id, m.GameActionIndex, m.PlayerIndex, m.Action, pre, post, m.MovesConsidered);
             foreach (Account other in game.Humans.Where(a => a != account))
                 await Push(other, relayed).ConfigureAwait(false);
+            var broadcast = new BroadcastGameAction_FeCl(0, game.Id, game.History.GameAction(game.History.GameActionCount - 1));
+            foreach (Account spectator in game.Spectators)
+                await Push(spectator, broadcast).ConfigureAwait(false);
             if (next.IsGameOver)
                 await endGame(game).ConfigureAwait(false);
         }

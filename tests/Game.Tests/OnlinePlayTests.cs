@@ -302,6 +302,9 @@ namespace BrisaTec.Ccg.Tests
                 client.WatchMatch(running.Id);
                 Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsSpectator, 30), "not spectating");
                 Assert.Equal(running.Id, GameController.Instance.GameSetup.id);
+                // What the players do next reaches the spectator: one leaves, the watched game ends.
+                first.Request(EMessage.ExitGame, 0, running.Id);
+                Assert.True(Engine.RunUntil(() => GameController.Instance.SGame.IsGameOver, 30), "the spectated game did not go on");
             }
             NoPlayErrors();
         }

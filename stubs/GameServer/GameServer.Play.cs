@@ -144,6 +144,25 @@ namespace BrisaTec.Ccg.ServerStandIn
 
         partial void registerPlay()
         {
+            // A client back in a running game says how far its copy got: one that went apart
+            // takes up the server's (what it missed otherwise comes again with the reliable messages).
+            Func<Session, NetMessage, Task> reconnect;
+            if (handlers.TryGetValue(EMessage.LoginWithReconnectToken, out reconnect))
+            {
+                handlers[EMessage.LoginWithReconnectToken] = async (s, m) =>
+                {
+                    await reconnect(s, m).ConfigureAwait(false);
+                    var login = (LoginWithReconnectTokenMessage)m;
+                    Account account = s.Connection.Session.Account;
+                    PlayGame game;
+                    if (account == null || !Games.TryGetValue(login.GameId, out game) || game.IsOver || !game.Humans.Contains(account)
+                        || login.GameActionCount > game.History.GameActionCount)
+                        return;
+                    uint expected = login.GameActionCount < game.History.GameActionCount ? game.History.GameAction(login.GameActionCount).PreChecksum : game.State.Checksum();
+                    if (expected != login.GameChecksum)
+                        await Push(account, new ResumeGame_FeCl(0, game.State, game.History)).ConfigureAwait(false);
+                };
+            }
             handlers[EMessage.EnterMatchmakingQueue] = (s, m) => enterQueue(s, m.Token, (MatchType)playField<long>(m, "Value"), playField<DBID>(m, "Dbid"), playField<bool>(m, "Flag"));
             handlers[EMessage.QueueChallengeGame] = async (s, m) =>
             {

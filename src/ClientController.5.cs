@@ -247,6 +247,9 @@ namespace BrisaTec.Ccg
 				case EMessage.GameResult:
 					handleTypedMessage<GameResult_FeCl>(message, handleGameResult);
 					break;
+				case EMessage.BroadcastGameAction:
+					handleTypedMessage<BroadcastGameAction_FeCl>(message, handleBroadcastGameAction);
+					break;
 				case EMessage.ArenaAction:
 					// The server's result of an arena bout.
 					handleTypedMessage<ArenaAction_FeCl>(message, m => m is ArenaActionBoutResult_FeCl bout && HasArenaState && ArenaState.HandleBoutResult(bout));
@@ -429,10 +432,14 @@ namespace BrisaTec.Ccg
 			}
 			// Stand-alone, the saved state is handed over as the server hands it to a client (every daily slot filled).
 			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(IsStandAlone ? SDailyMissionCollection.SerializeForClient(playerData.DailyMissionStateCollection) : playerData.DailyMissionStateCollection) : null;
-			// The arena draft's parameters are not serialized: they are put back into the state received.
+			// The arena and gauntlet drafts' parameters are not serialized: they are put back into the state received.
 			if (playerData.ArenaState != null)
 			{
 				playerData.ArenaState.PostReceiveFixup();
+			}
+			if (playerData.GauntletState != null)
+			{
+				playerData.GauntletState.PostReceiveFixup();
 			}
 			if (StandAloneRewardsController != null || IsStandAlone)
 			{
@@ -2704,6 +2711,17 @@ namespace BrisaTec.Ccg
 				}
 				yield return null;
 			}
+		}
+
+		/// <summary>A spectated game's next action goes to the recorder that plays it.</summary>
+		private bool handleBroadcastGameAction(BroadcastGameAction_FeCl message)
+		{
+			if (message.GameId != GameId || ReplayType != ReplayType.Spectate || !GameRecorder.IsInstantiated || message.Node == null)
+			{
+				return false;
+			}
+			GameRecorder.Instance.Append(message.Node);
+			return true;
 		}
 
 		private bool handleGameEvent(GameEvent_FeCl message)

@@ -14,6 +14,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             public bool AllowAi;
             public ulong Token;
             public DBID SessionId;
+            /// <summary>Partners who queue together for 2v2 (a challenge's match group).</summary>
+            public DBID GroupId;
             public bool Ready;
         }
 
@@ -33,6 +35,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             public SGame State;
             public GameHistory History;
             public List<Account> Humans = new List<Account>();
+            public List<Account> Spectators = new List<Account>();
             public GameResult Result;
             public DBID Id { get { return Setup.id; } }
             public bool IsOver { get { return Result != null; } }
@@ -103,6 +106,28 @@ namespace BrisaTec.Ccg.ServerStandIn
                     mob.MatchType = matchType;
                     players.Add(mob);
                 }
+                return Setup(rng, settings, matchType, players);
+            }
+
+            /// <summary>A gauntlet bout: the player against a mob of the stage's health and initiative, in the look of a gauntlet mob.</summary>
+            public static GameSetup BuildGauntlet(IRng rng, GameSettings settings, PlayerSetup human, GauntletData stage, GauntletMobData look)
+            {
+                human.MatchType = MatchType.Gauntlet;
+                if (!initializePlayer(settings, human))
+                    return null;
+                PlayerSetup mob = getRandomMob(settings, rng, MatchType.Gauntlet, GUID.Invalid, human, 1, human.Level, "en-US");
+                if (mob == null)
+                    return null;
+                mob.MatchType = MatchType.Gauntlet;
+                mob.health = stage.Health;
+                mob.initiative = stage.Initiative;
+                if (look != null)
+                    mob.portrait = look.Portrait;
+                return Setup(rng, settings, MatchType.Gauntlet, new List<PlayerSetup> { human, mob });
+            }
+
+            private static GameSetup Setup(IRng rng, GameSettings settings, MatchType matchType, List<PlayerSetup> players)
+            {
                 var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, matchType,
                     matchType == MatchType.TwoHG ? GameMode.TwoHeadedGiant : GameMode.FreeForAll);
                 setup.players.AddRange(players);
@@ -119,7 +144,32 @@ namespace BrisaTec.Ccg.ServerStandIn
 
         partial void registerPlay()
         {
+            // A client back in a running game says how far its copy got: one that went apart
+            // takes up the server's (what it missed otherwise comes again with the reliable messages).
+            Func<Session, NetMessage, Task> reconnect;
+            if (handlers.TryGetValue(EMessage.LoginWithReconnectToken, out reconnect))
+            {
+                handlers[EMessage.LoginWithReconnectToken] = async (s, m) =>
+                {
+                    await reconnect(s, m).ConfigureAwait(false);
+                    var login = (LoginWithReconnectTokenMessage)m;
+                    Account account = s.Connection.Session.Account;
+                    PlayGame game;
+                    if (account == null || !Games.TryGetValue(login.GameId, out game) || game.IsOver || !game.Humans.Contains(account)
+                        || login.GameActionCount > game.History.GameActionCount)
+                        return;
+                    uint expected = login.GameActionCount < game.History.GameActionCount ? game.History.GameAction(login.GameActionCount).PreChecksum : game.State.Checksum();
+                    if (expected != login.GameChecksum)
+                        await Push(account, new ResumeGame_FeCl(0, game.State, game.History)).ConfigureAwait(false);
+                };
+            }
             handlers[EMessage.EnterMatchmakingQueue] = (s, m) => enterQueue(s, m.Token, (MatchType)playField<long>(m, "Value"), playField<DBID>(m, "Dbid"), playField<bool>(m, "Flag"));
+            handlers[EMessage.QueueChallengeGame] = async (s, m) =>
+            {
+                var queue = (QueueChallengeGame_ClFe)m;
+                await Send(s, new QueueChallengeGame_FeCl(m.Token, queue.MatchGroupId, null), true).ConfigureAwait(false);
+                await enterQueue(s, m.Token, MatchType.TwoHG, DBID.Invalid, false, queue.MatchGroupId).ConfigureAwait(false);
+            };
             handlers[EMessage.CancelMatchmakingQueue] = (s, m) => leaveQueue(s.Account);
             handlers[EMessage.MatchmakingQueueUpdatePreferences] = (s, m) =>
             {
@@ -165,12 +215,17 @@ namespace BrisaTec.Ccg.ServerStandIn
             handlers[EMessage.JoinRanked] = (s, m) => joinRanked(s, m.Token);
             handlers[EMessage.ArenaGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.ArenaAction] = (s, m) => arenaAction(s, m);
+            handlers[EMessage.GauntletGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            handlers[EMessage.GauntletAction] = (s, m) => gauntletAction(s, m);
             handlers[EMessage.DraftPick] = (s, m) => draftPick(s, (DraftPick_ClFe)m);
             handlers[EMessage.Replay] = (s, m) =>
             {
                 PlayGame game;
                 if (!Games.TryGetValue(((Replay_ClFe)m).GameId, out game))
                     return Send(s, new ErrorMessage(m.Token, "ReplayNotFound"), true);
+                // A running game is watched as it goes on.
+                if (!game.IsOver && !game.Spectators.Contains(s.Account))
+                    game.Spectators.Add(s.Account);
                 return Send(s, new Replay_FeCl(m.Token, game.Id, game.Setup, game.History), true);
             };
         }
@@ -277,6 +332,95 @@ namespace BrisaTec.Ccg.ServerStandIn
             }
         }
 
+        /// <summary>Gauntlet: start (gold entry with Value 1), the drafted deck, the next bout against a mob, continuing a bout, the final rewards.</summary>
+        private async Task gauntletAction(Session s, NetMessage m)
+        {
+            PlayerData player = s.Account.Player;
+            GauntletState state = player.GauntletState;
+            var deck = m as GauntletActionSendDeck_ClFe;
+            if (deck != null)
+            {
+                string error = state != null ? state.SetDeck(deck.Cards, deck.PlayerModifiers, deck.Name, deck.Art, deck.Cardback, player) : "NoGauntlet";
+                await Send(s, error != null ? (NetMessage)new ErrorMessage(m.Token, error) : new GauntletAction_FeCl(m.Token, GauntletState.EAction.Deck, 1), true).ConfigureAwait(false);
+                return;
+            }
+            var action = (GauntletAction_ClFe)m;
+            switch (action.Action)
+            {
+                case GauntletState.EAction.Start:
+                {
+                    bool paid = action.Value == 1;
+                    if (paid && player.Gold < Settings.GauntletEntryFeeGold)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "NotEnoughGold"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    state = state ?? new GauntletState();
+                    if (!state.Begin(playRng, null))
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "GauntletBeginFailed"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    if (paid)
+                        player.Gold -= Settings.GauntletEntryFeeGold;
+                    dealDraftOptions(state.DraftState);
+                    player.GauntletState = state;
+                    player.SetFlag(PlayerDataStatusFlags.GauntletInProgress, true);
+                    await Send(s, new GauntletAction_FeCl(m.Token, GauntletState.EAction.Start, 1), true).ConfigureAwait(false);
+                    return;
+                }
+                case GauntletState.EAction.Next:
+                {
+                    GauntletData stageData = state != null && state.IsDeckValid ? WorldDatabase.Instance.gauntletdb.GetStage(state.Level, state.Stage) : null;
+                    var looks = WorldDatabase.Instance.gauntletmobdb.ToList();
+                    GameSetup setup = stageData != null ? Matchmaker.BuildGauntlet(playRng, Settings, humanSetup(s.Account, state.Deck), stageData,
+                        looks.Count > 0 ? looks[(int)playRng.GenerateUint((uint)looks.Count)] : null) : null;
+                    if (setup == null)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "NoNextBout"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    var stage = new GauntletState.GauntletStage(state.Level, state.Stage, setup.id)
+                    {
+                        Name = setup.players[1].name,
+                        Art = setup.players[1].portrait,
+                        State = GauntletState.GauntletStage.EState.InProgress,
+                    };
+                    state.HandleNextBout(stage);
+                    registerGame(setup, new List<Account> { s.Account });
+                    await Send(s, new GauntletActionNextBout_FeCl(m.Token, setup, stage), true).ConfigureAwait(false);
+                    return;
+                }
+                case GauntletState.EAction.Continue:
+                {
+                    PlayGame game = Games.Values.FirstOrDefault(g => !g.IsOver && g.Setup.MatchType == MatchType.Gauntlet && g.Humans.Contains(s.Account));
+                    if (game == null)
+                        await Send(s, new ErrorMessage(m.Token, "NoGauntletGame"), true).ConfigureAwait(false);
+                    else
+                        await Send(s, new ResumeGame_FeCl(m.Token, game.State, game.History), true).ConfigureAwait(false);
+                    return;
+                }
+                case GauntletState.EAction.CollectReward:
+                {
+                    if (state == null)
+                    {
+                        await Send(s, new ErrorMessage(m.Token, "NoGauntlet"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    var settings = new PlaySettings(this);
+                    Rewards rewards = state.GetFinalRewards(settings, player, playRng);
+                    applyRewards(s.Account, rewards, MatchType.Gauntlet, settings);
+                    state.Reset("collect rewards");
+                    player.SetFlag(PlayerDataStatusFlags.GauntletInProgress, false);
+                    await Send(s, new GauntletActionRewards_FeCl(m.Token, rewards), true).ConfigureAwait(false);
+                    return;
+                }
+                default:
+                    await Send(s, new ErrorMessage(m.Token, "UnknownGauntletAction"), true).ConfigureAwait(false);
+                    return;
+            }
+        }
+
         /// <summary>The cards a draft pool offers, sorted as SDraftParameters sorts them into its pools.</summary>
         private static List<CardData> draftPool(SDraftParameters parameters, SDraftParameters.PoolType type)
         {
@@ -362,7 +506,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             return account.Player.GetDeck(deckId.IsValid ? deckId : account.Player.DeckList.Equipped);
         }
 
-        private async Task enterQueue(Session s, ulong token, MatchType matchType, DBID deckId, bool allowAi)
+        private async Task enterQueue(Session s, ulong token, MatchType matchType, DBID deckId, bool allowAi, DBID groupId = default(DBID))
         {
             Deck deck = queueDeck(s.Account, matchType, deckId);
             if (deck == null || deck.Count == 0)
@@ -383,6 +527,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 AllowAi = allowAi,
                 Token = token,
                 SessionId = DBID.Generate(DBID.Class.Other),
+                GroupId = groupId,
             };
             MatchQueue.Add(seat);
             await Send(s, new MatchmakingQueueUpdate_FeCl(token, seat.SessionId, matchType), true).ConfigureAwait(false);
@@ -417,14 +562,29 @@ namespace BrisaTec.Ccg.ServerStandIn
             if (!MatchQueue.Contains(seat))
                 return;
             var match = new PlayMatch { GameId = DBID.Generate(DBID.Class.Game), MatchType = seat.MatchType };
-            PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account);
-            if (other != null)
-                match.Seats.Add(other);
-            else if (!seat.AllowAi)
-                return;
+            if (seat.MatchType == MatchType.TwoHG)
+            {
+                // Two teams of two: partners who queued together, or two who queued alone.
+                List<PlaySeat> queued = MatchQueue.Where(q => q.MatchType == MatchType.TwoHG).ToList();
+                var teams = queued.Where(q => q.GroupId.IsValid).GroupBy(q => q.GroupId).Where(g => g.Count() >= 2).Select(g => g.Take(2).ToList()).ToList();
+                List<PlaySeat> alone = queued.Where(q => !q.GroupId.IsValid).ToList();
+                for (int i = 0; i + 1 < alone.Count; i += 2)
+                    teams.Add(new List<PlaySeat> { alone[i], alone[i + 1] });
+                if (teams.Count < 2)
+                    return;
+                match.Seats.AddRange(teams[0].Concat(teams[1]));
+            }
             else
-                match.AiOpponent = true;
-            match.Seats.Add(seat);
+            {
+                PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account);
+                if (other != null)
+                    match.Seats.Add(other);
+                else if (!seat.AllowAi)
+                    return;
+                else
+                    match.AiOpponent = true;
+                match.Seats.Add(seat);
+            }
             foreach (PlaySeat q in match.Seats)
                 MatchQueue.Remove(q);
             Matches[match.GameId] = match;
@@ -487,25 +647,36 @@ namespace BrisaTec.Ccg.ServerStandIn
                 XDebug.LogError("GameServer: no game setup for {0}", matchType);
                 return null;
             }
+            PlayGame game = registerGame(setup, humans.Select(h => h.Key).ToList());
+            foreach (Account account in game.Humans)
+                await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
+            return game;
+        }
+
+        /// <summary>The server's own copy of a new game, entered in its players' match history.</summary>
+        private PlayGame registerGame(GameSetup setup, List<Account> humans)
+        {
             var game = new PlayGame { Setup = setup, History = new GameHistory() };
             game.History.Init();
-            game.Humans.AddRange(humans.Select(h => h.Key));
+            game.Humans.AddRange(humans);
             game.State = new SGame(setup, true);
             GameSimulator.SetupGame(game.State, DBID.Invalid, false);
             GameSimulator.BeginGame(game.State);
             Games[setup.id] = game;
-            foreach (Account account in game.Humans)
+            foreach (Account account in humans)
             {
                 if (account.Player.MatchHistory == null)
                     account.Player.MatchHistory = new MatchHistory(account.Id);
                 account.Player.MatchHistory.EnterGame(setup, account.Id);
-                await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
             }
             return game;
         }
 
         partial void startChallengeGame(Account challenger, Account accepter, MatchType matchType)
         {
+            // Partners of a 2v2 challenge queue its match group together (QueueChallengeGame).
+            if (matchType == MatchType.TwoHG)
+                return;
             var humans = new[] { challenger, accepter }.Select(a => new KeyValuePair<Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList();
             _ = StartGame(matchType, humans, false);
         }
@@ -540,6 +711,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             var relayed = new GameActionMessage_FeCl(0, game.Id, m.GameActionIndex, m.PlayerIndex, m.Action, pre, post, m.MovesConsidered);
             foreach (Account other in game.Humans.Where(a => a != account))
                 await Push(other, relayed).ConfigureAwait(false);
+            var broadcast = new BroadcastGameAction_FeCl(0, game.Id, game.History.GameAction(game.History.GameActionCount - 1));
+            foreach (Account spectator in game.Spectators)
+                await Push(spectator, broadcast).ConfigureAwait(false);
             if (next.IsGameOver)
                 await endGame(game).ConfigureAwait(false);
         }

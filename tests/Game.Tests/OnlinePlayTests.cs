@@ -302,6 +302,9 @@ namespace BrisaTec.Ccg.Tests
                 client.WatchMatch(running.Id);
                 Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsSpectator, 30), "not spectating");
                 Assert.Equal(running.Id, GameController.Instance.GameSetup.id);
+                // What the players do next reaches the spectator: one leaves, the watched game ends.
+                first.Request(EMessage.ExitGame, 0, running.Id);
+                Assert.True(Engine.RunUntil(() => GameController.Instance.SGame.IsGameOver, 30), "the spectated game did not go on");
             }
             NoPlayErrors();
         }
@@ -364,6 +367,99 @@ namespace BrisaTec.Ccg.Tests
             NoPlayErrors();
         }
 
+        [Fact]
+        public void AGauntletRunIsDraftedAndItsBoutAgainstAMobPlayedOnTheServer()
+        {
+            server.Player.Level = 3;
+            ClientController client = LoggedIn();
+            Menu.MenuClick(EPanel.Gauntlet);
+            GauntletPanel panel = null;
+            Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<GauntletPanel>()) != null && panel.IsActive(), 10), "no gauntlet panel");
+            panel.StartGauntlet(false);
+            Assert.True(Engine.RunUntil(() => client.GauntletState != null && client.GauntletState.DraftState != null, 10), "no gauntlet started");
+            client.LoadDraft(client.GauntletState.DraftState, "Gauntlet", null, "Title_GauntletDraft", null, d => { });
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
+            Draft draft = UnityEngine.Object.FindObjectOfType<Draft>();
+            SDraft state = client.GauntletState.DraftState;
+            while (state.CurrentOptions.Count > 0)
+            {
+                int round = state.Round;
+                draft.SendPick(state.CurrentOptions[0][0], 0);
+                Assert.True(Engine.RunUntil(() => state.Round > round, 10), "no answer to the pick of round " + round);
+            }
+            // (GauntletState.Collection is not serialized, so the client's copy of the run holds
+            // no drafted cards: the deck is made from the server's.)
+            GauntletState run = server.Player.GauntletState;
+            Deck deck = run.DraftState.ConstructDeck();
+            deck.SetAllCards(run.Collection.CloneCardList());
+            client.GauntletState.Deck = deck;
+            bool? sent = null;
+            GauntletPanel.SendDeck(ok => sent = ok);
+            Assert.True(Engine.RunUntil(() => sent != null, 10));
+            Assert.True(sent.Value, "the deck was refused");
+
+            // The next bout (GauntletAction Next), then the combat scene as WinLoseController loads it.
+            client.BeginGauntletBout(ok => { if (ok) client.LoadCombatScene("Gauntlet"); });
+            GameController game = CombatStarted();
+            Assert.Equal(MatchType.Gauntlet, game.MatchType);
+            Assert.True(game.BackPlayer.IsAi);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults && client.GauntletState.Stage == 1, 20), "no bout result");
+            Assert.Equal(1, server.Player.GauntletState.Stage);
+
+            GauntletActionRewards_FeCl collected = null;
+            ulong token = client.RegisterMessageHandler(client, (m, c) => collected = m as GauntletActionRewards_FeCl);
+            client.Send(new GauntletAction_ClFe(token, GauntletState.EAction.CollectReward, 0));
+            Assert.True(Engine.RunUntil(() => collected != null, 10), "no final rewards");
+            NoPlayErrors();
+        }
+
+        [Fact]
+        public void TwoPartnersAndTwoWhoQueuedAlonePlayATwoVersusTwoGame()
+        {
+            server.Player.Level = 4;
+            ClientController client = LoggedIn();
+            using (var partnerA = new RawPlayer(server, "PartnerA"))
+            using (var partnerB = new RawPlayer(server, "PartnerB"))
+            using (var alone = new RawPlayer(server, "Alone"))
+            {
+                // Two partners queue their challenge's match group; a third queues alone.
+                DBID group = DBID.Generate(DBID.Class.Other);
+                partnerA.Send(new QueueChallengeGame_ClFe(5, group));
+                partnerB.Send(new QueueChallengeGame_ClFe(6, group));
+                Assert.Null(partnerA.Wait<QueueChallengeGame_FeCl>().Error);
+                alone.Queue(MatchType.TwoHG);
+                Assert.Null(alone.Wait<MatchOnDeck_FeCl>(1));
+
+                // The client's 2v2 panel, alone: the fourth seat.
+                Menu.MenuClick(EPanel.Casual2v2);
+                Casual2v2Panel panel = null;
+                Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<Casual2v2Panel>()) != null && panel.IsActive()
+                    && panel.OkButton.gameObject.activeSelf && panel.OkButton.Interactable, 10), "the 2v2 panel offers no Enter");
+                panel.OkButton.Instance.Click();
+                MatchOnDeck_FeCl onDeck = alone.Wait<MatchOnDeck_FeCl>();
+                Assert.Equal(4, onDeck.PlayerCount);
+                foreach (RawPlayer raw in new[] { partnerA, partnerB, alone })
+                    raw.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, true);
+                if (!client.IsInGame)
+                    client.MatchReady(true);
+
+                GameController game = CombatStarted();
+                Assert.Equal(MatchType.TwoHG, game.MatchType);
+                Assert.True(game.IsFourPlayer);
+                // The partner is the one who queued alone too; the partners face the client's team.
+                Assert.Equal(alone.Account.Id, game.GetAlliedPlayer(game.FrontPlayerIdx).AccountId);
+                Assert.Equal(new[] { partnerA.Account.Id, partnerB.Account.Id }, game.GameSetup.players.Take(2).Select(p => p.controller).ToArray());
+
+                // One partner leaves: his team loses, the client's wins.
+                partnerA.Request(EMessage.ExitGame, 0, game.GameSetup.id);
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver && game.ReceivedGameResults, 20), "the exit did not end the game");
+                Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
+                NoPlayErrors();
+            }
+        }
+
         /// <summary>The second player queues, then the client's casual panel; both ready and the game starts for both.</summary>
         private GameController PairedGame(ClientController client, RawPlayer second)
         {
@@ -392,8 +488,13 @@ namespace BrisaTec.Ccg.Tests
             {
                 GameController game = PairedGame(client, second);
 
-                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
+                // The portrait menu's emote reaches the other seat.
                 Player front = game.FrontPlayer;
+                GamePerformer.Instance.Perform(new EmoteEvent(front.Index, 0, 0), true);
+                GameEvent_FeCl emote = second.Wait<GameEvent_FeCl>();
+                Assert.Equal(front.Index, Assert.IsType<EmoteEvent>(emote.GameEvent).PlayerIndex);
+
+                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
                 Assert.Null(GamePerformer.Instance.Perform(front, GameAction.BuildConcede(front, 0)));
                 Assert.NotNull(second.Wait<GameActionMessage_FeCl>(10, m => m.Action.type == GameAction.Type.Concede && m.PlayerIndex == front.Index));
                 GameResult_FeCl result = second.Wait<GameResult_FeCl>();
@@ -416,6 +517,26 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
                 NoPlayErrors();
             }
+        }
+
+        [Fact]
+        public void AClientWhoseGameWentApartTakesUpTheServersCopy()
+        {
+            ClientController client = LoggedIn();
+            EnterCasualQueue();
+            GameController game = CombatStarted();
+            PlayUntil(game, () => game.SGame.Turn >= 2);
+            GameServer.PlayGame played = Assert.Single(server.Games.Values);
+            int actions = played.History.GameActionCount;
+
+            // What GamePerformer sends on a checksum mismatch.
+            client.Send(new GameErrorMessage_ClFe(0, client.GameId, game.History.GameActionCount, 1, 2, client.GameSyncCounter));
+            GameController resumed = null;
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && (resumed = GameController.Instance) != game && resumed.IsGameStarted, 30), "the game was not taken up again");
+            Assert.Equal(played.Id, resumed.GameSetup.id);
+            Assert.True(resumed.SGame.Turn >= 2);
+            Assert.True(resumed.History.GameActionCount >= actions);
+            NoPlayErrors();
         }
 
         [Fact]
@@ -462,6 +583,11 @@ namespace BrisaTec.Ccg.Tests
                 Assert.Null(third.Wait<MatchOnDeck_FeCl>(1));
                 Assert.Null(ranked.Wait<MatchOnDeck_FeCl>(0));
                 Assert.Equal(new[] { ranked.Account, third.Account }, server.MatchQueue.Select(q => q.Account).ToArray());
+
+                // Alone, a player who then allows AI opponents (MatchPanel's toggle) is matched with an AI seat.
+                third.Send(new MatchmakingUpdatePreferences_ClFe(0, third.Wait<MatchmakingQueueUpdate_FeCl>().MatchSessionId, new MatchmakingPreferences { AllowAi = true }));
+                Assert.Equal(1, third.Wait<MatchOnDeck_FeCl>().PlayerCount);
+                Assert.True(Assert.Single(server.Matches.Values).AiOpponent);
             }
         }
     }

@@ -2,6 +2,7 @@ using BrisaTec.Util;
 using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
@@ -63,9 +64,9 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>Runs frames until the condition holds (a reply arrived).</summary>
-        private static void Await(Func<bool> condition, string what)
+        private static void Await(Func<bool> condition, string what, Func<string> state = null)
         {
-            Assert.True(Engine.RunUntil(condition, 10), "no " + what);
+            Assert.True(Engine.RunUntil(condition, 10), "no " + what + (state != null ? ": " + state() : ""));
         }
 
         /// <summary>Clicks through the rewards shown until done.</summary>
@@ -79,42 +80,95 @@ namespace BrisaTec.Ccg.Tests
             }, "the rewards shown");
         }
 
+
+        private static bool SceneShows(string name)
+        {
+            return SceneManager.GetActiveScene().name == name && !ClientController.Instance.IsSceneChanging;
+        }
+
+        /// <summary>The main menu's deck button: the deck manager with the account's decks.</summary>
+        private DeckManager OpenDeckManager()
+        {
+            MainMenu2.Instance.DeckClick();
+            Await(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager",
+                () => $"{DeckManager.Instance} {typeof(DeckManager).GetField("isRefreshingDecks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(DeckManager.Instance)} {typeof(DeckManager).GetField("isButtonPanelInteractable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(DeckManager.Instance)} {DeckManager.Instance?.EditButton.Interactable} {DeckManager.Instance?.DeckManagerScrollView.CurrentSlug} {ClientController.Instance.CurrentPanel} {ClientController.Instance.HasDecklist} {GameDialog.CurrentText}");
+            return DeckManager.Instance;
+        }
+
+        /// <summary>The deck list scrolled to the deck's slug.</summary>
+        private static void ScrollTo(DeckManager manager, DBID deck)
+        {
+            for (int i = 0; manager.DeckManagerScrollView.CurrentSlug.Dbid != deck; i++)
+            {
+                Assert.True(i < 10, "no slug of the deck");
+                manager.DeckManagerScrollView.SnapTo(i);
+                EngineLoop.RunFrame();
+            }
+        }
+
+        [Fact]
+        public void ADeckMadeSavedEquippedAndDeletedInTheDeckScreensIsKeptOnTheServer()
+        {
+            ClientController client = LogIn();
+            int before = server.Player.DeckList.Count;
+
+            // The deck manager's New, the editor's Save and Exit: the reply's Dbid is the deck's.
+            OpenDeckManager().NewButton.Instance.Click();
+            Await(() => SceneShows("DeckEditor") && DeckEditorUi.Instance != null && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation, "the editor");
+            DeckEditorUi editor = DeckEditorUi.Instance;
+            Await(() =>
+            {
+                if (!ModalStates.Instance.IsActive(ModalState.DeckEditorTutorial))
+                    return true;
+                FullScreenOverlay.Instance.Click();
+                return false;
+            }, "the tutorial's end");
+            // An empty deck: the editor asks, OK saves it.
+            Deck made = editor.Deck;
+            editor.OnSettingsSaveAndExitButtonClicked();
+            Assert.Equal(Localization.GetFormatted("InvalidDeckPrompt", editor.MinDeckSize), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Await(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.DeckSelect, "the deck list",
+                () => $"{SceneManager.GetActiveScene().name} {client.CurrentPanel} {server.Player.DeckList.Count} {GameDialog.CurrentText} {string.Join(",", server.Log.Select(r => r.EMessage).Distinct())}");
+            Assert.Equal(before + 1, server.Player.DeckList.Count);
+            Deck saved = server.Player.DeckList.Decks.Last();
+            Assert.Equal(saved.Dbid, made.Dbid);
+            Assert.True(client.HasDeck(saved.Dbid));
+
+            // The deck manager's Select on the other deck.
+            DeckManager manager = OpenDeckManager();
+            DBID other = server.Player.DeckList.Decks.First(d => d.Dbid != server.Player.DeckList.Equipped && d.Dbid != saved.Dbid).Dbid;
+            ScrollTo(manager, other);
+            Await(() => Clickable(manager.SelectButton), "the other deck");
+            manager.SelectButton.Instance.Click();
+            Await(() => server.Player.DeckList.Equipped == other, "equipped deck on the server");
+
+            // The next start shows the account's decks; Delete and OK remove the new one.
+            client = LogIn();
+            Assert.Equal(other, client.DeckList.Equipped);
+            manager = OpenDeckManager();
+            ScrollTo(manager, saved.Dbid);
+            Await(() => Clickable(manager.DeleteButton), "the new deck");
+            manager.DeleteButton.Instance.Click();
+            Assert.Equal(Localization.Get("Editor_ConfirmDeckDeletion"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Await(() => server.Player.DeckList.Count == before, "deleted deck on the server");
+            Assert.False(client.HasDeck(saved.Dbid));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        private static bool Clickable(ProxyButton button)
+        {
+            return button.Instance.IsActive() && button.Instance.IsInteractable();
+        }
+
         private static string Make(ClientController client, GUID card)
         {
             string result = "no reply";
             client.MakeCard(card, false, false, error => result = error);
             Await(() => result != "no reply", "MakeCard reply");
             return result;
-        }
-
-        [Fact]
-        public void ADeckSavedEquippedAndDeletedOnTheServerShowsAfterANewStart()
-        {
-            ClientController client = LogIn();
-            int before = server.Player.DeckList.Count;
-
-            // DeckManager's new deck, the editor's save and exit.
-            Deck deck = client.CreateDeck("Online Deck");
-            deck.AddCardFromCollection(client.Collection, TideSprite, 3, out _);
-            bool saved = false;
-            client.SaveDeck(deck, () => saved = true);
-            Await(() => saved, "SaveDeck reply");
-            Assert.NotEqual(DBID.Invalid, deck.Dbid);
-            Assert.Equal(deck.Dbid, client.LastEditedDeck);
-            Assert.Equal("Online Deck", server.Player.DeckList.Get(deck.Dbid).Name);
-            client.SetEquippedDeck(deck.Dbid);
-            Await(() => server.Player.DeckList.Equipped == deck.Dbid, "equipped deck on the server");
-
-            // The next start shows the account's decks.
-            client = LogIn();
-            Assert.Equal(before + 1, client.DeckList.Count);
-            Assert.Equal(deck.Dbid, client.DeckList.Equipped);
-            Assert.Equal(3u, client.DeckList.Get(deck.Dbid).Count);
-
-            Assert.True(client.DeleteDeck(deck.Dbid));
-            Await(() => server.Player.DeckList.Count == before, "deleted deck on the server");
-            Assert.False(client.HasDeck(deck.Dbid));
-            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
@@ -129,6 +183,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(essence - 40, client.Essence);
             Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
 
+            // CraftingPanel.make and unmake (the collection's crafting panel is not in the start's scene yet).
             string result = "no reply";
             client.UnmakeCard(TideSprite, error => result = error);
             Await(() => result != "no reply", "UnmakeCard reply");
@@ -160,42 +215,48 @@ namespace BrisaTec.Ccg.Tests
             server.Player.Collection.SetCardCount(EmberImp, 5);
             ClientController client = LogIn();
             int essence = server.Player.Essence;
-            var replies = new List<AutoUnmake_FeCl>();
 
-            // AutoUnmakePanel: the preview (Charge true), then OK (Charge false).
-            foreach (bool charge in new[] { true, false })
-            {
-                ulong token = client.RegisterMessageHandler(client, (m, ctx) => replies.Add(m as AutoUnmake_FeCl));
-                client.Send(new AutoUnmake_ClFe(token, charge));
-                Await(() => replies.Count == (charge ? 1 : 2), "AutoUnmake reply");
-            }
+            // The collection's auto-unmake button: the panel shows the preview (Charge true), OK unmakes (Charge false).
+            MainMenu2.Instance.CardsMenuClick();
+            Await(() => SceneShows("CardCollection") && CardCollectionUi.Instance != null && CardCollectionUi.Instance.Cards != null
+                && !CardCollectionUi.Instance.HasPendingFilterOperation, "the collection");
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            ui.AutoUnmakeButton.Instance.Click();
+            AutoUnmakePanel panel = ui.AutoUnmakePanel;
+            Await(() => panel.OKButton.Interactable, "the preview");
+            Assert.Equal("2", panel.CardCount.text);
+            panel.OKButton.Instance.Click();
+            Await(() => !ModalStates.Instance.IsActive(ModalState.Crafting) && client.Essence == essence + 10, "the unmake");
 
-            Assert.Equal(2, replies[0].Count);
-            Assert.Equal(10, replies[0].Essence);
-            Assert.Equal(essence, replies[1].Essence);
-            Assert.Equal(EmberImp, Assert.Single(replies[1].Cards).guid);
+            Assert.Equal(3u, client.Collection.GetCardCount(EmberImp));
             Assert.Equal(3u, server.Player.Collection.GetCardCount(EmberImp));
             Assert.Equal(essence + 10, server.Player.Essence);
             StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
-        public void OpeningAPackAnswersTheRolledCards()
+        public void APackOpenedInThePackSceneDealsTheCardsTheServerRolled()
         {
-            server.Player.Inventory.Add(new Item(new DBID(0x6000000000000099uL), Item.CoreBoosterPack));
             ClientController client = LogIn();
-            int packs = client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
-            List<GUID> cards = null;
-            string error = "no reply";
+            int packs = server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
+            uint cards = server.Player.Collection.Count;
 
-            client.OpenPack(Item.CoreBoosterPack, (c, e) => { cards = c; error = e; });
-            Await(() => error != "no reply", "OpenPack reply");
+            // The packs tile, a click on the top pack, a press on each face-down card.
+            MainMenu2.Instance.PacksMenuClick();
+            PackOpeningStack stack = null;
+            Await(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null, "the pack scene");
+            stack.GetComponentInChildren<CardPack>().OnPointerClick(new PointerEventData(EventSystem.current));
+            PackOpenCard[] slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>();
+            Await(() => slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal), "the dealt cards");
+            foreach (PackOpenCard slot in slots)
+                slot.OnPointerDown(new PointerEventData(EventSystem.current));
+            Await(() => PackOpeningController.Instance.Altar.AreAllCardsRevealed(), "the revealed cards");
 
-            Assert.Null(error);
-            Assert.NotEmpty(cards);
-            Assert.All(cards, c => Assert.True(server.Player.Collection.GetCardCount(c) > 0));
-            Await(() => client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack) == packs - 1, "the player data after the pack");
+            List<GUID> revealed = slots.Select(c => c.EditorCard.Guid).ToList();
+            Assert.Equal(cards + (uint)revealed.Count, server.Player.Collection.Count);
+            Assert.All(revealed, c => Assert.True(server.Player.Collection.GetCardCount(c) > 0));
             Assert.Equal(packs - 1, server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
+            Await(() => client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack) == packs - 1, "the player data after the pack");
             StandAloneClient.AssertNoErrors();
         }
 

@@ -41,6 +41,7 @@ namespace BrisaTec.Ccg.Start
             MenuShapes.Register();
             BoardShapes.Register();
             SettingsShapes.Register();
+            OnlineShapes.Register();
         }
 
         /// <summary>

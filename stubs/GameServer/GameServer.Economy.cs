@@ -190,8 +190,12 @@ namespace BrisaTec.Ccg.ServerStandIn
                 if (result.IsFaulted)
                     await Send(s, new ErrorMessage(m.Token, result.Error.ErrorMsg), true).ConfigureAwait(false);
                 else
+                {
                     foreach (NetMessage message in result.Result)
                         await Send(s, message, true).ConfigureAwait(false);
+                    // The rewards are the account's now: the client's copy of its data follows.
+                    await Send(s, new PlayerDataMessage(0, player), true).ConfigureAwait(false);
+                }
             };
 
             // Claims: achievements, player levels, Maat and ranked seasons, each once.

@@ -449,7 +449,14 @@ namespace BrisaTec.Ccg.ServerStandIn
             lock (sync)
             {
                 ulong seq = reliable ? ++s.LastSentSeq : 0;
+                // The player data carries its daily missions as the shared code serializes them for the client.
+                PlayerData data = (message as PlayerDataMessage)?.Data;
+                SDailyMissionStateCollection missions = data?.DailyMissionStateCollection;
+                if (missions != null)
+                    data.DailyMissionStateCollection = SDailyMissionCollection.SerializeForClient(missions);
                 frame = "{\"Seq\":" + seq + ",\"EMessage\":" + (int)message.EMessage + ",\"Message\":" + Json.Write<NetMessage>(message, WireFlags) + "}";
+                if (missions != null)
+                    data.DailyMissionStateCollection = missions;
                 if (reliable)
                     s.Unacknowledged.Add(new KeyValuePair<ulong, string>(seq, frame));
             }

@@ -330,58 +330,79 @@ namespace BrisaTec.Ccg.Tests
             return reply;
         }
 
+        /// <summary>The main menu's Quests button, then the band's tab.</summary>
+        private static PlayerProgressionPanel QuestsTab(Func<PlayerProgressionPanel, XToggle> tab)
+        {
+            MainMenu2.Instance.QuestsMenuClick();
+            Await(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null, "the quests band");
+            PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
+            tab(panel).isOn = true;
+            EngineLoop.RunFrame();
+            return panel;
+        }
+
         [Fact]
         public void TheWeeklyChestOpensForTheAccountsEmblemsOnce()
         {
             server.Player.Emblems = 7;
+            server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
             ClientController client = LogIn();
             int cost = client.GameSettings.WeeklyChestEmblemCost;
             int gold = server.Player.Gold;
-            Rewards rewards = null;
-            string error = "no reply";
 
-            // WeeklyChestMission.OpenChest → OnRetrievedWeeklyChestRewards.
-            client.OpenWeeklyChest((r, e) => { rewards = r; error = e; if (r != null) client.ApplyRewards(r, MatchType.None, true); });
-            Await(() => error != "no reply", "chest");
+            // The Quests band's missions tab: the chest's Open.
+            QuestsTab(p => p.MissionsButton);
+            WeeklyChestMission chest = DailyMissionsPanel.Instance.WeeklyChestMission;
+            Await(() => Clickable(chest.OpenButton), "the chest's Open");
+            chest.OpenButton.Instance.Click();
+            ClickThroughRewards(() => !ModalStates.Instance.IsActive(ModalState.StoreWeeklyChest));
 
-            Assert.Null(error);
-            Assert.NotEmpty(rewards);
             Assert.Equal(7 - cost, server.Player.Emblems);
+            Assert.True(server.Player.Gold > gold);
+            Assert.Equal(server.Player.Gold, client.Gold);
             Assert.NotEqual(DateTime.MinValue, client.PlayerData.WeeklyChestLastOpen);
-            Assert.Equal(server.Player.Gold - gold, client.Gold - gold);
-
-            error = "no reply";
-            client.OpenWeeklyChest((r, e) => error = e);
-            Await(() => error != "no reply", "second chest");
-            Assert.Equal("WeeklyChestOnCooldown", error);
+            // Opened this week: the chest stays shut.
+            Assert.False(chest.OpenButton.Instance.IsInteractable());
             StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
         public void DailyMissionsAreRerolledAndClaimedOnTheServer()
         {
+            var winGames = (GUID)0x01a4cbdae96f5655ul;
             server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
             ClientController client = LogIn();
             List<GUID> held = client.DailyMissionCollection.DailyMissions.Where(m => m.Guid.IsValid).Select(m => m.Guid).ToList();
             Assert.Equal(SDailyMissionCollection.MaxDailyMissions, held.Count);
 
-            // DailyMissionsPanel.Reroll: the panel finds the new mission in the client's collection.
-            var reroll = Reply(cb => client.DailyMissionReroll(held[0], cb)) as DailyMissionRerollResponse_FeCl;
-            Assert.NotNull(reroll);
-            Assert.NotNull(client.DailyMissionCollection.Get(reroll.Mission.Guid));
-            Assert.Null(client.DailyMissionCollection.Get(held[0]));
-            Assert.Contains(server.Player.DailyMissionStateCollection.DailyMissions, m => m.Guid == reroll.Mission.Guid);
-            var again = Reply(cb => client.DailyMissionReroll(held[1], cb)) as ErrorMessage;
-            Assert.Equal("DailyMissionsRerollUnavailable", again.Error);
+            // The Quests band's missions tab: a tile's reroll (its button's click).
+            QuestsTab(p => p.MissionsButton);
+            DailyMission tile = null;
+            Await(() => (tile = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().FirstOrDefault(m => m.Guid == held[0])) != null, "the mission tiles");
+            tile.Reroll();
+            DailyMissionRerollConfirmation confirm = null;
+            Await(() => (confirm = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, "the reroll confirmation");
+            confirm.OnRerollClicked();
+            Await(() => client.DailyMissionCollection.Get(held[0]) == null, "the rerolled mission");
+            GUID rerolled = client.DailyMissionCollection.DailyMissions.Single(m => m.Guid.IsValid && !held.Contains(m.Guid)).Guid;
+            Assert.Contains(server.Player.DailyMissionStateCollection.DailyMissions, m => m.Guid == rerolled);
+            // One reroll a day: the tiles' reroll buttons go dim.
+            Await(() => DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().All(m => !m.RerollButton.interactable), "dim reroll buttons");
 
-            // A mission done in a game is claimed once.
-            server.Player.DailyMissionStateCollection.DailyMissions.First(m => m.Guid == held[1]).IsComplete = true;
+            // A mission done in a game: its tile's Claim.
+            SDailyMissionState done = server.Player.DailyMissionStateCollection.DailyMissions.First(m => m.Guid == held[1]);
+            done.CurrentValue = 3;
+            done.IsComplete = true;
+            client = LogIn();
             int gold = server.Player.Gold;
-            var claim = Reply(cb => client.ClaimDailyMissionReward(held[1], client, cb)) as DailyMissionClaimResponse_FeCl;
-            Assert.NotNull(claim);
-            Assert.True(server.Player.Gold > gold);
+            QuestsTab(p => p.MissionsButton);
+            Await(() => (tile = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().FirstOrDefault(m => m.Guid == held[1])) != null
+                && Clickable(tile.ClaimButton), "the claim button");
+            tile.ClaimButton.Instance.Click();
+            ClickThroughRewards(() => client.Gold > gold);
+            Assert.Equal(server.Player.Gold, client.Gold);
             Assert.Null(client.DailyMissionCollection.Get(held[1]));
-            Assert.Equal("DailyMissionNotFound", (Reply(cb => client.ClaimDailyMissionReward(held[1], client, cb)) as ErrorMessage).Error);
+            Assert.DoesNotContain(server.Player.DailyMissionStateCollection.DailyMissions, m => m.Guid == held[1]);
             StandAloneClient.AssertNoErrors();
         }
 

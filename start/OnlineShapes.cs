@@ -1,0 +1,18 @@
+// The start's shapes for the screens of the online economy: what their prefabs hold beyond their fields.
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Start
+{
+    public static class OnlineShapes
+    {
+        public static void Register()
+        {
+            // The rewards display's portrait animator carries the portrait it shows.
+            SceneKit.Shape<RewardsController>(rewards =>
+            {
+                if (rewards.PortraitAnimator != null && rewards.PortraitAnimator.GetComponent<RewardsControllerPortrait>() == null)
+                    SceneKit.Add<RewardsControllerPortrait>(rewards.PortraitAnimator.gameObject);
+            });
+        }
+    }
+}

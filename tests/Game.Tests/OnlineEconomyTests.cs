@@ -456,6 +456,15 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(ManaType.Red, client.DailyMissionCollection.Faction);
         }
 
+        /// <summary>The reward row's Claim button, then a click through the rewards shown until done.</summary>
+        private static void Claim<T>(Component panel, int level, Func<bool> done) where T : BaseRewardSlug
+        {
+            T slug = null;
+            Await(() => (slug = panel.GetComponentsInChildren<T>().FirstOrDefault(r => r.RewardLevel == level)) != null && Clickable(slug.ClaimButton), "the reward row's Claim");
+            slug.ClaimButton.Instance.Click();
+            ClickThroughRewards(done);
+        }
+
         [Fact]
         public void LevelAndMaatRewardsAreGrantedOnceEach()
         {
@@ -464,15 +473,16 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = LogIn();
             int gold = server.Player.Gold;
 
-            // PlayerLevelSlug and MaatRewardSlug send their claims with a handler of the panel.
-            var level = Reply(cb => client.Send(new LevelUpRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as LevelUpRewardClaim_FeCl;
-            var maat = Reply(cb => client.Send(new MaatRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 1))) as MaatRewardClaim_FeCl;
-            Assert.Equal(100, level.Rewards.First().value.iValue);
-            Assert.Equal(50, maat.Rewards.First().value.iValue);
+            // The Quests band's levels and Maat tabs: each reward row's Claim, then a click through the rewards.
+            PlayerProgressionPanel quests = QuestsTab(p => p.LevelsButton);
+            Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100);
+            quests.MaatButton.isOn = true;
+            Claim<MaatRewardSlug>(quests.MaatPanel, 1, () => client.Gold == gold + 150);
             Assert.Equal(gold + 150, server.Player.Gold);
             Assert.True(server.Player.ClaimedLevelRewards.Get(2));
             Assert.True(server.Player.ClaimedMaatRewards.Get(1));
 
+            // Claimed already, or not due: refused (the rows offer no Claim then).
             var twice = Reply(cb => client.Send(new LevelUpRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as ErrorMessage;
             Assert.Equal("ErrorAlreadyClaimed", twice.Error);
             var notDue = Reply(cb => client.Send(new MaatRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as ErrorMessage;
@@ -560,9 +570,17 @@ namespace BrisaTec.Ccg.Tests
             server.Player.SetFlag(PlayerDataStatusFlags.StoryGameInProgress);
             ClientController client = LogIn();
 
-            // PlayerProfileDetailsPanel's edit name, the portrait picker, EmoteSlot, CardInfoPanel's
-            // favourite card, the options' difficulty, hints and settings, the collection's new cards.
-            Assert.IsType<SuccessMessage>(Reply(cb => client.ChangePlayerName("Renamed", m => cb(m, null))));
+            // The main menu's profile: its edit-name button, the name typed, OK.
+            MainMenu2.Instance.ProfileClick();
+            Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name, "the profile");
+            PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
+            Await(() => TextInputDialog.Instance != null, "the name dialog");
+            TextInputDialog.Instance.Input.Instance.text = "Renamed";
+            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Await(() => server.Player.Name == "Renamed" && PlayerProfileDetailsPanel.Instance.NameField.text == "Renamed", "the new name");
+
+            // The portrait picker, EmoteSlot, CardInfoPanel's favourite card, the options'
+            // difficulty, hints and settings, the collection's new cards.
             Assert.IsType<SetPlayerProfileDataMessage>(Reply(cb => client.ChangePlayerProfile(portrait, client.PlayerData.PortraitFrame, m => cb(m, null))));
             ClientController.SendEx(new SetOptionMessage("emote0", (long)emote.value));
             ClientController.SendEx(new SetOptionMessage("favcard", (long)EmberImp.value));

@@ -42,6 +42,7 @@ namespace BrisaTec.Ccg.Start
             BoardShapes.Register();
             SettingsShapes.Register();
             PlayShapes.Register();
+            OnlineShapes.Register();
         }
 
         /// <summary>

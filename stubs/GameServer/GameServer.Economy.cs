@@ -58,6 +58,11 @@ namespace BrisaTec.Ccg.ServerStandIn
         {
             economy = new EconomySettings { Game = Settings };
 
+            // The deck manager's and editor's fetches: the decks and the collection came with the
+            // player data (a new copy of it would make the deck manager fetch again).
+            foreach (EMessage get in new[] { EMessage.GetCollection, EMessage.GetDeckList, EMessage.GetDeck, EMessage.GetAllDecks })
+                handlers[get] = (s, m) => Send(s, new SuccessMessage(m.Token), true);
+
             // Decks: a deck new to the account gets its id here.
             handlers[EMessage.SaveDeck] = (s, m) =>
             {
@@ -185,8 +190,12 @@ namespace BrisaTec.Ccg.ServerStandIn
                 if (result.IsFaulted)
                     await Send(s, new ErrorMessage(m.Token, result.Error.ErrorMsg), true).ConfigureAwait(false);
                 else
+                {
                     foreach (NetMessage message in result.Result)
                         await Send(s, message, true).ConfigureAwait(false);
+                    // The rewards are the account's now: the client's copy of its data follows.
+                    await Send(s, new PlayerDataMessage(0, player), true).ConfigureAwait(false);
+                }
             };
 
             // Claims: achievements, player levels, Maat and ranked seasons, each once.

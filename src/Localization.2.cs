@@ -834,11 +834,12 @@ namespace BrisaTec.Ccg
         {
             if (!XDebug.Verify(!string.IsNullOrEmpty(key)))
                 return null;
-            if (!XDebug.Verify(!string.IsNullOrEmpty(Localization.Instance.WeightedStringTable.GetWeightedKey(key, index))))
+            string weightedKey = Localization.Instance.WeightedStringTable.GetWeightedKey(key, index);
+            if (!XDebug.Verify(!string.IsNullOrEmpty(weightedKey)))
                 return null;
 
             string result = null;
-            TryGet(Localization.Instance.Locale, key, out result);
+            TryGet(Localization.Instance.Locale, weightedKey, out result);
             return result;
         }
 

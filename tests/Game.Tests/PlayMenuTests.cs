@@ -109,6 +109,8 @@ namespace BrisaTec.Ccg.Tests
             BrawlPanel.Instance.OkButton.Instance.Click();
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Brawl, game.MatchType);
+            // The first emote of the player's emote wheel shows its text.
+            Assert.NotEqual(EmoteClass.Count, game.FrontPlayer.EmoteControl.PerformExtended(12, 0));
             List<Rewards.Reward> rewards = OpponentConcedes(game);
             Assert.NotEmpty(rewards);
             EndScreenAndBackToTheMenu(game);

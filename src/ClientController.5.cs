@@ -2317,15 +2317,8 @@ namespace BrisaTec.Ccg
 		{
 			if (IsStandAlone)
 			{
-				var state = ArenaState ?? new ArenaState();
-				bool ok = state.Begin(rng, GameSettings, mode != 0, null);
-				if (ok)
-				{
-					ArenaState = state;
-					ArenaInProgress = true;
-					SaveLocal();
-				}
-				callback?.Invoke(ok);
+				// The arena is played against other players on the server: no draft starts here.
+				callback?.Invoke(false);
 				return;
 			}
 			ulong token = GetResponseToken();

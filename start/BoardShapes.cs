@@ -73,6 +73,18 @@ namespace BrisaTec.Ccg.Start
                     panel.ScrollList.ListItemPrefab = SceneKit.Prefab(typeof(PuzzleSlug), 1).GetComponent<PuzzleSlug>();
             });
 
+            // The gauntlet's and arena's stage lists hold gauntlet nodes.
+            SceneKit.Shape<GauntletPanel>(panel =>
+            {
+                if (panel.StagesScrollList != null)
+                    panel.StagesScrollList.ListItemPrefab = SceneKit.Prefab(typeof(GauntletNode), 1).GetComponent<GauntletNode>();
+            });
+            SceneKit.Shape<ArenaPanel>(panel =>
+            {
+                if (panel.StagesScrollList != null)
+                    panel.StagesScrollList.ListItemPrefab = SceneKit.Prefab(typeof(GauntletNode), 1).GetComponent<GauntletNode>();
+            });
+
             // A text label shows its text through the Text beside it.
             SceneKit.Shape<BrisaTec.Util.XTextLabel>(label =>
             {

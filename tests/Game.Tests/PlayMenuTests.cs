@@ -243,5 +243,18 @@ namespace BrisaTec.Ccg.Tests
             EndScreenAndBackToTheMenu(game);
             Assert.True(Puzzle.IsCompleted(PlayerSaveData.LoadLast().PuzzleProgress, puzzle));
         }
+
+        [Fact]
+        public void TheArenaFromItsTileStartsNoDraftInStandAlone()
+        {
+            ClientController client = MainMenuClient(edit: save => save.Level = 6);
+            ClickTile("Menu_Arena");
+            Assert.True(Engine.RunUntil(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.gameObject.activeInHierarchy, 10));
+            ArenaPanel.Instance.ButtonA.Instance.Click();
+            EngineLoop.RunFrame();
+            Assert.False(client.ArenaInProgress);
+            Assert.Null(PlayerSaveData.LoadLast().ArenaState);
+            Assert.Equal(Globals.MainMenu2SceneName, SceneManager.GetActiveScene().name);
+        }
     }
 }

@@ -109,6 +109,8 @@ namespace BrisaTec.Ccg.Tests
             BrawlPanel.Instance.OkButton.Instance.Click();
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Brawl, game.MatchType);
+            // The first emote of the player's emote wheel shows its text.
+            Assert.NotEqual(EmoteClass.Count, game.FrontPlayer.EmoteControl.PerformExtended(12, 0));
             List<Rewards.Reward> rewards = OpponentConcedes(game);
             Assert.NotEmpty(rewards);
             EndScreenAndBackToTheMenu(game);
@@ -240,6 +242,19 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotEmpty(OpponentConcedes(game));
             EndScreenAndBackToTheMenu(game);
             Assert.True(Puzzle.IsCompleted(PlayerSaveData.LoadLast().PuzzleProgress, puzzle));
+        }
+
+        [Fact]
+        public void TheArenaFromItsTileStartsNoDraftInStandAlone()
+        {
+            ClientController client = MainMenuClient(edit: save => save.Level = 6);
+            ClickTile("Menu_Arena");
+            Assert.True(Engine.RunUntil(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.gameObject.activeInHierarchy, 10));
+            ArenaPanel.Instance.ButtonA.Instance.Click();
+            EngineLoop.RunFrame();
+            Assert.False(client.ArenaInProgress);
+            Assert.Null(PlayerSaveData.LoadLast().ArenaState);
+            Assert.Equal(Globals.MainMenu2SceneName, SceneManager.GetActiveScene().name);
         }
     }
 }

@@ -1486,6 +1486,8 @@ namespace BrisaTec.Ccg
 				}
 				else
 				{
+					// Shown here, not also by the main menu's error dialog.
+					ctx.MarkMessageHandled();
 					GameDialog.Show(Localization.TryLocalize(errorOf(reply) ?? "InternalError"), 2f);
 				}
 			});

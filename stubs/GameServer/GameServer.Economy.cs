@@ -403,7 +403,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Creation = player.Creation,
                 TotalTimePlayed = player.TotalTimePlayed,
                 FavoriteCard = player.FavoriteCard,
-                MatchHistory = player.MatchHistory,
+                // The profile panel asks for the match history on its own (GetMatchHistory).
                 Cards = player.Collection != null ? PlayerProfileData.GetCollectionCompletionCount(player.Collection) : null,
             };
         }

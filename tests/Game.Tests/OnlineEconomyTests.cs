@@ -614,21 +614,22 @@ namespace BrisaTec.Ccg.Tests
             other.Player.MatchHistory = new MatchHistory(other.Id);
             ClientController client = LogIn();
 
-            // ClientController.ShowPlayerProfile's request for another account.
-            var profile = Reply(cb => client.Send(new GetPlayerProfile_ClFe(client.RegisterMessageHandler(client, cb), other.Id))) as GetPlayerProfile_FeCl;
-            Assert.Equal("OtherPlayer", profile.Data.Name);
-            Assert.Equal(other.Id, profile.Data.Id);
-            Assert.False(profile.Data.Online);
+            // The community panel's view profile: the profile panel for the account, on its match history page.
+            MainMenu2.Instance.ShowPanel(EPanel.PlayerProfileDetails, false, new ShowPlayerProfileParams(other.Id, true, "MatchHistoryPanel", 1f, null));
+            Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == "OtherPlayer", "the other player's profile");
+            Await(() => server.ReceivedOf<GetMatchHistoryMessage_ClFe>().Any(h => h.Account == other.Id), "the match history request");
+            Engine.RunUntil(() => false, 1);
+            Assert.Contains(server.ReceivedOf<GetPlayerProfile_ClFe>(), r => r.Account == other.Id);
 
-            // PlayerProfileDetailsPanel's match history tab.
-            GetMatchHistoryMessage_FeCl history = null;
-            client.MessageHandler.Register(EMessage.GetMatchHistory, m => history = m as GetMatchHistoryMessage_FeCl);
-            client.Send(new GetMatchHistoryMessage_ClFe(other.Id));
-            Await(() => history != null, "match history");
-            Assert.NotNull(history.MatchHistory);
+            StandAloneClient.AssertNoErrors();
 
-            var missing = Reply(cb => client.Send(new GetPlayerProfile_ClFe(client.RegisterMessageHandler(client, cb), new DBID(0x4200000000000999uL)))) as ErrorMessage;
-            Assert.Equal("PlayerNotFound", missing.Error);
+            // An account the server does not know: its error shows once.
+            MainMenu2.Instance.ShowPanel(EPanel.PlayerProfileDetails, false, new ShowPlayerProfileParams(new DBID(0x4200000000000999uL), true, null, 1f, null));
+            Await(() => GameDialog.CurrentText != null, "the error");
+            Assert.Equal(Localization.TryLocalize("PlayerNotFound"), GameDialog.CurrentText);
+            GameDialog.Hide(GameDialog.CurrentToken);
+            EngineLoop.RunFrame();
+            Assert.Null(GameDialog.CurrentText);
         }
     }
 }

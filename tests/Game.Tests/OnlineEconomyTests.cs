@@ -64,9 +64,9 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>Runs frames until the condition holds (a reply arrived).</summary>
-        private static void Await(Func<bool> condition, string what, Func<string> state = null)
+        private static void Await(Func<bool> condition, string what)
         {
-            Assert.True(Engine.RunUntil(condition, 10), "no " + what + (state != null ? ": " + state() : ""));
+            Assert.True(Engine.RunUntil(condition, 10), "no " + what);
         }
 
         /// <summary>Clicks through the rewards shown until done.</summary>
@@ -87,12 +87,11 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The main menu's deck button: the deck manager with the account's decks.</summary>
-        private DeckManager OpenDeckManager()
+        private static DeckManager OpenDeckManager()
         {
             MainMenu2.Instance.DeckClick();
             Await(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
-                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager",
-                () => $"{DeckManager.Instance} {typeof(DeckManager).GetField("isRefreshingDecks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(DeckManager.Instance)} {typeof(DeckManager).GetField("isButtonPanelInteractable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(DeckManager.Instance)} {DeckManager.Instance?.EditButton.Interactable} {DeckManager.Instance?.DeckManagerScrollView.CurrentSlug} {ClientController.Instance.CurrentPanel} {ClientController.Instance.HasDecklist} {GameDialog.CurrentText}");
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager");
             return DeckManager.Instance;
         }
 
@@ -129,8 +128,7 @@ namespace BrisaTec.Ccg.Tests
             editor.OnSettingsSaveAndExitButtonClicked();
             Assert.Equal(Localization.GetFormatted("InvalidDeckPrompt", editor.MinDeckSize), GameDialog.CurrentText);
             GameDialog.Choose(0);
-            Await(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.DeckSelect, "the deck list",
-                () => $"{SceneManager.GetActiveScene().name} {client.CurrentPanel} {server.Player.DeckList.Count} {GameDialog.CurrentText} {string.Join(",", server.Log.Select(r => r.EMessage).Distinct())}");
+            Await(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.DeckSelect, "the deck list");
             Assert.Equal(before + 1, server.Player.DeckList.Count);
             Deck saved = server.Player.DeckList.Decks.Last();
             Assert.Equal(saved.Dbid, made.Dbid);

@@ -52,12 +52,6 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
         }
 
-        /// <summary>The reward sockets a reward slug's prefab holds.</summary>
-        static PlayerLevelSlugReward[] Sockets()
-        {
-            return Enumerable.Range(0, 3).Select(i => SceneKit.Add<PlayerLevelSlugReward>(new GameObject("Reward" + i, typeof(RectTransform)))).ToArray();
-        }
-
         /// <summary>A player progression panel under the main menu's panels; shape gives it what its prefab holds.</summary>
         static T ProgressionPanel<T>(Action<T> shape) where T : Component
         {
@@ -147,13 +141,13 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenuClient(save => { save.Level = 3; save.Experience = 300; save.Maat = 300; });
             int gold = client.Gold;
 
-            PlayerLevelsPanel levels = ProgressionPanel<PlayerLevelsPanel>(p => { p.PlayerLevelPadding = new RectOffset(); p.PlayerLevelSlugPrefab.Rewards = Sockets(); });
+            PlayerLevelsPanel levels = ProgressionPanel<PlayerLevelsPanel>(p => p.PlayerLevelPadding = new RectOffset());
             Claim<PlayerLevelSlug>(levels, 2, () => levels.Interactable);
             Assert.Equal(gold + 100, client.Gold);
             Assert.True(client.ClaimedLevelRewards.Get(2));
             Assert.True(client.HasLevelUpRewardsToCollect());   // level 3's is still there
 
-            PlayerMaatPanel maats = ProgressionPanel<PlayerMaatPanel>(p => { p.MaatRewardPadding = new RectOffset(); p.MaatRewardSlugPrefab.Rewards = Sockets(); });
+            PlayerMaatPanel maats = ProgressionPanel<PlayerMaatPanel>(p => p.MaatRewardPadding = new RectOffset());
             Claim<MaatRewardSlug>(maats, 1, () => maats.Interactable);
             Assert.Equal(gold + 150, client.Gold);
             Assert.True(client.ClaimedMaatRewards.Get(1));

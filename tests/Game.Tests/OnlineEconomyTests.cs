@@ -64,9 +64,9 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>Runs frames until the condition holds (a reply arrived).</summary>
-        private static void Await(Func<bool> condition, string what, Func<string> state = null)
+        private static void Await(Func<bool> condition, string what)
         {
-            Assert.True(Engine.RunUntil(condition, 10), "no " + what + (state != null ? ": " + state() : ""));
+            Assert.True(Engine.RunUntil(condition, 10), "no " + what);
         }
 
         /// <summary>Clicks through the rewards shown until done.</summary>
@@ -87,12 +87,11 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The main menu's deck button: the deck manager with the account's decks.</summary>
-        private DeckManager OpenDeckManager()
+        private static DeckManager OpenDeckManager()
         {
             MainMenu2.Instance.DeckClick();
             Await(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
-                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager",
-                () => $"{DeckManager.Instance} {typeof(DeckManager).GetField("isRefreshingDecks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(DeckManager.Instance)} {typeof(DeckManager).GetField("isButtonPanelInteractable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(DeckManager.Instance)} {DeckManager.Instance?.EditButton.Interactable} {DeckManager.Instance?.DeckManagerScrollView.CurrentSlug} {ClientController.Instance.CurrentPanel} {ClientController.Instance.HasDecklist} {GameDialog.CurrentText}");
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager");
             return DeckManager.Instance;
         }
 
@@ -129,8 +128,7 @@ namespace BrisaTec.Ccg.Tests
             editor.OnSettingsSaveAndExitButtonClicked();
             Assert.Equal(Localization.GetFormatted("InvalidDeckPrompt", editor.MinDeckSize), GameDialog.CurrentText);
             GameDialog.Choose(0);
-            Await(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.DeckSelect, "the deck list",
-                () => $"{SceneManager.GetActiveScene().name} {client.CurrentPanel} {server.Player.DeckList.Count} {GameDialog.CurrentText} {string.Join(",", server.Log.Select(r => r.EMessage).Distinct())}");
+            Await(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.DeckSelect, "the deck list");
             Assert.Equal(before + 1, server.Player.DeckList.Count);
             Deck saved = server.Player.DeckList.Decks.Last();
             Assert.Equal(saved.Dbid, made.Dbid);
@@ -614,21 +612,22 @@ namespace BrisaTec.Ccg.Tests
             other.Player.MatchHistory = new MatchHistory(other.Id);
             ClientController client = LogIn();
 
-            // ClientController.ShowPlayerProfile's request for another account.
-            var profile = Reply(cb => client.Send(new GetPlayerProfile_ClFe(client.RegisterMessageHandler(client, cb), other.Id))) as GetPlayerProfile_FeCl;
-            Assert.Equal("OtherPlayer", profile.Data.Name);
-            Assert.Equal(other.Id, profile.Data.Id);
-            Assert.False(profile.Data.Online);
+            // The community panel's view profile: the profile panel for the account, on its match history page.
+            MainMenu2.Instance.ShowPanel(EPanel.PlayerProfileDetails, false, new ShowPlayerProfileParams(other.Id, true, "MatchHistoryPanel", 1f, null));
+            Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == "OtherPlayer", "the other player's profile");
+            Await(() => server.ReceivedOf<GetMatchHistoryMessage_ClFe>().Any(h => h.Account == other.Id), "the match history request");
+            Engine.RunUntil(() => false, 1);
+            Assert.Contains(server.ReceivedOf<GetPlayerProfile_ClFe>(), r => r.Account == other.Id);
 
-            // PlayerProfileDetailsPanel's match history tab.
-            GetMatchHistoryMessage_FeCl history = null;
-            client.MessageHandler.Register(EMessage.GetMatchHistory, m => history = m as GetMatchHistoryMessage_FeCl);
-            client.Send(new GetMatchHistoryMessage_ClFe(other.Id));
-            Await(() => history != null, "match history");
-            Assert.NotNull(history.MatchHistory);
+            StandAloneClient.AssertNoErrors();
 
-            var missing = Reply(cb => client.Send(new GetPlayerProfile_ClFe(client.RegisterMessageHandler(client, cb), new DBID(0x4200000000000999uL)))) as ErrorMessage;
-            Assert.Equal("PlayerNotFound", missing.Error);
+            // An account the server does not know: its error shows once.
+            MainMenu2.Instance.ShowPanel(EPanel.PlayerProfileDetails, false, new ShowPlayerProfileParams(new DBID(0x4200000000000999uL), true, null, 1f, null));
+            Await(() => GameDialog.CurrentText != null, "the error");
+            Assert.Equal(Localization.TryLocalize("PlayerNotFound"), GameDialog.CurrentText);
+            GameDialog.Hide(GameDialog.CurrentToken);
+            EngineLoop.RunFrame();
+            Assert.Null(GameDialog.CurrentText);
         }
     }
 }

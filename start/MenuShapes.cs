@@ -65,6 +65,15 @@ namespace BrisaTec.Ccg.Start
                         Icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)),
                     }).ToArray();
                 GameDatabase.PrefabData prefabs = database.prefabs;
+                // The rewards screen's portrait, cardback, flair and emote animators each drive their reward's view.
+                RewardsController rewards = prefabs.RewardsController;
+                if (rewards != null)
+                {
+                    RewardView<RewardsControllerPortrait>(rewards.PortraitAnimator);
+                    RewardView<RewardsControllerCardback>(rewards.CardbackAnimator);
+                    RewardView<RewardsControllerPortraitFlair>(rewards.PortraitFlairAnimator);
+                    RewardView<RewardsControllerEmote>(rewards.EmoteAnimator);
+                }
                 if (prefabs.CardHistogramColorSegments == null || prefabs.CardHistogramColorSegments.Length == 0)
                 {
                     prefabs.CardHistogramColorSegments = new RectTransform[(int)ManaType.Count];
@@ -152,14 +161,6 @@ namespace BrisaTec.Ccg.Start
             {
                 if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
                     BoardShapes.Overlay(menu.gameObject);
-            });
-            // The rewards screen's portrait, cardback, flair and emote animators each drive their reward's view.
-            SceneKit.Shape<RewardsController>(rewards =>
-            {
-                RewardView<RewardsControllerPortrait>(rewards.PortraitAnimator);
-                RewardView<RewardsControllerCardback>(rewards.CardbackAnimator);
-                RewardView<RewardsControllerPortraitFlair>(rewards.PortraitFlairAnimator);
-                RewardView<RewardsControllerEmote>(rewards.EmoteAnimator);
             });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>

@@ -156,12 +156,6 @@ namespace BrisaTec.Ccg.Start
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
             });
-            // The main menu, like the board, holds the overlay camera whose canvas the rewards screen opens in.
-            SceneKit.Shape<MainMenu2>(menu =>
-            {
-                if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
-                    BoardShapes.Overlay(menu.gameObject);
-            });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>
             {

@@ -76,8 +76,14 @@ namespace BrisaTec.Ccg.Start
                 foreach (XPanel page in new[] { guide.Glossary, guide.Rules, guide.Factions, guide.CardGuide })
                     page.gameObject.AddComponent<XPanelFade>();
             });
-            // The main menu renders cards to textures (the guide's example card) through its imposter renderer.
-            SceneKit.Shape<MainMenu2>(menu => SceneKit.Add<ImposterRenderer>(SceneKit.Child(menu.gameObject, "ImposterRenderer")));
+            // The main menu renders cards to textures (the guide's example card) through its imposter
+            // renderer and, like the board, holds the overlay camera the rewards screen opens in.
+            SceneKit.Shape<MainMenu2>(menu =>
+            {
+                SceneKit.Add<ImposterRenderer>(SceneKit.Child(menu.gameObject, "ImposterRenderer"));
+                if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
+                    BoardShapes.Overlay(menu.gameObject);
+            });
             // The credits fade their pages through the panel's XPanelFade (which keeps it active between pages) and show up to three names a page.
             SceneKit.Shape<Credits>(credits =>
             {

@@ -458,6 +458,7 @@ namespace BrisaTec.Ccg.Tests
                 leaving.Request(EMessage.MatchOnDeckUpdate, 0, onDeck.GameId, 0, false);
                 Assert.NotNull(casual.Wait<MatchOnDeckUpdate_FeCl>(10, m => m.ReturnToQueue));
                 casual.Request(EMessage.CancelMatchmakingQueue, 0);
+                Assert.True(Engine.RunUntil(() => server.MatchQueue.ToArray().All(q => q.Account != casual.Account)), "the cancel was not taken");
                 third.Queue(MatchType.Versus);
                 Assert.Null(third.Wait<MatchOnDeck_FeCl>(1));
                 Assert.Null(ranked.Wait<MatchOnDeck_FeCl>(0));

@@ -16,6 +16,9 @@ namespace BrisaTec.Ccg.ServerStandIn
         // Sessions that gave a right password and wait for the code: the account and its remember-me.
         private readonly Dictionary<Session, KeyValuePair<Account, bool>> pendingTwoFactor = new Dictionary<Session, KeyValuePair<Account, bool>>();
 
+        // The decks and collection (as sent) each session's last fetch found.
+        private readonly Dictionary<Session, string> decksSent = new Dictionary<Session, string>();
+
         partial void registerAccounts()
         {
             // The website's pages the client opens in a browser.
@@ -117,13 +120,26 @@ namespace BrisaTec.Ccg.ServerStandIn
             handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
             // The collection and the decks come back in the account's PlayerData, the reply the client reads for them.
-            handlers[EMessage.GetCollection] = handlers[EMessage.GetDeckList] = handlers[EMessage.GetAllDecks] = handlers[EMessage.GetPlayerData];
+            // Any player data re-shows the menu's current panel (the deck manager then fetches again), so a fetch
+            // carries it only when the decks or the collection changed since the session's last fetch.
+            Func<Session, NetMessage, Task> fetch = (s, m) =>
+            {
+                string decks = Json.Write(s.Account.Player.DeckList, WireFlags) + Json.Write(s.Account.Player.Collection, WireFlags);
+                string sent;
+                lock (sync)
+                {
+                    decksSent.TryGetValue(s, out sent);
+                    decksSent[s] = decks;
+                }
+                return Send(s, decks == sent ? new SuccessMessage(m.Token) : (NetMessage)new PlayerDataMessage(m.Token, s.Account.Player), true);
+            };
+            handlers[EMessage.GetCollection] = handlers[EMessage.GetDeckList] = handlers[EMessage.GetAllDecks] = fetch;
             handlers[EMessage.GetDeck] = (s, m) =>
             {
                 var deckId = (DBID)m.GetType().GetField("Dbid").GetValue(m);
                 if (!s.Account.Player.DeckList.Decks.Any(d => d.Dbid == deckId))
                     return Send(s, new ErrorMessage(m.Token, "InvalidDeck"), true);
-                return Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+                return fetch(s, m);
             };
         }
 

@@ -58,11 +58,6 @@ namespace BrisaTec.Ccg.ServerStandIn
         {
             economy = new EconomySettings { Game = Settings };
 
-            // The deck manager's and editor's fetches: the decks and the collection came with the
-            // player data (a new copy of it would make the deck manager fetch again).
-            foreach (EMessage get in new[] { EMessage.GetCollection, EMessage.GetDeckList, EMessage.GetDeck, EMessage.GetAllDecks })
-                handlers[get] = (s, m) => Send(s, new SuccessMessage(m.Token), true);
-
             // Decks: a deck new to the account gets its id here.
             handlers[EMessage.SaveDeck] = (s, m) =>
             {

@@ -98,8 +98,6 @@ namespace BrisaTec.Ccg.ServerStandIn
                 SLoginNotificationController.AcknowledgeNotification(XDebug.LogInstance, ((LoginNotificationAcknowledged_ClFe)m).LoginNotificationDataGuid, s.Account.Player);
                 return Task.CompletedTask;
             };
-            // The code the website takes to link an outside login to this account.
-            handlers[EMessage.LinkOAuthProviderBrowser] = (s, m) => Send(s, new LinkOAuthProviderBrowserResponse_FeCl(m.Token, "link-" + s.Account.Id + "-" + Guid.NewGuid().ToString("N")), true);
             handlers[EMessage.ChangeEmail] = (s, m) =>
             {
                 string email = ((ChangeEmailMessage_ClFe)m).Email;
@@ -117,7 +115,6 @@ namespace BrisaTec.Ccg.ServerStandIn
                 VerificationMailsSent.Add(s.Account.Email);
                 return Send(s, new SuccessMessage(m.Token), true);
             };
-            handlers[EMessage.GetPlayerData] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
             handlers[EMessage.GetInventory] = (s, m) => Send(s, new InventoryGetResponse_FeCl(m.Token, s.Account.Player.Inventory), true);
             // The collection and the decks come back in the account's PlayerData, the reply the client reads for them.
             // Any player data re-shows the menu's current panel (the deck manager then fetches again), so a fetch

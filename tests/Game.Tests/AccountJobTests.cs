@@ -447,7 +447,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => server.HasReceived(EMessage.LoginNotification), 5), "no acknowledgement");
             GUID registerWarning = Assert.Single(server.ReceivedOf<LoginNotificationAcknowledged_ClFe>()).LoginNotificationDataGuid;
             Assert.Equal("RegisterWarning", MTSingleton<LoginNotificationDatabase>.Instance.Get(registerWarning).Name);
-            Assert.Equal(1, guest.Player.PlayerLoginNotificationData[registerWarning].DisplayCount);
+            // The server logs a message before its handler has run: wait for the count.
+            Assert.True(Engine.RunUntil(() => guest.Player.PlayerLoginNotificationData.TryGetValue(registerWarning, out var seen) && seen.DisplayCount == 1, 5), "the acknowledgement is not counted");
             Assert.False(Client.PanelStack.Contains(EPanel.LoginNotification));
             StandAloneClient.AssertNoErrors();
         }

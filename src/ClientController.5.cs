@@ -2367,9 +2367,14 @@ namespace BrisaTec.Ccg
 			if (IsStandAlone)
 			{
 				var state = GauntletState ?? new GauntletState();
-				bool ok = state.Begin(rng, null);
+				bool ok = (!gold || Gold >= GameSettings.GauntletEntryFeeGold) && state.Begin(rng, null);
 				if (ok)
 				{
+					if (gold)
+					{
+						playerData.Gold -= GameSettings.GauntletEntryFeeGold;
+					}
+					state.DraftState.DealOptions();
 					GauntletState = state;
 					GauntletInProgress = true;
 					SaveLocal();
@@ -2392,9 +2397,21 @@ namespace BrisaTec.Ccg
 			});
 		}
 
-		/// <summary>Asks the server for the next gauntlet opponent (bout setups come only from the server).</summary>
+		/// <summary>Enters the next gauntlet bout: built here in stand-alone, else asked of the server.</summary>
 		public void BeginGauntletBout(Action<bool> callback)
 		{
+			if (IsStandAlone && GauntletState != null)
+			{
+				GameSetup setup = GauntletState.BeginNextBout(rng, GameSettings, buildLocalPlayerSetup(GauntletState.Deck), locale);
+				if (setup != null)
+				{
+					setLocalServerPlayer(setup);
+					SetGameSetup(setup);
+					SaveLocal();
+				}
+				callback?.Invoke(setup != null);
+				return;
+			}
 			if (IsStandAlone || !IsLoggedIn || GauntletState == null)
 			{
 				XDebug.LogWarning("Gauntlet bouts need the server");

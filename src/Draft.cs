@@ -315,6 +315,11 @@ namespace BrisaTec.Ccg
 
 		public void SendPick(GUID cardGuid, int index)
 		{
+			if (ClientController.Instance.IsStandAlone)
+			{
+				handleDraftResponse(s_draftState.Pick(cardGuid, index));
+				return;
+			}
 			if (!XDebug.Verify(ClientController.Instance.IsLoggedIn)) return;
 
 			//send pick request

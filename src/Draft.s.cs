@@ -171,6 +171,52 @@ namespace BrisaTec.Ccg {
       }
     }
 
+    /// <summary>Deals the current round's options; a finished draft has none.</summary>
+    public void DealOptions() {
+      CurrentPicks = 0;
+      CurrentOptions = Done ? new List<List<GUID>>() : parameters.DealOptions(Round, rng);
+    }
+
+    /// <summary>
+    /// A pick of the option whose top card is cardGuid (index -1 takes every option of a display-only round):
+    /// its cards join the collection, and a finished round deals the next one.
+    /// </summary>
+    public DraftResponse Pick(GUID cardGuid, int index) {
+      var response = new DraftResponse();
+      bool all = index < 0 && CurrentOptions != null && DisplayOnly;
+      if (!all && (!CanPick || index < 0 || index >= CurrentOptions.Count || (CurrentPicks & (1u << index)) != 0 ||
+                   CurrentOptions[index].Count == 0 || CurrentOptions[index][0] != cardGuid)) {
+        response.Error = "InvalidPick";
+      } else {
+        response.PickedList = new List<GUID>();
+        for (int i = 0; i < CurrentOptions.Count; ++i) {
+          if (all || i == index) {
+            response.PickedList.AddRange(CurrentOptions[i]);
+            CurrentPicks |= 1u << i;
+          }
+        }
+        foreach (var guid in response.PickedList) {
+          AddCard(guid);
+        }
+        response.PickRoundDone = all || PickedCount >= ConcurrentPicks;
+        if (response.PickRoundDone) {
+          Round++;
+          DealOptions();
+        }
+        response.DraftDone = Done;
+        if (onPickAction != null) {
+          onPickAction();
+        }
+      }
+      response.TargetRounds = TargetRounds;
+      response.Round = Round;
+      response.CurrentOptions = CloneOptions(CurrentOptions);
+      response.CurrentPicks = CurrentPicks;
+      response.ConcurrentPicks = Done ? 0 : ConcurrentPicks;
+      response.ColorWeights = ColorWeights != null ? ColorWeights.ToArray() : null;
+      return response;
+    }
+
     public int PickedCount {
       get {
         uint current = CurrentPicks;
@@ -451,6 +497,26 @@ namespace BrisaTec.Ccg {
         return null;
       }
       return DraftPools[round];
+    }
+
+    /// <summary>The options of a round: each slot of its pool an option of cards drawn from the slot's pools.</summary>
+    public List<List<GUID>> DealOptions(int round, Util.IRng rng) {
+      var options = new List<List<GUID>>();
+      var pool = GetDraftPool(round);
+      if (pool == null) {
+        return options;
+      }
+      foreach (var slot in pool.Slots) {
+        var option = new List<GUID>();
+        foreach (var item in slot.Items) {
+          var cards = cardPools[item.Item1];
+          for (int i = 0; i < item.Item2 && cards.Count > 0; i++) {
+            option.Add(cards[(int)rng.GenerateUint((uint)cards.Count)].guid);
+          }
+        }
+        options.Add(option);
+      }
+      return options;
     }
 
     private void buildPools() {

@@ -397,6 +397,39 @@ namespace BrisaTec.Ccg
 			return true;
 		}
 		
+		/// <summary>
+		/// The next bout: the player against a mob of the stage's health and initiative, in the look of
+		/// a gauntlet mob. The run enters it (HandleNextBout); null when there is none.
+		/// </summary>
+		public GameSetup BeginNextBout(IRng rng, GameSettings settings, PlayerSetup human, string locale)
+		{
+			GauntletData stageData = IsDeckValid ? MTSingleton<WorldDatabase>.Instance.GetGauntletData(Level, Stage) : null;
+			if (stageData == null || human == null)	{ return null; }
+			human.MatchType = MatchType.Gauntlet;
+			if (!initializePlayer(settings, human))	{ return null; }
+			PlayerSetup mob = getRandomMob(settings, rng, MatchType.Gauntlet, GUID.Invalid, human, 1, human.Level, locale);
+			if (mob == null)	{ return null; }
+			mob.MatchType = MatchType.Gauntlet;
+			mob.health = stageData.Health;
+			mob.initiative = stageData.Initiative;
+			var looks = MTSingleton<WorldDatabase>.Instance.gauntletmobdb.Data;
+			if (looks != null && looks.Count > 0)
+			{
+				mob.portrait = looks[(int)rng.GenerateUint((uint)looks.Count)].Portrait;
+			}
+			var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, MatchType.Gauntlet, GameMode.FreeForAll);
+			setup.players.Add(human);
+			setup.players.Add(mob);
+			SpecialEventsDatabase.SpecialEventsSetup(setup, settings, rng);
+			var stage = new GauntletStage(Level, Stage, setup.id)
+			{
+				Name = mob.name,
+				Art = mob.portrait,
+				State = GauntletStage.EState.InProgress,
+			};
+			return HandleNextBout(stage) ? setup : null;
+		}
+
 		private static DBID generateGameId(int stage)
 		{
 			return DBID.Generate(DBID.Class.Game, stage);

@@ -590,6 +590,18 @@ public ProxyButton RewardsButton;
 					deck.Art,
 					deck.Cardback));
 			}
+			else if (ClientController.Instance.IsStandAlone)
+			{
+				// The run on the local profile takes the deck as the server would.
+				var gs = ClientController.Instance.GauntletState;
+				Deck deck = gs.Deck;
+				bool success = deck != null && gs.SetDeck(deck.Cards, deck.PlayerModifiers, deck.Name, deck.Art, deck.Cardback, ClientController.Instance.PlayerData) == null;
+				if (success)
+				{
+					ClientController.Instance.SaveLocal();
+				}
+				doOnComplete(onComplete, success);
+			}
 		}
 
 		public void NextBattle()

@@ -109,23 +109,6 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return Setup(rng, settings, matchType, players);
             }
 
-            /// <summary>A gauntlet bout: the player against a mob of the stage's health and initiative, in the look of a gauntlet mob.</summary>
-            public static GameSetup BuildGauntlet(IRng rng, GameSettings settings, PlayerSetup human, GauntletData stage, GauntletMobData look)
-            {
-                human.MatchType = MatchType.Gauntlet;
-                if (!initializePlayer(settings, human))
-                    return null;
-                PlayerSetup mob = getRandomMob(settings, rng, MatchType.Gauntlet, GUID.Invalid, human, 1, human.Level, "en-US");
-                if (mob == null)
-                    return null;
-                mob.MatchType = MatchType.Gauntlet;
-                mob.health = stage.Health;
-                mob.initiative = stage.Initiative;
-                if (look != null)
-                    mob.portrait = look.Portrait;
-                return Setup(rng, settings, MatchType.Gauntlet, new List<PlayerSetup> { human, mob });
-            }
-
             private static GameSetup Setup(IRng rng, GameSettings settings, MatchType matchType, List<PlayerSetup> players)
             {
                 var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, matchType,
@@ -311,7 +294,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                         return Send(s, new ErrorMessage(m.Token, "ArenaBeginFailed"), true);
                     if (paid)
                         player.Gold -= Settings.ArenaEntryFeeGold;
-                    dealDraftOptions(state.DraftState);
+                    state.DraftState.DealOptions();
                     player.ArenaState = state;
                     player.SetFlag(PlayerDataStatusFlags.ArenaInProgress, true);
                     return Send(s, new ArenaAction_FeCl(m.Token, ArenaState.EAction.Start, 1), true);
@@ -363,7 +346,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                     }
                     if (paid)
                         player.Gold -= Settings.GauntletEntryFeeGold;
-                    dealDraftOptions(state.DraftState);
+                    state.DraftState.DealOptions();
                     player.GauntletState = state;
                     player.SetFlag(PlayerDataStatusFlags.GauntletInProgress, true);
                     await Send(s, new GauntletAction_FeCl(m.Token, GauntletState.EAction.Start, 1), true).ConfigureAwait(false);
@@ -371,22 +354,13 @@ namespace BrisaTec.Ccg.ServerStandIn
                 }
                 case GauntletState.EAction.Next:
                 {
-                    GauntletData stageData = state != null && state.IsDeckValid ? WorldDatabase.Instance.gauntletdb.GetStage(state.Level, state.Stage) : null;
-                    var looks = WorldDatabase.Instance.gauntletmobdb.ToList();
-                    GameSetup setup = stageData != null ? Matchmaker.BuildGauntlet(playRng, Settings, humanSetup(s.Account, state.Deck), stageData,
-                        looks.Count > 0 ? looks[(int)playRng.GenerateUint((uint)looks.Count)] : null) : null;
+                    GameSetup setup = state != null ? state.BeginNextBout(playRng, Settings, humanSetup(s.Account, state.Deck), "en-US") : null;
                     if (setup == null)
                     {
                         await Send(s, new ErrorMessage(m.Token, "NoNextBout"), true).ConfigureAwait(false);
                         return;
                     }
-                    var stage = new GauntletState.GauntletStage(state.Level, state.Stage, setup.id)
-                    {
-                        Name = setup.players[1].name,
-                        Art = setup.players[1].portrait,
-                        State = GauntletState.GauntletStage.EState.InProgress,
-                    };
-                    state.HandleNextBout(stage);
+                    var stage = state.Stages[state.Stage];
                     registerGame(setup, new List<Account> { s.Account });
                     await Send(s, new GauntletActionNextBout_FeCl(m.Token, setup, stage), true).ConfigureAwait(false);
                     return;
@@ -421,80 +395,13 @@ namespace BrisaTec.Ccg.ServerStandIn
             }
         }
 
-        /// <summary>The cards a draft pool offers, sorted as SDraftParameters sorts them into its pools.</summary>
-        private static List<CardData> draftPool(SDraftParameters parameters, SDraftParameters.PoolType type)
-        {
-            return CardDatabase.Instance.byguid.Values.Where(card =>
-            {
-                if (!parameters.CardSets.Contains(card.set) || card.Hide)
-                    return false;
-                switch (type)
-                {
-                    case SDraftParameters.PoolType.Common: return card.DraftWeight > 0 && (int)card.type < 5 && !card.IsVanity && card.rarity == CardRarity.Common;
-                    case SDraftParameters.PoolType.Uncommon: return card.DraftWeight > 0 && (int)card.type < 5 && !card.IsVanity && card.rarity == CardRarity.Uncommon;
-                    case SDraftParameters.PoolType.Rare: return card.DraftWeight > 0 && (int)card.type < 5 && !card.IsVanity && (card.rarity == CardRarity.Rare || card.rarity == CardRarity.Epic);
-                    case SDraftParameters.PoolType.Path:
-                    case SDraftParameters.PoolType.MobPath: return card.type == CardType.Path && !CardDatabase.Instance.Relics.IsDefaultRelic(card.guid);
-                    case SDraftParameters.PoolType.Power:
-                    case SDraftParameters.PoolType.MobPower: return card.type == CardType.Power && !CardDatabase.Instance.Relics.IsDefaultRelic(card.guid);
-                    case SDraftParameters.PoolType.Boost: return card.type == CardType.Event && card.HasTag("Boost");
-                    case SDraftParameters.PoolType.Cull: return card.type == CardType.Event && card.HasTag("Cull");
-                    default: return false;
-                }
-            }).OrderBy(card => card.guid.value).ToList();
-        }
-
-        /// <summary>The options of the draft's round: each slot of its pool an option of cards drawn from the slot's pools.</summary>
-        private void dealDraftOptions(SDraft draft)
-        {
-            draft.CurrentPicks = 0;
-            draft.CurrentOptions = new List<List<GUID>>();
-            if (draft.Done)
-                return;
-            SDraftParameters parameters = SDraftParameters.GetOrLoadFromResource("DraftParameters");
-            SDraftParameters.DraftPool pool = parameters.GetDraftPool(XMath.Min(draft.Round, parameters.DraftPools.Count - 1));
-            foreach (SDraftParameters.DraftSlot slot in pool.Slots)
-            {
-                var option = new List<GUID>();
-                foreach (var item in slot.Items)
-                {
-                    List<CardData> cards = draftPool(parameters, item.Item1);
-                    for (int i = 0; i < item.Item2 && cards.Count > 0; i++)
-                        option.Add(cards[(int)playRng.GenerateUint((uint)cards.Count)].guid);
-                }
-                draft.CurrentOptions.Add(option);
-            }
-        }
-
         /// <summary>A pick of the running arena or gauntlet draft: the option's cards join the collection, the next round is dealt.</summary>
         private Task draftPick(Session s, DraftPick_ClFe pick)
         {
             PlayerData player = s.Account.Player;
             SDraft draft = player.ArenaState != null && player.ArenaState.DraftState != null && !player.ArenaState.DraftState.Done ? player.ArenaState.DraftState
                 : player.GauntletState != null ? player.GauntletState.DraftState : null;
-            var response = new DraftResponse();
-            if (draft == null || pick.Round != draft.Round || pick.Index < 0 || pick.Index >= draft.CurrentOptions.Count || draft.CurrentOptions[pick.Index].FirstOrDefault() != pick.CardGuid)
-            {
-                response.Error = "InvalidPick";
-            }
-            else
-            {
-                response.PickedList = new List<GUID>(draft.CurrentOptions[pick.Index]);
-                draft.HandlePickResponse(response);
-                draft.Round++;
-                dealDraftOptions(draft);
-                response.PickRoundDone = true;
-                response.DraftDone = draft.Done;
-            }
-            if (draft != null)
-            {
-                response.TargetRounds = draft.TargetRounds;
-                response.Round = draft.Round;
-                response.CurrentOptions = SDraft.CloneOptions(draft.CurrentOptions);
-                response.CurrentPicks = draft.CurrentPicks;
-                response.ConcurrentPicks = 1;
-                response.ColorWeights = draft.ColorWeights != null ? draft.ColorWeights.ToArray() : null;
-            }
+            DraftResponse response = draft != null && pick.Round == draft.Round ? draft.Pick(pick.CardGuid, pick.Index) : new DraftResponse { Error = "InvalidPick" };
             return Send(s, new DraftResponse_FeCl(pick.Token, response), true);
         }
 

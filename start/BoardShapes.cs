@@ -78,6 +78,12 @@ namespace BrisaTec.Ccg.Start
             {
                 if (panel.StagesScrollList != null)
                     panel.StagesScrollList.ListItemPrefab = SceneKit.Prefab(typeof(GauntletNode), 1).GetComponent<GauntletNode>();
+                // The unknown opponents' pictures are blank placeholders; the lives panel holds its pips Pip0..Pip2.
+                for (int i = 0; i < panel.UnknownAntagonistImage.Length; i++)
+                    panel.UnknownAntagonistImage[i] = panel.UnknownAntagonistImage[i] ?? new Texture2D(1, 1);
+                for (int i = 0; panel.PipsPanel != null && i < 3; i++)
+                    if (panel.PipsPanel.transform.Find("Pip" + i) == null)
+                        SceneKit.Child(panel.PipsPanel, "Pip" + i).AddComponent<Image>();
             });
             SceneKit.Shape<ArenaPanel>(panel =>
             {

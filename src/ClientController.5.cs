@@ -2367,7 +2367,7 @@ namespace BrisaTec.Ccg
 			if (IsStandAlone)
 			{
 				var state = GauntletState ?? new GauntletState();
-				bool ok = (!gold || Gold >= GameSettings.GauntletEntryFeeGold) && state.Begin(rng, null);
+				bool ok = state.Begin(rng, null);
 				if (ok)
 				{
 					if (gold)

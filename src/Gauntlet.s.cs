@@ -404,7 +404,7 @@ namespace BrisaTec.Ccg
 		public GameSetup BeginNextBout(IRng rng, GameSettings settings, PlayerSetup human, string locale)
 		{
 			GauntletData stageData = IsDeckValid ? MTSingleton<WorldDatabase>.Instance.GetGauntletData(Level, Stage) : null;
-			if (stageData == null || human == null)	{ return null; }
+			if (stageData == null)	{ return null; }
 			human.MatchType = MatchType.Gauntlet;
 			if (!initializePlayer(settings, human))	{ return null; }
 			PlayerSetup mob = getRandomMob(settings, rng, MatchType.Gauntlet, GUID.Invalid, human, 1, human.Level, locale);
@@ -417,7 +417,7 @@ namespace BrisaTec.Ccg
 			{
 				mob.portrait = looks[(int)rng.GenerateUint((uint)looks.Count)].Portrait;
 			}
-			var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, MatchType.Gauntlet, GameMode.FreeForAll);
+			var setup = new GameSetup(generateGameId(Stage), (ulong)rng.GenerateUint() | 1uL, MatchType.Gauntlet, GameMode.FreeForAll);
 			setup.players.Add(human);
 			setup.players.Add(mob);
 			SpecialEventsDatabase.SpecialEventsSetup(setup, settings, rng);

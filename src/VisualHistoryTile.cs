@@ -125,9 +125,9 @@ namespace BrisaTec.Ccg {
             this.visualHistory = visualHistory;
 
             PlayerIdx = playerIdx;
-            // Cloned so later changes to the live game cannot alter what this tile shows; every
-            // replay below clones this copy again before applying the action.
-            SGame = sgame.Clone(cloneLookupEntities: true);
+            // Cloned as a simulation so later changes to the live game cannot alter what this tile
+            // shows, and every replay below (cloned again before applying the action) presents nothing.
+            SGame = sgame.Clone(true, cloneLookupEntities: true);
             SGame.IsPopulateOnReload = false;                                // prevent any actions or events from being populated when we reload this SGame on the visual history
             SActor = sactor;
             Action = action;

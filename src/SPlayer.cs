@@ -723,6 +723,7 @@ namespace BrisaTec.Ccg
 			if (presentation != null && presentation.IsActive)
 			{
 				int playerIndex = index;
+				IID cardIid = card.Iid;
 				int[] cgems, cmana, ctemp;
 				CaptureMana(out cgems, out cmana, out ctemp);
 				presentation.Sequence(iid, PresentationChannel.ManaBar, 0f, () =>
@@ -730,6 +731,17 @@ namespace BrisaTec.Ccg
 					var p = GameController.GetPlayer(playerIndex);
 					if (XDebug.Verify(p != null))
 						p.UpdateMana(ManaBarBase.RefreshCause.Burn, cmana, ctemp, cgems);
+					// The shown card leaves the hand for the library (or the game) as the rules moved it.
+					var shown = p == null ? null : GameController.Instance.TryGetObject<Card>(cardIid);
+					if (shown == null)
+						return;
+					shown.PrepareToCastOrBurn();
+					p.Hand.Remove(shown);
+					p.ManaBar?.OnBurned(shown);
+					if (burnStyle == CardBurnStyle.AddToLibraryBottom)
+						p.Library.AnimateAddCardBottom(shown, GameDatabase.UiData.BoardToLibraryTime, toLibrary, !toLibrary);
+					else
+						p.Library.AnimateAddCardShuffled(shown, GameDatabase.UiData.BoardToLibraryTime, toLibrary, !toLibrary);
 				});
 			}
 		}

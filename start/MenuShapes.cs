@@ -56,6 +56,9 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<GameDatabase>(database =>
             {
                 FillArtTables(database.uiData, 16);
+                // A burned card's face per burn colour (blank gem).
+                if (database.uiData.burnedGems == null || database.uiData.burnedGems.Length == 0)
+                    database.uiData.burnedGems = Enumerable.Range(0, 16).Select(i => new BurnedFace()).ToArray();
                 // A wild card's icon per rarity of the core set.
                 if (database.uiData.WildCardIcons == null || database.uiData.WildCardIcons.Length == 0)
                     database.uiData.WildCardIcons = Enumerable.Range(0, (int)CardRarity.Count).Select(r => new GameDatabase.WildCardIcon

@@ -106,6 +106,15 @@ namespace BrisaTec.Ccg.Start
                 }
             });
 
+            // An artifact piece: highlighted when targetable, with the child its combat preview shows under.
+            SceneKit.Shape<PlayerModifier>(piece =>
+            {
+                if (piece.GetComponent<HighlightSelector>() == null)
+                    piece.gameObject.AddComponent<HighlightSelector>();
+                if (piece.transform.Find("CombatPreviewTarget") == null)
+                    SceneKit.Child(piece.gameObject, "CombatPreviewTarget");
+            });
+
             // The library: a targetable pile whose model wears the deck's cardback.
             SceneKit.Shape<Library>(library =>
             {

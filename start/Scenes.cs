@@ -203,7 +203,13 @@ namespace BrisaTec.Ccg.Start
             List<Team> teams = new List<Team>();
             // Four seats (a 2v2 game's); a game of two puts the others away.
             for (int i = 0; i < 4; i++)
+            {
                 players.Add(SceneKit.Add<Player>(SceneKit.Child(board, "Player" + i)));
+                // Each seat's artifact slots.
+                players[i].playerModifierSlots = new PlayerModifierSlot[Globals.MaxPlayerModifiers];
+                for (int s = 0; s < Globals.MaxPlayerModifiers; s++)
+                    players[i].playerModifierSlots[s] = SceneKit.Add<PlayerModifierSlot>(SceneKit.Child(players[i].gameObject, "PlayerModifierSlot" + s));
+            }
             for (int i = 0; i < 2; i++)
                 teams.Add(Team(board, i));
             GameController game = SceneKit.Add<GameController>(board);

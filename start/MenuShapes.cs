@@ -366,7 +366,7 @@ namespace BrisaTec.Ccg.Start
         /// The histogram with its bars: seven cost bars (the last "7+"), one per card type and the
         /// totals; each bar points back at its histogram.
         /// </summary>
-        private static CardHistogram Histogram(GameObject go)
+        internal static CardHistogram Histogram(GameObject go)
         {
             CardHistogram histogram = go.AddComponent<CardHistogram>();
             histogram.ManaBars = new CardHistogramBar[7];

@@ -43,6 +43,7 @@ namespace BrisaTec.Ccg.Start
             SettingsShapes.Register();
             PlayShapes.Register();
             OnlineShapes.Register();
+            DraftShapes.Register();
         }
 
         /// <summary>

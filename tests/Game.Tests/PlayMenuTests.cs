@@ -264,12 +264,9 @@ namespace BrisaTec.Ccg.Tests
             }
             // The editor opens on the deck built from the draft; the user adds every other drafted card, Back hands the deck to the run.
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !client.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation, 30), "no editor");
-            // Open, not of this run: the start leaves the Draft scene's option and pick containers and
-            // histogram unfilled (their checks and exceptions), and the data's 30 cards at 3 copies
-            // each leave the deck built from the draft short (SDraft.ConstructDeck's check).
+            // Open, not of this run: the data's 30 cards at 3 copies each leave the deck built from the draft short (SDraft.ConstructDeck's check).
             lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.RemoveAll(e => e.Contains("CardHistogram.cs") || e.Contains("DraftOptionContainer.cs") || e.Contains("DraftPicksContainer.cs")
-                    || e.StartsWith("NullReferenceException") || e.Contains("Error building draft deck"));
+                StandAloneClient.Errors.RemoveAll(e => e.Contains("Error building draft deck"));
             DeckEditorUi.Instance.Deck.SetAllCards(client.GauntletState.Collection.CloneCardList());
             DeckEditorUi.Instance.OnBackButtonPressed();
             // It asks whether to go on without the drafted path and power: OK.

@@ -90,13 +90,10 @@ namespace BrisaTec.Ccg
 		public int Stage;
 		public int Rounds;
 		/// <summary>
-		/// Relics and Collection are NonSerialized. PostReceiveFixup recreates Relics after
-		/// receipt.
+		/// Relics and Collection travel with the run: PostReceiveFixup rebuilds DraftState on them.
 		/// </summary>
 		[HashSetGUID]
-		[NonSerialized]
 		public HashSet<GUID> Relics;
-		[NonSerialized]
 		public CardList Collection;
 		public List<int> ColorWeights;
 		[HashSetSerialization(Enum = typeof(ManaType))]

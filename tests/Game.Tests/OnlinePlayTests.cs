@@ -331,6 +331,7 @@ namespace BrisaTec.Ccg.Tests
             while (state.CurrentOptions.Count > 0)
             {
                 int round = state.Round;
+                Assert.True(Engine.RunUntil(() => draft.DraftOptionContainer.GetComponentsInChildren<BaseEditorCard>().Any(c => c.Interactable), 10), "no card landed in round " + round);
                 draft.SendPick(state.CurrentOptions[0][0], 0);
                 Assert.True(Engine.RunUntil(() => state.Round > round, 10), "no answer to the pick of round " + round);
             }
@@ -384,14 +385,13 @@ namespace BrisaTec.Ccg.Tests
             while (state.CurrentOptions.Count > 0)
             {
                 int round = state.Round;
+                Assert.True(Engine.RunUntil(() => draft.DraftOptionContainer.GetComponentsInChildren<BaseEditorCard>().Any(c => c.Interactable), 10), "no card landed in round " + round);
                 draft.SendPick(state.CurrentOptions[0][0], 0);
                 Assert.True(Engine.RunUntil(() => state.Round > round, 10), "no answer to the pick of round " + round);
             }
-            // (GauntletState.Collection is not serialized, so the client's copy of the run holds
-            // no drafted cards: the deck is made from the server's.)
-            GauntletState run = server.Player.GauntletState;
-            Deck deck = run.DraftState.ConstructDeck();
-            deck.SetAllCards(run.Collection.CloneCardList());
+            Assert.Equal(server.Player.GauntletState.Collection.Count, state.Collection.Count);
+            Deck deck = state.ConstructDeck();
+            deck.SetAllCards(state.Collection.CloneCardList());
             client.GauntletState.Deck = deck;
             bool? sent = null;
             GauntletPanel.SendDeck(ok => sent = ok);

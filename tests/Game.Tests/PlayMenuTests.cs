@@ -264,7 +264,8 @@ namespace BrisaTec.Ccg.Tests
             }
             // The editor opens on the deck built from the draft; the user adds every other drafted card, Back hands the deck to the run.
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !client.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation, 30), "no editor");
-            // Open, not of this run: the data's 30 cards at 3 copies each leave the deck built from the draft short (SDraft.ConstructDeck's check).
+            // The small card set's own effect, not a fault: its 21 draftable cards drafted 42 times at most
+            // 3 copies each (rares 2) leave the deck built from the draft short of 40 (SDraft.ConstructDeck's check).
             lock (StandAloneClient.Errors)
                 StandAloneClient.Errors.RemoveAll(e => e.Contains("Error building draft deck"));
             DeckEditorUi.Instance.Deck.SetAllCards(client.GauntletState.Collection.CloneCardList());

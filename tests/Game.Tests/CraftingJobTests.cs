@@ -1,4 +1,6 @@
 using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -34,40 +36,54 @@ namespace BrisaTec.Ccg.Tests
             return result;
         }
 
-        [Fact]
-        public void MakingACardSpendsEssenceAndAddsACopy()
+        /// <summary>The main menu's Collection menu, then a double click on the card: its crafting panel, shown.</summary>
+        public static CraftingPanel OpenCraftingPanel(GUID card)
         {
-            ClientController client = StandAloneClient.Start(save => save.collection.SetCardCount(EmberImp, 1));
-            int essence = client.Essence;
-            int cost = CraftingPanel.GetMakeAmount(Card(EmberImp), out _);
-            Assert.Equal(40, cost);
+            MainMenu2.Instance.CardsMenuClick();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            BaseEditorCard tile = ((CardScrollUi)ui).Cards.First(c => c.Guid == card);
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ui.OnPointerClick(click, tile);
+            ui.OnPointerClick(click, tile);
+            Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.CraftingPanel == ui.CraftingPanel && ui.CraftingPanel.Interactable), "no crafting panel");
+            return ui.CraftingPanel;
+        }
 
-            Assert.Null(Make(client, EmberImp));
-
-            Assert.Equal(essence - cost, client.Essence);
-            Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
-            PlayerSaveData saved = StandAloneClient.Saved();
-            Assert.Equal(essence - cost, saved.Essence);
-            Assert.Equal(2u, saved.collection.GetCardCount(EmberImp));
-            StandAloneClient.AssertNoErrors();
+        /// <summary>The panel's unmake button; the warning for a card the decks use is confirmed.</summary>
+        public static void ClickUnmake(CraftingPanel panel)
+        {
+            panel.UnmakeButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == Localization.Get("UnmakeWarning")), "no unmake warning");
+            GameDialog.Choose(0);
         }
 
         [Fact]
-        public void UnmakingACardGivesEssenceAndRemovesACopy()
+        public void TheCraftingPanelMakesAndUnmakesACard()
         {
-            ClientController client = StandAloneClient.Start();
+            Engine.Fresh();
+            CardDatabase.Instantiate();
+            PlayerPrefs.SetString("PlayerName", StandAloneClient.Profile);
+            PlayerSaveData save = PlayerSaveData.LoadLast();
+            save.collection.SetCardCount(EmberImp, 1);
+            save.Save(false);
+            StandAloneClient.Errors.Clear();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
+            ClientController client = ClientController.Instance;
             int essence = client.Essence;
-            uint owned = client.Collection.GetCardCount(EmberImp);
-            int value = CraftingPanel.GetUnmakeAmount(Card(EmberImp), out _);
-            Assert.Equal(5, value);
+            CraftingPanel panel = OpenCraftingPanel(EmberImp);
 
-            Assert.Null(Unmake(client, EmberImp));
+            panel.MakeEssenceButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(EmberImp) == 2 && panel.Interactable));
+            Assert.Equal(essence - 40, client.Essence);
+            Assert.Equal(essence - 40, StandAloneClient.Saved().Essence);
 
-            Assert.Equal(essence + value, client.Essence);
-            Assert.Equal(owned - 1, client.Collection.GetCardCount(EmberImp));
-            PlayerSaveData saved = StandAloneClient.Saved();
-            Assert.Equal(essence + value, saved.Essence);
-            Assert.Equal(owned - 1, saved.collection.GetCardCount(EmberImp));
+            // Broken down at once, the copy gives back the 40 it cost (the undo the panel offers).
+            ClickUnmake(panel);
+            Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(EmberImp) == 1 && panel.Interactable));
+            Assert.Equal(essence, client.Essence);
+            Assert.Equal(1u, StandAloneClient.Saved().collection.GetCardCount(EmberImp));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -175,20 +175,18 @@ namespace BrisaTec.Ccg.Tests
             server.Player.Collection.SetCardCount(EmberImp, 1);
             ClientController client = LogIn();
             int essence = server.Player.Essence;
+            CraftingPanel panel = CraftingJobTests.OpenCraftingPanel(EmberImp);
 
-            Assert.Null(Make(client, EmberImp));
+            panel.MakeEssenceButton.Instance.Click();
+            Await(() => client.Collection.GetCardCount(EmberImp) == 2 && panel.Interactable, "the make");
             Assert.Equal(essence - 40, server.Player.Essence);
             Assert.Equal(essence - 40, client.Essence);
-            Assert.Equal(2u, client.Collection.GetCardCount(EmberImp));
 
-            // CraftingPanel.make and unmake (the collection's crafting panel is not in the start's scene yet).
-            string result = "no reply";
-            client.UnmakeCard(TideSprite, error => result = error);
-            Await(() => result != "no reply", "UnmakeCard reply");
-            Assert.Null(result);
-            Assert.Equal(essence - 35, client.Essence);
-            Assert.Equal(2u, server.Player.Collection.GetCardCount(TideSprite));
-            Assert.Equal(2u, client.Collection.GetCardCount(TideSprite));
+            CraftingJobTests.ClickUnmake(panel);
+            Await(() => client.Collection.GetCardCount(EmberImp) == 1 && panel.Interactable, "the unmake");
+            Assert.Equal(1u, server.Player.Collection.GetCardCount(EmberImp));
+            Assert.Equal(server.Player.Essence, client.Essence);
+            Assert.Equal(essence, client.Essence);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -571,12 +571,14 @@ namespace BrisaTec.Ccg
     {
       if (entityLookup.TryGetValue(iid, out SEntity entity))
         return entity.ISEntity;
-      // Libraries, graveyards and lanes hold static ids and are not in the lookup.
+      // Libraries, graveyards, artifact slots and lanes hold static ids and are not in the lookup.
       uint v = iid.value;
       if (v >= staticIID_libraryBegin && v < staticIID_graveyardBegin && IsValidPlayerIndex((int)(v - staticIID_libraryBegin)))
         return players[(int)(v - staticIID_libraryBegin)].library;
       if (v >= staticIID_graveyardBegin && v < staticIID_playerModifierBegin && IsValidPlayerIndex((int)(v - staticIID_graveyardBegin)))
         return players[(int)(v - staticIID_graveyardBegin)].graveyard;
+      if (v >= staticIID_playerModifierBegin && v < staticIID_lanesBegin && IsValidPlayerIndex((int)((v - staticIID_playerModifierBegin) / staticIID_playerModifierSpace)))
+        return players[(int)((v - staticIID_playerModifierBegin) / staticIID_playerModifierSpace)].GetPlayerModifierSlot((int)((v - staticIID_playerModifierBegin) % staticIID_playerModifierSpace));
       if (v >= staticIID_lanesBegin && v < staticIID_playerBegin && teams != null)
       {
         int team = (int)((v - staticIID_lanesBegin) / staticIID_lanesSpace), lane = (int)((v - staticIID_lanesBegin) % staticIID_lanesSpace);

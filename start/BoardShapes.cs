@@ -89,6 +89,8 @@ namespace BrisaTec.Ccg.Start
             {
                 if (panel.StagesScrollList != null)
                     panel.StagesScrollList.ListItemPrefab = SceneKit.Prefab(typeof(GauntletNode), 1).GetComponent<GauntletNode>();
+                for (int i = 0; i < panel.UnknownAntagonistImage.Length; i++)
+                    panel.UnknownAntagonistImage[i] = panel.UnknownAntagonistImage[i] ?? new Texture2D(1, 1);
             });
 
             // A text label shows its text through the Text beside it.

@@ -320,8 +320,7 @@ namespace BrisaTec.Ccg.Tests
             // The free entry.
             panel.StartArena(0);
             Assert.True(Engine.RunUntil(() => client.ArenaState != null && client.ArenaState.DraftState != null, 10), "no arena started");
-            // What the stage list's draft node opens (ArenaPanel.draft).
-            client.LoadDraft(client.ArenaState.DraftState, "Arena", null, "Title_ArenaDraft", null, d => { });
+            // The stage list's draft node opens the draft (ArenaPanel.draft).
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
             Assert.True(server.Player.GetFlag(PlayerDataStatusFlags.ArenaInProgress));
 
@@ -378,7 +377,6 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<GauntletPanel>()) != null && panel.IsActive(), 10), "no gauntlet panel");
             panel.StartGauntlet(false);
             Assert.True(Engine.RunUntil(() => client.GauntletState != null && client.GauntletState.DraftState != null, 10), "no gauntlet started");
-            client.LoadDraft(client.GauntletState.DraftState, "Gauntlet", null, "Title_GauntletDraft", null, d => { });
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
             Draft draft = UnityEngine.Object.FindObjectOfType<Draft>();
             SDraft state = client.GauntletState.DraftState;

@@ -296,6 +296,10 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(client.ArenaInProgress);
             Assert.Null(PlayerSaveData.LoadLast().ArenaState);
             Assert.Equal(Globals.MainMenu2SceneName, SceneManager.GetActiveScene().name);
+            // The panel's own check that a state came back: the local profile has none (ArenaPanel.UpdateState).
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.RemoveAll(e => e.Contains("ArenaPanel.cs:354"));
+            StandAloneClient.AssertNoErrors();
         }
     }
 }

@@ -546,6 +546,12 @@ namespace BrisaTec.Ccg
 			bool wasAlive = IsAlive;
 			curHealth += healthDelta;
 			var actor = sactor ?? NullSEntity.Instance;
+			using (var shown = Presentation.Build(sgame, "SPlayer.ModifyHealth"))
+			{
+				int playerIndex = index, health = curHealth, shownDelta = healthDelta;
+				if (shown.IsActive)
+					shown.Sequence(iid, PresentationChannel.PlayerHealth, 0f, 0.5f, () => GameController.GetPlayer(playerIndex)?.ModifyHealth(health, shownDelta));
+			}
 
 			IDictionary<string, object> valueStore = new Dictionary<string, object>();
 			valueStore.Add(healthDelta < 0 ? "HealthLost" : "HealthGained", (long)Math.Abs(healthDelta));

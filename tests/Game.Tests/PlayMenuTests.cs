@@ -82,19 +82,6 @@ namespace BrisaTec.Ccg.Tests
             }
             else
                 Assert.Contains(winLose.ButtonCenter.Text, new[] { "WinLose_Continue", "WinLose_NextMission" });
-            NoErrors();
-        }
-
-        /// <summary>
-        /// Nothing logged an error, but for faults still open: the casual panel's loading tips
-        /// (issue 14) and, now and then, a card the AI casts that the board shows elsewhere (a card
-        /// shown after the rules let it go, a spell not in the shown hand, and its damage).
-        /// </summary>
-        static void NoErrors()
-        {
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.RemoveAll(e => e.Contains("CasualBasePanel.cs:280") || e.Contains("SEntity lookup mismatch (Presentation:") && !e.Contains("Player[") && !e.Contains("Lane[")
-                    || e.Contains("is not in the hand") || e.Contains(" shown, "));
             StandAloneClient.AssertNoErrors();
         }
 
@@ -175,7 +162,7 @@ namespace BrisaTec.Ccg.Tests
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Story, game.MatchType);
             Assert.Equal(MissionDatabase.Story001Guid, game.SGame.GameSetup.MissionGuid);
-            NoErrors();
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the game server's account part: login, reconnect, and the account's data.
+// Stand-in for the game server's account part: logins (password, two-factor, token, guest), the website's sign-up and pages, e-mail, log out, reconnect, login notices, and the account's data.
 using System.Net;
 using System.Text;
 using BrisaTec.Util;

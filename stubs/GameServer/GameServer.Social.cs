@@ -35,9 +35,6 @@ namespace BrisaTec.Ccg.ServerStandIn
         /// <summary>The Twitch overlay messages POSTed to twitch/extensions/message/{id}, with their Authorization header.</summary>
         public readonly ConcurrentQueue<KeyValuePair<string, string>> TwitchMessages = new ConcurrentQueue<KeyValuePair<string, string>>();
 
-        /// <summary>Who signs in on the external provider's page (/Account/ExternalLogin) that the client opens.</summary>
-        public Account ExternalLoginAccount;
-
         partial void registerSocial()
         {
             // What the settings point at this machine.
@@ -126,7 +123,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             routes["/Account/ExternalLogin"] = context =>
             {
                 string token = context.Request.QueryString["RhinoAuthToken"];
-                Account account = ExternalLoginAccount ?? Default;
+                // The first account signs in on the provider's page.
+                Account account = Default;
                 lock (sync)
                     externalLogins[token ?? ""] = account;
                 Respond(context, 200, "<html><body>Signed in as " + WebUtility.HtmlEncode(account.Player.Name) + ".</body></html>", "text/html");

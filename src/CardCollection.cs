@@ -602,6 +602,94 @@ namespace BrisaTec.Ccg
 			return GetUnmakeAmount(gameSettings, carddata, out errorReport);
 		}
 
+		/// <summary>
+		/// Makes one copy of a card for the player, as the server does, and returns the error or null: no
+		/// more copies than a deck may hold (wildcards aside), a wildcard only for a plain card (its own
+		/// mana type's, else the Clear one), a prestige upgrade paid with mythril from a base copy, else
+		/// essence (making a card just broken down costs what it gave: the undo the panel shows).
+		/// </summary>
+		public static string Make(PlayerData player, GameSettings gameSettings, GUID cardGuid, bool useWild, bool prestigeUpgrade)
+		{
+			var cardDb = MTSingleton<CardDatabase>.Instance;
+			CardData cardData = cardDb.GetCardData(cardGuid);
+			CardCollection collection = player.Collection;
+			if (cardData == null || collection == null)
+				return "InvalidCard";
+			uint owned = collection.GetCardCount(cardGuid);
+			if (cardData.type != CardType.Wild && owned >= GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
+				return "MaxCardsOwned";
+			if (useWild)
+			{
+				GUID wild = GUID.Invalid;
+				if (cardData.type != CardType.Wild && !cardData.IsVanity)
+				{
+					foreach (GUID candidate in new[] { cardDb.GetWildCardToCraft(cardData), cardDb.GetWildCard(cardData.set, cardData.rarity, ManaType.Clear) })
+					{
+						if (candidate.IsValid && collection.GetCardCount(candidate) > 0)
+						{
+							wild = candidate;
+							break;
+						}
+					}
+				}
+				if (!wild.IsValid)
+					return "NotEnoughWildcards";
+				collection.SetCardCount(wild, collection.GetCardCount(wild) - 1);
+				collection.AddOp(CardOp.MakeWild, cardGuid, 1);
+			}
+			else if (prestigeUpgrade)
+			{
+				int cost = cardData.IsVanity ? GetPrestigeUpgradeAmount(gameSettings, cardData, out _) : 0;
+				GUID baseGuid = cardDb.GetBaseCard(cardGuid);
+				uint baseCount = baseGuid.IsValid && baseGuid != cardGuid ? collection.GetCardCount(baseGuid) : 0;
+				if (cost <= 0 || baseCount == 0)
+					return "CannotCraft";
+				if (cost > player.Premium)
+					return "NotEnoughMythril";
+				player.Premium -= cost;
+				collection.SetCardCount(baseGuid, baseCount - 1);
+				collection.AddOp(CardOp.Upgrade, cardGuid, cost);
+			}
+			else
+			{
+				int opindex;
+				int cost = GetMakeAmountWithUndo(gameSettings, collection, cardData, out opindex, out _, out _);
+				if (cost <= 0)
+					return "CannotCraft";
+				if (cost > player.Essence)
+					return "NotEnoughEssence";
+				player.Essence -= cost;
+				// An undo cancels the break-down it reverses; a plain make can itself be undone.
+				if (opindex >= 0)
+					collection.RemoveOp(opindex);
+				else
+					collection.AddOp(CardOp.MakeEss, cardGuid, cost);
+			}
+			collection.SetCardCount(cardGuid, owned + 1);
+			return null;
+		}
+
+		/// <summary>Breaks down one copy of a card for its essence, as the server does (a copy just made gives back what it cost); returns the error or null.</summary>
+		public static string Unmake(PlayerData player, GameSettings gameSettings, GUID cardGuid)
+		{
+			CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(cardGuid);
+			CardCollection collection = player.Collection;
+			uint count = collection != null ? collection.GetCardCount(cardGuid) : 0;
+			if (cardData == null || count == 0)
+				return "InvalidCard";
+			int opindex;
+			int value = GetUnmakeAmountWithUndo(gameSettings, collection, cardData, out opindex, out _, out _);
+			if (value <= 0)
+				return "CannotUnmake";
+			collection.SetCardCount(cardGuid, count - 1);
+			if (opindex >= 0)
+				collection.RemoveOp(opindex);
+			else
+				collection.AddOp(CardOp.Unmake, cardGuid, value);
+			player.Essence += value;
+			return null;
+		}
+
 		public static int GetMakeAmount(GameSettings gameSettings, CardData cardData, out ErrorReport errorReport)
 		{
 			errorReport = null;

@@ -1686,96 +1686,14 @@ namespace BrisaTec.Ccg
 				requestWithError(EMessage.MakeCard, m => { m.Guid = cardGuid; m.Flag = useWild; m.Flag2 = prestigeUpgrade; }, callback);
 				return;
 			}
-			CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(cardGuid);
-			if (cardData == null || !HasCollection)
+			string error = HasCollection ? CardCollection.Make(playerData, GameSettings, cardGuid, useWild, prestigeUpgrade) : "InvalidCard";
+			if (error == null)
 			{
-				callback?.Invoke("InvalidCard");
-				return;
+				PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
+				PropertyChangeHandler.Activate(Property.Mythril, playerData.Premium);
+				SaveLocal();
 			}
-			// The crafting panel's rules: no more copies than a deck may hold (wildcards aside), a
-			// wildcard only for a plain card, a prestige upgrade paid with mythril from a base copy.
-			uint owned = Collection.GetCardCount(cardGuid);
-			if (cardData.type != CardType.Wild && owned >= GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
-			{
-				callback?.Invoke("MaxCardsOwned");
-				return;
-			}
-			if (useWild)
-			{
-				// The wildcard of the card's own mana type, else the Clear one (GetApplicableWildCardCount).
-				var cardDb = MTSingleton<CardDatabase>.Instance;
-				GUID wild = GUID.Invalid;
-				uint wilds = 0;
-				if (cardData.type != CardType.Wild && !cardData.IsVanity)
-				{
-					foreach (GUID candidate in new[] { cardDb.GetWildCardToCraft(cardData), cardDb.GetWildCard(cardData.set, cardData.rarity, ManaType.Clear) })
-					{
-						if (candidate.IsValid && Collection.GetCardCount(candidate) > 0)
-						{
-							wild = candidate;
-							wilds = Collection.GetCardCount(candidate);
-							break;
-						}
-					}
-				}
-				if (wilds == 0)
-				{
-					callback?.Invoke("NotEnoughWildcards");
-					return;
-				}
-				Collection.SetCardCount(wild, wilds - 1);
-				Collection.AddOp(CardOp.MakeWild, cardGuid, 1);
-			}
-			else if (prestigeUpgrade)
-			{
-				int cost = cardData.IsVanity ? CardCollection.GetPrestigeUpgradeAmount(GameSettings, cardData, out _) : 0;
-				GUID baseGuid = MTSingleton<CardDatabase>.Instance.GetBaseCard(cardGuid);
-				uint baseCount = baseGuid.IsValid && baseGuid != cardGuid ? Collection.GetCardCount(baseGuid) : 0;
-				if (cost <= 0 || baseCount == 0)
-				{
-					callback?.Invoke("CannotCraft");
-					return;
-				}
-				if (cost > playerData.Premium)
-				{
-					callback?.Invoke("NotEnoughMythril");
-					return;
-				}
-				playerData.Premium -= cost;
-				Collection.SetCardCount(baseGuid, baseCount - 1);
-				Collection.AddOp(CardOp.Upgrade, cardGuid, cost);
-			}
-			else
-			{
-				// Making a card just broken down costs what it gave (the undo the panel shows).
-				int opindex;
-				int cost = CardCollection.GetMakeAmountWithUndo(GameSettings, Collection, cardData, out opindex, out _, out _);
-				if (cost <= 0)
-				{
-					callback?.Invoke("CannotCraft");
-					return;
-				}
-				if (cost > playerData.Essence)
-				{
-					callback?.Invoke("NotEnoughEssence");
-					return;
-				}
-				playerData.Essence -= cost;
-				// An undo cancels the break-down it reverses; a plain make can itself be undone.
-				if (opindex >= 0)
-				{
-					Collection.RemoveOp(opindex);
-				}
-				else
-				{
-					Collection.AddOp(CardOp.MakeEss, cardGuid, cost);
-				}
-			}
-			Collection.SetCardCount(cardGuid, owned + 1);
-			PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
-			PropertyChangeHandler.Activate(Property.Mythril, playerData.Premium);
-			SaveLocal();
-			callback?.Invoke(null);
+			callback?.Invoke(error);
 		}
 
 		public void UnmakeCard(GUID cardGuid, Action<string> callback)
@@ -1785,34 +1703,13 @@ namespace BrisaTec.Ccg
 				requestWithError(EMessage.UnmakeCard, m => m.Guid = cardGuid, callback);
 				return;
 			}
-			CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(cardGuid);
-			uint count = HasCollection ? Collection.GetCardCount(cardGuid) : 0;
-			if (cardData == null || count == 0)
+			string error = HasCollection ? CardCollection.Unmake(playerData, GameSettings, cardGuid) : "InvalidCard";
+			if (error == null)
 			{
-				callback?.Invoke("InvalidCard");
-				return;
+				PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
+				SaveLocal();
 			}
-			// Breaking down a card just made gives back what it cost (the undo the panel shows).
-			int opindex;
-			int value = CardCollection.GetUnmakeAmountWithUndo(GameSettings, Collection, cardData, out opindex, out _, out _);
-			if (value <= 0)
-			{
-				callback?.Invoke("CannotUnmake");
-				return;
-			}
-			Collection.SetCardCount(cardGuid, count - 1);
-			if (opindex >= 0)
-			{
-				Collection.RemoveOp(opindex);
-			}
-			else
-			{
-				Collection.AddOp(CardOp.Unmake, cardGuid, value);
-			}
-			playerData.Essence += value;
-			PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);
-			SaveLocal();
-			callback?.Invoke(null);
+			callback?.Invoke(error);
 		}
 
 		#endregion // Decks and collection

@@ -82,9 +82,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return Send(s, new SetEquippedDeckMessage(m.Token, player.DeckList.Equipped), true);
             };
 
-            // Crafting, with the collection's make and unmake amounts.
-            handlers[EMessage.MakeCard] = (s, m) => reply(s, m, makeCard(s.Account.Player, arg<GUID>(m, "Guid"), arg<bool>(m, "Flag"), arg<bool>(m, "Flag2")));
-            handlers[EMessage.UnmakeCard] = (s, m) => reply(s, m, unmakeCard(s.Account.Player, arg<GUID>(m, "Guid")));
+            // Crafting: the shared make and unmake rules (CardCollection.Make / Unmake).
+            handlers[EMessage.MakeCard] = (s, m) => reply(s, m, CardCollection.Make(s.Account.Player, Settings, arg<GUID>(m, "Guid"), arg<bool>(m, "Flag"), arg<bool>(m, "Flag2")));
+            handlers[EMessage.UnmakeCard] = (s, m) => reply(s, m, CardCollection.Unmake(s.Account.Player, Settings, arg<GUID>(m, "Guid")));
             handlers[EMessage.AutoUnmake] = (s, m) =>
             {
                 PlayerData player = s.Account.Player;
@@ -464,75 +464,6 @@ namespace BrisaTec.Ccg.ServerStandIn
             public DateTime EnergyTimestamp { get { return Player.WeeklyChestEnergyTimestamp; } set { Player.WeeklyChestEnergyTimestamp = value; } }
             public ulong ChestSeed { get { return Player.WeeklyChestSeed; } set { Player.WeeklyChestSeed = value; } }
             public GameSettings GameSettings { get { return Game; } }
-        }
-
-        /// <summary>The crafting panel's rules: the copy limit, a wildcard for a plain card, a prestige upgrade for mythril, else essence.</summary>
-        private string makeCard(PlayerData player, GUID cardGuid, bool useWild, bool prestige)
-        {
-            var cardDb = MTSingleton<CardDatabase>.Instance;
-            CardData card = cardDb.GetCardData(cardGuid);
-            CardCollection collection = player.Collection;
-            if (card == null)
-                return "InvalidCard";
-            uint owned = collection.GetCardCount(cardGuid);
-            if (card.type != CardType.Wild && owned >= GameDatabase.GetMaxCountInDeckByRarity(card.rarity))
-                return "MaxCardsOwned";
-            if (useWild)
-            {
-                GUID wild = card.type == CardType.Wild || card.IsVanity ? GUID.Invalid
-                    : new[] { cardDb.GetWildCardToCraft(card), cardDb.GetWildCard(card.set, card.rarity, ManaType.Clear) }.FirstOrDefault(w => w.IsValid && collection.GetCardCount(w) > 0);
-                if (!wild.IsValid)
-                    return "NotEnoughWildcards";
-                collection.SetCardCount(wild, collection.GetCardCount(wild) - 1);
-                collection.AddOp(CardOp.MakeWild, cardGuid, 1);
-            }
-            else if (prestige)
-            {
-                int cost = card.IsVanity ? CardCollection.GetPrestigeUpgradeAmount(Settings, card, out _) : 0;
-                GUID baseGuid = cardDb.GetBaseCard(cardGuid);
-                uint baseCount = baseGuid.IsValid && baseGuid != cardGuid ? collection.GetCardCount(baseGuid) : 0;
-                if (cost <= 0 || baseCount == 0)
-                    return "CannotCraft";
-                if (cost > player.Premium)
-                    return "NotEnoughMythril";
-                player.Premium -= cost;
-                collection.SetCardCount(baseGuid, baseCount - 1);
-                collection.AddOp(CardOp.Upgrade, cardGuid, cost);
-            }
-            else
-            {
-                int cost = CardCollection.GetMakeAmountWithUndo(Settings, collection, card, out int opindex, out _, out _);
-                if (cost <= 0)
-                    return "CannotCraft";
-                if (cost > player.Essence)
-                    return "NotEnoughEssence";
-                player.Essence -= cost;
-                if (opindex >= 0)
-                    collection.RemoveOp(opindex);
-                else
-                    collection.AddOp(CardOp.MakeEss, cardGuid, cost);
-            }
-            collection.SetCardCount(cardGuid, owned + 1);
-            return null;
-        }
-
-        private string unmakeCard(PlayerData player, GUID cardGuid)
-        {
-            CardData card = MTSingleton<CardDatabase>.Instance.GetCardData(cardGuid);
-            CardCollection collection = player.Collection;
-            uint count = collection.GetCardCount(cardGuid);
-            if (card == null || count == 0)
-                return "InvalidCard";
-            int value = CardCollection.GetUnmakeAmountWithUndo(Settings, collection, card, out int opindex, out _, out _);
-            if (value <= 0)
-                return "CannotUnmake";
-            collection.SetCardCount(cardGuid, count - 1);
-            if (opindex >= 0)
-                collection.RemoveOp(opindex);
-            else
-                collection.AddOp(CardOp.Unmake, cardGuid, value);
-            player.Essence += value;
-            return null;
         }
     }
 }

@@ -669,6 +669,24 @@ namespace BrisaTec.Ccg
 			return null;
 		}
 
+		/// <summary>Every copy past a deck's limit, a card each with the essence its extra copies give (auto-unmake); count is the number of copies.</summary>
+		public List<AutoUnmake_FeCl.Info> GetExcessCopies(GameSettings gameSettings, out int count)
+		{
+			var cards = new List<AutoUnmake_FeCl.Info>();
+			count = 0;
+			foreach (KeyValuePair<GUID, uint> pair in this)
+			{
+				CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(pair.Key, string.Empty);
+				if (cardData != null && pair.Value > GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
+				{
+					int excess = (int)(pair.Value - GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity));
+					count += excess;
+					cards.Add(new AutoUnmake_FeCl.Info(pair.Key, GetUnmakeAmount(gameSettings, cardData, out _) * excess));
+				}
+			}
+			return cards;
+		}
+
 		/// <summary>Breaks down one copy of a card for its essence, as the server does (a copy just made gives back what it cost); returns the error or null.</summary>
 		public static string Unmake(PlayerData player, GameSettings gameSettings, GUID cardGuid)
 		{

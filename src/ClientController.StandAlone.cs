@@ -100,18 +100,7 @@ namespace BrisaTec.Ccg
 				case AutoUnmake_ClFe _:
 					// Every copy past a deck's limit, as AutoUnmakePanel's stand-alone preview counts them;
 					// the panel applies the reply to the collection and the essence.
-					var cards = new List<AutoUnmake_FeCl.Info>();
-					int count = 0;
-					foreach (KeyValuePair<GUID, uint> pair in Collection)
-					{
-						CardData cardData = CardDatabase.Instance.GetCardData(pair.Key, string.Empty);
-						if (cardData != null && pair.Value > GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
-						{
-							int excess = (int)(pair.Value - GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity));
-							count += excess;
-							cards.Add(new AutoUnmake_FeCl.Info(pair.Key, CardCollection.GetUnmakeAmount(GameSettings, cardData, out _) * excess));
-						}
-					}
+					List<AutoUnmake_FeCl.Info> cards = Collection.GetExcessCopies(GameSettings, out int count);
 					return new AutoUnmake_FeCl(message.Token, count, playerData.Essence, cards);
 				default:
 					return message;

@@ -89,22 +89,11 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 PlayerData player = s.Account.Player;
                 int essence = player.Essence;
-                int count = 0, total = 0;
-                var cards = new List<AutoUnmake_FeCl.Info>();
-                foreach (KeyValuePair<GUID, uint> pair in player.Collection.ToList())
-                {
-                    CardData card = MTSingleton<CardDatabase>.Instance.GetCardData(pair.Key);
-                    uint max = card != null ? GameDatabase.GetMaxCountInDeckByRarity(card.rarity) : pair.Value;
-                    if (pair.Value <= max)
-                        continue;
-                    int excess = (int)(pair.Value - max);
-                    int value = CardCollection.GetUnmakeAmount(Settings, card, out _) * excess;
-                    count += excess;
-                    total += value;
-                    cards.Add(new AutoUnmake_FeCl.Info(pair.Key, value));
-                    if (!((AutoUnmake_ClFe)m).Charge)
-                        player.Collection.SetCardCount(pair.Key, max);
-                }
+                List<AutoUnmake_FeCl.Info> cards = player.Collection.GetExcessCopies(Settings, out int count);
+                int total = cards.Sum(card => card.essence);
+                if (!((AutoUnmake_ClFe)m).Charge)
+                    foreach (AutoUnmake_FeCl.Info card in cards)
+                        player.Collection.SetCardCount(card.guid, GameDatabase.GetMaxCountInDeckByRarity(MTSingleton<CardDatabase>.Instance.GetCardData(card.guid).rarity));
                 // The preview tells the totals; the unmake tells the essence before and each card's share.
                 if (((AutoUnmake_ClFe)m).Charge)
                     return Send(s, new AutoUnmake_FeCl(m.Token, count, total, cards), true);

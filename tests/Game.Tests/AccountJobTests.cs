@@ -10,48 +10,9 @@ namespace BrisaTec.Ccg.Tests
     /// screen's panels are used as a user uses them.
     /// </summary>
     [Collection("Engine")]
-    public class AccountJobTests : IDisposable
+    public class AccountJobTests : OnlineClient
     {
         private const int Frames = 3600;
-        private readonly GameServer server = new GameServer();
-        private readonly string siteConfigUrl;
-        private readonly string maintenanceStatusUrl;
-
-        public AccountJobTests()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            siteConfigUrl = settings.SiteConfigUrl;
-            maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
-        }
-
-        public void Dispose()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = siteConfigUrl;
-            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            server.Dispose();
-        }
-
-        /// <summary>A new process's state: ClientSettings (from -SiteConfigUrl and -MaintenanceModeStatusUrl) name the server, nothing fetched yet.</summary>
-        private void NewProcess(bool freshEngine = true)
-        {
-            if (freshEngine)
-                Engine.Fresh();
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = server.SiteConfigUrl;
-            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-            // Nor a dialog an earlier engine left queued.
-            while (GameDialog.CurrentToken != 0)
-                GameDialog.Hide(GameDialog.CurrentToken);
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
-        }
 
         private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
         private static ClientController Client { get { return ClientController.Instance; } }

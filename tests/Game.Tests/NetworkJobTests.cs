@@ -11,59 +11,15 @@ namespace BrisaTec.Ccg.Tests
     /// naming the game server's address.
     /// </summary>
     [Collection("Engine")]
-    public class NetworkJobTests : IDisposable
+    public class NetworkJobTests : OnlineClient
     {
-        private GameServer server;
-        private readonly string siteConfigUrl;
-        private readonly string maintenanceStatusUrl;
         private readonly List<ConnectionState> states = new List<ConnectionState>();
-
-        public NetworkJobTests()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            siteConfigUrl = settings.SiteConfigUrl;
-            maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
-        }
-
-        public void Dispose()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = siteConfigUrl;
-            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            server?.Dispose();
-        }
 
         /// <summary>A fresh engine and an online client pointed at the local server, as the program starts one.</summary>
         private ClientController StartClient()
         {
-            Engine.Fresh();
-            CardDatabase.Instantiate();
-            _ = WorldDatabase.Instance;
-            server = new GameServer();
-            // What a new process starts without: no site config or maintenance status fetched yet,
-            // no web access object from an earlier engine.
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
-
-            // ClientSettings.txt or -SiteConfigUrl / -MaintenanceModeStatusUrl set these.
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = server.SiteConfigUrl;
-            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-
-            GameObject audio = new GameObject("AudioData");
-            audio.AddComponent<MusicController>();
-            audio.AddComponent<AudioData>();
-            GameObject go = new GameObject("ClientController");
-            GameObject payments = new GameObject("PaymentHandler");
-            payments.transform.SetParent(go.transform);
-            payments.AddComponent<PaymentHandler>();
-            ClientController client = go.AddComponent<ClientController>();
+            NewProcess();
+            ClientController client = StandAloneClient.Controller();
             client.ConnectionStateChangedEvent += (from, to) => states.Add(to);
             Assert.False(client.IsStandAlone);
             return client;

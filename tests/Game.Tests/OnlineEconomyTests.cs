@@ -13,55 +13,11 @@ namespace BrisaTec.Ccg.Tests
     /// messages, the server answers from the account's data through the shared server code.
     /// </summary>
     [Collection("Engine")]
-    public class OnlineEconomyTests : IDisposable
+    public class OnlineEconomyTests : OnlineClient
     {
         static readonly GUID EmberImp = (GUID)0x05e189bde7661618ul;     // Common: makes for 40 essence, breaks down for 5
         static readonly GUID TideSprite = (GUID)0x0c701821c1b25f59ul;   // owned three times by DefaultPlayer
         static readonly GUID CorePack = (GUID)0x0f92d7f7c70b252cul;     // 100 gold: one CoreBoosterPack
-
-        private readonly GameServer server;
-        private readonly string siteConfigUrl = MTSingleton<ClientSettings>.Instance.SiteConfigUrl;
-        private readonly string maintenanceStatusUrl = MTSingleton<ClientSettings>.Instance.MaintenanceModeStatusUrl;
-
-        public OnlineEconomyTests()
-        {
-            Engine.Fresh();
-            CardDatabase.Instantiate();
-            _ = WorldDatabase.Instance;
-            server = new GameServer();
-        }
-
-        public void Dispose()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = siteConfigUrl;
-            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            PaymentConfig.Reset();
-            server.Dispose();
-        }
-
-        /// <summary>A new start of the program (start/Program.cs) logged in to the server with the login panel, as --login does.</summary>
-        private ClientController LogIn()
-        {
-            Engine.Fresh();
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = server.SiteConfigUrl;
-            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
-            while (GameDialog.CurrentToken != 0)
-                GameDialog.Hide(GameDialog.CurrentToken);
-            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, 3600));
-            ClientController client = ClientController.Instance;
-            Assert.True(Engine.RunUntil(() => client.HasDecklist && !client.IsSceneChanging, 20), "no deck list");
-            return client;
-        }
 
         /// <summary>Runs frames until the condition holds (a reply arrived).</summary>
         private static void Await(Func<bool> condition, string what)

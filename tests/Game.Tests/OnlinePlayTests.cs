@@ -14,31 +14,8 @@ namespace BrisaTec.Ccg.Tests
     /// combat scene plays the server's game to its end and the server's result reaches the profile.
     /// </summary>
     [Collection("Engine")]
-    public class OnlinePlayTests : IDisposable
+    public class OnlinePlayTests : OnlineClient
     {
-        private const int Frames = 3600;
-        private readonly GameServer server = new GameServer();
-        private readonly string siteConfigUrl;
-        private readonly string maintenanceStatusUrl;
-
-        public OnlinePlayTests()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            siteConfigUrl = settings.SiteConfigUrl;
-            maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
-        }
-
-        public void Dispose()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = siteConfigUrl;
-            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            server.Dispose();
-        }
-
         private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
 
         /// <summary>A second player: a connection of its own that sends its messages directly, logged in to a second account.</summary>
@@ -135,24 +112,8 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The start to the login screen, then the login panel's e-mail, password and Login, until the main menu shows the account.</summary>
         private ClientController LoggedIn()
         {
-            Engine.Fresh();
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = server.SiteConfigUrl;
-            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
-            if (Menu.LoginOrContinueAsGuestPanel.IsActive)
-                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive), "no login panel");
-            Menu.LoginPanel.EmailField.Instance.text = GameServer.Email;
-            Menu.LoginPanel.PasswordField.Instance.text = GameServer.Password;
-            EngineLoop.RunFrame();
-            Menu.LoginPanel.LoginButton.Instance.Click();
-            ClientController client = ClientController.Instance;
-            Assert.True(Engine.RunUntil(() => client.IsLoggedIn && client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging
-                && (client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome), 30), "not logged in: " + client.ConnectionState);
+            ClientController client = LogIn();
+            Assert.True(client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome, "not logged in: " + client.CurrentPanel);
             lock (StandAloneClient.Errors)
                 StandAloneClient.Errors.Clear();
             return client;

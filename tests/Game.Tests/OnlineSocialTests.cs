@@ -12,58 +12,18 @@ namespace BrisaTec.Ccg.Tests
     /// it holds logged in and whose messages it receives.
     /// </summary>
     [Collection("Engine")]
-    public class OnlineSocialTests : IDisposable
+    public class OnlineSocialTests : OnlineClient
     {
-        private GameServer server;
         private ClientController client;
-        private readonly string siteConfigUrl;
-        private readonly string maintenanceStatusUrl;
-
-        public OnlineSocialTests()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            siteConfigUrl = settings.SiteConfigUrl;
-            maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
-        }
-
-        public void Dispose()
-        {
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = siteConfigUrl;
-            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            server?.Dispose();
-        }
 
         /// <summary>MainMenu2's login with e-mail and password against a fresh server; prepare changes the server first.</summary>
         private ClientController LogIn(Action<GameServer> prepare = null)
         {
-            Engine.Fresh();
-            CardDatabase.Instantiate();
-            _ = WorldDatabase.Instance;
             // The start's scenes and what its prefabs hold (the panels below are made from them).
             Scenes.RegisterAll();
-            server = new GameServer();
             prepare?.Invoke(server);
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = server.SiteConfigUrl;
-            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-
-            GameObject audio = new GameObject("AudioData");
-            audio.AddComponent<MusicController>();
-            audio.AddComponent<AudioData>();
-            GameObject go = new GameObject("ClientController");
-            GameObject payments = new GameObject("PaymentHandler");
-            payments.transform.SetParent(go.transform);
-            payments.AddComponent<PaymentHandler>();
-            client = go.AddComponent<ClientController>();
+            NewProcess();
+            client = StandAloneClient.Controller();
             bool succeeded = false;
             string failure = null;
             client.ConnectAndLogin(ClientController.LoginParameters.LoginWithPassword(
@@ -407,16 +367,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The start, online against a fresh server, up to MainMenu2's login panel.</summary>
         private MainMenu2 StartOnline()
         {
-            Engine.Fresh();
-            server = new GameServer();
-            SiteConfig.ServerInstance = null;
-            MaintenanceModeStatus.LastServerInstance = null;
-            HttpAccessFactory.Shutdown();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = server.SiteConfigUrl;
-            settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
+            NewProcess();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
             MainMenu2 menu = MainMenu2.Instance;
             menu.ShowPanel(EPanel.Login);

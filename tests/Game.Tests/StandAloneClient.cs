@@ -50,16 +50,7 @@ namespace BrisaTec.Ccg.Tests
                 save.Save(false);
             }
 
-            // InitialLoad's AudioData, beside its MusicController as in its prefab.
-            GameObject audio = new GameObject("AudioData");
-            audio.AddComponent<MusicController>();
-            audio.AddComponent<AudioData>();
-
-            GameObject go = new GameObject("ClientController");
-            GameObject payments = new GameObject("PaymentHandler");
-            payments.transform.SetParent(go.transform);
-            payments.AddComponent<PaymentHandler>();
-            ClientController client = go.AddComponent<ClientController>();
+            ClientController client = Controller();
 
             // OptionsNetworkPanel's Apply.
             client.CancelConnectAndLogin();
@@ -72,6 +63,21 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(client.IsStandAlone);
             Assert.True(client.HasPlayerData);
             return client;
+        }
+
+        /// <summary>The ClientController object (its Awake runs Init) with its PaymentHandler child, and InitialLoad's AudioData.</summary>
+        public static ClientController Controller()
+        {
+            // InitialLoad's AudioData, beside its MusicController as in its prefab.
+            GameObject audio = new GameObject("AudioData");
+            audio.AddComponent<MusicController>();
+            audio.AddComponent<AudioData>();
+
+            GameObject go = new GameObject("ClientController");
+            GameObject payments = new GameObject("PaymentHandler");
+            payments.transform.SetParent(go.transform);
+            payments.AddComponent<PaymentHandler>();
+            return go.AddComponent<ClientController>();
         }
 
         /// <summary>

@@ -432,6 +432,7 @@ namespace BrisaTec.Ccg
 			}
 			// Stand-alone, the saved state is handed over as the server hands it to a client (every daily slot filled).
 			DailyMissionCollection = playerData.DailyMissionStateCollection != null ? new CDailyMissionCollection(IsStandAlone ? SDailyMissionCollection.SerializeForClient(playerData.DailyMissionStateCollection) : playerData.DailyMissionStateCollection) : null;
+			AchievementCollection = new CAchievementCollection(playerData.AchievementStateCollection);
 			// The arena and gauntlet drafts' parameters are not serialized: they are put back into the state received.
 			if (playerData.ArenaState != null)
 			{

@@ -229,6 +229,7 @@ namespace BrisaTec.Ccg.Start
             {
                 Page<DailyMissionsPanel>(panel.MissionsPanel);
                 Page<FactionMissionsPanel>(panel.FactionsPanel);
+                Page<PlayerAchievementsPanel>(panel.AchievementsPanel);
                 Page<PlayerLevelsPanel>(panel.LevelsPanel);
                 Page<PlayerMaatPanel>(panel.MaatPanel);
                 // Each tab button carries its label.
@@ -250,6 +251,8 @@ namespace BrisaTec.Ccg.Start
                 if (slug.Rewards.Length == 0)
                     slug.Rewards = Enumerable.Range(0, 4).Select(i => SceneKit.Add<PlayerLevelSlugReward>(SceneKit.Child(slug.RewardsPanel, "Reward" + i))).ToArray();
             });
+            // An achievement slug's Claim button calls the slug (its saved click event).
+            SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));
             // A mission tile's Claim button calls the tile (its saved click event).
             SceneKit.Shape<DailyMission>(mission => SavedClick.Add(mission.ClaimButton, mission, "Claim"));
             // The text input dialog's row of buttons (OK, Cancel and a third).

@@ -489,42 +489,43 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AnAchievementsRewardIsClaimedOnce()
         {
-            var guid = (GUID)0x0123456789abcdeful;
-            MTSingleton<AchievementDatabase>.Instance.ByGuid[guid] = new AchievementSpec
-            {
-                Guid = guid,
-                Levels = new[] { new AchievementLevelSpec { Threshold = 1, RewardCurrency = Currency.Gold, RewardAmount = 30 } },
-            };
-            try
-            {
-                server.Player.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1, IsComplete = true } };
-                ClientController client = LogIn();
-                int gold = server.Player.Gold;
+            var guid = (GUID)0x3a6f0c2d9e41b785ul;     // AchievementDb's Achievement_WinGames: its first level gives 30 gold
+            server.Player.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1 } };
+            ClientController client = LogIn();
+            int gold = server.Player.Gold;
 
-                Assert.IsType<SuccessMessage>(Reply(cb => client.ClaimAchievementReward(guid, client, cb)));
-                Await(() => client.Gold == gold + 30, "the new player data");
-                Assert.Equal(gold + 30, server.Player.Gold);
-                Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimAchievementReward(guid, client, cb))).Error);
-            }
-            finally
-            {
-                MTSingleton<AchievementDatabase>.Instance.ByGuid.Remove(guid);
-            }
+            // The Quests band's achievements tab: the completed achievement's Claim.
+            PlayerProgressionPanel quests = QuestsTab(p => p.AchievementsButton);
+            AchievementSlug slug = null;
+            Await(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null && Clickable(slug.ClaimButton), "the achievement's Claim");
+            slug.ClaimButton.Instance.Click();
+            Await(() => client.Gold == gold + 30 && slug.AchievementState.RewardClaimed == 1, "the new player data");
+            Assert.Equal(gold + 30, server.Player.Gold);
+            Assert.False(slug.ClaimButton.Instance.IsActive());
+            Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimAchievementReward(guid, client, cb))).Error);
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]
         public void ASeasonsRewardsAreClaimedOnce()
         {
+            server.Player.Level = 5;
             server.Player.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(0, DBID.Invalid, 0, 0) } };
             ClientController client = LogIn();
             int gold = server.Player.Gold;
 
-            // RankedPanel.onClickClaimSeasonRewards.
-            var claim = Reply(cb => client.ClaimSeasonRewards(0, client, cb)) as SeasonRewardsClaim_FeCl;
-            Assert.Equal(0, claim.Season);
-            Assert.Equal(gold + claim.Rewards.First().value.iValue, server.Player.Gold);
+            // The Play menu's Ranked tile: the panel offers the past season's rewards.
+            MainMenu2.Instance.PlayMenuClick();
+            Await(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, "the play menu");
+            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))).Instance.Click();
+            RankedPanel ranked = null;
+            Await(() => (ranked = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null && Clickable(ranked.ClaimSeasonRewardsButton), "the season rewards' Claim");
+            ranked.ClaimSeasonRewardsButton.Instance.Click();
+            ClickThroughRewards(() => client.Gold == gold + 100 && !ranked.ClaimSeasonRewardsButton.Instance.IsActive());
+            Assert.Equal(gold + 100, server.Player.Gold);
             Assert.True(server.Player.Ranking.Data[0].CollectedRewards);
             Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimSeasonRewards(0, client, cb))).Error);
+            StandAloneClient.AssertNoErrors();
         }
 
         /// <summary>The store's redemption tile: the code typed, then Submit.</summary>

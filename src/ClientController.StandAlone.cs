@@ -80,21 +80,22 @@ namespace BrisaTec.Ccg
 			switch (message)
 			{
 				case LevelUpRewardClaim_ClFe claim:
-					PlayerLevelData level = WorldDatabase.Instance.GetPlayerLevelData(claim.Level);
-					if (level == null || claim.Level > PlayerLevel || ClaimedLevelRewards != null && ClaimedLevelRewards.Get(claim.Level))
+					// The slug marks the level claimed on its answer.
+					Rewards level = playerData.GetClaimableRewards(false, claim.Level, out string levelError);
+					if (levelError != null)
 					{
-						return new ErrorMessage(message.Token, "ErrorAlreadyClaimed");
+						return new ErrorMessage(message.Token, levelError);
 					}
-					rewards.Merge(rng, IServerSettings, playerData, level.Rewards);
+					rewards.Merge(rng, IServerSettings, playerData, level);
 					ApplyRewards(rewards, MatchType.None);
 					return new LevelUpRewardClaim_FeCl(message.Token, claim.Level, rewards);
 				case MaatRewardClaim_ClFe claim:
-					PlayerMaatData maat = WorldDatabase.Instance.GetPlayerMaatData(claim.Index);
-					if (maat == null || claim.Index > MaatIndex || ClaimedMaatRewards != null && ClaimedMaatRewards.Get(claim.Index))
+					Rewards maat = playerData.GetClaimableRewards(true, claim.Index, out string maatError);
+					if (maatError != null)
 					{
-						return new ErrorMessage(message.Token, "ErrorAlreadyClaimed");
+						return new ErrorMessage(message.Token, maatError);
 					}
-					rewards.Merge(rng, IServerSettings, playerData, maat.Rewards);
+					rewards.Merge(rng, IServerSettings, playerData, maat);
 					ApplyRewards(rewards, MatchType.None);
 					return new MaatRewardClaim_FeCl(message.Token, claim.Index, rewards);
 				case AutoUnmake_ClFe _:

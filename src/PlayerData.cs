@@ -780,6 +780,23 @@ namespace BrisaTec.Ccg
         }
         #endregion
 
+        #region Level and Maat rewards
+        /// <summary>
+        /// The rewards of a player level (or, with maat, a Maat step) the player may claim, or null
+        /// with the error key: "InvalidClaim" when the step gives none or is not reached yet,
+        /// "ErrorAlreadyClaimed" when its reward was taken. The claim itself is marked by the caller.
+        /// </summary>
+        public Rewards GetClaimableRewards(bool maat, int index, out string error)
+        {
+            WorldDatabase db = MTSingleton<WorldDatabase>.Instance;
+            Rewards rewards = maat ? (index >= 0 && index <= db.GetPlayerMaatIndex(this.Maat) ? db.GetPlayerMaatData(index)?.Rewards : null)
+                                   : (index >= 1 && index <= this.Level ? db.GetPlayerLevelData(index)?.Rewards : null);
+            BitSet claimed = maat ? this.ClaimedMaatRewards : this.ClaimedLevelRewards;
+            error = rewards == null || rewards.Empty ? "InvalidClaim" : claimed != null && claimed.Get(index) ? "ErrorAlreadyClaimed" : null;
+            return error == null ? rewards : null;
+        }
+        #endregion
+
         #region Game setup
 
         public void GetMatchExpandedWindowSettings(GameSettings gameSettings, MatchType matchType, out bool allowPlayerChoice, out bool defaultValue)

@@ -211,17 +211,18 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 PlayerData player = s.Account.Player;
                 int level = ((LevelUpRewardClaim_ClFe)m).Level;
-                Rewards rewards = level <= player.Level ? MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(level)?.Rewards : null;
-                string error = claimOnce(ref player.ClaimedLevelRewards, level, MTSingleton<WorldDatabase>.Instance.MaxPlayerLevel + 1, rewards);
+                Rewards rewards = player.GetClaimableRewards(false, level, out string error);
+                if (error == null)
+                    markClaimed(ref player.ClaimedLevelRewards, level, MTSingleton<WorldDatabase>.Instance.MaxPlayerLevel + 1);
                 return error != null ? Send(s, new ErrorMessage(m.Token, error), true) : grant(s, new LevelUpRewardClaim_FeCl(m.Token, level, rewards), rewards, "Level_" + level);
             };
             handlers[EMessage.MaatRewardClaim] = (s, m) =>
             {
                 PlayerData player = s.Account.Player;
                 int index = ((MaatRewardClaim_ClFe)m).Index;
-                PlayerMaatData data = MTSingleton<WorldDatabase>.Instance.GetPlayerMaatData(index);
-                Rewards rewards = data != null && data.Maat <= player.Maat ? data.Rewards : null;
-                string error = claimOnce(ref player.ClaimedMaatRewards, index, MTSingleton<WorldDatabase>.Instance.MaxMaatIndex + 1, rewards);
+                Rewards rewards = player.GetClaimableRewards(true, index, out string error);
+                if (error == null)
+                    markClaimed(ref player.ClaimedMaatRewards, index, MTSingleton<WorldDatabase>.Instance.MaxMaatIndex + 1);
                 return error != null ? Send(s, new ErrorMessage(m.Token, error), true) : grant(s, new MaatRewardClaim_FeCl(m.Token, index, rewards), rewards, "Maat_" + index);
             };
             handlers[EMessage.SeasonRewardsClaim] = async (s, m) =>
@@ -428,19 +429,14 @@ namespace BrisaTec.Ccg.ServerStandIn
             return pushAll(account, updates);
         }
 
-        /// <summary>Marks a level's reward claimed; an error key when there is none due or it was claimed already.</summary>
-        private static string claimOnce(ref BitSet claimed, int index, int size, Rewards rewards)
+        /// <summary>Marks a level's (or Maat step's) reward claimed, once PlayerData.GetClaimableRewards allowed the claim.</summary>
+        private static void markClaimed(ref BitSet claimed, int index, int size)
         {
-            if (rewards == null)
-                return "InvalidClaim";
             if (claimed == null)
                 claimed = new BitSet(size);
             else
                 claimed.Resize(size);
-            if (claimed.Get(index))
-                return "ErrorAlreadyClaimed";
             claimed.Set(index);
-            return null;
         }
 
         /// <summary>The weekly chest's state in the account's player data.</summary>

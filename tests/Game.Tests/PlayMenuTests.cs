@@ -246,15 +246,12 @@ namespace BrisaTec.Ccg.Tests
             SDraft state = client.GauntletState.DraftState;
             while (!state.Done)
             {
+                Assert.True(Engine.RunUntil(() => draft.DraftOptionContainer.GetComponentsInChildren<BaseEditorCard>().Any(c => c.Interactable), 10), "no card landed in round " + state.Round);
                 draft.SendPick(state.CurrentOptions[0][0], 0);
                 EngineLoop.RunFrame();
             }
             // The editor opens on the deck built from the draft; the user adds every other drafted card, Back hands the deck to the run.
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !client.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation, 30), "no editor");
-            // The small card set's own effect, not a fault: its 21 draftable cards drafted 42 times at most
-            // 3 copies each (rares 2) leave the deck built from the draft short of 40 (SDraft.ConstructDeck's check).
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.RemoveAll(e => e.Contains("Error building draft deck"));
             DeckEditorUi.Instance.Deck.SetAllCards(client.GauntletState.Collection.CloneCardList());
             DeckEditorUi.Instance.OnBackButtonPressed();
             // It asks whether to go on without the drafted path and power: OK.

@@ -181,6 +181,8 @@ namespace BrisaTec.Ccg.Tests
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Story, game.MatchType);
             Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
+            // The mission's scenario script plays the mission's intro once the game has begun.
+            Assert.True(Engine.RunUntil(() => game.StoryController.IsPlaying, 10), "the mission's script played no intro");
             Assert.NotEmpty(OpponentConcedes(game));
             EndScreenAndBackToTheMenu(game);
             PlayerSaveData saved = PlayerSaveData.LoadLast();

@@ -1,4 +1,4 @@
-// The start's shapes for the online play panels (ranked, match queue): the children and sibling components their saved scenes and prefabs give.
+// The start's shapes for the online play panels (ranked, 2v2, match queue): the children and sibling components their saved scenes and prefabs give.
 using TMPro;
 using UnityEngine;
 using BrisaTec.Util;
@@ -28,6 +28,16 @@ namespace BrisaTec.Ccg.Start
                 {
                     if (tab.GetComponentInChildren<TextMeshProUGUI>(true) == null)
                         SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+                }
+            });
+
+            // The 2v2 panel's player slots, one in each of its four slot containers.
+            SceneKit.Shape<Casual2v2Panel>(panel =>
+            {
+                foreach (GameObject container in new[] { panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 })
+                {
+                    if (container != null && container.GetComponentInChildren<MatchPlayerSlot>(true) == null)
+                        SceneKit.Add(SceneKit.Child(container, "PlayerSlot"), typeof(MatchPlayerSlot));
                 }
             });
 

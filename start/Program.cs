@@ -8,16 +8,17 @@ using UnityEngine.SceneManagement;
 namespace BrisaTec.Ccg.Start
 {
     /// <summary>
-    /// Usage: Start [--standalone | --login EMAIL PASSWORD] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
+    /// Usage: Start [--standalone | --login EMAIL PASSWORD [--queue Versus|Ranked|TwoHG [--concede TURN]]] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
     /// Loads InitialLoad and runs frames until MainMenu2's login panel (or, with a remembered
     /// login, the main menu) shows. With --standalone it
     /// then switches the network options to stand-alone as a user does (escape menu, Options, the
     /// network page's toggle, Apply) and runs until the main menu shows the local profile. With
     /// --login it types the e-mail and password into the login panel, clicks Login, and runs until
-    /// the main menu shows the account's data (the server named by ClientSettings' URLs).
+    /// the main menu shows the account's data (the server named by ClientSettings' URLs); with
+    /// --queue it then plays an online game of that match type to its end screen (Program.Queue.cs).
     /// Exits 0 on success, 1 if a step is not reached within the frame budget.
     /// </summary>
-    public static class Program
+    public static partial class Program
     {
         static int Main(string[] args)
         {
@@ -34,7 +35,24 @@ namespace BrisaTec.Ccg.Start
                     Console.Error.WriteLine("--login takes EMAIL PASSWORD");
                     return 2;
                 }
-                return Run(args[login + 1], args[login + 2], maxFrames);
+                int started = Run(args[login + 1], args[login + 2], maxFrames);
+                int queue = Array.IndexOf(args, "--queue");
+                if (started != 0 || queue < 0)
+                    return started;
+                MatchType matchType;
+                if (queue + 1 >= args.Length || !Enum.TryParse(args[queue + 1], out matchType) || !QueueTiles.ContainsKey(matchType))
+                {
+                    Console.Error.WriteLine("--queue takes " + string.Join(", ", QueueTiles.Keys));
+                    return 2;
+                }
+                int concede = -1;
+                i = Array.IndexOf(args, "--concede");
+                if (i >= 0 && (i + 1 >= args.Length || !int.TryParse(args[i + 1], out concede) || concede < 0))
+                {
+                    Console.Error.WriteLine("--concede takes the turn to concede on");
+                    return 2;
+                }
+                return Queue(matchType, concede, maxFrames);
             }
             return Run(standAlone, maxFrames);
         }

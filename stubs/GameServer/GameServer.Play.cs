@@ -462,9 +462,10 @@ namespace BrisaTec.Ccg.ServerStandIn
 
         /// <summary>
         /// Pairs the seat with another queued for the same match type; alone and with AI allowed it
-        /// gets a match against an AI seat. 2v2 is made of challenges, not of the queue.
+        /// gets a match against an AI seat once it has waited QueueTimetoMatchDisallowPlayerSec for
+        /// a player (aiNow). 2v2 takes four who queued for it, alone or as partners.
         /// </summary>
-        private async Task pair(PlaySeat seat)
+        private async Task pair(PlaySeat seat, bool aiNow = false)
         {
             if (!MatchQueue.Contains(seat))
                 return;
@@ -488,6 +489,11 @@ namespace BrisaTec.Ccg.ServerStandIn
                     match.Seats.Add(other);
                 else if (!seat.AllowAi)
                     return;
+                else if (!aiNow)
+                {
+                    _ = pairWithAiLater(seat);
+                    return;
+                }
                 else
                     match.AiOpponent = true;
                 match.Seats.Add(seat);
@@ -497,6 +503,21 @@ namespace BrisaTec.Ccg.ServerStandIn
             Matches[match.GameId] = match;
             foreach (PlaySeat q in match.Seats)
                 await Push(q.Account, new MatchOnDeck_FeCl(0, match.GameId, match.MatchType, MatchOnDeckMs, match.Seats.Count, true)).ConfigureAwait(false);
+        }
+
+        /// <summary>The seat still alone in the queue after the wait gets its AI seat (under the gate the handlers run under).</summary>
+        private async Task pairWithAiLater(PlaySeat seat)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(new PlaySettings(this).QueueTimetoMatchDisallowPlayerSec)).ConfigureAwait(false);
+            await gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await pair(seat, true).ConfigureAwait(false);
+            }
+            finally
+            {
+                gate.Release();
+            }
         }
 
         private async Task readyUp(Account account, DBID gameId, bool ready)

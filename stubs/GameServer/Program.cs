@@ -1,7 +1,10 @@
 // Stand-in for the game's server, run as a program of its own: serves on 127.0.0.1 until stopped.
 namespace BrisaTec.Ccg.ServerStandIn
 {
-    /// <summary>Usage: GameServer [--port N]. Prints the URLs to give the client, then serves until Ctrl+C.</summary>
+    /// <summary>
+    /// Usage: GameServer [--port N] [--level N]. Prints the URLs to give the client, then serves
+    /// until Ctrl+C. --level sets the accounts' player level (Two-Headed Giant opens at 4, Ranked at 5).
+    /// </summary>
     public static class Program
     {
         static int Main(string[] args)
@@ -13,6 +16,13 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Console.Error.WriteLine("--port takes a number");
                 return 2;
             }
+            int level = 0;
+            i = Array.IndexOf(args, "--level");
+            if (i >= 0 && (i + 1 >= args.Length || !int.TryParse(args[i + 1], out level)))
+            {
+                Console.Error.WriteLine("--level takes a number");
+                return 2;
+            }
             using (var server = new GameServer(port))
             {
                 Console.WriteLine("Game server stand-in on {0}", server.BaseUrl);
@@ -21,6 +31,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 // Online play pairs accounts: more players for a second client (1v1) or four (2v2).
                 for (int n = 2; n <= 4; n++)
                     Console.WriteLine("  account: {0} / {1}", server.CreateAccount("player" + n + "@example.com", GameServer.Password, "Player" + n).Email, GameServer.Password);
+                if (level > 0)
+                    foreach (GameServer.Account account in server.Accounts)
+                        account.Player.Level = level;
                 var stop = new ManualResetEventSlim();
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
                 stop.Wait();

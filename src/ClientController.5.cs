@@ -2388,6 +2388,8 @@ namespace BrisaTec.Ccg
 				matchQueueEnterTime = XTime.Milliseconds,
 				onDeckGameId = DBID.Invalid,
 				allowAutoReady = true,
+				// Queued alone: a group of one.
+				playerCount = 1,
 			};
 			LookingForMatchTime = Time.time;
 			Send(new Request_ClFe(EMessage.EnterMatchmakingQueue, matchToken) { Dbid = deckId, Value = (long)matchType, Flag = AllowAiMatch(matchType) });

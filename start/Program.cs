@@ -35,12 +35,9 @@ namespace BrisaTec.Ccg.Start
                     Console.Error.WriteLine("--login takes EMAIL PASSWORD");
                     return 2;
                 }
-                int started = Run(args[login + 1], args[login + 2], maxFrames);
                 int queue = Array.IndexOf(args, "--queue");
-                if (started != 0 || queue < 0)
-                    return started;
-                MatchType matchType;
-                if (queue + 1 >= args.Length || !Enum.TryParse(args[queue + 1], out matchType) || !QueueTiles.ContainsKey(matchType))
+                MatchType matchType = MatchType.None;
+                if (queue >= 0 && (queue + 1 >= args.Length || !Enum.TryParse(args[queue + 1], out matchType) || !QueueTiles.ContainsKey(matchType)))
                 {
                     Console.Error.WriteLine("--queue takes " + string.Join(", ", QueueTiles.Keys));
                     return 2;
@@ -49,10 +46,11 @@ namespace BrisaTec.Ccg.Start
                 i = Array.IndexOf(args, "--concede");
                 if (i >= 0 && (i + 1 >= args.Length || !int.TryParse(args[i + 1], out concede) || concede < 0))
                 {
-                    Console.Error.WriteLine("--concede takes the turn to concede on");
+                    Console.Error.WriteLine("--concede takes the turn to concede on (0 the first)");
                     return 2;
                 }
-                return Queue(matchType, concede, maxFrames);
+                int started = Run(args[login + 1], args[login + 2], maxFrames);
+                return started != 0 || queue < 0 ? started : Queue(matchType, concede, maxFrames);
             }
             return Run(standAlone, maxFrames);
         }

@@ -1,4 +1,5 @@
 using BrisaTec.Util;
+using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
 
 namespace BrisaTec.Ccg.Tests
@@ -65,6 +66,44 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(profile.Gold, TopBar.Instance.GoldCounter.TargetValue);
             Assert.Equal(profile.Premium, TopBar.Instance.PremiumCounter.TargetValue);
             Assert.Equal(profile.Essence, TopBar.Instance.EssenceCounter.TargetValue);
+        }
+
+        [Fact]
+        public void TheStartLoggedInQueuesForCasualAloneAndPlaysItsGameAgainstTheAiSeatToTheEndScreen()
+        {
+            Engine.Fresh();
+            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
+            string siteConfigUrl = settings.SiteConfigUrl, statusUrl = settings.MaintenanceModeStatusUrl;
+            using (var server = new GameServer())
+            {
+                try
+                {
+                    settings.SiteConfigUrl = server.SiteConfigUrl;
+                    settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
+                    lock (StandAloneClient.Errors)
+                        StandAloneClient.Errors.Clear();
+                    Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, 3600));
+                    // Alone with AI allowed, the queue gives an AI seat; the user concedes on his turn from turn 1.
+                    Assert.Equal(0, BrisaTec.Ccg.Start.Program.Queue(MatchType.Versus, 1, 3600));
+
+                    GameServer.PlayGame played = Assert.Single(server.Games.Values);
+                    Assert.True(played.IsOver);
+                    int seat = played.Setup.players.FindIndex(p => p.controller == server.Default.Id && !p.isAi);
+                    Assert.True(played.Setup.players[1 - seat].isAi);
+                    Assert.True(played.State.players[seat].IsLoser);
+                    Assert.True(played.State.Turn >= 1);
+                    Assert.True(GameController.Instance.winLoseController.LerpToggleButtonPanel.IsOn);
+                    StandAloneClient.AssertNoErrors();
+                }
+                finally
+                {
+                    settings.SiteConfigUrl = siteConfigUrl;
+                    settings.MaintenanceModeStatusUrl = statusUrl;
+                    SiteConfig.ServerInstance = null;
+                    MaintenanceModeStatus.LastServerInstance = null;
+                    HttpAccessFactory.Shutdown();
+                }
+            }
         }
     }
 }

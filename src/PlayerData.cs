@@ -256,8 +256,6 @@ namespace BrisaTec.Ccg
 
         public void OnUpdateRanking()
         {
-            // The shared rewards code also runs on the server stand-in, which has no client to tell.
-            if (GlobalSingleton<ClientController>.IsInstantiated)
             GlobalSingleton<ClientController>.Instance.OnUpdateRanking();
         }
 

@@ -25,8 +25,9 @@ namespace BrisaTec.Ccg.Start
         /// The online game as a user plays it from the main menu: the Play menu's tile of the match
         /// type, the panel's queue button, the match on deck (its Play button if the panel asks),
         /// then the game: the user ends his turns and, with concedeTurn (0 the first turn, -1 none),
-        /// concedes through the board's escape menu once the game reaches that turn. 0 once the end screen shows
-        /// its buttons; 1 if a step is not reached within maxFrames (frames of 1/60 s).
+        /// concedes through the board's escape menu once the game reaches that turn. 0 once the end
+        /// screen shows its buttons; 1 if a step is not reached within maxFrames (from the queue on,
+        /// frames of 1/60 s).
         /// </summary>
         public static int Queue(MatchType matchType, int concedeTurn, int maxFrames)
         {
@@ -43,7 +44,7 @@ namespace BrisaTec.Ccg.Start
             tile.Instance.Click();
             ProxyButton button = null;
             Text status = null;
-            if (!EngineLoop.RunUntil(() => QueueButton(matchType, out button, out status), 600))
+            if (!EngineLoop.RunUntil(() => QueueButton(matchType, out button, out status), maxFrames))
             {
                 string tooltip, why;
                 Color color;

@@ -505,10 +505,12 @@ namespace BrisaTec.Ccg.ServerStandIn
                 await Push(q.Account, new MatchOnDeck_FeCl(0, match.GameId, match.MatchType, MatchOnDeckMs, match.Seats.Count, true)).ConfigureAwait(false);
         }
 
-        /// <summary>The seat still alone in the queue after the wait gets its AI seat (under the gate the handlers run under).</summary>
+        /// <summary>The seat still alone in the queue after the wait gets its AI seat (under the gate the handlers run under), unless the server stopped.</summary>
         private async Task pairWithAiLater(PlaySeat seat)
         {
             await Task.Delay(TimeSpan.FromSeconds(new PlaySettings(this).QueueTimetoMatchDisallowPlayerSec)).ConfigureAwait(false);
+            if (stop.IsCancellationRequested)
+                return;
             await gate.WaitAsync().ConfigureAwait(false);
             try
             {

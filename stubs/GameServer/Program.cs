@@ -1,4 +1,8 @@
 // Stand-in for the game's server, run as a program of its own: serves on 127.0.0.1 until stopped.
+using System.Reflection;
+using BrisaTec.Util;
+using UnityEngine;
+
 namespace BrisaTec.Ccg.ServerStandIn
 {
     /// <summary>
@@ -23,6 +27,11 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Console.Error.WriteLine("--level takes a number");
                 return 2;
             }
+            // The shared rules code asks ClientController for the server's time (loot tables) and
+            // tells it of ranking changes. With no client in this program, a ClientController that
+            // never runs (a dormant prefab's) is the one it reaches, answering with this machine's clock.
+            ClientController host = EngineLoop.CreatePrefab("ClientController", typeof(ClientController)).GetComponent<ClientController>();
+            typeof(GlobalSingleton<ClientController>).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, host);
             using (var server = new GameServer(port))
             {
                 Console.WriteLine("Game server stand-in on {0}", server.BaseUrl);

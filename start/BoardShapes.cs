@@ -159,6 +159,9 @@ namespace BrisaTec.Ccg.Start
             // countdown text under the static object, and its animator.
             SceneKit.Shape<Portrait>(portrait =>
             {
+                // A portrait made past the kit's depth has no children to shape.
+                if (portrait.healthObject == null || portrait.staticObject == null)
+                    return;
                 if (portrait.healthObject.GetComponentInChildren<PortraitHealth>(true) == null)
                     SceneKit.Add<PortraitHealth>(SceneKit.Child(portrait.healthObject, "Health"));
                 if (portrait.staticObject.GetComponentInChildren<TextMeshPro>(true) == null)

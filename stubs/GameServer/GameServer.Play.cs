@@ -111,7 +111,8 @@ namespace BrisaTec.Ccg.ServerStandIn
 
             private static GameSetup Setup(IRng rng, GameSettings settings, MatchType matchType, List<PlayerSetup> players)
             {
-                var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, matchType,
+                // A ranked game is a versus game whose players queued for Ranked (their PlayerSetup.MatchType).
+                var setup = new GameSetup(DBID.Generate(DBID.Class.Game), (ulong)rng.GenerateUint() | 1uL, matchType == MatchType.Ranked ? MatchType.Versus : matchType,
                     matchType == MatchType.TwoHG ? GameMode.TwoHeadedGiant : GameMode.FreeForAll);
                 setup.players.AddRange(players);
                 SpecialEventsDatabase.SpecialEventsSetup(setup, settings, rng);

@@ -213,7 +213,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(league.Dbid, client.Ranking.GetLeague(season.Index));
 
             GameController game = CombatStarted();
-            Assert.Equal(MatchType.Ranked, game.MatchType);
+            Assert.Equal(MatchType.Versus, game.MatchType);
+            Assert.Equal(MatchType.Ranked, game.BackPlayer.SetupData.MatchType);
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
             GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
             Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");

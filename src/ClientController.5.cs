@@ -194,7 +194,14 @@ namespace BrisaTec.Ccg
 					handleTypedMessage<NotificationBroadcastMessage>(message, m => { ClientSocialManager.Instance.NotifyNotificationBroadcast(m.Localize, m.Message); return true; });
 					break;
 				case EMessage.TourneyOrganizerGameUpdate:
-					handleTypedMessage<TourneyOrganizerGameUpdate_FeCl>(message, m => { TournamentOrganizerPanel.HandleTourneyOrganizerMessage(m); return true; });
+					handleTypedMessage<TourneyOrganizerGameUpdate_FeCl>(message, m =>
+					{
+						TournamentOrganizerPanel.HandleTourneyOrganizerMessage(m);
+						// A started game reaches the social log and pop-ups, whose entry watches it.
+						if (m.UpdateType == TourneyOrganizerGameUpdate.GameStarted)
+							ClientSocialManager.Instance.NotifyTourneyOrganizerMatchBegin("SocialNotify_TourneyOrganizerMatchStart", m.Players.Select(p => p.Name), m.GameId);
+						return true;
+					});
 					break;
 				case EMessage.DailyMissionsAdded:
 					handleTypedMessage<DailyMissionsAdded_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionsAdded(m));

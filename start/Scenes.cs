@@ -123,7 +123,7 @@ namespace BrisaTec.Ccg.Start
 
         /// <summary>
         /// The global objects, kept across scenes (GlobalSingleton.Awake): the ClientController
-        /// (its Awake runs Init) with its PaymentHandler child, the Twitch overlay, and the GameDatabase holding the
+        /// (its Awake runs Init; its shape adds the Twitch overlay) with its PaymentHandler child, and the GameDatabase holding the
         /// prefabs; its OptionsPanel prefab carries the network options page.
         /// </summary>
         private static void PostDownload(Scene scene)
@@ -133,7 +133,6 @@ namespace BrisaTec.Ccg.Start
             GameObject client = new GameObject("ClientController");
             SceneKit.Add<PaymentHandler>(SceneKit.Child(client, "PaymentHandler"));
             SceneKit.Add<ClientController>(client);
-            SceneKit.Root<TwitchOverlayController>("TwitchOverlayController");
 
             GameDatabase database = SceneKit.Root<GameDatabase>("GameDatabase");
             OptionsPanel options = database.prefabs != null ? database.prefabs.OptionsPanel : null;

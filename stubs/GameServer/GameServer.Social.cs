@@ -484,15 +484,15 @@ namespace BrisaTec.Ccg.ServerStandIn
             await Send(s, new TourneyOrganizerGameUpdate_FeCl(m.Token, m.MatchType, challenge.MatchGroupId, m.Players, TourneyOrganizerGameUpdate.ChallengeIssued, DBID.Invalid, null), true).ConfigureAwait(false);
         }
 
-        /// <summary>Tells the organizer of a paired challenge how it went; a started game also reaches its notifications.</summary>
+        /// <summary>Tells the organizer of a paired challenge how it went; a started game comes with its id.</summary>
         private async Task organizerUpdate(PendingChallenge challenge, TourneyOrganizerGameUpdate update)
         {
             if (challenge.Organizer == null)
                 return;
             var players = new List<NameIdPair> { new NameIdPair(challenge.Challenger.Id, challenge.Challenger.Player.Name), new NameIdPair(challenge.Target.Id, challenge.Target.Player.Name) };
-            await Push(challenge.Organizer, new TourneyOrganizerGameUpdate_FeCl(0, challenge.MatchType, challenge.MatchGroupId, players, update, DBID.Invalid, null)).ConfigureAwait(false);
-            if (update == TourneyOrganizerGameUpdate.GameStarted)
-                await Push(challenge.Organizer, new TourneyNotify_FeCl(SocialNotify.TourneyOrganizerMatchStart, challenge.MatchGroupId, GUID.Invalid, players[0].Name + " vs " + players[1].Name)).ConfigureAwait(false);
+            // A started game is the one just registered for the pair, which the organizer can watch.
+            PlayGame game = update == TourneyOrganizerGameUpdate.GameStarted ? Games.Values.LastOrDefault(g => !g.IsOver && g.Humans.Contains(challenge.Target)) : null;
+            await Push(challenge.Organizer, new TourneyOrganizerGameUpdate_FeCl(0, challenge.MatchType, challenge.MatchGroupId, players, update, game != null ? game.Setup.id : DBID.Invalid, null)).ConfigureAwait(false);
         }
     }
 }

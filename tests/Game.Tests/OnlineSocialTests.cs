@@ -269,6 +269,7 @@ namespace BrisaTec.Ccg.Tests
                     SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
             Assert.True(TournamentOrganizerPanel.InstantiateAndShow(EPanel.TourneyOrganizer, prefab, canvas.transform, true, true));
             TournamentOrganizerPanel panel = TournamentOrganizerPanel.Instance;
+            SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
 
             // Each slot's find-player dialog picks a player; then Start Match.
             foreach (var pick in new[] { (panel.PlayerSlotContainer0, first), (panel.PlayerSlotContainer1, second) })
@@ -300,6 +301,12 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.Frame();
             Assert.True(panel.ButtonA.Interactable);
             StandAloneClient.AssertNoErrors();
+
+            // The log's entry of the started game watches it: the organizer becomes its spectator.
+            SocialLogEntry started = log.Content.GetComponentsInChildren<SocialLogEntry>().Single(e => e.Type == SocialNotify.TourneyOrganizerMatchStart);
+            Assert.Contains("Second", started.Text.text);
+            started.Button.onClick.Invoke();
+            Assert.True(Until(() => server.Games.Values.Single().Spectators.Contains(server.Default)));
         }
 
         [Fact]

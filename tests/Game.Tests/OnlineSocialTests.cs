@@ -157,6 +157,7 @@ namespace BrisaTec.Ccg.Tests
             Social.PerformSocialAction(SocialAction.Favorite, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => social().Following[friend.Id].IsFavorite));
             Assert.True(entry().IsFavorite);
+            Assert.DoesNotContain(panel.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Contains("missing string"));
 
             // The friend follows back: the follower list and the log show it.
             server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow)).Wait();
@@ -198,6 +199,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.FollowedBy, SocialNotify.NotificationBroadcast, SocialNotify.Favorite }, Notified());
             // The broadcast is a pop-up only.
             Assert.Equal(3, log.Content.childCount);
+            Assert.DoesNotContain(log.Content.GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text.Contains("missing string"));
             Assert.True(Until(() => popup.Text.text == "Maintenance at noon"));
             StandAloneClient.AssertNoErrors();
         }

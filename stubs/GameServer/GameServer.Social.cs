@@ -1,4 +1,4 @@
-// Stand-in for the game server's social part and the web services the settings point at it: relations, find player, challenges, the tournament organizer, notifications, account linking and browser login, Twitch, crash reports, string tables and gallery art.
+// Stand-in for the game server's social part and the web services the settings point at it: relations, find player, challenges, the tournament organizer, notifications, account linking and browser login, Twitch, crash reports and string tables (gallery art: GameServer.cs).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -39,7 +39,6 @@ namespace BrisaTec.Ccg.ServerStandIn
         {
             // What the settings point at this machine.
             Settings.CrashReportHost = BaseUrl;
-            Settings.GalleryUrlFormat = BaseUrl + "static/gallery/{0}/{1}";
             Settings.TwitchOverlayPubSubUrlBase = BaseUrl + "twitch/";
             Settings.PublishedLocaleHashes = serveStringTables("en-US");
 
@@ -142,14 +141,6 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return Task.CompletedTask;
             };
 
-            // Gallery art: every picture is the blank placeholder.
-            foreach (int resolution in new[] { 1024, 2048, 4096 })
-                routes["/static/gallery/" + resolution + "/*"] = context =>
-                {
-                    context.Response.Headers["Last-Modified"] = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToString("R");
-                    Respond(context, 200, context.Request.HttpMethod == "HEAD" ? new byte[0] : blankPicture, "image/png");
-                    return Task.CompletedTask;
-                };
             routes["/twitch/extensions/message/*"] = context =>
             {
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
@@ -217,9 +208,6 @@ namespace BrisaTec.Ccg.ServerStandIn
             }
             Respond(context, 200, body, "application/json");
         }
-
-        /// <summary>A 1x1 white PNG.</summary>
-        private static readonly byte[] blankPicture = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg==");
 
         private async Task loginWithToken(Session s, LoginWithTokenMessage login)
         {

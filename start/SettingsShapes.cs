@@ -77,9 +77,11 @@ namespace BrisaTec.Ccg.Start
                     page.gameObject.AddComponent<XPanelFade>();
             });
             // The main menu renders cards to textures (the guide's example card) through its imposter
-            // renderer and, like the board, holds the overlay camera the rewards screen opens in.
+            // renderer and, like the board, holds the overlay camera the rewards screen opens in;
+            // its profile's portrait and deck tiles show the player's and the deck's names as they are.
             SceneKit.Shape<MainMenu2>(menu =>
             {
+                menu.PlayerProfile.PortraitButton.LocalizeText = menu.PlayerProfile.DeckButton.LocalizeText = false;
                 SceneKit.Add<ImposterRenderer>(SceneKit.Child(menu.gameObject, "ImposterRenderer"));
                 if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
                     BoardShapes.Overlay(menu.gameObject);

@@ -55,6 +55,8 @@ namespace BrisaTec.Ccg.Tests
                 Assert.DoesNotContain("missing string", text.text);
             foreach (TMPro.TMP_Text text in screen.GetComponentsInChildren<TMPro.TMP_Text>())
                 Assert.DoesNotContain("missing string", text.text);
+            foreach (ProxyButton button in screen.GetComponentsInChildren<ProxyButton>())
+                Assert.True(!button.LocalizeText || string.IsNullOrEmpty(button.Text) || Localization.TryGet(button.Text, out _), button.name + ": " + button.Text);
         }
 
         static void CloseOptions()
@@ -185,6 +187,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotNull(tips);
             Assert.False(tips.IsShowing);
             AssertNoRawKeys(Casual1v1Panel.Instance);
+            AssertNoRawKeys(MainMenu2.Instance.PlayerProfile);
             // Shown while the player waits in the queue: a tip from the data.
             tips.ShowLoadingTips();
             EngineLoop.RunFrame();

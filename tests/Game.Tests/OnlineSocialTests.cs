@@ -394,6 +394,8 @@ namespace BrisaTec.Ccg.Tests
         public void BundlesMissingFromStreamingAssetsLoadFromTheFallbackTheSettingsName()
         {
             string home = Engine.Fresh();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
             // The installed bundles sit in another folder; StreamingAssets is empty.
             Bundles.Write(Scenes.Names);
             string fallback = Path.Combine(home, "BundleFallback");
@@ -406,6 +408,7 @@ namespace BrisaTec.Ccg.Tests
                 loader.UpdateAndLoadAssetBundlesAsync();
                 Assert.True(Until(() => loader.State == AssetBundleLoader.EState.Ready || loader.State == AssetBundleLoader.EState.Error));
                 Assert.Equal(AssetBundleLoader.EState.Ready, loader.State);
+                StandAloneClient.AssertNoErrors();
             }
             finally
             {

@@ -1,4 +1,4 @@
-// The start's shapes for the options, guide, credits, tips, ranked and tutorial screens: the children, sibling components and prefabs their saved scenes give.
+// The start's shapes for the options, guide, credits, tips, ranked, tutorial and social screens: the children, sibling components and prefabs their saved scenes give.
 using System.Collections.Generic;
 using BrisaTec.Util;
 using UnityEngine;
@@ -78,10 +78,12 @@ namespace BrisaTec.Ccg.Start
             });
             // The main menu renders cards to textures (the guide's example card) through its imposter
             // renderer and, like the board, holds the overlay camera the rewards screen opens in;
-            // its profile's portrait and deck tiles show the player's and the deck's names as they are.
+            // its profile's portrait and deck tiles show the player's and the deck's names as they are,
+            // and the profile holds the social pop-up.
             SceneKit.Shape<MainMenu2>(menu =>
             {
                 menu.PlayerProfile.PortraitButton.LocalizeText = menu.PlayerProfile.DeckButton.LocalizeText = false;
+                SceneKit.Add<SocialNotification>(SceneKit.Child(menu.PlayerProfile.gameObject, "SocialNotification"));
                 SceneKit.Add<ImposterRenderer>(SceneKit.Child(menu.gameObject, "ImposterRenderer"));
                 if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
                     BoardShapes.Overlay(menu.gameObject);
@@ -111,6 +113,28 @@ namespace BrisaTec.Ccg.Start
                     menu.CompletionMarks.Add(mark);
                 }
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
+            });
+            // The social panels: the community panel's labelled tabs and the find-player dialog's
+            // tabs sit in toggle groups; each of the organizer's slot containers holds a player slot.
+            // The dialog's select button and the organizer's button show the texts the code gives.
+            // A social pop-up fades in and out.
+            SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>());
+            SceneKit.Shape<CommunityPanel>(panel =>
+            {
+                panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
+                foreach (XToggle tab in new[] { panel.FollowingButton, panel.FollowersButton, panel.BlockingButton, panel.GuildButton })
+                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
+            });
+            SceneKit.Shape<FindPlayerDialog>(dialog =>
+            {
+                dialog.TabContainer.gameObject.AddComponent<ToggleGroup>();
+                dialog.SelectButton.LocalizeText = false;
+            });
+            SceneKit.Shape<TournamentOrganizerPanel>(panel =>
+            {
+                panel.ButtonA.LocalizeText = false;
+                foreach (GameObject container in new[] { panel.CommentatorSlotContainer, panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 })
+                    SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
             });
             // The quick-launch panel docks into the dock beside it.
             SceneKit.Shape<QuickLaunchPanel>(panel =>

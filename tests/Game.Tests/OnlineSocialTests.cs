@@ -108,10 +108,8 @@ namespace BrisaTec.Ccg.Tests
             Player("Stranger");
             SceneKit.BeginScene();
             GameObject canvas = SceneKit.Canvas("CommunityCanvas");
-            // CommunityPanel's Find Player button instantiates the dialog's prefab, whose tabs sit in a toggle group.
+            // CommunityPanel's Find Player button instantiates the dialog's prefab.
             FindPlayerDialog prefab = SceneKit.Prefab(typeof(FindPlayerDialog), 0).GetComponent<FindPlayerDialog>();
-            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
-                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
             FindPlayerDialog dialog = UnityEngine.Object.Instantiate(prefab, canvas.transform, false);
             dialog.Init("Find", "Follow", p => { }, new[] { FindPlayerDialog.FindPlayerSource.All, FindPlayerDialog.FindPlayerSource.Online });
 
@@ -138,14 +136,7 @@ namespace BrisaTec.Ccg.Tests
             Bundles.Write(Scenes.Names);
             AssetBundleLoader.Instance.UpdateAndLoadAssetBundlesAsync();
             Assert.True(Until(() => AssetBundleLoader.Instance.State == AssetBundleLoader.EState.Ready));
-            // The prefab's tabs: labelled toggles in a group.
             CommunityPanel prefab = SceneKit.Prefab(typeof(CommunityPanel), 0).GetComponent<CommunityPanel>();
-            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
-            {
-                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
-                foreach (XToggle tab in new[] { prefab.FollowingButton, prefab.FollowersButton, prefab.BlockingButton, prefab.GuildButton })
-                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
-            }
             CommunityPanel panel = CommunityPanel.Show(prefab, SceneKit.Canvas("CommunityCanvas").transform, new CommunityPanelParams(0, 0, null));
             StandAloneClient.Frame();
 
@@ -182,11 +173,8 @@ namespace BrisaTec.Ccg.Tests
             SceneKit.BeginScene();
             SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
             Assert.Equal(1, log.Content.childCount);
-            // The pop-up of the main menu's canvas, which fades in and out.
-            SocialNotification prefab = SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>();
-            if (prefab.GetComponent<XPanelFade>() == null)
-                prefab.gameObject.AddComponent<XPanelFade>();
-            SocialNotification popup = UnityEngine.Object.Instantiate(prefab, SceneKit.Canvas("MenuCanvas").transform, false);
+            // The pop-up of the main menu's canvas.
+            SocialNotification popup = UnityEngine.Object.Instantiate(SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>(), SceneKit.Canvas("MenuCanvas").transform, false);
             popup.Initialize();
 
             // The friend logs in; the server's operators broadcast; the server notices a favourite.
@@ -264,11 +252,7 @@ namespace BrisaTec.Ccg.Tests
             GameServer.Account second = Player("Second");
             SceneKit.BeginScene();
             GameObject canvas = SceneKit.Canvas("BandCanvas");
-            // The prefab's slot containers each hold a player slot.
             TournamentOrganizerPanel prefab = SceneKit.Prefab(typeof(TournamentOrganizerPanel), 0).GetComponent<TournamentOrganizerPanel>();
-            foreach (GameObject container in new[] { prefab.CommentatorSlotContainer, prefab.PlayerSlotContainer0, prefab.PlayerSlotContainer1, prefab.PlayerSlotContainer2, prefab.PlayerSlotContainer3 })
-                if (container.GetComponentInChildren<TourneyPlayerSlot>(true) == null)
-                    SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
             Assert.True(TournamentOrganizerPanel.InstantiateAndShow(EPanel.TourneyOrganizer, prefab, canvas.transform, true, true));
             TournamentOrganizerPanel panel = TournamentOrganizerPanel.Instance;
             SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);

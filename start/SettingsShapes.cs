@@ -117,8 +117,8 @@ namespace BrisaTec.Ccg.Start
             // The social panels: the community panel's labelled tabs and the find-player dialog's
             // tabs sit in toggle groups; each of the organizer's slot containers holds a player slot.
             // The dialog's select button and the organizer's button show the texts the code gives.
-            // A social pop-up fades in and out.
-            SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>());
+            // A social pop-up fades in and out, staying active (its Update registers it and times its entries).
+            SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>().DisableOnFadeOut = false);
             SceneKit.Shape<CommunityPanel>(panel =>
             {
                 panel.TabContainer.gameObject.AddComponent<ToggleGroup>();

@@ -59,6 +59,9 @@ namespace BrisaTec.Ccg
         public override void Show(bool immediate = false)
         {
             base.Show(immediate);
+            // Its pages show with it, each setting up its controls (their buttons answer only once shown).
+            foreach (Transform child in transform)
+                child.GetComponent<XPanel>()?.Show(immediate);
             if (!shown)
             {
                 shown = true;

@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
         }
 
-        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel, then the page's tab.</summary>
+        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel with its pages.</summary>
         static T OpenOptions<T>() where T : XPanel
         {
             if (OptionsPanel.Instance == null || !OptionsPanel.Instance.gameObject.activeInHierarchy)
@@ -41,11 +41,7 @@ namespace BrisaTec.Ccg.Tests
                 MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
                 EngineLoop.RunFrame();
             }
-            T page = OptionsPanel.Instance.GetComponentInChildren<T>(true);
-            page.gameObject.SetActive(true);
-            page.Show();
-            EngineLoop.RunFrame();
-            return page;
+            return OptionsPanel.Instance.GetComponentInChildren<T>();
         }
 
         /// <summary>No label of the screen shows a string the table lacks.</summary>
@@ -84,6 +80,8 @@ namespace BrisaTec.Ccg.Tests
                 Assert.Equal(Localization.Get("Success"), GameDialog.CurrentText);
                 Assert.True(Engine.RunUntil(() => GameDialog.CurrentToken == 0, 3));
                 Assert.True(game.ResetGamesButton.Interactable);
+                CloseOptions();
+                game = OpenOptions<OptionsGamePanel>();
             }
             StandAloneClient.AssertNoErrors();
         }

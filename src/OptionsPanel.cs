@@ -59,9 +59,8 @@ namespace BrisaTec.Ccg
         public override void Show(bool immediate = false)
         {
             base.Show(immediate);
-            // Its pages show with it, each setting up its controls (their buttons answer only once shown).
-            foreach (Transform child in transform)
-                child.GetComponent<XPanel>()?.Show(immediate);
+            // It opens on its game page, which sets up its controls as it shows (its buttons answer only then).
+            GetComponentInChildren<OptionsGamePanel>(true)?.Show(immediate);
             if (!shown)
             {
                 shown = true;

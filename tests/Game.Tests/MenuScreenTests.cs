@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
         }
 
-        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel with its pages.</summary>
+        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel on its game page, then another page's tab.</summary>
         static T OpenOptions<T>() where T : XPanel
         {
             if (OptionsPanel.Instance == null || !OptionsPanel.Instance.gameObject.activeInHierarchy)
@@ -41,7 +41,14 @@ namespace BrisaTec.Ccg.Tests
                 MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
                 EngineLoop.RunFrame();
             }
-            return OptionsPanel.Instance.GetComponentInChildren<T>();
+            T page = OptionsPanel.Instance.GetComponentInChildren<T>(true);
+            if (!(page is OptionsGamePanel))
+            {
+                page.gameObject.SetActive(true);
+                page.Show();
+                EngineLoop.RunFrame();
+            }
+            return page;
         }
 
         /// <summary>No label of the screen shows a string the table lacks.</summary>

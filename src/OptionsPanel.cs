@@ -59,6 +59,8 @@ namespace BrisaTec.Ccg
         public override void Show(bool immediate = false)
         {
             base.Show(immediate);
+            // It opens on its game page, which sets up its controls as it shows (its buttons answer only then).
+            GetComponentInChildren<OptionsGamePanel>(true)?.Show(immediate);
             if (!shown)
             {
                 shown = true;

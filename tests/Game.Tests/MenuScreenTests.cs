@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
         }
 
-        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel, then the page's tab.</summary>
+        /// <summary>The TopBar's settings button opens the escape menu, its Options button the panel on its game page, then another page's tab.</summary>
         static T OpenOptions<T>() where T : XPanel
         {
             if (OptionsPanel.Instance == null || !OptionsPanel.Instance.gameObject.activeInHierarchy)
@@ -42,9 +42,12 @@ namespace BrisaTec.Ccg.Tests
                 EngineLoop.RunFrame();
             }
             T page = OptionsPanel.Instance.GetComponentInChildren<T>(true);
-            page.gameObject.SetActive(true);
-            page.Show();
-            EngineLoop.RunFrame();
+            if (!(page is OptionsGamePanel))
+            {
+                page.gameObject.SetActive(true);
+                page.Show();
+                EngineLoop.RunFrame();
+            }
             return page;
         }
 
@@ -55,6 +58,8 @@ namespace BrisaTec.Ccg.Tests
                 Assert.DoesNotContain("missing string", text.text);
             foreach (TMPro.TMP_Text text in screen.GetComponentsInChildren<TMPro.TMP_Text>())
                 Assert.DoesNotContain("missing string", text.text);
+            foreach (ProxyButton button in screen.GetComponentsInChildren<ProxyButton>())
+                Assert.True(!button.LocalizeText || string.IsNullOrEmpty(button.Text) || Localization.TryGet(button.Text, out _), button.name + ": " + button.Text);
         }
 
         static void CloseOptions()
@@ -82,6 +87,8 @@ namespace BrisaTec.Ccg.Tests
                 Assert.Equal(Localization.Get("Success"), GameDialog.CurrentText);
                 Assert.True(Engine.RunUntil(() => GameDialog.CurrentToken == 0, 3));
                 Assert.True(game.ResetGamesButton.Interactable);
+                CloseOptions();
+                game = OpenOptions<OptionsGamePanel>();
             }
             StandAloneClient.AssertNoErrors();
         }
@@ -185,6 +192,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotNull(tips);
             Assert.False(tips.IsShowing);
             AssertNoRawKeys(Casual1v1Panel.Instance);
+            AssertNoRawKeys(MainMenu2.Instance.PlayerProfile);
             // Shown while the player waits in the queue: a tip from the data.
             tips.ShowLoadingTips();
             EngineLoop.RunFrame();

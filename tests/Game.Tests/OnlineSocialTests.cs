@@ -68,10 +68,8 @@ namespace BrisaTec.Ccg.Tests
             Player("Stranger");
             SceneKit.BeginScene();
             GameObject canvas = SceneKit.Canvas("CommunityCanvas");
-            // CommunityPanel's Find Player button instantiates the dialog's prefab, whose tabs sit in a toggle group.
+            // CommunityPanel's Find Player button instantiates the dialog's prefab.
             FindPlayerDialog prefab = SceneKit.Prefab(typeof(FindPlayerDialog), 0).GetComponent<FindPlayerDialog>();
-            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
-                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
             FindPlayerDialog dialog = UnityEngine.Object.Instantiate(prefab, canvas.transform, false);
             dialog.Init("Find", "Follow", p => { }, new[] { FindPlayerDialog.FindPlayerSource.All, FindPlayerDialog.FindPlayerSource.Online });
 
@@ -98,14 +96,7 @@ namespace BrisaTec.Ccg.Tests
             Bundles.Write(Scenes.Names);
             AssetBundleLoader.Instance.UpdateAndLoadAssetBundlesAsync();
             Assert.True(Until(() => AssetBundleLoader.Instance.State == AssetBundleLoader.EState.Ready));
-            // The prefab's tabs: labelled toggles in a group.
             CommunityPanel prefab = SceneKit.Prefab(typeof(CommunityPanel), 0).GetComponent<CommunityPanel>();
-            if (prefab.TabContainer.GetComponent<UnityEngine.UI.ToggleGroup>() == null)
-            {
-                prefab.TabContainer.gameObject.AddComponent<UnityEngine.UI.ToggleGroup>();
-                foreach (XToggle tab in new[] { prefab.FollowingButton, prefab.FollowersButton, prefab.BlockingButton, prefab.GuildButton })
-                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
-            }
             CommunityPanel panel = CommunityPanel.Show(prefab, SceneKit.Canvas("CommunityCanvas").transform, new CommunityPanelParams(0, 0, null));
             StandAloneClient.Frame();
 
@@ -117,6 +108,7 @@ namespace BrisaTec.Ccg.Tests
             Social.PerformSocialAction(SocialAction.Favorite, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => social().Following[friend.Id].IsFavorite));
             Assert.True(entry().IsFavorite);
+            Assert.DoesNotContain(panel.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Contains("missing string"));
 
             // The friend follows back: the follower list and the log show it.
             server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow)).Wait();
@@ -141,11 +133,8 @@ namespace BrisaTec.Ccg.Tests
             SceneKit.BeginScene();
             SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
             Assert.Equal(1, log.Content.childCount);
-            // The pop-up of the main menu's canvas, which fades in and out.
-            SocialNotification prefab = SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>();
-            if (prefab.GetComponent<XPanelFade>() == null)
-                prefab.gameObject.AddComponent<XPanelFade>();
-            SocialNotification popup = UnityEngine.Object.Instantiate(prefab, SceneKit.Canvas("MenuCanvas").transform, false);
+            // The pop-up of the main menu's canvas.
+            SocialNotification popup = UnityEngine.Object.Instantiate(SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>(), SceneKit.Canvas("MenuCanvas").transform, false);
             popup.Initialize();
 
             // The friend logs in; the server's operators broadcast; the server notices a favourite.
@@ -158,6 +147,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { SocialNotify.Follow, SocialNotify.FollowedBy, SocialNotify.NotificationBroadcast, SocialNotify.Favorite }, Notified());
             // The broadcast is a pop-up only.
             Assert.Equal(3, log.Content.childCount);
+            Assert.DoesNotContain(log.Content.GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text.Contains("missing string"));
             Assert.True(Until(() => popup.Text.text == "Maintenance at noon"));
             StandAloneClient.AssertNoErrors();
         }
@@ -222,13 +212,10 @@ namespace BrisaTec.Ccg.Tests
             GameServer.Account second = Player("Second");
             SceneKit.BeginScene();
             GameObject canvas = SceneKit.Canvas("BandCanvas");
-            // The prefab's slot containers each hold a player slot.
             TournamentOrganizerPanel prefab = SceneKit.Prefab(typeof(TournamentOrganizerPanel), 0).GetComponent<TournamentOrganizerPanel>();
-            foreach (GameObject container in new[] { prefab.CommentatorSlotContainer, prefab.PlayerSlotContainer0, prefab.PlayerSlotContainer1, prefab.PlayerSlotContainer2, prefab.PlayerSlotContainer3 })
-                if (container.GetComponentInChildren<TourneyPlayerSlot>(true) == null)
-                    SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
             Assert.True(TournamentOrganizerPanel.InstantiateAndShow(EPanel.TourneyOrganizer, prefab, canvas.transform, true, true));
             TournamentOrganizerPanel panel = TournamentOrganizerPanel.Instance;
+            SocialLogPanel log = SocialLogPanel.Show(SceneKit.Prefab(typeof(SocialLogPanel), 0).GetComponent<SocialLogPanel>(), SceneKit.Canvas("SocialCanvas").transform);
 
             // Each slot's find-player dialog picks a player; then Start Match.
             foreach (var pick in new[] { (panel.PlayerSlotContainer0, first), (panel.PlayerSlotContainer1, second) })
@@ -260,6 +247,12 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.Frame();
             Assert.True(panel.ButtonA.Interactable);
             StandAloneClient.AssertNoErrors();
+
+            // The log's entry of the started game watches it: the organizer becomes its spectator.
+            SocialLogEntry started = log.Content.GetComponentsInChildren<SocialLogEntry>().Single(e => e.Type == SocialNotify.TourneyOrganizerMatchStart);
+            Assert.Contains("Second", started.Text.text);
+            started.Button.onClick.Invoke();
+            Assert.True(Until(() => server.Games.Values.Single().Spectators.Contains(server.Default)));
         }
 
         [Fact]
@@ -345,6 +338,8 @@ namespace BrisaTec.Ccg.Tests
         public void BundlesMissingFromStreamingAssetsLoadFromTheFallbackTheSettingsName()
         {
             string home = Engine.Fresh();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
             // The installed bundles sit in another folder; StreamingAssets is empty.
             Bundles.Write(Scenes.Names);
             string fallback = Path.Combine(home, "BundleFallback");
@@ -357,6 +352,7 @@ namespace BrisaTec.Ccg.Tests
                 loader.UpdateAndLoadAssetBundlesAsync();
                 Assert.True(Until(() => loader.State == AssetBundleLoader.EState.Ready || loader.State == AssetBundleLoader.EState.Error));
                 Assert.Equal(AssetBundleLoader.EState.Ready, loader.State);
+                StandAloneClient.AssertNoErrors();
             }
             finally
             {

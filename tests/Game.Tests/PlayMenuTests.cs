@@ -190,6 +190,29 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(saved.Gold > gold);
         }
 
+        [Fact]
+        public void TheTutorialMissionFromTheStoryTileIsPlayedToItsEnd()
+        {
+            // The tutorial mission, which Mission_Story001 follows, is the one in progress.
+            MainMenuClient(edit: save => save.Missions.InProgress[MissionDatabase.Tutorial001Guid] = 0);
+            ClickTile("Menu_Story");
+            // The first chapter's tutorial episode is centred; its art is clicked.
+            StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
+            Assert.Equal(MissionDatabase.Tutorial001Guid, slug.MissionData.Guid);
+            slug.ArtButton.Instance.Click();
+            GameController game = CombatStarted();
+            // The user ends each turn; the Old Tutor's script plays its cards turn by turn, then its AI plays on.
+            Player local = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
+                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                return game.SGame.IsGameOver;
+            }, 240), $"the game was not over by turn {game.SGame.Turn}");
+            StandAloneClient.AssertNoErrors();
+            Assert.Contains(game.SGame.GetPlayer(local.Opposite.Index).Lanes.Creatures, c => c?.CardGuid == AITutorial01.ValkyrieToughCardGuid);
+        }
+
         /// <summary>The Puzzle tile's panel (from level 3).</summary>
         static void PuzzlePanelOpens()
         {

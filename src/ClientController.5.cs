@@ -2489,7 +2489,18 @@ namespace BrisaTec.Ccg
 		public ulong SendGameAction(int gameActionIndex, int playerIndex, GameAction gameAction, uint preChecksum, uint postChecksum, int movesConsidered)
 		{
 			ulong token = GetResponseToken();
-			Send(new GameActionMessage_FeCl(token, GameId, gameActionIndex, playerIndex, gameAction, preChecksum, postChecksum, movesConsidered));
+			// Played true client-server, the server answers the sender: its move back (played in turn with the others') or the error that takes it back.
+			request(new GameActionMessage_FeCl(token, GameId, gameActionIndex, playerIndex, gameAction, preChecksum, postChecksum, movesConsidered), this, !TrueClientServer ? null : (Action<NetMessage, ResponseTable.CallbackContext>)((reply, ctx) =>
+			{
+				if (reply is ErrorMessage error)
+				{
+					GamePerformer.Instance.GameError(token, error.Error, gameActionIndex, playerIndex, gameAction, preChecksum, postChecksum, null);
+				}
+				else
+				{
+					GamePerformer.Instance.ClearOnFailAction(token);
+				}
+			}));
 			return token;
 		}
 

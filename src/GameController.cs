@@ -156,7 +156,7 @@ namespace BrisaTec.Ccg
 			return entity != null ? entity.PlayerIdx : game.CurrentPlayerIdx;
 		}
 
-		/// <summary>Only the player whose turn it is, in the play phase, with nothing pending, may act normally.</summary>
+		/// <summary>Only a player whose turn it is (in 2v2 either partner of the team's turn), in the play phase, with nothing pending, may act normally.</summary>
 		public static bool CanPerformNormalTurnActions(int playerIndex)
 		{
 			if (!IsGameValid)
@@ -164,7 +164,7 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 			var game = Instance.SGame;
-			return game.IsNormalPlayGamePhase && !game.IsGameOver && game.CurrentPlayerIdx == playerIndex && !game.IsDecisionPending && Instance.hasTurnBegun;
+			return game.IsNormalPlayGamePhase && !game.IsGameOver && game.IsPlayersTurn(playerIndex) && !game.IsDecisionPending && Instance.hasTurnBegun;
 		}
 
 		public static void SwitchViewpoint(int playerIndex)
@@ -634,6 +634,7 @@ namespace BrisaTec.Ccg
 			// A finished game resumed was rewarded when it ended.
 			resumedFinished = resumeSGame != null && resumeSGame.IsGameOver;
 			gameSetup = resumeSGame != null ? resumeSGame.GameSetup : parameters.GameSetup;
+			UseTrueClientServer = gameSetup.UseTrueClientServer;
 			metrics = new GameMetrics();
 			hints = new Hints(this);
 			ReceivedGameResults = false;

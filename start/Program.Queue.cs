@@ -84,20 +84,24 @@ namespace BrisaTec.Ccg.Start
                     seat == front ? "you" : game.SGame.GetRelation(front, seat).IsRelationHostile() ? "opponent" : "partner");
             }
 
-            // The user's part: in a 1v1 game he ends each of his turns and concedes on his own turn
-            // (the other waits then); in a 2v2 game, whose partners end a turn at the same time, he
-            // leaves his turns to the turn timer and concedes as soon as the game reaches the turn.
+            // The user's part: he ends each of his turns once (in a game between players the move
+            // takes effect when the server sends it back) and concedes on his own turn (the others
+            // wait then); in 2v2 his turns are his team's, which he and his partner end alike.
             Player local = game.FrontPlayer;
             bool conceded = false;
+            int ended = -1;
             if (!RunPaced(() =>
             {
                 if (game.SGame.IsGameOver)
                     return true;
                 bool ownTurn = GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady;
-                if (concedeTurn >= 0 && game.SGame.Turn >= concedeTurn && !conceded && (ownTurn || game.IsFourPlayer))
+                if (concedeTurn >= 0 && game.SGame.Turn >= concedeTurn && !conceded && ownTurn)
                     conceded = Concede(game);
-                else if (ownTurn && !game.IsFourPlayer)
+                else if (ownTurn && ended != game.SGame.Turn)
+                {
+                    ended = game.SGame.Turn;
                     GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                }
                 return EngineLoop.QuitRequested;
             }, maxFrames) || !game.SGame.IsGameOver)
                 return Fail("the game was not over within " + maxFrames + " frames (turn " + game.SGame.Turn + ")");

@@ -613,8 +613,11 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         /// <summary>
-        /// An action of a seat the sender controls: applied to the server's copy, recorded, relayed
-        /// to the other players; the game's end sends each player its result.
+        /// An action of a seat the sender controls: applied to the server's copy in the order
+        /// received, recorded, relayed to the other players; the game's end sends each player its
+        /// result. A game between players of different accounts is played true client-server
+        /// (GameSetup.UseTrueClientServer): the sender has only sent its move, so it gets it back
+        /// too (its token tells it its own), or the error that takes the move back.
         /// </summary>
         private async Task gameAction(Account account, GameActionMessage_FeCl m)
         {
@@ -628,10 +631,11 @@ namespace BrisaTec.Ccg.ServerStandIn
             uint pre = game.State.Checksum();
             SGame next = game.State.CloneForValidation();
             string error = GameSimulator.ApplyAction(next, m.PlayerIndex, m.Action);
+            bool trueClientServer = game.Setup.UseTrueClientServer;
             if (error != null)
             {
                 XDebug.Log("GameServer: action {0} of game {1} failed: {2}", m.Action, m.GameId, error);
-                await Push(account, new ResumeGame_FeCl(0, game.State, game.History)).ConfigureAwait(false);
+                await Push(account, trueClientServer ? (NetMessage)new ErrorMessage(m.Token, error) : new ResumeGame_FeCl(0, game.State, game.History)).ConfigureAwait(false);
                 return;
             }
             uint post = next.Checksum();
@@ -639,9 +643,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             for (int turn = game.State.Turn; turn < next.Turn; turn++)
                 game.History.AddEndTurn(turn);
             game.State = next;
-            var relayed = new GameActionMessage_FeCl(0, game.Id, m.GameActionIndex, m.PlayerIndex, m.Action, pre, post, m.MovesConsidered);
-            foreach (Account other in game.Humans.Where(a => a != account))
-                await Push(other, relayed).ConfigureAwait(false);
+            foreach (Account other in game.Humans.Where(a => a != account || trueClientServer))
+                await Push(other, new GameActionMessage_FeCl(other == account ? m.Token : 0, game.Id, m.GameActionIndex, m.PlayerIndex, m.Action, pre, post, m.MovesConsidered)).ConfigureAwait(false);
             var broadcast = new BroadcastGameAction_FeCl(0, game.Id, game.History.GameAction(game.History.GameActionCount - 1));
             foreach (Account spectator in game.Spectators)
                 await Push(spectator, broadcast).ConfigureAwait(false);

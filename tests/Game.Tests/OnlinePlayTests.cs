@@ -410,7 +410,26 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(game.IsFourPlayer);
                 // The partner is the one who queued alone too; the partners face the client's team.
                 Assert.Equal(alone.Account.Id, game.GetAlliedPlayer(game.FrontPlayerIdx).AccountId);
-                Assert.Equal(new[] { partnerA.Account.Id, partnerB.Account.Id }, game.GameSetup.players.Take(2).Select(p => p.controller).ToArray());
+                Assert.Equal(2, game.GameSetup.players.Take(2).Select(p => p.controller).Intersect(new[] { partnerA.Account.Id, partnerB.Account.Id }).Count());
+
+                // Two team turns: both partners end theirs at once (the client's seat by its end of turn, the
+                // others by their messages); the server's order holds on every copy and the turn passes.
+                var raws = new[] { partnerA, partnerB, alone }.ToDictionary(r => game.GameSetup.players.FindIndex(p => p.controller == r.Account.Id));
+                GameServer.PlayGame played = Assert.Single(server.Games.Values);
+                for (int turn = 0; turn < 2; turn++)
+                {
+                    Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                    int[] team = Enumerable.Range(0, 4).Where(i => game.SGame.IsPlayersTurn(i)).ToArray();
+                    Assert.Equal(2, team.Length);
+                    foreach (EndTurnStage stage in new[] { EndTurnStage.Ready, EndTurnStage.Hard })
+                        foreach (int seat in team)
+                            if (raws.ContainsKey(seat))
+                                raws[seat].Send(new GameActionMessage_FeCl(0, game.GameSetup.id, 0, seat, GameAction.BuildEndTurn(game.SGame.GetPlayer(seat), stage), 0, 0, 0));
+                            else if (stage == EndTurnStage.Ready)
+                                Assert.Null(GamePerformer.Instance.Perform(game.Players[seat], GameAction.BuildEndTurn(game.SGame.GetPlayer(seat), stage), true, false));
+                    Assert.True(Engine.RunUntil(() => game.SGame.Turn == turn + 1 && game.History.GameActionCount == played.History.GameActionCount, 20), "the team's turn did not pass");
+                    Assert.Equal(played.State.Checksum(), game.SynchedSGame.Checksum());
+                }
 
                 // One partner leaves: his team loses, the client's wins.
                 partnerA.Request(EMessage.ExitGame, 0, game.GameSetup.id);

@@ -1134,6 +1134,8 @@ namespace BrisaTec.Ccg
 		{
 			if (IsStandAlone)
 			{
+				// The local profile has no run: the panel shows an arena not entered.
+				ArenaState = ArenaState ?? new ArenaState();
 				callback?.Invoke();
 				return;
 			}

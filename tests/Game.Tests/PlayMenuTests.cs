@@ -303,11 +303,8 @@ namespace BrisaTec.Ccg.Tests
             ArenaPanel.Instance.ButtonA.Instance.Click();
             EngineLoop.RunFrame();
             Assert.False(client.ArenaInProgress);
-            Assert.Null(PlayerSaveData.LoadLast().ArenaState);
+            Assert.Equal(ArenaState.EState.None, PlayerSaveData.LoadLast().ArenaState.State);
             Assert.Equal(Globals.MainMenu2SceneName, SceneManager.GetActiveScene().name);
-            // The panel's own check that a state came back: the local profile has none (ArenaPanel.UpdateState).
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.RemoveAll(e => e.Contains("ArenaPanel.cs:354"));
             StandAloneClient.AssertNoErrors();
         }
     }

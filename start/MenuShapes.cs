@@ -237,11 +237,30 @@ namespace BrisaTec.Ccg.Start
                     if (tab != null && tab.GetComponentInChildren<TextMeshProUGUI>(true) == null)
                         SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
             });
-            // One faction mission slot per faction; the reward lists' paddings (saved as Unity saves a RectOffset).
+            // One faction mission slot per faction, side by side, its background filling it; the page's
+            // canvas raycaster finds the slot under the pointer. The reward lists' paddings (saved as Unity saves a RectOffset).
             SceneKit.Shape<FactionMissionsPanel>(panel =>
             {
                 if (panel.FactionMissions.Length == 0)
                     panel.FactionMissions = Enumerable.Range(0, 6).Select(i => SceneKit.Add<DailyMission>(SceneKit.Child(panel.gameObject, "Faction" + i))).ToArray();
+                for (int i = 0; i < panel.FactionMissions.Length; i++)
+                {
+                    var slot = (RectTransform)panel.FactionMissions[i].transform;
+                    slot.sizeDelta = new Vector2(180f, 300f);
+                    slot.anchoredPosition = new Vector2((i - 2.5f) * 200f, 0f);
+                    if (panel.FactionMissions[i].BackgroundImage != null)
+                    {
+                        var background = panel.FactionMissions[i].BackgroundImage.rectTransform;
+                        background.anchorMin = Vector2.zero;
+                        background.anchorMax = Vector2.one;
+                        background.sizeDelta = Vector2.zero;
+                    }
+                }
+                if (panel.GetComponent<GraphicRaycaster>() == null)
+                {
+                    panel.gameObject.AddComponent<Canvas>();
+                    panel.gameObject.AddComponent<GraphicRaycaster>();
+                }
             });
             SceneKit.Shape<PlayerLevelsPanel>(panel => panel.PlayerLevelPadding = panel.PlayerLevelPadding ?? new RectOffset());
             SceneKit.Shape<PlayerMaatPanel>(panel => panel.MaatRewardPadding = panel.MaatRewardPadding ?? new RectOffset());

@@ -396,16 +396,23 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void AFactionPickedWithSetOptionIsKept()
+        public void AFactionPickedOnTheFactionPageIsKept()
         {
             ClientController client = LogIn();
 
-            // FactionMissionsPanel: SendEx(SetOptionMessage("faction")) with its own handler.
-            var reply = Reply(cb => ClientController.SendEx(new SetOptionMessage(client.RegisterMessageHandler(client, cb), "faction", (long)ManaType.Red))) as SetOptionMessage;
-            Assert.Equal((long)ManaType.Red, reply.Value);
-            Assert.Equal(ManaType.Red, server.Player.DailyMissionStateCollection.Faction);
+            // The Quests band's faction tab: the mouse over the Red slot, pressed and released there.
+            QuestsTab(p => p.FactionsButton);
+            DailyMission red = FactionMissionsPanel.Instance.FactionMissions[(int)ManaType.Red];
+            Input.SetMousePosition(RectTransformUtility.WorldToScreenPoint(null, red.transform.position));
+            EngineLoop.RunFrame();
+            Input.SetMouseButton(0, true);
+            EngineLoop.RunFrame();
+            Input.SetMouseButton(0, false);
+            Await(() => server.Player.DailyMissionStateCollection.Faction == ManaType.Red, "the faction on the server");
+            Input.SetMousePosition(Vector3.zero);
             client = LogIn();
             Assert.Equal(ManaType.Red, client.DailyMissionCollection.Faction);
+            StandAloneClient.AssertNoErrors();
         }
 
         /// <summary>The reward row's Claim button, then a click through the rewards shown until done.</summary>

@@ -212,6 +212,9 @@ namespace BrisaTec.Ccg
 				case EMessage.DailyMissionProgressUpdate:
 					handleTypedMessage<DailyMissionProgressUpdate_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionProgressUpdate(m));
 					break;
+				case EMessage.AchievementProgressUpdate:
+					handleTypedMessage<AchievementProgressUpdate_FeCl>(message, m => AchievementCollection?.Update(m.AchievementGuid, m.Progress, m.Level, m.Reward) != null);
+					break;
 				case EMessage.DailyMissionReroll:
 					handleTypedMessage<DailyMissionRerollResponse_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionRerollResponseMessage(m));
 					break;

@@ -41,6 +41,33 @@ namespace BrisaTec.Ccg.ServerStandIn
             public bool IsOver { get { return Result != null; } }
         }
 
+        /// <summary>
+        /// A human's seat in the server's copy of a game: its achievement triggers credit the account
+        /// (the shared SAchievementState rules) and push the change to it.
+        /// </summary>
+        private sealed class PlayServerPlayer : IServerPlayer
+        {
+            public GameServer Server;
+            public Account Account;
+            public DBID AccountId { get { return Account.Id; } }
+            public Dictionary<MessageThrottleClass, List<DateTime>> MessageThrottle { get { return null; } }
+            // The server's seats carry no daily missions (their DailyMissionCollection is not set).
+            public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount) { }
+
+            public void AchievementProgressIncrement(GUID achievementGuid, long incrementAmount)
+            {
+                AchievementSpec spec = MTSingleton<AchievementDatabase>.Instance.Get(achievementGuid, "AchievementProgressIncrement");
+                if (spec == null)
+                    return;
+                List<AchievementState> states = XList.GetAndCreateIfNull(ref Account.Player.AchievementStateCollection);
+                AchievementState state = states.FirstOrDefault(a => a.Guid == achievementGuid);
+                if (state == null)
+                    states.Add(state = new AchievementState(achievementGuid));
+                if (state.AddProgress(incrementAmount, spec.Aggregation, spec.Levels))
+                    _ = Server.Push(Account, new AchievementProgressUpdate_FeCl(state.Guid, state.Progress, state.LevelCompleted, state.RewardClaimed));
+            }
+        }
+
         /// <summary>How long the players of a match on deck have to ready up.</summary>
         public const long MatchOnDeckMs = 30000;
 
@@ -562,6 +589,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 cardback = deck.Cardback,
                 RP = data.Ranking != null ? data.Ranking.LatestRP : -1,
                 MMR = data.Ranking != null ? data.Ranking.MMR : 0,
+                // The achievements the account has still to complete: the game's script advances them (GameSimulator.setupSessionScript).
+                ActiveAchievements = MTSingleton<AchievementDatabase>.Instance.ByGuid.Values
+                    .Where(a => a.Enabled && data.AchievementStateCollection?.FirstOrDefault(st => st.Guid == a.Guid)?.IsComplete != true).Select(a => a.Guid).ToList(),
             };
             player.CachedPlayerName.AccountId = account.Id;
             player.CachedPlayerName.Name = data.Name;
@@ -590,8 +620,19 @@ namespace BrisaTec.Ccg.ServerStandIn
             var game = new PlayGame { Setup = setup, History = new GameHistory() };
             game.History.Init();
             game.Humans.AddRange(humans);
+            foreach (PlayerSetup seat in setup.players.Where(p => !p.isAi))
+                seat.ServerPlayer = humans.Where(a => a.Id == seat.controller).Select(a => new PlayServerPlayer { Server = this, Account = a }).FirstOrDefault();
             game.State = new SGame(setup, true);
             GameSimulator.SetupGame(game.State, DBID.Invalid, false);
+            // The server's copy is a simulation, whose script runs no session triggers, only triggers
+            // flagged Simulation: the seats' achievement triggers run as such here.
+            ScenarioScript script = game.State.ScenarioScript;
+            if (script?.SessionTriggers != null)
+            {
+                script.SessionTriggers.ForEach(t => t.Simulation = true);
+                script.Triggers = (script.Triggers ?? new List<GameScriptTrigger>()).Concat(script.SessionTriggers).ToList();
+                script.SimulationTrigger = true;
+            }
             GameSimulator.BeginGame(game.State);
             Games[setup.id] = game;
             foreach (Account account in humans)

@@ -179,6 +179,10 @@ namespace BrisaTec.Ccg.Tests
             GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
             Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);
             Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
+            // The win advanced the account's win achievement to its first level, and its push (before the result) the client's.
+            GUID win = AchievementDatabase.Instance.ByGuid.Values.Single(a => a.Name == "Achievement_WinGames").Guid;
+            Assert.Equal(1, server.Player.AchievementStateCollection.Single(a => a.Guid == win).LevelCompleted);
+            Assert.Equal(1, client.AchievementCollection.Get(win)?.Progress);
             // The server's own copy came to the same end through the relayed actions.
             Assert.True(played.IsOver);
             Assert.Equal(game.SGame.Checksum(), played.State.Checksum());

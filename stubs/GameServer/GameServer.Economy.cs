@@ -410,12 +410,12 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         /// <summary>
-        /// What the end of a game does to an account's progress (the play part calls it): missions
-        /// whose time ran out leave, the game's events advance its achievements and daily missions,
-        /// its rewards are applied, and the changes are pushed (DailyMissionsRemoved,
-        /// DailyMissionProgressUpdate, DailyMissionsAdded).
+        /// What the end of a game does to an account's progress (the play part calls it; the game's
+        /// events advanced its achievements and daily missions as it was played): missions whose
+        /// time ran out leave, its rewards are applied, and the changes are pushed
+        /// (DailyMissionsRemoved, the rewards' updates such as DailyMissionsAdded).
         /// </summary>
-        public Task ApplyGameResult(Account account, MatchType matchType, GameScriptEventSet events, Rewards rewards)
+        private Task ApplyGameResult(Account account, MatchType matchType, Rewards rewards)
         {
             PlayerData player = account.Player;
             SGameEventDispatcher dispatcher = eventsOf(player, out SDailyMissionCollection missions);
@@ -423,7 +423,6 @@ namespace BrisaTec.Ccg.ServerStandIn
             var held = new List<SDailyMissionState>(player.DailyMissionStateCollection.BreadcrumbMissions ?? new List<SDailyMissionState>());
             if (missions.ExpireMissions())
                 XList.GetAndCreateIfNull(ref updates).Add(new DailyMissionsRemoved_FeCl(held.Except(player.DailyMissionStateCollection.BreadcrumbMissions ?? new List<SDailyMissionState>()).ToList()));
-            dispatcher.Fire(ref updates, events, matchType, null);
             if (rewards != null)
                 new SRewardsController(XDebug.LogInstance, player, economy, dispatcher).Apply(rewards, ref updates, matchType, "Game");
             return pushAll(account, updates);

@@ -42,8 +42,8 @@ namespace BrisaTec.Ccg.ServerStandIn
         }
 
         /// <summary>
-        /// A human's seat in the server's copy of a game: its achievement triggers credit the account
-        /// (the shared SAchievementState rules) and push the change to it.
+        /// A human's seat in the server's copy of a game: its achievement and daily mission triggers
+        /// credit the account (the shared SAchievementState and SDailyMission rules) and push the change to it.
         /// </summary>
         private sealed class PlayServerPlayer : IServerPlayer
         {
@@ -51,8 +51,13 @@ namespace BrisaTec.Ccg.ServerStandIn
             public Account Account;
             public DBID AccountId { get { return Account.Id; } }
             public Dictionary<MessageThrottleClass, List<DateTime>> MessageThrottle { get { return null; } }
-            // The server's seats carry no daily missions (their DailyMissionCollection is not set).
-            public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount) { }
+
+            public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount)
+            {
+                List<NetMessage> updates = null;
+                Server.missionsOf(Account.Player).Get(dailyMissionGuid)?.IncrementProgress(ref updates, incrementAmount);
+                _ = Server.pushAll(Account, updates);
+            }
 
             public void AchievementProgressIncrement(GUID achievementGuid, long incrementAmount)
             {
@@ -621,11 +626,18 @@ namespace BrisaTec.Ccg.ServerStandIn
             game.History.Init();
             game.Humans.AddRange(humans);
             foreach (PlayerSetup seat in setup.players.Where(p => !p.isAi))
-                seat.ServerPlayer = humans.Where(a => a.Id == seat.controller).Select(a => new PlayServerPlayer { Server = this, Account = a }).FirstOrDefault();
+            {
+                Account human = humans.FirstOrDefault(a => a.Id == seat.controller);
+                if (human == null)
+                    continue;
+                seat.ServerPlayer = new PlayServerPlayer { Server = this, Account = human };
+                // The account's incomplete daily missions for this game, as the client sets them stand-alone (ClientController.setLocalServerPlayer).
+                seat.DailyMissionCollection = missionsOf(human.Player).GetActiveMissionGuids(setup.MatchType, setup.players.All(p => !p.isAi));
+            }
             game.State = new SGame(setup, true);
             GameSimulator.SetupGame(game.State, DBID.Invalid, false);
             // The server's copy is a simulation, whose script runs no session triggers, only triggers
-            // flagged Simulation: the seats' achievement triggers run as such here.
+            // flagged Simulation: the seats' achievement and daily mission triggers run as such here.
             ScenarioScript script = game.State.ScenarioScript;
             if (script?.SessionTriggers != null)
             {
@@ -730,7 +742,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                     if (ranked != null)
                         rewards = Rewards.Merge(playRng, settings, account.Player, rewards, ranked);
                 }
-                applyRewards(account, rewards, game.Setup.MatchType, settings);
+                await ApplyGameResult(account, game.Setup.MatchType, rewards).ConfigureAwait(false);
                 if (own != null)
                 {
                     own.Rewards = rewards;

@@ -385,9 +385,6 @@ namespace BrisaTec.Ccg.Tests
                 panel.OkButton.Instance.Click();
                 Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun, 30), "no game started");
                 GameController game = GameController.Instance;
-                // (The panel's rewards preview fails on the daily-win loot table: a game-data fault, see OnlinePlayTests.)
-                lock (StandAloneClient.Errors)
-                    StandAloneClient.Errors.Clear();
                 GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
                 Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
 

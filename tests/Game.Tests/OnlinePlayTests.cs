@@ -114,8 +114,6 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = LogIn();
             Assert.True(client.CurrentPanel == EPanel.Main || client.CurrentPanel == EPanel.Welcome, "not logged in: " + client.CurrentPanel);
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
             return client;
         }
 
@@ -165,9 +163,7 @@ namespace BrisaTec.Ccg.Tests
             EnterCasualQueue();
 
             GameController game = CombatStarted();
-            // (The panel's rewards preview fails on the daily-win loot table, whose first item is no card: a game-data fault outside this job.)
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
+            StandAloneClient.AssertNoErrors();
             Assert.Equal(MatchType.Versus, game.MatchType);
             Assert.True(game.BackPlayer.IsAi && game.BackPlayer.IsLocal, "the AI seat is played by this client");
             GameServer.PlayGame played = Assert.Single(server.Games.Values);

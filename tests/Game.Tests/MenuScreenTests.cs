@@ -253,10 +253,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => game.winLoseController.LerpToggleButtonPanel.IsOn, 30));
             game.winLoseController.ButtonLeft.Instance.Click();
 
-            // The combat board's own checks are not this screen's concern: from the return on, nothing may log an error.
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.TutorialMenuSceneName && !ClientController.Instance.IsSceneChanging, 30));
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
             EngineLoop.RunFrame();
             menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
             Assert.Equal(TutorialLevel.Attack, TutorialMenuController.GetTutorialLevel());

@@ -168,8 +168,6 @@ namespace BrisaTec.Ccg.Tests
         public void TheLocalPlayerUsesItsPowerOnTheOpponent()
         {
             ClientController client = MainMenuClient();
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
             client.BeginSinglePlayerPractice(client.DeckList.Equipped);
             GameController game = CombatStarted();
             Player local = game.LocalPlayer;
@@ -213,9 +211,6 @@ namespace BrisaTec.Ccg.Tests
             SPlayer sopponent = game.SGame.GetPlayer(local.Opposite.Index);
             int health = sopponent.CurHealth;
             int mana = slocal.GetMana(ManaType.Clear);
-            // From the use of the power on, nothing may log an error.
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
             GameAction activate = GameAction.BuildActivateAbility(slocal.Power, sopponent.BuildActionTarget());
             Assert.Null(GamePerformer.Instance.Perform(local, activate));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));

@@ -22,8 +22,6 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
             ClientController client = ClientController.Instance;
             Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
             return client;
         }
 

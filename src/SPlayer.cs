@@ -1121,6 +1121,20 @@ namespace BrisaTec.Ccg
 			return card;
 		}
 
+		/// <summary>Resume: a graveyard card is made straight on top of its player's graveyard.</summary>
+		public Card PresentCardInGraveyard(IID cardIid, GUID cardGuid, BurnState burnState, uint revealed, uint revealedStealth, CardFlags flags)
+		{
+			var cardData = CardDatabase.Instance.GetCardData(cardGuid);
+			var player = GameController.GetPlayer(index);
+			var card = cardData != null && player != null ? Card.Instantiate(cardData) : null;
+			if (XDebug.Verify(card != null))
+			{
+				card.Init(cardIid, cardData, burnState, index, flags, revealed, revealedStealth, false, true);
+				player.Graveyard.Add(card, 0f);
+			}
+			return card;
+		}
+
 		/// <summary>
 		/// Queues creation of the client card for scard through create (values captured now).
 		/// </summary>
@@ -1165,7 +1179,7 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Resume: builds the client cards of the hand.
+		/// Resume: builds the client cards of the hand and the graveyard.
 		/// </summary>
 		public void Present(SGame sgame, Presentation presentation)
 		{
@@ -1176,6 +1190,8 @@ namespace BrisaTec.Ccg
 			PresentDefaultRelics(presentation);
 			foreach (var scard in hand)
 				CreateCardPresent(sgame, scard, presentation, PresentDrawCardInAirIntoHand);
+			foreach (var scard in graveyard.Cards)
+				CreateCardPresent(sgame, scard, presentation, PresentCardInGraveyard);
 		}
 
 		/// <summary>

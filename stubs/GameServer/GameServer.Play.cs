@@ -83,40 +83,6 @@ namespace BrisaTec.Ccg.ServerStandIn
         public readonly Dictionary<DBID, LeagueInfo> Leagues = new Dictionary<DBID, LeagueInfo>();
         private readonly Rng playRng = new Rng((uint)Environment.TickCount);
 
-        /// <summary>The server's settings for the shared mode code: the game settings it sends, the rest as the project's own defaults.</summary>
-        private sealed class PlaySettings : IServerSettings, IServerSettingsHandle
-        {
-            private readonly GameServer server;
-            private readonly IServerSettings defaults = new StandaloneServerSettings();
-            public PlaySettings(GameServer server) { this.server = server; }
-            public IServerSettings ServerSettings { get { return this; } }
-            public GameSettings GameSettings { get { return server.Settings; } }
-            public int SpecialBoosterChance { get { return defaults.SpecialBoosterChance; } }
-            public int[] VanityCardBoosterChance { get { return defaults.VanityCardBoosterChance; } }
-            public int[] WildCardBoosterChance { get { return defaults.WildCardBoosterChance; } }
-            public int QueueTimetoMatchDisallowPlayerSec { get { return defaults.QueueTimetoMatchDisallowPlayerSec; } }
-            public int[] QueueTimeToMatchSec { get { return defaults.QueueTimeToMatchSec; } }
-            public int[] QueueTimeToMatchAnyoneSec { get { return defaults.QueueTimeToMatchAnyoneSec; } }
-            public int[] MatchMakerWindowMidRP { get { return defaults.MatchMakerWindowMidRP; } }
-            public int[] MatchMakerWindowMidMMR { get { return defaults.MatchMakerWindowMidMMR; } }
-            public int[] MatchMakerWindowFullRP { get { return defaults.MatchMakerWindowFullRP; } }
-            public int[] MatchMakerWindowFullMMR { get { return defaults.MatchMakerWindowFullMMR; } }
-            public int RankedEven { get { return defaults.RankedEven; } }
-            public int MmrEven { get { return defaults.MmrEven; } }
-            public int[] RankedLimitRP { get { return defaults.RankedLimitRP; } }
-            public int[] RankedLimitMMR { get { return defaults.RankedLimitMMR; } }
-            public int[] RankedRewardWinVsAi { get { return defaults.RankedRewardWinVsAi; } }
-            public int[] RankedRewardLossVsAi { get { return defaults.RankedRewardLossVsAi; } }
-            public int[] RankedRewardWinVsEven { get { return defaults.RankedRewardWinVsEven; } }
-            public int[] RankedRewardLossVsEven { get { return defaults.RankedRewardLossVsEven; } }
-            public int[] RankedRewardWinVsLower { get { return defaults.RankedRewardWinVsLower; } }
-            public int[] RankedRewardLossVsLower { get { return defaults.RankedRewardLossVsLower; } }
-            public int[] RankedRewardWinVsHigher { get { return defaults.RankedRewardWinVsHigher; } }
-            public int[] RankedRewardLossVsHigher { get { return defaults.RankedRewardLossVsHigher; } }
-            public int NewAccountBonusPool { get { return defaults.NewAccountBonusPool; } }
-            public TimeSpan TimeBias { get { return defaults.TimeBias; } }
-        }
-
         /// <summary>The setup of a matchmade game, through the mode code's own player set-up and mob choice.</summary>
         private sealed class Matchmaker : BaseGameMode
         {
@@ -336,9 +302,8 @@ namespace BrisaTec.Ccg.ServerStandIn
                 {
                     if (player.ArenaState == null)
                         return Send(s, new ErrorMessage(m.Token, "NoArena"), true);
-                    var settings = new PlaySettings(this);
-                    Rewards rewards = player.ArenaState.GetFinalRewards(settings, player, playRng);
-                    applyRewards(s.Account, rewards, MatchType.Arena, settings);
+                    Rewards rewards = player.ArenaState.GetFinalRewards(economy, player, playRng);
+                    applyRewards(player, rewards, MatchType.Arena);
                     player.ArenaState = null;
                     player.SetFlag(PlayerDataStatusFlags.ArenaInProgress, false);
                     return Send(s, new ArenaActionRewards_FeCl(m.Token, rewards), true);
@@ -414,9 +379,8 @@ namespace BrisaTec.Ccg.ServerStandIn
                         await Send(s, new ErrorMessage(m.Token, "NoGauntlet"), true).ConfigureAwait(false);
                         return;
                     }
-                    var settings = new PlaySettings(this);
-                    Rewards rewards = state.GetFinalRewards(settings, player, playRng);
-                    applyRewards(s.Account, rewards, MatchType.Gauntlet, settings);
+                    Rewards rewards = state.GetFinalRewards(economy, player, playRng);
+                    applyRewards(player, rewards, MatchType.Gauntlet);
                     state.Reset("collect rewards");
                     player.SetFlag(PlayerDataStatusFlags.GauntletInProgress, false);
                     await Send(s, new GauntletActionRewards_FeCl(m.Token, rewards), true).ConfigureAwait(false);
@@ -541,7 +505,7 @@ namespace BrisaTec.Ccg.ServerStandIn
         /// <summary>The seat still alone in the queue after the wait gets its AI seat (under the gate the handlers run under), unless the server stopped.</summary>
         private async Task pairWithAiLater(PlaySeat seat)
         {
-            await Task.Delay(TimeSpan.FromSeconds(new PlaySettings(this).QueueTimetoMatchDisallowPlayerSec)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromSeconds(economy.QueueTimetoMatchDisallowPlayerSec)).ConfigureAwait(false);
             if (stop.IsCancellationRequested)
                 return;
             await gate.WaitAsync().ConfigureAwait(false);
@@ -705,16 +669,12 @@ namespace BrisaTec.Ccg.ServerStandIn
                 await endGame(game).ConfigureAwait(false);
         }
 
-        /// <summary>Rewards applied to the account by the shared rewards code.</summary>
-        private static void applyRewards(Account account, Rewards rewards, MatchType matchType, PlaySettings settings)
+        /// <summary>A run's final rewards applied to the account by the shared rewards code (the client applies them on its side from the reply).</summary>
+        private void applyRewards(PlayerData player, Rewards rewards, MatchType matchType)
         {
-            if (rewards == null)
-                return;
-            var events = new SGameEventDispatcher();
-            events.InitializeRefereneces(new SAchievementCollection(account.Player.AchievementStateCollection),
-                new SDailyMissionCollection(XDebug.LogInstance, settings, null, account.Player.DailyMissionStateCollection ?? new SDailyMissionStateCollection()));
             var updates = new List<NetMessage>();
-            new SRewardsController(XDebug.LogInstance, account.Player, settings, events).Apply(rewards, ref updates, matchType, "game");
+            if (rewards != null)
+                rewardsOf(player).Apply(rewards, ref updates, matchType, "game");
         }
 
         /// <summary>The result of the server's copy, each human's rewards from the mode's GetRewards applied to its account.</summary>
@@ -730,7 +690,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 result.Add(new GameResultPlayer(setup.controller, setup.flags, setup.MatchType, setup.name, setup.portrait, setup.mobGuid, setup.deckId,
                     setup.RP, setup.Level, splayer.IsWinner, splayer.IsLoser, hadHumanOpponent, null));
             }
-            var settings = new PlaySettings(this);
+            var settings = economy;
             foreach (Account account in game.Humans)
             {
                 GameResultPlayer own = result.Players.FirstOrDefault(p => p.AccountId == account.Id && p.MobGuid == GUID.Invalid);

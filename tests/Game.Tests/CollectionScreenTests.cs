@@ -211,54 +211,35 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void OnlineTheGalleryFetchesTheFullArtFromTheServer()
         {
-            Engine.Fresh();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            string siteConfigUrl = settings.SiteConfigUrl, maintenanceStatusUrl = settings.MaintenanceModeStatusUrl;
-            using (var server = new BrisaTec.Ccg.ServerStandIn.GameServer())
+            using (var online = new OnlineSession())
             {
-                try
-                {
-                    settings.SiteConfigUrl = server.SiteConfigUrl;
-                    settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-                    SiteConfig.ServerInstance = null;
-                    MaintenanceModeStatus.LastServerInstance = null;
-                    HttpAccessFactory.Shutdown();
-                    StandAloneClient.Errors.Clear();
-                    Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
+                online.NewProcess();
+                Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
 
-                    // The login panel: e-mail, password, Login.
-                    MainMenu2 menu = MainMenu2.Instance;
-                    if (menu.LoginOrContinueAsGuestPanel.IsActive)
-                        menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
-                    Assert.True(Engine.RunUntil(() => menu.LoginPanel.IsActive));
-                    menu.LoginPanel.EmailField.Instance.text = BrisaTec.Ccg.ServerStandIn.GameServer.Email;
-                    menu.LoginPanel.PasswordField.Instance.text = BrisaTec.Ccg.ServerStandIn.GameServer.Password;
-                    StandAloneClient.Frame();
-                    menu.LoginPanel.LoginButton.Instance.Click();
-                    Assert.True(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn && ClientController.Instance.HasCollection
-                        && ClientController.Instance.CurrentPanel == EPanel.Main, 20));
+                // The login panel: e-mail, password, Login.
+                MainMenu2 menu = MainMenu2.Instance;
+                if (menu.LoginOrContinueAsGuestPanel.IsActive)
+                    menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => menu.LoginPanel.IsActive));
+                menu.LoginPanel.EmailField.Instance.text = BrisaTec.Ccg.ServerStandIn.GameServer.Email;
+                menu.LoginPanel.PasswordField.Instance.text = BrisaTec.Ccg.ServerStandIn.GameServer.Password;
+                StandAloneClient.Frame();
+                menu.LoginPanel.LoginButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => ClientController.Instance.IsLoggedIn && ClientController.Instance.HasCollection
+                    && ClientController.Instance.CurrentPanel == EPanel.Main, 20));
 
-                    // The gallery address of the server's game settings (which its login hands over on main).
-                    ClientController.Instance.GameSettings.GalleryUrlFormat = server.Settings.GalleryUrlFormat;
-                    MainMenu2.Instance.GalleryMenuClick();
-                    ArtCollectionUi gallery = null;
-                    Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
-                        && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
-                    StandAloneClient.Frame();
-                    gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-                    // The full-size art is downloaded and cached under Gallery/<size>/.
-                    string cache = Path.Combine(Application.persistentDataPath, "Gallery");
-                    Assert.True(Engine.RunUntil(() => Directory.Exists(cache) && Directory.GetFiles(cache, "*.dat", SearchOption.AllDirectories).Length > 0, 20));
-                    StandAloneClient.AssertNoErrors();
-                }
-                finally
-                {
-                    settings.SiteConfigUrl = siteConfigUrl;
-                    settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
-                    SiteConfig.ServerInstance = null;
-                    MaintenanceModeStatus.LastServerInstance = null;
-                    HttpAccessFactory.Shutdown();
-                }
+                // The gallery address of the server's game settings (which its login hands over on main).
+                ClientController.Instance.GameSettings.GalleryUrlFormat = online.Server.Settings.GalleryUrlFormat;
+                MainMenu2.Instance.GalleryMenuClick();
+                ArtCollectionUi gallery = null;
+                Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
+                    && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
+                StandAloneClient.Frame();
+                gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                // The full-size art is downloaded and cached under Gallery/<size>/.
+                string cache = Path.Combine(Application.persistentDataPath, "Gallery");
+                Assert.True(Engine.RunUntil(() => Directory.Exists(cache) && Directory.GetFiles(cache, "*.dat", SearchOption.AllDirectories).Length > 0, 20));
+                StandAloneClient.AssertNoErrors();
             }
         }
     }

@@ -63,4 +63,12 @@ namespace BrisaTec.Ccg.Tests
             return client;
         }
     }
+
+    /// <summary>The same set-up for one online test of a class whose other tests are stand-alone.</summary>
+    public sealed class OnlineSession : OnlineClient
+    {
+        public GameServer Server { get { return server; } }
+        public new void NewProcess() { base.NewProcess(); }
+        public new ClientController LogIn() { return base.LogIn(); }
+    }
 }

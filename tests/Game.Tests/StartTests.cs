@@ -71,38 +71,21 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void TheStartLoggedInQueuesForCasualAloneAndPlaysItsGameAgainstTheAiSeatToTheEndScreen()
         {
-            Engine.Fresh();
-            ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            string siteConfigUrl = settings.SiteConfigUrl, statusUrl = settings.MaintenanceModeStatusUrl;
-            using (var server = new GameServer())
+            using (var online = new OnlineSession())
             {
-                try
-                {
-                    settings.SiteConfigUrl = server.SiteConfigUrl;
-                    settings.MaintenanceModeStatusUrl = server.MaintenanceStatusUrl;
-                    lock (StandAloneClient.Errors)
-                        StandAloneClient.Errors.Clear();
-                    Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, 3600));
-                    // Alone with AI allowed, the queue gives an AI seat; the user concedes on his turn from turn 1.
-                    Assert.Equal(0, BrisaTec.Ccg.Start.Program.Queue(MatchType.Versus, 1, 3600));
+                // The start logged in to the server, as --login does.
+                online.LogIn();
+                // Alone with AI allowed, the queue gives an AI seat; the user concedes on his turn from turn 1.
+                Assert.Equal(0, BrisaTec.Ccg.Start.Program.Queue(MatchType.Versus, 1, 3600));
 
-                    GameServer.PlayGame played = Assert.Single(server.Games.Values);
-                    Assert.True(played.IsOver);
-                    int seat = played.Setup.players.FindIndex(p => p.controller == server.Default.Id && !p.isAi);
-                    Assert.True(played.Setup.players[1 - seat].isAi);
-                    Assert.True(played.State.players[seat].IsLoser);
-                    Assert.True(played.State.Turn >= 1);
-                    Assert.True(GameController.Instance.winLoseController.LerpToggleButtonPanel.IsOn);
-                    StandAloneClient.AssertNoErrors();
-                }
-                finally
-                {
-                    settings.SiteConfigUrl = siteConfigUrl;
-                    settings.MaintenanceModeStatusUrl = statusUrl;
-                    SiteConfig.ServerInstance = null;
-                    MaintenanceModeStatus.LastServerInstance = null;
-                    HttpAccessFactory.Shutdown();
-                }
+                GameServer.PlayGame played = Assert.Single(online.Server.Games.Values);
+                Assert.True(played.IsOver);
+                int seat = played.Setup.players.FindIndex(p => p.controller == online.Server.Default.Id && !p.isAi);
+                Assert.True(played.Setup.players[1 - seat].isAi);
+                Assert.True(played.State.players[seat].IsLoser);
+                Assert.True(played.State.Turn >= 1);
+                Assert.True(GameController.Instance.winLoseController.LerpToggleButtonPanel.IsOn);
+                StandAloneClient.AssertNoErrors();
             }
         }
     }

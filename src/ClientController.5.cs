@@ -720,16 +720,24 @@ namespace BrisaTec.Ccg
 		#region Panels and static helpers
 
 		/// <summary>
-		/// Makes a menu panel modal. A panel on the panel stack is popped when its modal state is
-		/// escaped; otherwise endFunction closes it.
+		/// Makes a menu panel modal. A panel still on the panel stack when its modal state ends
+		/// (escaped, or its Back clicked) is popped and the panel beneath shown; otherwise
+		/// endFunction closes it.
 		/// </summary>
 		public static void SetModalStateForPanel(EPanel panel, ModalState modalState, object actor, bool pushed, Action endFunction = null)
 		{
-			Action end = endFunction;
-			if (pushed && IsInstantiated && Instance.PanelStack.Contains(panel) && SceneSingleton<MainMenu2>.IsInstantiated)
+			// Asked when the state ends: a panel is pushed only after its Show has set the state.
+			Action end = () =>
 			{
-				end = () => SceneSingleton<MainMenu2>.Instance.PopPanel(panel);
-			}
+				if (IsInstantiated && Instance.PanelStack.Contains(panel) && SceneSingleton<MainMenu2>.IsInstantiated)
+				{
+					SceneSingleton<MainMenu2>.Instance.PopPanel(panel, true);
+				}
+				else
+				{
+					endFunction?.Invoke();
+				}
+			};
 			ModalStates.Instance.Set(modalState, actor, end);
 		}
 

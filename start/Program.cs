@@ -179,8 +179,7 @@ namespace BrisaTec.Ccg.Start
             if (network == null)
                 return null;
             // The network tab.
-            network.gameObject.SetActive(true);
-            network.Show();
+            OptionsPanel.Instance.GetComponentsInChildren<SettingsShapes.OptionsTab>().First(tab => tab.Page == network).Tab.isOn = true;
             EngineLoop.RunFrame();
             XDebug.Log("Start: network options open (stand-alone {0}, server {1})", network.StandAloneToggle.isOn, network.ServerField.text);
             return network;

@@ -13,14 +13,18 @@ namespace BrisaTec.Ccg.Start
 
         public static void Register()
         {
-            // The options panel holds its pages: game, graphics, audio, streaming and network.
+            // The options panel holds its pages: game, graphics, audio, streaming and network, each
+            // with its labelled tab in a toggle group; the pages other than the game page are saved
+            // hidden until their tab is picked. The streaming page's Link button carries its label.
             SceneKit.Shape<OptionsPanel>(options =>
             {
-                SceneKit.Add<OptionsGamePanel>(SceneKit.Child(options.gameObject, "Game"));
-                SceneKit.Add<OptionsGraphicsPanel>(SceneKit.Child(options.gameObject, "Graphics"));
-                SceneKit.Add<OptionsAudioPanel>(SceneKit.Child(options.gameObject, "Audio"));
-                SceneKit.Add<OptionsStreamingPanel>(SceneKit.Child(options.gameObject, "Streaming"));
-                SceneKit.Add<OptionsNetworkPanel>(SceneKit.Child(options.gameObject, "Network"));
+                GameObject tabs = SceneKit.Child(options.gameObject, "Tabs");
+                ToggleGroup group = tabs.AddComponent<ToggleGroup>();
+                OptionsTab.Add<OptionsGamePanel>(options, group, "Game");
+                OptionsTab.Add<OptionsGraphicsPanel>(options, group, "Graphics");
+                OptionsTab.Add<OptionsAudioPanel>(options, group, "Audio");
+                OptionsTab.Add<OptionsStreamingPanel>(options, group, "Streaming").LinkAccountButton.Text = "Options_StreamingLink";
+                OptionsTab.Add<OptionsNetworkPanel>(options, group, "Network");
             });
             // The locale names are shown as they come (looked up in en-US by the code).
             SceneKit.Shape<OptionsGamePanel>(game => game.LocaleDropdown.LocalizeText = false);
@@ -55,6 +59,13 @@ namespace BrisaTec.Ccg.Start
                 foreach (string profile in Profiles)
                     network.StandAloneProfileDropdown.options.Add(new Dropdown.OptionData(profile));
             });
+            // The escape menu's Options, Guide and Resume buttons carry their labels (the code sets the others').
+            SceneKit.Shape<EscapeMenu>(menu =>
+            {
+                menu.Options.Text = "Menu_Options";
+                menu.Guide.Text = "Menu_Guide";
+                menu.Resume.Text = "Menu_Resume";
+            });
             // The ClientController's prefab holds the quality settings (applied at the start) and the Twitch overlay.
             SceneKit.Shape<ClientController>(client =>
             {
@@ -80,9 +91,17 @@ namespace BrisaTec.Ccg.Start
             // renderer and, like the board, holds the overlay camera the rewards screen opens in;
             // its profile's portrait and deck tiles show the player's and the deck's names as they are,
             // and the profile holds the social pop-up.
+            // The login panels' Login and Quit buttons and the terms dialog's buttons carry their labels.
             SceneKit.Shape<MainMenu2>(menu =>
             {
                 menu.PlayerProfile.PortraitButton.LocalizeText = menu.PlayerProfile.DeckButton.LocalizeText = false;
+                menu.LoginPanel.LoginButton.Text = menu.LoginKnownUser.LoginButton.Text = menu.LoginOrContinueAsGuestPanel.LoginButton.Text = "MainMenu_Login";
+                menu.LoginPanel.QuitButton.Text = "Menu_Quit";
+                TermsOfServicePrivacyPolicyDialog terms = menu.TermsOfServicePrivacyPolicyDialog;
+                terms.TermsOfService.Text = "TermsOfService";
+                terms.PrivacyPolicy.Text = "PrivacyPolicy";
+                terms.BackButton.Text = "BACK";
+                terms.AgreeButton.Text = "Agree";
                 SceneKit.Add<SocialNotification>(SceneKit.Child(menu.PlayerProfile.gameObject, "SocialNotification"));
                 SceneKit.Add<ImposterRenderer>(SceneKit.Child(menu.gameObject, "ImposterRenderer"));
                 if (menu.GetComponentInChildren<OverlayCamera>(true) == null)
@@ -115,7 +134,7 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
             });
             // The social panels: the community panel's labelled tabs and the find-player dialog's
-            // tabs sit in toggle groups; each of the organizer's slot containers holds a player slot.
+            // tabs (its tab prefab labelled) sit in toggle groups; each of the organizer's slot containers holds a player slot.
             // The dialog's select button and the organizer's button show the texts the code gives.
             // A social pop-up fades in and out, staying active (its Update registers it and times its entries).
             SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>().DisableOnFadeOut = false);
@@ -128,6 +147,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<FindPlayerDialog>(dialog =>
             {
                 dialog.TabContainer.gameObject.AddComponent<ToggleGroup>();
+                SceneKit.Child(dialog.TabPrefab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
                 dialog.SelectButton.LocalizeText = false;
             });
             SceneKit.Shape<TournamentOrganizerPanel>(panel =>
@@ -136,12 +156,64 @@ namespace BrisaTec.Ccg.Start
                 foreach (GameObject container in new[] { panel.CommentatorSlotContainer, panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 })
                     SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
             });
-            // The quick-launch panel docks into the dock beside it.
+            // The quick-launch panel docks into the dock beside it; its Go button carries its label.
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {
+                panel.GoButton.Text = "QuickLaunch_GoButton";
                 if (panel.DockTarget != null && panel.transform.parent != null)
                     panel.DockTarget.transform.SetParent(panel.transform.parent, false);
             });
+        }
+
+        /// <summary>
+        /// An options tab (its saved value-changed event): picked, it shows its page as the page's
+        /// Show expects; another tab picked, it hides it. The panel opens on its game page, so
+        /// each time it opens that page's tab is picked again and the other pages are hidden.
+        /// </summary>
+        public class OptionsTab : MonoBehaviour
+        {
+            public Toggle Tab;
+            public XPanel Page;
+
+            /// <summary>The page named name under the panel, its tab (labelled Options_Tab + name) in the group.</summary>
+            public static T Add<T>(OptionsPanel options, ToggleGroup group, string name) where T : XPanel
+            {
+                T page = SceneKit.Add<T>(SceneKit.Child(options.gameObject, name));
+                page.gameObject.SetActive(page is OptionsGamePanel);
+                XToggle toggle = SceneKit.Add<XToggle>(SceneKit.Child(group.gameObject, name + "Tab"));
+                OptionsTab tab = toggle.gameObject.AddComponent<OptionsTab>();
+                tab.Tab = toggle;
+                tab.Tab.group = group;
+                tab.Tab.isOn = page is OptionsGamePanel;
+                GameObject label = SceneKit.Child(tab.gameObject, "Label");
+                label.AddComponent<TMPro.TextMeshProUGUI>().text = "Options_Tab" + name;
+                label.AddComponent<LocalizeText>();
+                tab.Page = page;
+                return page;
+            }
+
+            private void Awake()
+            {
+                Tab.onValueChanged.AddListener(on =>
+                {
+                    if (on)
+                        Page.Show();
+                    else
+                        Page.Hide(true);
+                });
+            }
+
+            private void OnEnable()
+            {
+                if (!(Page is OptionsGamePanel) || Tab.isOn)
+                    return;
+                foreach (OptionsTab tab in transform.parent.GetComponentsInChildren<OptionsTab>(true))
+                {
+                    tab.Tab.SetIsOnWithoutNotify(tab == this);
+                    if (tab != this)
+                        tab.Page.Hide(true);
+                }
+            }
         }
     }
 }

@@ -1,0 +1,210 @@
+using BrisaTec.Ccg.Start;
+using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The parts the start's scene builders give the screens as their prefabs would (options tabs,
+    /// button labels, the way out of a band panel), reached as a user reaches them: Program.Run,
+    /// then the menus' own buttons and keys.
+    /// </summary>
+    [Collection("Engine")]
+    public class ScreenPartsTests
+    {
+        /// <summary>The start stand-alone to the main menu on a welcomed profile.</summary>
+        static ClientController Start()
+        {
+            Engine.Fresh();
+            StandAloneClient.Welcomed();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
+            ClientController client = ClientController.Instance;
+            Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));
+            return client;
+        }
+
+        static void Escape()
+        {
+            Input.SetKey(KeyCode.Escape, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.Escape, false);
+            Engine.RunUntil(() => false, 1);
+        }
+
+        /// <summary>Escape opens the escape menu, its Options button the options panel.</summary>
+        static OptionsPanel OpenOptions()
+        {
+            EscapeMenu escape = MainMenu2.Instance.EscapeMenu;
+            Escape();
+            Assert.True(escape.gameObject.activeInHierarchy, "the escape menu did not open");
+            escape.Options.Instance.Click();
+            Assert.True(Engine.RunUntil(() => OptionsPanel.Instance != null && OptionsPanel.Instance.gameObject.activeInHierarchy, 2));
+            EngineLoop.RunFrame();
+            return OptionsPanel.Instance;
+        }
+
+        /// <summary>The options panel's tab labelled with the key's text, clicked.</summary>
+        static void PickTab(OptionsPanel options, string key)
+        {
+            Toggle tab = options.GetComponentsInChildren<Toggle>().Single(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text == Localization.Get(key));
+            tab.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            EngineLoop.RunFrame();
+        }
+
+        /// <summary>The page of the options panel that shows; only one does.</summary>
+        static XPanel ShownPage(OptionsPanel options)
+        {
+            return Assert.Single(new XPanel[]
+            {
+                options.GetComponentInChildren<OptionsGamePanel>(true), options.GetComponentInChildren<OptionsGraphicsPanel>(true),
+                options.GetComponentInChildren<OptionsAudioPanel>(true), options.GetComponentInChildren<OptionsStreamingPanel>(true),
+                options.GetComponentInChildren<OptionsNetworkPanel>(true),
+            }.Where(page => page.gameObject.activeInHierarchy));
+        }
+
+        /// <summary>The label a button shows where the code sets none: its saved text, from the string table.</summary>
+        static void AssertLabel(string expected, ProxyButton button)
+        {
+            Assert.True(button.LocalizeText);
+            Assert.True(Localization.TryGet(button.Text, out string text), button.name + ": " + button.Text);
+            Assert.Equal(expected, text);
+        }
+
+        [Fact]
+        public void OptionsTabsShowOnePageEachAndTheirControlsAnswer()
+        {
+            Start();
+            OptionsPanel options = OpenOptions();
+            Assert.Equal(new[] { "Game", "Graphics", "Audio", "Streaming", "Network" },
+                options.GetComponentsInChildren<Toggle>().Where(t => t.group != null).Select(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text));
+            Assert.IsType<OptionsGamePanel>(ShownPage(options));
+
+            PickTab(options, "Options_TabGraphics");
+            OptionsGraphicsPanel graphics = Assert.IsType<OptionsGraphicsPanel>(ShownPage(options));
+            graphics.CursorDropdown.Value = 1;
+            PickTab(options, "Options_TabAudio");
+            OptionsAudioPanel audio = Assert.IsType<OptionsAudioPanel>(ShownPage(options));
+            Assert.Equal((int)SettingsController.EAudio.Count, audio.Settings.Count);
+            audio.Settings[1].Slider.value = 0.25f;
+            Assert.Equal(0.25f, SettingsController.Instance.GetVolume(audio.Settings[1].AudioEnum), 3);
+            PickTab(options, "Options_TabStreaming");
+            OptionsStreamingPanel streaming = Assert.IsType<OptionsStreamingPanel>(ShownPage(options));
+            AssertLabel("Link Twitch", streaming.LinkAccountButton);
+            Assert.True(streaming.EnableStreaming.interactable);
+            PickTab(options, "Options_TabNetwork");
+            OptionsNetworkPanel network = Assert.IsType<OptionsNetworkPanel>(ShownPage(options));
+            Assert.True(network.StandAloneToggle.isOn);
+            network.StandAloneProfileDropdown.value = 1;
+            Assert.True(network.ApplyButton.Interactable);
+
+            // Closed and opened again, it shows its game page and the game tab is picked.
+            options.CloseButton.Instance.Click();
+            EngineLoop.RunFrame();
+            Assert.False(options.gameObject.activeInHierarchy);
+            MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
+            EngineLoop.RunFrame();
+            Assert.IsType<OptionsGamePanel>(ShownPage(options));
+            PickTab(options, "Options_TabGraphics");
+            Assert.Equal(1, Assert.IsType<OptionsGraphicsPanel>(ShownPage(options)).CursorDropdown.Value);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void EscapeLeavesTheDeckListThePathsAndPowersAndThePortraits()
+        {
+            ClientController client = Start();
+            // The profile's deck button opens the deck list; Escape leaves it for the main menu,
+            // and the deck button opens it again.
+            for (int time = 0; time < 2; time++)
+            {
+                MainMenu2.Instance.PlayerProfile.DeckButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.gameObject.activeInHierarchy, 2));
+                Assert.Equal(EPanel.DeckSelect, client.CurrentPanel);
+                Escape();
+                Assert.Equal(EPanel.Main, client.CurrentPanel);
+                Assert.False(DeckManager.Instance.gameObject.activeInHierarchy);
+                Assert.False(MainMenu2.Instance.EscapeMenu.gameObject.activeInHierarchy);
+            }
+
+            // The collection menu's Paths and Powers and Portraits tiles; Escape leads back to the
+            // collection menu, whose tiles open them again.
+            MainMenu2.Instance.CollectionMenuClick();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy, 2));
+            foreach ((string title, Func<XPanel> panel) in new (string, Func<XPanel>)[]
+            {
+                ("Menu_PathsPowers", () => PathsPowersBandPanel.Instance), ("Menu_Portraits", () => PortraitSelectionUi.Instance),
+                ("Menu_PathsPowers", () => PathsPowersBandPanel.Instance),
+            })
+            {
+                CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get(title))).Instance.Click();
+                Assert.True(Engine.RunUntil(() => panel() != null && panel().gameObject.activeInHierarchy, 2), title);
+                Escape();
+                Assert.Equal(EPanel.CollectionMenu, client.CurrentPanel);
+                Assert.True(Engine.RunUntil(() => !panel().gameObject.activeInHierarchy, 2), title);
+                Assert.True(CollectionBuffetPanel.Instance.gameObject.activeInHierarchy);
+            }
+            Escape();
+            Assert.Equal(EPanel.Main, client.CurrentPanel);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheLoginTermsEscapeQuickLaunchAndFindPlayerButtonsShowTheirLabels()
+        {
+            using (OnlineSession online = new OnlineSession())
+            {
+                online.NewProcess();
+                Assert.Equal(0, Program.Run(false, 3600));
+                MainMenu2 menu = MainMenu2.Instance;
+                Assert.True(menu.LoginOrContinueAsGuestPanel.IsActive);
+                AssertLabel("Log In", menu.LoginOrContinueAsGuestPanel.LoginButton);
+                menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => menu.LoginPanel.IsActive, 2));
+                AssertLabel("Log In", menu.LoginPanel.LoginButton);
+                AssertLabel("Quit", menu.LoginPanel.QuitButton);
+                AssertLabel("Log In", menu.LoginKnownUser.LoginButton);
+                menu.LoginPanel.BackButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => menu.LoginOrContinueAsGuestPanel.IsActive, 2));
+
+                // Play as guest shows the terms; Agree makes the guest and shows the main menu.
+                menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+                TermsOfServicePrivacyPolicyDialog terms = menu.TermsOfServicePrivacyPolicyDialog;
+                Assert.True(Engine.RunUntil(() => terms.IsActive(), 20), "no terms dialog");
+                EngineLoop.RunFrame();
+                AssertLabel("Terms of Service", terms.TermsOfService);
+                AssertLabel("Privacy Policy", terms.PrivacyPolicy);
+                AssertLabel("BACK", terms.BackButton);
+                AssertLabel("Agree", terms.AgreeButton);
+                terms.AgreeButton.Instance.Click();
+                ClientController client = ClientController.Instance;
+                Assert.True(Engine.RunUntil(() => client.IsLoggedIn && client.HasPlayerData && client.HasDecklist && client.CurrentPanel == EPanel.Main, 20), "no main menu");
+
+                // The quick-launch panel offers the first story mission.
+                Assert.True(Engine.RunUntil(() => menu.QuickLaunchPanel.IsActive(), 5), "no quick-launch panel");
+                AssertLabel("Go", menu.QuickLaunchPanel.GoButton);
+
+                Escape();
+                EscapeMenu escape = menu.EscapeMenu;
+                Assert.True(escape.gameObject.activeInHierarchy);
+                AssertLabel("Options", escape.Options);
+                AssertLabel("Guide", escape.Guide);
+                AssertLabel("Resume", escape.Resume);
+                escape.Resume.Instance.Click();
+                Assert.True(Engine.RunUntil(() => !escape.gameObject.activeInHierarchy, 2));
+
+                // The community menu's Find Player button: the dialog's tabs show their names.
+                menu.CommunityMenuClick();
+                Assert.True(Engine.RunUntil(() => CommunityPanel.IsInstantiated && CommunityPanel.Instance.gameObject.activeInHierarchy, 5), "no community panel");
+                CommunityPanel.Instance.FollowingFindPlayerButton.Instance.Click();
+                FindPlayerDialog dialog = null;
+                Assert.True(Engine.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<FindPlayerDialog>()) != null && dialog.gameObject.activeInHierarchy, 5), "no find player dialog");
+                Assert.Equal(new[] { Localization.Get("FindPlayerTabAll"), Localization.Get("FindPlayerTabOnline") },
+                    dialog.TabContainer.GetComponentsInChildren<Toggle>().Select(tab => tab.GetComponentInChildren<TMPro.TextMeshProUGUI>().text));
+                StandAloneClient.AssertNoErrors();
+            }
+        }
+    }
+}

@@ -152,6 +152,19 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheQuickLaunchPanelShowsItsTitleFromTheStringTable()
+        {
+            Start();
+            QuickLaunchPanel quickLaunch = MainMenu2.Instance.QuickLaunchPanel;
+            Assert.True(Engine.RunUntil(() => quickLaunch.IsActive(), 5), "no quick-launch panel");
+            MainMenu2.QuickLaunchInfo info = MainMenu2.Instance.GetQuickLaunchToDisplay();
+            Assert.Equal(Localization.Get(info.Title), quickLaunch.TitleLabel.text);
+            Assert.DoesNotContain("missing string", quickLaunch.TitleLabel.text);
+            Assert.DoesNotContain("missing string", quickLaunch.NameLabel.text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheLoginTermsEscapeQuickLaunchAndFindPlayerButtonsShowTheirLabels()
         {
             using (OnlineSession online = new OnlineSession())

@@ -14,6 +14,9 @@ namespace BrisaTec.Ccg
 
         private bool shown;
 
+        /// <summary>Where the welcome is: Init until shown, Begin while it shows, then on through its stages to Close.</summary>
+        public WelcomeStage Stage { get; private set; }
+
         public static void InstantiateAndShow(WelcomePanel prefab, Transform parent, bool pushed, bool immediate)
         {
             if (instance == null)
@@ -57,13 +60,19 @@ namespace BrisaTec.Ccg
         private void show(bool pushed, bool immediate)
         {
             shown = true;
+            if (Stage == WelcomeStage.Init)
+            {
+                Stage = WelcomeStage.Begin;
+            }
             base.Show(immediate);
             ClientController.SetModalStateForPanel(EPanel.Welcome, ModalState.WelcomePanel, this, pushed, null);
         }
 
         /// <summary>
-        /// Leaves the welcome: a new player goes straight into the story mission in progress (the
-        /// first one), anyone else to the main menu.
+        /// Leaves the welcome through its stages: a new player goes straight into the story
+        /// mission in progress (the first one), anyone else to the main menu. After its last stage
+        /// the player has a difficulty (Easy, as the Game options' toggle shows it, which changes
+        /// it), so the welcome does not show again.
         /// </summary>
         public void Continue()
         {
@@ -72,12 +81,19 @@ namespace BrisaTec.Ccg
             {
                 return;
             }
+            Stage = WelcomeStage.Sapo;
             menu.PopPanel(EPanel.Welcome);
+            Stage = WelcomeStage.End;
             MissionData mission = null;
             PlayerData playerData = ClientController.Instance.PlayerData;
             if (menu.ShouldStartWelcomeMissionImmediately && playerData != null)
             {
                 mission = ClientController.Instance.GetCurrentStoryMission();
+            }
+            Stage = WelcomeStage.Close;
+            if (ClientController.Instance.Difficulty == GameDifficulty.None)
+            {
+                ClientController.Instance.SetDifficulty(GameDifficulty.Easy);
             }
             if (mission != null)
             {

@@ -36,6 +36,12 @@ namespace BrisaTec.Util
 			get { return !PanelHidden && gameObject.activeSelf; }
 		}
 
+		/// <summary>A band sliding out reads as inactive while still enabled, as a panel fading out does.</summary>
+		public override bool IsActive()
+		{
+			return !PanelHidden && base.IsActive();
+		}
+
 		private Vector2 homePosition;
 		private Coroutine hideCoroutine;
 

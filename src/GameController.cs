@@ -1006,7 +1006,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		/// <summary>Starts the same setup over in a fresh combat scene.</summary>
+		/// <summary>Starts the same setup over in a fresh combat scene; a puzzle of the puzzle list starts over from its own position.</summary>
 		public void Retry()
 		{
 			if (isExiting || gameSetup == null)
@@ -1014,6 +1014,12 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			isExiting = true;
+			if (MatchType == MatchType.Puzzle && gameSetup.MissionGuid.IsValid)
+			{
+				ModalStates.Instance.Clear(ModalState.GameEnd);
+				GlobalSingleton<ClientController>.Instance.BeginPuzzleGame(gameSetup.MissionGuid);
+				return;
+			}
 			var parameters = GlobalSingleton<CombatSceneParameters>.Instance;
 			parameters.SGame = null;
 			parameters.History = null;

@@ -151,6 +151,24 @@ namespace BrisaTec.Ccg
 
 		public bool EndTurnReady { get { return endTurnStage >= EndTurnStage.Ready; } }
 
+		/// <summary>
+		/// The end turn button's click: the person at this device ends this player's turn, unless a
+		/// tutorial holds it; in a puzzle, ending the turn gives the puzzle up to try it again.
+		/// </summary>
+		public void ClickEndTurn()
+		{
+			if (!IsUiEnabled || EndTurnReady || !GameController.CanPerformNormalTurnActions(index) || !TutorialController.CanEndTurn())
+			{
+				return;
+			}
+			if (GameController.Instance.MatchType == MatchType.Puzzle)
+			{
+				Puzzle.OnClickEndTurn(index);
+				return;
+			}
+			GamePerformer.Instance.Perform(this, GameAction.BuildEndTurn(GameController.Instance.SGame.GetPlayer(index), EndTurnStage.Ready), true, false);
+		}
+
 		/// <summary>The shown end of turn is taken back (the game reset it); false when the player had not ended it.</summary>
 		public bool CancelEndTurnReady()
 		{

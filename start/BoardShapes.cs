@@ -66,6 +66,13 @@ namespace BrisaTec.Ccg.Start
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
             });
 
+            // A seat's end turn button ends its turn (its saved click event).
+            SceneKit.Shape<Player>(player =>
+            {
+                if (player.endTurnButton != null)
+                    player.endTurnButton.onClick.AddListener(player.ClickEndTurn);
+            });
+
             // The puzzle list's items are puzzle slugs.
             SceneKit.Shape<PuzzlePanel>(panel =>
             {

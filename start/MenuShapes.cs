@@ -91,7 +91,8 @@ namespace BrisaTec.Ccg.Start
 
             // The deck editor: each layout (horizontal, vertical) holds the collection view, the
             // deck view, the histogram and its toggle; the views' panels are the editor's panels
-            // whose canvas groups gate input; the tutorial panels sit under the tutorial roots.
+            // whose canvas groups gate input; the tutorial panels sit under the tutorial roots; the
+            // scene shows card tooltips through its tooltip manager.
             SceneKit.Shape<DeckEditorUi>(editor =>
             {
                 EditorLayout(editor.HorizontalEditorLayout, editor.histogramToggleH, out editor.collectionPanelH, out editor.deckPanelH);
@@ -105,10 +106,19 @@ namespace BrisaTec.Ccg.Start
                             SceneKit.Add<LerpToggleCanvasGroup>(SceneKit.Child(tutorials.gameObject, name));
                 }
                 WithCanvasGroup(editor.BackPanel);
+                // The Back panel (saved closed) holds Save and Exit, Exit without saving and Cancel (their saved clicks).
+                if (editor.BackPanel != null && editor.BackPanel.GetComponentInChildren<ProxyButton>(true) == null)
+                {
+                    LabelledClick(editor.BackPanel, "Editor_SaveAndExit", editor, "OnSettingsSaveAndExitButtonClicked");
+                    LabelledClick(editor.BackPanel, "Editor_ExitWithoutSaving", editor, "OnSettingsExitWithoutSavingButtonClicked");
+                    LabelledClick(editor.BackPanel, "Cancel", editor, "OnSettingsCancelButtonClicked");
+                    editor.BackPanel.gameObject.SetActive(false);
+                }
                 // The scene's canvas scales with the screen.
                 Canvas canvas = editor.GetComponentInParent<Canvas>();
                 if (canvas != null && canvas.GetComponent<ScreenSizeCanvasScaler>() == null)
                     canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
+                TooltipManager(editor);
                 Gallery(editor);
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
@@ -121,8 +131,7 @@ namespace BrisaTec.Ccg.Start
             // through its gallery (as the deck editor does).
             SceneKit.Shape<CardCollectionUi>(ui =>
             {
-                if (ui.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
-                    SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
+                TooltipManager(ui);
                 Gallery(ui);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
@@ -346,6 +355,21 @@ namespace BrisaTec.Ccg.Start
             {
                 Target.GetType().GetMethod(Method).Invoke(Target, null);
             }
+        }
+
+        /// <summary>The scene's tooltip manager, beside the view whose cards show tooltips.</summary>
+        private static void TooltipManager(Component view)
+        {
+            if (view.transform.parent != null && view.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
+                SceneKit.Add<UITooltipManager>(SceneKit.Child(view.transform.parent.gameObject, "UITooltipManager"));
+        }
+
+        /// <summary>A labelled button under parent whose saved click calls the method on the target.</summary>
+        private static void LabelledClick(Component parent, string label, MonoBehaviour target, string method)
+        {
+            ProxyButton button = SceneKit.Add<ProxyButton>(SceneKit.Child(parent.gameObject, method));
+            button.Text = label;
+            SavedClick.Add(button, target, method);
         }
 
         /// <summary>The scene's gallery, beside the view that opens cards' art in it.</summary>

@@ -281,8 +281,14 @@ namespace BrisaTec.Ccg.Start
             });
             // An achievement slug's Claim button calls the slug (its saved click event).
             SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));
-            // A mission tile's Claim button calls the tile (its saved click event).
-            SceneKit.Shape<DailyMission>(mission => SavedClick.Add(mission.ClaimButton, mission, "Claim"));
+            // A mission tile's Claim and Reroll buttons call the tile (their saved click events).
+            SceneKit.Shape<DailyMission>(mission =>
+            {
+                SavedClick.Add(mission.ClaimButton, mission, "Claim");
+                SavedClick.Add(mission.RerollButton, mission, "Reroll");
+            });
+            // The reroll confirmation's button rerolls (its saved click event).
+            SceneKit.Shape<DailyMissionRerollConfirmation>(confirmation => LabelledClick(confirmation, "DailyMissionReroll", confirmation, "OnRerollClicked"));
             // The text input dialog's row of buttons (OK, Cancel and a third).
             SceneKit.Shape<TextInputDialog>(dialog =>
             {
@@ -349,6 +355,8 @@ namespace BrisaTec.Ccg.Start
                     proxy.Events.onClick.AddListener(data => Call());
                 else if (Button is ButtonSprite sprite)
                     sprite.OnClick = Call;
+                else if (Button is Button button)
+                    button.onClick.AddListener(Call);
             }
 
             private void Call()

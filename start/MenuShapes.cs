@@ -278,6 +278,9 @@ namespace BrisaTec.Ccg.Start
             {
                 if (slug.Rewards.Length == 0)
                     slug.Rewards = Enumerable.Range(0, 4).Select(i => SceneKit.Add<PlayerLevelSlugReward>(SceneKit.Child(slug.RewardsPanel, "Reward" + i))).ToArray();
+                // The Claim button shows with its panel.
+                if (slug.ClaimButton != null && slug.ClaimPanel != null)
+                    slug.ClaimButton.transform.SetParent(slug.ClaimPanel.transform, false);
             });
             // An achievement slug's Claim button calls the slug (its saved click event).
             SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));

@@ -318,6 +318,14 @@ namespace BrisaTec.Ccg.Start
                 }
                 panel.MatchHistoryPadding = panel.MatchHistoryPadding ?? new RectOffset();
             });
+            // A match history row's player names are texts that take the pointer (their context menu) inside the list's scroll.
+            SceneKit.Shape<MatchHistoryEntry>(entry =>
+            {
+                entry.Player = NameText(entry.Player);
+                entry.PlayerP = NameText(entry.PlayerP);
+                entry.PlayerE1 = NameText(entry.PlayerE1);
+                entry.PlayerE2 = NameText(entry.PlayerE2);
+            });
             // An emote slot's item list is the game's own dropdown.
             SceneKit.Shape<EmoteSlot>(slot =>
             {
@@ -366,6 +374,16 @@ namespace BrisaTec.Ccg.Start
             {
                 Target.GetType().GetMethod(Method).Invoke(Target, null);
             }
+        }
+
+        /// <summary>A player name's text, as a NestedScrollText in its place.</summary>
+        private static Text NameText(Text text)
+        {
+            if (text == null || text is NestedScrollText)
+                return text;
+            GameObject go = text.gameObject;
+            UnityEngine.Object.DestroyImmediate(text, true);
+            return go.AddComponent<NestedScrollText>();
         }
 
         /// <summary>The scene's tooltip manager, beside the view whose cards show tooltips.</summary>

@@ -168,6 +168,14 @@ namespace BrisaTec.Ccg.Start
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
             });
+            // The crafting panel's ways to make a card each sit in their panel (essence, wild card,
+            // mythril), which shows only for the cards it can make.
+            SceneKit.Shape<CraftingPanel>(panel =>
+            {
+                InPanel(panel.MakeEssencePanel, panel.MakeEssenceButton, panel.MakeCost, panel.MakeCostAdjustedMouseOver);
+                InPanel(panel.WildPanel, panel.MakeWildButton, panel.WildCost, panel.WildCostIcon);
+                InPanel(panel.MythrilPanel, panel.PrestigeButton, panel.PrestigeCost);
+            });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>
             {
@@ -374,6 +382,16 @@ namespace BrisaTec.Ccg.Start
             {
                 Target.GetType().GetMethod(Method).Invoke(Target, null);
             }
+        }
+
+        /// <summary>Puts the parts under the panel that shows and hides them.</summary>
+        private static void InPanel(GameObject panel, params Component[] parts)
+        {
+            if (panel == null)
+                return;
+            foreach (Component part in parts)
+                if (part != null)
+                    part.transform.SetParent(panel.transform, false);
         }
 
         /// <summary>A player name's text, as a NestedScrollText in its place.</summary>

@@ -1,4 +1,4 @@
-// The start's shapes for the online play panels (ranked, 2v2, match queue): the children and sibling components their saved scenes and prefabs give.
+// The start's shapes for the online play panels (ranked, 2v2, tournaments, match queue): the children and sibling components their saved scenes and prefabs give.
 using TMPro;
 using UnityEngine;
 using BrisaTec.Util;
@@ -39,6 +39,20 @@ namespace BrisaTec.Ccg.Start
                     if (container != null && container.GetComponentInChildren<MatchPlayerSlot>(true) == null)
                         SceneKit.Add(SceneKit.Child(container, "PlayerSlot"), typeof(MatchPlayerSlot));
                 }
+            });
+
+            // The tournament calendar: its scroll buttons sit in their fading toggles, the gaps at
+            // its ends keep a button's width, and each day's subtitle carries its label.
+            SceneKit.Shape<TournamentSchedulePanel>(panel =>
+            {
+                foreach (LerpToggleBase toggle in new[] { panel.ScrollLeftButtonLerpToggle, panel.ScrollRightButtonLerpToggle })
+                    if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
+                        SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
+                foreach (RectTransform gap in new[] { panel.ButtonLeft, panel.ButtonRight })
+                    if (gap != null && gap.GetComponent<LayoutElement>() == null)
+                        gap.gameObject.AddComponent<LayoutElement>().preferredWidth = 100f;
+                if (panel.DaySubTitlePrefab != null && panel.DaySubTitlePrefab.GetComponentInChildren<TMP_Text>(true) == null)
+                    SceneKit.Child(panel.DaySubTitlePrefab, "Label").AddComponent<TextMeshProUGUI>();
             });
 
             // A context menu greys out the panel it belongs to while it shows (the panel's CanvasGroup).

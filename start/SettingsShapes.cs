@@ -49,12 +49,8 @@ namespace BrisaTec.Ccg.Start
                     audio.Settings.Add(setting);
                 }
             });
-            // The stand-alone profiles the network page offers.
-            SceneKit.Shape<OptionsNetworkPanel>(network =>
-            {
-                foreach (string profile in Profiles)
-                    network.StandAloneProfileDropdown.options.Add(new Dropdown.OptionData(profile));
-            });
+            // The stand-alone profiles the network page offers: the start's four and each other local profile saved.
+            SceneKit.Shape<OptionsNetworkPanel>(network => network.StandAloneProfileDropdown.gameObject.AddComponent<LocalProfiles>());
             // The ClientController's prefab holds the quality settings (applied at the start) and the Twitch overlay.
             SceneKit.Shape<ClientController>(client =>
             {
@@ -142,6 +138,24 @@ namespace BrisaTec.Ccg.Start
                 if (panel.DockTarget != null && panel.transform.parent != null)
                     panel.DockTarget.transform.SetParent(panel.transform.parent, false);
             });
+        }
+
+        /// <summary>
+        /// Lists in the profile dropdown, each time it shows, the start's profiles and every other
+        /// local profile with a save: the last player (renamed, say) and the PlayerSlots names.
+        /// </summary>
+        public class LocalProfiles : MonoBehaviour
+        {
+            private void OnEnable()
+            {
+                List<string> names = new List<string>(Profiles);
+                List<string> saved = new List<string>(PlayerPrefs.GetString(Globals.PlayerSlotsKey).Split(','));
+                saved.Insert(0, PlayerSaveData.PlayerPrefsName);
+                foreach (string slot in saved)
+                    if (!names.Contains(slot.Trim()) && PlayerPrefs.HasKey(PlayerSaveData.getSaveKey(slot.Trim())))
+                        names.Add(slot.Trim());
+                GetComponent<Dropdown>().options = names.ConvertAll(name => new Dropdown.OptionData(name));
+            }
         }
     }
 }

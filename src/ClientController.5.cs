@@ -525,6 +525,11 @@ namespace BrisaTec.Ccg
 		{
 			playerData = new PlayerData();
 			playerData.Clear();
+			// The sub-panel the current scene opened on (the Story panel after a mission, say) was the cleared player's.
+			if (currentScene != null)
+			{
+				currentScene.SubScene = null;
+			}
 			DailyMissionCollection = null;
 			AchievementCollection = null;
 			PuzzleCompleted.Clear();

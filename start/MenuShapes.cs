@@ -91,7 +91,8 @@ namespace BrisaTec.Ccg.Start
 
             // The deck editor: each layout (horizontal, vertical) holds the collection view, the
             // deck view, the histogram and its toggle; the views' panels are the editor's panels
-            // whose canvas groups gate input; the tutorial panels sit under the tutorial roots.
+            // whose canvas groups gate input; the tutorial panels sit under the tutorial roots; the
+            // scene shows card tooltips through its tooltip manager.
             SceneKit.Shape<DeckEditorUi>(editor =>
             {
                 EditorLayout(editor.HorizontalEditorLayout, editor.histogramToggleH, out editor.collectionPanelH, out editor.deckPanelH);
@@ -105,10 +106,19 @@ namespace BrisaTec.Ccg.Start
                             SceneKit.Add<LerpToggleCanvasGroup>(SceneKit.Child(tutorials.gameObject, name));
                 }
                 WithCanvasGroup(editor.BackPanel);
+                // The Back panel (saved closed) holds Save and Exit, Exit without saving and Cancel (their saved clicks).
+                if (editor.BackPanel != null && editor.BackPanel.GetComponentInChildren<ProxyButton>(true) == null)
+                {
+                    LabelledClick(editor.BackPanel, "Editor_SaveAndExit", editor, "OnSettingsSaveAndExitButtonClicked");
+                    LabelledClick(editor.BackPanel, "Editor_ExitWithoutSaving", editor, "OnSettingsExitWithoutSavingButtonClicked");
+                    LabelledClick(editor.BackPanel, "Cancel", editor, "OnSettingsCancelButtonClicked");
+                    editor.BackPanel.gameObject.SetActive(false);
+                }
                 // The scene's canvas scales with the screen.
                 Canvas canvas = editor.GetComponentInParent<Canvas>();
                 if (canvas != null && canvas.GetComponent<ScreenSizeCanvasScaler>() == null)
                     canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
+                TooltipManager(editor);
                 Gallery(editor);
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
@@ -121,8 +131,7 @@ namespace BrisaTec.Ccg.Start
             // through its gallery (as the deck editor does).
             SceneKit.Shape<CardCollectionUi>(ui =>
             {
-                if (ui.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
-                    SceneKit.Add<UITooltipManager>(SceneKit.Child(ui.transform.parent.gameObject, "UITooltipManager"));
+                TooltipManager(ui);
                 Gallery(ui);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
@@ -158,6 +167,14 @@ namespace BrisaTec.Ccg.Start
             {
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
+            });
+            // The crafting panel's ways to make a card each sit in their panel (essence, wild card,
+            // mythril), which shows only for the cards it can make.
+            SceneKit.Shape<CraftingPanel>(panel =>
+            {
+                InPanel(panel.MakeEssencePanel, panel.MakeEssenceButton, panel.MakeCost, panel.MakeCostAdjustedMouseOver);
+                InPanel(panel.WildPanel, panel.MakeWildButton, panel.WildCost, panel.WildCostIcon);
+                InPanel(panel.MythrilPanel, panel.PrestigeButton, panel.PrestigeCost);
             });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>
@@ -269,11 +286,20 @@ namespace BrisaTec.Ccg.Start
             {
                 if (slug.Rewards.Length == 0)
                     slug.Rewards = Enumerable.Range(0, 4).Select(i => SceneKit.Add<PlayerLevelSlugReward>(SceneKit.Child(slug.RewardsPanel, "Reward" + i))).ToArray();
+                // The Claim button shows with its panel.
+                if (slug.ClaimButton != null && slug.ClaimPanel != null)
+                    slug.ClaimButton.transform.SetParent(slug.ClaimPanel.transform, false);
             });
             // An achievement slug's Claim button calls the slug (its saved click event).
             SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));
-            // A mission tile's Claim button calls the tile (its saved click event).
-            SceneKit.Shape<DailyMission>(mission => SavedClick.Add(mission.ClaimButton, mission, "Claim"));
+            // A mission tile's Claim and Reroll buttons call the tile (their saved click events).
+            SceneKit.Shape<DailyMission>(mission =>
+            {
+                SavedClick.Add(mission.ClaimButton, mission, "Claim");
+                SavedClick.Add(mission.RerollButton, mission, "Reroll");
+            });
+            // The reroll confirmation's button rerolls (its saved click event).
+            SceneKit.Shape<DailyMissionRerollConfirmation>(confirmation => LabelledClick(confirmation, "DailyMissionReroll", confirmation, "OnRerollClicked"));
             // The text input dialog's row of buttons (OK, Cancel and a third).
             SceneKit.Shape<TextInputDialog>(dialog =>
             {
@@ -299,6 +325,14 @@ namespace BrisaTec.Ccg.Start
                     panel.ContextMenu.ParentPanel = panel.gameObject;
                 }
                 panel.MatchHistoryPadding = panel.MatchHistoryPadding ?? new RectOffset();
+            });
+            // A match history row's player names are texts that take the pointer (their context menu) inside the list's scroll.
+            SceneKit.Shape<MatchHistoryEntry>(entry =>
+            {
+                entry.Player = NameText(entry.Player);
+                entry.PlayerP = NameText(entry.PlayerP);
+                entry.PlayerE1 = NameText(entry.PlayerE1);
+                entry.PlayerE2 = NameText(entry.PlayerE2);
             });
             // An emote slot's item list is the game's own dropdown.
             SceneKit.Shape<EmoteSlot>(slot =>
@@ -340,12 +374,49 @@ namespace BrisaTec.Ccg.Start
                     proxy.Events.onClick.AddListener(data => Call());
                 else if (Button is ButtonSprite sprite)
                     sprite.OnClick = Call;
+                else if (Button is Button button)
+                    button.onClick.AddListener(Call);
             }
 
             private void Call()
             {
                 Target.GetType().GetMethod(Method).Invoke(Target, null);
             }
+        }
+
+        /// <summary>Puts the parts under the panel that shows and hides them.</summary>
+        private static void InPanel(GameObject panel, params Component[] parts)
+        {
+            if (panel == null)
+                return;
+            foreach (Component part in parts)
+                if (part != null)
+                    part.transform.SetParent(panel.transform, false);
+        }
+
+        /// <summary>A player name's text, as a NestedScrollText in its place.</summary>
+        private static Text NameText(Text text)
+        {
+            if (text == null || text is NestedScrollText)
+                return text;
+            GameObject go = text.gameObject;
+            UnityEngine.Object.DestroyImmediate(text, true);
+            return go.AddComponent<NestedScrollText>();
+        }
+
+        /// <summary>The scene's tooltip manager, beside the view whose cards show tooltips.</summary>
+        private static void TooltipManager(Component view)
+        {
+            if (view.transform.parent != null && view.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
+                SceneKit.Add<UITooltipManager>(SceneKit.Child(view.transform.parent.gameObject, "UITooltipManager"));
+        }
+
+        /// <summary>A labelled button under parent whose saved click calls the method on the target.</summary>
+        private static void LabelledClick(Component parent, string label, MonoBehaviour target, string method)
+        {
+            ProxyButton button = SceneKit.Add<ProxyButton>(SceneKit.Child(parent.gameObject, method));
+            button.Text = label;
+            SavedClick.Add(button, target, method);
         }
 
         /// <summary>The scene's gallery, beside the view that opens cards' art in it.</summary>

@@ -228,8 +228,9 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
             StandAloneClient.Frame();
             OptionsNetworkPanel network = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
-            network.gameObject.SetActive(true);
-            network.Show();
+            OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == network).Tab
+                .OnPointerClick(new PointerEventData(EventSystem.current));
+            StandAloneClient.Frame();
             Assert.Equal("Renamed", network.StandAloneProfileDropdown.options[network.StandAloneProfileDropdown.value].text);
             Assert.Equal(BrisaTec.Ccg.Start.SettingsShapes.Profiles.Length + 1, network.StandAloneProfileDropdown.options.Count);
             StandAloneClient.AssertNoErrors();
@@ -269,8 +270,7 @@ namespace BrisaTec.Ccg.Tests
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.Click();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging && MainMenu2.Instance != null, 30));
             Assert.Equal("Story", client.CurrentScene.SubScene);
-            // The new player is welcomed over it (the Story panel closes).
-            Assert.True(Engine.RunUntil(() => client.CurrentPanel == EPanel.Welcome && !(StoryPanel.IsInstantiated && StoryPanel.Instance.IsActive()), 5));
+            Assert.True(Engine.RunUntil(() => StoryPanel.IsInstantiated && StoryPanel.Instance.IsActive(), 5));
 
             // The network page: Player2, Apply.
             MainMenu2.Instance.OnBackButtonPressed();
@@ -278,8 +278,9 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
             StandAloneClient.Frame();
             OptionsNetworkPanel network = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
-            network.gameObject.SetActive(true);
-            network.Show();
+            OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == network).Tab
+                .OnPointerClick(new PointerEventData(EventSystem.current));
+            StandAloneClient.Frame();
             network.StandAloneProfileDropdown.value = 1;
             MainMenu2 applied = MainMenu2.Instance;
             network.ApplyButton.Instance.Click();

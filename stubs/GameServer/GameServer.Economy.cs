@@ -122,7 +122,8 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return Send(s, new PackOpenResponse_FeCl(m.Token, cards), true);
             };
 
-            // The store, with gold or mythril (SStore).
+            // The store, with gold or mythril (SStore), through the store's action handlers.
+            StoreActionHandlerCollection.StaticInitialize();
             handlers[EMessage.BuyStoreItemWithGold] = async (s, m) =>
             {
                 List<NetMessage> updates = null;

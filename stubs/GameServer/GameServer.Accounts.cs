@@ -48,8 +48,11 @@ namespace BrisaTec.Ccg.ServerStandIn
                 KeyValuePair<Account, bool> pending;
                 lock (sync)
                     pendingTwoFactor.TryGetValue(s, out pending);
-                if (pending.Key == null || TwoFactorCodes[pending.Key] != ((LoginWithTwoFactorMessage)m).Code)
+                if (pending.Key == null)
                     return Send(s, new ErrorMessage(m.Token, "InvalidLogin"), false);
+                // A wrong code: the code is asked for again, as at first.
+                if (TwoFactorCodes[pending.Key] != ((LoginWithTwoFactorMessage)m).Code)
+                    return Send(s, new LoginResponseMessage(m.Token, pending.Key.Id, null, 0, true), false);
                 lock (sync)
                     pendingTwoFactor.Remove(s);
                 return logIn(s, m, pending.Key, pending.Value);

@@ -6,11 +6,17 @@ using UnityEngine;
 namespace BrisaTec.Ccg.ServerStandIn
 {
     /// <summary>
-    /// Usage: GameServer [--port N] [--level N]. Prints the URLs to give the client, then serves
-    /// until Ctrl+C. --level sets the accounts' player level (Two-Headed Giant opens at 4, Ranked at 5).
+    /// Usage: GameServer [--port N] [--level N] [--maintenance STATUS] [--announcement TITLE TEXT].
+    /// Prints the URLs to give the client and its accounts, then serves until Ctrl+C. --level sets
+    /// the accounts' player level (Two-Headed Giant opens at 4, Ranked at 5); --maintenance takes the
+    /// game down for maintenance (the login shows STATUS); --announcement is the server's
+    /// announcement the main menu shows. One account asks for a two-factor code at login.
     /// </summary>
     public static class Program
     {
+        /// <summary>The code twofactor@example.com's login asks for.</summary>
+        public const int TwoFactorCode = 246810;
+
         static int Main(string[] args)
         {
             int port = 0;
@@ -27,6 +33,20 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Console.Error.WriteLine("--level takes a number");
                 return 2;
             }
+            i = Array.IndexOf(args, "--maintenance");
+            if (i >= 0 && i + 1 >= args.Length)
+            {
+                Console.Error.WriteLine("--maintenance takes the status text");
+                return 2;
+            }
+            string maintenance = i >= 0 ? args[i + 1] : null;
+            i = Array.IndexOf(args, "--announcement");
+            if (i >= 0 && i + 2 >= args.Length)
+            {
+                Console.Error.WriteLine("--announcement takes a title and a text");
+                return 2;
+            }
+            int announcement = i;
             // The shared rules code asks ClientController for the server's time (loot tables) and
             // tells it of ranking changes. With no client in this program, a ClientController that
             // never runs (a dormant prefab's) is the one it reaches, answering with this machine's clock.
@@ -40,6 +60,13 @@ namespace BrisaTec.Ccg.ServerStandIn
                 // Online play pairs accounts: more players for a second client (1v1) or four (2v2).
                 for (int n = 2; n <= 4; n++)
                     Console.WriteLine("  account: {0} / {1}", server.CreateAccount("player" + n + "@example.com", GameServer.Password, "Player" + n).Email, GameServer.Password);
+                GameServer.Account twoFactor = server.CreateAccount("twofactor@example.com", GameServer.Password, "TwoFactor");
+                server.TwoFactorCodes[twoFactor] = TwoFactorCode;
+                Console.WriteLine("  account: {0} / {1}, two-factor code {2}", twoFactor.Email, GameServer.Password, TwoFactorCode);
+                server.IsGameAvailable = maintenance == null;
+                server.MaintenanceStatus = maintenance;
+                if (announcement >= 0)
+                    server.Announcement = new TitleTextPair(args[announcement + 1], args[announcement + 2]);
                 if (level > 0)
                     foreach (GameServer.Account account in server.Accounts)
                         account.Player.Level = level;

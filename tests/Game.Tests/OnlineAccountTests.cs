@@ -137,5 +137,82 @@ namespace BrisaTec.Ccg.Tests
             Assert.Null(GameDialog.CurrentText);
             AssertNoErrors();
         }
+
+        /// <summary>As a user on the login panel: e-mail, password, remember me, Login.</summary>
+        private static void TypeAndClickLogin(string email, string password, bool rememberMe = false)
+        {
+            if (Menu.LoginOrContinueAsGuestPanel.IsActive)
+                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+            Await(() => Menu.LoginPanel.IsActive, "login panel");
+            Menu.LoginPanel.EmailField.Instance.text = email;
+            Menu.LoginPanel.PasswordField.Instance.text = password;
+            Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
+            EngineLoop.RunFrame();
+            Menu.LoginPanel.LoginButton.Instance.Click();
+        }
+
+        private static bool MainMenuShowsTheAccount()
+        {
+            return Client.IsLoggedIn && Client.HasPlayerData && Client.CurrentPanel == EPanel.Main;
+        }
+
+        [Fact]
+        public void TheProgramsTwoFactorAccountAsksForTheCodeAgainAfterAWrongOne()
+        {
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            TypeAndClickLogin("twofactor@example.com", GameServer.Password);
+            Await(() => Menu.TFAPanel.IsActive, "two-factor panel");
+            EngineLoop.RunFrame();
+            Menu.TFAPanel.PasscodeField.text = "111111";
+            Menu.TFAPanel.SubmitButton.Instance.Click();
+            // Asked again: the panel stays over a login still waiting for the code.
+            Engine.RunUntil(() => GameDialog.CurrentText != null, 3);
+            Assert.Null(GameDialog.CurrentText);
+            Assert.True(Menu.TFAPanel.IsActive);
+            Assert.Equal(ConnectionState.LoggingInTFA, Client.ConnectionState);
+
+            Menu.TFAPanel.PasscodeField.text = ServerStandIn.Program.TwoFactorCode.ToString();
+            Menu.TFAPanel.SubmitButton.Instance.Click();
+            Await(MainMenuShowsTheAccount, "main menu after the code");
+            Assert.Equal("TwoFactor", Client.PlayerData.Name);
+            AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheProgramsAnnouncementShowsAtLogin()
+        {
+            StartServer("--announcement", "Patch notes", "New cards this week.");
+            MainMenu2.CServerAnnouncementPanel.Closed = false;
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            Assert.True(Menu.ServerAnnouncements.IsActive, "no announcement");
+            Assert.Equal("Patch notes", Menu.ServerAnnouncements.Title.text);
+            Assert.Equal("New cards this week.", Menu.ServerAnnouncements.Text.text);
+            Menu.ServerAnnouncements.CloseButton.Instance.Click();
+            AssertNoErrors();
+        }
+
+        [Fact]
+        public void ARememberedLoginDuringMaintenanceShowsTheMessageThenTheKnownUsersName()
+        {
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            TypeAndClickLogin(GameServer.Email, GameServer.Password, rememberMe: true);
+            Await(MainMenuShowsTheAccount, "main menu");
+            AssertNoErrors();
+
+            // The server down for maintenance at the next start: the saved login fails with its message.
+            server.Dispose();
+            server = new ServerProgram(Environment.GetEnvironmentVariable("UNITY_STANDIN_HOME"), new[] { "--maintenance", "Back in an hour." });
+            NewProcess(false);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Await(() => GameDialog.CurrentText != null, "maintenance message");
+            Assert.Equal("Back in an hour.", GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            Await(() => Menu.LoginKnownUser.IsActive, "known user panel");
+            Assert.Equal("ServerTester", Menu.LoginKnownUser.PlayerName.text);
+            Assert.False(Client.IsLoggedIn);
+            AssertNoErrors();
+        }
     }
 }

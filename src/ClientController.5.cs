@@ -408,6 +408,13 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 			setPlayerData(message.Data);
+			// The known-user panel of a later start shows the account's name and portrait.
+			if (!IsStandAlone && LoginInfo != null)
+			{
+				LoginInfo.PlayerName = playerData.Name;
+				LoginInfo.Portrait = playerData.Portrait;
+				SaveLoginInfo();
+			}
 			return true;
 		}
 

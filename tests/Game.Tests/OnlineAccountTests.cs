@@ -214,5 +214,35 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(Client.IsLoggedIn);
             AssertNoErrors();
         }
+
+        /// <summary>The Quests band's levels tab: level 2's Claim, the rewards clicked through, then the missions tab's three daily missions.</summary>
+        private static void ClaimLevelTwoAndSeeTheDailyMissions()
+        {
+            int gold = Client.Gold;
+            PlayerProgressionPanel quests = OnlineEconomyTests.QuestsTab(p => p.LevelsButton);
+            OnlineEconomyTests.Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => Client.Gold == gold + 100);
+            quests.MissionsButton.isOn = true;
+            Await(() => DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().Count(m => m.Guid.IsValid) == SDailyMissionCollection.MaxDailyMissions, "the daily missions");
+            Assert.True(Client.PlayerData.IsDailyMissionsUnlocked);
+        }
+
+        [Fact]
+        public void TheLevelTwoRewardUnlocksTheDailyMissionsOnlineAndStandAlone()
+        {
+            StartServer("--level", "2");
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            ClaimLevelTwoAndSeeTheDailyMissions();
+            AssertNoErrors();
+
+            // A local profile at level 2.
+            Engine.Fresh();
+            StandAloneClient.Welcomed(save => save.Level = 2);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(true, Frames));
+            ClaimLevelTwoAndSeeTheDailyMissions();
+            // Kept in the profile.
+            StandAloneClient.Frame();
+            Assert.Equal(SDailyMissionCollection.MaxDailyMissions, StandAloneClient.Saved().DailyMissionCollection.DailyMissions.Count);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

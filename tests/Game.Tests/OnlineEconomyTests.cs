@@ -26,7 +26,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>Clicks through the rewards shown until done.</summary>
-        private static void ClickThroughRewards(Func<bool> done)
+        internal static void ClickThroughRewards(Func<bool> done)
         {
             Await(() =>
             {
@@ -112,7 +112,7 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        private static bool Clickable(ProxyButton button)
+        internal static bool Clickable(ProxyButton button)
         {
             return button.Instance.IsActive() && button.Instance.IsInteractable();
         }
@@ -283,7 +283,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The main menu's Quests button, then the band's tab.</summary>
-        private static PlayerProgressionPanel QuestsTab(Func<PlayerProgressionPanel, XToggle> tab)
+        internal static PlayerProgressionPanel QuestsTab(Func<PlayerProgressionPanel, XToggle> tab)
         {
             MainMenu2.Instance.QuestsMenuClick();
             Await(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null, "the quests band");
@@ -422,7 +422,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The reward row's Claim button, then a click through the rewards shown until done.</summary>
-        private static void Claim<T>(Component panel, int level, Func<bool> done) where T : BaseRewardSlug
+        internal static void Claim<T>(Component panel, int level, Func<bool> done) where T : BaseRewardSlug
         {
             T slug = null;
             Await(() => (slug = panel.GetComponentsInChildren<T>().FirstOrDefault(r => r.RewardLevel == level)) != null && Clickable(slug.ClaimButton), "the reward row's Claim");

@@ -221,6 +221,11 @@ namespace BrisaTec.Ccg
 				case EMessage.DailyMissionClaim:
 					handleTypedMessage<DailyMissionClaimResponse_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionClaimResponse(m));
 					break;
+				case EMessage.SetOption:
+					// The server's answer to a favourite card or cardback: the player's copy takes the value it kept,
+					// as stand-alone applies it (the emote slot and the faction panel apply theirs).
+					handleTypedMessage<SetOptionMessage>(message, m => m.Option != null && m.Option.StartsWith("fav", StringComparison.Ordinal) && applyOptionLocally(m.Option, m.Value) == null);
+					break;
 				case EMessage.PaymentConfig:
 					handleTypedMessage<PaymentConfigMessage>(message, m =>
 					{

@@ -256,6 +256,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             // The profile and the player's settings, kept in the account's player data.
             handlers[EMessage.ChangePlayerName] = (s, m) =>
             {
+                // One name change per account (the client's UsedNameChange).
+                if (s.Account.Player.GetFlag(PlayerDataStatusFlags.UsedNameChange))
+                    return Send(s, new ErrorMessage(m.Token, "ErrorNameChangeUsed"), true);
                 s.Account.Player.Name = arg<string>(m, "Text");
                 s.Account.Player.SetFlag(PlayerDataStatusFlags.UsedNameChange, true);
                 return Send(s, new SuccessMessage(m.Token), true);

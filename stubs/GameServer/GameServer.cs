@@ -201,6 +201,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 Player = player,
             };
             player.AccountId = account.Id;
+            player.Email = email;
             lock (sync)
                 Accounts.Add(account);
             return account;

@@ -244,5 +244,60 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(SDailyMissionCollection.MaxDailyMissions, StandAloneClient.Saved().DailyMissionCollection.DailyMissions.Count);
             StandAloneClient.AssertNoErrors();
         }
+
+        /// <summary>The main menu's profile, with the name shown.</summary>
+        private static PlayerProfileDetailsPanel Profile()
+        {
+            MainMenu2.Instance.ProfileClick();
+            Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == Client.PlayerData.Name, "the profile");
+            return PlayerProfileDetailsPanel.Instance;
+        }
+
+        /// <summary>The profile's edit-name button, the name typed, OK.</summary>
+        private static void Rename(PlayerProfileDetailsPanel profile, string name)
+        {
+            profile.EditNameButton.Instance.Click();
+            Await(() => TextInputDialog.Instance != null, "the name dialog");
+            TextInputDialog.Instance.Input.Instance.text = name;
+            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Assert.Equal(Localization.Get("ChangingName"), GameDialog.CurrentText);
+            Await(() => GameDialog.CurrentText != Localization.Get("ChangingName"), "the name's answer");
+        }
+
+        [Fact]
+        public void TheProfileShowsTheFavouriteCardPickedAndKeepsTheOneRename()
+        {
+            var tideSprite = (GUID)0x0c701821c1b25f59ul;     // owned; DefaultPlayer's favourite is Ember Imp
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            Assert.Equal(GameServer.Email, Client.PlayerData.Email);
+
+            // The collection: the card's info panel, its favourite button; back to the main menu.
+            CraftingJobTests.OpenCraftingPanel(tideSprite);
+            CardInfoPanel info = CardCollectionUi.Instance.CardInfoPanel;
+            info.FavoriteButton.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Await(() => Client.FavoriteCard == tideSprite, "the favourite card");
+            while (ModalStates.TryEscape())
+                EngineLoop.RunFrame();
+            TopBar.Instance.BackButton.Click();
+            Await(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !Client.IsSceneChanging && Client.CurrentPanel == EPanel.Main, "the main menu");
+            PlayerProfileDetailsPanel profile = Profile();
+            Assert.Contains(profile.Details.content.GetComponentsInChildren<PlayerProfileDetailsEntry>(),
+                e => e.Label.text == Localization.Get("FavoriteCard") && e.Value.text == Localization.Get(CardDatabase.Instance.GetCardData(tideSprite, "").name));
+
+            // A rename, then a second one while the panel still offers it: the server keeps the first.
+            Rename(profile, "Renamed");
+            Assert.Null(GameDialog.CurrentText);
+            Assert.Equal("Renamed", profile.NameField.text);
+            Rename(profile, "Again");
+            Assert.Equal(Localization.Get("ErrorNameChangeUsed"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            NewProcess();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            profile = Profile();
+            Assert.Equal("Renamed", profile.NameField.text);
+            Assert.False(profile.EditNameButton.gameObject.activeSelf);
+            AssertNoErrors();
+        }
     }
 }

@@ -1087,7 +1087,11 @@ namespace BrisaTec.Ccg
 			request(new Request_ClFe(EMessage.GetDeckList, GetResponseToken()), this, (reply, ctx) =>
 			{
 				handleCommonReply(reply);
-				callback?.Invoke(DeckList);
+				// A caller gone meanwhile (the deck list left for the editor) gets no answer.
+				if (!(callback?.Target is UnityEngine.Object caller) || caller != null)
+				{
+					callback?.Invoke(DeckList);
+				}
 			});
 		}
 

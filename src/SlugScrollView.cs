@@ -547,8 +547,9 @@ namespace BrisaTec.Ccg
         SelectSound?.Play2D();
       }
 
-      // select the centered slug for this scroll position
-      selectSlug(centeredSlug);
+      // select the centered slug for this scroll position (of those left: a delete whose animation the loop
+      // replaced has finished and removed its slug)
+      selectSlug(Mathf.Min(centeredSlug, slugs.Count - 1));
       return true;
     }
 

@@ -299,5 +299,67 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(profile.EditNameButton.gameObject.activeSelf);
             AssertNoErrors();
         }
+
+        /// <summary>The deck list: the main menu's deck button unless it shows already, until its buttons take clicks.</summary>
+        private static DeckManager DeckList()
+        {
+            if (Client.CurrentPanel != EPanel.DeckSelect)
+                MainMenu2.Instance.DeckClick();
+            Await(() => DeckManager.Instance != null && DeckManager.Instance.NewButton.Interactable
+                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager");
+            return DeckManager.Instance;
+        }
+
+        /// <summary>The deck manager's New, then the editor's Save and Exit of the empty deck (OK to its prompt): back on the deck list.</summary>
+        private static DBID SaveANewDeck()
+        {
+            DeckList().NewButton.Instance.Click();
+            Await(() => OnlineEconomyTests.SceneShows("DeckEditor") && DeckEditorUi.Instance != null && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation, "the editor");
+            Await(() =>
+            {
+                if (!ModalStates.Instance.IsActive(ModalState.DeckEditorTutorial))
+                    return true;
+                FullScreenOverlay.Instance.Click();
+                return false;
+            }, "the tutorial's end");
+            Deck made = DeckEditorUi.Instance.Deck;
+            DeckEditorUi.Instance.OnSettingsSaveAndExitButtonClicked();
+            GameDialog.Choose(0);
+            Await(() => OnlineEconomyTests.SceneShows(Globals.MainMenu2SceneName) && Client.CurrentPanel == EPanel.DeckSelect && Client.HasDeck(made.Dbid), "the deck list");
+            return made.Dbid;
+        }
+
+        [Fact]
+        public void TwoNewDecksAreSavedAndTheLastDeckOfTheListDeleted()
+        {
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            int decks = Client.DeckList.Count;
+            SaveANewDeck();
+            SaveANewDeck();
+            Assert.Equal(decks + 2, Client.DeckList.Count);
+
+            // The list's last deck: its Delete, OK.
+            DeckManager manager = DeckList();
+            DeckSlug last = manager.DeckManagerScrollView.GetComponentsInChildren<DeckSlug>().Last();
+            OnlineEconomyTests.ScrollTo(manager, last.Dbid);
+            Await(() => OnlineEconomyTests.Clickable(manager.DeleteButton), "the deck's Delete");
+            manager.DeleteButton.Instance.Click();
+            GameDialog.Choose(0);
+            // Frame by frame, the list shows one of its decks as the current one.
+            var noCurrent = new List<int>();
+            Engine.RunUntil(() =>
+            {
+                if (manager.DeckManagerScrollView.CurrentSlug == null)
+                    noCurrent.Add(manager.DeckManagerScrollView.Current);
+                return false;
+            }, 2);
+            Assert.Empty(noCurrent);
+            Assert.False(Client.HasDeck(last.Dbid));
+            Assert.Equal(decks + 1, Client.DeckList.Count);
+            // The list shows a deck, the one before.
+            Assert.NotNull(manager.DeckManagerScrollView.CurrentSlug);
+            AssertNoErrors();
+        }
     }
 }

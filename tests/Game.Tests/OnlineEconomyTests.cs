@@ -37,7 +37,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
 
-        private static bool SceneShows(string name)
+        internal static bool SceneShows(string name)
         {
             return SceneManager.GetActiveScene().name == name && !ClientController.Instance.IsSceneChanging;
         }
@@ -52,7 +52,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The deck list scrolled to the deck's slug.</summary>
-        private static void ScrollTo(DeckManager manager, DBID deck)
+        internal static void ScrollTo(DeckManager manager, DBID deck)
         {
             for (int i = 0; manager.DeckManagerScrollView.CurrentSlug.Dbid != deck; i++)
             {

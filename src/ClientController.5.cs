@@ -1340,6 +1340,11 @@ namespace BrisaTec.Ccg
 					playerData.Email = email;
 					SaveLoginInfo();
 				}
+				else
+				{
+					// The change-e-mail panel shows it in its message box, not also the main menu's error dialog.
+					ctx.MarkMessageHandled();
+				}
 				callback?.Invoke(error);
 			});
 		}

@@ -29,6 +29,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                     return Task.CompletedTask;
                 };
             routes["/Account/RegisterJsonGame"] = register;
+            routes["/Account/RegisterGuest"] = registerGuest;
             handlers[EMessage.LoginWithPassword] = (s, m) =>
             {
                 var login = (LoginWithPasswordMessage)m;
@@ -66,6 +67,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             {
                 Account guest = CreateAccount(null, Guid.NewGuid().ToString("N"), "Guest" + Accounts.Count);
                 guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+                // The register notice's website sign-up names the guest by its id and this token.
+                guest.Player.GuestRegisterToken = Guid.NewGuid().ToString("N");
                 return Send(s, new CreateGuestAccountResponseMessage_FeCl(m.Token, guest.Id, guest.Password), false);
             };
             handlers[EMessage.LoginAsGuest] = (s, m) =>
@@ -98,14 +101,19 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.LoginNotification] = (s, m) =>
             {
+                // A notice the client showed on its own (the register prompt's) may be the account's first.
+                if (s.Account.Player.PlayerLoginNotificationData == null)
+                    s.Account.Player.PlayerLoginNotificationData = new Dictionary<GUID, PlayerLoginNotificationData>();
                 SLoginNotificationController.AcknowledgeNotification(XDebug.LogInstance, ((LoginNotificationAcknowledged_ClFe)m).LoginNotificationDataGuid, s.Account.Player);
                 return Task.CompletedTask;
             };
             handlers[EMessage.ChangeEmail] = (s, m) =>
             {
                 string email = ((ChangeEmailMessage_ClFe)m).Email;
-                if (string.IsNullOrEmpty(email) || !email.Contains('@') || find(a => a.Email == email && a != s.Account) != null)
-                    return Send(s, new ErrorMessage(m.Token, "InternalError"), true);
+                if (string.IsNullOrEmpty(email) || !email.Contains('@'))
+                    return Send(s, new ErrorMessage(m.Token, "InvalidEmail"), true);
+                if (find(a => a.Email == email && a != s.Account) != null)
+                    return Send(s, new ErrorMessage(m.Token, Globals.ErrorEmailInUseKey), true);
                 s.Account.Email = email;
                 s.Account.Player.Email = email;
                 VerificationMailsSent.Add(email);
@@ -193,6 +201,48 @@ namespace BrisaTec.Ccg.ServerStandIn
             Account account = CreateAccount(email, password, userName);
             var user = new Dictionary<string, object> { { "id", account.Id.ToString() }, { "gameLoginToken", account.LoginToken } };
             Respond(context, 200, Json.Write(new Dictionary<string, object> { { "userDataBasic", user } }));
+        }
+
+        /// <summary>
+        /// The website's sign-up of a guest (the register notice opens it with the guest's id and
+        /// register token): its form, then on the e-mail posted the guest keeps playing as a guest
+        /// whose address waits for verification, and a verification mail goes to it.
+        /// </summary>
+        private async Task registerGuest(HttpListenerContext context)
+        {
+            string id = context.Request.QueryString["accountId"], token = context.Request.QueryString["guestRegisterToken"];
+            Account guest = find(a => a.Id.value.ToString() == id && a.Player.IsGuestAccount && a.Player.GuestRegisterToken == token && token != null);
+            if (guest == null)
+            {
+                Respond(context, 404, "<html><body>Unknown guest.</body></html>", "text/html");
+                return;
+            }
+            if (context.Request.HttpMethod != "POST")
+            {
+                Respond(context, 200, "<html><body><form method=\"post\"><input name=\"email\" type=\"email\"><button>Register</button></form></body></html>", "text/html");
+                return;
+            }
+            string email;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                email = System.Web.HttpUtility.ParseQueryString(await reader.ReadToEndAsync().ConfigureAwait(false))["email"];
+            if (string.IsNullOrEmpty(email) || !email.Contains('@') || find(a => a.Email == email) != null)
+            {
+                Respond(context, 400, "<html><body>Enter an e-mail address not yet registered.</body></html>", "text/html");
+                return;
+            }
+            Respond(context, 200, "<html><body>Check your e-mail to verify " + WebUtility.HtmlEncode(email) + ".</body></html>", "text/html");
+            await gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                guest.Email = guest.Player.Email = email;
+                guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
+                VerificationMailsSent.Add(email);
+                await Push(guest, new PlayerDataMessage(0, guest.Player)).ConfigureAwait(false);
+            }
+            finally
+            {
+                gate.Release();
+            }
         }
 
         private Account find(Func<Account, bool> match)

@@ -707,6 +707,9 @@ namespace BrisaTec.Ccg.ServerStandIn
                 {
                     own.Rewards = rewards;
                     account.Player.MatchHistory.RecordResult(result, own);
+                    // A win counts in the account's play statistics (the profile's wins, a guest's register prompt).
+                    if (own.IsWinner)
+                        account.Player.PlayStats.RecordWin(result.MatchType);
                 }
                 ArenaState arena = account.Player.ArenaState;
                 if (game.Setup.MatchType == MatchType.Arena && arena != null && own != null)

@@ -361,5 +361,97 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotNull(manager.DeckManagerScrollView.CurrentSlug);
             AssertNoErrors();
         }
+
+        /// <summary>The Play menu's Casual 1v1 against an AI seat, which concedes; the end screen's main menu button.</summary>
+        private static void WinACasualGame()
+        {
+            MainMenu2.Instance.MenuClick(EPanel.Casual1v1);
+            Casual1v1Panel panel = null;
+            Await(() => (panel = UnityEngine.Object.FindObjectOfType<Casual1v1Panel>()) != null && panel.IsActive() && panel.OkButton.Interactable, "the casual panel's Enter");
+            panel.OkButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun, 30), "no game started");
+            GameController game = GameController.Instance;
+            Await(() => GamePerformer.Instance.PresentationQueueEmpty, "the game's start shown");
+            GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
+            Await(() =>
+            {
+                if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                    RewardsController.Instance.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+                return game.winLoseController.LerpToggleButtonPanel.IsOn;
+            }, "the end screen's buttons");
+            game.winLoseController.ButtonLeft.Instance.Click();
+            Await(() => OnlineEconomyTests.SceneShows(Globals.MainMenu2SceneName) && Client.HasPlayerData && Client.CurrentPanel == EPanel.Casual1v1, "the casual panel");
+            // Escape until the main menu shows.
+            Await(() =>
+            {
+                Input.SetKey(KeyCode.Escape, true);
+                EngineLoop.RunFrame();
+                Input.SetKey(KeyCode.Escape, false);
+                Engine.RunUntil(() => Client.CurrentPanel == EPanel.Main, 1);
+                return Client.CurrentPanel == EPanel.Main;
+            }, "the main menu");
+        }
+
+        /// <summary>The change-e-mail panel from the unverified notice's resend: the address typed, Submit; the message it gets, closed.</summary>
+        private static string ChangeEmail(string email)
+        {
+            Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
+            Await(() => Menu.ChangeEmailPanel.IsActive, "change e-mail panel");
+            Menu.ChangeEmailPanel.EmailField.Instance.text = email;
+            Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
+            Await(() => Menu.MessageBox.IsActive, "message box");
+            string text = Menu.MessageBox.Text;
+            Menu.MessageBox.Button0.Instance.Click();
+            Await(() => !Menu.MessageBox.IsActive, "message box closed");
+            Assert.Null(GameDialog.CurrentText);
+            return text;
+        }
+
+        [Fact]
+        public void AGuestSignsUpOnTheWebsiteThenChangesItsEmailAndHasTheVerificationSentAgain()
+        {
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Await(() => Menu.TermsOfServicePrivacyPolicyDialog.IsActive(), "terms dialog");
+            EngineLoop.RunFrame();
+            Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance.Click();
+            Await(MainMenuShowsTheAccount, "main menu as a guest");
+            WinACasualGame();
+
+            // A guest with a win: the register prompt, the register notice, its Register opens the website's sign-up.
+            Await(() => Menu.RegisterPanel.IsActive, "register prompt");
+            Menu.RegisterPanel.RegisterButton.Instance.Click();
+            RegisterWarningPanel notice = null;
+            Await(() => (notice = Menu.LoadInPanelParent.GetComponentInChildren<RegisterWarningPanel>()) != null && notice.IsActive(), "register notice");
+            EngineLoop.RunFrame();
+            notice.RegisterButton.Instance.Click();
+            string page = Application.LastOpenedUrl;
+            Assert.StartsWith(server.BaseUrl + "Account/RegisterGuest?", page);
+
+            // In the browser: the form, the e-mail sent.
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                Assert.Contains("<form", http.GetStringAsync(page).Result);
+                var posted = http.PostAsync(page, new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string> { { "email", "guest@example.com" } })).Result;
+                Assert.True(posted.IsSuccessStatusCode);
+            }
+
+            // The game shows the address waiting for verification; the notice's resend opens the change-e-mail panel.
+            Await(() => Menu.AccountUnverifiedPanel.IsActive && Client.PlayerData.Email == "guest@example.com", "unverified notice");
+            Engine.RunUntil(() => false, 1);
+            Assert.Equal(Localization.Get("InvalidEmail"), ChangeEmail("not an address"));
+            Assert.Equal(Localization.Get(Globals.ErrorEmailInUseKey), ChangeEmail(GameServer.Email));
+            Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), ChangeEmail("new@example.com"));
+
+            // The profile's registration-pending notice sends the verification again.
+            GuestAccountRegisterPendingButton pending = Menu.PlayerProfile.GetComponentInChildren<GuestAccountRegisterPendingButton>();
+            Assert.Equal(Localization.GetFormatted("MainMenu_GuestRegisterPending", "new@example.com"), pending.Label.text);
+            pending.ResendButton.Instance.Click();
+            Await(() => GameDialog.CurrentText != null, "dialog after resending");
+            Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), GameDialog.CurrentText);
+            GameDialog.Choose(0);
+            AssertNoErrors();
+        }
     }
 }

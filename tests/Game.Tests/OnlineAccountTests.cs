@@ -48,7 +48,11 @@ namespace BrisaTec.Ccg.Tests
                 };
                 process.BeginErrorReadLine();
                 process.BeginOutputReadLine();
-                Assert.True(url.Task.Wait(60000), "the server program did not start");
+                if (!url.Task.Wait(60000))
+                {
+                    Dispose();
+                    Assert.Fail("the server program did not start");
+                }
                 BaseUrl = url.Task.Result;
             }
 
@@ -60,6 +64,9 @@ namespace BrisaTec.Ccg.Tests
             }
         }
 
+        private readonly string siteConfigUrl = MTSingleton<ClientSettings>.Instance.SiteConfigUrl;
+        private readonly string maintenanceStatusUrl = MTSingleton<ClientSettings>.Instance.MaintenanceModeStatusUrl;
+
         public OnlineAccountTests()
         {
             CardDatabase.Instantiate();
@@ -69,7 +76,8 @@ namespace BrisaTec.Ccg.Tests
         public void Dispose()
         {
             ClientSettings settings = MTSingleton<ClientSettings>.Instance;
-            settings.SiteConfigUrl = settings.MaintenanceModeStatusUrl = null;
+            settings.SiteConfigUrl = siteConfigUrl;
+            settings.MaintenanceModeStatusUrl = maintenanceStatusUrl;
             SiteConfig.ServerInstance = null;
             MaintenanceModeStatus.LastServerInstance = null;
             HttpAccessFactory.Shutdown();

@@ -221,6 +221,11 @@ namespace BrisaTec.Ccg
 				case EMessage.DailyMissionClaim:
 					handleTypedMessage<DailyMissionClaimResponse_FeCl>(message, m => HasDailyMissionCollection && DailyMissionCollection.HandleDailyMissionClaimResponse(m));
 					break;
+				case EMessage.SetOption:
+					// The server's answer to a favourite card or cardback: the player's copy takes the value it kept,
+					// as stand-alone applies it (the emote slot and the faction panel apply theirs).
+					handleTypedMessage<SetOptionMessage>(message, m => m.Option != null && m.Option.StartsWith("fav", StringComparison.Ordinal) && applyOptionLocally(m.Option, m.Value) == null);
+					break;
 				case EMessage.PaymentConfig:
 					handleTypedMessage<PaymentConfigMessage>(message, m =>
 					{
@@ -408,6 +413,13 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 			setPlayerData(message.Data);
+			// The known-user panel of a later start shows the account's name and portrait.
+			if (!IsStandAlone && LoginInfo != null)
+			{
+				LoginInfo.PlayerName = playerData.Name;
+				LoginInfo.Portrait = playerData.Portrait;
+				SaveLoginInfo();
+			}
 			return true;
 		}
 
@@ -1088,7 +1100,11 @@ namespace BrisaTec.Ccg
 			request(new Request_ClFe(EMessage.GetDeckList, GetResponseToken()), this, (reply, ctx) =>
 			{
 				handleCommonReply(reply);
-				callback?.Invoke(DeckList);
+				// A caller gone meanwhile (the deck list left for the editor) gets no answer.
+				if (!(callback?.Target is UnityEngine.Object caller) || caller != null)
+				{
+					callback?.Invoke(DeckList);
+				}
 			});
 		}
 
@@ -1336,6 +1352,11 @@ namespace BrisaTec.Ccg
 					LoginInfo.Email = email;
 					playerData.Email = email;
 					SaveLoginInfo();
+				}
+				else
+				{
+					// The change-e-mail panel shows it in its message box, not also the main menu's error dialog.
+					ctx.MarkMessageHandled();
 				}
 				callback?.Invoke(error);
 			});

@@ -122,7 +122,8 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return Send(s, new PackOpenResponse_FeCl(m.Token, cards), true);
             };
 
-            // The store, with gold or mythril (SStore).
+            // The store, with gold or mythril (SStore), through the store's action handlers.
+            StoreActionHandlerCollection.StaticInitialize();
             handlers[EMessage.BuyStoreItemWithGold] = async (s, m) =>
             {
                 List<NetMessage> updates = null;
@@ -255,6 +256,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             // The profile and the player's settings, kept in the account's player data.
             handlers[EMessage.ChangePlayerName] = (s, m) =>
             {
+                // One name change per account (the client's UsedNameChange).
+                if (s.Account.Player.GetFlag(PlayerDataStatusFlags.UsedNameChange))
+                    return Send(s, new ErrorMessage(m.Token, "ErrorNameChangeUsed"), true);
                 s.Account.Player.Name = arg<string>(m, "Text");
                 s.Account.Player.SetFlag(PlayerDataStatusFlags.UsedNameChange, true);
                 return Send(s, new SuccessMessage(m.Token), true);

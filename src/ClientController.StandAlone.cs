@@ -73,7 +73,7 @@ namespace BrisaTec.Ccg
 			GetInventory();
 		}
 
-		/// <summary>The server's answer to a claim or an auto-unmake, worked out on this machine; other requests are echoed.</summary>
+		/// <summary>The server's answer to a claim, an auto-unmake or a gauntlet's final rewards, worked out on this machine; other requests are echoed.</summary>
 		private NetMessage answerLocally(NetMessage message)
 		{
 			Rewards rewards = new Rewards();
@@ -103,6 +103,9 @@ namespace BrisaTec.Ccg
 					// the panel applies the reply to the collection and the essence.
 					List<AutoUnmake_FeCl.Info> cards = Collection.GetExcessCopies(GameSettings, out int count);
 					return new AutoUnmake_FeCl(message.Token, count, playerData.Essence, cards);
+				case GauntletAction_ClFe action when action.Action == GauntletState.EAction.CollectReward:
+					// The run's final rewards as the server works them out; the gauntlet panel applies them.
+					return new GauntletActionRewards_FeCl(message.Token, GauntletState.GetFinalRewards(IServerSettings, playerData, rng));
 				default:
 					return message;
 			}

@@ -109,7 +109,6 @@ namespace BrisaTec.Ccg
 		/// <summary>
 		/// Holds gold earned during the run until GetFinalRewards pays it out.
 		/// </summary>
-		[NonSerialized]
 		public Rewards RewardsEscrow;
 
 		#region Behaviours

@@ -744,7 +744,7 @@ public ProxyButton RewardsButton;
 					if (continueAnyway)
 					{
 						disableButtons();
-						if (XDebug.Verify(ClientController.Instance.IsLoggedIn))
+						if (XDebug.Verify(ClientController.Instance.IsLoggedIn || ClientController.Instance.IsStandAlone))
 						{
 							ulong tag = ClientController.Instance.RegisterMessageHandler(this, (untypedMessage, callbackContext) =>
 								{
@@ -777,7 +777,7 @@ public ProxyButton RewardsButton;
 									XDebug.Verify(false, "Unexpected response");
 								});
 
-							ClientController.Instance.Send(new GauntletAction_ClFe(tag, GauntletState.EAction.CollectReward, 0));
+							ClientController.SendEx(new GauntletAction_ClFe(tag, GauntletState.EAction.CollectReward, 0));
 						}
 					}
 					else

@@ -20,6 +20,9 @@ namespace BrisaTec.Ccg.Start
                 if (draft.CardHistogram != null)
                     Object.DestroyImmediate(draft.CardHistogram.gameObject);
                 draft.CardHistogram = MenuShapes.Histogram(SceneKit.Child(draft.gameObject, "CardHistogram"));
+                // A selected option shows its card's tooltips through the scene's tooltip manager.
+                if (draft.GetComponentInChildren<UITooltipManager>(true) == null)
+                    SceneKit.Add<UITooltipManager>(SceneKit.Child(draft.gameObject, "UITooltipManager"));
                 DraftOptionContainer options = draft.DraftOptionContainer;
                 options.Draft = draft;
                 draft.DraftPicksContainer.Draft = draft;

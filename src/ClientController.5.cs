@@ -1128,7 +1128,12 @@ namespace BrisaTec.Ccg
 			}
 			request(new Request_ClFe(EMessage.GauntletGetState, GetResponseToken()), this, (reply, ctx) =>
 			{
-				handleCommonReply(reply);
+				// The server's run, its draft's parameters put back as for received player data.
+				var state = reply as GauntletGetState_FeCl;
+				if (state != null && state.State != null && state.State.PostReceiveFixup())
+				{
+					GauntletState = state.State;
+				}
 				callback?.Invoke();
 			});
 		}
@@ -1144,7 +1149,12 @@ namespace BrisaTec.Ccg
 			}
 			request(new Request_ClFe(EMessage.ArenaGetState, GetResponseToken()), this, (reply, ctx) =>
 			{
-				handleCommonReply(reply);
+				// The server's run, or an arena not entered when the account has none.
+				var state = reply as ArenaGetState_FeCl;
+				if (state != null)
+				{
+					ArenaState = state.State != null && state.State.PostReceiveFixup() ? state.State : new ArenaState();
+				}
 				callback?.Invoke();
 			});
 		}

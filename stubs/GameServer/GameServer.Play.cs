@@ -195,9 +195,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             handlers[EMessage.GetRankedSeason] = (s, m) => Send(s, new GetRankedSeason_FeCl(m.Token, seasonInfo(playField<DBID>(m, "Dbid"))?.Clone("en-US")), true);
             handlers[EMessage.GetRanked] = (s, m) => Send(s, new GetRanked_FeCl(m.Token, leagueInfo(playField<DBID>(m, "Dbid"))), true);
             handlers[EMessage.JoinRanked] = (s, m) => joinRanked(s, m.Token);
-            handlers[EMessage.ArenaGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            handlers[EMessage.ArenaGetState] = (s, m) => Send(s, new ArenaGetState_FeCl(m.Token, s.Account.Player.ArenaState), true);
             handlers[EMessage.ArenaAction] = (s, m) => arenaAction(s, m);
-            handlers[EMessage.GauntletGetState] = (s, m) => Send(s, new PlayerDataMessage(m.Token, s.Account.Player), true);
+            handlers[EMessage.GauntletGetState] = (s, m) => Send(s, new GauntletGetState_FeCl(m.Token, s.Account.Player.GauntletState), true);
             handlers[EMessage.GauntletAction] = (s, m) => gauntletAction(s, m);
             handlers[EMessage.DraftPick] = (s, m) => draftPick(s, (DraftPick_ClFe)m);
             handlers[EMessage.Replay] = (s, m) =>

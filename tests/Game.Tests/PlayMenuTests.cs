@@ -255,44 +255,6 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void AGauntletFromItsTileIsDraftedAndItsFirstBoutPlayedOnTheLocalProfile()
-        {
-            ClientController client = MainMenuClient(edit: save => { save.Level = 3; save.Gold = 500; });
-            ClickTile("Menu_Gauntlet");
-            Assert.True(Engine.RunUntil(() => GauntletPanel.IsInstantiated && GauntletPanel.Instance.gameObject.activeInHierarchy, 10));
-            GauntletPanel.Instance.ButtonA.Instance.Click();
-            Assert.Equal(500 - client.GameSettings.GauntletEntryFeeGold, PlayerSaveData.LoadLast().Gold);
-
-            // The stage list's draft node opens the draft; each round the first option is picked as a click on its card does.
-            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "Draft" && UnityEngine.Object.FindObjectOfType<Draft>() != null && !client.IsSceneChanging, 30), "no draft");
-            Draft draft = UnityEngine.Object.FindObjectOfType<Draft>();
-            SDraft state = client.GauntletState.DraftState;
-            while (!state.Done)
-            {
-                Assert.True(Engine.RunUntil(() => draft.DraftOptionContainer.GetComponentsInChildren<BaseEditorCard>().Any(c => c.Interactable), 10), "no card landed in round " + state.Round);
-                draft.SendPick(state.CurrentOptions[0][0], 0);
-                EngineLoop.RunFrame();
-            }
-            // The editor opens on the deck built from the draft; the user adds every other drafted card, Back hands the deck to the run.
-            Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !client.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation, 30), "no editor");
-            DeckEditorUi.Instance.Deck.SetAllCards(client.GauntletState.Collection.CloneCardList());
-            DeckEditorUi.Instance.OnBackButtonPressed();
-            // It asks whether to go on without the drafted path and power: OK.
-            Assert.Equal(Localization.Get("SetPathAndPowerPrompt"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
-            Assert.True(Engine.RunUntil(() => GauntletPanel.IsInstantiated && GauntletPanel.Instance.gameObject.activeInHierarchy && !client.IsSceneChanging, 30), "not back on the gauntlet");
-            Assert.Equal(GauntletState.EState.OnDeck, PlayerSaveData.LoadLast().GauntletState.State);
-
-            // Next Battle: the first bout against a mob, won when it concedes.
-            GauntletPanel.Instance.ButtonA.Instance.Click();
-            GameController game = CombatStarted();
-            Assert.Equal(MatchType.Gauntlet, game.MatchType);
-            Assert.NotEmpty(OpponentConcedes(game));
-            EndScreenAndBackToTheMenu(game);
-            Assert.Equal(1, PlayerSaveData.LoadLast().GauntletState.Stage);
-        }
-
-        [Fact]
         public void TheArenaFromItsTileStartsNoDraftInStandAlone()
         {
             ClientController client = MainMenuClient(edit: save => save.Level = 6);

@@ -233,6 +233,9 @@ namespace BrisaTec.Ccg
 				case EMessage.MatchQueueActivityUpdate:
 					handleTypedMessage<MatchQueueActivityUpdate_FeCl>(message, handleMatchQueueActivityUpdate);
 					break;
+				case EMessage.QueueChallengeGame:
+					handleTypedMessage<QueueChallengeGame_FeCl>(message, handleQueueChallengeGame);
+					break;
 				case EMessage.MatchmakingQueueUpdate:
 					handleTypedMessage<MatchmakingQueueUpdate_FeCl>(message, handleMatchmakingQueueUpdate);
 					break;
@@ -2456,10 +2459,14 @@ namespace BrisaTec.Ccg
 			});
 		}
 
-		/// <summary>Shows a recorded game from the point of view of pov (the first player when invalid).</summary>
+		/// <summary>
+		/// Shows a game from the point of view of pov (the first player when invalid): the game pov
+		/// plays now (as the social lists know it, a friend's) is spectated as it goes on, another replayed.
+		/// </summary>
 		public void HandleReplayMessage(Replay_FeCl message, DBID pov)
 		{
-			HandleReplayMessage(message, pov, ReplayType.Replay);
+			bool running = message != null && pov.IsValid && ClientSocialManager.Instance.Lookup(pov, out string _, out GUID _, out MatchType _, out DBID playing) && playing == message.GameId;
+			HandleReplayMessage(message, pov, running ? ReplayType.Spectate : ReplayType.Replay);
 		}
 
 		private void HandleReplayMessage(Replay_FeCl message, DBID pov, ReplayType replayType)
@@ -2528,6 +2535,28 @@ namespace BrisaTec.Ccg
 			}
 			currentGameEventThrottle += 1f;
 			SendUnreliable(new Request_ClFe(EMessage.GameEvent, 0) { Dbid = GameId, GameEvent = gameEvent });
+		}
+
+		/// <summary>A 2v2 challenge's team in the queue (the host's request, his partner told by the server): queued as JoinMatchmakingQueue queues, as a group of two.</summary>
+		private bool handleQueueChallengeGame(QueueChallengeGame_FeCl message)
+		{
+			if (!string.IsNullOrEmpty(message.Error))
+			{
+				return false;
+			}
+			matchMakingData = new MatchMakingData
+			{
+				matchType = MatchType.TwoHG,
+				matchGroupId = message.MatchGroupId,
+				matchDeckId = HasDecklist ? DeckList.Equipped : DBID.Invalid,
+				matchQueueEnterTime = XTime.Milliseconds,
+				onDeckGameId = DBID.Invalid,
+				allowAutoReady = true,
+				playerCount = 2,
+			};
+			LookingForMatchTime = Time.time;
+			OnMatchMakingDataChanged?.Invoke(MatchMakingEvent.StatusUpdate, MatchType.TwoHG);
+			return true;
 		}
 
 		private bool handleMatchmakingQueueUpdate(MatchmakingQueueUpdate_FeCl message)

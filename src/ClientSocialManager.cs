@@ -1593,6 +1593,9 @@ namespace BrisaTec.Ccg
 		{
 			switch (message.Type)
 			{
+			case SocialNotify.Login:
+			case SocialNotify.EnterGame:
+			case SocialNotify.ExitGame:
 			case SocialNotify.Block:
 			case SocialNotify.Unblock:
 			case SocialNotify.Favorite:

@@ -115,7 +115,7 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
             });
             // The social panels: the community panel's labelled tabs and the find-player dialog's
-            // tabs sit in toggle groups; each of the organizer's slot containers holds a player slot.
+            // labelled tabs sit in toggle groups; each of the organizer's slot containers holds a player slot.
             // The dialog's select button and the organizer's button show the texts the code gives.
             // A social pop-up fades in and out, staying active (its Update registers it and times its entries).
             SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>().DisableOnFadeOut = false);
@@ -129,6 +129,8 @@ namespace BrisaTec.Ccg.Start
             {
                 dialog.TabContainer.gameObject.AddComponent<ToggleGroup>();
                 dialog.SelectButton.LocalizeText = false;
+                if (dialog.TabPrefab.GetComponentInChildren<TMPro.TextMeshProUGUI>(true) == null)
+                    SceneKit.Child(dialog.TabPrefab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
             });
             SceneKit.Shape<TournamentOrganizerPanel>(panel =>
             {

@@ -151,6 +151,13 @@ namespace BrisaTec.Ccg.ServerStandIn
                 var queue = (QueueChallengeGame_ClFe)m;
                 await Send(s, new QueueChallengeGame_FeCl(m.Token, queue.MatchGroupId, null), true).ConfigureAwait(false);
                 await enterQueue(s, m.Token, MatchType.TwoHG, DBID.Invalid, false, queue.MatchGroupId).ConfigureAwait(false);
+                // The host's partner who accepted queues with him as his team, his client told as the host's is.
+                PendingChallenge team;
+                if (Challenges.TryGetValue(queue.MatchGroupId, out team) && team.Challenger == s.Account && team.Accepted && team.Target.Session != null)
+                {
+                    await Push(team.Target, new QueueChallengeGame_FeCl(0, queue.MatchGroupId, null)).ConfigureAwait(false);
+                    await enterQueue(team.Target.Session, 0, MatchType.TwoHG, DBID.Invalid, false, queue.MatchGroupId).ConfigureAwait(false);
+                }
             };
             handlers[EMessage.CancelMatchmakingQueue] = (s, m) => leaveQueue(s.Account);
             handlers[EMessage.MatchmakingQueueUpdatePreferences] = (s, m) =>
@@ -540,6 +547,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             if (readyCount < match.Seats.Count)
                 return;
             Matches.Remove(gameId);
+            foreach (DBID group in match.Seats.Select(q => q.GroupId).Distinct().ToList())
+                await beginTeamChallenge(group).ConfigureAwait(false);
             var humans = match.Seats.Select(q => new KeyValuePair<Account, Deck>(q.Account, queueDeck(q.Account, q.MatchType, q.DeckId))).ToList();
             await StartGame(match.MatchType, humans, match.AiOpponent).ConfigureAwait(false);
         }
@@ -580,6 +589,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             PlayGame game = registerGame(setup, humans.Select(h => h.Key).ToList());
             foreach (Account account in game.Humans)
                 await Push(account, new StartMultiPlayerGame_FeCl(0, setup)).ConfigureAwait(false);
+            foreach (Account account in game.Humans)
+                await notifyFollowers(account, SocialNotify.EnterGame).ConfigureAwait(false);
             return game;
         }
 
@@ -720,6 +731,10 @@ namespace BrisaTec.Ccg.ServerStandIn
             game.Result = result;
             foreach (Account account in game.Humans)
                 await Push(account, new GameResult_FeCl(0, result)).ConfigureAwait(false);
+            // A matchmade game's players leave it (StartGame told their followers they entered; a gauntlet bout goes untold).
+            if (game.Setup.MatchType != MatchType.Gauntlet)
+                foreach (Account account in game.Humans)
+                    await notifyFollowers(account, SocialNotify.ExitGame).ConfigureAwait(false);
         }
     }
 }

@@ -19,6 +19,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             public Account Target;
             /// <summary>The organizer who paired them, or null for a friend's challenge.</summary>
             public Account Organizer;
+            /// <summary>A 2v2 partner's accept: the pair is a team until its host queues it and the game begins.</summary>
+            public bool Accepted;
         }
 
         /// <summary>Whom each account follows (with its flags) and blocks.</summary>
@@ -231,8 +233,14 @@ namespace BrisaTec.Ccg.ServerStandIn
         {
             await Send(s, new GameSettingsMessage(0, Settings), true).ConfigureAwait(false);
             await pushSocial(s.Account).ConfigureAwait(false);
-            foreach (Account follower in followersOf(s.Account.Id))
-                await pushSocial(follower).ConfigureAwait(false);
+            await notifyFollowers(s.Account, SocialNotify.Login).ConfigureAwait(false);
+        }
+
+        /// <summary>The account's followers hear it came online, entered or left a game (its entry then tells the game, which they can watch).</summary>
+        private async Task notifyFollowers(Account account, SocialNotify type)
+        {
+            foreach (Account follower in followersOf(account.Id))
+                await NotifySocial(follower, type, account).ConfigureAwait(false);
         }
 
         //----------------------------------------------------
@@ -271,11 +279,14 @@ namespace BrisaTec.Ccg.ServerStandIn
         {
             SocialFlags flags;
             followingOf(viewer.Id).TryGetValue(other.Id, out flags);
+            PlayGame game = Games.Values.FirstOrDefault(g => !g.IsOver && g.Humans.Contains(other));
             return new ClientSocialFriend(other.Id, other.Player.Name, ++socialSeq)
             {
                 Pic = other.Player.Portrait,
                 LastOnline = other.Session != null ? DateTime.MaxValue : DateTime.UtcNow,
                 Flags = flags,
+                MatchType = game != null ? game.Setup.MatchType : MatchType.None,
+                GameId = game != null ? game.Id : DBID.Invalid,
             };
         }
 
@@ -295,12 +306,14 @@ namespace BrisaTec.Ccg.ServerStandIn
                 {
                     if (social.Challengers == null)
                         social.Challengers = new Dictionary<DBID, Challenger>();
-                    social.Challengers[c.Challenger.Id] = new Challenger(c.MatchType, c.MatchGroupId, new NameIdPair(c.Challenger.Id, c.Challenger.Player.Name), false, DBID.Invalid);
+                    social.Challengers[c.Challenger.Id] = new Challenger(c.MatchType, c.MatchGroupId, new NameIdPair(c.Challenger.Id, c.Challenger.Player.Name), c.MatchType == MatchType.TwoHG, DBID.Invalid) { Accepted = c.Accepted };
                 }
                 else if (c.Challenger == viewer && c.Organizer == null)
                 {
                     social.CurrentChallenge = new Challenge(c.MatchType, c.MatchGroupId, new NameIdPair(viewer.Id, viewer.Player.Name), viewer.Player.DeckList.Equipped);
-                    social.CurrentChallenge.Add(SocialAction.Challenge1v1, new NameIdPair(c.Target.Id, c.Target.Player.Name));
+                    social.CurrentChallenge.Add(challengeAction(c.MatchType), new NameIdPair(c.Target.Id, c.Target.Player.Name));
+                    if (c.Accepted)
+                        social.CurrentChallenge.Accept(c.Target.Id);
                 }
             }
             return social;
@@ -388,18 +401,31 @@ namespace BrisaTec.Ccg.ServerStandIn
                     await Push(other, new SocialAction_FeCl(0, SocialAction.UnblockedBy, friend(other, me))).ConfigureAwait(false);
                     break;
                 case SocialAction.Challenge1v1:
+                case SocialAction.Challenge2v2Ally:
                     if (other.Session == null || blockingOf(other.Id).Contains(me.Id))
                     {
                         await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other), m.GameId, "ChallengeUnavailable"), true).ConfigureAwait(false);
                         return;
                     }
-                    await issueChallenge(me, other, MatchType.Versus, null, m.Token).ConfigureAwait(false);
+                    await issueChallenge(me, other, m.Action == SocialAction.Challenge2v2Ally ? MatchType.TwoHG : MatchType.Versus, null, m.Token).ConfigureAwait(false);
                     return;
                 case SocialAction.AcceptChallenge:
                 case SocialAction.DeclineChallenge:
                     if (challenge == null || challenge.Target != me || challenge.Challenger != other)
                     {
                         await Send(s, new ErrorMessage(m.Token, "ChallengeNotFound"), true).ConfigureAwait(false);
+                        return;
+                    }
+                    if (m.Action == SocialAction.AcceptChallenge && challenge.MatchType == MatchType.TwoHG)
+                    {
+                        // The partner's accept makes the pair a team: it queues when its host queues (QueueChallengeGame), the partner's 2v2 panel shows both.
+                        challenge.Accepted = true;
+                        await Send(s, new SocialActionAcceptChallenge_FeCl(m.Token, m.Action, friend(me, other), challenge.MatchGroupId, me.Player.DeckList.Equipped), true).ConfigureAwait(false);
+                        await Push(other, new SocialAction_FeCl(0, SocialAction.AcceptChallengeBy, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
+                        var team = new ClientChallengeState { PlayerStates = new ClientChallengeState.PlayerState[GameSetup.GetPlayerCountFromMatchType(MatchType.TwoHG)] };
+                        team.PlayerStates[0] = new ClientChallengeState.PlayerState { Player = friend(me, other), IsAlly = true, Accepted = true };
+                        team.PlayerStates[1] = new ClientChallengeState.PlayerState { Player = new ClientSocialFriend(me.Id, me.Player.Name, ++socialSeq), IsAlly = true, Accepted = true };
+                        await Send(s, new SocialChallengeStateUpdate_FeCl(other.Id, challenge.MatchGroupId, team), true).ConfigureAwait(false);
                         return;
                     }
                     Challenges.Remove(challenge.MatchGroupId);
@@ -437,18 +463,36 @@ namespace BrisaTec.Ccg.ServerStandIn
             await pushSocial(other).ConfigureAwait(false);
         }
 
+        /// <summary>The challenge of a match type: 1v1, or the 2v2 host's invitation to his partner.</summary>
+        private static SocialAction challengeAction(MatchType matchType)
+        {
+            return matchType == MatchType.TwoHG ? SocialAction.Challenge2v2Ally : SocialAction.Challenge1v1;
+        }
+
         /// <summary>The challenger's side learns of its challenge (as a reply or a push), the challenged one is asked.</summary>
         private async Task<PendingChallenge> issueChallenge(Account challenger, Account target, MatchType matchType, Account organizer, ulong token)
         {
             var challenge = new PendingChallenge { MatchGroupId = DBID.Generate(DBID.Class.Game), MatchType = matchType, Challenger = challenger, Target = target, Organizer = organizer };
             Challenges[challenge.MatchGroupId] = challenge;
-            var issued = new SocialActionChallenge_FeCl(token, SocialAction.Challenge1v1, friend(challenger, target), challenge.MatchGroupId, challenger.Player.DeckList.Equipped);
+            var issued = new SocialActionChallenge_FeCl(token, challengeAction(matchType), friend(challenger, target), challenge.MatchGroupId, challenger.Player.DeckList.Equipped);
             if (organizer == null)
                 await Send(challenger.Session, issued, true).ConfigureAwait(false);
             else
                 await Push(challenger, issued).ConfigureAwait(false);
-            await Push(target, new SocialAction_FeCl(0, SocialAction.Challenge1v1By, friend(target, challenger), challenge.MatchGroupId)).ConfigureAwait(false);
+            SocialAction asked = matchType == MatchType.TwoHG ? SocialAction.Challenge2v2AllyBy : SocialAction.Challenge1v1By;
+            await Push(target, new SocialAction_FeCl(0, asked, friend(target, challenger), challenge.MatchGroupId)).ConfigureAwait(false);
             return challenge;
+        }
+
+        /// <summary>A 2v2 team's game begins: its challenge ends for the host and his partner.</summary>
+        private async Task beginTeamChallenge(DBID matchGroupId)
+        {
+            PendingChallenge challenge;
+            if (!matchGroupId.IsValid || !Challenges.TryGetValue(matchGroupId, out challenge))
+                return;
+            Challenges.Remove(matchGroupId);
+            await Push(challenge.Challenger, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(challenge.Challenger, challenge.Target), matchGroupId)).ConfigureAwait(false);
+            await Push(challenge.Target, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(challenge.Target, challenge.Challenger), matchGroupId)).ConfigureAwait(false);
         }
 
         //----------------------------------------------------

@@ -109,7 +109,8 @@ namespace BrisaTec.Ccg.ServerStandIn
         /// <summary>A server on the given loopback port, or on a free one when port is 0.</summary>
         public GameServer(int port = 0)
         {
-            CreateAccount(Email, Password, "ServerTester");
+            // The first account organizes tournaments (every account takes part in them).
+            CreateAccount(Email, Password, "ServerTester").Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
 
             for (int attempt = 0; ; attempt++)
             {
@@ -192,6 +193,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             var player = new PlayerData();
             player.Clear();
             player.InitFromPlayerSave(save, new StandaloneServerSettings());
+            player.TourneyState = new PlayerTourneyState();
             var account = new Account
             {
                 Id = new DBID(nextAccountId++),

@@ -1,8 +1,11 @@
+using System.Reflection;
 using System.Text;
 using BrisaTec.Ccg.ServerStandIn;
 using BrisaTec.Ccg.Start;
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -358,6 +361,191 @@ namespace BrisaTec.Ccg.Tests
             {
                 settings.StreamingAssetsFallback = null;
             }
+        }
+
+        /// <summary>The start logged in as the server's first account (--login), its main menu showing.</summary>
+        private ClientController StartLoggedIn()
+        {
+            return client = base.LogIn();
+        }
+
+        /// <summary>The main menu's Community menu: the friends lists and the social log.</summary>
+        private static void OpenCommunity()
+        {
+            MainMenu2.Instance.CommunityMenuClick();
+            Assert.True(Until(() => CommunityPanel.IsInstantiated && CommunityPanel.Instance.gameObject.activeInHierarchy && SocialLogPanel.IsInstantiated));
+        }
+
+        /// <summary>In the find-player dialog that shows: the tab, the name typed and entered, the player's row, then the dialog's button.</summary>
+        private static void PickPlayer(string tabKey, string name)
+        {
+            FindPlayerDialog dialog = null;
+            Assert.True(Until(() => (dialog = UnityEngine.Object.FindObjectsOfType<FindPlayerDialog>().FirstOrDefault(d => d.gameObject.activeInHierarchy)) != null), "no find-player dialog");
+            dialog.TabContainer.GetComponentsInChildren<Toggle>().Single(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == Localization.Get(tabKey)).isOn = true;
+            dialog.SearchInputField.Instance.text = name;
+            dialog.SearchInputField.Instance.onEndEdit.Invoke(name);
+            FindPlayerEntry row = null;
+            Assert.True(Until(() => (row = dialog.PlayerScroll.content.GetComponentsInChildren<FindPlayerEntry>().FirstOrDefault(r => r.Name == name)) != null), name + " not listed");
+            row.OnPointerClick(new PointerEventData(EventSystem.current));
+            Assert.True(dialog.SelectButton.Interactable);
+            dialog.SelectButton.Instance.Click();
+        }
+
+        /// <summary>Community, its Find Player button, the player found by name and followed.</summary>
+        private void Follow(GameServer.Account other)
+        {
+            OpenCommunity();
+            CommunityPanel.Instance.FollowingFindPlayerButton.Instance.Click();
+            PickPlayer("FindPlayerTabAll", other.Player.Name);
+            Assert.True(Until(() => client.Social.IsFollowing(other.Id) && FriendEntry(other) != null));
+        }
+
+        private static CommunityFriendEntry FriendEntry(GameServer.Account other)
+        {
+            return CommunityPanel.Instance.FollowingScroll.content.GetComponentsInChildren<CommunityFriendEntry>().SingleOrDefault(e => e.AccountId == other.Id);
+        }
+
+        /// <summary>The Play menu's tile of the panel, clicked.</summary>
+        private static void ClickTile(EPanel panel)
+        {
+            MainMenu2.Instance.PlayMenuClick();
+            Assert.True(Until(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy));
+            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_" + panel))).Instance.Click();
+        }
+
+        private static List<string> Tiles()
+        {
+            return PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Select(t => t.Text.Split('\n')[0]).ToList();
+        }
+
+        /// <summary>Another player's request without a message class of its own, as ClientController sends it.</summary>
+        private Task Request(GameServer.Account from, EMessage emessage, DBID dbid, long value = 0, bool flag = false)
+        {
+            Type type = typeof(ClientController).GetNestedType("Request_ClFe", BindingFlags.NonPublic);
+            var message = (NetMessage)Activator.CreateInstance(type, emessage, 0uL);
+            type.GetField("Dbid").SetValue(message, dbid);
+            type.GetField("Value").SetValue(message, value);
+            type.GetField("Flag").SetValue(message, flag);
+            return server.Receive(from, message);
+        }
+
+        [Fact]
+        public void AFollowedPlayerInvitedToTheAllySlotAcceptsAndTheTeamQueuesIntoTheTwoVersusTwoGame()
+        {
+            GameServer.Account partner = Player("Partner");
+            GameServer.Account[] alone = { Player("AloneA"), Player("AloneB") };
+            foreach (GameServer.Account account in server.Accounts)
+                account.Player.Level = 4;
+            StartLoggedIn();
+            Follow(partner);
+
+            // Play, Two-Headed Giant, the ally slot's Invite: the followed partner, invited.
+            ClickTile(EPanel.Casual2v2);
+            Casual2v2Panel panel = null;
+            Assert.True(Until(() => (panel = UnityEngine.Object.FindObjectOfType<Casual2v2Panel>()) != null && panel.IsActive()));
+            MatchPlayerSlot ally = panel.PlayerSlotContainer1.GetComponentInChildren<MatchPlayerSlot>();
+            Assert.Equal("MatchPlayerSlotInvite", ally.Button0.Text);
+            ally.Button0.Instance.Click();
+            PickPlayer("FindPlayerTabFollowing", "Partner");
+            GameServer.PendingChallenge invitation = null;
+            Assert.True(Until(() => (invitation = server.Challenges.Values.SingleOrDefault()) != null && client.Social.CurrentChallenge != null));
+            Assert.Equal(MatchType.TwoHG, invitation.MatchType);
+            Assert.Null(GameDialog.CurrentText);
+            Assert.True(Until(() => ally.PlayerName == "Partner"));
+
+            // The partner accepts: the slot shows it; Enter queues the pair as a team.
+            server.Receive(partner, new SocialAction_ClFe(2, server.AccountId, SocialAction.AcceptChallenge, invitation.MatchGroupId)).Wait();
+            Assert.True(Until(() => ally.StatusText.text == Localization.Get("SocialStatus_Accepted")));
+            Assert.True(Until(() => panel.OkButton.gameObject.activeInHierarchy && panel.OkButton.Interactable));
+            panel.OkButton.Instance.Click();
+            Assert.True(Until(() => client.InMatchQueue && server.MatchQueue.Count(q => q.GroupId == invitation.MatchGroupId) == 2));
+
+            // Two who queued alone make the other team: the four are matched, ready up and play, the partners allied.
+            foreach (GameServer.Account account in alone)
+                Request(account, EMessage.EnterMatchmakingQueue, account.Player.DeckList.Equipped, (long)MatchType.TwoHG).Wait();
+            Assert.True(Until(() => client.IsMatchOnDeck && client.MatchPlayerCount == 4));
+            DBID onDeck = client.MatchOnDeckGameId;
+            foreach (GameServer.Account account in alone.Append(partner))
+                Request(account, EMessage.MatchOnDeckUpdate, onDeck, 0, true).Wait();
+            Assert.True(Until(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && !client.IsSceneChanging), "no game");
+            GameController game = GameController.Instance;
+            Assert.Equal(MatchType.TwoHG, game.MatchType);
+            Assert.Equal(partner.Id, game.GetAlliedPlayer(game.FrontPlayerIdx).AccountId);
+            Assert.Null(client.Social.CurrentChallenge);
+            Assert.Empty(server.Challenges);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AFollowedFriendsRunningGameIsWatchedFromTheCommunityMenu()
+        {
+            GameServer.Account friend = Player("Friendly");
+            GameServer.Account rival = Player("Rival");
+            StartLoggedIn();
+            Follow(friend);
+            Assert.Equal(Localization.Get("SocialStatus_Online"), FriendEntry(friend).Status.text);
+
+            // The friend's game begins: his entry reads in game, and its menu (the context click) offers Watch.
+            GameServer.PlayGame running = null;
+            Task.Run(async () => running = await server.StartGame(MatchType.Versus, new[] { friend, rival }
+                .Select(a => new KeyValuePair<GameServer.Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList(), false)).Wait(5000);
+            Assert.True(Until(() => FriendEntry(friend).Status.text == Localization.Get("SocialStatus_InGameVersus")));
+            FriendEntry(friend).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            XScrollListItem watch = CommunityPanel.Instance.ContextMenu.Items.Single(i => i.Label.Text == Localization.Get("ContextMenu_Watch"));
+            watch.OnPointerClick(new PointerEventData(EventSystem.current));
+            Assert.True(Until(() => GameController.IsGameValid && GameController.Instance.IsSpectator && !client.IsSceneChanging), "not spectating");
+            Assert.Equal(running.Id, GameController.Instance.GameSetup.id);
+
+            // The friend leaves his game: the spectator sees it end.
+            Request(friend, EMessage.ExitGame, running.Id).Wait();
+            Assert.True(Until(() => GameController.Instance.SGame.IsGameOver), "the watched game did not go on");
+            Assert.False(client.Social.Following[friend.Id].GameId.IsValid);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AFollowedFriendLoggingInIsAnnouncedAndReadsOnline()
+        {
+            GameServer.Account friend = server.CreateAccount("friendly@example.com", "secret", "Friendly");
+            StartLoggedIn();
+            Follow(friend);
+            Assert.Equal(Localization.Get("SocialStatus_Offline"), FriendEntry(friend).Status.text);
+            SocialNotification popup = MainMenu2.Instance.PlayerProfile.GetComponentInChildren<SocialNotification>(true);
+
+            // The friend logs in: the pop-up and the social log tell it, his entry reads online.
+            server.Connect(friend);
+            server.Receive(friend, new LoginWithPasswordMessage(friend.Email, Encoding.UTF8.GetBytes("secret"), false, "Test")).Wait();
+            Assert.True(Until(() => popup.Text.text != null && popup.Text.text.EndsWith(" is online.")), "no login notice");
+            Assert.Contains("Friendly", popup.Text.text);
+            Assert.Contains(SocialLogPanel.Instance.Content.GetComponentsInChildren<SocialLogEntry>(), e => e.Type == SocialNotify.Login);
+            Assert.True(Until(() => FriendEntry(friend).Status.text == Localization.Get("SocialStatus_Online")));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheTournamentTilesShowAndAPairedPlayerAcceptsTheOrganizersChallengeIntoTheGame()
+        {
+            GameServer.Account organizer = Player("Organizer");
+            organizer.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
+            GameServer.Account opponent = Player("Opponent");
+            StartLoggedIn();
+            MainMenu2.Instance.PlayMenuClick();
+            Assert.True(Until(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy));
+            Assert.Contains(Localization.Get("Menu_Tourney"), Tiles());
+            Assert.Contains(Localization.Get("Menu_TourneyOrganizer"), Tiles());
+
+            // Another organizer pairs the player with one he does not follow: the challenge is in his social log, whose entry accepts it.
+            var players = new List<NameIdPair> { new NameIdPair(opponent.Id, opponent.Player.Name), new NameIdPair(server.AccountId, server.Player.Name) };
+            server.Receive(organizer, new TourneyOrganizerChallenge_ClFe(3, MatchType.Versus, players, DBID.Invalid, false)).Wait();
+            OpenCommunity();
+            SocialLogEntry challenge = null;
+            Assert.True(Until(() => (challenge = SocialLogPanel.Instance.Content.GetComponentsInChildren<SocialLogEntry>().SingleOrDefault(e => e.Type == SocialNotify.Challenge1v1)) != null));
+            Assert.Contains("Opponent", challenge.Text.text);
+            challenge.Button.onClick.Invoke();
+            Assert.True(Until(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && !client.IsSceneChanging), "no game");
+            Assert.Equal(opponent.Id, GameController.Instance.BackPlayer.AccountId);
+            Assert.Empty(server.Challenges);
+            StandAloneClient.AssertNoErrors();
         }
 
         /// <summary>The start, online against a fresh server, up to MainMenu2's login panel.</summary>

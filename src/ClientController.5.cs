@@ -2806,6 +2806,7 @@ namespace BrisaTec.Ccg
 					return;
 				}
 				SiteConfig.ServerInstance = result.Result;
+				LocalizationInGameController.PersistedSiteConfigApprovedLocales = result.Result.ApprovedLocales;
 				if (!string.IsNullOrEmpty(result.Result.FrontendServerAddress))
 				{
 					ServerAddress = result.Result.FrontendServerAddress;

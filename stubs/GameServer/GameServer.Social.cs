@@ -42,7 +42,9 @@ namespace BrisaTec.Ccg.ServerStandIn
             // What the settings point at this machine.
             Settings.CrashReportHost = BaseUrl;
             Settings.TwitchOverlayPubSubUrlBase = BaseUrl + "twitch/";
-            Settings.PublishedLocaleHashes = serveStringTables("en-US");
+            // A second language: its table in the data, served with its hash, approved (the site config carries the approved locales).
+            Settings.ApprovedLocales = "es-ES";
+            Settings.PublishedLocaleHashes = serveStringTables("en-US", Settings.ApprovedLocales);
 
             // The token of an external login opened in the browser logs in as the account's own token does.
             Func<Session, NetMessage, Task> tokenLogin;

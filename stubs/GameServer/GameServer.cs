@@ -137,7 +137,7 @@ namespace BrisaTec.Ccg.ServerStandIn
 
             routes["/SiteConfig"] = context =>
             {
-                var config = new SiteConfig { FrontendServerAddress = WebSocketUrl, WebsiteBase = BaseUrl, CdnBase = BaseUrl };
+                var config = new SiteConfig { FrontendServerAddress = WebSocketUrl, WebsiteBase = BaseUrl, CdnBase = BaseUrl, ApprovedLocales = Settings.ApprovedLocales };
                 Respond(context, 200, Json.Write(config));
                 return Task.CompletedTask;
             };

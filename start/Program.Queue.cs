@@ -176,7 +176,8 @@ namespace BrisaTec.Ccg.Start
                     menu.Instance.Click();
                 return false;
             }
-            if (!escape.Concede.Interactable)
+            // Clickable as the user sees it: the menu's own canvas group too (while it fades, a click does nothing).
+            if (!escape.Concede.Instance.IsInteractable())
                 return false;
             XDebug.Log("Start: turn {0}: the escape menu's '{1}'", game.SGame.Turn, escape.Concede.Text);
             escape.Concede.Instance.Click();

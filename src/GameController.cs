@@ -128,7 +128,6 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			Instance.entities.Remove(iid);
-			Instance.pendingDestruction.Remove(iid);
 		}
 
 		/// <summary>Forwards a card's movement to the deck tracker.</summary>

@@ -442,6 +442,7 @@ namespace BrisaTec.Ccg
 			}
 			creature.Init(creatureIid, card, lane.TeamIndex, standardActions, moveActions, flags, presentationFlags, attack, curHealth, maxHealth);
 			AddCreatureToLane(creature, lane, laneLine, true);
+			creature.SetState(Creature.State.IdleInPlay);
 			return creature;
 		}
 

@@ -865,6 +865,7 @@ namespace BrisaTec.Ccg
             scard.RemoveInPlayAbilities(ref acontext);
 
             bool banish = removeFromPlay || IsMarkedForBanish || scard.IsEphemeral;
+            presentDeath(gs, banish);
             if (banish)
             {
                 scard.Zone = TargetZone.Banished;
@@ -883,6 +884,38 @@ namespace BrisaTec.Ccg
                     owner.SendCardToGraveyard(gs, scard);
             }
             gs.TryRemovePendingOnAddRemoveAbilities(iid);
+        }
+
+        /// <summary>
+        /// The board follows: the creature leaves, its card goes to the graveyard or is banished.
+        /// A dead creature left in the game until its next copy is pending destruction meanwhile.
+        /// </summary>
+        void presentDeath(SGame gs, bool banish)
+        {
+            if (!gs.IsPresentation)
+                return;
+            using (var presentation = new Presentation("SCreature.FinalizeDeath"))
+            {
+                IID creatureIid = iid;
+                SAbilities abilities = scard.Abilities.Clone();
+                presentation.Sequence(creatureIid, PresentationChannel.Position | PresentationChannel.Property, 0f, () =>
+                {
+                    var creature = GameController.Instance.TryGetObject<Creature>(creatureIid);
+                    var card = creature != null ? creature.card : null;
+                    if (card == null)
+                        return;
+                    if (banish)
+                        card.AnimateBanishFromGame(true, abilities);
+                    else
+                    {
+                        card.OverwriteAbilities(abilities);
+                        card.SendToGraveyard();
+                    }
+                    creature.FinalizeRemoveCard();
+                    if (!banish)
+                        GameController.Instance.PendingDestruction.Add(creatureIid);
+                });
+            }
         }
 
         /// <summary>

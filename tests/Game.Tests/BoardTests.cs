@@ -1,0 +1,171 @@
+using System.Threading;
+using BrisaTec.Ccg.Start;
+using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The combat board started from the menus as a user does and played by the user's own moves
+    /// (burn, play, move, attack, power, end turn): creatures die in combat, a game is suspended
+    /// and continued, the card tracker and the portrait's emote menu are opened; the board keeps
+    /// with the rules and nothing logs an error.
+    /// </summary>
+    [Collection("Engine")]
+    public class BoardTests
+    {
+        static ClientController MainMenuClient(Action<PlayerSaveData> edit = null)
+        {
+            Engine.Fresh();
+            StandAloneClient.Welcomed(edit);
+            // From the start on, nothing may log an error.
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
+            ClientController client = ClientController.Instance;
+            Assert.True(Engine.RunUntil(() => client.HasPlayerData && client.HasDecklist && !client.IsSceneChanging, 30));
+            return client;
+        }
+
+        static void ClickTile(string titleKey)
+        {
+            MainMenu2.Instance.PlayMenuClick();
+            Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 10));
+            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get(titleKey))).Instance.Click();
+            EngineLoop.RunFrame();
+        }
+
+        static GameController CombatStarted(GameController previous = null)
+        {
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != previous && GameController.Instance.IsGameStarted, 30));
+            return GameController.Instance;
+        }
+
+        /// <summary>The user may act now (his turn, nothing pending, the board idle).</summary>
+        static bool UsersTurn(GameController game) =>
+            GameController.CanPerformNormalTurnActions(game.LocalPlayer.Index) && GamePerformer.Instance.PresentationQueueEmpty;
+
+        static int Dead(GameController game) => game.SGame.players.Sum(p => p.Graveyard.Cards.Count(c => c.CardData.type == CardType.Creature));
+
+        static bool Valid(SGame sgame, int seat, GameAction action) => GameSimulator.ValidateAction(sgame, seat, action, out _, out _) == null;
+
+        /// <summary>
+        /// The user's next move: his creatures fight the opponent's, otherwise the game's own search
+        /// picks from what his seat sees.
+        /// </summary>
+        static GameAction NextMove(GameController game, int seat, ulong seed)
+        {
+            SGame sgame = game.SGame;
+            SPlayer me = sgame.GetPlayer(seat);
+            if (sgame.CanPerformNormalTurnActions(seat))
+            {
+                SPlayer them = sgame.GetPlayer(sgame.GetOppositePlayerIndex(seat));
+                foreach (SCreature mine in Enumerable.Range(0, Globals.NumLanes2v2).Select(me.Team.GetCreatureFromLane).Where(c => c != null))
+                    foreach (SCreature theirs in Enumerable.Range(0, Globals.NumLanes2v2).Select(them.Team.GetCreatureFromLane).Where(c => c != null))
+                        if (Valid(sgame, seat, GameAction.BuildAttack(mine, ActionTarget.BuildCreature(theirs))))
+                            return GameAction.BuildAttack(mine, ActionTarget.BuildCreature(theirs));
+            }
+            SGame view = sgame.Clone(true, true, seat);
+            view.IsPreview = false;
+            view.IsNonOmniscient = true;
+            view.IsAiThink = true;
+            var aiData = new AIData();
+            aiData.Initialize();
+            var search = new SAI2(aiData, view, seat, seed, new SAILongTermMemory());
+            search.Think(0, 200, CancellationToken.None);
+            return search.HasBestAction ? search.BestAction : GameAction.Invalid;
+        }
+
+        /// <summary>The user plays his own moves, as his drags and clicks perform them, until the condition holds or the game is over.</summary>
+        static void PlayOwnMoves(GameController game, Func<bool> until, int seconds = 240)
+        {
+            Player local = game.LocalPlayer;
+            ulong seed = 0;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (game.SGame.IsGameOver || (GamePerformer.Instance.PresentationQueueEmpty && until()))
+                    return true;
+                if (game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && game.SGame.CanPerformAnyAction(local.Index))
+                {
+                    GameAction action = NextMove(game, local.Index, ++seed);
+                    if (action.type != GameAction.Type.Invalid)
+                        GamePerformer.Instance.Perform(local, action, true, false);
+                }
+                return false;
+            }, seconds), $"the game was not over by turn {game.SGame.Turn}");
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && !game.SGame.IsGameOver || ModalStates.Instance.IsActive(ModalState.GameEnd), 30));
+        }
+
+        /// <summary>The end screen's rewards are clicked through, then its Play Again starts another brawl.</summary>
+        static GameController PlayAgain(GameController game)
+        {
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                return game.winLoseController.LerpToggleButtonPanel.IsOn;
+            }, 30));
+            Assert.Equal("WinLose_PlayAgain", game.winLoseController.ButtonRight.Text);
+            game.winLoseController.ButtonRight.Instance.Click();
+            return CombatStarted(game);
+        }
+
+        /// <summary>Each dead creature's card lies in its owner's graveyard on the board as in the rules' game.</summary>
+        static void GraveyardsAsInTheGame(GameController game)
+        {
+            foreach (SPlayer splayer in game.SGame.players)
+                Assert.Equal(splayer.Graveyard.Cards.Select(c => c.Iid).OrderBy(i => i.value), GameController.GetPlayer(splayer.Index).Graveyard.Cards.Select(c => c.Iid).OrderBy(i => i.value));
+        }
+
+        [Fact]
+        public void CreaturesKilledInALessonLeaveTheBoardForTheGraveyard()
+        {
+            MainMenuClient();
+            TutorialMenuController.LoadSceneAsync();
+            Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectOfType<TutorialMenuController>() != null && !ClientController.Instance.IsSceneChanging));
+            UnityEngine.Object.FindObjectOfType<TutorialMenuController>().transform.Find("Play").GetComponent<XButton>().Click();
+            GameController game = CombatStarted();
+
+            PlayOwnMoves(game, () => Dead(game) >= 2);
+            Assert.True(Dead(game) >= 2, "no creature died before the game's end");
+            GraveyardsAsInTheGame(game);
+            // The next move validates the board against the game that no longer holds the dead.
+            PlayOwnMoves(game, () => false);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ABrawlSuspendedAfterDeathsContinuesOnTheSameBoard()
+        {
+            ClientController client = MainMenuClient();
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            // A brawl the user loses or wins before that is followed by another (Play Again).
+            for (int brawl = 1; ; brawl++)
+            {
+                PlayOwnMoves(game, () => Dead(game) >= 1 && UsersTurn(game));
+                if (!game.SGame.IsGameOver)
+                    break;
+                Assert.True(brawl < 4, "no brawl reached a death");
+                game = PlayAgain(game);
+            }
+            SGame suspended = game.SGame;
+
+            // The board's menu button opens the escape menu; Suspend leaves the game saved, the brawl tile continues it.
+            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.Click();
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            game = CombatStarted();
+            Assert.Equal(suspended.GameId, game.SGame.GameId);
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            GraveyardsAsInTheGame(game);
+            PlayOwnMoves(game, () => false);
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

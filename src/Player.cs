@@ -575,6 +575,7 @@ namespace BrisaTec.Ccg
 			return playerModifier;
 		}
 
+		/// <summary>The shown artifact leaves play: out of its slot, forgotten by the board and destroyed.</summary>
 		public void DestroyPlayerModifier(PlayerModifier playerModifier)
 		{
 			for (int i = 0; i < playerModifiers.Length; i++)
@@ -584,6 +585,8 @@ namespace BrisaTec.Ccg
 					playerModifiers[i] = null;
 				}
 			}
+			GameController.RemoveEntity(playerModifier.Iid);
+			Destroy(playerModifier.gameObject);
 		}
 
 		/// <summary>Moves the artifacts down over the emptied slots so they fill the first slots.</summary>

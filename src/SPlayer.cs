@@ -1192,6 +1192,8 @@ namespace BrisaTec.Ccg
 				CreateCardPresent(sgame, scard, presentation, PresentDrawCardInAirIntoHand);
 			foreach (var scard in graveyard.Cards)
 				CreateCardPresent(sgame, scard, presentation, PresentCardInGraveyard);
+			foreach (var playerModifier in playerModifiers)
+				playerModifier?.Present(sgame, presentation);
 		}
 
 		/// <summary>

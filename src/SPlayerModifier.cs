@@ -410,6 +410,37 @@ namespace BrisaTec.Ccg
             }
             return clone;
         }
+
+        /// <summary>
+        /// Resume: the board's piece of this modifier, with the pieces it covers, is made in its
+        /// slot (values captured now).
+        /// </summary>
+        public void Present(SGame sgame, Presentation presentation)
+        {
+            var stack = new List<NestedArtifactData>();
+            for (var pm = this; pm != null && pm.scard != null; pm = pm.subEntity as SPlayerModifier)
+                stack.Add(new NestedArtifactData { iid = pm.iid, cardIid = pm.scard.Iid, cardGuid = pm.scard.CardGuid, owner = pm.scard.owner, burnState = pm.scard.BurnState,
+                    cardFlags = pm.scard.Flags, revealed = pm.scard.revealed, revealedStealth = pm.scard.revealedStealth, abilities = pm.Abilities.Clone() });
+            int playerIndex = controller;
+            int slot = slotIndex;
+            int curDurability = durability;
+            int maxDurability = MaxDurability;
+            bool action = hasAction;
+            presentation.Sequence(iid, 0f, () =>
+            {
+                var player = GameController.GetPlayer(playerIndex);
+                var head = stack.Count > 0 ? PlayerModifier.instantiateSubEntity(player, slot, stack[0]) : null;
+                if (!XDebug.Verify(head != null))
+                    return;
+                stack.RemoveAt(0);
+                head.SetActive(true);
+                player.SetPlayerModifier(head, slot);
+                head.InstantiateSubEntities(player, stack);
+                head.UpdateStackCount();
+                head.UpdateDurability(curDurability, maxDurability);
+                head.UpdateHasAction(action);
+            });
+        }
         #endregion
 
         #region Checksum / Json

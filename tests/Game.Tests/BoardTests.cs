@@ -167,5 +167,37 @@ namespace BrisaTec.Ccg.Tests
             PlayOwnMoves(game, () => false);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void AnImportedPuzzlesArtifactIsShownAndLeavesTheBoardWhenReplaced()
+        {
+            // A puzzle pasted with Shift+P on the Puzzle panel: a totem in the user's first slot, another in his hand.
+            MainMenuClient(save => save.Level = 3);
+            ClickTile("Menu_Puzzle");
+            Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
+            GUIUtility.systemCopyBuffer = "p1 artifact: WardingTotem\np1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n";
+            Input.SetKey(KeyCode.LeftShift, true);
+            Input.SetKey(KeyCode.P, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.P, false);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.LeftShift, false);
+            GameController game = CombatStarted();
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+            Player local = game.LocalPlayer;
+            SPlayer me = game.SGame.GetPlayer(local.Index);
+            SPlayerModifier placed = me.GetPlayerModifier(0);
+            Assert.NotNull(game.TryGetObject<PlayerModifier>(placed.Iid));
+
+            // The totem in hand dropped on the first slot takes the place of the one there.
+            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildCastArtifact(me.hand.Single(), me.GetPlayerModifierSlot(0))));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.Null(game.TryGetObject<PlayerModifier>(placed.Iid));
+            Assert.NotNull(game.TryGetObject<PlayerModifier>(game.SGame.GetPlayer(local.Index).GetPlayerModifier(0).Iid));
+            // The idle board is checked against the game after the move.
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -58,12 +58,14 @@ namespace BrisaTec.Ccg.Start
                 history.TileTurnPrefab = turn;
             });
 
-            // The tracker's scroll buttons are the buttons under its scroll toggles.
+            // The tracker's scroll buttons are the buttons under its scroll toggles; its side button shows its arrow image.
             SceneKit.Shape<CardTracker>(tracker =>
             {
                 foreach (LerpToggleBase toggle in new[] { tracker.ScrollUpButtonLerpToggle, tracker.ScrollDownButtonLerpToggle })
                     if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
+                if (tracker.SideButton != null && tracker.SideButton.GetComponent<Image>() == null)
+                    tracker.SideButton.image = tracker.SideButton.gameObject.AddComponent<Image>();
             });
 
             // The puzzle list's items are puzzle slugs.

@@ -114,6 +114,15 @@ namespace BrisaTec.Ccg.Start
                     if (!bundled.Contains("assets/resourcebundles/" + asset + ".png"))
                         bundled.Add("assets/resourcebundles/" + asset + ".png");
             }
+            // Each card's slug, generated in a folder beside its art and named after its framing (CardUtil.GetSlugAssetPath): a blank placeholder.
+            foreach (CardData card in CardDatabase.Instance.byguid.Values)
+            {
+                ArtData art = card.slug.IsValid ? ArtDatabase.Instance.GetArtDataFromFraming(card.slug, card.name) : null;
+                string slug = art == null ? null : "assets/resourcebundles/" + (Path.GetDirectoryName(art.file) + "/" + TextureManager.GeneratedFolderNameSlugs
+                    + "/" + ArtDatabase.Instance.FramingByGuid[card.slug].name).ToLowerInvariant() + ".png";
+                if (slug != null && !bundled.Contains(slug))
+                    bundled.Add(slug);
+            }
             string[] bundledAssets = bundled.ToArray();
 
             List<string> resourceAssets = new List<string>(bundledAssets);

@@ -199,5 +199,22 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void F2ShowsTheCardTrackerWithTheDecksSlugs()
+        {
+            MainMenuClient();
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+
+            Input.SetKey(KeyCode.F2, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.F2, false);
+            Assert.True(Engine.RunUntil(() => game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>().Length > 0, 5));
+            Assert.True(game.CardTracker.IsOpen);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

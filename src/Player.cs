@@ -27,11 +27,6 @@ namespace BrisaTec.Ccg
 		public SelectionController selectionController;
 		public GameTimer decisionTimer;
 		public Button endTurnButton;
-		[Header("Emote bubble")]
-		public GameObject EmoteBubble;
-		public Text EmoteText;
-		public Image EmoteBackground;
-		public Transform EmoteAnimParent;
 		public Button HandButton;
 		public GameObject manaBarZone;
 
@@ -654,20 +649,21 @@ namespace BrisaTec.Ccg
 			Emote(text, CalculateEmoteDisplaySec(text), emoteFadeSec, fontSize, Color.white, Color.clear, null);
 		}
 
+		/// <summary>The emote control's bubble shows the text.</summary>
 		public void Emote(string text, float displaySec, float fadeSec, float fontSize, Color textColor, Color backgroundColor, string font)
 		{
-			if (EmoteText != null)
+			if (emoteControl != null && emoteControl.EmoteText != null)
 			{
-				EmoteText.text = text ?? "";
-				EmoteText.color = textColor;
+				emoteControl.EmoteText.text = text ?? "";
+				emoteControl.EmoteText.color = textColor;
 				if (fontSize > 0f)
 				{
-					EmoteText.fontSize = Mathf.RoundToInt(fontSize);
+					emoteControl.EmoteText.fontSize = Mathf.RoundToInt(fontSize);
 				}
 			}
-			if (EmoteBackground != null)
+			if (emoteControl != null && emoteControl.Background != null)
 			{
-				EmoteBackground.color = backgroundColor;
+				emoteControl.Background.color = backgroundColor;
 			}
 			showEmote(null, displaySec + fadeSec);
 		}
@@ -681,13 +677,13 @@ namespace BrisaTec.Ccg
 
 		public void Emote(GameObject anim, float displaySec, float fadeSec, Color textColor, Color backgroundColor)
 		{
-			if (EmoteText != null)
+			if (emoteControl != null && emoteControl.EmoteText != null)
 			{
-				EmoteText.text = "";
+				emoteControl.EmoteText.text = "";
 			}
-			if (EmoteBackground != null)
+			if (emoteControl != null && emoteControl.Background != null)
 			{
-				EmoteBackground.color = backgroundColor;
+				emoteControl.Background.color = backgroundColor;
 			}
 			showEmote(anim, displaySec + fadeSec);
 		}
@@ -707,9 +703,9 @@ namespace BrisaTec.Ccg
 			{
 				anim.SetActive(true);
 			}
-			if (EmoteBubble != null)
+			if (emoteControl != null && emoteControl.LerpToggle != null)
 			{
-				EmoteBubble.SetActive(true);
+				emoteControl.LerpToggle.LerpTo(1f);
 			}
 			if (emoteHide != null)
 			{
@@ -721,9 +717,9 @@ namespace BrisaTec.Ccg
 		System.Collections.IEnumerator hideEmoteAfter(float seconds)
 		{
 			yield return new WaitForSeconds(seconds);
-			if (EmoteBubble != null)
+			if (emoteControl != null && emoteControl.LerpToggle != null)
 			{
-				EmoteBubble.SetActive(false);
+				emoteControl.LerpToggle.LerpTo(0f);
 			}
 			if (emoteAnim != null)
 			{

@@ -171,6 +171,13 @@ namespace BrisaTec.Ccg.Start
                 if (portrait.GetComponent<Animator>() == null)
                     portrait.gameObject.AddComponent<Animator>();
             });
+
+            // The portrait's context menu items (emotes, profile, follow) show their labels in a text under the button.
+            SceneKit.Shape<PortraitContextMenu>(menu =>
+            {
+                if (menu.ItemPrefab != null && menu.ItemPrefab.GetComponentInChildren<Text>(true) == null)
+                    SceneKit.Child(menu.ItemPrefab.gameObject, "Text").AddComponent<Text>();
+            });
         }
 
         /// <summary>

@@ -216,5 +216,30 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(game.CardTracker.IsOpen);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void ThePortraitsEmoteMenuNamesItsEmotesAndOneShowsItsText()
+        {
+            MainMenuClient();
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+
+            Player me = game.FrontPlayer;
+            me.Portrait.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            EngineLoop.RunFrame();
+            XButton[] items = me.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>();
+            List<string> labels = items.Select(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true)?.text).ToList();
+            Assert.Equal(me.SetupData.EmoteList.Count + 1, labels.Count);
+            Assert.All(labels, label => Assert.False(string.IsNullOrEmpty(label) || label.Contains("missing string"), "item label: " + label));
+
+            // The first emote (Greeting) is said in the emote control's bubble.
+            items[0].Click();
+            EngineLoop.RunFrame();
+            Assert.True(me.EmoteControl.LerpToggle.IsOn);
+            Assert.Equal(labels[0].Trim('"'), me.EmoteControl.EmoteText.text);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

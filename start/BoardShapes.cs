@@ -58,12 +58,14 @@ namespace BrisaTec.Ccg.Start
                 history.TileTurnPrefab = turn;
             });
 
-            // The tracker's scroll buttons are the buttons under its scroll toggles.
+            // The tracker's scroll buttons are the buttons under its scroll toggles; its side button shows its arrow image.
             SceneKit.Shape<CardTracker>(tracker =>
             {
                 foreach (LerpToggleBase toggle in new[] { tracker.ScrollUpButtonLerpToggle, tracker.ScrollDownButtonLerpToggle })
                     if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
+                if (tracker.SideButton != null && tracker.SideButton.GetComponent<Image>() == null)
+                    tracker.SideButton.image = tracker.SideButton.gameObject.AddComponent<Image>();
             });
 
             // A seat's end turn button ends its turn (its saved click event).
@@ -175,6 +177,13 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(portrait.staticObject, "TimeRemaining").AddComponent<TextMeshPro>();
                 if (portrait.GetComponent<Animator>() == null)
                     portrait.gameObject.AddComponent<Animator>();
+            });
+
+            // The portrait's context menu items (emotes, profile, follow) show their labels in a text under the button.
+            SceneKit.Shape<PortraitContextMenu>(menu =>
+            {
+                if (menu.ItemPrefab != null && menu.ItemPrefab.GetComponentInChildren<Text>(true) == null)
+                    SceneKit.Child(menu.ItemPrefab.gameObject, "Text").AddComponent<Text>();
             });
         }
 

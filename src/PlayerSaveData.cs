@@ -784,6 +784,10 @@ namespace BrisaTec.Ccg
                                                 | Json.OptionFlags.Persistence);
 
             PlayerPrefs.SetString(saveKey, writtenJson);
+            // Listed among the local profiles that LoadAllPlayersAsync loads.
+            string slots = PlayerPrefs.GetString(Globals.PlayerSlotsKey);
+            if (!slots.Split(',').Contains(name))
+                PlayerPrefs.SetString(Globals.PlayerSlotsKey, slots.Length == 0 ? name : slots + "," + name);
         }
 
         /// <summary>

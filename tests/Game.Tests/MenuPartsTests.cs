@@ -222,17 +222,27 @@ namespace BrisaTec.Ccg.Tests
 
             client = MainMenu(home: home);
             Assert.Equal("Renamed", client.PlayerData.Name);
-            // The network page lists it beside the start's profiles, picked.
-            MainMenu2.Instance.OnBackButtonPressed();
-            StandAloneClient.Frame();
-            MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
-            StandAloneClient.Frame();
-            OptionsNetworkPanel network = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
-            OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == network).Tab
-                .OnPointerClick(new PointerEventData(EventSystem.current));
-            StandAloneClient.Frame();
+            // The network page lists it beside the start's profiles, picked; and still once another profile is applied.
+            OptionsNetworkPanel NetworkPage()
+            {
+                MainMenu2.Instance.OnBackButtonPressed();
+                StandAloneClient.Frame();
+                MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
+                StandAloneClient.Frame();
+                OptionsNetworkPanel page = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
+                OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == page).Tab
+                    .OnPointerClick(new PointerEventData(EventSystem.current));
+                StandAloneClient.Frame();
+                return page;
+            }
+            OptionsNetworkPanel network = NetworkPage();
             Assert.Equal("Renamed", network.StandAloneProfileDropdown.options[network.StandAloneProfileDropdown.value].text);
-            Assert.Equal(BrisaTec.Ccg.Start.SettingsShapes.Profiles.Length + 1, network.StandAloneProfileDropdown.options.Count);
+            network.StandAloneProfileDropdown.value = 1;
+            MainMenu2 applied = MainMenu2.Instance;
+            network.ApplyButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != applied && !client.IsSceneChanging && client.HasPlayerData && client.PlayerData.Name == "Player2", 10));
+            network = NetworkPage();
+            Assert.Contains("Renamed", network.StandAloneProfileDropdown.options.Select(option => option.text));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -1923,7 +1923,7 @@ namespace BrisaTec.Ccg
 			StandAloneRewardsController.Apply(rewards, ref updates, matchType, "client");
 			foreach (var update in updates)
 			{
-				handleMessage(update);
+				handleMessageLoggedIn(update);
 			}
 			PropertyChangeHandler.Activate(Property.Gold, playerData.Gold);
 			PropertyChangeHandler.Activate(Property.Essence, playerData.Essence);

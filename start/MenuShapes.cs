@@ -1,5 +1,6 @@
 // The start's shapes for the menus (store, quests, profile, collection, gallery) and the deck editor, collection and pack-opening scenes: the children and sibling components their saved scenes and prefabs give.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BrisaTec.Util;
@@ -292,11 +293,23 @@ namespace BrisaTec.Ccg.Start
             });
             // An achievement slug's Claim button calls the slug (its saved click event).
             SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));
-            // A mission tile's Claim and Reroll buttons call the tile (their saved click events).
+            // A mission tile's Claim and Reroll buttons call the tile (their saved click events);
+            // its animator's Out clip ends in OnAnimatedOut, which the rewards panel waits for.
             SceneKit.Shape<DailyMission>(mission =>
             {
                 SavedClick.Add(mission.ClaimButton, mission, "Claim");
                 SavedClick.Add(mission.RerollButton, mission, "Reroll");
+                if (mission.Animator != null && mission.Animator.runtimeAnimatorController == null)
+                {
+                    // The animator sits on the tile itself, so the clip's event reaches the tile.
+                    if (mission.Animator.gameObject != mission.gameObject)
+                    {
+                        UnityEngine.Object.DestroyImmediate(mission.Animator.gameObject, true);
+                        mission.Animator = mission.GetComponent<Animator>() ?? mission.gameObject.AddComponent<Animator>();
+                    }
+                    mission.Animator.runtimeAnimatorController = EngineLoop.CreateAnimatorController("DailyMission", new Dictionary<string, float> { { "Out", 0.5f } });
+                    mission.Animator.runtimeAnimatorController.animationClips[0].AddEvent(new AnimationEvent { functionName = "OnAnimatedOut", time = 0.5f });
+                }
             });
             // The reroll confirmation's button rerolls (its saved click event).
             SceneKit.Shape<DailyMissionRerollConfirmation>(confirmation => LabelledClick(confirmation, "DailyMissionReroll", confirmation, "OnRerollClicked"));

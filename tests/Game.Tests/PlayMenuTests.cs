@@ -103,6 +103,39 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void BrawlsPlayedAgainUpToLevelThreeShowTheLevelUpMissionOnTheEndScreen()
+        {
+            // One win short of level 2: the wins (Play Again, no return to the menu) reach level 2, then 3.
+            ClientController client = MainMenuClient(edit: save => { save.Level = 1; save.Experience = 99; });
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            bool missionAdded = false;
+            while (client.PlayerData.Level < 3)
+            {
+                List<Rewards.Reward> rewards = OpponentConcedes(game);
+                missionAdded |= rewards.Any(r => r.type == Rewards.Type.DailyMissionGuidAdd);
+                Assert.True(Engine.RunUntil(() =>
+                {
+                    if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                        RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                    return game.winLoseController.LerpToggleButtonPanel.IsOn;
+                }, 30));
+                StandAloneClient.AssertNoErrors();
+                if (client.PlayerData.Level < 3)
+                {
+                    game.winLoseController.ButtonRight.Instance.Click();
+                    GameController previous = game;
+                    Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != previous && GameController.Instance.IsGameStarted, 30));
+                    game = GameController.Instance;
+                }
+            }
+            // The level-up's breadcrumb mission is the client's own, as the end screen showed it.
+            Assert.True(missionAdded);
+            Assert.NotNull(client.DailyMissionCollection.Get((GUID)0x050bc8ebae07861cul));
+        }
+
+        [Fact]
         public void Casual1v1FromItsTileIsAPracticeGameAgainstTheComputer()
         {
             ClientController client = MainMenuClient();

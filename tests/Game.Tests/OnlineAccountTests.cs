@@ -223,14 +223,14 @@ namespace BrisaTec.Ccg.Tests
             AssertNoErrors();
         }
 
-        /// <summary>The Quests band's levels tab: level 2's Claim, the rewards clicked through, then the missions tab's three daily missions.</summary>
+        /// <summary>The Quests band's levels tab: level 2's Claim, the rewards clicked through, then the missions tab's three daily missions (beside a breadcrumb the profile may have).</summary>
         private static void ClaimLevelTwoAndSeeTheDailyMissions()
         {
             int gold = Client.Gold;
             PlayerProgressionPanel quests = OnlineEconomyTests.QuestsTab(p => p.LevelsButton);
             OnlineEconomyTests.Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => Client.Gold == gold + 100);
             quests.MissionsButton.isOn = true;
-            Await(() => DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().Count(m => m.Guid.IsValid) == SDailyMissionCollection.MaxDailyMissions, "the daily missions");
+            Await(() => DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().Count(m => m.Guid.IsValid && m.Data.Type == DailyMissionType.Daily) == SDailyMissionCollection.MaxDailyMissions, "the daily missions");
             Assert.True(Client.PlayerData.IsDailyMissionsUnlocked);
         }
 

@@ -133,7 +133,7 @@ namespace BrisaTec.Ccg.Tests
             CloseOptions();
             // The network page lists the local profiles; picking one makes Apply clickable.
             OptionsNetworkPanel network = OpenOptions<OptionsNetworkPanel>();
-            Assert.Equal(BrisaTec.Ccg.Start.SettingsShapes.Profiles.Length, network.StandAloneProfileDropdown.options.Count);
+            Assert.Equal(BrisaTec.Ccg.Start.SettingsShapes.Profiles, network.StandAloneProfileDropdown.options.Take(BrisaTec.Ccg.Start.SettingsShapes.Profiles.Length).Select(o => o.text));
             network.StandAloneProfileDropdown.value = 2;
             Assert.True(network.ApplyButton.Interactable);
             network.ApplyButton.Instance.Click();

@@ -10,7 +10,7 @@ namespace BrisaTec.Ccg
     /// Show queues a message with up to two buttons and returns its token; the oldest queued
     /// message is the one on screen. Choosing a button runs its callback with the token (a button
     /// without a callback just hides the message). Hide(token) removes a message whether shown or
-    /// still queued. While any message is up, ModalState.GameDialog is set.
+    /// still queued. While any message is up, ModalState.GameDialog is set (unless another holds it).
     /// </summary>
     public class GameDialog : MonoBehaviour
     {
@@ -188,13 +188,15 @@ namespace BrisaTec.Ccg
                 ModalStates states = ModalStates.Instance;
                 if (states != null)
                 {
+                    // The state is set as GameDialog's own, so its last message clears only that and
+                    // not the state a text input dialog holds.
                     if (any && !states.IsActive(ModalState.GameDialog))
                     {
-                        states.Set(ModalState.GameDialog);
+                        states.Set(ModalState.GameDialog, typeof(GameDialog));
                     }
                     else if (!any && states.IsActive(ModalState.GameDialog))
                     {
-                        states.Clear(ModalState.GameDialog);
+                        states.Clear(ModalState.GameDialog, typeof(GameDialog));
                     }
                 }
             }

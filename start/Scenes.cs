@@ -117,14 +117,23 @@ namespace BrisaTec.Ccg.Start
             controller.PostDownloadInitialLoad = PostDownloadInitialLoad;
             controller.SplashImages = new Texture2D[] { new Texture2D(4, 4) };
             if (controller.ErrorDialog != null)
+            {
+                DialogButtons(controller.ErrorDialog);
                 controller.ErrorDialog.gameObject.SetActive(false);
+            }
             XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>A GameDialog's two buttons, as its prefab holds them under the dialog.</summary>
+        private static void DialogButtons(GameDialog dialog)
+        {
+            dialog.Buttons = Enumerable.Range(0, 2).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
         }
 
         /// <summary>
         /// The global objects, kept across scenes (GlobalSingleton.Awake): the ClientController
         /// (its Awake runs Init; its shape adds the Twitch overlay) with its PaymentHandler child, and the GameDatabase holding the
-        /// prefabs; its OptionsPanel prefab carries the network options page.
+        /// prefabs; its OptionsPanel prefab carries the network options page. The message box (GameDialog) with its text and two buttons is kept too.
         /// </summary>
         private static void PostDownload(Scene scene)
         {
@@ -138,6 +147,11 @@ namespace BrisaTec.Ccg.Start
             OptionsPanel options = database.prefabs != null ? database.prefabs.OptionsPanel : null;
             if (options != null && options.GetComponentInChildren<OptionsNetworkPanel>(true) == null)
                 SceneKit.Add<OptionsNetworkPanel>(SceneKit.Child(options.gameObject, "Network"));
+
+            // The message box GameDialog.Show finds (FindObjectOfType, so saved active; its first message hides it again when answered).
+            GameDialog dialog = SceneKit.Root<GameDialog>("GameDialog");
+            DialogButtons(dialog);
+            Object.DontDestroyOnLoad(dialog.gameObject);
             XDebug.Log("Start: built scene {0}", scene.name);
         }
 

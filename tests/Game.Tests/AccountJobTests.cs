@@ -55,7 +55,7 @@ namespace BrisaTec.Ccg.Tests
             TypeAndClickLogin(GameServer.Email, "wrong password");
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no error dialog");
             Assert.Equal(Localization.Get("InvalidLogin"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
 
             Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive, 5), "not back on the login panel, but on " + Client.CurrentPanel);
             Assert.Equal(EPanel.Login, Client.CurrentPanel);
@@ -120,7 +120,7 @@ namespace BrisaTec.Ccg.Tests
             Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 30), "no dialog");
             Assert.Equal(Localization.Get("MainMenu_ConnectFailed"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Assert.True(Engine.RunUntil(() => Menu.LoginOrContinueAsGuestPanel.IsActive, 5), "the login-or-guest choice is gone");
             Assert.False(Menu.TermsOfServicePrivacyPolicyDialog.gameObject.activeSelf);
             StandAloneClient.AssertNoErrors();
@@ -241,7 +241,7 @@ namespace BrisaTec.Ccg.Tests
             pending.ResendButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no dialog after resending");
             Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Assert.Equal(new[] { "new@example.com", "new@example.com" }, server.VerificationMailsSent);
             Assert.Single(server.ReceivedOf<EmailValidation_ClFe>());
             StandAloneClient.AssertNoErrors();
@@ -281,7 +281,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => Menu.EscapeMenu.gameObject.activeInHierarchy, 5), "no escape menu");
             Menu.EscapeMenu.Concede.Instance.Click();
             Assert.Equal(Localization.Get("MainMenu_LogoutConfirmation"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
 
             Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && MainMenu2.Instance.LoginPanel.IsActive, 20), "no login panel after logging out");
             Assert.False(Client.IsLoggedIn);
@@ -339,7 +339,7 @@ namespace BrisaTec.Ccg.Tests
             TypeAndClickLogin(GameServer.Email, GameServer.Password);
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 20), "no dialog");
             Assert.Equal("Back in an hour.", GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Assert.True(Engine.RunUntil(() => Menu.LoginOrContinueAsGuestPanel.IsActive, 5), "not back on the login screen");
             Assert.False(Client.IsLoggedIn);
             Assert.Null(server.Default.Session);

@@ -78,10 +78,13 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
-            // A name too short is refused with its reason, the dialog staying open.
+            // A name too short is refused with its reason, the dialog staying open once its OK is clicked.
             TextInputDialog.Instance.Input.Instance.text = "A";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
             Assert.Equal("The name is too short.", GameDialog.CurrentText);
+            Assert.True(StandAloneClient.ClickDialog(0));
+            Assert.Null(GameDialog.CurrentText);
+            Assert.True(TextInputDialog.Instance.gameObject.activeInHierarchy, "the name dialog closed");
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
             Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));

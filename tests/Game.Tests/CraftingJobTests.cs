@@ -56,7 +56,7 @@ namespace BrisaTec.Ccg.Tests
         {
             panel.UnmakeButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == Localization.Get("UnmakeWarning")), "no unmake warning");
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
         }
 
         [Fact]

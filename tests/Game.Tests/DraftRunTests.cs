@@ -86,7 +86,7 @@ namespace BrisaTec.Ccg.Tests
             TopBar.Instance.BackButton.OnPointerClick(Click());
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 10), "no prompt");
             Assert.Equal(Localization.Get("SetPathAndPowerPrompt"), GameDialog.CurrentText);
-            Assert.True(Engine.RunUntil(() => GameDialog.Choose(0), 10));
+            Assert.True(Engine.RunUntil(() => StandAloneClient.ClickDialog(0), 10));
         }
 
         static GameController CombatStarted()
@@ -219,7 +219,7 @@ namespace BrisaTec.Ccg.Tests
             Shown(winLose, "WinLose_MainMenu").Instance.Click();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
             ClickWhenReady(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.RewardsButton.Text == "Abandon Arena" ? ArenaPanel.Instance.RewardsButton : null, "Abandon Arena");
-            Assert.True(Engine.RunUntil(() => GameDialog.Choose(0), 10), "no confirmation");
+            Assert.True(Engine.RunUntil(() => StandAloneClient.ClickDialog(0), 10), "no confirmation");
             RewardsClickedThrough(() => client.ArenaState.State == ArenaState.EState.None);
             Assert.True(Engine.RunUntil(() => ArenaPanel.Instance.ButtonA.Interactable, 10), "Enter is not offered again");
         }

@@ -78,12 +78,12 @@ namespace BrisaTec.Ccg.Tests
                 PlayerPrefs.SetString("CoinLimitWarningHide", "x");
                 game.ResetWarningsButton.Instance.Click();
                 Assert.Equal(Localization.Get("Reset"), GameDialog.CurrentText);
-                Assert.True(GameDialog.Choose(0));
+                Assert.True(StandAloneClient.ClickDialog(0));
                 Assert.False(PlayerPrefs.HasKey("CoinLimitWarningHide"));
 
                 game.ResetGamesButton.Instance.Click();
                 Assert.Equal(Localization.Get("ResetGamesDialogMessage"), GameDialog.CurrentText);
-                Assert.True(GameDialog.Choose(0));
+                Assert.True(StandAloneClient.ClickDialog(0));
                 Assert.Equal(Localization.Get("Success"), GameDialog.CurrentText);
                 Assert.True(Engine.RunUntil(() => GameDialog.CurrentToken == 0, 3));
                 Assert.True(game.ResetGamesButton.Interactable);

@@ -216,7 +216,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
             Await(() => GameDialog.CurrentText != null, "maintenance message");
             Assert.Equal("Back in an hour.", GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Await(() => Menu.LoginKnownUser.IsActive, "known user panel");
             Assert.Equal("ServerTester", Menu.LoginKnownUser.PlayerName.text);
             Assert.False(Client.IsLoggedIn);
@@ -299,7 +299,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal("Renamed", profile.NameField.text);
             Rename(profile, "Again");
             Assert.Equal(Localization.Get("ErrorNameChangeUsed"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             NewProcess();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
             profile = Profile();
@@ -332,7 +332,7 @@ namespace BrisaTec.Ccg.Tests
             }, "the tutorial's end");
             Deck made = DeckEditorUi.Instance.Deck;
             DeckEditorUi.Instance.OnSettingsSaveAndExitButtonClicked();
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Await(() => OnlineEconomyTests.SceneShows(Globals.MainMenu2SceneName) && Client.CurrentPanel == EPanel.DeckSelect && Client.HasDeck(made.Dbid), "the deck list");
             return made.Dbid;
         }
@@ -353,7 +353,7 @@ namespace BrisaTec.Ccg.Tests
             OnlineEconomyTests.ScrollTo(manager, last.Dbid);
             Await(() => OnlineEconomyTests.Clickable(manager.DeleteButton), "the deck's Delete");
             manager.DeleteButton.Instance.Click();
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             // Frame by frame, the list shows one of its decks as the current one.
             var noCurrent = new List<int>();
             Engine.RunUntil(() =>
@@ -458,7 +458,7 @@ namespace BrisaTec.Ccg.Tests
             pending.ResendButton.Instance.Click();
             Await(() => GameDialog.CurrentText != null, "dialog after resending");
             Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             AssertNoErrors();
         }
     }

@@ -83,7 +83,7 @@ namespace BrisaTec.Ccg.Tests
             Deck made = editor.Deck;
             editor.OnSettingsSaveAndExitButtonClicked();
             Assert.Equal(Localization.GetFormatted("InvalidDeckPrompt", editor.MinDeckSize), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Await(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.DeckSelect, "the deck list");
             Assert.Equal(before + 1, server.Player.DeckList.Count);
             Deck saved = server.Player.DeckList.Decks.Last();
@@ -106,7 +106,7 @@ namespace BrisaTec.Ccg.Tests
             Await(() => Clickable(manager.DeleteButton), "the new deck");
             manager.DeleteButton.Instance.Click();
             Assert.Equal(Localization.Get("Editor_ConfirmDeckDeletion"), GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Await(() => server.Player.DeckList.Count == before, "deleted deck on the server");
             Assert.False(client.HasDeck(saved.Dbid));
             StandAloneClient.AssertNoErrors();
@@ -520,7 +520,7 @@ namespace BrisaTec.Ccg.Tests
             Redeem(tile, "NOSUCHCODE");
             Await(() => GameDialog.CurrentText != null, "the error");
             Assert.Contains("NOSUCHCODE", GameDialog.CurrentText);
-            GameDialog.Choose(0);
+            Assert.True(StandAloneClient.ClickDialog(0));
             Redeem(tile, "WELCOME");
             Await(() => GameDialog.CurrentText != null, "the error");
             Assert.Equal(Localization.TryLocalize("RedeemCodeUsed").Replace("{0}", "WELCOME"), GameDialog.CurrentText);

@@ -23,7 +23,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { "English", "Español" }, offered);
             game.LocaleDropdown.Value = offered.IndexOf(name);
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == "Esta traducción la aporta la comunidad.", 15), "no notice: " + GameDialog.CurrentText);
-            Assert.True(GameDialog.Choose(0));
+            Assert.True(StandAloneClient.ClickDialog(0));
             OptionsPanel.Instance.CloseButton.Instance.Click();
             EngineLoop.RunFrame();
         }

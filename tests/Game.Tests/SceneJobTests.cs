@@ -119,7 +119,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(equipped.ExportHumanReadable(), text);
             Assert.Contains("name: " + equipped.Name + "\r\n", text);
             Assert.Equal(Localization.Get("DeckExported"), GameDialog.CurrentText);
-            Assert.True(GameDialog.Choose(0));
+            Assert.True(StandAloneClient.ClickDialog(0));
 
             // The text edited elsewhere: renamed, one copy fewer of a card, one of a new card.
             CardDatabase cards = MTSingleton<CardDatabase>.Instance;
@@ -135,7 +135,7 @@ namespace BrisaTec.Ccg.Tests
             GUIUtility.systemCopyBuffer = text;
             editor.OnImportButtonClicked();
             Assert.Equal(Localization.Get("DeckImportConfirm"), GameDialog.CurrentText);
-            Assert.True(GameDialog.Choose(0));
+            Assert.True(StandAloneClient.ClickDialog(0));
             Assert.True(Engine.RunUntil(() => !editor.DeckUi.HasPendingFilterOperation && editor.DeckUi.FindCard(added) != null));
             Assert.Equal("Imported Rush", editor.Deck.Name);
             Assert.Equal(2u, editor.Deck.GetCardCount(removed));

@@ -106,6 +106,20 @@ namespace BrisaTec.Ccg.Tests
             return save;
         }
 
+        /// <summary>
+        /// Clicks the button at index of the message on screen, on the start's GameDialog as a user
+        /// clicks it; false while the dialog does not show the message or that button.
+        /// </summary>
+        public static bool ClickDialog(int index)
+        {
+            GameDialog dialog = UnityEngine.Object.FindObjectOfType<GameDialog>();
+            if (dialog == null || GameDialog.CurrentText == null || dialog.Text == null || dialog.Text.text != GameDialog.CurrentText
+                || index >= dialog.Buttons.Length || !dialog.Buttons[index].gameObject.activeInHierarchy)
+                return false;
+            dialog.Buttons[index].Instance.Click();
+            return true;
+        }
+
         /// <summary>Runs a frame so writes the client coalesces to the end of the frame land.</summary>
         public static void Frame()
         {

@@ -47,6 +47,29 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void MissingBundlesShowTheErrorWhoseRetryLoadsTheStartAgain()
+        {
+            Engine.Fresh();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            // The start as Program.Run begins it, its bundles gone from StreamingAssets.
+            string dir = BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
+            BrisaTec.Ccg.Start.Scenes.RegisterAll();
+            Directory.Delete(dir, true);
+            UnityEngine.SceneManagement.SceneManager.LoadScene(Globals.InitialLoadSceneName);
+            GameDialog error = null;
+            Assert.True(Engine.RunUntil(() => (error = UnityEngine.Object.FindObjectOfType<InitialLoadController>()?.ErrorDialog) != null && error.gameObject.activeInHierarchy), "no error dialog");
+            Assert.Equal("Network Error.", error.Text.text);
+            Assert.Equal(new[] { "Quit", "Retry" }, error.Buttons.Where(b => b.gameObject.activeInHierarchy).Select(b => b.Text));
+
+            // Once the bundles are back, Retry loads InitialLoad again and the start goes on to the main menu.
+            BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
+            error.Buttons[1].Instance.Click();
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && ClientController.IsInstantiated, 30), "Retry did not reach the main menu");
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheStartReachesTheMainMenuStandAloneShowingTheLocalProfile()
         {
             Engine.Fresh();

@@ -769,6 +769,11 @@ namespace BrisaTec.Ccg
 				{
 					currentInViewPlayer = current;
 				}
+				// The shown stages follow the game again: the turn's players begin it not yet ended.
+				foreach (var player in players)
+				{
+					player.EndTurnStage = presentationSGame.GetPlayer(player.Index).EndTurnStage;
+				}
 			}
 			UpdateActionIndicators();
 			foreach (var player in players)

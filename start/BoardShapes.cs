@@ -30,9 +30,15 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
-            // opens it (set when it shows): neither holds a wheel or a seat of its own.
+            // opens it (set when it shows): neither holds a wheel or a seat of its own. Its canvas is
+            // drawn by the wheel's own camera, whose view the wheel sizes the canvas to.
             SceneKit.Shape<CardWheel>(wheel =>
             {
+                if (wheel.Canvas != null && wheel.Canvas.worldCamera == null)
+                {
+                    wheel.Canvas.worldCamera = SceneKit.Child(wheel.gameObject, "Camera").AddComponent<Camera>();
+                    wheel.Canvas.worldCamera.orthographic = true;
+                }
                 if (wheel.CardScroll != null && wheel.CardScroll.CardWheel != wheel)
                 {
                     if (wheel.CardScroll.CardWheel != null)

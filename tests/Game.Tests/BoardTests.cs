@@ -10,8 +10,9 @@ namespace BrisaTec.Ccg.Tests
     /// <summary>
     /// The combat board started from the menus as a user does and played by the user's own moves
     /// (burn, play, move, attack, power, end turn): creatures die in combat, a game is suspended
-    /// and continued, the card tracker and the portrait's emote menu are opened; the board keeps
-    /// with the rules and nothing logs an error.
+    /// and continued, the End Turn button ends turn after turn, the card tracker, a graveyard's
+    /// card wheel and the portrait's emote menu are opened; the board keeps with the rules and
+    /// nothing logs an error.
     /// </summary>
     [Collection("Engine")]
     public class BoardTests
@@ -168,14 +169,13 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        [Fact]
-        public void AnImportedPuzzlesArtifactIsShownAndLeavesTheBoardWhenReplaced()
+        /// <summary>A puzzle pasted with Shift+P on the Puzzle panel (from level 3) is started.</summary>
+        static GameController PuzzlePasted(string puzzle)
         {
-            // A puzzle pasted with Shift+P on the Puzzle panel: a totem in the user's first slot, another in his hand.
             MainMenuClient(save => save.Level = 3);
             ClickTile("Menu_Puzzle");
             Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
-            GUIUtility.systemCopyBuffer = "p1 artifact: WardingTotem\np1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n";
+            GUIUtility.systemCopyBuffer = puzzle;
             Input.SetKey(KeyCode.LeftShift, true);
             Input.SetKey(KeyCode.P, true);
             EngineLoop.RunFrame();
@@ -183,7 +183,14 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
             EngineLoop.RunFrame();
             Input.SetKey(KeyCode.LeftShift, false);
-            GameController game = CombatStarted();
+            return CombatStarted();
+        }
+
+        [Fact]
+        public void AnImportedPuzzlesArtifactIsShownAndLeavesTheBoardWhenReplaced()
+        {
+            // A totem in the user's first slot, another in his hand.
+            GameController game = PuzzlePasted("p1 artifact: WardingTotem\np1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
             Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
             Player local = game.LocalPlayer;
             SPlayer me = game.SGame.GetPlayer(local.Index);
@@ -197,6 +204,41 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotNull(game.TryGetObject<PlayerModifier>(game.SGame.GetPlayer(local.Index).GetPlayerModifier(0).Iid));
             // The idle board is checked against the game after the move.
             EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AGraveyardWithCardsOpensTheCardWheelWhenClicked()
+        {
+            GameController game = PuzzlePasted("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+            Player local = game.LocalPlayer;
+            SPlayer me = game.SGame.GetPlayer(local.Index);
+            // The spell cast at the opponent lies in the user's graveyard; his click on the pile opens it in the wheel.
+            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))), true, false));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount > 0, 30));
+            local.Graveyard.OnPointerClick(new PointerEventData(EventSystem.current));
+            Assert.True(Engine.RunUntil(() => game.CardWheel.Active && game.CardWheel.Source == (object)local.Graveyard, 5));
+            Assert.True(game.CardWheel.IsInCardWheel(local.Graveyard.Cards.Single()));
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheEndTurnButtonEndsEachOfTheUsersTurns()
+        {
+            MainMenuClient();
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            // On two of his turns the user clicks his seat's End Turn button; each time the turn passes to the opponent.
+            for (int ended = 0; ended < 2; ended++)
+            {
+                Assert.True(Engine.RunUntil(() => UsersTurn(game), 60));
+                int turn = game.SGame.Turn;
+                game.LocalPlayer.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
+                Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), $"the user's turn {turn} did not end");
+            }
             StandAloneClient.AssertNoErrors();
         }
 

@@ -84,9 +84,10 @@ namespace BrisaTec.Ccg.Start
                     seat == front ? "you" : game.SGame.GetRelation(front, seat).IsRelationHostile() ? "opponent" : "partner");
             }
 
-            // The user's part: he ends each of his turns once (in a game between players the move
-            // takes effect when the server sends it back) and concedes on his own turn (the others
-            // wait then); in 2v2 his turns are his team's, which he and his partner end alike.
+            // The user's part: once his seat shows his turn not yet ended, he clicks its End Turn
+            // button once (in a game between players the move takes effect when the server sends it
+            // back) or concedes (the others wait then); in 2v2 his turns are his team's, which he
+            // and his partner end alike, each by his own seat's button.
             Player local = game.FrontPlayer;
             bool conceded = false;
             int ended = -1;
@@ -94,13 +95,13 @@ namespace BrisaTec.Ccg.Start
             {
                 if (game.SGame.IsGameOver)
                     return true;
-                bool ownTurn = GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady;
+                bool ownTurn = GameController.CanPerformNormalTurnActions(local.Index) && !local.EndTurnReady;
                 if (concedeTurn >= 0 && game.SGame.Turn >= concedeTurn && !conceded && ownTurn)
                     conceded = Concede(game);
                 else if (ownTurn && ended != game.SGame.Turn)
                 {
                     ended = game.SGame.Turn;
-                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                    local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 }
                 return EngineLoop.QuitRequested;
             }, maxFrames) || !game.SGame.IsGameOver)

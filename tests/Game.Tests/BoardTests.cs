@@ -79,7 +79,7 @@ namespace BrisaTec.Ccg.Tests
             return search.HasBestAction ? search.BestAction : GameAction.Invalid;
         }
 
-        /// <summary>The user plays his own moves, as his drags and clicks perform them, until the condition holds or the game is over.</summary>
+        /// <summary>The user plays his own moves, as his drags and clicks perform them (his turn's end by the End Turn button), until the condition holds or the game is over.</summary>
         static void PlayOwnMoves(GameController game, Func<bool> until, int seconds = 240)
         {
             Player local = game.LocalPlayer;
@@ -91,7 +91,9 @@ namespace BrisaTec.Ccg.Tests
                 if (game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && game.SGame.CanPerformAnyAction(local.Index))
                 {
                     GameAction action = NextMove(game, local.Index, ++seed);
-                    if (action.type != GameAction.Type.Invalid)
+                    if (action.type == GameAction.Type.EndTurn)
+                        local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
+                    else if (action.type != GameAction.Type.Invalid)
                         GamePerformer.Instance.Perform(local, action, true, false);
                 }
                 return false;

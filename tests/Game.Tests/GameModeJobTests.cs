@@ -33,7 +33,7 @@ namespace BrisaTec.Ccg.Tests
             return GameController.Instance;
         }
 
-        /// <summary>Frames until the game is over; the local seat ends each of its turns as its end-turn button does.</summary>
+        /// <summary>Frames until the game is over; the user ends each of his turns by his seat's End Turn button.</summary>
         static void PlayUntilOver(GameController game, int seconds = 120)
         {
             Player local = game.LocalPlayer;
@@ -42,7 +42,7 @@ namespace BrisaTec.Ccg.Tests
                 if (game.SGame.IsGameOver)
                     return true;
                 if (GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
-                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                    local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 return false;
             }, seconds), $"the game was not over by turn {game.SGame.Turn}");
         }
@@ -201,7 +201,7 @@ namespace BrisaTec.Ccg.Tests
                     if (me.IsBurnActionAvailable && burnable != null)
                         GamePerformer.Instance.Perform(local, GameAction.BuildBurn(burnable), true, false);
                     else
-                        GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(me, EndTurnStage.Ready), true, false);
+                        local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 }
                 return false;
             }, 60), $"the power was never usable (turn {game.SGame.Turn})");

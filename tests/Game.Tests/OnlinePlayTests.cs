@@ -4,6 +4,7 @@ using System.Text;
 using BrisaTec.Util;
 using BrisaTec.Ccg.ServerStandIn;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 
 namespace BrisaTec.Ccg.Tests
@@ -134,7 +135,7 @@ namespace BrisaTec.Ccg.Tests
             return GameController.Instance;
         }
 
-        /// <summary>Frames until done or the game is over; the local seat ends each of its turns as its end-turn button does.</summary>
+        /// <summary>Frames until done or the game is over; the user ends each of his turns by his seat's End Turn button.</summary>
         static void PlayUntil(GameController game, Func<bool> done, int seconds = 120)
         {
             Player local = game.LocalPlayer;
@@ -143,7 +144,7 @@ namespace BrisaTec.Ccg.Tests
                 if (game.SGame.IsGameOver || done())
                     return true;
                 if (GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
-                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                    local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 return false;
             }, seconds), $"the game was not over by turn {game.SGame.Turn}");
         }
@@ -308,7 +309,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.Equal(alone.Account.Id, game.GetAlliedPlayer(game.FrontPlayerIdx).AccountId);
                 Assert.Equal(2, game.GameSetup.players.Take(2).Select(p => p.controller).Intersect(new[] { partnerA.Account.Id, partnerB.Account.Id }).Count());
 
-                // Two team turns: both partners end theirs at once (the client's seat by its end of turn, the
+                // Two team turns: both partners end theirs at once (the client's seat by its End Turn button, the
                 // others by their messages); the server's order holds on every copy and the turn passes.
                 var raws = new[] { partnerA, partnerB, alone }.ToDictionary(r => game.GameSetup.players.FindIndex(p => p.controller == r.Account.Id));
                 GameServer.PlayGame played = Assert.Single(server.Games.Values);
@@ -322,7 +323,7 @@ namespace BrisaTec.Ccg.Tests
                             if (raws.ContainsKey(seat))
                                 raws[seat].Send(new GameActionMessage_FeCl(0, game.GameSetup.id, 0, seat, GameAction.BuildEndTurn(game.SGame.GetPlayer(seat), stage), 0, 0, 0));
                             else if (stage == EndTurnStage.Ready)
-                                Assert.Null(GamePerformer.Instance.Perform(game.Players[seat], GameAction.BuildEndTurn(game.SGame.GetPlayer(seat), stage), true, false));
+                                game.Players[seat].endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                     Assert.True(Engine.RunUntil(() => game.SGame.Turn == turn + 1 && game.History.GameActionCount == played.History.GameActionCount, 20), "the team's turn did not pass");
                     Assert.Equal(played.State.Checksum(), game.SynchedSGame.Checksum());
                 }

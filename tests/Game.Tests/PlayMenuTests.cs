@@ -237,7 +237,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() =>
             {
                 if (GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
-                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(game.SGame.GetPlayer(local.Index), EndTurnStage.Ready), true, false);
+                    local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 return game.SGame.IsGameOver;
             }, 240), $"the game was not over by turn {game.SGame.Turn}");
             StandAloneClient.AssertNoErrors();

@@ -1946,12 +1946,12 @@ namespace BrisaTec.Ccg
 				playerData.DailyMissionStateCollection = new SDailyMissionStateCollection();
 			}
 			// Rebuilt whenever the player data (and so the mission state) was loaded anew.
-			if (localDailyMissions == null || !ReferenceEquals(localDailyMissionsState, playerData.DailyMissionStateCollection))
+			if (localDailyMissions == null || localDailyMissions != playerData.LocalDailyMissionCollection || !ReferenceEquals(localDailyMissionsState, playerData.DailyMissionStateCollection))
 			{
 				localDailyMissionsState = playerData.DailyMissionStateCollection;
 				// The mission table the server holds loaded (its refresh hands out nothing without it).
 				_ = MTSingleton<DailyMissionDatabase>.Instance;
-				localDailyMissions = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
+				localDailyMissions = playerData.LocalDailyMissionCollection = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
 				localDailyMissions.GameEventDispatcher = localGameEvents();
 			}
 			return localDailyMissions;

@@ -300,7 +300,10 @@ namespace BrisaTec.Ccg
 
         IDeckList IPlayerData.Decklist { get { return this.DeckList; } }
         IDictionary<DBID, DbDeck> IPlayerData.Decks { get { throw new System.NotSupportedException(); } }
-        SDailyMissionCollection IPlayerData.DailyMissionCollection { get { return DailyMissionStateCollection == null ? null : new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, DailyMissionStateCollection); } }
+        SDailyMissionCollection IPlayerData.DailyMissionCollection { get { return DailyMissionStateCollection == null ? null : LocalDailyMissionCollection ?? new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, DailyMissionStateCollection); } }
+        /// <summary>The client's own collection over the mission state, so the missions the rules on this machine add (the unlock's refresh) are the ones it then rerolls and counts.</summary>
+        [NonSerialized]
+        public SDailyMissionCollection LocalDailyMissionCollection;
 
 
         HashSet<GUID> IPlayerData.UnlockedPlayerPortraits { get { return this.UnlockedPlayerPortraits; } }

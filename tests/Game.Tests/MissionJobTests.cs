@@ -1,4 +1,5 @@
 using BrisaTec.Util;
+using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -7,6 +8,9 @@ namespace BrisaTec.Ccg.Tests
     public class MissionJobTests
     {
         static readonly GUID WinGames = (GUID)0x01a4cbdae96f5655ul;   // Daily: win 3 games
+        static readonly GUID PlayCreatures = (GUID)0x07210e3b38e8dc60ul;   // Daily: play 10 creatures
+
+        static PointerEventData LeftClick { get { return new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }; } }
 
         /// <summary>A player who has unlocked daily missions (a reward earned early in the game).</summary>
         static void Unlocked(PlayerSaveData save)
@@ -61,6 +65,95 @@ namespace BrisaTec.Ccg.Tests
         {
             Assert.NotNull(save.DailyMissionCollection);
             return (save.DailyMissionCollection.DailyMissions ?? new List<SDailyMissionState>()).Where(m => m.Guid.IsValid).Select(m => m.Guid).ToList();
+        }
+
+        /// <summary>The tile of the Quests band's missions tab that shows the mission, once shown.</summary>
+        static DailyMission Tile(Func<DailyMission, bool> which)
+        {
+            DailyMission tile = null;
+            Assert.True(Engine.RunUntil(() => (tile = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().FirstOrDefault(m => m.Guid.IsValid && which(m))) != null, 5), "no mission tile");
+            return tile;
+        }
+
+        [Fact]
+        public void MissionsTheLevelTwoClaimUnlocksAreRerolledAndCountedInTheSameSession()
+        {
+            ClientController client = PlayMenuTests.MainMenuClient(edit: save => save.Level = 2);
+            int gold = client.Gold;
+            PlayerProgressionPanel quests = OnlineEconomyTests.QuestsTab(p => p.LevelsButton);
+            OnlineEconomyTests.Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100);
+            quests.MissionsButton.isOn = true;
+
+            // A tile's Reroll and its confirmation's.
+            DailyMission tile = Tile(m => m.Data.Type == DailyMissionType.Daily && m.Guid != WinGames);
+            GUID rerolled = tile.Guid;
+            StandAloneClient.Frame();
+            tile.RerollButton.OnPointerClick(LeftClick);
+            DailyMissionRerollConfirmation confirmation = null;
+            Assert.True(Engine.RunUntil(() => (confirmation = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, 2), "no confirmation");
+            StandAloneClient.Frame();
+            confirmation.GetComponentInChildren<ProxyButton>().Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.DailyMissionCollection.Get(rerolled) == null, 3), "not rerolled: " + GameDialog.CurrentText);
+            Assert.Null(GameDialog.CurrentText);
+
+            // A won brawl counts.
+            PlayMenuTests.ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            PlayMenuTests.OpponentConcedes(PlayMenuTests.CombatStarted());
+            Assert.True(Engine.RunUntil(() => client.DailyMissionCollection.Get(WinGames).CurrentValue == 1, 5), "the win was not counted");
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheOpponentsCreaturesAndWinDoNotCountForTheUsersMissions()
+        {
+            ClientController client = PlayMenuTests.MainMenuClient(edit: save =>
+            {
+                Holding(0)(save);
+                save.DailyMissionCollection.DailyMissions.Add(new SDailyMissionState(PlayCreatures));
+            });
+            PlayMenuTests.ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = PlayMenuTests.CombatStarted();
+
+            // The user ends his turns (the action his End Turn button performs) until the opponent has a creature in play, then concedes.
+            Player local = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                SGame sgame = game.SGame;
+                SPlayer me = sgame.GetPlayer(local.Index), them = sgame.GetPlayer(sgame.GetOppositePlayerIndex(local.Index));
+                if (Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => them.Team.GetCreatureFromLane(lane) != null))
+                    return true;
+                if (GameController.CanPerformNormalTurnActions(local.Index) && !me.EndTurnReady)
+                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(me, EndTurnStage.Ready), true, false);
+                return false;
+            }, 120), "the opponent played no creature");
+            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
+            Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10), "the concede did not end the game");
+            Assert.False(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);
+
+            Assert.Equal(0, client.DailyMissionCollection.Get(PlayCreatures).CurrentValue);
+            Assert.Equal(0, client.DailyMissionCollection.Get(WinGames).CurrentValue);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AClaimPaysTheGoldItsTileShows()
+        {
+            ClientController client = PlayMenuTests.MainMenuClient(edit: Holding(3));
+            int gold = client.Gold;
+            OnlineEconomyTests.QuestsTab(p => p.MissionsButton);
+            DailyMission tile = Tile(m => m.Guid == WinGames);
+            Assert.True(Engine.RunUntil(() => OnlineEconomyTests.Clickable(tile.ClaimButton), 3), "no Claim");
+            int shown = int.Parse(tile.Reward.text);
+
+            tile.ClaimButton.Instance.Click();
+            OnlineEconomyTests.ClickThroughRewards(() => client.Gold > gold && client.DailyMissionCollection.Get(WinGames) == null);
+            Assert.Equal(gold + shown, client.Gold);
+            StandAloneClient.Frame();
+            Assert.Equal(gold + shown, StandAloneClient.Saved().Gold);
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg.Tests
     public class PlayMenuTests
     {
         /// <summary>The start in stand-alone to the main menu, on a new profile (Welcome) or one already welcomed.</summary>
-        static ClientController MainMenuClient(bool newPlayer = false, Action<PlayerSaveData> edit = null)
+        internal static ClientController MainMenuClient(bool newPlayer = false, Action<PlayerSaveData> edit = null)
         {
             Engine.Fresh();
             if (!newPlayer)
@@ -26,7 +26,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The Play menu's tile of the given title, clicked; the Play menu shows its eight tiles.</summary>
-        static void ClickTile(string titleKey)
+        internal static void ClickTile(string titleKey)
         {
             MainMenu2.Instance.PlayMenuClick();
             Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 10));
@@ -36,14 +36,14 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
         }
 
-        static GameController CombatStarted()
+        internal static GameController CombatStarted()
         {
             Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted, 30));
             return GameController.Instance;
         }
 
         /// <summary>The opponent (the AI's seat) concedes; the rewards the game worked out, before the end screen shows them.</summary>
-        static List<Rewards.Reward> OpponentConcedes(GameController game)
+        internal static List<Rewards.Reward> OpponentConcedes(GameController game)
         {
             Player back = game.BackPlayer;
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));

@@ -165,6 +165,13 @@ namespace BrisaTec.Ccg.ServerStandIn
                 XResult<SDailyMission> result = missions.Reroll(Settings, s.Account.Player, guid);
                 return Send(s, result.IsFaulted ? new ErrorMessage(m.Token, result.Error.ErrorMsg) : (NetMessage)new DailyMissionRerollResponse_FeCl(m.Token, guid, result.Result.SerializeForClient(), missions.LastReroll), true);
             };
+            // The missions tab asks for the next day's missions once the day's refresh time has passed: the refresh rule hands out those due, with its refresh time.
+            handlers[EMessage.DailyMissionGenerateNext] = (s, m) =>
+            {
+                SDailyMissionCollection missions = missionsOf(s.Account.Player);
+                List<SDailyMissionState> added = missions.RefreshDailyMissions(s.Account.Player, economy, out _);
+                return Send(s, new DailyMissionsAdded_FeCl(added, missions.LastDailyMissionRefresh), true);
+            };
             handlers[EMessage.DailyMissionClaim] = async (s, m) =>
             {
                 PlayerData player = s.Account.Player;

@@ -359,6 +359,31 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheNextDaysMissionFillsTheEmptySlotOfTheOpenMissionsTab()
+        {
+            // The account holds two of the three daily missions, handed out at the last refresh (twelve hours ago).
+            server.Settings.BonusRefreshTime = DateTime.UtcNow.AddHours(12).ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
+            server.Player.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+            server.Player.DailyMissionStateCollection = new SDailyMissionStateCollection
+            {
+                DailyMissions = new List<SDailyMissionState> { new SDailyMissionState((GUID)0x01a4cbdae96f5655ul), new SDailyMissionState((GUID)0x07210e3b38e8dc60ul) },
+                LastDailyMissionRefresh = server.Settings.GetLastRewardsRefreshTime(DateTime.UtcNow),
+            };
+            ClientController client = LogIn();
+            QuestsTab(p => p.MissionsButton);
+            Func<int> shown = () => DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().Count(m => m.Guid.IsValid && m.Data.Type == DailyMissionType.Daily);
+            Await(() => shown() == 2, "the two missions");
+
+            // The next refresh time comes while the tab is open (a minute ago on the server's clock and the client's).
+            string refresh = DateTime.UtcNow.AddMinutes(-1).ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
+            server.Settings.BonusRefreshTime = client.GameSettings.BonusRefreshTime = refresh;
+            Await(() => shown() == SDailyMissionCollection.MaxDailyMissions, "the next day's mission");
+            Assert.Equal(SDailyMissionCollection.MaxDailyMissions, server.Player.DailyMissionStateCollection.DailyMissions.Count);
+            Assert.Equal(server.Player.DailyMissionStateCollection.LastDailyMissionRefresh, client.DailyMissionCollection.LastDailyMissionsRefresh);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void AWonGameCompletesTheDailyMissionAndItsEndRemovesTheExpiredOne()
         {
             var winGames = (GUID)0x01a4cbdae96f5655ul;     // Daily: win 3 games

@@ -116,7 +116,7 @@ namespace BrisaTec.Ccg.Tests
             BrawlPanel.Instance.OkButton.Instance.Click();
             GameController game = PlayMenuTests.CombatStarted();
 
-            // The user ends his turns (the action his End Turn button performs) until the opponent has a creature in play, then concedes.
+            // The user ends his turns by his seat's End Turn button until the opponent has a creature in play, then concedes.
             Player local = game.LocalPlayer;
             Assert.True(Engine.RunUntil(() =>
             {
@@ -125,7 +125,7 @@ namespace BrisaTec.Ccg.Tests
                 if (Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => them.Team.GetCreatureFromLane(lane) != null))
                     return true;
                 if (GameController.CanPerformNormalTurnActions(local.Index) && !me.EndTurnReady)
-                    GamePerformer.Instance.Perform(local, GameAction.BuildEndTurn(me, EndTurnStage.Ready), true, false);
+                    local.endTurnButton.OnPointerClick(LeftClick);
                 return false;
             }, 120), "the opponent played no creature");
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();

@@ -222,6 +222,7 @@ namespace BrisaTec.Ccg
             }
 
             TooltipManager< UITooltip >.Clear() ;
+            TopBar.SetNavButtonInteractable( true ) ;
 
             if( XDebug.Verify( LayoutParent != null ) )
             {

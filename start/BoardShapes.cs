@@ -75,9 +75,10 @@ namespace BrisaTec.Ccg.Start
                     player.endTurnButton.onClick.AddListener(player.ClickEndTurn);
             });
 
-            // The puzzle list's items are puzzle slugs.
+            // The puzzle list's items are puzzle slugs; its OK button carries its label.
             SceneKit.Shape<PuzzlePanel>(panel =>
             {
+                panel.OKButton.Text = "OK";
                 if (panel.ScrollList != null)
                     panel.ScrollList.ListItemPrefab = SceneKit.Prefab(typeof(PuzzleSlug), 1).GetComponent<PuzzleSlug>();
             });
@@ -188,13 +189,14 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>
-        /// The escape menu (concede, suspend, quit), saved closed, and the board's menu button
-        /// whose saved click event opens it.
+        /// The escape menu (concede, suspend, quit), saved closed with its Suspend label, and the
+        /// board's menu button whose saved click event opens it.
         /// </summary>
         public static EscapeMenu EscapeMenu(GameObject parent)
         {
             EscapeMenu menu = SceneKit.Add<EscapeMenu>(SceneKit.Child(parent, "EscapeMenu"));
             menu.gameObject.SetActive(false);
+            menu.Suspend.Text = "Menu_Suspend";
             ProxyButton button = SceneKit.Add<ProxyButton>(SceneKit.Child(parent, "MenuButton"));
             if (button.Events != null)
                 button.Events.onClick.AddListener(data => menu.ToggleEscapeMenu());

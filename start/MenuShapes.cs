@@ -163,19 +163,26 @@ namespace BrisaTec.Ccg.Start
                     if (content != null)
                         content.localScale = new Vector3(0.01f, 0.01f, 0.01f);
             });
-            // The card info panel's canvas renders through the scene's camera.
+            // The card info panel's canvas renders through the scene's camera; its favourite button
+            // shows its icon in the button's image.
             SceneKit.Shape<CardInfoPanel>(panel =>
             {
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
+                if (panel.FavoriteButton != null && panel.FavoriteButton.image == null)
+                    panel.FavoriteButton.image = panel.FavoriteButton.gameObject.AddComponent<Image>();
             });
             // The crafting panel's ways to make a card each sit in their panel (essence, wild card,
-            // mythril), which shows only for the cards it can make.
+            // mythril), which shows only for the cards it can make. The make, prestige and unmake
+            // buttons show the labels their code translates as they are.
             SceneKit.Shape<CraftingPanel>(panel =>
             {
                 InPanel(panel.MakeEssencePanel, panel.MakeEssenceButton, panel.MakeCost, panel.MakeCostAdjustedMouseOver);
                 InPanel(panel.WildPanel, panel.MakeWildButton, panel.WildCost, panel.WildCostIcon);
                 InPanel(panel.MythrilPanel, panel.PrestigeButton, panel.PrestigeCost);
+                foreach (ProxyButton button in new[] { panel.MakeEssenceButton, panel.MakeWildButton, panel.PrestigeButton, panel.UnmakeButton })
+                    if (button != null)
+                        button.LocalizeText = false;
             });
             // A scroll view's page up and down buttons sit in their fading toggles.
             SceneKit.Shape<BaseScrollView>(view =>
@@ -287,18 +294,28 @@ namespace BrisaTec.Ccg.Start
             {
                 if (slug.Rewards.Length == 0)
                     slug.Rewards = Enumerable.Range(0, 4).Select(i => SceneKit.Add<PlayerLevelSlugReward>(SceneKit.Child(slug.RewardsPanel, "Reward" + i))).ToArray();
-                // The Claim button shows with its panel.
+                // The Claim button shows with its panel, labelled.
                 if (slug.ClaimButton != null && slug.ClaimPanel != null)
                     slug.ClaimButton.transform.SetParent(slug.ClaimPanel.transform, false);
+                if (slug.ClaimButton != null)
+                    slug.ClaimButton.Text = "Claim";
             });
             // An achievement slug's Claim button calls the slug (its saved click event).
             SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));
-            // A mission tile's Claim and Reroll buttons call the tile (their saved click events);
-            // its animator's Out clip ends in OnAnimatedOut, which the rewards panel waits for.
+            // A mission tile's Claim and Reroll buttons call the tile (their saved click events) and
+            // carry their labels; its animator's Out clip ends in OnAnimatedOut, which the rewards panel waits for.
             SceneKit.Shape<DailyMission>(mission =>
             {
                 SavedClick.Add(mission.ClaimButton, mission, "Claim");
                 SavedClick.Add(mission.RerollButton, mission, "Reroll");
+                if (mission.ClaimButton != null)
+                    mission.ClaimButton.Text = "Claim";
+                if (mission.RerollButton != null && mission.RerollButton.GetComponentInChildren<Text>(true) == null)
+                {
+                    GameObject label = SceneKit.Child(mission.RerollButton.gameObject, "Text");
+                    label.AddComponent<Text>().text = "DailyMissionReroll";
+                    label.AddComponent<LocalizeText>();
+                }
                 if (mission.Animator != null && mission.Animator.runtimeAnimatorController == null)
                 {
                     // The animator sits on the tile itself, so the clip's event reaches the tile.
@@ -319,9 +336,11 @@ namespace BrisaTec.Ccg.Start
                 if (dialog.Buttons.Length == 0)
                     dialog.Buttons = Enumerable.Range(0, 3).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
             });
-            // The profile's middle pages (checked by name) with a tab each, its match history's padding.
+            // The profile's middle pages (checked by name) with a tab each, its match history's padding;
+            // its Edit Name button carries its label.
             SceneKit.Shape<PlayerProfileDetailsPanel>(panel =>
             {
+                panel.EditNameButton.Text = "EditName";
                 if (panel.MiddlePanels.Length == 0 && panel.MiddlePanelScroll != null)
                 {
                     panel.MiddlePanels = new[] { "CollectionPanel", "MatchHistoryPanel", "EmotesPanel", "LorePanel", "PrivacyPanel" }
@@ -353,6 +372,15 @@ namespace BrisaTec.Ccg.Start
                 if (slot.ItemDropdown != null)
                     slot.ItemDropdown.Prefab = SceneKit.Prefab(typeof(XDropdown), 1);
             });
+            // The Welcome panel's Continue, the portrait picker's OK and the deck list's Practice carry
+            // their labels; the picker's frames show the names its code translates as they are.
+            SceneKit.Shape<WelcomePanel>(panel => panel.ContinueButton.Text = "Continue");
+            SceneKit.Shape<PortraitSelectionUi>(panel =>
+            {
+                panel.OKButton.Text = "OK";
+                panel.PortraitFrameDropdown.LocalizeText = false;
+            });
+            SceneKit.Shape<DeckManager>(manager => manager.PracticeButton.Text = "DeckManager_Practice");
             // A progress bar's filled part is an image.
             SceneKit.Shape<ProgressBar>(bar =>
             {

@@ -60,6 +60,12 @@ namespace BrisaTec.Ccg.Start
                 if (field.textComponent == null)
                     field.textComponent = SceneKit.Child(field.gameObject, "Text").AddComponent<Text>();
             });
+            // An input field saved with no placeholder text shows none (the empty text is not looked up).
+            SceneKit.Shape<ProxyInputField>(field =>
+            {
+                if (string.IsNullOrEmpty(field.PlaceholderText))
+                    field.LocalizePlaceholder = false;
+            });
             // An XPanel's alpha and interactivity live in its CanvasGroup.
             SceneKit.Shape<XPanel>(panel =>
             {
@@ -72,6 +78,12 @@ namespace BrisaTec.Ccg.Start
                 if (button.GetComponent<Animator>() == null)
                     button.gameObject.AddComponent<Animator>();
             });
+            // A proxy button's template holds the text its label shows in.
+            SceneKit.Shape<ProxyButton>(proxy =>
+            {
+                if (proxy.Prefab != null && proxy.Prefab.GetComponentInChildren<Text>(true) == null)
+                    SceneKit.Child(proxy.Prefab, "Text").AddComponent<Text>();
+            });
             // The sign-up form's birthday month: none, then the twelve months (its saved options).
             SceneKit.Shape<RegisterInGamePanel>(form =>
             {
@@ -79,9 +91,10 @@ namespace BrisaTec.Ccg.Start
                     form.BirthdayMonthDropdown.Options = new[] { "" }.Concat(System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat.MonthNames.Take(12))
                         .Select(month => new Dropdown.OptionData(month)).ToList();
             });
-            // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton).
-            SceneKit.Shape<PlayBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));
-            SceneKit.Shape<CollectionBuffetPanel>(panel => panel.ItemPrefab = SceneKit.Prefab(typeof(MainMenuProxyButton), 1));
+            // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton),
+            // which shows the label its code translates as it is.
+            SceneKit.Shape<PlayBuffetPanel>(panel => panel.ItemPrefab = BuffetItem());
+            SceneKit.Shape<CollectionBuffetPanel>(panel => panel.ItemPrefab = BuffetItem());
             // A main-menu tile: the button's animator (Active, EnableCue, Locked) and the art and
             // borders under "Anchor".
             SceneKit.TemplateShape<MainMenuProxyButton>(template =>
@@ -249,6 +262,14 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<TutorialMenuController>(canvas);
             XDebug.Log("Start: built scene {0}", scene.name);
+        }
+
+        /// <summary>The buffets' item prefab: one main-menu tile that shows its label as given.</summary>
+        private static GameObject BuffetItem()
+        {
+            GameObject item = SceneKit.Prefab(typeof(MainMenuProxyButton), 1);
+            item.GetComponent<MainMenuProxyButton>().LocalizeText = false;
+            return item;
         }
     }
 }

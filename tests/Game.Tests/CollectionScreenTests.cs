@@ -1,6 +1,7 @@
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -138,6 +139,48 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => (zoomed = UnityEngine.Object.FindObjectsOfType<BaseEditorCard>().FirstOrDefault(c => c.GalleryButton.OnClick != null && c.GalleryButton.gameObject.activeInHierarchy)) != null));
             zoomed.GalleryButton.OnPointerClick(click);
             Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void CollectionLabelsAreTranslatedOnceAndTheFavouriteButtonShowsItsIcon()
+        {
+            // Another card than Ember Imp is the favourite.
+            MainMenu(save =>
+            {
+                save.Difficulty = GameDifficulty.Easy;
+                save.FavoriteCard = (GUID)0x0a8f02c3ae0172a3ul;
+            });
+            // The collection menu's tiles and the portrait picker's frames show their names.
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            MainMenuProxyButton[] tiles = CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>();
+            Assert.Equal(new[] { "CARDS", "PACKS", "PORTRAITS", "PATHS AND POWERS", "GALLERY" }, tiles.Select(t => t.Instance.GetComponentInChildren<Text>().text));
+            tiles[2].Instance.Click();
+            Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
+            Assert.Equal("None", PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance.captionText.text);
+
+            // The Cards tile, then a double click on Ember Imp: its crafting panel's buttons.
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[0].Instance.Click();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            CardInfoPanel info = ui.CardInfoPanel;
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            BaseEditorCard imp = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x05e189bde7661618ul);
+            ui.OnPointerClick(click, imp);
+            ui.OnPointerClick(click, imp);
+            Assert.True(Engine.RunUntil(() => info.CraftingPanel == ui.CraftingPanel && ui.CraftingPanel.Interactable), "no crafting panel");
+            CraftingPanel crafting = ui.CraftingPanel;
+            Assert.Equal(new[] { "MAKE", "MAKE", "PRESTIGE", "UNMAKE" }, new[] { crafting.MakeEssenceButton, crafting.MakeWildButton, crafting.PrestigeButton, crafting.UnmakeButton }
+                .Select(b => b.Instance.GetComponentInChildren<Text>().text));
+
+            // Not the favourite, its icon is off until the favourite button is clicked.
+            Assert.Equal(info.FavoriteOff, info.FavoriteButton.image.sprite);
+            info.FavoriteButton.OnPointerClick(click);
+            Assert.True(Engine.RunUntil(() => info.FavoriteButton.image.sprite == info.FavoriteOn && ClientController.Instance.FavoriteCard == imp.Guid));
             StandAloneClient.AssertNoErrors();
         }
 

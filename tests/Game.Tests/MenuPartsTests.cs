@@ -7,7 +7,8 @@ namespace BrisaTec.Ccg.Tests
 {
     /// <summary>
     /// The parts the start's scene builders give the screens (as their prefabs would), used as a
-    /// user uses them: the deck editor's zoom and Back panel, the daily mission reroll, the level
+    /// user uses them: the deck editor's zoom and Back panel, the search and deck-name fields (and
+    /// the editor's Back after an empty name), the daily mission reroll, the level
     /// and Maat rows' Claim, the match history's names, the tournament schedule, the local
     /// profiles, a profile switched from the Story panel and the crafting panel of a wild card.
     /// </summary>
@@ -95,6 +96,48 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(count + 1, client.GetDeck(deck).Count);
             StandAloneClient.Frame();
             Assert.Equal(count + 1, StandAloneClient.Saved().GetDeck(deck).Count);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>The prompt an input field shows while empty.</summary>
+        static string Placeholder(ProxyInputField field)
+        {
+            return field.Instance.placeholder.GetComponent<UnityEngine.UI.Text>().text;
+        }
+
+        [Fact]
+        public void TheSearchAndNameFieldsShowNoMissingPromptAndAnEmptyDeckNameLeavesTheEditorsBackWorking()
+        {
+            ClientController client = MainMenu();
+            // The collection's search field; the TopBar's Back leads back to the main menu.
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[0].Instance.Click();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !client.IsSceneChanging && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
+            Assert.Equal("", Placeholder(CardCollectionUi.Instance.filters.SearchFilter));
+            TopBar.Instance.BackButton.Click();
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && !client.IsSceneChanging && client.CurrentPanel != EPanel.None), "no main menu");
+
+            // The editor's search field, then its name screen's name field.
+            DeckEditorUi editor = OpenEditor(client);
+            string name = editor.Deck.Name;
+            Assert.Equal("", Placeholder(editor.CollectionUi.Filters.SearchFilter));
+            ArtSelectorUi names = editor.ArtSelectorUi;
+            // An empty name turns the TopBar's Back off; the name screen's OK, or its Cancel, turns it on again.
+            foreach (ProxyButton close in new[] { names.OKButton, names.CancelButton })
+            {
+                editor.EditNameButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => names.gameObject.activeInHierarchy, 2), "no name screen");
+                Assert.Equal("", Placeholder(names.NameField));
+                names.NameField.Instance.text = "";
+                Assert.False(TopBar.Instance.BackButton.interactable);
+                close.Instance.Click();
+                Assert.True(Engine.RunUntil(() => !names.gameObject.activeInHierarchy, 2));
+                Assert.True(TopBar.Instance.BackButton.interactable, close.name);
+            }
+            TopBar.Instance.BackButton.Click();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
+            Assert.Equal(name, client.EquippedDigest.Name);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -73,6 +73,89 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(expected, text);
         }
 
+        /// <summary>The label a button shows: the text under its instance.</summary>
+        static string Shown(ProxyButton button)
+        {
+            return button.Instance.GetComponentInChildren<Text>().text;
+        }
+
+        [Fact]
+        public void TheWelcomeTheBoardsEscapeMenuAndTheMenusButtonsShowTheirLabels()
+        {
+            // A player of level 3 with a Maat step reached and a daily mission, not yet welcomed.
+            GUID winGames = (GUID)0x01a4cbdae96f5655ul;
+            Engine.Fresh();
+            StandAloneClient.Welcomed(save =>
+            {
+                save.Difficulty = GameDifficulty.None;
+                save.Level = 3;
+                save.Maat = 100;
+                save.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+                save.DailyMissionCollection = new SDailyMissionStateCollection
+                {
+                    DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(winGames) },
+                    LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
+                };
+            });
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            Assert.Equal(0, Program.Run(standAlone: true, maxFrames: 3600));
+            ClientController client = ClientController.Instance;
+
+            // The Welcome's Continue starts the first mission; the board's escape menu suspends it.
+            Assert.True(Engine.RunUntil(() => WelcomePanel.IsInstantiated && WelcomePanel.Instance.gameObject.activeInHierarchy, 10));
+            Assert.Equal("CONTINUE", Shown(WelcomePanel.Instance.ContinueButton));
+            WelcomePanel.Instance.ContinueButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun
+                && GamePerformer.Instance.PresentationQueueEmpty, 30), "no game started");
+            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EscapeMenu escape = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
+            Assert.Equal("SUSPEND", Shown(escape.Suspend));
+            escape.Suspend.Instance.Click();
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && !client.IsSceneChanging && StoryPanel.IsInstantiated && StoryPanel.Instance.IsActive(), 30), "no Story panel");
+            MainMenu2 menu = MainMenu2.Instance;
+            // Escape leaves the Story panel for the Play menu, then for the main menu, whose quick-launch panel resumes the mission.
+            Escape();
+            Escape();
+            Assert.True(Engine.RunUntil(() => client.CurrentPanel == EPanel.Main && menu.QuickLaunchPanel.IsActive(), 5), "no quick-launch panel");
+            Assert.Equal("GO", Shown(menu.QuickLaunchPanel.GoButton));
+
+            // The Quests band: the level and Maat rows' Claim, the daily tile's Reroll.
+            menu.PlayerProfile.MissionsButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
+            PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
+            quests.LevelsButton.isOn = true;
+            StandAloneClient.Frame();
+            Assert.Equal("CLAIM", Shown(quests.GetComponentsInChildren<PlayerLevelSlug>().Single(row => row.RewardLevel == 2).ClaimButton));
+            quests.MaatButton.isOn = true;
+            MaatRewardSlug maat = null;
+            Assert.True(Engine.RunUntil(() => (maat = quests.GetComponentsInChildren<MaatRewardSlug>().FirstOrDefault(row => row.ClaimButton.gameObject.activeInHierarchy)) != null, 3));
+            Assert.Equal("CLAIM", Shown(maat.ClaimButton));
+            quests.MissionsButton.isOn = true;
+            StandAloneClient.Frame();
+            DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
+            Assert.Equal("Reroll", mission.RerollButton.GetComponentInChildren<Text>().text);
+
+            // The profile page's Edit Name, the portraits' OK, the deck list's Practice, the puzzles' OK.
+            menu.PlayerProfile.PortraitButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled));
+            Assert.Equal("EDIT NAME", Shown(PlayerProfileDetailsPanel.Instance.EditNameButton));
+            menu.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy, 2));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text == Localization.Get("Menu_Portraits")).Instance.Click();
+            Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy, 2));
+            Assert.Equal("OK", Shown(PortraitSelectionUi.Instance.OKButton));
+            menu.PlayerProfile.DeckButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.gameObject.activeInHierarchy, 2));
+            Assert.Equal("PRACTICE", Shown(DeckManager.Instance.PracticeButton));
+            menu.PlayerProfile.PlayButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 2));
+            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get("Menu_Puzzle"))).Instance.Click();
+            Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 5));
+            Assert.Equal("OK", Shown(PuzzlePanel.Instance.OKButton));
+            StandAloneClient.AssertNoErrors();
+        }
+
         [Fact]
         public void OptionsTabsShowOnePageEachAndTheirControlsAnswer()
         {
@@ -176,6 +259,9 @@ namespace BrisaTec.Ccg.Tests
                 AssertLabel("Log In", menu.LoginOrContinueAsGuestPanel.LoginButton);
                 menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
                 Assert.True(Engine.RunUntil(() => menu.LoginPanel.IsActive, 2));
+                // Its e-mail and password fields show no prompt (none is saved).
+                Assert.Equal("", menu.LoginPanel.EmailField.Instance.placeholder.GetComponent<Text>().text);
+                Assert.Equal("", menu.LoginPanel.PasswordField.Instance.placeholder.GetComponent<Text>().text);
                 AssertLabel("Log In", menu.LoginPanel.LoginButton);
                 AssertLabel("Quit", menu.LoginPanel.QuitButton);
                 AssertLabel("Log In", menu.LoginKnownUser.LoginButton);

@@ -2378,13 +2378,17 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			ulong token = GetResponseToken();
-			request(new GauntletAction_ClFe(token, GauntletState.EAction.Next, GauntletState.Stage + 1), this, (reply, ctx) =>
+			// The bout enters the run it was asked for, the one the gauntlet panel keeps: a state or player
+			// data reply arriving meanwhile was asked before the bout, and its run lacks the bout.
+			GauntletState run = GauntletState;
+			request(new GauntletAction_ClFe(token, GauntletState.EAction.Next, run.Stage + 1), this, (reply, ctx) =>
 			{
 				var next = reply as GauntletActionNextBout_FeCl;
-				if (next != null && next.GameSetup != null && next.Stage != null && GauntletState != null)
+				if (next != null && next.GameSetup != null && next.Stage != null)
 				{
 					SetGameSetup(next.GameSetup);
-					GauntletState.HandleNextBout(next.Stage);
+					GauntletState = run;
+					run.HandleNextBout(next.Stage);
 					callback?.Invoke(true);
 					return;
 				}

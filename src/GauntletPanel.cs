@@ -631,6 +631,8 @@ public ProxyButton RewardsButton;
 							// The opponent art is read after the bout begins successfully, since
 							// it is taken from the state at that point.
 							GUID decal = gs.CurrentOpponentArt;
+							// The node is taken now: the panel shown again meanwhile (as player data arrives) rebuilt its nodes.
+							node = this.getNode(gs.Stage + 1);
 							if (XDebug.Verify(decal != GUID.Invalid))
 							{
 								node.SetImage(decal);

@@ -93,6 +93,8 @@ namespace BrisaTec.Ccg.Start
                 for (int i = 0; panel.PipsPanel != null && i < 3; i++)
                     if (panel.PipsPanel.transform.Find("Pip" + i) == null)
                         SceneKit.Child(panel.PipsPanel, "Pip" + i).AddComponent<Image>();
+                // Its Enter and Next Battle buttons are given translated text.
+                panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
             });
             SceneKit.Shape<ArenaPanel>(panel =>
             {
@@ -100,6 +102,7 @@ namespace BrisaTec.Ccg.Start
                     panel.StagesScrollList.ListItemPrefab = SceneKit.Prefab(typeof(GauntletNode), 1).GetComponent<GauntletNode>();
                 for (int i = 0; i < panel.UnknownAntagonistImage.Length; i++)
                     panel.UnknownAntagonistImage[i] = panel.UnknownAntagonistImage[i] ?? new Texture2D(1, 1);
+                panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
             });
 
             // A text label shows its text through the Text beside it.

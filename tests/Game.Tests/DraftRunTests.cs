@@ -3,6 +3,7 @@ using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -114,10 +115,11 @@ namespace BrisaTec.Ccg.Tests
 
         /// <summary>
         /// A gauntlet run from the Play menu's tile: Enter, the draft, the editor's Back, Next Battle
-        /// and each won bout's next-bout button until the last bout is won (stageWon tells the run
-        /// took the win), then the completed run's rewards from the panel.
+        /// and each won bout's next-bout button (fromPanel: its Main Menu and the panel's Next Battle)
+        /// until the last bout is won (stageWon tells the run took the win), then the completed run's
+        /// rewards from the panel.
         /// </summary>
-        static void GauntletRun(ClientController client, Func<int, bool> stageWon)
+        static void GauntletRun(ClientController client, Func<int, bool> stageWon, bool fromPanel = false)
         {
             ClickTile("Menu_Gauntlet");
             ClickWhenReady(() => GauntletPanel.IsInstantiated ? GauntletPanel.Instance.ButtonA : null, "Enter Gauntlet");
@@ -126,16 +128,17 @@ namespace BrisaTec.Ccg.Tests
             EditorBack();
             Assert.True(Engine.RunUntil(() => GauntletPanel.IsInstantiated && GauntletPanel.Instance.gameObject.activeInHierarchy && !client.IsSceneChanging, 30), "not back on the gauntlet");
 
-            ClickWhenReady(() => GauntletPanel.Instance.ButtonA.Text.StartsWith(Localization.GetFormatted("Next Battle", "")) ? GauntletPanel.Instance.ButtonA : null, "Next Battle");
             int stages = WorldDatabase.Instance.gauntletdb.GetNumStagesInLevel(client.GauntletState.Level);
             for (int stage = 0; stage < stages; stage++)
             {
+                if (stage == 0 || fromPanel)
+                    NextBattle(stage);
                 GameController game = CombatStarted();
                 Assert.Equal(MatchType.Gauntlet, game.MatchType);
                 Assert.True(game.BackPlayer.IsAi);
                 WinLoseController winLose = OpponentConcedes(game);
                 Assert.True(Engine.RunUntil(() => stageWon(stage), 20), "no result of bout " + stage);
-                string next = stage == stages - 1 ? "WinLose_MainMenu" : stage == stages - 2 ? "WinLose_FinalBout" : "WinLose_NextBout" + (stage + 1);
+                string next = stage == stages - 1 || fromPanel ? "WinLose_MainMenu" : stage == stages - 2 ? "WinLose_FinalBout" : "WinLose_NextBout" + (stage + 1);
                 Assert.NotNull(Shown(winLose, next));
                 Shown(winLose, next).Instance.Click();
                 Assert.True(Engine.RunUntil(() => !GameController.IsInstantiated || GameController.Instance != game, 30));
@@ -148,6 +151,20 @@ namespace BrisaTec.Ccg.Tests
             RewardsClickedThrough(() => client.GauntletState.State == GauntletState.EState.None);
             Assert.True(Engine.RunUntil(() => client.Gold > gold, 10), "no gold paid out");
             Assert.True(Engine.RunUntil(() => GauntletPanel.Instance.ButtonA.Interactable, 10), "Enter is not offered again");
+        }
+
+        /// <summary>
+        /// The gauntlet panel's Next Battle, labelled with the bout's fight and shown as it is labelled,
+        /// clicked as soon as it is offered (the panel's replies may still be arriving).
+        /// </summary>
+        static void NextBattle(int stage)
+        {
+            Assert.True(Engine.RunUntil(() => GauntletPanel.IsInstantiated && GauntletPanel.Instance.gameObject.activeInHierarchy && GauntletPanel.Instance.ButtonA.Interactable
+                && GauntletPanel.Instance.ButtonA.Text.StartsWith(Localization.GetFormatted("Next Battle", "")), 30), "Next Battle is not offered");
+            ProxyButton button = GauntletPanel.Instance.ButtonA;
+            Assert.Equal(Localization.GetFormatted("Next Battle", "Fight " + (stage + 1)), button.Text);
+            Assert.Equal(button.Text.ToUpper(), button.Instance.GetComponentInChildren<Text>().text);
+            button.Instance.Click();
         }
 
         /// <summary>The rewards screen's rewards are clicked through until it closes.</summary>
@@ -188,20 +205,32 @@ namespace BrisaTec.Ccg.Tests
             return GameController.Instance;
         }
 
-        /// <summary>
-        /// An arena run from the Play menu's tile: Enter, the draft, the editor's Back, Next Battle
-        /// queued and its bout won, the end screen's Requeue and the main menu's arena panel for the
-        /// next bout, won too, then Abandon (OK) ends the run with its rewards.
-        /// </summary>
-        static void ArenaRun(ClientController client)
+        /// <summary>An arena run from the Play menu's tile: Enter (shown as the panel words it), the draft and the editor's Back.</summary>
+        static void ArenaEntered(ClientController client)
         {
             ClickTile("Menu_Arena");
-            ClickWhenReady(() => ArenaPanel.IsInstantiated ? ArenaPanel.Instance.ButtonA : null, "Enter Arena");
+            ClickWhenReady(() =>
+            {
+                if (!ArenaPanel.IsInstantiated)
+                    return null;
+                ProxyButton enter = ArenaPanel.Instance.ButtonA;
+                Assert.Equal(enter.Text.ToUpper(), enter.Instance.GetComponentInChildren<Text>().text);
+                return enter;
+            }, "Enter Arena");
             DraftAtTheUsersPace(client);
             Assert.True(client.ArenaState.DraftState.Done);
             EditorBack();
             Assert.True(Engine.RunUntil(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.gameObject.activeInHierarchy && !client.IsSceneChanging, 30), "not back on the arena");
+        }
 
+        /// <summary>
+        /// An arena run entered, Next Battle queued and its bout won, the end screen's Requeue and
+        /// the main menu's arena panel for the next bout, won too, then Abandon (OK) ends the run
+        /// with its rewards.
+        /// </summary>
+        static void ArenaRun(ClientController client)
+        {
+            ArenaEntered(client);
             ClickWhenReady(() => ArenaPanel.Instance.ButtonA.Text.StartsWith(Localization.GetFormatted("Next Battle", "")) ? ArenaPanel.Instance.ButtonA : null, "Next Battle");
             GameController game = BoutStarted(ArenaPanel.Instance.MatchPanelInstance);
             Assert.Equal(MatchType.Arena, game.MatchType);
@@ -238,6 +267,26 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AnArenaRunAbandonedWithNoWinsPaysNoRewardsOnline()
+        {
+            using (var online = new OnlineSession())
+            {
+                ClientController client = LoggedIn(online, 6);
+                ArenaEntered(client);
+                int gold = client.Gold;
+                ClickWhenReady(() => ArenaPanel.Instance.RewardsButton.Text == "Abandon Arena" ? ArenaPanel.Instance.RewardsButton : null, "Abandon Arena");
+                Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 10), "no confirmation");
+                Assert.Equal(Localization.Get("AbandonArenaNoRewards"), GameDialog.CurrentText);
+                Assert.True(Engine.RunUntil(() => GameDialog.Choose(0), 10));
+                RewardsClickedThrough(() => client.ArenaState.State == ArenaState.EState.None);
+                Assert.True(Engine.RunUntil(() => ArenaPanel.Instance.ButtonA.Interactable, 10), "Enter is not offered again");
+                Assert.Equal(gold, online.Server.Player.Gold);
+                Assert.Equal(gold, client.Gold);
+                StandAloneClient.AssertNoErrors();
+            }
+        }
+
+        [Fact]
         public void AGauntletRunIsDraftedAtTheUsersPaceItsBoutsPlayedAndItsRewardsCollectedOnTheLocalProfile()
         {
             Engine.Fresh();
@@ -258,7 +307,7 @@ namespace BrisaTec.Ccg.Tests
             using (var online = new OnlineSession())
             {
                 ClientController client = LoggedIn(online, 3);
-                GauntletRun(client, stage => online.Server.Player.GauntletState.Stages[stage].State == GauntletState.GauntletStage.EState.Won);
+                GauntletRun(client, stage => online.Server.Player.GauntletState.Stages[stage].State == GauntletState.GauntletStage.EState.Won, fromPanel: true);
                 Assert.Equal(GauntletState.EState.None, online.Server.Player.GauntletState.State);
                 StandAloneClient.AssertNoErrors();
             }

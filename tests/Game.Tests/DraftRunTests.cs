@@ -277,7 +277,7 @@ namespace BrisaTec.Ccg.Tests
                 ClickWhenReady(() => ArenaPanel.Instance.RewardsButton.Text == "Abandon Arena" ? ArenaPanel.Instance.RewardsButton : null, "Abandon Arena");
                 Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 10), "no confirmation");
                 Assert.Equal(Localization.Get("AbandonArenaNoRewards"), GameDialog.CurrentText);
-                Assert.True(Engine.RunUntil(() => GameDialog.Choose(0), 10));
+                Assert.True(Engine.RunUntil(() => StandAloneClient.ClickDialog(0), 10));
                 RewardsClickedThrough(() => client.ArenaState.State == ArenaState.EState.None);
                 Assert.True(Engine.RunUntil(() => ArenaPanel.Instance.ButtonA.Interactable, 10), "Enter is not offered again");
                 Assert.Equal(gold, online.Server.Player.Gold);

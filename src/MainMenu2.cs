@@ -509,6 +509,8 @@ namespace BrisaTec.Ccg
 
 			public void Start()
 			{
+				Start(false);
+
 				VerifySetButtonClickHandler(LoginButton, OnLoginButtonClicked);
 				VerifySetButtonClickHandler(SwitchUserButton, OnSwitchUserButtonClicked);
 			}

@@ -152,6 +152,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu");
 
             Restart();
+            // The saved token logs in by itself; the known-user panel, which shows the saved name and portrait, is not shown meanwhile without them.
+            Assert.False(Menu.LoginKnownUser.IsActive, "the known-user panel shows, named '" + Menu.LoginKnownUser.PlayerName.text + "'");
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "the next start did not log in by itself");
             LoginWithTokenMessage login = Assert.Single(server.ReceivedOf<LoginWithTokenMessage>());
             Assert.Equal(server.AccountId, login.AccountId);

@@ -2914,7 +2914,7 @@ namespace BrisaTec.Ccg
 			{
 				if (response.IsFaulted)
 				{
-					callback(XResult<T>.FromError(response.Error));
+					callback(XResult<T>.FromError(new XResultErrorNetwork(response.Error.ErrorMsg)));
 					return;
 				}
 				int status = (int)response.Result.StatusCode;

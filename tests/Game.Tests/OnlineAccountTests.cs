@@ -223,6 +223,24 @@ namespace BrisaTec.Ccg.Tests
             AssertNoErrors();
         }
 
+        [Fact]
+        public void ALoginWhoseStatusPageIsUnreachableShowsTheConnectionError()
+        {
+            StartServer();
+            // -MaintenanceModeStatusUrl names a port nothing listens on.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            MTSingleton<ClientSettings>.Instance.MaintenanceModeStatusUrl = "http://127.0.0.1:" + port + "/maintenancestatus.json";
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            TypeAndClickLogin(GameServer.Email, GameServer.Password);
+            Await(() => GameDialog.CurrentText != null, "error dialog");
+            Assert.Equal(Localization.Get("MainMenu_ConnectFailed"), GameDialog.CurrentText);
+            Assert.False(Client.IsLoggedIn);
+            AssertNoErrors();
+        }
+
         /// <summary>The Quests band's levels tab: level 2's Claim, the rewards clicked through, then the missions tab's three daily missions (beside a breadcrumb the profile may have).</summary>
         private static void ClaimLevelTwoAndSeeTheDailyMissions()
         {

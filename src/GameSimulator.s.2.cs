@@ -232,6 +232,7 @@ namespace BrisaTec.Ccg {
 			splayer.TryRemoveCardFromHand(scard);
 			// Quest track
 			ScenarioScript.FireEvent(GameScriptContext.PlayCard(sgame, splayer, scard, presentation));
+			ScenarioScript.FireEvent(GameScriptContext.CastSpell(sgame, scard, targets, presentation));
 			// NOTE combat phase starts here, because triggers can do combat actions
 		    string errorString = SAbilities.TriggerAbilities(context, ref numSpellTriggered);
 		    if (errorString != null)

@@ -9,6 +9,8 @@ namespace BrisaTec.Ccg.Tests
     {
         static readonly GUID WinGames = (GUID)0x01a4cbdae96f5655ul;   // Daily: win 3 games
         static readonly GUID PlayCreatures = (GUID)0x07210e3b38e8dc60ul;   // Daily: play 10 creatures
+        static readonly GUID CastSpells = (GUID)0x0b3c6a1e52d47f19ul;   // Daily: cast 8 spells
+        static readonly GUID Firebolt = (GUID)0x0ae70b1ec65f61f8ul;   // a spell of 1 mana, burnable
 
         static PointerEventData LeftClick { get { return new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }; } }
 
@@ -135,6 +137,33 @@ namespace BrisaTec.Ccg.Tests
 
             Assert.Equal(0, client.DailyMissionCollection.Get(PlayCreatures).CurrentValue);
             Assert.Equal(0, client.DailyMissionCollection.Get(WinGames).CurrentValue);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheUsersSpellCountsForHisMission()
+        {
+            ClientController client = PlayMenuTests.MainMenuClient(edit: save =>
+            {
+                Holding(0)(save);
+                save.DailyMissionCollection.DailyMissions.Add(new SDailyMissionState(CastSpells));
+                // His deck holds Firebolts only, so his opening hand has one to burn and one to cast.
+                save.CurrentDeckData.Cards.Cards = new Dictionary<GUID, CardList.CardInfo> { { Firebolt, new CardList.CardInfo(Firebolt, 40) } };
+            });
+            PlayMenuTests.ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            GameController game = PlayMenuTests.CombatStarted();
+
+            // On his turn the user burns a Firebolt for mana (his drop on the mana bar), then casts one at the opponent (his drag onto him).
+            Player local = game.LocalPlayer;
+            SPlayer me = null;
+            Assert.True(Engine.RunUntil(() => GameController.CanPerformNormalTurnActions(local.Index) && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildBurn(game.SGame.GetPlayer(local.Index).hand[0]), true, false));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && (me = game.SGame.GetPlayer(local.Index)).CanPayCastingCost(me.hand[0]), 30), "the user cannot cast his Firebolt");
+            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))), true, false));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
+
+            Assert.Equal(1, client.DailyMissionCollection.Get(CastSpells).CurrentValue);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -193,6 +193,31 @@ namespace BrisaTec.Ccg.Tests
         }
     
         [Fact]
+        public void TheAiSeatsCreaturesAndWinDoNotCountForTheUsersAchievements()
+        {
+            ClientController client = LoggedIn();
+            EnterCasualQueue();
+            GameController game = CombatStarted();
+
+            // The user ends his turns until the AI seat has a creature in play, then concedes from the board's escape menu.
+            PlayUntil(game, () => Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => game.SGame.GetPlayer(game.BackPlayer.Index).Team.GetCreatureFromLane(lane) != null));
+            Assert.False(game.SGame.IsGameOver, "the AI seat played no creature by turn " + game.SGame.Turn);
+            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
+            Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
+            Assert.True(Assert.Single(server.Games.Values).IsOver);
+            Assert.False(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);
+
+            foreach (string name in new[] { "Achievement_WinGames", "Achievement_PlayCreatures" })
+            {
+                GUID achievement = AchievementDatabase.Instance.ByGuid.Values.Single(a => a.Name == name).Guid;
+                Assert.Equal(0, server.Player.AchievementStateCollection?.FirstOrDefault(a => a.Guid == achievement)?.Progress ?? 0);
+                Assert.Equal(0, client.AchievementCollection.Get(achievement)?.Progress ?? 0);
+            }
+            NoPlayErrors();
+        }
+
+        [Fact]
         public void ARankedPlayerJoinsALeagueQueuesAndEarnsRankPointsFromAWin()
         {
             server.Player.Level = 5;

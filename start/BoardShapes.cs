@@ -31,9 +31,11 @@ namespace BrisaTec.Ccg.Start
 
             // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
             // opens it (set when it shows): neither holds a wheel or a seat of its own. Its canvas is
-            // drawn by the wheel's own camera, whose view the wheel sizes the canvas to.
+            // drawn by the wheel's own camera, whose view the wheel sizes the canvas to. Its OK, Cancel
+            // and first custom button are given translated text.
             SceneKit.Shape<CardWheel>(wheel =>
             {
+                wheel.OkayButton.LocalizeText = wheel.CancelButton.LocalizeText = wheel.Custom0Button.LocalizeText = false;
                 if (wheel.Canvas != null && wheel.Canvas.worldCamera == null)
                 {
                     wheel.Canvas.worldCamera = SceneKit.Child(wheel.gameObject, "Camera").AddComponent<Camera>();

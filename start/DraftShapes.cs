@@ -25,6 +25,8 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Add<UITooltipManager>(SceneKit.Child(draft.gameObject, "UITooltipManager"));
                 DraftOptionContainer options = draft.DraftOptionContainer;
                 options.Draft = draft;
+                // Its Begin button is given translated text.
+                options.BeginButton.LocalizeText = false;
                 draft.DraftPicksContainer.Draft = draft;
                 // The options are dealt onto six card targets (three for paths and powers); each colour
                 // weight shows in a label whose mouse-over gives its share.

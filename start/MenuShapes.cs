@@ -330,11 +330,13 @@ namespace BrisaTec.Ccg.Start
             });
             // The reroll confirmation's button rerolls (its saved click event).
             SceneKit.Shape<DailyMissionRerollConfirmation>(confirmation => LabelledClick(confirmation, "DailyMissionReroll", confirmation, "OnRerollClicked"));
-            // The text input dialog's row of buttons (OK, Cancel and a third).
+            // The text input dialog's row of buttons (OK, Cancel and a third), given translated text.
             SceneKit.Shape<TextInputDialog>(dialog =>
             {
                 if (dialog.Buttons.Length == 0)
                     dialog.Buttons = Enumerable.Range(0, 3).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
+                foreach (ProxyButton button in dialog.Buttons)
+                    button.LocalizeText = false;
             });
             // The profile's middle pages (checked by name) with a tab each, its match history's padding;
             // its Edit Name button carries its label.

@@ -137,10 +137,12 @@ namespace BrisaTec.Ccg.Start
             XDebug.Log("Start: built scene {0}", scene.name);
         }
 
-        /// <summary>A GameDialog's two buttons, as its prefab holds them under the dialog.</summary>
+        /// <summary>A GameDialog's two buttons, as its prefab holds them under the dialog, showing the translated texts they are given.</summary>
         private static void DialogButtons(GameDialog dialog)
         {
             dialog.Buttons = Enumerable.Range(0, 2).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
+            foreach (ProxyButton button in dialog.Buttons)
+                button.LocalizeText = false;
         }
 
         /// <summary>

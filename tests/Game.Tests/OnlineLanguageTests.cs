@@ -11,7 +11,7 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class OnlineLanguageTests : OnlineClient
     {
-        /// <summary>The TopBar's settings button, the escape menu's Options, the game page's language list: the language picked and its notice confirmed.</summary>
+        /// <summary>The TopBar's settings button, the escape menu's Options, the game page's language list: the language picked and its notice (its OK in that language) confirmed.</summary>
         private static void SwitchLanguage(string name)
         {
             MainMenu2.Instance.OnBackButtonPressed();
@@ -23,6 +23,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { "English", "Español" }, offered);
             game.LocaleDropdown.Value = offered.IndexOf(name);
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == "Esta traducción la aporta la comunidad.", 15), "no notice: " + GameDialog.CurrentText);
+            // Its OK shows the word the notice gives it, looked up once.
+            Assert.Equal("ACEPTAR", UnityEngine.Object.FindObjectOfType<GameDialog>().Buttons[0].Instance.GetComponentInChildren<UnityEngine.UI.Text>().text);
             Assert.True(StandAloneClient.ClickDialog(0));
             OptionsPanel.Instance.CloseButton.Instance.Click();
             EngineLoop.RunFrame();

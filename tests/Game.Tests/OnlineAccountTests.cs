@@ -388,6 +388,28 @@ namespace BrisaTec.Ccg.Tests
             AssertNoErrors();
         }
 
+        [Fact]
+        public void TheDeckListOpenedAgainFromTheMainMenuLogsNothing()
+        {
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            // A third deck: the list scrolls to it, between the other two.
+            DBID made = SaveANewDeck();
+            DeckManager manager = DeckList();
+            Await(() => manager.DeckManagerScrollView.CurrentSlug.Dbid == made, "the new deck shown");
+            // Escape to the main menu, then the deck button again: the list, left scrolled, is
+            // emptied until its decks come.
+            Await(() =>
+            {
+                Input.SetKey(KeyCode.Escape, true);
+                EngineLoop.RunFrame();
+                Input.SetKey(KeyCode.Escape, false);
+                return Client.CurrentPanel == EPanel.Main;
+            }, "the main menu");
+            DeckList();
+            AssertNoErrors();
+        }
+
         /// <summary>The Play menu's Casual 1v1 against an AI seat, which concedes; the end screen's main menu button.</summary>
         private static void WinACasualGame()
         {

@@ -463,9 +463,10 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = LogIn();
             int gold = server.Player.Gold;
 
-            // The Quests band's levels and Maat tabs: each reward row's Claim, then a click through the rewards.
+            // The Quests band's levels and Maat tabs: each reward row's Claim, then a click through the rewards
+            // until the screen goes (it covers the band until then).
             PlayerProgressionPanel quests = QuestsTab(p => p.LevelsButton);
-            Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100);
+            Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100 && !SceneSingleton<RewardsController>.IsInstantiated);
             quests.MaatButton.isOn = true;
             Claim<MaatRewardSlug>(quests.MaatPanel, 1, () => client.Gold == gold + 150);
             Assert.Equal(gold + 150, server.Player.Gold);
@@ -478,6 +479,7 @@ namespace BrisaTec.Ccg.Tests
             var notDue = Reply(cb => client.Send(new MaatRewardClaim_ClFe(client.RegisterMessageHandler(client, cb), 2))) as ErrorMessage;
             Assert.Equal("InvalidClaim", notDue.Error);
             Assert.Equal(gold + 150, server.Player.Gold);
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]

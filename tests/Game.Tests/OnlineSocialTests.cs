@@ -564,7 +564,8 @@ namespace BrisaTec.Ccg.Tests
         {
             MainMenu2 menu = StartOnline();
 
-            // The Google button opens the provider's page; the client polls while it is not signed in.
+            // The Google button opens the provider's page (the site config's website, once fetched); the client polls while it is not signed in.
+            Assert.True(Engine.RunUntil(() => SiteConfig.ServerInstance != null, 10), "no site config");
             menu.LoginPanel.LoginWithGoogleButton.Instance.Click();
             string page = Application.LastOpenedUrl;
             Assert.StartsWith(server.BaseUrl + "Account/ExternalLogin?OAuthProvider=Google&RhinoAuthToken=", page);

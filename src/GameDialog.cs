@@ -169,7 +169,8 @@ namespace BrisaTec.Ccg
         {
             if (host == null)
             {
-                host = FindObjectOfType<GameDialog>();
+                // The message box kept across scenes is saved hidden until its first message.
+                host = Array.Find(FindObjectsOfType<GameDialog>(true), dialog => dialog.gameObject.scene.name == "DontDestroyOnLoad") ?? FindObjectOfType<GameDialog>();
                 if (host == null)
                 {
                     GameObject go = new GameObject("GameDialog");

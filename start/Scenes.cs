@@ -163,10 +163,11 @@ namespace BrisaTec.Ccg.Start
             if (options != null && options.GetComponentInChildren<OptionsNetworkPanel>(true) == null)
                 SceneKit.Add<OptionsNetworkPanel>(SceneKit.Child(options.gameObject, "Network"));
 
-            // The message box GameDialog.Show finds (FindObjectOfType, so saved active; its first message hides it again when answered).
+            // The message box GameDialog.Show finds among the objects kept across scenes, saved hidden.
             GameDialog dialog = SceneKit.Root<GameDialog>("GameDialog");
             DialogButtons(dialog);
             Object.DontDestroyOnLoad(dialog.gameObject);
+            dialog.gameObject.SetActive(false);
             XDebug.Log("Start: built scene {0}", scene.name);
         }
 

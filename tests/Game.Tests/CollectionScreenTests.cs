@@ -77,9 +77,10 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenu();
             MainMenu2.Instance.ProfileClick();
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
+            Assert.Null(UnityEngine.Object.FindObjectOfType<GameDialog>());
             PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
-            // A name too short is refused with its reason, the dialog staying open once its OK is clicked.
+            // No message box shows before its first message; a name too short is refused with its reason, the dialog staying open once its OK is clicked.
             TextInputDialog.Instance.Input.Instance.text = "A";
             TextInputDialog.Instance.Buttons[0].Instance.Click();
             Assert.Equal("The name is too short.", GameDialog.CurrentText);

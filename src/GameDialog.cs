@@ -228,6 +228,8 @@ namespace BrisaTec.Ccg
                 gameObject.SetActive(requests.Count > 0);
                 return;
             }
+            // Shown first: a button's label is written to its text only while the text is active.
+            gameObject.SetActive(true);
             if (Text != null)
             {
                 Text.text = request.Text;
@@ -251,7 +253,6 @@ namespace BrisaTec.Ccg
                     }
                 }
             }
-            gameObject.SetActive(true);
         }
 
         public void Update()

@@ -1935,7 +1935,6 @@ namespace BrisaTec.Ccg
 
 		#region Missions and progression
 
-		private SDailyMissionCollection localDailyMissions;
 		private SDailyMissionStateCollection localDailyMissionsState;
 
 		/// <summary>The server's daily mission logic, run on this machine over the saved mission state.</summary>
@@ -1946,15 +1945,15 @@ namespace BrisaTec.Ccg
 				playerData.DailyMissionStateCollection = new SDailyMissionStateCollection();
 			}
 			// Rebuilt whenever the player data (and so the mission state) was loaded anew.
-			if (localDailyMissions == null || localDailyMissions != playerData.LocalDailyMissionCollection || !ReferenceEquals(localDailyMissionsState, playerData.DailyMissionStateCollection))
+			if (playerData.LocalDailyMissionCollection == null || !ReferenceEquals(localDailyMissionsState, playerData.DailyMissionStateCollection))
 			{
 				localDailyMissionsState = playerData.DailyMissionStateCollection;
 				// The mission table the server holds loaded (its refresh hands out nothing without it).
 				_ = MTSingleton<DailyMissionDatabase>.Instance;
-				localDailyMissions = playerData.LocalDailyMissionCollection = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
-				localDailyMissions.GameEventDispatcher = localGameEvents();
+				playerData.LocalDailyMissionCollection = new SDailyMissionCollection(XDebug.LogInstance, MTSingleton<StandaloneSettingsHandle>.Instance, null, localDailyMissionsState);
+				playerData.LocalDailyMissionCollection.GameEventDispatcher = localGameEvents();
 			}
-			return localDailyMissions;
+			return playerData.LocalDailyMissionCollection;
 		}
 
 		/// <summary>

@@ -143,9 +143,7 @@ namespace BrisaTec.Ccg.Tests
         public void ABrawlSuspendedAfterDeathsContinuesOnTheSameBoard()
         {
             ClientController client = MainMenuClient();
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = PlayMenuTests.BrawlStarted();
             // A brawl the user loses or wins before that is followed by another (Play Again).
             for (int brawl = 1; ; brawl++)
             {
@@ -161,9 +159,7 @@ namespace BrisaTec.Ccg.Tests
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.Click();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            game = CombatStarted();
+            game = PlayMenuTests.BrawlStarted();
             Assert.Equal(suspended.GameId, game.SGame.GameId);
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
             GraveyardsAsInTheGame(game);
@@ -230,9 +226,7 @@ namespace BrisaTec.Ccg.Tests
         public void TheEndTurnButtonEndsEachOfTheUsersTurns()
         {
             MainMenuClient();
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = PlayMenuTests.BrawlStarted();
             // On two of his turns the user clicks his seat's End Turn button; each time the turn passes to the opponent.
             for (int ended = 0; ended < 2; ended++)
             {
@@ -248,9 +242,7 @@ namespace BrisaTec.Ccg.Tests
         public void F2ShowsTheCardTrackerWithTheDecksSlugs()
         {
             MainMenuClient();
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = PlayMenuTests.BrawlStarted();
             Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
 
             Input.SetKey(KeyCode.F2, true);
@@ -265,9 +257,7 @@ namespace BrisaTec.Ccg.Tests
         public void ThePortraitsEmoteMenuNamesItsEmotesAndOneShowsItsText()
         {
             MainMenuClient();
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = PlayMenuTests.BrawlStarted();
             Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
 
             Player me = game.FrontPlayer;

@@ -266,18 +266,6 @@ namespace BrisaTec.Ccg.Tests
             client = MainMenu(home: home);
             Assert.Equal("Renamed", client.PlayerData.Name);
             // The network page lists it beside the start's profiles, picked; and still once another profile is applied.
-            OptionsNetworkPanel NetworkPage()
-            {
-                MainMenu2.Instance.OnBackButtonPressed();
-                StandAloneClient.Frame();
-                MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
-                StandAloneClient.Frame();
-                OptionsNetworkPanel page = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
-                OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == page).Tab
-                    .OnPointerClick(new PointerEventData(EventSystem.current));
-                StandAloneClient.Frame();
-                return page;
-            }
             OptionsNetworkPanel network = NetworkPage();
             Assert.Equal("Renamed", network.StandAloneProfileDropdown.options[network.StandAloneProfileDropdown.value].text);
             network.StandAloneProfileDropdown.value = 1;
@@ -287,6 +275,20 @@ namespace BrisaTec.Ccg.Tests
             network = NetworkPage();
             Assert.Contains("Renamed", network.StandAloneProfileDropdown.options.Select(option => option.text));
             StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>The network options page, opened as the user does: back to the main menu, Escape's Options, the page's tab.</summary>
+        static OptionsNetworkPanel NetworkPage()
+        {
+            MainMenu2.Instance.OnBackButtonPressed();
+            StandAloneClient.Frame();
+            MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
+            StandAloneClient.Frame();
+            OptionsNetworkPanel page = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
+            OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == page).Tab
+                .OnPointerClick(new PointerEventData(EventSystem.current));
+            StandAloneClient.Frame();
+            return page;
         }
 
         [Fact]
@@ -326,14 +328,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => StoryPanel.IsInstantiated && StoryPanel.Instance.IsActive(), 5));
 
             // The network page: Player2, Apply.
-            MainMenu2.Instance.OnBackButtonPressed();
-            StandAloneClient.Frame();
-            MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
-            StandAloneClient.Frame();
-            OptionsNetworkPanel network = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
-            OptionsPanel.Instance.GetComponentsInChildren<BrisaTec.Ccg.Start.SettingsShapes.OptionsTab>().Single(tab => tab.Page == network).Tab
-                .OnPointerClick(new PointerEventData(EventSystem.current));
-            StandAloneClient.Frame();
+            OptionsNetworkPanel network = NetworkPage();
             network.StandAloneProfileDropdown.value = 1;
             MainMenu2 applied = MainMenu2.Instance;
             network.ApplyButton.Instance.Click();

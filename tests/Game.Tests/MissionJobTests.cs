@@ -99,9 +99,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Null(GameDialog.CurrentText);
 
             // A won brawl counts.
-            PlayMenuTests.ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            PlayMenuTests.OpponentConcedes(PlayMenuTests.CombatStarted());
+            PlayMenuTests.OpponentConcedes(PlayMenuTests.BrawlStarted());
             Assert.True(Engine.RunUntil(() => client.DailyMissionCollection.Get(WinGames).CurrentValue == 1, 5), "the win was not counted");
             StandAloneClient.AssertNoErrors();
         }
@@ -114,9 +112,7 @@ namespace BrisaTec.Ccg.Tests
                 Holding(0)(save);
                 save.DailyMissionCollection.DailyMissions.Add(new SDailyMissionState(PlayCreatures));
             });
-            PlayMenuTests.ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = PlayMenuTests.CombatStarted();
+            GameController game = PlayMenuTests.BrawlStarted();
 
             // The user ends his turns by his seat's End Turn button until the opponent has a creature in play, then concedes.
             Player local = game.LocalPlayer;
@@ -150,9 +146,7 @@ namespace BrisaTec.Ccg.Tests
                 // His deck holds Firebolts only, so his opening hand has one to burn and one to cast.
                 save.CurrentDeckData.Cards.Cards = new Dictionary<GUID, CardList.CardInfo> { { Firebolt, new CardList.CardInfo(Firebolt, 40) } };
             });
-            PlayMenuTests.ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = PlayMenuTests.CombatStarted();
+            GameController game = PlayMenuTests.BrawlStarted();
 
             // On his turn the user burns a Firebolt for mana (his drop on the mana bar), then casts one at the opponent (his drag onto him).
             Player local = game.LocalPlayer;

@@ -42,6 +42,14 @@ namespace BrisaTec.Ccg.Tests
             return GameController.Instance;
         }
 
+        /// <summary>The Play menu's Brawl tile and its panel's OK clicked: the brawl's board once its game starts.</summary>
+        internal static GameController BrawlStarted()
+        {
+            ClickTile("Menu_Brawl");
+            BrawlPanel.Instance.OkButton.Instance.Click();
+            return CombatStarted();
+        }
+
         /// <summary>The opponent (the AI's seat) concedes; the rewards the game worked out, before the end screen shows them.</summary>
         internal static List<Rewards.Reward> OpponentConcedes(GameController game)
         {
@@ -90,9 +98,7 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenuClient();
             int experience = client.PlayerData.Experience;
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = BrawlStarted();
             Assert.Equal(MatchType.Brawl, game.MatchType);
             // The first emote of the player's emote wheel shows its text.
             Assert.NotEqual(EmoteClass.Count, game.FrontPlayer.EmoteControl.PerformExtended(12, 0));
@@ -107,9 +113,7 @@ namespace BrisaTec.Ccg.Tests
         {
             // One win short of level 2: the wins (Play Again, no return to the menu) reach level 2, then 3.
             ClientController client = MainMenuClient(edit: save => { save.Level = 1; save.Experience = 99; });
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = BrawlStarted();
             bool missionAdded = false;
             while (client.PlayerData.Level < 3)
             {
@@ -155,9 +159,7 @@ namespace BrisaTec.Ccg.Tests
         public void ASuspendedBrawlIsContinuedFromItsTile()
         {
             ClientController client = MainMenuClient();
-            ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
-            GameController game = CombatStarted();
+            GameController game = BrawlStarted();
             DBID gameId = game.SGame.GameId;
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
 

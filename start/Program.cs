@@ -10,7 +10,8 @@ namespace BrisaTec.Ccg.Start
     /// <summary>
     /// Usage: Start [--standalone | --login EMAIL PASSWORD [--queue Versus|Ranked|TwoHG [--concede TURN]]] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
     /// Loads InitialLoad and runs frames until MainMenu2's login panel (or, with a remembered
-    /// login, the main menu) shows. With --standalone it
+    /// login, the main menu; with a saved browser login, its resumed "Connecting..." box) shows.
+    /// With --standalone it
     /// then switches the network options to stand-alone as a user does (escape menu, Options, the
     /// network page's toggle, Apply) and runs until the main menu shows the local profile. With
     /// --login it types the e-mail and password into the login panel, clicks Login, and runs until
@@ -65,6 +66,9 @@ namespace BrisaTec.Ccg.Start
             if (started != 0)
                 return started;
             MainMenu2 menu = MainMenu2.Instance;
+            // A resumed browser login's Cancel gives the login panels back.
+            if (GameDialog.CurrentText == Localization.Get("MainMenu_Connecting"))
+                GameDialog.Choose(0);
             if (menu.LoginOrContinueAsGuestPanel.IsActive)
                 menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
             else if (menu.LoginKnownUser.IsActive)
@@ -133,8 +137,9 @@ namespace BrisaTec.Ccg.Start
             MainMenu2 menu = MainMenu2.Instance;
             if (menu == null || !ClientController.IsInstantiated)
                 return false;
-            // A remembered login logs in with its saved token by itself.
-            return MainMenuShows() || menu.LoginPanel.IsActive || menu.LoginKnownUser.IsActive || menu.LoginOrContinueAsGuestPanel.IsActive;
+            // A remembered login logs in with its saved token by itself; a saved browser login is resumed in a "Connecting..." box.
+            return MainMenuShows() || menu.LoginPanel.IsActive || menu.LoginKnownUser.IsActive || menu.LoginOrContinueAsGuestPanel.IsActive
+                || GameDialog.CurrentText == Localization.Get("MainMenu_Connecting");
         }
 
         private static bool MainMenuShows()

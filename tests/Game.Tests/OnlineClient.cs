@@ -68,7 +68,7 @@ namespace BrisaTec.Ccg.Tests
     public sealed class OnlineSession : OnlineClient
     {
         public GameServer Server { get { return server; } }
-        public new void NewProcess() { base.NewProcess(); }
+        public new void NewProcess(bool freshEngine = true) { base.NewProcess(freshEngine); }
         public new ClientController LogIn() { return base.LogIn(); }
     }
 }

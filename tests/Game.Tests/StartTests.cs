@@ -92,6 +92,29 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheNextStartAfterAGoogleLoginLeftUnsignedInTheBrowserEndsOnTheResumedLoginsBox()
+        {
+            using (var online = new OnlineSession())
+            {
+                // The start online; Login, then Google, and the client closed before the browser signs in.
+                online.NewProcess();
+                Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
+                MainMenu2.Instance.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                Assert.True(Engine.RunUntil(() => MainMenu2.Instance.LoginPanel.IsActive), "no login panel");
+                MainMenu2.Instance.LoginPanel.LoginWithGoogleButton.Instance.Click();
+                Assert.Equal(Localization.Get("OAuthLoginWithBrowser"), GameDialog.CurrentText);
+
+                // The next start resumes the saved login: "Connecting..." with Cancel over the main menu.
+                EngineLoop.Reset();
+                online.NewProcess(freshEngine: false);
+                Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
+                Assert.Equal(Localization.Get("MainMenu_Connecting"), GameDialog.CurrentText);
+                Assert.Equal(new[] { Localization.Get("Cancel") }, GameDialog.CurrentButtons);
+                StandAloneClient.AssertNoErrors();
+            }
+        }
+
+        [Fact]
         public void TheStartLoggedInQueuesForCasualAloneAndPlaysItsGameAgainstTheAiSeatToTheEndScreen()
         {
             using (var online = new OnlineSession())

@@ -66,9 +66,9 @@ namespace BrisaTec.Ccg.Start
             if (started != 0)
                 return started;
             MainMenu2 menu = MainMenu2.Instance;
-            // A resumed browser login's Cancel gives the login panels back.
+            // The user clicks a resumed browser login's Cancel to get the login panels back.
             if (GameDialog.CurrentText == Localization.Get("MainMenu_Connecting"))
-                GameDialog.Choose(0);
+                UnityEngine.Object.FindObjectOfType<GameDialog>().Buttons[0].Instance.Click();
             if (menu.LoginOrContinueAsGuestPanel.IsActive)
                 menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
             else if (menu.LoginKnownUser.IsActive)

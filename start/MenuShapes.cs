@@ -300,8 +300,13 @@ namespace BrisaTec.Ccg.Start
                 if (slug.ClaimButton != null)
                     slug.ClaimButton.Text = "Claim";
             });
-            // An achievement slug's Claim button calls the slug (its saved click event).
-            SceneKit.Shape<AchievementSlug>(slug => SavedClick.Add(slug.ClaimButton, slug, "ClaimReward"));
+            // An achievement slug's Claim button calls the slug (its saved click event) and carries its label.
+            SceneKit.Shape<AchievementSlug>(slug =>
+            {
+                SavedClick.Add(slug.ClaimButton, slug, "ClaimReward");
+                if (slug.ClaimButton != null)
+                    slug.ClaimButton.Text = "Claim";
+            });
             // A mission tile's Claim and Reroll buttons call the tile (their saved click events) and
             // carry their labels; its animator's Out clip ends in OnAnimatedOut, which the rewards panel waits for.
             SceneKit.Shape<DailyMission>(mission =>
@@ -368,11 +373,12 @@ namespace BrisaTec.Ccg.Start
                 entry.PlayerE1 = NameText(entry.PlayerE1);
                 entry.PlayerE2 = NameText(entry.PlayerE2);
             });
-            // An emote slot's item list is the game's own dropdown.
+            // An emote slot's item list is the game's own dropdown; both lists show the names its code translates as they are.
             SceneKit.Shape<EmoteSlot>(slot =>
             {
                 if (slot.ItemDropdown != null)
                     slot.ItemDropdown.Prefab = SceneKit.Prefab(typeof(XDropdown), 1);
+                slot.CategoryDropdown.LocalizeText = slot.ItemDropdown.LocalizeText = false;
             });
             // The Welcome panel's Continue, the portrait picker's OK and the deck list's Practice carry
             // their labels; the picker's frames show the names its code translates as they are.

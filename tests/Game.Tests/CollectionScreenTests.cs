@@ -94,6 +94,46 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ProfileEmoteListsShowTranslatedNamesOnce()
+        {
+            MainMenu(save => save.Difficulty = GameDifficulty.Easy);
+            MainMenu2.Instance.PlayerProfile.PortraitButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.EmotesPanel.Slots != null));
+            PlayerProfileDetailsPanel.Instance.MiddleTabs[2].isOn = true;
+            StandAloneClient.Frame();
+            EmotesDatabase emotes = WorldDatabase.Instance.GetEmotes();
+            EmoteSlot slot = PlayerProfileDetailsPanel.Instance.EmotesPanel.Slots[0];
+            Assert.Equal(emotes.Categories.Select(c => Localization.Get("EmoteCat_" + c)), slot.CategoryDropdown.Instance.options.Select(o => o.text));
+            // The user picks another category: its emotes are listed by their names.
+            slot.CategoryDropdown.Instance.value = (slot.CategoryDropdown.Value + 1) % emotes.Categories.Count;
+            StandAloneClient.Frame();
+            Assert.NotEmpty(slot.ItemDropdown.Instance.options);
+            Assert.All(slot.ItemDropdown.Instance.options, o => Assert.False(string.IsNullOrEmpty(o.text) || o.text.Contains("missing string"), o.text));
+            Assert.DoesNotContain("missing string", slot.CategoryDropdown.Instance.captionText.text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void QuestsAchievementsClaimShowsItsLabel()
+        {
+            var guid = (GUID)0x3a6f0c2d9e41b785ul;     // Achievement_WinGames, its first level reached
+            MainMenu(save =>
+            {
+                save.Difficulty = GameDifficulty.Easy;
+                save.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1 } };
+            });
+            MainMenu2.Instance.PlayerProfile.MissionsButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
+            PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
+            quests.AchievementsButton.isOn = true;
+            AchievementSlug slug = null;
+            Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
+                && slug.ClaimButton.gameObject.activeInHierarchy, 3));
+            Assert.Equal(Localization.Get("Claim").ToUpper(), slug.ClaimButton.Instance.GetComponentInChildren<Text>().text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void DeckEditorPicksAnotherPath()
         {
             ClientController client = MainMenu();

@@ -1999,16 +1999,16 @@ namespace BrisaTec.Ccg
 			RegisterMessageHandler(owner, token, callback);
 			PersistenceTableAsFlags changed = PersistenceTableAsFlags.None;
 			var result = getLocalDailyMissions().TryClaim(token, missionGuid, rng, IServerSettings, playerData, StandAloneRewardsController, ref changed);
-			refreshLocalDailyMissions();
 			SaveLocal();
 			if (result.IsFaulted)
 			{
 				deliverLocal(new ErrorMessage(token, result.Error.ErrorMsg));
 				return;
 			}
+			// As the server's replies arrive: the collection the tiles show drops the claimed mission.
 			foreach (var reply in result.Result)
 			{
-				deliverLocal(reply);
+				handleMessageLoggedIn(reply);
 			}
 		}
 

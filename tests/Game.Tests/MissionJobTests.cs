@@ -180,6 +180,32 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AClaimedMissionsTileIsNoLongerClaimable()
+        {
+            ClientController client = PlayMenuTests.MainMenuClient(edit: Holding(3));
+            int gold = client.Gold;
+            PlayerProgressionPanel quests = OnlineEconomyTests.QuestsTab(p => p.MissionsButton);
+            DailyMission tile = Tile(m => m.Guid == WinGames);
+            Assert.True(Engine.RunUntil(() => OnlineEconomyTests.Clickable(tile.ClaimButton), 3), "no Claim");
+            int shown = int.Parse(tile.Reward.text);
+
+            tile.ClaimButton.Instance.Click();
+            OnlineEconomyTests.ClickThroughRewards(() => client.Gold > gold);
+            StandAloneClient.Frame();
+            Assert.False(OnlineEconomyTests.Clickable(tile.ClaimButton), "the claimed tile's Claim is still clickable");
+
+            // The tab reopened: the tile still offers no Claim, and nothing more is paid.
+            quests.LevelsButton.isOn = true;
+            StandAloneClient.Frame();
+            quests.MissionsButton.isOn = true;
+            StandAloneClient.Frame();
+            Assert.False(OnlineEconomyTests.Clickable(tile.ClaimButton), "the reopened tab offers the claimed mission's Claim");
+            Assert.Null(GameDialog.CurrentText);
+            Assert.Equal(gold + shown, client.Gold);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void RerollReplacesADailyMissionOncePerDay()
         {
             ClientController client = StandAloneClient.Start(Unlocked);

@@ -801,12 +801,13 @@ namespace BrisaTec.Ccg
             {
                 if (TextField.ExistsInScene())
                 {
+                    // Shown first: a button's label is written to its text only while the text is active.
+                    base.Show();
+
                     Text = text;
 
                     Button0.Text = button0text;
                     button0action = action0;
-
-                    base.Show();
 
                     if (hideAfterDelay > 0f)
 				    {

@@ -86,11 +86,14 @@ namespace BrisaTec.Ccg.Start
             // The main menu renders cards to textures (the guide's example card) through its imposter
             // renderer and, like the board, holds the overlay camera the rewards screen opens in;
             // its profile's portrait and deck tiles and its message box's button show the names and the
-            // translated text they are given as they are, and the profile holds the social pop-up.
+            // translated text they are given as they are (the box's text and button sit in the box, hidden with it),
+            // and the profile holds the social pop-up.
             // The login panels' Login and Quit buttons and the terms dialog's buttons carry their labels.
             SceneKit.Shape<MainMenu2>(menu =>
             {
                 menu.PlayerProfile.PortraitButton.LocalizeText = menu.PlayerProfile.DeckButton.LocalizeText = menu.MessageBox.Button0.LocalizeText = false;
+                menu.MessageBox.TextField.transform.SetParent(menu.MessageBox.CanvasGroup.transform, false);
+                menu.MessageBox.Button0.transform.SetParent(menu.MessageBox.CanvasGroup.transform, false);
                 menu.LoginPanel.LoginButton.Text = menu.LoginKnownUser.LoginButton.Text = menu.LoginOrContinueAsGuestPanel.LoginButton.Text = "MainMenu_Login";
                 menu.LoginPanel.QuitButton.Text = "Menu_Quit";
                 TermsOfServicePrivacyPolicyDialog terms = menu.TermsOfServicePrivacyPolicyDialog;
@@ -130,7 +133,8 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
             });
             // The social panels: the community panel's labelled tabs and the find-player dialog's
-            // tabs (its tab prefab labelled) sit in toggle groups; each of the organizer's slot containers holds a player slot.
+            // tabs (its tab prefab labelled) sit in toggle groups; each of the organizer's slot containers holds a player slot,
+            // those of slots 3 and 4 inside its 2v2 container, saved hidden (its tabs show and hide it).
             // The dialog's select button and the organizer's button show the texts the code gives.
             // A social pop-up fades in and out, staying active (its Update registers it and times its entries).
             SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>().DisableOnFadeOut = false);
@@ -151,6 +155,9 @@ namespace BrisaTec.Ccg.Start
                 panel.ButtonA.LocalizeText = false;
                 foreach (GameObject container in new[] { panel.CommentatorSlotContainer, panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 })
                     SceneKit.Add<TourneyPlayerSlot>(SceneKit.Child(container, "Slot"));
+                panel.PlayerSlotContainer2.transform.SetParent(panel.PlayerSlot2v2Container, false);
+                panel.PlayerSlotContainer3.transform.SetParent(panel.PlayerSlot2v2Container, false);
+                panel.PlayerSlot2v2Container.gameObject.SetActive(false);
             });
             // The quick-launch panel docks into the dock beside it; its Go button carries its label.
             SceneKit.Shape<QuickLaunchPanel>(panel =>

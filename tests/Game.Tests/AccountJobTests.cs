@@ -250,6 +250,59 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheMessageBoxsOkHidesWithTheBoxAndReadsTheLanguageShownIn()
+        {
+            GameServer.Account guest = server.CreateAccount("old@example.com", "guest password", "Guest1");
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
+            NewProcess();
+            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
+            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => MainMenuShowsTheAccount() && Menu.AccountUnverifiedPanel.IsActive, 20), "no unverified notice");
+            Settle();
+            try
+            {
+                // The e-mail changed from the unverified notice, in English, in Spanish and in English again; the options' language list switches between them.
+                foreach ((string language, string ok) in new[] { ((string)null, "OK"), ("Español", "ACEPTAR"), ("English", "OK") })
+                {
+                    if (language != null)
+                    {
+                        Menu.OnBackButtonPressed();
+                        EngineLoop.RunFrame();
+                        Menu.EscapeMenu.Options.Instance.Click();
+                        Assert.True(Engine.RunUntil(() => OptionsPanel.Instance != null && OptionsPanel.Instance.gameObject.activeInHierarchy, 5), "no options");
+                        OptionsGamePanel game = OptionsPanel.Instance.GetComponentInChildren<OptionsGamePanel>(true);
+                        game.LocaleDropdown.Value = game.LocaleDropdown.Instance.options.FindIndex(o => o.text == language);
+                        if (language == "Español")
+                        {
+                            Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 15), "no notice");
+                            Assert.True(StandAloneClient.ClickDialog(0));
+                        }
+                        OptionsPanel.Instance.CloseButton.Instance.Click();
+                        Settle();
+                    }
+                    Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
+                    Assert.True(Engine.RunUntil(() => Menu.ChangeEmailPanel.IsActive, 5), "no change e-mail panel");
+                    Menu.ChangeEmailPanel.EmailField.Instance.text = "new@example.com";
+                    Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
+                    Assert.True(Engine.RunUntil(() => Menu.MessageBox.IsActive, 20), "no message box");
+                    Assert.Equal(ok, Menu.MessageBox.Button0.Instance.GetComponentInChildren<UnityEngine.UI.Text>().text);
+                    Menu.MessageBox.Button0.Instance.Click();
+                    Assert.True(Engine.RunUntil(() => !Menu.MessageBox.IsActive, 5), "the message box stays");
+                    Assert.False(Menu.MessageBox.Button0.gameObject.activeInHierarchy, "its OK stays on screen");
+                }
+            }
+            finally
+            {
+                Localization.Instance.Locale = Localization.English;
+                Localization.Instance.LoadStringTable(null, null, Localization.English, false, null, true, false, null);
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ResetPasswordOpensTheWebsitesForgotPasswordPage()
         {
             StartToLoginScreen();

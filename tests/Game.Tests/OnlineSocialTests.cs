@@ -548,6 +548,23 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
+        [Fact]
+        public void TheOrganizersTabsShowItsTwoVersusTwoSlotsOnlyOnTheirTab()
+        {
+            server.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
+            StartLoggedIn();
+            ClickTile(EPanel.TourneyOrganizer);
+            TournamentOrganizerPanel panel = null;
+            Assert.True(Until(() => TournamentOrganizerPanel.IsInstantiated && (panel = TournamentOrganizerPanel.Instance).gameObject.activeInHierarchy), "no organizer");
+            Func<bool[]> shown = () => new[] { panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 }.Select(c => c.activeInHierarchy).ToArray();
+            Assert.Equal(new[] { true, true, false, false }, shown());
+            panel.Setup2v2Button.OnPointerClick(new PointerEventData(EventSystem.current));
+            Assert.Equal(new[] { true, true, true, true }, shown());
+            panel.Setup1v1Button.OnPointerClick(new PointerEventData(EventSystem.current));
+            Assert.Equal(new[] { true, true, false, false }, shown());
+            StandAloneClient.AssertNoErrors();
+        }
+
         /// <summary>The start, online against a fresh server, up to MainMenu2's login panel.</summary>
         private MainMenu2 StartOnline()
         {

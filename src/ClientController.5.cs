@@ -2022,14 +2022,14 @@ namespace BrisaTec.Ccg
 			}
 			RegisterMessageHandler(this, token, callback);
 			var result = getLocalDailyMissions().Reroll(GameSettings, playerData, missionGuid);
-			refreshLocalDailyMissions();
 			SaveLocal();
 			if (result.IsFaulted)
 			{
 				deliverLocal(new ErrorMessage(token, result.Error.ErrorMsg));
 				return;
 			}
-			deliverLocal(new DailyMissionRerollResponse_FeCl(token, missionGuid, result.Result.SerializeForClient(), getLocalDailyMissions().LastReroll));
+			// As the server's reply arrives: the collection the tiles show takes the new mission in the slot.
+			handleMessageLoggedIn(new DailyMissionRerollResponse_FeCl(token, missionGuid, result.Result.SerializeForClient(), getLocalDailyMissions().LastReroll));
 		}
 
 		public void ClaimAchievementReward(GUID achievementGuid, MonoBehaviour owner, Action<NetMessage, ResponseTable.CallbackContext> callback)
@@ -2795,7 +2795,8 @@ namespace BrisaTec.Ccg
 					{
 						return "InvalidFaction";
 					}
-					refreshLocalDailyMissions();
+					// The client's copy takes it in place: the tiles stay bound to that collection.
+					DailyMissionCollection.Faction = (ManaType)value;
 					break;
 				default:
 					if (option.StartsWith("emote", StringComparison.Ordinal))

@@ -182,10 +182,36 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AClaimedMissionsTileIsNoLongerClaimable()
         {
-            ClientController client = PlayMenuTests.MainMenuClient(edit: Holding(3));
+            ClientController client = PlayMenuTests.MainMenuClient(edit: save =>
+            {
+                Holding(3)(save);
+                save.DailyMissionCollection.DailyMissions.Add(new SDailyMissionState(PlayCreatures));
+            });
             int gold = client.Gold;
             PlayerProgressionPanel quests = OnlineEconomyTests.QuestsTab(p => p.MissionsButton);
             DailyMission tile = Tile(m => m.Guid == WinGames);
+
+            // Another tile's Reroll and its confirmation's first.
+            DailyMission other = Tile(m => m.Guid == PlayCreatures);
+            StandAloneClient.Frame();
+            other.RerollButton.OnPointerClick(LeftClick);
+            DailyMissionRerollConfirmation confirmation = null;
+            Assert.True(Engine.RunUntil(() => (confirmation = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, 2), "no confirmation");
+            StandAloneClient.Frame();
+            confirmation.GetComponentInChildren<ProxyButton>().Instance.Click();
+            Assert.True(Engine.RunUntil(() => other.Guid.IsValid && other.Guid != PlayCreatures, 3), "not rerolled: " + GameDialog.CurrentText);
+
+            // A faction picked on the faction tab: the mouse pressed and released over the Red slot.
+            quests.FactionsButton.isOn = true;
+            StandAloneClient.Frame();
+            UnityEngine.Input.SetMousePosition(UnityEngine.RectTransformUtility.WorldToScreenPoint(null, FactionMissionsPanel.Instance.FactionMissions[(int)ManaType.Red].transform.position));
+            StandAloneClient.Frame();
+            UnityEngine.Input.SetMouseButton(0, true);
+            StandAloneClient.Frame();
+            UnityEngine.Input.SetMouseButton(0, false);
+            Assert.True(Engine.RunUntil(() => client.HasFactionSelected, 3), "no faction picked");
+            UnityEngine.Input.SetMousePosition(UnityEngine.Vector3.zero);
+            quests.MissionsButton.isOn = true;
             Assert.True(Engine.RunUntil(() => OnlineEconomyTests.Clickable(tile.ClaimButton), 3), "no Claim");
             int shown = int.Parse(tile.Reward.text);
 

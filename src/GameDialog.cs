@@ -217,7 +217,7 @@ namespace BrisaTec.Ccg
             {
                 request.HideAt = Time.time + request.Duration;
             }
-            if (ReferenceEquals(displayed, request))
+            if (request != null && ReferenceEquals(displayed, request))
             {
                 return;
             }

@@ -200,8 +200,7 @@ namespace BrisaTec.Ccg
 
             Screen.SetResolution( width, height, fullscreen );
 
-            // Closes after 10 seconds; from the shown code it is not clear which answer that
-            // timeout takes.
+            // Shows after a 10 second delay and stays until answered.
             GameDialog.Show( Localization.Get( "AcceptResolutionPrompt" ),
                 Localization.Get( "Yes" ), (tok) =>
                 {

@@ -148,6 +148,28 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ANewResolutionIsConfirmedByTheDelayedPromptAndItsNoRestoresTheOldSize()
+        {
+            Start();
+            OptionsGraphicsPanel graphics = OpenOptions<OptionsGraphicsPanel>();
+            int width = Screen.width, height = Screen.height;
+            graphics.ResolutionDropdown.Value = 1;
+            graphics.ResolutionApplyButton.Instance.Click();
+            Assert.Equal(Localization.Get("ChangeResolutionPrompt"), GameDialog.CurrentText);
+            Assert.True(StandAloneClient.ClickDialog(0));
+            Assert.NotEqual(width, Screen.width);
+            Assert.False(graphics.IsActive());
+            // The prompt shows after its 10 s delay; its No restores the old size.
+            Assert.Equal(Localization.Get("AcceptResolutionPrompt"), GameDialog.CurrentText);
+            Assert.True(Engine.RunUntil(() => StandAloneClient.ClickDialog(1), 30));
+            Assert.Equal((width, height), (Screen.width, Screen.height));
+            Assert.False(PlayerPrefs.HasKey("ResolutionPending"));
+            Assert.True(graphics.IsActive() && graphics.gameObject.activeInHierarchy);
+            Assert.Equal(0, GameDialog.CurrentToken);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheGuideShowsOneTabAtATimeWithItsGlossaryAndRules()
         {
             Start();

@@ -348,9 +348,6 @@ namespace BrisaTec.Ccg
 			if (PanelHidden)
 			{
 				DeckManagerScrollView.Clear();
-				// Empty until the deck list comes, the view starts unscrolled as a new one does: left
-				// scrolled, it would centre on a slug past the emptied list.
-				DeckManagerScrollView.SnapTo(new Vector2(0, -1));
 			}
 			refreshDecks();
 			base.Show(immediate, param);

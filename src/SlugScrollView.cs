@@ -325,8 +325,8 @@ namespace BrisaTec.Ccg
     public override void Update()
     {
       base.Update();
-      // calculate stopped
-      if (!IsDragging && CenteringThreshold > 0)
+      // calculate stopped; with no current slug (an emptied list) there is nothing to centre
+      if (!IsDragging && CenteringThreshold > 0 && CurrentSlug != null)
       {
         // are scrolling pretty slowly??
         if (horizontalNormalizedPosition > 0 && horizontalNormalizedPosition < 1.0f)

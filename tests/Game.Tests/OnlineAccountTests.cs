@@ -410,6 +410,28 @@ namespace BrisaTec.Ccg.Tests
             AssertNoErrors();
         }
 
+        [Fact]
+        public void TheDeckListLeftScrollingToItsLastDeckLogsNothingWhenOpenedAgain()
+        {
+            StartServer();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, Frames));
+            // The list of the account's two decks settles on the first; a click on the other, the
+            // last, scrolls the list to it, and a frame later the main menu, then the deck button again.
+            DeckManager manager = DeckList();
+            for (int frame = 0; frame < 40; frame++)
+                EngineLoop.RunFrame();
+            Assert.Equal(0, manager.DeckManagerScrollView.Current);
+            manager.DeckManagerScrollView.GetComponentsInChildren<DeckSlug>().Single(slug => slug != manager.DeckManagerScrollView.CurrentSlug)
+                .OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.Escape, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.Escape, false);
+            Await(() => Client.CurrentPanel == EPanel.Main, "the main menu");
+            DeckList();
+            AssertNoErrors();
+        }
+
         /// <summary>The Play menu's Casual 1v1 against an AI seat, which concedes; the end screen's main menu button.</summary>
         private static void WinACasualGame()
         {

@@ -369,7 +369,7 @@ namespace BrisaTec.Ccg
           StagesScrollList.Reserve(1 + antagonistCount);
 
           var draftNodeLabel = Localization.Get((arenaState.State == ArenaState.EState.Drafting) ? "GauntletNode_Draft" : "GauntletNode_EditDeck");
-          var node = StagesScrollList.AddItem(draftNodeLabel, (int)0) as GauntletNode;
+          var node = StagesScrollList.AddItem(draftNodeLabel, (int)0, isFixed: true) as GauntletNode;
           if (XDebug.Verify(node != null && DraftImage != null))
           {
             node.SetImage(DraftImage);
@@ -378,7 +378,7 @@ namespace BrisaTec.Ccg
           for (var i = 1; i <= antagonistCount; i++)
           {
             var antagKey = "GauntletNode_Fight" + (i).ToString();
-            node = StagesScrollList.AddItem(Localization.Get(antagKey), (int)i) as GauntletNode;
+            node = StagesScrollList.AddItem(Localization.Get(antagKey), (int)i, isFixed: true) as GauntletNode;
             // The image index wraps by modulo, so an image array shorter than the stage count is
             // reused and never indexed out of range.
             if (XDebug.Verify(node != null && UnknownAntagonistImage[i % UnknownAntagonistImage.Length] != null))

@@ -127,6 +127,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(client.GauntletState.DraftState.Done);
             EditorBack();
             Assert.True(Engine.RunUntil(() => GauntletPanel.IsInstantiated && GauntletPanel.Instance.gameObject.activeInHierarchy && !client.IsSceneChanging, 30), "not back on the gauntlet");
+            Assert.DoesNotContain("missing string", GauntletPanel.Instance.InstructionText.text);
 
             int stages = WorldDatabase.Instance.gauntletdb.GetNumStagesInLevel(client.GauntletState.Level);
             for (int stage = 0; stage < stages; stage++)
@@ -221,6 +222,9 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(client.ArenaState.DraftState.Done);
             EditorBack();
             Assert.True(Engine.RunUntil(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.gameObject.activeInHierarchy && !client.IsSceneChanging, 30), "not back on the arena");
+            // The stage list shows the labels it is given, translated once.
+            Assert.True(Engine.RunUntil(() => ArenaPanel.Instance.StagesScrollList.Items.Count > 1, 10), "no stage list");
+            Assert.Equal(new[] { Localization.Get("GauntletNode_EditDeck"), Localization.Get("GauntletNode_Fight1") }, ArenaPanel.Instance.StagesScrollList.Items.Take(2).Select(i => i.Label.Text));
         }
 
         /// <summary>

@@ -719,8 +719,6 @@ namespace BrisaTec.Ccg
 
 			public void Start()
 			{
-				Start(false);
-
                 if (XDebug.Verify(PasscodeField != null))
 				{
 				    setChildText(PasscodeField, Localization.Get("MainMenu_Passcode"));
@@ -728,6 +726,9 @@ namespace BrisaTec.Ccg
 					PasscodeField.text = "";
 					onPasscodeValueChanged(PasscodeField.text);
 				}
+
+				// Hidden after the field's label is written: a hidden panel's texts are not found.
+				Start(false);
 
 				if (XDebug.Verify(BackButton != null && SubmitButton != null))
 				{

@@ -248,7 +248,12 @@ namespace BrisaTec.Ccg.Start
                     value = Activator.CreateInstance(ft);
                     f.SetValue(target, value);
                 }
-                Fill(value, owner, depth + 1);
+                // A panel's parts sit in its canvas group's object, made first, and hide with it, as a prefab holds them.
+                FieldInfo group = ft.GetFields(BindingFlags.Instance | BindingFlags.Public).FirstOrDefault(g => g.FieldType == typeof(CanvasGroup));
+                if (group != null)
+                    FillField(value, group, owner, depth + 1);
+                CanvasGroup panel = group == null ? null : (CanvasGroup)group.GetValue(value);
+                Fill(value, panel != null ? panel.gameObject : owner, depth + 1);
             }
         }
 

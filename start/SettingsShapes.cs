@@ -86,14 +86,11 @@ namespace BrisaTec.Ccg.Start
             // The main menu renders cards to textures (the guide's example card) through its imposter
             // renderer and, like the board, holds the overlay camera the rewards screen opens in;
             // its profile's portrait and deck tiles and its message box's button show the names and the
-            // translated text they are given as they are (the box's text and button sit in the box, hidden with it),
-            // and the profile holds the social pop-up.
+            // translated text they are given as they are, and the profile holds the social pop-up.
             // The login panels' Login and Quit buttons and the terms dialog's buttons carry their labels.
             SceneKit.Shape<MainMenu2>(menu =>
             {
                 menu.PlayerProfile.PortraitButton.LocalizeText = menu.PlayerProfile.DeckButton.LocalizeText = menu.MessageBox.Button0.LocalizeText = false;
-                menu.MessageBox.TextField.transform.SetParent(menu.MessageBox.CanvasGroup.transform, false);
-                menu.MessageBox.Button0.transform.SetParent(menu.MessageBox.CanvasGroup.transform, false);
                 menu.LoginPanel.LoginButton.Text = menu.LoginKnownUser.LoginButton.Text = menu.LoginOrContinueAsGuestPanel.LoginButton.Text = "MainMenu_Login";
                 menu.LoginPanel.QuitButton.Text = "Menu_Quit";
                 TermsOfServicePrivacyPolicyDialog terms = menu.TermsOfServicePrivacyPolicyDialog;

@@ -115,6 +115,22 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheStartsLoginPanelsHideTheirButtonsAndFieldsWithThemOnceLoggedIn()
+        {
+            using (var online = new OnlineSession())
+            {
+                // The start logged in to the server, as --login does: the login panels are hidden, their parts with them.
+                online.LogIn();
+                MainMenu2 menu = MainMenu2.Instance;
+                Assert.False(menu.LoginPanel.IsActive);
+                Assert.False(menu.LoginPanel.LoginButton.gameObject.activeInHierarchy);
+                Assert.False(menu.LoginPanel.EmailField.gameObject.activeInHierarchy);
+                Assert.False(menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.gameObject.activeInHierarchy);
+                StandAloneClient.AssertNoErrors();
+            }
+        }
+
+        [Fact]
         public void TheStartLoggedInQueuesForCasualAloneAndPlaysItsGameAgainstTheAiSeatToTheEndScreen()
         {
             using (var online = new OnlineSession())

@@ -218,25 +218,8 @@ namespace BrisaTec.Ccg
 		public bool IsGameStarted { get { return sgame != null && sgame.IsGameStarted; } }
 		public bool IsFourPlayer { get { return gameSetup != null && gameSetup.IsFourPlayer; } }
 
-		/// <summary>No other human seat is played from another device.</summary>
-		public bool IsSinglePlayer
-		{
-			get
-			{
-				if (gameSetup == null)
-				{
-					return true;
-				}
-				foreach (var ps in gameSetup.players)
-				{
-					if (!ps.isAi && ps.controller != LocalController)
-					{
-						return false;
-					}
-				}
-				return true;
-			}
-		}
+		/// <summary>A match of one player (practice, story, brawl, gauntlet...), as its match type counts them; an online game against the server's AI seat is not.</summary>
+		public bool IsSinglePlayer { get { return GameSetup.IsSinglePlayerFromMatchType(MatchType); } }
 
 		public bool IsVsHuman
 		{

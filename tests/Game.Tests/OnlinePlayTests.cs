@@ -203,6 +203,8 @@ namespace BrisaTec.Ccg.Tests
             PlayUntil(game, () => Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => game.SGame.GetPlayer(game.BackPlayer.Index).Team.GetCreatureFromLane(lane) != null));
             Assert.False(game.SGame.IsGameOver, "the AI seat played no creature by turn " + game.SGame.Turn);
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            // The server's game is not suspended: the menu offers no Suspend.
+            Assert.False(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.gameObject.activeInHierarchy, "Suspend is offered online");
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
             Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
             Assert.True(Assert.Single(server.Games.Values).IsOver);

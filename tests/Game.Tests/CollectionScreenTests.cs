@@ -225,6 +225,16 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(info.FavoriteOff, info.FavoriteButton.image.sprite);
             info.FavoriteButton.OnPointerClick(click);
             Assert.True(Engine.RunUntil(() => info.FavoriteButton.image.sprite == info.FavoriteOn && ClientController.Instance.FavoriteCard == imp.Guid));
+
+            // Escape, then a double click on the blue wild card: its tooltip's title.
+            ModalStates.TryEscape();
+            Assert.True(Engine.RunUntil(() => !imp.Zoomed && !imp.Unzooming), "not unzoomed");
+            BaseEditorCard wild = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x0720a4f1bdbec754ul);
+            ui.OnPointerClick(click, wild);
+            ui.OnPointerClick(click, wild);
+            CardTooltip tooltip = null;
+            Assert.True(Engine.RunUntil(() => (tooltip = UnityEngine.Object.FindObjectsOfType<CardTooltip>().FirstOrDefault(t => t.Text.text == "Use to make any card of this kind.")) != null), "no wild tooltip");
+            Assert.Equal("Common Blue Wild Card", tooltip.Title.text);
             StandAloneClient.AssertNoErrors();
         }
 

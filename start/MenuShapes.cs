@@ -242,6 +242,13 @@ namespace BrisaTec.Ccg.Start
                 foreach (XButton button in new[] { filters.MiscGroupButton, filters.GemGroupButton, filters.CostGroupButton, filters.TypeGroupButton, filters.RarityGroupButton })
                     if (button != null && button.GetComponentInChildren<TextMeshProUGUI>(true) == null)
                         SceneKit.Child(button.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+                // Its popup (card sets, wild/prestige/regular) lists toggle items, placed over the
+                // button clicked through the canvas's camera.
+                if (filters.popupPanel != null && filters.popupPanel.GetComponentInChildren<XScrollList>(true) == null)
+                    SceneKit.Add<XScrollList>(SceneKit.Child(filters.popupPanel.gameObject, "ScrollList")).ListItemPrefab = SceneKit.Prefab(typeof(XScrollListToggleItem), 1).GetComponent<XScrollListToggleItem>();
+                Canvas canvas = filters.GetComponentInParent<Canvas>();
+                if (canvas != null && canvas.worldCamera == null)
+                    canvas.worldCamera = Camera.main;
             });
 
             // The quests band holds the progression panel; each of its tabs' panels holds its page.
@@ -380,7 +387,7 @@ namespace BrisaTec.Ccg.Start
                     slot.ItemDropdown.Prefab = SceneKit.Prefab(typeof(XDropdown), 1);
                 slot.CategoryDropdown.LocalizeText = slot.ItemDropdown.LocalizeText = false;
             });
-            // The Welcome panel's Continue, the portrait picker's OK and the deck list's Practice carry
+            // The Welcome panel's Continue, the portrait picker's OK and the deck list's Practice and Sort carry
             // their labels; the picker's frames show the names its code translates as they are.
             SceneKit.Shape<WelcomePanel>(panel => panel.ContinueButton.Text = "Continue");
             SceneKit.Shape<PortraitSelectionUi>(panel =>
@@ -388,7 +395,12 @@ namespace BrisaTec.Ccg.Start
                 panel.OKButton.Text = "OK";
                 panel.PortraitFrameDropdown.LocalizeText = false;
             });
-            SceneKit.Shape<DeckManager>(manager => manager.PracticeButton.Text = "DeckManager_Practice");
+            SceneKit.Shape<DeckManager>(manager =>
+            {
+                manager.PracticeButton.Text = "DeckManager_Practice";
+                if (manager.SortButton != null && manager.SortButton.GetComponentInChildren<TextMeshProUGUI>(true) == null)
+                    SceneKit.Child(manager.SortButton.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+            });
             // A progress bar's filled part is an image.
             SceneKit.Shape<ProgressBar>(bar =>
             {

@@ -208,5 +208,23 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(1u, deck.GetCardCount(card));
             Assert.False(deck.IsPhantom);
         }
+
+        [Fact]
+        public void DeckListSortButtonShowsTheSortMode()
+        {
+            StandAloneClient.Errors.Clear();
+            ClientController client = PlayMenuTests.MainMenuClient();
+            MainMenu2.Instance.DeckClick();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
+            XButton sort = DeckManager.Instance.SortButton;
+            Func<string> label = () => sort.GetComponentInChildren<TMPro.TMP_Text>(true)?.text;
+            sort.Click();
+            string first = label();
+            Assert.Equal(Localization.Get("DeckManagerSort_" + client.DeckManagerSort), first);
+            sort.Click();
+            Assert.Equal(Localization.Get("DeckManagerSort_" + client.DeckManagerSort), label());
+            Assert.NotEqual(first, label());
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -1013,7 +1013,7 @@ namespace BrisaTec.Ccg
         {
             if (BrisaTec.XDebug.Verify(popupPanel != null))
             {
-                popupPanelScrollList = popupPanel.GetComponentInChildren<BrisaTec.Util.XScrollList>();
+                popupPanelScrollList = popupPanel.GetComponentInChildren<BrisaTec.Util.XScrollList>(true);
 
                 if (BrisaTec.XDebug.Verify(popupPanelScrollList != null))
                 {
@@ -1089,7 +1089,7 @@ namespace BrisaTec.Ccg
         {
             if (BrisaTec.XDebug.Verify(popupPanel != null))
             {
-                popupPanelScrollList = popupPanel.GetComponentInChildren<BrisaTec.Util.XScrollList>();
+                popupPanelScrollList = popupPanel.GetComponentInChildren<BrisaTec.Util.XScrollList>(true);
 
                 if (BrisaTec.XDebug.Verify(popupPanelScrollList != null))
                 {
@@ -1122,7 +1122,7 @@ namespace BrisaTec.Ccg
         {
             if (BrisaTec.XDebug.Verify(popupPanel != null))
             {
-                popupPanelScrollList = popupPanel.GetComponentInChildren<BrisaTec.Util.XScrollList>();
+                popupPanelScrollList = popupPanel.GetComponentInChildren<BrisaTec.Util.XScrollList>(true);
 
                 if (BrisaTec.XDebug.Verify(popupPanelScrollList != null))
                 {

@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -207,6 +208,35 @@ namespace BrisaTec.Ccg.Tests
             deck.Validate(XDebug.LogInstance, client.AccountId, ClientController.IPlayerData, client.Collection, client.UnlockedRelics, false, false, client.GameSettings);
             Assert.Equal(1u, deck.GetCardCount(card));
             Assert.False(deck.IsPhantom);
+        }
+
+        [Fact]
+        public void CollectionFilterPopupsListTheirOptionsAndFilter()
+        {
+            StandAloneClient.Errors.Clear();
+            PlayMenuTests.MainMenuClient();
+            MainMenu2.Instance.CardsMenuClick();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            CardFilters filters = ui.filters;
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            // The prestige/wild button's popup: Wild, Prestige, Regular; unticking Regular shows fewer cards.
+            filters.filterPrestigeWild.Click();
+            Assert.True(filters.popupPanel.gameObject.activeInHierarchy);
+            XScrollList list = filters.popupPanel.GetComponentInChildren<XScrollList>();
+            Assert.Equal(new[] { "Wild", "Prestige", "Regular" }, list.Items.Select(i => i.Label.Text));
+            int shown = ((CardScrollUi)ui).Cards.Count;
+            list.Items[2].OnPointerClick(click);
+            Assert.True(Engine.RunUntil(() => !ui.HasPendingFilterOperation && ((CardScrollUi)ui).Cards.Count < shown));
+            Assert.False(filters.FilterRegularCards);
+            // The card-set button's popup: the Core Set, unticked hides every card.
+            filters.filterSet.Click();
+            Assert.Equal(new[] { "Core Set" }, list.Items.Select(i => i.Label.Text));
+            list.Items[0].OnPointerClick(click);
+            Assert.True(Engine.RunUntil(() => !ui.HasPendingFilterOperation && ((CardScrollUi)ui).Cards.Count == 0));
+            Assert.DoesNotContain(CardSet.Core, filters.FilterSet);
+            StandAloneClient.AssertNoErrors();
         }
 
         [Fact]

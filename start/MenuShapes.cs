@@ -454,7 +454,7 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>The scene's tooltip manager, beside the view whose cards show tooltips.</summary>
-        private static void TooltipManager(Component view)
+        internal static void TooltipManager(Component view)
         {
             if (view.transform.parent != null && view.transform.parent.GetComponentInChildren<UITooltipManager>(true) == null)
                 SceneKit.Add<UITooltipManager>(SceneKit.Child(view.transform.parent.gameObject, "UITooltipManager"));

@@ -171,7 +171,7 @@ namespace BrisaTec.Ccg.Start
             XDebug.Log("Start: built scene {0}", scene.name);
         }
 
-        /// <summary>The main menu: MainMenu2 with its panels, the TopBar and the scene fade overlay.</summary>
+        /// <summary>The main menu: MainMenu2 with its panels, the TopBar, the tooltip manager and the scene fade overlay.</summary>
         private static void MainMenu(Scene scene)
         {
             SceneKit.BeginScene();
@@ -183,6 +183,8 @@ namespace BrisaTec.Ccg.Start
             // The rewards screen of a claim opens on the overlay camera's canvas.
             BoardShapes.Overlay(canvas);
             MainMenu2 menu = SceneKit.Add<MainMenu2>(canvas);
+            // The band's cards (the paths and powers) show their tooltips through the scene's tooltip manager.
+            MenuShapes.TooltipManager(menu.BandLoadInPanelParent);
             // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.
             if (menu.EscapeMenu != null)
                 menu.EscapeMenu.gameObject.SetActive(false);
@@ -222,7 +224,7 @@ namespace BrisaTec.Ccg.Start
             GameObject safeArea = SceneKit.Child(canvas, "SafeArea");
             SceneKit.Add<SafeAreaFitter>(safeArea);
             SceneKit.Add<VisualHistory>(SceneKit.Child(safeArea, "VisualHistory"));
-            SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController"));
+            MenuShapes.TooltipManager(SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController")));
             SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
             SceneKit.Add<TutorialController>(SceneKit.Child(canvas, "TutorialController"));

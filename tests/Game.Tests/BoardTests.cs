@@ -10,9 +10,9 @@ namespace BrisaTec.Ccg.Tests
     /// <summary>
     /// The combat board started from the menus as a user does and played by the user's own moves
     /// (burn, play, move, attack, power, end turn): creatures die in combat, a game is suspended
-    /// and continued, the End Turn button ends turn after turn, the card tracker, a graveyard's
-    /// card wheel and the portrait's emote menu are opened; the board keeps with the rules and
-    /// nothing logs an error.
+    /// and continued, the End Turn button ends turn after turn, the card tracker (a hovered slug
+    /// showing its card), a graveyard's card wheel and the portrait's emote menu are opened; the
+    /// board keeps with the rules and nothing logs an error.
     /// </summary>
     [Collection("Engine")]
     public class BoardTests
@@ -250,6 +250,25 @@ namespace BrisaTec.Ccg.Tests
             Input.SetKey(KeyCode.F2, false);
             Assert.True(Engine.RunUntil(() => game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>().Length > 0, 5));
             Assert.True(game.CardTracker.IsOpen);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ACardTrackerSlugHoveredShowsItsCard()
+        {
+            MainMenuClient();
+            GameController game = PlayMenuTests.BrawlStarted();
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+            Input.SetKey(KeyCode.F2, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.F2, false);
+            CardTrackerCardSlug slug = null;
+            Assert.True(Engine.RunUntil(() => (slug = game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>().FirstOrDefault()) != null, 5));
+            slug.OnPointerEnter(new PointerEventData(EventSystem.current));
+            // After the hover's delay the slug's card shows at the tracker's tooltip target, placed beside it.
+            BaseCard card = null;
+            Assert.True(Engine.RunUntil(() => (card = game.CardTracker.CardTooltipTarget.GetComponentInChildren<BaseCard>()) != null
+                && card.CardData == slug.CardData && CardTooltipController.CardShown(card), 5), "no card tooltip");
             StandAloneClient.AssertNoErrors();
         }
 

@@ -10,7 +10,8 @@ namespace BrisaTec.Ccg.Tests
     /// user uses them: the deck editor's zoom and Back panel, the search and deck-name fields (and
     /// the editor's Back after an empty name), the daily mission reroll, the level
     /// and Maat rows' Claim, the match history's names, the tournament schedule, the local
-    /// profiles, a profile switched from the Story panel and the crafting panel of a wild card.
+    /// profiles, a profile switched from the Story panel, a path card zoomed in Paths & Powers
+    /// and the crafting panel of a wild card.
     /// </summary>
     [Collection("Engine")]
     public class MenuPartsTests
@@ -334,6 +335,22 @@ namespace BrisaTec.Ccg.Tests
             network.ApplyButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => MainMenu2.Instance != applied && !client.IsSceneChanging && client.HasPlayerData && client.CurrentPanel == EPanel.Welcome, 10));
             Assert.Equal("Player2", client.PlayerData.Name);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void APathCardOfPathsAndPowersZoomsWhenClicked()
+        {
+            MainMenu();
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get("Menu_PathsPowers"))).Instance.Click();
+            BaseEditorCard card = null;
+            Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
+                && (card = PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<BaseEditorCard>().FirstOrDefault()) != null), "no paths");
+            card.OnPointerClick(LeftClick);
+            // The card zooms and asks for its tooltips (a path's abilities have none to show).
+            Assert.True(Engine.RunUntil(() => card.Zoomed, 3), "no zoom");
             StandAloneClient.AssertNoErrors();
         }
 

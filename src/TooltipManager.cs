@@ -141,7 +141,7 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// World-space corners (top right, bottom left) and size of the default canvas content.
+		/// Local corners (top right, bottom left), where the centre is 0, and size of the default canvas content.
 		/// </summary>
 		public bool GetCanvasCoordinates(out Vector2 topRight, out Vector2 bottomLeft, out float width, out float height)
 		{
@@ -150,10 +150,8 @@ namespace BrisaTec.Ccg
 			RectTransform content = DefaultCanvasContent;
 			if (!XDebug.Verify(content != null))
 				return false;
-			Vector3[] corners = new Vector3[4];
-			content.GetWorldCorners(corners);
-			bottomLeft = corners[0];
-			topRight = corners[2];
+			bottomLeft = content.rect.min;
+			topRight = content.rect.max;
 			width = topRight.x - bottomLeft.x;
 			height = topRight.y - bottomLeft.y;
 			return true;

@@ -153,7 +153,8 @@ namespace BrisaTec.Ccg.Start
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
-            // unit is a hundredth of a world unit, the cameras stand back from the cards they frame.
+            // unit is a hundredth of a world unit, the content is as large as the screen in canvas
+            // units, the cameras stand back from the cards they frame.
             SceneKit.Shape<UITooltipManager>(manager =>
             {
                 foreach (Camera camera in new[] { manager.DefaultCamera, manager.AboveOverlayCamera })
@@ -161,7 +162,10 @@ namespace BrisaTec.Ccg.Start
                         camera.transform.position = new Vector3(0f, 0f, -10f);
                 foreach (RectTransform content in new[] { manager.DefaultCanvasContent, manager.AboveOverlayCanvasContent })
                     if (content != null)
+                    {
                         content.localScale = new Vector3(0.01f, 0.01f, 0.01f);
+                        content.sizeDelta = new Vector2(Screen.width, Screen.height);
+                    }
             });
             // The card info panel's canvas renders through the scene's camera; its favourite button
             // shows its icon in the button's image.

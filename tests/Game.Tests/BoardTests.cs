@@ -269,6 +269,12 @@ namespace BrisaTec.Ccg.Tests
             BaseCard card = null;
             Assert.True(Engine.RunUntil(() => (card = game.CardTracker.CardTooltipTarget.GetComponentInChildren<BaseCard>()) != null
                 && card.CardData == slug.CardData && CardTooltipController.CardShown(card), 5), "no card tooltip");
+            slug.OnPointerExit(new PointerEventData(EventSystem.current));
+            // The user's power, near the board's centre, shows its card beside it too.
+            PowerObject power = game.FrontPlayer.Power;
+            power.OnPointerEnter(new PointerEventData(EventSystem.current));
+            Vector3 before = power.Card.transform.position;
+            Assert.True(Engine.RunUntil(() => power.Card.transform.position != before && CardTooltipController.CardShown(power.Card), 5), "no power card");
             StandAloneClient.AssertNoErrors();
         }
 

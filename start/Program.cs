@@ -67,7 +67,7 @@ namespace BrisaTec.Ccg.Start
                 return started;
             MainMenu2 menu = MainMenu2.Instance;
             // The user clicks a resumed browser login's Cancel to get the login panels back.
-            if (GameDialog.CurrentText == Localization.Get("MainMenu_Connecting"))
+            if (ResumedLoginShows())
                 UnityEngine.Object.FindObjectOfType<GameDialog>().Buttons[0].Instance.Click();
             if (menu.LoginOrContinueAsGuestPanel.IsActive)
                 menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
@@ -139,7 +139,13 @@ namespace BrisaTec.Ccg.Start
                 return false;
             // A remembered login logs in with its saved token by itself; a saved browser login is resumed in a "Connecting..." box.
             return MainMenuShows() || menu.LoginPanel.IsActive || menu.LoginKnownUser.IsActive || menu.LoginOrContinueAsGuestPanel.IsActive
-                || GameDialog.CurrentText == Localization.Get("MainMenu_Connecting");
+                || ResumedLoginShows();
+        }
+
+        /// <summary>The "Connecting..." box (with Cancel) of a saved browser login resumed at this start.</summary>
+        private static bool ResumedLoginShows()
+        {
+            return GameDialog.CurrentText == Localization.Get("MainMenu_Connecting");
         }
 
         private static bool MainMenuShows()

@@ -211,26 +211,9 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AnUnverifiedGuestChangesItsEmailAndHasTheVerificationSentAgain()
         {
-            // A guest that signed up on the website and has not verified its address yet; an
-            // earlier start saved its credentials.
-            GameServer.Account guest = server.CreateAccount("old@example.com", "guest password", "Guest1");
-            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
-            guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
-            guest.Player.Email = guest.Email;
-            NewProcess();
-            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
-            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
-            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
-            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the guest");
-            Assert.True(Engine.RunUntil(() => Menu.AccountUnverifiedPanel.IsActive, 5), "no unverified notice");
-            Settle();
+            GameServer.Account guest = UnverifiedGuestStarted();
 
-            Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => Menu.ChangeEmailPanel.IsActive, 5), "no change e-mail panel");
-            Menu.ChangeEmailPanel.EmailField.Instance.text = "new@example.com";
-            Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => Menu.MessageBox.IsActive, 20), "no message box");
+            EmailChangedFromTheNotice();
             Assert.Equal(Localization.GetFormatted("MainMenu_UnverifiedDesc", "new@example.com"), Menu.MessageBox.Text);
             Assert.Equal("new@example.com", guest.Email);
             Assert.Equal("new@example.com", Client.PlayerData.Email);
@@ -252,16 +235,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void TheMessageBoxsOkHidesWithTheBoxAndReadsTheLanguageShownIn()
         {
-            GameServer.Account guest = server.CreateAccount("old@example.com", "guest password", "Guest1");
-            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
-            guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
-            NewProcess();
-            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
-            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
-            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => MainMenuShowsTheAccount() && Menu.AccountUnverifiedPanel.IsActive, 20), "no unverified notice");
-            Settle();
+            UnverifiedGuestStarted();
             try
             {
                 // The e-mail changed from the unverified notice, in English, in Spanish and in English again; the options' language list switches between them.
@@ -283,11 +257,7 @@ namespace BrisaTec.Ccg.Tests
                         OptionsPanel.Instance.CloseButton.Instance.Click();
                         Settle();
                     }
-                    Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
-                    Assert.True(Engine.RunUntil(() => Menu.ChangeEmailPanel.IsActive, 5), "no change e-mail panel");
-                    Menu.ChangeEmailPanel.EmailField.Instance.text = "new@example.com";
-                    Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
-                    Assert.True(Engine.RunUntil(() => Menu.MessageBox.IsActive, 20), "no message box");
+                    EmailChangedFromTheNotice();
                     Assert.Equal(ok, Menu.MessageBox.Button0.Instance.GetComponentInChildren<UnityEngine.UI.Text>().text);
                     Menu.MessageBox.Button0.Instance.Click();
                     Assert.True(Engine.RunUntil(() => !Menu.MessageBox.IsActive, 5), "the message box stays");
@@ -317,6 +287,37 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(server.BaseUrl + "Account/ForgotPassword?email=" + Uri.EscapeDataString(GameServer.Email), Application.LastOpenedUrl);
             Assert.Contains("ForgotPassword", Fetch(Application.LastOpenedUrl));
             StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>
+        /// A guest that signed up on the website and has not verified its address yet, played from the
+        /// start with the credentials an earlier start saved: the main menu with its unverified notice.
+        /// </summary>
+        private GameServer.Account UnverifiedGuestStarted()
+        {
+            GameServer.Account guest = server.CreateAccount("old@example.com", "guest password", "Guest1");
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsGuestAccount, true);
+            guest.Player.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, true);
+            guest.Player.Email = guest.Email;
+            NewProcess();
+            PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
+            PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
+            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the guest");
+            Assert.True(Engine.RunUntil(() => Menu.AccountUnverifiedPanel.IsActive, 5), "no unverified notice");
+            Settle();
+            return guest;
+        }
+
+        /// <summary>The unverified notice's Resend, then new@example.com submitted on the change e-mail panel: the message box shows.</summary>
+        private void EmailChangedFromTheNotice()
+        {
+            Menu.AccountUnverifiedPanel.ResendEmailButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.ChangeEmailPanel.IsActive, 5), "no change e-mail panel");
+            Menu.ChangeEmailPanel.EmailField.Instance.text = "new@example.com";
+            Menu.ChangeEmailPanel.SubmitButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => Menu.MessageBox.IsActive, 20), "no message box");
         }
 
         /// <summary>From the login screen to the main menu with the default account, the replies settled.</summary>

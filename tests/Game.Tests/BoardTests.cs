@@ -243,14 +243,21 @@ namespace BrisaTec.Ccg.Tests
         {
             MainMenuClient();
             GameController game = PlayMenuTests.BrawlStarted();
-            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+            TrackerSlugs(game);
+            Assert.True(game.CardTracker.IsOpen);
+            StandAloneClient.AssertNoErrors();
+        }
 
+        /// <summary>On the user's turn, F2 pressed: the card tracker's slugs, once it lists any.</summary>
+        static CardTrackerCardSlug[] TrackerSlugs(GameController game)
+        {
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
             Input.SetKey(KeyCode.F2, true);
             EngineLoop.RunFrame();
             Input.SetKey(KeyCode.F2, false);
-            Assert.True(Engine.RunUntil(() => game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>().Length > 0, 5));
-            Assert.True(game.CardTracker.IsOpen);
-            StandAloneClient.AssertNoErrors();
+            CardTrackerCardSlug[] slugs = null;
+            Assert.True(Engine.RunUntil(() => (slugs = game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>()).Length > 0, 5));
+            return slugs;
         }
 
         [Fact]
@@ -258,12 +265,7 @@ namespace BrisaTec.Ccg.Tests
         {
             MainMenuClient();
             GameController game = PlayMenuTests.BrawlStarted();
-            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
-            Input.SetKey(KeyCode.F2, true);
-            EngineLoop.RunFrame();
-            Input.SetKey(KeyCode.F2, false);
-            CardTrackerCardSlug slug = null;
-            Assert.True(Engine.RunUntil(() => (slug = game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>().FirstOrDefault()) != null, 5));
+            CardTrackerCardSlug slug = TrackerSlugs(game)[0];
             slug.OnPointerEnter(new PointerEventData(EventSystem.current));
             // After the hover's delay the slug's card shows at the tracker's tooltip target, placed beside it.
             BaseCard card = null;

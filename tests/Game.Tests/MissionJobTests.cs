@@ -70,6 +70,17 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The tile of the Quests band's missions tab that shows the mission, once shown.</summary>
+        /// <summary>The tile's Reroll clicked, then its confirmation's button.</summary>
+        static void RerollClicked(DailyMission tile)
+        {
+            StandAloneClient.Frame();
+            tile.RerollButton.OnPointerClick(LeftClick);
+            DailyMissionRerollConfirmation confirmation = null;
+            Assert.True(Engine.RunUntil(() => (confirmation = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, 2), "no confirmation");
+            StandAloneClient.Frame();
+            confirmation.GetComponentInChildren<ProxyButton>().Instance.Click();
+        }
+
         static DailyMission Tile(Func<DailyMission, bool> which)
         {
             DailyMission tile = null;
@@ -89,12 +100,7 @@ namespace BrisaTec.Ccg.Tests
             // A tile's Reroll and its confirmation's.
             DailyMission tile = Tile(m => m.Data.Type == DailyMissionType.Daily && m.Guid != WinGames);
             GUID rerolled = tile.Guid;
-            StandAloneClient.Frame();
-            tile.RerollButton.OnPointerClick(LeftClick);
-            DailyMissionRerollConfirmation confirmation = null;
-            Assert.True(Engine.RunUntil(() => (confirmation = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, 2), "no confirmation");
-            StandAloneClient.Frame();
-            confirmation.GetComponentInChildren<ProxyButton>().Instance.Click();
+            RerollClicked(tile);
             Assert.True(Engine.RunUntil(() => client.DailyMissionCollection.Get(rerolled) == null, 3), "not rerolled: " + GameDialog.CurrentText);
             Assert.Null(GameDialog.CurrentText);
 
@@ -193,12 +199,7 @@ namespace BrisaTec.Ccg.Tests
 
             // Another tile's Reroll and its confirmation's first.
             DailyMission other = Tile(m => m.Guid == PlayCreatures);
-            StandAloneClient.Frame();
-            other.RerollButton.OnPointerClick(LeftClick);
-            DailyMissionRerollConfirmation confirmation = null;
-            Assert.True(Engine.RunUntil(() => (confirmation = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, 2), "no confirmation");
-            StandAloneClient.Frame();
-            confirmation.GetComponentInChildren<ProxyButton>().Instance.Click();
+            RerollClicked(other);
             Assert.True(Engine.RunUntil(() => other.Guid.IsValid && other.Guid != PlayCreatures, 3), "not rerolled: " + GameDialog.CurrentText);
 
             // A faction picked on the faction tab: the mouse pressed and released over the Red slot.

@@ -15,6 +15,7 @@ namespace BrisaTec.Ccg.Tests
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("UNITY_STANDIN_HOME", home);
             EngineLoop.Reset();
+            Pointer.Reset();
             // Nor a message an earlier engine left queued.
             while (GameDialog.CurrentToken != 0)
                 GameDialog.Hide(GameDialog.CurrentToken);

@@ -1,0 +1,124 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The event system's part, which the engine stand-in leaves to its host: the pointer (Input's
+    /// mouse position and buttons) is put over an object on screen and the object, or the nearest
+    /// parent that handles the event, gets the pointer events the engine would send it.
+    /// </summary>
+    public static class Pointer
+    {
+        static PointerEventData data;
+
+        /// <summary>Where the object lies on screen, through the camera of its canvas (none for an overlay) or the main camera.</summary>
+        public static Vector2 ScreenPoint(GameObject target)
+        {
+            Canvas canvas = target.GetComponentInParent<Canvas>();
+            Camera camera = canvas != null ? (canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera) : Camera.main;
+            return RectTransformUtility.WorldToScreenPoint(camera, target.transform.position);
+        }
+
+        static void send<T>(GameObject target, Action<T, PointerEventData> handle) where T : class, IEventSystemHandler
+        {
+            for (Transform t = target.transform; t != null; t = t.parent)
+            {
+                T[] handlers = t.GetComponents<T>();
+                if (handlers.Length == 0)
+                    continue;
+                foreach (T handler in handlers)
+                    handle(handler, data);
+                return;
+            }
+        }
+
+        static void moveTo(GameObject target)
+        {
+            Vector2 at = ScreenPoint(target);
+            Input.SetMousePosition(at);
+            data.delta = at - data.position;
+            data.position = at;
+            data.pointerCurrentRaycast = new RaycastResult { gameObject = target, screenPosition = at };
+        }
+
+        /// <summary>The pointer moves onto the object (leaving the one it was over).</summary>
+        public static void Enter(GameObject target)
+        {
+            data ??= new PointerEventData(EventSystem.current);
+            if (data.pointerEnter == target)
+                return;
+            Exit();
+            moveTo(target);
+            data.pointerEnter = target;
+            send<IPointerEnterHandler>(target, (h, d) => h.OnPointerEnter(d));
+            EngineLoop.RunFrame();
+        }
+
+        /// <summary>The pointer leaves the object it is over.</summary>
+        public static void Exit()
+        {
+            if (data?.pointerEnter == null)
+                return;
+            GameObject was = data.pointerEnter;
+            data.pointerEnter = null;
+            if (was != null)
+                send<IPointerExitHandler>(was, (h, d) => h.OnPointerExit(d));
+            EngineLoop.RunFrame();
+        }
+
+        /// <summary>A click (press and release) with the button on the object.</summary>
+        public static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        {
+            Enter(target);
+            data.button = button;
+            Input.SetMouseButton((int)button, true);
+            data.pressPosition = data.position;
+            data.pointerPress = target;
+            send<IPointerDownHandler>(target, (h, d) => h.OnPointerDown(d));
+            EngineLoop.RunFrame();
+            Input.SetMouseButton((int)button, false);
+            send<IPointerUpHandler>(target, (h, d) => h.OnPointerUp(d));
+            send<IPointerClickHandler>(target, (h, d) => h.OnPointerClick(d));
+            data.pointerPress = null;
+            EngineLoop.RunFrame();
+        }
+
+        /// <summary>A drag with the left button from one object, over the board, released over another (or over nothing when to is null).</summary>
+        public static void Drag(GameObject from, GameObject to)
+        {
+            Enter(from);
+            data.button = PointerEventData.InputButton.Left;
+            Input.SetMouseButton(0, true);
+            data.pressPosition = data.position;
+            data.pointerPress = from;
+            send<IPointerDownHandler>(from, (h, d) => h.OnPointerDown(d));
+            EngineLoop.RunFrame();
+            data.dragging = true;
+            data.pointerDrag = from;
+            send<IInitializePotentialDragHandler>(from, (h, d) => h.OnInitializePotentialDrag(d));
+            send<IBeginDragHandler>(from, (h, d) => h.OnBeginDrag(d));
+            EngineLoop.RunFrame();
+            if (to != null)
+                Enter(to);
+            else
+                Exit();
+            send<IDragHandler>(from, (h, d) => h.OnDrag(d));
+            EngineLoop.RunFrame();
+            Input.SetMouseButton(0, false);
+            send<IPointerUpHandler>(from, (h, d) => h.OnPointerUp(d));
+            send<IEndDragHandler>(from, (h, d) => h.OnEndDrag(d));
+            data.dragging = false;
+            data.pointerDrag = null;
+            data.pointerPress = null;
+            EngineLoop.RunFrame();
+        }
+
+        /// <summary>Forgets the pointer (a fresh engine's).</summary>
+        public static void Reset()
+        {
+            data = null;
+            Input.SetMousePosition(Vector3.zero);
+        }
+    }
+}

@@ -10,11 +10,21 @@ namespace BrisaTec.Ccg.Start
     {
         public static void Register()
         {
-            // Unity's dropdown shows its choice in a caption label.
+            // Unity's dropdown shows its choice in a caption label, and its list copies the dormant
+            // template: an item toggle with its label.
             SceneKit.Shape<Dropdown>(dropdown =>
             {
                 if (dropdown.captionText == null)
                     dropdown.captionText = SceneKit.Child(dropdown.gameObject, "Label").AddComponent<Text>();
+                if (dropdown.template == null)
+                {
+                    GameObject template = SceneKit.Child(dropdown.gameObject, "Template");
+                    GameObject item = SceneKit.Child(SceneKit.Child(template, "Content"), "Item");
+                    item.AddComponent<Toggle>();
+                    dropdown.itemText = SceneKit.Child(item, "Item Label").AddComponent<Text>();
+                    dropdown.template = (RectTransform)template.transform;
+                    template.SetActive(false);
+                }
             });
 
             // The ranked panel's tabs: a toggle group around them, each tab a label; the match

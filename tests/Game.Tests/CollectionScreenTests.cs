@@ -104,8 +104,12 @@ namespace BrisaTec.Ccg.Tests
             EmotesDatabase emotes = WorldDatabase.Instance.GetEmotes();
             EmoteSlot slot = PlayerProfileDetailsPanel.Instance.EmotesPanel.Slots[0];
             Assert.Equal(emotes.Categories.Select(c => Localization.Get("EmoteCat_" + c)), slot.CategoryDropdown.Instance.options.Select(o => o.text));
+            // The user picks another emote of the category from the slot's list: it is the slot's now.
+            int other = (slot.ItemDropdown.Value + 1) % slot.ItemDropdown.Instance.options.Count;
+            MenuScreenTests.Pick(slot.ItemDropdown.Instance, other);
+            Assert.Equal(((EmoteItem)slot.ItemDropdown.Instance.options[other]).Guid, EmoteSlot.GetCurrentSetting(0));
             // The user picks another category: its emotes are listed by their names.
-            slot.CategoryDropdown.Instance.value = (slot.CategoryDropdown.Value + 1) % emotes.Categories.Count;
+            MenuScreenTests.Pick(slot.CategoryDropdown.Instance, (slot.CategoryDropdown.Value + 1) % emotes.Categories.Count);
             StandAloneClient.Frame();
             Assert.NotEmpty(slot.ItemDropdown.Instance.options);
             Assert.All(slot.ItemDropdown.Instance.options, o => Assert.False(string.IsNullOrEmpty(o.text) || o.text.Contains("missing string"), o.text));
@@ -194,6 +198,7 @@ namespace BrisaTec.Ccg.Tests
             {
                 save.Difficulty = GameDifficulty.Easy;
                 save.FavoriteCard = (GUID)0x0a8f02c3ae0172a3ul;
+                save.Inventory.PortraitFlairs.Add((GUID)0x086e51130d78ee05ul);    // the Bronze frame
             });
             // The collection menu's tiles and the portrait picker's frames show their names.
             MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
@@ -203,6 +208,10 @@ namespace BrisaTec.Ccg.Tests
             tiles[2].Instance.Click();
             Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
             Assert.Equal("None", PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance.captionText.text);
+            // The frame the player owns, picked from the list, can be kept by the OK.
+            MenuScreenTests.Pick(PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance, 0);
+            Assert.Equal("Bronze Laurel", PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance.captionText.text);
+            Assert.True(PortraitSelectionUi.Instance.OKButton.Instance.Interactable);
 
             // The Cards tile, then a double click on Ember Imp: its crafting panel's buttons.
             MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();

@@ -62,6 +62,17 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(!button.LocalizeText || string.IsNullOrEmpty(button.Text) || Localization.TryGet(button.Text, out _), button.name + ": " + button.Text);
         }
 
+        /// <summary>A click on the dropdown opens its list of options; a click on one of its items picks it and closes the list.</summary>
+        internal static void Pick(Dropdown dropdown, int index)
+        {
+            Pointer.Click(dropdown.gameObject);
+            Toggle[] items = dropdown.GetComponentsInChildren<Toggle>();
+            Assert.Equal(dropdown.options.Select(o => o.text), items.Select(item => item.GetComponentInChildren<Text>().text));
+            Pointer.Click(items[index].gameObject);
+            Assert.Equal(index, dropdown.value);
+            Assert.Empty(dropdown.GetComponentsInChildren<Toggle>());
+        }
+
         static void CloseOptions()
         {
             OptionsPanel.Instance.CloseButton.Instance.Click();
@@ -120,7 +131,7 @@ namespace BrisaTec.Ccg.Tests
             Start(home);
             OptionsGraphicsPanel graphics = OpenOptions<OptionsGraphicsPanel>();
             Assert.Equal("System cursor", graphics.CursorDropdown.Instance.options[1].text);
-            graphics.CursorDropdown.Value = 1;
+            Pick(graphics.CursorDropdown.Instance, 1);
             OptionsAudioPanel audio = OpenOptions<OptionsAudioPanel>();
             Assert.Equal((int)SettingsController.EAudio.Count, audio.Settings.Count);
             AssertNoRawKeys(OptionsPanel.Instance);
@@ -134,7 +145,7 @@ namespace BrisaTec.Ccg.Tests
             // The network page lists the local profiles; picking one makes Apply clickable.
             OptionsNetworkPanel network = OpenOptions<OptionsNetworkPanel>();
             Assert.Equal(BrisaTec.Ccg.Start.SettingsShapes.Profiles, network.StandAloneProfileDropdown.options.Take(BrisaTec.Ccg.Start.SettingsShapes.Profiles.Length).Select(o => o.text));
-            network.StandAloneProfileDropdown.value = 2;
+            Pick(network.StandAloneProfileDropdown, 2);
             Assert.True(network.ApplyButton.Interactable);
             network.ApplyButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => ClientController.Instance.HasPlayerData && ClientController.Instance.PlayerData.Name == "Player3"));
@@ -153,7 +164,7 @@ namespace BrisaTec.Ccg.Tests
             Start();
             OptionsGraphicsPanel graphics = OpenOptions<OptionsGraphicsPanel>();
             int width = Screen.width, height = Screen.height;
-            graphics.ResolutionDropdown.Value = 1;
+            Pick(graphics.ResolutionDropdown.Instance, 1);
             graphics.ResolutionApplyButton.Instance.Click();
             Assert.Equal(Localization.Get("ChangeResolutionPrompt"), GameDialog.CurrentText);
             Assert.True(StandAloneClient.ClickDialog(0));

@@ -21,7 +21,7 @@ namespace BrisaTec.Ccg.Tests
             OptionsGamePanel game = OptionsPanel.Instance.GetComponentInChildren<OptionsGamePanel>(true);
             List<string> offered = game.LocaleDropdown.Instance.options.Select(o => o.text).ToList();
             Assert.Equal(new[] { "English", "Español" }, offered);
-            game.LocaleDropdown.Value = offered.IndexOf(name);
+            MenuScreenTests.Pick(game.LocaleDropdown.Instance, offered.IndexOf(name));
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == "Esta traducción la aporta la comunidad.", 15), "no notice: " + GameDialog.CurrentText);
             // Its OK shows the word the notice gives it, looked up once.
             Assert.Equal("ACEPTAR", UnityEngine.Object.FindObjectOfType<GameDialog>().Buttons[0].Instance.GetComponentInChildren<UnityEngine.UI.Text>().text);

@@ -222,9 +222,14 @@ namespace BrisaTec.Ccg
                 return;
             }
             displayed = request;
+            // A message still waiting for its delay keeps the object active so Update runs, with
+            // nothing of the answered one (its text, its buttons) shown.
+            foreach (Transform child in transform)
+            {
+                child.gameObject.SetActive(request != null);
+            }
             if (request == null)
             {
-                // A message still waiting for its delay keeps the object active so Update runs.
                 gameObject.SetActive(requests.Count > 0);
                 return;
             }

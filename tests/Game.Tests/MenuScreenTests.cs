@@ -170,7 +170,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(StandAloneClient.ClickDialog(0));
             Assert.NotEqual(width, Screen.width);
             Assert.False(graphics.IsActive());
-            // The prompt shows after its 10 s delay; its No restores the old size.
+            // Nothing of the answered question shows while the next waits: the prompt shows after its 10 s delay; its No restores the old size.
+            Assert.Empty(UnityEngine.Object.FindObjectOfType<GameDialog>().GetComponentsInChildren<Graphic>());
             Assert.Equal(Localization.Get("AcceptResolutionPrompt"), GameDialog.CurrentText);
             Assert.True(Engine.RunUntil(() => StandAloneClient.ClickDialog(1), 30));
             Assert.Equal((width, height), (Screen.width, Screen.height));

@@ -250,6 +250,18 @@ namespace BrisaTec.Ccg.Start
                 // button clicked through the canvas's camera.
                 if (filters.popupPanel != null && filters.popupPanel.GetComponentInChildren<XScrollList>(true) == null)
                     SceneKit.Add<XScrollList>(SceneKit.Child(filters.popupPanel.gameObject, "ScrollList")).ListItemPrefab = SceneKit.Prefab(typeof(XScrollListToggleItem), 1).GetComponent<XScrollListToggleItem>();
+                // Behind its list, a clear area over the screen takes a click outside the list and hides the popup.
+                if (filters.popupPanel != null && filters.popupPanel.GetComponentInChildren<XUIEventHandler>(true) == null)
+                {
+                    GameObject away = SceneKit.Child(filters.popupPanel.gameObject, "ClickAway");
+                    away.transform.SetAsFirstSibling();
+                    RectTransform area = (RectTransform)away.transform;
+                    area.anchorMin = Vector2.zero;
+                    area.anchorMax = Vector2.one;
+                    area.sizeDelta = new Vector2(Screen.width, Screen.height) * 2f;
+                    away.AddComponent<Image>().color = Color.clear;
+                    SceneKit.Add<XUIEventHandler>(away).OnPointerClickHandler.AddListener(filters.OnClickAway);
+                }
                 Canvas canvas = filters.GetComponentInParent<Canvas>();
                 if (canvas != null && canvas.worldCamera == null)
                     canvas.worldCamera = Camera.main;

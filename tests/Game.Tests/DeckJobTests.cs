@@ -236,6 +236,11 @@ namespace BrisaTec.Ccg.Tests
             list.Items[0].OnPointerClick(click);
             Assert.True(Engine.RunUntil(() => !ui.HasPendingFilterOperation && ((CardScrollUi)ui).Cards.Count == 0));
             Assert.DoesNotContain(CardSet.Core, filters.FilterSet);
+            // A click outside the popup closes it; the collection stays.
+            Pointer.Click(filters.popupPanel.GetComponentInChildren<XUIEventHandler>().gameObject);
+            Assert.False(filters.popupPanel.gameObject.activeInHierarchy);
+            Assert.Same(ui, CardCollectionUi.Instance);
+            Assert.True(ui.gameObject.activeInHierarchy);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -218,8 +218,8 @@ namespace BrisaTec.Ccg
 		public bool IsGameStarted { get { return sgame != null && sgame.IsGameStarted; } }
 		public bool IsFourPlayer { get { return gameSetup != null && gameSetup.IsFourPlayer; } }
 
-		/// <summary>A match of one player (practice, story, brawl, gauntlet...), as its match type counts them; an online game against the server's AI seat is not.</summary>
-		public bool IsSinglePlayer { get { return GameSetup.IsSinglePlayerFromMatchType(MatchType); } }
+		/// <summary>A match of one player (practice, story, brawl, gauntlet...), as its match type counts them, saved on this device (its SaveFunc, which Suspend saves with); an online game against the server's AI seat is not, nor a bout played on the server.</summary>
+		public bool IsSinglePlayer { get { return GameSetup.IsSinglePlayerFromMatchType(MatchType) && gameSetup != null && gameSetup.SaveFunc != null; } }
 
 		public bool IsVsHuman
 		{

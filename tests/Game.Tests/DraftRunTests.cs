@@ -137,6 +137,11 @@ namespace BrisaTec.Ccg.Tests
                 GameController game = CombatStarted();
                 Assert.Equal(MatchType.Gauntlet, game.MatchType);
                 Assert.True(game.BackPlayer.IsAi);
+                // The board's menu offers Suspend for a bout saved on this device, none for one played on the server (its leaving concedes).
+                ProxyButton menu = UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton");
+                menu.Instance.Click();
+                Assert.Equal(client.IsStandAlone, UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.gameObject.activeInHierarchy);
+                menu.Instance.Click();
                 WinLoseController winLose = OpponentConcedes(game);
                 Assert.True(Engine.RunUntil(() => stageWon(stage), 20), "no result of bout " + stage);
                 string next = stage == stages - 1 || fromPanel ? "WinLose_MainMenu" : stage == stages - 2 ? "WinLose_FinalBout" : "WinLose_NextBout" + (stage + 1);

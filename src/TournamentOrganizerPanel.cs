@@ -239,11 +239,11 @@ namespace BrisaTec.Ccg
         void onStartMatchResponse(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext)
         {
             // Game updates (challenge issued, started) come through HandleTourneyOrganizerMessage;
-            // a refused challenge resets the panel and shows why.
+            // a refused challenge resets the panel, the main menu's error message telling why.
             ErrorMessage errorResponse = untypedResponse as ErrorMessage;
             if (errorResponse != null)
             {
-                StatusText.text = "Error: " + errorResponse.Error;
+                StatusText.text = string.Empty;
                 tourneyState = TourneyState.None;
             }
         }

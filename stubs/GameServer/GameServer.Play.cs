@@ -631,13 +631,13 @@ namespace BrisaTec.Ccg.ServerStandIn
             return game;
         }
 
-        partial void startChallengeGame(Account challenger, Account accepter, MatchType matchType)
+        partial void startChallengeGame(PendingChallenge challenge)
         {
-            // Partners of a 2v2 challenge queue its match group together (QueueChallengeGame).
-            if (matchType == MatchType.TwoHG)
+            // Partners of a friend's 2v2 challenge queue its match group together (QueueChallengeGame); an organizer's pairing seats the partners, then their opponents.
+            if (challenge.MatchType == MatchType.TwoHG && challenge.Organizer == null)
                 return;
-            var humans = new[] { challenger, accepter }.Select(a => new KeyValuePair<Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList();
-            _ = StartGame(matchType, humans, false);
+            var humans = challenge.Asked.Prepend(challenge.Challenger).Select(a => new KeyValuePair<Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList();
+            _ = StartGame(challenge.MatchType, humans, false);
         }
 
         /// <summary>

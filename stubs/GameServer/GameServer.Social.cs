@@ -21,6 +21,10 @@ namespace BrisaTec.Ccg.ServerStandIn
             public Account Organizer;
             /// <summary>A 2v2 partner's accept: the pair is a team until its host queues it and the game begins.</summary>
             public bool Accepted;
+            /// <summary>An organizer's 2v2 pairing: the challenger's opponents (Target is his partner), asked as Target is; its game begins once all asked have accepted.</summary>
+            public readonly List<Account> Opponents = new List<Account>();
+            public readonly HashSet<Account> AcceptedBy = new HashSet<Account>();
+            public IEnumerable<Account> Asked { get { return Opponents.Prepend(Target); } }
         }
 
         /// <summary>Whom each account follows (with its flags) and blocks.</summary>
@@ -304,11 +308,11 @@ namespace BrisaTec.Ccg.ServerStandIn
                 social.AddBlocking(new ClientSocialRelation(id, account(id).Player.Name, ++socialSeq));
             foreach (PendingChallenge c in Challenges.Values)
             {
-                if (c.Target == viewer)
+                if (c.Asked.Contains(viewer))
                 {
                     if (social.Challengers == null)
                         social.Challengers = new Dictionary<DBID, Challenger>();
-                    social.Challengers[c.Challenger.Id] = new Challenger(c.MatchType, c.MatchGroupId, new NameIdPair(c.Challenger.Id, c.Challenger.Player.Name), c.MatchType == MatchType.TwoHG, DBID.Invalid) { Accepted = c.Accepted };
+                    social.Challengers[c.Challenger.Id] = new Challenger(c.MatchType, c.MatchGroupId, new NameIdPair(c.Challenger.Id, c.Challenger.Player.Name), c.MatchType == MatchType.TwoHG && c.Target == viewer, DBID.Invalid) { Accepted = c.Accepted || c.AcceptedBy.Contains(viewer) };
                 }
                 else if (c.Challenger == viewer && c.Organizer == null)
                 {
@@ -413,12 +417,12 @@ namespace BrisaTec.Ccg.ServerStandIn
                     return;
                 case SocialAction.AcceptChallenge:
                 case SocialAction.DeclineChallenge:
-                    if (challenge == null || challenge.Target != me || challenge.Challenger != other)
+                    if (challenge == null || !challenge.Asked.Contains(me) || challenge.Challenger != other)
                     {
                         await Send(s, new ErrorMessage(m.Token, "ChallengeNotFound"), true).ConfigureAwait(false);
                         return;
                     }
-                    if (m.Action == SocialAction.AcceptChallenge && challenge.MatchType == MatchType.TwoHG)
+                    if (m.Action == SocialAction.AcceptChallenge && challenge.MatchType == MatchType.TwoHG && challenge.Organizer == null)
                     {
                         // The partner's accept makes the pair a team: it queues when its host queues (QueueChallengeGame), the partner's 2v2 panel shows both.
                         challenge.Accepted = true;
@@ -430,20 +434,27 @@ namespace BrisaTec.Ccg.ServerStandIn
                         await Send(s, new SocialChallengeStateUpdate_FeCl(other.Id, challenge.MatchGroupId, team), true).ConfigureAwait(false);
                         return;
                     }
-                    Challenges.Remove(challenge.MatchGroupId);
                     if (m.Action == SocialAction.DeclineChallenge)
                     {
+                        Challenges.Remove(challenge.MatchGroupId);
                         await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other), challenge.MatchGroupId), true).ConfigureAwait(false);
                         await Push(other, new SocialAction_FeCl(0, SocialAction.DeclineChallengeBy, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
+                        foreach (Account asked in challenge.Asked.Where(a => a != me))
+                            await Push(asked, new SocialAction_FeCl(0, SocialAction.CancelChallengeBy, friend(asked, other), challenge.MatchGroupId)).ConfigureAwait(false);
                         await organizerUpdate(challenge, TourneyOrganizerGameUpdate.ChallengeCanceled).ConfigureAwait(false);
                         return;
                     }
                     await Send(s, new SocialActionAcceptChallenge_FeCl(m.Token, m.Action, friend(me, other), challenge.MatchGroupId, me.Player.DeckList.Equipped), true).ConfigureAwait(false);
                     await Push(other, new SocialAction_FeCl(0, SocialAction.AcceptChallengeBy, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
-                    // Both have accepted: the challenge begins as a game.
+                    challenge.AcceptedBy.Add(me);
+                    if (challenge.AcceptedBy.Count < challenge.Asked.Count())
+                        return;
+                    // All have accepted: the challenge begins as a game.
+                    Challenges.Remove(challenge.MatchGroupId);
                     await Push(other, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(other, me), challenge.MatchGroupId)).ConfigureAwait(false);
-                    await Push(me, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(me, other), challenge.MatchGroupId)).ConfigureAwait(false);
-                    startChallengeGame(other, me, challenge.MatchType);
+                    foreach (Account asked in challenge.Asked)
+                        await Push(asked, new SocialAction_FeCl(0, SocialAction.BeginChallenge, friend(asked, other), challenge.MatchGroupId)).ConfigureAwait(false);
+                    startChallengeGame(challenge);
                     await organizerUpdate(challenge, TourneyOrganizerGameUpdate.GameStarted).ConfigureAwait(false);
                     return;
                 case SocialAction.CancelChallenge:
@@ -509,12 +520,20 @@ namespace BrisaTec.Ccg.ServerStandIn
                 await Send(s, new ErrorMessage(m.Token, "NotTourneyOrganizer"), true).ConfigureAwait(false);
                 return;
             }
-            if (m.MatchType != MatchType.Versus || players.Count != 2 || players.Any(p => p == null || p.Session == null))
+            if (m.MatchType != MatchType.Versus && m.MatchType != MatchType.TwoHG || players.Count != GameSetup.GetPlayerCountFromMatchType(m.MatchType)
+                || players.Distinct().Count() != players.Count || players.Any(p => p == null || p.Session == null))
             {
                 await Send(s, new ErrorMessage(m.Token, "PlayersUnavailable"), true).ConfigureAwait(false);
                 return;
             }
             PendingChallenge challenge = await issueChallenge(players[0], players[1], m.MatchType, s.Account, 0).ConfigureAwait(false);
+            // A 2v2 pairing: the first two are partners (Challenge.IsAllySlot), the first challenges the other two as their opponents.
+            foreach (Account opponent in players.Skip(2))
+            {
+                challenge.Opponents.Add(opponent);
+                await Push(players[0], new SocialActionChallenge_FeCl(0, SocialAction.Challenge2v2, friend(players[0], opponent), challenge.MatchGroupId, players[0].Player.DeckList.Equipped)).ConfigureAwait(false);
+                await Push(opponent, new SocialAction_FeCl(0, SocialAction.Challenge2v2By, friend(opponent, players[0]), challenge.MatchGroupId)).ConfigureAwait(false);
+            }
             await Send(s, new TourneyOrganizerGameUpdate_FeCl(m.Token, m.MatchType, challenge.MatchGroupId, m.Players, TourneyOrganizerGameUpdate.ChallengeIssued, DBID.Invalid, null), true).ConfigureAwait(false);
         }
 
@@ -523,7 +542,7 @@ namespace BrisaTec.Ccg.ServerStandIn
         {
             if (challenge.Organizer == null)
                 return;
-            var players = new List<NameIdPair> { new NameIdPair(challenge.Challenger.Id, challenge.Challenger.Player.Name), new NameIdPair(challenge.Target.Id, challenge.Target.Player.Name) };
+            var players = challenge.Asked.Prepend(challenge.Challenger).Select(a => new NameIdPair(a.Id, a.Player.Name)).ToList();
             // A started game is the one just registered for the pair, which the organizer can watch.
             PlayGame game = update == TourneyOrganizerGameUpdate.GameStarted ? Games.Values.LastOrDefault(g => !g.IsOver && g.Humans.Contains(challenge.Target)) : null;
             await Push(challenge.Organizer, new TourneyOrganizerGameUpdate_FeCl(0, challenge.MatchType, challenge.MatchGroupId, players, update, game != null ? game.Setup.id : DBID.Invalid, null)).ConfigureAwait(false);

@@ -183,7 +183,7 @@ namespace BrisaTec.Ccg.ServerStandIn
         partial void registerPlay();
         partial void registerSocial();
         /// <summary>An accepted challenge becomes a game between the two accounts (the play part starts it).</summary>
-        partial void startChallengeGame(Account challenger, Account accepter, MatchType matchType);
+        partial void startChallengeGame(PendingChallenge challenge);
 
         /// <summary>A new account whose PlayerData is made from DefaultPlayer, as a new account's is.</summary>
         public Account CreateAccount(string email, string password, string name)

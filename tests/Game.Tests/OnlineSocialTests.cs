@@ -239,16 +239,6 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Until(() => panel.StatusText.text == "Match started!"));
             Assert.True(Until(() => Notified().Contains(SocialNotify.TourneyOrganizerMatchStart)));
             Assert.Empty(server.Challenges);
-
-            // A second pairing with a player gone offline is refused and the panel is free again.
-            first.Session = null;
-            foreach (var pick in new[] { (panel.PlayerSlotContainer0, first), (panel.PlayerSlotContainer1, second) })
-                pick.Item1.GetComponentInChildren<TourneyPlayerSlot>().UpdateState(true, false, DBID.Invalid, pick.Item2.Id, DBID.Invalid, "");
-            StandAloneClient.Frame();
-            panel.ButtonA.Instance.Click();
-            Assert.True(Until(() => panel.StatusText.text == "Error: PlayersUnavailable"));
-            StandAloneClient.Frame();
-            Assert.True(panel.ButtonA.Interactable);
             StandAloneClient.AssertNoErrors();
 
             // The log's entry of the started game watches it: the organizer becomes its spectator.
@@ -562,6 +552,52 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(new[] { true, true, true, true }, shown());
             panel.Setup1v1Button.OnPointerClick(new PointerEventData(EventSystem.current));
             Assert.Equal(new[] { true, true, false, false }, shown());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheOrganizersTwoVersusTwoPairingChallengesItsFourAndStartsTheirGameOnceTheyAccept()
+        {
+            server.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
+            GameServer.Account[] four = new[] { "First", "Second", "Third", "Fourth" }.Select(Player).ToArray();
+            StartLoggedIn();
+            ClickTile(EPanel.TourneyOrganizer);
+            TournamentOrganizerPanel panel = null;
+            Assert.True(Until(() => TournamentOrganizerPanel.IsInstantiated && (panel = TournamentOrganizerPanel.Instance).gameObject.activeInHierarchy), "no organizer");
+            panel.Setup2v2Button.OnPointerClick(new PointerEventData(EventSystem.current));
+            // Each slot's Select opens the find-player dialog, whose Online tab picks the player.
+            GameObject[] slots = { panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 };
+            for (int i = 0; i < 4; i++)
+            {
+                slots[i].GetComponentInChildren<TourneyPlayerSlot>().Button0.Instance.Click();
+                PickPlayer("FindPlayerTabOnline", four[i].Player.Name);
+            }
+
+            // With a player gone offline the pairing is refused: the main menu's message tells why in words, and the panel is free again.
+            GameServer.Session away = four[3].Session;
+            four[3].Session = null;
+            StandAloneClient.Frame();
+            panel.ButtonA.Instance.Click();
+            Assert.True(Until(() => GameDialog.CurrentText != null), "no refusal");
+            Assert.Equal(Localization.Get("PlayersUnavailable"), GameDialog.CurrentText);
+            Assert.Equal("", panel.StatusText.text);
+            Assert.True(StandAloneClient.ClickDialog(0));
+            Assert.True(Until(() => GameDialog.CurrentText == null && panel.ButtonA.Interactable));
+
+            // Back online: the first player challenges the other three, each accepting from his social log; their game starts and the organizer hears it.
+            four[3].Session = away;
+            panel.ButtonA.Instance.Click();
+            Assert.True(Until(() => panel.StatusText.text == "Waiting for players..."));
+            GameServer.PendingChallenge challenge = Assert.Single(server.Challenges.Values);
+            Assert.Equal(four.Skip(1), challenge.Asked);
+            foreach (GameServer.Account asked in four.Skip(1))
+                server.Receive(asked, new SocialAction_ClFe(5, four[0].Id, SocialAction.AcceptChallenge, challenge.MatchGroupId)).Wait();
+            Assert.True(Until(() => panel.StatusText.text == "Match started!"));
+            Assert.True(Until(() => Notified().Contains(SocialNotify.TourneyOrganizerMatchStart)));
+            GameServer.PlayGame game = Assert.Single(server.Games.Values);
+            Assert.Equal(MatchType.TwoHG, game.Setup.MatchType);
+            Assert.Equal(four.Select(a => a.Id), game.Setup.players.Select(p => p.controller));
+            Assert.Empty(server.Challenges);
             StandAloneClient.AssertNoErrors();
         }
 

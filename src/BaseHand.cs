@@ -210,9 +210,11 @@ namespace BrisaTec.Ccg
 			AdjustCardPositions(false);
 		}
 
+		/// <summary>A card is dragged out of the hand: the hand keeps the pointer and leaves the card where the pointer takes it.</summary>
 		public void BeginDragCard(Card card)
 		{
 			draggingCard = card;
+			PointerCaptured = true;
 		}
 
 		/// <summary>A dragged card goes back to its place.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using TMPro;
 using BrisaTec.Util;
 
@@ -12,7 +13,7 @@ namespace BrisaTec.Ccg
     /// creature/enchantment in play. Holds the card's presentation state (reveal, burn, stats
     /// shown, drag/drop) and moves between containers; animations end at their target poses.
     /// </summary>
-    public class Card : BaseCard
+    public class Card : BaseCard, IPointerEnterHandler, IPointerExitHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public SpriteRenderer factionStripe;
         public SpriteRenderer burnRing;
@@ -292,6 +293,174 @@ namespace BrisaTec.Ccg
         public static float GetSelectionCameraPlaneOffset()
         {
             return SelectionCameraPlaneOffset;
+        }
+        #endregion
+
+        #region Pointer
+        public void OnPointerEnter(PointerEventData eventData)
+        {
+            if (GameController.IsGameValid && SelectionController.FrontPlayer != null && IsInHand) {
+                SelectionController.FrontPlayer.TrySelect(this);
+            }
+        }
+
+        public void OnPointerExit(PointerEventData eventData)
+        {
+            // A dragged card stays selected when the pointer leaves it (the tutorial's helpers read it so).
+            if (GameController.IsGameValid && SelectionController.FrontPlayer != null && !Dragging) {
+                SelectionController.FrontPlayer.Unselect(this);
+            }
+        }
+
+        /// <summary>
+        /// The person at this device drags a card out of his hand: the mana bar's drop zone may take
+        /// it, a spell needing a target starts drag targeting, an artifact asks for its slot.
+        /// </summary>
+        public void OnBeginDrag(PointerEventData eventData)
+        {
+            var owner = Owner;
+            var targeting = SceneSingleton<TargetingController>.Instance;
+            if (owner == null || !owner.IsUiEnabled || !IsInHand || PendingCast || targeting.IsTargeting
+                || ModalStates.Instance.IsSelectionDisabled()) {
+                eventData.pointerDrag = null;
+                return;
+            }
+            owner.SelectionController.TrySelect(this);
+            BeginDrag();
+            owner.Hand.BeginDragCard(this);
+            Player targetPlayer;
+            if (CardData.type == CardType.Artifact) {
+                targeting.GetArtifactCastTarget(owner, this, CardData, true, slot => castOn(slot));
+            } else if (CardData.type != CardType.Creature && CardData.type != CardType.LaneEnchantment
+                && GetTargetingStyle(castTrigger, out targetPlayer) == CardTargetingStyle.TargetingController) {
+                targeting.StartDragTargeting(owner.Index, this, TargetingStyle.SpellAbility, false,
+                    target => buildCast(target.BuildActionTarget()) != null,
+                    args => {
+                        if (args.target != null) {
+                            castOn(args.target);
+                        } else if (DropAction == null && Dragging) {
+                            SnapBackToHand();
+                        }
+                    });
+            }
+            owner.ManaBar?.UpdateDragDrop(true, out _);
+        }
+
+        public void OnDrag(PointerEventData eventData)
+        {
+            if (Dragging) {
+                Owner.ManaBar?.UpdateDragDrop(true, out _);
+            }
+        }
+
+        /// <summary>
+        /// The card released: the drop zone's action, the target of its drag targeting, or the
+        /// board under the pointer takes it; otherwise it goes back to its place in the hand.
+        /// </summary>
+        public void OnEndDrag(PointerEventData eventData)
+        {
+            var owner = Owner;
+            if (!Dragging || owner == null) {
+                return;
+            }
+            owner.Hand.CancelDragCard();
+            // Left behind by the pointer, the card is no longer selected.
+            if (eventData.pointerEnter == null || !eventData.pointerEnter.transform.IsChildOf(transform)) {
+                owner.SelectionController.Unselect(this);
+            }
+            var targeting = SceneSingleton<TargetingController>.Instance;
+            bool targetingFromHere = targeting.IsDragTargeting && ReferenceEquals(targeting.Source, this);
+            if (DropAction != null && targetingFromHere) {
+                targeting.CancelTargeting();
+            } else if (DropAction == null && !targetingFromHere) {
+                SetDropAction(dropOnBoard);
+            }
+            var manaBar = owner.ManaBar;
+            if (!targetingFromHere || DropAction != null) {
+                EndDrag();
+            }
+            manaBar?.UpdateDragDrop(false, out _);
+        }
+
+        Trigger castTrigger
+        {
+            get {
+                Trigger trigger;
+                return CardData.TryGetCastSpellOrItemTrigger(out trigger) ? trigger : Trigger.CastSpell;
+            }
+        }
+
+        /// <summary>
+        /// Released over the board, not the mana bar: a creature is summoned on the lane under the
+        /// pointer, a lane enchantment enchants it, a spell needing no target is cast.
+        /// </summary>
+        void dropOnBoard(Card card)
+        {
+            SetDropAction(null);
+            var over = SelectionController.FrontPlayer != null ? SelectionController.FrontPlayer.SelectedObject : null;
+            var lane = over as Lane;
+            Player targetPlayer;
+            if (CardData.type == CardType.Creature || CardData.type == CardType.LaneEnchantment) {
+                // The rules take the lane's index on the caster's side: a lane of the other side is no place.
+                castOn(lane != null && lane.TeamIndex == Owner.TeamIndex ? lane : null);
+            } else if (over != null && !(over is Card) && CardData.type != CardType.Artifact
+                && GetTargetingStyle(castTrigger, out targetPlayer) == CardTargetingStyle.None) {
+                perform(buildCast(targetPlayer != null ? targetPlayer.BuildActionTarget() : null));
+            } else {
+                SnapBackToHand();
+            }
+        }
+
+        void castOn(IEntity target)
+        {
+            perform(target != null ? buildCast(target.BuildActionTarget()) : null);
+        }
+
+        /// <summary>
+        /// The action casting the card on the target (none for a spell needing none), in the play
+        /// card out of turn window its out of turn form; null when the rules refuse it.
+        /// </summary>
+        GameAction buildCast(ActionTarget? target)
+        {
+            var sgame = SceneSingleton<GameController>.Instance.SGame;
+            var scard = sgame.GetEntity<SCard>(Iid);
+            if (scard == null) {
+                return null;
+            }
+            bool outOfTurn = sgame.GamePhase == GamePhaseT.PlayCardOutOfTurn;
+            var targets = target.HasValue ? new[] { target.Value } : new ActionTarget[0];
+            GameAction action;
+            switch (CardData.type) {
+            case CardType.Creature:
+                action = outOfTurn ? GameAction.BuildSummonOutOfTurn(scard, target.Value.teamIdx, target.Value.index)
+                    : GameAction.BuildSummon(scard, target.Value.teamIdx, target.Value.index);
+                break;
+            case CardType.LaneEnchantment:
+                action = outOfTurn ? GameAction.BuildEnchantLaneOutOfTurn(scard, target.Value.teamIdx, target.Value.index)
+                    : GameAction.BuildEnchantLane(scard, target.Value.teamIdx, target.Value.index);
+                break;
+            case CardType.Artifact:
+                var slot = sgame.GetPlayer(Owner.Index).GetPlayerModifierSlot(target.Value.index);
+                action = outOfTurn ? GameAction.BuildCastArtifactOutOfTurn(scard, slot) : GameAction.BuildCastArtifact(scard, slot);
+                break;
+            default:
+                action = outOfTurn ? GameAction.BuildCastSpellOutOfTurn(scard, targets) : GameAction.BuildCastSpell(scard, targets);
+                break;
+            }
+            return GameSimulator.ValidateAction(sgame, Owner.Index, action, out _, out _) == null ? action : null;
+        }
+
+        /// <summary>The local player's cast, the card waiting on it; a refused one goes back to the hand.</summary>
+        void perform(GameAction action)
+        {
+            if (action == null) {
+                SnapBackToHand();
+                return;
+            }
+            SetState(CardState.PendingCast);
+            if (GamePerformer.Instance.Perform(Owner, action, true, true) != null) {
+                SnapBackToHand();
+            }
         }
         #endregion
 

@@ -144,6 +144,17 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(piece.gameObject, "CombatPreviewTarget");
             });
 
+            // A seat's mana bar drop zone lies on a canvas drawn through the scene's camera, where the
+            // bar sits: along the screen's bottom right, apart from the hand and the board's middle.
+            SceneKit.Shape<ManaBarDropZone>(zone =>
+            {
+                Canvas canvas = zone.GetComponent<Canvas>() ?? zone.gameObject.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.ScreenSpaceCamera;
+                canvas.worldCamera = Camera.main;
+                zone.transform.position = new Vector3(6f, -5f, 10f);
+                ((RectTransform)zone.transform).sizeDelta = new Vector2(4f, 1f);
+            });
+
             // The library: a targetable pile whose model wears the deck's cardback.
             SceneKit.Shape<Library>(library =>
             {

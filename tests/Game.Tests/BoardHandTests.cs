@@ -1,0 +1,83 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// A card dragged from the user's hand by the pointer, in a puzzle pasted from the Play menu:
+    /// burned on the mana bar, summoned on a lane, cast on a target or on the board, set in an
+    /// artifact slot, or back in the hand when released elsewhere; nothing logs an error.
+    /// </summary>
+    [Collection("Engine")]
+    public class BoardHandTests
+    {
+        /// <summary>The puzzle started on the user's turn, with nothing logged before it.</summary>
+        static GameController UsersTurn(string puzzle)
+        {
+            GameController game = BoardTests.PuzzlePasted(puzzle);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 30));
+            return game;
+        }
+
+        static SPlayer Me(GameController game) => game.SGame.GetPlayer(game.LocalPlayer.Index);
+
+        static Card InHand(GameController game, string name) => game.LocalPlayer.Hand.Cards.Single(c => c.CardData.name == name);
+
+        [Fact]
+        public void ACardDraggedOntoTheManaBarIsBurned()
+        {
+            GameController game = UsersTurn("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
+            Player local = game.LocalPlayer;
+            Card card = InHand(game, "Firebolt");
+            Pointer.Drag(card.gameObject, local.ManaBar.dropZone.gameObject);
+            // The drop zone burns it: out of the hand, the turn's burn spent.
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && Me(game).hand.Count == 0, 30));
+            Assert.False(Me(game).IsBurnActionAvailable);
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ACreatureDroppedOnAFreeLaneIsSummonedThere()
+        {
+            GameController game = UsersTurn("p1 hand: EmberImp\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
+            Lane lane = game.LocalPlayer.GetLaneByIndex(2);
+            Pointer.Drag(InHand(game, "EmberImp").gameObject, lane.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && lane.CreatureInLane != null, 30));
+            Assert.Equal("EmberImp", Me(game).Team.GetCreatureFromLane(lane.Index)?.CardData.name);
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ALaneEnchantmentDroppedOnALaneEnchantsIt()
+        {
+            GameController game = UsersTurn("p1 hand: Hearthfire\np1 deck: EmberImp\np1 mana: 2\np2 deck: TideSprite\n");
+            Lane lane = game.LocalPlayer.GetLaneByIndex(1);
+            Pointer.Drag(InHand(game, "Hearthfire").gameObject, lane.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && lane.Enchantment != null, 30));
+            Assert.Equal("Hearthfire", Me(game).Team.GetEnchantmentFromLane(lane.Index)?.CardData.name);
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ACardReleasedElsewhereOrRefusedGoesBackToItsPlaceInTheHand()
+        {
+            GameController game = UsersTurn("p1 hand: Firebolt; EmberImp; Hearthfire\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
+            // A creature released over nothing, then over the opponent's lane; an enchantment the user can't pay on his lane.
+            foreach ((string name, GameObject over) in new[] { ("EmberImp", null), ("EmberImp", game.LocalPlayer.Opposite.GetLaneByIndex(0).gameObject), ("Hearthfire", game.LocalPlayer.GetLaneByIndex(0).gameObject) })
+            {
+                Card card = InHand(game, name);
+                int index = game.LocalPlayer.Hand.Cards.IndexOf(card);
+                Vector3 place = card.transform.position;
+                Pointer.Drag(card.gameObject, over);
+                Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 10));
+                Assert.Equal(CardState.IdleInHand, card.State);
+                Assert.Equal(index, game.LocalPlayer.Hand.Cards.IndexOf(card));
+                Assert.Equal(place, card.transform.position);
+                Assert.Equal(3, Me(game).hand.Count);
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

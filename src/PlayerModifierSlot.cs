@@ -1,9 +1,11 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
+using BrisaTec.Util;
 using BrisaTec;
 
 namespace BrisaTec.Ccg
 {
-	public class PlayerModifierSlot : Entity, IEntity
+	public class PlayerModifierSlot : Entity, IEntity, ISelectableObject, IPointerEnterHandler, IPointerExitHandler
 	{
 		public HighlightSelector HighlightSelector;
 		public Transform TooltipTarget;
@@ -83,6 +85,44 @@ namespace BrisaTec.Ccg
 				Canvas.sortingLayerName = SortingLayerName;
 			}
 		}
+
+		#region Selection and pointer
+		public bool IsSelectable(SelectionController controller)
+		{
+			// As a creature: during targeting only when it is a valid target.
+			return !ModalStates.Instance.IsSelectionDisabled() && (!SceneSingleton<TargetingController>.Instance.IsTargeting || SceneSingleton<TargetingController>.Instance.IsValidTarget(this));
+		}
+
+		public void OnSelected(SelectionController controller)
+		{
+		}
+
+		public void OnUnselected(SelectionController controller)
+		{
+		}
+
+		public bool IsZoomed { get { return false; } }
+		public bool CanBeZoomed() { return false; }
+		public bool CanBeUnzoomed() { return false; }
+		public void Zoom() { }
+		public void Unzoom() { }
+
+		public void OnPointerEnter(PointerEventData eventData)
+		{
+			if (GameController.IsGameValid && SelectionController.FrontPlayer != null)
+			{
+				SelectionController.FrontPlayer.TrySelect(this);
+			}
+		}
+
+		public void OnPointerExit(PointerEventData eventData)
+		{
+			if (GameController.IsGameValid && SelectionController.FrontPlayer != null)
+			{
+				SelectionController.FrontPlayer.Unselect(this);
+			}
+		}
+		#endregion
 
 		public override string ToString()
 		{

@@ -360,6 +360,8 @@ namespace BrisaTec.Ccg
 
 		public void OnEndDrag(PointerEventData eventData)
 		{
+			// The drag session ends on the target released over, or is cancelled.
+			SceneSingleton<TargetingController>.Instance.EndDragTargeting();
 		}
 
 		private bool IsValidTarget(IEntity target)

@@ -54,6 +54,10 @@ namespace BrisaTec.Ccg
             Clear();
             selectedObject = obj;
             obj.OnSelected(this);
+            // The object the pointer selects is the target it hovers while a session runs.
+            if (SceneSingleton<TargetingController>.IsInstantiated) {
+                SceneSingleton<TargetingController>.Instance.EnterTarget(TargetingController.TargetOf(obj));
+            }
             return true;
         }
 
@@ -70,6 +74,9 @@ namespace BrisaTec.Ccg
             selectedObject = null;
             if (previous != null && !isDestroyed(previous)) {
                 previous.OnUnselected(this);
+                if (SceneSingleton<TargetingController>.IsInstantiated) {
+                    SceneSingleton<TargetingController>.Instance.ExitTarget(TargetingController.TargetOf(previous));
+                }
             }
         }
 

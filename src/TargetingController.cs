@@ -36,6 +36,7 @@ namespace BrisaTec.Ccg
             public Action<IEntity> targetSelectedPostAction;
             public Action<IEntity> targetCancelledPostAction;
             public TriggeredTargetedAbilityEffect.TargetingParams targetingParams;
+            public bool pressed;
         }
 
         class ZoneSession
@@ -53,6 +54,13 @@ namespace BrisaTec.Ccg
         }
 
         static readonly List<TargetableObject> targetables = new List<TargetableObject>();
+
+        // The actors' states of a board session: like Targeting, they leave the board's selection
+        // and clicks to the session rather than to the full-screen overlay.
+        static readonly ModalState[] boardTargetingStates = {
+            ModalState.Targeting, ModalState.TriggeredActivateTargeting, ModalState.CreatureActivateAbilityTargeting,
+            ModalState.PlayerModifierActivateTargeting, ModalState.PowerActivateTargeting,
+        };
 
         Session session;
         ZoneSession zoneSession;
@@ -147,7 +155,74 @@ namespace BrisaTec.Ccg
                 targetingParams = targetingParams,
             };
             hoveredTarget = null;
+            ModalStates.Instance.Set(ModalState.Targeting, this);
+            foreach (var state in boardTargetingStates) {
+                if (ModalStates.Instance.IsActive(state)) {
+                    ModalStates.Instance.SetConsumesClicks(state, false);
+                }
+            }
             refreshTargetStates();
+        }
+
+        /// <summary>
+        /// The entity a board object selected by the pointer stands for as a target: a portrait
+        /// its player, a graveyard that is no target itself its owner.
+        /// </summary>
+        public static IEntity TargetOf(ISelectableObject selected)
+        {
+            var portrait = selected as Portrait;
+            if (portrait != null) {
+                return portrait.Player;
+            }
+            var graveyard = selected as Graveyard;
+            if (graveyard != null && IsInstantiated && !Instance.IsValidTarget(graveyard)) {
+                return graveyard.Owner;
+            }
+            return selected as IEntity;
+        }
+
+        /// <summary>
+        /// A click (a press and release during a click session) or the release of a drag session:
+        /// the session ends on the target the front player's pointer selects, or is cancelled when
+        /// that is no valid target. A right click cancels. A target the ability requires is not
+        /// cancelled.
+        /// </summary>
+        void Update()
+        {
+            bool pressed = Input.GetMouseButtonDown(0), released = Input.GetMouseButtonUp(0), rightReleased = Input.GetMouseButtonUp(1);
+            if (session == null) {
+                return;
+            }
+            session.pressed |= pressed;
+            if (rightReleased) {
+                cancelIfCancellable();
+            } else if (released && (session.isDrag || session.pressed)) {
+                release();
+            }
+        }
+
+        /// <summary>The drag of a drag session ended (its source's OnEndDrag).</summary>
+        public void EndDragTargeting()
+        {
+            if (IsDragTargeting) {
+                release();
+            }
+        }
+
+        void release()
+        {
+            var selection = SelectionController.FrontPlayer;
+            if (!SelectTarget(selection != null ? TargetOf(selection.SelectedObject) : null)) {
+                session.pressed = false;
+                cancelIfCancellable();
+            }
+        }
+
+        void cancelIfCancellable()
+        {
+            if (session.style != TargetingStyle.ActivateTargetedAbility) {
+                CancelTargeting();
+            }
         }
 
         /// <summary>
@@ -223,6 +298,7 @@ namespace BrisaTec.Ccg
             var hovered = hoveredTarget;
             session = null;
             hoveredTarget = null;
+            ModalStates.Instance.Clear(ModalState.Targeting, this);
             refreshTargetStates();
             if (hovered != null && ended.targetCancelledPostAction != null) {
                 ended.targetCancelledPostAction(hovered);
@@ -481,6 +557,9 @@ namespace BrisaTec.Ccg
 
         public override void OnDestroy()
         {
+            if (session != null && ModalStates.IsInstantiated) {
+                ModalStates.Instance.Clear(ModalState.Targeting, this);
+            }
             session = null;
             zoneSession = null;
             base.OnDestroy();

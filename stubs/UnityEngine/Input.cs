@@ -55,7 +55,8 @@ namespace UnityEngine
                 bool was = held.Contains(key);
                 if (was == pressed) return;
                 if (pressed) held.Add(key); else held.Remove(key);
-                pending.Add(new KeyEvent { key = key, down = pressed, frame = Time.frameCount });
+                // Between frames, frameCount is already the next frame's: a press then belongs to the frame just run.
+                pending.Add(new KeyEvent { key = key, down = pressed, frame = EngineLoop.s_InFrame ? Time.frameCount : Time.frameCount - 1 });
             }
         }
 

@@ -1,0 +1,67 @@
+using BrisaTec.Util;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The user's power aimed by pointer on the board of a puzzle started from the Play menu: clicked
+    /// and then a portrait clicked, dragged onto an enemy creature, or dragged and let go over nothing.
+    /// </summary>
+    [Collection("Engine")]
+    public class BoardTargetingTests
+    {
+        const string Smite = "p1 power: SmitePower\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n";
+
+        static GameController UsersTurnInPuzzle()
+        {
+            GameController game = BoardTests.PuzzlePasted(Smite);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && game.LocalPlayer.Power.CanActivate, 30));
+            return game;
+        }
+
+        [Fact]
+        public void ThePowerClickedThenTheOpponentsPortraitClickedStrikesHim()
+        {
+            GameController game = UsersTurnInPuzzle();
+            Player them = game.LocalPlayer.Opposite;
+            int health = game.SGame.GetPlayer(them.Index).CurHealth;
+            Pointer.Click(game.LocalPlayer.Power.gameObject);
+            Assert.True(ModalStates.Instance.IsActive(ModalState.Targeting));
+
+            // The portrait's click picks its player rather than opening the emote menu.
+            Pointer.Click(them.Portrait.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(them.Index).CurHealth == health - 1, 30));
+            Assert.False(ModalStates.Instance.IsActive(ModalState.Targeting));
+            Assert.Null(them.Portrait.ContextMenu);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ThePowerDraggedOntoAnEnemyCreatureStrikesIt()
+        {
+            GameController game = UsersTurnInPuzzle();
+            SPlayer them = game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index);
+            SCreature sprite = Enumerable.Range(0, Globals.NumLanes2v2).Select(them.Team.GetCreatureFromLane).Single(c => c != null);
+            Creature creature = game.TryGetObject<Creature>(sprite.Iid);
+            Pointer.Drag(game.LocalPlayer.Power.gameObject, creature.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetEntity<SCreature>(sprite.Iid).CurHealth == 1, 30));
+            Assert.False(SceneSingleton<TargetingController>.Instance.IsTargeting);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ThePowerDraggedAndLetGoOverNothingIsNotUsed()
+        {
+            GameController game = UsersTurnInPuzzle();
+            PowerObject power = game.LocalPlayer.Power;
+            int turn = game.SGame.Turn;
+            Pointer.Drag(power.gameObject, null);
+            EngineLoop.RunFrame();
+            Assert.False(SceneSingleton<TargetingController>.Instance.IsTargeting);
+            Assert.False(ModalStates.Instance.IsActive(ModalState.Targeting) || ModalStates.Instance.IsActive(ModalState.PowerActivateTargeting));
+            Assert.Equal(turn, game.SGame.Turn);
+            Assert.True(power.CanActivate);
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

@@ -17,7 +17,7 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class BoardTests
     {
-        static ClientController MainMenuClient(Action<PlayerSaveData> edit = null)
+        internal static ClientController MainMenuClient(Action<PlayerSaveData> edit = null)
         {
             Engine.Fresh();
             StandAloneClient.Welcomed(edit);
@@ -38,7 +38,7 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
         }
 
-        static GameController CombatStarted(GameController previous = null)
+        internal static GameController CombatStarted(GameController previous = null)
         {
             Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != previous && GameController.Instance.IsGameStarted, 30));
             return GameController.Instance;

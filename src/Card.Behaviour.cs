@@ -368,17 +368,20 @@ namespace BrisaTec.Ccg
             if (eventData.pointerEnter == null || !eventData.pointerEnter.transform.IsChildOf(transform)) {
                 owner.SelectionController.Unselect(this);
             }
+            // Its drag targeting ends on the target released over, unless the mana bar takes the card.
             var targeting = SceneSingleton<TargetingController>.Instance;
-            bool targetingFromHere = targeting.IsDragTargeting && ReferenceEquals(targeting.Source, this);
-            if (DropAction != null && targetingFromHere) {
-                targeting.CancelTargeting();
-            } else if (DropAction == null && !targetingFromHere) {
+            if (targeting.IsDragTargeting && ReferenceEquals(targeting.Source, this)) {
+                if (DropAction != null) {
+                    targeting.CancelTargeting();
+                } else {
+                    targeting.EndDragTargeting();
+                }
+            }
+            if (Dragging && DropAction == null) {
                 SetDropAction(dropOnBoard);
             }
             var manaBar = owner.ManaBar;
-            if (!targetingFromHere || DropAction != null) {
-                EndDrag();
-            }
+            EndDrag();
             manaBar?.UpdateDragDrop(false, out _);
         }
 

@@ -61,11 +61,37 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ASpellNeedingATargetIsCastOnTheOneItIsReleasedOver()
+        {
+            GameController game = UsersTurn("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
+            SPlayer them = game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index);
+            Creature sprite = game.TryGetObject<Creature>(them.Team.GetCreatureFromLane(3).Iid);
+            Pointer.Drag(InHand(game, "Firebolt").gameObject, sprite.gameObject);
+            // The bolt kills the sprite and lies in the user's graveyard.
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && Me(game).Graveyard.Cards.Any(c => c.CardData.name == "Firebolt"), 30));
+            Assert.Null(game.SGame.GetPlayer(them.Index).Team.GetCreatureFromLane(3));
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AnArtifactGoesToTheSlotItIsReleasedOver()
+        {
+            GameController game = UsersTurn("p1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 2\np2 deck: TideSprite\n");
+            Pointer.Drag(InHand(game, "WardingTotem").gameObject, game.LocalPlayer.GetPlayerModifierSlot(1).gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && Me(game).GetPlayerModifier(1) != null, 30));
+            Assert.Equal("WardingTotem", Me(game).GetPlayerModifier(1).CardData.name);
+            Assert.NotNull(game.TryGetObject<PlayerModifier>(Me(game).GetPlayerModifier(1).Iid));
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ACardReleasedElsewhereOrRefusedGoesBackToItsPlaceInTheHand()
         {
             GameController game = UsersTurn("p1 hand: Firebolt; EmberImp; Hearthfire\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
-            // A creature released over nothing, then over the opponent's lane; an enchantment the user can't pay on his lane.
-            foreach ((string name, GameObject over) in new[] { ("EmberImp", null), ("EmberImp", game.LocalPlayer.Opposite.GetLaneByIndex(0).gameObject), ("Hearthfire", game.LocalPlayer.GetLaneByIndex(0).gameObject) })
+            // A creature released over nothing, then over the opponent's lane; a spell's targeting released over nothing; an enchantment the user can't pay on his lane.
+            foreach ((string name, GameObject over) in new[] { ("EmberImp", null), ("Firebolt", null), ("EmberImp", game.LocalPlayer.Opposite.GetLaneByIndex(0).gameObject), ("Hearthfire", game.LocalPlayer.GetLaneByIndex(0).gameObject) })
             {
                 Card card = InHand(game, name);
                 int index = game.LocalPlayer.Hand.Cards.IndexOf(card);

@@ -30,16 +30,22 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
-            // opens it (set when it shows): neither holds a wheel or a seat of its own. Its canvas is
-            // drawn by the wheel's own camera, whose view the wheel sizes the canvas to. Its OK, Cancel
-            // and first custom button are given translated text.
+            // opens it (set when it shows): neither holds a wheel or a seat of its own. Its canvas,
+            // holding its scroll, is drawn by the wheel's own camera, which sees what the main camera
+            // sees from 10 behind the wheel and whose view the wheel sizes the canvas to: the main
+            // camera's ray through the pointer finds its cards. Its OK, Cancel and first custom
+            // button are given translated text.
             SceneKit.Shape<CardWheel>(wheel =>
             {
                 wheel.OkayButton.LocalizeText = wheel.CancelButton.LocalizeText = wheel.Custom0Button.LocalizeText = false;
                 if (wheel.Canvas != null && wheel.Canvas.worldCamera == null)
                 {
+                    wheel.transform.localPosition = new Vector3(0f, 0f, 10f);
                     wheel.Canvas.worldCamera = SceneKit.Child(wheel.gameObject, "Camera").AddComponent<Camera>();
-                    wheel.Canvas.worldCamera.orthographic = true;
+                    wheel.Canvas.worldCamera.transform.localPosition = new Vector3(0f, 0f, -10f);
+                    wheel.Canvas.renderMode = RenderMode.ScreenSpaceCamera;
+                    if (wheel.CardScroll != null)
+                        wheel.CardScroll.transform.SetParent(wheel.Canvas.transform, false);
                 }
                 if (wheel.CardScroll != null && wheel.CardScroll.CardWheel != wheel)
                 {

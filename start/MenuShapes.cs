@@ -411,6 +411,37 @@ namespace BrisaTec.Ccg.Start
                 if (bar.Filled != null && bar.Filled.GetComponent<Graphic>() == null)
                     bar.Filled.gameObject.AddComponent<Image>();
             });
+            // The slug carousels (the portrait, cardback, deck art, deck and story pickers) and their slugs.
+            SceneKit.Shape<PortraitScrollView>(Carousel);
+            SceneKit.Shape<CardbackScrollView>(Carousel);
+            SceneKit.Shape<DeckManagerScrollView>(Carousel);
+            SceneKit.Shape<DeckScrollView>(Carousel);
+            SceneKit.Shape<StorySlugScrollView>(Carousel);
+            SceneKit.Shape<PortraitSlug>(SlugBox);
+            SceneKit.Shape<CardbackSlug>(SlugBox);
+            SceneKit.Shape<DeckSlug>(SlugBox);
+            SceneKit.Shape<StorySlug>(SlugBox);
+        }
+
+        /// <summary>
+        /// A slug carousel is a world-space canvas that the main camera draws and takes its clicks
+        /// through (its click finds the slug by the camera's ray), as far in front of the camera as
+        /// a unit shows a pixel high.
+        /// </summary>
+        private static void Carousel(XScrollView view)
+        {
+            if (view.GetComponent<Canvas>() != null || Camera.main == null)
+                return;
+            view.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            float distance = Screen.height * 0.5f / Mathf.Tan(Camera.main.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, distance);
+        }
+
+        /// <summary>A slug's box, a card's shape a unit high (the carousel scales a slug to its height), which its carousel's click finds.</summary>
+        private static void SlugBox(MonoBehaviour slug)
+        {
+            if (slug.GetComponent<BoxCollider>() == null)
+                slug.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1f, 0.05f);
         }
 
         /// <summary>

@@ -206,7 +206,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void AGraveyardWithCardsOpensTheCardWheelWhenClicked()
+        public void AGraveyardWithCardsOpensTheCardWheelWhenClickedAndItsCardZoomsOnADoubleClick()
         {
             GameController game = PuzzlePasted("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
             Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
@@ -217,7 +217,13 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount > 0, 30));
             local.Graveyard.OnPointerClick(new PointerEventData(EventSystem.current));
             Assert.True(Engine.RunUntil(() => game.CardWheel.Active && game.CardWheel.Source == (object)local.Graveyard, 5));
-            Assert.True(game.CardWheel.IsInCardWheel(local.Graveyard.Cards.Single()));
+            Card card = local.Graveyard.Cards.Single();
+            Assert.True(game.CardWheel.IsInCardWheel(card));
+            // A double click on the card, over the wheel (which finds it by the main camera's ray), zooms it.
+            Assert.True(Engine.RunUntil(() => !card.Animating, 5));
+            Pointer.Click(game.CardWheel.Background.gameObject, over: card.gameObject);
+            Pointer.Click(game.CardWheel.Background.gameObject, over: card.gameObject);
+            Assert.True(Engine.RunUntil(() => card.IsZoomed, 5));
             EngineLoop.RunFrame();
             StandAloneClient.AssertNoErrors();
         }

@@ -239,6 +239,25 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void APortraitClickedInThePickerIsTakenByItsOK()
+        {
+            ClientController client = MainMenu(save => save.Difficulty = GameDifficulty.Easy);
+            // The collection menu's Portraits tile; the other unlocked portrait's slug, clicked, comes to the centre.
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[2].Instance.Click();
+            Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
+            PortraitSelectionUi picker = PortraitSelectionUi.Instance;
+            PortraitSlug other = picker.PortraitScrollView.GetComponentsInChildren<PortraitSlug>().Single(s => !s.IsLocked && s.Art != client.Portrait);
+            Assert.True(Engine.RunUntil(() => picker.PortraitScrollView.CurrentSlug?.Art == client.Portrait, 2));
+            Pointer.Click(picker.PortraitScrollView.gameObject, over: other.gameObject);
+            Assert.True(Engine.RunUntil(() => picker.PortraitScrollView.CurrentSlug == other && picker.OKButton.Instance.Interactable, 2));
+            picker.OKButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.Portrait == other.Art, 2));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ArtGalleryOpensACardsFullArt()
         {
             MainMenu();

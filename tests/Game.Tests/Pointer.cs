@@ -12,11 +12,13 @@ namespace BrisaTec.Ccg.Tests
     {
         static PointerEventData data;
 
-        /// <summary>Where the object lies on screen, through the camera of its canvas (none for an overlay) or the main camera.</summary>
+        /// <summary>Where the object lies on screen, through the camera of its canvas (none for an overlay, the main camera for a world-space one without) or the main camera.</summary>
         public static Vector2 ScreenPoint(GameObject target)
         {
             Canvas canvas = target.GetComponentInParent<Canvas>();
             Camera camera = canvas != null ? (canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera) : Camera.main;
+            if (canvas != null && canvas.renderMode == RenderMode.WorldSpace && camera == null)
+                camera = Camera.main;
             return RectTransformUtility.WorldToScreenPoint(camera, target.transform.position);
         }
 
@@ -33,23 +35,27 @@ namespace BrisaTec.Ccg.Tests
             }
         }
 
-        static void moveTo(GameObject target)
+        static void moveTo(GameObject target, GameObject over)
         {
-            Vector2 at = ScreenPoint(target);
+            Vector2 at = ScreenPoint(over ?? target);
             Input.SetMousePosition(at);
             data.delta = at - data.position;
             data.position = at;
             data.pointerCurrentRaycast = new RaycastResult { gameObject = target, screenPosition = at };
         }
 
-        /// <summary>The pointer moves onto the object (leaving the one it was over).</summary>
-        public static void Enter(GameObject target)
+        /// <summary>
+        /// The pointer moves onto the object (leaving the one it was over); with over, onto where
+        /// over lies on screen, under the target (a scroll view or wheel, which finds the items
+        /// under the pointer by a ray of its own).
+        /// </summary>
+        public static void Enter(GameObject target, GameObject over = null)
         {
             data ??= new PointerEventData(EventSystem.current);
-            if (data.pointerEnter == target)
+            if (data.pointerEnter == target && over == null)
                 return;
             Exit();
-            moveTo(target);
+            moveTo(target, over);
             data.pointerEnter = target;
             send<IPointerEnterHandler>(target, (h, d) => h.OnPointerEnter(d));
             EngineLoop.RunFrame();
@@ -67,10 +73,10 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
         }
 
-        /// <summary>A click (press and release) with the button on the object.</summary>
-        public static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        /// <summary>A click (press and release) with the button on the object (where over lies, when given).</summary>
+        public static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left, GameObject over = null)
         {
-            Enter(target);
+            Enter(target, over);
             data.button = button;
             Input.SetMouseButton((int)button, true);
             data.pressPosition = data.position;

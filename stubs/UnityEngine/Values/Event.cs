@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.Event, GUIUtility and Physics (Unity engine API): IMGUI event data, an in-memory clipboard, and an empty physics scene.
+// Stand-in for UnityEngine.Event, GUIUtility and Physics (Unity engine API): IMGUI event data, an in-memory clipboard, and ray casts against the scene's box colliders.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -49,19 +50,69 @@ namespace UnityEngine
         public static int keyboardControl { get; set; }
     }
 
-    // No physics scene exists: ray casts hit nothing.
+    // The physics scene is the enabled box colliders of the active objects: a ray hits each box it
+    // enters (not one it starts inside) within maxDistance, on the layers of layerMask.
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
 
-        public static RaycastHit[] RaycastAll(Ray ray) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) { return new RaycastHit[0]; }
+        public static RaycastHit[] RaycastAll(Ray ray) { return RaycastAll(ray, Mathf.Infinity); }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) { return RaycastAll(ray, maxDistance, DefaultRaycastLayers); }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
+            {
+                RaycastHit hit;
+                if (box.enabled && (layerMask & (1 << box.gameObject.layer)) != 0 && hitBox(ray, box, out hit) && hit.distance <= maxDistance)
+                    hits.Add(hit);
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
 
-        public static bool Raycast(Ray ray) { return false; }
-        public static bool Raycast(Ray ray, float maxDistance) { return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = new RaycastHit(); return false; }
+        public static bool Raycast(Ray ray) { RaycastHit hit; return Raycast(ray, out hit); }
+        public static bool Raycast(Ray ray, float maxDistance) { RaycastHit hit; return Raycast(ray, out hit, maxDistance); }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { return Raycast(ray, out hitInfo, Mathf.Infinity); }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers); }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        {
+            RaycastHit[] hits = RaycastAll(ray, maxDistance, layerMask);
+            hitInfo = hits.Length > 0 ? hits[0] : new RaycastHit();
+            return hits.Length > 0;
+        }
+
+        // Slab test in the box's local space, where the ray's parameter stays the world distance.
+        private static bool hitBox(Ray ray, BoxCollider box, out RaycastHit hit)
+        {
+            hit = new RaycastHit();
+            Transform t = box.transform;
+            Vector3 o = t.InverseTransformPoint(ray.origin) - box.center;
+            Vector3 d = t.InverseTransformVector(ray.direction);
+            float enter = 0f, exit = Mathf.Infinity;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                float half = Mathf.Abs(box.size[i]) * 0.5f;
+                if (Mathf.Abs(d[i]) < 1e-9f)
+                {
+                    if (o[i] < -half || o[i] > half) return false;
+                    continue;
+                }
+                float t0 = (-half - o[i]) / d[i], t1 = (half - o[i]) / d[i];
+                if (t0 > t1) { float swap = t0; t0 = t1; t1 = swap; }
+                if (t0 > enter || axis < 0 && t0 >= enter) { enter = t0; axis = i; }
+                exit = Mathf.Min(exit, t1);
+                if (enter > exit) return false;
+            }
+            if (axis < 0) return false; // the ray starts inside the box
+            Vector3 normal = Vector3.zero;
+            normal[axis] = d[axis] > 0f ? -1f : 1f;
+            hit.point = ray.GetPoint(enter);
+            hit.normal = t.TransformDirection(normal).normalized;
+            hit.distance = enter;
+            hit.collider = box;
+            return true;
+        }
     }
 }

@@ -425,16 +425,15 @@ namespace BrisaTec.Ccg.Start
 
         /// <summary>
         /// A slug carousel is a world-space canvas that the main camera draws and takes its clicks
-        /// through (its click finds the slug by the camera's ray), as far in front of the camera as
-        /// a unit shows a pixel high.
+        /// through (its click finds the slug by the camera's ray, which reaches 1000), 500 in front
+        /// of the camera.
         /// </summary>
         private static void Carousel(XScrollView view)
         {
-            if (view.GetComponent<Canvas>() != null || Camera.main == null)
+            if (view.GetComponent<Canvas>() != null)
                 return;
             view.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
-            float distance = Screen.height * 0.5f / Mathf.Tan(Camera.main.fieldOfView * 0.5f * Mathf.Deg2Rad);
-            view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, distance);
+            view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, 500f);
         }
 
         /// <summary>A slug's box, a card's shape a unit high (the carousel scales a slug to its height), which its carousel's click finds.</summary>

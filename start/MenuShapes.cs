@@ -423,6 +423,36 @@ namespace BrisaTec.Ccg.Start
                 if (bar.Filled != null && bar.Filled.GetComponent<Graphic>() == null)
                     bar.Filled.gameObject.AddComponent<Image>();
             });
+            // The slug carousels (the portrait, cardback, deck art, deck and story pickers) and their slugs.
+            SceneKit.Shape<PortraitScrollView>(Carousel);
+            SceneKit.Shape<CardbackScrollView>(Carousel);
+            SceneKit.Shape<DeckManagerScrollView>(Carousel);
+            SceneKit.Shape<DeckScrollView>(Carousel);
+            SceneKit.Shape<StorySlugScrollView>(Carousel);
+            SceneKit.Shape<PortraitSlug>(SlugBox);
+            SceneKit.Shape<CardbackSlug>(SlugBox);
+            SceneKit.Shape<DeckSlug>(SlugBox);
+            SceneKit.Shape<StorySlug>(SlugBox);
+        }
+
+        /// <summary>
+        /// A slug carousel is a world-space canvas that the main camera draws and takes its clicks
+        /// through (its click finds the slug by the camera's ray, which reaches 1000), 500 in front
+        /// of the camera.
+        /// </summary>
+        private static void Carousel(XScrollView view)
+        {
+            if (view.GetComponent<Canvas>() != null)
+                return;
+            view.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, 500f);
+        }
+
+        /// <summary>A slug's box, a card's shape a unit high (the carousel scales a slug to its height), which its carousel's click finds.</summary>
+        private static void SlugBox(MonoBehaviour slug)
+        {
+            if (slug.GetComponent<BoxCollider>() == null)
+                slug.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1f, 0.05f);
         }
 
         /// <summary>

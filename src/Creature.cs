@@ -10,9 +10,11 @@ namespace BrisaTec.Ccg
     /// <summary>
     /// A creature standing in a lane: the view of an SCreature. Holds the stats, actions and flags
     /// the rules last presented, its card, and its place on the board; moves, attacks and defends
-    /// by going to the poses the animation paths end at.
+    /// by going to the poses the animation paths end at. The user's creature dragged onto an
+    /// enemy attacks it, onto another own lane moves there; clicked, it opens its action menu.
     /// </summary>
-    public class Creature : Entity, IEntity, ISelectableObject, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler
+    public class Creature : Entity, IEntity, ISelectableObject, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler,
+        IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         [Flags]
         public enum PresentationFlag
@@ -672,7 +674,86 @@ namespace BrisaTec.Ccg
                 targeting.SelectTarget(this);
             } else if (eventData.button == PointerEventData.InputButton.Right) {
                 Zoom();
+            } else if (isUsersTurn() && TutorialController.CanActivateAbilities(this) && CanActivateAnyAbilities(false, true)
+                && SceneSingleton<GameController>.Instance.CreatureActionMenu != null) {
+                SceneSingleton<GameController>.Instance.CreatureActionMenu.Show(this);
             }
+        }
+
+        bool isUsersTurn()
+        {
+            var player = Controller;
+            return GameController.IsGameValid && IdleInPlay && player != null && player.IsUiEnabled && GameController.CanPerformNormalTurnActions(player.Index);
+        }
+
+        public void OnBeginDrag(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !isUsersTurn()
+                || (SceneSingleton<TargetingController>.IsInstantiated && SceneSingleton<TargetingController>.Instance.IsTargeting)) {
+                // No drag for the event system: OnDrag and OnEndDrag are not called.
+                eventData.pointerDrag = null;
+                return;
+            }
+            SetState(State.Dragging);
+            SceneSingleton<GameController>.Instance.SetDraggingCreature(this);
+        }
+
+        /// <summary>
+        /// The dragged creature follows the pointer, on the plane facing the camera through its lane pose.
+        /// </summary>
+        public void OnDrag(PointerEventData eventData)
+        {
+            var camera = Camera.main;
+            if (!Dragging || camera == null || lane == null) {
+                return;
+            }
+            var ray = camera.ScreenPointToRay(eventData.position);
+            float distance;
+            if (new Plane(-camera.transform.forward, lane.GetCreaturePosition(laneLine)).Raycast(ray, out distance)) {
+                transform.position = ray.GetPoint(distance);
+            }
+        }
+
+        /// <summary>
+        /// Released over the action menu's hovered ability, it is activated; over an enemy it may
+        /// attack (the creature or the player through the lane), it attacks; over another own lane,
+        /// it moves there (swapping with an own creature there). Elsewhere it goes back.
+        /// </summary>
+        public void OnEndDrag(PointerEventData eventData)
+        {
+            if (!Dragging) {
+                return;
+            }
+            SetState(State.IdleInPlay);
+            SceneSingleton<GameController>.Instance.SetDraggingCreature(null);
+            UpdateLaneLine();
+            var menu = SceneSingleton<GameController>.Instance.CreatureActionMenu;
+            if (menu != null && menu.Creature == this && menu.HoveredTarget != null) {
+                menu.OnPointerClick();
+                return;
+            }
+            var selected = SelectionController.FrontPlayer != null ? SelectionController.FrontPlayer.SelectedObject : null;
+            var targetLane = selected is Creature ? ((Creature)selected).lane : selected as Lane;
+            SGame sgame;
+            var screature = getSCreature(out sgame);
+            if (targetLane == null || targetLane == lane || screature == null) {
+                return;
+            }
+            GameAction action;
+            if (targetLane.TeamIndex != teamIndex) {
+                if (!TutorialController.CanAttack(this) || !TutorialController.CanAttackLane(this, targetLane.Index) || !CanAttackLane(targetLane)) {
+                    return;
+                }
+                action = GameAction.BuildAttack(screature, SGame.GetAttackTarget(sgame.GetPlayer(targetLane.PlayerIdx), targetLane.Index));
+            } else {
+                if (!TutorialController.CanMove(this) || !TutorialController.CanMoveToLane(this, targetLane) || !screature.CanMove(sgame)
+                    || Array.IndexOf(screature.GetMoveDestinations(sgame), targetLane.Index) < 0) {
+                    return;
+                }
+                var other = targetLane.CreatureInLane != null ? sgame.GetEntity<SCreature>(targetLane.CreatureInLane.Iid) : null;
+                action = other != null ? GameAction.BuildSwapMove(screature, other) : GameAction.BuildMove(screature, targetLane.TeamIndex, targetLane.Index);
+            }
+            GamePerformer.Instance.Perform(Controller, action, true, true);
         }
         #endregion
 

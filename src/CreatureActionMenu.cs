@@ -37,6 +37,7 @@ namespace BrisaTec.Ccg
                 return;
             }
             Creature = creature;
+            transform.position = creature.transform.position;
             var player = creature.Controller;
             if (player == null) {
                 Creature = null;

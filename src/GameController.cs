@@ -23,6 +23,7 @@ namespace BrisaTec.Ccg
 		public CardWheel cardWheel;
 		public CardTracker cardTracker;
 		public BattleMat battleMat;
+		public CreatureActionMenu creatureActionMenu;
 		public ZoomTarget zoomTarget;
 		public Marquee marquee;
 		public WinLoseController winLoseController;
@@ -195,6 +196,7 @@ namespace BrisaTec.Ccg
 		public CardWheel CardWheel { get { return cardWheel; } }
 		public CardTracker CardTracker { get { return cardTracker; } }
 		public BattleMat BattleMat { get { return battleMat; } }
+		public CreatureActionMenu CreatureActionMenu { get { return creatureActionMenu; } }
 		public Marquee Marquee { get { return marquee; } }
 		public StoryController StoryController { get { return storyController; } }
 		public ReplayUi ReplayUi { get { return replayUi; } }

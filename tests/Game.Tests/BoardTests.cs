@@ -45,7 +45,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The user may act now (his turn, nothing pending, the board idle).</summary>
-        static bool UsersTurn(GameController game) =>
+        internal static bool UsersTurn(GameController game) =>
             GameController.CanPerformNormalTurnActions(game.LocalPlayer.Index) && GamePerformer.Instance.PresentationQueueEmpty;
 
         static int Dead(GameController game) => game.SGame.players.Sum(p => p.Graveyard.Cards.Count(c => c.CardData.type == CardType.Creature));
@@ -168,7 +168,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>A puzzle pasted with Shift+P on the Puzzle panel (from level 3) is started.</summary>
-        static GameController PuzzlePasted(string puzzle)
+        internal static GameController PuzzlePasted(string puzzle)
         {
             MainMenuClient(save => save.Level = 3);
             ClickTile("Menu_Puzzle");

@@ -1,0 +1,105 @@
+using BrisaTec.Util;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// The user's creatures on the board of a pasted puzzle, played by the pointer as he drags and
+    /// clicks them: dropped on an enemy it attacks, on another own lane it moves, released elsewhere
+    /// it goes back; clicked, its action menu opens and the icon's click activates the ability.
+    /// </summary>
+    [Collection("Engine")]
+    public class BoardCreatureTests
+    {
+        /// <summary>The puzzle started and the user's turn come; the game's history so far.</summary>
+        static GameController UsersTurn(string puzzle)
+        {
+            Pointer.Reset();
+            GameController game = BoardTests.PuzzlePasted(puzzle);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 30));
+            return game;
+        }
+
+        static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
+
+        [Fact]
+        public void ACreatureDroppedOnAnEnemyAttacksIt()
+        {
+            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            Player me = game.LocalPlayer;
+            Creature brute = InLane(me, 0);
+            Creature sprite = InLane(me.Opposite, 0);
+
+            Pointer.Drag(brute.gameObject, sprite.gameObject);
+            // The sprite (1/2) dies to the brute's 3.
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Opposite.Index).Graveyard.Cards.Count() == 1, 30));
+            Assert.Null(InLane(me.Opposite, 0));
+            Assert.False(game.IsCreatureDragging());
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ACreatureDroppedOnAnotherOwnLaneMovesThere()
+        {
+            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
+            Player me = game.LocalPlayer;
+            Creature brute = InLane(me, 0);
+
+            Pointer.Drag(brute.gameObject, me.Team.GetLaneByIndex(1).gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetEntity<SCreature>(brute.Iid).lane == 1, 30));
+            Assert.Same(brute, InLane(me, 1));
+            Assert.Null(InLane(me, 0));
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ACreatureReleasedElsewhereGoesBack()
+        {
+            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            Player me = game.LocalPlayer;
+            Creature brute = InLane(me, 0);
+            int actions = game.History.GameActionCount;
+
+            // Released over the battle mat: no move, the brute stands in its lane again.
+            Pointer.Drag(brute.gameObject, game.BattleMat.gameObject);
+            EngineLoop.RunFrame();
+            Assert.Equal(actions, game.History.GameActionCount);
+            Assert.Same(brute, InLane(me, 0));
+            Assert.Equal(me.Team.GetLaneByIndex(0).GetCreaturePosition(brute.GetLaneLine()), brute.transform.position);
+            Assert.True(brute.IdleInPlay);
+            Assert.False(game.IsCreatureDragging());
+            // Its next drag, onto the sprite, attacks.
+            Pointer.Drag(brute.gameObject, InLane(me.Opposite, 0).gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && InLane(me.Opposite, 0) == null, 30));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ACreaturesActionMenuActivatesTheClickedAbilityOnItsTarget()
+        {
+            GameController game = UsersTurn("p1 lane 1: ForgeTender\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            Player me = game.LocalPlayer;
+            Creature tender = InLane(me, 0);
+            Creature sprite = InLane(me.Opposite, 0);
+
+            // The tender clicked opens its menu: one icon, for its Forge Bolt.
+            Pointer.Click(tender.gameObject);
+            CreatureActionMenu menu = game.CreatureActionMenu;
+            Assert.Same(tender, ModalStates.Instance.GetActorForState<Creature>(ModalState.CreatureActionMenu));
+            ActionMenuTarget icon = Assert.Single(menu.Targets);
+            Assert.True(icon.Interactable);
+
+            // The icon clicked, then the sprite: the bolt's 2 damage kill it (1/2).
+            Pointer.Click(icon.Icon.gameObject);
+            Assert.False(menu.IsShown);
+            Pointer.Click(sprite.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Opposite.Index).Graveyard.Cards.Count() == 1, 30));
+            Assert.Null(InLane(me.Opposite, 0));
+            Assert.True(tender.IdleInPlay);
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

@@ -42,14 +42,20 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreatureDroppedOnAnotherOwnLaneMovesThere()
         {
-            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
+            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 lane 2: EmberImp\np1 lane 4: TideSprite\np1 deck: EmberImp\np2 deck: TideSprite\n");
             Player me = game.LocalPlayer;
-            Creature brute = InLane(me, 0);
+            Creature brute = InLane(me, 0), imp = InLane(me, 1), sprite = InLane(me, 3);
 
-            Pointer.Drag(brute.gameObject, me.Team.GetLaneByIndex(1).gameObject);
+            // Dropped on the imp, the brute swaps places with it.
+            Pointer.Drag(brute.gameObject, imp.gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetEntity<SCreature>(brute.Iid).lane == 1, 30));
             Assert.Same(brute, InLane(me, 1));
-            Assert.Null(InLane(me, 0));
+            Assert.Same(imp, InLane(me, 0));
+            // Dropped on the free lane beside it, the sprite moves there.
+            Pointer.Drag(sprite.gameObject, me.Team.GetLaneByIndex(2).gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetEntity<SCreature>(sprite.Iid).lane == 2, 30));
+            Assert.Same(sprite, InLane(me, 2));
+            Assert.Null(InLane(me, 3));
             EngineLoop.RunFrame();
             StandAloneClient.AssertNoErrors();
         }

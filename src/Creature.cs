@@ -674,13 +674,20 @@ namespace BrisaTec.Ccg
                 targeting.SelectTarget(this);
             } else if (eventData.button == PointerEventData.InputButton.Right) {
                 Zoom();
-            } else if (isUsersTurn() && TutorialController.CanActivateAbilities(this) && CanActivateAnyAbilities(false, true)
+            } else if (userMayAct() && TutorialController.CanActivateAbilities(this) && CanActivateAnyAbilities(false, true)
                 && SceneSingleton<GameController>.Instance.CreatureActionMenu != null) {
-                SceneSingleton<GameController>.Instance.CreatureActionMenu.Show(this);
+                // Its menu opens, or closes when it is open.
+                var menu = SceneSingleton<GameController>.Instance.CreatureActionMenu;
+                if (menu.Creature == this) {
+                    menu.Hide();
+                } else {
+                    menu.Show(this);
+                }
             }
         }
 
-        bool isUsersTurn()
+        /// <summary>The creature stands idle and the user, its controller, may act on his turn.</summary>
+        bool userMayAct()
         {
             var player = Controller;
             return GameController.IsGameValid && IdleInPlay && player != null && player.IsUiEnabled && GameController.CanPerformNormalTurnActions(player.Index);
@@ -688,7 +695,7 @@ namespace BrisaTec.Ccg
 
         public void OnBeginDrag(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !isUsersTurn()
+            if (eventData.button != PointerEventData.InputButton.Left || !userMayAct()
                 || (SceneSingleton<TargetingController>.IsInstantiated && SceneSingleton<TargetingController>.Instance.IsTargeting)) {
                 // No drag for the event system: OnDrag and OnEndDrag are not called.
                 eventData.pointerDrag = null;

@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg
 
         /// <summary>
         /// The entity a board object selected by the pointer stands for as a target: a portrait
-        /// its player, a graveyard that is no target itself its owner.
+        /// its player; a graveyard that is no target itself its owner, an artifact its slot.
         /// </summary>
         public static IEntity TargetOf(ISelectableObject selected)
         {
@@ -174,11 +174,15 @@ namespace BrisaTec.Ccg
             if (portrait != null) {
                 return portrait.Player;
             }
-            var graveyard = selected as Graveyard;
-            if (graveyard != null && IsInstantiated && !Instance.IsValidTarget(graveyard)) {
-                return graveyard.Owner;
+            var entity = selected as IEntity;
+            if (entity != null && IsInstantiated && !Instance.IsValidTarget(entity)) {
+                var graveyard = selected as Graveyard;
+                var artifact = selected as PlayerModifier;
+                if (graveyard != null || artifact != null) {
+                    return graveyard != null ? (IEntity)graveyard.Owner : artifact.Slot;
+                }
             }
-            return selected as IEntity;
+            return entity;
         }
 
         /// <summary>

@@ -79,6 +79,76 @@ namespace BrisaTec.Ccg.Tests
             return search.HasBestAction ? search.BestAction : GameAction.Invalid;
         }
 
+        /// <summary>The board's object a move's actor or target stands for.</summary>
+        static GameObject OnBoard(GameController game, ActionTarget target)
+        {
+            Player player = target.playerIdx >= 0 ? GameController.GetPlayer(target.playerIdx) : null;
+            Component found = target.type switch
+            {
+                ActionTarget.Type.Card => player.Hand.Cards.Single(c => c.Iid == target.iid),
+                ActionTarget.Type.Creature => game.TryGetObject<Creature>(target.iid),
+                ActionTarget.Type.Lane or ActionTarget.Type.LaneEnchantment => GameController.GetTeam(target.teamIdx).GetLaneByIndex(target.index),
+                ActionTarget.Type.Player => player.Portrait,
+                ActionTarget.Type.PlayerModifier => game.TryGetObject<PlayerModifier>(target.iid),
+                ActionTarget.Type.PlayerModifierSlot => player.GetPlayerModifierSlot(target.index),
+                ActionTarget.Type.Library => player.Library,
+                ActionTarget.Type.Graveyard => player.Graveyard,
+                ActionTarget.Type.Power => player.Power,
+                _ => null,
+            };
+            Assert.True(found != null, $"no board object for {target.type} {target.iid}");
+            return found.gameObject;
+        }
+
+        /// <summary>
+        /// The user's move played by his pointer on the board's objects, as he plays it: a hand card
+        /// dragged onto the mana bar (burn), its lane (summon, enchantment), its target or a lane of
+        /// his (spell) or its slot (artifact); a creature dragged onto the enemy it attacks (the
+        /// lane, for the player behind it) or the lane or creature it moves to; the power or a
+        /// creature's action menu icon clicked, then the target; the End Turn button clicked. The
+        /// move must reach the rules.
+        /// </summary>
+        internal static void PlayByPointer(GameController game, GameAction action)
+        {
+            Player local = game.LocalPlayer;
+            int actions = game.History.GameActionCount;
+            ActionTarget target = action.Target;
+            Assert.True(action.targets.Length <= 1, $"{action.type} with {action.targets.Length} targets has no pointer move");
+            // An attack on the player goes through his lane.
+            GameObject on = target.type == ActionTarget.Type.None ? null
+                : action.type == GameAction.Type.Attack && target.type == ActionTarget.Type.Player ? GameController.GetPlayer(target.playerIdx).GetLaneByIndex(target.index).gameObject
+                : OnBoard(game, target);
+            switch (action.type)
+            {
+                case GameAction.Type.Burn:
+                    Pointer.Drag(OnBoard(game, action.actor), local.ManaBar.dropZone.gameObject);
+                    break;
+                case GameAction.Type.CastSpell or GameAction.Type.CastSpellOutOfTurn:
+                    // A spell needing no target is released over the board (his first lane).
+                    Pointer.Drag(OnBoard(game, action.actor), on ?? local.GetLaneByIndex(0).gameObject);
+                    break;
+                case GameAction.Type.Summon or GameAction.Type.SummonOutOfTurn or GameAction.Type.EnchantLane or GameAction.Type.EnchantLaneOutOfTurn
+                    or GameAction.Type.CastArtifact or GameAction.Type.CastArtifactOutOfTurn
+                    or GameAction.Type.Attack or GameAction.Type.Move or GameAction.Type.SwapMove:
+                    Pointer.Drag(OnBoard(game, action.actor), on);
+                    break;
+                case GameAction.Type.ActivateAbility:
+                    Pointer.Click(OnBoard(game, action.actor));
+                    if (action.actor.type == ActionTarget.Type.Creature)
+                        Pointer.Click(game.CreatureActionMenu.Targets.Single(t => t.AbilityIndex == action.value0).Icon.gameObject);
+                    if (on != null)
+                        Pointer.Click(on);
+                    break;
+                case GameAction.Type.EndTurn:
+                    Pointer.Click(local.endTurnButton.gameObject);
+                    break;
+                default:
+                    Assert.Fail($"{action.type} has no pointer move");
+                    break;
+            }
+            Assert.True(Engine.RunUntil(() => game.History.GameActionCount > actions, 10), $"the pointer's move did not reach the rules: {action.GetDesc(game.SGame)}");
+        }
+
         /// <summary>The user plays his own moves, as his drags and clicks perform them (his turn's end by the End Turn button), until the condition holds or the game is over.</summary>
         static void PlayOwnMoves(GameController game, Func<bool> until, int seconds = 240)
         {
@@ -91,10 +161,8 @@ namespace BrisaTec.Ccg.Tests
                 if (game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && game.SGame.CanPerformAnyAction(local.Index))
                 {
                     GameAction action = NextMove(game, local.Index, ++seed);
-                    if (action.type == GameAction.Type.EndTurn)
-                        local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
-                    else if (action.type != GameAction.Type.Invalid)
-                        GamePerformer.Instance.Perform(local, action, true, false);
+                    if (action.type != GameAction.Type.Invalid)
+                        PlayByPointer(game, action);
                 }
                 return false;
             }, seconds), $"the game was not over by turn {game.SGame.Turn}");
@@ -196,7 +264,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotNull(game.TryGetObject<PlayerModifier>(placed.Iid));
 
             // The totem in hand dropped on the first slot takes the place of the one there.
-            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildCastArtifact(me.hand.Single(), me.GetPlayerModifierSlot(0))));
+            PlayByPointer(game, GameAction.BuildCastArtifact(me.hand.Single(), me.GetPlayerModifierSlot(0)));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
             Assert.Null(game.TryGetObject<PlayerModifier>(placed.Iid));
             Assert.NotNull(game.TryGetObject<PlayerModifier>(game.SGame.GetPlayer(local.Index).GetPlayerModifier(0).Iid));
@@ -213,7 +281,7 @@ namespace BrisaTec.Ccg.Tests
             Player local = game.LocalPlayer;
             SPlayer me = game.SGame.GetPlayer(local.Index);
             // The spell cast at the opponent lies in the user's graveyard; his click on the pile opens it in the wheel.
-            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))), true, false));
+            PlayByPointer(game, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount > 0, 30));
             local.Graveyard.OnPointerClick(new PointerEventData(EventSystem.current));
             Assert.True(Engine.RunUntil(() => game.CardWheel.Active && game.CardWheel.Source == (object)local.Graveyard, 5));

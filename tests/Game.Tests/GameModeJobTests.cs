@@ -107,9 +107,10 @@ namespace BrisaTec.Ccg.Tests
             GameController game = CombatStarted();
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
 
-            // EscapeMenu.ClickConcede.
+            // The board's menu button, then the escape menu's Concede.
             Player front = game.FrontPlayer;
-            GamePerformer.Instance.Perform(front, GameAction.BuildConcede(front, Localization.GetWeightedIndex("ConcedeEmote")));
+            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
             Assert.True(game.SGame.players[game.BackPlayer.Index].IsWinner);
             Assert.False(game.SGame.players[front.Index].IsWinner);
@@ -186,7 +187,7 @@ namespace BrisaTec.Ccg.Tests
             lock (StandAloneClient.Errors)
                 Assert.DoesNotContain(StandAloneClient.Errors, e => System.Text.RegularExpressions.Regex.IsMatch(e, "Relic|Power|Path|SPlayer"));
 
-            // The local seat burns a card each turn (as dropping it on the mana bar does) and ends
+            // The local seat burns a card each turn (dropping it on the mana bar) and ends
             // its turns until the power can be paid for.
             Assert.True(Engine.RunUntil(() =>
             {
@@ -199,20 +200,20 @@ namespace BrisaTec.Ccg.Tests
                 {
                     SCard burnable = me.hand.FirstOrDefault(c => c.CardData.IsBurnable);
                     if (me.IsBurnActionAvailable && burnable != null)
-                        GamePerformer.Instance.Perform(local, GameAction.BuildBurn(burnable), true, false);
+                        BoardTests.PlayByPointer(game, GameAction.BuildBurn(burnable));
                     else
                         local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 }
                 return false;
             }, 60), $"the power was never usable (turn {game.SGame.Turn})");
 
-            // PowerObject's drag onto the opponent's portrait ends in this action.
+            // The power clicked, then the opponent's portrait, ends in this action.
             slocal = game.SGame.GetPlayer(local.Index);
             SPlayer sopponent = game.SGame.GetPlayer(local.Opposite.Index);
             int health = sopponent.CurHealth;
             int mana = slocal.GetMana(ManaType.Clear);
             GameAction activate = GameAction.BuildActivateAbility(slocal.Power, sopponent.BuildActionTarget());
-            Assert.Null(GamePerformer.Instance.Perform(local, activate));
+            BoardTests.PlayByPointer(game, activate);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
             Assert.Equal(health - 1, game.SGame.GetPlayer(sopponent.Index).CurHealth);
             Assert.Equal(mana - 2, game.SGame.GetPlayer(local.Index).GetMana(ManaType.Clear));

@@ -158,9 +158,9 @@ namespace BrisaTec.Ccg.Tests
             Player local = game.LocalPlayer;
             SPlayer me = null;
             Assert.True(Engine.RunUntil(() => GameController.CanPerformNormalTurnActions(local.Index) && GamePerformer.Instance.PresentationQueueEmpty, 30));
-            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildBurn(game.SGame.GetPlayer(local.Index).hand[0]), true, false));
+            BoardTests.PlayByPointer(game, GameAction.BuildBurn(game.SGame.GetPlayer(local.Index).hand[0]));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && (me = game.SGame.GetPlayer(local.Index)).CanPayCastingCost(me.hand[0]), 30), "the user cannot cast his Firebolt");
-            Assert.Null(GamePerformer.Instance.Perform(local, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))), true, false));
+            BoardTests.PlayByPointer(game, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
 
             Assert.Equal(1, client.DailyMissionCollection.Get(CastSpells).CurrentValue);

@@ -391,14 +391,16 @@ namespace BrisaTec.Ccg.Tests
             {
                 GameController game = PairedGame(client, second);
 
-                // The portrait menu's emote reaches the other seat.
+                // The portrait menu's emote, clicked, reaches the other seat.
                 Player front = game.FrontPlayer;
-                GamePerformer.Instance.Perform(new EmoteEvent(front.Index, 0, 0), true);
+                Pointer.Click(front.Portrait.gameObject);
+                front.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()[0].Click();
                 GameEvent_FeCl emote = second.Wait<GameEvent_FeCl>();
                 Assert.Equal(front.Index, Assert.IsType<EmoteEvent>(emote.GameEvent).PlayerIndex);
 
-                // EscapeMenu's concede: the server relays it, its copy ends, both get the result.
-                Assert.Null(GamePerformer.Instance.Perform(front, GameAction.BuildConcede(front, 0)));
+                // The escape menu's Concede: the server relays it, its copy ends, both get the result.
+                UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+                UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
                 Assert.NotNull(second.Wait<GameActionMessage_FeCl>(10, m => m.Action.type == GameAction.Type.Concede && m.PlayerIndex == front.Index));
                 GameResult_FeCl result = second.Wait<GameResult_FeCl>();
                 Assert.True(result.Result.IsWinner(second.Account.Id));

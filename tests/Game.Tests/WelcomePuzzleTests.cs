@@ -140,7 +140,7 @@ namespace BrisaTec.Ccg.Tests
 
             // The user burns the one spell that would win, then suspends the puzzle.
             SPlayer me = game.SGame.GetPlayer(game.LocalPlayer.Index);
-            Assert.Null(GamePerformer.Instance.Perform(game.LocalPlayer, GameAction.BuildBurn(me.hand[0]), true, false));
+            BoardTests.PlayByPointer(game, GameAction.BuildBurn(me.hand[0]));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 10));
             EscapeMenu(menu => menu.Suspend);
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !ClientController.Instance.IsSceneChanging, 30));
@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Single(me.hand);
 
             // The spell cast at the opponent solves it.
-            Assert.Null(GamePerformer.Instance.Perform(game.LocalPlayer, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(opponent)), true, false));
+            BoardTests.PlayByPointer(game, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(opponent)));
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
             Assert.True(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);
             BackToTheMenu(game);

@@ -591,6 +591,11 @@ namespace BrisaTec.Ccg
 		{
 			ClientController.ApplicationInitialize();
 			setupGame();
+			// The tutorial's steps are registered once the board is set up, before its first Update.
+			if (TutorialController.IsInstantiated)
+			{
+				TutorialController.Instance.Init();
+			}
 		}
 
 		public override void OnDestroy()
@@ -772,6 +777,7 @@ namespace BrisaTec.Ccg
 		{
 			hasTurnBegun = false;
 			turnTimerPausedAt = -1f;
+			TutorialController.OnEndTurn();
 		}
 
 		public void OnTurnEndedPresentation()
@@ -881,6 +887,7 @@ namespace BrisaTec.Ccg
 		public void OnEndGame(int winnerIndex)
 		{
 			hasTurnBegun = false;
+			TutorialController.OnEndGame();
 			if (IsLive && gameSetup != null && gameSetup.SaveFunc != null && sgame != null)
 			{
 				sgame.SaveState(history);

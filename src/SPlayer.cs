@@ -741,9 +741,11 @@ namespace BrisaTec.Ccg
 					var shown = p == null ? null : GameController.Instance.TryGetObject<Card>(cardIid);
 					if (shown == null)
 						return;
+					TutorialController.OnBurnBegin(p, shown);
 					shown.PrepareToCastOrBurn();
 					p.Hand.Remove(shown);
 					p.ManaBar?.OnBurned(shown);
+					TutorialController.OnBurnEnd(p, shown);
 					if (burnStyle == CardBurnStyle.AddToLibraryBottom)
 						p.Library.AnimateAddCardBottom(shown, GameDatabase.UiData.BoardToLibraryTime, toLibrary, !toLibrary);
 					else

@@ -223,6 +223,101 @@ namespace BrisaTec.Ccg.Start
             return overlay;
         }
 
+        private static LerpToggleCanvasGroup tutorialPopup, tutorialHint;
+
+        /// <summary>
+        /// The tutorial's controller on its own canvas, drawn through the main camera (its hints are
+        /// placed through the canvas's camera), with the prefabs its steps instantiate: the character
+        /// dialog (its animator's clips tell it when its text changes and when it has hidden; its
+        /// clickable area's button clicks it), the popup (a text and an OK button), the hint (a text
+        /// and the arrows under its Layout) and the helpers (their animator's Trigger clip plays the
+        /// ghost card or arrow, and their card's target children).
+        /// </summary>
+        public static TutorialController Tutorial(GameObject parent)
+        {
+            SceneKit.Shape<CharacterDialog>(dialog =>
+            {
+                if (dialog.DialogAnimator != null && dialog.DialogAnimator.gameObject != dialog.gameObject)
+                {
+                    Object.DestroyImmediate(dialog.DialogAnimator.gameObject, true);
+                    dialog.DialogAnimator = dialog.gameObject.AddComponent<Animator>();
+                    dialog.DialogAnimator.runtimeAnimatorController = EngineLoop.CreateAnimatorController("CharacterDialog",
+                        new Dictionary<string, float> { { "Change Text", 0.3f }, { "Hide", 0.3f } });
+                    dialog.DialogAnimator.runtimeAnimatorController.animationClips[0].AddEvent(new AnimationEvent { functionName = "OnChangeTextTrigger", time = 0.15f });
+                    dialog.DialogAnimator.runtimeAnimatorController.animationClips[1].AddEvent(new AnimationEvent { functionName = "OnHideTrigger", time = 0.3f });
+                    dialog.gameObject.AddComponent<HideOnShowOff>();
+                }
+                if (dialog.ClickableArea != null && dialog.ClickableArea.GetComponent<Button>() == null)
+                {
+                    dialog.ClickableArea.AddComponent<BrisaTec.Util.TouchableGraphic>();
+                    MenuShapes.SavedClick.Add(dialog.ClickableArea.AddComponent<Button>(), dialog, "Click");
+                }
+            });
+            SceneKit.Shape<TutorialHelperBase>(helper =>
+            {
+                if (helper.GetComponent<Animator>() != null)
+                    return;
+                RuntimeAnimatorController controller = EngineLoop.CreateAnimatorController(helper.GetType().Name, new Dictionary<string, float> { { "Trigger", 2f } });
+                string[] events = helper is TutorialHelperAttack ? new[] { "ShowArrow", "HideArrow" }
+                    : helper is TutorialHelperAttackArrows ? new string[0]
+                    : helper is TutorialHelperBurn ? new[] { "OnAnimationStart", "ShowCard", "BurnThreaten", "Burn", "HideCard" }
+                    : new[] { "OnAnimationStart", "ShowCard", "HideCard" };
+                for (int i = 0; i < events.Length; i++)
+                    controller.animationClips[0].AddEvent(new AnimationEvent { functionName = events[i], time = 2f * (i + 1) / (events.Length + 1) });
+                helper.gameObject.AddComponent<Animator>().runtimeAnimatorController = controller;
+                if (helper is TutorialHelperBurn burn && burn.lerpToggleTransform != null)
+                    SceneKit.Child(burn.lerpToggleTransform.gameObject, "BurnCardTarget");
+                if (helper is TutorialHelperCastCard cast && cast.lerpToggleTransform != null)
+                    SceneKit.Child(cast.lerpToggleTransform.gameObject, "CastCardTarget");
+            });
+
+            GameObject go = SceneKit.Child(parent, "TutorialController");
+            Canvas canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceCamera;
+            canvas.worldCamera = Camera.main;
+            TutorialController tutorial = SceneKit.Add<TutorialController>(go);
+
+            if (tutorialPopup == null)
+            {
+                tutorialPopup = SceneKit.Add<LerpToggleCanvasGroup>(EngineLoop.CreatePrefab("TutorialPopup", typeof(RectTransform), typeof(CanvasGroup)));
+                SceneKit.Child(tutorialPopup.gameObject, "Text").AddComponent<Text>();
+                SceneKit.Add<ProxyButton>(SceneKit.Child(tutorialPopup.gameObject, "OK")).Text = "OK";
+            }
+            if (tutorialHint == null)
+            {
+                tutorialHint = SceneKit.Add<LerpToggleCanvasGroup>(EngineLoop.CreatePrefab("TutorialInfoHint", typeof(RectTransform), typeof(CanvasGroup), typeof(TutorialInfoBox)));
+                GameObject layout = SceneKit.Child(tutorialHint.gameObject, "Layout");
+                SceneKit.Child(layout, "Text").AddComponent<Text>();
+                foreach (string arrow in new[] { "ArrowUp", "ArrowDown", "ArrowLeft", "ArrowRight" })
+                    SceneKit.Child(layout, arrow).AddComponent<Image>();
+            }
+            tutorial.TutorialPopupPrefab = tutorialPopup;
+            tutorial.TutorialInfoHintPrefab = tutorialHint;
+            return tutorial;
+        }
+
+        /// <summary>The character dialog's animator controller: Show turned off plays its Hide clip.</summary>
+        public class HideOnShowOff : MonoBehaviour
+        {
+            private static readonly int show = Animator.StringToHash("Show");
+            private bool hiding;
+
+            private void OnEnable()
+            {
+                hiding = false;
+            }
+
+            private void Update()
+            {
+                Animator animator = GetComponent<Animator>();
+                if (!hiding && !animator.GetBool(show))
+                {
+                    hiding = true;
+                    animator.Play("Hide");
+                }
+            }
+        }
+
         /// <summary>A row object under parent holding the given parts.</summary>
         private static void InRow(GameObject parent, string name, params Component[] parts)
         {

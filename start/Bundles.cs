@@ -123,6 +123,15 @@ namespace BrisaTec.Ccg.Start
                 if (slug != null && !bundled.Contains(slug))
                     bundled.Add(slug);
             }
+            // The tutorial's voice-overs, loaded by the names in its voice table: silent placeholders.
+            GameObject voiceTable = EngineLoop.CreatePrefab("TutorialVoices", typeof(TutorialController));
+            var voices = (Dictionary<string, string>)typeof(TutorialController).GetField("tableVoiceLookup",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(voiceTable.GetComponent<TutorialController>());
+            Object.DestroyImmediate(voiceTable, true);
+            foreach (string clips in voices.Values)
+                foreach (string voice in clips.Split(','))
+                    if (voice != "" && !bundled.Contains("assets/resourcebundles/" + voice.ToLowerInvariant() + ".asset"))
+                        bundled.Add("assets/resourcebundles/" + voice.ToLowerInvariant() + ".asset");
             string[] bundledAssets = bundled.ToArray();
 
             List<string> resourceAssets = new List<string>(bundledAssets);

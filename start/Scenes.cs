@@ -227,7 +227,7 @@ namespace BrisaTec.Ccg.Start
             MenuShapes.TooltipManager(SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController")));
             SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
-            SceneKit.Add<TutorialController>(SceneKit.Child(canvas, "TutorialController"));
+            BoardShapes.Tutorial(canvas);
             BoardShapes.Overlay(canvas);
             BoardShapes.EscapeMenu(canvas);
             GameObject board = SceneKit.Child(canvas, "GameController");

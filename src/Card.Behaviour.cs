@@ -416,7 +416,7 @@ namespace BrisaTec.Ccg
 
         void castOn(IEntity target)
         {
-            perform(target != null ? buildCast(target.BuildActionTarget()) : null);
+            perform(target != null && TutorialController.CanTarget(target) ? buildCast(target.BuildActionTarget()) : null);
         }
 
         /// <summary>
@@ -456,8 +456,11 @@ namespace BrisaTec.Ccg
         /// <summary>The local player's cast, the card waiting on it; a refused one goes back to the hand.</summary>
         void perform(GameAction action)
         {
-            if (action == null) {
-                SnapBackToHand();
+            // A cast the tutorial's step locks out is refused with the step's message (which snaps the card back).
+            if (action == null || !TutorialController.CanCast(this)) {
+                if (!TutorialController.HandleCardDropError(this)) {
+                    SnapBackToHand();
+                }
                 return;
             }
             SetState(CardState.PendingCast);
@@ -578,7 +581,7 @@ namespace BrisaTec.Ccg
         #region Burning and casting
         public bool CanBeBurned()
         {
-            return GetBurnError() == null;
+            return GetBurnError() == null && TutorialController.CanBurn(this);
         }
 
         /// <summary>
@@ -627,7 +630,7 @@ namespace BrisaTec.Ccg
             var sgame = SceneSingleton<GameController>.Instance.SGame;
             var scard = sgame.GetEntity<SCard>(Iid);
             var splayer = sgame.GetPlayer(owner.Index);
-            return scard != null && splayer != null && owner.IsCurrentTurn && splayer.CanPayCastingCost(scard);
+            return scard != null && splayer != null && owner.IsCurrentTurn && splayer.CanPayCastingCost(scard) && TutorialController.CanCast(this);
         }
 
         public int CastingCostClear

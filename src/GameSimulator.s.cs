@@ -124,6 +124,8 @@ namespace BrisaTec.Ccg {
                                               GameController.Instance.DisplayStartGameMarquee(displayTime, currentPlayerIdx);
                                           }
                                       });
+                // The marquee's wait ends with it, also when the turn it opens began before it showed.
+                presentation.Sequence(Globals.GameIid, PresentationChannel.Marquee, displayDelay + displayTime, () => ModalStates.Instance.Clear(ModalState.BetweenTurns));
             }
         }
 

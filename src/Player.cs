@@ -148,11 +148,16 @@ namespace BrisaTec.Ccg
 
 		/// <summary>
 		/// The end turn button's click: the person at this device ends this player's turn, unless a
-		/// tutorial holds it; in a puzzle, ending the turn gives the puzzle up to try it again.
+		/// tutorial holds it or reminds him of what the turn still offers; in a puzzle, ending the turn gives the puzzle up to try it again.
 		/// </summary>
 		public void ClickEndTurn()
 		{
 			if (!IsUiEnabled || EndTurnReady || !GameController.CanPerformNormalTurnActions(index) || !TutorialController.CanEndTurn())
+			{
+				return;
+			}
+			// A tutorial's reminder of what the turn still offers shows in place of ending it.
+			if (TutorialController.ShowEndTurnReminder())
 			{
 				return;
 			}

@@ -142,5 +142,65 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(game.SGame.GetPlayer(me.Index).IsBurnActionAvailable);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void TheSecondMissionsTutorialOpensWithItsBurnStepAndRemindsOfTheUnspentBurnAtTheEndOfATurn()
+        {
+            // A player past the first mission, the second in progress; its episode's art clicked in the Story panel.
+            BoardTests.MainMenuClient(save =>
+            {
+                save.Missions.InProgress.Remove(MissionDatabase.Story001Guid);
+                save.Missions.Complete.Add(MissionDatabase.Story001Guid);
+                save.Missions.InProgress[MissionDatabase.Story002Guid] = 0;
+            });
+            PlayMenuTests.ClickTile("Menu_Story");
+            StoryPanel.Instance.NextChapterButton.Click();
+            EngineLoop.RunFrame();
+            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
+            GameController game = BoardTests.CombatStarted();
+            Assert.Equal(MissionDatabase.Story002Guid, game.SGame.GameSetup.MissionGuid);
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story002_Intro")), 30), "no intro popup");
+            XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
+            Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
+            ok.Click();
+            // The dialog, now in the centre, asks for a burn, which the hint shows.
+            Says("Game2_BurnA0");
+            Assert.Equal("CenterDialog", Dialog.transform.parent.name);
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_Game2_BurnA")), 10));
+
+            // A card burned, with no creature of the opponent's to face the turn's steps end; the turn ends.
+            Player me = game.LocalPlayer;
+            Pointer.Drag(me.Hand.Cards[0].gameObject, me.ManaBar.dropZone.gameObject);
+            Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive(), 15), "turn one's steps did not end");
+            Pointer.Click(me.endTurnButton.gameObject);
+
+            // Turn two: the end turn button, with the turn's burn still unspent, reminds of it in place of ending the turn.
+            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive(), 60), "turn two's steps did not begin");
+            Pointer.Click(me.endTurnButton.gameObject);
+            SaysAndClick("Game2_EndTurnBeforeBurn0");
+            Assert.True(me.IsCurrentTurn);
+            Assert.False(game.SGame.GetPlayer(me.Index).EndTurnReady);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void APuzzlesGuideIntroducesItAndAClickLeavesTheUserToSolveIt()
+        {
+            BoardTests.MainMenuClient(save => save.Level = 3);
+            PlayMenuTests.ClickTile("Menu_Puzzle");
+            Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
+            PuzzlePanel.Instance.OKButton.Instance.Click();
+            GameController game = BoardTests.CombatStarted();
+            Assert.Equal(MatchType.Puzzle, game.MatchType);
+            GameSetup setup = game.SGame.GameSetup;
+            string guide = TutorialController.ConvertToRichText(string.Format(Localization.Get(WorldDatabase.GetPuzzleData(setup.MissionGuid).guide), setup.players[0].name, setup.players[1].name));
+            Assert.True(Engine.RunUntil(() => Dialog.gameObject.activeInHierarchy && Dialog.DialogText.text == guide, 30), $"the dialog said \"{Dialog.DialogText.text}\"");
+            // Its click ends the tutorial: the dialog goes, the user's moves are his own.
+            Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.IsOn, 10), "the dialog offered no click");
+            Pointer.Click(Dialog.ClickableArea);
+            Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive() && !Dialog.gameObject.activeInHierarchy, 10));
+            Assert.True(TutorialController.CanEndTurn());
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -243,6 +243,7 @@ namespace BrisaTec.Ccg
 							fxRoot = GameDatabase.Prefabs.CreatureMoveTeleportFxDefault;
 						}
 						creatureView.MoveToLane(fromLane, toLane, laneLine, animLength, fxRoot);
+						TutorialController.OnMove(creatureView);
 					}
 				});
 			}

@@ -593,6 +593,11 @@ namespace BrisaTec.Ccg
 		{
 			ClientController.ApplicationInitialize();
 			setupGame();
+			// The tutorial's steps are registered once the board is set up, before its first Update.
+			if (TutorialController.IsInstantiated)
+			{
+				TutorialController.Instance.Init();
+			}
 		}
 
 		public override void OnDestroy()
@@ -774,6 +779,7 @@ namespace BrisaTec.Ccg
 		{
 			hasTurnBegun = false;
 			turnTimerPausedAt = -1f;
+			TutorialController.OnEndTurn();
 		}
 
 		public void OnTurnEndedPresentation()
@@ -883,6 +889,7 @@ namespace BrisaTec.Ccg
 		public void OnEndGame(int winnerIndex)
 		{
 			hasTurnBegun = false;
+			TutorialController.OnEndGame();
 			if (IsLive && gameSetup != null && gameSetup.SaveFunc != null && sgame != null)
 			{
 				sgame.SaveState(history);

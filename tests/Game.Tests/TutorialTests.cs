@@ -29,10 +29,10 @@ namespace BrisaTec.Ccg.Tests
             return game;
         }
 
-        static CharacterDialog Dialog => TutorialController.Instance.GetComponentInChildren<CharacterDialog>(true);
+        internal static CharacterDialog Dialog => TutorialController.Instance.GetComponentInChildren<CharacterDialog>(true);
 
         /// <summary>The texts the tutorial shows (popup, hints).</summary>
-        static string[] Texts() => TutorialController.Instance.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
+        internal static string[] Texts() => TutorialController.Instance.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
 
         static string Loc(string key, params string[] args) => TutorialController.ConvertToRichText(string.Format(Localization.Get("Tutorial_" + key), args));
 

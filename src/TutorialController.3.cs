@@ -392,9 +392,9 @@ public partial class TutorialController : SceneSingleton<TutorialController>
         // the tutorial cannot stall.
         if (TutorialPlayer.Power.CanActivate)
         {
-            // This forces the player's power (his deck's, not always the infuse power) with no
-            // target and allows every option bit. Hover tooltips are locked so they do not cover the hint.
-            Lockouts.ForceCast(TutorialPlayer.Power.Card.CardGuid, IID.Invalid, BitSet64.All);
+            // This forces the infuse power cast with no target and allows every option bit. Hover
+            // tooltips are locked so they do not cover the hint.
+            Lockouts.ForceCast(InfusePowerGuid, IID.Invalid, BitSet64.All);
             Lockouts.LockHoverTooltips();
 
             ShowTutorialHintInfo(GetTutorialLoc("FastTutorial_Power_Hint"), getTutorialHintOffset(TutorialPlayer.Power.transform, new Vector2(0f, 0f)), TutorialHintInfoArrow.Down, 4f);

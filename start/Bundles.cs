@@ -73,6 +73,8 @@ namespace BrisaTec.Ccg.Start
             "assets/resourcebundles/relics/smitepower_back.prefab",
             "assets/resourcebundles/relics/mendpower_front.prefab",
             "assets/resourcebundles/relics/mendpower_back.prefab",
+            "assets/resourcebundles/relics/infusepower_front.prefab",
+            "assets/resourcebundles/relics/infusepower_back.prefab",
             "assets/resourcebundles/store/packtile.prefab",
             "assets/resourcebundles/store/currencytile.prefab",
             "assets/resourcebundles/store/offertile.prefab",

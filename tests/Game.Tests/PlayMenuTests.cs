@@ -235,7 +235,7 @@ namespace BrisaTec.Ccg.Tests
             slug.ArtButton.Instance.Click();
             GameController game = CombatStarted();
             // The user follows the tutorial: he clicks on its dialogs, burns the card its burn helper
-            // shows, uses his power (on the Old Tutor) where its hint points and ends the turns End Turn
+            // shows, uses his power (the infusion, which needs no target) where its hint points and ends the turns End Turn
             // lets him end; the Old Tutor's script plays its cards turn by turn, then its AI plays on.
             Player local = game.LocalPlayer;
             string powerHint = TutorialController.ConvertToRichText(Localization.Get("Tutorial_FastTutorial_Power_Hint"));
@@ -260,7 +260,6 @@ namespace BrisaTec.Ccg.Tests
                 else if (TutorialTests.Texts().Contains(powerHint) && local.Power.CanActivate)
                 {
                     Pointer.Click(local.Power.gameObject);
-                    Pointer.Click(local.Opposite.Portrait.gameObject);
                     powerUsed = true;
                 }
                 else if (TutorialController.CanEndTurn() && !game.SGame.GetPlayer(local.Index).EndTurnReady)

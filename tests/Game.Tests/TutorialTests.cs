@@ -192,15 +192,20 @@ namespace BrisaTec.Ccg.Tests
             PuzzlePanel.Instance.OKButton.Instance.Click();
             GameController game = BoardTests.CombatStarted();
             Assert.Equal(MatchType.Puzzle, game.MatchType);
+            GuideClickedAway(game);
+            Assert.True(TutorialController.CanEndTurn());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>The puzzle's guide shows in the dialog; its click ends the tutorial: the dialog goes, the user's moves are his own.</summary>
+        internal static void GuideClickedAway(GameController game)
+        {
             GameSetup setup = game.SGame.GameSetup;
             string guide = TutorialController.ConvertToRichText(string.Format(Localization.Get(WorldDatabase.GetPuzzleData(setup.MissionGuid).guide), setup.players[0].name, setup.players[1].name));
             Assert.True(Engine.RunUntil(() => Dialog.gameObject.activeInHierarchy && Dialog.DialogText.text == guide, 30), $"the dialog said \"{Dialog.DialogText.text}\"");
-            // Its click ends the tutorial: the dialog goes, the user's moves are his own.
             Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.IsOn, 10), "the dialog offered no click");
             Pointer.Click(Dialog.ClickableArea);
             Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive() && !Dialog.gameObject.activeInHierarchy, 10));
-            Assert.True(TutorialController.CanEndTurn());
-            StandAloneClient.AssertNoErrors();
         }
     }
 }

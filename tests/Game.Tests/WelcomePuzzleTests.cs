@@ -138,7 +138,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(puzzle, game.SGame.GameSetup.MissionGuid);
             int turn = game.SGame.Turn;
 
-            // The user burns the one spell that would win, then suspends the puzzle.
+            // The user reads the puzzle's guide, burns the one spell that would win, then suspends the puzzle.
+            TutorialTests.GuideClickedAway(game);
             SPlayer me = game.SGame.GetPlayer(game.LocalPlayer.Index);
             BoardTests.PlayByPointer(game, GameAction.BuildBurn(me.hand[0]));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 10));
@@ -165,7 +166,8 @@ namespace BrisaTec.Ccg.Tests
             SPlayer opponent = game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index);
             Assert.Single(me.hand);
 
-            // The spell cast at the opponent solves it.
+            // The puzzle started over shows its guide again; the spell cast at the opponent solves it.
+            TutorialTests.GuideClickedAway(game);
             BoardTests.PlayByPointer(game, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(opponent)));
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
             Assert.True(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);

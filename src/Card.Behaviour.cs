@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -128,6 +129,18 @@ namespace BrisaTec.Ccg
             curDurability = maxDurability = 0;
             threatenBurn = threatenCast = castable = false;
             DropAction = null;
+        }
+
+        protected override void goZoom(bool hintZoom, bool allowTooltips)
+        {
+            base.goZoom(hintZoom, allowTooltips);
+            TutorialController.OnZoom(this);
+        }
+
+        public override void Unzoom(int layer, bool hideCardDuringUnzoom, Action endFn)
+        {
+            base.Unzoom(layer, hideCardDuringUnzoom, endFn);
+            TutorialController.OnUnzoom(this);
         }
         #endregion
 
@@ -466,6 +479,10 @@ namespace BrisaTec.Ccg
             SetState(CardState.PendingCast);
             if (GamePerformer.Instance.Perform(Owner, action, true, true) != null) {
                 SnapBackToHand();
+            } else if (CardType != CardType.Creature) {
+                // The tutorial's cast steps wait for the spell, as the power's cast sends it.
+                SGame sgame = SceneSingleton<GameController>.Instance.SGame;
+                TutorialController.OnCastSpell(Owner, this, action.targets.Select(t => sgame.GetEntity(t.iid)).Where(e => e != null).ToArray());
             }
         }
         #endregion

@@ -226,6 +226,9 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Add<VisualHistory>(SceneKit.Child(safeArea, "VisualHistory"));
             MenuShapes.TooltipManager(SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController")));
             SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
+            // Where a card zoomed as a hint (the tutorial's zoom on a summoned creature) shows with its tips.
+            foreach (LerpToggleBase tip in SceneKit.Add<ZoomHint>(SceneKit.Child(canvas, "ZoomHint")).GetComponentsInChildren<LerpToggleBase>(true))
+                tip.gameObject.AddComponent<CanvasGroup>();
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
             BoardShapes.Tutorial(canvas);
             BoardShapes.Overlay(canvas);
@@ -255,6 +258,8 @@ namespace BrisaTec.Ccg.Start
         private static Team Team(GameObject board, int index)
         {
             Team team = SceneKit.Add<Team>(SceneKit.Child(board, "Team" + index));
+            // Each side's row, and each lane in it, has its own place on the board (where the tutorial's helpers point).
+            team.transform.localPosition = new Vector3(0, index == 0 ? -2 : 2, 0);
             LaneRow(team.lanesZone1v1, Globals.NumLanes);
             LaneRow(team.lanesZone2v2, Globals.NumLanes2v2);
             return team;
@@ -266,6 +271,7 @@ namespace BrisaTec.Ccg.Start
             for (int l = 0; l < count; l++)
             {
                 Lane lane = SceneKit.Add<Lane>(SceneKit.Child(lanes.gameObject, "Lane" + l));
+                lane.transform.localPosition = new Vector3(l - count / 2, 0, 0);
                 lane.CreaturePositions = new Transform[] { SceneKit.Child(lane.gameObject, "Front").transform, SceneKit.Child(lane.gameObject, "Back").transform };
                 lanes.lanes.Add(lane);
             }

@@ -50,13 +50,13 @@ namespace BrisaTec.Ccg.Tests
 
         static int Dead(GameController game) => game.SGame.players.Sum(p => p.Graveyard.Cards.Count(c => c.CardData.type == CardType.Creature));
 
-        static bool Valid(SGame sgame, int seat, GameAction action) => GameSimulator.ValidateAction(sgame, seat, action, out _, out _) == null;
+        internal static bool Valid(SGame sgame, int seat, GameAction action) => GameSimulator.ValidateAction(sgame, seat, action, out _, out _) == null;
 
         /// <summary>
         /// The user's next move: his creatures fight the opponent's, otherwise the game's own search
         /// picks from what his seat sees.
         /// </summary>
-        static GameAction NextMove(GameController game, int seat, ulong seed)
+        internal static GameAction NextMove(GameController game, int seat, ulong seed)
         {
             SGame sgame = game.SGame;
             SPlayer me = sgame.GetPlayer(seat);

@@ -238,35 +238,9 @@ namespace BrisaTec.Ccg.Tests
             // shows, uses his power (the infusion, which needs no target) where its hint points and ends the turns End Turn
             // lets him end; the Old Tutor's script plays its cards turn by turn, then its AI plays on.
             Player local = game.LocalPlayer;
-            string powerHint = TutorialController.ConvertToRichText(Localization.Get("Tutorial_FastTutorial_Power_Hint"));
-            var said = new HashSet<string>();
-            bool burned = false, powerUsed = false;
-            Assert.True(Engine.RunUntil(() =>
-            {
-                CharacterDialog dialog = TutorialTests.Dialog;
-                TutorialHelperBurn burn = TutorialController.Instance.GetComponentInChildren<TutorialHelperBurn>();
-                if (dialog.gameObject.activeInHierarchy)
-                    said.Add(dialog.DialogText.text);
-                if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.gameObject.activeSelf && dialog.AdvanceIndicatorLerp.IsOn)
-                    Pointer.Click(dialog.ClickableArea);
-                else if (!BoardTests.UsersTurn(game))
-                    return game.SGame.IsGameOver;
-                else if (burn != null && !burn.HideTutorial && game.SGame.GetPlayer(local.Index).IsBurnActionAvailable)
-                {
-                    GUID shown = burn.GetComponentInChildren<Card>(true).CardGuid;
-                    Pointer.Drag(local.Hand.Cards.First(c => c.CardGuid == shown).gameObject, local.ManaBar.dropZone.gameObject);
-                    burned = true;
-                }
-                else if (TutorialTests.Texts().Contains(powerHint) && local.Power.CanActivate)
-                {
-                    Pointer.Click(local.Power.gameObject);
-                    powerUsed = true;
-                }
-                else if (TutorialController.CanEndTurn() && !game.SGame.GetPlayer(local.Index).EndTurnReady)
-                    Pointer.Click(local.endTurnButton.gameObject);
-                return game.SGame.IsGameOver;
-            }, 240), $"the game was not over by turn {game.SGame.Turn}");
-            Assert.True(burned && powerUsed);
+            (HashSet<string> said, HashSet<string> done) = TutorialTests.FollowTheTutorial(game);
+            Assert.Contains(done, d => d.StartsWith("burn"));
+            Assert.Contains(done, d => d.StartsWith("power"));
             Assert.Contains(said, text => text.Contains("your mana grew by one"));
             Assert.DoesNotContain(said, text => text.Contains("FastTutorial_"));
             StandAloneClient.AssertNoErrors();

@@ -77,8 +77,106 @@ namespace BrisaTec.Ccg.Tests
             return burn;
         }
 
+        /// <summary>The board's lane at the position a helper's animation ends.</summary>
+        static Lane LaneAt(GameController game, Vector3 position) =>
+            game.LocalPlayer.Lanes.Concat(game.LocalPlayer.Opposite.Lanes).Single(l => l.transform.position == position);
+
+        /// <summary>An attack, then a burn, the step leaves to the user with no helper to show it (any attacker, any card).</summary>
+        static GameAction AllowedMove(GameController game)
+        {
+            SGame sgame = game.SGame;
+            Player local = game.LocalPlayer;
+            SPlayer them = sgame.GetPlayer(local.Opposite.Index);
+            foreach (Creature creature in local.Creatures.Where(TutorialController.CanAttack))
+                foreach (int lane in Enumerable.Range(0, Globals.NumLanes2v2).Where(l => TutorialController.CanAttackLane(creature, l)))
+                {
+                    GameAction attack = GameAction.BuildAttack(sgame.GetEntity<SCreature>(creature.Iid), SGame.GetAttackTarget(them, lane));
+                    if (BoardTests.Valid(sgame, local.Index, attack))
+                        return attack;
+                }
+            Card burn = local.Hand.Cards.FirstOrDefault(c => TutorialController.CanBurn(c) && BoardTests.Valid(sgame, local.Index, GameAction.BuildBurn(sgame.GetEntity<SCard>(c.Iid))));
+            return burn != null ? GameAction.BuildBurn(sgame.GetEntity<SCard>(burn.Iid)) : null;
+        }
+
+        /// <summary>
+        /// The user follows the tutorial until the game is over: he clicks its dialogs when they
+        /// offer a click (the overlay when the step waits for a click anywhere), drags what its helpers show (the burn helper's card onto the mana bar, the
+        /// cast helper's card onto its lane or the creature there, the attack helper's creature onto
+        /// the lane it points at), uses his power where its hint points, makes the attack or burn a
+        /// step leaves to him and ends the turns End Turn lets him end; from his turn ownMovesFrom on,
+        /// with no step running, he plays his own moves. The texts the tutorial showed and the moves
+        /// it had him make, each with his turn's number ("burn2", "summon1", "cast3", "attack2", "power3").
+        /// </summary>
+        internal static (HashSet<string> shown, HashSet<string> done) FollowTheTutorial(GameController game, int ownMovesFrom = int.MaxValue)
+        {
+            Player local = game.LocalPlayer;
+            string powerHint = Loc("FastTutorial_Power_Hint");
+            var shown = new HashSet<string>();
+            var done = new HashSet<string>();
+            ulong seed = 0;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                CharacterDialog dialog = Dialog;
+                int turn = game.SGame.Turn / game.SGame.players.Count + 1;
+                shown.UnionWith(Texts());
+                if (dialog.gameObject.activeInHierarchy)
+                    shown.Add(dialog.DialogText.text);
+                TutorialHelperBurn burn = TutorialController.Instance.GetComponentInChildren<TutorialHelperBurn>();
+                TutorialHelperCastCard cast = TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>();
+                TutorialHelperAttack attack = TutorialController.Instance.GetComponentInChildren<TutorialHelperAttack>();
+                SPlayer rules = game.SGame.GetPlayer(local.Index);
+                GameAction move;
+                if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.gameObject.activeSelf && dialog.AdvanceIndicatorLerp.IsOn)
+                    Pointer.Click(dialog.ClickableArea);
+                else if (ModalStates.Instance.IsActive(ModalState.Tutorial) && FullScreenOverlay.Instance.IsClickEnabled)
+                    Pointer.Click(FullScreenOverlay.Instance.gameObject);
+                else if (!BoardTests.UsersTurn(game))
+                    return game.SGame.IsGameOver;
+                else if (burn != null && !burn.HideTutorial && rules.IsBurnActionAvailable)
+                {
+                    GUID card = burn.GetComponentInChildren<Card>(true).CardGuid;
+                    Pointer.Drag(local.Hand.Cards.First(c => c.CardGuid == card).gameObject, local.ManaBar.dropZone.gameObject);
+                    done.Add("burn" + turn);
+                }
+                else if (cast != null && !cast.HideTutorial)
+                {
+                    GUID card = cast.GetComponentInChildren<Card>(true).CardGuid;
+                    Card inHand = local.Hand.Cards.First(c => c.CardGuid == card);
+                    Lane lane = LaneAt(game, cast.lerpToggleTransform.PositionOn);
+                    Pointer.Drag(inHand.gameObject, inHand.CardType == CardType.Creature ? lane.gameObject : lane.CreatureInLane.gameObject);
+                    done.Add((inHand.CardType == CardType.Creature ? "summon" : "cast") + turn);
+                }
+                else if (attack != null && !attack.HideTutorial)
+                {
+                    Creature attacker = local.Creatures.Single(c => c.AnimationRoot.position == attack.lerpToggleTransform.PositionOff);
+                    Pointer.Drag(attacker.gameObject, LaneAt(game, attack.lerpToggleTransform.PositionOn).gameObject);
+                    done.Add("attack" + turn);
+                }
+                else if (Texts().Contains(powerHint) && local.Power.CanActivate)
+                {
+                    Pointer.Click(local.Power.gameObject);
+                    done.Add("power" + turn);
+                }
+                else if (TutorialController.IsTutorialActive() && (move = AllowedMove(game)) != null)
+                {
+                    BoardTests.PlayByPointer(game, move);
+                    done.Add((move.type == GameAction.Type.Attack ? "attack" : "burn") + turn);
+                }
+                else if (!TutorialController.IsTutorialActive() && turn >= ownMovesFrom && game.SGame.CanPerformAnyAction(local.Index))
+                {
+                    move = BoardTests.NextMove(game, local.Index, ++seed);
+                    if (move.type != GameAction.Type.Invalid)
+                        BoardTests.PlayByPointer(game, move);
+                }
+                else if (TutorialController.CanEndTurn() && !rules.EndTurnReady)
+                    Pointer.Click(local.endTurnButton.gameObject);
+                return game.SGame.IsGameOver;
+            }, 300), $"the game was not over by turn {game.SGame.Turn}; the dialog said \"{Dialog.DialogText.text}\"");
+            return (shown, done);
+        }
+
         [Fact]
-        public void TheFirstMissionsFirstTurnsAreGuidedStepByStepAsTheUserPlaysThem()
+        public void TheFirstMissionIsGuidedStepByStepAsTheUserPlaysItToItsEnd()
         {
             GameController game = FirstMission();
             Player me = game.LocalPlayer;
@@ -87,33 +185,18 @@ namespace BrisaTec.Ccg.Tests
             Card burn = CardToBurn(me);
             Pointer.Drag(burn.gameObject, me.ManaBar.dropZone.gameObject);
             Assert.False(game.SGame.GetPlayer(me.Index).IsBurnActionAvailable);
-            Assert.True(Engine.RunUntil(() => !me.Hand.Cards.Contains(burn), 10));
 
-            // A creature the mana pays for (the deck is shuffled: one may not be in hand), shown by the cast helper, dragged onto the lane the lanes' hint points at.
-            SaysAndClick("BurnCard_CardBurned0");
-            SPlayer rules = game.SGame.GetPlayer(me.Index);
-            if (me.Hand.Cards.Any(c => c.CardType == CardType.Creature && rules.CanPayCastingCost(game.SGame.GetEntity<SCard>(c.Iid))))
-            {
-                SaysAndClick("Summon_Intro0");
-                Card creature = Names("Summon_Intro1", me);
-                Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_Lanes")) && TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>() != null, 10));
-                Pointer.Drag(creature.gameObject, me.GetLaneByIndex(4).gameObject);
-                Says("Summon_Outro0");
-                Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_CreatureSummoningSickness")), 10));
-                Assert.Equal(creature.CardGuid, game.SGame.GetPlayer(me.Index).Team.GetCreatureFromLane(4)?.CardGuid);
-                Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_EndTurn")), 10));
-            }
-
-            else
-            {
-                // Without one, turn one's steps end there.
-                Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive(), 10));
-            }
-
-            // The end turn button ends the turn; the opponent plays, then turn two's steps begin.
-            Pointer.Click(me.endTurnButton.gameObject);
-            Assert.True(Engine.RunUntil(() => !me.IsCurrentTurn, 10), "the turn did not end");
-            SaysAndClick("TurnTwo_Intro0");
+            // The user follows the steps of his first three turns (the deck is shuffled: which come
+            // depends on his hand), then plays on to the game's end.
+            (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 4);
+            Assert.Contains(Loc("BurnCard_CardBurned0"), shown);
+            Assert.Contains(Loc("TurnTwo_Intro0"), shown);
+            // Turn three's steps (a cast and attacks, where they came) go on to its burn, the last step.
+            Assert.Contains(Loc("Burn3_Intro0"), shown);
+            Assert.Contains(Loc("Burn3_Outro0"), shown);
+            // Turn one's summon and turn two's attack end by pointing at End Turn; the attack's step, by its outro.
+            Assert.Equal(done.Contains("summon1") || done.Contains("attack2"), shown.Contains(Loc("Hint_EndTurn")));
+            Assert.Equal(done.Contains("attack2"), shown.Contains(Loc("TurnTwo_Outro0")));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -312,16 +312,16 @@ namespace BrisaTec.Ccg
         #region Pointer
         public void OnPointerEnter(PointerEventData eventData)
         {
-            if (GameController.IsGameValid && SelectionController.FrontPlayer != null && IsInHand) {
-                SelectionController.FrontPlayer.TrySelect(this);
+            if (IsInHand) {
+                SelectionController.PointerEntered(this);
             }
         }
 
         public void OnPointerExit(PointerEventData eventData)
         {
             // A dragged card stays selected when the pointer leaves it (the tutorial's helpers read it so).
-            if (GameController.IsGameValid && SelectionController.FrontPlayer != null && !Dragging) {
-                SelectionController.FrontPlayer.Unselect(this);
+            if (!Dragging) {
+                SelectionController.PointerExited(this);
             }
         }
 

@@ -619,13 +619,7 @@ namespace BrisaTec.Ccg
         #region Selection and pointer
         public bool IsSelectable(SelectionController controller)
         {
-            if (controller == null || ModalStates.Instance.IsSelectionDisabled()) {
-                return false;
-            }
-            if (SceneSingleton<TargetingController>.IsInstantiated && SceneSingleton<TargetingController>.Instance.IsTargeting) {
-                return SceneSingleton<TargetingController>.Instance.IsValidTarget(this);
-            }
-            return true;
+            return controller != null && SelectionController.IsSelectableEntity(this);
         }
 
         public void OnSelected(SelectionController controller)
@@ -642,26 +636,15 @@ namespace BrisaTec.Ccg
             }
         }
 
+        // Its selection is the target the pointer hovers while a session runs (SelectionController tells the targeting).
         public void OnPointerEnter(PointerEventData eventData)
         {
-            if (!GameController.IsGameValid || SelectionController.FrontPlayer == null) {
-                return;
-            }
-            SelectionController.FrontPlayer.TrySelect(this);
-            if (SceneSingleton<TargetingController>.IsInstantiated) {
-                SceneSingleton<TargetingController>.Instance.EnterTarget(this);
-            }
+            SelectionController.PointerEntered(this);
         }
 
         public void OnPointerExit(PointerEventData eventData)
         {
-            if (!GameController.IsGameValid || SelectionController.FrontPlayer == null) {
-                return;
-            }
-            SelectionController.FrontPlayer.Unselect(this);
-            if (SceneSingleton<TargetingController>.IsInstantiated) {
-                SceneSingleton<TargetingController>.Instance.ExitTarget(this);
-            }
+            SelectionController.PointerExited(this);
         }
 
         public void OnPointerClick(PointerEventData eventData)

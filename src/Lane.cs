@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
-using BrisaTec.Util;
 using BrisaTec;
 
 namespace BrisaTec.Ccg
@@ -147,8 +146,7 @@ namespace BrisaTec.Ccg
 		#region Selection and pointer
 		public bool IsSelectable(SelectionController controller)
 		{
-			// As a creature: during targeting only when it is a valid target.
-			return !ModalStates.Instance.IsSelectionDisabled() && (!SceneSingleton<TargetingController>.Instance.IsTargeting || SceneSingleton<TargetingController>.Instance.IsValidTarget(this));
+			return SelectionController.IsSelectableEntity(this);
 		}
 
 		public void OnSelected(SelectionController controller)
@@ -167,18 +165,12 @@ namespace BrisaTec.Ccg
 
 		public void OnPointerEnter(PointerEventData eventData)
 		{
-			if (GameController.IsGameValid && SelectionController.FrontPlayer != null)
-			{
-				SelectionController.FrontPlayer.TrySelect(this);
-			}
+			SelectionController.PointerEntered(this);
 		}
 
 		public void OnPointerExit(PointerEventData eventData)
 		{
-			if (GameController.IsGameValid && SelectionController.FrontPlayer != null)
-			{
-				SelectionController.FrontPlayer.Unselect(this);
-			}
+			SelectionController.PointerExited(this);
 		}
 		#endregion
 

@@ -114,6 +114,35 @@ namespace BrisaTec.Ccg
             return clickCount;
         }
 
+        /// <summary>The pointer entered a board object: the front player selects it, if it accepts.</summary>
+        public static void PointerEntered(ISelectableObject obj)
+        {
+            if (GameController.IsGameValid && FrontPlayer != null) {
+                FrontPlayer.TrySelect(obj);
+            }
+        }
+
+        /// <summary>The pointer left a board object: the front player no longer selects it.</summary>
+        public static void PointerExited(ISelectableObject obj)
+        {
+            if (GameController.IsGameValid && FrontPlayer != null) {
+                FrontPlayer.Unselect(obj);
+            }
+        }
+
+        /// <summary>
+        /// Whether a board entity may be selected: not while selection is disabled, and during
+        /// targeting only when it is a valid target.
+        /// </summary>
+        public static bool IsSelectableEntity(IEntity entity)
+        {
+            if (ModalStates.Instance.IsSelectionDisabled()) {
+                return false;
+            }
+            var targeting = SceneSingleton<TargetingController>.IsInstantiated ? SceneSingleton<TargetingController>.Instance : null;
+            return targeting == null || !targeting.IsTargeting || targeting.IsValidTarget(entity);
+        }
+
         public static void AllPlayersUnselect(ISelectableObject obj)
         {
             if (obj == null || !SceneSingleton<GameController>.IsInstantiated) {

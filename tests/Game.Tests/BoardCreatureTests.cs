@@ -11,21 +11,13 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class BoardCreatureTests
     {
-        /// <summary>The puzzle started and the user's turn come; the game's history so far.</summary>
-        static GameController UsersTurn(string puzzle)
-        {
-            Pointer.Reset();
-            GameController game = BoardTests.PuzzlePasted(puzzle);
-            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 30));
-            return game;
-        }
 
         static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
 
         [Fact]
         public void ACreatureDroppedOnAnEnemyAttacksIt()
         {
-            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
             Player me = game.LocalPlayer;
             Creature brute = InLane(me, 0);
             Creature sprite = InLane(me.Opposite, 0);
@@ -42,7 +34,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreatureDroppedOnAnotherOwnLaneMovesThere()
         {
-            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 lane 2: EmberImp\np1 lane 4: TideSprite\np1 deck: EmberImp\np2 deck: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 lane 2: EmberImp\np1 lane 4: TideSprite\np1 deck: EmberImp\np2 deck: TideSprite\n");
             Player me = game.LocalPlayer;
             Creature brute = InLane(me, 0), imp = InLane(me, 1), sprite = InLane(me, 3);
 
@@ -63,7 +55,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreatureReleasedElsewhereGoesBack()
         {
-            GameController game = UsersTurn("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
             Player me = game.LocalPlayer;
             Creature brute = InLane(me, 0);
             int actions = game.History.GameActionCount;
@@ -85,7 +77,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreaturesActionMenuActivatesTheClickedAbilityOnItsTarget()
         {
-            GameController game = UsersTurn("p1 lane 1: ForgeTender\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: ForgeTender\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
             Player me = game.LocalPlayer;
             Creature tender = InLane(me, 0);
             Creature sprite = InLane(me.Opposite, 0);

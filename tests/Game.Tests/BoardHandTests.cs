@@ -10,13 +10,6 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class BoardHandTests
     {
-        /// <summary>The puzzle started on the user's turn, with nothing logged before it.</summary>
-        static GameController UsersTurn(string puzzle)
-        {
-            GameController game = BoardTests.PuzzlePasted(puzzle);
-            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 30));
-            return game;
-        }
 
         static SPlayer Me(GameController game) => game.SGame.GetPlayer(game.LocalPlayer.Index);
 
@@ -25,7 +18,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACardDraggedOntoTheManaBarIsBurned()
         {
-            GameController game = UsersTurn("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
             Player local = game.LocalPlayer;
             Card card = InHand(game, "Firebolt");
             Pointer.Drag(card.gameObject, local.ManaBar.dropZone.gameObject);
@@ -39,7 +32,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreatureDroppedOnAFreeLaneIsSummonedThere()
         {
-            GameController game = UsersTurn("p1 hand: EmberImp\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 hand: EmberImp\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
             Lane lane = game.LocalPlayer.GetLaneByIndex(2);
             Pointer.Drag(InHand(game, "EmberImp").gameObject, lane.gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && lane.CreatureInLane != null, 30));
@@ -51,7 +44,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ALaneEnchantmentDroppedOnALaneEnchantsIt()
         {
-            GameController game = UsersTurn("p1 hand: Hearthfire\np1 deck: EmberImp\np1 mana: 2\np2 deck: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 hand: Hearthfire\np1 deck: EmberImp\np1 mana: 2\np2 deck: TideSprite\n");
             Lane lane = game.LocalPlayer.GetLaneByIndex(1);
             Pointer.Drag(InHand(game, "Hearthfire").gameObject, lane.gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && lane.Enchantment != null, 30));
@@ -63,7 +56,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ASpellNeedingATargetIsCastOnTheOneItIsReleasedOver()
         {
-            GameController game = UsersTurn("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
             SPlayer them = game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index);
             Creature sprite = game.TryGetObject<Creature>(them.Team.GetCreatureFromLane(3).Iid);
             Pointer.Drag(InHand(game, "Firebolt").gameObject, sprite.gameObject);
@@ -77,7 +70,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AnArtifactGoesToTheSlotItIsReleasedOver()
         {
-            GameController game = UsersTurn("p1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 2\np2 deck: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 2\np2 deck: TideSprite\n");
             Pointer.Drag(InHand(game, "WardingTotem").gameObject, game.LocalPlayer.GetPlayerModifierSlot(1).gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && Me(game).GetPlayerModifier(1) != null, 30));
             Assert.Equal("WardingTotem", Me(game).GetPlayerModifier(1).CardData.name);
@@ -89,7 +82,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACardReleasedElsewhereOrRefusedGoesBackToItsPlaceInTheHand()
         {
-            GameController game = UsersTurn("p1 hand: Firebolt; EmberImp; Hearthfire\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 hand: Firebolt; EmberImp; Hearthfire\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");
             // A creature released over nothing, then over the opponent's lane; a spell's targeting released over nothing; an enchantment the user can't pay on his lane.
             foreach ((string name, GameObject over) in new[] { ("EmberImp", null), ("Firebolt", null), ("EmberImp", game.LocalPlayer.Opposite.GetLaneByIndex(0).gameObject), ("Hearthfire", game.LocalPlayer.GetLaneByIndex(0).gameObject) })
             {

@@ -235,7 +235,7 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        /// <summary>A puzzle pasted with Shift+P on the Puzzle panel (from level 3) is started.</summary>
+        /// <summary>A puzzle pasted with Shift+P on the Puzzle panel (from level 3) is started, and the user's turn has come.</summary>
         internal static GameController PuzzlePasted(string puzzle)
         {
             MainMenuClient(save => save.Level = 3);
@@ -249,7 +249,9 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
             EngineLoop.RunFrame();
             Input.SetKey(KeyCode.LeftShift, false);
-            return CombatStarted();
+            GameController game = CombatStarted();
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+            return game;
         }
 
         [Fact]
@@ -257,7 +259,6 @@ namespace BrisaTec.Ccg.Tests
         {
             // A totem in the user's first slot, another in his hand.
             GameController game = PuzzlePasted("p1 artifact: WardingTotem\np1 hand: WardingTotem\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n");
-            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
             Player local = game.LocalPlayer;
             SPlayer me = game.SGame.GetPlayer(local.Index);
             SPlayerModifier placed = me.GetPlayerModifier(0);
@@ -277,7 +278,6 @@ namespace BrisaTec.Ccg.Tests
         public void AGraveyardWithCardsOpensTheCardWheelWhenClickedAndItsCardZoomsOnADoubleClick()
         {
             GameController game = PuzzlePasted("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
-            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
             Player local = game.LocalPlayer;
             SPlayer me = game.SGame.GetPlayer(local.Index);
             // The spell cast at the opponent lies in the user's graveyard; his click on the pile opens it in the wheel.

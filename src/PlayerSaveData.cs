@@ -990,6 +990,9 @@ namespace BrisaTec.Ccg
             if (!XDebug.Verify(deck != null))
                 return -1;
 
+            // The save time is the deck's Last modified (the deck list's sort and stats).
+            deck.LastModified = XTime.Seconds;
+
             // A deck whose DBID is not in the list is added under a freshly issued DBID and made
             // current; a known one replaces the stored deck in place.
             int index = decks.FindIndex(ii => ii.Dbid == deck.Dbid);

@@ -117,7 +117,7 @@ namespace BrisaTec.Ccg
 		{
 			if (MainMenu2.IsInstantiated)
 			{
-				MainMenu2.Instance.PopPanel(EPanel.PortraitSelect);
+				MainMenu2.Instance.PopPanel(EPanel.PortraitSelect, true);
 			}
 		}
 

@@ -125,6 +125,14 @@ namespace BrisaTec.Ccg.Start
                 if (slug != null && !bundled.Contains(slug))
                     bundled.Add(slug);
             }
+            // The portrait frames PortraitFlairDb names (Portrait.SetPortraitFlair instantiates one under the
+            // portrait's flair object): a picture with blank placeholder art.
+            foreach (PortraitFlairData flair in WorldDatabase.Instance.GetPortraitFlairs())
+            {
+                string frame = "assets/resourcebundles/" + flair.Prefab.ToLowerInvariant() + ".prefab";
+                EngineLoop.RegisterPrefab(frame, () => EngineLoop.CreatePrefab(flair.Name, typeof(RectTransform), typeof(UnityEngine.UI.RawImage)));
+                bundled.Add(frame);
+            }
             // The tutorial's voice-overs, loaded by the names in its voice table: silent placeholders.
             GameObject voiceTable = EngineLoop.CreatePrefab("TutorialVoices", typeof(TutorialController));
             var voices = (Dictionary<string, string>)typeof(TutorialController).GetField("tableVoiceLookup",

@@ -179,6 +179,20 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheSignUpFormsMonthListReadsTheMonthsNames()
+        {
+            StartToLoginScreen();
+            TypeAndClickLogin("", "");
+            Menu.LoginPanel.RegisterAccountButton.Click();
+            Assert.True(Engine.RunUntil(() => RegisterInGamePanel.IsInstantiated && RegisterInGamePanel.Instance.IsActive(), 5), "no sign-up form");
+            UnityEngine.UI.Dropdown months = RegisterInGamePanel.Instance.BirthdayMonthDropdown.Instance;
+            MenuScreenTests.Pick(months, 5);
+            Assert.Equal(System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat.MonthNames.Take(12), months.options.Skip(1).Select(o => o.text));
+            Assert.Equal("May", months.captionText.text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void RegisterInGameChecksTheFormThenLogsInWithTheNewAccountsToken()
         {
             StartToLoginScreen();

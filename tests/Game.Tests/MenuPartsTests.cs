@@ -19,7 +19,7 @@ namespace BrisaTec.Ccg.Tests
         static PointerEventData LeftClick { get { return new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }; } }
 
         /// <summary>The start in stand-alone to the main menu on a welcomed profile (edit changes it first; home: a new start on the same saved data).</summary>
-        static ClientController MainMenu(Action<PlayerSaveData> edit = null, string home = null)
+        internal static ClientController MainMenu(Action<PlayerSaveData> edit = null, string home = null)
         {
             if (home == null)
             {
@@ -38,7 +38,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The main menu's Decks, then Edit on the equipped deck: the editor, its tutorial clicked away.</summary>
-        static DeckEditorUi OpenEditor(ClientController client)
+        internal static DeckEditorUi OpenEditor(ClientController client)
         {
             MainMenu2.Instance.DeckClick();
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
@@ -56,7 +56,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>A card of the collection view added to the deck (a middle click), then the TopBar's Back: the Back panel's button of the label.</summary>
-        static ProxyButton AddACardThenBack(ClientController client, DeckEditorUi editor, string label)
+        internal static ProxyButton AddACardThenBack(ClientController client, DeckEditorUi editor, string label)
         {
             BaseEditorCard card = editor.CollectionUi.GetComponentsInChildren<BaseEditorCard>()
                 .First(c => c.CardData.type == CardType.Creature && editor.Deck.GetCardCount(c.Guid) < client.Collection.GetCardCount(c.Guid));

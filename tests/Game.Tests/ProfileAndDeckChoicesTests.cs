@@ -1,0 +1,58 @@
+using BrisaTec.Util;
+using UnityEngine.UI;
+
+namespace BrisaTec.Ccg.Tests
+{
+    /// <summary>
+    /// Choices on the menus kept as the user makes them: a portrait frame picked in the portrait
+    /// picker (its OK back to the collection menu, the frame on the board's portrait), the deck
+    /// art picker's arts and a saved deck's time of change.
+    /// </summary>
+    [Collection("Engine")]
+    public class ProfileAndDeckChoicesTests
+    {
+        [Fact]
+        public void AFramePickedShowsOnThePortraitAndThePickersOKBringsBackTheCollectionMenu()
+        {
+            GUID bronze = (GUID)0x086e51130d78ee05ul;
+            ClientController client = BoardTests.MainMenuClient(save => save.Inventory.PortraitFlairs.Add(bronze));
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[2].Instance.Click();
+            Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
+            MenuScreenTests.Pick(PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance, 0);
+            PortraitSelectionUi.Instance.OKButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => client.PlayerData.PortraitFrame == bronze && !PortraitSelectionUi.Instance.gameObject.activeInHierarchy
+                && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy, 3), "no collection menu after OK");
+
+            GameController game = PlayMenuTests.BrawlStarted();
+            Assert.Equal(1, game.FrontPlayer.Portrait.portraitFlair.transform.childCount);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheArtPickerOffersTheDecksCardsArtAndASavedDeckKeepsItsSaveTime()
+        {
+            ClientController client = MenuPartsTests.MainMenu();
+            DeckEditorUi editor = MenuPartsTests.OpenEditor(client);
+            // The name button's screen: the new-deck art, each deck art of the deck's cards, then its path's.
+            editor.EditNameButton.Instance.Click();
+            ArtSelectorUi picker = editor.ArtSelectorUi;
+            Assert.True(Engine.RunUntil(() => picker.gameObject.activeInHierarchy, 2), "no art picker");
+            var arts = MTSingleton<CardDatabase>.Instance.byguid.Values.Where(c => editor.Deck.GetCardCount(c.guid) > 0).Select(c => c.deckArt).Where(a => a.IsValid).Prepend(Globals.NewDeckArt).Distinct()
+                .Append(MTSingleton<CardDatabase>.Instance.GetCardData(editor.Deck.PathPlayerModifier, "").deckArt);
+            Assert.True(arts.Count() > 2);
+            Assert.Equal(arts, picker.ScrollView.GetComponentsInChildren<DeckSlug>().Select(s => s.DeckArt));
+            picker.CancelButton.Instance.Click();
+
+            // Saved, the deck's Last modified is its save time.
+            long before = XTime.Seconds;
+            DBID deck = editor.Deck.Dbid;
+            MenuPartsTests.AddACardThenBack(client, editor, "Editor_SaveAndExit").Instance.Click();
+            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
+            Assert.InRange(client.GetDeck(deck).LastModified, before, XTime.Seconds);
+            Assert.DoesNotContain("Modified -", DeckManager.Instance.DeckStats.text);
+            StandAloneClient.AssertNoErrors();
+        }
+    }
+}

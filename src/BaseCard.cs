@@ -782,6 +782,8 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
                 LogicalContainer.Unzoom( this );
             }
         });
+		// A click anywhere puts the card away (a zoom hint's tips turn this off while they are up).
+		ModalStates.Instance.EnableClickToClear(ModalState.CardZoom);
 
 		SetState(CardState.Zooming);
 		SetLayer(Layers.AboveOverlay);

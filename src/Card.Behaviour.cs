@@ -333,8 +333,11 @@ namespace BrisaTec.Ccg
         {
             var owner = Owner;
             var targeting = SceneSingleton<TargetingController>.Instance;
+            var game = SceneSingleton<GameController>.Instance;
+            // While the board shows the other team's turn, only the play card out of turn window takes a card.
             if (owner == null || !owner.IsUiEnabled || !IsInHand || PendingCast || targeting.IsTargeting
-                || ModalStates.Instance.IsSelectionDisabled()) {
+                || ModalStates.Instance.IsSelectionDisabled()
+                || (game.CurrentInViewPlayer.TeamIndex != owner.TeamIndex && game.SGame.GamePhase != GamePhaseT.PlayCardOutOfTurn)) {
                 eventData.pointerDrag = null;
                 return;
             }

@@ -30,6 +30,23 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ACardDraggedWhileTheBoardShowsTheOpponentsTurnGoesBackToTheHand()
+        {
+            BoardTests.MainMenuClient();
+            GameController game = PlayMenuTests.BrawlStarted();
+            Player local = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 60));
+            Pointer.Click(local.endTurnButton.gameObject);
+            // The rules are back at the user's turn while the board still shows the opponent's: a card dragged onto the mana bar then is not burned.
+            Assert.True(Engine.RunUntil(() => game.CurrentInViewPlayer == local.Opposite && game.SGame.IsPlayersTurn(local.Index), 60));
+            Card card = local.Hand.Cards.First(c => c.CardData.IsBurnable);
+            Pointer.Drag(card.gameObject, local.ManaBar.dropZone.gameObject);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 30));
+            Assert.True(card.IsInHand && Me(game).hand.Any(c => c.Iid == card.Iid) && Me(game).IsBurnActionAvailable);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ACreatureDroppedOnAFreeLaneIsSummonedThere()
         {
             GameController game = BoardTests.PuzzlePasted("p1 hand: EmberImp\np1 deck: EmberImp\np1 mana: 1\np2 deck: TideSprite\n");

@@ -275,9 +275,9 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void AGraveyardWithCardsOpensTheCardWheelWhenClickedAndItsCardZoomsOnADoubleClick()
+        public void AGraveyardWithCardsOpensTheCardWheelWhenClickedItsCardZoomsOnADoubleClickAndAClickPutsItAway()
         {
-            GameController game = PuzzlePasted("p1 hand: Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
+            GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
             Player local = game.LocalPlayer;
             SPlayer me = game.SGame.GetPlayer(local.Index);
             // The spell cast at the opponent lies in the user's graveyard; his click on the pile opens it in the wheel.
@@ -292,7 +292,12 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(game.CardWheel.Background.gameObject, over: card.gameObject);
             Pointer.Click(game.CardWheel.Background.gameObject, over: card.gameObject);
             Assert.True(Engine.RunUntil(() => card.IsZoomed, 5));
-            EngineLoop.RunFrame();
+            // A click on the overlay puts the card away, another closes the wheel; his next spell reaches the rules.
+            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Assert.True(Engine.RunUntil(() => !card.IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
+            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Assert.True(Engine.RunUntil(() => !game.CardWheel.IsActive && UsersTurn(game), 5));
+            PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetPlayer(local.Index).hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
             StandAloneClient.AssertNoErrors();
         }
 

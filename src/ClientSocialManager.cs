@@ -1594,6 +1594,7 @@ namespace BrisaTec.Ccg
 			switch (message.Type)
 			{
 			case SocialNotify.Login:
+			case SocialNotify.Logout:
 			case SocialNotify.EnterGame:
 			case SocialNotify.ExitGame:
 			case SocialNotify.Block:

@@ -8,13 +8,14 @@ using UnityEngine.SceneManagement;
 namespace BrisaTec.Ccg.Start
 {
     /// <summary>
-    /// Usage: Start [--standalone | --login EMAIL PASSWORD [--queue Versus|Ranked|TwoHG [--concede TURN]]] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
+    /// Usage: Start [--standalone | --login EMAIL PASSWORD [--code CODE] [--queue Versus|Ranked|TwoHG [--concede TURN]]] [--frames N] [-SiteConfigUrl URL -MaintenanceModeStatusUrl URL]
     /// Loads InitialLoad and runs frames until MainMenu2's login panel (or, with a remembered
     /// login, the main menu; with a saved browser login, its resumed "Connecting..." box) shows.
     /// With --standalone it
     /// then switches the network options to stand-alone as a user does (escape menu, Options, the
     /// network page's toggle, Apply) and runs until the main menu shows the local profile. With
-    /// --login it types the e-mail and password into the login panel, clicks Login, and runs until
+    /// --login it types the e-mail and password into the login panel, clicks Login (with --code, types
+    /// the two-factor code into the code panel and clicks Submit), and runs until
     /// the main menu shows the account's data (the server named by ClientSettings' URLs); with
     /// --queue it then plays an online game of that match type to its end screen (Program.Queue.cs).
     /// Exits 0 on success, 1 if a step is not reached within the frame budget.
@@ -50,7 +51,8 @@ namespace BrisaTec.Ccg.Start
                     Console.Error.WriteLine("--concede takes the turn to concede on (0 the first)");
                     return 2;
                 }
-                int started = Run(args[login + 1], args[login + 2], maxFrames);
+                i = Array.IndexOf(args, "--code");
+                int started = Run(args[login + 1], args[login + 2], maxFrames, i >= 0 && i + 1 < args.Length ? args[i + 1] : null);
                 return started != 0 || queue < 0 ? started : Queue(matchType, concede, maxFrames);
             }
             return Run(standAlone, maxFrames);
@@ -60,7 +62,7 @@ namespace BrisaTec.Ccg.Start
         /// The start online: as a user, the login panel's e-mail and password, then Login; 0 once
         /// the main menu shows the account's data.
         /// </summary>
-        public static int Run(string email, string password, int maxFrames)
+        public static int Run(string email, string password, int maxFrames, string code = null)
         {
             int started = Run(false, maxFrames);
             if (started != 0)
@@ -83,6 +85,15 @@ namespace BrisaTec.Ccg.Start
                 return Fail("Login did not become clickable after the e-mail and password were typed");
             menu.LoginPanel.LoginButton.Instance.Click();
             XDebug.Log("Start: logging in as {0} to {1}", email, MTSingleton<ClientSettings>.Instance.SiteConfigUrl);
+            if (code != null)
+            {
+                if (!EngineLoop.RunUntil(() => menu.TFAPanel.IsActive, maxFrames))
+                    return Fail("the two-factor code panel did not show");
+                EngineLoop.RunFrame();
+                menu.TFAPanel.PasscodeField.text = code;
+                menu.TFAPanel.SubmitButton.Instance.Click();
+                XDebug.Log("Start: two-factor code submitted");
+            }
 
             if (!EngineLoop.RunUntil(() => MainMenuShows() || GameDialog.CurrentText != null, maxFrames) || !MainMenuShows())
                 return Fail("the main menu did not show the account within " + maxFrames + " frames after Login (" + GameDialog.CurrentText + ")");
@@ -222,6 +233,7 @@ namespace BrisaTec.Ccg.Start
                 XDebug.Log("Start: collection: {0} cards, {1} distinct", client.Collection.Count, client.Collection.UniqueCount);
             if (client.Inventory != null)
                 XDebug.Log("Start: inventory: {0} items", client.Inventory.Count);
+            XDebug.Log("Start: social lists {0}", client.Social != null ? "received" : "missing");
             TopBar bar = TopBar.Instance;
             if (bar != null)
                 XDebug.Log("Start: the menu shows equipped deck '{0}'; top bar gold {1}, premium {2}, essence {3}, boosters {4}",

@@ -387,7 +387,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             return new PlayerProfileData
             {
                 Id = account.Id,
-                Online = account.Session != null,
+                Online = account.Online,
                 Name = player.Name,
                 Pic = player.Portrait,
                 PortraitFrame = player.PortraitFrame,

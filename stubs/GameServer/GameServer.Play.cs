@@ -153,7 +153,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 await enterQueue(s, m.Token, MatchType.TwoHG, DBID.Invalid, false, queue.MatchGroupId).ConfigureAwait(false);
                 // The host's partner who accepted queues with him as his team, his client told as the host's is.
                 PendingChallenge team;
-                if (Challenges.TryGetValue(queue.MatchGroupId, out team) && team.Challenger == s.Account && team.Accepted && team.Target.Session != null)
+                if (Challenges.TryGetValue(queue.MatchGroupId, out team) && team.Challenger == s.Account && team.Accepted && team.Target.Online)
                 {
                     await Push(team.Target, new QueueChallengeGame_FeCl(0, queue.MatchGroupId, null)).ConfigureAwait(false);
                     await enterQueue(team.Target.Session, 0, MatchType.TwoHG, DBID.Invalid, false, queue.MatchGroupId).ConfigureAwait(false);
@@ -476,8 +476,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             var match = new PlayMatch { GameId = DBID.Generate(DBID.Class.Game), MatchType = seat.MatchType };
             if (seat.MatchType == MatchType.TwoHG)
             {
-                // Two teams of two: partners who queued together, or two who queued alone.
-                List<PlaySeat> queued = MatchQueue.Where(q => q.MatchType == MatchType.TwoHG).ToList();
+                // Two teams of two: partners who queued together, or two who queued alone (a closed client's seat waits for its reconnect).
+                List<PlaySeat> queued = MatchQueue.Where(q => q.MatchType == MatchType.TwoHG && q.Account.Online).ToList();
                 var teams = queued.Where(q => q.GroupId.IsValid).GroupBy(q => q.GroupId).Where(g => g.Count() >= 2).Select(g => g.Take(2).ToList()).ToList();
                 List<PlaySeat> alone = queued.Where(q => !q.GroupId.IsValid).ToList();
                 for (int i = 0; i + 1 < alone.Count; i += 2)
@@ -488,7 +488,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             }
             else
             {
-                PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account);
+                PlaySeat other = MatchQueue.FirstOrDefault(q => q != seat && q.MatchType == seat.MatchType && q.Account != seat.Account && q.Account.Online);
                 if (other != null)
                     match.Seats.Add(other);
                 else if (!seat.AllowAi)

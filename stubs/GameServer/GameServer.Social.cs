@@ -62,7 +62,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return external || tokenLogin == null ? loginWithToken(s, login) : tokenLogin(s, m);
             };
             // A login gets the game settings and the social lists; the followers see the account online.
-            foreach (EMessage login in new[] { EMessage.LoginWithPassword, EMessage.LoginWithToken, EMessage.LoginAsGuest })
+            foreach (EMessage login in new[] { EMessage.LoginWithPassword, EMessage.LoginWithTwoFactor, EMessage.LoginWithToken, EMessage.LoginAsGuest })
             {
                 Func<Session, NetMessage, Task> inner;
                 if (!handlers.TryGetValue(login, out inner))
@@ -75,12 +75,23 @@ namespace BrisaTec.Ccg.ServerStandIn
                 };
             }
 
+            // A closed client back on a new connection is online to its followers again.
+            Func<Session, NetMessage, Task> reconnect = handlers[EMessage.LoginWithReconnectToken];
+            handlers[EMessage.LoginWithReconnectToken] = async (s, m) =>
+            {
+                Account back = account(((LoginWithReconnectTokenMessage)m).AccountId);
+                bool closed = back != null && back.Session != null && back.Session.Closed;
+                await reconnect(s, m).ConfigureAwait(false);
+                if (closed && back.Online)
+                    await notifyFollowers(back, SocialNotify.Login).ConfigureAwait(false);
+            };
+
             handlers[EMessage.SocialFindPlayer] = (s, m) =>
             {
                 var find = (SocialFindPlayer_ClFe)m;
                 List<NameIdPair> found;
                 lock (sync)
-                    found = Accounts.Where(a => a != s.Account && (!find.OnlineOnly || a.Session != null)
+                    found = Accounts.Where(a => a != s.Account && (!find.OnlineOnly || a.Online)
                             && a.Player.Name != null && a.Player.Name.IndexOf(find.SearchText ?? "", StringComparison.OrdinalIgnoreCase) >= 0)
                         .Take((int)find.MaxResults).Select(a => new NameIdPair(a.Id, a.Player.Name)).ToList();
                 return Send(s, new SocialFindPlayerResults_FeCl(m.Token, found), true);
@@ -242,7 +253,25 @@ namespace BrisaTec.Ccg.ServerStandIn
             await notifyFollowers(s.Account, SocialNotify.Login).ConfigureAwait(false);
         }
 
-        /// <summary>The account's followers hear it came online, entered or left a game (its entry then tells the game, which they can watch).</summary>
+        /// <summary>A connection closed without Log Out: its account is offline to the others (its followers hear it went offline), its session kept for a reconnect.</summary>
+        private async Task connectionClosed(Connection c)
+        {
+            await gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                Session s = c.Session;
+                if (s.Connection != c || s.Account == null || s.Account.Session != s)
+                    return;
+                s.Closed = true;
+                await notifyFollowers(s.Account, SocialNotify.Logout).ConfigureAwait(false);
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        /// <summary>The account's followers hear it came online, went offline, entered or left a game (its entry then tells the game, which they can watch).</summary>
         private async Task notifyFollowers(Account account, SocialNotify type)
         {
             foreach (Account follower in followersOf(account.Id))
@@ -289,7 +318,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             return new ClientSocialFriend(other.Id, other.Player.Name, ++socialSeq)
             {
                 Pic = other.Player.Portrait,
-                LastOnline = other.Session != null ? DateTime.MaxValue : DateTime.UtcNow,
+                LastOnline = other.Online ? DateTime.MaxValue : DateTime.UtcNow,
                 Flags = flags,
                 MatchType = game != null ? game.Setup.MatchType : MatchType.None,
                 GameId = game != null ? game.Id : DBID.Invalid,
@@ -408,7 +437,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                     break;
                 case SocialAction.Challenge1v1:
                 case SocialAction.Challenge2v2Ally:
-                    if (other.Session == null || blockingOf(other.Id).Contains(me.Id))
+                    if (!other.Online || blockingOf(other.Id).Contains(me.Id))
                     {
                         await Send(s, new SocialAction_FeCl(m.Token, m.Action, friend(me, other), m.GameId, "ChallengeUnavailable"), true).ConfigureAwait(false);
                         return;
@@ -521,7 +550,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 return;
             }
             if (m.MatchType != MatchType.Versus && m.MatchType != MatchType.TwoHG || players.Count != GameSetup.GetPlayerCountFromMatchType(m.MatchType)
-                || players.Distinct().Count() != players.Count || players.Any(p => p == null || p.Session == null))
+                || players.Distinct().Count() != players.Count || players.Any(p => p == null || !p.Online))
             {
                 await Send(s, new ErrorMessage(m.Token, "PlayersUnavailable"), true).ConfigureAwait(false);
                 return;

@@ -48,6 +48,8 @@ namespace BrisaTec.Ccg.ServerStandIn
             public ulong LastSentSeq;
             public ulong LastRecvSeq;
             public ulong ReconnectToken;
+            /// <summary>Its connection closed without Log Out: offline to the others until a reconnect takes the session up.</summary>
+            public bool Closed;
             // Reliable messages sent to the client (seq, frame), kept until acknowledged.
             public readonly List<KeyValuePair<ulong, string>> Unacknowledged = new List<KeyValuePair<ulong, string>>();
         }
@@ -61,6 +63,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             public string LoginToken;
             public PlayerData Player;
             public Session Session;
+            public bool Online { get { return Session != null && !Session.Closed; } }
         }
 
         private const Json.OptionFlags WireFlags = Json.OptionFlags.Transmit | Json.OptionFlags.DoNotMask;
@@ -375,6 +378,7 @@ namespace BrisaTec.Ccg.ServerStandIn
             }
             lock (sync)
                 connections.Remove(c);
+            await connectionClosed(c).ConfigureAwait(false);
         }
 
         private async Task handleFrame(Connection c, string frame)
@@ -443,6 +447,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 if (old == null || old.ReconnectToken != reconnectToken)
                     return false;
                 old.Connection = c;
+                old.Closed = false;
                 c.Session = old;
                 old.ReconnectToken = nextReconnectToken++;
                 received = old.LastRecvSeq;

@@ -20,7 +20,7 @@ namespace BrisaTec.Ccg.Tests
         private static MainMenu2 Menu { get { return MainMenu2.Instance; } }
 
         /// <summary>A second player: a connection of its own that sends its messages directly, logged in to a second account.</summary>
-        private sealed class RawPlayer : IDisposable
+        internal sealed class RawPlayer : IDisposable
         {
             private readonly ClientWebSocket socket = new ClientWebSocket();
             public readonly ConcurrentQueue<NetMessage> Received = new ConcurrentQueue<NetMessage>();

@@ -513,6 +513,46 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ATwoFactorLoginHasItsSocialListsAndTheOrganizersChallengeReachesIt()
+        {
+            server.TwoFactorCodes[server.Default] = ServerStandIn.Program.TwoFactorCode;
+            GameServer.Account organizer = Player("Organizer");
+            organizer.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
+            GameServer.Account opponent = Player("Opponent");
+            NewProcess();
+            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(GameServer.Email, GameServer.Password, 3600, ServerStandIn.Program.TwoFactorCode.ToString()));
+            client = ClientController.Instance;
+            Assert.NotNull(client.Social);
+
+            var players = new List<NameIdPair> { new NameIdPair(opponent.Id, opponent.Player.Name), new NameIdPair(server.AccountId, server.Player.Name) };
+            server.Receive(organizer, new TourneyOrganizerChallenge_ClFe(3, MatchType.Versus, players, DBID.Invalid, false)).Wait();
+            Assert.True(Until(() => Social.CanAcceptChallenge(opponent.Id)));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AFriendsClientClosedWithoutLogOutReadsOfflineAndIsNotPaired()
+        {
+            GameServer.Account organizer = Player("Organizer");
+            organizer.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
+            StartLoggedIn();
+            GameServer.Account friend;
+            using (var closed = new OnlinePlayTests.RawPlayer(server, "Friendly"))
+            {
+                friend = closed.Account;
+                Follow(friend);
+                Assert.Equal(Localization.Get("SocialStatus_Online"), FriendEntry(friend).Status.text);
+            }
+            // Closed without Log Out: his entry reads offline and the organizer's pairing of him is refused; his session waits for a reconnect.
+            Assert.True(Until(() => FriendEntry(friend).Status.text == Localization.Get("SocialStatus_Offline")), "still online");
+            var players = new List<NameIdPair> { new NameIdPair(friend.Id, friend.Player.Name), new NameIdPair(server.AccountId, server.Player.Name) };
+            server.Receive(organizer, new TourneyOrganizerChallenge_ClFe(3, MatchType.Versus, players, DBID.Invalid, false)).Wait();
+            Assert.Empty(server.Challenges);
+            Assert.NotNull(friend.Session);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheTournamentTilesShowAndAPairedPlayerAcceptsTheOrganizersChallengeIntoTheGame()
         {
             GameServer.Account organizer = Player("Organizer");

@@ -1651,6 +1651,7 @@ namespace BrisaTec.Ccg
 					if (saved != null)
 					{
 						deck.Dbid = saved.Dbid;
+						deck.LastModified = saved.LastModified;
 					}
 					playerData.SetDeck(deck);
 					LastEditedDeck = deck.Dbid;

@@ -65,6 +65,7 @@ namespace BrisaTec.Ccg.ServerStandIn
                 PlayerData player = s.Account.Player;
                 if (!player.DeckList.HasDeck(deck.Dbid))
                     deck.Dbid = DBID.Generate(DBID.Class.Deck);
+                deck.LastModified = XTime.Seconds;
                 player.SetDeck(deck);
                 return Send(s, new DeckSaveResponse_FeCl(m.Token, deck), true);
             };

@@ -48,6 +48,15 @@ namespace BrisaTec.Ccg.Start
                     altar.DoneButton.Events.onClick.AddListener(data => altar.OnDonePressed(false));
                 if (altar.NextPackButton != null && altar.NextPackButton.Events != null)
                     altar.NextPackButton.Events.onClick.AddListener(data => altar.OnDonePressed(true));
+                // Its drop target's saved event trigger: a pack dragged over it threatens to open, dropped there it opens.
+                EventTrigger target = SceneKit.Child(altar.gameObject, "DropTarget").AddComponent<EventTrigger>();
+                foreach ((EventTriggerType id, Action<PointerEventData> call) in new (EventTriggerType, Action<PointerEventData>)[]
+                    { (EventTriggerType.Drop, altar.OnDropTargetDrop), (EventTriggerType.PointerEnter, altar.OnDropTargetPointerEnter), (EventTriggerType.PointerExit, altar.OnDropTargetPointerExit) })
+                {
+                    EventTrigger.Entry entry = new EventTrigger.Entry { eventID = id };
+                    entry.callback.AddListener(data => call((PointerEventData)data));
+                    target.triggers.Add(entry);
+                }
             });
 
             // The GameDatabase prefab's art tables are indexed by colour, rarity, card type or
@@ -96,8 +105,8 @@ namespace BrisaTec.Ccg.Start
             // scene shows card tooltips through its tooltip manager.
             SceneKit.Shape<DeckEditorUi>(editor =>
             {
-                EditorLayout(editor.HorizontalEditorLayout, editor.histogramToggleH, out editor.collectionPanelH, out editor.deckPanelH);
-                EditorLayout(editor.VerticalEditorLayout, editor.histogramToggleV, out editor.collectionPanelV, out editor.deckPanelV);
+                EditorLayout(editor.HorizontalEditorLayout, false, editor.histogramToggleH, out editor.collectionPanelH, out editor.deckPanelH);
+                EditorLayout(editor.VerticalEditorLayout, true, editor.histogramToggleV, out editor.collectionPanelV, out editor.deckPanelV);
                 foreach (Transform tutorials in new[] { editor.tutorialsH, editor.tutorialsV })
                 {
                     if (tutorials == null)
@@ -121,6 +130,24 @@ namespace BrisaTec.Ccg.Start
                     canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
                 TooltipManager(editor);
                 Gallery(editor);
+                // The canvas is drawn by the scene's camera, standing back from its middle so that a
+                // canvas unit is a pixel (the editor's drops test the views' rects through it); the
+                // tooltip cameras see what it sees, and their contents lie on the canvas.
+                if (canvas != null && canvas.renderMode == RenderMode.ScreenSpaceOverlay && canvas.worldCamera != null)
+                {
+                    canvas.renderMode = RenderMode.ScreenSpaceCamera;
+                    canvas.planeDistance = Screen.height / 2f / Mathf.Tan(canvas.worldCamera.fieldOfView / 2f * Mathf.Deg2Rad);
+                    ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+                    canvas.worldCamera.transform.position = new Vector3(0f, 0f, -canvas.planeDistance);
+                    UITooltipManager tooltips = canvas.GetComponentInChildren<UITooltipManager>(true);
+                    foreach (Camera camera in new[] { tooltips.DefaultCamera, tooltips.AboveOverlayCamera })
+                        camera.transform.position = canvas.worldCamera.transform.position;
+                    foreach (RectTransform content in new[] { tooltips.DefaultCanvasContent, tooltips.AboveOverlayCanvasContent })
+                        content.localScale = Vector3.one;
+                    // A zoomed card shows at twice the size of the views' cards.
+                    foreach (Transform target in new[] { editor.cardZoomTarget, editor.cardZoomTargetPath })
+                        target.localScale = new Vector3(200f, 200f, 200f);
+                }
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
             SceneKit.Shape<DeckStatsDialog>(dialog =>
@@ -545,7 +572,7 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<T>(tab.gameObject);
         }
 
-        private static void EditorLayout(GameObject layout, DraftPicksContainerResizer histogramToggle, out GameObject collectionPanel, out GameObject deckPanel)
+        private static void EditorLayout(GameObject layout, bool vertical, DraftPicksContainerResizer histogramToggle, out GameObject collectionPanel, out GameObject deckPanel)
         {
             collectionPanel = null;
             deckPanel = null;
@@ -561,6 +588,13 @@ namespace BrisaTec.Ccg.Start
                 Histogram(SceneKit.Child(layout, "Histogram"));
             if (histogramToggle != null)
                 histogramToggle.transform.SetParent(layout.transform, false);
+            // The views' places on the screen (from its middle): the collection above the deck's
+            // strip in the vertical layout, left of the deck's list in the horizontal one.
+            float w = Screen.width, h = Screen.height;
+            ((RectTransform)collection.transform).anchoredPosition = vertical ? new Vector2(0f, h / 8f) : new Vector2(-w / 8f, 0f);
+            ((RectTransform)collection.transform).sizeDelta = vertical ? new Vector2(w, h * 3f / 4f) : new Vector2(w * 3f / 4f, h);
+            ((RectTransform)deck.transform).anchoredPosition = vertical ? new Vector2(0f, -h * 3f / 8f) : new Vector2(w * 3f / 8f, 0f);
+            ((RectTransform)deck.transform).sizeDelta = vertical ? new Vector2(w, h / 4f) : new Vector2(w / 4f, h);
             collectionPanel = collection.Panel;
             deckPanel = deck.Panel;
         }

@@ -90,7 +90,7 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
         }
 
-        /// <summary>A drag with the left button from one object, over the board, released over another (or over nothing when to is null).</summary>
+        /// <summary>A drag with the left button from one object, over the board, released over another (or over nothing when to is null), which takes the drop before the dragged object's end.</summary>
         public static void Drag(GameObject from, GameObject to)
         {
             Enter(from);
@@ -113,6 +113,8 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
             Input.SetMouseButton(0, false);
             send<IPointerUpHandler>(from, (h, d) => h.OnPointerUp(d));
+            if (to != null)
+                send<IDropHandler>(to, (h, d) => h.OnDrop(d));
             send<IEndDragHandler>(from, (h, d) => h.OnEndDrag(d));
             data.dragging = false;
             data.pointerDrag = null;

@@ -226,5 +226,48 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.Main));
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void CardDraggedInTheEditorFromTheCollectionToTheDeckIsAddedAndBackRemoved()
+        {
+            ClientController client = MainMenu();
+            DeckEditorUi editor = OpenEditor(client);
+            uint count = editor.Deck.Count;
+            BaseEditorCard card = editor.CollectionUi.Cards.First(c => editor.Deck.GetCardCount(c.Guid) == 0 && Data(c.Guid).type == CardType.Creature);
+
+            // Hovered, it shows its tooltips; dropped on the deck view, a copy joins the deck (a slug there).
+            Pointer.Enter(card.gameObject);
+            Assert.True(Engine.RunUntil(() => card.IsTooltipVisible));
+            Pointer.Drag(card.gameObject, editor.DeckUi.gameObject);
+            BaseCardSlug slug = null;
+            Assert.True(Engine.RunUntil(() => (slug = editor.DeckUi.GetComponentsInChildren<BaseCardSlug>().FirstOrDefault(s => s.SourceCard?.Guid == card.Guid)) != null));
+            Assert.Equal(count + 1, editor.Deck.Count);
+
+            // The slug dropped on the collection view takes the copy out again.
+            Pointer.Drag(slug.gameObject, editor.CollectionUi.gameObject);
+            Assert.True(Engine.RunUntil(() => editor.Deck.GetCardCount(card.Guid) == 0 && editor.Deck.Count == count));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void PackDraggedOntoTheAltarOpens()
+        {
+            MainMenu();
+            // The collection menu's Packs tile: the scene shows a stack of the player's boosters.
+            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[1].Instance.Click();
+            PackOpeningStack stack = null;
+            Assert.True(Engine.RunUntil(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null));
+            int packs = stack.Quantity;
+
+            // The top pack dropped on the altar's drop target opens there: its cards are dealt, the stack has one fewer.
+            PackOpenAltar altar = PackOpeningController.Instance.Altar;
+            Pointer.Drag(stack.GetComponentInChildren<CardPack>().gameObject, altar.GetComponentInChildren<EventTrigger>().gameObject);
+            PackOpenCard[] slots = null;
+            Assert.True(Engine.RunUntil(() => (slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>()).Length > 0 && slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal)));
+            Assert.Equal(packs - 1, stack.Quantity);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -146,9 +146,10 @@ namespace BrisaTec.Ccg
 			GetPositionInHand(index < 0 ? visual.Count : index, out pos, out rot, out sca, false, false);
 		}
 
+		/// <summary>A zoomed card of the hand goes back to its place in the fan.</summary>
 		public void Unzoom(BaseCard card)
 		{
-			AdjustCardPositions(false);
+			card.Unzoom(CardState.IdleInHand, Layers.Default, false, () => AdjustCardPositions(false));
 		}
 
 		// ---------------------------------------------------------------- layout

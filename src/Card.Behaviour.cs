@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg
     /// creature/enchantment in play. Holds the card's presentation state (reveal, burn, stats
     /// shown, drag/drop) and moves between containers; animations end at their target poses.
     /// </summary>
-    public class Card : BaseCard, IPointerEnterHandler, IPointerExitHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
+    public class Card : BaseCard, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public SpriteRenderer factionStripe;
         public SpriteRenderer burnRing;
@@ -322,6 +322,19 @@ namespace BrisaTec.Ccg
             // A dragged card stays selected when the pointer leaves it (the tutorial's helpers read it so).
             if (!Dragging) {
                 SelectionController.PointerExited(this);
+            }
+        }
+
+        /// <summary>A right click zooms a hand card, as it does a creature, and puts the zoomed card back.</summary>
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Right) {
+                return;
+            }
+            if (CanBeUnzoomed()) {
+                Unzoom();
+            } else if (IsInHand && CanBeZoomed()) {
+                Zoom();
             }
         }
 

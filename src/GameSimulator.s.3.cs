@@ -281,6 +281,40 @@ namespace BrisaTec.Ccg
             return null;
         }
 
+        /// <summary>
+        /// A creature the player's setup has in play from the start: its card comes into play and
+        /// the creature is summoned to the lane, as a summon effect's is.
+        /// </summary>
+        public static string PlaceStartingCreature(SGame sgame, SPlayer splayer, int laneIdx, GUID guid, Presentation presentation)
+        {
+            SCard scard = new SCard(sgame, guid, splayer.Index, TargetZone.InPlay, CardFlags.None, false, true);
+            scard.RevealAll(sgame);
+            IID creatureIid = sgame.GenerateIID();
+            if (presentation.IsActive)
+            {
+                int playerIndex = splayer.Index;
+                IID cardIid = scard.Iid;
+                var owner = scard.owner;
+                CardData cardData = scard.CardData;
+                BurnState burnState = scard.BurnState;
+                CardFlags cardFlags = scard.Flags;
+                uint revealed = scard.revealed;
+                uint revealedStealth = scard.revealedStealth;
+                presentation.Sequence(cardIid, 0, () =>
+                {
+                    Card card = Card.Instantiate(cardData);
+                    if (XDebug.Verify(card != null))
+                    {
+                        card.Init(cardIid, cardData, burnState, owner, cardFlags, revealed, revealedStealth, false, true);
+                        card.SetState(CardState.InPlay);
+                        card.SetActive(false);
+                        GameController.TrackCard(owner, playerIndex, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, CardTracker.TrackedZone.InPlay);
+                    }
+                });
+            }
+            return SummonCreature(sgame, creatureIid, scard, splayer, laneIdx, presentation);
+        }
+
         public static string SummonCreature(SGame sgame, IID creatureIid, SCard scard, SPlayer splayer
                                             , int laneIdx, Presentation presentation
                                             )

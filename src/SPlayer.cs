@@ -1065,6 +1065,16 @@ namespace BrisaTec.Ccg
 				}
 			}
 			PresentDefaultRelics(presentation);
+			// The setup's creatures in play from the start, one a lane from the player's first
+			// (an invalid guid leaves its lane empty).
+			if (setupData != null && setupData.StartingInPlayCards != null)
+			{
+				int laneLow, laneHigh;
+				GetLaneIndexes(out laneLow, out laneHigh);
+				for (int ii = 0; ii < setupData.StartingInPlayCards.Length; ++ii)
+					if (setupData.StartingInPlayCards[ii].IsValid)
+						GameSimulator.PlaceStartingCreature(sgame, this, laneLow + ii, setupData.StartingInPlayCards[ii], presentation);
+			}
 		}
 
 		public void BeginPlayPhase(SGame sgame, bool activeTurn, bool draw)

@@ -78,6 +78,9 @@ namespace BrisaTec.Ccg.Start
                     RewardView<RewardsControllerPortraitFlair>(rewards.PortraitFlairAnimator);
                     RewardView<RewardsControllerEmote>(rewards.EmoteAnimator);
                 }
+                // The placeholder a zoomed hand card leaves in the hand.
+                if (prefabs.placeholder != null && prefabs.placeholder.GetComponent<Placeholder>() == null)
+                    prefabs.placeholder.AddComponent<Placeholder>();
                 if (prefabs.CardHistogramColorSegments == null || prefabs.CardHistogramColorSegments.Length == 0)
                 {
                     prefabs.CardHistogramColorSegments = new RectTransform[(int)ManaType.Count];

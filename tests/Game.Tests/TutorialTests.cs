@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
@@ -143,7 +144,7 @@ namespace BrisaTec.Ccg.Tests
                     GUID card = cast.GetComponentInChildren<Card>(true).CardGuid;
                     Card inHand = local.Hand.Cards.First(c => c.CardGuid == card);
                     Lane lane = LaneAt(game, cast.lerpToggleTransform.PositionOn);
-                    Pointer.Drag(inHand.gameObject, inHand.CardType == CardType.Creature ? lane.gameObject : lane.CreatureInLane.gameObject);
+                    Pointer.Drag(inHand.gameObject, inHand.CardType == CardType.Spell ? lane.CreatureInLane.gameObject : lane.gameObject);
                     done.Add((inHand.CardType == CardType.Creature ? "summon" : "cast") + turn);
                 }
                 else if (attack != null && !attack.HideTutorial)
@@ -238,7 +239,8 @@ namespace BrisaTec.Ccg.Tests
             });
             PlayMenuTests.ClickTile("Menu_Story");
             StoryPanel.Instance.NextChapterButton.Click();
-            EngineLoop.RunFrame();
+            // The panel scrolls to the episode in progress.
+            Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story002Guid, 10));
             StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
             GameController game = BoardTests.CombatStarted();
             Assert.Equal(MissionDatabase.Story002Guid, game.SGame.GameSetup.MissionGuid);
@@ -263,6 +265,45 @@ namespace BrisaTec.Ccg.Tests
             SaysAndClick("Game2_EndTurnBeforeBurn0");
             Assert.True(me.IsCurrentTurn);
             Assert.False(game.SGame.GetPlayer(me.Index).EndTurnReady);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheThirdMissionFollowsTheSecondOnTheStoryPanelAndIsGuidedToItsEnd()
+        {
+            // A player who has won the first two missions (the third follows the second); its episode clicked in the Story panel.
+            BoardTests.MainMenuClient(save =>
+            {
+                save.Missions.InProgress.Clear();
+                save.Missions.Complete.UnionWith(new[] { MissionDatabase.Story001Guid, MissionDatabase.Story002Guid });
+            });
+            PlayMenuTests.ClickTile("Menu_Story");
+            StoryPanel.Instance.NextChapterButton.Click();
+            Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story003Guid, 10));
+            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
+            GameController game = BoardTests.CombatStarted();
+            Assert.Equal(MissionDatabase.Story003Guid, game.SGame.GameSetup.MissionGuid);
+
+            // His first turn (the opponent moves first): the dialog asks him to zoom in on the muse; his right click does.
+            Player me = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
+            Card muse = Names("Game3_Zoom0", me);
+            Assert.Contains(Loc("Hint_Zoom", Name(muse)), Texts());
+            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => muse.IsZoomed && !TutorialController.IsTutorialActive(), 10));
+            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => !muse.IsZoomed && BoardTests.UsersTurn(game), 10));
+
+            // He burns a card, summons the muse and ends the turn; then follows the steps: the Stone Mother's defence, the trapeze cast on her lane.
+            Pointer.Drag(me.Hand.Cards.First(c => c != muse && c.CardGuid != TutorialController.ShadowTrapezeCardGuid).gameObject, me.ManaBar.dropZone.gameObject);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 10));
+            Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && me.Creatures.Any(), 20));
+            Pointer.Click(me.endTurnButton.gameObject);
+            (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 3);
+            Assert.Contains(Loc("Game3_Defender0", Localization.Get("StoneMother")), shown);
+            Assert.Contains("cast2", done);
+            Assert.Contains(Loc("Game3_LaneEnchantmentCastStoneMother0"), shown);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -47,7 +47,13 @@ namespace BrisaTec.Ccg.Tests
         static void SaysAndClick(string key, params string[] args)
         {
             Says(key, args);
-            Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.gameObject.activeSelf && Dialog.AdvanceIndicatorLerp.IsOn, 10), "the dialog offered no click");
+            ClickWhenOffered();
+        }
+
+        /// <summary>Waits until the dialog offers to go on (and no turn's marquee covers it), then clicks it.</summary>
+        static void ClickWhenOffered()
+        {
+            Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.gameObject.activeSelf && Dialog.AdvanceIndicatorLerp.IsOn && !ModalStates.Instance.IsActive(ModalState.BetweenTurns), 10), "the dialog offered no click");
             Pointer.Click(Dialog.ClickableArea);
         }
 
@@ -277,6 +283,42 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(MatchType.Puzzle, game.MatchType);
             GuideClickedAway(game);
             Assert.True(TutorialController.CanEndTurn());
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheTenthMissionFromTheStoryPanelShowsThePathStepByStepAndPlaysToItsEnd()
+        {
+            // A player who won the story missions before the tenth, each recorded as the game records a win (the one the data
+            // chains to it then in progress); its episode, current in the Story panel, clicked.
+            BoardTests.MainMenuClient(save =>
+            {
+                for (GUID won = MissionDatabase.Story001Guid; won != MissionDatabase.Story010Guid; won = WorldDatabase.Instance.GetMission(won).FollowedBy)
+                    MissionController.Complete(save.Missions, won);
+            });
+            PlayMenuTests.ClickTile("Menu_Story");
+            StoryPanel.Instance.NextChapterButton.Click();
+            Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug.MissionData.Guid == MissionDatabase.Story010Guid, 10));
+            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
+            GameController game = BoardTests.CombatStarted();
+            Assert.Equal(MissionDatabase.Story010Guid, game.SGame.GameSetup.MissionGuid);
+
+            // The popup on paths; its OK, then the dialog below on the path, whose clicks show the path's hints in turn.
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Story010_Intro")), 30), "no intro popup");
+            XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
+            Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
+            ok.Click();
+            SaysAndClick("Path");
+            Assert.Equal("BottomDialog", Dialog.transform.parent.name);
+            foreach (string hint in new[] { "Hint_Path", "Hint_PathZoom" })
+            {
+                Assert.True(Engine.RunUntil(() => Texts().Contains(Loc(hint)), 10), hint);
+                ClickWhenOffered();
+            }
+            Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive() && !Texts().Contains(Loc("Hint_PathZoom")), 10));
+
+            // The user plays on to the game's end.
+            FollowTheTutorial(game, ownMovesFrom: 1);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -107,7 +107,7 @@ namespace BrisaTec.Ccg.Tests
         /// with no step running, he plays his own moves. The texts the tutorial showed and the moves
         /// it had him make, each with his turn's number ("burn2", "summon1", "cast3", "attack2", "power3").
         /// </summary>
-        internal static (HashSet<string> shown, HashSet<string> done) FollowTheTutorial(GameController game, int ownMovesFrom = int.MaxValue)
+        internal static (HashSet<string> shown, HashSet<string> done) FollowTheTutorial(GameController game, int ownMovesFrom = int.MaxValue, Func<bool> until = null)
         {
             Player local = game.LocalPlayer;
             string powerHint = Loc("FastTutorial_Power_Hint");
@@ -126,6 +126,8 @@ namespace BrisaTec.Ccg.Tests
                 TutorialHelperAttack attack = TutorialController.Instance.GetComponentInChildren<TutorialHelperAttack>();
                 SPlayer rules = game.SGame.GetPlayer(local.Index);
                 GameAction move;
+                if (until != null && until())
+                    return true;
                 if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.gameObject.activeSelf && dialog.AdvanceIndicatorLerp.IsOn)
                     Pointer.Click(dialog.ClickableArea);
                 else if (ModalStates.Instance.IsActive(ModalState.Tutorial) && FullScreenOverlay.Instance.IsClickEnabled)
@@ -201,6 +203,24 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheUserMovesFirstInTheFirstMissionSoOnlyHisOwnBurnsCompleteItsBurnSteps()
+        {
+            GameController game = FirstMission();
+            Player me = game.LocalPlayer;
+            Assert.True(me.IsCurrentTurn);
+            Card burn = CardToBurn(me);
+            // The step waits for his burn: its "Well done" comes only once he has burned.
+            Assert.False(Engine.RunUntil(() => Dialog.DialogText.text == Loc("BurnCard_CardBurned0"), 3));
+            Pointer.Drag(burn.gameObject, me.ManaBar.dropZone.gameObject);
+            Says("BurnCard_CardBurned0");
+            (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 4);
+            // Turn three's burn step ends with its outro once he burned on that turn.
+            Assert.Contains(Loc("Burn3_Outro0"), shown);
+            Assert.Contains("burn3", done);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void AnotherCardThanTheOneTheStepNamesIsRefusedTheBurnWithItsMessage()
         {
             GameController game = FirstMission();
@@ -226,10 +246,9 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        [Fact]
-        public void TheSecondMissionsTutorialOpensWithItsBurnStepAndRemindsOfTheUnspentBurnAtTheEndOfATurn()
+        /// <summary>A player past the first mission, the second in progress: its episode's art clicked in the Story panel, its intro popup's OK clicked.</summary>
+        static GameController SecondMission()
         {
-            // A player past the first mission, the second in progress; its episode's art clicked in the Story panel.
             BoardTests.MainMenuClient(save =>
             {
                 save.Missions.InProgress.Remove(MissionDatabase.Story001Guid);
@@ -246,6 +265,13 @@ namespace BrisaTec.Ccg.Tests
             XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
             Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
             ok.Click();
+            return game;
+        }
+
+        [Fact]
+        public void TheSecondMissionsTutorialOpensWithItsBurnStepAndRemindsOfTheUnspentBurnAtTheEndOfATurn()
+        {
+            GameController game = SecondMission();
             // The dialog, now in the centre, asks for a burn, which the hint shows.
             Says("Game2_BurnA0");
             Assert.Equal("CenterDialog", Dialog.transform.parent.name);
@@ -263,6 +289,20 @@ namespace BrisaTec.Ccg.Tests
             SaysAndClick("Game2_EndTurnBeforeBurn0");
             Assert.True(me.IsCurrentTurn);
             Assert.False(game.SGame.GetPlayer(me.Index).EndTurnReady);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ASpellDraggedOntoTheOpponentsPortraitIsAcceptedWhileTheSecondMissionsTutorialRuns()
+        {
+            GameController game = SecondMission();
+            Player me = game.LocalPlayer;
+            // The steps followed to his second turn, his Firebolt is dragged onto her portrait.
+            FollowTheTutorial(game, until: () => game.SGame.Turn >= 2 && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive());
+            Card firebolt = me.Hand.Cards.First(c => c.Name == "Firebolt");
+            int health = me.Opposite.CurHealth;
+            BoardTests.PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetEntity<SCard>(firebolt.Iid), game.SGame.GetPlayer(me.Opposite.Index).BuildActionTarget()));
+            Assert.True(Engine.RunUntil(() => game.SGame.GetPlayer(me.Opposite.Index).CurHealth == health - 2, 10));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -17,9 +17,10 @@ namespace BrisaTec.Util
 
         public bool HasBits { get { return bits != 0ul; } }
 
+        /// <summary>A negative index (a player's lane, -1) is set only in All.</summary>
         public bool IsSet(int index)
         {
-            return index >= 0 && index < 64 && (bits & (1ul << index)) != 0ul;
+            return index < 0 ? bits == ulong.MaxValue : index < 64 && (bits & (1ul << index)) != 0ul;
         }
 
         public void Set(int index)

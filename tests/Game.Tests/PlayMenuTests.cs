@@ -206,10 +206,9 @@ namespace BrisaTec.Ccg.Tests
             ClickTile("Menu_Story");
             // The next chapter's first episode is centred; its art is clicked.
             StoryPanel.Instance.NextChapterButton.Click();
-            EngineLoop.RunFrame();
+            Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story001Guid, 10));
             StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
             GUID mission = slug.MissionData.Guid;
-            Assert.Equal(MissionDatabase.Story001Guid, mission);
             slug.ArtButton.Instance.Click();
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Story, game.MatchType);

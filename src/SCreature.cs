@@ -349,8 +349,8 @@ namespace BrisaTec.Ccg
         #region Actions
         /// <summary>
         /// The creature's own turn begins: its actions are refreshed (Immobile creatures get no
-        /// move) and the turn flags cleared. Both sides fire their begin triggers and drop
-        /// abilities that expire at the beginning of a turn.
+        /// move) and shown on the board, and the turn flags cleared. Both sides fire their begin
+        /// triggers and drop abilities that expire at the beginning of a turn.
         /// </summary>
         public bool BeginPlayPhase(SGame sgame, bool activeTurn)
         {
@@ -359,6 +359,7 @@ namespace BrisaTec.Ccg
                 flags &= ~(CreatureFlags.MovedThisTurn | CreatureFlags.AttackedThisTurn | CreatureFlags.AttackedThisTurnUsingStandard);
                 standardActions = 1;
                 moveActions = (ushort)(hasEffect(CardEffectFlag.Immobile) ? 0 : 1);
+                presentActions(sgame);
                 SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.BeginPlayPhase, this));
             }
             else

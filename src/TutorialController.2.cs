@@ -210,8 +210,10 @@ namespace BrisaTec.Ccg
 					{
 						// A tutorial that matches before the turn has begun is only marked pending
 						// and all game actions stay locked, so the player cannot act before it
-						// starts.
-						if (!HasTurnBegun)
+						// starts. The rules run ahead of the board, whose creatures and hand the
+						// steps read: on the tutorial player's turns after the game's first it waits
+						// until the board has shown all before it (the opponent's moves, the draw).
+						if (!HasTurnBegun || (TutorialPlayer.IsCurrentTurn && GameController.Instance.SGame.Turn > 0 && !GamePerformer.Instance.PresentationQueueEmpty))
 						{
 							// The loop breaks on the first match, so list order decides priority
 							// when two entries could start on the same turn.

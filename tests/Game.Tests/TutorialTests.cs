@@ -103,15 +103,15 @@ namespace BrisaTec.Ccg.Tests
         /// The user follows the tutorial until the game is over: he clicks its dialogs when they
         /// offer a click (the overlay when the step waits for a click anywhere), drags what its helpers show (the burn helper's card onto the mana bar, the
         /// cast helper's card onto its lane or the creature there, the attack helper's creature onto
-        /// the lane it points at), uses his power where its hint points, makes the attack or burn a
+        /// the lane it points at), uses his power or a creature's ability (on his wounded creature) where its hint points, makes the attack or burn a
         /// step leaves to him and ends the turns End Turn lets him end; from his turn ownMovesFrom on,
         /// with no step running, he plays his own moves. The texts the tutorial showed and the moves
-        /// it had him make, each with his turn's number ("burn2", "summon1", "cast3", "attack2", "power3").
+        /// it had him make, each with his turn's number ("burn2", "summon1", "cast3", "attack2", "power3", "ability1").
         /// </summary>
         internal static (HashSet<string> shown, HashSet<string> done) FollowTheTutorial(GameController game, int ownMovesFrom = int.MaxValue)
         {
             Player local = game.LocalPlayer;
-            string powerHint = Loc("FastTutorial_Power_Hint");
+            string powerHint = Loc("FastTutorial_Power_Hint"), abilityHint = Loc("Hint_Game4_AbilityMinion");
             var shown = new HashSet<string>();
             var done = new HashSet<string>();
             ulong seed = 0;
@@ -152,6 +152,14 @@ namespace BrisaTec.Ccg.Tests
                     Creature attacker = local.Creatures.Single(c => c.AnimationRoot.position == attack.lerpToggleTransform.PositionOff);
                     Pointer.Drag(attacker.gameObject, LaneAt(game, attack.lerpToggleTransform.PositionOn).gameObject);
                     done.Add("attack" + turn);
+                }
+                else if (Texts().Contains(abilityHint))
+                {
+                    // The creature the hint points at clicked, its ability's icon, then the wounded creature.
+                    Pointer.Click(local.Creatures.First(c => c.CanActivateAnyAbilities(true, true)).gameObject);
+                    Pointer.Click(game.CreatureActionMenu.Targets.Single().Icon.gameObject);
+                    Pointer.Click(local.Creatures.First(c => c.CurHealth < c.MaxHealth).gameObject);
+                    done.Add("ability" + turn);
                 }
                 else if (Texts().Contains(powerHint) && local.Power.CanActivate)
                 {
@@ -268,21 +276,27 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        [Fact]
-        public void TheThirdMissionFollowsTheSecondOnTheStoryPanelAndIsGuidedToItsEnd()
+        /// <summary>A player who has won the missions before it: the mission's episode, which the Story panel scrolls to, clicked; its game.</summary>
+        static GameController FromTheStoryPanel(GUID mission, params GUID[] won)
         {
-            // A player who has won the first two missions (the third follows the second); its episode clicked in the Story panel.
             BoardTests.MainMenuClient(save =>
             {
                 save.Missions.InProgress.Clear();
-                save.Missions.Complete.UnionWith(new[] { MissionDatabase.Story001Guid, MissionDatabase.Story002Guid });
+                save.Missions.Complete.UnionWith(won);
             });
             PlayMenuTests.ClickTile("Menu_Story");
             StoryPanel.Instance.NextChapterButton.Click();
-            Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story003Guid, 10));
+            Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == mission, 10));
             StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
             GameController game = BoardTests.CombatStarted();
-            Assert.Equal(MissionDatabase.Story003Guid, game.SGame.GameSetup.MissionGuid);
+            Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
+            return game;
+        }
+
+        [Fact]
+        public void TheThirdMissionFollowsTheSecondOnTheStoryPanelAndIsGuidedToItsEnd()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
 
             // His first turn (the opponent moves first): the dialog asks him to zoom in on the muse; his right click does.
             Player me = game.LocalPlayer;
@@ -304,6 +318,19 @@ namespace BrisaTec.Ccg.Tests
             Assert.Contains(Loc("Game3_Defender0", Localization.Get("StoneMother")), shown);
             Assert.Contains("cast2", done);
             Assert.Contains(Loc("Game3_LaneEnchantmentCastStoneMother0"), shown);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheFourthMissionsGuideHasTheUserMendTheWoundedValkyrieByTheGreaseMonkeysAbility()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story004Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid, MissionDatabase.Story003Guid);
+            // The opponent moves first: his scout wounds the valkyrie; the user follows the steps, then plays on from his second turn.
+            (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 2);
+            string[] names = { Localization.Get("GreaseMonkey"), Localization.Get("ValkyrieTough"), Localization.Get("FrekiScout") };
+            Assert.Contains(Loc("Game4_WoundedMinion0", names), shown);
+            Assert.Contains("ability1", done);
+            Assert.Contains(Loc("Game4_HealedMinion0", names), shown);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -78,6 +78,13 @@ namespace BrisaTec.Ccg
             var root = new GameObject("AnimationRoot");
             root.transform.SetParent(go.transform, false);
             creature.AnimationRoot = root.transform;
+            // The anchors the tutorial's hints point at: the power at the token's lower left, the health at its lower right.
+            creature.PowerTextAnchor = new GameObject("PowerTextAnchor").transform;
+            creature.PowerTextAnchor.SetParent(root.transform, false);
+            creature.PowerTextAnchor.localPosition = new Vector3(-0.4f, -0.4f, 0f);
+            creature.HealthTextAnchor = new GameObject("HealthTextAnchor").transform;
+            creature.HealthTextAnchor.SetParent(root.transform, false);
+            creature.HealthTextAnchor.localPosition = new Vector3(0.4f, -0.4f, 0f);
             return creature;
         }
 

@@ -208,15 +208,18 @@ namespace BrisaTec.Ccg
 				{
 					if (Tutorial.canStartAction())
 					{
-						// A tutorial that matches before the turn has begun is only marked pending
-						// and all game actions stay locked, so the player cannot act before it
+						// A tutorial that matches before the turn has begun, or on the user's turn
+						// while the board still shows the moves before it (the rules begin it
+						// first, and the steps read the board's creatures), is only marked pending
+						// and all game actions and End Turn stay locked, so the player cannot act before it
 						// starts.
-						if (!HasTurnBegun)
+						if (!HasTurnBegun || (TutorialPlayer.IsCurrentTurn && !GamePerformer.Instance.PresentationQueueEmpty))
 						{
 							// The loop breaks on the first match, so list order decides priority
 							// when two entries could start on the same turn.
 							pendingTutorial = true;
 							Lockouts.LockAllGameActions();
+							Lockouts.LockEndTurn();
 							break;
 						}
 						else if (ModalStates.IsInstantiated && ModalStates.Instance.IsActive())

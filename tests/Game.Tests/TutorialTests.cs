@@ -23,10 +23,10 @@ namespace BrisaTec.Ccg.Tests
             WelcomePanel.Instance.ContinueButton.Instance.Click();
             GameController game = PlayMenuTests.CombatStarted();
             Assert.Equal(MissionDatabase.Story001Guid, game.SGame.GameSetup.MissionGuid);
-            Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story001_Intro")), 30), "no intro popup");
-            // The game's start marquee shows, then ends.
+            // The game's start marquee shows, then ends; then the intro popup.
             Assert.True(Engine.RunUntil(() => ModalStates.Instance.IsActive(ModalState.BetweenTurns), 10), "no start marquee");
             Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.BetweenTurns), 10), "the start marquee stayed");
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story001_Intro")), 30), "no intro popup");
             return game;
         }
 
@@ -105,13 +105,22 @@ namespace BrisaTec.Ccg.Tests
             return burn != null ? GameAction.BuildBurn(sgame.GetEntity<SCard>(burn.Iid)) : null;
         }
 
+        /// <summary>A creature of his hand the step lets him cast summoned into the first lane the rules take it in (null if none).</summary>
+        static GameAction Summon(GameController game)
+        {
+            SPlayer me = game.SGame.GetPlayer(game.LocalPlayer.Index);
+            return game.LocalPlayer.Hand.Cards.Where(c => c.CardType == CardType.Creature && TutorialController.CanCast(c))
+                .SelectMany(c => Enumerable.Range(0, Globals.NumLanes2v2).Select(lane => GameAction.BuildSummon(game.SGame.GetEntity<SCard>(c.Iid), me.TeamIndex, lane)))
+                .FirstOrDefault(summon => BoardTests.Valid(game.SGame, me.Index, summon));
+        }
+
         /// <summary>
         /// The user follows the tutorial until the game is over: he clicks its dialogs when they
         /// offer a click (the overlay when the step waits for a click anywhere), drags what its helpers show (the burn helper's card onto the mana bar, the
         /// cast helper's card onto its lane or the creature there, the attack helper's creature onto
         /// the lane it points at), uses his power where its hint points, makes the attack or burn a
         /// step leaves to him and ends the turns End Turn lets him end; from his turn ownMovesFrom on,
-        /// with no step running, he plays his own moves. The texts the tutorial showed and the moves
+        /// with no step holding End Turn, he plays his own moves but his power (End Turn once he has none). The texts the tutorial showed and the moves
         /// it had him make, each with his turn's number ("burn2", "summon1", "cast3", "attack2", "power3").
         /// </summary>
         internal static (HashSet<string> shown, HashSet<string> done) FollowTheTutorial(GameController game, int ownMovesFrom = int.MaxValue, Func<bool> until = null)
@@ -171,12 +180,9 @@ namespace BrisaTec.Ccg.Tests
                     BoardTests.PlayByPointer(game, move);
                     done.Add((move.type == GameAction.Type.Attack ? "attack" : "burn") + turn);
                 }
-                else if (!TutorialController.IsTutorialActive() && turn >= ownMovesFrom && game.SGame.CanPerformAnyAction(local.Index))
-                {
-                    move = BoardTests.NextMove(game, local.Index, ++seed);
-                    if (move.type != GameAction.Type.Invalid)
-                        BoardTests.PlayByPointer(game, move);
-                }
+                else if (TutorialController.CanEndTurn() && !dialog.gameObject.activeInHierarchy && turn >= ownMovesFrom && game.SGame.CanPerformAnyAction(local.Index)
+                    && (move = Summon(game) ?? BoardTests.NextMove(game, local.Index, ++seed)).type is not (GameAction.Type.Invalid or GameAction.Type.EndTurn) && move.actor.type != ActionTarget.Type.Power)
+                    BoardTests.PlayByPointer(game, move);
                 else if (TutorialController.CanEndTurn() && !rules.EndTurnReady)
                     Pointer.Click(local.endTurnButton.gameObject);
                 return game.SGame.IsGameOver;
@@ -277,26 +283,34 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void TheSecondMissionsTutorialOpensWithItsBurnStepAndRemindsOfTheUnspentBurnAtTheEndOfATurn()
+        public void TheSecondMissionIsGuidedThroughItsBurnAndSummonStepsAndTheReminderToItsEnd()
         {
             GameController game = SecondMission();
-            // The dialog, now in the centre, asks for a burn, which the hint shows.
+            Player me = game.LocalPlayer;
+            // She moved first. The dialog, now in the centre, asks for a burn, which the hint shows.
             Says("Game2_BurnA0");
             Assert.Equal("CenterDialog", Dialog.transform.parent.name);
             Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_Game2_BurnA")), 10));
 
-            // A card burned, with no creature of the opponent's to face the turn's steps end; the turn ends.
-            Player me = game.LocalPlayer;
+            // His burn; the Minitaur, named with her Strigoi Pup, is dragged where the cast helper shows: the pup's lane.
             Pointer.Drag(me.Hand.Cards[0].gameObject, me.ManaBar.dropZone.gameObject);
-            Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive(), 15), "turn one's steps did not end");
+            Card minitaur = me.Hand.Cards.Single(c => c.CardGuid == TutorialController.MinitaurCardGuid);
+            Creature pup = me.Opposite.Creatures.Single();
+            SaysAndClick("Game2_SummonA0", Name(minitaur), Localization.Get(pup.Name));
+            Says("Game2_SummonB0", Name(minitaur), Localization.Get(pup.Name));
+            Assert.True(Engine.RunUntil(() => TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>() != null, 10));
+            Pointer.Drag(minitaur.gameObject, me.Team.GetLaneByIndex(pup.Lane).gameObject);
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_EndTurn")), 15), "no end turn hint");
             Pointer.Click(me.endTurnButton.gameObject);
 
             // Turn two: the end turn button, with the turn's burn still unspent, reminds of it in place of ending the turn.
-            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive(), 60), "turn two's steps did not begin");
+            Assert.True(Engine.RunUntil(() => game.SGame.Turn >= 2 && me.IsCurrentTurn && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive(), 60), "turn two's steps did not begin");
             Pointer.Click(me.endTurnButton.gameObject);
             SaysAndClick("Game2_EndTurnBeforeBurn0");
-            Assert.True(me.IsCurrentTurn);
             Assert.False(game.SGame.GetPlayer(me.Index).EndTurnReady);
+
+            // He plays on to the game's end.
+            FollowTheTutorial(game, ownMovesFrom: 2);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -493,6 +493,19 @@ namespace BrisaTec.Ccg
                 return;
             }
             SetState(CardState.PendingCast);
+            // A card cast one of several ways (Marching Orders: Left or Right) is cast the way the
+            // user picks on the casting choice panel; with none picked it goes back to the hand.
+            if (CardData.CastingChoices != null && CardData.CastingChoices.Count > 1 && !action.valueStore.ContainsKey(GameActionValueKeys.CastingChoice)) {
+                SceneSingleton<GameController>.Instance.CastingChoicePanel.Show(Localization.Get(Name), CardData.CastingChoices, choice => {
+                    if (choice == CastingChoice.None) {
+                        SnapBackToHand();
+                    } else {
+                        action.valueStore.Set(GameActionValueKeys.CastingChoice, choice);
+                        perform(action);
+                    }
+                });
+                return;
+            }
             if (GamePerformer.Instance.Perform(Owner, action, true, true) != null) {
                 SnapBackToHand();
             } else if (CardType != CardType.Creature) {

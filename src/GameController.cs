@@ -24,6 +24,7 @@ namespace BrisaTec.Ccg
 		public CardTracker cardTracker;
 		public BattleMat battleMat;
 		public CreatureActionMenu creatureActionMenu;
+		public CastingChoicePanel castingChoicePanel;
 		public ZoomTarget zoomTarget;
 		public Marquee marquee;
 		public WinLoseController winLoseController;
@@ -197,6 +198,7 @@ namespace BrisaTec.Ccg
 		public CardTracker CardTracker { get { return cardTracker; } }
 		public BattleMat BattleMat { get { return battleMat; } }
 		public CreatureActionMenu CreatureActionMenu { get { return creatureActionMenu; } }
+		public CastingChoicePanel CastingChoicePanel { get { return castingChoicePanel; } }
 		public Marquee Marquee { get { return marquee; } }
 		public StoryController StoryController { get { return storyController; } }
 		public ReplayUi ReplayUi { get { return replayUi; } }

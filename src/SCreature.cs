@@ -359,6 +359,7 @@ namespace BrisaTec.Ccg
                 flags &= ~(CreatureFlags.MovedThisTurn | CreatureFlags.AttackedThisTurn | CreatureFlags.AttackedThisTurnUsingStandard);
                 standardActions = 1;
                 moveActions = (ushort)(hasEffect(CardEffectFlag.Immobile) ? 0 : 1);
+                presentActions(sgame);
                 SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.BeginPlayPhase, this));
             }
             else
@@ -1012,6 +1013,11 @@ namespace BrisaTec.Ccg
                 result |= Creature.PresentationFlag.CanAttack;
             if (CanMove(sgame))
                 result |= Creature.PresentationFlag.CanMove;
+            // An ability whose cost needs no action may be used even with no action left.
+            var abilities = Abilities.GetAbilities(CardData);
+            for (int i = 0; i < abilities.Length; ++i)
+                if (isControllersTurn(sgame) && CanActivateAbility(sgame, sgame.GetPlayer(GetPlayerIdx(sgame)), abilities[i], i))
+                    result |= Creature.PresentationFlag.CanActivateAbility;
             return result;
         }
 

@@ -120,6 +120,22 @@ namespace BrisaTec.Ccg.Start
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
             });
 
+            // The casting choice panel starts hidden, as the board's saved scene has it; its buttons
+            // stack in the vertical layout its height is reckoned from, and its icons are the left
+            // and right arrows.
+            SceneKit.Shape<CastingChoicePanel>(panel =>
+            {
+                if (panel.ButtonsPanel != null && panel.ButtonsPanel.GetComponent<VerticalLayoutGroup>() == null)
+                    panel.ButtonsPanel.gameObject.AddComponent<VerticalLayoutGroup>();
+                if (panel.Sprites.Length == 0)
+                {
+                    panel.Sprites = new[] { Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)), Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)) };
+                    panel.Sprites[0].name = "option_left";
+                    panel.Sprites[1].name = "option_right";
+                }
+                panel.Awaken();
+            });
+
             // A text label shows its text through the Text beside it.
             SceneKit.Shape<BrisaTec.Util.XTextLabel>(label =>
             {

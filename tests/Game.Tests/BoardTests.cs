@@ -126,6 +126,9 @@ namespace BrisaTec.Ccg.Tests
                 case GameAction.Type.CastSpell or GameAction.Type.CastSpellOutOfTurn:
                     // A spell needing no target is released over the board (his first lane).
                     Pointer.Drag(OnBoard(game, action.actor), on ?? local.GetLaneByIndex(0).gameObject);
+                    // A spell cast one of several ways asks which: the first is clicked.
+                    if (game.CastingChoicePanel.gameObject.activeSelf)
+                        Pointer.Click(game.CastingChoicePanel.ButtonsPanel.GetComponentInChildren<CastingChoiceButton>().Button.gameObject);
                     break;
                 case GameAction.Type.Summon or GameAction.Type.SummonOutOfTurn or GameAction.Type.EnchantLane or GameAction.Type.EnchantLaneOutOfTurn
                     or GameAction.Type.CastArtifact or GameAction.Type.CastArtifactOutOfTurn

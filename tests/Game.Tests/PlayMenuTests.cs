@@ -235,16 +235,22 @@ namespace BrisaTec.Ccg.Tests
             slug.ArtButton.Instance.Click();
             GameController game = CombatStarted();
             // The user follows the tutorial: he clicks on its dialogs, burns the card its burn helper
-            // shows, uses his power (the infusion, which needs no target) where its hint points and ends the turns End Turn
-            // lets him end; the Old Tutor's script plays its cards turn by turn, then its AI plays on.
+            // shows, uses his power (the infusion, which needs no target) where its hint points, makes
+            // the casts, uses and attacks its steps ask for (Marching Orders' side picked on the
+            // casting choice panel) and ends the turns End Turn lets him end; he wins on turn six.
             Player local = game.LocalPlayer;
             (HashSet<string> said, HashSet<string> done) = TutorialTests.FollowTheTutorial(game);
-            Assert.Contains(done, d => d.StartsWith("burn"));
+            Assert.Contains("burn1", done);
+            Assert.Contains("summon1", done);
             Assert.Contains(done, d => d.StartsWith("power"));
+            // The rules took the power's use and the side picked for Marching Orders.
+            var actions = Enumerable.Range(0, game.History.GameActionCount).Select(i => game.History.GameAction(i).Action).ToList();
+            Assert.Contains(actions, a => a.type == GameAction.Type.ActivateAbility && a.actor.type == ActionTarget.Type.Power && a.actor.playerIdx == local.Index);
+            Assert.Contains(actions, a => a.type == GameAction.Type.CastSpell && a.TryGetValue(GameActionValueKeys.CastingChoice, out CastingChoice side) && side == CastingChoice.Left);
             Assert.Contains(said, text => text.Contains("your mana grew by one"));
             Assert.DoesNotContain(said, text => text.Contains("FastTutorial_"));
             StandAloneClient.AssertNoErrors();
-            Assert.Contains(game.SGame.GetPlayer(local.Opposite.Index).Lanes.Creatures, c => c?.CardGuid == AITutorial01.ValkyrieToughCardGuid);
+            Assert.True(game.SGame.GetPlayer(local.Index).IsWinner);
         }
 
         /// <summary>The Puzzle tile's panel (from level 3).</summary>

@@ -102,7 +102,18 @@ namespace BrisaTec.Ccg.Tests
                         return attack;
                 }
             Card burn = local.Hand.Cards.FirstOrDefault(c => TutorialController.CanBurn(c) && BoardTests.Valid(sgame, local.Index, GameAction.BuildBurn(sgame.GetEntity<SCard>(c.Iid))));
-            return burn != null ? GameAction.BuildBurn(sgame.GetEntity<SCard>(burn.Iid)) : null;
+            if (burn != null || TutorialController.CanEndTurn() || local.Hand.Cards.All(TutorialController.CanCast))
+                return burn != null ? GameAction.BuildBurn(sgame.GetEntity<SCard>(burn.Iid)) : null;
+            // A cast, an artifact's or creature's ability, or a move a step singling it out (locking the hand's other casts) allows with no helper to show it.
+            SPlayer me = sgame.GetPlayer(local.Index);
+            var moves = local.Hand.Cards.Where(TutorialController.CanCast).Select(c => sgame.GetEntity<SCard>(c.Iid)).SelectMany(c => c.CardData.type == CardType.Artifact
+                    ? me.PlayerModifierSlots.Select(slot => GameAction.BuildCastArtifact(c, slot))
+                    : new[] { GameAction.BuildCastSpell(c, them.BuildActionTarget()) })
+                .Concat(me.PlayerModifiers.Where(m => m != null && TutorialController.CanActivate(local.PlayerModifiers[m.SlotIndex]))
+                    .SelectMany(m => local.Creatures.Where(TutorialController.CanTarget).Select(c => GameAction.BuildActivateAbility(m, ActionTarget.BuildCreature(sgame.GetEntity<SCreature>(c.Iid)), 0))))
+                .Concat(local.Creatures.Where(TutorialController.CanActivateAbilities).Select(c => GameAction.BuildActivateAbility(sgame.GetEntity<SCreature>(c.Iid), ActionTarget.None, 0)))
+                .Concat(local.Creatures.Where(TutorialController.CanMove).SelectMany(c => local.Lanes.Where(l => TutorialController.CanMoveToLane(c, l)).Select(l => GameAction.BuildMove(sgame.GetEntity<SCreature>(c.Iid), me.TeamIndex, l.Index))));
+            return moves.FirstOrDefault(m => BoardTests.Valid(sgame, local.Index, m));
         }
 
         /// <summary>
@@ -169,7 +180,7 @@ namespace BrisaTec.Ccg.Tests
                 else if (TutorialController.IsTutorialActive() && (move = AllowedMove(game)) != null)
                 {
                     BoardTests.PlayByPointer(game, move);
-                    done.Add((move.type == GameAction.Type.Attack ? "attack" : "burn") + turn);
+                    done.Add((move.type == GameAction.Type.Attack ? "attack" : move.type == GameAction.Type.Burn ? "burn" : move.type.ToString()) + turn);
                 }
                 else if (!TutorialController.IsTutorialActive() && turn >= ownMovesFrom && game.SGame.CanPerformAnyAction(local.Index))
                 {

@@ -1013,6 +1013,11 @@ namespace BrisaTec.Ccg
                 result |= Creature.PresentationFlag.CanAttack;
             if (CanMove(sgame))
                 result |= Creature.PresentationFlag.CanMove;
+            // An ability whose cost needs no action may be used even with no action left.
+            var abilities = Abilities.GetAbilities(CardData);
+            for (int i = 0; i < abilities.Length; ++i)
+                if (isControllersTurn(sgame) && CanActivateAbility(sgame, sgame.GetPlayer(GetPlayerIdx(sgame)), abilities[i], i))
+                    result |= Creature.PresentationFlag.CanActivateAbility;
             return result;
         }
 

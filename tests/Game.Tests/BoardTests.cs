@@ -194,16 +194,19 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void CreaturesKilledInALessonLeaveTheBoardForTheGraveyard()
+        public void CreaturesKilledInABrawlLeaveTheBoardForTheGraveyard()
         {
             MainMenuClient();
-            TutorialMenuController.LoadSceneAsync();
-            Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectOfType<TutorialMenuController>() != null && !ClientController.Instance.IsSceneChanging));
-            UnityEngine.Object.FindObjectOfType<TutorialMenuController>().transform.Find("Play").GetComponent<XButton>().Click();
-            GameController game = CombatStarted();
-
-            PlayOwnMoves(game, () => Dead(game) >= 2);
-            Assert.True(Dead(game) >= 2, "no creature died before the game's end");
+            GameController game = PlayMenuTests.BrawlStarted();
+            // A brawl over before two deaths is followed by another (Play Again).
+            for (int brawl = 1; ; brawl++)
+            {
+                PlayOwnMoves(game, () => Dead(game) >= 2);
+                if (Dead(game) >= 2)
+                    break;
+                Assert.True(brawl < 4, "no creature died before the games' ends");
+                game = PlayAgain(game);
+            }
             GraveyardsAsInTheGame(game);
             // The next move validates the board against the game that no longer holds the dead.
             PlayOwnMoves(game, () => false);

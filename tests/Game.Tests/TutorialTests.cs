@@ -181,9 +181,9 @@ namespace BrisaTec.Ccg.Tests
                     Pointer.Drag(attacker.gameObject, LaneAt(game, attack.lerpToggleTransform.PositionOn).gameObject);
                     done.Add("attack" + turn);
                 }
-                else if (Texts().Contains(abilityHint))
+                else if (Texts().Contains(abilityHint) && game.SGame.GameSetup.MissionGuid == MissionDatabase.Story004Guid)
                 {
-                    // The creature the hint points at clicked, its ability's icon, then the wounded creature.
+                    // Story004's hint (the compact tutorial's reads the same): the creature it points at clicked, its ability's icon, then the wounded creature.
                     Pointer.Click(local.Creatures.First(c => c.CanActivateAnyAbilities(true, true)).gameObject);
                     Pointer.Click(game.CreatureActionMenu.Targets.Single().Icon.gameObject);
                     Pointer.Click(local.Creatures.First(c => c.CurHealth < c.MaxHealth).gameObject);

@@ -860,14 +860,15 @@ namespace BrisaTec.Ccg
 						{
 							// Values captured above are read inside the closure, so the animation
 							// shows the attacker state as it was before ResolveCombat changes it.
-							float animLength = Combat.BeginAttackCreature(attackerCreature, defenderCreature, preCombatAttackerLane, preCombatDefenderLane, animationAttackPower, combatContext.overrunDamage > 0);
-							XDebug.Verify(XMath.Approximately(animLength, beginAttackLength), "ResolveAttack() animLength != beginAttackLength");
-
-							// ensure that client and server predict the same stats
+							// ensure that client and server predict the same stats (before the attack's
+							// events, whose tutorial steps look for another creature able to attack)
 							attackerCreature.Flags                  = creatureFlags;
 							attackerCreature.PresentationFlags      = presentationFlags;
 							attackerCreature.StandardActions        = standardActions;
 							attackerCreature.MoveActions            = moveActions;
+							float animLength = Combat.BeginAttackCreature(attackerCreature, defenderCreature, preCombatAttackerLane, preCombatDefenderLane, animationAttackPower, combatContext.overrunDamage > 0);
+							XDebug.Verify(XMath.Approximately(animLength, beginAttackLength), "ResolveAttack() animLength != beginAttackLength");
+
 							attackerCreature.Controller?.UpdateCreatureActionIndicators();
 							attackerCreature.SetAttackBuff(animationAttackPower, attackBonus);
 

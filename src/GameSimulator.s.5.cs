@@ -90,6 +90,12 @@ namespace BrisaTec.Ccg
 					guard = default(ParamGuard);
 					if (XDebug.Verify(condition, guard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\GameCore\\GameSimulator.s.cs", 2996))
 					{
+						// The attacker's state is shown before the attack's events (a tutorial step
+						// looks for another creature able to attack).
+						attackerCreature.Flags = attackerFlags;
+						attackerCreature.PresentationFlags = attackerPresentationFlags;
+						attackerCreature.StandardActions = attackerStandardActions;
+						attackerCreature.MoveActions = attackerMoveActions;
 						float attackPlayerTime = Combat.BeginAttackPlayer(attackerCreature, defendingPlayer, animationAttackPower, targetLane);
 						if (!XMath.Approximately(attackPlayerTime, beginAttackLength))
 						{
@@ -97,10 +103,6 @@ namespace BrisaTec.Ccg
 							guard = default(ParamGuard);
 							XDebug.LogWarning(message, guard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\GameCore\\GameSimulator.s.cs", 3001);
 						}
-						attackerCreature.Flags = attackerFlags;
-						attackerCreature.PresentationFlags = attackerPresentationFlags;
-						attackerCreature.StandardActions = attackerStandardActions;
-						attackerCreature.MoveActions = attackerMoveActions;
 						attackerCreature.Controller.UpdateCreatureActionIndicators();
 						attackerCreature.SetAttackBuff(animationAttackPower, animationAttackBonus);
 						FxUtil.Play(attackerCreature.CardData?.AttackFx, attackerCreature);

@@ -1014,10 +1014,14 @@ namespace BrisaTec.Ccg
             if (CanMove(sgame))
                 result |= Creature.PresentationFlag.CanMove;
             // An ability whose cost needs no action may be used even with no action left.
-            var abilities = Abilities.GetAbilities(CardData);
-            for (int i = 0; i < abilities.Length; ++i)
-                if (isControllersTurn(sgame) && CanActivateAbility(sgame, sgame.GetPlayer(GetPlayerIdx(sgame)), abilities[i], i))
-                    result |= Creature.PresentationFlag.CanActivateAbility;
+            if (isControllersTurn(sgame))
+            {
+                var abilities = Abilities.GetAbilities(CardData);
+                SPlayer player = sgame.GetPlayer(GetPlayerIdx(sgame));
+                for (int i = 0; i < abilities.Length && (result & Creature.PresentationFlag.CanActivateAbility) == 0; ++i)
+                    if (CanActivateAbility(sgame, player, abilities[i], i))
+                        result |= Creature.PresentationFlag.CanActivateAbility;
+            }
             return result;
         }
 

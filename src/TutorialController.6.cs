@@ -95,7 +95,7 @@ namespace BrisaTec.Ccg
 				{
 					// Checks after every burn so the multi-color hint appears as soon as a burn
 					// gives the player a second color.
-					setTutorialEventAction(TutorialEvent.BurnEnd, TutorialGameSeven_CheckBurnColor);
+					setTutorialEventAction(TutorialEvent.BurnEnd, (args) => TutorialGameSeven_CheckBurnColor());
 				}
 
 				setTutorialEventAction(TutorialEvent.EndTurn, (args) =>
@@ -123,14 +123,8 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		private void TutorialGameSeven_CheckBurnColor(TutorialEventParams args)
+		private void TutorialGameSeven_CheckBurnColor()
 		{
-			// The opponent's burn, still shown as the step begins, ends here too: wait on for the user's own.
-			if (args.player != TutorialPlayer)
-			{
-				setTutorialEventAction(TutorialEvent.BurnEnd, TutorialGameSeven_CheckBurnColor);
-				return;
-			}
 			if (getPlayerHasMultiColorGems(TutorialPlayer))
 			{
 				ShowTutorialHintInfoAutoHide(GetTutorialLoc("Hint_MultiColorGems"), getTutorialHintOffset(TutorialPlayer.ManaBar.transform, new Vector2(0f, 40f)), TutorialHintInfoArrow.Down, 6f, 0f);

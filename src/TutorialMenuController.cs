@@ -131,6 +131,12 @@ namespace BrisaTec.Ccg
             LoadTutorial((int)GetTutorialLevel() + 1);
         }
 
+        public void OnBackClicked()
+        {
+            // The main menu starts the scene stack anew, dropping this menu's own entry.
+            ClientController.Instance.LoadMainMenu();
+        }
+
         public static void SetTutorialLevel(TutorialLevel level)
         {
             PlayerPrefs.SetInt("TutorialLevel", (int)level);

@@ -486,13 +486,14 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>
-        /// A saved click event: the button's click calls the method on the target. A copy of its
-        /// object calls the copy of its target.
+        /// A saved click event: the button's click calls the method on the target (a static method
+        /// on its class, when given the class). A copy of its object calls the copy of its target.
         /// </summary>
         public class SavedClick : MonoBehaviour
         {
             public Component Button;
             public MonoBehaviour Target;
+            public Type TargetType;
             public string Method;
 
             public static void Add(Component button, MonoBehaviour target, string method)
@@ -503,6 +504,12 @@ namespace BrisaTec.Ccg.Start
                 click.Button = button;
                 click.Target = target;
                 click.Method = method;
+            }
+
+            public static void Add(Component button, Type type, string method)
+            {
+                Add(button, (MonoBehaviour)null, method);
+                button.GetComponent<SavedClick>().TargetType = type;
             }
 
             private void Start()
@@ -517,7 +524,7 @@ namespace BrisaTec.Ccg.Start
 
             private void Call()
             {
-                Target.GetType().GetMethod(Method).Invoke(Target, null);
+                (TargetType ?? Target.GetType()).GetMethod(Method).Invoke(Target, null);
             }
         }
 

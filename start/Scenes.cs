@@ -185,6 +185,8 @@ namespace BrisaTec.Ccg.Start
             MainMenu2 menu = SceneKit.Add<MainMenu2>(canvas);
             // The band's cards (the paths and powers) show their tooltips through the scene's tooltip manager.
             MenuShapes.TooltipManager(menu.BandLoadInPanelParent);
+            // Beside the main menu's buttons, the lessons button: its saved click loads the tutorial lessons menu.
+            MenuShapes.SavedClick.Add(SceneKit.Child(menu.PlayerProfile.gameObject, "Lessons").AddComponent<Button>(), typeof(TutorialMenuController), "LoadSceneAsync");
             // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.
             if (menu.EscapeMenu != null)
                 menu.EscapeMenu.gameObject.SetActive(false);

@@ -113,7 +113,8 @@ namespace BrisaTec.Ccg.Start
                     credits.Names[i] = SceneKit.Child(credits.gameObject, "Name" + i).AddComponent<Text>();
             });
             // The tutorial lessons: one carousel of previews per lesson, one completion mark per
-            // lesson (hidden until passed), and the Play button (its saved click starts the next lesson).
+            // lesson (hidden until passed), the Play button (its saved click starts the next lesson) and
+            // the Back button (its saved click returns to the main menu).
             SceneKit.Shape<TutorialMenuController>(menu =>
             {
                 menu.CarouselSeconds = 3f;
@@ -128,6 +129,7 @@ namespace BrisaTec.Ccg.Start
                     menu.CompletionMarks.Add(mark);
                 }
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
+                SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Back")).SetClickAction(menu.OnBackClicked);
             });
             // The social panels: the community panel's labelled tabs and the find-player dialog's
             // tabs (its tab prefab labelled) sit in toggle groups; each of the organizer's slot containers holds a player slot,

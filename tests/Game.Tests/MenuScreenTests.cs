@@ -268,10 +268,10 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void ALessonWonUnlocksTheNextInTheTutorialMenu()
+        public void TheMainMenuOpensTheTutorialMenuWhereALessonWonUnlocksTheNext()
         {
             Start();
-            TutorialMenuController.LoadSceneAsync();
+            Pointer.Click(MainMenu2.Instance.PlayerProfile.transform.Find("Lessons").gameObject);
             Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectOfType<TutorialMenuController>() != null && !ClientController.Instance.IsSceneChanging));
             TutorialMenuController menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
             Assert.True(menu.LessonCarousels[0].activeSelf);
@@ -293,6 +293,12 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(TutorialLevel.Attack, TutorialMenuController.GetTutorialLevel());
             Assert.True(menu.CompletionMarks[0].activeSelf);
             Assert.True(menu.LessonCarousels[1].activeSelf);
+
+            // Back returns to the main menu.
+            Pointer.Click(menu.transform.Find("Back").gameObject);
+            Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && MainMenu2.IsInstantiated && !ClientController.Instance.IsSceneChanging, 30));
+            EngineLoop.RunFrame();
+            Assert.Equal(EPanel.Main, ClientController.Instance.CurrentPanel);
             StandAloneClient.AssertNoErrors();
         }
     }

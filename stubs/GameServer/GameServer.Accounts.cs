@@ -91,13 +91,15 @@ namespace BrisaTec.Ccg.ServerStandIn
             };
             handlers[EMessage.Logout] = (s, m) =>
             {
+                Account account = s.Account;
                 lock (sync)
                 {
                     if (s.Account != null && s.Account.Session == s)
                         s.Account.Session = null;
                     s.Account = null;
                 }
-                return Task.CompletedTask;
+                // His followers hear he went offline, as when his connection closes without Log Out.
+                return account != null && !account.Online ? notifyFollowers(account, SocialNotify.Logout) : Task.CompletedTask;
             };
             handlers[EMessage.LoginNotification] = (s, m) =>
             {

@@ -553,6 +553,47 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AFollowerSeesAPlayerWhoLogsOutGoOffline()
+        {
+            StartLoggedIn();
+            using (var follower = new OnlinePlayTests.RawPlayer(server, "Friendly"))
+            {
+                follower.Send(new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow));
+                Assert.NotNull(follower.Wait<SocialAction_FeCl>(10, m => m.Action == SocialAction.Follow));
+                // The player's Log Out, from the main menu's escape menu and its confirmation: his follower hears he went offline.
+                MainMenu2.Instance.OnBackButtonPressed();
+                Assert.True(Until(() => MainMenu2.Instance.EscapeMenu.gameObject.activeInHierarchy), "no escape menu");
+                MainMenu2.Instance.EscapeMenu.Concede.Instance.Click();
+                Assert.True(StandAloneClient.ClickDialog(0));
+                SocialNotify_FeCl offline = follower.Wait<SocialNotify_FeCl>(10, n => n.Type == SocialNotify.Logout);
+                Assert.NotNull(offline);
+                Assert.Equal(server.AccountId, offline.Other.AccountId);
+                Assert.NotEqual(DateTime.MaxValue, ((ClientSocialFriend)offline.Other).LastOnline);
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void AChallengeTheServerRefusesSaysWhy()
+        {
+            GameServer.Account friend = Player("Friendly");
+            StartLoggedIn();
+            Follow(friend);
+            // The friend blocks the player, who still sees him online: the entry's Challenge and its confirmation are refused in words.
+            server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Block)).Wait();
+            Assert.Equal(Localization.Get("SocialStatus_Online"), FriendEntry(friend).Status.text);
+            FriendEntry(friend).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            CommunityPanel.Instance.ContextMenu.Items.Single(i => i.Label.Text == Localization.Get("ContextMenu_Challenge")).OnPointerClick(new PointerEventData(EventSystem.current));
+            Assert.True(Until(() => GameDialog.CurrentText == Localization.GetFormatted("ChallengeConfirmation", "Friendly")), "no confirmation");
+            Assert.True(StandAloneClient.ClickDialog(0));
+            Assert.True(Until(() => GameDialog.CurrentText == Localization.Get("ChallengeUnavailable")), "no refusal");
+            Assert.True(StandAloneClient.ClickDialog(0));
+            Assert.True(Until(() => GameDialog.CurrentText == null));
+            Assert.Null(client.Social.CurrentChallenge);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheTournamentTilesShowAndAPairedPlayerAcceptsTheOrganizersChallengeIntoTheGame()
         {
             GameServer.Account organizer = Player("Organizer");

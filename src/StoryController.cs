@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using UnityEngine;
+using UnityEngine.UI;
 using BrisaTec;
 using BrisaTec.Util;
 
@@ -8,6 +9,9 @@ namespace BrisaTec.Ccg
 {
 	public class StoryController : MonoBehaviour
 	{
+		/// <summary>The view each entry of the sequence shows its translated text on, at its anchor.</summary>
+		public Text StoryText;
+
 		StorySequence current;
 		Action onEnd;
 		Coroutine playing;
@@ -30,7 +34,7 @@ namespace BrisaTec.Ccg
 			}
 			current = sequence;
 			this.onEnd = onEnd;
-			playing = StartCoroutine(play(sequence.CalcSequenceLength()));
+			playing = StartCoroutine(play(sequence));
 		}
 
 		public void Stop()
@@ -43,19 +47,35 @@ namespace BrisaTec.Ccg
 			finish();
 		}
 
-		IEnumerator play(float length)
+		IEnumerator play(StorySequence sequence)
 		{
-			float end = Time.time + length;
+			float start = Time.time;
+			float end = start + sequence.CalcSequenceLength();
 			while (Time.time < end)
 			{
+				// Each entry shows from its start to its end; a later entry shows over an earlier one.
+				float time = Time.time - start;
+				show(sequence.Sequence.FindLast(story => time >= story.TimeStart && time < story.TimeEnd));
 				yield return null;
 			}
 			playing = null;
 			finish();
 		}
 
+		void show(StoryData story)
+		{
+			StoryText.gameObject.SetActive(story != null);
+			if (story != null)
+			{
+				StoryText.text = Localization.Get(story.Text);
+				// The anchors from TopLeft to BottomRight are the text's nine alignments, in order.
+				StoryText.alignment = (TextAnchor)(story.Anchor - StoryData.AnchorType.TopLeft);
+			}
+		}
+
 		void finish()
 		{
+			show(null);
 			var end = onEnd;
 			current = null;
 			onEnd = null;

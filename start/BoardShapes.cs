@@ -224,6 +224,20 @@ namespace BrisaTec.Ccg.Start
                     portrait.gameObject.AddComponent<Animator>();
             });
 
+            // The story's texts show on a canvas of their own, drawn through the main camera over the
+            // board: its text spans the canvas (an entry's anchor aligns it) and is saved hidden.
+            SceneKit.Shape<StoryController>(story =>
+            {
+                Canvas canvas = story.GetComponent<Canvas>() ?? story.gameObject.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.ScreenSpaceCamera;
+                canvas.worldCamera = Camera.main;
+                RectTransform text = story.StoryText.rectTransform;
+                text.anchorMin = Vector2.zero;
+                text.anchorMax = Vector2.one;
+                text.sizeDelta = Vector2.zero;
+                story.StoryText.gameObject.SetActive(false);
+            });
+
             // The portrait's context menu items (emotes, profile, follow) show their labels in a text under the button.
             SceneKit.Shape<PortraitContextMenu>(menu =>
             {

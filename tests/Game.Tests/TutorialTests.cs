@@ -351,6 +351,23 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheFirstMissionsIntroShowsItsTextAtItsAnchorOverTheBoardUntilItsEnd()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story001Guid);
+            StoryData intro = WorldDatabase.Instance.storydb.GetStorySequence(MissionDatabase.Story001Guid, StoryTriggerEvent.Intro).Sequence.Single();
+            Text view = game.StoryController.StoryText;
+            // The mission's script plays its intro: the entry's translated text shows, in the middle.
+            Assert.True(Engine.RunUntil(() => game.StoryController.IsPlaying && view.gameObject.activeInHierarchy && view.text == Localization.Get("Story001_Intro"), 30), "the intro showed no text");
+            Assert.Equal(TextAnchor.MiddleCenter, view.alignment);
+            float shown = Time.time;
+            // It stays until the entry's end, when the intro ends.
+            Assert.True(Engine.RunUntil(() => !view.gameObject.activeInHierarchy, 10), "the intro's text stayed");
+            Assert.True(Time.time - shown >= intro.TimeEnd - intro.TimeStart - 0.1f, $"the intro's text went after {Time.time - shown}s");
+            Assert.False(game.StoryController.IsPlaying);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void TheThirdMissionFollowsTheSecondOnTheStoryPanelAndIsGuidedToItsEnd()
         {
             GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);

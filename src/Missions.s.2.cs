@@ -313,7 +313,7 @@ namespace BrisaTec.Ccg
 
 		/// <summary>
 		/// Completion is recorded under the parent GUID. The FollowedBy chain is then walked past
-		/// hidden or dev-only missions until one is added to InProgress.
+		/// hidden or dev-only missions until one is added to InProgress, or is in progress or complete already.
 		/// </summary>
 		public static void Complete(MissionState missionState, GUID missionGuid)
 		{
@@ -336,7 +336,7 @@ namespace BrisaTec.Ccg
 				{
 					break;
 				}
-				if (!missionData.Hide && TryAddMission(missionState, missionData.Guid))
+				if (!missionData.Hide && (missionState.InProgress.ContainsKey(missionData.Guid) || missionState.Complete.Contains(missionData.Guid) || TryAddMission(missionState, missionData.Guid)))
 				{
 					break;
 				}

@@ -62,7 +62,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The end screen shows the rewards (the user clicks through them), then its buttons; its main menu button, if shown, leads back.</summary>
-        static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true)
+        internal static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true)
         {
             bool shown = false;
             Assert.True(Engine.RunUntil(() =>

@@ -61,8 +61,8 @@ namespace BrisaTec.Ccg.Tests
             return game.GetRewards()?.ToList();
         }
 
-        /// <summary>The end screen shows the rewards (the user clicks through them), then its buttons; its main menu button, if shown, leads back.</summary>
-        static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true)
+        /// <summary>The end screen shows the rewards (the user clicks through them; texts gets the reward texts shown), then its buttons; its main menu button, if shown, leads back.</summary>
+        static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true, List<string> texts = null)
         {
             bool shown = false;
             Assert.True(Engine.RunUntil(() =>
@@ -70,6 +70,8 @@ namespace BrisaTec.Ccg.Tests
                 if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
                 {
                     shown = true;
+                    if (RewardsController.Instance.RewardPanel.IsOn)
+                        texts?.Add(RewardsController.Instance.RewardText.Text);
                     RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
                 }
                 WinLoseController screen = game.winLoseController;
@@ -215,8 +217,13 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
             // The mission's scenario script plays the mission's intro once the game has begun.
             Assert.True(Engine.RunUntil(() => game.StoryController.IsPlaying, 10), "the mission's script played no intro");
-            Assert.NotEmpty(OpponentConcedes(game));
-            EndScreenAndBackToTheMenu(game);
+            List<Rewards.Reward> rewards = OpponentConcedes(game);
+            Assert.NotEmpty(rewards);
+            // The rewards screen shows each text from the string table: the experience gained among them.
+            var texts = new List<string>();
+            EndScreenAndBackToTheMenu(game, texts: texts);
+            Assert.Contains(Localization.GetFormatted("GainedXP", Sum(rewards, Rewards.Type.Experience), 0), texts);
+            Assert.DoesNotContain(texts, t => t.Contains("missing string"));
             PlayerSaveData saved = PlayerSaveData.LoadLast();
             Assert.True(saved.Missions.IsComplete(mission));
             Assert.True(saved.Gold > gold);

@@ -2185,7 +2185,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		/// <summary>Practice against the computer with one of the player's decks; the opponent plays a random mob deck.</summary>
+		/// <summary>Practice against the computer with one of the player's decks; the opponent plays a random mob deck, of the mobs random games draw (BrawlWeight), not a mission's scripted opponent or player side.</summary>
 		public void BeginSinglePlayerPractice(DBID deckId)
 		{
 			Deck deck = GetDeck(deckId);
@@ -2195,7 +2195,7 @@ namespace BrisaTec.Ccg
 			}
 			PracticeDeckId = deckId;
 			var player = buildLocalPlayerSetup(deck);
-			var mobs = WorldDatabase.Instance.mobdb.byguid.Values.Where(ii => !ii.editorOnly).ToList();
+			var mobs = WorldDatabase.Instance.mobdb.byguid.Values.Where(ii => !ii.editorOnly && ii.BrawlWeight > 0).ToList();
 			PlayerSetup opponent = null;
 			for (int attempt = 0; attempt < 8 && opponent == null && mobs.Count > 0; attempt++)
 			{
@@ -2203,7 +2203,7 @@ namespace BrisaTec.Ccg
 				PlayerSaveData mobSave = PlayerSaveData.LoadMob(mob);
 				if (mobSave != null && mobSave.CurrentDeckData != null)
 				{
-					opponent = BaseGameMode.GetMobPlayerSetup(AccountId, 1, Difficulty, mob, mobSave.CurrentDeckData, Localization.TryLocalize(mob.name));
+					opponent = BaseGameMode.GetMobPlayerSetup(AccountId, 1, Difficulty, mob, mobSave.CurrentDeckData, Localization.Get(mob.NameKey));
 				}
 			}
 			if (!XDebug.Verify(opponent != null))

@@ -158,6 +158,38 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void PracticeFromTheCasualTileDrawsOpponentsOfTheirOwnWithTheirNames()
+        {
+            MainMenuClient();
+            // The missions' own sides: their scripted opponents and their player sides.
+            var missionSides = WorldDatabase.Instance.missiondb.byguid.Values.SelectMany(m => new[] { m.Mob, m.Player }).ToHashSet();
+            ClickTile("Menu_Casual1v1");
+            Casual1v1Panel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            for (int start = 0; ; start++)
+            {
+                // The opponent's portrait shows the name the string table gives a mob that is no mission's side.
+                Assert.Equal(MatchType.Practice, game.MatchType);
+                string name = game.BackPlayer.Portrait.nameText.text;
+                Assert.Contains(WorldDatabase.Instance.mobdb.byguid.Values, m => Localization.Get(m.NameKey) == name && !missionSides.Contains(m.guid));
+                if (start == 5)
+                    break;
+
+                // The user concedes through the board's escape menu; the end screen's Play Again starts the next practice.
+                Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+                UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
+                WinLoseController screen = game.winLoseController;
+                Assert.True(Engine.RunUntil(() => screen.LerpToggleButtonPanel.IsOn && screen.ButtonRight.gameObject.activeSelf && screen.ButtonRight.Text == "WinLose_PlayAgain", 30), "no Play Again");
+                screen.ButtonRight.Instance.Click();
+                GameController last = game;
+                Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != last && GameController.Instance.IsGameStarted, 30));
+                game = GameController.Instance;
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ASuspendedBrawlIsContinuedFromItsTile()
         {
             ClientController client = MainMenuClient();

@@ -177,5 +177,68 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(saved.GetFlag(PlayerDataStatusFlags.PuzzleGameInProgress));
             StandAloneClient.AssertNoErrors();
         }
+
+        /// <summary>The user's card of that name, summoned by pointer into the lane, attacks the opponent behind the lane.</summary>
+        static void SummonedAttacks(GameController game, string name, int lane)
+        {
+            SPlayer me = game.SGame.GetPlayer(game.LocalPlayer.Index);
+            BoardTests.PlayByPointer(game, GameAction.BuildSummon(me.hand.Single(c => c.CardData.name == name), me.TeamIndex, lane));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 10));
+            // The rules' game the board plays on now.
+            me = game.SGame.GetPlayer(game.LocalPlayer.Index);
+            SPlayer opponent = game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index);
+            BoardTests.PlayByPointer(game, GameAction.BuildAttack(me.Team.GetCreatureFromLane(lane), ActionTarget.BuildPlayer(opponent, lane)));
+        }
+
+        [Fact]
+        public void TheSecondAndThirdPuzzlesAreWonByPointerAlongTheLinesTheirGuidesPointTo()
+        {
+            Engine.Fresh();
+            StandAloneClient.Welcomed(save => save.Level = 3);
+            Start();
+            ClickTile("Menu_Puzzle");
+            Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
+            PuzzlePanel panel = PuzzlePanel.Instance;
+            PuzzleSlug second = panel.GetComponentsInChildren<PuzzleSlug>().Single(s => s.Data.name == "Puzzle02");
+            Pointer.Click(second.gameObject);
+            Assert.Same(second, panel.Selected);
+            panel.OKButton.Instance.Click();
+            GameController game = GameStarted();
+            Assert.Equal(second.Guid, game.SGame.GameSetup.MissionGuid);
+
+            // Puzzle02 ("make every point of mana count"): the Scorch burned for its red gem, the Blazewing summoned with
+            // the mana into a lane the Defender does not guard attacks the opponent behind it.
+            TutorialTests.GuideClickedAway(game);
+            BoardTests.PlayByPointer(game, GameAction.BuildBurn(game.SGame.GetPlayer(game.LocalPlayer.Index).hand.Single(c => c.CardData.name == "Scorch")));
+            SummonedAttacks(game, "Blazewing", 4);
+            Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
+            Assert.True(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);
+
+            // The end screen's next puzzle button: Puzzle03 ("think before you play"): the Ash Hound summoned into a lane
+            // the Coral Knight does not hold attacks the opponent, and the Firebolt is cast at her.
+            WinLoseController screen = game.winLoseController;
+            Assert.True(Engine.RunUntil(() =>
+            {
+                if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                return screen.LerpToggleButtonPanel.IsOn && screen.ButtonRight.gameObject.activeSelf && screen.ButtonRight.Text == "WinLose_Puzzle";
+            }, 30), "the end screen offered no next puzzle");
+            screen.ButtonRight.Instance.Click();
+            game = GameStarted(game);
+            GUID third = Puzzle.GetNextPuzzle(second.Guid);
+            Assert.Equal(third, game.SGame.GameSetup.MissionGuid);
+            TutorialTests.GuideClickedAway(game);
+            SummonedAttacks(game, "AshHound", 1);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 10));
+            SPlayer me = game.SGame.GetPlayer(game.LocalPlayer.Index);
+            BoardTests.PlayByPointer(game, GameAction.BuildCastSpell(me.hand.Single(c => c.CardData.name == "Firebolt"), ActionTarget.BuildPlayer(game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index))));
+            Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
+            Assert.True(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);
+            BackToTheMenu(game);
+            PlayerSaveData saved = PlayerSaveData.LoadLast();
+            Assert.True(Puzzle.IsCompleted(saved.PuzzleProgress, second.Guid));
+            Assert.True(Puzzle.IsCompleted(saved.PuzzleProgress, third));
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

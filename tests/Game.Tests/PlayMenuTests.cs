@@ -61,8 +61,8 @@ namespace BrisaTec.Ccg.Tests
             return game.GetRewards()?.ToList();
         }
 
-        /// <summary>The end screen shows the rewards (the user clicks through them), then its buttons; its main menu button, if shown, leads back.</summary>
-        internal static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true)
+        /// <summary>The end screen shows the rewards (the user clicks through them; texts gets the reward texts shown), then its buttons; its main menu button, if shown, leads back.</summary>
+        internal static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true, List<string> texts = null)
         {
             bool shown = false;
             Assert.True(Engine.RunUntil(() =>
@@ -70,6 +70,8 @@ namespace BrisaTec.Ccg.Tests
                 if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
                 {
                     shown = true;
+                    if (RewardsController.Instance.RewardPanel.IsOn)
+                        texts?.Add(RewardsController.Instance.RewardText.Text);
                     RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
                 }
                 WinLoseController screen = game.winLoseController;
@@ -156,6 +158,38 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void PracticeFromTheCasualTileDrawsOpponentsOfTheirOwnWithTheirNames()
+        {
+            MainMenuClient();
+            // The missions' own sides: their scripted opponents and their player sides.
+            var missionSides = WorldDatabase.Instance.missiondb.byguid.Values.SelectMany(m => new[] { m.Mob, m.Player }).ToHashSet();
+            ClickTile("Menu_Casual1v1");
+            Casual1v1Panel.Instance.OkButton.Instance.Click();
+            GameController game = CombatStarted();
+            for (int start = 0; ; start++)
+            {
+                // The opponent's portrait shows the name the string table gives a mob that is no mission's side.
+                Assert.Equal(MatchType.Practice, game.MatchType);
+                string name = game.BackPlayer.Portrait.nameText.text;
+                Assert.Contains(WorldDatabase.Instance.mobdb.byguid.Values, m => Localization.Get(m.NameKey) == name && !missionSides.Contains(m.guid));
+                if (start == 5)
+                    break;
+
+                // The user concedes through the board's escape menu; the end screen's Play Again starts the next practice.
+                Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+                UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
+                WinLoseController screen = game.winLoseController;
+                Assert.True(Engine.RunUntil(() => screen.LerpToggleButtonPanel.IsOn && screen.ButtonRight.gameObject.activeSelf && screen.ButtonRight.Text == "WinLose_PlayAgain", 30), "no Play Again");
+                screen.ButtonRight.Instance.Click();
+                GameController last = game;
+                Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != last && GameController.Instance.IsGameStarted, 30));
+                game = GameController.Instance;
+            }
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ASuspendedBrawlIsContinuedFromItsTile()
         {
             ClientController client = MainMenuClient();
@@ -215,8 +249,13 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
             // The mission's scenario script plays the mission's intro once the game has begun.
             Assert.True(Engine.RunUntil(() => game.StoryController.IsPlaying, 10), "the mission's script played no intro");
-            Assert.NotEmpty(OpponentConcedes(game));
-            EndScreenAndBackToTheMenu(game);
+            List<Rewards.Reward> rewards = OpponentConcedes(game);
+            Assert.NotEmpty(rewards);
+            // The rewards screen shows each text from the string table: the experience gained among them.
+            var texts = new List<string>();
+            EndScreenAndBackToTheMenu(game, texts: texts);
+            Assert.Contains(Localization.GetFormatted("GainedXP", Sum(rewards, Rewards.Type.Experience), 0), texts);
+            Assert.DoesNotContain(texts, t => t.Contains("missing string"));
             PlayerSaveData saved = PlayerSaveData.LoadLast();
             Assert.True(saved.Missions.IsComplete(mission));
             Assert.True(saved.Gold > gold);

@@ -424,13 +424,14 @@ namespace BrisaTec.Ccg
 
         /// <summary>
         /// Released over the board, not the mana bar: a creature is summoned on the lane under the
-        /// pointer, a lane enchantment enchants it, a spell needing no target is cast.
+        /// pointer (a creature there stands for its lane), a lane enchantment enchants it, a spell
+        /// needing no target is cast.
         /// </summary>
         void dropOnBoard(Card card)
         {
             SetDropAction(null);
             var over = SelectionController.FrontPlayer != null ? SelectionController.FrontPlayer.SelectedObject : null;
-            var lane = over as Lane;
+            var lane = over as Lane ?? (over as Creature)?.lane;
             Player targetPlayer;
             if (CardData.type == CardType.Creature || CardData.type == CardType.LaneEnchantment) {
                 // The rules take the lane's index on the caster's side: a lane of the other side is no place.

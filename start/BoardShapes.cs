@@ -148,6 +148,12 @@ namespace BrisaTec.Ccg.Start
             {
                 if (card.GetComponent<HighlightSelector>() == null)
                     card.gameObject.AddComponent<HighlightSelector>();
+                // Its rules text shrinks to fit its box, as a card prefab's text does.
+                if (card.cardText != null)
+                {
+                    card.cardText.enableAutoSizing = true;
+                    card.cardText.fontSizeMin = 10f;
+                }
                 // Its lerp toggle works for the card it sits on, not for a card of its own.
                 if (card.LerpToggleCard != null && card.LerpToggleCard.Card != card)
                 {

@@ -379,6 +379,47 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void TheThirdMissionsMuseZoomedShowsTheTextOfItsAbility()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
+            // The step asks him to read what his muse does; his right click zooms in on it: it heals him 2 as it enters play.
+            Player me = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
+            Card muse = Names("Game3_Zoom0", me);
+            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => muse.IsZoomed, 10));
+            Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("[0]", "2"), muse.cardText.text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheThirdMissionsTrapezeDroppedOverHisCreatureIsCastOnItsLane()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
+            // His first turn: the muse zoomed in and out, a burn, the muse summoned in the fourth lane, End Turn.
+            Player me = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
+            Card muse = Names("Game3_Zoom0", me);
+            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => muse.IsZoomed && !TutorialController.IsTutorialActive(), 10));
+            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => !muse.IsZoomed && BoardTests.UsersTurn(game), 10));
+            Pointer.Drag(me.Hand.Cards.First(c => c != muse && c.CardGuid != TutorialController.ShadowTrapezeCardGuid).gameObject, me.ManaBar.dropZone.gameObject);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 10));
+            Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && me.Creatures.Any(), 20));
+            Pointer.Click(me.endTurnButton.gameObject);
+
+            // The steps followed to the trapeze's: it is dropped over his creature, and enchants the creature's lane.
+            FollowTheTutorial(game, until: () => TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>() is { HideTutorial: false });
+            Creature creature = me.Creatures.First();
+            Pointer.Drag(me.Hand.Cards.Single(c => c.CardGuid == TutorialController.ShadowTrapezeCardGuid).gameObject, creature.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Index).Team.GetEnchantmentFromLane(creature.Lane) != null, 30), "the trapeze enchanted no lane");
+            Assert.Equal(TutorialController.ShadowTrapezeCardGuid, game.SGame.GetPlayer(me.Index).Team.GetEnchantmentFromLane(creature.Lane).CardGuid);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ASpellDraggedOntoTheOpponentsPortraitIsAcceptedWhileTheSecondMissionsTutorialRuns()
         {
             GameController game = SecondMission();

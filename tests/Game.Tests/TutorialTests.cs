@@ -406,6 +406,7 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => muse.IsZoomed, 10));
             Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("[0]", "2"), muse.cardText.text);
+            Assert.Equal("Spirit", muse.typeText.text);
             StandAloneClient.AssertNoErrors();
         }
 

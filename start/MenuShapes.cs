@@ -142,6 +142,9 @@ namespace BrisaTec.Ccg.Start
                     canvas.planeDistance = Screen.height / 2f / Mathf.Tan(canvas.worldCamera.fieldOfView / 2f * Mathf.Deg2Rad);
                     ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
                     canvas.worldCamera.transform.position = new Vector3(0f, 0f, -canvas.planeDistance);
+                    // The name screen's carousels step back with it, staying 500 in front of it.
+                    foreach (XScrollView carousel in editor.ArtSelectorUi.GetComponentsInChildren<XScrollView>(true))
+                        carousel.transform.position += canvas.worldCamera.transform.position;
                     UITooltipManager tooltips = canvas.GetComponentInChildren<UITooltipManager>(true);
                     foreach (Camera camera in new[] { tooltips.DefaultCamera, tooltips.AboveOverlayCamera })
                         camera.transform.position = canvas.worldCamera.transform.position;

@@ -1593,7 +1593,7 @@ namespace BrisaTec.Ccg
 
 		#region Decks and collection
 
-		public bool HasDeck(DBID deckId) { return HasDecklist && DeckList.HasDeck(deckId); }
+		public bool HasDeck(DBID deckId) { return HasDecklist && GetDeck(deckId) != null; }
 
 		public bool HasDigest(DBID deckId) { return HasDecklist && DeckDigests.Any(ii => ii.Dbid == deckId); }
 
@@ -1662,7 +1662,7 @@ namespace BrisaTec.Ccg
 
 		public bool DeleteDeck(DBID deckId)
 		{
-			if (!HasDeck(deckId))
+			if (!HasDigest(deckId))
 			{
 				return false;
 			}

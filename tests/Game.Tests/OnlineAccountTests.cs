@@ -351,7 +351,7 @@ namespace BrisaTec.Ccg.Tests
             Deck made = DeckEditorUi.Instance.Deck;
             DeckEditorUi.Instance.OnSettingsSaveAndExitButtonClicked();
             Assert.True(StandAloneClient.ClickDialog(0));
-            Await(() => OnlineEconomyTests.SceneShows(Globals.MainMenu2SceneName) && Client.CurrentPanel == EPanel.DeckSelect && Client.HasDeck(made.Dbid), "the deck list");
+            Await(() => OnlineEconomyTests.SceneShows(Globals.MainMenu2SceneName) && Client.CurrentPanel == EPanel.DeckSelect && Client.HasDigest(made.Dbid), "the deck list");
             return made.Dbid;
         }
 
@@ -381,7 +381,7 @@ namespace BrisaTec.Ccg.Tests
                 return false;
             }, 2);
             Assert.Empty(noCurrent);
-            Assert.False(Client.HasDeck(last.Dbid));
+            Assert.False(Client.HasDigest(last.Dbid));
             Assert.Equal(decks + 1, Client.DeckList.Count);
             // The list shows a deck, the one before.
             Assert.NotNull(manager.DeckManagerScrollView.CurrentSlug);

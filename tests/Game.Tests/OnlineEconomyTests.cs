@@ -88,7 +88,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(before + 1, server.Player.DeckList.Count);
             Deck saved = server.Player.DeckList.Decks.Last();
             Assert.Equal(saved.Dbid, made.Dbid);
-            Assert.True(client.HasDeck(saved.Dbid));
+            Assert.True(client.HasDigest(saved.Dbid));
 
             // The deck manager's Select on the other deck.
             DeckManager manager = OpenDeckManager();
@@ -108,7 +108,20 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(Localization.Get("Editor_ConfirmDeckDeletion"), GameDialog.CurrentText);
             Assert.True(StandAloneClient.ClickDialog(0));
             Await(() => server.Player.DeckList.Count == before, "deleted deck on the server");
-            Assert.False(client.HasDeck(saved.Dbid));
+            Assert.False(client.HasDigest(saved.Dbid));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void ADecksFirstEditOpensItInTheEditor()
+        {
+            LogIn();
+            // The deck manager's Edit on the deck it shows, not yet fetched from the server.
+            DeckManager manager = OpenDeckManager();
+            DBID deck = manager.DeckManagerScrollView.CurrentSlug.Dbid;
+            manager.EditButton.Instance.Click();
+            Await(() => SceneShows("DeckEditor") && DeckEditorUi.Instance != null, "the editor");
+            Assert.Equal(deck, DeckEditorUi.Instance.Deck.Dbid);
             StandAloneClient.AssertNoErrors();
         }
 

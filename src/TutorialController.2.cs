@@ -208,18 +208,19 @@ namespace BrisaTec.Ccg
 				{
 					if (Tutorial.canStartAction())
 					{
-						// A tutorial that matches before the turn has begun, or on the user's turn
-						// while the board still shows the moves before it (the rules begin it
-						// first, and the steps read the board's creatures), is only marked pending
-						// and all game actions and End Turn stay locked, so the player cannot act before it
+						// A tutorial that matches before the turn has begun, or while the board
+						// still shows the moves before it (the rules begin the turn first, and the
+						// steps read the board's creatures), is only marked pending and all game
+						// actions, End Turn and the AI stay locked, so neither player can act before it
 						// starts.
-						if (!HasTurnBegun || (TutorialPlayer.IsCurrentTurn && !GamePerformer.Instance.PresentationQueueEmpty))
+						if (!HasTurnBegun || !GamePerformer.Instance.PresentationQueueEmpty)
 						{
 							// The loop breaks on the first match, so list order decides priority
 							// when two entries could start on the same turn.
 							pendingTutorial = true;
 							Lockouts.LockAllGameActions();
 							Lockouts.LockEndTurn();
+							Lockouts.LockAI();
 							break;
 						}
 						else if (ModalStates.IsInstantiated && ModalStates.Instance.IsActive())
@@ -231,10 +232,11 @@ namespace BrisaTec.Ccg
 						}
 						else
 						{
-							// Game actions locked while pending are unlocked here, then only end
-							// turn is relocked before the step runs.
+							// Game actions and the AI locked while pending are unlocked here, then
+							// only end turn is relocked before the step runs.
 							pendingTutorial = false;
 							Lockouts.UnlockAllGameActions();
+							Lockouts.UnlockAI();
 
 							currentTutorial = Tutorial;
 							// Removing from the list being enumerated is only sound because the

@@ -379,6 +379,32 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void OnHerSecondTurnTheSecondMissionsHintSaysHerAttackerIsBlockedWhileSheWaits()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story002Guid, MissionDatabase.Story001Guid);
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story002_Intro")), 30), "no intro popup");
+            XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
+            Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
+            ok.Click();
+
+            // The user follows the steps (his Minitaur summoned in her pup's lane) to her second turn, whose hint says the pup is blocked.
+            Player her = game.LocalPlayer.Opposite;
+            Creature shown = null;
+            FollowTheTutorial(game, until: () => game.SGame.Turn > 2 || her.IsCurrentTurn && game.SGame.Turn == 2
+                && (shown = her.Creatures.FirstOrDefault(c => Texts().Contains(Loc("Hint_Game2_AttackBlocked", Localization.Get(c.Name))))) != null);
+            Assert.True(shown != null, "her second turn showed no hint");
+            // She waits while it shows: her pup has not attacked; then she goes on, and so does the game.
+            string blocked = Loc("Hint_Game2_AttackBlocked", Localization.Get(shown.Name));
+            SCreature pup = game.SGame.GetEntity<SCreature>(shown.Iid);
+            float shownAt = Time.time;
+            Assert.True(Engine.RunUntil(() => Time.time >= shownAt + 5 || !pup.CanAttack(game.SGame) || !Texts().Contains(blocked), 10));
+            Assert.True(pup.CanAttack(game.SGame) && Texts().Contains(blocked), "she moved while the hint showed");
+            Assert.True(Engine.RunUntil(() => !pup.CanAttack(game.SGame), 15), "she did not attack after the hint");
+            FollowTheTutorial(game, ownMovesFrom: 2);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ASpellDraggedOntoTheOpponentsPortraitIsAcceptedWhileTheSecondMissionsTutorialRuns()
         {
             GameController game = SecondMission();

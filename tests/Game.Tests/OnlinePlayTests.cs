@@ -250,6 +250,11 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(rp > 0, "no RP for the win");
             Assert.Equal(rp, server.Player.Ranking.LatestRP);
             Assert.True(Engine.RunUntil(() => client.Ranking.LatestRP == rp, 10));
+            // The rewards screen shows the points won.
+            var texts = new List<string>();
+            PlayMenuTests.EndScreenAndBackToTheMenu(game, true, texts);
+            Assert.Contains(Localization.GetFormatted("RewardPlusRP", rp / 10, rp % 10), texts);
+            Assert.DoesNotContain(texts, t => t.Contains("missing string"));
             NoPlayErrors();
         }
 

@@ -367,27 +367,41 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        [Fact]
-        public void TheThirdMissionFollowsTheSecondOnTheStoryPanelAndIsGuidedToItsEnd()
+        /// <summary>
+        /// Story003's first turn as he plays it (the opponent moves first): the dialog asks him to
+        /// zoom in on the muse, and his right click does (zoomed then looks at it) and puts it back;
+        /// he burns a card, summons the muse in the fourth lane and ends the turn.
+        /// </summary>
+        static void TheThirdMissionsFirstTurn(GameController game, Action<Card> zoomed)
         {
-            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
-
-            // His first turn (the opponent moves first): the dialog asks him to zoom in on the muse; his right click does.
             Player me = game.LocalPlayer;
             Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
             Card muse = Names("Game3_Zoom0", me);
             Assert.Contains(Loc("Hint_Zoom", Name(muse)), Texts());
             Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => muse.IsZoomed && !TutorialController.IsTutorialActive(), 10));
+            zoomed(muse);
             Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !muse.IsZoomed && BoardTests.UsersTurn(game), 10));
-
-            // He burns a card, summons the muse and ends the turn; then follows the steps: the Stone Mother's defence, the trapeze cast on her lane.
             Pointer.Drag(me.Hand.Cards.First(c => c != muse && c.CardGuid != TutorialController.ShadowTrapezeCardGuid).gameObject, me.ManaBar.dropZone.gameObject);
             Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 10));
             Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);
             Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && me.Creatures.Any(), 20));
             Pointer.Click(me.endTurnButton.gameObject);
+        }
+
+        [Fact]
+        public void TheThirdMissionFollowsTheSecondOnTheStoryPanelAndIsGuidedToItsEnd()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
+            // The zoomed muse shows what it does: it heals him 2 as it enters play.
+            TheThirdMissionsFirstTurn(game, muse =>
+            {
+                Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("[0]", "2"), muse.cardText.text);
+                Assert.Equal("Spirit", muse.typeText.text);
+            });
+
+            // He follows the steps: the Stone Mother's defence, the trapeze cast on her lane.
             (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 3);
             Assert.Contains(Loc("Game3_Defender0", Localization.Get("StoneMother")), shown);
             Assert.Contains("cast2", done);
@@ -396,37 +410,11 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void TheThirdMissionsMuseZoomedShowsTheTextOfItsAbility()
-        {
-            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
-            // The step asks him to read what his muse does; his right click zooms in on it: it heals him 2 as it enters play.
-            Player me = game.LocalPlayer;
-            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
-            Card muse = Names("Game3_Zoom0", me);
-            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
-            Assert.True(Engine.RunUntil(() => muse.IsZoomed, 10));
-            Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("[0]", "2"), muse.cardText.text);
-            Assert.Equal("Spirit", muse.typeText.text);
-            StandAloneClient.AssertNoErrors();
-        }
-
-        [Fact]
         public void TheThirdMissionsTrapezeDroppedOverHisCreatureIsCastOnItsLane()
         {
             GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
-            // His first turn: the muse zoomed in and out, a burn, the muse summoned in the fourth lane, End Turn.
+            TheThirdMissionsFirstTurn(game, muse => { });
             Player me = game.LocalPlayer;
-            Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
-            Card muse = Names("Game3_Zoom0", me);
-            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
-            Assert.True(Engine.RunUntil(() => muse.IsZoomed && !TutorialController.IsTutorialActive(), 10));
-            Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
-            Assert.True(Engine.RunUntil(() => !muse.IsZoomed && BoardTests.UsersTurn(game), 10));
-            Pointer.Drag(me.Hand.Cards.First(c => c != muse && c.CardGuid != TutorialController.ShadowTrapezeCardGuid).gameObject, me.ManaBar.dropZone.gameObject);
-            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 10));
-            Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);
-            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && me.Creatures.Any(), 20));
-            Pointer.Click(me.endTurnButton.gameObject);
 
             // The steps followed to the trapeze's: it is dropped over his creature, and enchants the creature's lane.
             FollowTheTutorial(game, until: () => TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>() is { HideTutorial: false });

@@ -56,27 +56,16 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void ACardbackClickedOnANewDecksNameScreenIsTheDecksCardback()
+        public void ACardbackClickedOnTheDecksNameScreenIsTheDecksCardback()
         {
             ClientController client = MenuPartsTests.MainMenu();
-            // The deck list's New: the editor on the new deck, its tutorial clicked away.
-            MainMenu2.Instance.DeckClick();
-            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.NewButton.Interactable));
-            DeckManager.Instance.NewButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !client.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
-            Assert.True(Engine.RunUntil(() =>
-            {
-                if (!ModalStates.Instance.IsActive(ModalState.DeckEditorTutorial))
-                    return true;
-                FullScreenOverlay.Instance.Click();
-                return false;
-            }));
-            DeckEditorUi editor = DeckEditorUi.Instance;
+            DeckEditorUi editor = MenuPartsTests.OpenEditor(client);
             // The name screen's card back tab: another unlocked cardback, clicked, comes to the centre; OK gives it to the deck.
             editor.EditNameButton.Instance.Click();
             ArtSelectorUi names = editor.ArtSelectorUi;
             Assert.True(Engine.RunUntil(() => names.gameObject.activeInHierarchy, 2), "no name screen");
-            names.SelectCardBackButton.isOn = true;
+            Pointer.Click(names.SelectCardBackButton.Instance.gameObject);
+            Assert.True(names.SelectCardBackButton.isOn);
             CardbackScrollView carousel = names.CardbackSelection.ScrollView;
             CardbackSlug other = null;
             Assert.True(Engine.RunUntil(() => (other = carousel.GetComponentsInChildren<CardbackSlug>().FirstOrDefault(s => !s.IsLocked && !s.Cardback.Equals(editor.Deck.Cardback))) != null && carousel.CurrentSlug != null, 2), "no other cardback");

@@ -264,8 +264,8 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void TheTutorialMissionFromTheStoryTileIsPlayedToItsEnd()
         {
-            // The tutorial mission, which Mission_Story001 follows, is the one in progress.
-            MainMenuClient(edit: save => save.Missions.InProgress[MissionDatabase.Tutorial001Guid] = 0);
+            // A new player: the tutorial mission, which Mission_Story001 follows, is in progress from the start.
+            MainMenuClient();
             ClickTile("Menu_Story");
             // The first chapter's tutorial episode is centred; its art is clicked.
             StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
@@ -287,8 +287,11 @@ namespace BrisaTec.Ccg.Tests
             Assert.Contains(actions, a => a.type == GameAction.Type.CastSpell && a.TryGetValue(GameActionValueKeys.CastingChoice, out CastingChoice side) && side == CastingChoice.Left);
             Assert.Contains(said, text => text.Contains("your mana grew by one"));
             Assert.DoesNotContain(said, text => text.Contains("FastTutorial_"));
-            StandAloneClient.AssertNoErrors();
             Assert.True(game.SGame.GetPlayer(local.Index).IsWinner);
+            // The end screen says so, shows the rewards, then its buttons, with nothing logged.
+            TMPro.TextMeshProUGUI title = game.winLoseController.Text;
+            Assert.True(Engine.RunUntil(() => title.gameObject.activeInHierarchy && title.text == Localization.Get("You Win"), 10), "the end screen showed no title");
+            EndScreenAndBackToTheMenu(game);
         }
 
         /// <summary>The Puzzle tile's panel (from level 3).</summary>

@@ -528,25 +528,6 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        [Fact]
-        public void ANewPlayerStartsTheCompactTutorialFromTheStoryPanelAndItsWinEndsOnItsEndScreen()
-        {
-            // A new player past the Welcome: the Story panel opens on the first chapter, First Steps centred; its art clicked.
-            BoardTests.MainMenuClient();
-            PlayMenuTests.ClickTile("Menu_Story");
-            Assert.Equal(Localization.Get("Mission_Tutorial001"), StoryPanel.Instance.EpisodeTitle.text);
-            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
-            GameController game = BoardTests.CombatStarted();
-            Assert.Equal(MissionDatabase.Tutorial001Guid, game.SGame.GameSetup.MissionGuid);
-
-            // He follows it to his win; the end screen says so, shows the rewards, then its buttons, with nothing logged.
-            FollowTheTutorial(game);
-            Assert.True(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);
-            TMPro.TextMeshProUGUI title = game.winLoseController.Text;
-            Assert.True(Engine.RunUntil(() => title.gameObject.activeInHierarchy && title.text == Localization.Get("You Win"), 10), "the end screen showed no title");
-            PlayMenuTests.EndScreenAndBackToTheMenu(game);
-        }
-
         /// <summary>The puzzle's guide shows in the dialog; its click ends the tutorial: the dialog goes, the user's moves are his own.</summary>
         internal static void GuideClickedAway(GameController game)
         {

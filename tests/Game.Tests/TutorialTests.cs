@@ -322,6 +322,16 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_EndTurn")), 15), "no end turn hint");
             Pointer.Click(me.endTurnButton.gameObject);
 
+            // Her second turn: the hint says her pup is blocked, and she waits while it shows; then she attacks.
+            string blocked = Loc("Hint_Game2_AttackBlocked", Localization.Get(pup.Name));
+            FollowTheTutorial(game, until: () => game.SGame.Turn > 2 || Texts().Contains(blocked));
+            Assert.True(game.SGame.Turn == 2 && Texts().Contains(blocked), "her second turn showed no hint");
+            SCreature attacker = game.SGame.GetEntity<SCreature>(pup.Iid);
+            float shownAt = Time.time;
+            Assert.True(Engine.RunUntil(() => Time.time >= shownAt + 5 || !attacker.CanAttack(game.SGame) || !Texts().Contains(blocked), 10));
+            Assert.True(attacker.CanAttack(game.SGame) && Texts().Contains(blocked), "she moved while the hint showed");
+            Assert.True(Engine.RunUntil(() => !attacker.CanAttack(game.SGame), 15), "she did not attack after the hint");
+
             // Turn two: the end turn button, with the turn's burn still unspent, reminds of it in place of ending the turn.
             Assert.True(Engine.RunUntil(() => game.SGame.Turn >= 2 && me.IsCurrentTurn && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive(), 60), "turn two's steps did not begin");
             Pointer.Click(me.endTurnButton.gameObject);
@@ -422,32 +432,6 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Drag(me.Hand.Cards.Single(c => c.CardGuid == TutorialController.ShadowTrapezeCardGuid).gameObject, creature.gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Index).Team.GetEnchantmentFromLane(creature.Lane) != null, 30), "the trapeze enchanted no lane");
             Assert.Equal(TutorialController.ShadowTrapezeCardGuid, game.SGame.GetPlayer(me.Index).Team.GetEnchantmentFromLane(creature.Lane).CardGuid);
-            StandAloneClient.AssertNoErrors();
-        }
-
-        [Fact]
-        public void OnHerSecondTurnTheSecondMissionsHintSaysHerAttackerIsBlockedWhileSheWaits()
-        {
-            GameController game = FromTheStoryPanel(MissionDatabase.Story002Guid, MissionDatabase.Story001Guid);
-            Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story002_Intro")), 30), "no intro popup");
-            XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
-            Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
-            ok.Click();
-
-            // The user follows the steps (his Minitaur summoned in her pup's lane) to her second turn, whose hint says the pup is blocked.
-            Player her = game.LocalPlayer.Opposite;
-            Creature shown = null;
-            FollowTheTutorial(game, until: () => game.SGame.Turn > 2 || her.IsCurrentTurn && game.SGame.Turn == 2
-                && (shown = her.Creatures.FirstOrDefault(c => Texts().Contains(Loc("Hint_Game2_AttackBlocked", Localization.Get(c.Name))))) != null);
-            Assert.True(shown != null, "her second turn showed no hint");
-            // She waits while it shows: her pup has not attacked; then she goes on, and so does the game.
-            string blocked = Loc("Hint_Game2_AttackBlocked", Localization.Get(shown.Name));
-            SCreature pup = game.SGame.GetEntity<SCreature>(shown.Iid);
-            float shownAt = Time.time;
-            Assert.True(Engine.RunUntil(() => Time.time >= shownAt + 5 || !pup.CanAttack(game.SGame) || !Texts().Contains(blocked), 10));
-            Assert.True(pup.CanAttack(game.SGame) && Texts().Contains(blocked), "she moved while the hint showed");
-            Assert.True(Engine.RunUntil(() => !pup.CanAttack(game.SGame), 15), "she did not attack after the hint");
-            FollowTheTutorial(game, ownMovesFrom: 2);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -336,7 +336,7 @@ namespace BrisaTec.Ccg
 				{
 					break;
 				}
-				if (!missionData.Hide && (missionState.InProgress.ContainsKey(missionData.Guid) || missionState.Complete.Contains(missionData.Guid) || TryAddMission(missionState, missionData.Guid)))
+				if (!missionData.Hide && (missionState.IsInProgress(missionData.Guid) || missionState.IsComplete(missionData) || TryAddMission(missionState, missionData.Guid)))
 				{
 					break;
 				}

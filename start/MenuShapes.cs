@@ -211,12 +211,18 @@ namespace BrisaTec.Ccg.Start
             });
             // The crafting panel's ways to make a card each sit in their panel (essence, wild card,
             // mythril), which shows only for the cards it can make. The make, prestige and unmake
-            // buttons show the labels their code translates as they are.
+            // buttons show the labels their code translates as they are. Its tooltips/crafting
+            // toggle button sits in its button panel beside it, which shows while the panel hides.
             SceneKit.Shape<CraftingPanel>(panel =>
             {
                 InPanel(panel.MakeEssencePanel, panel.MakeEssenceButton, panel.MakeCost, panel.MakeCostAdjustedMouseOver);
                 InPanel(panel.WildPanel, panel.MakeWildButton, panel.WildCost, panel.WildCostIcon);
                 InPanel(panel.MythrilPanel, panel.PrestigeButton, panel.PrestigeCost);
+                if (panel.CraftingTooltipsButtonPanel != null && panel.transform.parent != null)
+                {
+                    InPanel(panel.CraftingTooltipsButtonPanel.gameObject, panel.CraftingTooltipsToggleButton);
+                    InPanel(panel.transform.parent.gameObject, panel.CraftingTooltipsButtonPanel);
+                }
                 foreach (ProxyButton button in new[] { panel.MakeEssenceButton, panel.MakeWildButton, panel.PrestigeButton, panel.UnmakeButton })
                     if (button != null)
                         button.LocalizeText = false;

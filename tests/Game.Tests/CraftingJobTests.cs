@@ -1,6 +1,7 @@
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -14,6 +15,8 @@ namespace BrisaTec.Ccg.Tests
         // EmberImp (Common: makes for 40 essence, breaks down for 5) and its prestige variant.
         static readonly GUID EmberImp = (GUID)0x05e189bde7661618ul;
         static readonly GUID EmberImpPrestige = (GUID)0x01b30760ca6eafa9ul;
+        // ReefGuard (Common, Defender: it shows tooltips): the default player holds 3.
+        static readonly GUID ReefGuard = (GUID)0x0a72f6994fd36613ul;
 
         static CardData Card(GUID guid) { return MTSingleton<CardDatabase>.Instance.GetCardData(guid); }
 
@@ -84,6 +87,24 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(EmberImp) == 1 && panel.Interactable));
             Assert.Equal(essence, client.Essence);
             Assert.Equal(1u, StandAloneClient.Saved().collection.GetCardCount(EmberImp));
+
+            // Reef Guard's panel would cover its tooltips: its Show Crafting button, clicked, shows it to break a copy down for 5.
+            CardCollectionUi ui = CardCollectionUi.Instance;
+            BaseEditorCard imp = ((CardScrollUi)ui).Cards.First(c => c.Guid == EmberImp);
+            ModalStates.TryEscape();
+            Assert.True(Engine.RunUntil(() => !imp.Zoomed && !imp.Unzooming), "not unzoomed");
+            BaseEditorCard guard = ((CardScrollUi)ui).Cards.First(c => c.Guid == ReefGuard);
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ui.OnPointerClick(click, guard);
+            ui.OnPointerClick(click, guard);
+            Assert.True(Engine.RunUntil(() => panel.CraftingTooltipsToggleButton.Instance.IsActive()), "no Show Crafting button");
+            Assert.Equal("SHOW CRAFTING", panel.CraftingTooltipsToggleButton.Instance.GetComponentInChildren<Text>().text);
+            panel.CraftingTooltipsToggleButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => panel.Interactable), "no crafting panel");
+            ClickUnmake(panel);
+            Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(ReefGuard) == 2 && panel.Interactable));
+            Assert.Equal(essence + 5, client.Essence);
+            Assert.Equal(2u, StandAloneClient.Saved().collection.GetCardCount(ReefGuard));
             StandAloneClient.AssertNoErrors();
         }
 

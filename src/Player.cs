@@ -622,7 +622,9 @@ namespace BrisaTec.Ccg
 				{
 					playerModifiers[to] = pm;
 					playerModifiers[from] = null;
+					pm.Index = to;
 					var slot = GetPlayerModifierSlot(to);
+					pm.Slot = slot;
 					if (slot != null)
 					{
 						pm.transform.SetParent(slot.transform, false);

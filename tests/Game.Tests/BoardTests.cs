@@ -281,6 +281,33 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void AnArtifactMovedDownWhenTheFirstIsReplacedIsTargetedInItsNewSlotWhileASpellIsDragged()
+        {
+            GameController game = PuzzlePasted("p1 hand: WardingTotem; WardingTotem; WardingTotem; Firebolt\np1 deck: EmberImp\np1 mana: 7\np2 deck: TideSprite\n");
+            Player local = game.LocalPlayer;
+            SPlayer me = null;
+            // Totems dropped on the first and third slots, then a third on the first: the one there
+            // leaves and the third slot's moves down to the second, the new one after it.
+            foreach (int slot in new[] { 0, 2, 0 })
+            {
+                me = game.SGame.GetPlayer(local.Index);
+                PlayByPointer(game, GameAction.BuildCastArtifact(me.hand.First(c => c.CardData.name == "WardingTotem"), me.GetPlayerModifierSlot(slot)));
+                Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
+            }
+            me = game.SGame.GetPlayer(local.Index);
+            Assert.Equal(2, me.PlayerModifiers.Count(m => m != null));
+            // Each of the board's artifacts stands in the rules' slot of its own.
+            Assert.Equal(me.PlayerModifiers.Select((m, i) => m == null ? "" : $"{m.Iid} {i}"),
+                local.PlayerModifiers.Select(m => m == null ? "" : $"{m.Iid} {m.BuildActionTarget().index}"));
+
+            // The bolt dragged to the opponent asks the rules of every target on the board.
+            PlayByPointer(game, GameAction.BuildCastSpell(me.hand.Single(), ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 30));
+            EngineLoop.RunFrame();
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void AGraveyardWithCardsOpensTheCardWheelWhenClickedItsCardZoomsOnADoubleClickAndAClickPutsItAway()
         {
             GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");

@@ -13,7 +13,7 @@ namespace BrisaTec.Ccg
     /// by going to the poses the animation paths end at. The user's creature dragged onto an
     /// enemy attacks it, onto another own lane moves there; clicked, it opens its action menu.
     /// </summary>
-    public class Creature : Entity, IEntity, ISelectableObject, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler,
+    public class Creature : Entity, IEntity, ICardContainer, ISelectableObject, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler,
         IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         [Flags]
@@ -117,13 +117,12 @@ namespace BrisaTec.Ccg
 
         public void SetCard(Card newCard)
         {
-            if (card != null && card != newCard && card.LogicalContainer == null) {
-                card.transform.SetParent(null, true);
+            if (card != null && card != newCard && card.LogicalContainer == (ICardContainer)this) {
+                card.SetContainer(null, 0);
             }
             card = newCard;
             if (card != null) {
-                card.SetContainer(null, 0);
-                card.transform.SetParent(AnimationRoot != null ? AnimationRoot : transform, true);
+                card.SetContainer(this, 0);
             }
             refreshPersistentFx();
         }
@@ -149,6 +148,37 @@ namespace BrisaTec.Ccg
             }
             SetState(State.Dying);
             Destroy(gameObject);
+        }
+        #endregion
+
+        #region ICardContainer
+        // The creature holds its card, as an artifact does: a zoom of the card is put away through here.
+        void ICardContainer.AddLogical(BaseCard card) { }
+        void ICardContainer.RemoveLogical(BaseCard card) { }
+        void ICardContainer.AddVisual(BaseCard card, int index) { card.transform.SetParent(AnimationRoot != null ? AnimationRoot : transform, true); }
+        void ICardContainer.RemoveVisual(BaseCard card) { card.transform.SetParent(null, true); }
+        int ICardContainer.LogicalIndex(BaseCard card) => this.card == card ? 0 : -1;
+        int ICardContainer.VisualIndex(BaseCard card) => this.card == card ? 0 : -1;
+        void ICardContainer.Select(BaseCard card, SelectionController selector) { }
+        void ICardContainer.Unselect(BaseCard card, SelectionController selector) { }
+        bool ICardContainer.SelectNext(int dir) => false;
+        void ICardContainer.GetCardPosition(BaseCard card, out Vector3 pos, out Quaternion rot, out Vector3 sca)
+        {
+            Transform root = AnimationRoot != null ? AnimationRoot : transform;
+            pos = root.position;
+            rot = root.rotation;
+            sca = card.transform.localScale;
+        }
+        void ICardContainer.GetCardPosition(Placeholder placeholder, out Vector3 pos, out Quaternion rot, out Vector3 sca)
+        {
+            ((ICardContainer)this).GetCardPosition(placeholder.card, out pos, out rot, out sca);
+        }
+        Transform ICardContainer.PlaceholderParent => transform;
+
+        /// <summary>The zoomed card goes back to the creature, where it rests in play (hidden, as after its summon).</summary>
+        public void Unzoom(BaseCard card)
+        {
+            card.Unzoom(Layers.Default, false, () => card.GoIdleInPlay());
         }
         #endregion
 

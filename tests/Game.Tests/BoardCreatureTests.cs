@@ -1,5 +1,6 @@
 using BrisaTec.Util;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -7,6 +8,7 @@ namespace BrisaTec.Ccg.Tests
     /// The user's creatures on the board of a pasted puzzle, played by the pointer as he drags and
     /// clicks them: dropped on an enemy it attacks, on another own lane it moves, released elsewhere
     /// it goes back; clicked, its action menu opens and the icon's click activates the ability.
+    /// In a brawl, a creature's card zoomed by a right click is put away by a click.
     /// </summary>
     [Collection("Engine")]
     public class BoardCreatureTests
@@ -71,6 +73,37 @@ namespace BrisaTec.Ccg.Tests
             // Its next drag, onto the sprite, attacks.
             Pointer.Drag(brute.gameObject, InLane(me.Opposite, 0).gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && InLane(me.Opposite, 0) == null, 30));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>The cards zoomed: those the zoom hint holds and the zoom target's.</summary>
+        static IEnumerable<BaseCard> Zoomed(GameController game) =>
+            game.Hints.LoadZoomHint().CardParent.GetComponentsInChildren<BaseCard>().Append(GameController.ZoomTarget.Main).Where(c => c != null);
+
+        [Fact]
+        public void ABoardCreaturesCardZoomedByARightClickIsPutAwayByAClickAndAnothersZoomsAlone()
+        {
+            BoardTests.MainMenuClient();
+            GameController game = PlayMenuTests.BrawlStarted();
+            Player me = game.LocalPlayer;
+            // The user plays on until two creatures stand on the board on his turn.
+            BoardTests.PlayOwnMoves(game, () => me.Creatures.Concat(me.Opposite.Creatures).Count() >= 2 && BoardTests.UsersTurn(game));
+            Creature[] creatures = me.Creatures.Concat(me.Opposite.Creatures).ToArray();
+
+            // His right click zooms the first one's card, as a hint; his click puts it away, back to its creature.
+            Pointer.Click(creatures[0].gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => creatures[0].Card.Zoomed, 5));
+            Assert.Same(game.Hints.LoadZoomHint(), creatures[0].Card.VisualContainer);
+            Assert.Equal(new[] { creatures[0].Card }, Zoomed(game));
+            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Assert.True(Engine.RunUntil(() => !creatures[0].IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
+            Assert.Empty(Zoomed(game));
+
+            // The second one's card, zoomed next, is the only one zoomed.
+            Pointer.Click(creatures[1].gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => creatures[1].Card.Zoomed, 5));
+            Assert.Equal(new[] { creatures[1].Card }, Zoomed(game));
+            Assert.False(creatures[0].IsZoomed);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -153,7 +153,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>The user plays his own moves, as his drags and clicks perform them (his turn's end by the End Turn button), until the condition holds or the game is over.</summary>
-        static void PlayOwnMoves(GameController game, Func<bool> until, int seconds = 240)
+        internal static void PlayOwnMoves(GameController game, Func<bool> until, int seconds = 240)
         {
             Player local = game.LocalPlayer;
             ulong seed = 0;

@@ -148,12 +148,7 @@ namespace BrisaTec.Ccg.Start
             {
                 if (card.GetComponent<HighlightSelector>() == null)
                     card.gameObject.AddComponent<HighlightSelector>();
-                // Its rules text shrinks to fit its box, as a card prefab's text does.
-                if (card.cardText != null)
-                {
-                    card.cardText.enableAutoSizing = true;
-                    card.cardText.fontSizeMin = 10f;
-                }
+                FitsItsBox(card.cardText);
                 // Its lerp toggle works for the card it sits on, not for a card of its own.
                 if (card.LerpToggleCard != null && card.LerpToggleCard.Card != card)
                 {
@@ -378,6 +373,16 @@ namespace BrisaTec.Ccg.Start
             foreach (Component part in parts)
                 if (part != null)
                     part.transform.SetParent(row.transform, false);
+        }
+
+        /// <summary>A card's rules text shrinks to fit its box, as a card prefab's text does.</summary>
+        internal static void FitsItsBox(TextMeshPro text)
+        {
+            if (text != null)
+            {
+                text.enableAutoSizing = true;
+                text.fontSizeMin = 10f;
+            }
         }
 
         /// <summary>A board object the targeting finds: its TargetableObject and the collider the pointer hits.</summary>

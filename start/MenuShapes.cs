@@ -179,11 +179,13 @@ namespace BrisaTec.Ccg.Start
                 if (gallery.overlayCamera != null)
                     gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
             });
-            // A card's gallery button opens its art in the gallery (its saved click).
+            // A card's gallery button opens its art in the gallery (its saved click); its rules text
+            // fits its box as a board card's does.
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
+                BoardShapes.FitsItsBox(card.cardText);
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas

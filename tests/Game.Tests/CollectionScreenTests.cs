@@ -191,6 +191,19 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void CollectionCardShowsItsAbilitysLineWithItsNumber()
+        {
+            MainMenu();
+            MainMenu2.Instance.CardsMenuClick();
+            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
+            // Warding Totem: its ability's line, with its value 1, heads its rules text.
+            BaseEditorCard totem = ((CardScrollUi)CardCollectionUi.Instance).Cards.First(c => c.Guid == (GUID)0x0c6475364278a05cul);
+            Assert.StartsWith("At the start of your turn, restore 1 health to you.", totem.cardText.text);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void CollectionLabelsAreTranslatedOnceAndTheFavouriteButtonShowsItsIcon()
         {
             // Another card than Ember Imp is the favourite.

@@ -76,9 +76,13 @@ namespace BrisaTec.Ccg.Tests
             DBID deck = client.EquippedDigest.Dbid;
             uint count = client.GetDeck(deck).Count;
             DeckEditorUi editor = OpenEditor(client);
+            // Its cards show their rules text, Firebolt's among them.
+            BaseEditorCard[] cards = editor.CollectionUi.GetComponentsInChildren<BaseEditorCard>();
+            Assert.Contains(cards, c => c.Guid == (GUID)0x0ae70b1ec65f61f8ul && c.cardText.text.StartsWith("Deal 2 damage"));
+            Assert.All(cards, c => Assert.Equal(c.CardTextRichText, c.cardText.text));
 
             // A double click zooms a card with its tooltips.
-            BaseEditorCard card = editor.CollectionUi.GetComponentsInChildren<BaseEditorCard>().First();
+            BaseEditorCard card = cards.First();
             card.OnPointerClick(LeftClick);
             card.OnPointerClick(LeftClick);
             Assert.True(Engine.RunUntil(() => card.Zoomed, 3), "the card did not zoom");

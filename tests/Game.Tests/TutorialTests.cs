@@ -407,7 +407,7 @@ namespace BrisaTec.Ccg.Tests
             // The zoomed muse shows what it does: it heals him 2 as it enters play.
             TheThirdMissionsFirstTurn(game, muse =>
             {
-                Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("[0]", "2"), muse.cardText.text);
+                Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("{0}", "2"), muse.cardText.text);
                 Assert.Equal("Spirit", muse.typeText.text);
             });
 

@@ -1160,9 +1160,10 @@ namespace BrisaTec.Ccg
 			uint revealed = scard.revealed;
 			uint revealedStealth = scard.revealedStealth;
 			CardFlags flags = scard.Flags;
+			SAbilities abilities = scard.Abilities.Clone();
 			presentation.Sequence(iid, PresentationChannel.FocusCard, 0f, () =>
 			{
-				create(cardIid, cardGuid, burnState, revealed, revealedStealth, flags);
+				create(cardIid, cardGuid, burnState, revealed, revealedStealth, flags)?.OverwriteAbilities(abilities);
 			});
 		}
 
@@ -1178,6 +1179,7 @@ namespace BrisaTec.Ccg
 			uint revealedStealth = scard.revealedStealth;
 			CardFlags flags = scard.Flags;
 			int owner = scard.owner;
+			SAbilities abilities = scard.Abilities.Clone();
 			presentation.Sequence(iid, PresentationChannel.FocusCard, 0f, () =>
 			{
 				var card = GameController.Instance.TryGetObject<Card>(cardIid);
@@ -1185,6 +1187,7 @@ namespace BrisaTec.Ccg
 					GameController.GetPlayer(playerIndex)?.Hand.PutCardInHand(card, GameDatabase.UiData.BoardToHandTime);
 				else
 					card = PresentDrawCardInAirIntoHand(cardIid, cardGuid, burnState, revealed, revealedStealth, flags);
+				card?.OverwriteAbilities(abilities);
 				if (card != null)
 					GameController.TrackCard(owner, playerIndex, cardIid, cardGuid, burnState, flags, revealedStealth, CardTracker.TrackedZone.Hand);
 			});

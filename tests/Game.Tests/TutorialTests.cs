@@ -409,6 +409,9 @@ namespace BrisaTec.Ccg.Tests
             {
                 Assert.Equal(Localization.Get("Ability_EnterPlayHealController").Replace("{0}", "2"), muse.cardText.text);
                 Assert.Equal("Spirit", muse.typeText.text);
+                // The Ash Hound beside it names its keyword, then says what it does, once each.
+                Card hound = game.LocalPlayer.Hand.Cards.First(c => c.Name == "AshHound");
+                Assert.Equal(new[] { "Haste", "Can act the turn it is summoned." }, System.Text.RegularExpressions.Regex.Replace(hound.cardText.text, "<[^>]*>", "").Split('\n'));
             });
 
             // He follows the steps: the Stone Mother's defence, the trapeze cast on her lane.

@@ -53,8 +53,9 @@ namespace BrisaTec.Ccg.Tests
         internal static bool Valid(SGame sgame, int seat, GameAction action) => GameSimulator.ValidateAction(sgame, seat, action, out _, out _) == null;
 
         /// <summary>
-        /// The user's next move: his creatures fight the opponent's, otherwise the game's own search
-        /// picks from what his seat sees.
+        /// The user's next move: his creatures fight the opponent's, moving or summoned into the lanes
+        /// facing them (a creature fights only the one across its lane), otherwise the game's own
+        /// search picks from what his seat sees.
         /// </summary>
         internal static GameAction NextMove(GameController game, int seat, ulong seed)
         {
@@ -67,6 +68,16 @@ namespace BrisaTec.Ccg.Tests
                     foreach (SCreature theirs in Enumerable.Range(0, Globals.NumLanes2v2).Select(them.Team.GetCreatureFromLane).Where(c => c != null))
                         if (Valid(sgame, seat, GameAction.BuildAttack(mine, ActionTarget.BuildCreature(theirs))))
                             return GameAction.BuildAttack(mine, ActionTarget.BuildCreature(theirs));
+                // One of his creatures moves, or one of his hand is summoned, into a lane facing one of theirs, to fight it.
+                foreach (int lane in Enumerable.Range(0, Globals.NumLanes2v2).Where(l => them.Team.GetCreatureFromLane(l) != null))
+                {
+                    foreach (SCreature mine in Enumerable.Range(0, Globals.NumLanes2v2).Select(me.Team.GetCreatureFromLane).Where(c => c != null && them.Team.GetCreatureFromLane(c.lane) == null))
+                        if (Valid(sgame, seat, GameAction.BuildMove(mine, me.TeamIndex, lane)))
+                            return GameAction.BuildMove(mine, me.TeamIndex, lane);
+                    foreach (SCard card in me.hand.Where(c => c.CardData.type == CardType.Creature))
+                        if (Valid(sgame, seat, GameAction.BuildSummon(card, me.TeamIndex, lane)))
+                            return GameAction.BuildSummon(card, me.TeamIndex, lane);
+                }
             }
             SGame view = sgame.Clone(true, true, seat);
             view.IsPreview = false;

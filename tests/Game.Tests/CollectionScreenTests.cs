@@ -191,7 +191,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void CollectionCardShowsItsAbilitysLineWithItsNumber()
+        public void CollectionCardsSayEachRuleOnceWithItsNumber()
         {
             MainMenu();
             MainMenu2.Instance.CardsMenuClick();
@@ -200,16 +200,6 @@ namespace BrisaTec.Ccg.Tests
             // Warding Totem: its ability's line, with its value 1, once.
             BaseEditorCard totem = ((CardScrollUi)CardCollectionUi.Instance).Cards.First(c => c.Guid == (GUID)0x0c6475364278a05cul);
             Assert.Equal("At the start of your turn, restore 1 health to you.", totem.cardText.text);
-            StandAloneClient.AssertNoErrors();
-        }
-
-        [Fact]
-        public void CollectionCardSaysItsRuleOnce()
-        {
-            MainMenu();
-            MainMenu2.Instance.CardsMenuClick();
-            Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
-                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             // Reef Guard: its keyword, then what the keyword does, each once.
             BaseEditorCard guard = ((CardScrollUi)CardCollectionUi.Instance).Cards.First(c => c.Guid == (GUID)0x0a72f6994fd36613ul);
             Assert.Equal(new[] { "Defender", "Cannot attack; blocks attackers in its lane." }, System.Text.RegularExpressions.Regex.Replace(guard.cardText.text, "<[^>]*>", "").Split('\n'));

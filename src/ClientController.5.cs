@@ -1820,6 +1820,7 @@ namespace BrisaTec.Ccg
 				Collection.SetIsNew(card, true);
 			}
 			SaveLocal();
+			GetInventory();
 			if (delay > 0f)
 			{
 				this.DoAfterDelay(delay, () => callback?.Invoke(cardGuids, null));

@@ -134,6 +134,12 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
                 && slug.ClaimButton.gameObject.activeInHierarchy, 3));
             Assert.Equal(Localization.Get("Claim").ToUpper(), slug.ClaimButton.Instance.GetComponentInChildren<Text>().text);
+            // Its Claim pays the level's 30 gold once; the slug then shows the next level's 10 wins.
+            int gold = ClientController.Instance.Gold;
+            slug.ClaimButton.Instance.Click();
+            Assert.True(Engine.RunUntil(() => ClientController.Instance.Gold == gold + 30 && !slug.ClaimButton.gameObject.activeInHierarchy, 3), "not paid");
+            Assert.Equal(gold + 30, StandAloneClient.Saved().Gold);
+            Assert.Equal(1, StandAloneClient.Saved().AchievementStateCollection.Single(a => a.Guid == guid).RewardClaimed);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -237,31 +237,6 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void APackOpenedInThePackSceneLowersTheTopBarsPackCount()
-        {
-            Engine.Fresh();
-            StandAloneClient.Errors.Clear();
-            Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
-            ClientController client = ClientController.Instance;
-            int packs = client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
-
-            // The packs tile, a click on the top pack, a press on each face-down card.
-            MainMenu2.Instance.PacksMenuClick();
-            PackOpeningStack stack = null;
-            Assert.True(Engine.RunUntil(() => !client.IsSceneChanging && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null), "no pack scene");
-            Assert.Equal(packs, TopBar.Instance.BoosterCounter.TargetValue);
-            stack.GetComponentInChildren<CardPack>().OnPointerClick(new PointerEventData(EventSystem.current));
-            PackOpenCard[] slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>();
-            Assert.True(Engine.RunUntil(() => slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal)), "no dealt cards");
-            foreach (PackOpenCard slot in slots)
-                slot.OnPointerDown(new PointerEventData(EventSystem.current));
-            Assert.True(Engine.RunUntil(() => PackOpeningController.Instance.Altar.AreAllCardsRevealed()), "not revealed");
-            Assert.Equal(packs - 1, StandAloneClient.Saved().Inventory.CountOfTypeGuid(Item.CoreBoosterPack));
-            Assert.Equal(packs - 1, TopBar.Instance.BoosterCounter.TargetValue);
-            StandAloneClient.AssertNoErrors();
-        }
-
-        [Fact]
         public void NoPackIsOpenedWithoutOne()
         {
             ClientController client = StandAloneClient.Start(save => save.Inventory.Items.Clear());

@@ -218,6 +218,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(saved.collection.GetCardCount(group.Key) >= (uint)group.Count());
             Assert.Equal(packs - 1, client.Inventory.Items.Where(i => i.ItemTypeGuid == booster.ItemTypeGuid).Sum(i => i.Quantity));
             Assert.Equal(packs - 1, stack.Quantity);
+            Assert.Equal(packs - 1, TopBar.Instance.BoosterCounter.TargetValue);
 
             // Done hides the cards; back returns to the main menu.
             altar.DoneButton.Instance.Click();

@@ -1163,7 +1163,10 @@ namespace BrisaTec.Ccg
 			SAbilities abilities = scard.Abilities.Clone();
 			presentation.Sequence(iid, PresentationChannel.FocusCard, 0f, () =>
 			{
-				create(cardIid, cardGuid, burnState, revealed, revealedStealth, flags)?.OverwriteAbilities(abilities);
+				Card card = create(cardIid, cardGuid, burnState, revealed, revealedStealth, flags);
+				// A card hidden from this device keeps its card data's abilities, revealed to no one.
+				if (Player.IsRevealedToLocalPlayer(revealed))
+					card?.OverwriteAbilities(abilities);
 			});
 		}
 
@@ -1187,7 +1190,8 @@ namespace BrisaTec.Ccg
 					GameController.GetPlayer(playerIndex)?.Hand.PutCardInHand(card, GameDatabase.UiData.BoardToHandTime);
 				else
 					card = PresentDrawCardInAirIntoHand(cardIid, cardGuid, burnState, revealed, revealedStealth, flags);
-				card?.OverwriteAbilities(abilities);
+				if (Player.IsRevealedToLocalPlayer(revealed))
+					card?.OverwriteAbilities(abilities);
 				if (card != null)
 					GameController.TrackCard(owner, playerIndex, cardIid, cardGuid, burnState, flags, revealedStealth, CardTracker.TrackedZone.Hand);
 			});

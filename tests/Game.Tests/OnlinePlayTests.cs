@@ -395,6 +395,10 @@ namespace BrisaTec.Ccg.Tests
             using (var second = new RawPlayer(server, "Second"))
             {
                 GameController game = PairedGame(client, second);
+                // The other seat's hand is hidden from the user: its cards read their card data's text only, none of their abilities' lines.
+                Assert.NotEmpty(game.LocalPlayer.Opposite.Hand.Cards);
+                foreach (Card hidden in game.LocalPlayer.Opposite.Hand.Cards)
+                    Assert.Equal(string.IsNullOrEmpty(hidden.CardData.text) ? "" : Localization.Get(hidden.CardData.text), System.Text.RegularExpressions.Regex.Replace(hidden.cardText.text, "<[^>]*>", ""));
 
                 // The portrait menu's emote, clicked, reaches the other seat.
                 Player front = game.FrontPlayer;

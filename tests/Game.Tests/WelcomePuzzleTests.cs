@@ -178,6 +178,10 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
+        /// <summary>The lines of the user's hand card of that name.</summary>
+        static string[] CardLines(GameController game, string name) =>
+            System.Text.RegularExpressions.Regex.Replace(game.LocalPlayer.Hand.Cards.Single(c => c.Name == name).cardText.text, "<[^>]*>", "").Split('\n');
+
         /// <summary>The user's card of that name, summoned by pointer into the lane, attacks the opponent behind the lane.</summary>
         static void SummonedAttacks(GameController game, string name, int lane)
         {
@@ -209,6 +213,8 @@ namespace BrisaTec.Ccg.Tests
             // Puzzle02 ("make every point of mana count"): the Scorch burned for its red gem, the Blazewing summoned with
             // the mana into a lane the Defender does not guard attacks the opponent behind it.
             TutorialTests.GuideClickedAway(game);
+            // The Blazewing in hand names its keywords, then says what each does.
+            Assert.Equal(new[] { "Haste, First Strike", "Can act the turn it is summoned.", "Deals combat damage before its opponent." }, CardLines(game, "Blazewing"));
             BoardTests.PlayByPointer(game, GameAction.BuildBurn(game.SGame.GetPlayer(game.LocalPlayer.Index).hand.Single(c => c.CardData.name == "Scorch")));
             SummonedAttacks(game, "Blazewing", 4);
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
@@ -228,6 +234,7 @@ namespace BrisaTec.Ccg.Tests
             GUID third = Puzzle.GetNextPuzzle(second.Guid);
             Assert.Equal(third, game.SGame.GameSetup.MissionGuid);
             TutorialTests.GuideClickedAway(game);
+            Assert.Equal(new[] { "Haste", "Can act the turn it is summoned." }, CardLines(game, "AshHound"));
             SummonedAttacks(game, "AshHound", 1);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty, 10));
             SPlayer me = game.SGame.GetPlayer(game.LocalPlayer.Index);

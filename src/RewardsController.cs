@@ -688,6 +688,15 @@ namespace BrisaTec.Ccg
 
 										uint fauxGuid8 = uint.MaxValue;
 										card.Init(IID.Invalid, data, BurnState.Available, 0, CardFlags.None, fauxGuid8, fauxGuid8, false, false);
+										// After a game its abilities are revealed to everyone as its face is (the card data's are revealed to no one).
+										if (GameController.IsGameValid)
+										{
+											var context = new SActivationContext(GameController.Instance.SGame, null);
+											var acontext = new AddOrRemoveAbilityContext(ref context, null);
+											var abilities = new SAbilities();
+											abilities.RevealStealthAll(data, ref acontext);
+											card.OverwriteAbilities(abilities);
+										}
 
 										card.SetDisplayOnly(null);
                                         card.SetPrestigeShowText(BaseCard.PrestigeShowTextOption.Show, true);

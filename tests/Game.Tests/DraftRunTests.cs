@@ -96,7 +96,10 @@ namespace BrisaTec.Ccg.Tests
             return GameController.Instance;
         }
 
-        /// <summary>The opponent concedes on the user's turn; the end screen's rewards are clicked through until its buttons show.</summary>
+        /// <summary>
+        /// The opponent concedes on the user's turn; the end screen's rewards are clicked through until
+        /// its buttons show, a card won showing its abilities' lines.
+        /// </summary>
         static WinLoseController OpponentConcedes(GameController game)
         {
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
@@ -107,7 +110,12 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() =>
             {
                 if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
+                {
+                    Card card = RewardsController.Instance.CardTargetCard.GetComponentInChildren<Card>();
+                    if (card != null && card.CardData.Abilities.Length > 0)
+                        Assert.False(string.IsNullOrEmpty(card.cardText.text), card.CardData.name + " shows no text");
                     RewardsController.Instance.OnPointerClick(Click());
+                }
                 return winLose.LerpToggleButtonPanel.IsOn && new[] { winLose.ButtonLeft, winLose.ButtonCenter, winLose.ButtonRight }.Any(b => b.gameObject.activeSelf && b.Text != "");
             }, 30), "the end-of-game screen showed no buttons");
             return winLose;

@@ -333,6 +333,9 @@ namespace BrisaTec.Ccg.Tests
             tiles[3].Instance.Click();
             Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
                 && PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<EditorPathCard>().Length > 0));
+            // Mending Touch: its cost, then what it does, the cost said once.
+            EditorPathCard mend = PathsPowersBandPanel.Instance.PowersScroll.GetComponentsInChildren<EditorPathCard>().Single(c => c.nameText.text == "MENDING TOUCH");
+            Assert.Equal("❷: Restore 2 health to you.", System.Text.RegularExpressions.Regex.Replace(mend.cardText.text, "<[^>]*>", ""));
             StandAloneClient.AssertNoErrors();
         }
 

@@ -2042,20 +2042,11 @@ namespace BrisaTec.Ccg
 				// As the server pays it: the reward of the next level reached, once.
 				RegisterMessageHandler(owner, token, callback);
 				AchievementState state = playerData.AchievementStateCollection?.FirstOrDefault(a => a.Guid == achievementGuid);
-				AchievementSpec spec = MTSingleton<AchievementDatabase>.Instance.Get(achievementGuid, "AchievementRewardClaim");
-				if (state == null || spec == null || state.RewardClaimed >= spec.Levels.Length || !state.ClaimReward())
+				Rewards rewards = state?.ClaimNextReward(MTSingleton<AchievementDatabase>.Instance.Get(achievementGuid, "AchievementRewardClaim"));
+				if (rewards == null)
 				{
 					deliverLocal(new ErrorMessage(token, "ErrorAlreadyClaimed"));
 					return;
-				}
-				AchievementLevelSpec level = spec.Levels[state.RewardClaimed - 1];
-				var rewards = new Rewards();
-				switch (level.RewardCurrency)
-				{
-					case Currency.Gold: rewards.AddGold(level.RewardAmount); break;
-					case Currency.Mythril: rewards.AddPremium(level.RewardAmount); break;
-					case Currency.Essence: rewards.AddEssence(level.RewardAmount); break;
-					case Currency.Emblem: rewards.AddEmblems(level.RewardAmount); break;
 				}
 				ApplyRewards(rewards, MatchType.None);
 				deliverLocal(new SuccessMessage(token));

@@ -197,20 +197,11 @@ namespace BrisaTec.Ccg.ServerStandIn
                 PlayerData player = s.Account.Player;
                 GUID guid = ((AchievementRewardClaim_ClFl)m).AchievementGuid;
                 AchievementState state = player.AchievementStateCollection?.FirstOrDefault(a => a.Guid == guid);
-                AchievementSpec spec = MTSingleton<AchievementDatabase>.Instance.Get(guid, "AchievementRewardClaim");
-                if (state == null || spec == null || state.RewardClaimed >= spec.Levels.Length || !state.ClaimReward())
+                Rewards rewards = state?.ClaimNextReward(MTSingleton<AchievementDatabase>.Instance.Get(guid, "AchievementRewardClaim"));
+                if (rewards == null)
                 {
                     await Send(s, new ErrorMessage(m.Token, "ErrorAlreadyClaimed"), true).ConfigureAwait(false);
                     return;
-                }
-                AchievementLevelSpec level = spec.Levels[state.RewardClaimed - 1];
-                var rewards = new Rewards();
-                switch (level.RewardCurrency)
-                {
-                    case Currency.Gold: rewards.AddGold(level.RewardAmount); break;
-                    case Currency.Mythril: rewards.AddPremium(level.RewardAmount); break;
-                    case Currency.Essence: rewards.AddEssence(level.RewardAmount); break;
-                    case Currency.Emblem: rewards.AddEmblems(level.RewardAmount); break;
                 }
                 await grant(s, new SuccessMessage(m.Token), rewards, "Achievement_" + guid).ConfigureAwait(false);
                 // The slug applies nothing itself: the new player data follows.

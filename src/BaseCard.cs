@@ -767,6 +767,8 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
             AnimPath.PathFlags.CallFinishOnDestroy | AnimPath.PathFlags.CallFinishOnDisable | AnimPath.PathFlags.CallFinishOnCancel
             | AnimPath.PathFlags.CallFinishOnAppend | AnimPath.PathFlags.DisallowAppend | AnimPath.PathFlags.DestroyOnDisable
             | AnimPath.PathFlags.EaseIn | AnimPath.PathFlags.EaseOut);
+		// Zooming before the placeholder: its hand adjustment skips a zoom-locked card.
+		SetState(CardState.Zooming);
 		// Only hands get a placeholder, so the gap the zoomed card left is kept while neighbours
 		// stay put.
 		if( other is BaseHand ) {
@@ -785,7 +787,6 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 		// A click anywhere puts the card away (a zoom hint's tips turn this off while they are up).
 		ModalStates.Instance.EnableClickToClear(ModalState.CardZoom);
 
-		SetState(CardState.Zooming);
 		SetLayer(Layers.AboveOverlay);
 
 		GlobalSingleton<AudioData>.Instance.GameplayCardZoom?.Play2D();

@@ -379,7 +379,7 @@ namespace BrisaTec.Ccg.Tests
 
         /// <summary>
         /// Story003's first turn as he plays it (the opponent moves first): the dialog asks him to
-        /// zoom in on the muse, and his right click does (zoomed then looks at it) and puts it back;
+        /// zoom in on the muse, and his right click does (zoomed then looks at it, at the zoom target) and puts it back in its place;
         /// he burns a card, summons the muse in the fourth lane and ends the turn.
         /// </summary>
         static void TheThirdMissionsFirstTurn(GameController game, Action<Card> zoomed)
@@ -389,10 +389,14 @@ namespace BrisaTec.Ccg.Tests
             Card muse = Names("Game3_Zoom0", me);
             Assert.Contains(Loc("Hint_Zoom", Name(muse)), Texts());
             Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
-            Assert.True(Engine.RunUntil(() => muse.IsZoomed && !TutorialController.IsTutorialActive(), 10));
+            Assert.True(Engine.RunUntil(() => muse.Zoomed && !TutorialController.IsTutorialActive(), 10), "the muse did not zoom");
+            GameController.ZoomTarget.GetMainCardPosition(out Vector3 target, out _, out _);
+            Assert.Equal(target, muse.transform.position);
             zoomed(muse);
             Pointer.Click(muse.gameObject, PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !muse.IsZoomed && BoardTests.UsersTurn(game), 10));
+            me.Hand.GetCardPosition(muse, out Vector3 place, out _, out _);
+            Assert.True(Engine.RunUntil(() => muse.State == CardState.IdleInHand && muse.transform.position == place, 5), "the muse did not go back to its place");
             Pointer.Drag(me.Hand.Cards.First(c => c != muse && c.CardGuid != TutorialController.ShadowTrapezeCardGuid).gameObject, me.ManaBar.dropZone.gameObject);
             Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 10));
             Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);

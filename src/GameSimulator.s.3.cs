@@ -300,12 +300,14 @@ namespace BrisaTec.Ccg
                 CardFlags cardFlags = scard.Flags;
                 uint revealed = scard.revealed;
                 uint revealedStealth = scard.revealedStealth;
+                SAbilities abilities = scard.Abilities.Clone();
                 presentation.Sequence(cardIid, 0, () =>
                 {
                     Card card = Card.Instantiate(cardData);
                     if (XDebug.Verify(card != null))
                     {
                         card.Init(cardIid, cardData, burnState, owner, cardFlags, revealed, revealedStealth, false, true);
+                        card.OverwriteAbilities(abilities);
                         card.SetState(CardState.InPlay);
                         card.SetActive(false);
                         GameController.TrackCard(owner, playerIndex, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, CardTracker.TrackedZone.InPlay);

@@ -456,8 +456,17 @@ namespace BrisaTec.Ccg.Tests
         public void TheFourthMissionsGuideHasTheUserMendTheWoundedValkyrieByTheGreaseMonkeysAbility()
         {
             GameController game = FromTheStoryPanel(MissionDatabase.Story004Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid, MissionDatabase.Story003Guid);
-            // The opponent moves first: his scout wounds the valkyrie; the user follows the steps, then plays on from his second turn.
+            // The opponent moves first: his scout wounds the valkyrie. The Grease Monkey in play from the start, zoomed when the hint points at it, says its ability once, its cost before it.
+            HashSet<string> before = FollowTheTutorial(game, until: () => Texts().Contains(Loc("Hint_Game4_AbilityMinion"))).shown;
+            Creature monkey = game.LocalPlayer.Creatures.Single(c => c.CardGuid == TutorialController.GreaseMonkeyCardGuid);
+            Pointer.Click(monkey.gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => monkey.Card.Zoomed, 5));
+            Assert.Equal("☍: Restore 2 health to target friendly creature.", System.Text.RegularExpressions.Regex.Replace(monkey.Card.cardText.text, "<[^>]*>", ""));
+            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Assert.True(Engine.RunUntil(() => !monkey.IsZoomed, 5));
+            // The user follows the steps, then plays on from his second turn.
             (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 2);
+            shown.UnionWith(before);
             string[] names = { Localization.Get("GreaseMonkey"), Localization.Get("ValkyrieTough"), Localization.Get("FrekiScout") };
             Assert.Contains(Loc("Game4_WoundedMinion0", names), shown);
             Assert.Contains("ability1", done);

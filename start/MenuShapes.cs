@@ -243,6 +243,14 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<DeckEditorCollectionUi>(view =>
             {
                 WithCanvasGroup(view.Panel);
+                // Its scroll view fills it, the viewport filling the scroll view from its top left (as Unity makes a scroll view).
+                foreach (RectTransform rect in new[] { (RectTransform)view.scrollrect.transform, view.scrollrect.viewport })
+                {
+                    rect.anchorMin = Vector2.zero;
+                    rect.anchorMax = Vector2.one;
+                    rect.sizeDelta = Vector2.zero;
+                }
+                view.scrollrect.viewport.pivot = new Vector2(0f, 1f);
                 PageButton(view.ScrollPrevButton);
                 PageButton(view.ScrollNextButton);
             });

@@ -80,6 +80,22 @@ namespace BrisaTec.Ccg.Tests
             BaseEditorCard[] cards = editor.CollectionUi.GetComponentsInChildren<BaseEditorCard>();
             Assert.Contains(cards, c => c.Guid == (GUID)0x0ae70b1ec65f61f8ul && c.cardText.text.StartsWith("Deal 2 damage"));
             Assert.All(cards, c => Assert.Equal(c.CardTextRichText, c.cardText.text));
+            // A page of them shows in the list's view on the screen; its Next, by pointer, brings the next page's into view and its Previous the first page's again.
+            DeckEditorCollectionUi list = editor.CollectionUi;
+            Vector3[] corners = new Vector3[4];
+            list.ScrollRect.viewport.GetWorldCorners(corners);
+            Camera camera = list.GetComponentInParent<Canvas>().worldCamera;
+            Vector2 min = RectTransformUtility.WorldToScreenPoint(camera, corners[0]), max = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+            Rect view = Rect.MinMaxRect(Mathf.Max(min.x, 0f), Mathf.Max(min.y, 0f), Mathf.Min(max.x, Screen.width), Mathf.Min(max.y, Screen.height));
+            Func<BaseEditorCard[]> inView = () => cards.Where(c => view.Contains(Pointer.ScreenPoint(c.gameObject))).ToArray();
+            BaseEditorCard[] page = inView();
+            Assert.True(page.Length > 1, page.Length + " card(s) in view");
+            Pointer.Click(list.ScrollNextButton.gameObject);
+            Assert.True(Engine.RunUntil(() => !list.IsScrolling, 2));
+            Assert.NotEmpty(inView().Except(page));
+            Pointer.Click(list.ScrollPrevButton.gameObject);
+            Assert.True(Engine.RunUntil(() => !list.IsScrolling, 2));
+            Assert.Equal(page, inView());
 
             // A double click zooms a card with its tooltips.
             BaseEditorCard card = cards.First();

@@ -133,23 +133,12 @@ namespace BrisaTec.Ccg.Start
                     canvas.gameObject.AddComponent<ScreenSizeCanvasScaler>();
                 TooltipManager(editor);
                 Gallery(editor);
-                // The canvas is drawn by the scene's camera, standing back from its middle so that a
-                // canvas unit is a pixel (the editor's drops test the views' rects through it); the
-                // tooltip cameras see what it sees, and their contents lie on the canvas.
-                if (canvas != null && canvas.renderMode == RenderMode.ScreenSpaceOverlay && canvas.worldCamera != null)
+                // The canvas is drawn by the scene's camera (the editor's drops test the views' rects through it).
+                if (DrawnByCamera(canvas))
                 {
-                    canvas.renderMode = RenderMode.ScreenSpaceCamera;
-                    canvas.planeDistance = Screen.height / 2f / Mathf.Tan(canvas.worldCamera.fieldOfView / 2f * Mathf.Deg2Rad);
-                    ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
-                    canvas.worldCamera.transform.position = new Vector3(0f, 0f, -canvas.planeDistance);
                     // The name screen's carousels step back with it, staying 500 in front of it.
                     foreach (XScrollView carousel in editor.ArtSelectorUi.GetComponentsInChildren<XScrollView>(true))
                         carousel.transform.position += canvas.worldCamera.transform.position;
-                    UITooltipManager tooltips = canvas.GetComponentInChildren<UITooltipManager>(true);
-                    foreach (Camera camera in new[] { tooltips.DefaultCamera, tooltips.AboveOverlayCamera })
-                        camera.transform.position = canvas.worldCamera.transform.position;
-                    foreach (RectTransform content in new[] { tooltips.DefaultCanvasContent, tooltips.AboveOverlayCanvasContent })
-                        content.localScale = Vector3.one;
                     // A zoomed card shows at twice the size of the views' cards.
                     foreach (Transform target in new[] { editor.cardZoomTarget, editor.cardZoomTargetPath })
                         target.localScale = new Vector3(200f, 200f, 200f);
@@ -162,11 +151,21 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Add<DeckSlug>(SceneKit.Child(dialog.DeckSlugContainer, "DeckSlug"));
             });
             // The collection scene shows card tooltips through its tooltip manager and full-size art
-            // through its gallery (as the deck editor does).
+            // through its gallery, its canvas drawn by the scene's camera (as the deck editor's are).
             SceneKit.Shape<CardCollectionUi>(ui =>
             {
                 TooltipManager(ui);
                 Gallery(ui);
+                DrawnByCamera(ui.GetComponentInParent<Canvas>());
+                // The view, its card list's scroll view and viewport fill the canvas; a zoomed card
+                // shows at twice the size of the list's cards.
+                foreach (RectTransform rect in new[] { (RectTransform)ui.transform, (RectTransform)ui.ScrollRect.transform, ui.ScrollRect.viewport })
+                {
+                    rect.anchorMin = Vector2.zero;
+                    rect.anchorMax = Vector2.one;
+                    rect.sizeDelta = Vector2.zero;
+                }
+                ui.zoomTarget.localScale = new Vector3(200f, 200f, 200f);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
                     SceneKit.Add<ArtCollectionUi>(SceneKit.Child(ui.transform.parent.gameObject, "ArtCollectionUi"));
@@ -557,6 +556,27 @@ namespace BrisaTec.Ccg.Start
             GameObject go = text.gameObject;
             UnityEngine.Object.DestroyImmediate(text, true);
             return go.AddComponent<NestedScrollText>();
+        }
+
+        /// <summary>
+        /// The scene's canvas drawn by its camera, as large as the screen, the camera standing back
+        /// from its middle so that a canvas unit is a pixel; the tooltip cameras see what it sees,
+        /// and their contents lie on the canvas. False for a canvas drawn otherwise.
+        /// </summary>
+        private static bool DrawnByCamera(Canvas canvas)
+        {
+            if (canvas == null || canvas.renderMode != RenderMode.ScreenSpaceOverlay || canvas.worldCamera == null)
+                return false;
+            canvas.renderMode = RenderMode.ScreenSpaceCamera;
+            canvas.planeDistance = Screen.height / 2f / Mathf.Tan(canvas.worldCamera.fieldOfView / 2f * Mathf.Deg2Rad);
+            ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+            canvas.worldCamera.transform.position = new Vector3(0f, 0f, -canvas.planeDistance);
+            UITooltipManager tooltips = canvas.GetComponentInChildren<UITooltipManager>(true);
+            foreach (Camera camera in new[] { tooltips.DefaultCamera, tooltips.AboveOverlayCamera })
+                camera.transform.position = canvas.worldCamera.transform.position;
+            foreach (RectTransform content in new[] { tooltips.DefaultCanvasContent, tooltips.AboveOverlayCanvasContent })
+                content.localScale = Vector3.one;
+            return true;
         }
 
         /// <summary>The scene's tooltip manager, beside the view whose cards show tooltips.</summary>

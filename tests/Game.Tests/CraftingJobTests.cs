@@ -1,6 +1,5 @@
 using BrisaTec.Util;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg.Tests
@@ -39,7 +38,20 @@ namespace BrisaTec.Ccg.Tests
             return result;
         }
 
-        /// <summary>The main menu's Collection menu, then a double click on the card: its crafting panel, shown.</summary>
+        /// <summary>The object's place on screen lies within the screen.</summary>
+        static bool OnScreen(GameObject target)
+        {
+            return new Rect(0f, 0f, Screen.width, Screen.height).Contains(Pointer.ScreenPoint(target));
+        }
+
+        /// <summary>A click by the pointer where the object is drawn, which is on screen.</summary>
+        static void ClickOnScreen(GameObject target)
+        {
+            Assert.True(OnScreen(target), target.name + " is drawn off the screen, at " + Pointer.ScreenPoint(target));
+            Pointer.Click(target);
+        }
+
+        /// <summary>The main menu's Collection menu, then a double click on the card where it shows: its crafting panel, shown.</summary>
         public static CraftingPanel OpenCraftingPanel(GUID card)
         {
             MainMenu2.Instance.CardsMenuClick();
@@ -47,17 +59,16 @@ namespace BrisaTec.Ccg.Tests
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
             BaseEditorCard tile = ((CardScrollUi)ui).Cards.First(c => c.Guid == card);
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            ui.OnPointerClick(click, tile);
-            ui.OnPointerClick(click, tile);
+            ClickOnScreen(tile.gameObject);
+            ClickOnScreen(tile.gameObject);
             Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.CraftingPanel == ui.CraftingPanel && ui.CraftingPanel.Interactable), "no crafting panel");
             return ui.CraftingPanel;
         }
 
-        /// <summary>The panel's unmake button; the warning for a card the decks use is confirmed.</summary>
+        /// <summary>The panel's unmake button, clicked where it shows; the warning for a card the decks use is confirmed.</summary>
         public static void ClickUnmake(CraftingPanel panel)
         {
-            panel.UnmakeButton.Instance.Click();
+            ClickOnScreen(panel.UnmakeButton.Instance.gameObject);
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == Localization.Get("UnmakeWarning")), "no unmake warning");
             Assert.True(StandAloneClient.ClickDialog(0));
         }
@@ -77,7 +88,7 @@ namespace BrisaTec.Ccg.Tests
             int essence = client.Essence;
             CraftingPanel panel = OpenCraftingPanel(EmberImp);
 
-            panel.MakeEssenceButton.Instance.Click();
+            ClickOnScreen(panel.MakeEssenceButton.Instance.gameObject);
             Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(EmberImp) == 2 && panel.Interactable));
             Assert.Equal(essence - 40, client.Essence);
             Assert.Equal(essence - 40, StandAloneClient.Saved().Essence);
@@ -93,13 +104,15 @@ namespace BrisaTec.Ccg.Tests
             BaseEditorCard imp = ((CardScrollUi)ui).Cards.First(c => c.Guid == EmberImp);
             ModalStates.TryEscape();
             Assert.True(Engine.RunUntil(() => !imp.Zoomed && !imp.Unzooming), "not unzoomed");
+            // The collection's page shows several cards, all on screen.
+            Assert.True(ui.PageWidth * ui.PageHeight > 1, "a page of one card");
+            Assert.All(((CardScrollUi)ui).Cards.Take(ui.PageWidth * ui.PageHeight), c => Assert.True(OnScreen(c.gameObject), c.name + " is drawn off the screen"));
             BaseEditorCard guard = ((CardScrollUi)ui).Cards.First(c => c.Guid == ReefGuard);
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            ui.OnPointerClick(click, guard);
-            ui.OnPointerClick(click, guard);
+            ClickOnScreen(guard.gameObject);
+            ClickOnScreen(guard.gameObject);
             Assert.True(Engine.RunUntil(() => panel.CraftingTooltipsToggleButton.Instance.IsActive()), "no Show Crafting button");
             Assert.Equal("SHOW CRAFTING", panel.CraftingTooltipsToggleButton.Instance.GetComponentInChildren<Text>().text);
-            panel.CraftingTooltipsToggleButton.Instance.Click();
+            ClickOnScreen(panel.CraftingTooltipsToggleButton.Instance.gameObject);
             Assert.True(Engine.RunUntil(() => panel.Interactable), "no crafting panel");
             ClickUnmake(panel);
             Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(ReefGuard) == 2 && panel.Interactable));

@@ -15,7 +15,7 @@ namespace BrisaTec.Ccg
     /// downwards; with a horizontal axis it has as many rows as fit the viewport height and grows
     /// to the right (cards are then numbered column by column). In slug mode the same order is
     /// shown as slugs, each in a slug cell. Positions are content-local, measured from the
-    /// content's top-left corner.
+    /// top-left corner of the content's rect, whatever its pivot.
     /// </summary>
     public class CardScrollUi : MonoBehaviour
     {
@@ -218,8 +218,8 @@ namespace BrisaTec.Ccg
 
         #region Setup
         /// <summary>
-        /// axis is the scrolling direction. The content is anchored and pivoted at its top-left
-        /// corner so grid positions are independent of its size.
+        /// axis is the scrolling direction. The content is anchored at its parent's top-left
+        /// corner; its pivot is the scene's.
         /// </summary>
         public void Init(IEditorCardContainer container, RectTransform.Axis axis)
         {
@@ -238,17 +238,19 @@ namespace BrisaTec.Ccg
             RectTransform content = scrollrect.content;
             content.anchorMin = new Vector2(0f, 1f);
             content.anchorMax = new Vector2(0f, 1f);
-            content.pivot = new Vector2(0f, 1f);
 
             scrollrect.onValueChanged.RemoveListener(OnScroll);
             scrollrect.onValueChanged.AddListener(OnScroll);
 
             lastViewportSize = viewportSize;
             resizeContent();
+            // The list starts at its top-left.
+            scrollrect.normalizedPosition = new Vector2(0f, 1f);
         }
 
         /// <summary>
-        /// Sizes the content to the grid and moves every card and slug to its cell.
+        /// Sizes the content to the grid, its top-left corner staying in place, and moves every
+        /// card and slug to its cell.
         /// </summary>
         protected void resizeContent()
         {
@@ -258,6 +260,7 @@ namespace BrisaTec.Ccg
             if (content == null)
                 return;
 
+            Vector2 topLeft = content.anchoredPosition + new Vector2(content.rect.xMin, content.rect.yMax);
             Vector2 view = viewportSize;
             Vector2 cell = cellSize;
             if (IsVertical)
@@ -272,6 +275,7 @@ namespace BrisaTec.Ccg
                 content.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Mathf.Max(view.x, width));
                 content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, view.y);
             }
+            content.anchoredPosition = topLeft - new Vector2(content.rect.xMin, content.rect.yMax);
 
             Vector3 cardScale = new Vector3(CardScale, CardScale, CardScale);
             for (int i = 0; i < cards.Count; ++i)
@@ -318,8 +322,9 @@ namespace BrisaTec.Ccg
                 col = index / across;
                 row = index % across;
             }
-            float x = GridMargin.Left + (col + 0.5f) * cell.x;
-            float y = -(GridMargin.Top + (row + 0.5f) * cell.y);
+            Rect content = Content.rect;
+            float x = content.xMin + GridMargin.Left + (col + 0.5f) * cell.x;
+            float y = content.yMax - (GridMargin.Top + (row + 0.5f) * cell.y);
             return new Vector3(x, y, 0f);
         }
 
@@ -824,12 +829,12 @@ namespace BrisaTec.Ccg
             if (IsVertical)
             {
                 length = cell.y;
-                start = -center.y - cell.y * 0.5f;
+                start = Content.rect.yMax - center.y - cell.y * 0.5f;
             }
             else
             {
                 length = cell.x;
-                start = center.x - cell.x * 0.5f;
+                start = center.x - Content.rect.xMin - cell.x * 0.5f;
             }
         }
 

@@ -220,11 +220,11 @@ namespace BrisaTec.Ccg
             {
                 if(IsVertical)
                 {
-                    // Content moves up as the list scrolls, so localPosition.y is the scrolled
+                    // Content moves up as the list scrolls, so -localPosition.y is the scrolled
                     // distance. The threshold keeps each button hidden until it is more than
                     // ScrollButtonFadeThreshold units from its end.
-                    ScrollPrevButtonLerpToggle.IsOn = Content.localPosition.y > ScrollButtonFadeThreshold;
-                    ScrollNextButtonLerpToggle.IsOn = Content.localPosition.y < (Content.rect.height - ScrollRect.viewport.rect.height - ScrollButtonFadeThreshold);
+                    ScrollPrevButtonLerpToggle.IsOn = (-Content.localPosition.y < (Content.rect.height - ScrollButtonFadeThreshold));
+                    ScrollNextButtonLerpToggle.IsOn = (-Content.localPosition.y - ScrollRect.viewport.rect.height) > ScrollButtonFadeThreshold;
                 }
                 else
                 {

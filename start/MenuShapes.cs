@@ -165,6 +165,10 @@ namespace BrisaTec.Ccg.Start
                     rect.anchorMax = Vector2.one;
                     rect.sizeDelta = Vector2.zero;
                 }
+                // The viewport's pivot is its top left (as Unity makes a scroll view); the page
+                // buttons read the content's place from its bottom-left corner.
+                ui.ScrollRect.viewport.pivot = new Vector2(0f, 1f);
+                ui.ScrollRect.content.pivot = Vector2.zero;
                 ui.zoomTarget.localScale = new Vector3(200f, 200f, 200f);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
@@ -250,12 +254,16 @@ namespace BrisaTec.Ccg.Start
                     rect.sizeDelta = Vector2.zero;
                 }
                 view.scrollrect.viewport.pivot = new Vector2(0f, 1f);
+                // The page buttons read the content's place from its bottom-left corner.
+                view.scrollrect.content.pivot = Vector2.zero;
                 PageButton(view.ScrollPrevButton);
                 PageButton(view.ScrollNextButton);
             });
             SceneKit.Shape<DeckEditorDeckUi>(view =>
             {
                 WithCanvasGroup(view.Panel);
+                // The page buttons read the content's place from its bottom-left corner.
+                view.scrollrect.content.pivot = Vector2.zero;
                 PageButton(view.ScrollPrevButton);
                 PageButton(view.ScrollNextButton);
                 // The deck count's tooltip hangs on an event trigger.

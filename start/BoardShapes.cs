@@ -37,6 +37,10 @@ namespace BrisaTec.Ccg.Start
             // button are given translated text.
             SceneKit.Shape<CardWheel>(wheel =>
             {
+                // The wheels the kit makes for the scroll's field (the last one, made at the kit's
+                // depth, without buttons) are thrown away by the wheel the scroll sits in.
+                if (wheel.GetComponentInParent<CardWheelScroll>(true) != null)
+                    return;
                 wheel.OkayButton.LocalizeText = wheel.CancelButton.LocalizeText = wheel.Custom0Button.LocalizeText = false;
                 if (wheel.Canvas != null && wheel.Canvas.worldCamera == null)
                 {

@@ -12,14 +12,14 @@ namespace BrisaTec.Ccg.Tests
     {
         public const string Profile = "Player1";
 
-        /// <summary>Errors (failed checks, exceptions) logged since Start.</summary>
+        /// <summary>Errors (failed checks, exceptions) and the start's warnings (a scene it built wrong) logged since Start.</summary>
         public static readonly List<string> Errors = new List<string>();
 
         static StandAloneClient()
         {
             Application.logMessageReceivedThreaded += (message, stack, type) =>
             {
-                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert || type == LogType.Warning && message.StartsWith("Start: "))
                     lock (Errors)
                         Errors.Add(message.Split('\n')[0]);
             };

@@ -366,6 +366,7 @@ namespace BrisaTec.Ccg
 			}
 			GameSettingsHandleInternal.GameSettings = message.GameSettings;
 			ClientCrashReporter.Instance.SetErrorReportHost(message.GameSettings.CrashReportHost);
+			ClientCrashReporter.Instance.SetEnvironment(message.GameSettings.Environment);
 			LocalizationInGameController.PersistedLocalStringTableHashes = message.GameSettings.PublishedLocaleHashes;
 			if (StandAloneRewardsController == null)
 			{
@@ -421,6 +422,7 @@ namespace BrisaTec.Ccg
 			{
 				LoginInfo.PlayerName = playerData.Name;
 				LoginInfo.Portrait = playerData.Portrait;
+				ClientCrashReporter.Instance.SetUsername(playerData.Name);
 				SaveLoginInfo();
 			}
 			return true;

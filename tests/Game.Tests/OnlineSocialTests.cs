@@ -285,7 +285,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AReleaseBuildReportsItsErrorsToTheHostTheSettingsName()
         {
-            LogIn();
+            base.LogIn();
             Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", "1");
             try
             {
@@ -296,9 +296,12 @@ namespace BrisaTec.Ccg.Tests
             {
                 Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", null);
             }
-            string report = server.CrashReports.First();
+            string report = server.CrashReports.First(r => r.Contains("the+deck+would+not+load") || r.Contains("the%20deck%20would%20not%20load"));
             Assert.Contains("LogType=Error", report);
             Assert.Contains("Version=", report);
+            // It names the logged-in player and the environment of the server's settings.
+            Assert.Contains("Username=ServerTester", report);
+            Assert.Contains("Environment=dev", report);
         }
 
         [Fact]

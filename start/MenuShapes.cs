@@ -246,24 +246,14 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<DeckEditorCollectionUi>(view =>
             {
                 WithCanvasGroup(view.Panel);
-                // Its scroll view fills it, the viewport filling the scroll view from its top left (as Unity makes a scroll view).
-                foreach (RectTransform rect in new[] { (RectTransform)view.scrollrect.transform, view.scrollrect.viewport })
-                {
-                    rect.anchorMin = Vector2.zero;
-                    rect.anchorMax = Vector2.one;
-                    rect.sizeDelta = Vector2.zero;
-                }
-                view.scrollrect.viewport.pivot = new Vector2(0f, 1f);
-                // The page buttons read the content's place from its bottom-left corner.
-                view.scrollrect.content.pivot = Vector2.zero;
+                FillsItsView(view.scrollrect);
                 PageButton(view.ScrollPrevButton);
                 PageButton(view.ScrollNextButton);
             });
             SceneKit.Shape<DeckEditorDeckUi>(view =>
             {
                 WithCanvasGroup(view.Panel);
-                // The page buttons read the content's place from its bottom-left corner.
-                view.scrollrect.content.pivot = Vector2.zero;
+                FillsItsView(view.scrollrect);
                 PageButton(view.ScrollPrevButton);
                 PageButton(view.ScrollNextButton);
                 // The deck count's tooltip hangs on an event trigger.
@@ -683,6 +673,23 @@ namespace BrisaTec.Ccg.Start
             bar.CardHistogram = histogram;
             SceneKit.Fill(bar, go, 2);
             return bar;
+        }
+
+        /// <summary>
+        /// A card list's scroll view fills its view, the viewport filling the scroll view from its
+        /// top left (as Unity makes a scroll view); the page buttons read the content's place from
+        /// its bottom-left corner.
+        /// </summary>
+        private static void FillsItsView(ScrollRect scrollrect)
+        {
+            foreach (RectTransform rect in new[] { (RectTransform)scrollrect.transform, scrollrect.viewport })
+            {
+                rect.anchorMin = Vector2.zero;
+                rect.anchorMax = Vector2.one;
+                rect.sizeDelta = Vector2.zero;
+            }
+            scrollrect.viewport.pivot = new Vector2(0f, 1f);
+            scrollrect.content.pivot = Vector2.zero;
         }
 
         private static void WithCanvasGroup(Component c)

@@ -82,11 +82,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.All(cards, c => Assert.Equal(c.CardTextRichText, c.cardText.text));
             // A page of them shows in the list's view on the screen; its Next, by pointer, brings the next page's into view and its Previous the first page's again.
             DeckEditorCollectionUi list = editor.CollectionUi;
-            Vector3[] corners = new Vector3[4];
-            list.ScrollRect.viewport.GetWorldCorners(corners);
-            Camera camera = list.GetComponentInParent<Canvas>().worldCamera;
-            Vector2 min = RectTransformUtility.WorldToScreenPoint(camera, corners[0]), max = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
-            Rect view = Rect.MinMaxRect(Mathf.Max(min.x, 0f), Mathf.Max(min.y, 0f), Mathf.Min(max.x, Screen.width), Mathf.Min(max.y, Screen.height));
+            Rect view = OnScreen(list);
             Func<BaseEditorCard[]> inView = () => cards.Where(c => view.Contains(Pointer.ScreenPoint(c.gameObject))).ToArray();
             BaseEditorCard[] page = inView();
             Assert.True(page.Length > 1, page.Length + " card(s) in view");
@@ -96,6 +92,12 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(list.ScrollPrevButton.gameObject);
             Assert.True(Engine.RunUntil(() => !list.IsScrolling, 2));
             Assert.Equal(page, inView());
+            // The deck's slugs all show in its list's view on the screen, one page, neither page button lit.
+            DeckEditorDeckUi deckList = editor.DeckUi;
+            Rect deckView = OnScreen(deckList);
+            Assert.NotEmpty(deckList.Slugs);
+            Assert.All(deckList.Slugs, s => Assert.True(deckView.Contains(Pointer.ScreenPoint(s.gameObject)), Pointer.ScreenPoint(s.gameObject) + " out of the deck's view " + deckView));
+            Assert.False(deckList.ScrollPrevButtonLerpToggle.IsOn || deckList.ScrollNextButtonLerpToggle.IsOn, "a page button lit");
 
             // A double click zooms a card with its tooltips.
             BaseEditorCard card = cards.First();
@@ -118,6 +120,16 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.Frame();
             Assert.Equal(count + 1, StandAloneClient.Saved().GetDeck(deck).Count);
             StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>Where a card list's view lies on the screen (its part on the screen).</summary>
+        static Rect OnScreen(CardScrollUi list)
+        {
+            Vector3[] corners = new Vector3[4];
+            list.ScrollRect.viewport.GetWorldCorners(corners);
+            Camera camera = list.GetComponentInParent<Canvas>().worldCamera;
+            Vector2 min = RectTransformUtility.WorldToScreenPoint(camera, corners[0]), max = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+            return Rect.MinMaxRect(Mathf.Max(min.x, 0f), Mathf.Max(min.y, 0f), Mathf.Min(max.x, Screen.width), Mathf.Min(max.y, Screen.height));
         }
 
         /// <summary>The prompt an input field shows while empty.</summary>

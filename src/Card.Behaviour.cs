@@ -178,7 +178,9 @@ namespace BrisaTec.Ccg
             this.burnState = burnState;
             this.revealed = revealed;
             this.revealedStealth = revealedStealth;
+            isHidden = !Player.IsRevealedToLocalPlayer(revealed);
             Setup();
+            UpdateFaceActive();
             if (revealedIcon != null) {
                 revealedIcon.SetActive(showRevealIcon && GameController.IsGameValid && ownerIndex >= 0
                     && SPlayer.IsRevealedToOpposingTeam(SceneSingleton<GameController>.Instance.SGame, revealed, ownerIndex));
@@ -528,6 +530,8 @@ namespace BrisaTec.Ccg
             bool wasHidden = HasStealthAndIdentityHidden;
             this.revealed = revealed;
             this.revealedStealth = revealedStealth;
+            isHidden = !Player.IsRevealedToLocalPlayer(revealed);
+            UpdateFaceActive();
             if (wasHidden != HasStealthAndIdentityHidden) {
                 Setup(entity);
             }

@@ -198,10 +198,17 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = LoggedIn();
             EnterCasualQueue();
             GameController game = CombatStarted();
+            // The AI seat's hand is hidden from the user: its cards show no face.
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.NotEmpty(game.BackPlayer.Hand.Cards);
+            Assert.All(game.BackPlayer.Hand.Cards, c => Assert.False(c.Face.activeSelf, c.CardData.name + " shows its face"));
 
             // The user ends his turns until the AI seat has a creature in play, then concedes from the board's escape menu.
             PlayUntil(game, () => Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => game.SGame.GetPlayer(game.BackPlayer.Index).Team.GetCreatureFromLane(lane) != null));
             Assert.False(game.SGame.IsGameOver, "the AI seat played no creature by turn " + game.SGame.Turn);
+            // Its creature's card, hidden in its hand, shows its face once played.
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.BackPlayer.Creatures.Any(), 30));
+            Assert.True(game.BackPlayer.Creatures.First().Card.Face.activeSelf);
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
             // The server's game is not suspended: the menu offers no Suspend.
             Assert.False(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.gameObject.activeInHierarchy, "Suspend is offered online");

@@ -179,12 +179,14 @@ namespace BrisaTec.Ccg.Start
                     gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
             });
             // A card's gallery button opens its art in the gallery (its saved click); its rules text
-            // fits its box as a board card's does.
+            // fits its box as a board card's does; its collider is the card's size (2.5 by 3.5).
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
                 BoardShapes.FitsItsBox(card.cardText);
+                if (card.Collider != null)
+                    card.Collider.size = new Vector3(2.5f, 3.5f, 1f);
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas
@@ -201,10 +203,14 @@ namespace BrisaTec.Ccg.Start
                         content.sizeDelta = new Vector2(Screen.width, Screen.height);
                     }
             });
-            // The card info panel's canvas renders through the scene's camera; its favourite button
-            // shows its icon in the button's image.
+            // The card info panel places itself on the scene's canvas, drawn by the scene's camera;
+            // 720 wide, it leaves a zoomed card no room for its tooltips beside it, so the card moves
+            // aside for it (and a card with tooltips shows Show Crafting below it); its favourite
+            // button shows its icon in the button's image.
             SceneKit.Shape<CardInfoPanel>(panel =>
             {
+                panel.Canvas = panel.GetComponentInParent<Canvas>();
+                panel.Width = 720f;
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
                 if (panel.FavoriteButton != null && panel.FavoriteButton.image == null)

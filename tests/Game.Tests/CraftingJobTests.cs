@@ -51,7 +51,17 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(target);
         }
 
-        /// <summary>The main menu's Collection menu, then a double click on the card where it shows: its crafting panel, shown.</summary>
+        /// <summary>A card's corners on screen (its size in its own units, about its middle), each checked to lie on the screen.</summary>
+        internal static Vector2[] WhollyOnScreen(BaseEditorCard card)
+        {
+            Vector3 half = GameDatabase.UiData.CardSize / 2f;
+            Vector2[] corners = new[] { new Vector3(-half.x, -half.y), new Vector3(half.x, -half.y), new Vector3(half.x, half.y), new Vector3(-half.x, half.y) }
+                .Select(c => RectTransformUtility.WorldToScreenPoint(Camera.main, card.transform.TransformPoint(c))).ToArray();
+            Assert.All(corners, c => Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(c), card.name + " is drawn off the screen, a corner at " + c));
+            return corners;
+        }
+
+        /// <summary>The main menu's Collection menu, then a double click on the card where it shows: its crafting panel, shown, the zoomed card wholly on screen.</summary>
         public static CraftingPanel OpenCraftingPanel(GUID card)
         {
             MainMenu2.Instance.CardsMenuClick();
@@ -62,6 +72,7 @@ namespace BrisaTec.Ccg.Tests
             ClickOnScreen(tile.gameObject);
             ClickOnScreen(tile.gameObject);
             Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.CraftingPanel == ui.CraftingPanel && ui.CraftingPanel.Interactable), "no crafting panel");
+            WhollyOnScreen(tile);
             return ui.CraftingPanel;
         }
 
@@ -112,6 +123,10 @@ namespace BrisaTec.Ccg.Tests
             ClickOnScreen(guard.gameObject);
             Assert.True(Engine.RunUntil(() => panel.CraftingTooltipsToggleButton.Instance.IsActive()), "no Show Crafting button");
             Assert.Equal("SHOW CRAFTING", panel.CraftingTooltipsToggleButton.Instance.GetComponentInChildren<Text>().text);
+            // It shows on the bottom edge of the zoomed card, which lies wholly on screen.
+            Vector2[] corners = WhollyOnScreen(guard);
+            Vector2 button = Pointer.ScreenPoint(panel.CraftingTooltipsToggleButton.Instance.gameObject);
+            Assert.True(button.x > corners[0].x && button.x < corners[1].x && Mathf.Abs(button.y - corners[0].y) < 1f, "Show Crafting is off the card's bottom edge, at " + button);
             ClickOnScreen(panel.CraftingTooltipsToggleButton.Instance.gameObject);
             Assert.True(Engine.RunUntil(() => panel.Interactable), "no crafting panel");
             ClickUnmake(panel);

@@ -97,11 +97,12 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => !list.IsScrolling, 2));
             Assert.Equal(page, inView());
 
-            // A double click zooms a card with its tooltips.
+            // A double click zooms a card with its tooltips, wholly on screen.
             BaseEditorCard card = cards.First();
             card.OnPointerClick(LeftClick);
             card.OnPointerClick(LeftClick);
             Assert.True(Engine.RunUntil(() => card.Zoomed, 3), "the card did not zoom");
+            CraftingJobTests.WhollyOnScreen(card);
             StandAloneClient.AssertNoErrors();
             ModalStates.TryEscape();
 

@@ -99,11 +99,12 @@ namespace BrisaTec.Ccg.Tests
             Assert.All(deckList.Slugs, s => Assert.True(deckView.Contains(Pointer.ScreenPoint(s.gameObject)), Pointer.ScreenPoint(s.gameObject) + " out of the deck's view " + deckView));
             Assert.False(deckList.ScrollPrevButtonLerpToggle.IsOn || deckList.ScrollNextButtonLerpToggle.IsOn, "a page button lit");
 
-            // A double click zooms a card with its tooltips.
+            // A double click zooms a card with its tooltips, wholly on screen.
             BaseEditorCard card = cards.First();
             card.OnPointerClick(LeftClick);
             card.OnPointerClick(LeftClick);
             Assert.True(Engine.RunUntil(() => card.Zoomed, 3), "the card did not zoom");
+            CraftingJobTests.WhollyOnScreen(card);
             StandAloneClient.AssertNoErrors();
             ModalStates.TryEscape();
 

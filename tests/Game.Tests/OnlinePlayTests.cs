@@ -196,6 +196,8 @@ namespace BrisaTec.Ccg.Tests
         public void TheAiSeatsCreaturesAndWinDoNotCountForTheUsersAchievements()
         {
             ClientController client = LoggedIn();
+            // The user outlives the AI seat's damage: at 20 health the AI rates a point of it above a creature, and a Pyra seat's Smite (1 damage for 2 mana) could beat him before it plays one.
+            server.Settings.DefaultPlayerHealth = 1000;
             EnterCasualQueue();
             GameController game = CombatStarted();
             // The AI seat's hand is hidden from the user: its cards show no face.

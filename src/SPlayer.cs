@@ -786,14 +786,17 @@ namespace BrisaTec.Ccg
 			{
 				for (int nn = 0; nn < count; ++nn)
 				{
-					var scard = takeTopOfLibrary(sgame);
-					if (scard == null)
+					if (library.Count == 0)
 					{
 						int delta = -emptyDrawDamage;
 						emptyDrawDamage = XMath.Min(emptyDrawDamage * 2, Globals.MaxEmptyDrawDamage);
 						ModifyHealth(sgame, sactor ?? this, ref delta, true, true);
 						continue;
 					}
+					// A card hidden from this copy's player leaves the library unseen.
+					var scard = takeTopOfLibrary(sgame);
+					if (scard == null)
+						continue;
 
 					scard.RevealCardFaceAndStealthToTeam(sgame, index);
 					SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.Draw, scard));
@@ -820,7 +823,7 @@ namespace BrisaTec.Ccg
 			{
 				var scard = takeTopOfLibrary(sgame);
 				if (scard == null)
-					break;
+					continue;
 				SendCardToGraveyard(sgame, scard);
 				milled.Add(scard);
 			}

@@ -42,13 +42,20 @@ namespace BrisaTec.Ccg.Tests
             return sgame;
         }
 
-        /// <summary>What AI.buildAi and beginThink do for a seat: a fixed-count search on a clone limited to the seat's view.</summary>
-        static GameAction Decide(SGame sgame, int seat, AIData aiData, SAILongTermMemory memory, ulong seed)
+        /// <summary>What AI.buildAi searches: a clone of the game limited to the seat's view.</summary>
+        static SGame View(SGame sgame, int seat)
         {
             SGame view = sgame.Clone(true, true, seat);
             view.IsPreview = false;
             view.IsNonOmniscient = true;
             view.IsAiThink = true;
+            return view;
+        }
+
+        /// <summary>What AI.buildAi and beginThink do for a seat: a fixed-count search on a clone limited to the seat's view.</summary>
+        static GameAction Decide(SGame sgame, int seat, AIData aiData, SAILongTermMemory memory, ulong seed)
+        {
+            SGame view = View(sgame, seat);
             var sai = new SAI2(aiData, view, seat, seed, memory);
             sai.Think(0, 200, CancellationToken.None);
             Assert.True(sai.IsReady);
@@ -176,6 +183,29 @@ namespace BrisaTec.Ccg.Tests
             // out of reach: a creature strikes its own lane and the two beside it
             sgame = EndTurn(Burn(sgame, y), y);
             Rejected(sgame, x, GameAction.BuildAttack(InLane(sgame, x, 3), SGame.GetAttackTarget(sgame.players[y], 5)));
+        }
+
+        [Fact]
+        public void OnlyAnEmptyLibraryHurtsTheDrawer()
+        {
+            Engine.Fresh();
+            var sprites = DeckOf(("TideSprite", 40));
+            SGame sgame = NewPracticeGame(3, sprites, sprites);
+            int x = sgame.CurrentPlayerIdx, y = sgame.GetOppositePlayerIndex(x);
+            int health = sgame.players[y].CurHealth, library = sgame.players[y].Library.Count;
+
+            // in x's view y's library is hidden: y draws a card x cannot see, unhurt
+            SGame view = EndTurn(View(sgame, x), x);
+            Assert.Equal(library - 1, view.players[y].Library.Count);
+            Assert.Equal(health, view.players[y].CurHealth);
+            Assert.Equal(1, view.players[y].EmptyDrawDamage);
+
+            // from an empty library y takes the depletion damage, which then doubles
+            sgame.players[y].MillCards(sgame, library);
+            sgame = EndTurn(sgame, x);
+            Assert.Equal(0, sgame.players[y].Library.Count);
+            Assert.Equal(health - 1, sgame.players[y].CurHealth);
+            Assert.Equal(2, sgame.players[y].EmptyDrawDamage);
         }
 
         [Fact]

@@ -157,18 +157,13 @@ namespace BrisaTec.Ccg.Start
                 TooltipManager(ui);
                 Gallery(ui);
                 DrawnByCamera(ui.GetComponentInParent<Canvas>());
-                // The view, its card list's scroll view and viewport fill the canvas; a zoomed card
-                // shows at twice the size of the list's cards.
-                foreach (RectTransform rect in new[] { (RectTransform)ui.transform, (RectTransform)ui.ScrollRect.transform, ui.ScrollRect.viewport })
-                {
-                    rect.anchorMin = Vector2.zero;
-                    rect.anchorMax = Vector2.one;
-                    rect.sizeDelta = Vector2.zero;
-                }
-                // The viewport's pivot is its top left (as Unity makes a scroll view); the page
-                // buttons read the content's place from its bottom-left corner.
-                ui.ScrollRect.viewport.pivot = new Vector2(0f, 1f);
-                ui.ScrollRect.content.pivot = Vector2.zero;
+                // The view fills the canvas and its card list's scroll view fills the view; a zoomed
+                // card shows at twice the size of the list's cards.
+                RectTransform view = (RectTransform)ui.transform;
+                view.anchorMin = Vector2.zero;
+                view.anchorMax = Vector2.one;
+                view.sizeDelta = Vector2.zero;
+                FillsItsView(ui.ScrollRect);
                 ui.zoomTarget.localScale = new Vector3(200f, 200f, 200f);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)

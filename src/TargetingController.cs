@@ -552,7 +552,9 @@ namespace BrisaTec.Ccg
                     if (ReferenceEquals(entity, hoveredTarget)) {
                         state = TargetableObject.TargetStateT.Targeted;
                     } else {
-                        state = IsValidTarget(entity) ? TargetableObject.TargetStateT.Targetable : TargetableObject.TargetStateT.Untargetable;
+                        // Only a player's portrait is dimmed by Untargetable; piles and artifacts know no such state.
+                        state = IsValidTarget(entity) ? TargetableObject.TargetStateT.Targetable
+                            : entity is Player ? TargetableObject.TargetStateT.Untargetable : TargetableObject.TargetStateT.None;
                     }
                 }
                 targetable.SetTargetState(state);

@@ -10,7 +10,7 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class BoardTargetingTests
     {
-        const string Smite = "p1 power: SmitePower\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n";
+        const string Smite = "p1 power: SmitePower\np1 artifact: WardingTotem\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\np2 lane 4: TideSprite\n";
 
         static GameController UsersTurnInPuzzle()
         {
@@ -25,8 +25,16 @@ namespace BrisaTec.Ccg.Tests
             GameController game = UsersTurnInPuzzle();
             Player them = game.LocalPlayer.Opposite;
             int health = game.SGame.GetPlayer(them.Index).CurHealth;
+            var unhandled = new List<string>();
+            Application.LogCallback listen = (message, stack, type) => { if (message.Contains("Unhandled target state")) unhandled.Add(message); };
+            Application.logMessageReceived += listen;
             Pointer.Click(game.LocalPlayer.Power.gameObject);
+            Application.logMessageReceived -= listen;
             Assert.True(ModalStates.Instance.IsActive(ModalState.Targeting));
+            // No pile nor the user's artifact is Smite's target: each shows none, in a state its owner knows.
+            Assert.Empty(unhandled);
+            Assert.All(new[] { game.LocalPlayer, them }, p => Assert.False(p.Library.TargetableHighlight.IsOn || p.Graveyard.TargetableHighlight.IsOn));
+            Assert.False(game.LocalPlayer.PlayerModifiers[0].GetComponent<HighlightSelector>().Flags.HasFlag(HighlightStyleFlags.Targetable));
 
             // The portrait's click picks its player rather than opening the emote menu.
             Pointer.Click(them.Portrait.gameObject);

@@ -240,8 +240,18 @@ namespace BrisaTec.Ccg.Start
                     if (toggle != null && toggle.GetComponentInChildren<Button>(true) == null)
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
             });
-            // The paths and powers lists scroll in the ScrollRect on their own object.
-            SceneKit.Shape<RelicSelectionScroll>(scroll => SceneKit.Add<ScrollRect>(scroll.gameObject));
+            // The paths and powers lists scroll in the ScrollRect on their own object, its viewport
+            // as large as it: a card cell wide and the screen high.
+            SceneKit.Shape<RelicSelectionScroll>(scroll =>
+                ((RectTransform)scroll.transform).sizeDelta = SceneKit.Add<ScrollRect>(scroll.gameObject).viewport.sizeDelta = new Vector2(100f, Screen.height));
+            // The deck editor's paths list stands on the screen's left, its powers list on its right;
+            // a cell is the path card graphic's size (100 by 100, its card one graphic high).
+            SceneKit.Shape<RelicSelectionPanel>(panel =>
+            {
+                panel.DefaultCardCell = new Vector2(100f, 100f);
+                ((RectTransform)panel.PathsScroll.transform).anchoredPosition = new Vector2(-Screen.width / 4f, 0f);
+                ((RectTransform)panel.PowersScroll.transform).anchoredPosition = new Vector2(Screen.width / 4f, 0f);
+            });
 
             // The card views' page buttons fade through a lerp toggle on the button.
             SceneKit.Shape<DeckEditorCollectionUi>(view =>

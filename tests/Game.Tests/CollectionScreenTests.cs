@@ -164,13 +164,25 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(path.IsValid);
             BaseEditorCard pathCard = null;
             Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null));
-            pathCard.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle });
-            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null));
+            Pointer.Click(pathCard.gameObject, PointerEventData.InputButton.Middle);
+            Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
+                && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
-            BaseEditorCard other = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>().First(c => c.Guid != path);
-            panel.PathsScroll.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, other);
+            // Its path and power cards lie on the screen, each where the pointer's ray (on their layer, drawn above the overlay) meets it.
+            BaseEditorCard[] paths = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>(), powers = panel.PowersScroll.GetComponentsInChildren<BaseEditorCard>();
+            Assert.All(paths.Concat(powers), c =>
+            {
+                Vector2 at = Pointer.ScreenPoint(c.gameObject);
+                Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(at), c.name + " is drawn off the screen, at " + at);
+                Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(at), out RaycastHit hit, Mathf.Infinity, 1 << Layers.AboveOverlay), c.name + " is not under the pointer");
+                Assert.Same(c, hit.collider.GetComponentInParent<BaseEditorCard>());
+            });
+            // A click on another path and on another power the player owns, then OK, gives the deck both.
+            BaseEditorCard other = paths.First(c => c.Guid != path), power = powers.First(c => c.Guid != editor.Deck.PowerPlayerModifier && c.IsOwned);
+            Pointer.Click(other.gameObject);
+            Pointer.Click(power.gameObject);
             panel.OkButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid));
+            Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid && editor.Deck.PowerPlayerModifier == power.Guid));
             StandAloneClient.AssertNoErrors();
         }
 

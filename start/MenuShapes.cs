@@ -178,14 +178,15 @@ namespace BrisaTec.Ccg.Start
                     gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
             });
             // A card's gallery button opens its art in the gallery (its saved click); its rules text
-            // fits its box as a board card's does; its collider is the card's size (2.5 by 3.5).
+            // fits its box as a board card's does; its collider is the card's size (2.5 by 3.5; a path
+            // or power card, built in units of its height, 0.714 by 1).
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
                 BoardShapes.FitsItsBox(card.cardText);
                 if (card.Collider != null)
-                    card.Collider.size = new Vector3(2.5f, 3.5f, 1f);
+                    card.Collider.size = card is EditorPathCard ? new Vector3(0.714f, 1f, 1f) : new Vector3(2.5f, 3.5f, 1f);
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas
@@ -241,14 +242,21 @@ namespace BrisaTec.Ccg.Start
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
             });
             // The paths and powers lists scroll in the ScrollRect on their own object, its viewport
-            // as large as it: a card cell wide and the screen high.
+            // stretched over it.
             SceneKit.Shape<RelicSelectionScroll>(scroll =>
-                ((RectTransform)scroll.transform).sizeDelta = SceneKit.Add<ScrollRect>(scroll.gameObject).viewport.sizeDelta = new Vector2(100f, Screen.height));
-            // The deck editor's paths list stands on the screen's left, its powers list on its right;
-            // a cell is the path card graphic's size (100 by 100, its card one graphic high).
+            {
+                RectTransform viewport = SceneKit.Add<ScrollRect>(scroll.gameObject).viewport;
+                viewport.anchorMin = Vector2.zero;
+                viewport.anchorMax = Vector2.one;
+                viewport.sizeDelta = Vector2.zero;
+            });
+            // The deck editor's paths list stands on the screen's left, its powers list on its right,
+            // sized by the panel's layout; a cell is the path card graphic's size (100 by 100, its
+            // card one graphic high).
             SceneKit.Shape<RelicSelectionPanel>(panel =>
             {
                 panel.DefaultCardCell = new Vector2(100f, 100f);
+                SceneKit.Add<RelicListsLayout>(panel.gameObject);
                 ((RectTransform)panel.PathsScroll.transform).anchoredPosition = new Vector2(-Screen.width / 4f, 0f);
                 ((RectTransform)panel.PowersScroll.transform).anchoredPosition = new Vector2(Screen.width / 4f, 0f);
             });
@@ -552,6 +560,22 @@ namespace BrisaTec.Ccg.Start
             private void Call()
             {
                 (TargetType ?? Target.GetType()).GetMethod(Method).Invoke(Target, null);
+            }
+        }
+
+        /// <summary>
+        /// Unity's layout pass over the path and power panel's layout group, which sizes its lists at
+        /// the end of the frame they start in (so their OnRectTransformDimensionsChange scales their
+        /// cards to the size they get): each list a card cell wide and the screen high.
+        /// </summary>
+        public class RelicListsLayout : MonoBehaviour
+        {
+            private void LateUpdate()
+            {
+                RelicSelectionPanel panel = GetComponent<RelicSelectionPanel>();
+                foreach (RelicSelectionScroll list in new[] { panel.PathsScroll, panel.PowersScroll })
+                    if (((RectTransform)list.transform).sizeDelta != new Vector2(100f, Screen.height))
+                        ((RectTransform)list.transform).sizeDelta = new Vector2(100f, Screen.height);
             }
         }
 

@@ -168,7 +168,8 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
                 && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
-            // Its path and power cards lie on the screen, each where the pointer's ray (on their layer, drawn above the overlay) meets it.
+            // Its path and power cards lie on the screen, each where the pointer's ray (on their layer, drawn above the overlay) meets it,
+            // drawn at their size (a card's box some tens of pixels high on the screen).
             BaseEditorCard[] paths = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>(), powers = panel.PowersScroll.GetComponentsInChildren<BaseEditorCard>();
             Assert.All(paths.Concat(powers), c =>
             {
@@ -176,6 +177,10 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(at), c.name + " is drawn off the screen, at " + at);
                 Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(at), out RaycastHit hit, Mathf.Infinity, 1 << Layers.AboveOverlay), c.name + " is not under the pointer");
                 Assert.Same(c, hit.collider.GetComponentInParent<BaseEditorCard>());
+                BoxCollider box = c.Collider;
+                Vector3 half = new Vector3(0f, box.size.y / 2f, 0f);
+                float high = Camera.main.WorldToScreenPoint(box.transform.TransformPoint(box.center + half)).y - Camera.main.WorldToScreenPoint(box.transform.TransformPoint(box.center - half)).y;
+                Assert.True(high >= 50f, c.name + " is drawn " + high + " pixels high");
             });
             // A click on another path and on another power the player owns, then OK, gives the deck both.
             BaseEditorCard other = paths.First(c => c.Guid != path), power = powers.First(c => c.Guid != editor.Deck.PowerPlayerModifier && c.IsOwned);

@@ -153,6 +153,13 @@ namespace BrisaTec.Ccg.Start
                 if (card.GetComponent<HighlightSelector>() == null)
                     card.gameObject.AddComponent<HighlightSelector>();
                 FitsItsBox(card.cardText);
+                // Its face's parts (art, texts, stats, cost, stripe) sit under its Face, which a hidden
+                // card turns off and its imposter draws alone.
+                Card board = card as Card;
+                foreach (Component part in new Component[] { card.Blank, card.artMesh, card.nameText, card.cardText, card.typeText, card.overflowEllipses,
+                    board?.factionStripe, board?.burnRing, board?.manaCostSprite, board?.manaGemBackground, board?.attackText, board?.healthText, board?.manaText, board?.durabilityText })
+                    if (part != null && card.Face != null && part.transform.parent == card.transform)
+                        part.transform.SetParent(card.Face.transform, false);
                 // Its lerp toggle works for the card it sits on, not for a card of its own.
                 if (card.LerpToggleCard != null && card.LerpToggleCard.Card != card)
                 {

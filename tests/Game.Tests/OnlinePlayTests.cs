@@ -200,17 +200,21 @@ namespace BrisaTec.Ccg.Tests
             server.Settings.DefaultPlayerHealth = 1000;
             EnterCasualQueue();
             GameController game = CombatStarted();
-            // The AI seat's hand is hidden from the user: its cards show no face.
+            // The AI seat's hand is hidden from the user: its cards draw none of their face's parts.
+            Component[] faceParts(Card c) => new Component[] { c.artMesh, c.nameText, c.cardText, c.typeText, c.manaText, c.attackText, c.healthText, c.durabilityText };
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
             Assert.NotEmpty(game.BackPlayer.Hand.Cards);
-            Assert.All(game.BackPlayer.Hand.Cards, c => Assert.False(c.Face.activeSelf, c.CardData.name + " shows its face"));
+            Assert.All(game.BackPlayer.Hand.Cards, c => Assert.All(faceParts(c), p => Assert.False(p.gameObject.activeInHierarchy, c.CardData.name + " draws its " + p.name)));
 
             // The user ends his turns until the AI seat has a creature in play, then concedes from the board's escape menu.
             PlayUntil(game, () => Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => game.SGame.GetPlayer(game.BackPlayer.Index).Team.GetCreatureFromLane(lane) != null));
             Assert.False(game.SGame.IsGameOver, "the AI seat played no creature by turn " + game.SGame.Turn);
-            // Its creature's card, hidden in its hand, shows its face once played.
+            // Its creature's card, hidden in its hand, zoomed by a right click once played, draws each part of its face that holds something.
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.BackPlayer.Creatures.Any(), 30));
-            Assert.True(game.BackPlayer.Creatures.First().Card.Face.activeSelf);
+            Card played = (Card)game.BackPlayer.Creatures.First().Card;
+            Pointer.Click(game.BackPlayer.Creatures.First().gameObject, PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => played.Zoomed && !played.LerpToggle.IsLerping, 5));
+            Assert.All(faceParts(played).Where(p => !(p is TMPro.TextMeshPro t) || t.text != ""), p => Assert.True(p.gameObject.activeInHierarchy, played.CardData.name + " does not draw its " + p.name));
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
             // The server's game is not suspended: the menu offers no Suspend.
             Assert.False(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.gameObject.activeInHierarchy, "Suspend is offered online");

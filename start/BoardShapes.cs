@@ -243,10 +243,7 @@ namespace BrisaTec.Ccg.Start
                 Canvas canvas = story.GetComponent<Canvas>() ?? story.gameObject.AddComponent<Canvas>();
                 canvas.renderMode = RenderMode.ScreenSpaceCamera;
                 canvas.worldCamera = Camera.main;
-                RectTransform text = story.StoryText.rectTransform;
-                text.anchorMin = Vector2.zero;
-                text.anchorMax = Vector2.one;
-                text.sizeDelta = Vector2.zero;
+                MenuShapes.FillsItsParent(story.StoryText.rectTransform);
                 story.StoryText.gameObject.SetActive(false);
             });
 

@@ -159,10 +159,7 @@ namespace BrisaTec.Ccg.Start
                 DrawnByCamera(ui.GetComponentInParent<Canvas>());
                 // The view fills the canvas and its card list's scroll view fills the view; a zoomed
                 // card shows at twice the size of the list's cards.
-                RectTransform view = (RectTransform)ui.transform;
-                view.anchorMin = Vector2.zero;
-                view.anchorMax = Vector2.one;
-                view.sizeDelta = Vector2.zero;
+                FillsItsParent((RectTransform)ui.transform);
                 FillsItsView(ui.ScrollRect);
                 ui.zoomTarget.localScale = new Vector3(200f, 200f, 200f);
                 // The art gallery shares the scene (shown in its art mode).
@@ -178,15 +175,15 @@ namespace BrisaTec.Ccg.Start
                     gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
             });
             // A card's gallery button opens its art in the gallery (its saved click); its rules text
-            // fits its box as a board card's does; its collider is the card's size (2.5 by 3.5; a path
-            // or power card, built in units of its height, 0.714 by 1).
+            // fits its box as a board card's does; its collider is the card's size (its CardSize: 2.5 by
+            // 3.5, a path or power card, built in units of its height, 0.714 by 1).
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
                 BoardShapes.FitsItsBox(card.cardText);
                 if (card.Collider != null)
-                    card.Collider.size = card is EditorPathCard ? new Vector3(0.714f, 1f, 1f) : new Vector3(2.5f, 3.5f, 1f);
+                    card.Collider.size = new Vector3(card.CardSize.x, card.CardSize.y, 1f);
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas
@@ -243,13 +240,7 @@ namespace BrisaTec.Ccg.Start
             });
             // The paths and powers lists scroll in the ScrollRect on their own object, its viewport
             // stretched over it.
-            SceneKit.Shape<RelicSelectionScroll>(scroll =>
-            {
-                RectTransform viewport = SceneKit.Add<ScrollRect>(scroll.gameObject).viewport;
-                viewport.anchorMin = Vector2.zero;
-                viewport.anchorMax = Vector2.one;
-                viewport.sizeDelta = Vector2.zero;
-            });
+            SceneKit.Shape<RelicSelectionScroll>(scroll => FillsItsParent(SceneKit.Add<ScrollRect>(scroll.gameObject).viewport));
             // The deck editor's paths list stands on the screen's left, its powers list on its right,
             // sized by the panel's layout; a cell is the path card graphic's size (100 by 100, its
             // card one graphic high).
@@ -363,10 +354,7 @@ namespace BrisaTec.Ccg.Start
                     slot.anchoredPosition = new Vector2((i - 2.5f) * 200f, 0f);
                     if (panel.FactionMissions[i].BackgroundImage != null)
                     {
-                        var background = panel.FactionMissions[i].BackgroundImage.rectTransform;
-                        background.anchorMin = Vector2.zero;
-                        background.anchorMax = Vector2.one;
-                        background.sizeDelta = Vector2.zero;
+                        FillsItsParent(panel.FactionMissions[i].BackgroundImage.rectTransform);
                     }
                 }
                 if (panel.GetComponent<GraphicRaycaster>() == null)
@@ -573,9 +561,10 @@ namespace BrisaTec.Ccg.Start
             private void LateUpdate()
             {
                 RelicSelectionPanel panel = GetComponent<RelicSelectionPanel>();
+                Vector2 size = new Vector2(panel.DefaultCardCell.x, Screen.height);
                 foreach (RelicSelectionScroll list in new[] { panel.PathsScroll, panel.PowersScroll })
-                    if (((RectTransform)list.transform).sizeDelta != new Vector2(100f, Screen.height))
-                        ((RectTransform)list.transform).sizeDelta = new Vector2(100f, Screen.height);
+                    if (((RectTransform)list.transform).sizeDelta != size)
+                        ((RectTransform)list.transform).sizeDelta = size;
             }
         }
 
@@ -718,13 +707,17 @@ namespace BrisaTec.Ccg.Start
         private static void FillsItsView(ScrollRect scrollrect)
         {
             foreach (RectTransform rect in new[] { (RectTransform)scrollrect.transform, scrollrect.viewport })
-            {
-                rect.anchorMin = Vector2.zero;
-                rect.anchorMax = Vector2.one;
-                rect.sizeDelta = Vector2.zero;
-            }
+                FillsItsParent(rect);
             scrollrect.viewport.pivot = new Vector2(0f, 1f);
             scrollrect.content.pivot = Vector2.zero;
+        }
+
+        /// <summary>A rect stretched over its parent.</summary>
+        internal static void FillsItsParent(RectTransform rect)
+        {
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
         }
 
         private static void WithCanvasGroup(Component c)

@@ -222,7 +222,8 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The portrait: its health display under the health object, the disconnected
-            // countdown text under the static object, and its animator.
+            // countdown text under the static object, its animator, and the targetable whose
+            // state its Init shows (the pointer's events reach the portrait itself, so no collider).
             SceneKit.Shape<Portrait>(portrait =>
             {
                 // A portrait made past the kit's depth has no children to shape.
@@ -234,6 +235,8 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(portrait.staticObject, "TimeRemaining").AddComponent<TextMeshPro>();
                 if (portrait.GetComponent<Animator>() == null)
                     portrait.gameObject.AddComponent<Animator>();
+                if (portrait.GetComponent<TargetableObject>() == null)
+                    SceneKit.Add<TargetableObject>(portrait.gameObject);
             });
 
             // The story's texts show on a canvas of their own, drawn through the main camera over the

@@ -35,12 +35,21 @@ namespace BrisaTec.Ccg.Tests
             Assert.Empty(unhandled);
             Assert.All(new[] { game.LocalPlayer, them }, p => Assert.False(p.Library.TargetableHighlight.IsOn || p.Graveyard.TargetableHighlight.IsOn));
             Assert.False(game.LocalPlayer.PlayerModifiers[0].GetComponent<HighlightSelector>().Flags.HasFlag(HighlightStyleFlags.Targetable));
+            // Smite's target, the enemy, lights his portrait; the user's own, no target, is dimmed.
+            Portrait theirs = them.Portrait, ours = game.LocalPlayer.Portrait;
+            Assert.True(theirs.Animator.GetBool("Targetable"));
+            Assert.False(ours.Animator.GetBool("Targetable"));
+            Assert.Equal(TargetableObject.TargetStateT.Targetable, theirs.GetComponent<TargetableObject>().TargetState);
+            Assert.Equal(TargetableObject.TargetStateT.Untargetable, ours.GetComponent<TargetableObject>().TargetState);
 
             // The portrait's click picks its player rather than opening the emote menu.
             Pointer.Click(them.Portrait.gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(them.Index).CurHealth == health - 1, 30));
             Assert.False(ModalStates.Instance.IsActive(ModalState.Targeting));
             Assert.Null(them.Portrait.ContextMenu);
+            // Targeting over, neither portrait is lit nor dimmed.
+            Assert.All(new[] { theirs, ours }, p => Assert.True(p.Animator.GetBool("Targetable") && !p.Animator.GetBool("Targeted")
+                && p.GetComponent<TargetableObject>().TargetState == TargetableObject.TargetStateT.None));
             StandAloneClient.AssertNoErrors();
         }
 

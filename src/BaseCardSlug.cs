@@ -152,9 +152,10 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// Fits the slug to the card: by default the slug's height follows its width and the art
-        /// strip's ratio, and cardSize is scaled to the slug's width. Slugs with their own layout
-        /// size override this with nothing.
+        /// Fits the slug to the card: by default the slug's height follows its width and a path
+        /// slug's art strip ratio (a power slug, its art square, is a path slug's size, as the draft
+        /// gives both one cell), and cardSize is scaled to the slug's width. Slugs with their own
+        /// layout size override this with nothing.
         /// </summary>
         protected virtual void adjustCardSize(ref Vector3 cardSize)
         {
@@ -166,7 +167,7 @@ namespace BrisaTec.Ccg
             if (width <= 0f)
                 return;
 
-            rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, width * ArtInverseAspectRatio);
+            rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, width * GameDatabase.Instance.uiData.PathSlugArtInverseAspectRatio);
             cardSize *= width / cardSize.x;
         }
 

@@ -142,6 +142,13 @@ namespace BrisaTec.Ccg.Start
                     // A zoomed card shows at twice the size of the views' cards.
                     foreach (Transform target in new[] { editor.cardZoomTarget, editor.cardZoomTargetPath })
                         target.localScale = new Vector3(200f, 200f, 200f);
+                    // The vertical editor's deck strip is a canvas of its own, drawn as the scene's is, whose
+                    // raycaster finds its slugs under the pointer (in front of the collection's cards).
+                    GameObject strip = editor.VerticalEditorLayout.GetComponentInChildren<DeckEditorDeckUi>(true).gameObject;
+                    Canvas stripCanvas = strip.AddComponent<Canvas>();
+                    stripCanvas.renderMode = canvas.renderMode;
+                    stripCanvas.worldCamera = canvas.worldCamera;
+                    strip.AddComponent<GraphicRaycaster>();
                 }
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
@@ -486,6 +493,14 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<CardbackSlug>(SlugBox);
             SceneKit.Shape<DeckSlug>(SlugBox);
             SceneKit.Shape<StorySlug>(SlugBox);
+            // A card list's slug is 240 by 48, within its list's cell (300 by 48), its parts (background, art,
+            // border, name, gems) lying on it.
+            SceneKit.Shape<BaseCardSlug>(slug =>
+            {
+                ((RectTransform)slug.transform).sizeDelta = new Vector2(240f, 48f);
+                foreach (RectTransform part in slug.transform)
+                    FillsItsParent(part);
+            });
         }
 
         /// <summary>

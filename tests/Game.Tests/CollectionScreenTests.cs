@@ -162,9 +162,10 @@ namespace BrisaTec.Ccg.Tests
             }));
             GUID path = editor.Deck.PathPlayerModifier;
             Assert.True(path.IsValid);
-            BaseEditorCard pathCard = null;
-            Assert.True(Engine.RunUntil(() => (pathCard = editor.DeckUi.FindCard(path)) != null));
-            Pointer.Click(pathCard.gameObject, PointerEventData.InputButton.Middle);
+            // A middle click at the place of the deck's path slug (in the vertical editor's deck strip) reaches the slug and opens the panel.
+            BaseCardSlug pathSlug = null;
+            Assert.True(Engine.RunUntil(() => (pathSlug = editor.DeckUi.Slugs.FirstOrDefault(s => s.CardData.guid == path)) != null));
+            Pointer.Click(UnderThePointer(pathSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
                 && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
@@ -188,7 +189,30 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(power.gameObject);
             panel.OkButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid && editor.Deck.PowerPlayerModifier == power.Guid));
+            // A middle click at a card slug's place takes a copy of its card out of the deck.
+            Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.RelicSelection) && !editor.DeckUi.HasPendingFilterOperation));
+            BaseCardSlug cardSlug = editor.DeckUi.Slugs.First(s => s is CardSlug);
+            uint count = editor.Deck.GetCardCount(cardSlug.CardData.guid);
+            Pointer.Click(UnderThePointer(cardSlug), PointerEventData.InputButton.Middle);
+            Assert.True(Engine.RunUntil(() => editor.Deck.GetCardCount(cardSlug.CardData.guid) == count - 1));
             StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>
+        /// What the pointer at the slug's place reaches first, as the event system finds it: the canvases' graphics
+        /// under it and the colliders the main camera's ray meets, nearest first (the editor's canvas is drawn by that
+        /// camera); it belongs to the slug.
+        /// </summary>
+        static GameObject UnderThePointer(BaseCardSlug slug)
+        {
+            Vector2 at = Pointer.ScreenPoint(slug.gameObject);
+            var graphics = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, graphics);
+            RaycastHit[] colliders = Physics.RaycastAll(Camera.main.ScreenPointToRay(at));
+            GameObject first = graphics.Count > 0 && (colliders.Length == 0 || graphics[0].distance <= colliders[0].distance) ? graphics[0].gameObject
+                : colliders.Length > 0 ? colliders[0].collider.gameObject : null;
+            Assert.True(first != null && first.GetComponentInParent<BaseCardSlug>() == slug, slug.CardData.name + "'s slug lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
+            return first;
         }
 
         [Fact]

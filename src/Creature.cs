@@ -47,12 +47,14 @@ namespace BrisaTec.Ccg
         [Tooltip("Distance from the creature's centre to the front of its token, used to place attackers.")]
         public float TokenNose = 0.5f;
 
+        [NonSerialized]
         public Card card;
 
         /// <summary>
         /// How long the reveal of a stealthed creature is shown.
         /// </summary>
         public static float StealthRevealSeconds = 0.5f;
+        [NonSerialized]
         public Lane lane;
 
         IID iid = IID.Invalid;
@@ -69,23 +71,12 @@ namespace BrisaTec.Ccg
         uint revealedStealth;
         GameObject actionTarget;
         List<FxRoot> persistentFxs;
+        HighlightSelector highlightSelector;
 
         #region Creation
         public static Creature Instantiate()
         {
-            var go = new GameObject("Creature");
-            var creature = go.AddComponent<Creature>();
-            var root = new GameObject("AnimationRoot");
-            root.transform.SetParent(go.transform, false);
-            creature.AnimationRoot = root.transform;
-            // The anchors the tutorial's hints point at: the power at the token's lower left, the health at its lower right.
-            creature.PowerTextAnchor = new GameObject("PowerTextAnchor").transform;
-            creature.PowerTextAnchor.SetParent(root.transform, false);
-            creature.PowerTextAnchor.localPosition = new Vector3(-0.4f, -0.4f, 0f);
-            creature.HealthTextAnchor = new GameObject("HealthTextAnchor").transform;
-            creature.HealthTextAnchor.SetParent(root.transform, false);
-            creature.HealthTextAnchor.localPosition = new Vector3(0.4f, -0.4f, 0f);
-            return creature;
+            return UnityEngine.Object.Instantiate(GlobalSingleton<GameDatabase>.Instance.prefabs.Creature);
         }
 
         public static bool IsValid(Creature creature)
@@ -108,6 +99,7 @@ namespace BrisaTec.Ccg
             if (AnimationRoot == null) {
                 AnimationRoot = transform;
             }
+            highlightSelector = GetComponent<HighlightSelector>();
             SetCard(card);
             base.Init();
             GameController.AddEntity(this);
@@ -521,8 +513,8 @@ namespace BrisaTec.Ccg
         public void BeginActivateAbility(CardAbilityData abilityData, IEnumerable<ISEntity> targets = null, bool isLocalUIAction = false)
         {
             SetState(State.ActivatingAbility);
-            if (card != null && card.HighlightSelector != null) {
-                card.HighlightSelector.EnableFlags(HighlightStyleFlags.Casting, true);
+            if (highlightSelector != null) {
+                highlightSelector.EnableFlags(HighlightStyleFlags.Casting, true);
             }
             if (!isLocalUIAction && SceneSingleton<GameController>.IsInstantiated && SceneSingleton<GameController>.Instance.ShowCastingArrows
                 && CardData != null && CardData.TargetingLine) {
@@ -532,8 +524,8 @@ namespace BrisaTec.Ccg
 
         public void EndActivateAbility(float animLength)
         {
-            if (card != null && card.HighlightSelector != null) {
-                card.HighlightSelector.EnableFlags(HighlightStyleFlags.Casting, false);
+            if (highlightSelector != null) {
+                highlightSelector.EnableFlags(HighlightStyleFlags.Casting, false);
             }
             if (SceneSingleton<TargetingController>.IsInstantiated) {
                 SceneSingleton<TargetingController>.Instance.CancelCastingArrows(iid);
@@ -544,8 +536,8 @@ namespace BrisaTec.Ccg
         public void BeginActivateAbilityTargeting()
         {
             SetState(State.Targeting);
-            if (card != null && card.HighlightSelector != null) {
-                card.HighlightSelector.EnableFlags(HighlightStyleFlags.Casting, true);
+            if (highlightSelector != null) {
+                highlightSelector.EnableFlags(HighlightStyleFlags.Casting, true);
             }
         }
 
@@ -562,12 +554,12 @@ namespace BrisaTec.Ccg
         /// </summary>
         public void UpdateTargetableIfTargeting()
         {
-            if (card == null || card.HighlightSelector == null) {
+            if (highlightSelector == null) {
                 return;
             }
             bool targeting = SceneSingleton<TargetingController>.IsInstantiated && SceneSingleton<TargetingController>.Instance.IsTargeting;
             bool valid = targeting && SceneSingleton<TargetingController>.Instance.IsValidTarget(this);
-            card.HighlightSelector.EnableFlags(HighlightStyleFlags.Targetable, valid);
+            highlightSelector.EnableFlags(HighlightStyleFlags.Targetable, valid);
         }
 
         /// <summary>
@@ -597,12 +589,12 @@ namespace BrisaTec.Ccg
         /// </summary>
         public void UpdateActionIndicators()
         {
-            if (card == null || card.HighlightSelector == null) {
+            if (highlightSelector == null) {
                 return;
             }
             var controller = Controller;
             bool canAct = controller != null && controller.IsCurrentTurn && PresentationFlags != PresentationFlag.None;
-            card.HighlightSelector.EnableFlags(HighlightStyleFlags.Actionable, canAct);
+            highlightSelector.EnableFlags(HighlightStyleFlags.Actionable, canAct);
         }
 
         public void ChangedShadowQuality()
@@ -661,15 +653,15 @@ namespace BrisaTec.Ccg
 
         public void OnSelected(SelectionController controller)
         {
-            if (card != null && card.HighlightSelector != null && controller == SelectionController.FrontPlayer) {
-                card.HighlightSelector.EnableFlags(HighlightStyleFlags.Selected, true);
+            if (highlightSelector != null && controller == SelectionController.FrontPlayer) {
+                highlightSelector.EnableFlags(HighlightStyleFlags.Selected, true);
             }
         }
 
         public void OnUnselected(SelectionController controller)
         {
-            if (card != null && card.HighlightSelector != null && controller == SelectionController.FrontPlayer) {
-                card.HighlightSelector.EnableFlags(HighlightStyleFlags.Selected, false);
+            if (highlightSelector != null && controller == SelectionController.FrontPlayer) {
+                highlightSelector.EnableFlags(HighlightStyleFlags.Selected, false);
             }
         }
 

@@ -36,6 +36,7 @@ namespace BrisaTec.Ccg
             public Material BurntCardExMaterial;
 
             [Header("Combat")]
+            public Creature Creature;
             public TargetingArrowBase TargetingArrow;
             public MeshRenderer CombatPreviewSymbol;
             public TypogenicText CombatPreviewText;

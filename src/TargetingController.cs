@@ -559,6 +559,12 @@ namespace BrisaTec.Ccg
                 }
                 targetable.SetTargetState(state);
             }
+            // A creature shows its own state.
+            if (SceneSingleton<GameController>.IsInstantiated) {
+                foreach (var creature in SceneSingleton<GameController>.Instance.Entities.OfType<Creature>()) {
+                    creature.UpdateTargetableIfTargeting();
+                }
+            }
         }
 
         public override void OnDestroy()

@@ -178,6 +178,26 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(piece.gameObject, "CombatPreviewTarget");
             });
 
+            // A creature in play is drawn by its token, a quad a lane wide with blank placeholder art, that
+            // its attacks move (under its animation root) and the pointer hits, and by its attack and
+            // health texts at the token's lower left and right (the anchors the tutorial's hints point
+            // at); its highlights are switched through the selector beside it.
+            SceneKit.Shape<Creature>(creature =>
+            {
+                if (creature.GetComponent<HighlightSelector>() != null)
+                    return;
+                creature.gameObject.AddComponent<HighlightSelector>();
+                GameObject token = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                token.transform.SetParent(creature.AnimationRoot, false);
+                token.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = new Texture2D(4, 4) };
+                foreach ((Transform anchor, TextMeshPro text, float x) in new[] { (creature.PowerTextAnchor, creature.attackText, -0.4f), (creature.HealthTextAnchor, creature.healthText, 0.4f) })
+                {
+                    anchor.SetParent(creature.AnimationRoot, false);
+                    anchor.localPosition = new Vector3(x, -0.4f, 0f);
+                    text.transform.SetParent(anchor, false);
+                }
+            });
+
             // A seat's mana bar drop zone lies on a canvas drawn through the scene's camera, where the
             // bar sits: along the screen's bottom right, apart from the hand and the board's middle.
             SceneKit.Shape<ManaBarDropZone>(zone =>

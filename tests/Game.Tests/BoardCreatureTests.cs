@@ -16,6 +16,21 @@ namespace BrisaTec.Ccg.Tests
 
         static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
 
+        /// <summary>The board draws the creature, whose card rests hidden: a token of its own, and its attack and health in its texts at the token.</summary>
+        internal static void AssertDrawn(Creature creature, int attack, int health)
+        {
+            Assert.Contains(creature.GetComponentsInChildren<Renderer>(), r => r.gameObject.activeInHierarchy && r.GetComponentInParent<BaseCard>() == null);
+            Assert.True(creature.attackText.gameObject.activeInHierarchy && creature.healthText.gameObject.activeInHierarchy);
+            Assert.Equal((attack.ToString(), health.ToString()), (creature.attackText.text, creature.healthText.text));
+        }
+
+        /// <summary>Whether the creature's own highlight, drawn on the board, shows it targetable.</summary>
+        static bool ShownTargetable(Creature creature)
+        {
+            HighlightSelector highlight = creature.GetComponent<HighlightSelector>();
+            return highlight.gameObject.activeInHierarchy && highlight.Flags.HasFlag(HighlightStyleFlags.Targetable);
+        }
+
         [Fact]
         public void ACreatureDroppedOnAnEnemyAttacksIt()
         {
@@ -110,10 +125,10 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreaturesActionMenuActivatesTheClickedAbilityOnItsTarget()
         {
-            GameController game = BoardTests.PuzzlePasted("p1 lane 1: ForgeTender\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: ForgeTender\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\np2 lane 2: CinderBrute\n");
             Player me = game.LocalPlayer;
             Creature tender = InLane(me, 0);
-            Creature sprite = InLane(me.Opposite, 0);
+            Creature sprite = InLane(me.Opposite, 0), brute = InLane(me.Opposite, 1);
 
             // The tender clicked opens its menu: one icon, for its Forge Bolt.
             Pointer.Click(tender.gameObject);
@@ -125,7 +140,11 @@ namespace BrisaTec.Ccg.Tests
             // The icon clicked, then the sprite: the bolt's 2 damage kill it (1/2).
             Pointer.Click(icon.Icon.gameObject);
             Assert.False(menu.IsShown);
+            // While the bolt is aimed, the sprite across the tender shows as its target; the brute, out of its reach, and the tender do not.
+            Assert.True(ShownTargetable(sprite));
+            Assert.False(ShownTargetable(brute) || ShownTargetable(tender));
             Pointer.Click(sprite.gameObject);
+            Assert.DoesNotContain(new[] { sprite, brute, tender }, c => c.GetComponent<HighlightSelector>().Flags.HasFlag(HighlightStyleFlags.Targetable));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Opposite.Index).Graveyard.Cards.Count() == 1, 30));
             Assert.Null(InLane(me.Opposite, 0));
             Assert.True(tender.IdleInPlay);

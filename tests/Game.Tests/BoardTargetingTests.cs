@@ -51,8 +51,11 @@ namespace BrisaTec.Ccg.Tests
             SPlayer them = game.SGame.GetPlayer(game.LocalPlayer.Opposite.Index);
             SCreature sprite = Enumerable.Range(0, Globals.NumLanes2v2).Select(them.Team.GetCreatureFromLane).Single(c => c != null);
             Creature creature = game.TryGetObject<Creature>(sprite.Iid);
+            BoardCreatureTests.AssertDrawn(creature, 1, 2);
             Pointer.Drag(game.LocalPlayer.Power.gameObject, creature.gameObject);
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetEntity<SCreature>(sprite.Iid).CurHealth == 1, 30));
+            // The sprite drawn on the board shows the 1 health Smite left it.
+            BoardCreatureTests.AssertDrawn(creature, 1, 1);
             Assert.False(SceneSingleton<TargetingController>.Instance.IsTargeting);
             StandAloneClient.AssertNoErrors();
         }

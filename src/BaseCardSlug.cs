@@ -216,7 +216,8 @@ namespace BrisaTec.Ccg
                 return false;
 
             Camera camera = null;
-            Canvas canvas = Canvas != null ? Canvas : GetComponentInParent<Canvas>();
+            // A nested canvas (the slug's own, its list's) is drawn as its root canvas is.
+            Canvas canvas = (Canvas != null ? Canvas : GetComponentInParent<Canvas>())?.rootCanvas;
             if (canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay)
                 camera = canvas.worldCamera != null ? canvas.worldCamera : Camera.main;
 

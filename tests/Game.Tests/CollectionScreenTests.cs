@@ -195,6 +195,18 @@ namespace BrisaTec.Ccg.Tests
             uint count = editor.Deck.GetCardCount(cardSlug.CardData.guid);
             Pointer.Click(UnderThePointer(cardSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.Deck.GetCardCount(cardSlug.CardData.guid) == count - 1));
+            // A double click at a card slug's place zooms its card and the wheel turned back unzooms it: the slug under the pointer is lit again.
+            Assert.True(Engine.RunUntil(() => !editor.DeckUi.HasPendingFilterOperation));
+            BaseCardSlug zoomed = editor.DeckUi.Slugs.First(s => s is CardSlug);
+            GameObject part = UnderThePointer(zoomed);
+            Pointer.Click(part);
+            Pointer.Click(part);
+            Assert.True(Engine.RunUntil(() => zoomed.Card.Zoomed));
+            Input.SetAxis("Mouse ScrollWheel", -1f);
+            StandAloneClient.Frame();
+            Input.SetAxis("Mouse ScrollWheel", 0f);
+            Assert.True(Engine.RunUntil(() => !zoomed.IsZoomed));
+            Assert.True(zoomed.FocusHighlight.activeInHierarchy, zoomed.CardData.name + "'s slug under the pointer is not lit after the unzoom");
             StandAloneClient.AssertNoErrors();
         }
 

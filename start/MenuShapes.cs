@@ -494,12 +494,13 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<DeckSlug>(SlugBox);
             SceneKit.Shape<StorySlug>(SlugBox);
             // A card list's slug is 240 by 48, within its list's cell (300 by 48), its parts (background, art,
-            // border, name, gems) lying on it.
+            // border, name, gems) lying on it; its focus highlight is off until it is focused.
             SceneKit.Shape<BaseCardSlug>(slug =>
             {
                 ((RectTransform)slug.transform).sizeDelta = new Vector2(240f, 48f);
                 foreach (RectTransform part in slug.transform)
                     FillsItsParent(part);
+                slug.FocusHighlight.SetActive(false);
             });
         }
 

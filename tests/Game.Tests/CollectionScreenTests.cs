@@ -165,6 +165,7 @@ namespace BrisaTec.Ccg.Tests
             // A middle click at the place of the deck's path slug (in the vertical editor's deck strip) reaches the slug and opens the panel.
             BaseCardSlug pathSlug = null;
             Assert.True(Engine.RunUntil(() => (pathSlug = editor.DeckUi.Slugs.FirstOrDefault(s => s.CardData.guid == path)) != null));
+            Assert.All(editor.DeckUi.Slugs, s => Assert.True(s.FocusHighlight.activeInHierarchy == s.IsFocused, s.CardData.name + "'s slug shows its focus highlight " + s.FocusHighlight.activeInHierarchy + ", focused " + s.IsFocused));
             Pointer.Click(UnderThePointer(pathSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
                 && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));

@@ -431,6 +431,9 @@ namespace BrisaTec.Ccg
             Vector3 scale;
             lane.GetCreaturePosition(out pos, out rot, out scale, laneLine);
             AnimPath.Cancel(gameObject);
+            // The attack and defend paths move the animation root (the token and its texts): it rests at the creature's origin, unturned.
+            AnimationRoot.localPosition = Vector3.zero;
+            AnimationRoot.localRotation = Quaternion.identity;
             transform.position = pos;
             transform.rotation = rot;
             transform.localScale = scale;

@@ -72,9 +72,9 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreatureReleasedElsewhereGoesBack()
         {
-            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: ReefGuard\n");
             Player me = game.LocalPlayer;
-            Creature brute = InLane(me, 0);
+            Creature brute = InLane(me, 0), guard = InLane(me.Opposite, 0);
             int actions = game.History.GameActionCount;
 
             // Released over the battle mat: no move, the brute stands in its lane again.
@@ -85,9 +85,11 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(me.Team.GetLaneByIndex(0).GetCreaturePosition(brute.GetLaneLine()), brute.transform.position);
             Assert.True(brute.IdleInPlay);
             Assert.False(game.IsCreatureDragging());
-            // Its next drag, onto the sprite, attacks.
-            Pointer.Drag(brute.gameObject, InLane(me.Opposite, 0).gameObject);
-            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && InLane(me.Opposite, 0) == null, 30));
+            // Its next drag, onto the guard (1/4), attacks; once it is over, both tokens stand in their places, upright (attack text at the lower left).
+            Pointer.Drag(brute.gameObject, guard.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && brute.IdleInPlay && guard.IdleInPlay && guard.healthText.text == "1", 30));
+            foreach (Creature creature in new[] { brute, guard })
+                Assert.True(creature.transform.InverseTransformPoint(creature.attackText.transform.position) == new Vector3(-0.4f, -0.4f, 0f) && creature.AnimationRoot.localRotation == Quaternion.identity, creature + " off its place");
             StandAloneClient.AssertNoErrors();
         }
 

@@ -194,9 +194,17 @@ namespace BrisaTec.Ccg.Start
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas
-            // units, the cameras stand back from the cards they frame.
+            // units, the cameras stand back from the cards they frame. The above-overlay camera alone
+            // draws its layer, after the scene's camera, and its raycaster finds what it draws in front.
             SceneKit.Shape<UITooltipManager>(manager =>
             {
+                if (manager.AboveOverlayCamera != null)
+                {
+                    manager.AboveOverlayCamera.depth = 1f;
+                    manager.AboveOverlayCamera.cullingMask = 1 << Layers.AboveOverlay;
+                    manager.AboveOverlayCamera.gameObject.AddComponent<PhysicsRaycaster>();
+                    Camera.main.cullingMask &= ~(1 << Layers.AboveOverlay);
+                }
                 foreach (Camera camera in new[] { manager.DefaultCamera, manager.AboveOverlayCamera })
                     if (camera != null)
                         camera.transform.position = new Vector3(0f, 0f, -10f);

@@ -85,12 +85,14 @@ namespace BrisaTec.Ccg.Start
             return go;
         }
 
-        /// <summary>The camera the code finds through Camera.main.</summary>
+        /// <summary>The camera the code finds through Camera.main, whose raycaster finds the colliders it draws under the pointer.</summary>
         public static Camera MainCamera()
         {
             GameObject go = new GameObject("Main Camera");
             go.tag = "MainCamera";
-            return go.AddComponent<Camera>();
+            Camera camera = go.AddComponent<Camera>();
+            go.AddComponent<PhysicsRaycaster>();
+            return camera;
         }
 
         /// <summary>The event system every UI scene holds.</summary>

@@ -169,15 +169,14 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
                 && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
-            // Its path and power cards lie on the screen, each where the pointer's ray (on their layer, drawn above the overlay) meets it,
+            // Its path and power cards lie on the screen, each what the pointer reaches first at its place (drawn above the overlay),
             // drawn at their size (a card's box some tens of pixels high on the screen).
             BaseEditorCard[] paths = panel.PathsScroll.GetComponentsInChildren<BaseEditorCard>(), powers = panel.PowersScroll.GetComponentsInChildren<BaseEditorCard>();
             Assert.All(paths.Concat(powers), c =>
             {
                 Vector2 at = Pointer.ScreenPoint(c.gameObject);
                 Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(at), c.name + " is drawn off the screen, at " + at);
-                Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(at), out RaycastHit hit, Mathf.Infinity, 1 << Layers.AboveOverlay), c.name + " is not under the pointer");
-                Assert.Same(c, hit.collider.GetComponentInParent<BaseEditorCard>());
+                UnderThePointer(c);
                 BoxCollider box = c.Collider;
                 Vector3 half = new Vector3(0f, box.size.y / 2f, 0f);
                 float high = Camera.main.WorldToScreenPoint(box.transform.TransformPoint(box.center + half)).y - Camera.main.WorldToScreenPoint(box.transform.TransformPoint(box.center - half)).y;
@@ -185,8 +184,8 @@ namespace BrisaTec.Ccg.Tests
             });
             // A click on another path and on another power the player owns, then OK, gives the deck both.
             BaseEditorCard other = paths.First(c => c.Guid != path), power = powers.First(c => c.Guid != editor.Deck.PowerPlayerModifier && c.IsOwned);
-            Pointer.Click(other.gameObject);
-            Pointer.Click(power.gameObject);
+            Pointer.Click(UnderThePointer(other));
+            Pointer.Click(UnderThePointer(power));
             panel.OkButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid && editor.Deck.PowerPlayerModifier == power.Guid));
             // A middle click at a card slug's place takes a copy of its card out of the deck.
@@ -211,19 +210,17 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>
-        /// What the pointer at the slug's place reaches first, as the event system finds it: the canvases' graphics
-        /// under it and the colliders the main camera's ray meets, nearest first (the editor's canvas is drawn by that
-        /// camera); it belongs to the slug.
+        /// What the pointer at the slug's (or card's) place reaches first, as the event system finds it: the hits of its
+        /// raycasters (the canvases' graphics, the colliders the cameras draw), a higher camera's first, then nearest
+        /// first; it belongs to the slug.
         /// </summary>
-        static GameObject UnderThePointer(BaseCardSlug slug)
+        static GameObject UnderThePointer<T>(T slug) where T : Component
         {
             Vector2 at = Pointer.ScreenPoint(slug.gameObject);
-            var graphics = new List<RaycastResult>();
-            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, graphics);
-            RaycastHit[] colliders = Physics.RaycastAll(Camera.main.ScreenPointToRay(at));
-            GameObject first = graphics.Count > 0 && (colliders.Length == 0 || graphics[0].distance <= colliders[0].distance) ? graphics[0].gameObject
-                : colliders.Length > 0 ? colliders[0].collider.gameObject : null;
-            Assert.True(first != null && first.GetComponentInParent<BaseCardSlug>() == slug, slug.CardData.name + "'s slug lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
+            var hits = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, hits);
+            GameObject first = hits.Count > 0 ? hits[0].gameObject : null;
+            Assert.True(first != null && first.GetComponentInParent<T>() == slug, slug.name + " lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
             return first;
         }
 

@@ -179,7 +179,8 @@ namespace BrisaTec.Ccg.Start
             });
 
             // A creature in play is drawn by its token, a quad a lane wide with blank placeholder art, that
-            // its attacks move (under its animation root) and the pointer hits, and by its attack and
+            // its attacks move (under its animation root) and the pointer hits (its box collider, the stand-in's
+            // physics having no mesh collider), and by its attack and
             // health texts at the token's lower left and right (the anchors the tutorial's hints point
             // at); its highlights are switched through the selector beside it.
             SceneKit.Shape<Creature>(creature =>
@@ -190,6 +191,7 @@ namespace BrisaTec.Ccg.Start
                 GameObject token = GameObject.CreatePrimitive(PrimitiveType.Quad);
                 token.transform.SetParent(creature.AnimationRoot, false);
                 token.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = new Texture2D(4, 4) };
+                token.AddComponent<BoxCollider>();
                 foreach ((Transform anchor, TextMeshPro text, float x) in new[] { (creature.PowerTextAnchor, creature.attackText, -0.4f), (creature.HealthTextAnchor, creature.healthText, 0.4f) })
                 {
                     anchor.SetParent(creature.AnimationRoot, false);
@@ -242,8 +244,8 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The portrait: its health display under the health object, the disconnected
-            // countdown text under the static object, its animator, and the targetable whose
-            // state its Init shows (the pointer's events reach the portrait itself, so no collider).
+            // countdown text under the static object, its animator, the targetable whose
+            // state its Init shows and the collider the pointer hits.
             SceneKit.Shape<Portrait>(portrait =>
             {
                 // A portrait made past the kit's depth has no children to shape.
@@ -257,15 +259,15 @@ namespace BrisaTec.Ccg.Start
                     portrait.gameObject.AddComponent<Animator>();
                 if (portrait.GetComponent<TargetableObject>() == null)
                     SceneKit.Add<TargetableObject>(portrait.gameObject);
+                if (portrait.GetComponent<BoxCollider>() == null)
+                    portrait.gameObject.AddComponent<BoxCollider>();
             });
 
             // The story's texts show on a canvas of their own, drawn through the main camera over the
             // board: its text spans the canvas (an entry's anchor aligns it) and is saved hidden.
             SceneKit.Shape<StoryController>(story =>
             {
-                Canvas canvas = story.GetComponent<Canvas>() ?? story.gameObject.AddComponent<Canvas>();
-                canvas.renderMode = RenderMode.ScreenSpaceCamera;
-                canvas.worldCamera = Camera.main;
+                DrawnByTheCamera(story.GetComponent<Canvas>() ?? story.gameObject.AddComponent<Canvas>());
                 MenuShapes.FillsItsParent(story.StoryText.rectTransform);
                 story.StoryText.gameObject.SetActive(false);
             });
@@ -351,9 +353,7 @@ namespace BrisaTec.Ccg.Start
             });
 
             GameObject go = SceneKit.Child(parent, "TutorialController");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceCamera;
-            canvas.worldCamera = Camera.main;
+            DrawnByTheCamera(go.AddComponent<Canvas>());
             TutorialController tutorial = SceneKit.Add<TutorialController>(go);
 
             if (tutorialPopup == null)
@@ -373,6 +373,21 @@ namespace BrisaTec.Ccg.Start
             tutorial.TutorialPopupPrefab = tutorialPopup;
             tutorial.TutorialInfoHintPrefab = tutorialHint;
             return tutorial;
+        }
+
+        /// <summary>
+        /// A canvas drawn by the main camera where Unity places such a canvas: its plane distance (10, in front of
+        /// the board) in front of the camera, facing it, as large as the screen, a canvas unit a pixel of the screen.
+        /// </summary>
+        private static void DrawnByTheCamera(Canvas canvas)
+        {
+            Transform camera = Camera.main.transform;
+            canvas.renderMode = RenderMode.ScreenSpaceCamera;
+            canvas.worldCamera = Camera.main;
+            canvas.planeDistance = 10f;
+            canvas.transform.SetPositionAndRotation(camera.position + camera.forward * canvas.planeDistance, camera.rotation);
+            canvas.transform.localScale = Vector3.one * (2f * canvas.planeDistance * Mathf.Tan(Camera.main.fieldOfView / 2f * Mathf.Deg2Rad) / Screen.height);
+            ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
         }
 
         /// <summary>The character dialog's animator controller: Show turned off plays its Hide clip.</summary>

@@ -210,6 +210,13 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>
+        /// How far in front of the combat scene's camera (at the origin, facing +z) the board lies: beyond the card
+        /// wheel, the mana bars' drop zones and the card tooltips' plane, 10 in front of it; at this depth the screen
+        /// spans 30.8 by 17.3 units, a unit 62 pixels high on a 1080-pixel screen.
+        /// </summary>
+        private const float BoardDepth = 15f;
+
+        /// <summary>
         /// The board: the scene singletons the combat code reaches through Instance (targeting,
         /// visual history, world plane, tooltips, imposters, tutorial), then GameController.
         /// </summary>
@@ -242,10 +249,21 @@ namespace BrisaTec.Ccg.Start
             for (int i = 0; i < 4; i++)
             {
                 players.Add(SceneKit.Add<Player>(SceneKit.Child(board, "Player" + i)));
-                // Each seat's artifact slots.
+                // Each seat's parts the pointer reaches have places of their own on its side of the board (the first
+                // seat's below the lanes, the others' above): the portrait left of the lanes, the library and graveyard
+                // right of them, the hand beyond them and the artifact slots (with their colliders) left of the hand.
+                float side = i == 0 ? -1f : 1f;
+                players[i].portrait.transform.localPosition = new Vector3(-9f, 2f * side, BoardDepth);
+                players[i].library.transform.localPosition = new Vector3(9f, 2.75f * side, BoardDepth);
+                players[i].graveyard.transform.localPosition = new Vector3(9f, 1.25f * side, BoardDepth);
+                players[i].hand.transform.localPosition = new Vector3(0f, 5f * side, BoardDepth);
                 players[i].playerModifierSlots = new PlayerModifierSlot[Globals.MaxPlayerModifiers];
                 for (int s = 0; s < Globals.MaxPlayerModifiers; s++)
+                {
                     players[i].playerModifierSlots[s] = SceneKit.Add<PlayerModifierSlot>(SceneKit.Child(players[i].gameObject, "PlayerModifierSlot" + s));
+                    players[i].playerModifierSlots[s].transform.localPosition = new Vector3(-7f - 1.2f * s, 5f * side, BoardDepth);
+                    players[i].playerModifierSlots[s].gameObject.AddComponent<BoxCollider>();
+                }
             }
             for (int i = 0; i < 2; i++)
                 teams.Add(Team(board, i));
@@ -261,20 +279,24 @@ namespace BrisaTec.Ccg.Start
         {
             Team team = SceneKit.Add<Team>(SceneKit.Child(board, "Team" + index));
             // Each side's row, and each lane in it, has its own place on the board (where the tutorial's helpers point).
-            team.transform.localPosition = new Vector3(0, index == 0 ? -2 : 2, 0);
-            LaneRow(team.lanesZone1v1, Globals.NumLanes);
-            LaneRow(team.lanesZone2v2, Globals.NumLanes2v2);
+            team.transform.localPosition = new Vector3(0, index == 0 ? -2 : 2, BoardDepth);
+            LaneRow(team.lanesZone1v1, Globals.NumLanes, index == 0 ? 1f : -1f);
+            LaneRow(team.lanesZone2v2, Globals.NumLanes2v2, index == 0 ? 1f : -1f);
             return team;
         }
 
-        private static void LaneRow(GameObject zone, int count)
+        /// <summary>A row of lanes, each a unit wide and two long with its collider, its creature standing in its half toward the board's middle (inward), clear of the lane's own place.</summary>
+        private static void LaneRow(GameObject zone, int count, float inward)
         {
             Lanes lanes = SceneKit.Add<Lanes>(SceneKit.Child(zone, "Lanes"));
             for (int l = 0; l < count; l++)
             {
                 Lane lane = SceneKit.Add<Lane>(SceneKit.Child(lanes.gameObject, "Lane" + l));
                 lane.transform.localPosition = new Vector3(l - count / 2, 0, 0);
+                lane.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.1f);
                 lane.CreaturePositions = new Transform[] { SceneKit.Child(lane.gameObject, "Front").transform, SceneKit.Child(lane.gameObject, "Back").transform };
+                foreach (Transform line in lane.CreaturePositions)
+                    line.localPosition = new Vector3(0f, 0.7f * inward, 0f);
                 lanes.lanes.Add(lane);
             }
         }

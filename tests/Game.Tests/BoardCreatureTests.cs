@@ -16,6 +16,14 @@ namespace BrisaTec.Ccg.Tests
 
         static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
 
+        /// <summary>What the pointer reaches first at the board object's place on the screen, through the main camera (the object's).</summary>
+        static GameObject OnScreen(Component part)
+        {
+            Vector3 place = Camera.main.WorldToScreenPoint(part.transform.position);
+            Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place), part.name + " lies off the screen, at " + place);
+            return Pointer.UnderThePointer(part, place);
+        }
+
         /// <summary>The board draws the creature, whose card rests hidden: a token of its own, and its attack and health in its texts at the token.</summary>
         internal static void AssertDrawn(Creature creature, int attack, int health)
         {
@@ -38,8 +46,14 @@ namespace BrisaTec.Ccg.Tests
             Player me = game.LocalPlayer;
             Creature brute = InLane(me, 0);
             Creature sprite = InLane(me.Opposite, 0);
+            // Each board object he points at lies on the screen where the pointer reaches it first.
+            foreach (Player player in new[] { me, me.Opposite })
+                foreach (Component part in player.Lanes.Concat<Component>(player.Creatures).Concat(player.playerModifierSlots).Concat(new Component[] { player.Portrait, player.Library, player.Graveyard }))
+                    OnScreen(part);
+            Assert.All(me.Hand.Cards, card => OnScreen(card));
 
-            Pointer.Drag(brute.gameObject, sprite.gameObject);
+            // He drags the brute from its token's place onto the sprite's.
+            Pointer.Drag(OnScreen(brute), OnScreen(sprite));
             // The sprite (1/2) dies to the brute's 3.
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Opposite.Index).Graveyard.Cards.Count() == 1, 30));
             Assert.Null(InLane(me.Opposite, 0));

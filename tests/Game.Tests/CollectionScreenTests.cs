@@ -165,7 +165,7 @@ namespace BrisaTec.Ccg.Tests
             // A middle click at the place of the deck's path slug (in the vertical editor's deck strip) reaches the slug and opens the panel.
             BaseCardSlug pathSlug = null;
             Assert.True(Engine.RunUntil(() => (pathSlug = editor.DeckUi.Slugs.FirstOrDefault(s => s.CardData.guid == path)) != null));
-            Pointer.Click(UnderThePointer(pathSlug), PointerEventData.InputButton.Middle);
+            Pointer.Click(Pointer.UnderThePointer(pathSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
                 && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
@@ -193,12 +193,12 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.RelicSelection) && !editor.DeckUi.HasPendingFilterOperation));
             BaseCardSlug cardSlug = editor.DeckUi.Slugs.First(s => s is CardSlug);
             uint count = editor.Deck.GetCardCount(cardSlug.CardData.guid);
-            Pointer.Click(UnderThePointer(cardSlug), PointerEventData.InputButton.Middle);
+            Pointer.Click(Pointer.UnderThePointer(cardSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.Deck.GetCardCount(cardSlug.CardData.guid) == count - 1));
             // A double click at a card slug's place zooms its card and the wheel turned back unzooms it: the slug under the pointer is lit again.
             Assert.True(Engine.RunUntil(() => !editor.DeckUi.HasPendingFilterOperation));
             BaseCardSlug zoomed = editor.DeckUi.Slugs.First(s => s is CardSlug);
-            GameObject part = UnderThePointer(zoomed);
+            GameObject part = Pointer.UnderThePointer(zoomed);
             Pointer.Click(part);
             Pointer.Click(part);
             Assert.True(Engine.RunUntil(() => zoomed.Card.Zoomed));
@@ -208,23 +208,6 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => !zoomed.IsZoomed));
             Assert.True(zoomed.FocusHighlight.activeInHierarchy, zoomed.CardData.name + "'s slug under the pointer is not lit after the unzoom");
             StandAloneClient.AssertNoErrors();
-        }
-
-        /// <summary>
-        /// What the pointer at the slug's place reaches first, as the event system finds it: the canvases' graphics
-        /// under it and the colliders the main camera's ray meets, nearest first (the editor's canvas is drawn by that
-        /// camera); it belongs to the slug.
-        /// </summary>
-        static GameObject UnderThePointer(BaseCardSlug slug)
-        {
-            Vector2 at = Pointer.ScreenPoint(slug.gameObject);
-            var graphics = new List<RaycastResult>();
-            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, graphics);
-            RaycastHit[] colliders = Physics.RaycastAll(Camera.main.ScreenPointToRay(at));
-            GameObject first = graphics.Count > 0 && (colliders.Length == 0 || graphics[0].distance <= colliders[0].distance) ? graphics[0].gameObject
-                : colliders.Length > 0 ? colliders[0].collider.gameObject : null;
-            Assert.True(first != null && first.GetComponentInParent<BaseCardSlug>() == slug, slug.CardData.name + "'s slug lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
-            return first;
         }
 
         [Fact]

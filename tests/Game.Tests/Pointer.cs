@@ -22,6 +22,23 @@ namespace BrisaTec.Ccg.Tests
             return RectTransformUtility.WorldToScreenPoint(camera, target.transform.position);
         }
 
+        /// <summary>
+        /// What the pointer at the part's place (where it lies on screen, unless given) reaches first, as the event
+        /// system finds it: the canvases' graphics under it and the colliders the main camera's ray meets, nearest
+        /// first; it belongs to the part.
+        /// </summary>
+        public static GameObject UnderThePointer(Component part, Vector2? place = null)
+        {
+            Vector2 at = place ?? ScreenPoint(part.gameObject);
+            var graphics = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, graphics);
+            RaycastHit[] colliders = Physics.RaycastAll(Camera.main.ScreenPointToRay(at));
+            GameObject first = graphics.Count > 0 && (colliders.Length == 0 || graphics[0].distance <= colliders[0].distance) ? graphics[0].gameObject
+                : colliders.Length > 0 ? colliders[0].collider.gameObject : null;
+            Assert.True(first != null && first.GetComponentInParent(part.GetType()) == part, part.name + " lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
+            return first;
+        }
+
         static void send<T>(GameObject target, Action<T, PointerEventData> handle) where T : class, IEventSystemHandler
         {
             for (Transform t = target.transform; t != null; t = t.parent)

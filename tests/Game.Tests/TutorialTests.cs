@@ -320,6 +320,10 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>() != null, 10));
             Pointer.Drag(minitaur.gameObject, me.Team.GetLaneByIndex(pup.Lane).gameObject);
             Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_EndTurn")), 15), "no end turn hint");
+            // The Strength hint shows beside a creature's attack text on the screen: its arrow's side 100 left of it, 20 below.
+            RectTransform hint = (RectTransform)TutorialController.Instance.GetComponentsInChildren<Text>().Single(t => t.text == Loc("Hint_CreatureStrength")).GetComponentInParent<TutorialInfoBox>().transform;
+            Vector2 arrow = Camera.main.WorldToScreenPoint(hint.TransformPoint(new Vector2(hint.rect.xMax, hint.rect.center.y)));
+            Assert.Contains(me.Creatures.Concat(me.Opposite.Creatures), c => Vector2.Distance((Vector2)Camera.main.WorldToScreenPoint(c.attackText.transform.position) + new Vector2(-100f, -20f), arrow) < 1f);
             Pointer.Click(me.endTurnButton.gameObject);
 
             // Her second turn: the hint says her pup is blocked, and she waits while it shows; then she attacks.

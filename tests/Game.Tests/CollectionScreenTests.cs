@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg.Tests
             BaseCardSlug pathSlug = null;
             Assert.True(Engine.RunUntil(() => (pathSlug = editor.DeckUi.Slugs.FirstOrDefault(s => s.CardData.guid == path)) != null));
             Assert.All(editor.DeckUi.Slugs, s => Assert.True(s.FocusHighlight.activeInHierarchy == s.IsFocused, s.CardData.name + "'s slug shows its focus highlight " + s.FocusHighlight.activeInHierarchy + ", focused " + s.IsFocused));
-            Pointer.Click(UnderThePointer(pathSlug), PointerEventData.InputButton.Middle);
+            Pointer.Click(Pointer.UnderThePointer(pathSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.RelicSelectionPanel != null && editor.RelicSelectionPanel.PathsScroll.SelectedCard != null
                 && editor.RelicSelectionPanel.PowersScroll.SelectedCard != null));
             RelicSelectionPanel panel = editor.RelicSelectionPanel;
@@ -177,7 +177,7 @@ namespace BrisaTec.Ccg.Tests
             {
                 Vector2 at = Pointer.ScreenPoint(c.gameObject);
                 Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(at), c.name + " is drawn off the screen, at " + at);
-                UnderThePointer(c);
+                Pointer.UnderThePointer(c);
                 BoxCollider box = c.Collider;
                 Vector3 half = new Vector3(0f, box.size.y / 2f, 0f);
                 float high = Camera.main.WorldToScreenPoint(box.transform.TransformPoint(box.center + half)).y - Camera.main.WorldToScreenPoint(box.transform.TransformPoint(box.center - half)).y;
@@ -185,20 +185,20 @@ namespace BrisaTec.Ccg.Tests
             });
             // A click on another path and on another power the player owns, then OK, gives the deck both.
             BaseEditorCard other = paths.First(c => c.Guid != path), power = powers.First(c => c.Guid != editor.Deck.PowerPlayerModifier && c.IsOwned);
-            Pointer.Click(UnderThePointer(other));
-            Pointer.Click(UnderThePointer(power));
+            Pointer.Click(Pointer.UnderThePointer(other));
+            Pointer.Click(Pointer.UnderThePointer(power));
             panel.OkButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid && editor.Deck.PowerPlayerModifier == power.Guid));
             // A middle click at a card slug's place takes a copy of its card out of the deck.
             Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.RelicSelection) && !editor.DeckUi.HasPendingFilterOperation));
             BaseCardSlug cardSlug = editor.DeckUi.Slugs.First(s => s is CardSlug);
             uint count = editor.Deck.GetCardCount(cardSlug.CardData.guid);
-            Pointer.Click(UnderThePointer(cardSlug), PointerEventData.InputButton.Middle);
+            Pointer.Click(Pointer.UnderThePointer(cardSlug), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.Deck.GetCardCount(cardSlug.CardData.guid) == count - 1));
             // A double click at a card slug's place zooms its card and the wheel turned back unzooms it: the slug under the pointer is lit again.
             Assert.True(Engine.RunUntil(() => !editor.DeckUi.HasPendingFilterOperation));
             BaseCardSlug zoomed = editor.DeckUi.Slugs.First(s => s is CardSlug);
-            GameObject part = UnderThePointer(zoomed);
+            GameObject part = Pointer.UnderThePointer(zoomed);
             Pointer.Click(part);
             Pointer.Click(part);
             Assert.True(Engine.RunUntil(() => zoomed.Card.Zoomed));
@@ -208,21 +208,6 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => !zoomed.IsZoomed));
             Assert.True(zoomed.FocusHighlight.activeInHierarchy, zoomed.CardData.name + "'s slug under the pointer is not lit after the unzoom");
             StandAloneClient.AssertNoErrors();
-        }
-
-        /// <summary>
-        /// What the pointer at the slug's (or card's) place reaches first, as the event system finds it: the hits of its
-        /// raycasters (the canvases' graphics, the colliders the cameras draw), a higher camera's first, then nearest
-        /// first; it belongs to the slug.
-        /// </summary>
-        static GameObject UnderThePointer<T>(T slug) where T : Component
-        {
-            Vector2 at = Pointer.ScreenPoint(slug.gameObject);
-            var hits = new List<RaycastResult>();
-            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, hits);
-            GameObject first = hits.Count > 0 ? hits[0].gameObject : null;
-            Assert.True(first != null && first.GetComponentInParent<T>() == slug, slug.name + " lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
-            return first;
         }
 
         [Fact]

@@ -22,6 +22,21 @@ namespace BrisaTec.Ccg.Tests
             return RectTransformUtility.WorldToScreenPoint(camera, target.transform.position);
         }
 
+        /// <summary>
+        /// What the pointer at the part's place (where it lies on screen, unless given) reaches first, as the event
+        /// system finds it: the hits of its raycasters (the canvases' graphics, the colliders the cameras draw), a
+        /// higher camera's first, then nearest first; it belongs to the part.
+        /// </summary>
+        public static GameObject UnderThePointer(Component part, Vector2? place = null)
+        {
+            Vector2 at = place ?? ScreenPoint(part.gameObject);
+            var hits = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, hits);
+            GameObject first = hits.Count > 0 ? hits[0].gameObject : null;
+            Assert.True(first != null && first.GetComponentInParent(part.GetType()) == part, part.name + " lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
+            return first;
+        }
+
         static void send<T>(GameObject target, Action<T, PointerEventData> handle) where T : class, IEventSystemHandler
         {
             for (Transform t = target.transform; t != null; t = t.parent)

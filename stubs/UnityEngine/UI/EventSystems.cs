@@ -226,16 +226,12 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    // Hits the colliders its camera's ray through the pointer meets, on the layers the camera draws (and its
-    // event mask holds), up to the far clip plane, nearest first.
+    // Hits the colliders its camera's ray through the pointer meets, on the layers the camera draws, up to the
+    // far clip plane, nearest first.
     [RequireComponent(typeof(Camera))]
     public class PhysicsRaycaster : BaseRaycaster
     {
-        [SerializeField] protected int m_EventMask = -1;
-
         public override Camera eventCamera { get { return GetComponent<Camera>(); } }
-        public int eventMask { get { return m_EventMask; } set { m_EventMask = value; } }
-        public int finalEventMask { get { return eventCamera != null ? eventCamera.cullingMask & m_EventMask : -1; } }
 
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
@@ -244,7 +240,7 @@ namespace UnityEngine.EventSystems
                 return;
             Ray ray = cam.ScreenPointToRay(eventData.position);
             float clip = Mathf.Approximately(0f, ray.direction.z) ? Mathf.Infinity : Mathf.Abs((cam.farClipPlane - cam.nearClipPlane) / ray.direction.z);
-            foreach (RaycastHit hit in Physics.RaycastAll(ray, clip, finalEventMask))
+            foreach (RaycastHit hit in Physics.RaycastAll(ray, clip, cam.cullingMask))
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = hit.collider.gameObject,

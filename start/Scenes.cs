@@ -245,23 +245,25 @@ namespace BrisaTec.Ccg.Start
             GameObject board = SceneKit.Child(canvas, "GameController");
             List<Player> players = new List<Player>();
             List<Team> teams = new List<Team>();
-            // Four seats (a 2v2 game's); a game of two puts the others away.
+            // Four seats (a 2v2 game's); a game of two puts the others away. The game gives the user's seat the
+            // first place, an enemy's the second and, in a 2v2, his partner's the third.
             for (int i = 0; i < 4; i++)
             {
                 players.Add(SceneKit.Add<Player>(SceneKit.Child(board, "Player" + i)));
                 // Each seat's parts the pointer reaches have places of their own on its side of the board (the first
-                // seat's below the lanes, the others' above): the portrait left of the lanes, the library and graveyard
-                // right of them, the hand beyond them and the artifact slots (with their colliders) left of the hand.
-                float side = i == 0 ? -1f : 1f;
-                players[i].portrait.transform.localPosition = new Vector3(-9f, 2f * side, BoardDepth);
-                players[i].library.transform.localPosition = new Vector3(9f, 2.75f * side, BoardDepth);
-                players[i].graveyard.transform.localPosition = new Vector3(9f, 1.25f * side, BoardDepth);
-                players[i].hand.transform.localPosition = new Vector3(0f, 5f * side, BoardDepth);
+                // and third places below the lanes, the others above; the third and fourth further out beside the
+                // first and second): the portrait left of the lanes, the library and graveyard right of them, the hand
+                // beyond them and the artifact slots (with their colliders) left of the hand.
+                float side = i % 2 == 0 ? -1f : 1f, outer = i < 2 ? 0f : 1f;
+                players[i].portrait.transform.localPosition = new Vector3(-9f - 2.5f * outer, 2f * side, BoardDepth);
+                players[i].library.transform.localPosition = new Vector3(9f + 2.5f * outer, 2.75f * side, BoardDepth);
+                players[i].graveyard.transform.localPosition = new Vector3(9f + 2.5f * outer, 1.25f * side, BoardDepth);
+                players[i].hand.transform.localPosition = new Vector3(9f * outer, (5f + 1.5f * outer) * side, BoardDepth);
                 players[i].playerModifierSlots = new PlayerModifierSlot[Globals.MaxPlayerModifiers];
                 for (int s = 0; s < Globals.MaxPlayerModifiers; s++)
                 {
                     players[i].playerModifierSlots[s] = SceneKit.Add<PlayerModifierSlot>(SceneKit.Child(players[i].gameObject, "PlayerModifierSlot" + s));
-                    players[i].playerModifierSlots[s].transform.localPosition = new Vector3(-7f - 1.2f * s, 5f * side, BoardDepth);
+                    players[i].playerModifierSlots[s].transform.localPosition = new Vector3(-7f - 1.2f * s, (5f + 1.5f * outer) * side, BoardDepth);
                     players[i].playerModifierSlots[s].gameObject.AddComponent<BoxCollider>();
                 }
             }

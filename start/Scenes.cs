@@ -226,6 +226,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.MainCamera();
             SceneKit.EventSystem();
             GameObject canvas = SceneKit.Canvas("CombatCanvas");
+            canvas.AddComponent<GraphicRaycaster>();
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<WorldPlane>(SceneKit.Child(canvas, "WorldPlane"));
             SceneKit.Add<TargetingController>(SceneKit.Child(canvas, "TargetingController"));

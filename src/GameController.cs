@@ -646,6 +646,20 @@ namespace BrisaTec.Ccg
 			{
 				frontPlayerIdx = parameters.PlayerIndex;
 			}
+			// The seats take the scene's places from the front one's: his below the lanes (place 0), an enemy's above
+			// (1), in a 2v2 his partner's beside his (2) and the other enemy's (3); his team takes the lower row.
+			var four = gameSetup.IsFourPlayer;
+			var places = players.ToArray();
+			var rows = teams.ToArray();
+			for (int i = 0; i < places.Length; i++)
+			{
+				int d = i ^ frontPlayerIdx;
+				players[i] = places[four ? (d & 1) * 2 + d / 2 : d];
+			}
+			for (int t = 0; t < rows.Length; t++)
+			{
+				teams[t] = rows[t ^ (four ? frontPlayerIdx / 2 : frontPlayerIdx)];
+			}
 			while (players.Count > gameSetup.players.Count)
 			{
 				var extra = players[players.Count - 1];

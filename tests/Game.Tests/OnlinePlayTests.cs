@@ -156,6 +156,14 @@ namespace BrisaTec.Ccg.Tests
                 Assert.DoesNotContain(StandAloneClient.Errors, e => e.Contains("GameServer") || e.Contains("hecksum") || e.Contains("Message") || e.Contains("ClientController"));
         }
 
+        /// <summary>The board's part lies on the screen below its middle (or above), where the pointer reaches it first.</summary>
+        static void OnSide(Component part, bool below)
+        {
+            Vector3 place = Camera.main.WorldToScreenPoint(part.transform.position);
+            Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place) && place.y < Screen.height / 2 == below, part.name + " of seat " + part.GetComponentInParent<Player>()?.Index + " lies at " + place);
+            Pointer.UnderThePointer(part, place);
+        }
+
         [Fact]
         public void CasualAloneIsMatchedWithAnAiSeatAndPlayedToItsEnd()
         {
@@ -353,6 +361,12 @@ namespace BrisaTec.Ccg.Tests
                 // The partner is the one who queued alone too; the partners face the client's team.
                 Assert.Equal(alone.Account.Id, game.GetAlliedPlayer(game.FrontPlayerIdx).AccountId);
                 Assert.Equal(2, game.GameSetup.players.Take(2).Select(p => p.controller).Intersect(new[] { partnerA.Account.Id, partnerB.Account.Id }).Count());
+                // From his seat (the third or fourth) the user's hand cards and portrait lie below the lanes, his partner's
+                // portrait beside his, the enemies' above.
+                Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                Assert.NotEmpty(game.FrontPlayer.Hand.Cards);
+                Assert.All(game.FrontPlayer.Hand.Cards, card => OnSide(card, true));
+                Assert.All(game.Players, p => OnSide(p.Portrait, p.TeamIndex == game.FrontTeamIdx));
 
                 // Two team turns: both partners end theirs at once (the client's seat by its End Turn button, the
                 // others by their messages); the server's order holds on every copy and the turn passes.
@@ -415,6 +429,8 @@ namespace BrisaTec.Ccg.Tests
 
                 // The portrait menu's emote, clicked, reaches the other seat.
                 Player front = game.FrontPlayer;
+                // From the second seat his portrait lies below the lanes.
+                OnSide(front.Portrait, true);
                 Pointer.Click(front.Portrait.gameObject);
                 front.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()[0].Click();
                 GameEvent_FeCl emote = second.Wait<GameEvent_FeCl>();

@@ -77,6 +77,8 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The tracker's scroll buttons are the buttons under its scroll toggles; its side button shows its arrow image.
+            // It lies just past the screen's right edge, on a canvas of its own drawn by the camera (where the tutorial's
+            // hint at its side button finds it), and slides in by its width; the side button stands out left of it.
             SceneKit.Shape<CardTracker>(tracker =>
             {
                 foreach (LerpToggleBase toggle in new[] { tracker.ScrollUpButtonLerpToggle, tracker.ScrollDownButtonLerpToggle })
@@ -84,13 +86,25 @@ namespace BrisaTec.Ccg.Start
                         SceneKit.Child(toggle.gameObject, "Button").AddComponent<Button>();
                 if (tracker.SideButton != null && tracker.SideButton.GetComponent<Image>() == null)
                     tracker.SideButton.image = tracker.SideButton.gameObject.AddComponent<Image>();
+                GameObject screen = SceneKit.Child(tracker.transform.parent.gameObject, "CardTrackerCanvas");
+                DrawnByTheCamera(screen.AddComponent<Canvas>());
+                screen.AddComponent<GraphicRaycaster>();
+                tracker.transform.SetParent(screen.transform, false);
+                tracker.RectTransform.anchorMin = tracker.RectTransform.anchorMax = new Vector2(1f, 0.5f);
+                tracker.RectTransform.pivot = new Vector2(0f, 0.5f);
+                RectTransform side = (RectTransform)tracker.SideButton.transform;
+                side.anchorMin = side.anchorMax = new Vector2(0f, 0.5f);
+                side.pivot = new Vector2(1f, 0.5f);
             });
 
-            // A seat's end turn button ends its turn (its saved click event).
+            // A seat's end turn button ends its turn (its saved click event); the pointer hits its collider, two units by one.
             SceneKit.Shape<Player>(player =>
             {
                 if (player.endTurnButton != null)
+                {
                     player.endTurnButton.onClick.AddListener(player.ClickEndTurn);
+                    player.endTurnButton.gameObject.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 0.1f);
+                }
             });
 
             // The puzzle list's items are puzzle slugs; its OK button carries its label.
@@ -169,11 +183,14 @@ namespace BrisaTec.Ccg.Start
                 }
             });
 
-            // An artifact piece: highlighted when targetable, with the child its combat preview shows under.
+            // An artifact piece: highlighted when targetable, with the child its combat preview shows under and
+            // the collider the pointer hits, just before its slot's.
             SceneKit.Shape<PlayerModifier>(piece =>
             {
                 if (piece.GetComponent<HighlightSelector>() == null)
                     piece.gameObject.AddComponent<HighlightSelector>();
+                if (piece.GetComponent<BoxCollider>() == null)
+                    piece.gameObject.AddComponent<BoxCollider>().center = new Vector3(0f, 0f, -0.1f);
                 if (piece.transform.Find("CombatPreviewTarget") == null)
                     SceneKit.Child(piece.gameObject, "CombatPreviewTarget");
             });
@@ -200,16 +217,17 @@ namespace BrisaTec.Ccg.Start
                 }
             });
 
-            // A seat's mana bar drop zone lies on a canvas drawn through the scene's camera, where the
-            // bar sits: along the screen's bottom right, apart from the hand and the board's middle.
+            // A seat's mana bar drop zone lies on a canvas drawn through the scene's camera, at its bar, as
+            // large; the bar's tooltip zone and its bubble have the colliders the pointer hits.
             SceneKit.Shape<ManaBarDropZone>(zone =>
             {
                 Canvas canvas = zone.GetComponent<Canvas>() ?? zone.gameObject.AddComponent<Canvas>();
                 canvas.renderMode = RenderMode.ScreenSpaceCamera;
                 canvas.worldCamera = Camera.main;
-                zone.transform.position = new Vector3(6f, -5f, 10f);
-                ((RectTransform)zone.transform).sizeDelta = new Vector2(4f, 1f);
+                ((RectTransform)zone.transform).sizeDelta = new Vector2(2f, 1f);
             });
+            SceneKit.Shape<ManaBarTooltip>(zone => zone.gameObject.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 0.1f));
+            SceneKit.Shape<ManaBubble>(bubble => bubble.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.1f));
 
             // The library: a targetable pile whose model wears the deck's cardback.
             SceneKit.Shape<Library>(library =>
@@ -236,11 +254,12 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Child(icon.gameObject, "Icon").AddComponent<Image>();
             });
 
-            // The power's cost badge shows its number in a text below it.
+            // The power's cost badge shows its number in a text below it; the pointer hits its collider.
             SceneKit.Shape<PowerObject>(power =>
             {
                 if (power.Cost != null && power.Cost.GetComponentInChildren<Text>(true) == null)
                     SceneKit.Child(power.Cost.gameObject, "Text").AddComponent<Text>();
+                power.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.1f);
             });
 
             // The portrait: its health display under the health object, the disconnected

@@ -211,7 +211,7 @@ namespace BrisaTec.Ccg.Start
 
         /// <summary>
         /// How far in front of the combat scene's camera (at the origin, facing +z) the board lies: beyond the card
-        /// wheel, the mana bars' drop zones and the card tooltips' plane, 10 in front of it; at this depth the screen
+        /// wheel and the card tooltips' plane, 10 in front of it; at this depth the screen
         /// spans 30.8 by 17.3 units, a unit 62 pixels high on a 1080-pixel screen.
         /// </summary>
         private const float BoardDepth = 15f;
@@ -253,13 +253,19 @@ namespace BrisaTec.Ccg.Start
                 players.Add(SceneKit.Add<Player>(SceneKit.Child(board, "Player" + i)));
                 // Each seat's parts the pointer reaches have places of their own on its side of the board (the first
                 // and third places below the lanes, the others above; the third and fourth further out beside the
-                // first and second): the portrait left of the lanes, the library and graveyard right of them, the hand
-                // beyond them and the artifact slots (with their colliders) left of the hand.
+                // first and second): the portrait left of the lanes with the power and path beyond it, the library
+                // and graveyard right of them with the End Turn button at the screen's edge and the mana bubble and
+                // bar beyond them, the hand beyond the lanes and the artifact slots (with their colliders) left of it.
                 float side = i % 2 == 0 ? -1f : 1f, outer = i < 2 ? 0f : 1f;
                 players[i].portrait.transform.localPosition = new Vector3(-9f - 2.5f * outer, 2f * side, BoardDepth);
                 players[i].library.transform.localPosition = new Vector3(9f + 2.5f * outer, 2.75f * side, BoardDepth);
                 players[i].graveyard.transform.localPosition = new Vector3(9f + 2.5f * outer, 1.25f * side, BoardDepth);
                 players[i].hand.transform.localPosition = new Vector3(9f * outer, (5f + 1.5f * outer) * side, BoardDepth);
+                players[i].power.transform.localPosition = new Vector3(-7.5f - 3.5f * outer, 3.5f * side, BoardDepth);
+                players[i].path.transform.localPosition = new Vector3(-9f - 3.5f * outer, 3.5f * side, BoardDepth);
+                players[i].endTurnButton.transform.localPosition = new Vector3(13.6f, (1f + 1.5f * outer) * side, BoardDepth);
+                players[i].manaBubble.transform.localPosition = new Vector3(6.5f + 4.5f * outer, 4f * side, BoardDepth);
+                players[i].manaBar.transform.localPosition = new Vector3(8.5f + 4.5f * outer, 4f * side, BoardDepth);
                 players[i].playerModifierSlots = new PlayerModifierSlot[Globals.MaxPlayerModifiers];
                 for (int s = 0; s < Globals.MaxPlayerModifiers; s++)
                 {

@@ -17,7 +17,7 @@ namespace BrisaTec.Ccg.Tests
         static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
 
         /// <summary>What the pointer reaches first at the board object's place on the screen, through the main camera (the object's).</summary>
-        static GameObject OnScreen(Component part)
+        internal static GameObject OnScreen(Component part)
         {
             Vector3 place = Camera.main.WorldToScreenPoint(part.transform.position);
             Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place), part.name + " lies off the screen, at " + place);
@@ -48,7 +48,8 @@ namespace BrisaTec.Ccg.Tests
             Creature sprite = InLane(me.Opposite, 0);
             // Each board object he points at lies on the screen where the pointer reaches it first.
             foreach (Player player in new[] { me, me.Opposite })
-                foreach (Component part in player.Lanes.Concat<Component>(player.Creatures).Concat(player.playerModifierSlots).Concat(new Component[] { player.Portrait, player.Library, player.Graveyard }))
+                foreach (Component part in player.Lanes.Concat<Component>(player.Creatures).Concat(player.playerModifierSlots).Concat(new Component[] { player.Portrait, player.Library, player.Graveyard,
+                    player.endTurnButton, player.Power, player.Path, player.ManaBar, player.ManaBubble }))
                     OnScreen(part);
             Assert.All(me.Hand.Cards, card => OnScreen(card));
 

@@ -28,7 +28,7 @@ namespace BrisaTec.Ccg.Tests
             var unhandled = new List<string>();
             Application.LogCallback listen = (message, stack, type) => { if (message.Contains("Unhandled target state")) unhandled.Add(message); };
             Application.logMessageReceived += listen;
-            Pointer.Click(game.LocalPlayer.Power.gameObject);
+            Pointer.Click(BoardCreatureTests.OnScreen(game.LocalPlayer.Power));
             Application.logMessageReceived -= listen;
             Assert.True(ModalStates.Instance.IsActive(ModalState.Targeting));
             // No pile nor the user's artifact is Smite's target: each shows none, in a state its owner knows.
@@ -61,7 +61,7 @@ namespace BrisaTec.Ccg.Tests
             SCreature sprite = Enumerable.Range(0, Globals.NumLanes2v2).Select(them.Team.GetCreatureFromLane).Single(c => c != null);
             Creature creature = game.TryGetObject<Creature>(sprite.Iid);
             BoardCreatureTests.AssertDrawn(creature, 1, 2);
-            Pointer.Drag(game.LocalPlayer.Power.gameObject, creature.gameObject);
+            Pointer.Drag(BoardCreatureTests.OnScreen(game.LocalPlayer.Power), BoardCreatureTests.OnScreen(creature));
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetEntity<SCreature>(sprite.Iid).CurHealth == 1, 30));
             // The sprite drawn on the board shows the 1 health Smite left it.
             BoardCreatureTests.AssertDrawn(creature, 1, 1);

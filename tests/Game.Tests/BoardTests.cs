@@ -279,7 +279,8 @@ namespace BrisaTec.Ccg.Tests
             Player local = game.LocalPlayer;
             SPlayer me = game.SGame.GetPlayer(local.Index);
             SPlayerModifier placed = me.GetPlayerModifier(0);
-            Assert.NotNull(game.TryGetObject<PlayerModifier>(placed.Iid));
+            // It lies in its slot, where the pointer reaches it.
+            BoardCreatureTests.OnScreen(game.TryGetObject<PlayerModifier>(placed.Iid));
 
             // The totem in hand dropped on the first slot takes the place of the one there.
             PlayByPointer(game, GameAction.BuildCastArtifact(me.hand.Single(), me.GetPlayerModifierSlot(0)));
@@ -350,12 +351,12 @@ namespace BrisaTec.Ccg.Tests
         {
             MainMenuClient();
             GameController game = PlayMenuTests.BrawlStarted();
-            // On two of his turns the user clicks his seat's End Turn button; each time the turn passes to the opponent.
+            // On two of his turns the user clicks his seat's End Turn button where the pointer reaches it on the screen; each time the turn passes to the opponent.
             for (int ended = 0; ended < 2; ended++)
             {
                 Assert.True(Engine.RunUntil(() => UsersTurn(game), 60));
                 int turn = game.SGame.Turn;
-                game.LocalPlayer.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
+                Pointer.Click(BoardCreatureTests.OnScreen(game.LocalPlayer.endTurnButton));
                 Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), $"the user's turn {turn} did not end");
             }
             StandAloneClient.AssertNoErrors();
@@ -395,7 +396,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => (card = game.CardTracker.CardTooltipTarget.GetComponentInChildren<BaseCard>()) != null
                 && card.CardData == slug.CardData && CardTooltipController.CardShown(card), 5), "no card tooltip");
             slug.OnPointerExit(new PointerEventData(EventSystem.current));
-            // The user's power, near the board's centre, shows its card beside it too.
+            // The user's power, left of his lanes, shows its card beside it too.
             PowerObject power = game.FrontPlayer.Power;
             power.OnPointerEnter(new PointerEventData(EventSystem.current));
             Vector3 before = power.Card.transform.position;

@@ -320,11 +320,17 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => TutorialController.Instance.GetComponentInChildren<TutorialHelperCastCard>() != null, 10));
             Pointer.Drag(minitaur.gameObject, me.Team.GetLaneByIndex(pup.Lane).gameObject);
             Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_EndTurn")), 15), "no end turn hint");
-            // The Strength hint shows beside a creature's attack text on the screen: its arrow's side 100 left of it, 20 below.
-            RectTransform hint = (RectTransform)TutorialController.Instance.GetComponentsInChildren<Text>().Single(t => t.text == Loc("Hint_CreatureStrength")).GetComponentInParent<TutorialInfoBox>().transform;
-            Vector2 arrow = Camera.main.WorldToScreenPoint(hint.TransformPoint(new Vector2(hint.rect.xMax, hint.rect.center.y)));
-            Assert.Contains(me.Creatures.Concat(me.Opposite.Creatures), c => Vector2.Distance((Vector2)Camera.main.WorldToScreenPoint(c.attackText.transform.position) + new Vector2(-100f, -20f), arrow) < 1f);
-            Pointer.Click(me.endTurnButton.gameObject);
+            // The Strength hint shows beside a creature's attack text on the screen: its arrow's side 100 left of it, 20 below;
+            // the End Turn hint beside the button, where the pointer reaches it: 120 left of it, 30 above.
+            Vector2 Arrow(string text)
+            {
+                RectTransform hint = (RectTransform)TutorialController.Instance.GetComponentsInChildren<Text>().Single(t => t.text == text).GetComponentInParent<TutorialInfoBox>().transform;
+                return Camera.main.WorldToScreenPoint(hint.TransformPoint(new Vector2(hint.rect.xMax, hint.rect.center.y)));
+            }
+            Assert.Contains(me.Creatures.Concat(me.Opposite.Creatures), c => Vector2.Distance((Vector2)Camera.main.WorldToScreenPoint(c.attackText.transform.position) + new Vector2(-100f, -20f), Arrow(Loc("Hint_CreatureStrength"))) < 1f);
+            Vector2 button = Camera.main.WorldToScreenPoint(me.endTurnButton.transform.position);
+            Assert.True(Vector2.Distance(button + new Vector2(-120f, 30f), Arrow(Loc("Hint_EndTurn"))) < 1f, "the End Turn hint points at " + Arrow(Loc("Hint_EndTurn")) + ", the button lying at " + button);
+            Pointer.Click(Pointer.UnderThePointer(me.endTurnButton, button));
 
             // Her second turn: the hint says her pup is blocked, and she waits while it shows; then she attacks.
             string blocked = Loc("Hint_Game2_AttackBlocked", Localization.Get(pup.Name));

@@ -327,13 +327,17 @@ namespace BrisaTec.Ccg
             }
         }
 
-        /// <summary>A right click zooms a hand card, as it does a creature, and puts the zoomed card back.</summary>
+        /// <summary>
+        /// A right click zooms a hand card, as it does a creature; a click on the zoomed card is one on the overlay it
+        /// lies over (which puts it away), and the card wheel takes its cards' other clicks (it picks the card itself).
+        /// </summary>
         public void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Right) {
-                return;
-            }
-            if (CanBeUnzoomed()) {
+            if (Zoomed) {
+                FullScreenOverlay.Instance.OnPointerClick(eventData);
+            } else if (eventData.button != PointerEventData.InputButton.Right) {
+                (VisualContainer as CardWheel)?.OnPointerClick(eventData);
+            } else if (CanBeUnzoomed()) {
                 Unzoom();
             } else if (IsInHand && CanBeZoomed()) {
                 Zoom();

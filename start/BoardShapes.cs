@@ -32,9 +32,11 @@ namespace BrisaTec.Ccg.Start
             // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
             // opens it (set when it shows): neither holds a wheel or a seat of its own. Its canvas,
             // holding its scroll, is drawn by the wheel's own camera, which sees what the main camera
-            // sees from 10 behind the wheel and whose view the wheel sizes the canvas to: the main
-            // camera's ray through the pointer finds its cards. Its OK, Cancel and first custom
-            // button are given translated text.
+            // sees from 10 behind the wheel and whose view the wheel sizes the canvas to, a canvas unit
+            // a pixel of the screen (as Unity scales a canvas a camera draws; its cards' interval is
+            // in such units), the scroll and its view across it: the main camera's ray through the
+            // pointer finds its cards, side by side. Its OK, Cancel and first custom button are given
+            // translated text.
             SceneKit.Shape<CardWheel>(wheel =>
             {
                 // The wheels the kit makes for the scroll's field (the last one, made at the kit's
@@ -48,8 +50,13 @@ namespace BrisaTec.Ccg.Start
                     wheel.Canvas.worldCamera = SceneKit.Child(wheel.gameObject, "Camera").AddComponent<Camera>();
                     wheel.Canvas.worldCamera.transform.localPosition = new Vector3(0f, 0f, -10f);
                     wheel.Canvas.renderMode = RenderMode.ScreenSpaceCamera;
+                    wheel.Canvas.transform.localScale = Vector3.one * (20f * Mathf.Tan(wheel.Canvas.worldCamera.fieldOfView / 2f * Mathf.Deg2Rad) / Screen.height);
                     if (wheel.CardScroll != null)
+                    {
                         wheel.CardScroll.transform.SetParent(wheel.Canvas.transform, false);
+                        MenuShapes.FillsItsParent((RectTransform)wheel.CardScroll.transform);
+                        MenuShapes.FillsItsParent(wheel.CardScroll.viewport);
+                    }
                 }
                 if (wheel.CardScroll != null && wheel.CardScroll.CardWheel != wheel)
                 {
@@ -199,6 +206,17 @@ namespace BrisaTec.Ccg.Start
                     text.transform.SetParent(anchor, false);
                 }
             });
+
+            // The creature action menu, placed at its creature with its icons about it in the board's units, is a
+            // canvas in the world drawn by the scene's camera, whose ray its raycaster casts; an icon is a unit square.
+            SceneKit.Shape<CreatureActionMenu>(menu =>
+            {
+                Canvas canvas = menu.gameObject.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.WorldSpace;
+                canvas.worldCamera = Camera.main;
+                menu.gameObject.AddComponent<GraphicRaycaster>();
+            });
+            SceneKit.Shape<ActionMenuTarget>(target => target.Icon.rectTransform.sizeDelta = target.Background.rectTransform.sizeDelta = Vector2.one);
 
             // A seat's mana bar drop zone lies on a canvas drawn through the scene's camera, where the
             // bar sits: along the screen's bottom right, apart from the hand and the board's middle.

@@ -216,6 +216,9 @@ namespace BrisaTec.Ccg.Start
         /// </summary>
         private const float BoardDepth = 15f;
 
+        /// <summary>Where a zoomed card lies: 6 in front of the camera, at the screen's middle, half the screen's height.</summary>
+        private static readonly Vector3 ZoomedCard = new Vector3(0f, 0f, 6f);
+
         /// <summary>
         /// The board: the scene singletons the combat code reaches through Instance (targeting,
         /// visual history, world plane, tooltips, imposters, tutorial), then GameController.
@@ -235,9 +238,15 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Add<SafeAreaFitter>(safeArea);
             SceneKit.Add<VisualHistory>(SceneKit.Child(safeArea, "VisualHistory"));
             MenuShapes.TooltipManager(SceneKit.Add<CardTooltipController>(SceneKit.Child(canvas, "CardTooltipController")));
+            // Its cameras stand with the scene's camera (its canvases 10 in front of them): what the above-overlay camera
+            // draws (a zoomed card, the card wheel's cards) lies where the main camera's ray finds it.
+            canvas.GetComponentInChildren<UITooltipManager>().transform.position = new Vector3(0f, 0f, 10f);
             SceneKit.Add<TooltipTarget>(SceneKit.Child(canvas, "TooltipTarget"));
-            // Where a card zoomed as a hint (the tutorial's zoom on a summoned creature) shows with its tips.
-            foreach (LerpToggleBase tip in SceneKit.Add<ZoomHint>(SceneKit.Child(canvas, "ZoomHint")).GetComponentsInChildren<LerpToggleBase>(true))
+            // Where a card zoomed as a hint (the tutorial's zoom on a summoned creature) shows with its tips, as a card
+            // zoomed onto the board's zoom target does: ZoomedCard in front of the camera.
+            ZoomHint zoomHint = SceneKit.Add<ZoomHint>(SceneKit.Child(canvas, "ZoomHint"));
+            zoomHint.CardParent.position = ZoomedCard;
+            foreach (LerpToggleBase tip in zoomHint.GetComponentsInChildren<LerpToggleBase>(true))
                 tip.gameObject.AddComponent<CanvasGroup>();
             SceneKit.Add<ImposterRenderer>(SceneKit.Child(canvas, "ImposterRenderer"));
             BoardShapes.Tutorial(canvas);
@@ -271,6 +280,7 @@ namespace BrisaTec.Ccg.Start
             for (int i = 0; i < 2; i++)
                 teams.Add(Team(board, i));
             GameController game = SceneKit.Add<GameController>(board);
+            game.zoomTarget.MainTarget.position = ZoomedCard;
             // The board's own seats, not the player references the kit made for other components.
             game.players = players;
             game.teams = teams;

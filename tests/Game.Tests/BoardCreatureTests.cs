@@ -17,7 +17,7 @@ namespace BrisaTec.Ccg.Tests
         static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
 
         /// <summary>What the pointer reaches first at the board object's place on the screen, through the main camera (the object's).</summary>
-        static GameObject OnScreen(Component part)
+        internal static GameObject OnScreen(Component part)
         {
             Vector3 place = Camera.main.WorldToScreenPoint(part.transform.position);
             Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place), part.name + " lies off the screen, at " + place);
@@ -121,17 +121,18 @@ namespace BrisaTec.Ccg.Tests
             BoardTests.PlayOwnMoves(game, () => me.Creatures.Concat(me.Opposite.Creatures).Count() >= 2 && BoardTests.UsersTurn(game));
             Creature[] creatures = me.Creatures.Concat(me.Opposite.Creatures).ToArray();
 
-            // His right click zooms the first one's card, as a hint; his click puts it away, back to its creature.
+            // His right click zooms the first one's card, as a hint, on the screen where the pointer reaches it; his right
+            // click there puts it away, back to its creature.
             Pointer.Click(creatures[0].gameObject, PointerEventData.InputButton.Right);
-            Assert.True(Engine.RunUntil(() => creatures[0].Card.Zoomed, 5));
+            Assert.True(Engine.RunUntil(() => creatures[0].Card.Zoomed && !creatures[0].Card.LerpToggle.IsLerping, 5));
             Assert.Same(game.Hints.LoadZoomHint(), creatures[0].Card.VisualContainer);
             Assert.Equal(new[] { creatures[0].Card }, Zoomed(game));
-            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Pointer.Click(OnScreen(creatures[0].Card), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !creatures[0].IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
             Assert.Empty(Zoomed(game));
 
-            // The second one's card, zoomed next, is the only one zoomed.
-            Pointer.Click(creatures[1].gameObject, PointerEventData.InputButton.Right);
+            // The second one's card, zoomed next by a right click at its creature's place, is the only one zoomed.
+            Pointer.Click(OnScreen(creatures[1]), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => creatures[1].Card.Zoomed, 5));
             Assert.Equal(new[] { creatures[1].Card }, Zoomed(game));
             Assert.False(creatures[0].IsZoomed);
@@ -153,8 +154,8 @@ namespace BrisaTec.Ccg.Tests
             ActionMenuTarget icon = Assert.Single(menu.Targets);
             Assert.True(icon.Interactable);
 
-            // The icon clicked, then the sprite: the bolt's 2 damage kill it (1/2).
-            Pointer.Click(icon.Icon.gameObject);
+            // The icon clicked at its place on the screen, where the pointer reaches it, then the sprite: the bolt's 2 damage kill it (1/2).
+            Pointer.Click(OnScreen(icon));
             Assert.False(menu.IsShown);
             // While the bolt is aimed, the sprite across the tender shows as its target; the brute, out of its reach, and the tender do not.
             Assert.True(ShownTargetable(sprite));

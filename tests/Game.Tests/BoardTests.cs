@@ -321,23 +321,28 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AGraveyardWithCardsOpensTheCardWheelWhenClickedItsCardZoomsOnADoubleClickAndAClickPutsItAway()
         {
-            GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
+            GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
             Player local = game.LocalPlayer;
-            SPlayer me = game.SGame.GetPlayer(local.Index);
-            // The spell cast at the opponent lies in the user's graveyard; his click on the pile opens it in the wheel.
-            PlayByPointer(game, GameAction.BuildCastSpell(me.hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
-            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount > 0, 30));
+            // The spells cast at the opponent lie in the user's graveyard; his click on the pile opens them in the wheel.
+            for (int cast = 1; cast <= 2; cast++)
+            {
+                PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetPlayer(local.Index).hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
+                Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount == cast, 30));
+            }
             local.Graveyard.OnPointerClick(new PointerEventData(EventSystem.current));
             Assert.True(Engine.RunUntil(() => game.CardWheel.Active && game.CardWheel.Source == (object)local.Graveyard, 5));
-            Card card = local.Graveyard.Cards.Single();
-            Assert.True(game.CardWheel.IsInCardWheel(card));
-            // A double click on the card, over the wheel (which finds it by the main camera's ray), zooms it.
-            Assert.True(Engine.RunUntil(() => !card.Animating, 5));
-            Pointer.Click(game.CardWheel.Background.gameObject, over: card.gameObject);
-            Pointer.Click(game.CardWheel.Background.gameObject, over: card.gameObject);
-            Assert.True(Engine.RunUntil(() => card.IsZoomed, 5));
-            // A click on the overlay puts the card away, another closes the wheel; his next spell reaches the rules.
-            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Card[] cards = local.Graveyard.Cards.ToArray();
+            Assert.All(cards, card => Assert.True(game.CardWheel.IsInCardWheel(card)));
+            // Each card lies on the screen face up at a place of its own, where the pointer reaches it; a double click at
+            // the second's place (the wheel finds it by the main camera's ray) zooms it.
+            Assert.True(Engine.RunUntil(() => cards.All(c => !c.Animating), 5));
+            Assert.All(cards, card => Assert.True(BoardCreatureTests.OnScreen(card) != null && card.Face.activeInHierarchy, card + " face down"));
+            Card card = cards[1];
+            Pointer.Click(BoardCreatureTests.OnScreen(card));
+            Pointer.Click(BoardCreatureTests.OnScreen(card));
+            Assert.True(Engine.RunUntil(() => card.Zoomed, 5));
+            // A right click at the zoomed card's place puts it away, a click on the overlay closes the wheel; his next spell reaches the rules.
+            Pointer.Click(BoardCreatureTests.OnScreen(card), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !card.IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
             Pointer.Click(FullScreenOverlay.Instance.gameObject);
             Assert.True(Engine.RunUntil(() => !game.CardWheel.IsActive && UsersTurn(game), 5));

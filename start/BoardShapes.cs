@@ -23,6 +23,13 @@ namespace BrisaTec.Ccg.Start
             {
                 InRow(winLose.gameObject, "HideRow", winLose.HideButton);
                 InRow(winLose.gameObject, "GoodGameRow", winLose.GoodGameButton, winLose.GoodGameHint);
+                // It lies at the screen's middle, saved hidden (WinLose shows it): its three buttons in a row below the
+                // middle, the good-game row above them, the hide row at the top right.
+                winLose.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                foreach ((Component part, float x, float y) in new (Component, float, float)[] { (winLose.ButtonLeft, -200f, -240f), (winLose.ButtonCenter, 0f, -240f),
+                    (winLose.ButtonRight, 200f, -240f), (winLose.GoodGameButton.transform.parent, 0f, -120f), (winLose.HideButton.transform.parent, 860f, 460f) })
+                    part.transform.localPosition = new Vector3(x, y, 0f);
+                winLose.gameObject.SetActive(false);
                 // Its animator plays the banner; leaving times itself by the click-off clips.
                 if (winLose.Animator != null && winLose.Animator.runtimeAnimatorController == null)
                     winLose.Animator.runtimeAnimatorController = EngineLoop.CreateAnimatorController("WinLose",
@@ -124,13 +131,17 @@ namespace BrisaTec.Ccg.Start
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
             });
 
-            // The casting choice panel starts hidden, as the board's saved scene has it; its buttons
-            // stack in the vertical layout its height is reckoned from, and its icons are the left
-            // and right arrows.
+            // The casting choice panel starts hidden, as the board's saved scene has it, at the screen's
+            // middle; its buttons stack in the vertical layout its height is reckoned from (laid out as
+            // Unity's layout pass does), and its icons are the left and right arrows.
             SceneKit.Shape<CastingChoicePanel>(panel =>
             {
                 if (panel.ButtonsPanel != null && panel.ButtonsPanel.GetComponent<VerticalLayoutGroup>() == null)
+                {
                     panel.ButtonsPanel.gameObject.AddComponent<VerticalLayoutGroup>();
+                    panel.ButtonsPanel.gameObject.AddComponent<VerticalLayoutPass>();
+                }
+                panel.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
                 if (panel.Sprites.Length == 0)
                 {
                     panel.Sprites = new[] { Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)), Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)) };
@@ -139,6 +150,9 @@ namespace BrisaTec.Ccg.Start
                 }
                 panel.Awaken();
             });
+
+            // A casting choice button's icon takes no clicks: they reach the button under it.
+            SceneKit.Shape<CastingChoiceButton>(button => button.Icon.raycastTarget = false);
 
             // A text label shows its text through the Text beside it.
             SceneKit.Shape<BrisaTec.Util.XTextLabel>(label =>
@@ -295,12 +309,37 @@ namespace BrisaTec.Ccg.Start
             return menu;
         }
 
-        /// <summary>The camera drawing over the board, with the canvas the rewards screen opens in.</summary>
+        /// <summary>
+        /// The camera drawing over the board, with the canvas the rewards screen opens in: sorted over the scene's, as
+        /// large as the screen, its middle at the screen's (as Unity places an overlay canvas), its raycaster finding
+        /// the screen under the pointer.
+        /// </summary>
         public static OverlayCamera Overlay(GameObject parent)
         {
             OverlayCamera overlay = SceneKit.Add<OverlayCamera>(SceneKit.Child(parent, "OverlayCamera"));
             if (overlay.Canvas == null)
                 overlay.Canvas = SceneKit.Child(overlay.gameObject, "Canvas").AddComponent<Canvas>();
+            overlay.Canvas.overrideSorting = true;
+            overlay.Canvas.sortingOrder = 1;
+            overlay.Canvas.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            ((RectTransform)overlay.Canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+            overlay.Canvas.gameObject.AddComponent<GraphicRaycaster>();
+            return overlay;
+        }
+
+        /// <summary>
+        /// The overlay taking the clicks while a modal state is up, its fade and darkening across the screen, on a
+        /// canvas of its own drawn by the main camera 12 in front of it: over the board, under the tutorial's canvas
+        /// and the scene's (the casting choice, the end screen).
+        /// </summary>
+        public static FullScreenOverlay FullScreen(GameObject parent)
+        {
+            GameObject go = SceneKit.Child(parent, "FullScreenOverlay");
+            DrawnByTheCamera(go.AddComponent<Canvas>(), 12f);
+            go.AddComponent<GraphicRaycaster>();
+            FullScreenOverlay overlay = SceneKit.Add<FullScreenOverlay>(go);
+            foreach (Graphic graphic in new[] { overlay.FadeGraphic, overlay.DarkenGraphic })
+                MenuShapes.FillsItsParent(graphic.rectTransform);
             return overlay;
         }
 
@@ -308,11 +347,13 @@ namespace BrisaTec.Ccg.Start
 
         /// <summary>
         /// The tutorial's controller on its own canvas, drawn through the main camera (its hints are
-        /// placed through the canvas's camera), with the prefabs its steps instantiate: the character
-        /// dialog (its animator's clips tell it when its text changes and when it has hidden; its
-        /// clickable area's button clicks it), the popup (a text and an OK button), the hint (a text
-        /// and the arrows under its Layout) and the helpers (their animator's Trigger clip plays the
-        /// ghost card or arrow, and their card's target children).
+        /// placed through the canvas's camera) and found under the pointer by its raycaster, its
+        /// dialog shown at the screen's top, middle or bottom, with the prefabs its steps
+        /// instantiate: the character dialog (its animator's clips tell it when its text changes and
+        /// when it has hidden; its clickable area's button clicks it, its portrait and text taking no
+        /// clicks), the popup (a text and an OK button), the hint (a text and the arrows under its
+        /// Layout, taking no clicks from what it points at) and the helpers (their animator's Trigger
+        /// clip plays the ghost card or arrow, and their card's target children).
         /// </summary>
         public static TutorialController Tutorial(GameObject parent)
         {
@@ -330,6 +371,7 @@ namespace BrisaTec.Ccg.Start
                 }
                 if (dialog.ClickableArea != null && dialog.ClickableArea.GetComponent<Button>() == null)
                 {
+                    dialog.DialogPortrait.raycastTarget = dialog.DialogText.raycastTarget = false;
                     dialog.ClickableArea.AddComponent<BrisaTec.Util.TouchableGraphic>();
                     MenuShapes.SavedClick.Add(dialog.ClickableArea.AddComponent<Button>(), dialog, "Click");
                 }
@@ -354,7 +396,10 @@ namespace BrisaTec.Ccg.Start
 
             GameObject go = SceneKit.Child(parent, "TutorialController");
             DrawnByTheCamera(go.AddComponent<Canvas>());
+            go.AddComponent<GraphicRaycaster>();
             TutorialController tutorial = SceneKit.Add<TutorialController>(go);
+            tutorial.TopDialog.anchoredPosition = new Vector2(0f, 440f);
+            tutorial.BottomDialog.anchoredPosition = new Vector2(0f, -440f);
 
             if (tutorialPopup == null)
             {
@@ -369,6 +414,8 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Child(layout, "Text").AddComponent<Text>();
                 foreach (string arrow in new[] { "ArrowUp", "ArrowDown", "ArrowLeft", "ArrowRight" })
                     SceneKit.Child(layout, arrow).AddComponent<Image>();
+                foreach (Graphic graphic in tutorialHint.GetComponentsInChildren<Graphic>(true))
+                    graphic.raycastTarget = false;
             }
             tutorial.TutorialPopupPrefab = tutorialPopup;
             tutorial.TutorialInfoHintPrefab = tutorialHint;
@@ -376,15 +423,15 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>
-        /// A canvas drawn by the main camera where Unity places such a canvas: its plane distance (10, in front of
-        /// the board) in front of the camera, facing it, as large as the screen, a canvas unit a pixel of the screen.
+        /// A canvas drawn by the main camera where Unity places such a canvas: its plane distance (10 unless given,
+        /// in front of the board) in front of the camera, facing it, as large as the screen, a canvas unit a pixel of the screen.
         /// </summary>
-        private static void DrawnByTheCamera(Canvas canvas)
+        private static void DrawnByTheCamera(Canvas canvas, float planeDistance = 10f)
         {
             Transform camera = Camera.main.transform;
             canvas.renderMode = RenderMode.ScreenSpaceCamera;
             canvas.worldCamera = Camera.main;
-            canvas.planeDistance = 10f;
+            canvas.planeDistance = planeDistance;
             canvas.transform.SetPositionAndRotation(camera.position + camera.forward * canvas.planeDistance, camera.rotation);
             canvas.transform.localScale = Vector3.one * (2f * canvas.planeDistance * Mathf.Tan(Camera.main.fieldOfView / 2f * Mathf.Deg2Rad) / Screen.height);
             ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);

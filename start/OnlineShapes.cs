@@ -7,11 +7,15 @@ namespace BrisaTec.Ccg.Start
     {
         public static void Register()
         {
-            // The rewards display's portrait animator carries the portrait it shows.
+            // The rewards display's portrait animator carries the portrait it shows; the display covers the canvas it
+            // opens in, taking the click that goes on across it.
             SceneKit.Shape<RewardsController>(rewards =>
             {
                 if (rewards.PortraitAnimator != null && rewards.PortraitAnimator.GetComponent<RewardsControllerPortrait>() == null)
                     SceneKit.Add<RewardsControllerPortrait>(rewards.PortraitAnimator.gameObject);
+                MenuShapes.FillsItsParent((RectTransform)rewards.transform);
+                if (rewards.GetComponent<BrisaTec.Util.TouchableGraphic>() == null)
+                    rewards.gameObject.AddComponent<BrisaTec.Util.TouchableGraphic>();
             });
         }
     }

@@ -227,7 +227,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.EventSystem();
             GameObject canvas = SceneKit.Canvas("CombatCanvas");
             canvas.AddComponent<GraphicRaycaster>();
-            SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
+            BoardShapes.FullScreen(canvas);
             SceneKit.Add<WorldPlane>(SceneKit.Child(canvas, "WorldPlane"));
             SceneKit.Add<TargetingController>(SceneKit.Child(canvas, "TargetingController"));
             // The history strip sits in the screen's safe area, which bounds its tiles and tooltips.

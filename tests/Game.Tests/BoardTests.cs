@@ -137,9 +137,9 @@ namespace BrisaTec.Ccg.Tests
                 case GameAction.Type.CastSpell or GameAction.Type.CastSpellOutOfTurn:
                     // A spell needing no target is released over the board (his first lane).
                     Pointer.Drag(OnBoard(game, action.actor), on ?? local.GetLaneByIndex(0).gameObject);
-                    // A spell cast one of several ways asks which: the first is clicked.
+                    // A spell cast one of several ways asks which: each choice's button lies where the pointer reaches it, the first is clicked.
                     if (game.CastingChoicePanel.gameObject.activeSelf)
-                        Pointer.Click(game.CastingChoicePanel.ButtonsPanel.GetComponentInChildren<CastingChoiceButton>().Button.gameObject);
+                        Pointer.Click(game.CastingChoicePanel.ButtonsPanel.GetComponentsInChildren<CastingChoiceButton>().Select(b => PlayMenuTests.OnTheScreen(b.Button)).ToArray()[0]);
                     break;
                 case GameAction.Type.Summon or GameAction.Type.SummonOutOfTurn or GameAction.Type.EnchantLane or GameAction.Type.EnchantLaneOutOfTurn
                     or GameAction.Type.CastArtifact or GameAction.Type.CastArtifactOutOfTurn

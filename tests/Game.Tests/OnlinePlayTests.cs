@@ -428,6 +428,11 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(result.Result.IsWinner(second.Account.Id));
                 Assert.False(result.Result.IsWinner(client.AccountId));
                 Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 10));
+                // The end screen's good game, clicked where it lies, reaches the other seat.
+                ProxyButton goodGame = game.winLoseController.GoodGameButton;
+                Assert.True(Engine.RunUntil(() => goodGame.gameObject.activeInHierarchy, 10), "the end screen offers no good game");
+                Pointer.Click(PlayMenuTests.OnTheScreen(goodGame.Instance));
+                Assert.NotNull(second.Wait<GameEvent_FeCl>(10, m => m.GameEvent is EmoteEvent { Class: (int)EmoteClass.GoodGame }));
                 NoPlayErrors();
             }
         }

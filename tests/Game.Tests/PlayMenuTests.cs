@@ -61,7 +61,15 @@ namespace BrisaTec.Ccg.Tests
             return game.GetRewards()?.ToList();
         }
 
-        /// <summary>The end screen shows the rewards (the user clicks through them; texts gets the reward texts shown), then its buttons; its main menu button, if shown, leads back.</summary>
+        /// <summary>What the pointer reaches first at the part's place (where it lies on screen, unless given), which lies inside the screen.</summary>
+        internal static GameObject OnTheScreen(Component part, Vector2? place = null)
+        {
+            Vector2 at = place ?? Pointer.ScreenPoint(part.gameObject);
+            Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(at), part.name + " lies off the screen, at " + at);
+            return Pointer.UnderThePointer(part, at);
+        }
+
+        /// <summary>The end screen shows the rewards (the user clicks through them where they lie; texts gets the reward texts shown), then its buttons; its hide button hides it; its main menu button, if shown, leads back.</summary>
         internal static void EndScreenAndBackToTheMenu(GameController game, bool rewarded = true, List<string> texts = null)
         {
             bool shown = false;
@@ -72,7 +80,8 @@ namespace BrisaTec.Ccg.Tests
                     shown = true;
                     if (RewardsController.Instance.RewardPanel.IsOn)
                         texts?.Add(RewardsController.Instance.RewardText.Text);
-                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                    // Its click goes on, beside what it shows (in its lower quarter).
+                    Pointer.Click(OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 4f)));
                 }
                 WinLoseController screen = game.winLoseController;
                 return screen.LerpToggleButtonPanel.IsOn && new[] { screen.ButtonLeft, screen.ButtonCenter }.Any(b => b.gameObject.activeSelf && b.Text != "");
@@ -80,12 +89,15 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(rewarded, shown);
             if (rewarded)
                 Assert.Empty(game.GetRewards());
-            // Its main menu button leads back; a won mission goes on to the next one instead.
+            // Its hide button, clicked where it lies, hides it over the board, taking clicks no more; its main menu button
+            // leads back; a won mission goes on to the next one instead.
             WinLoseController winLose = game.winLoseController;
+            Pointer.Click(OnTheScreen(winLose.HideButton.Instance));
+            Assert.False(winLose.HideButton.gameObject.activeInHierarchy || FullScreenOverlay.Instance.IsClickEnabled, "the end screen did not hide");
             ProxyButton menu = new[] { winLose.ButtonLeft, winLose.ButtonCenter }.FirstOrDefault(b => b.gameObject.activeSelf && b.Text == "WinLose_MainMenu");
             if (menu != null)
             {
-                menu.Instance.Click();
+                Pointer.Click(OnTheScreen(menu.Instance));
                 Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !ClientController.Instance.IsSceneChanging, 30));
             }
             else

@@ -51,11 +51,11 @@ namespace BrisaTec.Ccg.Tests
             ClickWhenOffered();
         }
 
-        /// <summary>Waits until the dialog offers to go on (and no turn's marquee covers it), then clicks it.</summary>
+        /// <summary>Waits until the dialog offers to go on (and no turn's marquee covers it), then clicks it where it lies.</summary>
         static void ClickWhenOffered()
         {
             Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.gameObject.activeSelf && Dialog.AdvanceIndicatorLerp.IsOn && !ModalStates.Instance.IsActive(ModalState.BetweenTurns), 10), "the dialog offered no click");
-            Pointer.Click(Dialog.ClickableArea);
+            Pointer.Click(PlayMenuTests.OnTheScreen(Dialog.ClickableArea.GetComponent<Button>()));
         }
 
         static string Name(Card card) => Localization.Get(card.Name);
@@ -74,7 +74,7 @@ namespace BrisaTec.Ccg.Tests
         {
             XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
             Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
-            ok.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(ok));
             SaysAndClick("BurnCard_Intro0");
             SaysAndClick("BurnCard_Intro1");
             Card burn = Names("BurnCard_Intro2", me);
@@ -156,9 +156,13 @@ namespace BrisaTec.Ccg.Tests
                 if (until != null && until())
                     return true;
                 if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.gameObject.activeSelf && dialog.AdvanceIndicatorLerp.IsOn)
-                    Pointer.Click(dialog.ClickableArea);
+                    Pointer.Click(PlayMenuTests.OnTheScreen(dialog.ClickableArea.GetComponent<Button>()));
                 else if (ModalStates.Instance.IsActive(ModalState.Tutorial) && FullScreenOverlay.Instance.IsClickEnabled)
-                    Pointer.Click(FullScreenOverlay.Instance.gameObject);
+                {
+                    // The overlay, darkening the board from the frame after the step, takes the click where it lies.
+                    if (FullScreenOverlay.Instance.DarkenGraphic.raycastTarget)
+                        Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance));
+                }
                 else if (!BoardTests.UsersTurn(game))
                     return game.SGame.IsGameOver;
                 else if (burn != null && !burn.HideTutorial && rules.IsBurnActionAvailable)
@@ -215,8 +219,10 @@ namespace BrisaTec.Ccg.Tests
             GameController game = FirstMission();
             Player me = game.LocalPlayer;
 
-            // Turn one: the card to burn is named, shown by the hint and the burn helper, and dragged onto the mana bar.
+            // Turn one: the card to burn is named, shown by the hint and the burn helper, and dragged from its place (the
+            // hidden popup and the overlay leave it to the pointer) onto the mana bar.
             Card burn = CardToBurn(me);
+            PlayMenuTests.OnTheScreen(burn, Camera.main.WorldToScreenPoint(burn.transform.position));
             Pointer.Drag(burn.gameObject, me.ManaBar.dropZone.gameObject);
             Assert.False(game.SGame.GetPlayer(me.Index).IsBurnActionAvailable);
 
@@ -297,7 +303,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story002_Intro")), 30), "no intro popup");
             XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
             Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
-            ok.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(ok));
             return game;
         }
 
@@ -517,7 +523,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Story010_Intro")), 30), "no intro popup");
             XButton ok = TutorialController.Instance.GetComponentInChildren<ProxyButton>().Instance;
             Assert.True(Engine.RunUntil(() => ok.IsInteractable(), 10));
-            ok.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(ok));
             SaysAndClick("Path");
             Assert.Equal("BottomDialog", Dialog.transform.parent.name);
             foreach (string hint in new[] { "Hint_Path", "Hint_PathZoom" })
@@ -539,7 +545,7 @@ namespace BrisaTec.Ccg.Tests
             string guide = TutorialController.ConvertToRichText(string.Format(Localization.Get(WorldDatabase.GetPuzzleData(setup.MissionGuid).guide), setup.players[0].name, setup.players[1].name));
             Assert.True(Engine.RunUntil(() => Dialog.gameObject.activeInHierarchy && Dialog.DialogText.text == guide, 30), $"the dialog said \"{Dialog.DialogText.text}\"");
             Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.IsOn, 10), "the dialog offered no click");
-            Pointer.Click(Dialog.ClickableArea);
+            Pointer.Click(PlayMenuTests.OnTheScreen(Dialog.ClickableArea.GetComponent<Button>()));
             Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive() && !Dialog.gameObject.activeInHierarchy, 10));
         }
     }

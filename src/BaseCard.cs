@@ -1618,7 +1618,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 
 	/// <summary>
 	/// The collider is off in every busy state and whenever the imposter or a partial fade is
-	/// showing, except while Zooming; a zoomed card keeps it, for the click that puts it away.
+	/// showing, except while Zooming.
 	/// </summary>
 	protected void updateColliderActive() {
 		bool active = true;
@@ -1627,6 +1627,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 		case CardState.Drawing:
 		case CardState.Dragging:
 		case CardState.Zooming:
+		case CardState.Zoomed:
 		case CardState.Unzooming:
 		case CardState.Burning:
 		case CardState.Casting:

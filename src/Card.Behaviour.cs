@@ -328,14 +328,12 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// A right click zooms a hand card, as it does a creature; a click on the zoomed card is one on the overlay it
-        /// lies over (which puts it away), and the card wheel takes its cards' other clicks (it picks the card itself).
+        /// A right click zooms a hand card, as it does a creature, and puts the zoomed card back; the card wheel takes
+        /// its cards' other clicks (it picks the card itself).
         /// </summary>
         public void OnPointerClick(PointerEventData eventData)
         {
-            if (Zoomed) {
-                FullScreenOverlay.Instance.OnPointerClick(eventData);
-            } else if (eventData.button != PointerEventData.InputButton.Right) {
+            if (eventData.button != PointerEventData.InputButton.Right) {
                 (VisualContainer as CardWheel)?.OnPointerClick(eventData);
             } else if (CanBeUnzoomed()) {
                 Unzoom();

@@ -24,6 +24,14 @@ namespace BrisaTec.Ccg.Tests
             return Pointer.UnderThePointer(part, place);
         }
 
+        /// <summary>At a zoomed card's place on the screen, the pointer reaches the overlay behind it, which puts it away.</summary>
+        internal static GameObject OverlayAt(BaseCard zoomed)
+        {
+            Vector3 place = Camera.main.WorldToScreenPoint(zoomed.transform.position);
+            Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place), zoomed.name + " lies off the screen, at " + place);
+            return Pointer.UnderThePointer(FullScreenOverlay.Instance, place);
+        }
+
         /// <summary>The board draws the creature, whose card rests hidden: a token of its own, and its attack and health in its texts at the token.</summary>
         internal static void AssertDrawn(Creature creature, int attack, int health)
         {
@@ -122,13 +130,13 @@ namespace BrisaTec.Ccg.Tests
             BoardTests.PlayOwnMoves(game, () => me.Creatures.Concat(me.Opposite.Creatures).Count() >= 2 && BoardTests.UsersTurn(game));
             Creature[] creatures = me.Creatures.Concat(me.Opposite.Creatures).ToArray();
 
-            // His right click zooms the first one's card, as a hint, on the screen where the pointer reaches it; his right
-            // click there puts it away, back to its creature.
+            // His right click zooms the first one's card, as a hint, on the screen; his right click there (a zoomed card
+            // lets the pointer through to the overlay behind it) puts it away, back to its creature.
             Pointer.Click(creatures[0].gameObject, PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => creatures[0].Card.Zoomed && !creatures[0].Card.LerpToggle.IsLerping, 5));
             Assert.Same(game.Hints.LoadZoomHint(), creatures[0].Card.VisualContainer);
             Assert.Equal(new[] { creatures[0].Card }, Zoomed(game));
-            Pointer.Click(OnScreen(creatures[0].Card), PointerEventData.InputButton.Right);
+            Pointer.Click(OverlayAt(creatures[0].Card), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !creatures[0].IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
             Assert.Empty(Zoomed(game));
 

@@ -343,7 +343,7 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(BoardCreatureTests.OnScreen(card));
             Assert.True(Engine.RunUntil(() => card.Zoomed, 5));
             // A right click at the zoomed card's place puts it away, a click on the overlay closes the wheel; his next spell reaches the rules.
-            Pointer.Click(BoardCreatureTests.OnScreen(card), PointerEventData.InputButton.Right);
+            Pointer.Click(BoardCreatureTests.OverlayAt(card), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !card.IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
             Pointer.Click(FullScreenOverlay.Instance.gameObject);
             Assert.True(Engine.RunUntil(() => !game.CardWheel.IsActive && UsersTurn(game), 5));

@@ -239,12 +239,15 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The creature action menu, placed at its creature with its icons about it in the board's units, is a
-            // canvas in the world drawn by the scene's camera, whose ray its raycaster casts; an icon is a unit square.
+            // canvas in the world drawn by the scene's camera, whose ray its raycaster casts, sorted over the overlay
+            // that the menu's modal state makes take the clicks elsewhere; an icon is a unit square.
             SceneKit.Shape<CreatureActionMenu>(menu =>
             {
                 Canvas canvas = menu.gameObject.AddComponent<Canvas>();
                 canvas.renderMode = RenderMode.WorldSpace;
                 canvas.worldCamera = Camera.main;
+                canvas.overrideSorting = true;
+                canvas.sortingOrder = 1;
                 menu.gameObject.AddComponent<GraphicRaycaster>();
             });
             SceneKit.Shape<ActionMenuTarget>(target => target.Icon.rectTransform.sizeDelta = target.Background.rectTransform.sizeDelta = Vector2.one);

@@ -72,6 +72,8 @@ namespace BrisaTec.Ccg
         GameObject actionTarget;
         List<FxRoot> persistentFxs;
         HighlightSelector highlightSelector;
+        /// <summary>Its colliders switched off while it is dragged, so that the pointer reaches what lies under it.</summary>
+        Collider[] draggedColliders = new Collider[0];
 
         #region Creation
         public static Creature Instantiate()
@@ -718,6 +720,8 @@ namespace BrisaTec.Ccg
             }
             SetState(State.Dragging);
             SceneSingleton<GameController>.Instance.SetDraggingCreature(this);
+            draggedColliders = Array.FindAll(GetComponentsInChildren<Collider>(), collider => collider.enabled);
+            Array.ForEach(draggedColliders, collider => collider.enabled = false);
         }
 
         /// <summary>
@@ -743,6 +747,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public void OnEndDrag(PointerEventData eventData)
         {
+            Array.ForEach(draggedColliders, collider => collider.enabled = true);
             if (!Dragging) {
                 return;
             }

@@ -42,9 +42,9 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ACreatureDroppedOnAnEnemyAttacksIt()
         {
-            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
+            GameController game = BoardTests.PuzzlePasted("p1 lane 1: CinderBrute\np1 lane 2: EmberImp\np1 deck: EmberImp\np2 deck: TideSprite\np2 lane 1: TideSprite\n");
             Player me = game.LocalPlayer;
-            Creature brute = InLane(me, 0);
+            Creature brute = InLane(me, 0), imp = InLane(me, 1);
             Creature sprite = InLane(me.Opposite, 0);
             // Each board object he points at lies on the screen where the pointer reaches it first.
             foreach (Player player in new[] { me, me.Opposite })
@@ -52,11 +52,15 @@ namespace BrisaTec.Ccg.Tests
                     OnScreen(part);
             Assert.All(me.Hand.Cards, card => OnScreen(card));
 
-            // He drags the brute from its token's place onto the sprite's.
+            // He drags the brute from its token's place onto the sprite's and holds it there before the release.
             Pointer.Drag(OnScreen(brute), OnScreen(sprite));
             // The sprite (1/2) dies to the brute's 3.
             Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Opposite.Index).Graveyard.Cards.Count() == 1, 30));
             Assert.Null(InLane(me.Opposite, 0));
+            // The imp, held over the enemy's empty lane across, strikes the player behind it.
+            int health = game.SGame.GetPlayer(me.Opposite.Index).CurHealth;
+            Pointer.Drag(OnScreen(imp), OnScreen(me.Opposite.GetLaneByIndex(1)));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.SGame.GetPlayer(me.Opposite.Index).CurHealth < health, 30));
             Assert.False(game.IsCreatureDragging());
             EngineLoop.RunFrame();
             StandAloneClient.AssertNoErrors();

@@ -12,12 +12,12 @@ namespace BrisaTec.Ccg.Tests
     {
         static PointerEventData data;
 
-        /// <summary>Where the object lies on screen, through the camera of its canvas (none for an overlay, the main camera for a world-space one without) or the main camera.</summary>
+        /// <summary>Where the object lies on screen, through the camera of its canvas (none for an overlay; the main camera for a world-space one without, or for an object with a collider, which no canvas draws) or the main camera.</summary>
         public static Vector2 ScreenPoint(GameObject target)
         {
             Canvas canvas = target.GetComponentInParent<Canvas>();
             Camera camera = canvas != null ? (canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera) : Camera.main;
-            if (canvas != null && canvas.renderMode == RenderMode.WorldSpace && camera == null)
+            if (canvas != null && camera == null && (canvas.renderMode == RenderMode.WorldSpace || target.GetComponentInChildren<Collider>() != null))
                 camera = Camera.main;
             return RectTransformUtility.WorldToScreenPoint(camera, target.transform.position);
         }
@@ -57,6 +57,25 @@ namespace BrisaTec.Ccg.Tests
             data.delta = at - data.position;
             data.position = at;
             data.pointerCurrentRaycast = new RaycastResult { gameObject = target, screenPosition = at };
+        }
+
+        /// <summary>
+        /// The hover cast again at the pointer's place, as the event system does each frame: the first hit
+        /// there is entered, the object the pointer was over left, when it changes.
+        /// </summary>
+        static void hover()
+        {
+            var hits = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = data.position }, hits);
+            GameObject over = hits.Count > 0 ? hits[0].gameObject : null;
+            if (over == data.pointerEnter)
+                return;
+            GameObject was = data.pointerEnter;
+            data.pointerEnter = over;
+            if (was != null)
+                send<IPointerExitHandler>(was, (h, d) => h.OnPointerExit(d));
+            if (over != null)
+                send<IPointerEnterHandler>(over, (h, d) => h.OnPointerEnter(d));
         }
 
         /// <summary>
@@ -105,7 +124,11 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
         }
 
-        /// <summary>A drag with the left button from one object, over the board, released over another (or over nothing when to is null), which takes the drop before the dragged object's end.</summary>
+        /// <summary>
+        /// A drag with the left button from one object, over the board, released over another (or over nothing when to
+        /// is null), which takes the drop before the dragged object's end; the pointer is held over it some frames
+        /// before, the hover cast again each frame at its place.
+        /// </summary>
         public static void Drag(GameObject from, GameObject to)
         {
             Enter(from);
@@ -121,11 +144,17 @@ namespace BrisaTec.Ccg.Tests
             send<IBeginDragHandler>(from, (h, d) => h.OnBeginDrag(d));
             EngineLoop.RunFrame();
             if (to != null)
-                Enter(to);
+                moveTo(to, null);
             else
                 Exit();
-            send<IDragHandler>(from, (h, d) => h.OnDrag(d));
-            EngineLoop.RunFrame();
+            for (int frame = 0; frame < 3; frame++)
+            {
+                if (to != null)
+                    hover();
+                if (frame == 0)
+                    send<IDragHandler>(from, (h, d) => h.OnDrag(d));
+                EngineLoop.RunFrame();
+            }
             Input.SetMouseButton(0, false);
             send<IPointerUpHandler>(from, (h, d) => h.OnPointerUp(d));
             if (to != null)

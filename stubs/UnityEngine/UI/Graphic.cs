@@ -518,7 +518,7 @@ namespace UnityEngine.UI
             }
         }
 
-        // Hits every raycast-target graphic of this canvas whose rect holds the pointer; later siblings draw on top (higher depth).
+        // Hits every raycast-target graphic of this canvas (not of a canvas nested in it) whose rect holds the pointer; later siblings draw on top (higher depth).
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             Canvas c = canvas;
@@ -530,7 +530,7 @@ namespace UnityEngine.UI
             for (int i = 0; i < graphics.Length; ++i)
             {
                 Graphic g = graphics[i];
-                if (!g.raycastTarget || !g.IsActive() || g.rectTransform == null)
+                if (!g.raycastTarget || !g.IsActive() || g.rectTransform == null || g.canvas != c)
                     continue;
                 if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, pos, cam))
                     continue;

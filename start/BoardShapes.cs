@@ -57,7 +57,7 @@ namespace BrisaTec.Ccg.Start
                     wheel.Canvas.worldCamera = SceneKit.Child(wheel.gameObject, "Camera").AddComponent<Camera>();
                     wheel.Canvas.worldCamera.transform.localPosition = new Vector3(0f, 0f, -10f);
                     wheel.Canvas.renderMode = RenderMode.ScreenSpaceCamera;
-                    wheel.Canvas.transform.localScale = Vector3.one * (20f * Mathf.Tan(wheel.Canvas.worldCamera.fieldOfView / 2f * Mathf.Deg2Rad) / Screen.height);
+                    wheel.Canvas.transform.localScale = Vector3.one * PixelSize(wheel.Canvas.worldCamera, 10f);
                     if (wheel.CardScroll != null)
                     {
                         wheel.CardScroll.transform.SetParent(wheel.Canvas.transform, false);
@@ -473,8 +473,14 @@ namespace BrisaTec.Ccg.Start
             canvas.worldCamera = Camera.main;
             canvas.planeDistance = planeDistance;
             canvas.transform.SetPositionAndRotation(camera.position + camera.forward * canvas.planeDistance, camera.rotation);
-            canvas.transform.localScale = Vector3.one * (2f * canvas.planeDistance * Mathf.Tan(Camera.main.fieldOfView / 2f * Mathf.Deg2Rad) / Screen.height);
+            canvas.transform.localScale = Vector3.one * PixelSize(Camera.main, canvas.planeDistance);
             ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+        }
+
+        /// <summary>How high a pixel of the screen is at the distance in front of the camera, in world units.</summary>
+        private static float PixelSize(Camera camera, float distance)
+        {
+            return 2f * distance * Mathf.Tan(camera.fieldOfView / 2f * Mathf.Deg2Rad) / Screen.height;
         }
 
         /// <summary>The character dialog's animator controller: Show turned off plays its Hide clip.</summary>

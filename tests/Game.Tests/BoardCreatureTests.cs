@@ -16,21 +16,19 @@ namespace BrisaTec.Ccg.Tests
 
         static Creature InLane(Player player, int lane) => player.Team.GetLaneByIndex(lane).CreatureInLane;
 
-        /// <summary>What the pointer reaches first at the board object's place on the screen, through the main camera (the object's).</summary>
-        internal static GameObject OnScreen(Component part)
+        /// <summary>The board object's place on the screen, through the main camera (the object's), which lies inside the screen.</summary>
+        internal static Vector3 ScreenPlace(Component part)
         {
             Vector3 place = Camera.main.WorldToScreenPoint(part.transform.position);
             Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place), part.name + " lies off the screen, at " + place);
-            return Pointer.UnderThePointer(part, place);
+            return place;
         }
 
+        /// <summary>What the pointer reaches first at the board object's place on the screen.</summary>
+        internal static GameObject OnScreen(Component part) => Pointer.UnderThePointer(part, ScreenPlace(part));
+
         /// <summary>At a zoomed card's place on the screen, the pointer reaches the overlay behind it, which puts it away.</summary>
-        internal static GameObject OverlayAt(BaseCard zoomed)
-        {
-            Vector3 place = Camera.main.WorldToScreenPoint(zoomed.transform.position);
-            Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place), zoomed.name + " lies off the screen, at " + place);
-            return Pointer.UnderThePointer(FullScreenOverlay.Instance, place);
-        }
+        internal static GameObject OverlayAt(BaseCard zoomed) => Pointer.UnderThePointer(FullScreenOverlay.Instance, ScreenPlace(zoomed));
 
         /// <summary>The board draws the creature, whose card rests hidden: a token of its own, and its attack and health in its texts at the token.</summary>
         internal static void AssertDrawn(Creature creature, int attack, int health)

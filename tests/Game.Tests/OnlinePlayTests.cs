@@ -159,8 +159,8 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The board's part lies on the screen below its middle (or above), where the pointer reaches it first.</summary>
         static void OnSide(Component part, bool below)
         {
-            Vector3 place = Camera.main.WorldToScreenPoint(part.transform.position);
-            Assert.True(place.z > 0f && new Rect(0f, 0f, Screen.width, Screen.height).Contains(place) && place.y < Screen.height / 2 == below, part.name + " of seat " + part.GetComponentInParent<Player>()?.Index + " lies at " + place);
+            Vector3 place = BoardCreatureTests.ScreenPlace(part);
+            Assert.True(place.y < Screen.height / 2 == below, part.name + " of seat " + part.GetComponentInParent<Player>()?.Index + " lies at " + place);
             Pointer.UnderThePointer(part, place);
         }
 

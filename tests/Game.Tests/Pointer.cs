@@ -30,11 +30,17 @@ namespace BrisaTec.Ccg.Tests
         public static GameObject UnderThePointer(Component part, Vector2? place = null)
         {
             Vector2 at = place ?? ScreenPoint(part.gameObject);
-            var hits = new List<RaycastResult>();
-            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, hits);
-            GameObject first = hits.Count > 0 ? hits[0].gameObject : null;
+            GameObject first = firstHit(at);
             Assert.True(first != null && first.GetComponentInParent(part.GetType()) == part, part.name + " lies at " + at + ", where the pointer reaches " + (first == null ? "nothing" : first.name + " of " + first.transform.parent?.name));
             return first;
+        }
+
+        /// <summary>The first of the event system's hits at the screen place, or null.</summary>
+        static GameObject firstHit(Vector2 at)
+        {
+            var hits = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, hits);
+            return hits.Count > 0 ? hits[0].gameObject : null;
         }
 
         static void send<T>(GameObject target, Action<T, PointerEventData> handle) where T : class, IEventSystemHandler
@@ -65,9 +71,7 @@ namespace BrisaTec.Ccg.Tests
         /// </summary>
         static void hover()
         {
-            var hits = new List<RaycastResult>();
-            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = data.position }, hits);
-            GameObject over = hits.Count > 0 ? hits[0].gameObject : null;
+            GameObject over = firstHit(data.position);
             if (over == data.pointerEnter)
                 return;
             GameObject was = data.pointerEnter;

@@ -222,7 +222,7 @@ namespace BrisaTec.Ccg.Tests
             // Turn one: the card to burn is named, shown by the hint and the burn helper, and dragged from its place (the
             // hidden popup and the overlay leave it to the pointer) onto the mana bar.
             Card burn = CardToBurn(me);
-            PlayMenuTests.OnTheScreen(burn, Camera.main.WorldToScreenPoint(burn.transform.position));
+            BoardCreatureTests.OnScreen(burn);
             Pointer.Drag(burn.gameObject, me.ManaBar.dropZone.gameObject);
             Assert.False(game.SGame.GetPlayer(me.Index).IsBurnActionAvailable);
 

@@ -23,9 +23,10 @@ namespace BrisaTec.Ccg.Start
             {
                 InRow(winLose.gameObject, "HideRow", winLose.HideButton);
                 InRow(winLose.gameObject, "GoodGameRow", winLose.GoodGameButton, winLose.GoodGameHint);
-                // It lies at the screen's middle, saved hidden (WinLose shows it): its three buttons in a row below the
-                // middle, the good-game row above them, the hide row at the top right.
+                // It lies at the screen's middle, scaled with the screen as its canvas's scaler scales it, saved hidden (WinLose
+                // shows it): its three buttons in a row below the middle, the good-game row above them, the hide row at the top right.
                 winLose.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                winLose.transform.localScale = Vector3.one * ScreenScale;
                 foreach ((Component part, float x, float y) in new (Component, float, float)[] { (winLose.ButtonLeft, -200f, -240f), (winLose.ButtonCenter, 0f, -240f),
                     (winLose.ButtonRight, 200f, -240f), (winLose.GoodGameButton.transform.parent, 0f, -120f), (winLose.HideButton.transform.parent, 860f, 460f) })
                     part.transform.localPosition = new Vector3(x, y, 0f);
@@ -464,7 +465,8 @@ namespace BrisaTec.Ccg.Start
 
         /// <summary>
         /// A canvas drawn by the main camera where Unity places such a canvas: its plane distance (10 unless given,
-        /// in front of the board) in front of the camera, facing it, as large as the screen, a canvas unit a pixel of the screen.
+        /// in front of the board) in front of the camera, facing it, as large as the screen; scaled with the screen's size as
+        /// the scene's canvas scaler does, a canvas unit a pixel of a 1080-pixel-high screen.
         /// </summary>
         private static void DrawnByTheCamera(Canvas canvas, float planeDistance = 10f)
         {
@@ -473,9 +475,12 @@ namespace BrisaTec.Ccg.Start
             canvas.worldCamera = Camera.main;
             canvas.planeDistance = planeDistance;
             canvas.transform.SetPositionAndRotation(camera.position + camera.forward * canvas.planeDistance, camera.rotation);
-            canvas.transform.localScale = Vector3.one * PixelSize(Camera.main, canvas.planeDistance);
-            ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+            canvas.transform.localScale = Vector3.one * PixelSize(Camera.main, canvas.planeDistance) * ScreenScale;
+            ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height) / ScreenScale;
         }
+
+        /// <summary>How much the scenes' canvas scalers scale their canvases: the screen's height to the 1080 pixels the scenes are laid out for.</summary>
+        private static float ScreenScale => Screen.height / 1080f;
 
         /// <summary>How high a pixel of the screen is at the distance in front of the camera, in world units.</summary>
         private static float PixelSize(Camera camera, float distance)

@@ -159,7 +159,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
-        public void ANewResolutionIsConfirmedByTheDelayedPromptAndItsNoRestoresTheOldSize()
+        public void ANewResolutionIsConfirmedByTheDelayedPromptItsNoRestoresTheOldSizeAndAKeptOneFitsTheBoard()
         {
             Start();
             OptionsGraphicsPanel graphics = OpenOptions<OptionsGraphicsPanel>();
@@ -178,7 +178,26 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(PlayerPrefs.HasKey("ResolutionPending"));
             Assert.True(graphics.IsActive() && graphics.gameObject.activeInHierarchy);
             Assert.Equal(0, GameDialog.CurrentToken);
-            StandAloneClient.AssertNoErrors();
+            // Both answered Yes, 1280x720 stays: on a board then, End Turn and the end screen's buttons lie on the screen, reached first there.
+            try
+            {
+                Pick(graphics.ResolutionDropdown.Instance, graphics.ResolutionDropdown.Instance.options.FindIndex(o => o.text == Localization.GetFormatted("ResolutionFmt", 1280, 720)));
+                graphics.ResolutionApplyButton.Instance.Click();
+                Assert.True(StandAloneClient.ClickDialog(0) && Engine.RunUntil(() => StandAloneClient.ClickDialog(0), 30));
+                Assert.Equal((1280, 720), (Screen.width, Screen.height));
+                CloseOptions();
+                GameController game = PlayMenuTests.BrawlStarted();
+                Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 60));
+                int turn = game.SGame.Turn;
+                Pointer.Click(BoardCreatureTests.OnScreen(game.LocalPlayer.endTurnButton));
+                Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), "End Turn did not end the turn");
+                PlayMenuTests.OpponentConcedes(game);
+                PlayMenuTests.EndScreenAndBackToTheMenu(game);
+            }
+            finally
+            {
+                Screen.SetResolution(width, height, true);
+            }
         }
 
         [Fact]

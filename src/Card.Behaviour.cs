@@ -321,8 +321,9 @@ namespace BrisaTec.Ccg
 
         public void OnPointerExit(PointerEventData eventData)
         {
-            // A dragged card stays selected when the pointer leaves it (the tutorial's helpers read it so).
-            if (!Dragging) {
+            // A dragged card stays selected when the pointer leaves it (the tutorial's helpers read it so), as does a zoomed one (its
+            // collider is off, and unselecting it puts it away).
+            if (!Dragging && !IsZoomed) {
                 SelectionController.PointerExited(this);
             }
         }

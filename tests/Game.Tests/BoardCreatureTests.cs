@@ -8,7 +8,7 @@ namespace BrisaTec.Ccg.Tests
     /// The user's creatures on the board of a pasted puzzle, played by the pointer as he drags and
     /// clicks them: dropped on an enemy it attacks, on another own lane it moves, released elsewhere
     /// it goes back; clicked, its action menu opens and the icon's click activates the ability.
-    /// In a brawl, a creature's card zoomed by a right click is put away by a click.
+    /// In a brawl, a creature's card, or a hand card, zoomed by a right click is put away by a click.
     /// </summary>
     [Collection("Engine")]
     public class BoardCreatureTests
@@ -123,7 +123,7 @@ namespace BrisaTec.Ccg.Tests
             game.Hints.LoadZoomHint().CardParent.GetComponentsInChildren<BaseCard>().Append(GameController.ZoomTarget.Main).Where(c => c != null);
 
         [Fact]
-        public void ABoardCreaturesCardZoomedByARightClickIsPutAwayByAClickAndAnothersZoomsAlone()
+        public void ABoardCreaturesCardZoomedByARightClickIsPutAwayByAClickAndAnothersZoomsAloneAsAHandCardDoes()
         {
             BoardTests.MainMenuClient();
             GameController game = PlayMenuTests.BrawlStarted();
@@ -147,6 +147,18 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => creatures[1].Card.Zoomed, 5));
             Assert.Equal(new[] { creatures[1].Card }, Zoomed(game));
             Assert.False(creatures[0].IsZoomed);
+
+            // His click there puts it away; a hand card zoomed by his right click at its place stays zoomed, the pointer resting,
+            // until his click at its place.
+            Pointer.Click(OverlayAt(creatures[1].Card));
+            Card card = me.Hand.Cards[0];
+            Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.CardZoom) && !creatures[1].IsZoomed, 5));
+            Pointer.Click(OnScreen(card), PointerEventData.InputButton.Right);
+            Assert.True(Engine.RunUntil(() => card.Zoomed, 5));
+            EngineLoop.RunUntil(() => false, 30);
+            Assert.True(card.Zoomed);
+            Pointer.Click(OverlayAt(card));
+            Assert.True(Engine.RunUntil(() => !card.IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
             StandAloneClient.AssertNoErrors();
         }
 

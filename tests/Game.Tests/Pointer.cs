@@ -111,7 +111,10 @@ namespace BrisaTec.Ccg.Tests
             EngineLoop.RunFrame();
         }
 
-        /// <summary>A click (press and release) with the button on the object (where over lies, when given).</summary>
+        /// <summary>
+        /// A click (press and release) with the button on the object (where over lies, when given); the pointer rests
+        /// there, the hover cast again on the frame after.
+        /// </summary>
         public static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left, GameObject over = null)
         {
             Enter(target, over);
@@ -125,6 +128,7 @@ namespace BrisaTec.Ccg.Tests
             send<IPointerUpHandler>(target, (h, d) => h.OnPointerUp(d));
             send<IPointerClickHandler>(target, (h, d) => h.OnPointerClick(d));
             data.pointerPress = null;
+            hover();
             EngineLoop.RunFrame();
         }
 

@@ -74,6 +74,8 @@ namespace BrisaTec.Ccg
             entry.State = state;
             entry.Actor = actor;
             entry.EndFunction = endFunction;
+            // A context menu leaves its dismissal to its state (clearing it hides the menu): a click elsewhere clears it.
+            entry.ClickToClear = state == ModalState.ContextMenu;
             stack.Add(entry);
             raiseChanged(state, true);
         }

@@ -315,6 +315,8 @@ namespace BrisaTec.Ccg.Start
                     SceneKit.Add<TargetableObject>(portrait.gameObject);
                 if (portrait.GetComponent<BoxCollider>() == null)
                     portrait.gameObject.AddComponent<BoxCollider>();
+                // Its context menu opens right of it.
+                portrait.ContextMenuTarget.localPosition = new Vector3(1.5f, 0f, 0f);
             });
 
             // The story's texts show on a canvas of their own, drawn through the main camera over the
@@ -327,23 +329,39 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The portrait's context menu items (emotes, profile, follow) show their labels in a text under the button.
+            // The menu, opened at its portrait's target in the board's units, is a canvas in the world drawn by the scene's
+            // camera (its raycaster casting that camera's ray), sorted over the overlay that its modal state makes take the
+            // clicks elsewhere, a canvas unit 0.006 of the board's (an item 0.6 high); its items stack down its content.
             SceneKit.Shape<PortraitContextMenu>(menu =>
             {
                 if (menu.ItemPrefab != null && menu.ItemPrefab.GetComponentInChildren<Text>(true) == null)
                     SceneKit.Child(menu.ItemPrefab.gameObject, "Text").AddComponent<Text>();
+                Canvas canvas = menu.gameObject.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.WorldSpace;
+                canvas.overrideSorting = true;
+                canvas.sortingOrder = 1;
+                menu.gameObject.AddComponent<GraphicRaycaster>();
+                menu.transform.localScale = Vector3.one * 0.006f;
+                menu.Content.gameObject.AddComponent<VerticalLayoutGroup>();
+                menu.Content.gameObject.AddComponent<VerticalLayoutPass>();
             });
         }
 
         /// <summary>
-        /// The escape menu (concede, suspend, quit), saved closed with its Suspend label, and the
-        /// board's menu button whose saved click event opens it.
+        /// The escape menu (concede, suspend, quit), saved closed with its Suspend label, at the screen's middle with its
+        /// buttons in a column, and the board's menu button at the screen's top left corner, whose saved click event opens it.
         /// </summary>
         public static EscapeMenu EscapeMenu(GameObject parent)
         {
             EscapeMenu menu = SceneKit.Add<EscapeMenu>(SceneKit.Child(parent, "EscapeMenu"));
             menu.gameObject.SetActive(false);
             menu.Suspend.Text = "Menu_Suspend";
+            menu.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            ProxyButton[] column = { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend };
+            for (int i = 0; i < column.Length; i++)
+                column[i].transform.localPosition = new Vector3(0f, 275f - 110f * i, 0f);
             ProxyButton button = SceneKit.Add<ProxyButton>(SceneKit.Child(parent, "MenuButton"));
+            button.transform.localPosition = new Vector3(60f, Screen.height - 60f, 0f);
             if (button.Events != null)
                 button.Events.onClick.AddListener(data => menu.ToggleEscapeMenu());
             return menu;

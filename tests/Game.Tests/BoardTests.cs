@@ -240,9 +240,9 @@ namespace BrisaTec.Ccg.Tests
             }
             SGame suspended = game.SGame;
 
-            // The board's menu button opens the escape menu; Suspend leaves the game saved, the brawl tile continues it.
-            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
-            UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.Click();
+            // The board's menu button opens the escape menu; Suspend leaves the game saved, the brawl tile continues it (each clicked where it lies).
+            Pointer.Click(PlayMenuTests.OnTheScreen(UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance));
+            Pointer.Click(PlayMenuTests.OnTheScreen(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
             game = PlayMenuTests.BrawlStarted();
             Assert.Equal(suspended.GameId, game.SGame.GameId);
@@ -416,19 +416,28 @@ namespace BrisaTec.Ccg.Tests
             GameController game = PlayMenuTests.BrawlStarted();
             Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
 
+            // A click on his portrait, where it lies, opens its menu, its items where the pointer reaches them.
             Player me = game.FrontPlayer;
-            me.Portrait.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-            EngineLoop.RunFrame();
+            Pointer.Click(BoardCreatureTests.OnScreen(me.Portrait));
             XButton[] items = me.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>();
+            Assert.All(items, item => PlayMenuTests.OnTheScreen(item));
             List<string> labels = items.Select(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true)?.text).ToList();
             Assert.Equal(me.SetupData.EmoteList.Count + 1, labels.Count);
             Assert.All(labels, label => Assert.False(string.IsNullOrEmpty(label) || label.Contains("missing string"), "item label: " + label));
 
-            // The first emote (Greeting) is said in the emote control's bubble.
-            items[0].Click();
-            EngineLoop.RunFrame();
+            // The first emote (Greeting), clicked where it lies, is said in the emote control's bubble.
+            Pointer.Click(PlayMenuTests.OnTheScreen(items[0]));
             Assert.True(me.EmoteControl.LerpToggle.IsOn);
             Assert.Equal(labels[0].Trim('"'), me.EmoteControl.EmoteText.text);
+
+            // The enemy's portrait opens its menu too; a click elsewhere (on the overlay) puts it away, and the game goes on.
+            Pointer.Click(BoardCreatureTests.OnScreen(game.BackPlayer.Portrait));
+            Assert.All(game.BackPlayer.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>(), item => PlayMenuTests.OnTheScreen(item));
+            Pointer.Click(Pointer.UnderThePointer(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
+            Assert.False(game.BackPlayer.HasActiveContextMenu || ModalStates.Instance.IsActive(), "the menu stayed open");
+            int turn = game.SGame.Turn;
+            Pointer.Click(BoardCreatureTests.OnScreen(me.endTurnButton));
+            Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), "the turn did not end");
             StandAloneClient.AssertNoErrors();
         }
     }

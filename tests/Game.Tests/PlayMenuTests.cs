@@ -187,10 +187,12 @@ namespace BrisaTec.Ccg.Tests
                 if (start == 5)
                     break;
 
-                // The user concedes through the board's escape menu; the end screen's Play Again starts the next practice.
+                // The user concedes through the board's menu button and the escape menu's Concede, each clicked where it lies, and
+                // loses; the end screen's Play Again starts the next practice.
                 Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
-                UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
-                UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
+                Pointer.Click(OnTheScreen(UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance));
+                Pointer.Click(OnTheScreen(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance));
+                Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10) && !game.SGame.players[game.FrontPlayerIdx].IsWinner, "the user did not lose");
                 WinLoseController screen = game.winLoseController;
                 Assert.True(Engine.RunUntil(() => screen.LerpToggleButtonPanel.IsOn && screen.ButtonRight.gameObject.activeSelf && screen.ButtonRight.Text == "WinLose_PlayAgain", 30), "no Play Again");
                 screen.ButtonRight.Instance.Click();

@@ -37,9 +37,11 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
-            // opens it (set when it shows): neither holds a wheel or a seat of its own. Its canvas,
-            // holding its scroll, is drawn by the wheel's own camera, which sees what the main camera
-            // sees from 10 behind the wheel and whose view the wheel sizes the canvas to, a canvas unit
+            // opens it (set when it shows): neither holds a wheel or a seat of its own. It lies behind
+            // the overlay's canvas (12 in front of the camera), which lies over it, taking the clicks at
+            // its cards, once a card's zoom moves it to the main camera. Its canvas, holding its scroll,
+            // is drawn by the wheel's own camera, which sees what the main camera sees from 14 behind
+            // the wheel and whose view the wheel sizes the canvas to, a canvas unit
             // a pixel of the screen (as Unity scales a canvas a camera draws; its cards' interval is
             // in such units), the scroll and its view across it: the main camera's ray through the
             // pointer finds its cards, side by side. Its OK, Cancel and first custom button are given
@@ -53,11 +55,11 @@ namespace BrisaTec.Ccg.Start
                 wheel.OkayButton.LocalizeText = wheel.CancelButton.LocalizeText = wheel.Custom0Button.LocalizeText = false;
                 if (wheel.Canvas != null && wheel.Canvas.worldCamera == null)
                 {
-                    wheel.transform.localPosition = new Vector3(0f, 0f, 10f);
+                    wheel.transform.localPosition = new Vector3(0f, 0f, 14f);
                     wheel.Canvas.worldCamera = SceneKit.Child(wheel.gameObject, "Camera").AddComponent<Camera>();
-                    wheel.Canvas.worldCamera.transform.localPosition = new Vector3(0f, 0f, -10f);
+                    wheel.Canvas.worldCamera.transform.localPosition = new Vector3(0f, 0f, -14f);
                     wheel.Canvas.renderMode = RenderMode.ScreenSpaceCamera;
-                    wheel.Canvas.transform.localScale = Vector3.one * PixelSize(wheel.Canvas.worldCamera, 10f);
+                    wheel.Canvas.transform.localScale = Vector3.one * PixelSize(wheel.Canvas.worldCamera, 14f);
                     if (wheel.CardScroll != null)
                     {
                         wheel.CardScroll.transform.SetParent(wheel.Canvas.transform, false);
@@ -195,6 +197,9 @@ namespace BrisaTec.Ccg.Start
                     board?.factionStripe, board?.burnRing, board?.manaCostSprite, board?.manaGemBackground, board?.attackText, board?.healthText, board?.manaText, board?.durabilityText })
                     if (part != null && card.Face != null && part.transform.parent == card.transform)
                         part.transform.SetParent(card.Face.transform, false);
+                // Its texts are drawn in the world (not a canvas's, as Unity's TextMeshPro): no raycaster finds them.
+                foreach (TextMeshPro text in card.GetComponentsInChildren<TextMeshPro>(true))
+                    text.raycastTarget = false;
                 // Its lerp toggle works for the card it sits on, not for a card of its own.
                 if (card.LerpToggleCard != null && card.LerpToggleCard.Card != card)
                 {

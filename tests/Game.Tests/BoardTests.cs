@@ -322,10 +322,10 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AGraveyardWithCardsOpensTheCardWheelWhenClickedItsCardZoomsOnADoubleClickAndAClickPutsItAway()
         {
-            GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 3\np2 deck: TideSprite\n");
+            GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt; Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\n");
             Player local = game.LocalPlayer;
             // The spells cast at the opponent lie in the user's graveyard; his click on the pile opens them in the wheel.
-            for (int cast = 1; cast <= 2; cast++)
+            for (int cast = 1; cast <= 3; cast++)
             {
                 PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetPlayer(local.Index).hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
                 Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount == cast, 30));
@@ -335,17 +335,18 @@ namespace BrisaTec.Ccg.Tests
             Card[] cards = local.Graveyard.Cards.ToArray();
             Assert.All(cards, card => Assert.True(game.CardWheel.IsInCardWheel(card)));
             // Each card lies on the screen face up at a place of its own, where the pointer reaches it; a double click at
-            // the second's place (the wheel finds it by the main camera's ray) zooms it.
+            // the first's place (the wheel finds it by the main camera's ray) zooms it, to the middle one's place.
             Assert.True(Engine.RunUntil(() => cards.All(c => !c.Animating), 5));
             Assert.All(cards, card => Assert.True(BoardCreatureTests.OnScreen(card) != null && card.Face.activeInHierarchy, card + " face down"));
-            Card card = cards[1];
+            Card card = cards[0];
             Pointer.Click(BoardCreatureTests.OnScreen(card));
             Pointer.Click(BoardCreatureTests.OnScreen(card));
             Assert.True(Engine.RunUntil(() => card.Zoomed, 5));
-            // A right click at the zoomed card's place puts it away, a click on the overlay closes the wheel; his next spell reaches the rules.
+            // A right click at the zoomed card's place (the overlay lies over the wheel) puts it away, a click on the overlay
+            // below the cards closes the wheel; his next spell reaches the rules.
             Pointer.Click(BoardCreatureTests.OverlayAt(card), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !card.IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
-            Pointer.Click(FullScreenOverlay.Instance.gameObject);
+            Pointer.Click(Pointer.UnderThePointer(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 8f)));
             Assert.True(Engine.RunUntil(() => !game.CardWheel.IsActive && UsersTurn(game), 5));
             PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetPlayer(local.Index).hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
             StandAloneClient.AssertNoErrors();

@@ -80,8 +80,8 @@ namespace BrisaTec.Ccg.Tests
                     shown = true;
                     if (RewardsController.Instance.RewardPanel.IsOn)
                         texts?.Add(RewardsController.Instance.RewardText.Text);
-                    // Its click goes on, beside what it shows (in its lower quarter).
-                    Pointer.Click(OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 4f)));
+                    // Its click goes on, at what it shows too (a won card at its middle).
+                    Pointer.Click(OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                 }
                 WinLoseController screen = game.winLoseController;
                 return screen.LerpToggleButtonPanel.IsOn && new[] { screen.ButtonLeft, screen.ButtonCenter }.Any(b => b.gameObject.activeSelf && b.Text != "");

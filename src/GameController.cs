@@ -733,6 +733,7 @@ namespace BrisaTec.Ccg
 			foreach (var player in players)
 			{
 				player.UpdateCreatureActionIndicators();
+				player.Power.UpdateActionIndicators();
 			}
 		}
 
@@ -780,6 +781,7 @@ namespace BrisaTec.Ccg
 				{
 					player.EndTurnStage = presentationSGame.GetPlayer(player.Index).EndTurnStage;
 				}
+				hints.OnTurnBegin(presentationSGame);
 			}
 			UpdateActionIndicators();
 			foreach (var player in players)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using BrisaTec;
 using BrisaTec.Util;
@@ -128,14 +129,50 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		/// <summary>A power became usable: the power hint counts as shown.</summary>
+		/// <summary>A power became usable: in a story match the power hint shows.</summary>
 		public static void OnPowerReady()
 		{
-			if (!GameController.IsInstantiated || GameController.Instance.Hints == null || !GameController.Instance.Hints.Enabled)
+			if (GameController.IsInstantiated && GameController.Instance.Hints != null)
 			{
-				return;
+				GameController.Instance.Hints.Show(Hint.Power, TutorialController.ShowTutorialPowerReady);
 			}
-			GameController.Instance.Hints.Add(Hint.Power);
+		}
+
+		/// <summary>The user's turn began: the deck-out hint if his library is empty; at his first turn a hand card's casting cost, then the card tracker.</summary>
+		public void OnTurnBegin(SGame sgame)
+		{
+			Player me = controller.FrontPlayer;
+			if (sgame.GetPlayer(me.Index).library.Count == 0)
+			{
+				Show(Hint.Deckout, TutorialController.ShowTutorialDeckout);
+			}
+			if (sgame.Turn / sgame.players.Count == 0)
+			{
+				Card card = me.Hand.Cards.FirstOrDefault(c => c.CanBeZoomed());
+				Show(Hint.CastingCost, () => card != null && TutorialController.ShowTutorialCastingCost(card));
+				Show(Hint.DeckTracker, TutorialController.ShowTutorialDeckTracker);
+			}
+		}
+
+		/// <summary>A creature came into play: the demise hint if it has Demise.</summary>
+		public void OnEnterPlay(Creature creature)
+		{
+			if (creature.Abilities.GetAbilities(creature.CardData).Any(a => a.Data == MTSingleton<CardAbilityDatabase>.Instance.Demise))
+			{
+				Show(Hint.Demise, () => TutorialController.ShowTutorialDemise(creature));
+			}
+		}
+
+		/// <summary>
+		/// A hint never shown, hints on and no step of the match's tutorial waiting for the turn (End
+		/// Turn locked for it): shown, it counts as shown for the account.
+		/// </summary>
+		void Show(Hint hint, Func<bool> show)
+		{
+			if (enabled && Get(hint) == 0 && TutorialController.CanEndTurn() && show())
+			{
+				GlobalSingleton<ClientController>.Instance.SetHint(hint);
+			}
 		}
 	}
 }

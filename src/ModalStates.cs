@@ -230,11 +230,15 @@ namespace BrisaTec.Ccg
                 {
                     Clear(top.State, null);
                 }
-                return;
             }
-            if (top.ClickToClear)
+            else if (top.ClickToClear)
             {
                 Clear(top.State, null);
+            }
+            // A state that does not consume clicks, ended by this one (a hint over the card it zoomed), passes it on to the state under it.
+            if (!top.ConsumesClicks && getTop() != top)
+            {
+                HandleClick();
             }
         }
 

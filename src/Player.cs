@@ -461,6 +461,7 @@ namespace BrisaTec.Ccg
 			creature.Init(creatureIid, card, lane.TeamIndex, standardActions, moveActions, flags, presentationFlags, attack, curHealth, maxHealth);
 			AddCreatureToLane(creature, lane, laneLine, true);
 			creature.SetState(Creature.State.IdleInPlay);
+			GameController.Instance.Hints.OnEnterPlay(creature);
 			return creature;
 		}
 

@@ -92,6 +92,11 @@ namespace BrisaTec.Ccg.Start
             EngineLoop.RegisterPrefab("assets/resourcebundles/cardpacks/core.prefab", () => PackArt("Core"));
             // The card a path or power shows on the board (PathCard.Instantiate), filled as the card prefab is.
             EngineLoop.RegisterPrefab("assets/resourcebundles/pathcard.prefab", () => SceneKit.Prefab(typeof(PathCard), 1));
+            // A power's model (PowerObject.instancePowerObject), whose Animator shows the power usable (CanUse) and its use
+            // (the default power, which a player without one gets, is empty: a blank placeholder).
+            foreach (string power in new[] { "smitepower", "mendpower", "infusepower" })
+                foreach (string side in new[] { "_front", "_back" })
+                    EngineLoop.RegisterPrefab("assets/resourcebundles/relics/" + power + side + ".prefab", () => EngineLoop.CreatePrefab(power + side, typeof(Animator)));
             // The login notices' panels (LoginNotificationPanel loads "LoginNotifications/<Prefab>").
             EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/registerwarning.prefab", () => SceneKit.Prefab(typeof(RegisterWarningPanel), 1));
             EngineLoop.RegisterPrefab("assets/resourcebundles/loginnotifications/starterpack.prefab", () => SceneKit.Prefab(typeof(StarterPackNotificationPanel), 1));

@@ -46,7 +46,24 @@ namespace BrisaTec.Ccg.Tests
 
         /// <summary>The user may act now (his turn, nothing pending, the board idle).</summary>
         internal static bool UsersTurn(GameController game) =>
-            GameController.CanPerformNormalTurnActions(game.LocalPlayer.Index) && GamePerformer.Instance.PresentationQueueEmpty;
+            NoHint(game) && GameController.CanPerformNormalTurnActions(game.LocalPlayer.Index) && GamePerformer.Instance.PresentationQueueEmpty;
+
+        /// <summary>
+        /// A hint the game shows him in a game with no guided steps (his first turn's card cost, the card tracker, his empty
+        /// deck) answered as he does: its dialog clicked where it lies once it offers a click, else the overlay once it
+        /// takes one. Whether none shows.
+        /// </summary>
+        internal static bool NoHint(GameController game)
+        {
+            if (!TutorialController.IsTutorialActive() || game.MatchType is MatchType.Story or MatchType.Puzzle)
+                return true;
+            CharacterDialog dialog = TutorialTests.Dialog;
+            if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.IsOn)
+                Pointer.Click(PlayMenuTests.OnTheScreen(dialog.ClickableArea.GetComponent<UnityEngine.UI.Button>()));
+            else if (FullScreenOverlay.Instance.IsClickEnabled && FullScreenOverlay.Instance.DarkenGraphic.raycastTarget)
+                Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance));
+            return false;
+        }
 
         static int Dead(GameController game) => game.SGame.players.Sum(p => p.Graveyard.Cards.Count(c => c.CardData.type == CardType.Creature));
 
@@ -122,6 +139,7 @@ namespace BrisaTec.Ccg.Tests
         internal static void PlayByPointer(GameController game, GameAction action)
         {
             Player local = game.LocalPlayer;
+            Assert.True(Engine.RunUntil(() => NoHint(game), 20), "the hint did not go");
             int actions = game.History.GameActionCount;
             ActionTarget target = action.Target;
             Assert.True(action.targets.Length <= 1, $"{action.type} with {action.targets.Length} targets has no pointer move");
@@ -172,7 +190,7 @@ namespace BrisaTec.Ccg.Tests
             {
                 if (game.SGame.IsGameOver || (GamePerformer.Instance.PresentationQueueEmpty && until()))
                     return true;
-                if (game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && game.SGame.CanPerformAnyAction(local.Index))
+                if (NoHint(game) && game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && game.SGame.CanPerformAnyAction(local.Index))
                 {
                     GameAction action = NextMove(game, local.Index, ++seed);
                     if (action.type != GameAction.Type.Invalid)

@@ -143,7 +143,7 @@ namespace BrisaTec.Ccg.Tests
             {
                 if (game.SGame.IsGameOver || done())
                     return true;
-                if (GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
+                if (BoardTests.NoHint(game) && GameController.CanPerformNormalTurnActions(local.Index) && !game.SGame.GetPlayer(local.Index).EndTurnReady)
                     local.endTurnButton.OnPointerClick(new PointerEventData(EventSystem.current));
                 return false;
             }, seconds), $"the game was not over by turn {game.SGame.Turn}");
@@ -218,7 +218,7 @@ namespace BrisaTec.Ccg.Tests
             PlayUntil(game, () => Enumerable.Range(0, Globals.NumLanes2v2).Any(lane => game.SGame.GetPlayer(game.BackPlayer.Index).Team.GetCreatureFromLane(lane) != null));
             Assert.False(game.SGame.IsGameOver, "the AI seat played no creature by turn " + game.SGame.Turn);
             // Its creature's card, hidden in its hand, zoomed by a right click once played, draws each part of its face that holds something.
-            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.BackPlayer.Creatures.Any(), 30));
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && game.BackPlayer.Creatures.Any() && BoardTests.NoHint(game), 30));
             Card played = (Card)game.BackPlayer.Creatures.First().Card;
             Pointer.Click(game.BackPlayer.Creatures.First().gameObject, PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => played.Zoomed && !played.LerpToggle.IsLerping, 5));
@@ -264,7 +264,7 @@ namespace BrisaTec.Ccg.Tests
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Versus, game.MatchType);
             Assert.Equal(MatchType.Ranked, game.BackPlayer.SetupData.MatchType);
-            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && BoardTests.NoHint(game), 30));
             GamePerformer.Instance.Perform(game.BackPlayer, GameAction.BuildConcede(game.BackPlayer, 0));
             Assert.True(Engine.RunUntil(() => game.ReceivedGameResults, 20), "no result from the server");
             int rp = game.GetRewards().Where(r => r.type == Rewards.Type.RP).Sum(r => r.value.iValue);
@@ -411,7 +411,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(game.GameSetup.id, start.GameSetup.id);
             Assert.False(game.BackPlayer.IsAi || game.BackPlayer.IsLocal);
             Assert.Equal(second.Account.Id, game.BackPlayer.AccountId);
-            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && BoardTests.NoHint(game), 30));
             return game;
         }
 

@@ -54,7 +54,7 @@ namespace BrisaTec.Ccg.Tests
         internal static List<Rewards.Reward> OpponentConcedes(GameController game)
         {
             Player back = game.BackPlayer;
-            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+            Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && BoardTests.NoHint(game), 30));
             GamePerformer.Instance.Perform(back, GameAction.BuildConcede(back, 0));
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
             Assert.True(game.SGame.players[game.FrontPlayerIdx].IsWinner);

@@ -138,6 +138,7 @@ namespace BrisaTec.Ccg.Tests
         {
             Player local = game.LocalPlayer;
             string powerHint = Loc("FastTutorial_Power_Hint"), abilityHint = Loc("Hint_Game4_AbilityMinion");
+            string[] hints = { Loc("Hint_Power"), Loc("Power"), TutorialController.ConvertToRichText(Localization.Get("Deck")), Loc("Hint_Deckout") };
             var shown = new HashSet<string>();
             var done = new HashSet<string>();
             ulong seed = 0;
@@ -162,6 +163,10 @@ namespace BrisaTec.Ccg.Tests
                     // The overlay, darkening the board from the frame after the step, takes the click where it lies.
                     if (FullScreenOverlay.Instance.DarkenGraphic.raycastTarget)
                         Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance));
+                }
+                else if (hints.Any(Texts().Contains) || dialog.gameObject.activeInHierarchy && hints.Contains(dialog.DialogText.text))
+                {
+                    // A hint the game shows him (his usable power, his empty deck) waits for his click on its dialog, then goes.
                 }
                 else if (!BoardTests.UsersTurn(game))
                     return game.SGame.IsGameOver;
@@ -349,7 +354,11 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => !attacker.CanAttack(game.SGame), 15), "she did not attack after the hint");
 
             // Turn two: the end turn button, with the turn's burn still unspent, reminds of it in place of ending the turn.
-            Assert.True(Engine.RunUntil(() => game.SGame.Turn >= 2 && me.IsCurrentTurn && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive(), 60), "turn two's steps did not begin");
+            Assert.True(Engine.RunUntil(() => game.SGame.Turn >= 2 && me.IsCurrentTurn && BoardTests.UsersTurn(game) && TutorialController.IsTutorialActive(), 60), "his second turn did not begin");
+            // His power, usable as the turn begins, shows its hint first; his click on its dialog ends it, and the turn's steps begin.
+            Assert.Contains(Loc("Hint_Power"), Texts());
+            SaysAndClick("Power");
+            Assert.True(Engine.RunUntil(() => TutorialController.IsTutorialActive() && !Texts().Contains(Loc("Hint_Power")), 10), "turn two's steps did not begin");
             Pointer.Click(me.endTurnButton.gameObject);
             SaysAndClick("Game2_EndTurnBeforeBurn0");
             Assert.False(game.SGame.GetPlayer(me.Index).EndTurnReady);
@@ -414,7 +423,12 @@ namespace BrisaTec.Ccg.Tests
             me.Hand.GetCardPosition(muse, out Vector3 place, out _, out _);
             Assert.True(Engine.RunUntil(() => muse.State == CardState.IdleInHand && muse.transform.position == place, 5), "the muse did not go back to its place");
             Pointer.Drag(me.Hand.Cards.First(c => c != muse && c.CardGuid != TutorialController.ShadowTrapezeCardGuid).gameObject, me.ManaBar.dropZone.gameObject);
-            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game), 10));
+            // The burn makes his power usable: its hint shows at it and Percy's dialog tells of it, counted for his account; his click ends it.
+            Assert.True(Engine.RunUntil(() => Texts().Contains(Loc("Hint_Power")), 10), "no power hint");
+            Assert.True(me.Power.CanActivate);
+            SaysAndClick("Power");
+            Assert.Equal(1, ClientController.Instance.SHints.Get(Hint.Power));
+            Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && !TutorialController.IsTutorialActive() && !Texts().Contains(Loc("Hint_Power")), 10));
             Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);
             Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && me.Creatures.Any(), 20));
             Pointer.Click(me.endTurnButton.gameObject);
@@ -437,6 +451,9 @@ namespace BrisaTec.Ccg.Tests
             // He follows the steps: the Stone Mother's defence, the trapeze cast on her lane.
             (HashSet<string> shown, HashSet<string> done) = FollowTheTutorial(game, ownMovesFrom: 3);
             Assert.Contains(Loc("Game3_Defender0", Localization.Get("StoneMother")), shown);
+            // The power hint showed once only.
+            Assert.DoesNotContain(Loc("Hint_Power"), shown);
+            Assert.Equal(1, ClientController.Instance.SHints.Get(Hint.Power));
             Assert.Contains("cast2", done);
             Assert.Contains(Loc("Game3_LaneEnchantmentCastStoneMother0"), shown);
             StandAloneClient.AssertNoErrors();

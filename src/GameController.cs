@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -784,6 +785,7 @@ namespace BrisaTec.Ccg
 				hints.OnTurnBegin(presentationSGame);
 			}
 			UpdateActionIndicators();
+			SendToScene<IBeginPlayPhaseHandler>(handler => handler.OnBeginPlayPhase(resume, presentationSGame));
 			foreach (var player in players)
 			{
 				if (player.Hand != null)
@@ -798,6 +800,16 @@ namespace BrisaTec.Ccg
 			hasTurnBegun = false;
 			turnTimerPausedAt = -1f;
 			TutorialController.OnEndTurn();
+			SendToScene<IEndPlayPhaseHandler>(handler => handler.OnEndPlayPhase());
+		}
+
+		/// <summary>Sends an event to the scene's active handlers, as ExecuteEvents does to each.</summary>
+		static void SendToScene<T>(Action<T> send)
+		{
+			foreach (var handler in FindObjectsOfType<MonoBehaviour>().Where(behaviour => behaviour.isActiveAndEnabled).OfType<T>())
+			{
+				send(handler);
+			}
 		}
 
 		public void OnTurnEndedPresentation()
@@ -908,6 +920,7 @@ namespace BrisaTec.Ccg
 		{
 			hasTurnBegun = false;
 			TutorialController.OnEndGame();
+			SendToScene<IEndGameHandler>(handler => handler.OnEndGame(winnerIndex));
 			if (IsLive && gameSetup != null && gameSetup.SaveFunc != null && sgame != null)
 			{
 				sgame.SaveState(history);

@@ -400,9 +400,14 @@ namespace BrisaTec.Ccg.Tests
         static CardTrackerCardSlug[] TrackerSlugs(GameController game)
         {
             Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
-            Input.SetKey(KeyCode.F2, true);
-            EngineLoop.RunFrame();
-            Input.SetKey(KeyCode.F2, false);
+            // The deck tracker's hint, at his first turn, may have shown it: F2 puts it away, and F2 again shows it.
+            for (int press = game.CardTracker.IsOpen ? 2 : 1; press > 0; press--)
+            {
+                Input.SetKey(KeyCode.F2, true);
+                EngineLoop.RunFrame();
+                Input.SetKey(KeyCode.F2, false);
+                EngineLoop.RunFrame();
+            }
             CardTrackerCardSlug[] slugs = null;
             Assert.True(Engine.RunUntil(() => (slugs = game.CardTracker.Content.GetComponentsInChildren<CardTrackerCardSlug>()).Length > 0, 5));
             return slugs;

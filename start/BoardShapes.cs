@@ -25,7 +25,7 @@ namespace BrisaTec.Ccg.Start
                 InRow(winLose.gameObject, "GoodGameRow", winLose.GoodGameButton, winLose.GoodGameHint);
                 // It lies at the screen's middle, scaled with the screen as its canvas's scaler scales it, saved hidden (WinLose
                 // shows it): its three buttons in a row below the middle, the good-game row above them, the hide row at the top right.
-                winLose.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                winLose.transform.localPosition = ScreenMiddle;
                 winLose.transform.localScale = Vector3.one * ScreenScale;
                 foreach ((Component part, float x, float y) in new (Component, float, float)[] { (winLose.ButtonLeft, -200f, -240f), (winLose.ButtonCenter, 0f, -240f),
                     (winLose.ButtonRight, 200f, -240f), (winLose.GoodGameButton.transform.parent, 0f, -120f), (winLose.HideButton.transform.parent, 860f, 460f) })
@@ -165,7 +165,7 @@ namespace BrisaTec.Ccg.Start
                     panel.ButtonsPanel.gameObject.AddComponent<VerticalLayoutGroup>();
                     panel.ButtonsPanel.gameObject.AddComponent<VerticalLayoutPass>();
                 }
-                panel.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                panel.transform.localPosition = ScreenMiddle;
                 if (panel.Sprites.Length == 0)
                 {
                     panel.Sprites = new[] { Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)), Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f)) };
@@ -362,7 +362,7 @@ namespace BrisaTec.Ccg.Start
             EscapeMenu menu = SceneKit.Add<EscapeMenu>(SceneKit.Child(parent, "EscapeMenu"));
             menu.gameObject.SetActive(false);
             menu.Suspend.Text = "Menu_Suspend";
-            menu.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            menu.transform.localPosition = ScreenMiddle;
             ProxyButton[] column = { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend };
             for (int i = 0; i < column.Length; i++)
                 column[i].transform.localPosition = new Vector3(0f, 275f - 110f * i, 0f);
@@ -385,7 +385,7 @@ namespace BrisaTec.Ccg.Start
                 overlay.Canvas = SceneKit.Child(overlay.gameObject, "Canvas").AddComponent<Canvas>();
             overlay.Canvas.overrideSorting = true;
             overlay.Canvas.sortingOrder = 1;
-            overlay.Canvas.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            overlay.Canvas.transform.position = ScreenMiddle;
             ((RectTransform)overlay.Canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
             overlay.Canvas.gameObject.AddComponent<GraphicRaycaster>();
             return overlay;
@@ -504,6 +504,9 @@ namespace BrisaTec.Ccg.Start
 
         /// <summary>How much the scenes' canvas scalers scale their canvases: the screen's height to the 1080 pixels the scenes are laid out for.</summary>
         private static float ScreenScale => Screen.height / 1080f;
+
+        /// <summary>The screen's middle, in pixels, where a part that lies there is placed on its overlay canvas.</summary>
+        private static Vector3 ScreenMiddle => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
 
         /// <summary>How high a pixel of the screen is at the distance in front of the camera, in world units.</summary>
         private static float PixelSize(Camera camera, float distance)

@@ -59,7 +59,7 @@ namespace BrisaTec.Ccg.Tests
                 return true;
             CharacterDialog dialog = TutorialTests.Dialog;
             if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.IsOn)
-                Pointer.Click(PlayMenuTests.OnTheScreen(dialog.ClickableArea.GetComponent<UnityEngine.UI.Button>()));
+                TutorialTests.ClickDialog();
             else if (FullScreenOverlay.Instance.IsClickEnabled && FullScreenOverlay.Instance.DarkenGraphic.raycastTarget)
                 Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance));
             return false;
@@ -364,7 +364,7 @@ namespace BrisaTec.Ccg.Tests
             // below the cards closes the wheel; his next spell reaches the rules.
             Pointer.Click(BoardCreatureTests.OverlayAt(card), PointerEventData.InputButton.Right);
             Assert.True(Engine.RunUntil(() => !card.IsZoomed && !ModalStates.Instance.IsActive(ModalState.CardZoom), 5));
-            Pointer.Click(Pointer.UnderThePointer(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 8f)));
+            Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 8f)));
             Assert.True(Engine.RunUntil(() => !game.CardWheel.IsActive && UsersTurn(game), 5));
             PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetPlayer(local.Index).hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
             StandAloneClient.AssertNoErrors();
@@ -457,7 +457,7 @@ namespace BrisaTec.Ccg.Tests
             // The enemy's portrait opens its menu too; a click elsewhere (on the overlay) puts it away, and the game goes on.
             Pointer.Click(BoardCreatureTests.OnScreen(game.BackPlayer.Portrait));
             Assert.All(game.BackPlayer.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>(), item => PlayMenuTests.OnTheScreen(item));
-            Pointer.Click(Pointer.UnderThePointer(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
+            Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
             Assert.False(game.BackPlayer.HasActiveContextMenu || ModalStates.Instance.IsActive(), "the menu stayed open");
             int turn = game.SGame.Turn;
             Pointer.Click(BoardCreatureTests.OnScreen(me.endTurnButton));

@@ -55,8 +55,11 @@ namespace BrisaTec.Ccg.Tests
         static void ClickWhenOffered()
         {
             Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.gameObject.activeSelf && Dialog.AdvanceIndicatorLerp.IsOn && !ModalStates.Instance.IsActive(ModalState.BetweenTurns), 10), "the dialog offered no click");
-            Pointer.Click(PlayMenuTests.OnTheScreen(Dialog.ClickableArea.GetComponent<Button>()));
+            ClickDialog();
         }
+
+        /// <summary>A click on the dialog where it lies.</summary>
+        internal static void ClickDialog() => Pointer.Click(PlayMenuTests.OnTheScreen(Dialog.ClickableArea.GetComponent<Button>()));
 
         static string Name(Card card) => Localization.Get(card.Name);
 
@@ -157,7 +160,7 @@ namespace BrisaTec.Ccg.Tests
                 if (until != null && until())
                     return true;
                 if (dialog.gameObject.activeInHierarchy && dialog.AdvanceIndicatorLerp.gameObject.activeSelf && dialog.AdvanceIndicatorLerp.IsOn)
-                    Pointer.Click(PlayMenuTests.OnTheScreen(dialog.ClickableArea.GetComponent<Button>()));
+                    ClickDialog();
                 else if (ModalStates.Instance.IsActive(ModalState.Tutorial) && FullScreenOverlay.Instance.IsClickEnabled)
                 {
                     // The overlay, darkening the board from the frame after the step, takes the click where it lies.
@@ -568,7 +571,7 @@ namespace BrisaTec.Ccg.Tests
             string guide = TutorialController.ConvertToRichText(string.Format(Localization.Get(WorldDatabase.GetPuzzleData(setup.MissionGuid).guide), setup.players[0].name, setup.players[1].name));
             Assert.True(Engine.RunUntil(() => Dialog.gameObject.activeInHierarchy && Dialog.DialogText.text == guide, 30), $"the dialog said \"{Dialog.DialogText.text}\"");
             Assert.True(Engine.RunUntil(() => Dialog.AdvanceIndicatorLerp.IsOn, 10), "the dialog offered no click");
-            Pointer.Click(PlayMenuTests.OnTheScreen(Dialog.ClickableArea.GetComponent<Button>()));
+            ClickDialog();
             Assert.True(Engine.RunUntil(() => !TutorialController.IsTutorialActive() && !Dialog.gameObject.activeInHierarchy, 10));
         }
     }

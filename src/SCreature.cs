@@ -910,6 +910,7 @@ namespace BrisaTec.Ccg
                     else
                     {
                         card.OverwriteAbilities(abilities);
+                        card.ShowCard(ignoreEffectiveZoom: false);
                         card.SendToGraveyard();
                     }
                     creature.FinalizeRemoveCard();

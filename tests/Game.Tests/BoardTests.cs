@@ -340,23 +340,31 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void AGraveyardWithCardsOpensTheCardWheelWhenClickedItsCardZoomsOnADoubleClickAndAClickPutsItAway()
         {
-            GameController game = PuzzlePasted("p1 hand: Firebolt; Firebolt; Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 4\np2 deck: TideSprite\n");
+            GameController game = PuzzlePasted("p1 hand: AshHound; Firebolt; Firebolt; Firebolt; Firebolt\np1 deck: EmberImp\np1 mana: 6\np2 deck: TideSprite\np2 lane 1: CinderBrute\n");
             Player local = game.LocalPlayer;
-            // The spells cast at the opponent lie in the user's graveyard; his click on the pile opens them in the wheel.
+            // The spells cast at the opponent lie in the user's graveyard, then his hound (2/2, haste), summoned across the brute
+            // (3/3) and dead of its attack, its card drawn on the pile's top, its collider on; his click on the pile opens them in the wheel.
+            PlayByPointer(game, GameAction.BuildSummon(game.SGame.GetPlayer(local.Index).hand[0], local.TeamIndex, 0));
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 30));
             for (int cast = 1; cast <= 3; cast++)
             {
                 PlayByPointer(game, GameAction.BuildCastSpell(game.SGame.GetPlayer(local.Index).hand[0], ActionTarget.BuildPlayer(game.SGame.GetPlayer(local.Opposite.Index))));
                 Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && local.Graveyard.CardCount == cast, 30));
             }
-            local.Graveyard.OnPointerClick(new PointerEventData(EventSystem.current));
+            PlayByPointer(game, GameAction.BuildAttack(game.SGame.GetEntity<SCreature>(local.Creatures.Single().Iid), ActionTarget.BuildCreature(game.SGame.GetEntity<SCreature>(local.Opposite.Creatures.Single().Iid))));
+            Assert.True(Engine.RunUntil(() => UsersTurn(game) && local.Graveyard.CardCount == 4, 30));
+            Card card = local.Graveyard.Cards.Single(c => c.CardData.type == CardType.Creature);
+            Assert.True(Engine.RunUntil(() => !card.Animating && !card.LerpToggle.IsLerping, 5));
+            Assert.Equal(card, local.Graveyard.Cards.Last());
+            Assert.True(card.gameObject.activeInHierarchy && card.LerpToggle.ConversionProportion == 1f && card.Collider.enabled, card + " not drawn");
+            Pointer.Click(BoardCreatureTests.OnScreen(local.Graveyard));
             Assert.True(Engine.RunUntil(() => game.CardWheel.Active && game.CardWheel.Source == (object)local.Graveyard, 5));
             Card[] cards = local.Graveyard.Cards.ToArray();
             Assert.All(cards, card => Assert.True(game.CardWheel.IsInCardWheel(card)));
             // Each card lies on the screen face up at a place of its own, where the pointer reaches it; a double click at
-            // the first's place (the wheel finds it by the main camera's ray) zooms it, to the middle one's place.
+            // the hound's place (the wheel finds it by the main camera's ray) zooms it, to the middle one's place.
             Assert.True(Engine.RunUntil(() => cards.All(c => !c.Animating), 5));
             Assert.All(cards, card => Assert.True(BoardCreatureTests.OnScreen(card) != null && card.Face.activeInHierarchy, card + " face down"));
-            Card card = cards[0];
             Pointer.Click(BoardCreatureTests.OnScreen(card));
             Pointer.Click(BoardCreatureTests.OnScreen(card));
             Assert.True(Engine.RunUntil(() => card.Zoomed, 5));

@@ -127,6 +127,7 @@ namespace BrisaTec.Ccg
 			Remove();
 			if (c != null)
 			{
+				c.ShowCard(ignoreEffectiveZoom: false);
 				c.SendToGraveyard();
 			}
 		}

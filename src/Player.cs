@@ -177,8 +177,8 @@ namespace BrisaTec.Ccg
 			return wasReady || endTurnStage == EndTurnStage.None;
 		}
 
-		/// <summary>The portrait's context menu of this player is open.</summary>
-		public PortraitContextMenu ContextMenu { get; set; }
+		/// <summary>The context menu of this player's portrait (the one the portrait opens), null until it first opens.</summary>
+		public PortraitContextMenu ContextMenu { get { return portrait != null ? portrait.ContextMenu : null; } }
 
 		public bool HasActiveContextMenu
 		{

@@ -37,6 +37,14 @@ namespace BrisaTec.Ccg.Start
                         new Dictionary<string, float> { { "ClickOff", 0.5f }, { "ClickOffLose", 0.5f } });
             });
 
+            // The panels the game loads in (a player's profile) lie at the screen's middle on the scene's canvas, over the
+            // board and its overlay, scaled with the screen as its canvas's scaler scales them.
+            SceneKit.Shape<GameController>(game =>
+            {
+                game.LoadInPanelParent.localPosition = ScreenMiddle;
+                game.LoadInPanelParent.localScale = Vector3.one * ScreenScale;
+            });
+
             // The wheel's scroll works for the wheel it sits in, and the wheel for the seat that
             // opens it (set when it shows): neither holds a wheel or a seat of its own. It lies behind
             // the overlay's canvas (12 in front of the camera), which lies over it, taking the clicks at

@@ -435,10 +435,11 @@ namespace BrisaTec.Ccg.Start
                     button.LocalizeText = false;
             });
             // The profile's middle pages (checked by name) with a tab each, its match history's padding;
-            // its Edit Name button carries its label.
+            // its Edit Name button carries its label; its Back button lies below its middle, clear of its other parts.
             SceneKit.Shape<PlayerProfileDetailsPanel>(panel =>
             {
                 panel.EditNameButton.Text = "EditName";
+                panel.BackButton.transform.localPosition = new Vector3(0f, -240f, 0f);
                 if (panel.MiddlePanels.Length == 0 && panel.MiddlePanelScroll != null)
                 {
                     panel.MiddlePanels = new[] { "CollectionPanel", "MatchHistoryPanel", "EmotesPanel", "LorePanel", "PrivacyPanel" }

@@ -432,9 +432,29 @@ namespace BrisaTec.Ccg.Tests
                 // From the second seat his portrait lies below the lanes.
                 OnSide(front.Portrait, true);
                 Pointer.Click(front.Portrait.gameObject);
-                front.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()[0].Click();
+                Pointer.Click(PlayMenuTests.OnTheScreen(front.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()[0]));
                 GameEvent_FeCl emote = second.Wait<GameEvent_FeCl>();
                 Assert.Equal(front.Index, Assert.IsType<EmoteEvent>(emote.GameEvent).PlayerIndex);
+
+                // The other's portrait opens his menu, which his seat sees open; its Profile, clicked where it lies, shows his
+                // profile, whose Back, clicked where it lies, closes it; then (the other ending his turn first if it is his) End Turn,
+                // clicked where it lies, ends the user's turn.
+                Player back = game.BackPlayer;
+                Pointer.Click(BoardCreatureTests.OnScreen(back.Portrait));
+                Assert.True(back.HasActiveContextMenu, "the seat sees no menu open");
+                XButton profileItem = back.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>().Single(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true).text == Localization.Get("ContextMenu_Profile"));
+                Pointer.Click(PlayMenuTests.OnTheScreen(profileItem));
+                Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled
+                    && PlayerProfileDetailsPanel.Instance.NameField.text == "Second", 10), "no profile of the other");
+                Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.BackButton.Instance));
+                Assert.True(Engine.RunUntil(() => !PlayerProfileDetailsPanel.Instance.isActiveAndEnabled && !ModalStates.Instance.IsActive(), 5), "the profile stayed open");
+                if (!GameController.CanPerformNormalTurnActions(front.Index))
+                    foreach (EndTurnStage stage in new[] { EndTurnStage.Ready, EndTurnStage.Hard })
+                        second.Send(new GameActionMessage_FeCl(0, game.GameSetup.id, 0, back.Index, GameAction.BuildEndTurn(game.SGame.GetPlayer(back.Index), stage), 0, 0, 0));
+                Assert.True(Engine.RunUntil(() => GameController.CanPerformNormalTurnActions(front.Index) && GamePerformer.Instance.PresentationQueueEmpty && BoardTests.NoHint(game), 30), "not the user's turn");
+                int turn = game.SGame.Turn;
+                Pointer.Click(BoardCreatureTests.OnScreen(front.endTurnButton));
+                Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), "the turn did not end");
 
                 // The escape menu's Concede: the server relays it, its copy ends, both get the result.
                 UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();

@@ -2068,9 +2068,9 @@ namespace BrisaTec.Ccg
 			}
 
 			PlayerProfileData	profileData = new PlayerProfileData ();
-			// Built from game data only, with an invalid id, so IsMe is false and no server
+			// Built from game data only, with the seat's mob id, so IsMe is false and, as a mob's, no server
 			// history is requested for it.
-			profileData.Id = DBID.Invalid;
+			profileData.Id = player.SetupData.id;
 			profileData.Name = player.Name;
 			profileData.Pic = player.SetupData.portrait;
 			profileData.MobGuid = player.SetupData.mobGuid;

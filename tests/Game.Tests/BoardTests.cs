@@ -467,6 +467,16 @@ namespace BrisaTec.Ccg.Tests
             Assert.All(game.BackPlayer.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>(), item => PlayMenuTests.OnTheScreen(item));
             Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
             Assert.False(game.BackPlayer.HasActiveContextMenu || ModalStates.Instance.IsActive(), "the menu stayed open");
+
+            // His menu's Profile shows the mob's profile, which its Back, clicked where it lies, closes.
+            Pointer.Click(BoardCreatureTests.OnScreen(game.BackPlayer.Portrait));
+            Assert.True(game.BackPlayer.HasActiveContextMenu, "the seat sees no menu open");
+            Pointer.Click(PlayMenuTests.OnTheScreen(game.BackPlayer.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()
+                .Single(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true).text == Localization.Get("ContextMenu_Profile"))));
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled, 10), "no profile");
+            Assert.True(PlayerProfileDetailsPanel.Instance.IsMob);
+            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.BackButton.Instance));
+            Assert.True(Engine.RunUntil(() => !PlayerProfileDetailsPanel.Instance.isActiveAndEnabled && !ModalStates.Instance.IsActive(), 5), "the profile stayed open");
             int turn = game.SGame.Turn;
             Pointer.Click(BoardCreatureTests.OnScreen(me.endTurnButton));
             Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), "the turn did not end");

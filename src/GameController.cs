@@ -236,7 +236,7 @@ namespace BrisaTec.Ccg
 				}
 				foreach (var player in players)
 				{
-					if (player.Index != frontPlayerIdx && !player.IsAi && GetRelation(frontPlayerIdx, player.Index).IsRelationHostile())
+					if (player.Index != frontPlayerIdx && !player.IsAi && !player.SetupData.id.IsMob && GetRelation(frontPlayerIdx, player.Index).IsRelationHostile())
 					{
 						return true;
 					}

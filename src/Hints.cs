@@ -138,10 +138,14 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		/// <summary>The user's turn began: the deck-out hint if his library is empty; at his first turn a hand card's casting cost, then the card tracker.</summary>
+		/// <summary>A turn is shown begun; at the user's own: the deck-out hint if his library is empty; at his first turn a hand card's casting cost; the card tracker's at his first turn no other hint holds.</summary>
 		public void OnTurnBegin(SGame sgame)
 		{
 			Player me = controller.FrontPlayer;
+			if (!sgame.GetPlayer(me.Index).IsCurrentTurn)
+			{
+				return;
+			}
 			if (sgame.GetPlayer(me.Index).library.Count == 0)
 			{
 				Show(Hint.Deckout, TutorialController.ShowTutorialDeckout);
@@ -150,8 +154,8 @@ namespace BrisaTec.Ccg
 			{
 				Card card = me.Hand.Cards.FirstOrDefault(c => c.CanBeZoomed());
 				Show(Hint.CastingCost, () => card != null && TutorialController.ShowTutorialCastingCost(card));
-				Show(Hint.DeckTracker, TutorialController.ShowTutorialDeckTracker);
 			}
+			Show(Hint.DeckTracker, TutorialController.ShowTutorialDeckTracker);
 		}
 
 		/// <summary>A creature came into play: the demise hint if it has Demise.</summary>

@@ -55,10 +55,12 @@ namespace BrisaTec.Ccg.Start
             });
             // The stand-alone profiles the network page offers: the start's four and each other local profile saved.
             SceneKit.Shape<OptionsNetworkPanel>(network => network.StandAloneProfileDropdown.gameObject.AddComponent<LocalProfiles>());
-            // The escape menu's Options, Guide and Resume buttons carry their labels (the code sets the others').
+            // The escape menu's Options, Missions (the quick launch's label for the daily missions it opens), Guide and
+            // Resume buttons carry their labels (the code sets the others').
             SceneKit.Shape<EscapeMenu>(menu =>
             {
                 menu.Options.Text = "Menu_Options";
+                menu.Missions.Text = "QuickLaunch_DailyMissionsButton";
                 menu.Guide.Text = "Menu_Guide";
                 menu.Resume.Text = "Menu_Resume";
             });

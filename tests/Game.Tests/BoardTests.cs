@@ -376,13 +376,22 @@ namespace BrisaTec.Ccg.Tests
             MainMenuClient();
             GameController game = PlayMenuTests.BrawlStarted();
             // On two of his turns the user clicks his seat's End Turn button where the pointer reaches it on the screen; each time the turn passes to the opponent.
+            // The casting cost's hint (at his first turn) and the card tracker's (at his next, the other holding the first) come as the board shows his own turn.
+            Player[] hintedAt = new Player[2];
             for (int ended = 0; ended < 2; ended++)
             {
-                Assert.True(Engine.RunUntil(() => UsersTurn(game), 60));
+                Assert.True(Engine.RunUntil(() =>
+                {
+                    for (int i = 0; i < 2; i++)
+                        if (hintedAt[i] == null && ClientController.Instance.SHints.Get(i == 0 ? Hint.CastingCost : Hint.DeckTracker) > 0)
+                            hintedAt[i] = game.CurrentInViewPlayer;
+                    return UsersTurn(game);
+                }, 60));
                 int turn = game.SGame.Turn;
                 Pointer.Click(BoardCreatureTests.OnScreen(game.LocalPlayer.endTurnButton));
                 Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), $"the user's turn {turn} did not end");
             }
+            Assert.Equal(new[] { game.FrontPlayer, game.FrontPlayer }, hintedAt);
             StandAloneClient.AssertNoErrors();
         }
 

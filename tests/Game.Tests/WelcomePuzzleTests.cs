@@ -57,6 +57,7 @@ namespace BrisaTec.Ccg.Tests
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
             EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
             Assert.True(menu.gameObject.activeSelf);
+            Assert.All(new[] { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend }, b => Assert.False(string.IsNullOrEmpty(b.Text), b.name + " has no label"));
             button(menu).Instance.Click();
         }
 
@@ -229,6 +230,8 @@ namespace BrisaTec.Ccg.Tests
                     RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
                 return screen.LerpToggleButtonPanel.IsOn && screen.ButtonRight.gameObject.activeSelf && screen.ButtonRight.Text == "WinLose_Puzzle";
             }, 30), "the end screen offered no next puzzle");
+            // As at any game against the AI: no Good Game, nor its hint.
+            Assert.False(screen.GoodGameButton.gameObject.activeInHierarchy || screen.GoodGameHint.gameObject.activeInHierarchy, "a puzzle's end screen offered Good Game");
             screen.ButtonRight.Instance.Click();
             game = GameStarted(game);
             GUID third = Puzzle.GetNextPuzzle(second.Guid);

@@ -362,7 +362,7 @@ namespace BrisaTec.Ccg
 
 		public bool IsPlayersTurn(int playerIndex)
 		{
-			return sgame != null && sgame.IsGameOn && sgame.CurrentPlayerIdx == playerIndex;
+			return sgame != null && sgame.IsGameOn && sgame.IsPlayersTurn(playerIndex);
 		}
 
 		// ---------------------------------------------------------------- entities
@@ -1154,18 +1154,20 @@ namespace BrisaTec.Ccg
 			updateTurnTimer();
 		}
 
-		/// <summary>When the current player's time runs out the turn is ended for him.</summary>
+		/// <summary>When the turn's time runs out the turn is ended for each seat played here whose turn it is (in 2v2 either partner).</summary>
 		private void updateTurnTimer()
 		{
 			if (!IsTurnTimerActive() || IsTurnTimerPaused() || GetTurnTimeRemaining() > 0f)
 			{
 				return;
 			}
-			var current = GetPlayer(sgame.CurrentPlayerIdx);
-			if (current != null && current.IsLocal && !current.EndTurnReady && GamePerformer.IsInstantiated)
+			foreach (var current in players)
 			{
-				turnTimeLimit = 0f;
-				GamePerformer.Instance.Perform(current, GameAction.BuildEndTurn(sgame.GetPlayer(current.Index), EndTurnStage.Ready), true, false);
+				if (current.IsLocal && current.IsCurrentTurn && !current.EndTurnReady && GamePerformer.IsInstantiated)
+				{
+					turnTimeLimit = 0f;
+					GamePerformer.Instance.Perform(current, GameAction.BuildEndTurn(sgame.GetPlayer(current.Index), EndTurnStage.Ready), true, false);
+				}
 			}
 		}
 	}

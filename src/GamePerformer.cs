@@ -437,7 +437,9 @@ namespace BrisaTec.Ccg
 			// Presentation is checked only once animations and queued presentations have finished,
 			// so mid-animation differences are not reported.
 			if (isIdle && needsValidatePresentation == true && presentationQueue.Empty) {
-				SceneSingleton<GameController>.Instance.CurrentInViewPlayer.Hand.UpdateCastableHighlights();
+				// Every seat's hand: in 2v2 the turn's player in view is the team's first seat, not his partner.
+				foreach (Player player in SceneSingleton<GameController>.Instance.Players)
+					player.Hand.UpdateCastableHighlights();
 				validatePresentation();
 				needsValidatePresentation = false;
 

@@ -113,7 +113,7 @@ namespace BrisaTec.Ccg
 
 		public bool IsFrontPlayer { get { return GameController.IsInstantiated && GameController.Instance.FrontPlayerIdx == index; } }
 		public bool IsBackPlayer { get { return GameController.IsInstantiated && !IsFrontPlayer && GameController.Instance.GetRelation(GameController.Instance.FrontPlayerIdx, index).IsRelationHostile(); } }
-		public bool IsCurrentTurn { get { return GameController.IsGameValid && GameController.Instance.SGame.CurrentPlayerIdx == index; } }
+		public bool IsCurrentTurn { get { return GameController.IsGameValid && GameController.Instance.SGame.IsPlayersTurn(index); } }
 
 		/// <summary>The board shows this player's choices (it's played here, or the game is watched from his side).</summary>
 		public bool IsUiVisible

@@ -363,20 +363,42 @@ namespace BrisaTec.Ccg.Tests
                 Assert.Equal(2, game.GameSetup.players.Take(2).Select(p => p.controller).Intersect(new[] { partnerA.Account.Id, partnerB.Account.Id }).Count());
                 // From his seat (the third or fourth) the user's hand cards and portrait lie below the lanes, his partner's
                 // portrait beside his, the enemies' above.
-                Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                // (His first turn's hint zooms a hand card: answered, the card and the others are back in their places.)
+                Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty && BoardTests.NoHint(game)
+                    && game.FrontPlayer.Hand.Cards.All(c => !c.Zoomed && !c.Unzooming && !AnimPath.IsAnimating(c.gameObject)), 30));
                 Assert.NotEmpty(game.FrontPlayer.Hand.Cards);
                 Assert.All(game.FrontPlayer.Hand.Cards, card => OnSide(card, true));
                 Assert.All(game.Players, p => OnSide(p.Portrait, p.TeamIndex == game.FrontTeamIdx));
 
-                // Two team turns: both partners end theirs at once (the client's seat by its End Turn button, the
-                // others by their messages); the server's order holds on every copy and the turn passes.
+                // Team turns: both partners end theirs at once (the client's seat by its End Turn button, the
+                // others by their messages); the server's order holds on every copy and the turn passes. The user's
+                // seat is his team's second (the board's turn player is the first): on their turns he burns a card by the
+                // pointer (one after whose burn a card of his hand can be paid, if any), and the cards of his hand he can pay
+                // are lit castable; the turns go on until one is.
                 var raws = new[] { partnerA, partnerB, alone }.ToDictionary(r => game.GameSetup.players.FindIndex(p => p.controller == r.Account.Id));
                 GameServer.PlayGame played = Assert.Single(server.Games.Values);
-                for (int turn = 0; turn < 2; turn++)
+                bool lit = false;
+                for (int turn = 0; turn < 2 || !lit; turn++)
                 {
+                    Assert.True(turn < 8, "no card of his hand could be paid by turn " + turn);
                     Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
                     int[] team = Enumerable.Range(0, 4).Where(i => game.SGame.IsPlayersTurn(i)).ToArray();
                     Assert.Equal(2, team.Length);
+                    if (team.Contains(game.FrontPlayerIdx))
+                    {
+                        Assert.Equal(3, game.FrontPlayerIdx);
+                        Assert.True(Engine.RunUntil(() => BoardTests.NoHint(game) && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                        SPlayer me = game.SGame.GetPlayer(game.FrontPlayerIdx);
+                        SCard burnt = me.hand.Where(b => BoardTests.Valid(game.SGame, me.Index, GameAction.BuildBurn(b)))
+                            .OrderByDescending(b => GameSimulator.ValidateAction(game.SGame, me.Index, GameAction.BuildBurn(b), out SGame after, out _) == null
+                                && after.GetPlayer(me.Index).hand.Any(c => after.GetPlayer(me.Index).CanPayCastingCost(c))).First();
+                        BoardTests.PlayByPointer(game, GameAction.BuildBurn(burnt));
+                        Assert.True(Engine.RunUntil(() => BoardTests.NoHint(game) && GamePerformer.Instance.PresentationQueueEmpty, 30));
+                        me = game.SGame.GetPlayer(game.FrontPlayerIdx);
+                        Card[] payable = game.FrontPlayer.Hand.Cards.Where(c => me.CanPayCastingCost(game.SGame.GetEntity<SCard>(c.Iid))).ToArray();
+                        Assert.All(payable, c => Assert.True(c.IsCastable && c.GetComponent<HighlightSelector>().Flags.HasFlag(HighlightStyleFlags.Actionable), c.CardData.name + " is not lit castable"));
+                        lit |= payable.Length > 0;
+                    }
                     foreach (EndTurnStage stage in new[] { EndTurnStage.Ready, EndTurnStage.Hard })
                         foreach (int seat in team)
                             if (raws.ContainsKey(seat))

@@ -362,18 +362,14 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>
-        /// The escape menu (concede, suspend, quit), saved closed with its Suspend label, at the screen's middle with its
-        /// buttons in a column, and the board's menu button at the screen's top left corner, whose saved click event opens it.
+        /// The escape menu (concede, suspend, quit), saved closed with its Suspend label (placed as every escape menu is,
+        /// see SettingsShapes), and the board's menu button at the screen's top left corner, whose saved click event opens it.
         /// </summary>
         public static EscapeMenu EscapeMenu(GameObject parent)
         {
             EscapeMenu menu = SceneKit.Add<EscapeMenu>(SceneKit.Child(parent, "EscapeMenu"));
             menu.gameObject.SetActive(false);
             menu.Suspend.Text = "Menu_Suspend";
-            menu.transform.localPosition = ScreenMiddle;
-            ProxyButton[] column = { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend };
-            for (int i = 0; i < column.Length; i++)
-                column[i].transform.localPosition = new Vector3(0f, 275f - 110f * i, 0f);
             ProxyButton button = SceneKit.Add<ProxyButton>(SceneKit.Child(parent, "MenuButton"));
             button.transform.localPosition = new Vector3(60f, Screen.height - 60f, 0f);
             if (button.Events != null)
@@ -514,7 +510,7 @@ namespace BrisaTec.Ccg.Start
         private static float ScreenScale => Screen.height / 1080f;
 
         /// <summary>The screen's middle, in pixels, where a part that lies there is placed on its overlay canvas.</summary>
-        private static Vector3 ScreenMiddle => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+        internal static Vector3 ScreenMiddle => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
 
         /// <summary>How high a pixel of the screen is at the distance in front of the camera, in world units.</summary>
         private static float PixelSize(Camera camera, float distance)

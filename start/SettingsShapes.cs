@@ -56,9 +56,14 @@ namespace BrisaTec.Ccg.Start
             // The stand-alone profiles the network page offers: the start's four and each other local profile saved.
             SceneKit.Shape<OptionsNetworkPanel>(network => network.StandAloneProfileDropdown.gameObject.AddComponent<LocalProfiles>());
             // The escape menu's Options, Missions (the quick launch's label for the daily missions it opens), Guide and
-            // Resume buttons carry their labels (the code sets the others').
+            // Resume buttons carry their labels (the code sets the others'). The menu (the board's and the main menu's) lies at
+            // the screen's middle with its buttons in a column.
             SceneKit.Shape<EscapeMenu>(menu =>
             {
+                menu.transform.localPosition = BoardShapes.ScreenMiddle;
+                ProxyButton[] column = { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend };
+                for (int i = 0; i < column.Length; i++)
+                    column[i].transform.localPosition = new Vector3(0f, 275f - 110f * i, 0f);
                 menu.Options.Text = "Menu_Options";
                 menu.Missions.Text = "QuickLaunch_DailyMissionsButton";
                 menu.Guide.Text = "Menu_Guide";
@@ -89,9 +94,12 @@ namespace BrisaTec.Ccg.Start
             // renderer and, like the board, holds the overlay camera the rewards screen opens in;
             // its profile's portrait and deck tiles and its message box's button show the names and the
             // translated text they are given as they are, and the profile holds the social pop-up.
-            // The login panels' Login and Quit buttons and the terms dialog's buttons carry their labels.
+            // The login panels' Login and Quit buttons and the terms dialog's buttons carry their labels. The escape menu is a
+            // canvas of its own whose raycaster finds its buttons under the pointer.
             SceneKit.Shape<MainMenu2>(menu =>
             {
+                menu.EscapeMenu.gameObject.AddComponent<Canvas>();
+                menu.EscapeMenu.gameObject.AddComponent<GraphicRaycaster>();
                 menu.PlayerProfile.PortraitButton.LocalizeText = menu.PlayerProfile.DeckButton.LocalizeText = menu.MessageBox.Button0.LocalizeText = false;
                 menu.LoginPanel.LoginButton.Text = menu.LoginKnownUser.LoginButton.Text = menu.LoginOrContinueAsGuestPanel.LoginButton.Text = "MainMenu_Login";
                 menu.LoginPanel.QuitButton.Text = "Menu_Quit";

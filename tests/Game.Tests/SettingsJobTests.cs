@@ -131,16 +131,24 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
-        /// <summary>As a user: Escape opens the escape menu, its Options button the options panel, the network tab its page.</summary>
+        /// <summary>As a user: Escape opens the escape menu (its Resume, clicked where it lies, closes it; Escape opens it again), its Options button, clicked where it lies, the options panel, the network tab its page.</summary>
         private static OptionsNetworkPanel OpenNetworkOptions()
         {
             EscapeMenu escape = MainMenu2.Instance.EscapeMenu;
-            Input.SetKey(KeyCode.Escape, true);
-            EngineLoop.RunFrame();
-            Input.SetKey(KeyCode.Escape, false);
-            EngineLoop.RunUntil(() => escape.gameObject.activeInHierarchy, 60);
-            Assert.True(escape.gameObject.activeInHierarchy, "the escape menu did not open");
-            escape.Options.Instance.Click();
+            for (int open = 0; open < 2; open++)
+            {
+                if (open > 0)
+                {
+                    Pointer.Click(PlayMenuTests.OnTheScreen(escape.Resume.Instance));
+                    Assert.True(EngineLoop.RunUntil(() => !escape.gameObject.activeInHierarchy, 60), "Resume did not close the escape menu");
+                }
+                Input.SetKey(KeyCode.Escape, true);
+                EngineLoop.RunFrame();
+                Input.SetKey(KeyCode.Escape, false);
+                EngineLoop.RunUntil(() => escape.gameObject.activeInHierarchy, 60);
+                Assert.True(escape.gameObject.activeInHierarchy, "the escape menu did not open");
+            }
+            Pointer.Click(PlayMenuTests.OnTheScreen(escape.Options.Instance));
             Assert.True(EngineLoop.RunUntil(() => OptionsPanel.Instance != null, 60));
             OptionsNetworkPanel page = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);
             Assert.NotNull(page);

@@ -142,11 +142,12 @@ namespace BrisaTec.Ccg
 		public void OnTurnBegin(SGame sgame)
 		{
 			Player me = controller.FrontPlayer;
-			if (!sgame.GetPlayer(me.Index).IsCurrentTurn)
+			SPlayer mine = sgame.GetPlayer(me.Index);
+			if (!mine.IsCurrentTurn)
 			{
 				return;
 			}
-			if (sgame.GetPlayer(me.Index).library.Count == 0)
+			if (mine.library.Count == 0)
 			{
 				Show(Hint.Deckout, TutorialController.ShowTutorialDeckout);
 			}

@@ -48,6 +48,20 @@ namespace BrisaTec.Ccg.Tests
         internal static bool UsersTurn(GameController game) =>
             NoHint(game) && GameController.CanPerformNormalTurnActions(game.LocalPlayer.Index) && GamePerformer.Instance.PresentationQueueEmpty;
 
+        /// <summary>A click on the seat's portrait opens its menu, which the seat sees open; its Profile, clicked where it lies, shows
+        /// the seat's profile (as shows has it), whose Back, clicked where it lies, closes it.</summary>
+        internal static void ProfileShownAndClosed(Player seat, Func<PlayerProfileDetailsPanel, bool> shows)
+        {
+            Pointer.Click(BoardCreatureTests.OnScreen(seat.Portrait));
+            Assert.True(seat.HasActiveContextMenu, "the seat sees no menu open");
+            Pointer.Click(PlayMenuTests.OnTheScreen(seat.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()
+                .Single(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true).text == Localization.Get("ContextMenu_Profile"))));
+            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled
+                && shows(PlayerProfileDetailsPanel.Instance), 10), "no profile of the seat");
+            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.BackButton.Instance));
+            Assert.True(Engine.RunUntil(() => !PlayerProfileDetailsPanel.Instance.isActiveAndEnabled && !ModalStates.Instance.IsActive(), 5), "the profile stayed open");
+        }
+
         /// <summary>
         /// A hint the game shows him in a game with no guided steps (his first turn's card cost, the card tracker, his empty
         /// deck) answered as he does: its dialog clicked where it lies once it offers a click, else the overlay once it
@@ -478,14 +492,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(game.BackPlayer.HasActiveContextMenu || ModalStates.Instance.IsActive(), "the menu stayed open");
 
             // His menu's Profile shows the mob's profile, which its Back, clicked where it lies, closes.
-            Pointer.Click(BoardCreatureTests.OnScreen(game.BackPlayer.Portrait));
-            Assert.True(game.BackPlayer.HasActiveContextMenu, "the seat sees no menu open");
-            Pointer.Click(PlayMenuTests.OnTheScreen(game.BackPlayer.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>()
-                .Single(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true).text == Localization.Get("ContextMenu_Profile"))));
-            Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled, 10), "no profile");
-            Assert.True(PlayerProfileDetailsPanel.Instance.IsMob);
-            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.BackButton.Instance));
-            Assert.True(Engine.RunUntil(() => !PlayerProfileDetailsPanel.Instance.isActiveAndEnabled && !ModalStates.Instance.IsActive(), 5), "the profile stayed open");
+            ProfileShownAndClosed(game.BackPlayer, profile => profile.IsMob);
             int turn = game.SGame.Turn;
             Pointer.Click(BoardCreatureTests.OnScreen(me.endTurnButton));
             Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), "the turn did not end");

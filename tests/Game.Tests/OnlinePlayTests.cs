@@ -462,14 +462,7 @@ namespace BrisaTec.Ccg.Tests
                 // profile, whose Back, clicked where it lies, closes it; then (the other ending his turn first if it is his) End Turn,
                 // clicked where it lies, ends the user's turn.
                 Player back = game.BackPlayer;
-                Pointer.Click(BoardCreatureTests.OnScreen(back.Portrait));
-                Assert.True(back.HasActiveContextMenu, "the seat sees no menu open");
-                XButton profileItem = back.Portrait.ContextMenu.Content.GetComponentsInChildren<XButton>().Single(i => i.GetComponentInChildren<UnityEngine.UI.Text>(true).text == Localization.Get("ContextMenu_Profile"));
-                Pointer.Click(PlayMenuTests.OnTheScreen(profileItem));
-                Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled
-                    && PlayerProfileDetailsPanel.Instance.NameField.text == "Second", 10), "no profile of the other");
-                Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.BackButton.Instance));
-                Assert.True(Engine.RunUntil(() => !PlayerProfileDetailsPanel.Instance.isActiveAndEnabled && !ModalStates.Instance.IsActive(), 5), "the profile stayed open");
+                BoardTests.ProfileShownAndClosed(back, profile => profile.NameField.text == "Second");
                 if (!GameController.CanPerformNormalTurnActions(front.Index))
                     foreach (EndTurnStage stage in new[] { EndTurnStage.Ready, EndTurnStage.Hard })
                         second.Send(new GameActionMessage_FeCl(0, game.GameSetup.id, 0, back.Index, GameAction.BuildEndTurn(game.SGame.GetPlayer(back.Index), stage), 0, 0, 0));

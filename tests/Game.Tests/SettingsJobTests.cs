@@ -135,19 +135,18 @@ namespace BrisaTec.Ccg.Tests
         private static OptionsNetworkPanel OpenNetworkOptions()
         {
             EscapeMenu escape = MainMenu2.Instance.EscapeMenu;
-            for (int open = 0; open < 2; open++)
+            void Escape()
             {
-                if (open > 0)
-                {
-                    Pointer.Click(PlayMenuTests.OnTheScreen(escape.Resume.Instance));
-                    Assert.True(EngineLoop.RunUntil(() => !escape.gameObject.activeInHierarchy, 60), "Resume did not close the escape menu");
-                }
                 Input.SetKey(KeyCode.Escape, true);
                 EngineLoop.RunFrame();
                 Input.SetKey(KeyCode.Escape, false);
                 EngineLoop.RunUntil(() => escape.gameObject.activeInHierarchy, 60);
                 Assert.True(escape.gameObject.activeInHierarchy, "the escape menu did not open");
             }
+            Escape();
+            Pointer.Click(PlayMenuTests.OnTheScreen(escape.Resume.Instance));
+            Assert.True(EngineLoop.RunUntil(() => !escape.gameObject.activeInHierarchy, 60), "Resume did not close the escape menu");
+            Escape();
             Pointer.Click(PlayMenuTests.OnTheScreen(escape.Options.Instance));
             Assert.True(EngineLoop.RunUntil(() => OptionsPanel.Instance != null, 60));
             OptionsNetworkPanel page = OptionsPanel.Instance.GetComponentInChildren<OptionsNetworkPanel>(true);

@@ -657,7 +657,7 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// The local player dropped the card on his mana bar: burn it through the rules.
+        /// The local player dropped the card on his mana bar: burn it through the rules; a refused one goes back to the hand.
         /// </summary>
         public void BurnFromUi()
         {
@@ -672,7 +672,9 @@ namespace BrisaTec.Ccg
             }
             ThreatenBurn(false);
             SetState(CardState.Burning);
-            GamePerformer.Instance.Perform(owner, GameAction.BuildBurn(scard), true, true);
+            if (GamePerformer.Instance.Perform(owner, GameAction.BuildBurn(scard), true, true) != null) {
+                SnapBackToHand();
+            }
         }
 
         public bool CanBeCast()

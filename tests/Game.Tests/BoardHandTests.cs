@@ -30,6 +30,21 @@ namespace BrisaTec.Ccg.Tests
         }
 
         [Fact]
+        public void ACardDroppedOnAFullManaBarGoesBackToTheHandAndIsStillCast()
+        {
+            GameController game = BoardTests.PuzzlePasted("p1 hand: EmberImp\np1 deck: EmberImp\np1 gems: rrrrrrrrrrrr\np2 deck: TideSprite\n");
+            Card card = InHand(game, "EmberImp");
+            Pointer.Drag(card.gameObject, game.LocalPlayer.ManaBar.dropZone.gameObject);
+            // The rules refuse a thirteenth gem: the card lies back in the hand, where the pointer reaches it, and is cast from there.
+            Assert.True(Engine.RunUntil(() => card.State == CardState.IdleInHand, 30));
+            BoardCreatureTests.OnScreen(card);
+            Lane lane = game.LocalPlayer.GetLaneByIndex(2);
+            Pointer.Drag(card.gameObject, lane.gameObject);
+            Assert.True(Engine.RunUntil(() => GamePerformer.Instance.PresentationQueueEmpty && lane.CreatureInLane != null, 30));
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
         public void ACardDraggedWhileTheBoardShowsTheOpponentsTurnGoesBackToTheHand()
         {
             BoardTests.MainMenuClient();

@@ -117,11 +117,11 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Places Stone Mother once: first next to an own creature and within one lane of an
         /// opposing creature, then next to any own creature, then in an opposing creature's lane,
-        /// then beside one.
+        /// then beside one, then (no creature on the board) in the middle lane; only when its cost can be paid.
         /// </summary>
         private GameAction TrySummonBlocker(SPlayer splayer, SPlayer opponent)
         {
-            if (splayer.mana[(int)ManaType.Clear] > 0)
+            if (splayer.hand.Exists(card => card.CardGuid == StoneMotherCardGuid && splayer.CanPayCastingCost(card)))
             {
                 SCard cardToSummon = null;
                 //summon stone mother, if we don't have one already. 
@@ -198,6 +198,11 @@ namespace BrisaTec.Ccg
                         {
                             return GameAction.BuildSummon(cardToSummon, splayer.TeamIndex, screature.Lane + 1);
                         }
+                    }
+                    //then the middle lane (no creature on the board)
+                    if (splayer.CanSummonInLane(cardToSummon, splayer.Lanes.Count / 2))
+                    {
+                        return GameAction.BuildSummon(cardToSummon, splayer.TeamIndex, splayer.Lanes.Count / 2);
                     }
                 }
             }

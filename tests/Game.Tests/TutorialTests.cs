@@ -408,9 +408,9 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>
         /// Story003's first turn as he plays it (the opponent moves first): the dialog asks him to
         /// zoom in on the muse, and his right click does (zoomed then looks at it, at the zoom target) and puts it back in its place;
-        /// he burns a card, summons the muse in the fourth lane and ends the turn.
+        /// he burns a card, summons the muse in the fourth lane and ends the turn (or, not to summon, ends it once the muse is back).
         /// </summary>
-        static void TheThirdMissionsFirstTurn(GameController game, Action<Card> zoomed)
+        static void TheThirdMissionsFirstTurn(GameController game, Action<Card> zoomed, bool summon = true)
         {
             Player me = game.LocalPlayer;
             Assert.True(Engine.RunUntil(() => me.IsCurrentTurn && TutorialController.IsTutorialActive(), 60), "his first turn's step did not begin");
@@ -432,6 +432,8 @@ namespace BrisaTec.Ccg.Tests
             SaysAndClick("Power");
             Assert.Equal(1, ClientController.Instance.SHints.Get(Hint.Power));
             Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && !TutorialController.IsTutorialActive() && !Texts().Contains(Loc("Hint_Power")), 10));
+            if (!summon)
+                return;
             Pointer.Drag(muse.gameObject, me.Team.GetLaneByIndex(3).gameObject);
             Assert.True(Engine.RunUntil(() => BoardTests.UsersTurn(game) && me.Creatures.Any(), 20));
             Pointer.Click(me.endTurnButton.gameObject);
@@ -459,6 +461,22 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(1, ClientController.Instance.SHints.Get(Hint.Power));
             Assert.Contains("cast2", done);
             Assert.Contains(Loc("Game3_LaneEnchantmentCastStoneMother0"), shown);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        [Fact]
+        public void TheThirdMissionsOpponentEndsItsSecondTurnWithTheStoneMotherInPlayThoughTheUserSummonedNothing()
+        {
+            GameController game = FromTheStoryPanel(MissionDatabase.Story003Guid, MissionDatabase.Story001Guid, MissionDatabase.Story002Guid);
+            TheThirdMissionsFirstTurn(game, muse => { }, summon: false);
+            Player me = game.LocalPlayer;
+            Pointer.Click(me.endTurnButton.gameObject);
+            // Her second turn ends with the Stone Mother in play: his turn's step tells of her defence.
+            Assert.True(Engine.RunUntil(() => game.SGame.Turn == 3 && me.IsCurrentTurn, 60), "her second turn did not end");
+            Says("Game3_Defender0", Localization.Get("StoneMother"));
+            Assert.Contains(me.Opposite.Creatures, c => c.Name == "StoneMother");
+            // He follows the steps and plays on to the game's end: she ends each of her turns.
+            FollowTheTutorial(game, ownMovesFrom: 2);
             StandAloneClient.AssertNoErrors();
         }
 

@@ -193,6 +193,7 @@ namespace BrisaTec.Ccg.Start
             }
             if (escape.Options == null)
                 return null;
+            EngineLoop.RunUntil(() => escape.Options.Instance.IsInteractable(), 60);
             escape.Options.Instance.Click();
             if (!EngineLoop.RunUntil(() => OptionsPanel.Instance != null, 60))
                 return null;

@@ -57,13 +57,16 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<OptionsNetworkPanel>(network => network.StandAloneProfileDropdown.gameObject.AddComponent<LocalProfiles>());
             // The escape menu's Options, Missions (the quick launch's label for the daily missions it opens), Guide and
             // Resume buttons carry their labels (the code sets the others'). The menu (the board's and the main menu's) lies at
-            // the screen's middle with its buttons in a column.
+            // the screen's middle with its buttons in a column; they and its match id lie in its faded group, which takes the
+            // pointer no more while a submenu shows over it.
             SceneKit.Shape<EscapeMenu>(menu =>
             {
                 menu.transform.localPosition = BoardShapes.ScreenMiddle;
                 ProxyButton[] column = { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend };
                 for (int i = 0; i < column.Length; i++)
                     column[i].transform.localPosition = new Vector3(0f, 275f - 110f * i, 0f);
+                foreach (Component part in new Component[] { menu.MatchId, menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend })
+                    part.transform.SetParent(menu.LerpToggleCanvasGroup.transform, false);
                 menu.Options.Text = "Menu_Options";
                 menu.Missions.Text = "QuickLaunch_DailyMissionsButton";
                 menu.Guide.Text = "Menu_Guide";

@@ -257,7 +257,8 @@ namespace BrisaTec.Ccg.Tests
                 {
                     if (language != null)
                     {
-                        Menu.OnBackButtonPressed();
+                        if (!Menu.EscapeMenu.gameObject.activeInHierarchy)
+                            Menu.OnBackButtonPressed();
                         EngineLoop.RunFrame();
                         Menu.EscapeMenu.Options.Instance.Click();
                         Assert.True(Engine.RunUntil(() => OptionsPanel.Instance != null && OptionsPanel.Instance.gameObject.activeInHierarchy, 5), "no options");
@@ -348,7 +349,7 @@ namespace BrisaTec.Ccg.Tests
         {
             LogInFromTheLoginScreen();
             Menu.OnBackButtonPressed();
-            Assert.True(Engine.RunUntil(() => Menu.EscapeMenu.gameObject.activeInHierarchy, 5), "no escape menu");
+            Assert.True(Engine.RunUntil(() => Menu.EscapeMenu.Concede.Instance.IsInteractable(), 5), "no escape menu");
             Menu.EscapeMenu.Concede.Instance.Click();
             Assert.Equal(Localization.Get("MainMenu_LogoutConfirmation"), GameDialog.CurrentText);
             Assert.True(StandAloneClient.ClickDialog(0));

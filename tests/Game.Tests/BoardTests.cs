@@ -272,9 +272,18 @@ namespace BrisaTec.Ccg.Tests
             }
             SGame suspended = game.SGame;
 
-            // The board's menu button opens the escape menu; Suspend leaves the game saved, the brawl tile continues it (each clicked where it lies).
-            Pointer.Click(PlayMenuTests.OnTheScreen(UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance));
-            Pointer.Click(PlayMenuTests.OnTheScreen(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance));
+            // The board's menu button opens the escape menu; its Missions fades it behind the daily missions, where a click at Concede's
+            // place reaches the overlay under them, not the faded Concede; the menu button closes both. Opened again, its Suspend leaves
+            // the game saved, the brawl tile continues it (each clicked where it lies).
+            ProxyButton button = UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton");
+            EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
+            Pointer.Click(PlayMenuTests.OnTheScreen(button.Instance));
+            Pointer.Click(PlayMenuTests.OnTheScreen(menu.Missions.Instance));
+            Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance, Pointer.ScreenPoint(menu.Concede.Instance.gameObject)));
+            Pointer.Click(PlayMenuTests.OnTheScreen(button.Instance));
+            Assert.True(Engine.RunUntil(() => !menu.gameObject.activeSelf, 5), "the escape menu did not close");
+            Pointer.Click(PlayMenuTests.OnTheScreen(button.Instance));
+            Pointer.Click(PlayMenuTests.OnTheScreen(menu.Suspend.Instance));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
             game = PlayMenuTests.BrawlStarted();
             Assert.Equal(suspended.GameId, game.SGame.GameId);

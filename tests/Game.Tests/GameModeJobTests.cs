@@ -110,6 +110,7 @@ namespace BrisaTec.Ccg.Tests
             // The board's menu button, then the escape menu's Concede.
             Player front = game.FrontPlayer;
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EngineLoop.RunFrame();
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10));
             Assert.True(game.SGame.players[game.BackPlayer.Index].IsWinner);

@@ -356,6 +356,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != game && GameController.Instance.IsGameStarted
                 && GameController.Instance.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EngineLoop.RunFrame();
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.Click();
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging && MainMenu2.Instance != null, 30));
             Assert.Equal("Story", client.CurrentScene.SubScene);

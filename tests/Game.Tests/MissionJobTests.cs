@@ -133,6 +133,7 @@ namespace BrisaTec.Ccg.Tests
                 return false;
             }, 120), "the opponent played no creature");
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            UnityEngine.EngineLoop.RunFrame();
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
             Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10), "the concede did not end the game");
             Assert.False(game.SGame.GetPlayer(game.LocalPlayer.Index).IsWinner);

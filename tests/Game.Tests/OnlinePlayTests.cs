@@ -224,6 +224,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => played.Zoomed && !played.LerpToggle.IsLerping, 5));
             Assert.All(faceParts(played).Where(p => !(p is TMPro.TextMeshPro t) || t.text != ""), p => Assert.True(p.gameObject.activeInHierarchy, played.CardData.name + " does not draw its " + p.name));
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EngineLoop.RunFrame();
             // The server's game is not suspended: the menu offers no Suspend.
             Assert.False(UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Suspend.Instance.gameObject.activeInHierarchy, "Suspend is offered online");
             UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
@@ -473,6 +474,7 @@ namespace BrisaTec.Ccg.Tests
 
                 // The escape menu's Concede: the server relays it, its copy ends, both get the result.
                 UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+                EngineLoop.RunFrame();
                 UnityEngine.Object.FindObjectOfType<EscapeMenu>(true).Concede.Instance.Click();
                 Assert.NotNull(second.Wait<GameActionMessage_FeCl>(10, m => m.Action.type == GameAction.Type.Concede && m.PlayerIndex == front.Index));
                 GameResult_FeCl result = second.Wait<GameResult_FeCl>();

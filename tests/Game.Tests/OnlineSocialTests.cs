@@ -565,7 +565,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.NotNull(follower.Wait<SocialAction_FeCl>(10, m => m.Action == SocialAction.Follow));
                 // The player's Log Out, from the main menu's escape menu and its confirmation: his follower hears he went offline.
                 MainMenu2.Instance.OnBackButtonPressed();
-                Assert.True(Until(() => MainMenu2.Instance.EscapeMenu.gameObject.activeInHierarchy), "no escape menu");
+                Assert.True(Until(() => MainMenu2.Instance.EscapeMenu.Concede.Instance.IsInteractable()), "no escape menu");
                 MainMenu2.Instance.EscapeMenu.Concede.Instance.Click();
                 Assert.True(StandAloneClient.ClickDialog(0));
                 SocialNotify_FeCl offline = follower.Wait<SocialNotify_FeCl>(10, n => n.Type == SocialNotify.Logout);

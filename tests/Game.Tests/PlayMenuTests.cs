@@ -213,6 +213,7 @@ namespace BrisaTec.Ccg.Tests
 
             // The board's menu button opens the escape menu; Suspend leaves the game saved.
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EngineLoop.RunFrame();
             EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
             Assert.True(menu.gameObject.activeSelf && menu.Suspend.gameObject.activeSelf);
             menu.Suspend.Instance.Click();

@@ -109,6 +109,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun
                 && GamePerformer.Instance.PresentationQueueEmpty, 30), "no game started");
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            EngineLoop.RunFrame();
             EscapeMenu escape = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
             Assert.Equal("SUSPEND", Shown(escape.Suspend));
             escape.Suspend.Instance.Click();

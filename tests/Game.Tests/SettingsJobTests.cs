@@ -140,7 +140,7 @@ namespace BrisaTec.Ccg.Tests
                 Input.SetKey(KeyCode.Escape, true);
                 EngineLoop.RunFrame();
                 Input.SetKey(KeyCode.Escape, false);
-                EngineLoop.RunUntil(() => escape.gameObject.activeInHierarchy, 60);
+                EngineLoop.RunUntil(() => escape.Resume.Instance.IsInteractable(), 60);
                 Assert.True(escape.gameObject.activeInHierarchy, "the escape menu did not open");
             }
             Escape();

@@ -56,7 +56,7 @@ namespace BrisaTec.Ccg.Tests
         {
             UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
             EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
-            Assert.True(menu.gameObject.activeSelf);
+            Assert.True(Engine.RunUntil(() => button(menu).Instance.IsInteractable(), 5), "the escape menu did not show");
             Assert.All(new[] { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend }, b => Assert.False(string.IsNullOrEmpty(b.Text), b.name + " has no label"));
             button(menu).Instance.Click();
         }

@@ -178,6 +178,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.MainCamera();
             SceneKit.EventSystem();
             GameObject canvas = SceneKit.Canvas("MainMenuCanvas");
+            canvas.AddComponent<GraphicRaycaster>();
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<TopBar>(SceneKit.Child(canvas, "TopBar"));
             // The rewards screen of a claim opens on the overlay camera's canvas.
@@ -203,6 +204,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.MainCamera();
             SceneKit.EventSystem();
             GameObject canvas = SceneKit.Canvas(scene.name + "Canvas");
+            canvas.AddComponent<GraphicRaycaster>();
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<TopBar>(SceneKit.Child(canvas, "TopBar"));
             SceneKit.Add(SceneKit.Child(canvas, controller.Name), controller);

@@ -184,6 +184,9 @@ namespace BrisaTec.Ccg.Start
             // The rewards screen of a claim opens on the overlay camera's canvas.
             BoardShapes.Overlay(canvas);
             MainMenu2 menu = SceneKit.Add<MainMenu2>(canvas);
+            // The panels it loads lie at the screen's middle; its own buttons in a column at its left edge, the TopBar along its top.
+            foreach (Transform parent in new[] { menu.LoadInPanelParent, menu.WelcomeLoadInPanelParent, menu.BandLoadInPanelParent })
+                parent.localPosition = BoardShapes.ScreenMiddle;
             // The band's cards (the paths and powers) show their tooltips through the scene's tooltip manager.
             MenuShapes.TooltipManager(menu.BandLoadInPanelParent);
             // Beside the main menu's buttons, the lessons button: its saved click loads the tutorial lessons menu.

@@ -151,8 +151,9 @@ namespace BrisaTec.Ccg.Start
                 for (int i = 0; panel.PipsPanel != null && i < 3; i++)
                     if (panel.PipsPanel.transform.Find("Pip" + i) == null)
                         SceneKit.Child(panel.PipsPanel, "Pip" + i).AddComponent<Image>();
-                // Its Enter and Next Battle buttons are given translated text.
+                // Its Enter and Next Battle buttons are given translated text; its buttons lie in a row below its middle.
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
+                DraftShapes.RunButtons(panel.ButtonB, panel.ButtonA, panel.RewardsButton, panel.BackButton);
             });
             SceneKit.Shape<ArenaPanel>(panel =>
             {
@@ -161,6 +162,10 @@ namespace BrisaTec.Ccg.Start
                 for (int i = 0; i < panel.UnknownAntagonistImage.Length; i++)
                     panel.UnknownAntagonistImage[i] = panel.UnknownAntagonistImage[i] ?? new Texture2D(1, 1);
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
+                // Its match panel's buttons (the bout's Play, Cancel) lie in a row below its own.
+                DraftShapes.RunButtons(panel.ButtonB, panel.ButtonA, panel.RewardsButton, panel.BackButton);
+                panel.MatchPanelInstance.Button0.transform.localPosition = new Vector3(-125f, -420f, 0f);
+                panel.MatchPanelInstance.Button1.transform.localPosition = new Vector3(125f, -420f, 0f);
             });
 
             // The casting choice panel starts hidden, as the board's saved scene has it, at the screen's

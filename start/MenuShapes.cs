@@ -618,7 +618,7 @@ namespace BrisaTec.Ccg.Start
         /// from its middle so that a canvas unit is a pixel; the tooltip cameras see what it sees,
         /// and their contents lie on the canvas. False for a canvas drawn otherwise.
         /// </summary>
-        private static bool DrawnByCamera(Canvas canvas)
+        internal static bool DrawnByCamera(Canvas canvas)
         {
             if (canvas == null || canvas.renderMode != RenderMode.ScreenSpaceOverlay || canvas.worldCamera == null)
                 return false;

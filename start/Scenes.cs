@@ -332,8 +332,12 @@ namespace BrisaTec.Ccg.Start
             SceneKit.MainCamera();
             SceneKit.EventSystem();
             GameObject canvas = SceneKit.Canvas("TutorialMenuCanvas");
+            canvas.AddComponent<GraphicRaycaster>();
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
-            SceneKit.Add<TutorialMenuController>(canvas);
+            TutorialMenuController lessons = SceneKit.Add<TutorialMenuController>(canvas);
+            // Its Play and Back buttons lie in a row below the screen's middle.
+            lessons.transform.Find("Play").localPosition = new Vector3(810f, 240f, 0f);
+            lessons.transform.Find("Back").localPosition = new Vector3(1110f, 240f, 0f);
             XDebug.Log("Start: built scene {0}", scene.name);
         }
 

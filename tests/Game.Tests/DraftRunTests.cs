@@ -52,7 +52,7 @@ namespace BrisaTec.Ccg.Tests
                     since = DateTime.UtcNow;
                 return frames > 12 && DateTime.UtcNow - since > TimeSpan.FromSeconds(0.2);
             }, seconds), what + " is not offered");
-            b.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(b.Instance));
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace BrisaTec.Ccg.Tests
                 if (cards.Length > 0)
                     cards[clicks++ % cards.Length].OnPointerClick(Click(PointerEventData.InputButton.Right));
                 else if (options.BeginButton.gameObject.activeInHierarchy && options.BeginButton.Interactable)
-                    options.BeginButton.Instance.Click();
+                    Pointer.Click(PlayMenuTests.OnTheScreen(options.BeginButton.Instance));
                 return false;
             }, 180), "the draft did not end in the deck editor");
         }
@@ -114,7 +114,7 @@ namespace BrisaTec.Ccg.Tests
                     Card card = RewardsController.Instance.CardTargetCard.GetComponentInChildren<Card>();
                     if (card != null && card.CardData.Abilities.Length > 0)
                         Assert.False(string.IsNullOrEmpty(card.cardText.text), card.CardData.name + " shows no text");
-                    RewardsController.Instance.OnPointerClick(Click());
+                    Pointer.Click(PlayMenuTests.OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                 }
                 return winLose.LerpToggleButtonPanel.IsOn && new[] { winLose.ButtonLeft, winLose.ButtonCenter, winLose.ButtonRight }.Any(b => b.gameObject.activeSelf && b.Text != "");
             }, 30), "the end-of-game screen showed no buttons");
@@ -154,7 +154,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(Engine.RunUntil(() => stageWon(stage), 20), "no result of bout " + stage);
                 string next = stage == stages - 1 || fromPanel ? "WinLose_MainMenu" : stage == stages - 2 ? "WinLose_FinalBout" : "WinLose_NextBout" + (stage + 1);
                 Assert.NotNull(Shown(winLose, next));
-                Shown(winLose, next).Instance.Click();
+                Pointer.Click(PlayMenuTests.OnTheScreen(Shown(winLose, next).Instance));
                 Assert.True(Engine.RunUntil(() => !GameController.IsInstantiated || GameController.Instance != game, 30));
             }
 
@@ -178,7 +178,7 @@ namespace BrisaTec.Ccg.Tests
             ProxyButton button = GauntletPanel.Instance.ButtonA;
             Assert.Equal(Localization.GetFormatted("Next Battle", "Fight " + (stage + 1)), button.Text);
             Assert.Equal(button.Text.ToUpper(), button.Instance.GetComponentInChildren<Text>().text);
-            button.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(button.Instance));
         }
 
         /// <summary>The rewards screen's rewards are clicked through until it closes.</summary>
@@ -187,7 +187,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() =>
             {
                 if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
-                    RewardsController.Instance.OnPointerClick(Click());
+                    Pointer.Click(PlayMenuTests.OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                 return done();
             }, 30), "the rewards did not close");
         }
@@ -213,7 +213,7 @@ namespace BrisaTec.Ccg.Tests
             {
                 ProxyButton play = new[] { panel.Button0, panel.Button1 }.FirstOrDefault(b => b.gameObject.activeInHierarchy && b.Interactable && b.Text == "PLAY");
                 if (play != null)
-                    play.Instance.Click();
+                    Pointer.Click(PlayMenuTests.OnTheScreen(play.Instance));
                 return GameController.IsGameValid && GameController.Instance.IsGameStarted;
             }, 60), "no game started");
             return GameController.Instance;
@@ -253,16 +253,16 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(MatchType.Arena, game.MatchType);
             WinLoseController winLose = OpponentConcedes(game);
             Assert.True(Engine.RunUntil(() => client.ArenaState.Wins == 1, 20), "no bout result");
-            Shown(winLose, "WinLose_Requeue").Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(Shown(winLose, "WinLose_Requeue").Instance));
             Assert.True(Engine.RunUntil(() => client.InMatchQueue || client.IsMatchOnDeck, 10), "not queued again");
-            Shown(winLose, "WinLose_MainMenu").Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(Shown(winLose, "WinLose_MainMenu").Instance));
             Assert.True(Engine.RunUntil(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.gameObject.activeInHierarchy && !client.IsSceneChanging, 30), "not back on the arena");
             GameController second = BoutStarted(ArenaPanel.Instance.MatchPanelInstance);
             Assert.NotEqual(game.GameSetup.id, second.GameSetup.id);
             winLose = OpponentConcedes(second);
             Assert.True(Engine.RunUntil(() => client.ArenaState.Wins == 2, 20), "no result of the second bout");
 
-            Shown(winLose, "WinLose_MainMenu").Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(Shown(winLose, "WinLose_MainMenu").Instance));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
             ClickWhenReady(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.RewardsButton.Text == "Abandon Arena" ? ArenaPanel.Instance.RewardsButton : null, "Abandon Arena");
             Assert.True(Engine.RunUntil(() => StandAloneClient.ClickDialog(0), 10), "no confirmation");

@@ -298,7 +298,7 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
 
             // Play starts the first lesson; its opponent gives up.
-            menu.transform.Find("Play").GetComponent<XButton>().Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(menu.transform.Find("Play").GetComponent<XButton>()));
             Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && GameController.Instance.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
             GameController game = GameController.Instance;
             Player back = game.BackPlayer;
@@ -314,7 +314,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(menu.LessonCarousels[1].activeSelf);
 
             // Back returns to the main menu.
-            Pointer.Click(menu.transform.Find("Back").gameObject);
+            Pointer.Click(PlayMenuTests.OnTheScreen(menu.transform.Find("Back").GetComponent<XButton>()));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && MainMenu2.IsInstantiated && !ClientController.Instance.IsSceneChanging, 30));
             EngineLoop.RunFrame();
             Assert.Equal(EPanel.Main, ClientController.Instance.CurrentPanel);

@@ -524,6 +524,13 @@ namespace BrisaTec.Ccg.Start
                 return;
             view.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, 500f);
+            view.gameObject.AddComponent<InFrontOfTheCamera>();
+        }
+
+        /// <summary>Puts a carousel, at its start, where its place in its panel lies in front of the camera, wherever the panel lies on the screen.</summary>
+        public class InFrontOfTheCamera : MonoBehaviour
+        {
+            private void Start() => transform.position = transform.localPosition;
         }
 
         /// <summary>A slug's box, a card's shape a unit high (the carousel scales a slug to its height), which its carousel's click finds.</summary>

@@ -38,7 +38,21 @@ namespace BrisaTec.Ccg.Start
                 if (pack.Art != null && pack.Art.transform.parent == pack.transform)
                     UnityEngine.Object.DestroyImmediate(pack.Art, true);
                 pack.Art = null;
+                // Its picture takes the pointer.
+                pack.gameObject.AddComponent<Image>();
             });
+            // The pack opening scene lies at the screen's middle: the stack of packs on its left, its count below it; the
+            // altar in the middle, its six cards in two rows above it, Done and Next Pack in a row below it.
+            SceneKit.Shape<PackOpeningController>(controller =>
+            {
+                controller.transform.localPosition = BoardShapes.ScreenMiddle;
+                controller.StacksParent.localPosition = new Vector3(-600f, 0f, 0f);
+                PackOpenAltar altar = controller.Altar;
+                Row(300f, altar.PackOpenCard0, altar.PackOpenCard1, altar.PackOpenCard2);
+                Row(150f, altar.PackOpenCard3, altar.PackOpenCard4, altar.PackOpenCard5);
+                Row(-300f, altar.DoneButton, altar.NextPackButton);
+            });
+            SceneKit.Shape<PackOpeningStack>(stack => stack.QuantityText.transform.localPosition = new Vector3(0f, -100f, 0f));
 
             // The altar's Done and Next Pack buttons put the revealed cards away, Next Pack then
             // opening the stack's next pack (their saved click events).
@@ -338,6 +352,23 @@ namespace BrisaTec.Ccg.Start
                     canvas.worldCamera = Camera.main;
             });
 
+            // The store's tiles stand in a row at its middle (its content's saved layout group), its info and error texts in a
+            // row below them; a tile's parts lie in a column on it, its title above its product art, its buy buttons below with
+            // their prices beside them; the redemption tile's code field lies above its Submit.
+            SceneKit.Shape<StorePanel>(panel =>
+            {
+                SceneKit.Add<Line>(panel.ScrollRect.content.gameObject).Step = new Vector3(350f, 0f, 0f);
+                Row(-350f, panel.InfoTitle, panel.InfoText, panel.ErrorText);
+            });
+            SceneKit.Shape<StoreTile>(tile =>
+            {
+                tile.ProductImage.transform.localPosition = Column(0f, tile.Title, tile.ProductButton, tile.Description, tile.BuyGoldButton, tile.BuyMythrilButton, tile.BuyUsdButton)[1];
+                tile.GoldPriceText.transform.localPosition = tile.BuyGoldButton.transform.localPosition + new Vector3(150f, 0f, 0f);
+                tile.MythrilPriceText.transform.localPosition = tile.BuyMythrilButton.transform.localPosition + new Vector3(150f, 0f, 0f);
+                tile.UsdPriceLabel.transform.localPosition = tile.BuyUsdButton.transform.localPosition + new Vector3(150f, 0f, 0f);
+            });
+            SceneKit.Shape<RedemptionCodeTile>(tile => Column(0f, tile.Title, tile.ProductButton, tile.ProxyCodeInputField, tile.ProxySubmitButton));
+
             // The quests band holds the progression panel; each of its tabs' panels holds its page.
             SceneKit.Shape<PlayerProgressionBandPanel>(band =>
             {
@@ -351,10 +382,17 @@ namespace BrisaTec.Ccg.Start
                 Page<PlayerAchievementsPanel>(panel.AchievementsPanel);
                 Page<PlayerLevelsPanel>(panel.LevelsPanel);
                 Page<PlayerMaatPanel>(panel.MaatPanel);
-                // Each tab button carries its label.
+                // Each tab button carries its label; the tabs lie in a row below the pages.
                 foreach (XToggle tab in new[] { panel.MissionsButton, panel.FactionsButton, panel.AchievementsButton, panel.LevelsButton, panel.MaatButton })
                     if (tab != null && tab.GetComponentInChildren<TextMeshProUGUI>(true) == null)
                         SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+                Row(-400f, panel.MissionsButton, panel.FactionsButton, panel.AchievementsButton, panel.LevelsButton, panel.MaatButton);
+            });
+            // The missions page's tiles stand in a row at its middle, the weekly chest above them; the achievements in a column.
+            SceneKit.Shape<DailyMissionsPanel>(panel =>
+            {
+                SceneKit.Add<Line>(panel.DailyMissionParent.gameObject).Step = new Vector3(350f, 0f, 0f);
+                panel.WeeklyChestMission.transform.localPosition = new Vector3(0f, 300f, 0f);
             });
             // One faction mission slot per faction, side by side, its background filling it; the page's
             // canvas raycaster finds the slot under the pointer. The reward lists' paddings (saved as Unity saves a RectOffset).
@@ -378,6 +416,7 @@ namespace BrisaTec.Ccg.Start
                     panel.gameObject.AddComponent<GraphicRaycaster>();
                 }
             });
+            SceneKit.Shape<PlayerAchievementsPanel>(panel => SceneKit.Add<Line>(panel.AchievementsScroll.content.gameObject).Step = new Vector3(0f, -120f, 0f));
             SceneKit.Shape<PlayerLevelsPanel>(panel => panel.PlayerLevelPadding = panel.PlayerLevelPadding ?? new RectOffset());
             SceneKit.Shape<PlayerMaatPanel>(panel => panel.MaatRewardPadding = panel.MaatRewardPadding ?? new RectOffset());
             // A reward row's sockets, one per reward a level or Maat step gives.
@@ -385,23 +424,27 @@ namespace BrisaTec.Ccg.Start
             {
                 if (slug.Rewards.Length == 0)
                     slug.Rewards = Enumerable.Range(0, 4).Select(i => SceneKit.Add<PlayerLevelSlugReward>(SceneKit.Child(slug.RewardsPanel, "Reward" + i))).ToArray();
-                // The Claim button shows with its panel, labelled.
+                // The Claim button shows with its panel, labelled, right of the row's rewards.
                 if (slug.ClaimButton != null && slug.ClaimPanel != null)
                     slug.ClaimButton.transform.SetParent(slug.ClaimPanel.transform, false);
+                slug.ClaimPanel.transform.localPosition = new Vector3(300f, 0f, 0f);
                 if (slug.ClaimButton != null)
                     slug.ClaimButton.Text = "Claim";
             });
-            // An achievement slug's Claim button calls the slug (its saved click event) and carries its label.
+            // An achievement slug's Claim button calls the slug (its saved click event) and carries its label; it lies right of the slug's texts.
             SceneKit.Shape<AchievementSlug>(slug =>
             {
                 SavedClick.Add(slug.ClaimButton, slug, "ClaimReward");
+                slug.ClaimButton.transform.localPosition = new Vector3(300f, 0f, 0f);
                 if (slug.ClaimButton != null)
                     slug.ClaimButton.Text = "Claim";
             });
-            // A mission tile's Claim and Reroll buttons call the tile (their saved click events) and
-            // carry their labels; its animator's Out clip ends in OnAnimatedOut, which the rewards panel waits for.
+            // A mission tile's Claim and Reroll buttons call the tile (their saved click events), carry their labels
+            // and lie below its texts; its animator's Out clip ends in OnAnimatedOut, which the rewards panel waits for.
             SceneKit.Shape<DailyMission>(mission =>
             {
+                mission.ClaimButton.transform.localPosition = new Vector3(0f, -150f, 0f);
+                mission.RerollButton.transform.localPosition = new Vector3(0f, -250f, 0f);
                 SavedClick.Add(mission.ClaimButton, mission, "Claim");
                 SavedClick.Add(mission.RerollButton, mission, "Reroll");
                 if (mission.ClaimButton != null)
@@ -426,20 +469,30 @@ namespace BrisaTec.Ccg.Start
             });
             // The reroll confirmation's button rerolls (its saved click event).
             SceneKit.Shape<DailyMissionRerollConfirmation>(confirmation => LabelledClick(confirmation, "DailyMissionReroll", confirmation, "OnRerollClicked"));
-            // The text input dialog's row of buttons (OK, Cancel and a third), given translated text.
+            // The text input dialog's row of buttons (OK, Cancel and a third), given translated text, below its input field.
+            // Made at the scene's root, it is a canvas of its own at the screen's middle, sorted over the others, whose raycaster
+            // finds its parts.
             SceneKit.Shape<TextInputDialog>(dialog =>
             {
+                dialog.gameObject.AddComponent<Canvas>().sortingOrder = 2;
+                dialog.gameObject.AddComponent<GraphicRaycaster>();
+                dialog.transform.localPosition = BoardShapes.ScreenMiddle;
                 if (dialog.Buttons.Length == 0)
                     dialog.Buttons = Enumerable.Range(0, 3).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
                 foreach (ProxyButton button in dialog.Buttons)
                     button.LocalizeText = false;
+                Row(-150f, dialog.Buttons);
             });
-            // The profile's middle pages (checked by name) with a tab each, its match history's padding;
-            // its Edit Name button carries its label; its Back button lies below its middle, clear of its other parts.
+            // The profile's middle pages (checked by name) with a tab each in a row above them, its match history's padding;
+            // its Edit Name button carries its label; its Back button lies below its middle, clear of its other parts, its own
+            // buttons in a column left of them, the ones for another player's or the account's links in a column right of them.
             SceneKit.Shape<PlayerProfileDetailsPanel>(panel =>
             {
                 panel.EditNameButton.Text = "EditName";
                 panel.BackButton.transform.localPosition = new Vector3(0f, -240f, 0f);
+                Column(-600f, panel.EditNameButton, panel.PortraitButton, panel.LogoutButton, panel.NotificationsButton);
+                Column(600f, panel.LinkToGoogleButton, panel.LinkToFacebookButton, panel.LinkToObvaBexButton, panel.FollowButton, panel.BlockButton);
+                panel.TabContainer.localPosition = new Vector3(0f, 350f, 0f);
                 if (panel.MiddlePanels.Length == 0 && panel.MiddlePanelScroll != null)
                 {
                     panel.MiddlePanels = new[] { "CollectionPanel", "MatchHistoryPanel", "EmotesPanel", "LorePanel", "PrivacyPanel" }
@@ -448,6 +501,7 @@ namespace BrisaTec.Ccg.Start
                     panel.MiddleTabs = panel.MiddlePanels.Select(page => SceneKit.Add<XToggle>(SceneKit.Child(panel.TabContainer.gameObject, page.name + "Tab"))).ToArray();
                     foreach (XToggle tab in panel.MiddleTabs)
                         SceneKit.Child(tab.gameObject, "Label").AddComponent<TextMeshProUGUI>();
+                    Row(0f, panel.MiddleTabs);
                 }
                 // The match history's context menu blocks the panel while it shows.
                 if (panel.ContextMenu != null)
@@ -591,6 +645,34 @@ namespace BrisaTec.Ccg.Start
                     if (((RectTransform)list.transform).sizeDelta != size)
                         ((RectTransform)list.transform).sizeDelta = size;
             }
+        }
+
+        /// <summary>Unity's layout pass over a row or column of tiles (a horizontal or vertical layout group): the shown tiles a step apart, the line at its middle.</summary>
+        public class Line : MonoBehaviour
+        {
+            public Vector3 Step;
+
+            private void LateUpdate()
+            {
+                List<Transform> shown = transform.Cast<Transform>().Where(tile => tile.gameObject.activeSelf).ToList();
+                for (int i = 0; i < shown.Count; i++)
+                    shown[i].localPosition = Step * (i - (shown.Count - 1) / 2f);
+            }
+        }
+
+        /// <summary>The parts in a column at x on their parent, 100 apart from the top down, the column at its middle height; their places.</summary>
+        private static Vector3[] Column(float x, params Component[] parts)
+        {
+            for (int i = 0; i < parts.Length; i++)
+                parts[i].transform.localPosition = new Vector3(x, 100f * ((parts.Length - 1) / 2f - i), 0f);
+            return parts.Select(part => part.transform.localPosition).ToArray();
+        }
+
+        /// <summary>The parts in a row at the height y on their parent, 300 apart, the row at its middle.</summary>
+        private static void Row(float y, params Component[] parts)
+        {
+            for (int i = 0; i < parts.Length; i++)
+                parts[i].transform.localPosition = new Vector3(300f * (i - (parts.Length - 1) / 2f), y, 0f);
         }
 
         /// <summary>Puts the parts under the panel that shows and hides them.</summary>

@@ -36,7 +36,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => (tile = StorePanel.Instance?.GetComponentsInChildren<StoreTile>()
                 .FirstOrDefault(t => t.StoreDisplayData.Name == "CardPackCore")) != null));
             Assert.NotNull(StorePanel.Instance.GetComponentInChildren<RedemptionCodeTile>());
-            tile.BuyGoldButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.BuyGoldButton.Instance));
             StandAloneClient.Frame();
             Assert.Equal(gold - 100, client.Gold);
             StandAloneClient.AssertNoErrors();
@@ -61,11 +61,11 @@ namespace BrisaTec.Ccg.Tests
             PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
             foreach (XToggle tab in new[] { panel.FactionsButton, panel.AchievementsButton, panel.LevelsButton, panel.MaatButton, panel.MissionsButton })
             {
-                tab.isOn = true;
+                Pointer.Click(PlayMenuTests.OnTheScreen(tab));
                 StandAloneClient.Frame();
             }
             DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
-            mission.ClaimButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(mission.ClaimButton.Instance));
             Assert.True(Engine.RunUntil(() => client.Gold > gold));
             Assert.Null(client.DailyMissionCollection.Get(winGames));
             StandAloneClient.AssertNoErrors();
@@ -78,17 +78,17 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.ProfileClick();
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             Assert.Null(UnityEngine.Object.FindObjectOfType<GameDialog>());
-            PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.EditNameButton.Instance));
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
             // No message box shows before its first message; a name too short is refused with its reason, the dialog staying open once its OK is clicked.
             TextInputDialog.Instance.Input.Instance.text = "A";
-            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TextInputDialog.Instance.Buttons[0].Instance));
             Assert.Equal("The name is too short.", GameDialog.CurrentText);
             Assert.True(StandAloneClient.ClickDialog(0));
             Assert.Null(GameDialog.CurrentText);
             Assert.True(TextInputDialog.Instance.gameObject.activeInHierarchy, "the name dialog closed");
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
-            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TextInputDialog.Instance.Buttons[0].Instance));
             Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));
             StandAloneClient.AssertNoErrors();
         }
@@ -99,7 +99,7 @@ namespace BrisaTec.Ccg.Tests
             MainMenu(save => save.Difficulty = GameDifficulty.Easy);
             MainMenu2.Instance.PlayerProfile.PortraitButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.EmotesPanel.Slots != null));
-            PlayerProfileDetailsPanel.Instance.MiddleTabs[2].isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.MiddleTabs[2]));
             StandAloneClient.Frame();
             EmotesDatabase emotes = WorldDatabase.Instance.GetEmotes();
             EmoteSlot slot = PlayerProfileDetailsPanel.Instance.EmotesPanel.Slots[0];
@@ -129,14 +129,14 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.PlayerProfile.MissionsButton.Instance.Click();
             Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
             PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
-            quests.AchievementsButton.isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(quests.AchievementsButton));
             AchievementSlug slug = null;
             Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
                 && slug.ClaimButton.gameObject.activeInHierarchy, 3));
             Assert.Equal(Localization.Get("Claim").ToUpper(), slug.ClaimButton.Instance.GetComponentInChildren<Text>().text);
             // Its Claim pays the level's 30 gold once; the slug then shows the next level's 10 wins.
             int gold = ClientController.Instance.Gold;
-            slug.ClaimButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
             Assert.True(Engine.RunUntil(() => ClientController.Instance.Gold == gold + 30 && !slug.ClaimButton.gameObject.activeInHierarchy, 3), "not paid");
             Assert.Equal(gold + 30, StandAloneClient.Saved().Gold);
             Assert.Equal(1, StandAloneClient.Saved().AchievementStateCollection.Single(a => a.Guid == guid).RewardClaimed);
@@ -388,7 +388,7 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.QuestsMenuClick();
             Assert.True(Engine.RunUntil(() => DailyMissionsPanel.Instance != null && DailyMissionsPanel.Instance.isActiveAndEnabled));
             StandAloneClient.Frame();
-            DailyMissionsPanel.Instance.WeeklyChestMission.OpenButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(DailyMissionsPanel.Instance.WeeklyChestMission.OpenButton.Instance));
             // The chest's rewards show on the rewards screen once its opening has played.
             Assert.True(Engine.RunUntil(() => client.PlayerData.Emblems == 7 - client.GameSettings.WeeklyChestEmblemCost && RewardsController.IsInstantiated));
             StandAloneClient.AssertNoErrors();

@@ -192,13 +192,13 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => DailyMissionsPanel.Instance != null && DailyMissionsPanel.Instance.isActiveAndEnabled));
             StandAloneClient.Frame();
             DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
-            mission.RerollButton.OnPointerClick(LeftClick);
+            Pointer.Click(PlayMenuTests.OnTheScreen(mission.RerollButton));
             DailyMissionRerollConfirmation confirmation = null;
             Assert.True(Engine.RunUntil(() => (confirmation = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, 2), "no confirmation");
             StandAloneClient.Frame();
             ProxyButton reroll = confirmation.GetComponentInChildren<ProxyButton>();
             Assert.Equal("DailyMissionReroll", reroll.Text);
-            reroll.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(reroll.Instance));
             Assert.True(Engine.RunUntil(() => client.DailyMissionCollection.Get(winGames) == null && UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>() == null, 3));
             Assert.NotEqual(winGames, mission.Guid);
             Assert.True(mission.Guid.IsValid);
@@ -214,23 +214,23 @@ namespace BrisaTec.Ccg.Tests
             PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
 
             // No Maat step is reached.
-            panel.MaatButton.isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(panel.MaatButton));
             MaatRewardSlug[] maat = null;
             Assert.True(Engine.RunUntil(() => (maat = panel.GetComponentsInChildren<MaatRewardSlug>()).Length > 0 && maat.All(row => !row.ClaimPanel.activeSelf), 3));
             Assert.DoesNotContain(maat, row => row.ClaimButton.gameObject.activeInHierarchy);
 
             // Level 2 is reached: its Claim pays, then the row shows no Claim.
-            panel.LevelsButton.isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(panel.LevelsButton));
             StandAloneClient.Frame();
             PlayerLevelSlug level2 = panel.GetComponentsInChildren<PlayerLevelSlug>().Single(row => row.RewardLevel == 2);
             Assert.True(level2.ClaimButton.gameObject.activeInHierarchy);
             int gold = client.Gold;
-            level2.ClaimButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(level2.ClaimButton.Instance));
             Assert.True(Engine.RunUntil(() => client.Gold == gold + 100 && RewardsController.IsInstantiated));
             Assert.True(Engine.RunUntil(() =>
             {
                 if (RewardsController.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
-                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                    Pointer.Click(PlayMenuTests.OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                 return level2.Panel.Interactable && !level2.ClaimPanel.activeSelf;
             }));
             Assert.DoesNotContain(panel.GetComponentsInChildren<PlayerLevelSlug>(), row => row.ClaimButton.gameObject.activeInHierarchy);
@@ -290,10 +290,10 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenu(home: home);
             MainMenu2.Instance.ProfileClick();
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
-            PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.EditNameButton.Instance));
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
-            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TextInputDialog.Instance.Buttons[0].Instance));
             Assert.True(Engine.RunUntil(() => client.PlayerData.Name == "Renamed"));
             StandAloneClient.Frame();
 
@@ -348,7 +348,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(Engine.RunUntil(() =>
                 {
                     if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
-                        RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                        Pointer.Click(PlayMenuTests.OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                     return winLose.LerpToggleButtonPanel.IsOn && winLose.ButtonCenter.gameObject.activeSelf && winLose.ButtonCenter.Text == next;
                 }, 60), "no " + next);
                 winLose.ButtonCenter.Instance.Click();

@@ -31,7 +31,7 @@ namespace BrisaTec.Ccg.Tests
             Await(() =>
             {
                 if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
-                    RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                    Pointer.Click(PlayMenuTests.OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                 return done();
             }, "the rewards shown");
         }
@@ -210,7 +210,7 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.PacksMenuClick();
             PackOpeningStack stack = null;
             Await(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null, "the pack scene");
-            stack.GetComponentInChildren<CardPack>().OnPointerClick(new PointerEventData(EventSystem.current));
+            Pointer.Click(PlayMenuTests.OnTheScreen(stack.GetComponentInChildren<CardPack>()));
             PackOpenCard[] slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>();
             Await(() => slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal), "the dealt cards");
             foreach (PackOpenCard slot in slots)
@@ -242,7 +242,7 @@ namespace BrisaTec.Ccg.Tests
             int packs = server.Player.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
             StoreTile tile = StoreTile<StoreTile>(t => t.StoreDisplayData.Name == "CardPackCore");
 
-            tile.BuyGoldButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.BuyGoldButton.Instance));
             Await(() => !tile.IsPurchasing && client.Gold == gold - 100, "purchase");
 
             Assert.Equal(gold - 100, server.Player.Gold);
@@ -261,7 +261,7 @@ namespace BrisaTec.Ccg.Tests
             int mythril = server.Player.Premium;
             StoreTile tile = StoreTile<StoreTile>(t => t.StoreDisplayData.Name == "Mythril100");
 
-            tile.BuyUsdButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.BuyUsdButton.Instance));
             Await(() => !tile.IsPurchasing, "purchase answer");
 
             Assert.Equal(Localization.Get("PaymentDisabledError"), tile.StorePanel.ErrorText.text);
@@ -278,7 +278,7 @@ namespace BrisaTec.Ccg.Tests
             server.Player.Gold = 50;
             StoreTile tile = StoreTile<StoreTile>(t => t.StoreDisplayData.Name == "CardPackCore");
 
-            tile.BuyGoldButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.BuyGoldButton.Instance));
             Await(() => !tile.IsPurchasing, "purchase reply");
 
             Assert.Equal(Localization.Get("Store_NotEnoughGold"), tile.StorePanel.ErrorText.text);
@@ -301,7 +301,7 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.QuestsMenuClick();
             Await(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null, "the quests band");
             PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
-            tab(panel).isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(tab(panel)));
             EngineLoop.RunFrame();
             return panel;
         }
@@ -319,7 +319,7 @@ namespace BrisaTec.Ccg.Tests
             QuestsTab(p => p.MissionsButton);
             WeeklyChestMission chest = DailyMissionsPanel.Instance.WeeklyChestMission;
             Await(() => Clickable(chest.OpenButton), "the chest's Open");
-            chest.OpenButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(chest.OpenButton.Instance));
             ClickThroughRewards(() => !ModalStates.Instance.IsActive(ModalState.StoreWeeklyChest));
 
             Assert.Equal(7 - cost, server.Player.Emblems);
@@ -344,10 +344,11 @@ namespace BrisaTec.Ccg.Tests
             QuestsTab(p => p.MissionsButton);
             DailyMission tile = null;
             Await(() => (tile = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().FirstOrDefault(m => m.Guid == held[0])) != null, "the mission tiles");
-            tile.Reroll();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.RerollButton));
             DailyMissionRerollConfirmation confirm = null;
             Await(() => (confirm = UnityEngine.Object.FindObjectOfType<DailyMissionRerollConfirmation>()) != null, "the reroll confirmation");
-            confirm.OnRerollClicked();
+            EngineLoop.RunFrame();
+            Pointer.Click(PlayMenuTests.OnTheScreen(confirm.GetComponentInChildren<ProxyButton>().Instance));
             Await(() => client.DailyMissionCollection.Get(held[0]) == null, "the rerolled mission");
             GUID rerolled = client.DailyMissionCollection.DailyMissions.Single(m => m.Guid.IsValid && !held.Contains(m.Guid)).Guid;
             Assert.Contains(server.Player.DailyMissionStateCollection.DailyMissions, m => m.Guid == rerolled);
@@ -363,7 +364,7 @@ namespace BrisaTec.Ccg.Tests
             QuestsTab(p => p.MissionsButton);
             Await(() => (tile = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().FirstOrDefault(m => m.Guid == held[1])) != null
                 && Clickable(tile.ClaimButton), "the claim button");
-            tile.ClaimButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.ClaimButton.Instance));
             ClickThroughRewards(() => client.Gold > gold);
             Assert.Equal(server.Player.Gold, client.Gold);
             Assert.Null(client.DailyMissionCollection.Get(held[1]));
@@ -464,7 +465,7 @@ namespace BrisaTec.Ccg.Tests
         {
             T slug = null;
             Await(() => (slug = panel.GetComponentsInChildren<T>().FirstOrDefault(r => r.RewardLevel == level)) != null && Clickable(slug.ClaimButton), "the reward row's Claim");
-            slug.ClaimButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
             ClickThroughRewards(done);
         }
 
@@ -480,7 +481,7 @@ namespace BrisaTec.Ccg.Tests
             // until the screen goes (it covers the band until then).
             PlayerProgressionPanel quests = QuestsTab(p => p.LevelsButton);
             Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100 && !SceneSingleton<RewardsController>.IsInstantiated);
-            quests.MaatButton.isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(quests.MaatButton));
             Claim<MaatRewardSlug>(quests.MaatPanel, 1, () => client.Gold == gold + 150);
             Assert.Equal(gold + 150, server.Player.Gold);
             Assert.True(server.Player.ClaimedLevelRewards.Get(2));
@@ -507,7 +508,7 @@ namespace BrisaTec.Ccg.Tests
             PlayerProgressionPanel quests = QuestsTab(p => p.AchievementsButton);
             AchievementSlug slug = null;
             Await(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null && Clickable(slug.ClaimButton), "the achievement's Claim");
-            slug.ClaimButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
             Await(() => client.Gold == gold + 30 && slug.AchievementState.RewardClaimed == 1, "the new player data");
             Assert.Equal(gold + 30, server.Player.Gold);
             Assert.False(slug.ClaimButton.Instance.IsActive());
@@ -542,7 +543,7 @@ namespace BrisaTec.Ccg.Tests
         {
             tile.ProxyCodeInputField.Instance.text = code;
             EngineLoop.RunFrame();
-            tile.ProxySubmitButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile.ProxySubmitButton.Instance));
         }
 
         [Fact]
@@ -579,10 +580,10 @@ namespace BrisaTec.Ccg.Tests
             // The main menu's profile: its edit-name button, the name typed, OK.
             MainMenu2.Instance.ProfileClick();
             Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name, "the profile");
-            PlayerProfileDetailsPanel.Instance.EditNameButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.EditNameButton.Instance));
             Await(() => TextInputDialog.Instance != null, "the name dialog");
             TextInputDialog.Instance.Input.Instance.text = "Renamed";
-            TextInputDialog.Instance.Buttons[0].Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TextInputDialog.Instance.Buttons[0].Instance));
             Await(() => server.Player.Name == "Renamed" && PlayerProfileDetailsPanel.Instance.NameField.text == "Renamed", "the new name");
 
             // The portrait picker, EmoteSlot, CardInfoPanel's favourite card, the options'

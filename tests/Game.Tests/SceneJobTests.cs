@@ -200,7 +200,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.NotNull(pack);
             // Its type's art (CardPacks/Core), whose Open animation tells the pack it has opened.
             Assert.NotNull(pack.GetComponentInChildren<CardPackArt>());
-            pack.OnPointerClick(new PointerEventData(EventSystem.current));
+            Pointer.Click(PlayMenuTests.OnTheScreen(pack));
             PackOpenCard[] slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>();
             Assert.True(Engine.RunUntil(() => slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal)));
 
@@ -221,7 +221,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(packs - 1, TopBar.Instance.BoosterCounter.TargetValue);
 
             // Done hides the cards; back returns to the main menu.
-            altar.DoneButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(altar.DoneButton.Instance));
             Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.PackOpenRevealCards)));
             PackOpeningController.Instance.OnBackButtonPressed();
             Assert.True(Engine.RunUntil(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.Main));

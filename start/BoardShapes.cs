@@ -136,6 +136,8 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<PuzzlePanel>(panel =>
             {
                 panel.OKButton.Text = "OK";
+                panel.OKButton.transform.localPosition = PlayShapes.Below;
+                panel.ImportButton.transform.localPosition = PlayShapes.Below + new Vector3(300f, 0f, 0f);
                 if (panel.ScrollList != null)
                     panel.ScrollList.ListItemPrefab = SceneKit.Prefab(typeof(PuzzleSlug), 1).GetComponent<PuzzleSlug>();
             });
@@ -153,6 +155,8 @@ namespace BrisaTec.Ccg.Start
                         SceneKit.Child(panel.PipsPanel, "Pip" + i).AddComponent<Image>();
                 // Its Enter and Next Battle buttons are given translated text.
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
+                panel.ButtonA.transform.localPosition = PlayShapes.Below;
+                panel.ButtonB.transform.localPosition = PlayShapes.Below + new Vector3(300f, 0f, 0f);
             });
             SceneKit.Shape<ArenaPanel>(panel =>
             {
@@ -161,6 +165,8 @@ namespace BrisaTec.Ccg.Start
                 for (int i = 0; i < panel.UnknownAntagonistImage.Length; i++)
                     panel.UnknownAntagonistImage[i] = panel.UnknownAntagonistImage[i] ?? new Texture2D(1, 1);
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
+                panel.ButtonA.transform.localPosition = PlayShapes.Below;
+                panel.ButtonB.transform.localPosition = PlayShapes.Below + new Vector3(300f, 0f, 0f);
             });
 
             // The casting choice panel starts hidden, as the board's saved scene has it, at the screen's

@@ -474,7 +474,11 @@ namespace BrisaTec.Ccg.Start
             });
             // The Welcome panel's Continue, the portrait picker's OK and the deck list's Practice and Sort carry
             // their labels; the picker's frames show the names its code translates as they are.
-            SceneKit.Shape<WelcomePanel>(panel => panel.ContinueButton.Text = "Continue");
+            SceneKit.Shape<WelcomePanel>(panel =>
+            {
+                panel.ContinueButton.Text = "Continue";
+                panel.ContinueButton.transform.localPosition = PlayShapes.Below;
+            });
             SceneKit.Shape<PortraitSelectionUi>(panel =>
             {
                 panel.OKButton.Text = "OK";

@@ -8,6 +8,9 @@ namespace BrisaTec.Ccg.Start
 {
     public static class PlayShapes
     {
+        /// <summary>Where a mode panel's play button lies under the panel's middle, clear of its texts.</summary>
+        internal static readonly Vector3 Below = new Vector3(0f, -300f, 0f);
+
         public static void Register()
         {
             // Unity's dropdown shows its choice in a caption label, and its list copies the dormant
@@ -27,11 +30,46 @@ namespace BrisaTec.Ccg.Start
                 }
             });
 
+            // The main menu's buttons lie in a column at the screen's left edge (the lessons button, Scenes.MainMenu, below them).
+            SceneKit.Shape<PlayerProfilePanel>(profile =>
+            {
+                Component[] column = { profile.PlayButton, profile.DeckButton, profile.CollectionButton, profile.StoreButton, profile.MissionsButton, profile.SocialButton, profile.PortraitButton };
+                for (int i = 0; i < column.Length; i++)
+                    column[i].transform.localPosition = new Vector3(150f, 900f - 110f * i, 0f);
+            });
+
+            // The TopBar's Back or settings button (one shows at a time) lies at the screen's top left.
+            SceneKit.Shape<TopBar>(bar => bar.BackButton.transform.localPosition = bar.SettingsButton.transform.localPosition = new Vector3(60f, 1030f, 0f));
+
+            // The mode panels' play buttons lie below their texts, at the bottom of the panel (at the screen's middle), Back
+            // beside Play, the story's chapter arrows at its sides.
+            SceneKit.Shape<BrawlPanel>(panel => panel.OkButton.transform.localPosition = Below);
+            SceneKit.Shape<Casual1v1Panel>(panel => panel.OkButton.transform.localPosition = Below);
+            SceneKit.Shape<MatchPanel>(panel =>
+            {
+                panel.Button0.transform.localPosition = new Vector3(-200f, -420f, 0f);
+                panel.Button1.transform.localPosition = new Vector3(200f, -420f, 0f);
+            });
+            SceneKit.Shape<StoryPanel>(panel =>
+            {
+                panel.Button.transform.localPosition = Below;
+                // Its carousel of episodes lies in front of the camera (at the screen's middle), its titles above it.
+                panel.StorySlugScrollView.transform.localPosition = new Vector3(-Screen.width / 2f, -Screen.height / 2f, 500f);
+                panel.ChapterTitle.transform.localPosition = new Vector3(0f, 400f, 0f);
+                panel.EpisodeTitle.transform.localPosition = new Vector3(-500f, 300f, 0f);
+                panel.EpisodeSynopsis.transform.localPosition = new Vector3(500f, 300f, 0f);
+                panel.PrevChapterButton.transform.localPosition = new Vector3(-500f, 0f, 0f);
+                panel.NextChapterButton.transform.localPosition = new Vector3(500f, 0f, 0f);
+            });
+
             // The ranked panel's tabs: a toggle group around them, each tab a label; the match
             // history's context menu greys out the panel behind it.
             SceneKit.Shape<RankedPanel>(panel =>
             {
                 panel.ContextMenu.ParentPanel = panel.gameObject;
+                Toggle[] tabs = { panel.OverviewButton, panel.ActionButton, panel.LaddersButton };
+                for (int i = 0; i < tabs.Length; i++)
+                    tabs[i].transform.localPosition = new Vector3(-300f + 300f * i, 350f, 0f);
                 if (panel.TabContainer != null && panel.TabContainer.GetComponentInParent<ToggleGroup>() == null)
                     panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
                 foreach (Toggle tab in panel.GetComponentsInChildren<Toggle>(true))
@@ -44,6 +82,7 @@ namespace BrisaTec.Ccg.Start
             // The 2v2 panel's player slots, one in each of its four slot containers.
             SceneKit.Shape<Casual2v2Panel>(panel =>
             {
+                panel.OkButton.transform.localPosition = Below;
                 foreach (GameObject container in new[] { panel.PlayerSlotContainer0, panel.PlayerSlotContainer1, panel.PlayerSlotContainer2, panel.PlayerSlotContainer3 })
                 {
                     if (container != null && container.GetComponentInChildren<MatchPlayerSlot>(true) == null)

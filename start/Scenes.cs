@@ -93,7 +93,16 @@ namespace BrisaTec.Ccg.Start
             });
             // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton),
             // which shows the label its code translates as it is.
-            SceneKit.Shape<PlayBuffetPanel>(panel => panel.ItemPrefab = BuffetItem());
+            // The play menu's tiles stack from its top in the vertical layout, its title and text beside them.
+            SceneKit.Shape<PlayBuffetPanel>(panel =>
+            {
+                panel.ItemPrefab = BuffetItem();
+                panel.ItemContainer.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 5f;
+                panel.ItemContainer.gameObject.AddComponent<VerticalLayoutPass>();
+                panel.ItemContainer.localPosition = new Vector3(0f, 360f, 0f);
+                panel.InfoTitle.transform.localPosition = new Vector3(400f, 100f, 0f);
+                panel.InfoText.transform.localPosition = new Vector3(400f, -20f, 0f);
+            });
             SceneKit.Shape<CollectionBuffetPanel>(panel => panel.ItemPrefab = BuffetItem());
             // A main-menu tile: the button's animator (Active, EnableCue, Locked) and the art and
             // borders under "Anchor".
@@ -190,7 +199,10 @@ namespace BrisaTec.Ccg.Start
             // The band's cards (the paths and powers) show their tooltips through the scene's tooltip manager.
             MenuShapes.TooltipManager(menu.BandLoadInPanelParent);
             // Beside the main menu's buttons, the lessons button: its saved click loads the tutorial lessons menu.
-            MenuShapes.SavedClick.Add(SceneKit.Child(menu.PlayerProfile.gameObject, "Lessons").AddComponent<Button>(), typeof(TutorialMenuController), "LoadSceneAsync");
+            GameObject lessons = SceneKit.Child(menu.PlayerProfile.gameObject, "Lessons");
+            lessons.transform.localPosition = new Vector3(150f, 130f, 0f);
+            lessons.AddComponent<Image>();
+            MenuShapes.SavedClick.Add(lessons.AddComponent<Button>(), typeof(TutorialMenuController), "LoadSceneAsync");
             // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.
             if (menu.EscapeMenu != null)
                 menu.EscapeMenu.gameObject.SetActive(false);

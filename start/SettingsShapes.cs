@@ -175,6 +175,9 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<QuickLaunchPanel>(panel =>
             {
                 panel.GoButton.Text = "QuickLaunch_GoButton";
+                // It lies, centred and docked alike, at the screen's lower right, its Go button under its labels.
+                panel.transform.localPosition = panel.DockTarget.transform.localPosition = new Vector3(1650f, 300f, 0f);
+                panel.GoButton.transform.localPosition = new Vector3(0f, -110f, 0f);
                 if (panel.DockTarget != null && panel.transform.parent != null)
                     panel.DockTarget.transform.SetParent(panel.transform.parent, false);
             });

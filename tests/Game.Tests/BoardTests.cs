@@ -30,13 +30,6 @@ namespace BrisaTec.Ccg.Tests
             return client;
         }
 
-        static void ClickTile(string titleKey)
-        {
-            MainMenu2.Instance.PlayMenuClick();
-            Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 10));
-            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get(titleKey))).Instance.Click();
-            EngineLoop.RunFrame();
-        }
 
         internal static GameController CombatStarted(GameController previous = null)
         {
@@ -297,7 +290,7 @@ namespace BrisaTec.Ccg.Tests
         internal static GameController PuzzlePasted(string puzzle)
         {
             MainMenuClient(save => save.Level = 3);
-            ClickTile("Menu_Puzzle");
+            PlayMenuTests.ClickTile("Menu_Puzzle");
             Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
             GUIUtility.systemCopyBuffer = puzzle;
             Input.SetKey(KeyCode.LeftShift, true);

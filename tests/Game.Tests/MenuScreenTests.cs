@@ -236,10 +236,7 @@ namespace BrisaTec.Ccg.Tests
         public void TheCasualPanelHoldsItsLoadingTips()
         {
             Start();
-            MainMenu2.Instance.MenuClick(EPanel.PlayMenu, false, null);
-            EngineLoop.RunFrame();
-            // The Play menu's Casual tile.
-            MainMenu2.Instance.MenuClick(EPanel.Casual1v1, false, null);
+            PlayMenuTests.ClickTile("Menu_Casual1v1");
             Engine.RunUntil(() => false, 1);
             LoadingTipsController tips = Casual1v1Panel.Instance.LoadingTipsProxy.Instance.GetComponent<LoadingTipsController>();
             Assert.NotNull(tips);
@@ -257,9 +254,7 @@ namespace BrisaTec.Ccg.Tests
         public void TheRankedPanelOpensFromThePlayMenu()
         {
             Start();
-            MainMenu2.Instance.MenuClick(EPanel.PlayMenu, false, null);
-            EngineLoop.RunFrame();
-            MainMenu2.Instance.MenuClick(EPanel.Ranked, false, null);
+            PlayMenuTests.ClickTile("Menu_Ranked");
             EngineLoop.RunFrame();
             Assert.Equal(EPanel.Ranked, ClientController.Instance.CurrentPanel);
             RankedPanel ranked = RankedPanel.Instance;
@@ -290,7 +285,7 @@ namespace BrisaTec.Ccg.Tests
         public void TheMainMenuOpensTheTutorialMenuWhereALessonWonUnlocksTheNext()
         {
             Start();
-            Pointer.Click(MainMenu2.Instance.PlayerProfile.transform.Find("Lessons").gameObject);
+            Pointer.Click(PlayMenuTests.OnTheScreen(MainMenu2.Instance.PlayerProfile.transform.Find("Lessons")));
             Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectOfType<TutorialMenuController>() != null && !ClientController.Instance.IsSceneChanging));
             TutorialMenuController menu = UnityEngine.Object.FindObjectOfType<TutorialMenuController>();
             Assert.True(menu.LessonCarousels[0].activeSelf);

@@ -125,7 +125,7 @@ namespace BrisaTec.Ccg.Tests
             Casual1v1Panel panel = null;
             Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<Casual1v1Panel>()) != null && panel.IsActive()
                 && panel.OkButton.gameObject.activeSelf && panel.OkButton.Interactable, 10), "the casual panel offers no Enter");
-            panel.OkButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(panel.OkButton);
             return panel;
         }
 
@@ -251,7 +251,7 @@ namespace BrisaTec.Ccg.Tests
             RankedPanel panel = null;
             Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null
                 && panel.MatchPanelInstance.Button1.gameObject.activeSelf && panel.MatchPanelInstance.Button1.Interactable, 30), "the ranked panel offers no Enter");
-            panel.MatchPanelInstance.Button1.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(panel.MatchPanelInstance.Button1);
 
             // The first ranked queue of the season places the player in the Bronze league.
             Assert.True(Engine.RunUntil(() => client.Ranking != null, 10));
@@ -348,7 +348,7 @@ namespace BrisaTec.Ccg.Tests
                 Casual2v2Panel panel = null;
                 Assert.True(Engine.RunUntil(() => (panel = UnityEngine.Object.FindObjectOfType<Casual2v2Panel>()) != null && panel.IsActive()
                     && panel.OkButton.gameObject.activeSelf && panel.OkButton.Interactable, 10), "the 2v2 panel offers no Enter");
-                panel.OkButton.Instance.Click();
+                PlayMenuTests.ClickWhereItLies(panel.OkButton);
                 MatchOnDeck_FeCl onDeck = alone.Wait<MatchOnDeck_FeCl>();
                 Assert.Equal(4, onDeck.PlayerCount);
                 foreach (RawPlayer raw in new[] { partnerA, partnerB, alone })

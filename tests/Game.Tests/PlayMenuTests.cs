@@ -25,15 +25,22 @@ namespace BrisaTec.Ccg.Tests
             return client;
         }
 
-        /// <summary>The Play menu's tile of the given title, clicked; the Play menu shows its eight tiles.</summary>
+        /// <summary>The button (a main menu button, a panel's Play or Back) clicked where it lies, once its panel has slid in.</summary>
+        internal static void ClickWhereItLies(ProxyButton button)
+        {
+            Vector2 at = -Vector2.one;
+            Assert.True(Engine.RunUntil(() => at == (at = Pointer.ScreenPoint(button.Instance.gameObject)), 10), button.name + " does not lie still");
+            Pointer.Click(OnTheScreen(button.Instance));
+        }
+
+        /// <summary>The Play menu's tile of the given title, clicked where it lies; the Play menu shows its eight tiles.</summary>
         internal static void ClickTile(string titleKey)
         {
-            MainMenu2.Instance.PlayMenuClick();
+            ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
             Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 10));
             MainMenuProxyButton[] tiles = PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true);
             Assert.Equal(8, tiles.Length);
-            tiles.Single(t => t.Text.StartsWith(Localization.Get(titleKey))).Instance.Click();
-            EngineLoop.RunFrame();
+            ClickWhereItLies(tiles.Single(t => t.Text.StartsWith(Localization.Get(titleKey))));
         }
 
         internal static GameController CombatStarted()
@@ -46,7 +53,7 @@ namespace BrisaTec.Ccg.Tests
         internal static GameController BrawlStarted()
         {
             ClickTile("Menu_Brawl");
-            BrawlPanel.Instance.OkButton.Instance.Click();
+            ClickWhereItLies(BrawlPanel.Instance.OkButton);
             return CombatStarted();
         }
 
@@ -159,7 +166,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenuClient();
             int experience = client.PlayerData.Experience;
             ClickTile("Menu_Casual1v1");
-            Casual1v1Panel.Instance.OkButton.Instance.Click();
+            ClickWhereItLies(Casual1v1Panel.Instance.OkButton);
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Practice, game.MatchType);
             Assert.True(game.BackPlayer.IsAi);
@@ -176,7 +183,7 @@ namespace BrisaTec.Ccg.Tests
             // The missions' own sides: their scripted opponents and their player sides.
             var missionSides = WorldDatabase.Instance.missiondb.byguid.Values.SelectMany(m => new[] { m.Mob, m.Player }).ToHashSet();
             ClickTile("Menu_Casual1v1");
-            Casual1v1Panel.Instance.OkButton.Instance.Click();
+            ClickWhereItLies(Casual1v1Panel.Instance.OkButton);
             GameController game = CombatStarted();
             for (int start = 0; ; start++)
             {
@@ -225,7 +232,7 @@ namespace BrisaTec.Ccg.Tests
             // The brawl tile's panel offers to continue it.
             ClickTile("Menu_Brawl");
             Assert.Equal("Continue", BrawlPanel.Instance.OkButton.Text);
-            BrawlPanel.Instance.OkButton.Instance.Click();
+            ClickWhereItLies(BrawlPanel.Instance.OkButton);
             game = CombatStarted();
             Assert.Equal(gameId, game.SGame.GameId);
             Assert.NotEmpty(OpponentConcedes(game));
@@ -240,7 +247,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(GameDifficulty.None, client.Difficulty);
             Assert.True(client.MissionState.HasCombatMission);
             Assert.True(Engine.RunUntil(() => WelcomePanel.IsInstantiated && WelcomePanel.Instance.gameObject.activeInHierarchy, 10));
-            WelcomePanel.Instance.ContinueButton.Instance.Click();
+            ClickWhereItLies(WelcomePanel.Instance.ContinueButton);
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Story, game.MatchType);
             Assert.Equal(MissionDatabase.Story001Guid, game.SGame.GameSetup.MissionGuid);
@@ -254,7 +261,7 @@ namespace BrisaTec.Ccg.Tests
             int gold = client.PlayerData.Gold;
             ClickTile("Menu_Story");
             // The next chapter's first episode is centred; its art is clicked.
-            StoryPanel.Instance.NextChapterButton.Click();
+            Pointer.Click(OnTheScreen(StoryPanel.Instance.NextChapterButton));
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story001Guid, 10));
             StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
             GUID mission = slug.MissionData.Guid;
@@ -343,7 +350,7 @@ namespace BrisaTec.Ccg.Tests
             PuzzlePanelOpens();
             Assert.NotNull(PuzzlePanel.Instance.Selected);
             GUID puzzle = PuzzlePanel.Instance.Selected.Guid;
-            PuzzlePanel.Instance.OKButton.Instance.Click();
+            ClickWhereItLies(PuzzlePanel.Instance.OKButton);
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Puzzle, game.MatchType);
             Assert.Equal(puzzle, game.SGame.GameSetup.MissionGuid);
@@ -358,7 +365,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MainMenuClient(edit: save => save.Level = 6);
             ClickTile("Menu_Arena");
             Assert.True(Engine.RunUntil(() => ArenaPanel.IsInstantiated && ArenaPanel.Instance.gameObject.activeInHierarchy, 10));
-            ArenaPanel.Instance.ButtonA.Instance.Click();
+            ClickWhereItLies(ArenaPanel.Instance.ButtonA);
             EngineLoop.RunFrame();
             Assert.False(client.ArenaInProgress);
             Assert.Equal(ArenaState.EState.None, PlayerSaveData.LoadLast().ArenaState.State);

@@ -129,7 +129,7 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenuClient(save => { save.Level = 3; save.Experience = 300; save.Maat = 300; });
             int gold = client.Gold;
-            MainMenu2.Instance.QuestsMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
             PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
 
@@ -216,7 +216,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(gold, bar.GoldCounter.TargetValue);
 
             // The Store menu's tile for one core pack (100 gold or 10 mythril).
-            MainMenu2.Instance.StoreMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.StoreButton);
             StoreTile tile = null;
             Assert.True(Engine.RunUntil(() => (tile = StorePanel.Instance?.GetComponentsInChildren<StoreTile>()
                 .FirstOrDefault(t => t.StoreDisplayData.ItemLinkGuid == (GUID)0x0f92d7f7c70b252cul)) != null));

@@ -20,7 +20,7 @@ namespace BrisaTec.Ccg.Tests
                 StandAloneClient.Errors.Clear();
             PlayMenuTests.MainMenuClient(newPlayer: true);
             Assert.True(Engine.RunUntil(() => WelcomePanel.IsInstantiated && WelcomePanel.Instance.gameObject.activeInHierarchy, 10));
-            WelcomePanel.Instance.ContinueButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(WelcomePanel.Instance.ContinueButton);
             GameController game = PlayMenuTests.CombatStarted();
             Assert.Equal(MissionDatabase.Story001Guid, game.SGame.GameSetup.MissionGuid);
             // The game's start marquee shows, then ends; then the intro popup.
@@ -302,7 +302,7 @@ namespace BrisaTec.Ccg.Tests
                 save.Missions.InProgress[MissionDatabase.Story002Guid] = 0;
             });
             PlayMenuTests.ClickTile("Menu_Story");
-            StoryPanel.Instance.NextChapterButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(StoryPanel.Instance.NextChapterButton));
             // The panel scrolls to the episode in progress.
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story002Guid, 10));
             StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
@@ -380,7 +380,7 @@ namespace BrisaTec.Ccg.Tests
                 save.Missions.Complete.UnionWith(won);
             });
             PlayMenuTests.ClickTile("Menu_Story");
-            StoryPanel.Instance.NextChapterButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(StoryPanel.Instance.NextChapterButton));
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == mission, 10));
             StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
             GameController game = BoardTests.CombatStarted();
@@ -538,7 +538,7 @@ namespace BrisaTec.Ccg.Tests
             BoardTests.MainMenuClient(save => save.Level = 3);
             PlayMenuTests.ClickTile("Menu_Puzzle");
             Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
-            PuzzlePanel.Instance.OKButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(PuzzlePanel.Instance.OKButton);
             GameController game = BoardTests.CombatStarted();
             Assert.Equal(MatchType.Puzzle, game.MatchType);
             GuideClickedAway(game);
@@ -557,7 +557,7 @@ namespace BrisaTec.Ccg.Tests
                     MissionController.Complete(save.Missions, won);
             });
             PlayMenuTests.ClickTile("Menu_Story");
-            StoryPanel.Instance.NextChapterButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(StoryPanel.Instance.NextChapterButton));
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug.MissionData.Guid == MissionDatabase.Story010Guid, 10));
             StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
             GameController game = BoardTests.CombatStarted();

@@ -33,14 +33,6 @@ namespace BrisaTec.Ccg.Tests
             return client;
         }
 
-        static void ClickTile(string titleKey)
-        {
-            MainMenu2.Instance.PlayMenuClick();
-            Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 10));
-            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true)
-                .Single(t => t.Text.StartsWith(Localization.Get(titleKey))).Instance.Click();
-            EngineLoop.RunFrame();
-        }
 
         /// <summary>The new game once its first turn is shown.</summary>
         static GameController GameStarted(GameController last = null)
@@ -89,9 +81,10 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = Start();
             Assert.Equal(GameDifficulty.None, client.Difficulty);
             Assert.True(Engine.RunUntil(() => WelcomePanel.IsInstantiated && WelcomePanel.Instance.gameObject.activeInHierarchy, 10));
-            Assert.Equal(WelcomeStage.Begin, WelcomePanel.Instance.Stage);
-            WelcomePanel.Instance.ContinueButton.Instance.Click();
-            Assert.Equal(WelcomeStage.Close, WelcomePanel.Instance.Stage);
+            WelcomePanel welcome = WelcomePanel.Instance;
+            Assert.Equal(WelcomeStage.Begin, welcome.Stage);
+            PlayMenuTests.ClickWhereItLies(welcome.ContinueButton);
+            Assert.Equal(WelcomeStage.Close, welcome.Stage);
             Assert.Equal(GameDifficulty.Easy, client.Difficulty);
 
             // The first mission, given up through the board's escape menu.
@@ -109,7 +102,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(GameDifficulty.Easy, StandAloneClient.Saved().Difficulty);
             // The menu came back on the Story panel (the mission's); the Play menu slides it out and its Story tile brings it back.
             Assert.Equal(EPanel.Story, client.CurrentPanel);
-            ClickTile("Menu_Story");
+            PlayMenuTests.ClickTile("Menu_Story");
             Assert.True(Engine.RunUntil(() => client.CurrentPanel == EPanel.Story && StoryPanel.IsInstantiated && StoryPanel.Instance.PanelShown, 3), "the Story tile showed no panel");
             StandAloneClient.AssertNoErrors();
         }
@@ -126,7 +119,7 @@ namespace BrisaTec.Ccg.Tests
             });
             string home = Environment.GetEnvironmentVariable("UNITY_STANDIN_HOME");
             Start();
-            ClickTile("Menu_Puzzle");
+            PlayMenuTests.ClickTile("Menu_Puzzle");
             Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
             PuzzlePanel panel = PuzzlePanel.Instance;
             GUID puzzle = panel.Selected.Guid;
@@ -134,7 +127,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(Localization.GetFormatted("Puzzle01desc", Localization.Get("Puzzle01")), panel.DescriptionText.text);
             foreach (Text text in panel.GetComponentsInChildren<Text>())
                 Assert.DoesNotContain("missing string", text.text);
-            panel.OKButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(panel.OKButton);
             GameController game = GameStarted();
             Assert.Equal(puzzle, game.SGame.GameSetup.MissionGuid);
             int turn = game.SGame.Turn;
@@ -151,7 +144,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = Start(home);
             Assert.True(client.PuzzleGameInProgress);
             Assert.True(Engine.RunUntil(() => MainMenu2.Instance.QuickLaunchPanel.gameObject.activeInHierarchy, 10));
-            MainMenu2.Instance.QuickLaunchPanel.GoButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.QuickLaunchPanel.GoButton);
             game = GameStarted();
             Assert.Equal(puzzle, game.SGame.GameSetup.MissionGuid);
             Assert.Empty(game.SGame.GetPlayer(game.LocalPlayer.Index).hand);
@@ -201,13 +194,13 @@ namespace BrisaTec.Ccg.Tests
             Engine.Fresh();
             StandAloneClient.Welcomed(save => save.Level = 3);
             Start();
-            ClickTile("Menu_Puzzle");
+            PlayMenuTests.ClickTile("Menu_Puzzle");
             Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 10));
             PuzzlePanel panel = PuzzlePanel.Instance;
             PuzzleSlug second = panel.GetComponentsInChildren<PuzzleSlug>().Single(s => s.Data.name == "Puzzle02");
             Pointer.Click(second.gameObject);
             Assert.Same(second, panel.Selected);
-            panel.OKButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(panel.OKButton);
             GameController game = GameStarted();
             Assert.Equal(second.Guid, game.SGame.GameSetup.MissionGuid);
 

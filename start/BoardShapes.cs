@@ -136,6 +136,8 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<PuzzlePanel>(panel =>
             {
                 panel.OKButton.Text = "OK";
+                panel.OKButton.transform.localPosition = PlayShapes.Below;
+                panel.ImportButton.transform.localPosition = PlayShapes.Below + new Vector3(300f, 0f, 0f);
                 if (panel.ScrollList != null)
                     panel.ScrollList.ListItemPrefab = SceneKit.Prefab(typeof(PuzzleSlug), 1).GetComponent<PuzzleSlug>();
             });

@@ -188,6 +188,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.EventSystem();
             GameObject canvas = SceneKit.Canvas("MainMenuCanvas");
             canvas.AddComponent<GraphicRaycaster>();
+            canvas.AddComponent<ScaledToTheScreen>();
             SceneKit.Add<FullScreenOverlay>(SceneKit.Child(canvas, "FullScreenOverlay"));
             SceneKit.Add<TopBar>(SceneKit.Child(canvas, "TopBar"));
             // The rewards screen of a claim opens on the overlay camera's canvas.

@@ -90,6 +90,9 @@ namespace BrisaTec.Ccg.Start
                 if (form.BirthdayMonthDropdown != null)
                     form.BirthdayMonthDropdown.Options = new[] { "" }.Concat(System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat.MonthNames.Take(12))
                         .Select(month => new Dropdown.OptionData(month)).ToList();
+                // Its parts in two columns at its middle (clear of its texts there), the birthday's among them.
+                OnlineShapes.Column(new Vector3(-100f, 275f), 110f, form.EmailInputField, form.PlayerNameInputField, form.PasswordInputField, form.PasswordConfirmInputField, form.BirthdayDayInputField, form.BirthdayMonthDropdown);
+                OnlineShapes.Column(new Vector3(100f, 275f), 110f, form.BirthdayYearInputField, form.TermsOfServicePrivacyPolicyToggle, form.IsSignedUpForEmailMarketing, form.TermsOfServiceButton, form.PrivacyPolicyButton, form.RegisterButton);
             });
             // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton),
             // which shows the label its code translates as it is.
@@ -141,6 +144,13 @@ namespace BrisaTec.Ccg.Start
         private static void DialogButtons(GameDialog dialog)
         {
             dialog.Buttons = Enumerable.Range(0, 2).Select(i => SceneKit.Add<ProxyButton>(SceneKit.Child(dialog.gameObject, "Button" + i))).ToArray();
+            // It lies at the screen's middle, its buttons in a row under its text, on a canvas of its own over the scene's
+            // whose raycaster finds them under the pointer.
+            dialog.transform.localPosition = BoardShapes.ScreenMiddle;
+            for (int i = 0; i < dialog.Buttons.Length; i++)
+                dialog.Buttons[i].transform.localPosition = new Vector3(240f * i - 120f, -150f, 0f);
+            dialog.gameObject.AddComponent<Canvas>().sortingOrder = 100;
+            dialog.gameObject.AddComponent<GraphicRaycaster>();
             foreach (ProxyButton button in dialog.Buttons)
                 button.LocalizeText = false;
         }
@@ -189,6 +199,7 @@ namespace BrisaTec.Ccg.Start
                 parent.localPosition = BoardShapes.ScreenMiddle;
             // The band's cards (the paths and powers) show their tooltips through the scene's tooltip manager.
             MenuShapes.TooltipManager(menu.BandLoadInPanelParent);
+            OnlineShapes.Login(menu);
             // Beside the main menu's buttons, the lessons button: its saved click loads the tutorial lessons menu.
             MenuShapes.SavedClick.Add(SceneKit.Child(menu.PlayerProfile.gameObject, "Lessons").AddComponent<Button>(), typeof(TutorialMenuController), "LoadSceneAsync");
             // The escape menu is saved closed; Escape (or the TopBar's settings button) opens it.

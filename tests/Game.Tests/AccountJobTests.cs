@@ -28,13 +28,14 @@ namespace BrisaTec.Ccg.Tests
         private static void TypeAndClickLogin(string email, string password, bool rememberMe = false)
         {
             if (Menu.LoginOrContinueAsGuestPanel.IsActive)
-                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance);
             Assert.True(Engine.RunUntil(() => Menu.LoginPanel.IsActive), "no login panel");
             Menu.LoginPanel.EmailField.Instance.text = email;
             Menu.LoginPanel.PasswordField.Instance.text = password;
-            Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
+            if (Menu.LoginPanel.RememberMeToggle.isOn != rememberMe)
+                StandAloneClient.Click(Menu.LoginPanel.RememberMeToggle.Instance);
             EngineLoop.RunFrame();
-            Menu.LoginPanel.LoginButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginPanel.LoginButton.Instance);
         }
 
         /// <summary>Lets the replies to the menu's login requests (player data, inventory) arrive, as a user waits for them.</summary>
@@ -86,13 +87,13 @@ namespace BrisaTec.Ccg.Tests
         {
             StartToLoginScreen();
             Assert.Equal("MainMenu_PlayAsGuest", Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Text);
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance);
             Assert.True(Engine.RunUntil(() => Menu.TermsOfServicePrivacyPolicyDialog.IsActive(), 20), "no terms dialog");
             EngineLoop.RunFrame();
-            Menu.TermsOfServicePrivacyPolicyDialog.TermsOfService.Instance.Click();
+            StandAloneClient.Click(Menu.TermsOfServicePrivacyPolicyDialog.TermsOfService.Instance);
             Assert.Equal(server.BaseUrl + "Legal/TermsOfService", Application.LastOpenedUrl);
             Assert.Contains("TermsOfService", Fetch(Application.LastOpenedUrl));
-            Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance.Click();
+            StandAloneClient.Click(Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance);
 
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as a guest");
             GameServer.Account guest = server.Accounts.Last();
@@ -103,7 +104,7 @@ namespace BrisaTec.Ccg.Tests
 
             Restart();
             Assert.Equal("MainMenu_ContinueAsGuest", Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Text);
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance);
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the saved guest");
             // The new guest logs in right after its creation, and again at the later start.
             Assert.Equal(new[] { guest.Id, guest.Id }, server.ReceivedOf<LoginAsGuestMessage_ClFe>().Select(l => l.AccountId));
@@ -117,7 +118,7 @@ namespace BrisaTec.Ccg.Tests
         {
             server.Dispose();
             StartToLoginScreen();
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance);
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText != null, 30), "no dialog");
             Assert.Equal(Localization.Get("MainMenu_ConnectFailed"), GameDialog.CurrentText);
             Assert.True(StandAloneClient.ClickDialog(0));
@@ -136,7 +137,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(ConnectionState.LoggingInTFA, Client.ConnectionState);
             EngineLoop.RunFrame();
             Menu.TFAPanel.PasscodeField.text = "246810";
-            Menu.TFAPanel.SubmitButton.Instance.Click();
+            StandAloneClient.Click(Menu.TFAPanel.SubmitButton.Instance);
 
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after the code");
             Assert.Equal(246810, Assert.Single(server.ReceivedOf<LoginWithTwoFactorMessage>()).Code);
@@ -173,9 +174,10 @@ namespace BrisaTec.Ccg.Tests
             form.BirthdayDayInputField.Instance.text = "14";
             form.BirthdayMonthDropdown.Value = 5;
             form.BirthdayYearInputField.Instance.text = "1990";
-            form.TermsOfServicePrivacyPolicyToggle.isOn = agree;
+            if (form.TermsOfServicePrivacyPolicyToggle.isOn != agree)
+                StandAloneClient.Click(form.TermsOfServicePrivacyPolicyToggle.Instance);
             EngineLoop.RunFrame();
-            form.RegisterButton.Instance.Click();
+            StandAloneClient.Click(form.RegisterButton.Instance);
         }
 
         [Fact]
@@ -183,7 +185,7 @@ namespace BrisaTec.Ccg.Tests
         {
             StartToLoginScreen();
             TypeAndClickLogin("", "");
-            Menu.LoginPanel.RegisterAccountButton.Click();
+            StandAloneClient.Click(Menu.LoginPanel.RegisterAccountButton);
             Assert.True(Engine.RunUntil(() => RegisterInGamePanel.IsInstantiated && RegisterInGamePanel.Instance.IsActive(), 5), "no sign-up form");
             UnityEngine.UI.Dropdown months = RegisterInGamePanel.Instance.BirthdayMonthDropdown.Instance;
             MenuScreenTests.Pick(months, 5);
@@ -197,7 +199,7 @@ namespace BrisaTec.Ccg.Tests
         {
             StartToLoginScreen();
             TypeAndClickLogin("", "");
-            Menu.LoginPanel.RegisterAccountButton.Click();
+            StandAloneClient.Click(Menu.LoginPanel.RegisterAccountButton);
             Assert.True(Engine.RunUntil(() => RegisterInGamePanel.IsInstantiated && RegisterInGamePanel.Instance.IsActive(), 5), "no sign-up form");
             EngineLoop.RunFrame();
 
@@ -292,12 +294,12 @@ namespace BrisaTec.Ccg.Tests
         {
             StartToLoginScreen();
             TypeAndClickLogin(GameServer.Email, "");
-            Menu.LoginPanel.ResetPasswordButton.Click();
+            StandAloneClient.Click(Menu.LoginPanel.ResetPasswordButton);
             Assert.True(Engine.RunUntil(() => ResetPasswordPanel.IsInstantiated && ResetPasswordPanel.Instance.IsActive(), 5), "no reset password panel");
             ResetPasswordPanel.Instance.EmailInputField.Instance.text = GameServer.Email;
             // The login screen fetched the site config meanwhile.
             Assert.True(Engine.RunUntil(() => SiteConfig.ServerInstance != null, 5));
-            ResetPasswordPanel.Instance.ResetButton.Instance.Click();
+            StandAloneClient.Click(ResetPasswordPanel.Instance.ResetButton.Instance);
 
             Assert.Equal(server.BaseUrl + "Account/ForgotPassword?email=" + Uri.EscapeDataString(GameServer.Email), Application.LastOpenedUrl);
             Assert.Contains("ForgotPassword", Fetch(Application.LastOpenedUrl));
@@ -318,7 +320,7 @@ namespace BrisaTec.Ccg.Tests
             PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
             PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance);
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu as the guest");
             Assert.True(Engine.RunUntil(() => Menu.AccountUnverifiedPanel.IsActive, 5), "no unverified notice");
             Settle();
@@ -469,7 +471,7 @@ namespace BrisaTec.Ccg.Tests
             PlayerPrefs.SetString("GuestAccountId", guest.Id.ToString());
             PlayerPrefs.SetString("GuestAccountPassword", guest.Password);
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance);
             Assert.True(Engine.RunUntil(() => Client.IsLoggedIn && Client.CurrentPanel == EPanel.LoginNotification, 20), "no login notice over the menu");
             RegisterWarningPanel notice = Menu.LoadInPanelParent.GetComponentInChildren<RegisterWarningPanel>();
             Assert.True(notice.IsActive());

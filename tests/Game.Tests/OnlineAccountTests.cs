@@ -150,13 +150,14 @@ namespace BrisaTec.Ccg.Tests
         private static void TypeAndClickLogin(string email, string password, bool rememberMe = false)
         {
             if (Menu.LoginOrContinueAsGuestPanel.IsActive)
-                Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.LoginButton.Instance);
             Await(() => Menu.LoginPanel.IsActive, "login panel");
             Menu.LoginPanel.EmailField.Instance.text = email;
             Menu.LoginPanel.PasswordField.Instance.text = password;
-            Menu.LoginPanel.RememberMeToggle.isOn = rememberMe;
+            if (Menu.LoginPanel.RememberMeToggle.isOn != rememberMe)
+                StandAloneClient.Click(Menu.LoginPanel.RememberMeToggle.Instance);
             EngineLoop.RunFrame();
-            Menu.LoginPanel.LoginButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginPanel.LoginButton.Instance);
         }
 
         private static bool MainMenuShowsTheAccount()
@@ -173,7 +174,7 @@ namespace BrisaTec.Ccg.Tests
             Await(() => Menu.TFAPanel.IsActive, "two-factor panel");
             EngineLoop.RunFrame();
             Menu.TFAPanel.PasscodeField.text = "111111";
-            Menu.TFAPanel.SubmitButton.Instance.Click();
+            StandAloneClient.Click(Menu.TFAPanel.SubmitButton.Instance);
             // Asked again: the panel stays over a login still waiting for the code.
             Engine.RunUntil(() => GameDialog.CurrentText != null, 3);
             Assert.Null(GameDialog.CurrentText);
@@ -181,7 +182,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(ConnectionState.LoggingInTFA, Client.ConnectionState);
 
             Menu.TFAPanel.PasscodeField.text = ServerStandIn.Program.TwoFactorCode.ToString();
-            Menu.TFAPanel.SubmitButton.Instance.Click();
+            StandAloneClient.Click(Menu.TFAPanel.SubmitButton.Instance);
             Await(MainMenuShowsTheAccount, "main menu after the code");
             Assert.Equal("TwoFactor", Client.PlayerData.Name);
             AssertNoErrors();
@@ -482,10 +483,10 @@ namespace BrisaTec.Ccg.Tests
         {
             StartServer();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(false, Frames));
-            Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance.Click();
+            StandAloneClient.Click(Menu.LoginOrContinueAsGuestPanel.PlayAsGuestButton.Instance);
             Await(() => Menu.TermsOfServicePrivacyPolicyDialog.IsActive(), "terms dialog");
             EngineLoop.RunFrame();
-            Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance.Click();
+            StandAloneClient.Click(Menu.TermsOfServicePrivacyPolicyDialog.AgreeButton.Instance);
             Await(MainMenuShowsTheAccount, "main menu as a guest");
             WinACasualGame();
 

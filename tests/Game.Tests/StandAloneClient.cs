@@ -107,7 +107,7 @@ namespace BrisaTec.Ccg.Tests
         }
 
         /// <summary>
-        /// Clicks the button at index of the message on screen, on the start's GameDialog as a user
+        /// Clicks the button at index of the message on screen, on the start's GameDialog where it lies, as a user
         /// clicks it; false while the dialog does not show the message or that button.
         /// </summary>
         public static bool ClickDialog(int index)
@@ -116,8 +116,14 @@ namespace BrisaTec.Ccg.Tests
             if (dialog == null || GameDialog.CurrentText == null || dialog.Text == null || dialog.Text.text != GameDialog.CurrentText
                 || index >= dialog.Buttons.Length || !dialog.Buttons[index].gameObject.activeInHierarchy)
                 return false;
-            dialog.Buttons[index].Instance.Click();
+            Click(dialog.Buttons[index].Instance);
             return true;
+        }
+
+        /// <summary>A click on the part where it lies on screen, which the pointer there reaches.</summary>
+        public static void Click(Component part)
+        {
+            Pointer.Click(PlayMenuTests.OnTheScreen(part));
         }
 
         /// <summary>Runs a frame so writes the client coalesces to the end of the frame land.</summary>

@@ -64,7 +64,7 @@ namespace BrisaTec.Ccg.Tests
 
             // Once the bundles are back, Retry loads InitialLoad again and the start goes on to the main menu.
             BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
-            error.Buttons[1].Instance.Click();
+            StandAloneClient.Click(error.Buttons[1].Instance);
             Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && ClientController.IsInstantiated, 30), "Retry did not reach the main menu");
             StandAloneClient.AssertNoErrors();
         }
@@ -99,9 +99,9 @@ namespace BrisaTec.Ccg.Tests
                 // The start online; Login, then Google, and the client closed before the browser signs in.
                 online.NewProcess();
                 Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: false, maxFrames: 3600));
-                MainMenu2.Instance.LoginOrContinueAsGuestPanel.LoginButton.Instance.Click();
+                StandAloneClient.Click(MainMenu2.Instance.LoginOrContinueAsGuestPanel.LoginButton.Instance);
                 Assert.True(Engine.RunUntil(() => MainMenu2.Instance.LoginPanel.IsActive), "no login panel");
-                MainMenu2.Instance.LoginPanel.LoginWithGoogleButton.Instance.Click();
+                StandAloneClient.Click(MainMenu2.Instance.LoginPanel.LoginWithGoogleButton.Instance);
                 Assert.Equal(Localization.Get("OAuthLoginWithBrowser"), GameDialog.CurrentText);
 
                 // The next start resumes the saved login: "Connecting..." with Cancel over the main menu.

@@ -38,10 +38,11 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The panels the game loads in (a player's profile) lie at the screen's middle on the scene's canvas, over the
-            // board and its overlay, scaled with the screen as its canvas's scaler scales them.
+            // board and its overlay, scaled with the screen as its canvas's scaler scales them; the social pop-up at its top middle.
             SceneKit.Shape<GameController>(game =>
             {
                 game.LoadInPanelParent.localPosition = ScreenMiddle;
+                game.socialNotification.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height - 60f, 0f);
                 game.LoadInPanelParent.localScale = Vector3.one * ScreenScale;
             });
 

@@ -668,7 +668,7 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>The parts in a column at x on their parent, 100 apart from the top down, the column at its middle height; their places.</summary>
-        private static Vector3[] Column(float x, params Component[] parts)
+        internal static Vector3[] Column(float x, params Component[] parts)
         {
             for (int i = 0; i < parts.Length; i++)
                 parts[i].transform.localPosition = new Vector3(x, 100f * ((parts.Length - 1) / 2f - i), 0f);
@@ -676,14 +676,14 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>The parts in a row at the height y on their parent, 300 apart, the row at its middle.</summary>
-        private static void Row(float y, params Component[] parts)
+        internal static void Row(float y, params Component[] parts)
         {
             for (int i = 0; i < parts.Length; i++)
                 parts[i].transform.localPosition = new Vector3(300f * (i - (parts.Length - 1) / 2f), y, 0f);
         }
 
         /// <summary>Puts the parts under the panel that shows and hides them.</summary>
-        private static void InPanel(GameObject panel, params Component[] parts)
+        internal static void InPanel(GameObject panel, params Component[] parts)
         {
             if (panel == null)
                 return;

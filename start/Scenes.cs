@@ -44,6 +44,7 @@ namespace BrisaTec.Ccg.Start
             PlayShapes.Register();
             OnlineShapes.Register();
             DraftShapes.Register();
+            SocialShapes.Register();
         }
 
         /// <summary>

@@ -144,24 +144,11 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Play")).SetClickAction(menu.OnPlayClicked);
                 SceneKit.Add<XButton>(SceneKit.Child(menu.gameObject, "Back")).SetClickAction(menu.OnBackClicked);
             });
-            // The social panels: the community panel's labelled tabs and the find-player dialog's
-            // tabs (its tab prefab labelled) sit in toggle groups; each of the organizer's slot containers holds a player slot,
-            // those of slots 3 and 4 inside its 2v2 container, saved hidden (its tabs show and hide it).
-            // The dialog's select button and the organizer's button show the texts the code gives.
+            // The social panels (the community panel and the find-player dialog: see SocialShapes): each of the organizer's slot
+            // containers holds a player slot, those of slots 3 and 4 inside its 2v2 container, saved hidden (its tabs show and hide it).
+            // The organizer's button shows the text the code gives.
             // A social pop-up fades in and out, staying active (its Update registers it and times its entries).
             SceneKit.Shape<SocialNotification>(popup => popup.gameObject.AddComponent<XPanelFade>().DisableOnFadeOut = false);
-            SceneKit.Shape<CommunityPanel>(panel =>
-            {
-                panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
-                foreach (XToggle tab in new[] { panel.FollowingButton, panel.FollowersButton, panel.BlockingButton, panel.GuildButton })
-                    SceneKit.Child(tab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
-            });
-            SceneKit.Shape<FindPlayerDialog>(dialog =>
-            {
-                dialog.TabContainer.gameObject.AddComponent<ToggleGroup>();
-                SceneKit.Child(dialog.TabPrefab.gameObject, "Label").AddComponent<TMPro.TextMeshProUGUI>();
-                dialog.SelectButton.LocalizeText = false;
-            });
             SceneKit.Shape<TournamentOrganizerPanel>(panel =>
             {
                 panel.ButtonA.LocalizeText = false;

@@ -374,21 +374,22 @@ namespace BrisaTec.Ccg.Tests
         {
             FindPlayerDialog dialog = null;
             Assert.True(Until(() => (dialog = UnityEngine.Object.FindObjectsOfType<FindPlayerDialog>().FirstOrDefault(d => d.gameObject.activeInHierarchy)) != null), "no find-player dialog");
-            dialog.TabContainer.GetComponentsInChildren<Toggle>().Single(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == Localization.Get(tabKey)).isOn = true;
+            StandAloneClient.Frame();
+            Pointer.Click(PlayMenuTests.OnTheScreen(dialog.TabContainer.GetComponentsInChildren<Toggle>().Single(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == Localization.Get(tabKey))));
             dialog.SearchInputField.Instance.text = name;
             dialog.SearchInputField.Instance.onEndEdit.Invoke(name);
             FindPlayerEntry row = null;
             Assert.True(Until(() => (row = dialog.PlayerScroll.content.GetComponentsInChildren<FindPlayerEntry>().FirstOrDefault(r => r.Name == name)) != null), name + " not listed");
-            row.OnPointerClick(new PointerEventData(EventSystem.current));
+            Pointer.Click(PlayMenuTests.OnTheScreen(row));
             Assert.True(dialog.SelectButton.Interactable);
-            dialog.SelectButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(dialog.SelectButton.Instance));
         }
 
         /// <summary>Community, its Find Player button, the player found by name and followed.</summary>
         private void Follow(GameServer.Account other)
         {
             OpenCommunity();
-            CommunityPanel.Instance.FollowingFindPlayerButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(CommunityPanel.Instance.FollowingFindPlayerButton.Instance));
             PickPlayer("FindPlayerTabAll", other.Player.Name);
             Assert.True(Until(() => client.Social.IsFollowing(other.Id) && FriendEntry(other) != null));
         }
@@ -483,9 +484,8 @@ namespace BrisaTec.Ccg.Tests
             Task.Run(async () => running = await server.StartGame(MatchType.Versus, new[] { friend, rival }
                 .Select(a => new KeyValuePair<GameServer.Account, Deck>(a, a.Player.GetDeck(a.Player.DeckList.Equipped))).ToList(), false)).Wait(5000);
             Assert.True(Until(() => FriendEntry(friend).Status.text == Localization.Get("SocialStatus_InGameVersus")));
-            FriendEntry(friend).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
-            XScrollListItem watch = CommunityPanel.Instance.ContextMenu.Items.Single(i => i.Label.Text == Localization.Get("ContextMenu_Watch"));
-            watch.OnPointerClick(new PointerEventData(EventSystem.current));
+            Pointer.Click(PlayMenuTests.OnTheScreen(FriendEntry(friend)), PointerEventData.InputButton.Right);
+            Pointer.Click(PlayMenuTests.OnTheScreen(CommunityPanel.Instance.ContextMenu.Items.Single(i => i.Label.Text == Localization.Get("ContextMenu_Watch"))));
             Assert.True(Until(() => GameController.IsGameValid && GameController.Instance.IsSpectator && !client.IsSceneChanging), "not spectating");
             Assert.Equal(running.Id, GameController.Instance.GameSetup.id);
 
@@ -585,8 +585,8 @@ namespace BrisaTec.Ccg.Tests
             // The friend blocks the player, who still sees him online: the entry's Challenge and its confirmation are refused in words.
             server.Receive(friend, new SocialAction_ClFe(1, server.AccountId, SocialAction.Block)).Wait();
             Assert.Equal(Localization.Get("SocialStatus_Online"), FriendEntry(friend).Status.text);
-            FriendEntry(friend).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
-            CommunityPanel.Instance.ContextMenu.Items.Single(i => i.Label.Text == Localization.Get("ContextMenu_Challenge")).OnPointerClick(new PointerEventData(EventSystem.current));
+            Pointer.Click(PlayMenuTests.OnTheScreen(FriendEntry(friend)), PointerEventData.InputButton.Right);
+            Pointer.Click(PlayMenuTests.OnTheScreen(CommunityPanel.Instance.ContextMenu.Items.Single(i => i.Label.Text == Localization.Get("ContextMenu_Challenge"))));
             Assert.True(Until(() => GameDialog.CurrentText == Localization.GetFormatted("ChallengeConfirmation", "Friendly")), "no confirmation");
             Assert.True(StandAloneClient.ClickDialog(0));
             Assert.True(Until(() => GameDialog.CurrentText == Localization.Get("ChallengeUnavailable")), "no refusal");
@@ -615,7 +615,7 @@ namespace BrisaTec.Ccg.Tests
             SocialLogEntry challenge = null;
             Assert.True(Until(() => (challenge = SocialLogPanel.Instance.Content.GetComponentsInChildren<SocialLogEntry>().SingleOrDefault(e => e.Type == SocialNotify.Challenge1v1)) != null));
             Assert.Contains("Opponent", challenge.Text.text);
-            challenge.Button.onClick.Invoke();
+            Pointer.Click(PlayMenuTests.OnTheScreen(challenge.Button));
             Assert.True(Until(() => GameController.IsGameValid && GameController.Instance.IsGameStarted && !client.IsSceneChanging), "no game");
             Assert.Equal(opponent.Id, GameController.Instance.BackPlayer.AccountId);
             Assert.Empty(server.Challenges);

@@ -298,7 +298,7 @@ namespace BrisaTec.Ccg.Tests
                 // The community menu's Find Player button: the dialog's tabs show their names.
                 menu.CommunityMenuClick();
                 Assert.True(Engine.RunUntil(() => CommunityPanel.IsInstantiated && CommunityPanel.Instance.gameObject.activeInHierarchy, 5), "no community panel");
-                CommunityPanel.Instance.FollowingFindPlayerButton.Instance.Click();
+                Pointer.Click(PlayMenuTests.OnTheScreen(CommunityPanel.Instance.FollowingFindPlayerButton.Instance));
                 FindPlayerDialog dialog = null;
                 Assert.True(Engine.RunUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<FindPlayerDialog>()) != null && dialog.gameObject.activeInHierarchy, 5), "no find player dialog");
                 Assert.Equal(new[] { Localization.Get("FindPlayerTabAll"), Localization.Get("FindPlayerTabOnline") },

@@ -118,15 +118,26 @@ namespace BrisaTec.Ccg.Start
                         if (tutorials.Find(name) == null)
                             SceneKit.Add<LerpToggleCanvasGroup>(SceneKit.Child(tutorials.gameObject, name));
                 }
+                // Above the vertical layout's collection, its own buttons and its views' page buttons, the filters' buttons
+                // and their toggles lie in rows (small, as a toolbar's), clear of the cards.
+                DeckEditorCollectionUi cards = editor.VerticalEditorLayout.GetComponentInChildren<DeckEditorCollectionUi>(true);
+                DeckEditorDeckUi strip = editor.VerticalEditorLayout.GetComponentInChildren<DeckEditorDeckUi>(true);
+                Toolbar(editor.transform, 140f, 360f, editor.NameButton, editor.EditNameButton, editor.ExportButton, editor.ImportButton, editor.ClearButton, editor.SnapshotButton,
+                    editor.PurchaseEssenceButton, editor.HelpButton, cards.ScrollPrevButton, cards.ScrollNextButton, strip.ScrollPrevButton, strip.ScrollNextButton);
+                FilterRows(editor.transform, cards.Filters);
                 WithCanvasGroup(editor.BackPanel);
-                // The Back panel (saved closed) holds Save and Exit, Exit without saving and Cancel (their saved clicks).
+                // The Back panel (saved closed) holds Save and Exit, Exit without saving and Cancel (their saved clicks)
+                // in its middle; the name screen's tabs, name and buttons lie over the filters' buttons.
                 if (editor.BackPanel != null && editor.BackPanel.GetComponentInChildren<ProxyButton>(true) == null)
                 {
                     LabelledClick(editor.BackPanel, "Editor_SaveAndExit", editor, "OnSettingsSaveAndExitButtonClicked");
                     LabelledClick(editor.BackPanel, "Editor_ExitWithoutSaving", editor, "OnSettingsExitWithoutSavingButtonClicked");
                     LabelledClick(editor.BackPanel, "Cancel", editor, "OnSettingsCancelButtonClicked");
+                    Toolbar(editor.transform, 0f, 0f, editor.BackPanel.GetComponentsInChildren<ProxyButton>(true));
                     editor.BackPanel.gameObject.SetActive(false);
                 }
+                ArtSelectorUi names = editor.ArtSelectorUi;
+                Toolbar(editor.transform, 560f, 290f, names.SelectDeckArtButton, names.SelectCardBackButton, names.SelectCardTrimButton, names.NameField, names.OKButton, names.CancelButton);
                 // The scene's canvas scales with the screen.
                 Canvas canvas = editor.GetComponentInParent<Canvas>();
                 if (canvas != null && canvas.GetComponent<ScreenSizeCanvasScaler>() == null)
@@ -142,13 +153,13 @@ namespace BrisaTec.Ccg.Start
                     // A zoomed card shows at twice the size of the views' cards.
                     foreach (Transform target in new[] { editor.cardZoomTarget, editor.cardZoomTargetPath })
                         target.localScale = new Vector3(200f, 200f, 200f);
-                    // The vertical editor's deck strip is a canvas of its own, drawn as the scene's is, whose
-                    // raycaster finds its slugs under the pointer (in front of the collection's cards).
-                    GameObject strip = editor.VerticalEditorLayout.GetComponentInChildren<DeckEditorDeckUi>(true).gameObject;
-                    Canvas stripCanvas = strip.AddComponent<Canvas>();
-                    stripCanvas.renderMode = canvas.renderMode;
-                    stripCanvas.worldCamera = canvas.worldCamera;
-                    strip.AddComponent<GraphicRaycaster>();
+                    // The vertical editor's deck strip is a canvas of its own in front of the collection's cards (whose
+                    // grid's last row it hides), the filters' popup and the crafting panel's button's panel in front of
+                    // both, the Back panel in front of all.
+                    InFront(canvas, strip, 1);
+                    foreach (Component part in new Component[] { cards.Filters.popupPanel, editor.CraftingPanel.CraftingTooltipsButtonPanel })
+                        InFront(canvas, part, 2);
+                    InFront(canvas, editor.BackPanel, 3);
                 }
             });
             // The deck stats dialog shows the deck's slug (its name and picture).
@@ -163,34 +174,50 @@ namespace BrisaTec.Ccg.Start
             {
                 TooltipManager(ui);
                 Gallery(ui);
-                DrawnByCamera(ui.GetComponentInParent<Canvas>());
+                Canvas canvas = ui.GetComponentInParent<Canvas>();
+                bool drawn = DrawnByCamera(canvas);
                 // The view fills the canvas and its card list's scroll view fills the view; a zoomed
                 // card shows at twice the size of the list's cards.
                 FillsItsParent((RectTransform)ui.transform);
                 FillsItsView(ui.ScrollRect);
+                // Its buttons, its filters' buttons and their toggles lie in rows above the list, as the deck editor's do.
+                ((RectTransform)ui.ScrollRect.transform).offsetMax = new Vector2(0f, -360f);
+                Toolbar(canvas.transform, 140f, 360f, ui.ScrollUpButton, ui.ScrollDownButton, ui.AutoUnmakeButton);
+                FilterRows(canvas.transform, ui.filters);
+                // The filters' popup and the crafting panel's button's panel lie in front of the cards.
+                if (drawn)
+                    foreach (Component part in new Component[] { ui.filters.popupPanel, ui.CraftingPanel.CraftingTooltipsButtonPanel })
+                        InFront(canvas, part, 2);
                 ui.zoomTarget.localScale = new Vector3(200f, 200f, 200f);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
                     SceneKit.Add<ArtCollectionUi>(SceneKit.Child(ui.transform.parent.gameObject, "ArtCollectionUi"));
             });
-            // The gallery's art fades through a lerp toggle; its overlay camera stands back from the cards.
+            // The gallery's art fades through a lerp toggle; its overlay camera stands back from the cards; its
+            // title and artist's name leave the pointer to what lies under them.
             SceneKit.Shape<GalleryController>(gallery =>
             {
+                gallery.Title.raycastTarget = gallery.ArtistName.raycastTarget = false;
                 if (gallery.GalleryArt != null && gallery.GalleryArt.GetComponent<LerpToggle>() == null)
                     SceneKit.Add<LerpToggle>(gallery.GalleryArt.gameObject);
                 if (gallery.overlayCamera != null)
                     gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
             });
             // A card's gallery button opens its art in the gallery (its saved click); its rules text
-            // fits its box as a board card's does; its collider is the card's size (its CardSize: 2.5 by
-            // 3.5, a path or power card, built in units of its height, 0.714 by 1).
+            // fits its box as a board card's does; its collider is the card's size and thickness (its CardSize:
+            // 2.5 by 3.5, a path or power card, built in units of its height, 0.714 by 1), as is its touchable,
+            // the one of its graphics that takes the pointer.
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
                 BoardShapes.FitsItsBox(card.cardText);
                 if (card.Collider != null)
-                    card.Collider.size = new Vector3(card.CardSize.x, card.CardSize.y, 1f);
+                    card.Collider.size = card.CardSize;
+                foreach (Graphic part in card.GetComponentsInChildren<Graphic>(true))
+                    part.raycastTarget = part == card.Touchable;
+                if (card.Touchable != null)
+                    card.Touchable.rectTransform.sizeDelta = card.CardSize;
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas
@@ -218,11 +245,12 @@ namespace BrisaTec.Ccg.Start
             // The card info panel places itself on the scene's canvas, drawn by the scene's camera;
             // 720 wide, it leaves a zoomed card no room for its tooltips beside it, so the card moves
             // aside for it (and a card with tooltips shows Show Crafting below it); its favourite
-            // button shows its icon in the button's image.
+            // button shows its icon in the button's image; its background lies behind its buttons.
             SceneKit.Shape<CardInfoPanel>(panel =>
             {
                 panel.Canvas = panel.GetComponentInParent<Canvas>();
                 panel.Width = 720f;
+                panel.Background.transform.SetAsFirstSibling();
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
                 if (panel.FavoriteButton != null && panel.FavoriteButton.image == null)
@@ -234,6 +262,19 @@ namespace BrisaTec.Ccg.Start
             // toggle button sits in its button panel beside it, which shows while the panel hides.
             SceneKit.Shape<CraftingPanel>(panel =>
             {
+                // Saved hidden (as is its button panel), it shows for a zoomed card. Its background lies behind its
+                // buttons; its ways to make a card, then Unmake, lie in a row, the variant arrows above it; the costs
+                // and icons on the buttons leave the pointer to them.
+                panel.gameObject.SetActive(false);
+                panel.Background.transform.SetAsFirstSibling();
+                Component[] row = { panel.MakeEssencePanel.transform, panel.WildPanel.transform, panel.MythrilPanel.transform, panel.UnmakeButton };
+                for (int i = 0; i < row.Length; i++)
+                    row[i].transform.localPosition = new Vector3(110f * i - 165f, 0f, 0f);
+                panel.VariantLeft.transform.localPosition = new Vector3(-110f, 110f, 0f);
+                panel.VariantRight.transform.localPosition = new Vector3(110f, 110f, 0f);
+                foreach (Graphic cost in new Graphic[] { panel.EssenceIcon, panel.WildIcon, panel.WildCostIcon, panel.MythrilIcon, panel.MakeCost, panel.UnmakeCost, panel.PrestigeCost, panel.WildCost })
+                    if (cost != null)
+                        cost.raycastTarget = false;
                 InPanel(panel.MakeEssencePanel, panel.MakeEssenceButton, panel.MakeCost, panel.MakeCostAdjustedMouseOver);
                 InPanel(panel.WildPanel, panel.MakeWildButton, panel.WildCost, panel.WildCostIcon);
                 InPanel(panel.MythrilPanel, panel.PrestigeButton, panel.PrestigeCost);
@@ -241,6 +282,7 @@ namespace BrisaTec.Ccg.Start
                 {
                     InPanel(panel.CraftingTooltipsButtonPanel.gameObject, panel.CraftingTooltipsToggleButton);
                     InPanel(panel.transform.parent.gameObject, panel.CraftingTooltipsButtonPanel);
+                    panel.CraftingTooltipsButtonPanel.gameObject.SetActive(false);
                 }
                 foreach (ProxyButton button in new[] { panel.MakeEssenceButton, panel.MakeWildButton, panel.PrestigeButton, panel.UnmakeButton })
                     if (button != null)
@@ -265,6 +307,8 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<RelicListsLayout>(panel.gameObject);
                 ((RectTransform)panel.PathsScroll.transform).anchoredPosition = new Vector2(-Screen.width / 4f, 0f);
                 ((RectTransform)panel.PowersScroll.transform).anchoredPosition = new Vector2(Screen.width / 4f, 0f);
+                // Its OK and Cancel lie where the editor's Back panel's buttons do, clear of the cards.
+                Toolbar(panel.transform, 700f, 360f, panel.OkButton, panel.CancelButton);
             });
 
             // The card views' page buttons fade through a lerp toggle on the button.
@@ -483,6 +527,8 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<DeckManager>(manager =>
             {
                 manager.PracticeButton.Text = "DeckManager_Practice";
+                // Its buttons lie in a row below its deck carousel.
+                Toolbar(manager.transform, 140f, -400f, manager.SelectButton, manager.NewButton, manager.CopyButton, manager.EditButton, manager.DeleteButton, manager.PracticeButton, manager.SortButton, manager.DeckStatsButton);
                 if (manager.SortButton != null && manager.SortButton.GetComponentInChildren<TextMeshProUGUI>(true) == null)
                     SceneKit.Child(manager.SortButton.gameObject, "Label").AddComponent<TextMeshProUGUI>();
             });
@@ -684,13 +730,16 @@ namespace BrisaTec.Ccg.Start
                 Histogram(SceneKit.Child(layout, "Histogram"));
             if (histogramToggle != null)
                 histogramToggle.transform.SetParent(layout.transform, false);
-            // The views' places on the screen (from its middle): the collection above the deck's
-            // strip in the vertical layout, left of the deck's list in the horizontal one.
             float w = Screen.width, h = Screen.height;
-            ((RectTransform)collection.transform).anchoredPosition = vertical ? new Vector2(0f, h / 8f) : new Vector2(-w / 8f, 0f);
-            ((RectTransform)collection.transform).sizeDelta = vertical ? new Vector2(w, h * 3f / 4f) : new Vector2(w * 3f / 4f, h);
+            // The views' places on the screen (from its middle): the collection above the deck's
+            // strip in the vertical layout (below the rows of its buttons and filters), left of the deck's list in the horizontal one.
+            ((RectTransform)collection.transform).anchoredPosition = vertical ? new Vector2(0f, -h / 24f) : new Vector2(-w / 8f, 0f);
+            ((RectTransform)collection.transform).sizeDelta = vertical ? new Vector2(w * 2f / 3f, h * 5f / 12f) : new Vector2(w * 3f / 4f, h);
             ((RectTransform)deck.transform).anchoredPosition = vertical ? new Vector2(0f, -h * 3f / 8f) : new Vector2(w * 3f / 8f, 0f);
             ((RectTransform)deck.transform).sizeDelta = vertical ? new Vector2(w, h / 4f) : new Vector2(w / 4f, h);
+            // The vertical layout's collection shows two rows of eight cards (each 145 by 203).
+            if (vertical)
+                collection.CardScale = 58f;
             collectionPanel = collection.Panel;
             deckPanel = deck.Panel;
         }
@@ -735,6 +784,42 @@ namespace BrisaTec.Ccg.Start
                 FillsItsParent(rect);
             scrollrect.viewport.pivot = new Vector2(0f, 1f);
             scrollrect.content.pivot = Vector2.zero;
+        }
+
+        /// <summary>
+        /// Parts in a row (each 60 wide, 70 apart) about (x, y) from the middle of the screen or panel the transform
+        /// is; a part with no graphic gets the image a prefab gives it, which takes the pointer.
+        /// </summary>
+        private static void Toolbar(Transform screen, float x, float y, params Component[] parts)
+        {
+            for (int i = 0; i < parts.Length; i++)
+            {
+                parts[i].transform.position = screen.TransformPoint(new Vector3(x + (i - (parts.Length - 1) / 2f) * 70f, y, 0f));
+                parts[i].transform.localScale = Vector3.one * 0.6f;
+                if (parts[i].GetComponentInChildren<Graphic>(true) == null)
+                    parts[i].gameObject.AddComponent<Image>();
+            }
+        }
+
+        /// <summary>The part a canvas of its own (or its own canvas), drawn as the scene's canvas is and sorted in front of it by order, whose raycaster finds its graphics.</summary>
+        private static void InFront(Canvas canvas, Component part, int order)
+        {
+            Canvas own = part.GetComponent<Canvas>();
+            if (own == null)
+                own = part.gameObject.AddComponent<Canvas>();
+            own.renderMode = canvas.renderMode;
+            own.worldCamera = canvas.worldCamera;
+            own.overrideSorting = true;
+            own.sortingOrder = order;
+            part.gameObject.AddComponent<GraphicRaycaster>();
+        }
+
+        /// <summary>The filters' buttons in a row, their toggles in a row below it, above the cards.</summary>
+        private static void FilterRows(Transform screen, CardFilters filters)
+        {
+            Toolbar(screen, 140f, 290f, filters.MiscGroupButton, filters.GemGroupButton, filters.CostGroupButton, filters.TypeGroupButton, filters.RarityGroupButton, filters.toggleCompact,
+                filters.filterUnownedCards, filters.filterZero, filters.filterCrafting, filters.filterViews, filters.filterPrestigeWild, filters.filterSet, filters.SearchFilter);
+            Toolbar(screen, 140f, 220f, filters.GemButtons.Concat(filters.CostButtons).Concat(filters.TypeButtons).Concat(filters.RarityButtons).ToArray());
         }
 
         /// <summary>A rect stretched over its parent.</summary>

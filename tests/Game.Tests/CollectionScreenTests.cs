@@ -150,7 +150,7 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.DeckClick();
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
-            DeckManager.Instance.EditButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(DeckManager.Instance.EditButton.Instance));
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !ClientController.Instance.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
             DeckEditorUi editor = DeckEditorUi.Instance;
             Assert.True(Engine.RunUntil(() =>
@@ -187,7 +187,7 @@ namespace BrisaTec.Ccg.Tests
             BaseEditorCard other = paths.First(c => c.Guid != path), power = powers.First(c => c.Guid != editor.Deck.PowerPlayerModifier && c.IsOwned);
             Pointer.Click(Pointer.UnderThePointer(other));
             Pointer.Click(Pointer.UnderThePointer(power));
-            panel.OkButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(panel.OkButton.Instance));
             Assert.True(Engine.RunUntil(() => editor.Deck.PathPlayerModifier == other.Guid && editor.Deck.PowerPlayerModifier == power.Guid));
             // A middle click at a card slug's place takes a copy of its card out of the deck.
             Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.RelicSelection) && !editor.DeckUi.HasPendingFilterOperation));
@@ -221,8 +221,8 @@ namespace BrisaTec.Ccg.Tests
             // Ember Imp: owned, with a variant (the gallery shows cards whose variants the player holds).
             BaseEditorCard card = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x05e189bde7661618ul);
             var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            ui.OnPointerClick(click, card);
-            ui.OnPointerClick(click, card);
+            Pointer.Click(PlayMenuTests.OnTheScreen(card));
+            Pointer.Click(PlayMenuTests.OnTheScreen(card));
             Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")));
             // The zoomed card (the crafting panel's) shows its gallery button, which opens the full-size art.
             BaseEditorCard zoomed = null;
@@ -279,10 +279,9 @@ namespace BrisaTec.Ccg.Tests
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
             CardInfoPanel info = ui.CardInfoPanel;
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             BaseEditorCard imp = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x05e189bde7661618ul);
-            ui.OnPointerClick(click, imp);
-            ui.OnPointerClick(click, imp);
+            Pointer.Click(PlayMenuTests.OnTheScreen(imp));
+            Pointer.Click(PlayMenuTests.OnTheScreen(imp));
             Assert.True(Engine.RunUntil(() => info.CraftingPanel == ui.CraftingPanel && ui.CraftingPanel.Interactable), "no crafting panel");
             CraftingPanel crafting = ui.CraftingPanel;
             Assert.Equal(new[] { "MAKE", "MAKE", "PRESTIGE", "UNMAKE" }, new[] { crafting.MakeEssenceButton, crafting.MakeWildButton, crafting.PrestigeButton, crafting.UnmakeButton }
@@ -290,15 +289,15 @@ namespace BrisaTec.Ccg.Tests
 
             // Not the favourite, its icon is off until the favourite button is clicked.
             Assert.Equal(info.FavoriteOff, info.FavoriteButton.image.sprite);
-            info.FavoriteButton.OnPointerClick(click);
+            Pointer.Click(PlayMenuTests.OnTheScreen(info.FavoriteButton));
             Assert.True(Engine.RunUntil(() => info.FavoriteButton.image.sprite == info.FavoriteOn && ClientController.Instance.FavoriteCard == imp.Guid));
 
             // Escape, then a double click on the blue wild card: its tooltip's title.
             ModalStates.TryEscape();
             Assert.True(Engine.RunUntil(() => !imp.Zoomed && !imp.Unzooming), "not unzoomed");
             BaseEditorCard wild = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x0720a4f1bdbec754ul);
-            ui.OnPointerClick(click, wild);
-            ui.OnPointerClick(click, wild);
+            Pointer.Click(PlayMenuTests.OnTheScreen(wild));
+            Pointer.Click(PlayMenuTests.OnTheScreen(wild));
             CardTooltip tooltip = null;
             Assert.True(Engine.RunUntil(() => (tooltip = UnityEngine.Object.FindObjectsOfType<CardTooltip>().FirstOrDefault(t => t.Text.text == "Use to make any card of this kind.")) != null), "no wild tooltip");
             Assert.Equal("Common Blue Wild Card", tooltip.Title.text);
@@ -358,7 +357,7 @@ namespace BrisaTec.Ccg.Tests
             }));
             Assert.True(Engine.RunUntil(() => manager.EditButton.Text == "DeckManager_View" && !manager.DeleteButton.Interactable));
             // Its stats dialog tells what a featured deck is, beside the deck's slug.
-            manager.DeckStatsButton.onClick.Invoke();
+            Pointer.Click(PlayMenuTests.OnTheScreen(manager.DeckStatsButton));
             Assert.True(Engine.RunUntil(() => DeckStatsDialog.IsInstantiated && DeckStatsDialog.Instance.Deck.IsFeatured));
             StandAloneClient.AssertNoErrors();
         }

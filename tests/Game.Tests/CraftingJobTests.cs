@@ -44,11 +44,10 @@ namespace BrisaTec.Ccg.Tests
             return new Rect(0f, 0f, Screen.width, Screen.height).Contains(Pointer.ScreenPoint(target));
         }
 
-        /// <summary>A click by the pointer where the object is drawn, which is on screen.</summary>
-        static void ClickOnScreen(GameObject target)
+        /// <summary>A click by the pointer where the part is drawn (or at the place given), which is on screen and reaches it.</summary>
+        static void ClickOnScreen(Component target, Vector2? place = null)
         {
-            Assert.True(OnScreen(target), target.name + " is drawn off the screen, at " + Pointer.ScreenPoint(target));
-            Pointer.Click(target);
+            Pointer.Click(PlayMenuTests.OnTheScreen(target, place));
         }
 
         /// <summary>A card's corners on screen (its size in its own units, about its middle), each checked to lie on the screen.</summary>
@@ -69,8 +68,8 @@ namespace BrisaTec.Ccg.Tests
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
             BaseEditorCard tile = ((CardScrollUi)ui).Cards.First(c => c.Guid == card);
-            ClickOnScreen(tile.gameObject);
-            ClickOnScreen(tile.gameObject);
+            ClickOnScreen(tile);
+            ClickOnScreen(tile);
             Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.CraftingPanel == ui.CraftingPanel && ui.CraftingPanel.Interactable), "no crafting panel");
             WhollyOnScreen(tile);
             return ui.CraftingPanel;
@@ -79,7 +78,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The panel's unmake button, clicked where it shows; the warning for a card the decks use is confirmed.</summary>
         public static void ClickUnmake(CraftingPanel panel)
         {
-            ClickOnScreen(panel.UnmakeButton.Instance.gameObject);
+            ClickOnScreen(panel.UnmakeButton.Instance);
             Assert.True(Engine.RunUntil(() => GameDialog.CurrentText == Localization.Get("UnmakeWarning")), "no unmake warning");
             Assert.True(StandAloneClient.ClickDialog(0));
         }
@@ -99,7 +98,7 @@ namespace BrisaTec.Ccg.Tests
             int essence = client.Essence;
             CraftingPanel panel = OpenCraftingPanel(EmberImp);
 
-            ClickOnScreen(panel.MakeEssenceButton.Instance.gameObject);
+            ClickOnScreen(panel.MakeEssenceButton.Instance);
             Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(EmberImp) == 2 && panel.Interactable));
             Assert.Equal(essence - 40, client.Essence);
             Assert.Equal(essence - 40, StandAloneClient.Saved().Essence);
@@ -119,15 +118,16 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(ui.PageWidth * ui.PageHeight > 1, "a page of one card");
             Assert.All(((CardScrollUi)ui).Cards.Take(ui.PageWidth * ui.PageHeight), c => Assert.True(OnScreen(c.gameObject), c.name + " is drawn off the screen"));
             BaseEditorCard guard = ((CardScrollUi)ui).Cards.First(c => c.Guid == ReefGuard);
-            ClickOnScreen(guard.gameObject);
-            ClickOnScreen(guard.gameObject);
+            ClickOnScreen(guard);
+            ClickOnScreen(guard);
             Assert.True(Engine.RunUntil(() => panel.CraftingTooltipsToggleButton.Instance.IsActive()), "no Show Crafting button");
             Assert.Equal("SHOW CRAFTING", panel.CraftingTooltipsToggleButton.Instance.GetComponentInChildren<Text>().text);
             // It shows on the bottom edge of the zoomed card, which lies wholly on screen.
             Vector2[] corners = WhollyOnScreen(guard);
             Vector2 button = Pointer.ScreenPoint(panel.CraftingTooltipsToggleButton.Instance.gameObject);
             Assert.True(button.x > corners[0].x && button.x < corners[1].x && Mathf.Abs(button.y - corners[0].y) < 1f, "Show Crafting is off the card's bottom edge, at " + button);
-            ClickOnScreen(panel.CraftingTooltipsToggleButton.Instance.gameObject);
+            // Its half below the card's edge takes the click (the zoomed card's above).
+            ClickOnScreen(panel.CraftingTooltipsToggleButton.Instance, button - new Vector2(0f, 20f));
             Assert.True(Engine.RunUntil(() => panel.Interactable), "no crafting panel");
             ClickUnmake(panel);
             Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(ReefGuard) == 2 && panel.Interactable));

@@ -1,6 +1,5 @@
 using BrisaTec.Util;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg.Tests
 {
@@ -220,20 +219,20 @@ namespace BrisaTec.Ccg.Tests
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             CardCollectionUi ui = CardCollectionUi.Instance;
             CardFilters filters = ui.filters;
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             // The prestige/wild button's popup: Wild, Prestige, Regular; unticking Regular shows fewer cards.
-            filters.filterPrestigeWild.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(filters.filterPrestigeWild));
             Assert.True(filters.popupPanel.gameObject.activeInHierarchy);
             XScrollList list = filters.popupPanel.GetComponentInChildren<XScrollList>();
             Assert.Equal(new[] { "Wild", "Prestige", "Regular" }, list.Items.Select(i => i.Label.Text));
             int shown = ((CardScrollUi)ui).Cards.Count;
-            list.Items[2].OnPointerClick(click);
+            Pointer.Click(PlayMenuTests.OnTheScreen(list.Items[2]));
             Assert.True(Engine.RunUntil(() => !ui.HasPendingFilterOperation && ((CardScrollUi)ui).Cards.Count < shown));
             Assert.False(filters.FilterRegularCards);
-            // The card-set button's popup: the Core Set, unticked hides every card.
-            filters.filterSet.Click();
+            // The card-set button's popup (a first click at its place, outside the list, closes the open popup): the Core Set, unticked hides every card.
+            Pointer.Click(PlayMenuTests.OnTheScreen(filters.popupPanel, Pointer.ScreenPoint(filters.filterSet.gameObject)));
+            Pointer.Click(PlayMenuTests.OnTheScreen(filters.filterSet));
             Assert.Equal(new[] { "Core Set" }, list.Items.Select(i => i.Label.Text));
-            list.Items[0].OnPointerClick(click);
+            Pointer.Click(PlayMenuTests.OnTheScreen(list.Items[0]));
             Assert.True(Engine.RunUntil(() => !ui.HasPendingFilterOperation && ((CardScrollUi)ui).Cards.Count == 0));
             Assert.DoesNotContain(CardSet.Core, filters.FilterSet);
             // A click outside the popup closes it; the collection stays.
@@ -253,10 +252,10 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
             XButton sort = DeckManager.Instance.SortButton;
             Func<string> label = () => sort.GetComponentInChildren<TMPro.TMP_Text>(true)?.text;
-            sort.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(sort));
             string first = label();
             Assert.Equal(Localization.Get("DeckManagerSort_" + client.DeckManagerSort), first);
-            sort.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(sort));
             Assert.Equal(Localization.Get("DeckManagerSort_" + client.DeckManagerSort), label());
             Assert.NotEqual(first, label());
             StandAloneClient.AssertNoErrors();

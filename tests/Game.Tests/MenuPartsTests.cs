@@ -43,7 +43,7 @@ namespace BrisaTec.Ccg.Tests
             MainMenu2.Instance.DeckClick();
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
-            DeckManager.Instance.EditButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(DeckManager.Instance.EditButton.Instance));
             Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !client.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
             Assert.True(Engine.RunUntil(() =>
             {
@@ -59,9 +59,9 @@ namespace BrisaTec.Ccg.Tests
         internal static ProxyButton AddACardThenBack(ClientController client, DeckEditorUi editor, string label)
         {
             BaseEditorCard card = editor.CollectionUi.GetComponentsInChildren<BaseEditorCard>()
-                .First(c => c.CardData.type == CardType.Creature && editor.Deck.GetCardCount(c.Guid) < client.Collection.GetCardCount(c.Guid));
+                .First(c => c.CardData.type == CardType.Creature && editor.Deck.GetCardCount(c.Guid) < client.Collection.GetCardCount(c.Guid) && editor.CollectionUi.IsFullyInView(c));
             uint count = editor.Deck.Count;
-            card.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle });
+            Pointer.Click(PlayMenuTests.OnTheScreen(card), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.Deck.Count == count + 1));
             TopBar.Instance.BackButton.Click();
             Assert.True(Engine.RunUntil(() => editor.BackPanel.gameObject.activeInHierarchy, 2), "no Back panel");
@@ -101,21 +101,22 @@ namespace BrisaTec.Ccg.Tests
 
             // A double click zooms a card with its tooltips, wholly on screen.
             BaseEditorCard card = cards.First();
-            card.OnPointerClick(LeftClick);
-            card.OnPointerClick(LeftClick);
+            Pointer.Click(PlayMenuTests.OnTheScreen(card));
+            Pointer.Click(PlayMenuTests.OnTheScreen(card));
             Assert.True(Engine.RunUntil(() => card.Zoomed, 3), "the card did not zoom");
             CraftingJobTests.WhollyOnScreen(card);
             StandAloneClient.AssertNoErrors();
             ModalStates.TryEscape();
+            Assert.True(Engine.RunUntil(() => !card.Zoomed && !card.Unzooming), "not unzoomed");
 
             // Back on a changed deck: Exit without saving leaves it as it was.
-            AddACardThenBack(client, editor, "Editor_ExitWithoutSaving").Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(AddACardThenBack(client, editor, "Editor_ExitWithoutSaving").Instance));
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
             Assert.Equal(count, client.GetDeck(deck).Count);
 
             // Save and Exit keeps the change.
             editor = OpenEditor(client);
-            AddACardThenBack(client, editor, "Editor_SaveAndExit").Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(AddACardThenBack(client, editor, "Editor_SaveAndExit").Instance));
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
             Assert.Equal(count + 1, client.GetDeck(deck).Count);
             StandAloneClient.Frame();
@@ -160,16 +161,20 @@ namespace BrisaTec.Ccg.Tests
             // An empty name turns the TopBar's Back off; the name screen's OK, or its Cancel, turns it on again.
             foreach (ProxyButton close in new[] { names.OKButton, names.CancelButton })
             {
-                editor.EditNameButton.Instance.Click();
+                Pointer.Click(PlayMenuTests.OnTheScreen(editor.EditNameButton.Instance));
                 Assert.True(Engine.RunUntil(() => names.gameObject.activeInHierarchy, 2), "no name screen");
                 Assert.Equal("", Placeholder(names.NameField));
                 names.NameField.Instance.text = "";
                 Assert.False(TopBar.Instance.BackButton.interactable);
-                close.Instance.Click();
+                Pointer.Click(PlayMenuTests.OnTheScreen(close.Instance));
                 Assert.True(Engine.RunUntil(() => !names.gameObject.activeInHierarchy, 2));
                 Assert.True(TopBar.Instance.BackButton.interactable, close.name);
             }
+            // OK kept the art the name screen showed (the deck's own is not among its arts): the Back panel's Exit without saving leaves.
             TopBar.Instance.BackButton.Click();
+            Assert.True(Engine.RunUntil(() => editor.BackPanel.gameObject.activeInHierarchy, 2), "no Back panel");
+            StandAloneClient.Frame();
+            Pointer.Click(PlayMenuTests.OnTheScreen(editor.BackPanel.GetComponentsInChildren<ProxyButton>().Single(b => b.Text == "Editor_ExitWithoutSaving").Instance));
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
             Assert.Equal(name, client.EquippedDigest.Name);
             StandAloneClient.AssertNoErrors();
@@ -399,11 +404,11 @@ namespace BrisaTec.Ccg.Tests
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
             // The crafting filter, then a double click on the card.
-            ui.filters.filterCrafting.isOn = true;
+            Pointer.Click(PlayMenuTests.OnTheScreen(ui.filters.filterCrafting));
             BaseEditorCard tile = null;
             Assert.True(Engine.RunUntil(() => !ui.HasPendingFilterOperation && (tile = ((CardScrollUi)ui).Cards.FirstOrDefault(c => c.Guid == wild)) != null));
-            ui.OnPointerClick(LeftClick, tile);
-            ui.OnPointerClick(LeftClick, tile);
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile));
+            Pointer.Click(PlayMenuTests.OnTheScreen(tile));
             CraftingPanel panel = ui.CraftingPanel;
             // Shown for the wild card: its essence panel is off.
             Assert.True(Engine.RunUntil(() => panel.gameObject.activeInHierarchy && panel.Interactable && panel.UnmakeButton.Interactable && !panel.MakeEssencePanel.activeSelf, 3), "no crafting panel");
@@ -411,7 +416,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(panel.MakeWildButton.gameObject.activeInHierarchy);
 
             int value = CraftingPanel.GetUnmakeAmount(MTSingleton<CardDatabase>.Instance.GetCardData(wild), out _);
-            panel.UnmakeButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(panel.UnmakeButton.Instance));
             Assert.True(Engine.RunUntil(() => client.Collection.GetCardCount(wild) == 0, 3));
             Assert.Equal(essence + value, client.Essence);
             StandAloneClient.AssertNoErrors();

@@ -35,20 +35,20 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MenuPartsTests.MainMenu();
             DeckEditorUi editor = MenuPartsTests.OpenEditor(client);
-            // The name button's screen: the new-deck art, each deck art of the deck's cards, then its path's.
-            editor.EditNameButton.Instance.Click();
+            // The name button's screen: the new-deck art, each deck art of the deck's cards, then its path's (left to right).
+            Pointer.Click(PlayMenuTests.OnTheScreen(editor.EditNameButton.Instance));
             ArtSelectorUi picker = editor.ArtSelectorUi;
             Assert.True(Engine.RunUntil(() => picker.gameObject.activeInHierarchy, 2), "no art picker");
             var arts = MTSingleton<CardDatabase>.Instance.byguid.Values.Where(c => editor.Deck.GetCardCount(c.guid) > 0).Select(c => c.deckArt).Where(a => a.IsValid).Prepend(Globals.NewDeckArt).Distinct()
                 .Append(MTSingleton<CardDatabase>.Instance.GetCardData(editor.Deck.PathPlayerModifier, "").deckArt);
             Assert.True(arts.Count() > 2);
-            Assert.Equal(arts, picker.ScrollView.GetComponentsInChildren<DeckSlug>().Select(s => s.DeckArt));
-            picker.CancelButton.Instance.Click();
+            Assert.Equal(arts, picker.ScrollView.GetComponentsInChildren<DeckSlug>().OrderBy(s => s.transform.position.x).Select(s => s.DeckArt));
+            Pointer.Click(PlayMenuTests.OnTheScreen(picker.CancelButton.Instance));
 
             // Saved, the deck's Last modified is its save time.
             long before = XTime.Seconds;
             DBID deck = editor.Deck.Dbid;
-            MenuPartsTests.AddACardThenBack(client, editor, "Editor_SaveAndExit").Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(MenuPartsTests.AddACardThenBack(client, editor, "Editor_SaveAndExit").Instance));
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
             Assert.InRange(client.GetDeck(deck).LastModified, before, XTime.Seconds);
             Assert.DoesNotContain("Modified -", DeckManager.Instance.DeckStats.text);
@@ -61,17 +61,17 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = MenuPartsTests.MainMenu();
             DeckEditorUi editor = MenuPartsTests.OpenEditor(client);
             // The name screen's card back tab: another unlocked cardback, clicked, comes to the centre; OK gives it to the deck.
-            editor.EditNameButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(editor.EditNameButton.Instance));
             ArtSelectorUi names = editor.ArtSelectorUi;
             Assert.True(Engine.RunUntil(() => names.gameObject.activeInHierarchy, 2), "no name screen");
-            Pointer.Click(names.SelectCardBackButton.Instance.gameObject);
+            Pointer.Click(PlayMenuTests.OnTheScreen(names.SelectCardBackButton.Instance));
             Assert.True(names.SelectCardBackButton.isOn);
             CardbackScrollView carousel = names.CardbackSelection.ScrollView;
             CardbackSlug other = null;
             Assert.True(Engine.RunUntil(() => (other = carousel.GetComponentsInChildren<CardbackSlug>().FirstOrDefault(s => !s.IsLocked && !s.Cardback.Equals(editor.Deck.Cardback))) != null && carousel.CurrentSlug != null, 2), "no other cardback");
             Pointer.Click(carousel.gameObject, over: other.gameObject);
             Assert.True(Engine.RunUntil(() => carousel.CurrentSlug == other, 2), "the clicked cardback was not picked");
-            names.OKButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(names.OKButton.Instance));
             Assert.Equal(other.Cardback, editor.Deck.Cardback);
             StandAloneClient.AssertNoErrors();
         }

@@ -41,16 +41,29 @@ namespace BrisaTec.Ccg.Start
                 // Its picture takes the pointer.
                 pack.gameObject.AddComponent<Image>();
             });
-            // The pack opening scene lies at the screen's middle: the stack of packs on its left, its count below it; the
-            // altar in the middle, its six cards in two rows above it, Done and Next Pack in a row below it.
+            // The pack opening scene's canvas is drawn by its camera, as the collection's is: the stack of packs on the altar's
+            // left, its count below it; the altar in the middle, its six cards in a row of three above it and one below it,
+            // Done and Next Pack in a row below them. A card lies on its slot at 80 times its size (200 by 280 pixels), the
+            // slot's picture of that size taking the pointer; the above-overlay camera draws the cards but takes no clicks.
             SceneKit.Shape<PackOpeningController>(controller =>
             {
-                controller.transform.localPosition = BoardShapes.ScreenMiddle;
+                TooltipManager(controller);
+                Canvas canvas = controller.GetComponentInParent<Canvas>();
+                canvas.worldCamera = Camera.main;
+                DrawnByCamera(canvas);
+                UnityEngine.Object.DestroyImmediate(canvas.GetComponentInChildren<UITooltipManager>().AboveOverlayCamera.GetComponent<PhysicsRaycaster>());
                 controller.StacksParent.localPosition = new Vector3(-600f, 0f, 0f);
                 PackOpenAltar altar = controller.Altar;
-                Row(300f, altar.PackOpenCard0, altar.PackOpenCard1, altar.PackOpenCard2);
-                Row(150f, altar.PackOpenCard3, altar.PackOpenCard4, altar.PackOpenCard5);
-                Row(-300f, altar.DoneButton, altar.NextPackButton);
+                PackOpenCard[] slots = { altar.PackOpenCard0, altar.PackOpenCard1, altar.PackOpenCard2, altar.PackOpenCard3, altar.PackOpenCard4, altar.PackOpenCard5 };
+                foreach (PackOpenCard slot in slots)
+                {
+                    slot.CardParent.localScale = new Vector3(80f, 80f, 80f);
+                    ((RectTransform)slot.transform).sizeDelta = new Vector2(200f, 280f);
+                    slot.gameObject.AddComponent<Image>();
+                }
+                Row(320f, slots[0], slots[1], slots[2]);
+                Row(-220f, slots[3], slots[4], slots[5]);
+                Row(-450f, altar.DoneButton, altar.NextPackButton);
             });
             SceneKit.Shape<PackOpeningStack>(stack => stack.QuantityText.transform.localPosition = new Vector3(0f, -100f, 0f));
 
@@ -196,8 +209,8 @@ namespace BrisaTec.Ccg.Start
                     gallery.overlayCamera.transform.position = new Vector3(0f, 0f, -10f);
             });
             // A card's gallery button opens its art in the gallery (its saved click); its rules text
-            // fits its box as a board card's does; its collider is the card's size (its CardSize: 2.5 by
-            // 3.5, a path or power card, built in units of its height, 0.714 by 1).
+            // fits its box as a board card's does; its collider and touchable are the card's size (its CardSize: 2.5 by
+            // 3.5, a path or power card, built in units of its height, 0.714 by 1), its text meshes take no pointer.
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
@@ -205,6 +218,9 @@ namespace BrisaTec.Ccg.Start
                 BoardShapes.FitsItsBox(card.cardText);
                 if (card.Collider != null)
                     card.Collider.size = new Vector3(card.CardSize.x, card.CardSize.y, 1f);
+                card.Touchable.rectTransform.sizeDelta = card.CardSize;
+                foreach (TMP_Text text in card.GetComponentsInChildren<TMP_Text>(true))
+                    text.raycastTarget = false;
             });
             // The tooltip canvases are drawn by their cameras as a screen-space canvas is: a canvas
             // unit is a hundredth of a world unit, the content is as large as the screen in canvas
@@ -301,9 +317,11 @@ namespace BrisaTec.Ccg.Start
             });
 
             // An editor card's cost gem sits in a holder of its own: the card clones it per coloured
-            // cost beside it and clears the holder's other children.
+            // cost beside it and clears the holder's other children. The card is a 3D one: its collider
+            // alone takes the pointer, it has no touchable graphic.
             SceneKit.Shape<EditorCard>(card =>
             {
+                UnityEngine.Object.DestroyImmediate(card.Touchable.gameObject, true);
                 if (card.manaCostSprite != null && card.manaCostSprite.transform.parent == card.transform)
                 {
                     GameObject holder = SceneKit.Child(card.gameObject, "ManaCost");

@@ -214,7 +214,7 @@ namespace BrisaTec.Ccg.Tests
             PackOpenCard[] slots = UnityEngine.Object.FindObjectsOfType<PackOpenCard>();
             Await(() => slots.All(c => c.RevealState == PackOpenCard.RevealStateT.WaitingForReveal), "the dealt cards");
             foreach (PackOpenCard slot in slots)
-                slot.OnPointerDown(new PointerEventData(EventSystem.current));
+                Pointer.Click(PlayMenuTests.OnTheScreen(slot));
             Await(() => PackOpeningController.Instance.Altar.AreAllCardsRevealed(), "the revealed cards");
 
             List<GUID> revealed = slots.Select(c => c.EditorCard.Guid).ToList();

@@ -206,7 +206,7 @@ namespace BrisaTec.Ccg.Tests
 
             // A press on each face-down card turns it over.
             foreach (PackOpenCard slot in slots)
-                slot.OnPointerDown(new PointerEventData(EventSystem.current));
+                Pointer.Click(PlayMenuTests.OnTheScreen(slot));
             PackOpenAltar altar = PackOpeningController.Instance.Altar;
             Assert.True(Engine.RunUntil(() => altar.AreAllCardsRevealed()));
             List<GUID> revealed = slots.Select(c => c.EditorCard.Guid).ToList();

@@ -41,16 +41,29 @@ namespace BrisaTec.Ccg.Start
                 // Its picture takes the pointer.
                 pack.gameObject.AddComponent<Image>();
             });
-            // The pack opening scene lies at the screen's middle: the stack of packs on its left, its count below it; the
-            // altar in the middle, its six cards in two rows above it, Done and Next Pack in a row below it.
+            // The pack opening scene's canvas is drawn by its camera, as the collection's is: the stack of packs on the altar's
+            // left, its count below it; the altar in the middle, its six cards in a row of three above it and one below it,
+            // Done and Next Pack in a row below them. A card lies on its slot at 80 times its size (200 by 280 pixels), the
+            // slot's picture of that size taking the pointer; the above-overlay camera draws the cards but takes no clicks.
             SceneKit.Shape<PackOpeningController>(controller =>
             {
-                controller.transform.localPosition = BoardShapes.ScreenMiddle;
+                TooltipManager(controller);
+                Canvas canvas = controller.GetComponentInParent<Canvas>();
+                canvas.worldCamera = Camera.main;
+                DrawnByCamera(canvas);
+                UnityEngine.Object.DestroyImmediate(canvas.GetComponentInChildren<UITooltipManager>().AboveOverlayCamera.GetComponent<PhysicsRaycaster>());
                 controller.StacksParent.localPosition = new Vector3(-600f, 0f, 0f);
                 PackOpenAltar altar = controller.Altar;
-                Row(300f, altar.PackOpenCard0, altar.PackOpenCard1, altar.PackOpenCard2);
-                Row(150f, altar.PackOpenCard3, altar.PackOpenCard4, altar.PackOpenCard5);
-                Row(-300f, altar.DoneButton, altar.NextPackButton);
+                PackOpenCard[] slots = { altar.PackOpenCard0, altar.PackOpenCard1, altar.PackOpenCard2, altar.PackOpenCard3, altar.PackOpenCard4, altar.PackOpenCard5 };
+                foreach (PackOpenCard slot in slots)
+                {
+                    slot.CardParent.localScale = new Vector3(80f, 80f, 80f);
+                    ((RectTransform)slot.transform).sizeDelta = new Vector2(200f, 280f);
+                    slot.gameObject.AddComponent<Image>();
+                }
+                Row(320f, slots[0], slots[1], slots[2]);
+                Row(-220f, slots[3], slots[4], slots[5]);
+                Row(-450f, altar.DoneButton, altar.NextPackButton);
             });
             SceneKit.Shape<PackOpeningStack>(stack => stack.QuantityText.transform.localPosition = new Vector3(0f, -100f, 0f));
 
@@ -345,9 +358,11 @@ namespace BrisaTec.Ccg.Start
             });
 
             // An editor card's cost gem sits in a holder of its own: the card clones it per coloured
-            // cost beside it and clears the holder's other children.
+            // cost beside it and clears the holder's other children. The card is a 3D one: its collider
+            // alone takes the pointer, it has no touchable graphic.
             SceneKit.Shape<EditorCard>(card =>
             {
+                UnityEngine.Object.DestroyImmediate(card.Touchable.gameObject, true);
                 if (card.manaCostSprite != null && card.manaCostSprite.transform.parent == card.transform)
                 {
                     GameObject holder = SceneKit.Child(card.gameObject, "ManaCost");

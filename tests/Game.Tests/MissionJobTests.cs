@@ -94,7 +94,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = PlayMenuTests.MainMenuClient(edit: save => save.Level = 2);
             int gold = client.Gold;
             PlayerProgressionPanel quests = OnlineEconomyTests.QuestsTab(p => p.LevelsButton);
-            OnlineEconomyTests.Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100);
+            OnlineEconomyTests.Claim<PlayerLevelSlug>(quests.LevelsPanel, 2, () => client.Gold == gold + 100 && !ModalStates.Instance.IsActive(ModalState.DisplayReward));
             quests.MissionsButton.isOn = true;
 
             // A tile's Reroll and its confirmation's.

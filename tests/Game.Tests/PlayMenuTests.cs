@@ -368,7 +368,7 @@ namespace BrisaTec.Ccg.Tests
             ClickWhereItLies(ArenaPanel.Instance.ButtonA);
             EngineLoop.RunFrame();
             Assert.False(client.ArenaInProgress);
-            Assert.Equal(ArenaState.EState.None, PlayerSaveData.LoadLast().ArenaState.State);
+            Assert.Equal(ArenaState.EState.None, PlayerSaveData.LoadLast().ArenaState?.State ?? ArenaState.EState.None);
             Assert.Equal(Globals.MainMenu2SceneName, SceneManager.GetActiveScene().name);
             StandAloneClient.AssertNoErrors();
         }

@@ -616,11 +616,22 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<CardbackScrollView>(Carousel);
             SceneKit.Shape<DeckManagerScrollView>(Carousel);
             SceneKit.Shape<DeckScrollView>(Carousel);
-            SceneKit.Shape<StorySlugScrollView>(Carousel);
+            SceneKit.Shape<StorySlugScrollView>(view =>
+            {
+                Carousel(view);
+                // A story slug's art button takes its clicks (StoryPanel.OnClickSlug), found by its canvas's raycaster.
+                if (view.GetComponent<GraphicRaycaster>() == null)
+                    view.gameObject.AddComponent<GraphicRaycaster>();
+            });
             SceneKit.Shape<PortraitSlug>(SlugBox);
             SceneKit.Shape<CardbackSlug>(SlugBox);
             SceneKit.Shape<DeckSlug>(SlugBox);
-            SceneKit.Shape<StorySlug>(SlugBox);
+            // A story slug's art is a unit square under the slug's scale, its check mark over it leaving it the pointer.
+            SceneKit.Shape<StorySlug>(slug =>
+            {
+                slug.ArtButton.transform.localScale = new Vector3(0.01f, 0.01f, 0.01f);
+                slug.Check.raycastTarget = false;
+            });
             // A card list's slug is 240 by 48, within its list's cell (300 by 48), its parts (background, art,
             // border, name, gems) lying on it; its focus highlight is off until it is focused.
             SceneKit.Shape<BaseCardSlug>(slug =>
@@ -644,6 +655,8 @@ namespace BrisaTec.Ccg.Start
             view.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, 500f);
             view.gameObject.AddComponent<InFrontOfTheCamera>();
+            // Its slugs lie along its content from the content's left edge (SlugScrollView.getPosition), the current one at the view's middle.
+            view.Content.pivot = new Vector2(0f, 0.5f);
         }
 
         /// <summary>Puts a carousel, at its start, where its place in its panel lies in front of the camera, wherever the panel lies on the screen.</summary>

@@ -1,7 +1,6 @@
 using BrisaTec.Ccg.Start;
 using BrisaTec.Util;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 
 namespace BrisaTec.Ccg.Tests
@@ -143,13 +142,13 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(Engine.RunUntil(() =>
                 {
                     if (SceneSingleton<RewardsController>.IsInstantiated && FullScreenOverlay.Instance.IsClickEnabled)
-                        RewardsController.Instance.OnPointerClick(new PointerEventData(EventSystem.current));
+                        Pointer.Click(OnTheScreen(RewardsController.Instance, new Vector2(Screen.width / 2f, Screen.height / 2f)));
                     return game.winLoseController.LerpToggleButtonPanel.IsOn;
                 }, 30));
                 StandAloneClient.AssertNoErrors();
                 if (client.PlayerData.Level < 3)
                 {
-                    game.winLoseController.ButtonRight.Instance.Click();
+                    Pointer.Click(OnTheScreen(game.winLoseController.ButtonRight.Instance));
                     GameController previous = game;
                     Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != previous && GameController.Instance.IsGameStarted, 30));
                     game = GameController.Instance;
@@ -202,7 +201,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(Engine.RunUntil(() => game.SGame.IsGameOver, 10) && !game.SGame.players[game.FrontPlayerIdx].IsWinner, "the user did not lose");
                 WinLoseController screen = game.winLoseController;
                 Assert.True(Engine.RunUntil(() => screen.LerpToggleButtonPanel.IsOn && screen.ButtonRight.gameObject.activeSelf && screen.ButtonRight.Text == "WinLose_PlayAgain", 30), "no Play Again");
-                screen.ButtonRight.Instance.Click();
+                Pointer.Click(OnTheScreen(screen.ButtonRight.Instance));
                 GameController last = game;
                 Assert.True(Engine.RunUntil(() => GameController.IsGameValid && GameController.Instance != last && GameController.Instance.IsGameStarted, 30));
                 game = GameController.Instance;
@@ -219,11 +218,11 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => game.HasTurnBegun && GamePerformer.Instance.PresentationQueueEmpty, 30));
 
             // The board's menu button opens the escape menu; Suspend leaves the game saved.
-            UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance.Click();
+            Pointer.Click(OnTheScreen(UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton").Instance));
             EngineLoop.RunFrame();
             EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
             Assert.True(menu.gameObject.activeSelf && menu.Suspend.gameObject.activeSelf);
-            menu.Suspend.Instance.Click();
+            Pointer.Click(OnTheScreen(menu.Suspend.Instance));
             Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !client.IsSceneChanging, 30));
             PlayerSaveData saved = PlayerSaveData.LoadLast();
             Assert.True(saved.GetFlag(PlayerDataStatusFlags.BrawlGameInProgress));
@@ -265,7 +264,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story001Guid, 10));
             StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
             GUID mission = slug.MissionData.Guid;
-            slug.ArtButton.Instance.Click();
+            ClickWhereItLies(slug.ArtButton);
             GameController game = CombatStarted();
             Assert.Equal(MatchType.Story, game.MatchType);
             Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
@@ -292,7 +291,7 @@ namespace BrisaTec.Ccg.Tests
             // The first chapter's tutorial episode is centred; its art is clicked.
             StorySlug slug = StoryPanel.Instance.StorySlugScrollView.CurrentSlug;
             Assert.Equal(MissionDatabase.Tutorial001Guid, slug.MissionData.Guid);
-            slug.ArtButton.Instance.Click();
+            ClickWhereItLies(slug.ArtButton);
             GameController game = CombatStarted();
             // The user follows the tutorial: he clicks on its dialogs, burns the card its burn helper
             // shows, uses his power (the infusion, which needs no target) where its hint points, makes

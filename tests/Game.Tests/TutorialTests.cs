@@ -305,7 +305,7 @@ namespace BrisaTec.Ccg.Tests
             Pointer.Click(PlayMenuTests.OnTheScreen(StoryPanel.Instance.NextChapterButton));
             // The panel scrolls to the episode in progress.
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == MissionDatabase.Story002Guid, 10));
-            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton);
             GameController game = BoardTests.CombatStarted();
             Assert.Equal(MissionDatabase.Story002Guid, game.SGame.GameSetup.MissionGuid);
             Assert.True(Engine.RunUntil(() => Texts().Contains(Localization.Get("Story002_Intro")), 30), "no intro popup");
@@ -382,7 +382,7 @@ namespace BrisaTec.Ccg.Tests
             PlayMenuTests.ClickTile("Menu_Story");
             Pointer.Click(PlayMenuTests.OnTheScreen(StoryPanel.Instance.NextChapterButton));
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug?.MissionData.Guid == mission, 10));
-            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton);
             GameController game = BoardTests.CombatStarted();
             Assert.Equal(mission, game.SGame.GameSetup.MissionGuid);
             return game;
@@ -559,7 +559,7 @@ namespace BrisaTec.Ccg.Tests
             PlayMenuTests.ClickTile("Menu_Story");
             Pointer.Click(PlayMenuTests.OnTheScreen(StoryPanel.Instance.NextChapterButton));
             Assert.True(Engine.RunUntil(() => StoryPanel.Instance.StorySlugScrollView.CurrentSlug.MissionData.Guid == MissionDatabase.Story010Guid, 10));
-            StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(StoryPanel.Instance.StorySlugScrollView.CurrentSlug.ArtButton);
             GameController game = BoardTests.CombatStarted();
             Assert.Equal(MissionDatabase.Story010Guid, game.SGame.GameSetup.MissionGuid);
 

@@ -216,6 +216,8 @@ namespace BrisaTec.Ccg.Start
                     foreach (Component part in new Component[] { ui.filters.popupPanel, ui.CraftingPanel.CraftingTooltipsButtonPanel })
                         InFront(canvas, part, 2);
                 ui.zoomTarget.localScale = new Vector3(200f, 200f, 200f);
+                // The auto-unmake panel, over the cards' middle, is saved hidden (its button shows it).
+                ui.AutoUnmakePanel.gameObject.SetActive(false);
                 // The art gallery shares the scene (shown in its art mode).
                 if (ui.transform.parent != null && ui.transform.parent.GetComponentInChildren<ArtCollectionUi>(true) == null)
                     SceneKit.Add<ArtCollectionUi>(SceneKit.Child(ui.transform.parent.gameObject, "ArtCollectionUi"));
@@ -237,7 +239,12 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<BaseEditorCard>(card =>
             {
                 if (card.GalleryButton != null)
+                {
                     SavedClick.Add(card.GalleryButton, card, "OnGalleryButtonClicked");
+                    // It lies at the card's lower right corner in front of its face, its own collider taking the pointer there.
+                    card.GalleryButton.transform.localPosition = new Vector3(card.CardSize.x * 0.35f, -card.CardSize.y * 0.4f, -card.CardSize.z);
+                    card.GalleryButton.gameObject.AddComponent<BoxCollider>().size = card.CardSize * 0.2f;
+                }
                 BoardShapes.FitsItsBox(card.cardText);
                 if (card.Collider != null)
                     card.Collider.size = card.CardSize;
@@ -585,7 +592,7 @@ namespace BrisaTec.Ccg.Start
                     slot.ItemDropdown.Prefab = SceneKit.Prefab(typeof(XDropdown), 1);
                 slot.CategoryDropdown.LocalizeText = slot.ItemDropdown.LocalizeText = false;
             });
-            // The Welcome panel's Continue, the portrait picker's OK and the deck list's Practice and Sort carry
+            // The Welcome panel's Continue, the portrait picker's OK (both below the panel's middle) and the deck list's Practice and Sort carry
             // their labels; the picker's frames show the names its code translates as they are.
             SceneKit.Shape<WelcomePanel>(panel =>
             {
@@ -595,6 +602,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<PortraitSelectionUi>(panel =>
             {
                 panel.OKButton.Text = "OK";
+                panel.OKButton.transform.localPosition = PlayShapes.Below;
                 panel.PortraitFrameDropdown.LocalizeText = false;
             });
             SceneKit.Shape<DeckManager>(manager =>
@@ -785,6 +793,8 @@ namespace BrisaTec.Ccg.Start
                 camera.transform.position = canvas.worldCamera.transform.position;
             foreach (RectTransform content in new[] { tooltips.DefaultCanvasContent, tooltips.AboveOverlayCanvasContent })
                 content.localScale = Vector3.one;
+            // The TopBar, placed from the screen's lower left corner as on an overlay canvas, keeps its place on the screen.
+            canvas.GetComponentInChildren<TopBar>(true).transform.localPosition = new Vector3(-Screen.width / 2f, -Screen.height / 2f, 0f);
             return true;
         }
 

@@ -98,16 +98,9 @@ namespace BrisaTec.Ccg.Start
             // A buffet's item prefab holds one main-menu tile (AddItem finds its MainMenuProxyButton),
             // which shows the label its code translates as it is.
             // The play menu's tiles stack from its top in the vertical layout, its title and text beside them.
-            SceneKit.Shape<PlayBuffetPanel>(panel =>
-            {
-                panel.ItemPrefab = BuffetItem();
-                panel.ItemContainer.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 5f;
-                panel.ItemContainer.gameObject.AddComponent<VerticalLayoutPass>();
-                panel.ItemContainer.localPosition = new Vector3(0f, 360f, 0f);
-                panel.InfoTitle.transform.localPosition = new Vector3(400f, 100f, 0f);
-                panel.InfoText.transform.localPosition = new Vector3(400f, -20f, 0f);
-            });
-            SceneKit.Shape<CollectionBuffetPanel>(panel => panel.ItemPrefab = BuffetItem());
+            // The collection menu's likewise.
+            SceneKit.Shape<PlayBuffetPanel>(panel => Buffet(panel, panel.InfoTitle, panel.InfoText));
+            SceneKit.Shape<CollectionBuffetPanel>(panel => Buffet(panel, panel.InfoTitle, panel.InfoText));
             // A main-menu tile: the button's animator (Active, EnableCue, Locked) and the art and
             // borders under "Anchor".
             SceneKit.TemplateShape<MainMenuProxyButton>(template =>
@@ -120,6 +113,16 @@ namespace BrisaTec.Ccg.Start
                 foreach (string border in new[] { "BorderGlow", "BorderGlowHover", "Border", "BorderHighlight", "TagIcon" })
                     SceneKit.Child(anchor, border).AddComponent<Image>();
             });
+        }
+
+        private static void Buffet<T>(MainMenuBuffetPanel<T> panel, Component title, Component text) where T : MainMenuBuffetPanel<T>
+        {
+            panel.ItemPrefab = BuffetItem();
+            panel.ItemContainer.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 5f;
+            panel.ItemContainer.gameObject.AddComponent<VerticalLayoutPass>();
+            panel.ItemContainer.localPosition = new Vector3(0f, 470f, 0f);
+            title.transform.localPosition = new Vector3(400f, 100f, 0f);
+            text.transform.localPosition = new Vector3(400f, -20f, 0f);
         }
 
         /// <summary>

@@ -260,7 +260,7 @@ namespace BrisaTec.Ccg.Tests
                     if (language != null)
                     {
                         if (!Menu.EscapeMenu.gameObject.activeInHierarchy)
-                            Menu.OnBackButtonPressed();
+                            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.SettingsButton));
                         EngineLoop.RunFrame();
                         Menu.EscapeMenu.Options.Instance.Click();
                         Assert.True(Engine.RunUntil(() => OptionsPanel.Instance != null && OptionsPanel.Instance.gameObject.activeInHierarchy, 5), "no options");
@@ -350,7 +350,7 @@ namespace BrisaTec.Ccg.Tests
         public void LogOutFromTheEscapeMenuEndsTheSessionAndShowsTheLoginPanel()
         {
             LogInFromTheLoginScreen();
-            Menu.OnBackButtonPressed();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.SettingsButton));
             Assert.True(Engine.RunUntil(() => Menu.EscapeMenu.Concede.Instance.IsInteractable(), 5), "no escape menu");
             Menu.EscapeMenu.Concede.Instance.Click();
             Assert.Equal(Localization.Get("MainMenu_LogoutConfirmation"), GameDialog.CurrentText);
@@ -426,7 +426,7 @@ namespace BrisaTec.Ccg.Tests
             // Another device renamed a deck meanwhile.
             Deck deck = server.Player.DeckList.Decks[0];
             deck.Name = "Renamed Elsewhere";
-            Menu.PlayerProfile.DeckButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(Menu.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.IsInstantiated && DeckManager.Instance.GetComponentsInChildren<DeckSlug>().Any(d => d.Name.text == deck.Name), 10),
                 "the deck list does not show the server's deck names");
             Assert.True(server.HasReceived(EMessage.GetDeckList));

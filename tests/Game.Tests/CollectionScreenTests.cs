@@ -9,21 +9,22 @@ namespace BrisaTec.Ccg.Tests
     [Collection("Engine")]
     public class CollectionScreenTests
     {
-        /// <summary>The start in stand-alone up to the main menu; edit changes the new local profile first.</summary>
+        /// <summary>The start in stand-alone up to the main menu of a welcomed profile; edit changes the local profile first.</summary>
         static ClientController MainMenu(Action<PlayerSaveData> edit = null)
         {
             Engine.Fresh();
-            if (edit != null)
-            {
-                CardDatabase.Instantiate();
-                PlayerPrefs.SetString("PlayerName", StandAloneClient.Profile);
-                PlayerSaveData save = PlayerSaveData.LoadLast();
-                edit(save);
-                save.Save(false);
-            }
+            StandAloneClient.Welcomed(edit);
             StandAloneClient.Errors.Clear();
             Assert.Equal(0, BrisaTec.Ccg.Start.Program.Run(standAlone: true, maxFrames: 3600));
             return ClientController.Instance;
+        }
+
+        /// <summary>The main menu's Collection button, then the collection menu's tile of the given title, each clicked where it lies.</summary>
+        internal static void ClickCollectionTile(string titleKey)
+        {
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.CollectionButton);
+            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
+            PlayMenuTests.ClickWhereItLies(CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get(titleKey))));
         }
 
         [Fact]
@@ -31,7 +32,7 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenu();
             int gold = client.Gold;
-            MainMenu2.Instance.StoreMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.StoreButton);
             StoreTile tile = null;
             Assert.True(Engine.RunUntil(() => (tile = StorePanel.Instance?.GetComponentsInChildren<StoreTile>()
                 .FirstOrDefault(t => t.StoreDisplayData.Name == "CardPackCore")) != null));
@@ -56,7 +57,7 @@ namespace BrisaTec.Ccg.Tests
                 };
             });
             int gold = client.Gold;
-            MainMenu2.Instance.QuestsMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
             PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
             foreach (XToggle tab in new[] { panel.FactionsButton, panel.AchievementsButton, panel.LevelsButton, panel.MaatButton, panel.MissionsButton })
@@ -75,7 +76,7 @@ namespace BrisaTec.Ccg.Tests
         public void ProfileRenamesThePlayer()
         {
             ClientController client = MainMenu();
-            MainMenu2.Instance.ProfileClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PortraitButton);
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             Assert.Null(UnityEngine.Object.FindObjectOfType<GameDialog>());
             Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.EditNameButton.Instance));
@@ -96,8 +97,8 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void ProfileEmoteListsShowTranslatedNamesOnce()
         {
-            MainMenu(save => save.Difficulty = GameDifficulty.Easy);
-            MainMenu2.Instance.PlayerProfile.PortraitButton.Instance.Click();
+            MainMenu();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PortraitButton);
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.EmotesPanel.Slots != null));
             Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.MiddleTabs[2]));
             StandAloneClient.Frame();
@@ -123,10 +124,9 @@ namespace BrisaTec.Ccg.Tests
             var guid = (GUID)0x3a6f0c2d9e41b785ul;     // Achievement_WinGames, its first level reached
             MainMenu(save =>
             {
-                save.Difficulty = GameDifficulty.Easy;
                 save.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1 } };
             });
-            MainMenu2.Instance.PlayerProfile.MissionsButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
             PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
             Pointer.Click(PlayMenuTests.OnTheScreen(quests.AchievementsButton));
@@ -147,7 +147,7 @@ namespace BrisaTec.Ccg.Tests
         public void DeckEditorPicksAnotherPath()
         {
             ClientController client = MainMenu();
-            MainMenu2.Instance.DeckClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
             Pointer.Click(PlayMenuTests.OnTheScreen(DeckManager.Instance.EditButton.Instance));
@@ -214,20 +214,19 @@ namespace BrisaTec.Ccg.Tests
         public void CardInfoShowsTheIllustratorAndTheGalleryTheFullArt()
         {
             MainMenu();
-            MainMenu2.Instance.CardsMenuClick();
+            ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             CardCollectionUi ui = CardCollectionUi.Instance;
             // Ember Imp: owned, with a variant (the gallery shows cards whose variants the player holds).
             BaseEditorCard card = ((CardScrollUi)ui).Cards.First(c => c.Guid == (GUID)0x05e189bde7661618ul);
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             Pointer.Click(PlayMenuTests.OnTheScreen(card));
             Pointer.Click(PlayMenuTests.OnTheScreen(card));
             Assert.True(Engine.RunUntil(() => ui.CardInfoPanel.IllustratorText.text.Contains("Placeholder")));
             // The zoomed card (the crafting panel's) shows its gallery button, which opens the full-size art.
             BaseEditorCard zoomed = null;
             Assert.True(Engine.RunUntil(() => (zoomed = UnityEngine.Object.FindObjectsOfType<BaseEditorCard>().FirstOrDefault(c => c.GalleryButton.OnClick != null && c.GalleryButton.gameObject.activeInHierarchy)) != null));
-            zoomed.GalleryButton.OnPointerClick(click);
+            Pointer.Click(PlayMenuTests.OnTheScreen(zoomed.GalleryButton));
             Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive && GalleryController.Instance.ArtistName.text != ""));
             StandAloneClient.AssertNoErrors();
         }
@@ -236,7 +235,7 @@ namespace BrisaTec.Ccg.Tests
         public void CollectionCardsSayEachRuleOnceWithItsNumber()
         {
             MainMenu();
-            MainMenu2.Instance.CardsMenuClick();
+            ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             // Warding Totem: its ability's line, with its value 1, once.
@@ -254,16 +253,15 @@ namespace BrisaTec.Ccg.Tests
             // Another card than Ember Imp is the favourite.
             MainMenu(save =>
             {
-                save.Difficulty = GameDifficulty.Easy;
                 save.FavoriteCard = (GUID)0x0a8f02c3ae0172a3ul;
                 save.Inventory.PortraitFlairs.Add((GUID)0x086e51130d78ee05ul);    // the Bronze frame
             });
             // The collection menu's tiles and the portrait picker's frames show their names.
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.CollectionButton);
             Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
             MainMenuProxyButton[] tiles = CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>();
             Assert.Equal(new[] { "CARDS", "PACKS", "PORTRAITS", "PATHS AND POWERS", "GALLERY" }, tiles.Select(t => t.Instance.GetComponentInChildren<Text>().text));
-            tiles[2].Instance.Click();
+            PlayMenuTests.ClickWhereItLies(tiles[2]);
             Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
             Assert.Equal("None", PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance.captionText.text);
             // The frame the player owns, picked from the list, can be kept by the OK.
@@ -272,9 +270,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.True(PortraitSelectionUi.Instance.OKButton.Instance.Interactable);
 
             // The Cards tile, then a double click on Ember Imp: its crafting panel's buttons.
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[0].Instance.Click();
+            ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
@@ -307,18 +303,16 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void APortraitClickedInThePickerIsTakenByItsOK()
         {
-            ClientController client = MainMenu(save => save.Difficulty = GameDifficulty.Easy);
+            ClientController client = MainMenu();
             // The collection menu's Portraits tile; the other unlocked portrait's slug, clicked, comes to the centre.
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[2].Instance.Click();
+            ClickCollectionTile("Menu_Portraits");
             Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
             PortraitSelectionUi picker = PortraitSelectionUi.Instance;
             PortraitSlug other = picker.PortraitScrollView.GetComponentsInChildren<PortraitSlug>().Single(s => !s.IsLocked && s.Art != client.Portrait);
             Assert.True(Engine.RunUntil(() => picker.PortraitScrollView.CurrentSlug?.Art == client.Portrait, 2));
             Pointer.Click(picker.PortraitScrollView.gameObject, over: other.gameObject);
             Assert.True(Engine.RunUntil(() => picker.PortraitScrollView.CurrentSlug == other && picker.OKButton.Instance.Interactable, 2));
-            picker.OKButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(picker.OKButton.Instance));
             Assert.True(Engine.RunUntil(() => client.Portrait == other.Art, 2));
             StandAloneClient.AssertNoErrors();
         }
@@ -327,12 +321,12 @@ namespace BrisaTec.Ccg.Tests
         public void ArtGalleryOpensACardsFullArt()
         {
             MainMenu();
-            MainMenu2.Instance.GalleryMenuClick();
+            ClickCollectionTile("Menu_Gallery");
             ArtCollectionUi gallery = null;
             Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
                 && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
             StandAloneClient.Frame();
-            gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Pointer.Click(PlayMenuTests.OnTheScreen(gallery.Cards[0].GalleryButton));
             Assert.True(Engine.RunUntil(() => GalleryController.Instance.IsActive));
             StandAloneClient.AssertNoErrors();
         }
@@ -342,7 +336,7 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenu();
             Assert.True(client.DisplayFeaturedDecks);
-            MainMenu2.Instance.DeckClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
             DeckManager manager = DeckManager.Instance;
             // The user steps through the list to a featured deck.
@@ -366,12 +360,12 @@ namespace BrisaTec.Ccg.Tests
         public void CollectionMenuTileShowsThePathsAndPowers()
         {
             MainMenu();
-            MainMenu2.Instance.CollectionMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.CollectionButton);
             MainMenuProxyButton[] tiles = null;
             Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated
                 && (tiles = CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()).Length == 5));
             // Cards, packs, portraits, paths and powers, gallery.
-            tiles[3].Instance.Click();
+            PlayMenuTests.ClickWhereItLies(tiles[3]);
             Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
                 && PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<EditorPathCard>().Length > 0));
             // Mending Touch: its cost, then what it does, the cost said once.
@@ -384,7 +378,7 @@ namespace BrisaTec.Ccg.Tests
         public void QuestsDailyTabOpensTheWeeklyChest()
         {
             ClientController client = MainMenu(save => save.Emblems = 7);
-            MainMenu2.Instance.QuestsMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => DailyMissionsPanel.Instance != null && DailyMissionsPanel.Instance.isActiveAndEnabled));
             StandAloneClient.Frame();
             Pointer.Click(PlayMenuTests.OnTheScreen(DailyMissionsPanel.Instance.WeeklyChestMission.OpenButton.Instance));
@@ -415,12 +409,12 @@ namespace BrisaTec.Ccg.Tests
 
                 // The gallery address of the server's game settings (which its login hands over on main).
                 ClientController.Instance.GameSettings.GalleryUrlFormat = online.Server.Settings.GalleryUrlFormat;
-                MainMenu2.Instance.GalleryMenuClick();
+                ClickCollectionTile("Menu_Gallery");
                 ArtCollectionUi gallery = null;
                 Assert.True(Engine.RunUntil(() => !ClientController.Instance.IsSceneChanging
                     && (gallery = UnityEngine.Object.FindObjectOfType<ArtCollectionUi>()) != null && gallery.Cards.Count > 0));
                 StandAloneClient.Frame();
-                gallery.Cards[0].GalleryButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                Pointer.Click(PlayMenuTests.OnTheScreen(gallery.Cards[0].GalleryButton));
                 // The full-size art is downloaded and cached under Gallery/<size>/.
                 string cache = Path.Combine(Application.persistentDataPath, "Gallery");
                 Assert.True(Engine.RunUntil(() => Directory.Exists(cache) && Directory.GetFiles(cache, "*.dat", SearchOption.AllDirectories).Length > 0, 20));

@@ -63,7 +63,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's Collection menu, then a double click on the card where it shows: its crafting panel, shown, the zoomed card wholly on screen.</summary>
         public static CraftingPanel OpenCraftingPanel(GUID card)
         {
-            MainMenu2.Instance.CardsMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;

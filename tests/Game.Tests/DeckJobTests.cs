@@ -214,7 +214,7 @@ namespace BrisaTec.Ccg.Tests
         {
             StandAloneClient.Errors.Clear();
             PlayMenuTests.MainMenuClient();
-            MainMenu2.Instance.CardsMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             CardCollectionUi ui = CardCollectionUi.Instance;
@@ -248,7 +248,7 @@ namespace BrisaTec.Ccg.Tests
         {
             StandAloneClient.Errors.Clear();
             ClientController client = PlayMenuTests.MainMenuClient();
-            MainMenu2.Instance.DeckClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
             XButton sort = DeckManager.Instance.SortButton;
             Func<string> label = () => sort.GetComponentInChildren<TMPro.TMP_Text>(true)?.text;

@@ -40,7 +40,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's Decks, then Edit on the equipped deck: the editor, its tutorial clicked away.</summary>
         internal static DeckEditorUi OpenEditor(ClientController client)
         {
-            MainMenu2.Instance.DeckClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
             Pointer.Click(PlayMenuTests.OnTheScreen(DeckManager.Instance.EditButton.Instance));
@@ -63,7 +63,7 @@ namespace BrisaTec.Ccg.Tests
             uint count = editor.Deck.Count;
             Pointer.Click(PlayMenuTests.OnTheScreen(card), PointerEventData.InputButton.Middle);
             Assert.True(Engine.RunUntil(() => editor.Deck.Count == count + 1));
-            TopBar.Instance.BackButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.BackButton));
             Assert.True(Engine.RunUntil(() => editor.BackPanel.gameObject.activeInHierarchy, 2), "no Back panel");
             StandAloneClient.Frame();
             return editor.BackPanel.GetComponentsInChildren<ProxyButton>().Single(b => b.Text == label);
@@ -145,12 +145,10 @@ namespace BrisaTec.Ccg.Tests
         {
             ClientController client = MainMenu();
             // The collection's search field; the TopBar's Back leads back to the main menu.
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[0].Instance.Click();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !client.IsSceneChanging && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             Assert.Equal("", Placeholder(CardCollectionUi.Instance.filters.SearchFilter));
-            TopBar.Instance.BackButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.BackButton));
             Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && !client.IsSceneChanging && client.CurrentPanel != EPanel.None), "no main menu");
 
             // The editor's search field, then its name screen's name field.
@@ -171,7 +169,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(TopBar.Instance.BackButton.interactable, close.name);
             }
             // OK kept the art the name screen showed (the deck's own is not among its arts): the Back panel's Exit without saving leaves.
-            TopBar.Instance.BackButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.BackButton));
             Assert.True(Engine.RunUntil(() => editor.BackPanel.gameObject.activeInHierarchy, 2), "no Back panel");
             StandAloneClient.Frame();
             Pointer.Click(PlayMenuTests.OnTheScreen(editor.BackPanel.GetComponentsInChildren<ProxyButton>().Single(b => b.Text == "Editor_ExitWithoutSaving").Instance));
@@ -193,7 +191,7 @@ namespace BrisaTec.Ccg.Tests
                     LastDailyMissionRefresh = new GameSettings().GetLastRewardsRefreshTime(DateTime.UtcNow),
                 };
             });
-            MainMenu2.Instance.QuestsMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => DailyMissionsPanel.Instance != null && DailyMissionsPanel.Instance.isActiveAndEnabled));
             StandAloneClient.Frame();
             DailyMission mission = DailyMissionsPanel.Instance.GetComponentsInChildren<DailyMission>().First(m => m.Guid == winGames);
@@ -214,7 +212,7 @@ namespace BrisaTec.Ccg.Tests
         public void LevelAndMaatRowsOfferClaimOnlyForARewardReachedAndNotClaimed()
         {
             ClientController client = MainMenu(save => { save.Level = 2; save.Experience = 100; });
-            MainMenu2.Instance.QuestsMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
             PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
 
@@ -254,7 +252,7 @@ namespace BrisaTec.Ccg.Tests
                 save.MatchHistory = new MatchHistory(me);
                 save.MatchHistory.RecordResult(result, result.Players[0]);
             });
-            MainMenu2.Instance.ProfileClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PortraitButton);
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled));
             PlayerProfileDetailsPanel profile = PlayerProfileDetailsPanel.Instance;
             profile.MiddleTabs[1].isOn = true;
@@ -276,10 +274,10 @@ namespace BrisaTec.Ccg.Tests
                 online.Server.Player.Level = 8;
                 online.Server.Player.TourneyState = new PlayerTourneyState();
                 ClientController client = online.LogIn();
-                MainMenu2.Instance.PlayMenuClick();
+                PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
                 Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 10));
-                PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true)
-                    .Single(t => t.Text.StartsWith(Localization.Get("Menu_Tourney"))).Instance.Click();
+                PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true)
+                    .Single(t => t.Text.StartsWith(Localization.Get("Menu_Tourney"))));
                 Assert.True(Engine.RunUntil(() => TournamentSchedulePanel.IsInstantiated && TournamentSchedulePanel.Instance.IsActive(), 5), "no schedule");
                 Assert.Equal(EPanel.TourneySchedule, client.CurrentPanel);
                 // Thirty days on each track.
@@ -292,8 +290,9 @@ namespace BrisaTec.Ccg.Tests
         public void AProfileRenamedOnItsPageIsTheOneOfTheNextStart()
         {
             string home = Engine.Fresh();
+            StandAloneClient.Welcomed();
             ClientController client = MainMenu(home: home);
-            MainMenu2.Instance.ProfileClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PortraitButton);
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name));
             Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.EditNameButton.Instance));
             Assert.True(Engine.RunUntil(() => TextInputDialog.Instance != null));
@@ -319,7 +318,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The network options page, opened as the user does: back to the main menu, Escape's Options, the page's tab.</summary>
         static OptionsNetworkPanel NetworkPage()
         {
-            MainMenu2.Instance.OnBackButtonPressed();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.SettingsButton));
             StandAloneClient.Frame();
             MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
             StandAloneClient.Frame();
@@ -381,9 +380,7 @@ namespace BrisaTec.Ccg.Tests
         public void APathCardOfPathsAndPowersZoomsWhenClicked()
         {
             MainMenu();
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get("Menu_PathsPowers"))).Instance.Click();
+            CollectionScreenTests.ClickCollectionTile("Menu_PathsPowers");
             BaseEditorCard card = null;
             Assert.True(Engine.RunUntil(() => PathsPowersBandPanel.IsInstantiated
                 && (card = PathsPowersBandPanel.Instance.PathsScroll.GetComponentsInChildren<BaseEditorCard>().FirstOrDefault()) != null), "no paths");
@@ -399,7 +396,7 @@ namespace BrisaTec.Ccg.Tests
             GUID wild = (GUID)0x0720a4f1bdbec754ul;   // Common Blue Wild Card, one owned
             ClientController client = MainMenu();
             int essence = client.Essence;
-            MainMenu2.Instance.CardsMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !client.IsSceneChanging
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;

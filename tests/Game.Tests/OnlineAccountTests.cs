@@ -133,7 +133,7 @@ namespace BrisaTec.Ccg.Tests
             int gold = Client.Gold, mythril = Client.Mythril;
             int packs = Client.Inventory.CountOfTypeGuid(Item.CoreBoosterPack);
 
-            MainMenu2.Instance.StoreMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.StoreButton);
             StoreTile tile = null;
             Await(() => (tile = StorePanel.Instance?.GetComponentsInChildren<StoreTile>().FirstOrDefault(t => t.StoreDisplayData.Name == "CardPackCore")) != null, "store tile");
             tile.BuyGoldButton.Instance.Click();
@@ -275,7 +275,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's profile, with the name shown.</summary>
         private static PlayerProfileDetailsPanel Profile()
         {
-            MainMenu2.Instance.ProfileClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PortraitButton);
             Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == Client.PlayerData.Name, "the profile");
             return PlayerProfileDetailsPanel.Instance;
         }
@@ -306,7 +306,7 @@ namespace BrisaTec.Ccg.Tests
             Await(() => Client.FavoriteCard == tideSprite, "the favourite card");
             while (ModalStates.TryEscape())
                 EngineLoop.RunFrame();
-            TopBar.Instance.BackButton.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.BackButton));
             Await(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName && !Client.IsSceneChanging && Client.CurrentPanel == EPanel.Main, "the main menu");
             PlayerProfileDetailsPanel profile = Profile();
             Assert.Contains(profile.Details.content.GetComponentsInChildren<PlayerProfileDetailsEntry>(),
@@ -331,7 +331,7 @@ namespace BrisaTec.Ccg.Tests
         private static DeckManager DeckList()
         {
             if (Client.CurrentPanel != EPanel.DeckSelect)
-                MainMenu2.Instance.DeckClick();
+                PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Await(() => DeckManager.Instance != null && DeckManager.Instance.NewButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager");
             return DeckManager.Instance;

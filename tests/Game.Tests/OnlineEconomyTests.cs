@@ -45,7 +45,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's deck button: the deck manager with the account's decks.</summary>
         private static DeckManager OpenDeckManager()
         {
-            MainMenu2.Instance.DeckClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Await(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null, "the deck manager");
             return DeckManager.Instance;
@@ -182,7 +182,7 @@ namespace BrisaTec.Ccg.Tests
             int essence = server.Player.Essence;
 
             // The collection's auto-unmake button: the panel shows the preview (Charge true), OK unmakes (Charge false).
-            MainMenu2.Instance.CardsMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Await(() => SceneShows("CardCollection") && CardCollectionUi.Instance != null && CardCollectionUi.Instance.Cards != null
                 && !CardCollectionUi.Instance.HasPendingFilterOperation, "the collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
@@ -207,7 +207,7 @@ namespace BrisaTec.Ccg.Tests
             uint cards = server.Player.Collection.Count;
 
             // The packs tile, a click on the top pack, a press on each face-down card.
-            MainMenu2.Instance.PacksMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Packs");
             PackOpeningStack stack = null;
             Await(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null, "the pack scene");
             Pointer.Click(PlayMenuTests.OnTheScreen(stack.GetComponentInChildren<CardPack>()));
@@ -228,7 +228,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's store button, then the store's tile of that name.</summary>
         private static T StoreTile<T>(Func<T, bool> which) where T : Component
         {
-            MainMenu2.Instance.StoreMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.StoreButton);
             T tile = null;
             Await(() => (tile = StorePanel.Instance?.GetComponentsInChildren<T>().FirstOrDefault(which)) != null, "store tile");
             return tile;
@@ -298,7 +298,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's Quests button, then the band's tab.</summary>
         internal static PlayerProgressionPanel QuestsTab(Func<PlayerProgressionPanel, XToggle> tab)
         {
-            MainMenu2.Instance.QuestsMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
             Await(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null, "the quests band");
             PlayerProgressionPanel panel = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
             Pointer.Click(PlayMenuTests.OnTheScreen(tab(panel)));
@@ -525,9 +525,9 @@ namespace BrisaTec.Ccg.Tests
             int gold = server.Player.Gold;
 
             // The Play menu's Ranked tile: the panel offers the past season's rewards.
-            MainMenu2.Instance.PlayMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
             Await(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, "the play menu");
-            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))).Instance.Click();
+            PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))));
             RankedPanel ranked = null;
             Await(() => (ranked = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null && Clickable(ranked.ClaimSeasonRewardsButton), "the season rewards' Claim");
             ranked.ClaimSeasonRewardsButton.Instance.Click();
@@ -578,7 +578,7 @@ namespace BrisaTec.Ccg.Tests
             ClientController client = LogIn();
 
             // The main menu's profile: its edit-name button, the name typed, OK.
-            MainMenu2.Instance.ProfileClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PortraitButton);
             Await(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.NameField.text == client.PlayerData.Name, "the profile");
             Pointer.Click(PlayMenuTests.OnTheScreen(PlayerProfileDetailsPanel.Instance.EditNameButton.Instance));
             Await(() => TextInputDialog.Instance != null, "the name dialog");

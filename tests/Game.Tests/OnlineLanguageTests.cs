@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The TopBar's settings button, the escape menu's Options, the game page's language list: the language picked and its notice (its OK in that language) confirmed.</summary>
         private static void SwitchLanguage(string name)
         {
-            MainMenu2.Instance.OnBackButtonPressed();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.SettingsButton));
             EngineLoop.RunFrame();
             MainMenu2.Instance.EscapeMenu.Options.Instance.Click();
             Assert.True(Engine.RunUntil(() => OptionsPanel.Instance != null && OptionsPanel.Instance.gameObject.activeInHierarchy));
@@ -33,12 +33,12 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The Play menu's title and tiles as they show.</summary>
         private static List<string> PlayMenu()
         {
-            MainMenu2.Instance.PlayMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
             Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy));
             EngineLoop.RunFrame();
             var shown = new List<string> { PlayBuffetPanel.Instance.InfoTitle.text };
             shown.AddRange(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Select(t => t.Text.Split('\n')[0]));
-            MainMenu2.Instance.CommunityMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.SocialButton);
             return shown;
         }
 

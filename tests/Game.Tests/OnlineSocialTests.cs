@@ -365,7 +365,7 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The main menu's Community menu: the friends lists and the social log.</summary>
         private static void OpenCommunity()
         {
-            MainMenu2.Instance.CommunityMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.SocialButton);
             Assert.True(Until(() => CommunityPanel.IsInstantiated && CommunityPanel.Instance.gameObject.activeInHierarchy && SocialLogPanel.IsInstantiated));
         }
 
@@ -402,9 +402,9 @@ namespace BrisaTec.Ccg.Tests
         /// <summary>The Play menu's tile of the panel, clicked.</summary>
         private static void ClickTile(EPanel panel)
         {
-            MainMenu2.Instance.PlayMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
             Assert.True(Until(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy));
-            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_" + panel))).Instance.Click();
+            PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_" + panel))));
         }
 
         private static List<string> Tiles()
@@ -564,7 +564,7 @@ namespace BrisaTec.Ccg.Tests
                 follower.Send(new SocialAction_ClFe(1, server.AccountId, SocialAction.Follow));
                 Assert.NotNull(follower.Wait<SocialAction_FeCl>(10, m => m.Action == SocialAction.Follow));
                 // The player's Log Out, from the main menu's escape menu and its confirmation: his follower hears he went offline.
-                MainMenu2.Instance.OnBackButtonPressed();
+                Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.SettingsButton));
                 Assert.True(Until(() => MainMenu2.Instance.EscapeMenu.Concede.Instance.IsInteractable()), "no escape menu");
                 MainMenu2.Instance.EscapeMenu.Concede.Instance.Click();
                 Assert.True(StandAloneClient.ClickDialog(0));
@@ -603,7 +603,7 @@ namespace BrisaTec.Ccg.Tests
             organizer.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer);
             GameServer.Account opponent = Player("Opponent");
             StartLoggedIn();
-            MainMenu2.Instance.PlayMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
             Assert.True(Until(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy));
             Assert.Contains(Localization.Get("Menu_Tourney"), Tiles());
             Assert.Contains(Localization.Get("Menu_TourneyOrganizer"), Tiles());

@@ -16,12 +16,10 @@ namespace BrisaTec.Ccg.Tests
         {
             GUID bronze = (GUID)0x086e51130d78ee05ul;
             ClientController client = BoardTests.MainMenuClient(save => save.Inventory.PortraitFlairs.Add(bronze));
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[2].Instance.Click();
+            CollectionScreenTests.ClickCollectionTile("Menu_Portraits");
             Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy));
             MenuScreenTests.Pick(PortraitSelectionUi.Instance.PortraitFrameDropdown.Instance, 0);
-            PortraitSelectionUi.Instance.OKButton.Instance.Click();
+            Pointer.Click(PlayMenuTests.OnTheScreen(PortraitSelectionUi.Instance.OKButton.Instance));
             Assert.True(Engine.RunUntil(() => client.PlayerData.PortraitFrame == bronze && !PortraitSelectionUi.Instance.gameObject.activeInHierarchy
                 && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy, 3), "no collection menu after OK");
 

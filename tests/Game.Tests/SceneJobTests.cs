@@ -53,7 +53,7 @@ namespace BrisaTec.Ccg.Tests
         /// </summary>
         static DeckEditorUi OpenEditor(ClientController client)
         {
-            MainMenu2.Instance.DeckClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
                 && DeckManager.Instance.DeckManagerScrollView.CurrentSlug != null));
             Assert.Equal(client.EquippedDigest.Dbid, DeckManager.Instance.DeckManagerScrollView.CurrentSlug.Dbid);
@@ -155,7 +155,7 @@ namespace BrisaTec.Ccg.Tests
         public void CollectionSceneShowsTheOwnedCardsAndTheSearchNarrowsThem()
         {
             ClientController client = MainMenu();
-            MainMenu2.Instance.CardsMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => SceneShows("CardCollection") && CardCollectionUi.Instance != null
                 && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
             CardCollectionUi ui = CardCollectionUi.Instance;
@@ -189,7 +189,7 @@ namespace BrisaTec.Ccg.Tests
             uint cardsBefore = client.Collection.Count;
 
             // The main menu's packs tile: the scene shows a stack of the player's boosters.
-            MainMenu2.Instance.PacksMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Packs");
             PackOpeningStack stack = null;
             Assert.True(Engine.RunUntil(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null));
             Assert.Equal(booster.ItemTypeGuid, stack.ItemTypeGuid);
@@ -223,7 +223,7 @@ namespace BrisaTec.Ccg.Tests
             // Done hides the cards; back returns to the main menu.
             Pointer.Click(PlayMenuTests.OnTheScreen(altar.DoneButton.Instance));
             Assert.True(Engine.RunUntil(() => !ModalStates.Instance.IsActive(ModalState.PackOpenRevealCards)));
-            PackOpeningController.Instance.OnBackButtonPressed();
+            Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.BackButton));
             Assert.True(Engine.RunUntil(() => SceneShows(Globals.MainMenu2SceneName) && client.CurrentPanel == EPanel.Main));
             StandAloneClient.AssertNoErrors();
         }
@@ -255,9 +255,7 @@ namespace BrisaTec.Ccg.Tests
         {
             MainMenu();
             // The collection menu's Packs tile: the scene shows a stack of the player's boosters.
-            MainMenu2.Instance.PlayerProfile.CollectionButton.Instance.Click();
-            Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>()[1].Instance.Click();
+            CollectionScreenTests.ClickCollectionTile("Menu_Packs");
             PackOpeningStack stack = null;
             Assert.True(Engine.RunUntil(() => SceneShows("PackOpening") && (stack = UnityEngine.Object.FindObjectOfType<PackOpeningStack>()) != null));
             int packs = stack.Quantity;

@@ -122,7 +122,7 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal("GO", Shown(menu.QuickLaunchPanel.GoButton));
 
             // The Quests band: the level and Maat rows' Claim, the daily tile's Reroll.
-            menu.PlayerProfile.MissionsButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(menu.PlayerProfile.MissionsButton);
             Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
             PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
             quests.LevelsButton.isOn = true;
@@ -138,20 +138,20 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal("Reroll", mission.RerollButton.GetComponentInChildren<Text>().text);
 
             // The profile page's Edit Name, the portraits' OK, the deck list's Practice, the puzzles' OK.
-            menu.PlayerProfile.PortraitButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(menu.PlayerProfile.PortraitButton);
             Assert.True(Engine.RunUntil(() => PlayerProfileDetailsPanel.IsInstantiated && PlayerProfileDetailsPanel.Instance.isActiveAndEnabled));
             Assert.Equal("EDIT NAME", Shown(PlayerProfileDetailsPanel.Instance.EditNameButton));
-            menu.PlayerProfile.CollectionButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(menu.PlayerProfile.CollectionButton);
             Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy, 2));
-            CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text == Localization.Get("Menu_Portraits")).Instance.Click();
+            PlayMenuTests.ClickWhereItLies(CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text == Localization.Get("Menu_Portraits")));
             Assert.True(Engine.RunUntil(() => PortraitSelectionUi.IsInstantiated && PortraitSelectionUi.Instance.gameObject.activeInHierarchy, 2));
             Assert.Equal("OK", Shown(PortraitSelectionUi.Instance.OKButton));
-            menu.PlayerProfile.DeckButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(menu.PlayerProfile.DeckButton);
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.gameObject.activeInHierarchy, 2));
             Assert.Equal("PRACTICE", Shown(DeckManager.Instance.PracticeButton));
-            menu.PlayerProfile.PlayButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(menu.PlayerProfile.PlayButton);
             Assert.True(Engine.RunUntil(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, 2));
-            PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get("Menu_Puzzle"))).Instance.Click();
+            PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get("Menu_Puzzle"))));
             Assert.True(Engine.RunUntil(() => PuzzlePanel.IsInstantiated && PuzzlePanel.Instance.gameObject.activeInHierarchy, 5));
             Assert.Equal("OK", Shown(PuzzlePanel.Instance.OKButton));
             StandAloneClient.AssertNoErrors();
@@ -204,7 +204,7 @@ namespace BrisaTec.Ccg.Tests
             // and the deck button opens it again.
             for (int time = 0; time < 2; time++)
             {
-                MainMenu2.Instance.PlayerProfile.DeckButton.Instance.Click();
+                PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
                 Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.gameObject.activeInHierarchy, 2));
                 Assert.Equal(EPanel.DeckSelect, client.CurrentPanel);
                 Escape();
@@ -215,7 +215,7 @@ namespace BrisaTec.Ccg.Tests
 
             // The collection menu's Paths and Powers and Portraits tiles; Escape leads back to the
             // collection menu, whose tiles open them again.
-            MainMenu2.Instance.CollectionMenuClick();
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.CollectionButton);
             Assert.True(Engine.RunUntil(() => CollectionBuffetPanel.IsInstantiated && CollectionBuffetPanel.Instance.gameObject.activeInHierarchy, 2));
             foreach ((string title, Func<XPanel> panel) in new (string, Func<XPanel>)[]
             {
@@ -223,7 +223,7 @@ namespace BrisaTec.Ccg.Tests
                 ("Menu_PathsPowers", () => PathsPowersBandPanel.Instance),
             })
             {
-                CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get(title))).Instance.Click();
+                PlayMenuTests.ClickWhereItLies(CollectionBuffetPanel.Instance.GetComponentsInChildren<MainMenuProxyButton>().Single(t => t.Text.StartsWith(Localization.Get(title))));
                 Assert.True(Engine.RunUntil(() => panel() != null && panel().gameObject.activeInHierarchy, 2), title);
                 Escape();
                 Assert.Equal(EPanel.CollectionMenu, client.CurrentPanel);
@@ -296,7 +296,7 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(Engine.RunUntil(() => !escape.gameObject.activeInHierarchy, 2));
 
                 // The community menu's Find Player button: the dialog's tabs show their names.
-                menu.CommunityMenuClick();
+                PlayMenuTests.ClickWhereItLies(menu.PlayerProfile.SocialButton);
                 Assert.True(Engine.RunUntil(() => CommunityPanel.IsInstantiated && CommunityPanel.Instance.gameObject.activeInHierarchy, 5), "no community panel");
                 Pointer.Click(PlayMenuTests.OnTheScreen(CommunityPanel.Instance.FollowingFindPlayerButton.Instance));
                 FindPlayerDialog dialog = null;

@@ -169,7 +169,7 @@ namespace BrisaTec.Ccg.Tests
             uint max = GameDatabase.GetMaxCountInDeckByRarity(card.rarity);
             int essence = client.PlayerData.Essence + (int)(7 - max) * CardCollection.GetUnmakeAmount(client.GameSettings, card, out _);
 
-            MainMenu2.Instance.CardsMenuClick();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation, 30));
             CardCollectionUi ui = CardCollectionUi.Instance;
             ui.AutoUnmakeButton.Instance.Click();

@@ -74,12 +74,16 @@ namespace BrisaTec.Ccg.Tests
                 // One click a frame, on each card that can be picked in turn (a booster picks its option).
                 BaseEditorCard[] cards = options.GetComponentsInChildren<BaseEditorCard>().Where(c => c.Interactable && c.container == options).ToArray();
                 if (cards.Length > 0)
-                    cards[clicks++ % cards.Length].OnPointerClick(Click(PointerEventData.InputButton.Right));
+                    Pointer.Click(Reached(cards[clicks++ % cards.Length]), PointerEventData.InputButton.Right);
                 else if (options.BeginButton.gameObject.activeInHierarchy && options.BeginButton.Interactable)
                     Pointer.Click(PlayMenuTests.OnTheScreen(options.BeginButton.Instance));
                 return false;
             }, 180), "the draft did not end in the deck editor");
         }
+
+        /// <summary>An option's card where a user reaches it: at the right end of its collider's middle line (a booster's band lies under the card in front but for its end).</summary>
+        static GameObject Reached(BaseEditorCard card) => PlayMenuTests.OnTheScreen(card, RectTransformUtility.WorldToScreenPoint(Camera.main,
+            card.Collider.transform.TransformPoint(card.Collider.center + new Vector3(card.Collider.size.x * 0.45f, 0f, 0f))));
 
         /// <summary>The editor's Back hands the drafted deck to the run; its prompt about the drafted path and power is answered OK.</summary>
         static void EditorBack()

@@ -35,6 +35,13 @@ namespace BrisaTec.Ccg.Tests
             return first;
         }
 
+        /// <summary>Whether the pointer at the part's place (or at the given one) reaches it first.</summary>
+        public static bool Reaches(Component part, Vector2? place = null)
+        {
+            GameObject first = firstHit(place ?? ScreenPoint(part.gameObject));
+            return first != null && first.GetComponentInParent(part.GetType()) == part;
+        }
+
         /// <summary>The first of the event system's hits at the screen place, or null.</summary>
         static GameObject firstHit(Vector2 at)
         {

@@ -163,8 +163,9 @@ namespace BrisaTec.Ccg.Tests
                     ClickDialog();
                 else if (ModalStates.Instance.IsActive(ModalState.Tutorial) && FullScreenOverlay.Instance.IsClickEnabled)
                 {
-                    // The overlay, darkening the board from the frame after the step, takes the click where it lies.
-                    if (FullScreenOverlay.Instance.DarkenGraphic.raycastTarget)
+                    // The overlay, darkening the board from the frame after the step, takes the click where it lies, once no card
+                    // the step shows (the power's, a creature's) lies over it there.
+                    if (FullScreenOverlay.Instance.DarkenGraphic.raycastTarget && Pointer.Reaches(FullScreenOverlay.Instance))
                         Pointer.Click(PlayMenuTests.OnTheScreen(FullScreenOverlay.Instance));
                 }
                 else if (hints.Any(Texts().Contains) || dialog.gameObject.activeInHierarchy && hints.Contains(dialog.DialogText.text))

@@ -627,6 +627,8 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<StorySlugScrollView>(view =>
             {
                 Carousel(view);
+                // Its slugs lie along its content from the content's left edge (SlugScrollView.getPosition), the current one at the view's middle.
+                view.Content.pivot = new Vector2(0f, 0.5f);
                 // A story slug's art button takes its clicks (StoryPanel.OnClickSlug), found by its canvas's raycaster.
                 if (view.GetComponent<GraphicRaycaster>() == null)
                     view.gameObject.AddComponent<GraphicRaycaster>();
@@ -663,8 +665,6 @@ namespace BrisaTec.Ccg.Start
             view.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             view.transform.localPosition = new Vector3(view.transform.localPosition.x, view.transform.localPosition.y, 500f);
             view.gameObject.AddComponent<InFrontOfTheCamera>();
-            // Its slugs lie along its content from the content's left edge (SlugScrollView.getPosition), the current one at the view's middle.
-            view.Content.pivot = new Vector2(0f, 0.5f);
         }
 
         /// <summary>Puts a carousel, at its start, where its place in its panel lies in front of the camera, wherever the panel lies on the screen.</summary>

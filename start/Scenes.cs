@@ -115,6 +115,7 @@ namespace BrisaTec.Ccg.Start
             });
         }
 
+        /// <summary>A buffet menu's tile prefab; its tiles stack from its top, its title and text beside them.</summary>
         private static void Buffet<T>(MainMenuBuffetPanel<T> panel, Component title, Component text) where T : MainMenuBuffetPanel<T>
         {
             panel.ItemPrefab = BuffetItem();

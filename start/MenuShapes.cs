@@ -207,9 +207,9 @@ namespace BrisaTec.Ccg.Start
                 // card shows at twice the size of the list's cards.
                 FillsItsParent((RectTransform)ui.transform);
                 FillsItsView(ui.ScrollRect);
-                // Its buttons, its filters' buttons and their toggles lie in rows above the list, as the deck editor's do.
+                // Its buttons and card count, its filters' buttons and their toggles lie in rows above the list, as the deck editor's do.
                 ((RectTransform)ui.ScrollRect.transform).offsetMax = new Vector2(0f, -360f);
-                Toolbar(canvas.transform, 140f, 360f, ui.ScrollUpButton, ui.ScrollDownButton, ui.AutoUnmakeButton);
+                Toolbar(canvas.transform, 140f, 360f, ui.ScrollUpButton, ui.ScrollDownButton, ui.AutoUnmakeButton, ui.cardCount);
                 FilterRows(canvas.transform, ui.filters);
                 // The filters' popup and the crafting panel's button's panel lie in front of the cards.
                 if (drawn)
@@ -279,16 +279,34 @@ namespace BrisaTec.Ccg.Start
             // The card info panel places itself on the scene's canvas, drawn by the scene's camera;
             // 720 wide, it leaves a zoomed card no room for its tooltips beside it, so the card moves
             // aside for it (and a card with tooltips shows Show Crafting below it); its favourite
-            // button shows its icon in the button's image; its background lies behind its buttons.
+            // button shows its icon in the button's image. Saved hidden, it shows for a zoomed card.
+            // Its background and glow fill it, behind its parts: the set and rarity (icon, text) along
+            // its top, the lore below, the illustrator along its bottom, the favourite button at its
+            // right end; the button alone takes the pointer on its background.
             SceneKit.Shape<CardInfoPanel>(panel =>
             {
                 panel.Canvas = panel.GetComponentInParent<Canvas>();
+                panel.gameObject.SetActive(false);
                 panel.Width = 720f;
                 panel.Background.transform.SetAsFirstSibling();
                 if (panel.Canvas != null && panel.Canvas.worldCamera == null)
                     panel.Canvas.worldCamera = Camera.main;
                 if (panel.FavoriteButton != null && panel.FavoriteButton.image == null)
                     panel.FavoriteButton.image = panel.FavoriteButton.gameObject.AddComponent<Image>();
+                FillsItsParent(panel.Background.rectTransform);
+                FillsItsParent((RectTransform)panel.Glow.transform);
+                Graphic[] lines = { panel.SetAndRarityText, panel.LoreText, panel.IllustratorText };
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    lines[i].rectTransform.sizeDelta = new Vector2(560f, 30f);
+                    lines[i].transform.localPosition = new Vector3(0f, 30f - 30f * i, 0f);
+                }
+                panel.SetAndRarityIcon.rectTransform.sizeDelta = new Vector2(30f, 30f);
+                panel.SetAndRarityIcon.transform.localPosition = new Vector3(-310f, 30f, 0f);
+                panel.FavoriteButton.image.rectTransform.sizeDelta = new Vector2(60f, 60f);
+                panel.FavoriteButton.transform.localPosition = new Vector3(310f, 0f, 0f);
+                foreach (Graphic part in panel.GetComponentsInChildren<Graphic>(true))
+                    part.raycastTarget = part == panel.Background || part == panel.FavoriteButton.image;
             });
             // The crafting panel's ways to make a card each sit in their panel (essence, wild card,
             // mythril), which shows only for the cards it can make. The make, prestige and unmake
@@ -401,6 +419,9 @@ namespace BrisaTec.Ccg.Start
                 // button clicked through the canvas's camera.
                 if (filters.popupPanel != null && filters.popupPanel.GetComponentInChildren<XScrollList>(true) == null)
                     SceneKit.Add<XScrollList>(SceneKit.Child(filters.popupPanel.gameObject, "ScrollList")).ListItemPrefab = SceneKit.Prefab(typeof(XScrollListToggleItem), 1).GetComponent<XScrollListToggleItem>();
+                // Its title lies in it, showing and hiding with it, and leaves the pointer to its list.
+                InPanel(filters.popupPanel?.gameObject, filters.popupPanelTitle);
+                filters.popupPanelTitle.raycastTarget = false;
                 // Behind its list, a clear area over the screen takes a click outside the list and hides the popup.
                 if (filters.popupPanel != null && filters.popupPanel.GetComponentInChildren<XUIEventHandler>(true) == null)
                 {
@@ -945,11 +966,11 @@ namespace BrisaTec.Ccg.Start
             part.gameObject.AddComponent<GraphicRaycaster>();
         }
 
-        /// <summary>The filters' buttons in a row, their toggles in a row below it, above the cards.</summary>
+        /// <summary>The filters' buttons and their count in a row, their toggles in a row below it, above the cards.</summary>
         private static void FilterRows(Transform screen, CardFilters filters)
         {
             Toolbar(screen, 140f, 290f, filters.MiscGroupButton, filters.GemGroupButton, filters.CostGroupButton, filters.TypeGroupButton, filters.RarityGroupButton, filters.toggleCompact,
-                filters.filterUnownedCards, filters.filterZero, filters.filterCrafting, filters.filterViews, filters.filterPrestigeWild, filters.filterSet, filters.SearchFilter);
+                filters.filterUnownedCards, filters.filterZero, filters.filterCrafting, filters.filterViews, filters.filterPrestigeWild, filters.filterSet, filters.SearchFilter, filters.filterCount);
             Toolbar(screen, 140f, 220f, filters.GemButtons.Concat(filters.CostButtons).Concat(filters.TypeButtons).Concat(filters.RarityButtons).ToArray());
         }
 

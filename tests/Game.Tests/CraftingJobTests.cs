@@ -65,7 +65,7 @@ namespace BrisaTec.Ccg.Tests
         {
             CollectionScreenTests.ClickCollectionTile("Menu_Cards");
             Assert.True(Engine.RunUntil(() => CardCollectionUi.Instance != null && !ClientController.Instance.IsSceneChanging
-                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation), "no collection");
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation && FullScreenOverlay.Instance.FadeAlpha == 0f), "no collection");
             CardCollectionUi ui = CardCollectionUi.Instance;
             BaseEditorCard tile = ((CardScrollUi)ui).Cards.First(c => c.Guid == card);
             ClickOnScreen(tile);

@@ -302,7 +302,7 @@ namespace BrisaTec.Ccg.Tests
             // The collection: the card's info panel, its favourite button; back to the main menu.
             CraftingJobTests.OpenCraftingPanel(tideSprite);
             CardInfoPanel info = CardCollectionUi.Instance.CardInfoPanel;
-            info.FavoriteButton.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Pointer.Click(PlayMenuTests.OnTheScreen(info.FavoriteButton));
             Await(() => Client.FavoriteCard == tideSprite, "the favourite card");
             while (ModalStates.TryEscape())
                 EngineLoop.RunFrame();

@@ -777,8 +777,7 @@ namespace BrisaTec.Ccg.Start
         /// <summary>The parts in a column at x on their parent, 100 apart from the top down, the column at its middle height; their places.</summary>
         internal static Vector3[] Column(float x, params Component[] parts)
         {
-            for (int i = 0; i < parts.Length; i++)
-                parts[i].transform.localPosition = new Vector3(x, 100f * ((parts.Length - 1) / 2f - i), 0f);
+            OnlineShapes.Column(new Vector3(x, 50f * (parts.Length - 1)), 100f, parts);
             return parts.Select(part => part.transform.localPosition).ToArray();
         }
 

@@ -31,12 +31,8 @@ namespace BrisaTec.Ccg.Start
             });
 
             // The main menu's buttons lie in a column at the screen's left edge (the lessons button, Scenes.MainMenu, below them).
-            SceneKit.Shape<PlayerProfilePanel>(profile =>
-            {
-                Component[] column = { profile.PlayButton, profile.DeckButton, profile.CollectionButton, profile.StoreButton, profile.MissionsButton, profile.SocialButton, profile.PortraitButton };
-                for (int i = 0; i < column.Length; i++)
-                    column[i].transform.localPosition = new Vector3(150f, 900f - 110f * i, 0f);
-            });
+            SceneKit.Shape<PlayerProfilePanel>(profile => OnlineShapes.Column(new Vector3(150f, 900f), 110f,
+                profile.PlayButton, profile.DeckButton, profile.CollectionButton, profile.StoreButton, profile.MissionsButton, profile.SocialButton, profile.PortraitButton));
 
             // The TopBar's Back or settings button (one shows at a time) lies at the screen's top left.
             SceneKit.Shape<TopBar>(bar => bar.BackButton.transform.localPosition = bar.SettingsButton.transform.localPosition = new Vector3(60f, 1030f, 0f));
@@ -66,9 +62,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<RankedPanel>(panel =>
             {
                 panel.ContextMenu.ParentPanel = panel.gameObject;
-                Toggle[] tabs = { panel.OverviewButton, panel.ActionButton, panel.LaddersButton };
-                for (int i = 0; i < tabs.Length; i++)
-                    tabs[i].transform.localPosition = new Vector3(-300f + 300f * i, 350f, 0f);
+                MenuShapes.Row(350f, panel.OverviewButton, panel.ActionButton, panel.LaddersButton);
                 if (panel.TabContainer != null && panel.TabContainer.GetComponentInParent<ToggleGroup>() == null)
                     panel.TabContainer.gameObject.AddComponent<ToggleGroup>();
                 foreach (Toggle tab in panel.GetComponentsInChildren<Toggle>(true))

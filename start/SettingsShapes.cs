@@ -62,9 +62,7 @@ namespace BrisaTec.Ccg.Start
             SceneKit.Shape<EscapeMenu>(menu =>
             {
                 menu.transform.localPosition = BoardShapes.ScreenMiddle;
-                ProxyButton[] column = { menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend };
-                for (int i = 0; i < column.Length; i++)
-                    column[i].transform.localPosition = new Vector3(0f, 275f - 110f * i, 0f);
+                OnlineShapes.Column(new Vector3(0f, 275f), 110f, menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend);
                 foreach (Component part in new Component[] { menu.MatchId, menu.Resume, menu.Options, menu.Missions, menu.Guide, menu.Concede, menu.Suspend })
                     part.transform.SetParent(menu.LerpToggleCanvasGroup.transform, false);
                 menu.Options.Text = "Menu_Options";

@@ -77,7 +77,8 @@ namespace BrisaTec.Ccg.Start
                 SceneKit.Add<TwitchOverlayController>(SceneKit.Child(client.gameObject, "TwitchOverlayController"));
             });
             // The guide: tab toggles (with their label) in a toggle group; the glossary's scroll
-            // view holds two columns, the rules' scroll view its entries; the pages fade.
+            // view holds two columns, the rules' scroll view its entries; the guide and its pages fade (the guide's hide
+            // fade, at its end, closes it); its Close lies below its pages.
             SceneKit.Shape<GuidePanel>(guide =>
             {
                 guide.TabContainer.gameObject.AddComponent<ToggleGroup>();
@@ -88,8 +89,9 @@ namespace BrisaTec.Ccg.Start
                 for (int column = 0; column < 2; column++)
                     SceneKit.Child(glossary.content.gameObject, "Column" + column).AddComponent<VerticalLayoutGroup>();
                 SceneKit.Add<ScrollRect>(SceneKit.Child(guide.Rules.gameObject, "Scroll"));
-                foreach (XPanel page in new[] { guide.Glossary, guide.Rules, guide.Factions, guide.CardGuide })
+                foreach (XPanel page in new[] { guide, guide.Glossary, guide.Rules, guide.Factions, guide.CardGuide })
                     page.gameObject.AddComponent<XPanelFade>();
+                guide.CloseButton.transform.localPosition = new Vector3(0f, -440f, 0f);
             });
             // The main menu renders cards to textures (the guide's example card) through its imposter
             // renderer and, like the board, holds the overlay camera the rewards screen opens in;

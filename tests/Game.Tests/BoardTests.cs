@@ -286,6 +286,30 @@ namespace BrisaTec.Ccg.Tests
             StandAloneClient.AssertNoErrors();
         }
 
+        [Fact]
+        public void TheGuideClosedByItsCloseBringsTheEscapeMenuBack()
+        {
+            MainMenuClient();
+            GameController game = PlayMenuTests.BrawlStarted();
+            Assert.True(Engine.RunUntil(() => UsersTurn(game), 60));
+            // The board's menu button opens the escape menu, its Guide the guide over it; the guide's Close shows the menu again,
+            // whose Resume is reached at its place and closes it: End Turn ends the turn (each clicked where it lies).
+            ProxyButton button = UnityEngine.Object.FindObjectsOfType<ProxyButton>(true).Single(b => b.name == "MenuButton");
+            EscapeMenu menu = UnityEngine.Object.FindObjectOfType<EscapeMenu>(true);
+            Pointer.Click(PlayMenuTests.OnTheScreen(button.Instance));
+            Pointer.Click(PlayMenuTests.OnTheScreen(menu.Guide.Instance));
+            GuidePanel guide = null;
+            Assert.True(Engine.RunUntil(() => (guide = menu.GetComponentInChildren<GuidePanel>()) != null && Pointer.Reaches(guide.CloseButton.Instance), 5), "no guide");
+            Pointer.Click(PlayMenuTests.OnTheScreen(guide.CloseButton.Instance));
+            Assert.True(Engine.RunUntil(() => Pointer.Reaches(menu.Resume.Instance), 5), "the escape menu did not show again");
+            Pointer.Click(PlayMenuTests.OnTheScreen(menu.Resume.Instance));
+            Assert.True(Engine.RunUntil(() => !menu.gameObject.activeSelf, 5), "the escape menu did not close");
+            int turn = game.SGame.Turn;
+            Pointer.Click(BoardCreatureTests.OnScreen(game.LocalPlayer.endTurnButton));
+            Assert.True(Engine.RunUntil(() => game.SGame.Turn > turn, 10), "End Turn did not end the turn");
+            StandAloneClient.AssertNoErrors();
+        }
+
         /// <summary>A puzzle pasted with Shift+P on the Puzzle panel (from level 3) is started, and the user's turn has come.</summary>
         internal static GameController PuzzlePasted(string puzzle)
         {

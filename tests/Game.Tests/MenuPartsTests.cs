@@ -168,11 +168,8 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(Engine.RunUntil(() => !names.gameObject.activeInHierarchy, 2));
                 Assert.True(TopBar.Instance.BackButton.interactable, close.name);
             }
-            // OK kept the art the name screen showed (the deck's own is not among its arts): the Back panel's Exit without saving leaves.
+            // OK kept the starter deck's own art (centred among the name screen's arts) and its name: the deck is unchanged, Back leaves without asking.
             Pointer.Click(PlayMenuTests.OnTheScreen(TopBar.Instance.BackButton));
-            Assert.True(Engine.RunUntil(() => editor.BackPanel.gameObject.activeInHierarchy, 2), "no Back panel");
-            StandAloneClient.Frame();
-            Pointer.Click(PlayMenuTests.OnTheScreen(editor.BackPanel.GetComponentsInChildren<ProxyButton>().Single(b => b.Text == "Editor_ExitWithoutSaving").Instance));
             Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && !client.IsSceneChanging, 20), "the editor was not left");
             Assert.Equal(name, client.EquippedDigest.Name);
             StandAloneClient.AssertNoErrors();

@@ -167,8 +167,7 @@ namespace BrisaTec.Ccg.Start
                 panel.ButtonA.LocalizeText = panel.ButtonB.LocalizeText = false;
                 // Its match panel's buttons (the bout's Play, Cancel) lie in a row below its own.
                 DraftShapes.RunButtons(panel.ButtonB, panel.ButtonA, panel.RewardsButton, panel.BackButton);
-                panel.MatchPanelInstance.Button0.transform.localPosition = new Vector3(-125f, -420f, 0f);
-                panel.MatchPanelInstance.Button1.transform.localPosition = new Vector3(125f, -420f, 0f);
+                MenuShapes.Row(-420f, 250f, panel.MatchPanelInstance.Button0, panel.MatchPanelInstance.Button1);
             });
 
             // The casting choice panel starts hidden, as the board's saved scene has it, at the screen's

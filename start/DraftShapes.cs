@@ -82,10 +82,6 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>A gauntlet's or arena's panel buttons, in a row below the panel's middle, clear of its texts and stage list.</summary>
-        internal static void RunButtons(params ProxyButton[] row)
-        {
-            for (int i = 0; i < row.Length; i++)
-                row[i].transform.localPosition = new Vector3(250f * i - 375f, -300f, 0f);
-        }
+        internal static void RunButtons(params ProxyButton[] row) => MenuShapes.Row(-300f, 250f, row);
     }
 }

@@ -320,8 +320,7 @@ namespace BrisaTec.Ccg.Start
                 panel.gameObject.SetActive(false);
                 panel.Background.transform.SetAsFirstSibling();
                 Component[] row = { panel.MakeEssencePanel.transform, panel.WildPanel.transform, panel.MythrilPanel.transform, panel.UnmakeButton };
-                for (int i = 0; i < row.Length; i++)
-                    row[i].transform.localPosition = new Vector3(110f * i - 165f, 0f, 0f);
+                Row(0f, 110f, row);
                 panel.VariantLeft.transform.localPosition = new Vector3(-110f, 110f, 0f);
                 panel.VariantRight.transform.localPosition = new Vector3(110f, 110f, 0f);
                 foreach (Graphic cost in new Graphic[] { panel.EssenceIcon, panel.WildIcon, panel.WildCostIcon, panel.MythrilIcon, panel.MakeCost, panel.UnmakeCost, panel.PrestigeCost, panel.WildCost })
@@ -782,10 +781,13 @@ namespace BrisaTec.Ccg.Start
         }
 
         /// <summary>The parts in a row at the height y on their parent, 300 apart, the row at its middle.</summary>
-        internal static void Row(float y, params Component[] parts)
+        internal static void Row(float y, params Component[] parts) => Row(y, 300f, parts);
+
+        /// <summary>The parts in a row at the height y on their parent, step apart, the row at its middle.</summary>
+        internal static void Row(float y, float step, params Component[] parts)
         {
             for (int i = 0; i < parts.Length; i++)
-                parts[i].transform.localPosition = new Vector3(300f * (i - (parts.Length - 1) / 2f), y, 0f);
+                parts[i].transform.localPosition = new Vector3(step * (i - (parts.Length - 1) / 2f), y, 0f);
         }
 
         /// <summary>Puts the parts under the panel that shows and hides them.</summary>

@@ -41,11 +41,7 @@ namespace BrisaTec.Ccg.Start
             // beside Play, the story's chapter arrows at its sides.
             SceneKit.Shape<BrawlPanel>(panel => panel.OkButton.transform.localPosition = Below);
             SceneKit.Shape<Casual1v1Panel>(panel => panel.OkButton.transform.localPosition = Below);
-            SceneKit.Shape<MatchPanel>(panel =>
-            {
-                panel.Button0.transform.localPosition = new Vector3(-200f, -420f, 0f);
-                panel.Button1.transform.localPosition = new Vector3(200f, -420f, 0f);
-            });
+            SceneKit.Shape<MatchPanel>(panel => MenuShapes.Row(-420f, 400f, panel.Button0, panel.Button1));
             SceneKit.Shape<StoryPanel>(panel =>
             {
                 panel.Button.transform.localPosition = Below;

@@ -161,8 +161,7 @@ namespace BrisaTec.Ccg.Start
             // It lies at the screen's middle, its buttons in a row under its text, on a canvas of its own over the scene's
             // whose raycaster finds them under the pointer.
             dialog.transform.localPosition = BoardShapes.ScreenMiddle;
-            for (int i = 0; i < dialog.Buttons.Length; i++)
-                dialog.Buttons[i].transform.localPosition = new Vector3(240f * i - 120f, -150f, 0f);
+            MenuShapes.Row(-150f, 240f, dialog.Buttons);
             dialog.gameObject.AddComponent<Canvas>().sortingOrder = 100;
             dialog.gameObject.AddComponent<GraphicRaycaster>();
             foreach (ProxyButton button in dialog.Buttons)

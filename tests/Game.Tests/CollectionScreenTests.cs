@@ -146,20 +146,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void DeckEditorPicksAnotherPath()
         {
-            ClientController client = MainMenu();
-            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.DeckButton);
-            Assert.True(Engine.RunUntil(() => DeckManager.Instance != null && DeckManager.Instance.EditButton.Interactable
-                && DeckManager.Instance.DeckManagerScrollView.CurrentSlug?.Dbid == client.EquippedDigest.Dbid));
-            Pointer.Click(PlayMenuTests.OnTheScreen(DeckManager.Instance.EditButton.Instance));
-            Assert.True(Engine.RunUntil(() => DeckEditorUi.Instance != null && !ClientController.Instance.IsSceneChanging && !DeckEditorUi.Instance.CollectionUi.HasPendingFilterOperation));
-            DeckEditorUi editor = DeckEditorUi.Instance;
-            Assert.True(Engine.RunUntil(() =>
-            {
-                if (!ModalStates.Instance.IsActive(ModalState.DeckEditorTutorial))
-                    return true;
-                FullScreenOverlay.Instance.Click();
-                return false;
-            }));
+            DeckEditorUi editor = MenuPartsTests.OpenEditor(MainMenu());
             GUID path = editor.Deck.PathPlayerModifier;
             Assert.True(path.IsValid);
             // A middle click at the place of the deck's path slug (in the vertical editor's deck strip) reaches the slug and opens the panel.

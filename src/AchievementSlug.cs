@@ -172,6 +172,10 @@ namespace BrisaTec.Ccg
 
                     GlobalSingleton<ClientController>.Instance.ClaimAchievementReward(AchievementState.Guid, this, OnClaimed);
                 }
+                else if (ClaimButton != null)
+                {
+                    ClaimButton.Instance.interactable = true;
+                }
             });
         }
 
@@ -227,11 +231,16 @@ namespace BrisaTec.Ccg
 			}
 			else if (untypedResponse is ErrorMessage)
 			{
+				var rewardCounter = GetTopBarRewardCounter();
+
+				if (rewardCounter != null)
+				{
+					rewardCounter.ReenableAnimation(ref counterToken);
+				}
 			}
 			else
 			{
-				// Unknown responses re-enable the counter here; error responses leave the token as
-				// is.
+				// Unknown responses re-enable the counter here, as error responses do above.
 				var rewardCounter = GetTopBarRewardCounter();
 
 				if (rewardCounter != null)

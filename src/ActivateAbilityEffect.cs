@@ -20,9 +20,9 @@ namespace BrisaTec.Ccg
 
         public override bool CanTarget(SActivationContext context, SCardAbility ability, int effectIndex, bool evaluateForTriggerScheduling)
         {
-            // A dry run with perform set to false at effect index 0. Targeting is allowed only
+            // A dry run with perform set to false at the given effect index. Targeting is allowed only
             // when no error comes back.
-            return InternalActivate(ref context, ability, 0, false).Error == null;
+            return InternalActivate(ref context, ability, effectIndex, false).Error == null;
         }
 
         public override ActivationResult Activate(ref SActivationContext context, SCardAbility ability, int effectIndex)
@@ -83,7 +83,7 @@ namespace BrisaTec.Ccg
 
             var subcontext = new SActivationContext(context);
             subcontext.Ability = newability;
-            if (newability.Activate(context, out _) != null)
+            if (perform && newability.Activate(subcontext, out _) != null)
                 return new ActivationResult(ActivationResultType.Error, "missing secondary ability");
 
             return new ActivationResult(ActivationResultType.Success);

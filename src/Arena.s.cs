@@ -123,6 +123,7 @@ namespace BrisaTec.Ccg
             // in the client, the draft state is not presented deterministically by the server.
             // it's only occasionally updated by the server and manipulated locall. therefore new clients
             // need to fixup their draft state from these calculations while it has it.
+            XHashSet.GetOrCreate(ref Relics);
             if(State == EState.Drafting)
             {
                 if(!XDebug.Verify(Collection != null && AvailableDraftColors != null && DraftState != null))

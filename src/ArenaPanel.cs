@@ -618,7 +618,8 @@ namespace BrisaTec.Ccg
               ProxyButton.VerifySetButtonClickHandler(RewardsButton, () =>
               {
                 // The panel stays non-interactable while the confirmation is open; only Cancel
-                // turns it back on, and OK leaves it off until the reward reply re-enables it.
+                // turns it back on, and OK leaves it off until the reward reply re-enables it or
+                // the coin-limit warning is declined.
                 Interactable = false;
                 GameDialog.Show(Localization.Get(arenaState.Wins > 0 ? "AbandonArenaWarning" : "AbandonArenaNoRewards"),
                   Localization.Get("OK"), tok => { GameDialog.Hide(tok); CollectReward(); }, 
@@ -873,6 +874,10 @@ namespace BrisaTec.Ccg
           });
 
           ClientController.Instance.Send(new ArenaAction_ClFe(rewardToken, ArenaState.EAction.CollectReward, 0));
+        }
+        else
+        {
+          Interactable = true;
         }
       });
     }

@@ -40,6 +40,7 @@ namespace BrisaTec.Ccg
 					dataVersion = tryVersion;
 				}
 				
+				int stagesVersion = dataVersion;
 				tryVersion = 44;
 				if (dataVersion < tryVersion && targetVersion >= tryVersion)
 				{
@@ -66,7 +67,7 @@ namespace BrisaTec.Ccg
 				tryVersion = 50;
 				if (dataVersion < tryVersion && targetVersion >= tryVersion)
 				{
-					if (!XDebug.Verify(VersionerUtil.ConvertSubobjectListOptional(dataVersion, tryVersion, data, "Stages", ArenaStageVersioner.Convert, true)))
+					if (!XDebug.Verify(VersionerUtil.ConvertSubobjectListOptional(stagesVersion, tryVersion, data, "Stages", ArenaStageVersioner.Convert, true)))
 					{
 						return false;
 					}

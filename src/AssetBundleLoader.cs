@@ -92,9 +92,14 @@ namespace BrisaTec.Ccg
 
     public void Reset()
     {
-      // Stops a load in progress; bundles already loaded stay in loadedAssetBundles, so a second
-      // load of the same bundle fails the duplicate check in loadAssetBundleAsync.
+      // Stops a load in progress and unloads every bundle already loaded, so the next load starts
+      // from an empty set.
       MonoBehaviourUtil.SafeStopCoroutine(this, ref DoUpdateAndLoadAssetBundlesAsyncCoroutine);
+
+      foreach (var loadedName in new List<string>(loadedAssetBundles.Keys))
+      {
+        unloadAssetBundle(loadedName);
+      }
 
       State = EState.NotLoaded;
       Error = null;
@@ -331,6 +336,14 @@ namespace BrisaTec.Ccg
         }
 
         _bundledResourceDictionary.RemoveAll(entriesToRemove);
+
+        if (bundle.assetBundle.isStreamedSceneAssetBundle)
+        {
+          foreach (var scenePath in bundle.assetBundle.GetAllScenePaths())
+          {
+            sceneAssetLookup.Remove(Path.GetFileNameWithoutExtension(scenePath));
+          }
+        }
 
         // Unload(true) also destroys objects already loaded from this bundle, so references taken
         // through Load become invalid.

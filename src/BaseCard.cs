@@ -1260,7 +1260,7 @@ public abstract class BaseCard : Entity, IEntity, ISelectableObject, IZoomableOb
 				// Matches the material switch made above for the ability text, so the rules
 				// paragraph greys out together with it while an ability is highlighted.
 				if (cardTextData.HighlightedAbilityIndex >= 0) { 
-					CardTextMaterials.ReplaceWithGrayMaterials (cardDataText);
+					cardDataText = CardTextMaterials.ReplaceWithGrayMaterials (cardDataText);
 				}
 				cardTextStrings.Add( cardDataText );
 			}

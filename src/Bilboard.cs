@@ -9,9 +9,9 @@ namespace BrisaTec.Ccg
             Camera cam = Camera.main;
             if (cam != null)
             {
-                // Pointing the forward axis at the camera makes the sprite face it; the camera's
+                // Pointing the forward axis away from the camera makes the sprite face it; the camera's
                 // up keeps it upright.
-                Vector3 lookAt = cam.transform.position - this.transform.position;
+                Vector3 lookAt = this.transform.position - cam.transform.position;
                 this.transform.rotation = Quaternion.LookRotation(lookAt, cam.transform.up);
             }
         }

@@ -344,10 +344,13 @@ namespace BrisaTec.Ccg
             }
 
             // The card is taken out of hand or graveyard before it is placed at its destination.
-            // Failure stops here unless Success was set.
+            // Failure for this card stops here, and Success keeps its value from earlier targets.
+            var priorSuccess = result.Success;
+            result.Success = false;
             this.removeCardFromSource(ref context, scard, ability, effectIndex, perform, ref result);
             if (!result.Success)
             {
+                result.Success = priorSuccess;
                 return;
             }
 
@@ -393,8 +396,7 @@ namespace BrisaTec.Ccg
                 return;
             }
 
-            // With graveyard targeting, a card outside the graveyard sets an error, but removal
-            // still runs and Success is still set below.
+            // With graveyard targeting, a card outside the graveyard sets an error and stops here.
             if (ability != null &&
                 ability.Data != null &&
                 ability.Data.targetFlags.HasAnyFlags(TargetFlagPreset.CardsInGraveyard))
@@ -402,6 +404,7 @@ namespace BrisaTec.Ccg
                 if (sowner.graveyard.Contains(scard) == false)
                 {
                     result.SetError("simulate BounceEffect: card not in graveyard");
+                    return;
                 }
                 this.removeFromGraveyard(ref context, ref ability, scard, sowner, perform, ref result);
             }
@@ -417,7 +420,7 @@ namespace BrisaTec.Ccg
                 }
             }
 
-            // Success is set even after an error or a removal that did nothing. Callers must check
+            // Success is set even after a removal that did nothing. Callers must check
             // Error as well.
             result.Success = true;
         }

@@ -73,7 +73,7 @@ namespace BrisaTec.Util
 			{
 				// Origin 0 is the nominal start; FadeTo rescales the time if the current alpha is
 				// already partway up.
-				fade.FadeTo(1, 0, fade.FadeTime);
+				fade.FadeTo(1, 0, immediate ? 0 : fade.FadeTime);
 			}
 		}
 

@@ -72,10 +72,10 @@ namespace BrisaTec.Util
 		{
 			if (endAction != null)
 			{
-				endAction();
-				// Cleared after the call, so an end action that sets a new one during its run
-				// loses it.
+				Action action = endAction;
+				// Cleared before the call, so an end action may set a new one during its run.
 				endAction = null;
+				action();
 			}
 		}
 		
@@ -121,8 +121,9 @@ namespace BrisaTec.Util
 			if (animationTime <= 0)
 			{
 				panel.OnFadeBegin();
+				endTime = -1;
 				enabled = false;
-				Alpha = target;
+				Alpha = TargetAlpha = target;
 				doEndAction();
 				panel.OnFadeEnd();
 				return true;

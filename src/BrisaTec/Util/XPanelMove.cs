@@ -112,7 +112,7 @@ namespace BrisaTec.Util
 			}
 			float expectedDistance = (target - expectedOrigin).magnitude;
 			float actualDistance = (target - AnchoredPosition).magnitude;
-			if (!XMath.Approximately(expectedDistance, actualDistance))
+			if (expectedDistance > 0 && !XMath.Approximately(expectedDistance, actualDistance))
 			{
 				// Keeps speed roughly constant when retargeting mid-move; e.g. expected 100,
 				// actual 50 halves the time.

@@ -848,7 +848,7 @@ namespace BrisaTec.Ccg
 					return false;
 			}
 
-			return false;
+			return CardData.abilityCascadeType == AbilityCascadeType.PriorDependency && it.Length > 0;
 		}
 
 		public bool CanClobber(SCreature toClobber)

@@ -312,6 +312,9 @@ namespace BrisaTec.Ccg
 			if (this.abilities != null)
 			{
 				clone.abilities = this.abilities.CloneVisible();
+				if (XDebug.Verify(clone.abilities.abilitiesOverride != null, XDebug.Param))
+					foreach (var ability in clone.abilities.abilitiesOverride)
+						clone.applyAbility(ability, ability.AbilityFlags);
 				clone.rebuild(ref context, carddata, false);
 			}
 			return clone;
@@ -1131,10 +1134,11 @@ namespace BrisaTec.Ccg
 			{
 				for (int i = 0; i < ability.Data.effects.Length; i++)
 				{
-					if (ability.Data.effects[i].effectType == CardEffect.Type.TriggeredTargetedAbility)
+					if (ability.Data.effects[i].effectType == CardEffect.Type.TriggeredTargetedAbility &&
+						ability.Data.effects[i].secondaryAbility != GUID.Invalid)
 					{
 						var trigProxy = GrantAbilityEffect.SetupTriggeredAbility(context.ActivationContext.sgame, carddata, ability, i);
-						if (alreadySilenced & isUnsilenceable &&
+						if (alreadySilenced && !isUnsilenceable &&
 							(trigProxy.Data.abilityFlags & CardAbilityData.Flags.Unsilenceable) == 0 &&
 							(trigProxy.AbilityFlags & SCardAbility.Flags.Unsilenceable) == 0)
 						{
@@ -2081,7 +2085,7 @@ namespace BrisaTec.Ccg
 			{
 				if (ability.Data.globalTriggerFlags.NoMatch(context.triggers))
 					continue;
-				if (ability.Data.globalTriggerFlags.HasTrigger(Trigger.ExcludeSelf) && context.sactor != self)
+				if (ability.Data.globalTriggerFlags.HasTrigger(Trigger.ExcludeSelf) && context.sactor == self)
 					continue;
 				if (ability.IsHiddenFromPreviews && context.sgame.IsNonOmniscient)
 					continue;

@@ -285,10 +285,10 @@ public class CardAbilityData {
 			if (effects[i] != null) {
 				effects[i].Effect = TryGetCardEffect(effects[i].effectType);
 				effects[i].SecondaryEffect = TryGetCardEffect(effects[i].secondaryEffectType);
-				// A non-null slot whose effectType is None leaves Effect null and this dereference
-				// throws; the database fills effects[0] from the name first, but later slots get
+				// A non-null slot whose effectType is None leaves Effect null and contributes no
+				// flags; the database fills effects[0] from the name first, but later slots get
 				// no such fallback.
-				effectFlags |= effects[i].Effect.Flags;
+				if (effects[i].Effect != null) effectFlags |= effects[i].Effect.Flags;
 				// Interning with addIfNotFound means equal costs across abilities end up sharing
 				// one instance, the first one seen.
 				if (effects[i].secondaryCost != null) effects[i].secondaryCost = cardAbilityDb.MapAbilityCost(effects[i].secondaryCost, true);

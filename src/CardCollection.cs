@@ -553,7 +553,7 @@ namespace BrisaTec.Ccg
 				{
 					// this card is eligable for a free undo
 
-					var numCardsToCheckForFreeUnmake = collection.GetCardCount(carddata.guid);
+					var numCardsToCheckForFreeUnmake = (long)collection.GetCardCount(carddata.guid);
 					var maxCardsInDeck = GameDatabase.GetMaxCountInDeckByRarity(carddata.rarity);
 					// Copies made with wild, and copies made with essence after the patch, are
 					// subtracted. Any copies left over were owned earlier and can be unmade for

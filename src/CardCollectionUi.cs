@@ -283,6 +283,7 @@ namespace BrisaTec.Ccg
 
         handleKeyboardInput();
         handleMouseInput();
+        handleJoystickInput();
       }
     }
 
@@ -945,7 +946,7 @@ namespace BrisaTec.Ccg
           // A card counts as surplus only if it is valid in a deck and its copies exceed the
           // per-rarity deck maximum. For example, 5 copies with a maximum of 3 makes the button
           // available.
-          if (cardData.IsValidInDeck(GlobalSingleton<ClientController>.Instance.GameSettings))
+          if (cardData != null && cardData.IsValidInDeck(GlobalSingleton<ClientController>.Instance.GameSettings))
           {
             if (XDebug.Verify(cardData != null, new ParamGuard(), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\DeckEditor\\CardCollectionUi.cs", 955) && count > GameDatabase.GetMaxCountInDeckByRarity(cardData.rarity))
             {

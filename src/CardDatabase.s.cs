@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg
             return string.IsNullOrEmpty(name) ? GUID.Invalid : XDebug.VerifyWarn(byname.TryGetValue(name, out var value)) ? value : GUID.Invalid;
         }
         /// <summary>
-        /// Fuzzy match of an imported name against the en-US names of visible, non-vanity cards. A
+        /// Fuzzy match of an imported name against the en-US names of visible, non-vanity base cards. A
         /// name only resolves when one card alone reaches the best strength; a tie at that strength
         /// returns Invalid.
         /// </summary>
@@ -126,7 +126,7 @@ namespace BrisaTec.Ccg
             foreach (var kvp in byguid)
             {
                 var csrc = kvp.Value;
-                if (!csrc.Hide && !csrc.IsVanity && !string.IsNullOrEmpty(csrc.name))
+                if (!csrc.Hide && !csrc.IsVanity && csrc.guid == csrc.baseGuid && !string.IsNullOrEmpty(csrc.name))
                 {
                     var str = Localization.Get("en-US", csrc.name);
                     if (!string.IsNullOrEmpty(str))

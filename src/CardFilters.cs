@@ -545,7 +545,7 @@ namespace BrisaTec.Ccg
                 }
                 // Shift combinations cover the letters already used unshifted: R for the third
                 // rarity, M for the fourth, and C for crafting.
-                if (InputController.IsShiftModifier && !InputController.IsControlModifier && !InputController.IsAltModifier)
+                if (InputController.IsShiftModifier && !InputController.IsControlModifier && !InputController.IsAltModifier && !searchFilterFocused)
                 {
                     if (Input.GetKeyDown(KeyCode.R)) keyToggleButton(GroupType.Rarity, RarityButtons, 2);
                     if (Input.GetKeyDown(KeyCode.M)) keyToggleButton(GroupType.Rarity, RarityButtons, 3);

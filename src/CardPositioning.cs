@@ -147,13 +147,13 @@ namespace BrisaTec.Ccg
             } else if (posParams.AllowNudgeY) {
                 if (TTarget.y + tooltipDx + tooltipSize.y <= canvasTR.y) {
                     cardPosition.Position = leftPosition;
-                    var tooltipPosX = BLeft.x - tooltipDx - tooltipSize.x / 2;
+                    var tooltipPosX = TLeft.x + tooltipDx + tooltipSize.x / 2;
                     var tooltipPosY = TTarget.y + tooltipDx + tooltipSize.y / 2;
                     return new CardTooltipPosition(new Vector2(tooltipPosX, tooltipPosY), tooltipWidth, cardScale);
                 }
                 if (BTarget.y - tooltipDx - tooltipSize.y >= canvasBL.y) {
                     cardPosition.Position = leftPosition;
-                    var tooltipPosX = BLeft.x - tooltipDx - tooltipSize.x / 2;
+                    var tooltipPosX = TLeft.x + tooltipDx + tooltipSize.x / 2;
                     var tooltipPosY = BTarget.y - tooltipDx - tooltipSize.y / 2;
                     return new CardTooltipPosition(new Vector2(tooltipPosX, tooltipPosY), tooltipWidth, cardScale);
                 }

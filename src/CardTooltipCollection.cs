@@ -1013,10 +1013,10 @@ namespace BrisaTec.Ccg
                 {
                     // Compute space on either side of the card, pick the side with most space.
                     float availableSpaceLeft = boundsMin.x - cardMax.x - maxSpacing;
-                    float availableSpaceRight = cardMin.x - boundsMin.x - maxSpacing;
+                    float availableSpaceRight = cardMin.x - boundsMax.x - maxSpacing;
 
                     // Divide available space to get how much to shrink the tooltip to fit in it.
-                    scale = XMath.Max(availableSpaceLeft, availableSpaceRight) / width;
+                    scale = XMath.Max(availableSpaceLeft, availableSpaceRight) / rt.rect.width;
                     scale = XMath.Max(scale, 0.5f);
 
                     // This branch replaces the scale chosen by the vertical pass, so the vertical

@@ -189,9 +189,9 @@ public class CardTooltipController : SceneSingleton<CardTooltipController> {
 		baseCard.SetOwnerIndex(playerIndex);
 		baseCard.SetData(cardData);
 		var card = baseCard as Card;
-		if (card != null) {
-			// This still reads GameController's SGame, so it assumes a game controller instance
-			// exists.
+		if (card != null && SceneSingleton<GameController>.IsInstantiated && SceneSingleton<GameController>.Instance.SGame != null) {
+			// This reads GameController's SGame, so it only runs when a game controller instance
+			// and its SGame exist.
 			var rf = SceneSingleton<GameController>.Instance.SGame.AllPlayersRevealedFlags; //<[AllPlayersRevealedFlag]>
 			card.SetReveal(rf, rf);
 		}
@@ -482,8 +482,11 @@ public class CardTooltipController : SceneSingleton<CardTooltipController> {
 		
 		// Repeated hover calls from the same behaviour do not restart the delay; the first request
 		// stands until hidden.
-		if (cur != null && cur.behaviour == behaviour)
+		if (cur != null && cur.behaviour == behaviour) {
+			if (temp && card != cur.card)
+				hiding.Add(card);
 			return; // Already showing
+		}
 		
 		hideOthers();
 		hideAll();
@@ -659,8 +662,10 @@ public class CardTooltipController : SceneSingleton<CardTooltipController> {
 		if (!stillShow()) {
 			// A temp card that will not be shown is still queued so Update can return it to the
 			// pool.
-			if (cur.temp)
+			if (cur.temp) {
 				hiding.Add(card);
+				cur = null;
+			}
 			yield break;
 		}
 		showInternal();

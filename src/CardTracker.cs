@@ -92,9 +92,8 @@ namespace BrisaTec.Ccg
     {
       foreach (var lcard in library)
       {
-        // Returns from the whole method, not just this card: the first untrackable library card
-        // stops registration of every card after it, and skips the dirty flag below.
-        if (!shouldTrackCard(playerIndex, lcard.iid, lcard.Guid, 0, TrackedZone.Library)) { return; }
+        // An untrackable library card is skipped; the cards after it are still registered.
+        if (!shouldTrackCard(playerIndex, lcard.iid, lcard.Guid, 0, TrackedZone.Library)) { continue; }
 
         CardStatus card;
         // A library card is expected to be registered once; a duplicate iid fails the check and

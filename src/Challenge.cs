@@ -251,8 +251,9 @@ namespace BrisaTec.Ccg
 			int slotIndex = findSlotIndex(otherId);
 			if (slotIndex != -1)
 			{
-				// Clears the player only; the Accepted flag stays as it was.
+				// Clears the player and the Accepted flag.
 				ChallengeSlots[slotIndex].Other = default;
+				ChallengeSlots[slotIndex].Accepted = false;
 				return true;
 			}
 			return false;

@@ -457,6 +457,10 @@ namespace BrisaTec.Ccg
 			XDebug.Log("ClearLoginInfo");
 			LoginInfo = new PersistedLoginInfo();
 			PlayerPrefs.DeleteKey(LoginInfoKey);
+			if (LoginOnDisk)
+			{
+				SaveLoginInfo();
+			}
 		}
 
 		public void ClearLoginInfoExceptEmail()

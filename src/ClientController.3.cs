@@ -78,7 +78,7 @@ namespace BrisaTec.Ccg
 					{
 						if(adIdResult.IsOk)
 						{
-							attributionData.DeviceTrackingLimited = adIdResult.Value.TrackingEnabled;
+							attributionData.DeviceTrackingLimited = !adIdResult.Value.TrackingEnabled;
 							attributionData.AdvertiserId = adIdResult.Value.Identifier;
 						}
 						else

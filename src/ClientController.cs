@@ -234,7 +234,7 @@ namespace BrisaTec.Ccg
             // The stored key records whether hints are disabled, so a stored 0 (or nothing stored)
             // means hints are on.
             get { return PlayerPrefs.GetInt("NoHints", 0) == 0; }
-            set { PlayerPrefs.SetInt("NoHints", value ? 1 : 0); }
+            set { PlayerPrefs.SetInt("NoHints", value ? 0 : 1); }
         }
 
         public DeckManager.DeckSortMode DeckManagerSort

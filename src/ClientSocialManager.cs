@@ -370,11 +370,11 @@ namespace BrisaTec.Ccg
 								{
 									if (match.IsLive)
 									{
-										this.Register(player.CachedPlayerName.AccountId, player.CachedPlayerName.Name, player.Pic, MatchType.Versus, match.GameId, long.MaxValue, DateTime.Now);
+										this.Register(player.CachedPlayerName.AccountId, player.CachedPlayerName.Name, player.Pic, MatchType.Versus, match.GameId, long.MaxValue, DateTime.UtcNow);
 									}
 									else
 									{
-										this.Register(player.CachedPlayerName.AccountId, player.CachedPlayerName.Name, player.Pic, DateTime.Now);
+										this.Register(player.CachedPlayerName.AccountId, player.CachedPlayerName.Name, player.Pic, DateTime.UtcNow);
 									}
 								}
 							}

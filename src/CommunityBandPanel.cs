@@ -32,7 +32,11 @@ namespace BrisaTec.Ccg
                 return InstantiateAndShow(EPanel.Community, prefab, parent, pushed, immediate);
             }
             else if (InstantiateAndShow(EPanel.Community, prefab, parent, pushed, immediate)) {
-                instance.panelParams = panelParams as CommunityPanelParams;
+                // The new instance was shown already, so the params go straight to the community panel.
+                CommunityPanelParams communityParams = panelParams as CommunityPanelParams;
+                if (communityParams != null && instance.Container != null && instance.CommunityPanelPrefab != null) {
+                    CommunityPanel.Show(instance.CommunityPanelPrefab, instance.Container, communityParams);
+                }
                 return true;
             }
             return false;

@@ -705,6 +705,14 @@ namespace BrisaTec.Ccg {
 						// changes when the effect reaches it.
 						updateCardAfterMakeCoroutine = MonoBehaviourUtil.DoAfterDelay(this, makeFx.ContactTime, () => updateCardAfterMake(makeCardGuid));
 					}
+					else {
+						if (updateFn != null) {
+							updateFn(makeCardGuid, false);
+						}
+						clearPendingCraft();
+
+						updateInfo();
+					}
 				});
 		}
 

@@ -124,12 +124,11 @@ namespace BrisaTec.Ccg
 			bool prevComplete = IsComplete;
 			CurrentValue = value;
 			// Completion is sticky: lowering the value later never clears IsComplete. The
-			// daily-complete event fires on every call that reaches the threshold, including
-			// repeat calls on an already complete mission.
+			// daily-complete event fires only when the mission first reaches the threshold.
 			if (CurrentValue >= Data.Threshold)
 			{
 				IsComplete = true;
-				if (Data.Type == DailyMissionType.Daily)
+				if (!prevComplete && Data.Type == DailyMissionType.Daily)
 				{
 					Collection.GameEventDispatcher.Fire(ref updateMessages, GameScriptEvent.CompleteDailyMission, MatchType.None, null, 1);
 				}

@@ -277,6 +277,10 @@ public class DailyMissionsPanel : MonoBehaviour
         RewardsRefreshTimeText.text = Localization.GetCountdownTimer("RewardsRefresh", NextRewardsRefreshCountDown);
         TimeSpan d = TimeSpan.FromSeconds(5.0);
         CDailyMissionCollection dailyMissionCollection = BrisaTec.Util.GlobalSingleton<ClientController>.Instance.DailyMissionCollection;
+        if (dailyMissionCollection == null)
+        {
+            return;
+        }
         // Requests new missions only when some daily slot has no valid Guid, the collection
         // predates the latest rewards refresh, and at least 5 seconds of local time have passed
         // since the last request. The DateTime.MinValue start lets the first request go out at
@@ -491,6 +495,10 @@ public class DailyMissionsPanel : MonoBehaviour
                             }
                             this.DoAfterDelay(num, onClaimFxContact);
                         }
+                        else
+                        {
+                            onClaimFxContact();
+                        }
                         if (flag2)
                         {
                             RewardsController.Instantiate(null, dailyMissionClaimResponse_FeCl.Rewards, delegate
@@ -508,10 +516,12 @@ public class DailyMissionsPanel : MonoBehaviour
                         // elsewhere.
                         callbackContext.MarkMessageHandled();
                         GameDialog.ShowOk(Localization.Get(errorMessage.Error));
+                        onClaimFxContact();
                     }
                     else
                     {
                         GameDialog.ShowOk(Localization.Get("InternalError"));
+                        onClaimFxContact();
                         XDebug.LogError("Unhandled claim response: {0}", untypedMessage);
                     }
                     dailyMission.IsClaiming = false;

@@ -523,6 +523,7 @@ namespace BrisaTec.Ccg
                 // The route is cleared only after the scroll rect has its end event, so the next
                 // drag starts unrouted.
                 routeDragsToScrollRect = false;
+                touchDrag = false;
             }
             else DeckEditor.OnEndDrag(eventData, card);
 

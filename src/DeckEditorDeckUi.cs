@@ -585,6 +585,7 @@ namespace BrisaTec.Ccg
                 // Cleared only after the scroll rect ends its drag, so IsDragging stays true for
                 // the whole gesture.
                 routeDragsToScrollRect = false;
+                touchDrag = false;
             }
             else
                 DeckEditor.OnEndDrag(eventData, card);

@@ -191,9 +191,6 @@ namespace BrisaTec.Ccg
                     DeckPanel = (DeckUi.IsVertical ? deckPanelV : deckPanelH);
                 DeckUi.DeckEditor = this;
 
-                // Overwrites the DeckPanel value picked just above with the collection panel.
-                DeckPanel = (CollectionUi.IsVertical ? collectionPanelV : collectionPanelH);
-
                 HistogramToggle = h.GetComponentInChildren<DraftPicksContainerResizer>(true);
                 XDebug.Verify(HistogramToggle != null);
 

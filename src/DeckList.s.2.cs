@@ -296,9 +296,9 @@ namespace BrisaTec.Ccg
             {
                 foreach (GUID guid in playerModifiers)
                 {
-                    // A null allowedGuids list admits nothing, so every guid is ignored unless an
-                    // allow list is passed in.
-                    if (allowedGuids != null && allowedGuids.Contains(guid))
+                    // A null allowedGuids list admits every guid; otherwise only listed guids are
+                    // set.
+                    if (allowedGuids == null || allowedGuids.Contains(guid))
                     {
                         SetPlayerModifier(guid);
                     }

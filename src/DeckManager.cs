@@ -312,6 +312,9 @@ namespace BrisaTec.Ccg
 
 			foreach (Deck deck in deckList.Decks)
 			{
+				// Featured decks are only listed when the client enables them.
+				if ((deck.Flags & DeckFlags.Featured) != 0 && !GlobalSingleton<ClientController>.Instance.DisplayFeaturedDecks)
+					continue;
 				// Matching is by Dbid; any deck with no slug yet is added as a new one.
 				DeckSlug slug = deckSlugs.Find(ii => ii.Dbid == deck.Dbid);
 				if (slug == null)
@@ -1025,10 +1028,9 @@ namespace BrisaTec.Ccg
 			// root name instead of Copy of Copy of name.
 			// Remove the "Copy of " from the name root if it is present.
 			int cmp = String.Compare(name, 0, copyOfString, 0, copyOfString.Length, true);
-			if (cmp == 0)
+			if (cmp == 0 && name.Length > copyOfString.Length)
 			{
-				// A name equal to the bare prefix with nothing after it makes this Substring
-				// throw.
+				// A name equal to the bare prefix with nothing after it is kept as it is.
 				name = name.Substring(copyOfString.Length + 1);
 			}
 
@@ -1051,10 +1053,10 @@ namespace BrisaTec.Ccg
 				}
 
 				// Look for just "Copy of".
-				if (String.Compare(ii.DeckName, 0, copyOfString, 0, copyOfString.Length, true) == 0)
+				if (ii.DeckName.Length > copyOfString.Length && String.Compare(ii.DeckName, 0, copyOfString, 0, copyOfString.Length, true) == 0)
 				{
 					// The +1 skips the space after the "Copy of" prefix; a name equal to the bare
-					// prefix with nothing after it makes Substring throw.
+					// prefix with nothing after it is skipped.
 					string remainder = ii.DeckName.Substring(copyOfString.Length + 1);
 					int cmp = String.Compare(nameRoot, remainder, true);
 					if (cmp == 0)

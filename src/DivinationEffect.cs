@@ -133,6 +133,7 @@ namespace BrisaTec.Ccg
 
                 //Adjsut the range based on how many valid targets are candidates
                 maxCount = getRestrictedMaxCount(maxCount, divinationState, abilityData, effectIndex);
+                minCount = XMath.Min(minCount, maxCount);
             }
             return effect;
         }

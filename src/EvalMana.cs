@@ -64,11 +64,11 @@ namespace BrisaTec.Ccg
 	internal class EvalManaGemCount : EvalBinOpBase<ISEntity, long, long>
 	{
 		/// <summary>
-		/// Counts maximum mana (gems), not current mana. It is triggered by Burn, with fixed card
-		/// and owner target flags.
+		/// Counts maximum mana (gems), not current mana. It is triggered by a burn or a property
+		/// change on the player, plus the relation flags of operand A.
 		/// </summary>
-		public override TriggerSet TriggerFlags { get { return new TriggerSet(Trigger.Burn); } }
-		public override TargetFlagSet TargetFlags { get { return new TargetFlagSet(TargetFlag.Card, TargetFlag.Owner); } }
+		public override TriggerSet TriggerFlags { get { return new TriggerSet(Trigger.Burn, Trigger.PropertyChanged); } }
+		public override TargetFlagSet TargetFlags { get { return new TargetFlagSet(TargetFlag.Player) | A.TargetFlags & TargetFlagPreset.AnyRelation; } }
 
 		private EvalManaGemCount() : base(null, null) { }
 		public EvalManaGemCount(IEval<ISEntity> splayer, IEval<long> manaColor) : base(splayer, manaColor) { }

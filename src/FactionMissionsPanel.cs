@@ -486,8 +486,8 @@ namespace BrisaTec.Ccg
 									if (reward.type == Rewards.Type.Gold)
 									{
 										// Only a positive gold amount starts the effect. Zero gold
-										// plays nothing, and then the counter animation is not
-										// re-enabled here.
+										// plays nothing, and then the counter animation is
+										// re-enabled at once.
 										if (reward.value.iValue > 0)
 										{
 											hasGold = true;
@@ -516,6 +516,10 @@ namespace BrisaTec.Ccg
 								}
 								MonoBehaviourUtil.DoAfterDelay(this, delayTime, onClaimFxContact);
 							}
+							else
+							{
+								onClaimFxContact();
+							}
 							// Non-gold rewards are applied here and shown in the rewards popup.
 							// Gold is not applied here.
 							if (hasOtherRewards)
@@ -533,10 +537,12 @@ namespace BrisaTec.Ccg
 							// Marked handled so the error is shown only in this dialog.
 							callbackContext.MarkMessageHandled();
 							GameDialog.ShowOk(Localization.Get(errorMessage.Error));
+							onClaimFxContact();
 						}
 						else
 						{
 							GameDialog.ShowOk(Localization.Get("InternalError"));
+							onClaimFxContact();
 							XDebug.LogError("Unhandled claim response: {0}", untypedMessage, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v17.3\\CCG\\Assets\\Scripts\\WorldUi\\FactionMissionsPanel.cs", 476);
 						}
 						missionPanel.IsClaiming = false;

@@ -40,6 +40,7 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		private float					entrySpacing = 0;
 		private Coroutine				delayedRequestResults;
+		private int						findRequestSerial;
 		private bool					initialized;
 
 		public delegate bool PlayerSelectDelegate(NameIdPair player, out bool interactable, out string statusText);
@@ -298,7 +299,7 @@ namespace BrisaTec.Ccg
 			this.updateData(this.PlayerScroll, this.PlayerEntryPrefab, this.playerData, this.playerEntries, this.setPlayerEntry);
 
 			// A single result is selected automatically so the button is usable at once.
-			if (this.playerData.Count == 1)
+			if (this.playerData.Count == 1 && this.playerData[0].Interactable)
 			{
 				this.SelectPlayer(this.playerData[0].AccountId);
 			}
@@ -441,6 +442,7 @@ namespace BrisaTec.Ccg
 		private void doRefreshData(string filterText)
 		{
 			this.lastFilterText = filterText;
+			int serial = this.findRequestSerial;
 
 			ClientSocial socialClient = GlobalSingleton<ClientController>.Instance.Social;
 			if (socialClient != null)
@@ -461,7 +463,7 @@ namespace BrisaTec.Ccg
 
 							ulong reqId = GlobalSingleton<ClientController>.Instance.RegisterMessageHandler(
 								this,
-								(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) => { this.onFindPlayerResponse(untypedResponse); });
+								(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) => { if (serial == this.findRequestSerial) { this.onFindPlayerResponse(untypedResponse); } });
 							GlobalSingleton<ClientController>.Instance.Send(new SocialFindPlayer_ClFe(reqId, filterText, maxPlayers, false));
 						}
 						else
@@ -480,7 +482,7 @@ namespace BrisaTec.Ccg
 
 							ulong reqId = GlobalSingleton<ClientController>.Instance.RegisterMessageHandler(
 								this,
-								(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) => { this.onFindPlayerResponse(untypedResponse); });
+								(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) => { if (serial == this.findRequestSerial) { this.onFindPlayerResponse(untypedResponse); } });
 							GlobalSingleton<ClientController>.Instance.Send(new SocialFindPlayer_ClFe(reqId, filterText, maxPlayers, true));
 						}
 						else
@@ -562,6 +564,7 @@ namespace BrisaTec.Ccg
 			// lastFilterText.
 			if (this.lastFilterText == null || !this.lastFilterText.Equals(filterText))
 			{
+				this.findRequestSerial++;
 				MonoBehaviourUtil.SafeStopCoroutine(this, ref delayedRequestResults);
 
 				// Only the server-backed tabs are debounced. Local tabs and end-edit refresh at

@@ -4,6 +4,7 @@ namespace BrisaTec.Ccg
   using Moona;
   using System;
   using System.Collections;
+  using System.Globalization;
   using System.IO;
   using System.Linq;
   using System.Text;
@@ -751,7 +752,7 @@ namespace BrisaTec.Ccg
         yield break;
       }
 
-      const string DefaultGalleryUrlFormat = "http://10.1.10.100/gallery/{1}.jpg";
+      const string DefaultGalleryUrlFormat = "http://10.1.10.100/gallery/{1}";
       // The URL format takes {0} as the resolution and {1} as the file name. The default ignores
       // the resolution.
       string galleryUrlFormat = GlobalSingleton<ClientController>.Instance.GameSettings.GalleryUrlFormat ?? DefaultGalleryUrlFormat;
@@ -1009,7 +1010,7 @@ namespace BrisaTec.Ccg
       {
         // A header that is present but unparseable is logged and treated the same as a missing
         // one.
-        if (DateTime.TryParse(lastModifiedString, out lastModifiedTime))
+        if (DateTime.TryParse(lastModifiedString, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out lastModifiedTime))
         {
           return true;
         }

@@ -331,8 +331,7 @@ namespace BrisaTec.Ccg {
                 // post-checksum. A mismatch is only reported, and the node is still added.
                 XDebug.Verify(preChecksum == lastnode.PostChecksum);
             }
-            // The node's Index is its position in the full history, which TruncateAtNode relies
-            // on.
+            // The node's Index is its position in the full history.
             var node = new GameActionNode(history.Count, token, accountId, action, preChecksum, postChecksum, sgame, movesConsidered, (int)(XTime.Milliseconds - beginTime));
             history.Add(node);
             gameActionHistory.Add(node);
@@ -409,7 +408,7 @@ namespace BrisaTec.Ccg {
         public void TruncateAtNode(int nodeIndex) {
             if (nodeIndex>=0 && nodeIndex<history.Count) {
                 history.RemoveRange(nodeIndex, history.Count-nodeIndex);
-                gameActionHistory.RemoveAll(node => (node.Index >= nodeIndex));
+                gameActionHistory.RemoveAll(node => !history.Contains(node));
             }
         }
         

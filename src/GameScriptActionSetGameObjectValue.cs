@@ -68,10 +68,10 @@ namespace BrisaTec.Ccg
 			System.Type type = obj.GetType();
 			foreach (PropertyInfo prop in type.GetProperties())
 			{
-				if (name == prop.Name)
+				if (name == prop.Name && prop.GetSetMethod() != null)
 				{
-					// A property with no public setter gives a null setter method here, and the
-					// invoke then throws.
+					// A property with no public setter is skipped, so fields and other
+					// components are tried instead.
 					prop.GetSetMethod().Invoke(obj, new object[] { value });
 					return true;
 				}

@@ -4,7 +4,7 @@ namespace BrisaTec.Ccg
 {
 	// And means all conditions must be true and
 	// Or meeans any condition must be true or
-	public class GameScriptConditionAnd
+	public class GameScriptConditionAnd : IGameScriptCondition
 	{
 		public List<IGameScriptCondition> Subconditions;
 

@@ -260,14 +260,13 @@ namespace BrisaTec.Ccg
                     if (guid == GUID.Invalid)
                         continue;
 
-                    // Owned emotes are kept. Unowned ones are still kept when the default emote
-                    // table exists. Only when neither inventory nor defaults hold a match, and
-                    // defaults are missing, is an emote dropped.
+                    // Owned emotes are kept. Unowned ones are kept only when the default emote
+                    // table lists them. Any other emote is dropped.
                     if (inv != null && inv.Contains(guid))
                     {
                         XList.GetAndCreateIfNull(ref emotes).Add(guid);
                     }
-                    else if (worldDataEmotes != null)
+                    else if (worldDataEmotes != null && worldDataEmotes.Contains(guid))
                     {
                         // not owned but this should be an emote by default?
                         var found = worldDataEmotes.Find(ii => ii == guid);

@@ -463,7 +463,7 @@ namespace BrisaTec.Ccg
                 var state = sgame.CurrentPhaseState;
                 // The null-conditional returns null when there is no current phase state, so it
                 // compares as not equal to true and falls through to the exit.
-                if (state?.Pending == true)
+                if (activatePendingPhaseStates && state?.Pending == true)
                 {
                     state.Activate(sgame);
 

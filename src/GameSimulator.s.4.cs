@@ -486,11 +486,11 @@ namespace BrisaTec.Ccg
 
 					player.library.RemoveAt(i);
 
-					if (sgame.IsPresentation)
+					if (sgame.IsPresentation || sgame.IsPopulateOnReload)
 					{
 						cardFlags = slibcard.Flags;
-						// Built only for presentation, so slibcardEntity stays null otherwise and
-						// the TrackCard branch below never runs outside presentation.
+						// Built for presentation or reload tracking, so slibcardEntity stays null
+						// otherwise.
 						slibcardEntity = new SLibCardEntity(sgame, playerIndex, slibcard.iid, slibcard.Guid, slibcard.BurnState, player.library.Recall(slibcard.iid));
 					}
 					found = true;

@@ -183,6 +183,7 @@ namespace BrisaTec.Ccg
 			{
 				if (!XDebug.Verify(Collection != null) || !XDebug.Verify(AvailableDraftColors != null) || !XDebug.Verify(DraftState != null))	{ return false; }
 
+				XHashSet.GetOrCreate(ref Relics);
 				var draftParameters = getDraftParameters();
 				if (XDebug.Verify(draftParameters != null))
 				{

@@ -198,9 +198,9 @@ namespace BrisaTec.Ccg
 		public const float DefaultAddTime = -1;
 		public float Add( Card card, float time = DefaultAddTime )
 		{
-			// Ephemeral cards are never recorded in the cards list, so finishAdd later takes its
-			// "no longer in graveyard" path for them.
-			if( !Contains( card ) && !card.IsEphemeral )
+			// Ephemeral cards are recorded in the cards list too, so finishAdd can banish them
+			// once they land.
+			if( !Contains( card ) )
 				card.SetLogicalContainer( this );
 
 			//if the card is zoomlocked, it was already moved during revert
@@ -297,7 +297,7 @@ namespace BrisaTec.Ccg
 					//some sanity checks
 					if ( card.Iid != IID.Invalid )
 					{
-						if ( XDebug.Verify( GameController.Instance.SGame.GetEntity<SCard>( card.Iid ) == null, "Graveyard.finishAdd() - card still in game" ) )
+						if ( !XDebug.Verify( GameController.Instance.SGame.GetEntity<SCard>( card.Iid ) == null, "Graveyard.finishAdd() - card still in game" ) )
 						{
 							return;
 						}

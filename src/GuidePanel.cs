@@ -200,11 +200,10 @@ namespace BrisaTec.Ccg
 				{
 					var abilityData = abilityDatas[i];
 					// Entries are split into roughly equal consecutive runs across the columns.
-					// With 9 entries and 2 columns the run length is (9+1)/2 = 5, so entries 0–4
-					// go to column 0 and 5–8 to column 1. This index can run past the last column
-					// when the column count exceeds half the entry count, and the division is by
-					// zero when there are more columns than entries plus one.
-					VerticalLayoutGroup layoutGroup = layoutGroups[i/((abilityDatas.Count + 1)/layoutGroups.Length)];
+					// With 9 entries and 2 columns the run length is (9+2-1)/2 = 5, so entries 0–4
+					// go to column 0 and 5–8 to column 1. The run length is rounded up, so it is
+					// at least 1 and the index never passes the last column.
+					VerticalLayoutGroup layoutGroup = layoutGroups[i/((abilityDatas.Count + layoutGroups.Length - 1)/layoutGroups.Length)];
 					string name = Localization.Get(abilityData.name);
 					string description;
 					// A longer "Extended" text is preferred when one exists; otherwise the normal

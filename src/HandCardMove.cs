@@ -160,6 +160,7 @@ namespace BrisaTec.Ccg
 				PlayerIndex = this.PlayerIndex,
 				CardIid = this.CardIid,
 				DestinationIndex = this.DestinationIndex,
+				Prev = this.Prev,
 			};
 		}
 	}

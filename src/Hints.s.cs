@@ -16,9 +16,9 @@ namespace BrisaTec.Ccg
 
         public SHints(SHints other)
         {
-            // Shares the other instance's dictionary instead of copying it, so changes through
-            // either instance show in both.
-            this.hints = other.hints;
+            // Copies the other instance's dictionary, so later changes through either instance
+            // do not show in the other.
+            this.hints = other.hints != null ? new Dictionary<Hint, int>(other.hints, other.hints.Comparer) : null;
         }
 
         public int Get(Hint hint)

@@ -73,10 +73,10 @@ namespace BrisaTec.Ccg
         if( dataVersion < version && targetVersion >= version )
         {
           int prev;
-          // Returning true here ends the whole entry conversion early, so entries without Prev
-          // skip all later steps, including the RP cap and the name move.
+          // Entries without Prev are left without it and still go through all later steps,
+          // including the RP cap and the name move.
           if( !VersionerUtil.TryGetSubobject(data, "Prev", out prev) ) // some data does not have prev
-            return true;
+            prev = 0;
 
           // -1 meant a new entry; any negative value becomes 0.
           if( prev < 0 ) //-1 was used to indicate it is new

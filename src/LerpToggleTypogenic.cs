@@ -105,14 +105,15 @@ namespace BrisaTec.Ccg
 				}
 
 				// This block runs after the branches above, so whenever OutlineColorAffected is
-				// set it overwrites _OutlineColor with the lerped colour's own alpha, replacing
-				// the alpha set there.
+				// set it rewrites _OutlineColor with the lerped colour while keeping the alpha
+				// set there.
 				if (this.OutlineColorAffected)
 				{
 					Color outlineColorT = Color.Lerp(this.OutlineColorOff, this.OutlineColorOn, this.ConversionProportion);
 
 					foreach (Material material in this.MeshRenderer.materials)
 					{
+						outlineColorT.a = material.GetColor("_OutlineColor").a;
 						material.SetColor("_OutlineColor", outlineColorT);
 					}
 				}

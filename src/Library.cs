@@ -846,9 +846,9 @@ namespace BrisaTec.Ccg {
 
             bool prevTargeting = TargetingController.Instance.IsTargeting;
             SelectionController.FrontPlayer.TrySelect( this );
-            // pointerDownTime holds Time.time at press, a value in seconds since start, and it is
-            // compared directly against the double-tap sensitivity.
-            if( !prevTargeting && pointerDownTime < GameDatabase.Instance.uiData.DoubleTapTimeSensitivity ) {
+            // pointerDownTime holds Time.time at press, a value in seconds since start, so the
+            // time elapsed since the press is compared against the double-tap sensitivity.
+            if( !prevTargeting && Time.time - pointerDownTime < GameDatabase.Instance.uiData.DoubleTapTimeSensitivity ) {
                 // Double tapped library -- Switch to cardwheel
                 Zoom();
             }

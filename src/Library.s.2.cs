@@ -190,12 +190,13 @@ namespace BrisaTec.Ccg
             count = XMath.Min(count, library.cards.Count);
             List<SLibCard> ids = new List<SLibCard>(count);
             // Walks from the top down, at most count cards, and adds playerIndex to each card's
-            // revealed mask. The returned list is never filled and comes back empty.
+            // revealed mask. The peeked cards are returned in that top-down order.
             for (int ii = library.cards.Count - 1; ii >= 0 && count > 0; ii--, count--)
             {
                 var card = library.cards[ii];
                 card.revealed = SPlayer.Reveal(card.revealed, playerIndex);
                 library.cards[ii] = card;
+                ids.Add(card);
             }
             return ids;
         }

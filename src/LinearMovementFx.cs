@@ -129,7 +129,7 @@ namespace BrisaTec.Ccg
 				// The peak is measured from the origin and raised by any climb, so the arc still
 				// clears the higher endpoint by ArcHeight.
 				float peakHeight = ArcHeight + Mathf.Max(0, deltaHeight);
-				float gs = 2 * Mathf.Sqrt(peakHeight * peakHeight - deltaHeight);
+				float gs = 2 * Mathf.Sqrt(peakHeight * peakHeight - peakHeight * deltaHeight);
 				float vy = 2 * peakHeight + gs;
 				float vs = deltaHeight - vy;
 				// yOffset is zero at progress 0 and deltaHeight at progress 1, since vs + vy

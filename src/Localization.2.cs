@@ -414,7 +414,9 @@ namespace BrisaTec.Ccg
                 string hash = useBetaStrings ? null : tryGetHash(localeToHash, locale);
                 string url = getRemoteUrl(urlBase, locale, useBetaStrings, hash);
 
-                if (xresult.Result.StatusCode < HttpStatusCode.OK && xresult.Result.StatusCode >= HttpStatusCode.MultipleChoices)
+                if ((xresult.Result.StatusCode < HttpStatusCode.OK || xresult.Result.StatusCode >= HttpStatusCode.MultipleChoices)
+                    && !(cachedETag != null && xresult.Result.StatusCode == HttpStatusCode.NotModified)
+                    && xresult.Result.StatusCode != HttpStatusCode.NotFound)
                 {
                     tryRefresh?.Invoke(XResult<StringTable>.FromError("NetworkErrorHttp"));
                     return;

@@ -6,12 +6,17 @@ using BrisaTec.Util;
 namespace BrisaTec.Ccg {
 	public class StandardLootTable : LootTable {
 		protected Picker<LootTableEntry>	picker;
+		// Shared by nested calls on this thread so cycles through sub-tables are detected.
+		[ThreadStatic] private static HashSet<GUID>	activeRecursionGuard;
 
 		public override LootTableResult GenerateItems(List<Item> generatedItems, IServerSettings serverSettings, IPlayerData playerData, IRng rng, HashSet<GUID> validateUnique = null) {
 			DateTime							currentTimeUtc = GlobalSingleton<ClientController>.Instance.ServerTimeUtc;
-			HashSet<GUID>						recursionGuard = new HashSet<GUID>();
+			HashSet<GUID>						recursionGuard = activeRecursionGuard ?? new HashSet<GUID>();
+			bool								ownsRecursionGuard = activeRecursionGuard == null;
+			activeRecursionGuard = recursionGuard;
 
 			recursionGuard.Add(Guid);
+			try {
 
 			if (PickAllEntries != null) {
 				for (int i = 0;  i < PickAllEntries.Count; i++) {
@@ -75,6 +80,11 @@ namespace BrisaTec.Ccg {
 				return LootTableResult.InternalError;
 			}
 			return LootTableResult.Success;
+			} finally {
+				if (ownsRecursionGuard) {
+					activeRecursionGuard = null;
+				}
+			}
 		}
 
 		private LootTableResult internalGenerateItems(List<Item> generatedItems, IServerSettings serverSettings, IPlayerData playerData, IRng rng, LootTableEntry entry, HashSet<GUID> recursionGuard, HashSet<GUID> validateUnique) {
@@ -146,7 +156,9 @@ namespace BrisaTec.Ccg {
 						};
 
 						// Runs the sub-table quantity times. For example, a roll of 3 runs it
-						// three times, and one NotUnique undoes all three runs.
+						// three times, and one NotUnique undoes all three runs. The guard entry
+						// is removed on every exit, as the guard is shared with other branches.
+						try {
 						for (int j = 0, itemCount = 0; j < quantity; j++) {
 							LootTableResult	subResult = table.GenerateItems(generatedItems, serverSettings, playerData, rng, validateUnique);
 							switch (subResult) {
@@ -167,7 +179,9 @@ namespace BrisaTec.Ccg {
 								}
 							}
 						}
-						recursionGuard.Remove(table.Guid);
+						} finally {
+							recursionGuard.Remove(table.Guid);
+						}
 					}
 				}
 			}

@@ -324,7 +324,7 @@ namespace BrisaTec.Ccg {
                                     : string.Empty);
             // Queued messages put the first button of this call on Button1 and the optional second
             // one on Button0. Cancel is therefore always on Button0, and startMatch is given
-            // Button0 to disable.
+            // Button1, where PLAY sits, to disable.
             SetMessageText(localizedText, minTime, dots, showTime, button2, action2, button1, action1);
 
             SetDiscordPanelActive(enableDiscord);
@@ -366,7 +366,7 @@ namespace BrisaTec.Ccg {
                 UnityEngine.Events.UnityAction action = null;
                 // Once the local player is ready, PLAY stays visible but is greyed out.
                 if (!ClientController.Instance.MatchLocalPlayerReady) {
-                    action = () => { startMatch(Button0); };
+                    action = () => { startMatch(Button1); };
                 }
                 string text = Localization.GetFormatted(ClientController.Instance.MatchLocalPlayerReady ? MatchOnDeckReady : MatchOnDeckUpdate,
                                                         ClientController.Instance.MatchReadyCount, ClientController.Instance.MatchPlayerCount);

@@ -233,6 +233,14 @@ namespace BrisaTec.Ccg
 			// abort (e.g. if returning back from PO scene)
 			if( gameObject == null || pack == null || pack.gameObject == null ) return;
 			
+			// No cards came: the error is shown and the altar unblocked, so the player can leave.
+			if( !string.IsNullOrEmpty( error ) || cardGuids == null )
+			{
+				ModalStates.Instance.Clear( ModalState.PackOpening );
+				GameDialog.ShowOk( Localization.Get( error ?? "InternalError" ) );
+				return;
+			}
+			
 			this.cardGuids = cardGuids;
 			// The server order is shuffled with a clock seed so the deal order differs from the
 			// order the server sent.

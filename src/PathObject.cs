@@ -14,6 +14,7 @@ namespace BrisaTec.Ccg
     {
         private GameObject worldObject;
         private Animator worldObjectAnimator;
+        private GameObject specialEventObject;
 
         public Transform PathTargetTransform;
         public bool InstantiateInWorld;
@@ -123,6 +124,11 @@ namespace BrisaTec.Ccg
                 // destroyed animator.
                 worldObject = null;
                 worldObjectAnimator = null;
+            }
+            if (specialEventObject != null)
+            {
+                Destroy(specialEventObject);
+                specialEventObject = null;
             }
         }
 
@@ -290,9 +296,10 @@ namespace BrisaTec.Ccg
             var prefab = GlobalSingleton<AssetBundleLoader>.Instance.Load<GameObject>(assetPath);
             if (XDebug.Verify(prefab != null))
             {
-                // Event scenery is not tracked in worldObject, so destroyWorldObject does not
-                // remove it.
-                XDebug.Verify(Instantiate(prefab, PathTargetTransform) != null);
+                // Event scenery is tracked apart from worldObject and removed with it by
+                // destroyWorldObject.
+                specialEventObject = Instantiate(prefab, PathTargetTransform);
+                XDebug.Verify(specialEventObject != null);
             }
         }
     }

@@ -74,11 +74,11 @@ namespace BrisaTec.Ccg
 			// enhance the activity history with near matches for "awake" windows which, even though we were not awake, there's no problem filling in the gap.
 			int ci_chunksPerDay = ChunkCount;
 			int lastActivityIndex = -1; // (startIndex, endIndex]
-			// Walks every chunk of every day as one flat index, newest day first, so index = day *
-			// 144 + chunk.
+			// Walks every chunk of every day as one flat index, oldest day first, so index =
+			// (oldest slot - day) * 144 + chunk.
 			for (int i = 0; i < History.Length * ci_chunksPerDay; i++)
 			{
-				int ci_dayi = i / ci_chunksPerDay;
+				int ci_dayi = History.Length - 1 - i / ci_chunksPerDay;
 				int ci_cindex = i % ci_chunksPerDay;
 
 				Entry entry = awakeHistory[ci_dayi];
@@ -96,7 +96,7 @@ namespace BrisaTec.Ccg
 				{
 					// Any two active chunks less than four hours apart have everything between
 					// them marked active, and this can cross day boundaries.
-					FillAwakeGap(lastActivityIndex, i, (ii) => awakeHistory[ii / ci_chunksPerDay].ActivityBits.Set(ii % ci_chunksPerDay));
+					FillAwakeGap(lastActivityIndex, i, (ii) => awakeHistory[History.Length - 1 - ii / ci_chunksPerDay].ActivityBits.Set(ii % ci_chunksPerDay));
 					lastActivityIndex = i;
 				}
 			}
@@ -174,7 +174,7 @@ namespace BrisaTec.Ccg
 			if (awake.Length > 0)
 			{
 				bool last = awake[0];
-				for (int i = 0; i < ci_chunksPerDay + AwakeWindowChunkCount; i++)
+				for (int i = 0; i <= ci_chunksPerDay; i++)
 				{
 					bool current = awake[i % awake.Length];
 					if (!last && current)

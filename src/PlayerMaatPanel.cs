@@ -49,7 +49,7 @@ namespace BrisaTec.Ccg
             if (maatRewards != null)
             {
                 // A count of 1 would still pass this check, and refreshRewardScroll rejects zero.
-                if (!XDebug.Verify(maatRewards.Count > 1)) { return; }
+                if (!XDebug.Verify(maatRewards.Count > 0)) { return; }
                 refreshRewardScroll(maatRewards.Count,
                                     MaatRewardsScroll,
                                     MaatRewardSlugPrefab,

@@ -121,6 +121,7 @@ namespace BrisaTec.Ccg
 		private PlayerProfileData		profile;
 		private List<RectTransform>		activePanels = new List<RectTransform> ();
 		private List<XToggle>			activeTabs = new List<XToggle> ();
+		private Dictionary<XToggle, UnityEngine.Events.UnityAction<bool>>	tabListeners = new Dictionary<XToggle, UnityEngine.Events.UnityAction<bool>> ();
 		private bool					initialized;
 		private int						LoginWithBrowserDialogToken;
 
@@ -494,13 +495,19 @@ namespace BrisaTec.Ccg
 						// The loop index is copied into a local so each listener keeps its own tab
 						// index instead of sharing the loop variable.
 						int	index = tog;
-						// Listeners are added each time this runs and are never removed here, so
-						// every call to setupMiddlePanels adds another listener to each tab.
-						toggle.onValueChanged.AddListener ((bool value) => {
+						// The listener added by an earlier call is removed first, so each tab
+						// keeps exactly one listener from this panel.
+						UnityEngine.Events.UnityAction<bool>	oldListener;
+						if (this.tabListeners.TryGetValue (toggle, out oldListener)) {
+							toggle.onValueChanged.RemoveListener (oldListener);
+						}
+						UnityEngine.Events.UnityAction<bool>	listener = (bool value) => {
 							if (value && (ignoreToggle == 0)) {
 								onClickTab (index);
 							}
-						});
+						};
+						this.tabListeners [toggle] = listener;
+						toggle.onValueChanged.AddListener (listener);
 
 						if (XDebug.Verify (this.tabsToggleGroup != null)) {
 							toggle.group = this.tabsToggleGroup;
@@ -1717,6 +1724,8 @@ namespace BrisaTec.Ccg
 			List <MatchEntry> history = this.profile.MatchHistory.GetSortedByTime ();
 			int regularCount = ((history != null) ? history.Count : 0);
 			if (regularCount <= 0) {
+				clearMatchHistory ();
+				this.matchHistoryDirty = false;
 				return;
 			}
 

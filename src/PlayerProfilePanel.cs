@@ -267,7 +267,7 @@ namespace BrisaTec.Ccg
 				if (level < WorldDatabase.Instance.MaxPlayerLevel)
 				{
 					var nextLvlData = WorldDatabase.Instance.GetPlayerLevelData(level+1);
-					if (XDebug.Verify(nextLvlData != null))
+					if (data != null && XDebug.Verify(nextLvlData != null))
 					{
 						// Progress is measured within the current level only: with level
 						// thresholds 1000 and 1500 and 1200 experience, the bar fills 200/500 =

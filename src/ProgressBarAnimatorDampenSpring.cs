@@ -37,7 +37,7 @@ namespace BrisaTec.Ccg
 
 		private void Update()
 		{
-			ProgressBar progressBar = ProgressBar ?? ProxyProgressBar?.Instance;
+			ProgressBar progressBar = ProgressBar != null ? ProgressBar : (ProxyProgressBar != null ? ProxyProgressBar.Instance : null);
 			if (progressBar == null)
 			{
 				// With no bar the component disables itself until the target changes.

@@ -187,13 +187,12 @@ namespace BrisaTec.Ccg
         {
             if (this.IsInstantiated)
             {
-                // Empty or null text skips localization. A null _Text then reaches ToUpper when
-                // CapitalizeText is on.
+                // Empty or null text skips localization, and null text is not capitalized.
                 string text = (this.LocalizeText && !string.IsNullOrEmpty(this._Text)) ? Localization.Get(this._Text) : this._Text;
 
                 // Capitalizing after localization keeps the localization keys in their original
                 // case.
-                text = this._CapitalizeText ? text.ToUpper() : text;
+                text = (this._CapitalizeText && text != null) ? text.ToUpper() : text;
 
                 Text uiText = this.Instance.gameObject.GetComponentInChildren<Text>();
                 if (uiText != null)
@@ -313,9 +312,8 @@ namespace BrisaTec.Ccg
 
         protected override void InitializeInstance(GameObject proxyInstance)
         {
-            // The base call sets up Instance, so the settings below must come after it. Only the
-            // serialized tooltip and bias are applied here, and the not-interactable tooltip flag
-            // is not.
+            // The base call sets up Instance, so the settings below must come after it. The
+            // serialized tooltip, bias and not-interactable tooltip flag are applied here.
             base.InitializeInstance(proxyInstance);
 
             if (this.IsInstantiated)
@@ -326,6 +324,7 @@ namespace BrisaTec.Ccg
                 this.UpdateNavigation();
                 this.Instance.Tooltip = this._Tooltip;
                 this.Instance.TooltipBias = this._TooltipBias;
+                this.Instance.IsTooltipShownWhenNotInteractable = this._IsTooltipShownWhenNotInteractable;
             }
         }
 

@@ -246,9 +246,9 @@ namespace BrisaTec.Ccg
 			{
 				// Refresh the OG text components (could be used by non-TypogenicTexts)
 				string text = LocalizeText && !String.IsNullOrEmpty(_Text) ? Localization.Get(_Text) : _Text;
-				if (_CapitalizeText)
+				if (_CapitalizeText && text != null)
 				{
-					// Throws if _Text is null and capitalization is on.
+					// A null _Text is left as is when capitalization is on.
 					text = text.ToUpper();
 				}
 

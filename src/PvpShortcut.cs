@@ -148,12 +148,9 @@ namespace BrisaTec.Ccg
 				{
 					pvpDialog = 0;
 					ClientController.Instance.ClearSceneStack();
-					// The handler is added on each confirm and never removed here, so it stays
-					// subscribed after it runs.
-					ClientController.Instance.AfterSceneStarted += delegate (object x, EventArgs y)
-						{
-							onClick();
-						};
+					// The handler is added once per confirm and removes itself after it runs.
+					ClientController.Instance.AfterSceneStarted -= onAfterSceneStarted;
+					ClientController.Instance.AfterSceneStarted += onAfterSceneStarted;
 					ClientController.Instance.LoadScene("MainMenu2");
 				};
 
@@ -164,6 +161,12 @@ namespace BrisaTec.Ccg
 
 			// Title must be set, since its text is read without a null check.
 			pvpDialog = GameDialog.Show(Title.text, Localization.Get("QuickLaunch_PvpButton"), yes, Localization.Get("Cancel"), no);
+		}
+
+		private void onAfterSceneStarted(object x, EventArgs y)
+		{
+			ClientController.Instance.AfterSceneStarted -= onAfterSceneStarted;
+			onClick();
 		}
 	}
 }

@@ -119,7 +119,7 @@ namespace BrisaTec.Ccg {
           Streak.text = string.Format("+{0}", data.S);
           Streak.color = Color.green;
         } else if (data.S < 0) {
-          Streak.text = "";
+          Streak.text = data.S.ToString();
           Streak.color = Color.red;
         } else {
           Streak.text = "-";

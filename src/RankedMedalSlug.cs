@@ -27,6 +27,7 @@ namespace BrisaTec.Ccg
                     if (XDebug.Verify(text != null)) {
                         text.text = Localization.Get(seasonData.Name);
                         text.color = Ranking.GetRankColor(tier);
+                        text.gameObject.SetActive(true);
                     }
 
                     if (XDebug.Verify(image != null)) {
@@ -44,6 +45,7 @@ namespace BrisaTec.Ccg
 
                         if (iconSprite != null) {
                             image.sprite = iconSprite;
+                            image.gameObject.SetActive(true);
                         } else {
                             image.gameObject.SetActive(false);
                         }

@@ -373,7 +373,7 @@ namespace BrisaTec.Ccg
             // Promotion takes priority over the tab restored from panel params.
             if (!tryInitiatePromotion())
             {
-                if (tabs.IsValidIdx(selectTabIndex))
+                if (tabs.IsValidIdx(selectTabIndex) && tabs[selectTabIndex].Toggle != null)
                 {
                     // The toggle is switched on along with setTab so the toggle group does not
                     // leave another tab highlighted.

@@ -178,7 +178,7 @@ namespace BrisaTec.Ccg
 
         public RankTier GetRankTier(int currentSeason)
         {
-            if (!HasRanking(currentSeason))
+            if (Data == null)
                 return RankTier.None;
 
 

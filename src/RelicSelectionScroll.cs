@@ -26,7 +26,7 @@ namespace BrisaTec.Ccg
 
       XDebug.Verify((scroll = GetComponent<ScrollRect>()) != null);
 
-      if (!initialized)
+      if (!initialized && relicSelectionPanel != null)
       {
         init();
       }

@@ -758,12 +758,12 @@ namespace BrisaTec.Ccg
                                 if (find2 == null)
                                 {
                                     XDebug.LogWarning("Failed to find daily mission: {0}", dailyMissionGuid);
-                                    return;
+                                    break;
                                 }
 
                                 if (!XDebug.Verify(DailyProgressController != null))
                                 {
-                                    return;
+                                    break;
                                 }
 
                                 DailyMission dailyMissionInstanced = instanceDailyMission(dailyMissionGuid);

@@ -513,11 +513,11 @@ namespace BrisaTec.Ccg
                 List<SCard> cards = new List<SCard>(state.maxCount);
                 for (int a = 0; a < target.hand.Count; a++)
                 {
-                    int count = evaluator.Rng.GenerateInt(state.minCount, state.maxCount);
+                    int count = Math.Min(evaluator.Rng.GenerateInt(state.minCount, state.maxCount), target.hand.Count);
                     cards.Clear();
                     Algorithm.Shuffle(cardIndexes, evaluator.Rng);
-                    // The loop takes the first count indices of the shuffled list. This needs
-                    // count ≤ hand.Count, which the min check only guarantees for minCount.
+                    // The loop takes the first count indices of the shuffled list. Count is
+                    // limited to hand.Count, so it never reads past the list.
                     for (int i = 0; i < count; i++)
                         cards.Add(target.hand[cardIndexes[i]]);
 
@@ -604,10 +604,10 @@ namespace BrisaTec.Ccg
                         {
                             cardsInHand.Sort(SCardComparerRankingDescending);
                         }
-                        ActionTarget[] targets = new ActionTarget[state.count];
-                        // This reads state.count cards from the hand, so it assumes the target
-                        // holds at least that many cards.
-                        for (int i = 0; i < state.count; i++)
+                        ActionTarget[] targets = new ActionTarget[Math.Min(state.count, cardsInHand.Count)];
+                        // This reads state.count cards from the hand, or the whole hand if the
+                        // target holds fewer cards.
+                        for (int i = 0; i < targets.Length; i++)
                         {
                             targets[i] = cardsInHand[i].BuildActionTarget();
                         }

@@ -626,7 +626,8 @@ namespace BrisaTec.Ccg
 				SDailyMission newMission = this.AddDailyMission(playerData.Level);
 
 				// AddDailyMission returns null when the picker yields nothing or the pick is a
-				// duplicate, and this line does not check for that.
+				// duplicate, and the loop stops then.
+				if(newMission == null) break;
 				newDailyMissions.Add(newMission.SerializeForClient());
 				SMetrics.Instance.BeginWrite(new SMetricsDailyMissionAdd(playerData.AccountId, newMission.Guid));
 			}
@@ -659,7 +660,7 @@ namespace BrisaTec.Ccg
 			if(this.LastReroll < lastTime)
 			{
 				SDailyMission mission = this.Get(missionGuid);
-				if(mission != null)
+				if(mission != null && mission.IsDaily == true)
 				{
 					// The tags are gathered before the old mission is removed, so the reroll
 					// cannot give back the same mission or one sharing its tags.
@@ -894,12 +895,14 @@ namespace BrisaTec.Ccg
 			{
 				states.FactionMissions = new Dictionary<ManaType, SDailyMissionState>();
 				foreach(KeyValuePair<ManaType, SDailyMissionState> kvp in this.State.FactionMissions)
-					states.FactionMissions.Add(kvp.Key, kvp.Value.Clone());
+					states.FactionMissions.Add(kvp.Key, kvp.Value?.Clone());
 			}
 
 			states.LastDailyMissionRefresh = this.State.LastDailyMissionRefresh;
 			states.LastReroll = this.State.LastReroll;
 			states.RollSeed = this.State.RollSeed;
+			states.EliteLevel = this.State.EliteLevel;
+			states.LastEliteMission = this.State.LastEliteMission;
 			return states;
 		}
 

@@ -167,9 +167,12 @@ namespace BrisaTec.Ccg
 		public bool Remove(SGame sgame, SCard card)
 		{
 			bool removed = cards.Remove(card);
-			card.zone = TargetZone.InPlay;
-			card.ParentEntityIid = BrisaTec.IID.Invalid;
-			card.ValueStore.Remove("GraveyardAddTurn");
+			if (removed)
+			{
+				card.zone = TargetZone.InPlay;
+				card.ParentEntityIid = BrisaTec.IID.Invalid;
+				card.ValueStore.Remove("GraveyardAddTurn");
+			}
 			if (cardsTriggeredFromGraveyard != null)
 			{
 				XList.RemoveAndSetToNullIfEmpty(ref cardsTriggeredFromGraveyard, card);

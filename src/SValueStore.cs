@@ -244,7 +244,7 @@ namespace BrisaTec.Ccg
 				else
 				{
 					var sortedList = new List<KeyValuePair<string, object>>(InternalStore.Values);
-					sortedList.Sort();
+					sortedList.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
 					foreach (var item in sortedList)
 					{
 						valueStoreChecksum = ChecksumItem(item, valueStoreChecksum, checksumFlags);
@@ -278,7 +278,7 @@ namespace BrisaTec.Ccg
 			if (InternalStore != null)
 			{
 				var sortedList = new List<KeyValuePair<string, object>>(InternalStore.Values);
-				sortedList.Sort();
+				sortedList.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
 				foreach (var item in sortedList)
 				{
 					valueStoreChecksum = ChecksumItem(item, valueStoreChecksum, checksumFlags);
@@ -394,7 +394,7 @@ namespace BrisaTec.Ccg
 						foreach (var item in stringObjectDictionary)
 						{
 							var itemValue = item.Value;
-							if(itemValue.GetType() == typeof(int))
+							if(itemValue is int)
 								DictionaryExtensions.GetOrCreate<string, long>(ref convertFloatsToLongs).Add(item.Key, (int) itemValue);
 								
 						}

@@ -423,9 +423,13 @@ namespace BrisaTec.Ccg
                 break;
             }
 
-            // The click action is applied after queuing by ticket, replacing any action the entry
-            // got above; with no entry queued it does nothing.
-            SetNotificationClickAction(notification.Token, onClick);
+            // A click action passed in is applied after queuing by ticket, replacing any action the
+            // entry got above; with none passed the entry keeps its own, and with no entry queued
+            // it does nothing.
+            if (onClick != null)
+            {
+                SetNotificationClickAction(notification.Token, onClick);
+            }
         }
 
         private void addNotification(TourneyNotify_FeCl notification, DateTime time, string customText, Action onClick = null)
@@ -567,7 +571,7 @@ namespace BrisaTec.Ccg
             node.MaxTime = maxTime;
             node.Text = text;
             node.ShowGlow = showGlow;
-            node.OnClick = null;
+            node.OnClick = onClick;
             nodes.Add(node);
 
             gameObject.SetActive(true);

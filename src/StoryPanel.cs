@@ -57,9 +57,9 @@ namespace BrisaTec.Ccg
 				return null;
 			}
 
-			// Reads Episodes by the view's current cell, which lines up only when no episode
-			// before it was skipped.
-			return chapterData.Episodes[current];
+			// Reads the mission from the view's current slug, since skipped episodes make slug
+			// indexes differ from episode indexes.
+			return currentSlug != null ? currentSlug.MissionData : null;
 		}
 
 		private void setup()

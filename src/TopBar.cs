@@ -358,6 +358,10 @@ namespace BrisaTec.Ccg
 				else
 				{
 					Title.text = Localization.Get(titleKey);
+					if (TitlePanel != null)
+					{
+						TitlePanel.SetActive(true);
+					}
 				}
 			}
 		}

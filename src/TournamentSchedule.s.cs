@@ -58,7 +58,7 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		public static int MaxIndex => GetIndex(DateTime.UtcNow.AddDays(MaxAheadDays));
 		public static int Current => GetIndex(DateTime.UtcNow);
-		public static bool IsCurrent(DateTime start) => start.AddDays(1) < DateTime.UtcNow;
+		public static bool IsCurrent(DateTime start) => start <= DateTime.UtcNow && DateTime.UtcNow < start.AddDays(1);
 		public static long INVALID_SEQ = -1;
 		public static DBID GetTourneyScheduleDbid(int index) => DBID.Generate(DBID.Class.Event, index);
 		public static DateTime GetStartTimeFromIndex(int index) => Inception.AddDays(index * PeriodDays);

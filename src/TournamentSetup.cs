@@ -105,7 +105,7 @@ namespace BrisaTec.Ccg
 
 		public TournamentSetup Clone()
 		{
-			// openSlots is not copied, so a clone always has 0 open slots.
+			// openSlots is copied too, so a clone keeps the same open slots.
 			var clone = new TournamentSetup();
 			clone.seq = seq;
 			clone.track = track;
@@ -121,6 +121,7 @@ namespace BrisaTec.Ccg
 			clone.format = format;
 			clone.deckStyle = deckStyle;
 			clone.entryFee = entryFee;
+			clone.openSlots = openSlots;
 			clone.gamesPerMatch = gamesPerMatch;
 			clone.gamesPerMatchTopCut = gamesPerMatchTopCut;
 			clone.timePerMatch = timePerMatch;

@@ -529,6 +529,11 @@ namespace BrisaTec.Ccg
                 Card burnCard = findForcedBurnCard(
                     ForlornSpiritCardGuid
                 );
+                if (burnCard == null)
+                {
+                    EndCurrentTutorial();
+                    return;
+                }
 
                 // Show Dialog.
                 string nameText = Localization.Get(burnCard.Name);

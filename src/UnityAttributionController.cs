@@ -50,9 +50,9 @@ namespace BrisaTec.Ccg
                 }
                 Callbacks.Add(callback);
 
-                // Called with null, this marks the referrer as fetched and stores null, then
-                // flushes the list, so the callback just added fires right away with null.
-                if (needsReferrerFetch) OnReferrerReceived(null); // Initialize the default value
+                // Only the stored default is set here; the fetched flag stays clear and the
+                // callback waits in the list for the platform referrer.
+                if (needsReferrerFetch && !PlayerPrefs.HasKey(ReferrerPlayerPrefsKey)) PlayerPrefs.SetString(ReferrerPlayerPrefsKey, string.Empty); // Initialize the default value
             }
         }
 

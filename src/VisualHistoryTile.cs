@@ -438,7 +438,7 @@ namespace BrisaTec.Ccg {
                     }
 
                     string localizedName = Localization.Get(sactor.Name);
-                    if (abilityData.HistoryFormat == HistoryFormat.cast_avo && action.TargetCount >= 0) {
+                    if (abilityData.HistoryFormat == HistoryFormat.cast_avo && action.TargetCount > 0) {
                         string displayNameTarget = getDisplayNames(simulateAction, sgame, playerIdx, action, action.Target)[0];
 
                         caption = Localization.GetFormatted("Cast_AVO", player.Name, localizedName, displayNameTarget);

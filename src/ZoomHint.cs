@@ -241,6 +241,8 @@ namespace BrisaTec.Ccg {
                 // Unhook input and release the zoom modal before endFn runs, so the callback sees
                 // the zoom already finished.
                 FullScreenOverlay.Instance.OnPointerClickEvent -= OnClick;
+                GameController.Instance.OnScrollWheel = null;
+                ordering.Clear();
                 ModalStates.Instance.Clear(ModalState.CardZoom);
                 if (endFn != null) {
                     endFn();

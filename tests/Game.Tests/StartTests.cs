@@ -150,5 +150,26 @@ namespace BrisaTec.Ccg.Tests
                 StandAloneClient.AssertNoErrors();
             }
         }
+
+        [Fact]
+        public void RetryAfterABundleWentMissingPartWayLoadsTheStartAgain()
+        {
+            Engine.Fresh();
+            lock (StandAloneClient.Errors)
+                StandAloneClient.Errors.Clear();
+            // The start as Program.Run begins it; the resources bundle loads, the scenes bundle is gone.
+            string dir = BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
+            BrisaTec.Ccg.Start.Scenes.RegisterAll();
+            File.Delete(Path.Combine(dir, BrisaTec.Ccg.Start.Bundles.ScenesBundle));
+            UnityEngine.SceneManagement.SceneManager.LoadScene(Globals.InitialLoadSceneName);
+            GameDialog error = null;
+            Assert.True(Engine.RunUntil(() => (error = UnityEngine.Object.FindObjectOfType<InitialLoadController>()?.ErrorDialog) != null && error.gameObject.activeInHierarchy), "no error dialog");
+
+            // Once the scenes bundle is back, Retry loads the bundles again and the start goes on to the main menu.
+            BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
+            StandAloneClient.Click(error.Buttons[1].Instance);
+            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && ClientController.IsInstantiated, 30), "Retry did not reach the main menu");
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

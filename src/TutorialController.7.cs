@@ -409,12 +409,12 @@ namespace BrisaTec.Ccg
             Lockouts.UnlockAllGameActions();
 
             // Burn into a shutdown (0-cost) state.
-            if (TutorialPlayer.CanBurn)
+            if (TutorialPlayer.CanBurn && findForcedBurnCard(context.cardGuid) != null)
             {
                 Lockouts.LockAllGameActions();
 
-                // When a burn is possible, a card is taken to exist for this GUID. burnCard is not
-                // null-checked before its Name is read.
+                // A burn is forced only when a card for this GUID (or any card in hand) exists,
+                // so burnCard is not null here.
                 Card burnCard = findForcedBurnCard(context.cardGuid);
                 var cardName = Localization.Get(burnCard.Name);
 

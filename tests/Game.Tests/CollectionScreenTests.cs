@@ -408,5 +408,31 @@ namespace BrisaTec.Ccg.Tests
                 StandAloneClient.AssertNoErrors();
             }
         }
+
+        [Fact]
+        public void QuestsAchievementClaimDeclinedAtTheCoinLimitCanBeClaimedAgain()
+        {
+            var guid = (GUID)0x3a6f0c2d9e41b785ul;     // Achievement_WinGames, its first level reached: 30 gold
+            MainMenu(save =>
+            {
+                save.Gold = 50000;
+                save.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1 } };
+            });
+            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
+            Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
+            PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
+            Pointer.Click(PlayMenuTests.OnTheScreen(quests.AchievementsButton));
+            AchievementSlug slug = null;
+            Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
+                && slug.ClaimButton.gameObject.activeInHierarchy, 3));
+            // At the coin limit its Claim warns first; the user backs out (Escape), and the Claim is offered again.
+            Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
+            Assert.True(Engine.RunUntil(() => ModalStates.Instance.IsActive(ModalState.CointLimitWarning), 3), "no coin limit warning");
+            Assert.True(ModalStates.TryEscape());
+            StandAloneClient.Frame();
+            Assert.True(slug.ClaimButton.gameObject.activeInHierarchy && slug.ClaimButton.Instance.interactable, "the Claim stays disabled");
+            Assert.Equal(50000, ClientController.Instance.Gold);
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -268,5 +268,29 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(packs - 1, stack.Quantity);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void CollectionSearchTypedWithShiftLeavesTheRarityFilters()
+        {
+            MainMenu();
+            CollectionScreenTests.ClickCollectionTile("Menu_Cards");
+            Assert.True(Engine.RunUntil(() => SceneShows("CardCollection") && CardCollectionUi.Instance != null
+                && CardCollectionUi.Instance.Cards != null && !CardCollectionUi.Instance.HasPendingFilterOperation));
+            CardFilters filters = CardCollectionUi.Instance.filters;
+
+            // The user clicks into the search field and types a capital R (Shift+R): the rarity filters stay as they were.
+            Pointer.Click(PlayMenuTests.OnTheScreen(filters.SearchFilter.Instance));
+            Assert.True(Engine.RunUntil(() => filters.SearchFilter.Instance.isFocused, 2), "the search field is not focused");
+            bool[] rarities = filters.RarityButtons.Select(t => t.isOn).ToArray();
+            Input.SetKey(KeyCode.LeftShift, true);
+            Input.SetKey(KeyCode.R, true);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.R, false);
+            EngineLoop.RunFrame();
+            Input.SetKey(KeyCode.LeftShift, false);
+            EngineLoop.RunFrame();
+            Assert.Equal(rarities, filters.RarityButtons.Select(t => t.isOn));
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

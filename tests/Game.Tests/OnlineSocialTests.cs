@@ -714,5 +714,27 @@ namespace BrisaTec.Ccg.Tests
             Assert.Equal(server.AccountId, Assert.Single(server.ReceivedOf<LoginWithTokenMessage>()).AccountId);
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void AFollowedPlayerFoundAloneInTheCommunitysFindPlayerIsNotPickedToFollowAgain()
+        {
+            GameServer.Account friend = Player("Friendly");
+            StartLoggedIn();
+            Social.PerformSocialAction(SocialAction.Follow, friend.Player.Name, friend.Id, GUID.Invalid, DateTime.UtcNow);
+            Assert.True(Until(() => client.Social.IsFollowing(friend.Id)));
+
+            // Community, its Find Player button, the followed friend's name typed and entered: the one row is greyed and the Follow button stays off.
+            OpenCommunity();
+            Pointer.Click(PlayMenuTests.OnTheScreen(CommunityPanel.Instance.FollowingFindPlayerButton.Instance));
+            FindPlayerDialog dialog = null;
+            Assert.True(Until(() => (dialog = UnityEngine.Object.FindObjectsOfType<FindPlayerDialog>().FirstOrDefault(d => d.gameObject.activeInHierarchy)) != null), "no find-player dialog");
+            dialog.SearchInputField.Instance.text = "Friendly";
+            dialog.SearchInputField.Instance.onEndEdit.Invoke("Friendly");
+            Assert.True(Until(() => dialog.PlayerScroll.content.GetComponentsInChildren<FindPlayerEntry>().Any(r => r.Name == "Friendly")), "Friendly not listed");
+            FindPlayerEntry row = Assert.Single(dialog.PlayerScroll.content.GetComponentsInChildren<FindPlayerEntry>());
+            Assert.False(row.Interactable);
+            Assert.False(dialog.SelectButton.Interactable, "the greyed row is picked");
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

@@ -736,5 +736,39 @@ namespace BrisaTec.Ccg.Tests
             Assert.False(dialog.SelectButton.Interactable, "the greyed row is picked");
             StandAloneClient.AssertNoErrors();
         }
+
+        [Fact]
+        public void TheOrganizersPopUpOfAStartedGameWatchesItWhenClicked()
+        {
+            LogIn(s => s.Player.SetFlag(PlayerDataStatusFlags.TourneyOrganizer));
+            GameServer.Account first = Player("First");
+            GameServer.Account second = Player("Second");
+            SceneKit.BeginScene();
+            TournamentOrganizerPanel prefab = SceneKit.Prefab(typeof(TournamentOrganizerPanel), 0).GetComponent<TournamentOrganizerPanel>();
+            Assert.True(TournamentOrganizerPanel.InstantiateAndShow(EPanel.TourneyOrganizer, prefab, SceneKit.Canvas("BandCanvas").transform, true, true));
+            TournamentOrganizerPanel panel = TournamentOrganizerPanel.Instance;
+            // The pop-up of the main menu's canvas.
+            SocialNotification popup = UnityEngine.Object.Instantiate(SceneKit.Prefab(typeof(SocialNotification), 0).GetComponent<SocialNotification>(), SceneKit.Canvas("MenuCanvas").transform, false);
+            popup.Initialize();
+
+            // The two players in the slots, then Start Match; the second accepts and their game starts.
+            foreach (var pick in new[] { (panel.PlayerSlotContainer0, first), (panel.PlayerSlotContainer1, second) })
+            {
+                TourneyPlayerSlot slot = pick.Item1.GetComponentInChildren<TourneyPlayerSlot>();
+                slot.UpdateState(true, false, DBID.Invalid, pick.Item2.Id, DBID.Invalid, "");
+                slot.PlayerName = pick.Item2.Player.Name;
+            }
+            StandAloneClient.Frame();
+            panel.ButtonA.Instance.Click();
+            GameServer.PendingChallenge challenge = null;
+            Assert.True(Until(() => (challenge = server.Challenges.Values.SingleOrDefault()) != null));
+            server.Receive(second, new SocialAction_ClFe(5, first.Id, SocialAction.AcceptChallenge, challenge.MatchGroupId)).Wait();
+
+            // The pop-up of the started game, clicked, watches it: the organizer becomes its spectator.
+            Assert.True(Until(() => popup.Text.text != null && popup.Text.text.Contains("Second")), "no pop-up of the started game");
+            popup.Button.Click();
+            Assert.True(Until(() => server.Games.Values.Single().Spectators.Contains(server.Default)), "the pop-up's click watches no game");
+            StandAloneClient.AssertNoErrors();
+        }
     }
 }

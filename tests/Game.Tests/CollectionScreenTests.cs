@@ -425,10 +425,11 @@ namespace BrisaTec.Ccg.Tests
             AchievementSlug slug = null;
             Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
                 && slug.ClaimButton.gameObject.activeInHierarchy, 3));
-            // At the coin limit its Claim warns first; the user backs out (Escape), and the Claim is offered again.
+            // At the coin limit its Claim warns first; the user backs out (Cancel), and the Claim is offered again.
             Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
-            Assert.True(Engine.RunUntil(() => ModalStates.Instance.IsActive(ModalState.CointLimitWarning), 3), "no coin limit warning");
-            Assert.True(ModalStates.TryEscape());
+            CoinLimitWarning warning = null;
+            Assert.True(Engine.RunUntil(() => (warning = UnityEngine.Object.FindObjectOfType<CoinLimitWarning>()) != null && ModalStates.Instance.IsActive(ModalState.CointLimitWarning), 3), "no coin limit warning");
+            Pointer.Click(PlayMenuTests.OnTheScreen(warning.CancelButton.Instance));
             StandAloneClient.Frame();
             Assert.True(slug.ClaimButton.gameObject.activeInHierarchy && slug.ClaimButton.Instance.interactable, "the Claim stays disabled");
             Assert.Equal(50000, ClientController.Instance.Gold);

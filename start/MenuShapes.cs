@@ -555,6 +555,8 @@ namespace BrisaTec.Ccg.Start
             });
             // The reroll confirmation's button rerolls (its saved click event).
             SceneKit.Shape<DailyMissionRerollConfirmation>(confirmation => LabelledClick(confirmation, "DailyMissionReroll", confirmation, "OnRerollClicked"));
+            // The coin limit warning's OK and Cancel lie in a row under its text.
+            SceneKit.Shape<CoinLimitWarning>(warning => Row(-150f, 240f, warning.OkayButton, warning.CancelButton));
             // The text input dialog's row of buttons (OK, Cancel and a third), given translated text, below its input field.
             // Made at the scene's root, it is a canvas of its own at the screen's middle, sorted over the others, whose raycaster
             // finds its parts.

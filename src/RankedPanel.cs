@@ -257,7 +257,8 @@ namespace BrisaTec.Ccg
                                               bool        immediate = false)
         {
             // The params are set before showing an existing instance so its Show sees them. A new
-            // instance only exists after InstantiateAndShow, so they are set afterwards.
+            // instance only exists after InstantiateAndShow, so they are set afterwards and it is
+            // shown again.
             if (instance != null)
             {
                 instance.panelParams = rankedParams as RankedPanelParams;
@@ -267,6 +268,12 @@ namespace BrisaTec.Ccg
             if (!InstantiateAndShow(EPanel.Ranked, prefab, parent, pushed, immediate))
                 return false;
             instance.panelParams = rankedParams as RankedPanelParams;
+            // The new instance was shown already, so it is set up again with the params.
+            if (instance.panelParams != null)
+            {
+                instance.initializing = false;
+                instance.Show(immediate);
+            }
 
             return true;
         }

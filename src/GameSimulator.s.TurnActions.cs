@@ -460,20 +460,20 @@ namespace BrisaTec.Ccg
 			{
 				return "invalid Discard action: invalid acting player";
 			}
-			bool flag = action.value0 == 0;
+			bool isEndOfTurnDiscard = action.value0 == 0;
 			if (action.targets == null || action.targets.Length == 0)
 			{
 				return "invalid Discard action: missing card targets";
 			}
-			if (flag && !checkSoftEnd(sgame))
+			if (isEndOfTurnDiscard && !checkSoftEnd(sgame))
 			{
 				return "invalid Discard action: all active players must be in soft end state";
 			}
-			if (flag && splayer.HandCount - action.targets.Length < splayer.HandCountMax)
+			if (isEndOfTurnDiscard && splayer.HandCount - action.targets.Length < splayer.HandCountMax)
 			{
 				return "invalid Discard action: can't discard to less than hand max";
 			}
-			if (!flag)
+			if (!isEndOfTurnDiscard)
 			{
 				return "non-end of turn discards are NYI";
 			}
@@ -482,19 +482,19 @@ namespace BrisaTec.Ccg
 			{
 				return "invalid Discard action: " + msg;
 			}
-			if (flag)
+			if (isEndOfTurnDiscard)
 			{
 				// The game moves to the EndTurn phase only once every current-turn player is at or
 				// under the hand maximum.
-				bool flag2 = true;
-				foreach (SPlayer player2 in sgame.players)
+				bool allWithinHandMax = true;
+				foreach (SPlayer player in sgame.players)
 				{
-					if (player2.IsCurrentTurn && player2.HandCount > player2.HandCountMax)
+					if (player.IsCurrentTurn && player.HandCount > player.HandCountMax)
 					{
-						flag2 = false;
+						allWithinHandMax = false;
 					}
 				}
-				if (flag2)
+				if (allWithinHandMax)
 				{
 					sgame.GamePhase = GamePhaseT.EndTurn;
 				}

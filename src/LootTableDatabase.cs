@@ -120,26 +120,26 @@ namespace BrisaTec.Ccg
 					standardLootTable.Guid = new GUID(BitMath.SwapBytes(cardData.guid.value));
 					standardLootTable.Name = (cardData.IsVanity ? ("PrestigeCardSingle" + cardData.name) : ("CardSingle" + cardData.name));
 					standardLootTable.PickAllEntries = new List<LootTableEntry>();
-					LootTableEntry item2 = new LootTableEntry
+					LootTableEntry singleCardEntry = new LootTableEntry
 					{
 						Guid = cardData.guid,
 						QuantityMin = 1,
 						QuantityMax = 1,
 						Weight = 1
 					};
-					standardLootTable.PickAllEntries.Add(item2);
+					standardLootTable.PickAllEntries.Add(singleCardEntry);
 					this.ByGuid.Add(standardLootTable.Guid, standardLootTable);
 				}
 			}
 			// Every table, loaded or generated, is post-processed once entries are in place.
-			foreach (LootTable lootTable2 in this.ByGuid.Values)
+			foreach (LootTable table in this.ByGuid.Values)
 			{
-				lootTable2.PostProcess();
+				table.PostProcess();
 			}
-			LootTable lootTable3 = this.Get(LootTableDatabase.RandomUnownedRelicTable);
-			LootTable lootTable4 = this.Get(LootTableDatabase.RandomUnownedPathTable);
-			LootTable lootTable5 = this.Get(LootTableDatabase.RandomUnownedPowerTable);
-			if (XDebug.Verify(lootTable3 != null && lootTable4 != null && lootTable5 != null, default(ParamGuard)))
+			LootTable relicTable = this.Get(LootTableDatabase.RandomUnownedRelicTable);
+			LootTable pathTable = this.Get(LootTableDatabase.RandomUnownedPathTable);
+			LootTable powerTable = this.Get(LootTableDatabase.RandomUnownedPowerTable);
+			if (XDebug.Verify(relicTable != null && pathTable != null && powerTable != null, default(ParamGuard)))
 			{
 				// Default relics are never offered; every other relic goes into the relic table
 				// and also into the path or power table by type.
@@ -147,32 +147,32 @@ namespace BrisaTec.Ccg
 				{
 					if (!MTSingleton<CardDatabase>.Instance.Relics.IsDefaultRelic(guid))
 					{
-						LootTableEntry item3 = new LootTableEntry
+						LootTableEntry relicEntry = new LootTableEntry
 						{
 							Guid = guid,
 							QuantityMin = 1,
 							QuantityMax = 1,
 							Weight = 1
 						};
-						lootTable3.PickOneEntries.Add(item3);
-						CardData cardData2 = MTSingleton<CardDatabase>.Instance.GetCardData(guid, "");
-						if (XDebug.Verify(cardData2 != null, default(ParamGuard)))
+						relicTable.PickOneEntries.Add(relicEntry);
+						CardData relicData = MTSingleton<CardDatabase>.Instance.GetCardData(guid, "");
+						if (XDebug.Verify(relicData != null, default(ParamGuard)))
 						{
-							if (cardData2.type == CardType.Path)
+							if (relicData.type == CardType.Path)
 							{
-								lootTable4.PickOneEntries.Add(item3);
+								pathTable.PickOneEntries.Add(relicEntry);
 							}
-							else if (XDebug.Verify(cardData2.type == CardType.Power, default(ParamGuard)))
+							else if (XDebug.Verify(relicData.type == CardType.Power, default(ParamGuard)))
 							{
-								lootTable5.PickOneEntries.Add(item3);
+								powerTable.PickOneEntries.Add(relicEntry);
 							}
 						}
 					}
 				}
 				// These three got entries after the loop above, so they are post-processed again.
-				lootTable3.PostProcess();
-				lootTable4.PostProcess();
-				lootTable5.PostProcess();
+				relicTable.PostProcess();
+				pathTable.PostProcess();
+				powerTable.PostProcess();
 			}
 		}
 

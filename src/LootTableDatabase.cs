@@ -204,12 +204,12 @@ namespace BrisaTec.Ccg
 			{
 				return false;
 			}
-			ulong num = guid.value - Item.CardSetRarityBase.value;
-			prestige = ((num & 1UL) != 0UL);
-			num >>= 1;
-			rarity = (CardRarity)(num & 15UL);
-			num >>= 4;
-			set = (CardSet)(num & 255UL);
+			ulong packedBits = guid.value - Item.CardSetRarityBase.value;
+			prestige = ((packedBits & 1UL) != 0UL);
+			packedBits >>= 1;
+			rarity = (CardRarity)(packedBits & 15UL);
+			packedBits >>= 4;
+			set = (CardSet)(packedBits & 255UL);
 			return XDebug.Verify(Enum.IsDefined(typeof(CardSet), set), default(ParamGuard)) && XDebug.Verify(Enum.IsDefined(typeof(CardRarity), rarity), default(ParamGuard));
 		}
 

@@ -280,17 +280,17 @@ namespace BrisaTec.Ccg
 				// The prestige swap is 1 in the rarity's value; values below 10 turn it off.
 				if (vanityCardBoosterChance != null && vanityCardBoosterChance[(int)cardData.rarity] >= 10)
 				{
-					int num = vanityCardBoosterChance[(int)cardData.rarity];
-					if (rng.GenerateInt(num) == 0)
+					int vanityChance = vanityCardBoosterChance[(int)cardData.rarity];
+					if (rng.GenerateInt(vanityChance) == 0)
 					{
 						GUID cardDataVariant = MTSingleton<CardDatabase>.Instance.GetCardDataVariant(cardData.guid, cardData.set, true);
 						if (cardDataVariant != GUID.Invalid)
 						{
-							CardData cardData2 = MTSingleton<CardDatabase>.Instance.GetCardData(cardDataVariant, "");
-							if (XDebug.Verify(cardData2 != null, default(ParamGuard)))
+							CardData variantData = MTSingleton<CardDatabase>.Instance.GetCardData(cardDataVariant, "");
+							if (XDebug.Verify(variantData != null, default(ParamGuard)))
 							{
 								item.ItemTypeGuid = cardDataVariant;
-								cardData = cardData2;
+								cardData = variantData;
 							}
 						}
 					}
@@ -300,17 +300,17 @@ namespace BrisaTec.Ccg
 				// prestige-swapped card skips it.
 				if (!cardData.IsVanity && cardData.burn != ManaType.Clear && wildCardBoosterChance != null && wildCardBoosterChance[(int)cardData.rarity] >= 40)
 				{
-					int num2 = wildCardBoosterChance[(int)cardData.rarity];
-					if (rng.GenerateInt(num2) == 0)
+					int wildCardChance = wildCardBoosterChance[(int)cardData.rarity];
+					if (rng.GenerateInt(wildCardChance) == 0)
 					{
 						GUID wildCard = MTSingleton<CardDatabase>.Instance.GetWildCard(cardData.set, cardData.rarity, cardData.burn);
 						if (wildCard != GUID.Invalid)
 						{
-							CardData cardData3 = MTSingleton<CardDatabase>.Instance.GetCardData(wildCard, "");
-							if (XDebug.Verify(cardData3 != null, default(ParamGuard)))
+							CardData wildCardData = MTSingleton<CardDatabase>.Instance.GetCardData(wildCard, "");
+							if (XDebug.Verify(wildCardData != null, default(ParamGuard)))
 							{
 								item.ItemTypeGuid = wildCard;
-								cardData = cardData3;
+								cardData = wildCardData;
 							}
 						}
 					}

@@ -239,10 +239,10 @@ namespace BrisaTec.Ccg
 				if (MTSingleton<LootTableDatabase>.Instance.CoreBoosterTableSpecial != GUID.Invalid && serverSettings != null && serverSettings.SpecialBoosterChance >= 100 && rng.GenerateInt(serverSettings.SpecialBoosterChance) == 0)
 				{
 					XDebug.Log(string.Format("Opened a special pack! AccountId={0}; Name={1};", (playerData != null) ? new DBID?(playerData.AccountId) : null, (playerData != null) ? playerData.Name : null), default(ParamGuard));
-					LootTable lootTable2 = MTSingleton<LootTableDatabase>.Instance.Get(MTSingleton<LootTableDatabase>.Instance.CoreBoosterTableSpecial);
-					if (lootTable2 != null)
+					LootTable specialTable = MTSingleton<LootTableDatabase>.Instance.Get(MTSingleton<LootTableDatabase>.Instance.CoreBoosterTableSpecial);
+					if (specialTable != null)
 					{
-						lootTable = lootTable2;
+						lootTable = specialTable;
 					}
 				}
 			}

@@ -15,11 +15,11 @@ namespace BrisaTec.Ccg
 			// With no player data or inventory every entry is rejected, so the result is an empty
 			// pick that still reports success.
 			Func<LootTableEntry, bool> predicate = (LootTableEntry lootTableEntry) => playerData != null && playerData.Inventory != null && ((playerData.Inventory.PortraitFlairs == null || !playerData.Inventory.PortraitFlairs.Contains(lootTableEntry.Guid)) && (validateUnique == null || !validateUnique.Contains(lootTableEntry.Guid)));
-			IEnumerable<LootTableEntry> enumerable = PickOneEntries.Where(predicate);
-			if (enumerable.Any())
+			IEnumerable<LootTableEntry> candidates = PickOneEntries.Where(predicate);
+			if (candidates.Any())
 			{
 				Picker<LootTableEntry> picker = new Picker<LootTableEntry>(GetWeight);
-				picker.AddRange(enumerable);
+				picker.AddRange(candidates);
 				LootTableEntry lootTableEntry = picker.Pick(rng);
 				if (validateUnique != null)
 				{
@@ -51,19 +51,19 @@ namespace BrisaTec.Ccg
 				Inventory inventory = playerData.Inventory;
 				if (XDebug.Verify(inventory != null) && inventory.Emotes != null)
 				{
-					int num = 0;
+					int index = 0;
 					HashSet<GUID> emotes = inventory.Emotes;
 					// The index only advances when nothing is removed, since RemoveAt shifts the
 					// next item into the current slot.
-					while (num < generatedItems.Count)
+					while (index < generatedItems.Count)
 					{
-						if (emotes.Contains(generatedItems[num].ItemTypeGuid))
+						if (emotes.Contains(generatedItems[index].ItemTypeGuid))
 						{
-							generatedItems.RemoveAt(num);
+							generatedItems.RemoveAt(index);
 						}
 						else
 						{
-							num++;
+							index++;
 						}
 					}
 				}
@@ -79,11 +79,11 @@ namespace BrisaTec.Ccg
 		public override LootTableResult GenerateItems(List<Item> generatedItems, IServerSettings serverSettings, IPlayerData playerData, IRng rng, HashSet<GUID> validateUnique = null)
 		{
 			Func<LootTableEntry, bool> predicate = (LootTableEntry lootTableEntry) => playerData != null && playerData.Inventory != null && ((playerData.Inventory.Emotes == null || !playerData.Inventory.Emotes.Contains(lootTableEntry.Guid)) && (validateUnique == null || !validateUnique.Contains(lootTableEntry.Guid)));
-			IEnumerable<LootTableEntry> enumerable = PickOneEntries.Where(predicate);
-			if (enumerable.Any())
+			IEnumerable<LootTableEntry> candidates = PickOneEntries.Where(predicate);
+			if (candidates.Any())
 			{
 				Picker<LootTableEntry> picker = new Picker<LootTableEntry>(GetWeight);
-				picker.AddRange(enumerable);
+				picker.AddRange(candidates);
 				LootTableEntry lootTableEntry = picker.Pick(rng);
 				if (validateUnique != null)
 				{
@@ -114,11 +114,11 @@ namespace BrisaTec.Ccg
 				// the entry.
 				return cardData != null && CardSetData.IsInCurrentRotation(serverSettings.GameSettings, cardData) && !playerData.PlayerModifiers.Contains(lootTableEntry.Guid) && (validateUnique == null || !validateUnique.Contains(lootTableEntry.Guid));
 			};
-			IEnumerable<LootTableEntry> enumerable = PickOneEntries.Where(predicate);
-			if (enumerable.Any())
+			IEnumerable<LootTableEntry> candidates = PickOneEntries.Where(predicate);
+			if (candidates.Any())
 			{
 				Picker<LootTableEntry> picker = new Picker<LootTableEntry>(GetWeight);
-				picker.AddRange(enumerable);
+				picker.AddRange(candidates);
 				LootTableEntry lootTableEntry = picker.Pick(rng);
 				if (validateUnique != null)
 				{

@@ -111,8 +111,8 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		public static string Pick(IRng rng, Dictionary<string, string[]> table, string traits)
 		{
-			string text = null;
-			int num = 0;
+			string pickedName = null;
+			int totalCount = 0;
 			foreach (KeyValuePair<string, string[]> item in table)
 			{
 				if (!string.IsNullOrEmpty(item.Key) && (string.IsNullOrEmpty(traits) || !traits.Contains(item.Key)))
@@ -124,25 +124,25 @@ namespace BrisaTec.Ccg
 				{
 					continue;
 				}
-				num += value.Length;
-				int num2 = rng.GenerateInt(num);
-				if (num2 < value.Length)
+				totalCount += value.Length;
+				int roll = rng.GenerateInt(totalCount);
+				if (roll < value.Length)
 				{
-					text = value[num2];
+					pickedName = value[roll];
 				}
 			}
 			// When no bucket matched the traits, the pick falls back to a random table regardless
 			// of traits.
-			if (text == null && table.Count > 0)
+			if (pickedName == null && table.Count > 0)
 			{
 				string[] randomTable = getRandomTable(rng, table);
 				if (randomTable != null && randomTable.Length != 0)
 				{
-					text = randomTable[rng.GenerateInt(randomTable.Length)];
+					pickedName = randomTable[rng.GenerateInt(randomTable.Length)];
 				}
 			}
-			XDebug.Verify(text != null);
-			return text;
+			XDebug.Verify(pickedName != null);
+			return pickedName;
 		}
 
 		/// <summary>
@@ -154,11 +154,11 @@ namespace BrisaTec.Ccg
 			StringBuilder stringBuilder = new StringBuilder();
 			for (int i = 0; i < 20; i++)
 			{
-				string text = Pick(rng, table, traits);
-				if (XDebug.Verify(text != null))
+				string name = Pick(rng, table, traits);
+				if (XDebug.Verify(name != null))
 				{
 					stringBuilder.Length = 0;
-					stringBuilder.Append(text);
+					stringBuilder.Append(name);
 					break;
 				}
 			}
@@ -176,17 +176,17 @@ namespace BrisaTec.Ccg
 			StringBuilder stringBuilder = new StringBuilder();
 			for (int i = 0; i < 20; i++)
 			{
-				string text = Pick(rng, table1, traits);
-				string text2 = Pick(rng, table2, traits);
-				if (XDebug.Verify(text != null && text2 != null))
+				string firstPart = Pick(rng, table1, traits);
+				string secondPart = Pick(rng, table2, traits);
+				if (XDebug.Verify(firstPart != null && secondPart != null))
 				{
-					if (XString.CompareN(text, text2, 3) == 0)
+					if (XString.CompareN(firstPart, secondPart, 3) == 0)
 					{
 						continue;
 					}
 					stringBuilder.Length = 0;
-					stringBuilder.Append(text);
-					stringBuilder.Append(text2);
+					stringBuilder.Append(firstPart);
+					stringBuilder.Append(secondPart);
 				}
 				if (stringBuilder.Length <= 18)
 				{
@@ -206,18 +206,18 @@ namespace BrisaTec.Ccg
 			StringBuilder stringBuilder = new StringBuilder();
 			for (int i = 0; i < 20; i++)
 			{
-				string text = Pick(rng, table1, traits);
-				string text2 = Pick(rng, table2, traits);
-				if (XDebug.Verify(text != null && text2 != null))
+				string firstPart = Pick(rng, table1, traits);
+				string secondPart = Pick(rng, table2, traits);
+				if (XDebug.Verify(firstPart != null && secondPart != null))
 				{
-					if (XString.CompareN(text, text2, 3) == 0)
+					if (XString.CompareN(firstPart, secondPart, 3) == 0)
 					{
 						continue;
 					}
 					stringBuilder.Length = 0;
-					stringBuilder.Append(text);
+					stringBuilder.Append(firstPart);
 					stringBuilder.Append(' ');
-					stringBuilder.Append(text2);
+					stringBuilder.Append(secondPart);
 				}
 				if (stringBuilder.Length <= 18)
 				{
@@ -237,26 +237,26 @@ namespace BrisaTec.Ccg
 			StringBuilder stringBuilder = new StringBuilder();
 			for (int i = 0; i < 20; i++)
 			{
-				string text = Pick(rng, table1, traits);
+				string firstPart = Pick(rng, table1, traits);
 				if (mutate1 != null)
 				{
-					text = mutate1(rng, text, traits);
+					firstPart = mutate1(rng, firstPart, traits);
 				}
-				string text2 = Pick(rng, table2, traits);
+				string secondPart = Pick(rng, table2, traits);
 				if (mutate2 != null)
 				{
-					text2 = mutate2(rng, text2, traits);
+					secondPart = mutate2(rng, secondPart, traits);
 				}
-				if (XDebug.Verify(text != null && text2 != null))
+				if (XDebug.Verify(firstPart != null && secondPart != null))
 				{
-					if (XString.CompareN(text, text2, 3) == 0)
+					if (XString.CompareN(firstPart, secondPart, 3) == 0)
 					{
 						continue;
 					}
 					stringBuilder.Length = 0;
-					stringBuilder.Append(text);
+					stringBuilder.Append(firstPart);
 					stringBuilder.Append(' ');
-					stringBuilder.Append(text2);
+					stringBuilder.Append(secondPart);
 				}
 				if (stringBuilder.Length <= 18)
 				{

@@ -152,7 +152,7 @@ namespace BrisaTec.Ccg
 		public static string GenerateSingle(IRng rng, Dictionary<string, string[]> table, string traits)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			for (int i = 0; i < 20; i++)
+			for (int i = 0; i < MaxAttempts; i++)
 			{
 				string name = Pick(rng, table, traits);
 				if (XDebug.Verify(name != null))
@@ -174,7 +174,7 @@ namespace BrisaTec.Ccg
 		public static string GenerateCompound(IRng rng, Dictionary<string, string[]> table1, Dictionary<string, string[]> table2, string traits)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			for (int i = 0; i < 20; i++)
+			for (int i = 0; i < MaxAttempts; i++)
 			{
 				string firstPart = Pick(rng, table1, traits);
 				string secondPart = Pick(rng, table2, traits);
@@ -188,7 +188,7 @@ namespace BrisaTec.Ccg
 					stringBuilder.Append(firstPart);
 					stringBuilder.Append(secondPart);
 				}
-				if (stringBuilder.Length <= 18)
+				if (stringBuilder.Length <= MaxNameLen)
 				{
 					break;
 				}
@@ -204,7 +204,7 @@ namespace BrisaTec.Ccg
 		public static string GenerateFirstLast(IRng rng, Dictionary<string, string[]> table1, Dictionary<string, string[]> table2, string traits)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			for (int i = 0; i < 20; i++)
+			for (int i = 0; i < MaxAttempts; i++)
 			{
 				string firstPart = Pick(rng, table1, traits);
 				string secondPart = Pick(rng, table2, traits);
@@ -219,7 +219,7 @@ namespace BrisaTec.Ccg
 					stringBuilder.Append(' ');
 					stringBuilder.Append(secondPart);
 				}
-				if (stringBuilder.Length <= 18)
+				if (stringBuilder.Length <= MaxNameLen)
 				{
 					break;
 				}
@@ -235,7 +235,7 @@ namespace BrisaTec.Ccg
 		public static string GenerateFirstLast(IRng rng, Dictionary<string, string[]> table1, Func<IRng, string, string, string> mutate1, Dictionary<string, string[]> table2, Func<IRng, string, string, string> mutate2, string traits)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			for (int i = 0; i < 20; i++)
+			for (int i = 0; i < MaxAttempts; i++)
 			{
 				string firstPart = Pick(rng, table1, traits);
 				if (mutate1 != null)
@@ -258,7 +258,7 @@ namespace BrisaTec.Ccg
 					stringBuilder.Append(' ');
 					stringBuilder.Append(secondPart);
 				}
-				if (stringBuilder.Length <= 18)
+				if (stringBuilder.Length <= MaxNameLen)
 				{
 					break;
 				}

@@ -191,14 +191,14 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			localeDropdown.Instance.ClearOptions();
-			HashSet<string> hashSet = new HashSet<string>();
+			HashSet<string> approvedLocales = new HashSet<string>();
 			// Splitting with an empty separator array splits on whitespace, so each list is a
 			// whitespace-separated string of locale codes. A missing list yields null here rather
 			// than an empty array.
-			string[] array = LocalizationInGameController.PersistedLocalApprovedLocales?.Split(Array.Empty<char>());
-			string[] array2 = LocalizationInGameController.PersistedSiteConfigApprovedLocales?.Split(Array.Empty<char>());
-			XHashSet.AddRange(hashSet, array);
-			XHashSet.AddRange(hashSet, array2);
+			string[] localApprovedLocales = LocalizationInGameController.PersistedLocalApprovedLocales?.Split(Array.Empty<char>());
+			string[] siteConfigApprovedLocales = LocalizationInGameController.PersistedSiteConfigApprovedLocales?.Split(Array.Empty<char>());
+			XHashSet.AddRange(approvedLocales, localApprovedLocales);
+			XHashSet.AddRange(approvedLocales, siteConfigApprovedLocales);
 			List<Dropdown.OptionData> list = new List<Dropdown.OptionData>();
 			bool isTranslator = GlobalSingleton<ClientController>.Instance.IsTranslator;
 			string[] locales = Localization.locales;
@@ -207,7 +207,7 @@ namespace BrisaTec.Ccg
 				// en-US is always offered. Translators see every known locale. Everyone else sees
 				// only locales in the union of the locally persisted list and the site-config
 				// list, with duplicates merged by the set.
-				if (isTranslator || text == "en-US" || hashSet.Contains(text))
+				if (isTranslator || text == "en-US" || approvedLocales.Contains(text))
 				{
 					// The display name is always looked up in the en-US table, so each language
 					// keeps the same label and sort position whatever the current locale is.

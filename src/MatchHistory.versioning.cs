@@ -69,9 +69,9 @@ namespace BrisaTec.Ccg
 				{
 					// A stored RP above 39999 becomes 39999, so 45000 is stored as 39999. Values
 					// at or below the cap, and a missing RP, stay as they are.
-					if (VersionerUtil.TryGetSubobject(data, "RP", out int rp) && rp > 39999)
+					if (VersionerUtil.TryGetSubobject(data, "RP", out int rp) && rp > MaxRPSeason0)
 					{
-						data["RP"] = 39999;
+						data["RP"] = MaxRPSeason0;
 					}
 					dataVersion = 40;
 				}

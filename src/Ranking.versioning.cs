@@ -96,15 +96,15 @@ namespace BrisaTec.Ccg
 			// an RP of 50000 stays at 50000 there.
 			if (data != null && VersionerUtil.TryGetSubobject(data, "Season", out int season) && season == 0)
 			{
-				if (VersionerUtil.TryGetSubobject(data, "RP", out int rp) && rp > 39999)
+				if (VersionerUtil.TryGetSubobject(data, "RP", out int rp) && rp > MaxRPSeason0)
 				{
-					rp = 39999;
-					data["RP"] = 39999;
+					rp = MaxRPSeason0;
+					data["RP"] = MaxRPSeason0;
 				}
-				if (VersionerUtil.TryGetSubobject(data, "HighestRP", out int highestRP) && highestRP > 39999)
+				if (VersionerUtil.TryGetSubobject(data, "HighestRP", out int highestRP) && highestRP > MaxRPSeason0)
 				{
-					highestRP = 39999;
-					data["HighestRP"] = 39999;
+					highestRP = MaxRPSeason0;
+					data["HighestRP"] = MaxRPSeason0;
 				}
 			}
 			return true;

@@ -131,18 +131,18 @@ namespace BrisaTec.Ccg
             player.controller = player.id;
             player.mobGuid = GUID.Invalid;
             player.isAi = false;
-            player.handsize = 7;
-            player.HandCountMax = 9;
-            player.TurnTime = 75;
+            player.handsize = Globals.HandSize;
+            player.HandCountMax = Globals.HandSizeMax;
+            player.TurnTime = Globals.TurnTime;
             if (player.MatchType == MatchType.TwoHG)
             {
-                // 2v2 players use a separate health default. The literal 15 and 20 apply only when
+                // 2v2 players use a separate health default. The Globals defaults apply only when
                 // no settings are given.
-                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth2v2 : 15;
+                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth2v2 : Globals.DefaultPlayerHealth2v2;
             }
             else
             {
-                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth : 20;
+                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth : Globals.DefaultPlayerHealth;
             }
             player.initiative = 0;
             player.AIData = null;
@@ -175,11 +175,11 @@ namespace BrisaTec.Ccg
             player.Level = mobData.Level;
             player.MMR = mobData.MMR;
             // A StartingHandSize of 0 means "use the default of 7".
-            player.handsize = (mobData.StartingHandSize != 0) ? mobData.StartingHandSize : 7;
+            player.handsize = (mobData.StartingHandSize != 0) ? mobData.StartingHandSize : Globals.HandSize;
             // A turn time of 0 is used for AI players, while human players get 75 in
             // initializePlayer.
             player.TurnTime = 0;
-            player.HandCountMax = 9;
+            player.HandCountMax = Globals.HandSizeMax;
             player.health = mobData.HitPoints;
             player.initiative = mobData.Initiative;
             if (mobData.StartingInPlayCards != null)

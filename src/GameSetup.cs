@@ -216,10 +216,10 @@ namespace BrisaTec.Ccg
             // This works on the field directly only if CachedPlayerName is a struct. If it were a
             // class, the field would be null here and the assignment would throw.
             setup.CachedPlayerName.Name = "Dummy";
-            setup.handsize = 7;
-            setup.HandCountMax = 9;
-            setup.health = 20;
-            setup.PlayerModifiersMax = 5;
+            setup.handsize = Globals.HandSize;
+            setup.HandCountMax = Globals.HandSizeMax;
+            setup.health = Globals.DefaultPlayerHealth;
+            setup.PlayerModifiersMax = Globals.MaxPlayerModifiers;
 
             return setup;
         }

@@ -1083,7 +1083,7 @@ namespace BrisaTec.Ccg
 			if (smallestCopyOf <= 1)
 			{
 				string result = copyOfString + " " + nameRoot;
-				if (result.Length <= 40)
+				if (result.Length <= Globals.MaxDeckNameLength)
 				{
 					return result;
 				}
@@ -1096,8 +1096,8 @@ namespace BrisaTec.Ccg
 			string suffix = " (" + smallestCopyOf.ToString() + ")";
 			// Truncates the root so the name plus suffix fits in 40 characters, e.g. root "Fire"
 			// with count 3 gives "Fire (3)".
-			string result2 = nameRoot.Substring(0, XMath.Clamp(40 - suffix.Length, 0, (nameRoot.Length))) + suffix;
-			if (result2.Length <= 40)
+			string result2 = nameRoot.Substring(0, XMath.Clamp(Globals.MaxDeckNameLength - suffix.Length, 0, (nameRoot.Length))) + suffix;
+			if (result2.Length <= Globals.MaxDeckNameLength)
 			{
 				return result2;
 			}

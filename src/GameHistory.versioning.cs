@@ -94,7 +94,7 @@ namespace BrisaTec.Ccg
       {
         if( data != null)
         {
-          int version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging
+          int version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging
           if( dataVersion < version && targetVersion >= version )
           {
             data[ "PreChecksum"] = 0;
@@ -105,7 +105,7 @@ namespace BrisaTec.Ccg
           }
           // Each step converts the same sub-object again with that step's version, so every target
           // version up to 26 goes through each step.
-          version = 26; // CR 2257 BugFix: Don't save entire GameState in history; only save the information needed to summarize what happened.
+          version = 26; // Don't save entire GameState in history; only save the information needed to summarize what happened.
           if( dataVersion < version && targetVersion >= version )
           {
             if( !XDebug.Verify(VersionerUtil.ConvertSubobject(dataVersion, version, data, "Action", GameActionVersioner)) )
@@ -120,7 +120,7 @@ namespace BrisaTec.Ccg
       {
         if( data != null)
         {
-          int version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging
+          int version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging
           if( dataVersion < version && targetVersion >= version )
           {
             VersionerUtil.ConvertSubobject(dataVersion, version, data, "actor", ActionTargetVersioner);
@@ -128,7 +128,7 @@ namespace BrisaTec.Ccg
             
             dataVersion = version;
           }
-          version = 26; // CR 2257 BugFix: Don't save entire GameState in history; only save the information needed to summarize what happened.
+          version = 26; // Don't save entire GameState in history; only save the information needed to summarize what happened.
           if( dataVersion < version && targetVersion >= version )
           {
             if( !XDebug.Verify(VersionerUtil.ConvertSubobject(dataVersion, version, data, "actor", ActionTargetVersioner))
@@ -144,7 +144,7 @@ namespace BrisaTec.Ccg
       {
         if( data != null)
         {
-          int version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging
+          int version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging
           if( dataVersion < version && targetVersion >= version )
           {
             string type;
@@ -159,7 +159,7 @@ namespace BrisaTec.Ccg
               // alone.
               if( XDebug.Verify(playerIdx < 4 && (playerIids[playerIdx] == null || string.Compare(playerIids[playerIdx], iid) == 0)) )
               {
-                // bug 2541 history was falling back to a generic default iid string.
+                // History was falling back to a generic default iid string.
                 // This fixes it for older history records, assuming the fallback happened for only one player index.
                 data["iid"] = ( 55 + playerIdx ).ToString();
                 if( playerIids[playerIdx] == null )
@@ -185,14 +185,14 @@ namespace BrisaTec.Ccg
     {
       if( data != null)
       {
-        int version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging
+        int version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging
         if( dataVersion < version && targetVersion >= version )
         {
           var ctx = new Context();
           VersionerUtil.ConvertSubobjectListOptional(dataVersion, version, data, "history", ctx.NodeVersioner, false);
           dataVersion = version;
         }
-        version = 26; // CR 2257 BugFix: Don't save entire GameState in history; only save the information needed to summarize what happened.
+        version = 26; // Don't save entire GameState in history; only save the information needed to summarize what happened.
         if( dataVersion < version && targetVersion >= version )
         {
           var ctx = new Context();
@@ -211,7 +211,7 @@ namespace BrisaTec.Ccg
     {
       if( data != null )
       {
-        int version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging
+        int version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging
         if( dataVersion < version && targetVersion >= version )
         {
           // Rewards are dropped with no replacement; missing keys are ignored.
@@ -219,7 +219,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        version = 42; // 586 Expanded multi-mission scenarios with more options (multiple wins, loses, save library states)
+        version = 42; // Expanded multi-mission scenarios with more options (multiple wins, loses, save library states)
         if( dataVersion < version && targetVersion >= version )
         {
           data.TryDeleteKey("VariableSpecs");

@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg
     {
       if( data != null )
       {
-        int version = 13; // change2607 fixed gauntlet stage save/load issues
+        int version = 13; // fixed gauntlet stage save/load issues
         if( dataVersion < version && targetVersion >= version )
         {
           // Old runs in progress are emptied instead of converted; later steps then find no
@@ -23,21 +23,21 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
         
-        version = 15; // 2615: Implementing an upgrade to gauntlet; adding a draft before each stage.
+        version = 15; // Implementing an upgrade to gauntlet; adding a draft before each stage.
         if( dataVersion < version && targetVersion >= version )
         {
           VersionerUtil.ConvertSubobjectOptional(dataVersion, version, data, "DraftState", DraftVersioner.Convert);
           dataVersion = version;
         }
 
-        version = 16; // 07464 backup game state of each gauntlet stage completion and add save/load api
+        version = 16; // backup game state of each gauntlet stage completion and add save/load api
         if( dataVersion < version && targetVersion >= version )
         {
           VersionerUtil.ConvertSubobjectListOptional(dataVersion, version, data, "Stages", GauntletStageVersioner.Convert, false);
           dataVersion = version;
         }
 
-        version = 19; // 07464 backup game state of each gauntlet stage completion and add save/load api
+        version = 19; // backup game state of each gauntlet stage completion and add save/load api
         if( dataVersion < version && targetVersion >= version )
         {
           // v0 keeps the start version so the three sub-conversions below each begin at the same
@@ -51,7 +51,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        version = 26; // 157 client only account upgrade path
+        version = 26; // client only account upgrade path
         if( dataVersion < version && targetVersion >= version )
         {
           // Unlike earlier calls, the trailing false argument is left out here.
@@ -60,7 +60,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        // 05845 remove purple deck
+        // remove purple deck
         version = 36;
         if( dataVersion < version && targetVersion >= version )
         {
@@ -68,7 +68,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        // 07040 Support 'shard' of draft data in draft client, so pruneModeOverride and inputFormat needed to be added to DraftState
+        // Support 'shard' of draft data in draft client, so pruneModeOverride and inputFormat needed to be added to DraftState
         version = 44;
         if( dataVersion < version && targetVersion >= version )
         {
@@ -78,7 +78,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        // 07041 Support detailed opponent libraries for drafting games
+        // Support detailed opponent libraries for drafting games
         version = 45;
         if( dataVersion < version && targetVersion >= version )
         {
@@ -86,7 +86,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        // 07041 Support MinDeckSize = 50 on regular deck/collection, but retain larger sizes while drafting
+        // Support MinDeckSize = 50 on regular deck/collection, but retain larger sizes while drafting
         version = 46;
         if( dataVersion < version && targetVersion >= version )
         {

@@ -26,18 +26,18 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging 
+        version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging 
         if( dataVersion < version && targetVersion >= version )
         {
           int v0 = dataVersion;
-          // 03545 Remove cruft from league data
+          // Remove cruft from league data
           VersionerUtil.ConvertSubobjectList(v0, version, data, "Ladder", convertLadderEntry);
           VersionerUtil.ConvertSubobjectList(v0, version, data, "Matches", convertMatchEntry);
             
           dataVersion = version;
         }
         
-        version = 40; // 943: Adding support for Season RP cap
+        version = 40; // Adding support for Season RP cap
         if( dataVersion < version && targetVersion >= version )
         {
           int v0 = dataVersion;
@@ -50,7 +50,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
         
-        version = 50; // 122 Compacted persisted CCG data classes
+        version = 50; // Compacted persisted CCG data classes
         if( dataVersion < version && targetVersion >= version )
         {
           int v0 = dataVersion;
@@ -85,15 +85,15 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        version = 19; // 03545 simplify the logging process, clean cruft remotely, and disable dynamic logging 
+        version = 19; // simplify the logging process, clean cruft remotely, and disable dynamic logging 
         if( dataVersion < version && targetVersion >= version )
         {
-          // 03545 Remove cruft from league data
+          // Remove cruft from league data
           data.TryDeleteKey("Rank");
           dataVersion = version;
         }
 
-        version = 40; // 943: Adding support for Season RP cap
+        version = 40; // Adding support for Season RP cap
         if( dataVersion < version && targetVersion >= version )
         {
           int rp;
@@ -105,7 +105,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
 
-        version = 50; // 122 Compacted persisted CCG data classes
+        version = 50; // Compacted persisted CCG data classes
         if( dataVersion < version && targetVersion >= version )
         {
           // Embed Id (acctId) and Name in a sub-object 'CachedPlayerName'
@@ -140,7 +140,7 @@ namespace BrisaTec.Ccg
     {
       if( data != null )
       {
-        int version = 40; // 943: Adding support for Season RP cap
+        int version = 40; // Adding support for Season RP cap
         if( dataVersion < version && targetVersion >= version )
         {
           // A failed player conversion stops the match entry, and its version is not advanced.
@@ -150,7 +150,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
         
-        version = 50; // 122 Compacted persisted CCG data classes
+        version = 50; // Compacted persisted CCG data classes
         if( dataVersion < version && targetVersion >= version )
         {
           if( !VersionerUtil.ConvertSubobjectListOptional(dataVersion, version, data, "Players", convertMatchEntryPlayer) )
@@ -168,7 +168,7 @@ namespace BrisaTec.Ccg
     {
       if( data != null )
       {
-        int version = 40; // 943: Adding support for Season RP cap
+        int version = 40; // Adding support for Season RP cap
         if( dataVersion < version && targetVersion >= version )
         {
           int rp;
@@ -178,7 +178,7 @@ namespace BrisaTec.Ccg
           dataVersion = version;
         }
         
-        version = 50; // 122 Compacted persisted CCG data classes
+        version = 50; // Compacted persisted CCG data classes
         if( dataVersion < version && targetVersion >= version )
         {
           // Embed AccountId (cid) and Name in a sub-object 'CachedPlayerName'

@@ -191,8 +191,7 @@ namespace BrisaTec.Ccg
             {
                 focus = creature.GetCachedValue(CardEffect.EffectCache.Focused);
             }
-            int result = creature.Attack + creature.GetCachedValue(CardEffect.EffectCache.Slayer) + focus;
-            return result;
+            return creature.Attack + creature.GetCachedValue(CardEffect.EffectCache.Slayer) + focus;
         }
 
         /// <summary>
@@ -207,8 +206,7 @@ namespace BrisaTec.Ccg
             {
                 focus = creature.GetCachedValue(CardEffect.EffectCache.Focused);
             }
-            int result = creature.Attack + creature.GetCachedValue(CardEffect.EffectCache.Slayer) + focus;
-            return result;
+            return creature.Attack + creature.GetCachedValue(CardEffect.EffectCache.Slayer) + focus;
         }
 
         static public float BeginAttackPlayer(Creature attacker, Player defender, int animationAttackPower, int lane)

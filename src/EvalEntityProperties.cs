@@ -446,8 +446,7 @@ namespace BrisaTec.Ccg
             if( player == null )
                 return NullSEntity.Instance; // error 
 
-            var path = player.Path;
-            return path;
+            return player.Path;
         }
     }
 
@@ -479,8 +478,7 @@ namespace BrisaTec.Ccg
             if (player == null)
                 return NullSEntity.Instance; // error 
 
-            var power = player.Power;
-            return power;
+            return player.Power;
         }
     }
    

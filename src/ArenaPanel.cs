@@ -369,7 +369,7 @@ namespace BrisaTec.Ccg
           StagesScrollList.Reserve(1 + antagonistCount);
 
           var draftNodeLabel = Localization.Get((arenaState.State == ArenaState.EState.Drafting) ? "GauntletNode_Draft" : "GauntletNode_EditDeck");
-          var node = StagesScrollList.AddItem(draftNodeLabel, (int)0, isFixed: true) as GauntletNode;
+          var node = StagesScrollList.AddItem(draftNodeLabel, 0, isFixed: true) as GauntletNode;
           if (XDebug.Verify(node != null && DraftImage != null))
           {
             node.SetImage(DraftImage);

@@ -217,7 +217,7 @@ namespace BrisaTec.Ccg {
 				bottomMargin = XMath.Abs(trans.offsetMax.y);
 				float   y        = XMath.Abs(trans.anchoredPosition.y) + bottomMargin, x = XMath.Abs(trans.offsetMin.x) + XMath.Abs(trans.offsetMax.x);
 				height += y;
-				width =  XMath.Max( (width - x), (float)100);
+				width =  XMath.Max( (width - x), 100f);
 				float textHeight = trans.rect.height;
 				// The first line's offset and the margin are already counted in y, so each extra
 				// modifier adds one label height. With 4 modifiers and a 30-unit label that is 90.

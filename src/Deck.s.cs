@@ -835,7 +835,7 @@ namespace BrisaTec.Ccg
                         continue;
                     }
 
-                    uint rarityMax = isMob ? (uint)200 : GameDatabase.GetMaxCountInDeckByRarity(data.rarity);
+                    uint rarityMax = isMob ? 200u : GameDatabase.GetMaxCountInDeckByRarity(data.rarity);
                     if (count > rarityMax)
                     {
                         log.Log("DbDeckList.PruneToDeck() - Count exceeds max by rarity, guid=" + guid + "; Account=" + accountId);

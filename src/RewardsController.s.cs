@@ -395,7 +395,7 @@ namespace BrisaTec.Ccg
 
                 tables |= PersistenceTableAsFlags.Player;
               } else {
-                reward.value.iValue = (int)0;
+                reward.value.iValue = 0;
               }
 
               break;

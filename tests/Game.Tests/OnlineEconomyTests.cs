@@ -530,7 +530,7 @@ namespace BrisaTec.Ccg.Tests
             PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))));
             RankedPanel ranked = null;
             Await(() => (ranked = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null && Clickable(ranked.ClaimSeasonRewardsButton), "the season rewards' Claim");
-            ranked.ClaimSeasonRewardsButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(ranked.ClaimSeasonRewardsButton);
             ClickThroughRewards(() => client.Gold == gold + 100 && !ranked.ClaimSeasonRewardsButton.Instance.IsActive());
             Assert.Equal(gold + 100, server.Player.Gold);
             Assert.True(server.Player.Ranking.Data[0].CollectedRewards);
@@ -653,7 +653,7 @@ namespace BrisaTec.Ccg.Tests
             PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))));
             RankedPanel ranked = null;
             Await(() => (ranked = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null && Clickable(ranked.ClaimSeasonRewardsButton), "the season rewards' Claim");
-            ranked.ClaimSeasonRewardsButton.Instance.Click();
+            PlayMenuTests.ClickWhereItLies(ranked.ClaimSeasonRewardsButton);
             ClickThroughRewards(() => client.Gold == gold + 100 && !ranked.ClaimSeasonRewardsButton.Instance.IsActive());
             Assert.Equal(gold + 100, server.Player.Gold);
             Assert.True(server.Player.Ranking.Data[1].CollectedRewards);

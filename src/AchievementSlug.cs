@@ -229,18 +229,9 @@ namespace BrisaTec.Ccg
 
 				UpdateDisplay();
 			}
-			else if (untypedResponse is ErrorMessage)
-			{
-				var rewardCounter = GetTopBarRewardCounter();
-
-				if (rewardCounter != null)
-				{
-					rewardCounter.ReenableAnimation(ref counterToken);
-				}
-			}
 			else
 			{
-				// Unknown responses re-enable the counter here, as error responses do above.
+				// Error and unknown responses re-enable the counter here; only an unknown one is logged.
 				var rewardCounter = GetTopBarRewardCounter();
 
 				if (rewardCounter != null)
@@ -248,7 +239,8 @@ namespace BrisaTec.Ccg
 					rewardCounter.ReenableAnimation(ref counterToken);
 				}
 
-				XDebug.LogWarning("Unhandled achievement claim response: {0}", untypedResponse);
+				if (!(untypedResponse is ErrorMessage))
+					XDebug.LogWarning("Unhandled achievement claim response: {0}", untypedResponse);
 			}
 		}
 

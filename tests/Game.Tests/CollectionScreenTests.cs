@@ -121,9 +121,25 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void QuestsAchievementsClaimShowsItsLabel()
         {
-            var guid = (GUID)0x3a6f0c2d9e41b785ul;     // Achievement_WinGames, its first level reached
+            var guid = (GUID)0x3a6f0c2d9e41b785ul;     // Achievement_WinGames
+            AchievementSlug slug = ClaimableAchievement(guid);
+            Assert.Equal(Localization.Get("Claim").ToUpper(), slug.ClaimButton.Instance.GetComponentInChildren<Text>().text);
+            // Its Claim pays the level's 30 gold once; the slug then shows the next level's 10 wins.
+            int gold = ClientController.Instance.Gold;
+            Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
+            Assert.True(Engine.RunUntil(() => ClientController.Instance.Gold == gold + 30 && !slug.ClaimButton.gameObject.activeInHierarchy, 3), "not paid");
+            Assert.Equal(gold + 30, StandAloneClient.Saved().Gold);
+            Assert.Equal(1, StandAloneClient.Saved().AchievementStateCollection.Single(a => a.Guid == guid).RewardClaimed);
+            StandAloneClient.AssertNoErrors();
+        }
+
+        /// <summary>The main menu with the achievement's first level reached (and the given gold), then Quests, Achievements:
+        /// its slug, showing Claim.</summary>
+        static AchievementSlug ClaimableAchievement(GUID guid, int? gold = null)
+        {
             MainMenu(save =>
             {
+                save.Gold = gold ?? save.Gold;
                 save.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1 } };
             });
             PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
@@ -133,14 +149,7 @@ namespace BrisaTec.Ccg.Tests
             AchievementSlug slug = null;
             Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
                 && slug.ClaimButton.gameObject.activeInHierarchy, 3));
-            Assert.Equal(Localization.Get("Claim").ToUpper(), slug.ClaimButton.Instance.GetComponentInChildren<Text>().text);
-            // Its Claim pays the level's 30 gold once; the slug then shows the next level's 10 wins.
-            int gold = ClientController.Instance.Gold;
-            Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
-            Assert.True(Engine.RunUntil(() => ClientController.Instance.Gold == gold + 30 && !slug.ClaimButton.gameObject.activeInHierarchy, 3), "not paid");
-            Assert.Equal(gold + 30, StandAloneClient.Saved().Gold);
-            Assert.Equal(1, StandAloneClient.Saved().AchievementStateCollection.Single(a => a.Guid == guid).RewardClaimed);
-            StandAloneClient.AssertNoErrors();
+            return slug;
         }
 
         [Fact]
@@ -412,19 +421,7 @@ namespace BrisaTec.Ccg.Tests
         [Fact]
         public void QuestsAchievementClaimDeclinedAtTheCoinLimitCanBeClaimedAgain()
         {
-            var guid = (GUID)0x3a6f0c2d9e41b785ul;     // Achievement_WinGames, its first level reached: 30 gold
-            MainMenu(save =>
-            {
-                save.Gold = 50000;
-                save.AchievementStateCollection = new List<AchievementState> { new AchievementState(guid) { Progress = 1, LevelCompleted = 1 } };
-            });
-            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.MissionsButton);
-            Assert.True(Engine.RunUntil(() => PlayerProgressionBandPanel.IsInstantiated && PlayerProgressionBandPanel.Instance.PlayerProgressionPanel != null));
-            PlayerProgressionPanel quests = PlayerProgressionBandPanel.Instance.PlayerProgressionPanel;
-            Pointer.Click(PlayMenuTests.OnTheScreen(quests.AchievementsButton));
-            AchievementSlug slug = null;
-            Assert.True(Engine.RunUntil(() => (slug = quests.AchievementsPanel.GetComponentsInChildren<AchievementSlug>().FirstOrDefault(a => a.Guid == guid)) != null
-                && slug.ClaimButton.gameObject.activeInHierarchy, 3));
+            AchievementSlug slug = ClaimableAchievement((GUID)0x3a6f0c2d9e41b785ul, 50000);     // Achievement_WinGames: 30 gold
             // At the coin limit its Claim warns first; the user backs out (Cancel), and the Claim is offered again.
             Pointer.Click(PlayMenuTests.OnTheScreen(slug.ClaimButton.Instance));
             CoinLimitWarning warning = null;

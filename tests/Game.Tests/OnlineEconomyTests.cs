@@ -520,11 +520,11 @@ namespace BrisaTec.Ccg.Tests
         public void ASeasonsRewardsAreClaimedOnce()
         {
             server.Player.Level = 5;
-            server.Player.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(0, DBID.Invalid, 0, 0) } };
+            server.Player.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(1, DBID.Invalid, 0, 0), new Ranking.Node(0, DBID.Invalid, 0, 0) } };
             ClientController client = LogIn();
             int gold = server.Player.Gold;
 
-            // The Play menu's Ranked tile: the panel offers the past season's rewards.
+            // The Play menu's Ranked tile: the panel offers season 0's rewards, the player ranked in season 1 already.
             PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
             Await(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, "the play menu");
             PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))));
@@ -533,7 +533,7 @@ namespace BrisaTec.Ccg.Tests
             PlayMenuTests.ClickWhereItLies(ranked.ClaimSeasonRewardsButton);
             ClickThroughRewards(() => client.Gold == gold + 100 && !ranked.ClaimSeasonRewardsButton.Instance.IsActive());
             Assert.Equal(gold + 100, server.Player.Gold);
-            Assert.True(server.Player.Ranking.Data[0].CollectedRewards);
+            Assert.True(server.Player.Ranking.Data[1].CollectedRewards);
             Assert.Equal("ErrorAlreadyClaimed", ((ErrorMessage)Reply(cb => client.ClaimSeasonRewards(0, client, cb))).Error);
             StandAloneClient.AssertNoErrors();
         }
@@ -639,25 +639,5 @@ namespace BrisaTec.Ccg.Tests
             Assert.Null(GameDialog.CurrentText);
         }
 
-        [Fact]
-        public void APastSeasonsRewardsAreClaimedAfterTheNextSeasonBegan()
-        {
-            server.Player.Level = 5;
-            server.Player.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(1, DBID.Invalid, 0, 0), new Ranking.Node(0, DBID.Invalid, 0, 0) } };
-            ClientController client = LogIn();
-            int gold = server.Player.Gold;
-
-            // The Play menu's Ranked tile: the panel offers season 0's rewards, the player ranked in season 1 already.
-            PlayMenuTests.ClickWhereItLies(MainMenu2.Instance.PlayerProfile.PlayButton);
-            Await(() => PlayBuffetPanel.IsInstantiated && PlayBuffetPanel.Instance.gameObject.activeInHierarchy, "the play menu");
-            PlayMenuTests.ClickWhereItLies(PlayBuffetPanel.Instance.ItemContainer.GetComponentsInChildren<MainMenuProxyButton>(true).Single(t => t.Text.StartsWith(Localization.Get("Menu_Ranked"))));
-            RankedPanel ranked = null;
-            Await(() => (ranked = UnityEngine.Object.FindObjectOfType<RankedPanel>()) != null && Clickable(ranked.ClaimSeasonRewardsButton), "the season rewards' Claim");
-            PlayMenuTests.ClickWhereItLies(ranked.ClaimSeasonRewardsButton);
-            ClickThroughRewards(() => client.Gold == gold + 100 && !ranked.ClaimSeasonRewardsButton.Instance.IsActive());
-            Assert.Equal(gold + 100, server.Player.Gold);
-            Assert.True(server.Player.Ranking.Data[1].CollectedRewards);
-            StandAloneClient.AssertNoErrors();
-        }
     }
 }

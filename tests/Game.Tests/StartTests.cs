@@ -52,17 +52,18 @@ namespace BrisaTec.Ccg.Tests
             Engine.Fresh();
             lock (StandAloneClient.Errors)
                 StandAloneClient.Errors.Clear();
-            // The start as Program.Run begins it, its bundles gone from StreamingAssets.
+            // The start as Program.Run begins it, its scenes bundle gone from StreamingAssets: the resources bundle loads
+            // first, and Retry must load it again.
             string dir = BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
             BrisaTec.Ccg.Start.Scenes.RegisterAll();
-            Directory.Delete(dir, true);
+            File.Delete(Path.Combine(dir, BrisaTec.Ccg.Start.Bundles.ScenesBundle));
             UnityEngine.SceneManagement.SceneManager.LoadScene(Globals.InitialLoadSceneName);
             GameDialog error = null;
             Assert.True(Engine.RunUntil(() => (error = UnityEngine.Object.FindObjectOfType<InitialLoadController>()?.ErrorDialog) != null && error.gameObject.activeInHierarchy), "no error dialog");
             Assert.Equal("Network Error.", error.Text.text);
             Assert.Equal(new[] { "Quit", "Retry" }, error.Buttons.Where(b => b.gameObject.activeInHierarchy).Select(b => b.Text));
 
-            // Once the bundles are back, Retry loads InitialLoad again and the start goes on to the main menu.
+            // Once the bundle is back, Retry loads InitialLoad again and the start goes on to the main menu.
             BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
             StandAloneClient.Click(error.Buttons[1].Instance);
             Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && ClientController.IsInstantiated, 30), "Retry did not reach the main menu");
@@ -149,27 +150,6 @@ namespace BrisaTec.Ccg.Tests
                 Assert.True(GameController.Instance.winLoseController.LerpToggleButtonPanel.IsOn);
                 StandAloneClient.AssertNoErrors();
             }
-        }
-
-        [Fact]
-        public void RetryAfterABundleWentMissingPartWayLoadsTheStartAgain()
-        {
-            Engine.Fresh();
-            lock (StandAloneClient.Errors)
-                StandAloneClient.Errors.Clear();
-            // The start as Program.Run begins it; the resources bundle loads, the scenes bundle is gone.
-            string dir = BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
-            BrisaTec.Ccg.Start.Scenes.RegisterAll();
-            File.Delete(Path.Combine(dir, BrisaTec.Ccg.Start.Bundles.ScenesBundle));
-            UnityEngine.SceneManagement.SceneManager.LoadScene(Globals.InitialLoadSceneName);
-            GameDialog error = null;
-            Assert.True(Engine.RunUntil(() => (error = UnityEngine.Object.FindObjectOfType<InitialLoadController>()?.ErrorDialog) != null && error.gameObject.activeInHierarchy), "no error dialog");
-
-            // Once the scenes bundle is back, Retry loads the bundles again and the start goes on to the main menu.
-            BrisaTec.Ccg.Start.Bundles.Write(BrisaTec.Ccg.Start.Scenes.Names);
-            StandAloneClient.Click(error.Buttons[1].Instance);
-            Assert.True(Engine.RunUntil(() => MainMenu2.Instance != null && ClientController.IsInstantiated, 30), "Retry did not reach the main menu");
-            StandAloneClient.AssertNoErrors();
         }
     }
 }

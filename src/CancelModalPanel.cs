@@ -92,7 +92,7 @@ namespace BrisaTec.Ccg
             ClientController.SetModalStateForPanel(EPanel.CancelModalPanel, ModalState.CancelModalPanel, this, pushed, Cancel);
         }
 
-        /// <summary>The player cancels: the panel leaves the stack and Closed reports Canceled.</summary>
+        /// <summary>The player cancels: the panel leaves the stack, the panel under it shows again and Closed reports Canceled.</summary>
         public void Cancel()
         {
             if (!shown)
@@ -102,7 +102,7 @@ namespace BrisaTec.Ccg
             cancelRequested = true;
             if (SceneSingleton<MainMenu2>.IsInstantiated)
             {
-                SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel);
+                SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, showCurrent: true);
             }
             if (shown)
             {

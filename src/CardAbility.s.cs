@@ -686,10 +686,10 @@ namespace BrisaTec.Ccg
 
                     Int32 i32CacheIndex = (Int32)this.Data.effects [i].Effect.CacheIndex;
                     Int32 i32AbsValueRange = this.Data.effects [i].Effect.CacheAbsMaxValue;
-                    // Values are clamped symmetrically to the effect's absolute maximum. For
-                    // example, with a maximum of 10, 25 becomes 10 and -25 becomes -10.
-                    Int32 i32Value = XMath.Clamp(this.Values [i].EvaluateInteger(ref context), -i32AbsValueRange, i32AbsValueRange);
                     if (XDebug.Verify(i < this.Values.Length)) {
+                        // Values are clamped symmetrically to the effect's absolute maximum. For
+                        // example, with a maximum of 10, 25 becomes 10 and -25 becomes -10.
+                        Int32 i32Value = XMath.Clamp(this.Values [i].EvaluateInteger(ref context), -i32AbsValueRange, i32AbsValueRange);
                         switch (this.Data.effects[i].Effect.CacheOperation) {
                             case CardEffect.EffectCacheOperation.Sum: {
                                     effectCache [i32CacheIndex] += i32Value;
@@ -1314,7 +1314,7 @@ namespace BrisaTec.Ccg
             if (cardEffect == null)
                 return false;
 
-            if (!GetDirectedTarget(ref context, effectTargetFlags, targetFlags, effectTargetTags, effectData.ConditionEval, ref directedTarget, out lane)) // This also confirms directedTarget is not null
+            if (!GetDirectedTarget(ref context, targetFlags, effectTargetFlags, effectTargetTags, effectData.ConditionEval, ref directedTarget, out lane)) // This also confirms directedTarget is not null
                 return false;
 
 			// Bug 29528 - allow OwnerTargetable abilities to be able to target all Ally and Enemy creatures in a team

@@ -920,8 +920,6 @@ namespace BrisaTec.Ccg
                 // Move the tooltip to the canvas matching the card's layer, then convert the card corners into its local space.
                 if (cardobj.layer == Layers.AboveOverlay)
                 {
-                    // Both branches reparent to the same canvas content. Only the layer and the
-                    // camera used for the corner conversion differ.
                     transform.SetParent(SceneSingleton<TooltipManager<UITooltip>>.Instance.AboveOverlayCanvasContent);
                     SetLayerRecursively(Layers.AboveOverlay);
                     cardMax = worldToLocal(SceneSingleton<TooltipManager<UITooltip>>.Instance.AboveOverlayCamera, cardMax);
@@ -929,7 +927,7 @@ namespace BrisaTec.Ccg
                 }
                 else
                 {
-                    transform.SetParent(SceneSingleton<TooltipManager<UITooltip>>.Instance.AboveOverlayCanvasContent);
+                    transform.SetParent(SceneSingleton<TooltipManager<UITooltip>>.Instance.DefaultCanvasContent);
                     SetLayerRecursively(Layers.Default);
                     cardMax = worldToLocal(SceneSingleton<TooltipManager<UITooltip>>.Instance.DefaultCamera, cardMax);
                     cardMin = worldToLocal(SceneSingleton<TooltipManager<UITooltip>>.Instance.DefaultCamera, cardMin);

@@ -19,8 +19,8 @@ namespace BrisaTec.Ccg
 		private const int ReportWarningLimit = 10;
 		private const int ReportErrorLimit = 3;
 		/// <summary>
-		/// Any log message containing one of these substrings is dropped, though it still uses up
-		/// one slot of its error or warning limit because the check runs after counting.
+		/// Any log message containing one of these substrings is dropped before it is counted, so
+		/// it uses up no slot of the error or warning limit.
 		/// </summary>
 		private static readonly string[] MessageBlackList = new string[] { "Something in FMOD hasn't been implemented when it should be! contact support!" };
 		private readonly List<ClientErrorRecord> MessageQueue = new List<ClientErrorRecord>();
@@ -104,6 +104,14 @@ namespace BrisaTec.Ccg
 					return;
 				}
 				
+				foreach(string bad in MessageBlackList)
+				{
+					if(message.Contains(bad))
+					{
+						return;
+					}
+				}
+
 				// Per-session caps: only the first 3 errors/exceptions and 10 warnings ever reach
 				// the queue, and counters never reset.
 				if (type == LogType.Error || type == LogType.Exception)
@@ -119,14 +127,6 @@ namespace BrisaTec.Ccg
 				else
 				{
 					return;
-				}
-
-				foreach(string bad in MessageBlackList)
-				{
-					if(message.Contains(bad))
-					{
-						return;
-					}
 				}
 
 				string stackTraceEx = String.Empty;

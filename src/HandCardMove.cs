@@ -57,7 +57,16 @@ namespace BrisaTec.Ccg
 					// A bad index is logged and the event dropped; there is no clamping.
 					if (DestinationIndex >= 0 && DestinationIndex < player.Hand.Count)
 					{
-						player.Hand.MoveCard(cardInHand, DestinationIndex);
+						// As on the server, an anchor still in the hand places the card just after it,
+						// counted in the hand without the moved card.
+						int destinationIndex = DestinationIndex;
+						Card prevCard = Prev != IID.Invalid ? player.Hand.GetCardInHand(Prev) : null;
+						if (prevCard != null && prevCard != cardInHand)
+						{
+							int prevIndex = player.Hand.LogicalIndex(prevCard);
+							destinationIndex = prevIndex < player.Hand.LogicalIndex(cardInHand) ? prevIndex + 1 : prevIndex;
+						}
+						player.Hand.MoveCard(cardInHand, destinationIndex);
 					} else
 					{
 						XDebug.LogWarning("{0} - invalid destination. Max {1}", this, player.Hand.Count);

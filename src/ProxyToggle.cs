@@ -255,8 +255,8 @@ namespace BrisaTec.Ccg
 				Text[] texts = Instance.gameObject.GetComponentsInChildren<Text>(true);
 				foreach (Text txt in texts)
 				{
-					// A negative TextSize leaves each component's own font size in place.
-					if (TextSize >= 0)
+					// A TextSize of 0 or less leaves each component's own font size in place.
+					if (TextSize > 0)
 					{
 						txt.fontSize = TextSize;
 					}
@@ -299,7 +299,7 @@ namespace BrisaTec.Ccg
 				{
 					typogenicText.Text = text;
 
-					if (TextSize >= 0)
+					if (TextSize > 0)
 					{
 						typogenicText.Size = TextSize;
 					}

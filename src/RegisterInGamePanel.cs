@@ -260,6 +260,10 @@ namespace BrisaTec.Ccg
 				advertisingIdentifierYieldInstruction.keepWaiting = false;
 			});
 			yield return new AnyYieldInstruction(advertisingIdentifierYieldInstruction, cancelYieldInstruction);
+			if (!cancelYieldInstruction.keepWaiting)
+			{
+				yield break;
+			}
 			string uri = SiteConfig.Instance.GetWebsiteUrl("/Account/RegisterJsonGame");
 			using (UnityWebRequest webRequest = new UnityWebRequest(uri))
 			{

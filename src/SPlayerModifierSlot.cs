@@ -6,13 +6,14 @@ namespace BrisaTec.Ccg
 
     /// <summary>
     /// Entity standing for one player's modifier slot; it holds no card, abilities or values, so
-    /// most members return fixed empty results and only the player index, slot index and IID carry
-    /// state.
+    /// most members return fixed empty results and only the game, player index, slot index and IID
+    /// carry state.
     /// </summary>
     public class SPlayerModifierSlot : SEntity, ISEntity
     {
         public SPlayerModifierSlot(SGame sgame, int playerIndex, int slotIndex)
         {
+            this.sgame      = sgame;
             this.playerIndex= playerIndex;
             this.slotIndex  = slotIndex;
             // The IID comes from the game's static ID scheme keyed by player and slot, so the same
@@ -83,8 +84,7 @@ namespace BrisaTec.Ccg
 
         public int GetTeamIndex(SGame sgame)
         {
-            // Team is resolved through the game passed in rather than stored, since this slot
-            // keeps only its player index.
+            // Team is resolved through the game passed in, as for the other entities.
             return sgame.GetTeamIndex(playerIndex);
         }
 
@@ -95,7 +95,7 @@ namespace BrisaTec.Ccg
 
         [NotNull] public SGame    SGame
         {
-            get {return null;}
+            get {return sgame;}
         }
 
         public ActionTarget BuildActionTarget()
@@ -150,6 +150,7 @@ namespace BrisaTec.Ccg
             return Desc;
         }
 
+        private readonly SGame sgame;
         private readonly IID iid;
         private readonly int  playerIndex;
         private readonly int  slotIndex;

@@ -1405,18 +1405,24 @@ namespace BrisaTec.Ccg
                 return;
             }
 
+            // The drawn cards are kept on the target player, so every path that opens no wheel
+            // returns them to the library.
+            targetPlayer.LibraryCardTargets = cardToLibCardActionTarget;
+
             // Open  card wheel since there is something to display
             if (actingPlayer.IsUiVisible)
             {
                 int minCount, maxCount;
                 if (!XDebug.Verify(GetTargetCounts(SceneSingleton<GameController>.Instance.SGame, phaseState, targetPlayerIndex, out minCount, out maxCount)))
                 {
+                    tryCleanupLibraryCardTargets(targetPlayer);
                     return;
                 }
 
                 var cardWheel = SceneSingleton<GameController>.Instance.CardWheel;
                 if (!XDebug.Verify(cardWheel != null))
                 {
+                    tryCleanupLibraryCardTargets(targetPlayer);
                     return;
                 }
                 
@@ -1461,6 +1467,10 @@ namespace BrisaTec.Ccg
 
                 // Show the card wheel and "targeting" state
                 cardWheel.Show(CardWheelType.LibraryTargeting, targetPlayer.Library, eligibleTargets);
+            }
+            else
+            {
+                tryCleanupLibraryCardTargets(targetPlayer);
             }
         }
 
@@ -1561,6 +1571,7 @@ namespace BrisaTec.Ccg
                 performActivateAbilityMulti(phaseState, actor, actionTargetList.ToArray(), abilityIndex);
 
                 tryCleanupLibraryCardTargets(targetPlayer);
+                endTargeting(actor);
             }
             else
             {

@@ -214,6 +214,20 @@ namespace BrisaTec.Ccg.Tests
             Assert.Empty(form.BirthdayErrors.text);
             Assert.False(Client.IsLoggedIn);
 
+            // Cancelled while the site's settings are on their way, the sign-up sends nothing.
+            var stalled = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            stalled.Start();
+            string siteConfigUrl = MTSingleton<ClientSettings>.Instance.SiteConfigUrl;
+            MTSingleton<ClientSettings>.Instance.SiteConfigUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)stalled.LocalEndpoint).Port + "/SiteConfig";
+            int accounts = server.Accounts.Count;
+            FillAndRegister("new.player@example.com", "a long password", "a long password", agree: true);
+            StandAloneClient.Click(CancelModalPanel.Instance.CancelButton.Instance);
+            MTSingleton<ClientSettings>.Instance.SiteConfigUrl = siteConfigUrl;
+            stalled.Stop();
+            Engine.RunUntil(() => false, 2);
+            Assert.Equal(accounts, server.Accounts.Count);
+            Assert.False(Client.IsLoggedIn);
+
             FillAndRegister("new.player@example.com", "a long password", "a long password", agree: true);
             Assert.True(Engine.RunUntil(MainMenuShowsTheAccount, 20), "no main menu after signing up");
             GameServer.Account account = server.Accounts.Last();

@@ -289,6 +289,9 @@ namespace BrisaTec.Ccg.Tests
             Environment.SetEnvironmentVariable("UNITY_STANDIN_RELEASE", "1");
             try
             {
+                // Blacklisted messages are dropped before they are counted, so they leave the error slots to real errors.
+                for (int i = 0; i < 3; i++)
+                    XDebug.LogError("Something in FMOD hasn't been implemented when it should be! contact support!");
                 XDebug.LogError("Crash test: the deck would not load");
                 Assert.True(Until(() => server.CrashReports.Any(r => r.Contains("the+deck+would+not+load") || r.Contains("the%20deck%20would%20not%20load"))));
             }

@@ -239,6 +239,8 @@ namespace BrisaTec.Ccg.Tests
             // Hovered, it shows its tooltips; dropped on the deck view, a copy joins the deck (a slug there).
             Pointer.Enter(card.gameObject);
             Assert.True(Engine.RunUntil(() => card.IsTooltipVisible));
+            // The card lies on the default layer, so its tooltips lie on the default canvas.
+            Assert.All(UnityEngine.Object.FindObjectsOfType<CardTooltipCollection>(), t => Assert.Same(SceneSingleton<TooltipManager<UITooltip>>.Instance.DefaultCanvasContent, t.transform.parent));
             Pointer.Drag(card.gameObject, editor.DeckUi.gameObject);
             BaseCardSlug slug = null;
             Assert.True(Engine.RunUntil(() => (slug = editor.DeckUi.GetComponentsInChildren<BaseCardSlug>().FirstOrDefault(s => s.SourceCard?.Guid == card.Guid)) != null));
